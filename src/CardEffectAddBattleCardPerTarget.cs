@@ -1,0 +1,273 @@
+using System.Collections;
+using System.Collections.Generic;
+using LansaLix;
+using UnityEngine;
+
+[SearchWindowPath("Cards")]
+public sealed class CardEffectAddBattleCardPerTarget : CardEffectBase, ICardEffectAddsCards
+{
+    /// <summary>
+    /// Adds random pool cards to the pile chosen in ParamInt: Cards Per Target multiplied by the
+    /// counted targets.
+    /// </summary>
+    public override bool CanPlayAfterBossDead => false;
+
+    public override bool CanApplyInPreviewMode => false;
+
+    public override bool CanPlayWhenHandFull => _canPlayWhenHandFull;
+
+    private bool _canPlayWhenHandFull = true;
+
+    public override PropDescriptions CreateEditorInspectorDescriptions()
+    {
+        return new PropDescriptions
+        {
+            { CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamInt), new PropDescription("Target Card Pile", "", typeof(CardPile), false) },
+            { CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.AdditionalParamInt), new PropDescription("Cards Per Target", "", null, false) },
+            { CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCardUpgradeData), new PropDescription("Optional Upgrade", "", null, false) },
+            { CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.FilterBasedOnMainSubClass), new PropDescription("Filter Based On Main Subclass", "", null, false) },
+            { CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.CopyModifiersFromSource), new PropDescription("Copy Modifiers From Source", "", null, false) },
+            { CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCardPool), new PropDescription("Card Pool", "", null, false) },
+            { CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCardFilter), new PropDescription("Card Filter", "", null, false) },
+            { CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamBool), new PropDescription("Require Space In Hand", "If enabled, will check if the player's hand is full", null, false) }
+            ,{ CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamBool2), new PropDescription("Require Unequipped Targets", "Only counts targets that currently do not have equipment.", null, false) }
+        };
+    }
+
+    public override void Setup(CardEffectState cardEffectState)
+    {
+        base.Setup(cardEffectState);
+        // ParamBool is "Require Space In Hand", so enabling it makes the effect unplayable while
+        // the hand is full.
+        _canPlayWhenHandFull = cardEffectState.GetParamBool() == false;
+    }
+
+    public static void GetCardText(CardEffectData cardEffectData, out string outText)
+    {
+        outText = "CardEffectAddBattleCardPerTarget_CardText".Localize();
+    }
+
+    public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)
+    {
+        if (cardEffectState == null || cardEffectParams == null)
+        {
+            yield break;
+        }
+
+        CardManager cardManager = coreGameManagers.GetCardManager();
+        SaveManager saveManager = coreGameManagers.GetSaveManager();
+        RelicManager relicManager = coreGameManagers.GetRelicManager();
+
+        // A Cards Per Target of zero or below still counts as one per target.
+        int numCardsPerTargetToSpawn = Mathf.Max(1, cardEffectState.GetAdditionalParamInt());
+
+        // ParamBool2 counts only non-null targets without equipment. Otherwise every list entry
+        // counts, nulls included.
+        bool requiredUnequippedTargets = cardEffectState.GetParamBool2();
+        int numTargetsMod = 0;
+
+        List<CharacterState> paramTargets = cardEffectParams.targets;
+        if (paramTargets != null)
+        {
+            if (requiredUnequippedTargets == true)
+            {
+                for (int curTarget = 0; curTarget < paramTargets.Count; curTarget++)
+                {
+                    if (paramTargets[curTarget] != null && 
+                    !paramTargets[curTarget].GetHasEquipment())
+                    {
+                        ++numTargetsMod;
+                    }
+                }
+            }
+            else
+            {
+                numTargetsMod = paramTargets.Count;
+            }
+        }
+
+        // No counted targets means no cards at all, unlike the minimum of one per target.
+        if (numTargetsMod <= 0)
+        {
+            yield break;
+        }
+
+        // Example: 2 per target with 3 counted targets gives 6 cards.
+        int numCardsToSpawn = numCardsPerTargetToSpawn * numTargetsMod;
+
+        int actualNumCardsToSpawn = numCardsToSpawn;
+        // This cap feeds only the pile-size hint for placement; the loop still runs
+        // numCardsToSpawn times. Example: max 10, hand 7, 6 cards gives 3. With no room left, the
+        // value stays uncapped.
+        int handRoomLeft = cardManager.GetMaxHandSize() - cardManager.GetNumCardsInHand();
+        if (handRoomLeft > 0)
+        {
+            actualNumCardsToSpawn = Mathf.Min(actualNumCardsToSpawn, handRoomLeft);
+        }
+
+
+
+        using (LansaLix.GenericPools.GetList(out List<CharacterState> targetsList))
+        using (LansaLix.GenericPools.GetList(out List<CardData> cardDataFilteredList))
+        {
+
+            for (int i = 0; i < numCardsToSpawn; i++)
+            {
+                CardPile numberToCardPile = (CardPile) cardEffectState.GetParamInt();
+
+                // The pooled list is reused across iterations, so earlier candidates must not
+                // carry over.
+                cardDataFilteredList.Clear();
+
+                if (!cardEffectState.GetFilteredCardListFromPool(coreGameManagers.GetRelicManager(), ref cardDataFilteredList))
+                {
+                    // An empty pool query skips only this card; later iterations still try again.
+                    continue;
+                }
+
+                //filter the card list by the character class we have if this cardEffectState is set to do that
+                if (cardEffectState.GetFilterBasedOnMainSubClass())
+                {
+                    ClassData mainClass = saveManager.GetMainClass();
+                    ClassData subClass = saveManager.GetSubClass();
+
+                    // Walks backwards so RemoveAt does not shift unvisited entries. Cards with no
+                    // linked class always stay.
+                    for (int j = cardDataFilteredList.Count - 1; j >= 0; j--)
+                    {
+                        if (cardDataFilteredList[j].GetLinkedClass() != null && cardDataFilteredList[j].GetLinkedClass() != mainClass && cardDataFilteredList[j].GetLinkedClass() != subClass)
+                        {
+                            cardDataFilteredList.RemoveAt(j);
+                        }
+                    }
+                }
+
+
+                // Each spawned card consumes one draw from the Battle random stream.
+                int randCardIdx = RandomManager.Range(0, cardDataFilteredList.Count, RngId.Battle);
+
+                CardData cardDataToAdd = cardDataFilteredList[randCardIdx];
+
+                int cardIndexInPile = 0;
+                int numCardsOfPileSize = 0;
+
+                targetsList.Clear();
+
+                //if we're applied on a target and its room is valid, check characters of the room that have this status to know where to place it in the pile relative to those
+                RoomState roomToCheck = cardEffectParams.GetSelectedRoom(coreGameManagers.GetRoomManager());
+                CharacterState targetToCheck = cardEffectParams.selfTarget;
+
+                if (targetToCheck != null && roomToCheck != null)
+                {
+                    // Every same-team character in the room whose triggers hold this effect type
+                    // takes one placement slot. The self target's slot becomes the insertion
+                    // index.
+                    roomToCheck.AddCharactersToList(targetsList, targetToCheck.GetTeamType());
+
+                    for (int tIndex = 0; tIndex < targetsList.Count; tIndex++)
+                    {
+                        CharacterState curTargetState = targetsList[tIndex];
+                        using (SimpleListPoolUsing<CharacterTriggerState> usingList = SimpleListPool<CharacterTriggerState>.Get())
+                        {
+                            curTargetState.GetTriggers().CopyTo(usingList.list);
+                            foreach (CharacterTriggerState curTrigger in usingList.list)
+                            {
+                                List<CardEffectState> curEffectStates = curTrigger.GetEffects(true);
+
+                                bool isThisEffect = false;
+
+                                foreach (CardEffectState curEffectState in curEffectStates)
+                                {
+                                    if (curEffectState.GetCardEffect() is CardEffectAddBattleCardPerTarget)
+                                    {
+                                        //our current card is linked to this target, the spawned card index should be this useIndex if we hit our target
+                                        if (targetToCheck == curTargetState)
+                                        {
+                                            // The index equals the number of matching characters
+                                            // seen before the self target. Example: the second
+                                            // match gets index 1.
+                                            cardIndexInPile = numCardsOfPileSize;
+                                        }
+
+                                        isThisEffect = true;
+                                        ++numCardsOfPileSize;
+                                        // Counts a character once even if several of its triggers
+                                        // hold this effect.
+                                        break;
+                                    }
+                                }
+
+                                if (isThisEffect == true)
+                                {
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+
+                //if we never found our target in our use list, just put the card in order of spawn
+                if (cardIndexInPile == 0 && numCardsOfPileSize == 0)
+                {
+                    cardIndexInPile = i;
+                    numCardsOfPileSize = actualNumCardsToSpawn;
+                }
+
+                var addCardUpgradingInfo = new CardManager.AddCardUpgradingInfo();
+
+                var upgradeData = cardEffectState.GetParamCardUpgradeData();
+                if (upgradeData != null)
+                {
+                    addCardUpgradingInfo.upgradeDatas.Add(upgradeData);
+                }
+                // Upgrades applied to the spawned card are marked temporary.
+                addCardUpgradingInfo.tempCardUpgrade = true;
+                addCardUpgradingInfo.upgradingCardSource = cardEffectState.GetParentCardState();
+                
+                if (cardEffectState.GetCopyModifiersFromSource())
+                {
+                    addCardUpgradingInfo.ignoreTempUpgrades = cardEffectState.GetIgnoreTempModifiersFromSource();
+                    addCardUpgradingInfo.copyModifiersFromCard = cardEffectParams.playedCard;
+
+                    // A spawner card on the self target takes precedence over the played card as
+                    // the modifier source.
+                    if (cardEffectParams.selfTarget != null && cardEffectParams.selfTarget.GetSpawnerCard() != null)
+                    {
+                        addCardUpgradingInfo.copyModifiersFromCard = cardEffectParams.selfTarget.GetSpawnerCard();
+                    }
+
+                    if (numberToCardPile == CardPile.DiscardPile)
+                    {
+                        var cardUpgradesOnAddCardToDiscardPile = coreGameManagers.GetAllGameData().GetBalanceData().GetCardUpgradesOnAddCardToDiscardPile();
+
+                        var copyModifiersFromCard = addCardUpgradingInfo.copyModifiersFromCard;
+                        if (copyModifiersFromCard != null)
+                        {
+                            foreach (var upgradeSetup in cardUpgradesOnAddCardToDiscardPile)
+                            {
+                                // A setup with no UpgradeToCheck is always added. Otherwise it is
+                                // added only when the source card has that upgrade.
+                                if (upgradeSetup.UpgradeToCheck == null || copyModifiersFromCard.HasUpgrade(upgradeSetup.UpgradeToCheck))
+                                {
+                                    addCardUpgradingInfo.upgradeDatas.Add(upgradeSetup.UpgradeToAdd);
+                                }
+                            }
+                        }
+                    }
+                }
+
+                var newCardState = cardManager.AddNewCardWithSpecialPlacement(cardDataToAdd, numberToCardPile, false, false, cardIndexInPile, numCardsOfPileSize, addCardUpgradingInfo);
+                if (newCardState != null && numberToCardPile == CardPile.DiscardPile)
+                {
+                    // Cards placed straight into the discard pile still fire on-discard relics,
+                    // flagged as not played.
+                    yield return relicManager.ApplyOnDiscardRelicEffects(new CardManager.DiscardCardParams
+                    {
+                        discardCard = newCardState,
+                        wasPlayed = false
+                    });
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Stable string identifier used to look data up and compare it.
+/// </summary>
+public interface IDataID
+{
+	string GetID();
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Each unlock criteria is tied to an id through IDataID.
+/// </summary>
+public interface IHasUnlockCriteria : IDataID
+{
+	UnlockCriteria GetUnlockCriteria();
+}

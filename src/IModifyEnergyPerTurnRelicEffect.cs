@@ -1,0 +1,7 @@
+/// <summary>
+/// Energy change applied every turn.
+/// </summary>
+public interface IModifyEnergyPerTurnRelicEffect : IRelicEffect
+{
+	int GetEnergyModification(RelicEffectParams relicEffectParams);
+}

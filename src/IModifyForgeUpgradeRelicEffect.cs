@@ -1,0 +1,7 @@
+/// <summary>
+/// Upgrade added on top of forge upgrades.
+/// </summary>
+public interface IModifyForgeUpgradeRelicEffect : IRelicEffect
+{
+	CardUpgradeData GetUpgradeDataModification();
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Extra attack and armor given by valor.
+/// </summary>
+public interface IRebalanceValorRelicEffect : IRelicEffect
+{
+	int AttackIncrease();
+
+	int ArmorIncrease();
+}

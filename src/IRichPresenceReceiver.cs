@@ -1,0 +1,7 @@
+/// <summary>
+/// Receives rich presence updates.
+/// </summary>
+public interface IRichPresenceReceiver
+{
+	void UpdatePresence(RichPresenceManager.RichPresenceData data);
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Change to a room's monster capacity.
+/// </summary>
+public interface IRoomMonsterCapacityModifierRelicEffect : IRelicEffect
+{
+	int CapacityModifier { get; }
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Gives a room's modified capacity.
+/// </summary>
+public interface IRoomStateCapacityModifier
+{
+	int GetModifiedCapacity();
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Gives the modified energy.
+/// </summary>
+public interface IRoomStateEnergyModifier
+{
+	int GetModifiedEnergy();
+}

@@ -1,0 +1,4 @@
+public interface IShouldRemoveStatusEffectRelicEffect
+{
+    bool GetShouldRemove(GetShouldRemoveRelicEffectParams relicEffectParams);
+}

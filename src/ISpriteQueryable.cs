@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface ISpriteQueryable
+{
+    Texture2D GetQueryableSprite();
+}

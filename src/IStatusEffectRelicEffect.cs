@@ -1,0 +1,4 @@
+public interface IStatusEffectRelicEffect
+{
+    StatusEffectStackData[] GetStatusEffects();
+}

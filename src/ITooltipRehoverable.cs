@@ -1,0 +1,7 @@
+using LansaLix;
+
+public interface ITooltipRehoverable
+{
+    IGameUIComponent gameUISelectable { get; }
+    TooltipProviderComponent tooltipProvider { get; }
+}

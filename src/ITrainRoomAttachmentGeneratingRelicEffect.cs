@@ -1,0 +1,4 @@
+public interface ITrainRoomAttachmentGeneratingRelicEffect
+{
+    CardUpgradeData GetGeneratedTrainRoomAttachmentCardUpgradeDataForTooltip();
+}

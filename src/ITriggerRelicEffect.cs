@@ -1,0 +1,6 @@
+public interface ITriggerRelicEffect
+{
+    CharacterTriggerData.Trigger GetTrigger();
+
+    bool HideTriggerTooltip();
+}

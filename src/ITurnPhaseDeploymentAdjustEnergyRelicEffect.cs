@@ -1,0 +1,7 @@
+/// <summary>
+/// Deployment-phase timing effect that also supplies the energy value.
+/// </summary>
+public interface ITurnPhaseDeploymentAdjustEnergyRelicEffect : ITurnPhaseTimingRelicEffect, IRelicEffect
+{
+    int GetModifiedEnergy();
+}

@@ -1,0 +1,4 @@
+public interface ITurnPhaseEndOfBattleRelicEffect : IRelicEffect
+{
+    void ApplyEffectEndOfBattle(ScenarioData completedScenario, RelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers);
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// One-time, non-coroutine effect applied at run start.
+/// </summary>
+public interface ITurnPhaseStartOfRunRelicEffect : IRelicEffect
+{
+    void ApplyEffect(RelicEffectParams relicEffectParams);
+}

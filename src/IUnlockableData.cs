@@ -1,0 +1,6 @@
+public interface IUnlockableData
+{
+    ClassData GetLinkedClass();
+    string GetLinkedClassID();
+    int GetUnlockLevel();
+}

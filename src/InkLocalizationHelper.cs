@@ -1,0 +1,13 @@
+using Febucci.UI;
+using Febucci.UI.Core;
+using I2.Loc;
+using UnityEngine;
+using Path = System.IO.Path;
+
+public partial class InkLocalizationHelper
+{
+    /// <summary>
+    /// Translation source whose terms this helper reads for localized story text.
+    /// </summary>
+    I2.Loc.LanguageSourceData _source;
+}

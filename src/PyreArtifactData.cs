@@ -1,0 +1,5 @@
+using Malee;
+using UnityEngine;
+
+public sealed class PyreArtifactData : RelicData {
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+/// <summary>
+/// Has no editable parameters, so the inspector shows no fields.
+/// </summary>
+public sealed class RelicEffectAddAlliedChampionToDeck : RelicEffectBase
+{
+    public override PropDescriptions CreateEditorInspectorDescriptions()
+    {
+        return PropDescriptions.DisplayNone;
+    }
+}

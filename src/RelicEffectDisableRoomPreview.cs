@@ -1,0 +1,7 @@
+public sealed class RelicEffectDisableRoomPreview : RelicEffectBase
+{
+    public override PropDescriptions CreateEditorInspectorDescriptions()
+    {
+        return PropDescriptions.DisplayNone;
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public sealed class RelicEffectDisableShards : RelicEffectBase, IDisableShardsRelicEffect
+{
+    public override PropDescriptions CreateEditorInspectorDescriptions()
+    {
+        return PropDescriptions.DisplayNone;
+    }
+}

@@ -1,0 +1,7 @@
+public sealed class RelicEffectDisableUndo : RelicEffectBase
+{
+    public override PropDescriptions CreateEditorInspectorDescriptions()
+    {
+        return PropDescriptions.DisplayNone;
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+
+/// <summary>
+/// Cost multiplier that applies only to merchant rerolls of type RerollMerchantRewardData.
+/// </summary>
+public sealed class RelicEffectModifyMerchantRerollCosts : RelicEffectBase,
+	IMerchantRelicEffect
+{
+	public float AdditionalCostMultiplier { get; private set; }
+	public Type RewardType => typeof(RerollMerchantRewardData);
+
+	public override PropDescriptions CreateEditorInspectorDescriptions()
+	{
+		PropDescriptions toReturn = new PropDescriptions();
+		toReturn[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamFloat)] = new PropDescription(name: "Additional Cost Multiplier", description: "");
+		return toReturn;
+	}
+
+	public override void Initialize(RelicState relicState, RelicData relicData, RelicEffectData relicEffectData)
+    {
+        base.Initialize(relicState, relicData, relicEffectData);
+        AdditionalCostMultiplier = relicEffectData.GetParamFloat();
+    }
+}

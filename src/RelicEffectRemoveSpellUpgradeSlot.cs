@@ -1,0 +1,34 @@
+/// <summary>
+/// Removes one upgrade slot from every spell card, with no subtype filter and no editor fields.
+/// </summary>
+public sealed class RelicEffectRemoveSpellUpgradeSlot : RelicEffectBase, IModifyCardUpgradeSlotCountRelicEffect, IRelicEffect
+{
+	public int Value
+	{
+		get
+		{
+			return -1;
+		}
+	}
+
+	public CardType CardType
+	{
+		get
+		{
+			return CardType.Spell;
+		}
+	}
+
+	public SubtypeData Subtype
+	{
+		get
+		{
+			return SubtypeData.None;
+		}
+	}
+
+	public override PropDescriptions CreateEditorInspectorDescriptions()
+	{
+		return PropDescriptions.DisplayNone;
+	}
+}

@@ -1,0 +1,63 @@
+using System;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Serialization;
+using UnityEngine.UI;
+
+public class RewardIconUI : MonoBehaviour, IDataView<RewardData>, IDataViewBase
+{
+  [SerializeField]
+  private Image icon;
+  [FormerlySerializedAs("label")]
+  [SerializeField]
+  private TMP_Text titleLabel;
+  [SerializeField]
+  private TMP_Text descriptionLabel;
+  [SerializeField]
+  private TooltipProviderComponent tooltipProvider;
+
+  public Image Icon => this.icon;
+
+  public void Set(RewardData data, int index = 0)
+  {
+    // A null or destroyed reward hides this element instead of showing stale values.
+    if ((UnityEngine.Object) data == (UnityEngine.Object) null)
+    {
+      this.Clear();
+    }
+    else
+    {
+      this.gameObject.SetActive(true);
+      if ((bool) (UnityEngine.Object) this.icon)
+      {
+        this.icon.sprite = data.RewardSprite;
+        // The icon object is hidden when the reward has no sprite, so an empty frame never shows.
+        this.icon.gameObject.SetActive(this.icon.sprite != (UnityEngine.Object) null);
+        if (this.icon.sprite != (UnityEngine.Object) null)
+          this.icon.SetNativeSize();
+      }
+      TMP_Text tmpText1 = titleLabel.OrNull();
+      if (tmpText1 != null)
+        tmpText1.SetTextSafe(data.RewardTitle);
+      TMP_Text tmpText2 = descriptionLabel.OrNull();
+      if (tmpText2 != null)
+        tmpText2.SetTextSafe(data.RewardDescription);
+      if (!(bool) (UnityEngine.Object) this.tooltipProvider)
+        return;
+      // Tooltips are cleared on every Set so a reused icon never keeps the previous reward's
+      // tooltip.
+      this.tooltipProvider.ClearTooltips();
+      if (string.IsNullOrEmpty(data.RewardDescription))
+        return;
+      TooltipProviderComponent tooltipProvider = this.tooltipProvider;
+      TooltipContent tooltipContent = new TooltipContent((string) null, data.RewardDescription);
+      int num = 0;
+      // The literal 0 compared against 0 passes false as the second AddTooltip argument.
+      tooltipProvider.AddTooltip(tooltipContent, num != 0);
+    }
+  }
+
+  public void Clear() => this.gameObject.SetActive(false);
+
+  public void SetTooltipSide(TooltipSide side) => this.tooltipProvider.SetTooltipSide(side);
+}

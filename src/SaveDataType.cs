@@ -1,0 +1,6 @@
+public enum SaveDataType
+{
+    None,
+    SaveData,
+    RunAggregateData
+}

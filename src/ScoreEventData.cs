@@ -1,0 +1,12 @@
+using System;
+using LansaLix.Crest;
+using UnityEngine;
+
+[Serializable]
+public class ScoreEventData
+{
+    public ScoreEvent scoreEvent;
+    public Sprite icon;
+    public string scoreSfxCueName;
+    public bool isVictoryEvent;
+}

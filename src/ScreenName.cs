@@ -1,0 +1,63 @@
+/// <summary>
+/// Explicit values that skip retired numbers; keep existing numbers and use unused ones for new
+/// screens.
+/// </summary>
+public enum ScreenName
+{
+    NONE = 0,
+    Game = 1,
+    Map = 2,
+    Deck = 3,
+    RelicChoice = 4,
+    Unlock = 5,
+    Draft = 6,
+    Reward = 7,
+    Cheat = 8,
+    GameOver = 9,
+    ChampionUpgrade = 11,
+    Merchant = 12,
+    /// <summary>
+    /// The HUD is counted as a screen in this list.
+    /// </summary>
+    Hud = 14,
+    MainMenu = 15,
+    RunOpening = 16,
+    Minimap = 17,
+    Settings = 18,
+    Dialog = 19,
+    StoryEvent = 22,
+    Loading = 23,
+    BattleIntro = 24,
+    Compendium = 25,
+    ChallengeDetails = 27,
+    ChallengeOverview = 28,
+    FeedbackEntry = 29,
+    KeyMapping = 30,
+    RunSummary = 31,
+    Credits = 33,
+    IntroFmv = 34,
+    RunHistory = 35,
+    SafeZoneAdjust = 37,
+    SafeZoneIntro = 38,
+    CardDetails = 39,
+    DragonsHoard = 40,
+    IntroStart = 41,
+    RunSetup = 42,
+    CharacterDialogue = 43,
+    ChallengeProgress = 44,
+    FeedbackReply = 45,
+    EndlessMutatorDraft = 47,
+    TrainCosmetics = 48,
+    Elixir = 49,
+    DemoUpsell = 50,
+    DialogueFmv = 51, // Special screen for playing videos and a responding to story choice during the play, screen is invisible at all times. Does not stack in screen queue
+    FirstTimeSettings = 52,
+    RegionSelection = 53,
+    SoulSavior = 54,
+    Soulforge = 55,
+    SoulSaviorRunSetup = 56,
+    SoulSaviorMap = 57,
+    SoulSaviorRunOpening = 60,
+    SoulChoice = 61,
+    SoulProgression = 62,
+}

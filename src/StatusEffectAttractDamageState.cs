@@ -1,0 +1,6 @@
+/// <summary>
+/// No behaviour is defined here. Only the id is declared.
+/// </summary>
+public sealed class StatusEffectAttractDamageState : StatusEffectState {
+	public const string StatusId = "attractdamage";
+}

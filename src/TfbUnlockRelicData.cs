@@ -1,0 +1,7 @@
+/// <summary>
+/// Marker relic data type with no extra fields.
+/// </summary>
+public sealed class TfbUnlockRelicData : RelicData
+{
+    
+}
