@@ -30,14 +30,14 @@ namespace LansaLix
         public const int MaxExpectedSizeDefault = 100;
 
 
-        public GenericPool(Func<T> fnAllocPoolObj,
-                           Action<T> fnInitPoolObj = null,
-                           Action<T> fnDeinitPoolObj = null,
+        public GenericPool(Func<T> createFunc,
+                           Action<T> retrieveFunc = null,
+                           Action<T> releaseFunc = null,
                            int maxExpectedSize = 0) // so we can support serialized constructors
         {
-            _fnAllocPoolObj = fnAllocPoolObj;
-            _fnInitPoolObj = fnInitPoolObj;
-            _fnDeinitPoolObj = fnDeinitPoolObj;
+            _fnAllocPoolObj = createFunc;
+            _fnInitPoolObj = retrieveFunc;
+            _fnDeinitPoolObj = releaseFunc;
             _maxExpectedSize = maxExpectedSize;
         }
 

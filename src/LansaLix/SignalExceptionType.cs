@@ -1,0 +1,10 @@
+namespace LansaLix
+{
+    /// <summary>
+    /// What went wrong in a signal, carried by SignalException.
+    /// </summary>
+    public enum SignalExceptionType
+    {
+        NullListener
+    }
+}
