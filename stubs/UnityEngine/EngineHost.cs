@@ -1,0 +1,72 @@
+// Stand-in for the Unity engine: the engine's own control surface (not a Unity API); the start and the tests step the world with it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine
+{
+    public static class EngineHost
+    {
+        static readonly Dictionary<string, object> s_assets = new Dictionary<string, object>();
+
+        public static bool QuitRequested { get; internal set; }
+
+        /// <summary>A fresh world: no live objects, time 0, PlayerPrefs cleared, paths under dataPath, Random seeded, no assets.</summary>
+        public static void Reset(string dataPath = null, int seed = 0)
+        {
+            World.Clear();
+            Time.ResetClock();
+            QuitRequested = false;
+            if (string.IsNullOrEmpty(dataPath))
+                dataPath = Path.Combine(Path.GetTempPath(), "engine-standin-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dataPath);
+            Application.SetRoot(dataPath);
+            Application.ResetEvents();
+            PlayerPrefs.ResetAll();
+            Random.InitState(seed);
+            s_assets.Clear();
+            SceneManagement.SceneManager.ResetScenes();
+        }
+
+        /// <summary>One frame: Start, Update, coroutines, LateUpdate, end-of-frame coroutines, then the destroy queue.</summary>
+        public static void RunFrame(float deltaTime = 1f / 60f)
+        {
+            Time.Advance(deltaTime);
+            World.RunFrame();
+        }
+
+        public static int RunFrames(int count)
+        {
+            int run = 0;
+            for (; run < count && !QuitRequested; run++)
+                RunFrame();
+            return run;
+        }
+
+        public static bool RunUntil(Func<bool> done, int maxFrames)
+        {
+            for (int i = 0; i < maxFrames; i++)
+            {
+                if (done())
+                    return true;
+                RunFrame();
+            }
+            return done();
+        }
+
+        public static void RegisterAsset(string key, object asset)
+        {
+            s_assets[key] = asset;
+        }
+
+        public static bool TryGetAsset(string key, out object asset)
+        {
+            if (key != null && s_assets.TryGetValue(key, out asset))
+                return true;
+            asset = null;
+            return false;
+        }
+
+        internal static IEnumerable<object> AllAssets => s_assets.Values;
+    }
+}
