@@ -1,0 +1,90 @@
+// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is never sent (nothing is drawn), so these calls lay out nothing and report no clicks.
+using System;
+
+namespace UnityEngine
+{
+    public enum EventType
+    {
+        MouseDown = 0,
+        MouseUp = 1,
+        MouseMove = 2,
+        MouseDrag = 3,
+        KeyDown = 4,
+        KeyUp = 5,
+        ScrollWheel = 6,
+        Repaint = 7,
+        Layout = 8
+    }
+
+    [Flags]
+    public enum EventModifiers
+    {
+        None = 0,
+        Shift = 1,
+        Control = 2,
+        Alt = 4,
+        Command = 8
+    }
+
+    public sealed class Event
+    {
+        public static Event current { get; set; } = new Event();
+
+        public EventType type { get; set; } = EventType.Layout;
+        public KeyCode keyCode { get; set; }
+        public EventModifiers modifiers { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 mousePosition { get; set; }
+        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; }
+        public static implicit operator GUIStyle(string str) => new GUIStyle();
+
+        public int fontSize { get; set; }
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal GUILayoutOption() { }
+    }
+
+    public static class GUI
+    {
+        public delegate void WindowFunction(int id);
+
+        public static bool enabled { get; set; } = true;
+
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => clientRect;
+        public static void SetNextControlName(string name) { }
+        public static void FocusControl(string name) { }
+    }
+
+    public static class GUILayout
+    {
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) => screenRect;
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
+        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => text;
+        public static void Space(float pixels) { }
+        public static void FlexibleSpace() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption();
+        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption();
+    }
+
+    public static class GUIUtility
+    {
+        static string s_clipboard = "";
+
+        public static string systemCopyBuffer
+        {
+            get => s_clipboard;
+            set => s_clipboard = value ?? "";
+        }
+    }
+}
