@@ -77,6 +77,7 @@ namespace UnityEngine
             Quaternion rot = rotation;
             Vector3 scale = lossyScale;
             bool wasActive = gameObject.activeInHierarchy;
+            Transform oldParent = m_parent;
             m_parent?.m_children.Remove(this);
             m_parent = newParent;
             newParent?.m_children.Add(this);
@@ -90,6 +91,11 @@ namespace UnityEngine
             bool nowActive = gameObject.activeInHierarchy;
             if (wasActive != nowActive)
                 World.HierarchyActiveChanged(gameObject, nowActive);
+            World.SendTo(gameObject.Walk(false), "OnTransformParentChanged");
+            if (oldParent != null)
+                World.SendTo(new[] { oldParent.gameObject }, "OnTransformChildrenChanged");
+            if (newParent != null)
+                World.SendTo(new[] { newParent.gameObject }, "OnTransformChildrenChanged");
         }
 
         internal void AttachRaw(Transform newParent)

@@ -20,6 +20,7 @@ namespace UnityEngine
         static readonly HashSet<MonoBehaviour> s_started = new HashSet<MonoBehaviour>();
         static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         internal static int s_suppressLifecycle;
+        static float s_fixedAccumulator;
 
         internal static void Clear()
         {
@@ -35,6 +36,7 @@ namespace UnityEngine
             s_awoken.Clear();
             s_started.Clear();
             s_suppressLifecycle = 0;
+            s_fixedAccumulator = 0f;
         }
 
         internal static void Track(Object o) => s_objects.Add(o);
@@ -95,6 +97,17 @@ namespace UnityEngine
                 Debug.LogException(e.InnerException ?? e, target);
             }
             return null;
+        }
+
+        /// <summary>Sends a message to the active, enabled behaviours on the given objects.</summary>
+        internal static void SendTo(IEnumerable<GameObject> objects, string message)
+        {
+            if (s_suppressLifecycle > 0)
+                return;
+            foreach (GameObject go in objects.ToArray())
+                foreach (MonoBehaviour b in go.m_components.OfType<MonoBehaviour>().ToArray())
+                    if (!b.m_destroyed && b.isActiveAndEnabled)
+                        Send(b, message);
         }
 
         internal static void SendToAll(string message)
@@ -286,6 +299,12 @@ namespace UnityEngine
                     if (r is IEnumerator e && !b.m_destroyed && b.gameObject.activeInHierarchy)
                         StartCoroutine(b, e);
                 }
+            s_fixedAccumulator += Time.deltaTime;
+            for (int steps = 0; s_fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f && steps < 10; steps++)
+            {
+                s_fixedAccumulator -= Time.fixedDeltaTime;
+                UpdatePass("FixedUpdate");
+            }
             UpdatePass("Update");
             foreach (Coroutine c in s_coroutines.ToArray())
                 Step(c, Phase.Frame);
