@@ -85,6 +85,37 @@ namespace UnityEngine
         }
     }
 
+    public enum RenderTextureFormat
+    {
+        ARGB32 = 0,
+        Depth = 1,
+        ARGBHalf = 2,
+        Default = 7,
+        R8 = 16
+    }
+
+    public struct RenderTextureDescriptor
+    {
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
+        {
+            this.width = width;
+            this.height = height;
+            this.colorFormat = colorFormat;
+            this.depthBufferBits = depthBufferBits;
+            autoGenerateMips = true;
+            sRGB = false;
+            useMipMap = false;
+        }
+
+        public int width { get; set; }
+        public int height { get; set; }
+        public RenderTextureFormat colorFormat { get; set; }
+        public int depthBufferBits { get; set; }
+        public bool autoGenerateMips { get; set; }
+        public bool sRGB { get; set; }
+        public bool useMipMap { get; set; }
+    }
+
     public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth)
@@ -92,6 +123,13 @@ namespace UnityEngine
             m_width = width;
             m_height = height;
         }
+
+        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits)
+        {
+            descriptor = desc;
+        }
+
+        public RenderTextureDescriptor descriptor { get; private set; }
 
         public bool Create() => true;
 

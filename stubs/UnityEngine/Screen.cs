@@ -90,3 +90,20 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine
+{
+    public sealed class Display
+    {
+        public static Display[] displays { get; } = { new Display() };
+        public static Display main => displays[0];
+
+        public bool active { get; private set; } = true;
+        public int renderingWidth => Screen.width;
+        public int renderingHeight => Screen.height;
+        public int systemWidth => Screen.currentResolution.width;
+        public int systemHeight => Screen.currentResolution.height;
+
+        public void Activate() => active = true;
+    }
+}
