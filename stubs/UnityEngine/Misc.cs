@@ -15,14 +15,7 @@ namespace UnityEngine
             EngineHost.TryGetAsset(path, out object asset) && asset is Object o && systemTypeInstance.IsInstanceOfType(o) ? o : null;
 
         public static Object[] FindObjectsOfTypeAll(Type type) =>
-            (Object[])World.FindObjects(type, true).Concat(EngineHost.AllAssets.OfType<Object>().Where(type.IsInstanceOfType)).Distinct().ToArray().ToArrayOf(type);
-
-        static Array ToArrayOf(this Object[] objects, Type type)
-        {
-            Array a = Array.CreateInstance(type, objects.Length);
-            Array.Copy(objects, a, objects.Length);
-            return a;
-        }
+            Object.TypedArray(World.FindObjects(type, true).Concat(EngineHost.AllAssets.OfType<Object>().Where(type.IsInstanceOfType)).Distinct().ToArray(), type);
 
         public static void UnloadAsset(Object assetToUnload) { }
     }

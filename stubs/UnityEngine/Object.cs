@@ -130,7 +130,15 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => World.FindObjects(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => World.FindObjects(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => World.FindObjects(type, includeInactive).ToArray();
+        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
+        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => TypedArray(World.FindObjects(type, includeInactive).ToArray(), type);
+
+        // An array of the asked-for element type, so that callers may cast it (as the engine allows).
+        internal static Object[] TypedArray(Object[] objects, Type type)
+        {
+            var typed = (Object[])Array.CreateInstance(type, objects.Length);
+            Array.Copy(objects, typed, objects.Length);
+            return typed;
+        }
     }
 }
