@@ -335,10 +335,19 @@ namespace UnityEngine
             m_z = value.z;
         }
 
-        public Vector2 anchorMin { get => m_anchorMin; set => m_anchorMin = value; }
-        public Vector2 anchorMax { get => m_anchorMax; set => m_anchorMax = value; }
+        public Vector2 anchorMin { get => m_anchorMin; set => SetSizing(ref m_anchorMin, value); }
+        public Vector2 anchorMax { get => m_anchorMax; set => SetSizing(ref m_anchorMax, value); }
         public Vector2 anchoredPosition { get => m_anchoredPosition; set => m_anchoredPosition = value; }
-        public Vector2 sizeDelta { get => m_sizeDelta; set => m_sizeDelta = value; }
+        public Vector2 sizeDelta { get => m_sizeDelta; set => SetSizing(ref m_sizeDelta, value); }
+
+        // A change of size tells this object and its children (whose rects follow it), as the engine does.
+        void SetSizing(ref Vector2 field, Vector2 value)
+        {
+            if (field.Equals(value))
+                return;
+            field = value;
+            World.SendTo(gameObject.Walk(false), "OnRectTransformDimensionsChange");
+        }
         public Vector2 pivot { get => m_pivot; set => m_pivot = value; }
 
         public Vector3 anchoredPosition3D
@@ -362,8 +371,8 @@ namespace UnityEngine
             set
             {
                 Vector2 offset = value - offsetMin;
-                m_sizeDelta -= offset;
                 m_anchoredPosition += Vector2.Scale(offset, Vector2.one - m_pivot);
+                sizeDelta = m_sizeDelta - offset;
             }
         }
 
@@ -373,8 +382,8 @@ namespace UnityEngine
             set
             {
                 Vector2 offset = value - offsetMax;
-                m_sizeDelta += offset;
                 m_anchoredPosition += Vector2.Scale(offset, m_pivot);
+                sizeDelta = m_sizeDelta + offset;
             }
         }
 
@@ -383,7 +392,7 @@ namespace UnityEngine
             int i = (int)axis;
             Vector2 sd = m_sizeDelta;
             sd[i] = size - ParentRect.size[i] * (m_anchorMax[i] - m_anchorMin[i]);
-            m_sizeDelta = sd;
+            sizeDelta = sd;
         }
 
         public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
@@ -396,7 +405,8 @@ namespace UnityEngine
             amax[axis] = anchor;
             sd[axis] = size;
             ap[axis] = end ? -inset - size * (1f - m_pivot[axis]) : inset + size * m_pivot[axis];
-            m_anchorMin = amin; m_anchorMax = amax; m_sizeDelta = sd; m_anchoredPosition = ap;
+            m_anchorMin = amin; m_anchorMax = amax; m_anchoredPosition = ap;
+            sizeDelta = sd;
         }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)
