@@ -169,11 +169,12 @@ namespace UnityEngine.SceneManagement
                 return;
             foreach (GameObject root in scene.GetRootGameObjects())
                 Object.DestroyImmediate(root);
-            s_scenes.Remove(scene.m_Handle);
             s_order.Remove(scene.m_Handle);
             if (s_active == scene && s_order.Count > 0)
                 s_active = new Scene(s_order[0]);
+            Info(scene).loaded = false;
             sceneUnloaded?.Invoke(scene);
+            s_scenes.Remove(scene.m_Handle);
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
