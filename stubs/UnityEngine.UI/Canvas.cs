@@ -81,7 +81,7 @@ namespace UnityEngine
             {
                 Camera cam = rootCanvas.worldCamera;
                 if (rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay && cam != null)
-                    return cam.pixelRect;
+                    return new Rect(0f, 0f, cam.pixelWidth, cam.pixelHeight);
                 return new Rect(0f, 0f, Screen.width, Screen.height);
             }
         }

@@ -15,9 +15,12 @@ namespace UnityEngine
         {
             worldPoint = Vector3.zero;
             Ray ray = ScreenPointToRay(cam, screenPoint);
-            var plane = new Plane(rect.rotation * Vector3.back, rect.position);
-            if (!plane.Raycast(ray, out float distance))
+            // Where the ray meets the rect's plane; a ray parallel to it never does.
+            Vector3 normal = rect.rotation * Vector3.back;
+            float facing = Vector3.Dot(ray.direction, normal);
+            if (Mathf.Approximately(facing, 0f))
                 return false;
+            float distance = Vector3.Dot(rect.position - ray.origin, normal) / facing;
             worldPoint = ray.GetPoint(distance);
             return true;
         }

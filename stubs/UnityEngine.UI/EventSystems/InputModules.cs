@@ -3,16 +3,16 @@ using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
-    /// <summary>The input that a module reads; the engine's Input unless overridden.</summary>
+    /// <summary>The input that a module reads: the engine's mouse; the stand-in engine defines no input axes or virtual buttons, so those read as at rest.</summary>
     public class BaseInput : UIBehaviour
     {
-        public virtual bool mousePresent => Input.mousePresent;
+        public virtual bool mousePresent => true;
         public virtual Vector2 mousePosition => Input.mousePosition;
         public virtual bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
         public virtual bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
         public virtual bool GetMouseButton(int button) => Input.GetMouseButton(button);
-        public virtual float GetAxisRaw(string axisName) => Input.GetAxisRaw(axisName);
-        public virtual bool GetButtonDown(string buttonName) => Input.GetButtonDown(buttonName);
+        public virtual float GetAxisRaw(string axisName) => 0f;
+        public virtual bool GetButtonDown(string buttonName) => false;
     }
 
     public abstract class BaseInputModule : UIBehaviour
