@@ -40,10 +40,6 @@ namespace UnityEngine.Audio
         }
     }
 
-    public class AudioMixerGroup : Object
-    {
-    }
-
     public class AudioMixerSnapshot : Object
     {
         /// <summary>Nothing is heard, so there is nothing to blend towards.</summary>

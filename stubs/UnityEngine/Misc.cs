@@ -41,6 +41,21 @@ namespace UnityEngine
 
         public bool isValid => u64_0 != 0 || u64_1 != 0;
 
+        /// <summary>Reads the 32 hex digits that ToString writes; anything else gives the invalid (zero) hash. (Added by the assets helper for AssetReference.RuntimeKey.)</summary>
+        public static Hash128 Parse(string hashString)
+        {
+            var halves = new ulong[2];
+            if (hashString == null || hashString.Length != 32)
+                return new Hash128();
+            for (int i = 0; i < 16; i++)
+            {
+                if (!byte.TryParse(hashString.Substring(i * 2, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out byte b))
+                    return new Hash128();
+                halves[i / 8] |= (ulong)b << (i % 8 * 8);
+            }
+            return new Hash128(halves[0], halves[1]);
+        }
+
         public override string ToString()
         {
             var chars = new char[32];
