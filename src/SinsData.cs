@@ -1,5 +1,3 @@
-using Unity.Collections;
-using Unity.Jobs;
 using UnityEngine;
 using LansaLix;
 
