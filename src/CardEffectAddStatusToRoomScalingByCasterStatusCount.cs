@@ -1,4 +1,3 @@
-using CorgiTools.SearchWindowExtensions;
 using System.Collections;
 using System.Collections.Generic;
 

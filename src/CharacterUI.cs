@@ -6,7 +6,6 @@ using DG.Tweening;
 using LansaLix;
 using LansaLix.Logging;
 using TMPro;
-using Tayx.Graphy;
 using UnityEngine;
 using UnityEngine.UI;
 using static LansaLix.SortingLayersExtensions;

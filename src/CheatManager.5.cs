@@ -15,7 +15,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.Rendering.PostProcessing;
-using Tayx.Graphy;
 
 public static partial class CheatManager
 {

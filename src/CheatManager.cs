@@ -5,6 +5,7 @@ using LansaLix.Loading;
 using LansaLix.SaveData;
 using I2.Loc;
 using SickDev.CommandSystem;
+using SickDev.DevConsole;
 using System;
 using System.Collections;
 using System.Collections.Generic;

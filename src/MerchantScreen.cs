@@ -1,5 +1,4 @@
 using DG.Tweening;
-using IEVO.uGUIDirectedNavigation;
 using LansaLix;
 using LansaLix.Analytics;
 using LansaLix.Audio;
