@@ -1,4 +1,3 @@
-using FMODUnity;
 using LansaLix;
 using LansaLix.Loading;
 using UnityEngine;

@@ -6,7 +6,6 @@ using LansaLix.SM;
 using LansaLix.Loading;
 using RelicVisual = UnityEngine.Object;
 using LansaLix.Logging;
-using Stateless;
 using AssetReferenceCharacterData = LansaLix.Loading.SmartAssetReference<CharacterData>;
 using AssetReferenceCharacterInterface = LansaLix.Loading.SmartAssetReference<CharacterInterface>;
 using AssetReferenceClassData = LansaLix.Loading.SmartAssetReference<ClassData>;

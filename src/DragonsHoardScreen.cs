@@ -1,4 +1,3 @@
-using BitBenderGames;
 using LansaLix;
 using LansaLix.Logging;
 using System;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using LansaLix;
-using DigitalRuby.BloomLegacy;
 using LansaLix.Analytics;
 using LansaLix.Logging;
 using UnityEngine.Serialization;
