@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using LansaLix;
 
 /// <summary>
 /// Shows how many allied units have an ability ready during the monster turn, and can move the

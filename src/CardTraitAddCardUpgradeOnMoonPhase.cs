@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using LansaLix;
  
 /// <summary>
 /// Adds its upgrade while the current moon phase matches the configured phase and removes it when

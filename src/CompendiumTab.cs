@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
+using LansaLix;
 
 /// <summary>
 /// Tab button for one compendium section. Its animator follows the button state.

@@ -1,4 +1,4 @@
-using LansaLix.AppManager;
+using static LansaLix.AppManager;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 

@@ -166,17 +166,17 @@ public sealed class IntroStartScreen : UIScreen
     public override void NewProviderAvailable(IProvider newProvider)
     {
         base.NewProviderAvailable(newProvider);
-        DepInjector.MapProvider(newProvider, out inputManager);
-        DepInjector.MapProvider(newProvider, out preferencesManager);
-        DepInjector.MapProvider(newProvider, out saveManager);
-        DepInjector.MapProvider(newProvider, out gameStateManager);
+        DepInjector.MapProvider(newProvider, ref inputManager);
+        DepInjector.MapProvider(newProvider, ref preferencesManager);
+        DepInjector.MapProvider(newProvider, ref saveManager);
+        DepInjector.MapProvider(newProvider, ref gameStateManager);
     }
 
     public override void NewProviderFullyInstalled(IProvider newProvider)
     {
         base.NewProviderFullyInstalled(newProvider);
 
-        if(DepInjector.MapProvider(newProvider, out LanguageManager _))
+        if(newProvider is LanguageManager)
         {
             languageManagerInstalled = true;
         }

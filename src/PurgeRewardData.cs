@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using LansaLix;
 
 /// <summary>
 /// Lets the player remove cards from the deck through the deck screen, either choosing them or with

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
 using UnityEngine;
+using LansaLix;
 
 /// <summary>
 /// Variant for the soul savior mode that also lists the selected souls and sends them off as

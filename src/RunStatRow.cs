@@ -1,6 +1,7 @@
 using DG.Tweening;
 using TMPro;
 using UnityEngine;
+using LansaLix;
 
 public class RunStatRow : MonoBehaviour, IDataView<RunStat> {
   [SerializeField]

@@ -1,5 +1,4 @@
 using LansaLix;
-using LansaLix.AppManager;
 
 public static class RunStatUtil
 {

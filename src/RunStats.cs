@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LansaLix;
-using LansaLix.AppManager;
+using static LansaLix.AppManager;
 using UnityEngine;
 
 /// <summary>

@@ -96,7 +96,7 @@ public sealed class SafeZoneScaler : MonoBehaviour, IClient
    public void NewProviderAvailable(IProvider newProvider)
    {
       PreferencesManager preferencesManager = null;
-      if (DepInjector.MapProvider( newProvider, out preferencesManager ))
+      if (DepInjector.MapProvider( newProvider, ref preferencesManager ))
       {
          OnSafeZoneChanged( preferencesManager.SafeZoneAdjustPct );
       }

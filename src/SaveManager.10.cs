@@ -8,7 +8,6 @@ using System.Linq;
 using System.IO; 
 using System.Diagnostics.Contracts;
 using LansaLix;
-using LansaLix.AppManager.PlatformServices;
 using LansaLix.Duet;
 using LansaLix.Duet.Scenarios;
 using LansaLix.Loading;

@@ -1,5 +1,6 @@
 using UnityEngine;
 using TMPro;
+using LansaLix;
 
 public class SettingsTab : MonoBehaviour{
 

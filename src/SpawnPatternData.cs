@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Malee;
 using UnityEngine;
 using UnityEngine.Serialization;
+using LansaLix;
 
 
 /// <summary>

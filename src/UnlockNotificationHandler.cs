@@ -62,7 +62,7 @@ public class UnlockNotificationHandler : MonoBehaviour, IClient
 
     public void NewProviderAvailable(IProvider newProvider)
     {
-        if (DepInjector.MapProvider(newProvider, out saveManager))
+        if (DepInjector.MapProvider(newProvider, ref saveManager))
         {
             saveManager.unlockClassSignal.AddListener(HandleUnlockClassSignal);
             saveManager.unlockPyreHeartSignal.AddListener(HandleUnlockPyreSignal);

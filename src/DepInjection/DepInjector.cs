@@ -109,15 +109,6 @@ public static class DepInjector
     }
 
     /// <summary>
-    /// Unlike the ref form, value is always written: newProvider when it is a T, else null.
-    /// </summary>
-    public static bool MapProvider<T>(IProvider newProvider, out T value) where T : class
-    {
-        value = newProvider as T;
-        return value != null;
-    }
-
-    /// <summary>
     /// Clears value when it holds the removed provider. onUnmapped runs first, while value still
     /// holds it. Returns whether it did.
     /// </summary>

@@ -189,7 +189,7 @@ namespace LansaLix
             // null, 0, false or the unmodified value.
             if (_unGamepadConfigs != null && _unGamepadConfigs.Count > 0)
             {
-                _manager = new SteamGamepadManager(_nullLayout);
+                _manager = new XGamepadManager(_nullLayout);
                 _manager.OnGamepadAdded += GamepadAdded;
                 _manager.OnGamepadRemoved += GamepadRemoved;
                 _manager.Init();

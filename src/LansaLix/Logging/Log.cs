@@ -225,6 +225,19 @@ namespace LansaLix.Logging
             _logSystem.Error(group, options, message, methodName, sourceFile, lineNumber, true);
         }
 
+        /// <summary>
+        /// A debug message that names the place it was logged from.
+        /// </summary>
+        [Conditional("LANSALIX_LOGGING_ENABLED")]
+        public static void TraceHere(LogGroups group,
+                                     string message,
+                                     [CallerMemberName] string methodName = "???",
+                                     [CallerFilePath]   string sourceFile = "???",
+                                     [CallerLineNumber] int lineNumber = 0)
+        {
+            _logSystem.Debug(group, LogOptions.None, String.Format("{0} at {1} {2} line {3}", message, methodName, sourceFile, lineNumber));
+        }
+
         [Conditional("LANSALIX_LOGGING_ENABLED")]
         public static void LogAType(LogType logType, 
                                    LogGroups logGroup, 

@@ -5,8 +5,6 @@ using System.Text;
 using System.Runtime.CompilerServices;
 using System.Linq;
 using System.IO;
-using UI;
-using CoreGame;
 
 
 namespace LansaLix.Logging

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using TelleLin.Sts2.Core.Helpers;
 
 namespace TelleLin.Sts2.Core.Models;
 

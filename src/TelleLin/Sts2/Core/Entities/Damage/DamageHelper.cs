@@ -1,12 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using TelleLin.Sts2.Core.GameActions;
-using TelleLin.Sts2.Core.Helpers;
 using TelleLin.Sts2.Core.Models;
-using TelleLin.Sts2.Core.Number;
-using TelleLin.Sts2.Core.Relics;
-using TelleLin.Sts2.Core.Runs;
 
 namespace TelleLin.Sts2.Core.Entities.Damage;
 
