@@ -8,7 +8,6 @@ using AssetReferenceCharacterInterface = LansaLix.Loading.SmartAssetReference<Ch
 using AssetReferenceClassData = LansaLix.Loading.SmartAssetReference<ClassData>;
 using LansaLix;
 using RelicVisual = UnityEngine.Object;
-using LansaLix.SM;
 
 [SearchWindowPath("Cards")]
 public sealed class CardEffectDiscardHand : CardEffectBase, ICardEffectDiscards

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LansaLix;
-using LansaLix.SM;
 using LansaLix.Loading;
 using RelicVisual = UnityEngine.Object;
 using LansaLix.Logging;

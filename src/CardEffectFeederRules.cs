@@ -1,6 +1,5 @@
 using System.Collections;
 using LansaLix;
-using LansaLix.TriggerSequence;
 using UnityEditor;
 
 [SearchWindowPath("Misc")]

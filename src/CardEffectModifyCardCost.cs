@@ -1,5 +1,4 @@
 using System.Collections;
-using LansaLix.CardEffects;
 
 [SearchWindowPath("Cards")]
 public sealed class CardEffectModifyCardCost : CardEffectBase

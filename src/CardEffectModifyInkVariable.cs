@@ -1,5 +1,4 @@
 using System.Collections;
-using LansaLix.CardEffects;
 using LansaLix.Loading;
 
 [SearchWindowPath("Misc")]

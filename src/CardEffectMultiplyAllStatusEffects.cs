@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using LansaLix;
-using LansaLix.CardEffects;
 
 [SearchWindowPath("Status Effects")]
 public sealed class CardEffectMultiplyAllStatusEffects : CardEffectBase

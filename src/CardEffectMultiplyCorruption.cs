@@ -1,5 +1,4 @@
 using System.Collections;
-using LansaLix.CardEffects;
 
 [SearchWindowPath("Corruption")]
 public sealed class CardEffectMultiplyCorruption : CardEffectBase

@@ -1,4 +1,3 @@
-using LansaLix.CardEffects;
 using System.Collections;
 using UnityEngine;
 

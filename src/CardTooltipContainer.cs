@@ -4,7 +4,6 @@ using LansaLix;
 using System;
 using System.Text;
 using LansaLix.Logging;
-using LansaLix.SVListMigration;
 
 /// <summary>
 /// Builds the tooltip list beside one card. Each rebuild disables the container, adds every tooltip

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
 using LansaLix;
-using LansaLix.SyncCollections;
 using UnityEngine;
 using UnityEngine.Serialization;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DG.Tweening;
 using LansaLix;
 using LansaLix.Analytics;
-using LansaLix.Collections;
 using LansaLix.Loading;
 using LansaLix.Logging;
 using UnityEngine;

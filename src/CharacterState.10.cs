@@ -2,7 +2,6 @@ using DG.Tweening;
 using NateUtils;
 using LansaLix;
 using LansaLix.Loading;
-using LansaLix.SharedTypes.DataAccess;
 using Spine;
 using Spine.Unity;
 using System;

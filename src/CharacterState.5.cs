@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using LansaLix;
 using LansaLix.Audio;
 using LansaLix.Loading;
-using LansaLix.SnowyBridge;
-using LansaLix.SnowyBridge.PhrasesCore;
 using UnityEngine;
 
 public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<CharacterState>

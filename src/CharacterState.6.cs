@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LansaLix;
-using LansaLix.Ftue;
-using LansaLix.Localization;
 using UnityEngine;
 using UnityEngine.Assertions;
 using LansaLix.Audio;

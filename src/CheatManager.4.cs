@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using LansaLix.Authentication;
 using LansaLix.Logging;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -2,7 +2,6 @@
 using LansaLix;
 using LansaLix.Logging;
 using LansaLix.Loading;
-using LansaLix.SaveData;
 using I2.Loc;
 using SickDev.CommandSystem;
 using SickDev.DevConsole;

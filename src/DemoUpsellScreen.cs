@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using LansaLix;
-using LansaLix.Collections;
 using Hades;
 using TMPro;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LansaLix.Analytics;
 using LansaLix.Logging;
-using LansaLix.Loc;
 using UnityEngine;
 
 /// <summary>

@@ -3,7 +3,6 @@ using Analytics.Types;
 using I2.Loc;
 using LansaLix.Analytics;
 using LansaLix.Logging;
-using LansaLix.SyncQuests;
 using UnityEngine;
 
 /// <summary>

@@ -2,7 +2,6 @@ using DG.Tweening;
 using I2.Loc;
 using LansaLix.Analytics;
 using LansaLix.Logging;
-using LansaLix.SyncQuests;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;

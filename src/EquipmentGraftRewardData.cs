@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using LansaLix.Analytics;
-using LansaLix.AssetPaths;
-using LansaLix.AssetPaths.Base;
 using LansaLix.Logging;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -6,7 +6,6 @@ using LansaLix;
 using LansaLix.Audio;
 using LansaLix.Loading;
 using LansaLix.Logging;
-using LansaLix.Popups;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;

@@ -1,8 +1,6 @@
 using LansaLix;
 using LansaLix.Analytics;
-using LansaLix.Localization;
 using LansaLix.Networking;
-using LansaLix.Stores;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,6 @@ using UnityEngine;
 using System;
 using LansaLix;
 using Random = UnityEngine.Random;
-using LansaLix.Ftue;
 using LansaLix.Logging;
 
 public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IProvider

@@ -1,8 +1,5 @@
 using I2.Loc;
 using LansaLix;
-using LansaLix.Parameters;
-using LansaLix.SharedDependencies;
-using LansaLix.SharedDependencies.UI;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using I2.Loc;
 using LansaLix;
-using LansaLix.Loc;
 using LansaLix.Logging;
 using Febucci.UI.Core.Parsing;
 

@@ -5,7 +5,6 @@ using LansaLix.Logging;
 using UnityEngine;
 
 using I2.Loc;
-using LansaLix.Parameters;
 
 /// <summary>
 /// Resolves global localization parameters: a caller context first, then replacement strings, then

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LansaLix;
 using LansaLix.Networking;
-using LansaLix.UI;
 using UnityEngine;
 using LansaLix.Logging;
 using LansaLix.Loading;

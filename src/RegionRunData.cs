@@ -1,4 +1,3 @@
-using LansaLix.Ddreikku;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -2,7 +2,6 @@ using System;
 using CommandSystem;
 using LansaLix;
 using LansaLix.Logging;
-using LansaLix.UI;
 using System.Collections.Generic;
 using Spine;
 

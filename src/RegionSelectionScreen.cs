@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using LansaLix;
 using LansaLix.Audio;
-using LansaLix.Ftue;
 using TMPro;
 
 public class RegionSelectionScreen : UIScreen

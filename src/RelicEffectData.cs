@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using I2.Loc;
-using LansaLix.SVGS;
 using UnityEngine;
 using UnityEngine.Serialization;
 

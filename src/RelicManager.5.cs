@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using LansaLix;
 using LansaLix.Logging;
-using LansaLix.SyncQueues;
 using UnityEngine;
 
 public sealed partial class RelicManager : MonoBehaviour, ICharacterNotifications, IDeckNotifications, IProvider, IClient

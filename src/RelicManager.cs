@@ -1,6 +1,5 @@
 using DepInjection;
 using LansaLix;
-using LansaLix.AddressableAssets;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;

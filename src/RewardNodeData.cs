@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using SHOE.Audio;
 using LansaLix.Logging;
-using LansaLix.SavedGame;
 
 [Serializable]
 [CreateAssetMenu(fileName = "RewardNodeData", menuName = "Hades/Rewards/RewardNodeData", order = 2104)]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using LansaLix;
 using LansaLix.Logging;
-using LansaLix.SavedGame;
 using UnityEngine;
 using UnityEngine.Assertions;
 

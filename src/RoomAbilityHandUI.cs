@@ -6,7 +6,6 @@ using DG.Tweening;
 using LansaLix;
 using LansaLix.Loading;
 using LansaLix.Logging;
-using LansaLix.Ares.Localization;
 
 public partial class RoomAbilityHandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotifications, IHandUI
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DG.Tweening;
-using LansaLix.Ui;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using LansaLix;
-using LansaLix.Ares;
 
 /// <summary>
 /// PreCombat room modifier that pulls random cards that are

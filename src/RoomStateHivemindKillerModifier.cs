@@ -1,5 +1,4 @@
 using LansaLix;
-using LansaLix.Ares;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using System;
 using LansaLix;
-using LansaLix.Ares;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using I2.Loc;
 using LansaLix;
-using LansaLix.Loc;
 using TMPro;
 using UnityEngine;
 

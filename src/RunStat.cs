@@ -1,7 +1,5 @@
 using System;
-using LansaLix.GameplayRuleset;
 using UnityEngine;
-using LansaLix.Localization;
 
 [Serializable]
 public class RunStat

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Malee;
 using LansaLix;
-using LansaLix.GameplayRuleset;
 using UnityEngine;
 
 [CreateAssetMenu(fileName = "RunStatDisplayData", menuName = "Hades/RunStatDisplayData", order = 2408)]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LansaLix;
 using LansaLix.Logging;
-using LansaLix.Polymorphism;
 using UnityEngine;
 using UnityEngine.Serialization;
 

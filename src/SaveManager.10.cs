@@ -8,10 +8,7 @@ using System.Linq;
 using System.IO; 
 using System.Diagnostics.Contracts;
 using LansaLix;
-using LansaLix.Duet;
-using LansaLix.Duet.Scenarios;
 using LansaLix.Loading;
-using LansaLix.Ccc;
 using LansaLix.Logging;
 using UnityEngine.SceneManagement;
 

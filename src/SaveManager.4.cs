@@ -9,12 +9,9 @@ using TMPro;
 using Services.Logging;
 using I2.Loc;
 using LansaLix.Analytics;
-using LansaLix.Network;
 using LansaLix;
 using System;
-using LansaLix.Async;
 using UnityEngine.AddressableAssets;
-using LansaLix.Loading.Adapters;
 using static MetaUtility;
 
 public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {

@@ -10,7 +10,6 @@ using LansaLix;
 using LansaLix.Loading;
 using LansaLix.Logging;
 using static LansaLix.Platform;
-using LansaLix.Resourcing;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using LogType = LansaLix.Logging.LogType;

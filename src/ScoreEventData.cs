@@ -1,5 +1,4 @@
 using System;
-using LansaLix.Crest;
 using UnityEngine;
 
 [Serializable]

@@ -1,5 +1,4 @@
 using System;
-using LansaLix.Crest;
 
 [Serializable]
 public class ScoreModifierData

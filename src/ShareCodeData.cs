@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using LansaLix.Logging;
-using LansaLix.Serialization;
 using UnityEngine;
 using Stopwatch = System.Diagnostics.Stopwatch;
 

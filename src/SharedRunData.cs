@@ -2,7 +2,6 @@
 #define LANSALIX_LOGGING_ENABLED
 
 using LansaLix.Logging;
-using LansaLix.Serialization;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 using Logger = LansaLix.Logging.Log;

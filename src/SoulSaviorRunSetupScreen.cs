@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LansaLix;
 using LansaLix.Analytics;
-using LansaLix.Localization;
 using LansaLix.Logging;
 using LansaLix.Loading;
 using TMPro;

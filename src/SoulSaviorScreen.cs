@@ -7,7 +7,6 @@ using LansaLix.Loading;
 using LansaLix;
 using LansaLix.Logging;
 using LetterSoupCore;
-using LansaLix.Loading.Preloaders;
 using UnityEngine.UI;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using Hades.Core;
 using UnityEngine;
 using LansaLix;
-using LansaLix.Collections;
 
 /// <summary>
 /// One story milestone: a dialogue plus a reward, both gated by progressionCondition.

@@ -1,6 +1,5 @@
 using System;
 using LansaLix;
-using LansaLix.Loc;
 using UnityEngine;
 
 /// <summary>

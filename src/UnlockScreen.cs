@@ -1,6 +1,5 @@
 using DG.Tweening;
 using LansaLix;
-using LansaLix.Ant;
 using LansaLix.Loading;
 using LansaLix.Logging;
 using System;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using LansaLix;
-using LansaLix.Loc;
 using UnityEngine;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using LansaLix.Logging;
-using LansaLix.Logging.Adapters;
 using UnityEngine;
 
 namespace LansaLix

@@ -1,4 +1,3 @@
-using LansaLix.SaveData;
 
 namespace LansaLix
 {

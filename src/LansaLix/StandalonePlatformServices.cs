@@ -1,7 +1,6 @@
 using System.IO;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using LansaLix.SaveData;
 using LansaLix.Logging;
 using LansaLix.Loading;
 using LansaLix.Networking;

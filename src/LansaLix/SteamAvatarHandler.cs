@@ -2,7 +2,6 @@ using Steamworks;
 using System;
 using System.Threading.Tasks;
 using LansaLix;
-using LansaLix.Core.Wrappers;
 using UnityEngine;
 using Logging = LansaLix.Logging;
 using UnityEngine.AddressableAssets;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LansaLix.CommandSystem;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 

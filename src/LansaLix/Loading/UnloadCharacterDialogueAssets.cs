@@ -1,5 +1,4 @@
 using System;
-using LansaLix.CommandSystem;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 

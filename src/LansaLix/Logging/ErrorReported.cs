@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using LansaLix.Ecs;
 using UnityEngine;
 
 namespace LansaLix.Logging

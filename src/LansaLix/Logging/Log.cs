@@ -1,10 +1,8 @@
 using System;
 using System.Diagnostics;
 using JetBrains.Annotations;
-using LansaLix.SyncData;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using LansaLix.Ecs;
 using Logger = LansaLix.Logging.Log;
 using UDebug = UnityEngine.Debug;
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
-using Platform;
+using static LansaLix.Platform;
 using LansaLix.Logging;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -1,6 +1,4 @@
 using Assets.Scripts.Networking;
-using Assets.Scripts.Search;
-using Railforged.Enums;
 using LansaLix.Logging;
 using System;
 using System.Collections.Generic;
