@@ -1,6 +1,6 @@
 using DepInjection;
 using LansaLix;
-using LansaLix.AddressableAssets;
+using UnityEngine.AddressableAssets;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -768,7 +768,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
                         ICoreGameManagers cachedManagers = allGameManagers.GetCoreManagers();
                         // The boss graphic loads asynchronously, so its UI setup, wiring and
                         // SetMonsterState can finish after this coroutine has already returned.
-                        Addressables.InstantiateAsync(newBoss.GetMonsterGraphicAssetName(), CharacterUI.UIContainer.transform).OnCompletion((asset) =>
+                        Addressables.InstantiateAsync(newBoss.GetMonsterGraphicAssetName(), CharacterUI.UIContainer.transform).Completed += (asset) =>
                         {
                             CharacterUI character = asset.Result.GetComponent<CharacterUI>();
                             character.SetupMonster(newBoss, combatManager, 0, false);
@@ -792,7 +792,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
                                     monsterManager.CaptureFactionCooldownsAtStart();
                                     break;
                             }
-                        });
+                        };
                         soulSaviorMutatorsWithMiniBossHandlers.Add(mutator);
                     }
                 }
