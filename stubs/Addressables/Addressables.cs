@@ -54,7 +54,7 @@ namespace UnityEngine.AddressableAssets
         }
 
         /// <summary>Loads the GameObject registered under the key and instantiates it under the parent.</summary>
-        public static IAsyncOperation<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false)
+        public static IAsyncOperation<GameObject> InstantiateAsync(object key, Transform parent)
         {
             var op = new LoadOperation<GameObject> { Key = key };
             string name = KeyString(key);
@@ -66,7 +66,7 @@ namespace UnityEngine.AddressableAssets
             AddressablesRunner.Enqueue(() =>
             {
                 CachedProvider.Retain(name);
-                op.Complete(Object.Instantiate(prefab, parent, instantiateInWorldSpace), null);
+                op.Complete(Object.Instantiate(prefab, parent), null);
             });
             return op;
         }

@@ -14,8 +14,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         AsyncOperationStatus Status { get; }
         T Result { get; }
-        bool IsDone { get; }
-        Exception OperationException { get; }
         object Key { get; set; }
         event Action<IAsyncOperation<T>> Completed;
     }
@@ -25,13 +23,11 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         protected T m_Result;
         protected AsyncOperationStatus m_Status = AsyncOperationStatus.None;
-        protected Exception m_Error;
         Action<IAsyncOperation<T>> m_Completed;
 
         public AsyncOperationStatus Status => m_Status;
         public T Result => m_Result;
-        public bool IsDone => m_Status != AsyncOperationStatus.None;
-        public Exception OperationException => m_Error;
+        bool IsDone => m_Status != AsyncOperationStatus.None;
         public object Key { get; set; }
 
         public event Action<IAsyncOperation<T>> Completed
@@ -49,7 +45,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal void Complete(T result, Exception error)
         {
             m_Result = error == null ? result : default;
-            m_Error = error;
             m_Status = error == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
             if (error != null)
                 Debug.LogException(error);

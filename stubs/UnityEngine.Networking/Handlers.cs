@@ -8,7 +8,6 @@ namespace UnityEngine.Networking
     {
         byte[] m_data;
 
-        public byte[] data => m_data;
         public string text => m_data == null ? null : Encoding.UTF8.GetString(m_data);
 
         internal void ReceiveData(byte[] body) => m_data = body;
@@ -22,7 +21,7 @@ namespace UnityEngine.Networking
 
     public class UploadHandler : IDisposable
     {
-        public byte[] data { get; protected set; }
+        internal byte[] data { get; set; }
         public string contentType { get; set; }
 
         public virtual void Dispose() { }

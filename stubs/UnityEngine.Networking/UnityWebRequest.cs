@@ -15,7 +15,6 @@ namespace UnityEngine.Networking
             Success,
             ConnectionError,
             ProtocolError,
-            DataProcessingError,
         }
 
         public const string kHttpVerbGET = "GET";

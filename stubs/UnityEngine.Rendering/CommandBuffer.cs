@@ -3,21 +3,14 @@ namespace UnityEngine.Rendering
 {
     public enum BuiltinRenderTextureType
     {
-        None = 0,
-        CurrentActive = 1,
-        CameraTarget = 2,
+        None,
+        CameraTarget,
     }
 
     public enum TextureDimension
     {
-        Unknown = -1,
-        None = 0,
-        Any = 1,
-        Tex2D = 2,
-        Tex3D = 3,
-        Cube = 4,
-        Tex2DArray = 5,
-        CubeArray = 6,
+        None,
+        Tex2D,
     }
 
     /// <summary>Names a render target: a built-in one or a shader property id.</summary>

@@ -27,7 +27,7 @@ namespace UnityEngine.Playables
         bool m_playing;
 
         public double duration => playableAsset != null ? playableAsset.duration : 0;
-        public double time { get; private set; }
+        double m_time;
 
         public void SetGenericBinding(Object key, Object value)
         {
@@ -56,7 +56,7 @@ namespace UnityEngine.Playables
                 m_tracks = null;
                 m_graph = default;
             }
-            time = 0;
+            m_time = 0;
             if (wasPlaying)
                 stopped?.Invoke(this);
         }
@@ -65,7 +65,7 @@ namespace UnityEngine.Playables
         public void Evaluate()
         {
             EnsureGraph();
-            TimelinePlayback.Evaluate(m_tracks, time, duration);
+            TimelinePlayback.Evaluate(m_tracks, m_time, duration);
         }
 
         void EnsureGraph()
@@ -80,10 +80,10 @@ namespace UnityEngine.Playables
         {
             if (!m_playing)
                 return;
-            time += Time.deltaTime;
-            if (time >= duration)
+            m_time += Time.deltaTime;
+            if (m_time >= duration)
             {
-                time = duration;
+                m_time = duration;
                 Evaluate();
                 Stop();
                 return;

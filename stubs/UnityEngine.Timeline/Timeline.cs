@@ -9,12 +9,7 @@ namespace UnityEngine.Timeline
     public enum ClipCaps
     {
         None = 0,
-        Looping = 1 << 0,
-        Extrapolation = 1 << 1,
-        ClipIn = 1 << 2,
         SpeedMultiplier = 1 << 3,
-        Blending = 1 << 4,
-        All = ~None,
     }
 
     public interface ITimelineClipAsset

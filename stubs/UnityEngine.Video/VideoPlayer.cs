@@ -4,28 +4,18 @@ namespace UnityEngine.Video
     public enum VideoRenderMode
     {
         CameraFarPlane,
-        CameraNearPlane,
-        RenderTexture,
-        MaterialOverride,
-        APIOnly,
     }
 
     public enum VideoAudioOutputMode
     {
         None,
         AudioSource,
-        Direct,
-        APIOnly,
     }
 
     public enum VideoAspectRatio
     {
-        NoScaling,
-        FitVertically,
         FitHorizontally,
-        FitInside,
-        FitOutside,
-        Stretch,
+        FitVertically,
     }
 
     /// <summary>A MonoBehaviour here, so that the stand-in's frame loop updates it.</summary>
