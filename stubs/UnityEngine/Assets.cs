@@ -103,6 +103,7 @@ namespace UnityEngine
             this.colorFormat = colorFormat;
             this.depthBufferBits = depthBufferBits;
             autoGenerateMips = true;
+            dimension = UnityEngine.Rendering.TextureDimension.Tex2D;
             sRGB = false;
             useMipMap = false;
         }
@@ -112,6 +113,7 @@ namespace UnityEngine
         public RenderTextureFormat colorFormat { get; set; }
         public int depthBufferBits { get; set; }
         public bool autoGenerateMips { get; set; }
+        public UnityEngine.Rendering.TextureDimension dimension { get; set; }
         public bool sRGB { get; set; }
         public bool useMipMap { get; set; }
     }

@@ -244,11 +244,7 @@ namespace UnityEngine
         public struct Particle
         {
             public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
-            public float remainingLifetime { get; set; }
-            public float startLifetime { get; set; }
-            public Color32 startColor { get; set; }
-            public float startSize { get; set; }
+            public uint randomSeed { get; set; }
         }
 
         // The modules are views onto their particle system, as in the engine.

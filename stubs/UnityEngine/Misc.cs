@@ -110,3 +110,12 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);
     }
 }
+
+namespace UnityEngine
+{
+    public static class Graphics
+    {
+        /// <summary>Nothing is drawn in the stand-in, so the buffer's commands have nothing to act on.</summary>
+        public static void ExecuteCommandBuffer(UnityEngine.Rendering.CommandBuffer buffer) { }
+    }
+}
