@@ -503,14 +503,14 @@ public sealed class CardData : GameData, IAssetKey, ISpriteQueryable, IAddressab
 	}
 	
 	/// <summary>
-	/// Only logbook-visible cards of the Monster, Item, Equipment or TrainRoomAttachment types
+	/// Only logbook-visible cards of the Monster, Spell, Equipment or TrainRoomAttachment types
 	/// count.
 	/// </summary>
 	public bool ShouldCountTowardsMastery()
 	{
 		return ShouldAppearInLogbook()
 		    && !ignoreWhenCountingMastery
-		    && (cardType == CardType.Monster || cardType == CardType.Item || cardType == CardType.Equipment || cardType == CardType.TrainRoomAttachment);
+		    && (cardType == CardType.Monster || cardType == CardType.Spell || cardType == CardType.Equipment || cardType == CardType.TrainRoomAttachment);
 	}
 
 	/// <summary>

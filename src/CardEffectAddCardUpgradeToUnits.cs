@@ -94,7 +94,7 @@ public class CardEffectAddCardUpgradeToUnits : CardEffectBase
 
                 if (applicationSuccess)
                 {
-                    if (upgradeLifetime == UnitUpgradeLifetime.Temp || upgradeLifetime == UnitUpgradeLifetime.Permanent)
+                    if (upgradeLifetime == UnitUpgradeLifetime.TemporaryUntilEndOfBattle || upgradeLifetime == UnitUpgradeLifetime.Permanent)
                     {
                         CardState spawnerCard = target.GetSpawnerCard();
                         if (spawnerCard != null && !saveManager.PreviewMode)

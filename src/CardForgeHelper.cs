@@ -703,14 +703,14 @@ public static class CardForgeHelper
             CardData cardData = allGameData.FindCardData(chosenCardState.GetCardDataID());
             // Anything not in the draw pile is taken to be in the discard pile, matching the two
             // piles TryGetValidTargetCardsFromDeck reads.
-            CardPile sourcePile = cardManager.IsCardInDrawPile(chosenCardState) ? CardPile.DrawPile : CardPile.DiscardPile;
+            CardPile sourcePile = cardManager.IsCardInDrawPile(chosenCardState) ? CardPile.DeckPile : CardPile.DiscardPile;
 
             // Without a game screen the animation starts from the world origin.
             Vector3 pileWorldPosition = Vector3.zero;
             GameScreen gameScreen = GameObjectUtil.OrNull(AllGameManagers.Instance)?.GetGameScreen();
             if (gameScreen != null)
             {
-                pileWorldPosition = (sourcePile == CardPile.DrawPile) ? gameScreen.GetDrawPileLocation() : gameScreen.GetDiscardPileLocation();
+                pileWorldPosition = (sourcePile == CardPile.DeckPile) ? gameScreen.GetDrawPileLocation() : gameScreen.GetDiscardPileLocation();
             }
 
             CardAnimator.CardAnimationParameters cardAnimParams = CardAnimator.CardAnimationParameters.FromCardState(chosenCardState, handUI, pileWorldPosition, Vector3.zero, HandUI.DiscardEffect.None);
@@ -803,13 +803,13 @@ public static class CardForgeHelper
             foreach (CardState cardState in targetCardsOut)
             {
                 CardData cardData = allGameData.FindCardData(cardState.GetCardDataID());
-                CardPile sourcePile = cardManager.IsCardInDrawPile(cardState) ? CardPile.DrawPile : CardPile.DiscardPile;
+                CardPile sourcePile = cardManager.IsCardInDrawPile(cardState) ? CardPile.DeckPile : CardPile.DiscardPile;
 
                 Vector3 pileWorldPosition = Vector3.zero;
                 GameScreen gameScreen = GameObjectUtil.OrNull(AllGameManagers.Instance)?.GetGameScreen();
                 if (gameScreen != null)
                 {
-                    pileWorldPosition = (sourcePile == CardPile.DrawPile) ? gameScreen.GetDrawPileLocation() : gameScreen.GetDiscardPileLocation();
+                    pileWorldPosition = (sourcePile == CardPile.DeckPile) ? gameScreen.GetDrawPileLocation() : gameScreen.GetDiscardPileLocation();
                 }
 
                 CardAnimator.CardAnimationParameters cardAnimParams = CardAnimator.CardAnimationParameters.FromCardState(cardState, handUI, pileWorldPosition, Vector3.zero, HandUI.DiscardEffect.None);

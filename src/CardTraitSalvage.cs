@@ -15,8 +15,8 @@ public sealed class CardTraitSalvage : CardTraitState
 	public IEnumerator OnCardConsumedWithoutPlaying(CardManager.DiscardCardParams discardCardParams, ICoreGameManagers coreGameManagers)
 	{
 		CardState discardCard = discardCardParams.discardCard;
-		// Only hero cards are played; others are consumed silently.
-		if (discardCard.GetCardType() != CardType.Hero)
+		// Only monster cards are played; others are consumed silently.
+		if (discardCard.GetCardType() != CardType.Monster)
 		{
 			yield break;
 		}

@@ -268,7 +268,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
             // action, whether it came from a spell or from the unit hitting itself.
             if (damageParams.damageType == Damage.Type.Standard && visualDamage > 0)
             {
-                if (damageParams.damageSourceCard != null && damageParams.damageSourceCard.GetCardType() == CardType.SpellCard)
+                if (damageParams.damageSourceCard != null && damageParams.damageSourceCard.GetCardType() == CardType.Spell)
                 {
                     SetWasDamagedByLastAction();
                 }
@@ -331,7 +331,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
                         saveManager.SetRunStat(RunStat.StatType.MaxUnitDamageDone, damageToApply);
                         saveManager.IncrementTrackedValueDamageDone(damageParams.attacker, damageToApply);
                     }
-                    else if (damageParams.damageSourceCard != null && damageParams.damageSourceCard.GetCardType() == CardType.SpellCard)
+                    else if (damageParams.damageSourceCard != null && damageParams.damageSourceCard.GetCardType() == CardType.Spell)
                     {
                         saveManager.SetRunStat(RunStat.StatType.MaxSpellDamageDone, damageToApply);
                     }

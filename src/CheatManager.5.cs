@@ -692,7 +692,7 @@ public static partial class CheatManager
         {
             // Railforged dialogues are tagged with that DLC, and every other dialogue type uses
             // Base. The same mapping is used when setting and clearing completion.
-            var dlc = dialogueData.GetDialogueType() == DialogueData.DialogueType.Railforged ? DLC.Railforged : DLC.Base;
+            var dlc = dialogueData.GetDialogueType() == DialogueData.DialogueType.Railforged ? DLC.Railforged : DLC.None;
 
             // IsBusy is cleared only after the assets load and the dialogue screen opens. If the
             // screen is not a CharacterDialogueScreen, no dialogue is shown but the flag is still
@@ -717,7 +717,7 @@ public static partial class CheatManager
     {
         if (TrySearchForGameData(dialogueName, out DialogueData dialogueData, true, "dialogues", null))
         {
-            var dlc = dialogueData.GetDialogueType() == DialogueData.DialogueType.Railforged ? DLC.Railforged : DLC.Base;
+            var dlc = dialogueData.GetDialogueType() == DialogueData.DialogueType.Railforged ? DLC.Railforged : DLC.None;
             saveManager.GetMetagameSave().SetDialogueCompleted(dialogueData.GetID(), dlc);
             LogSuccess($"<b>{dialogueData.name}</b> set completed");
         }
@@ -729,7 +729,7 @@ public static partial class CheatManager
     {
         if (TrySearchForGameData(dialogueName, out DialogueData dialogueData, true, "dialogues", null))
         {
-            var dlc = dialogueData.GetDialogueType() == DialogueData.DialogueType.Railforged ? DLC.Railforged : DLC.Base;
+            var dlc = dialogueData.GetDialogueType() == DialogueData.DialogueType.Railforged ? DLC.Railforged : DLC.None;
             saveManager.GetMetagameSave().ClearDialogueCompleted(dialogueData.GetID(), dlc);
             LogSuccess($"<b>{dialogueData.name}</b> set not completed");
         }

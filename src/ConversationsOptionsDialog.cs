@@ -14,7 +14,7 @@ public class ConversationsOptionsDialog : GameModeOptionsDialog
 	{
 		base.Open(callback);
 		
-		DLC activeScreenDlc = screenManager.GetScreenActive(ScreenName.SoulSavior) ? DLC.Railforged : DLC.Base;
+		DLC activeScreenDlc = screenManager.GetScreenActive(ScreenName.SoulSavior) ? DLC.Railforged : DLC.None;
 		DialogueTriggerType dialogueType = activeScreenDlc == DLC.Railforged ? DialogueTriggerType.MenuConversation2 : DialogueTriggerType.MenuConversation1;
 		
 		screenManager.TryShowCharacterDialogueScreen(dialogueType, dialogueSlot, activeScreenDlc);

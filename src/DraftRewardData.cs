@@ -254,9 +254,9 @@ public sealed class DraftRewardData : GrantableRewardData {
             for (int i = 0; i < draftOptionsCount; i++) {
                 if (flattenRarityForDraftRate) {
                     // Flattened mode picks a rarity uniformly, ignoring tickets. The upper bound
-                    // defaults to Epic when no ceiling is set, and it only reaches the bound if
+                    // defaults to Champion when no ceiling is set, and it only reaches the bound if
                     // Range excludes its maximum.
-                    var rarity = (CollectableRarity)RandomManager.Range((int)rarityFloor, (int)(rarityCeiling ?? CollectableRarity.Epic), RngId.Rewards);
+                    var rarity = (CollectableRarity)RandomManager.Range((int)rarityFloor, (int)(rarityCeiling ?? CollectableRarity.Champion), RngId.Rewards);
                     AddNonDuplicateRandom(cardRarityList, closestRarityList, addToList, rarity);
                 } else {
                     AddNonDuplicateRandom(cardRarityList, closestRarityList, addToList, SelectCardRarity(rarityTicketValues.Get(), rarityFloor));
@@ -312,8 +312,8 @@ public sealed class DraftRewardData : GrantableRewardData {
 
     /// <summary>
     /// Weighted pick over tickets at or above the floor. For example, with tickets Common 60, Rare
-    /// 30 and Epic 10 and a floor of Rare, the total is 40: a draw of 1 to 30 gives Rare, and 31 to
-    /// 40 gives Epic.
+    /// 30 and Champion 10 and a floor of Rare, the total is 40: a draw of 1 to 30 gives Rare, and 31 to
+    /// 40 gives Champion.
     /// </summary>
     public static CollectableRarity SelectCardRarity(List<RarityTicket> ticketValues, CollectableRarity rarityFloor) {
         int validRarityTicketAmount = 0;

@@ -46,7 +46,7 @@ public sealed class RelicEffectAddCardsStartOfBattle : RelicEffectAddCardBase, I
 
 	public IEnumerator ApplyEffectStartOfBattle(RelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
 	{
-		CardPile addToPile = addToHand ? CardPile.HandPile : CardPile.DrawPile;
+		CardPile addToPile = addToHand ? CardPile.HandPile : CardPile.DeckPile;
 		CardManager cardManager = coreGameManagers.GetCardManager();
 
         if (cardManager == null)

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 /// </summary>
 public sealed class RelicEffectCardDrawPerPileStartOfTurn : RelicEffectBase, ITurnPhaseStartOfPlayerTurnAfterDrawRelicEffect
 {
-	private CardPile pileType = CardPile.PersistentDeck;
+	private CardPile pileType = CardPile.DeckPile;
 	private int _statCountPerCardEffect = 0;
 	
 	public override PropDescriptions CreateEditorInspectorDescriptions()

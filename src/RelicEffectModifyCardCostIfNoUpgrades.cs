@@ -3,7 +3,7 @@ using LansaLix;
 using UnityEngine;
 
 /// <summary>
-/// Lowers the cost of Interactable or Action cards through a unique temporary upgrade, and only
+/// Lowers the cost of Monster or Spell cards through a unique temporary upgrade, and only
 /// while the card has no slotted permanent upgrade.
 /// </summary>
 public sealed class RelicEffectModifyCardCostIfNoUpgrades : RelicEffectBase, IPermanentUpgradeChangeRelicEffect, ICardModifierRelicEffect, IOnCardAddedToHandRelicEffect
@@ -90,12 +90,12 @@ public sealed class RelicEffectModifyCardCostIfNoUpgrades : RelicEffectBase, IPe
       if (cardState == null)
          return false;
 
-      // Only Interactable and Action cards qualify. Invalid as the exclusive type means either of
+      // Only Monster and Spell cards qualify. Invalid as the exclusive type means either of
       // them is accepted.
       switch (cardState.GetCardType())
       {
-         case CardType.Interactable:
-         case CardType.Action:
+         case CardType.Monster:
+         case CardType.Spell:
             if (exclusiveType != CardType.Invalid && exclusiveType != cardState.GetCardType())
                return false;
             break;

@@ -1,5 +1,5 @@
 /// <summary>
-/// Adds heal to Action cards only, scaled by the card's magic power multiplier from traits.
+/// Adds heal to Spell cards only, scaled by the card's magic power multiplier from traits.
 /// </summary>
 public sealed class RelicEffectModifyCardHealingPower : RelicEffectBase, ICardModifierRelicEffect
 {
@@ -24,7 +24,7 @@ public sealed class RelicEffectModifyCardHealingPower : RelicEffectBase, ICardMo
 
    public bool ApplyCardStateModifiers(CardState cardState, RelicManager relicManager, SaveManager saveManager, CardManager cardManager)
    {
-      if (cardState.GetCardType() != CardType.Action)
+      if (cardState.GetCardType() != CardType.Spell)
          return false;
       
       // For example, a modifier of 2 with a trait multiplier of 3 adds 6 heal.

@@ -144,9 +144,9 @@ public sealed class RelicEffectModifyFirstCardCostPerPile : RelicEffectBase, ITu
             return false;
         }
 
-        // Action cards that are abilities are always excluded, even when the card type filter
+        // Spell cards that are abilities are always excluded, even when the card type filter
         // matches.
-        if (cardState.GetCardType() == CardType.Action && cardState.IsAnyAbility())
+        if (cardState.GetCardType() == CardType.Spell && cardState.IsAnyAbility())
         {
             return false;
         }

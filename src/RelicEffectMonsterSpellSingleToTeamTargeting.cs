@@ -161,7 +161,7 @@ public sealed class RelicEffectMonsterSpellSingleToTeamTargeting : RelicEffectBa
             }
         }
 
-        CardTargetMode targetMode = CardTargetMode.NONE;
+        CardTargetMode targetMode = CardTargetMode.None;
         // At least one effect must resolve to a single target. Spells that already hit several
         // units are not repeated.
         foreach (CardEffectState effectState in cardState.GetEffectStates())

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 
 /// <summary>
-/// Exposes an integer magic power multiplier and marks ability cards as affected by it.
+/// Exposes an integer magic power multiplier and marks spell cards as affected by it.
 /// </summary>
 public sealed class RelicEffectMultiplyMagicPower : RelicEffectBase, ICardModifierRelicEffect, IMultiplyMagicPowerRelicEffect
 {
@@ -32,8 +32,8 @@ public sealed class RelicEffectMultiplyMagicPower : RelicEffectBase, ICardModifi
     public bool ApplyCardStateModifiers(CardState cardState, RelicManager relicManager, SaveManager saveManager, CardManager cardManager)
     {
         var cardType = cardState.GetCardType();
-        // Only ability cards count as modified; every other card type reports no change.
-        if (cardType != CardType.Ability)
+        // Only spell cards count as modified; every other card type reports no change.
+        if (cardType != CardType.Spell)
         {
             return false;
         }

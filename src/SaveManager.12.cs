@@ -269,7 +269,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
         // Undo rewinds the current turn; a non-undo continue replays the whole battle as a
         // restart.
-        UndoMode undoMode = undo ? global::UndoMode.UndoTurn : global::UndoMode.Restart;
+        UndoMode undoMode = undo ? global::UndoMode.Undo : global::UndoMode.ContinueRun;
         Log.Info(LogGroups.Engine, $"{undoMode} begin (with replay)");
         UndoMode = undoMode;
         Log.SetGameUndoMode(UndoMode);

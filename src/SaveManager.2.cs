@@ -504,7 +504,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
             UpdateLifetimeRunStats();
         }
-        var dlc = GetRunType() == RunType.RegionRun ? DLC.Railforged : DLC.Base;
+        var dlc = GetRunType() == RunType.RegionRun ? DLC.Railforged : DLC.None;
         RollCharacterDialogue(dlc);   
         ResetSave(activeRunType, activeSharecode, true, false);
     }

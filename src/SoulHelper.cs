@@ -633,7 +633,7 @@ public static class SoulHelper
                     relicData = soulState.GetSoulData(),
                     mode = DeckScreen.Mode.ApplyUpgrade,
                     cardTypeFilter = soulState.GetSoulType() == SoulData.SoulType.Unit
-                        ? CardType.Unit
+                        ? CardType.Monster
                         : CardType.Spell,
                     showCancel = true,
                     titleKey = soulState.GetSoulData()?.GetNameKey(),

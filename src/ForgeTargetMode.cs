@@ -1,0 +1,16 @@
+/// <summary>
+/// Which cards a forge effect upgrades.
+/// </summary>
+public enum ForgeTargetMode
+{
+    ChooseFromHand,
+    RandomFromHand,
+    RandomFromHandOrDeck,
+    AllInHand,
+    AllInHandAndDeck,
+    HandOnly,
+    HandPreferred,
+    DeckPreferred,
+    LockIn,
+    AdjustForgePoints
+}

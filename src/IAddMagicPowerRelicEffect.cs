@@ -1,0 +1,7 @@
+/// <summary>
+/// Adds to the magic power of cards.
+/// </summary>
+public interface IAddMagicPowerRelicEffect : IRelicEffect
+{
+    int GetAdditionalMagicPowerModifier();
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Blocks summoning into rooms.
+/// </summary>
+public interface IBlockRoomSummonRelicEffect : IRelicEffect
+{
+    bool GetIsRoomSummonBlocked(int roomIndex, CombatManager combatManager);
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks card effects that add cards.
+/// </summary>
+public interface ICardEffectAddsCards : ICardEffect
+{
+}

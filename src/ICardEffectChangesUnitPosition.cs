@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks card effects that move units.
+/// </summary>
+public interface ICardEffectChangesUnitPosition : ICardEffect
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks card effects that discard cards.
+/// </summary>
+public interface ICardEffectDiscards : ICardEffect
+{
+}

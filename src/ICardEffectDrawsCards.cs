@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks card effects that draw cards.
+/// </summary>
+public interface ICardEffectDrawsCards : ICardEffect
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks card effects that forge cards.
+/// </summary>
+public interface ICardEffectForge : ICardEffect
+{
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// A card effect that spawns a monster.
+/// </summary>
+public interface ICardEffectMonsterSpawner : ICardEffect
+{
+    bool CanSpawnMonster(CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers);
+    int GetCardRallyTriggerCount(CardEffectState cardEffectState);
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Applies a card upgrade.
+/// </summary>
+public interface ICardUpgradeRelicEffect : IRelicEffect
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks status effects that deal damage.
+/// </summary>
+public interface IDamageStatusEffect
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Disables shards while held.
+/// </summary>
+public interface IDisableShardsRelicEffect : IRelicEffect
+{
+}

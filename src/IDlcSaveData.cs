@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks the save data that a DLC keeps of its own.
+/// </summary>
+public interface IDlcSaveData
+{
+}

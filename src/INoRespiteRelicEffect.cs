@@ -1,0 +1,6 @@
+/// <summary>
+/// Hero waves come with no respite between them.
+/// </summary>
+public interface INoRespiteRelicEffect : IRelicEffect
+{
+}

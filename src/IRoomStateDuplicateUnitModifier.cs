@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks room modifiers that duplicate spawned units.
+/// </summary>
+public interface IRoomStateDuplicateUnitModifier
+{
+}

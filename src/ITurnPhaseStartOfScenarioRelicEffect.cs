@@ -1,0 +1,6 @@
+/// <summary>
+/// Phase timing hook for the start of a scenario.
+/// </summary>
+public interface ITurnPhaseStartOfScenarioRelicEffect : ITurnPhaseTimingRelicEffect
+{
+}

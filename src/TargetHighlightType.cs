@@ -1,0 +1,12 @@
+/// <summary>
+/// What a card highlights while it is aimed; each has its own target validator.
+/// </summary>
+public enum TargetHighlightType
+{
+    Room,
+    Character,
+    MonsterSpawnArea,
+    TeleportArea,
+    Unselected,
+    ViewCharacters
+}
