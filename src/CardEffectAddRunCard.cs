@@ -18,7 +18,7 @@ public sealed class CardEffectAddRunCard : CardEffectBase, ICardEffectAddsCards
 	{
 		return new PropDescriptions()
 		{
-			[CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamInt)] = new PropDescription("Target Card Pile", cardPileType: typeof(CardPile)),
+			[CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamInt)] = new PropDescription("Target Card Pile", enumType: typeof(CardPile)),
 			[CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.CopyModifiersFromSource)] = new PropDescription("Copy Modifiers From Source"),
 			[CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamBool)] = new PropDescription("Ignore if ephemeral", "Don't apply this effect if the card has the Ephemeral trait."),
 			[CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCardPool)] = new PropDescription("Card Pool"),

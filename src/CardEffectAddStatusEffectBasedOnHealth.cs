@@ -15,9 +15,9 @@ public class CardEffectAddStatusEffectBasedOnHealth : CardEffectBase
     {
         return new PropDescriptions()
         {
-            [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamInt)] = new PropDescription(displayString: "Health Percent (0-100)"),
-            [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamStatusEffects)] = new PropDescription(displayString: "Statuses"),
-            [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamBool)] = new PropDescription(displayString: "Apply on Health Above Percent (Default is Below)"),
+            [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamInt)] = new PropDescription(name: "Health Percent (0-100)"),
+            [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamStatusEffects)] = new PropDescription(name: "Statuses"),
+            [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamBool)] = new PropDescription(name: "Apply on Health Above Percent (Default is Below)"),
         };
     }
 	// ..................................................................................................................

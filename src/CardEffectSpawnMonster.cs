@@ -9,12 +9,12 @@ public sealed class CardEffectSpawnMonster : CardEffectBase, ICardEffectMonsterS
 
     public override PropDescriptions CreateEditorInspectorDescriptions() => new PropDescriptions()
     {
-        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCharacterData)] = new PropDescription(label: "Monster To Spawn"),
-        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamAdditionalCharacterData)] = new PropDescription(label: "Additional Monster To Spawn"),
-        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCharacterDataPool)] = new PropDescription(label: "Monster To Spawn Pool"),
-        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamInt)] = new PropDescription(label: "Num Additional Monsters To Spawn"),
-        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamBool)] = new PropDescription(label: "Don't Copy Upgrades From Played Card", tooltip: "In some cases, we don't want to copy upgrades from the played card (sometimes the unit that is creating this unit)."),
-        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCardUpgradeData)] = new PropDescription(label: "Card Upgrade")
+        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCharacterData)] = new PropDescription(name: "Monster To Spawn"),
+        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamAdditionalCharacterData)] = new PropDescription(name: "Additional Monster To Spawn"),
+        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCharacterDataPool)] = new PropDescription(name: "Monster To Spawn Pool"),
+        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamInt)] = new PropDescription(name: "Num Additional Monsters To Spawn"),
+        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamBool)] = new PropDescription(name: "Don't Copy Upgrades From Played Card", description: "In some cases, we don't want to copy upgrades from the played card (sometimes the unit that is creating this unit)."),
+        [CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamCardUpgradeData)] = new PropDescription(name: "Card Upgrade")
     };
 
     public bool CanSpawnMonster(CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers)

@@ -11,15 +11,15 @@ public sealed class CardTraitScalingTempCardUpgradeToCard : CardTraitState
         return new PropDescriptions
         {
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamInt)]
-                = new PropDescription(localizationKey: "Amount Per Stat"),
+                = new PropDescription(name: "Amount Per Stat"),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamTrackedValue)]
-                = new PropDescription(localizationKey: "Tracked Value"),
+                = new PropDescription(name: "Tracked Value"),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamEntryDuration)]
-                = new PropDescription(localizationKey: "Entry Duration"),
+                = new PropDescription(name: "Entry Duration"),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamCardType)]
-                = new PropDescription(localizationKey: "Card Type"),
+                = new PropDescription(name: "Card Type"),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamSubtype)]
-                = new PropDescription(localizationKey: "Subtype"),
+                = new PropDescription(name: "Subtype"),
         };
     }
 

@@ -10,17 +10,17 @@ public sealed class CardTraitScalingUpgradeUnitSize : CardTraitState
         return new PropDescriptions
         {
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamInt)]
-                = new PropDescription(localizationKey: "Stacks Per Stat"),
+                = new PropDescription(name: "Stacks Per Stat"),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamInt3)]
-                = new PropDescription(localizationKey: "Upgrade Scaling Restriction", localizationKeyTooltip: "Restrictions on when to apply scaling", typeof(UnitUpgradeScalingRestriction)),
+                = new PropDescription(name: "Upgrade Scaling Restriction", description: "Restrictions on when to apply scaling", typeof(UnitUpgradeScalingRestriction)),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamTrackedValue)]
-                = new PropDescription(localizationKey: "Tracked Value"),
+                = new PropDescription(name: "Tracked Value"),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamEntryDuration)]
-                = new PropDescription(localizationKey: "Entry Duration"),
+                = new PropDescription(name: "Entry Duration"),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamCardType)]
-                = new PropDescription(localizationKey: "Card Type"),
+                = new PropDescription(name: "Card Type"),
             [CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamSubtype)]
-                = new PropDescription(localizationKey: "Subtype"),
+                = new PropDescription(name: "Subtype"),
         };
     }
     

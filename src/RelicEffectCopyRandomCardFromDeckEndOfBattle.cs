@@ -15,7 +15,7 @@ public sealed class RelicEffectCopyRandomCardFromDeckEndOfBattle : RelicEffectBa
     public override PropDescriptions CreateEditorInspectorDescriptions()
     {
         PropDescriptions propDescriptions = new PropDescriptions();
-        propDescriptions[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamCardFilter)] = new PropDescription(header: "Card Filter");
+        propDescriptions[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamCardFilter)] = new PropDescription(name: "Card Filter");
         return propDescriptions;
     }
 

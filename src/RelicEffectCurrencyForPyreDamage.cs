@@ -13,8 +13,8 @@ public sealed class RelicEffectCurrencyForPyreDamage : RelicEffectBase, ITowerDa
     public override PropDescriptions CreateEditorInspectorDescriptions()
     {
         PropDescriptions propDescriptions = new PropDescriptions();
-        propDescriptions[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamBool)] = new PropDescription(header: "DEPRECATED MT1 DLC - IGNORE");
-        propDescriptions[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamInt)] = new PropDescription(header: "Currency Amount");
+        propDescriptions[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamBool)] = new PropDescription(name: "DEPRECATED MT1 DLC - IGNORE");
+        propDescriptions[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamInt)] = new PropDescription(name: "Currency Amount");
         return propDescriptions;
     }
 
