@@ -8,7 +8,7 @@ public sealed class CardTraitScalingAddDamagePerCard : CardTraitState {
     public override PropDescriptions CreateEditorInspectorDescriptions() {
         var result = new PropDescriptions {
             { CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamInt), new PropDescription("Damage Per Stat") },
-            { CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.paramCardData), new PropDescription("Scaling Card Data") },
+            { CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamCardData), new PropDescription("Scaling Card Data") },
             { CardTraitFieldNamesHelper.GetFieldName(CardTraitFieldNames.ParamFloat), new PropDescription("Damage Multiplier") }
         };
 

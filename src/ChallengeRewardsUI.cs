@@ -41,7 +41,7 @@ public sealed class ChallengeRewardsUI : NavigationGroup
 	public void Initialize(SaveManager setSaveManager)
 	{
 		saveManager = setSaveManager;
-		challengeRewardItems = GameObjectUtil.PopulateViewList(itemsParent, rewardDatas, saveManager);
+		challengeRewardItems = GameObjectUtil.PopulateViewList<GameData, ChallengeRewardsItemUI, SaveManager>(itemsParent, rewardDatas, saveManager);
 		// The mastery item is given the item count before the ordering loop below.
 		masteryRewardItemUI.Set(rewardMasteryFrameType, saveManager, challengeRewardItems.Count);
 		for (int i = 0; i < challengeRewardItems.Count; i++)

@@ -53,7 +53,7 @@ public class ChoiceRewardPreview : PreviewTooltip
 
         // Old rows are reset before PopulateViewList reuses the list for the new data.
         ResetRewards();
-        rewardItems = GameObjectUtil.PopulateViewList(rewardDetailsLayout, rewardPreviewDatas, true, selectablesCollection);
+        rewardItems = GameObjectUtil.PopulateViewList<RewardDetailsUI.RewardPreviewData, RewardDetailsUI>(rewardDetailsLayout, rewardPreviewDatas, true, selectablesCollection);
         int numRewardItems = 0;
         rewardItems.ForEach(ui =>
         {

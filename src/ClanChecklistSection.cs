@@ -198,7 +198,7 @@ public class ClanChecklistSection : MonoBehaviour, IDataView<ClassData, SaveMana
         }
 
         levelIndicator.SetLevel(saveManager.GetClassLevelInMetagame(classId));
-        levelIndicators = GameObjectUtil.PopulateViewList(levelIndicatorLayout, levelFillValues);
+        levelIndicators = GameObjectUtil.PopulateViewList<float, LevelIndicator>(levelIndicatorLayout, levelFillValues);
     }
     
     private void SetUpSubclanVictories(SaveManager saveManager, ClassData mainClassData)
@@ -243,7 +243,7 @@ public class ClanChecklistSection : MonoBehaviour, IDataView<ClassData, SaveMana
             dataList.Add(new SubclanVictoryItem.Data(mainClassData, subClassData, metagameSave));
         }
 
-        victoryItems = GameObjectUtil.PopulateViewList(subclanVictoryLayout, dataList);
+        victoryItems = GameObjectUtil.PopulateViewList<SubclanVictoryItem.Data, SubclanVictoryItem>(subclanVictoryLayout, dataList);
     }
 
     private void RefreshClassMastery()

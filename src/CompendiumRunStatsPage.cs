@@ -89,7 +89,7 @@ public class CompendiumRunStatsPage : CompendiumPage {
     this.sections = GameObjectUtil.PopulateViewList<List<RunStat>, RunStatRowSection>(
       this.runStatsLayout,
       runStatSections,
-      dropExtraRows: true
+      destroyUnusedChildren: true
     );
   }
 }

@@ -85,7 +85,7 @@ public sealed class CompendiumSectionCardFrames : PaginatedCompendiumSection
 
 		// Must run before RefreshSelectedCardFrame, which reads cardFrameOptionUIs to mark the
 		// active frame.
-		cardFrameOptionUIs = optionsLayout.PopulateViewList(pageFrames, saveManager);
+		cardFrameOptionUIs = optionsLayout.PopulateViewList<MasteryFrameType, CardFrameOptionUI, SaveManager>(pageFrames, saveManager);
 		RefreshSelectedCardFrame();
 	}
 

@@ -204,7 +204,7 @@ public sealed class CompendiumSectionChecklist : PaginatedCompendiumSection
 
             if (shouldShowWinstreakSection)
             {
-                winstreakUIs = GameObjectUtil.PopulateViewList(winStreakLayout, winstreaks);
+                winstreakUIs = GameObjectUtil.PopulateViewList<WinStreak, ChecklistWinStreakUI>(winStreakLayout, winstreaks);
             }
         }
         finally

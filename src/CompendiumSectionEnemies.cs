@@ -143,7 +143,7 @@ public sealed class CompendiumSectionEnemies : CompendiumSection
         // are built.
         enemyLogbookSortData.GetAllVariantCharacterDatas();
 
-        baseGameCharacterButtons = GameObjectUtil.PopulateViewList(enemiesContainer, entries);
+        baseGameCharacterButtons = GameObjectUtil.PopulateViewList<EnemyLogbookSortData.LogbookEnemyEntry, CharacterButtonUI>(enemiesContainer, entries);
 
         // Set the buttons as discovered or undiscovered on initialization
         foreach (CharacterButtonUI characterButton in baseGameCharacterButtons)
@@ -203,7 +203,7 @@ public sealed class CompendiumSectionEnemies : CompendiumSection
 
             enemyLogbookSortData.GetAllRailforgedVariantCharacterDatas();
 
-            railforgedCharacterButtons = GameObjectUtil.PopulateViewList(railforgedEnemiesContainer, railforgedEntries);
+            railforgedCharacterButtons = GameObjectUtil.PopulateViewList<EnemyLogbookSortData.LogbookEnemyEntry, CharacterButtonUI>(railforgedEnemiesContainer, railforgedEntries);
 
             // Set the buttons as discovered or undiscovered on initialization
             foreach (CharacterButtonUI characterButton in railforgedCharacterButtons)

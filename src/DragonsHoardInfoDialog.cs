@@ -48,7 +48,7 @@ public sealed class DragonsHoardInfoDialog : MonoBehaviour
         SetSelectedLootLevel(currentDragonsHoardAmount.ToString());
         SetSelectedLootLevelDescriptions(currentlySelectedDragonsHoardIndex);
         
-        dragonsHoardRewardSelectionItems = GameObjectUtil.PopulateViewList(
+        dragonsHoardRewardSelectionItems = GameObjectUtil.PopulateViewList<RewardNodeData, DragonsHoardRewardSelectionItem, SaveManager>(
             rewardSelectionItem.transform.parent, rewardNodeData, saveManager);
         foreach (DragonsHoardRewardSelectionItem item in dragonsHoardRewardSelectionItems)
         {

@@ -43,7 +43,7 @@ public class DragonsHoardRewardSelectionItem : MonoBehaviour, IDataView<RewardNo
         
         rewardsContainer.gameObject.SetActive(true);
         GatherRewardStates(setData, _dragonsHoardRewardStates);
-        GameObjectUtil.PopulateViewList(rewardsContainer, _dragonsHoardRewardStates, includeClaimed: true);
+        GameObjectUtil.PopulateViewList<RewardState, RewardItemUI>(rewardsContainer, _dragonsHoardRewardStates, canCreate: true);
         gameObject.SetActive(true);
     }
 

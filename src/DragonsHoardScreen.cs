@@ -137,7 +137,7 @@ public sealed class DragonsHoardScreen : UIScreen
             if(_dragonsHoardRewardStates.IsNullOrEmpty() == false)
             {
                 _dragonsHoardRewardStates.Sort(_rewardStateComparer);
-                rewardUIs = GameObjectUtil.PopulateViewList(rewardsContainer, _dragonsHoardRewardStates, includeClaimed: true);
+                rewardUIs = GameObjectUtil.PopulateViewList<RewardState, RewardItemUI>(rewardsContainer, _dragonsHoardRewardStates, canCreate: true);
                 Sprite mainClassIcon = overrideClanDraftIcons.Find(d => d.classData == saveManager.GetMainClass())?.icon;
                 Sprite subClassIcon = overrideClanDraftIcons.Find(d => d.classData == saveManager.GetSubClass())?.icon;
                 rewardUIs.ForEach(ui => { ui.TryOverrideDraftIcon(mainClassIcon,subClassIcon); });

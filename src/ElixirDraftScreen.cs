@@ -116,7 +116,7 @@ public sealed class ElixirDraftScreen : DraftScreenBase
         
         // Extra pooled views may stay inactive, so only active ones count as draft items and
         // background slots.
-        var cardUIs = itemLayout.PopulateViewList(stateParamsList, allowExtraItems: true, selectablesCollection);
+        var cardUIs = itemLayout.PopulateViewList<CardUI.StateParams, CardUI>(stateParamsList, canCreate: true, selectablesCollection);
         SetCardDraftBgItems(cardUIs.Where(ui => ui.gameObject.activeSelf).ToList<IDraftableUI>());
         // Background slots are sized before FinishSetup, from the same active list, so slot i
         // matches card i.
@@ -173,7 +173,7 @@ public sealed class ElixirDraftScreen : DraftScreenBase
                 displayCount = 1,
                 upgradeData = initialUpgrade });
         }
-        var cardUIs = itemLayout.PopulateViewList(stateParamsList, allowExtraItems: true, selectablesCollection);
+        var cardUIs = itemLayout.PopulateViewList<CardUI.StateParams, CardUI>(stateParamsList, canCreate: true, selectablesCollection);
         SetCardDraftBgItems(cardUIs.Where(ui => ui.gameObject.activeSelf).ToList<IDraftableUI>());
         FinishSetup(cardUIs.Where(ui => ui.gameObject.activeSelf).ToList<IDraftableUI>());
         foreach (CardUI cardUI in cardUIs)

@@ -366,7 +366,7 @@ public sealed class GameOverScreen : UIScreen
         {
             nonNullRecords.Add(null);
         }
-        battleScoreUIs = battleScoresContainer.PopulateViewList(nonNullRecords, saveManager.GetRunData());
+        battleScoreUIs = battleScoresContainer.PopulateViewList<CompletedBattleRecord, BattleScoreUI, RunData>(nonNullRecords, saveManager.GetRunData());
         
         // add active heart character to score objects
         PyreHeartData pyreHeartData = saveManager.GetActiveSavePyreCharacterData().GetPyreHeartData();

@@ -157,9 +157,9 @@ public class GameUISelectableSlider : GameUISelectable {
 
     private void SetHandlePositionFromOffset(float offset) {
         if (axis == RectTransform.Axis.Horizontal) {
-            GameObjectUtil.SetLocalPosition(handle.transform, newX: offset);
+            GameObjectUtil.SetLocalPosition(handle.transform, x: offset);
         } else {
-            GameObjectUtil.SetLocalPosition(handle.transform, newY: offset);
+            GameObjectUtil.SetLocalPosition(handle.transform, y: offset);
         }
     }
 

@@ -284,7 +284,7 @@ public sealed class MerchantScreen : UIScreen
 
 	private void AddGoodsToGoodUIs(List<MerchantGoodState> goods)
 	{
-		List<MerchantGoodDetailsUI> detailsUIs = GameObjectUtil.PopulateViewList(content.GoodsContainer, goods, sourceMerchantData);
+		List<MerchantGoodDetailsUI> detailsUIs = GameObjectUtil.PopulateViewList<MerchantGoodState, MerchantGoodDetailsUI, MerchantData>(content.GoodsContainer, goods, sourceMerchantData);
 		goodUIs.AddRange(detailsUIs);
 	}
 

@@ -114,7 +114,7 @@ public class MutatorSelectionUI : MonoBehaviour
     {
         // Pooled views beyond the list count are cleared and hidden, which is why only entries
         // with a state are reactivated below.
-        currentMutatorUIs = GameObjectUtil.PopulateViewList(activeMutatorsLayout, currentMutatorStates, true);
+        currentMutatorUIs = GameObjectUtil.PopulateViewList<MutatorState, MutatorButtonUI>(activeMutatorsLayout, currentMutatorStates, true);
         
         currentMutatorPreviewItemUIs = GameObjectUtil.PopulateViewList<MutatorState, MutatorPreviewItemUI>(mutatorPreviewLayout, currentMutatorStates, true);
 
@@ -329,7 +329,7 @@ public class MutatorSelectionUI : MonoBehaviour
             availableMutatorStates.RemoveAll(m => !saveManager.IsDlcAvailableWhenStartingRun(m.GetRequiredDLC()));
             
             // NOTE: This can be slow, so don't call this every time
-            dropdownMutatorUIs = GameObjectUtil.PopulateViewList(mutatorDropdownLayout, availableMutatorStates, true);
+            dropdownMutatorUIs = GameObjectUtil.PopulateViewList<MutatorState, MutatorButtonUI>(mutatorDropdownLayout, availableMutatorStates, true);
             dropdownMutatorUIs.ForEach(ui => { ui.SetStatusEffectManager(statusEffectManager); });
         }
 

@@ -70,7 +70,7 @@ public sealed class RelicDraftScreen : DraftScreenBase
         
         itemLayout.EnableLayoutGroup();
         
-        var relicInfoUIs = itemLayout.PopulateViewList(relicDataOptions, true, selectablesCollection);
+        var relicInfoUIs = itemLayout.PopulateViewList<CollectableRelicData, RelicInfoUI>(relicDataOptions, true, selectablesCollection);
         
         foreach (RelicInfoUI ui in relicInfoUIs)
         {

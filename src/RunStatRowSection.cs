@@ -18,7 +18,7 @@ public class RunStatRowSection : MonoBehaviour, IDataView<List<RunStat>> {
     this.rows = GameObjectUtil.PopulateViewList<RunStat, RunStatRow>(
       this,
       data,
-      dropExtraRows: true
+      destroyUnusedChildren: true
     );
   }
 
