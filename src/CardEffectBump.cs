@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using VoidManaged;
 [SearchWindowPath("Movement")]
 public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosition, ICardEffect, ICardEffectStatuslessTooltip
 {

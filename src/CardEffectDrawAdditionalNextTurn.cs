@@ -1,10 +1,7 @@
 using System;
 using System.Collections;
 using LansaLix.Loading;
-using AssetReferenceCharacterData = LansaLix.Loading.SmartAssetReference<CharacterData>;
-using AssetReferenceCharacterInterface = LansaLix.Loading.SmartAssetReference<CharacterInterface>;
 using LansaLix;
-using AssetReferenceClassData = LansaLix.Loading.SmartAssetReference<ClassData>;
 
 [SearchWindowPath("Cards")]
 public sealed class CardEffectDrawAdditionalNextTurn : CardEffectBase, ICardEffectDrawsCards

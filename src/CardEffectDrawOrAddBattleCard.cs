@@ -6,9 +6,6 @@ using LansaLix.SM;
 using LansaLix.Loading;
 using RelicVisual = UnityEngine.Object;
 using LansaLix.Logging;
-using AssetReferenceCharacterData = LansaLix.Loading.SmartAssetReference<CharacterData>;
-using AssetReferenceCharacterInterface = LansaLix.Loading.SmartAssetReference<CharacterInterface>;
-using AssetReferenceClassData = LansaLix.Loading.SmartAssetReference<ClassData>;
 using Random = UnityEngine.Random;
 
 [SearchWindowPath("Cards")]

@@ -1,5 +1,4 @@
 using System;
-using App.ECS;
 
 /// <summary>
 /// Wraps a card effect's parameters, adds the room modifier "dynamicint" token, and applies status

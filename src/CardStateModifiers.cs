@@ -1,7 +1,6 @@
 #if UNITY_EDITOR
 using UnityEditor;
 #endif
-using ABXY.Config;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System;
-using ColtUtilitiesNamespace;
 using LansaLix.Loading;
 using LansaLix.Networking;
 using LansaLix.Logging;

@@ -1,5 +1,4 @@
 using DG.Tweening;
-using NateUtils;
 using LansaLix;
 using LansaLix.Loading;
 using LansaLix.SharedTypes.DataAccess;

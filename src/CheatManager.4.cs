@@ -1,7 +1,6 @@
 using Febucci.UI;
 using I2.Loc;
 using LansaLix;
-using SharedGame;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,11 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Balance.Characters;
-using Balance.Encounters;
-using Balance.Encounters.Events;
-using Balance.Encounters.Scenarios;
-using Balance.Regions;
 using I2.Loc;
 using LansaLix;
 using LansaLix.Loading;

@@ -2,7 +2,7 @@ using DG.Tweening;
 using LansaLix;
 using LansaLix.Audio;
 using LansaLix.CoreGameplay;
-using LansaLix.CoreSignals;
+using static LansaLix.CoreSignals;
 using LansaLix.Logging;
 using System;
 using System.Collections.Generic;

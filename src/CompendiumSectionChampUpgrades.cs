@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Assets.Scripts.Enum;
 using LansaLix;
 using LansaLix.Loading;
 using LansaLix.Logging;

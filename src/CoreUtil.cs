@@ -126,20 +126,19 @@ public static class CoreUtil
     #region Coroutines
 
     /// <summary>
-    /// Waits for the given game time; a wait of zero or less ends at once, without a frame. The
-    /// caller's file and line are filled in by the compiler.
+    /// Waits for the given game time. When time runs faster than normal and one frame already
+    /// exceeds the duration, or the duration is zero or less, the wait is skipped and the caller
+    /// goes on in the same frame. The caller's file and line are filled in by the compiler.
     /// </summary>
     public static IEnumerator WaitForSecondsOrBreak(float seconds, [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerLineNumber = 0)
     {
-        if (seconds <= 0f)
+        if (Time.timeScale > 1f && Time.deltaTime > seconds)
         {
-            yield break;
+            seconds = 0f;
         }
-        float elapsed = 0f;
-        while (elapsed < seconds)
+        if (seconds > 0f && !Mathf.Approximately(seconds, 0f))
         {
-            yield return null;
-            elapsed += Time.deltaTime;
+            yield return new WaitForSeconds(seconds);
         }
     }
 

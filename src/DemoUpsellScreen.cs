@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using LansaLix;
 using LansaLix.Collections;
-using Hades;
 using TMPro;
 
 public sealed class DemoUpsellScreen : UIScreen

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Assets.Database.Scripts;
 
 [CreateAssetMenu(fileName = "ElixirConfigurationData", menuName = "Hades/ElixirConfigurationData", order = 2514)]
 public sealed class ElixirConfigurationData : GameData

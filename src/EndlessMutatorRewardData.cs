@@ -1,5 +1,4 @@
 #define LANSALIX_LOGGING_ENABLED
-using Analytics.Types;
 using I2.Loc;
 using LansaLix.Analytics;
 using LansaLix.Logging;

@@ -1,4 +1,3 @@
-using Assets.Scripts.Networking;
 using TMPro;
 using UnityEngine;
 

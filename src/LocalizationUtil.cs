@@ -10,7 +10,6 @@ using I2.Loc.SimpleJSON;
 using LansaLix;
 using LansaLix.Logging;
 using UnityEngine;
-using UserInput;
 using TextPluralsType = System.Collections.Generic.List<I2.Loc.TranslationItem>;
 
 public static class LocalizationUtil

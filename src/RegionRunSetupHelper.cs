@@ -1,5 +1,4 @@
 using System;
-using CommandSystem;
 using LansaLix;
 using LansaLix.Logging;
 using LansaLix.UI;

@@ -1,4 +1,3 @@
-using Assets.Scripts.Content;
 using LansaLix;
 using UnityEngine;
 using Log = LansaLix.Logging.Log;

@@ -1,4 +1,3 @@
-using Shared.RunState;
 
 /// <summary>
 /// Forces a single rarity on drafts, read from the effect data on each call.

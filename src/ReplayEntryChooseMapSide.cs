@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Text.RegularExpressions;
-using LansaLix.ManualCoroutine;
+using static LansaLix.ManualCoroutine;
 
 /// <summary>
 /// Records which branch the player took on the map.

@@ -3,7 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Text.RegularExpressions;
 using LansaLix.Logging;
-using LansaLix.ManualCoroutine;
+using static LansaLix.ManualCoroutine;
 
 /// <summary>
 /// Records a click on the battle node of a map section.

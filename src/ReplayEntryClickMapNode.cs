@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
-using LansaLix.ManualCoroutine;
+using static LansaLix.ManualCoroutine;
 
 /// <summary>
 /// Records a click on a map node, along with the entry types that must follow it, based on what the

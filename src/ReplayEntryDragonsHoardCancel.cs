@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
-using LansaLix.ManualCoroutine;
+using static LansaLix.ManualCoroutine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 

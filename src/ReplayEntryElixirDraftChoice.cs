@@ -1,6 +1,6 @@
 using System;
 using System.Collections;
-using LansaLix.ManualCoroutine;
+using static LansaLix.ManualCoroutine;
 
 /// <summary>
 /// One recorded pick on the elixir draft screen.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
-using LansaLix.ManualCoroutine;
+using static LansaLix.ManualCoroutine;
 
 /// <summary>
 /// Records the player ending their turn in combat.

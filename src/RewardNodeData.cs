@@ -3,7 +3,6 @@ using LansaLix;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using SHOE.Audio;
 using LansaLix.Logging;
 using LansaLix.SavedGame;
 

@@ -9,7 +9,6 @@ using LansaLix.Analytics;
 using LansaLix.Audio;
 using LansaLix.Logging;
 using TMPro;
-using Tweens;
 using UnityEngine;
 using UnityEngine.UI;
 using Vector3 = UnityEngine.Vector3;

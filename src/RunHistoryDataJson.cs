@@ -2,7 +2,7 @@ using LansaLix;
 using LansaLix.Loading;
 using LansaLix.Logging;
 using LansaLix.Networking;
-using LansaLix.Platform;
+using static LansaLix.Platform;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using System.Threading.Tasks;
-using LansaLix.Platform;
+using static LansaLix.Platform;
 using UnityEngine.SceneManagement;
 using DG.Tweening;
 using LansaLix.Loading;

@@ -6,7 +6,6 @@ using System.Linq;
 using LansaLix.Logging;
 using LansaLix.Loading;
 using TMPro;
-using Services.Logging;
 using I2.Loc;
 using LansaLix.Analytics;
 using LansaLix.Network;

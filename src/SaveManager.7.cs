@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LansaLix;
 using LansaLix.Logging;
-using LansaLix.Platform;
+using static LansaLix.Platform;
 using LansaLix.Loading;
 using UnityEngine;
 using LogType = LansaLix.Logging.LogType;

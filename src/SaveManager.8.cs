@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using LansaLix;
 using LansaLix.Loading;
 using LansaLix.Logging;
-using LansaLix.Platform;
+using static LansaLix.Platform;
 using LansaLix.Resourcing;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
 using LansaLix;
-using LansaLix.ManualCoroutine;
+using static LansaLix.ManualCoroutine;
 using UnityEngine;
 using UnityEngine.UI;
 

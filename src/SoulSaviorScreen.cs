@@ -6,7 +6,6 @@ using TMPro;
 using LansaLix.Loading;
 using LansaLix;
 using LansaLix.Logging;
-using LetterSoupCore;
 using LansaLix.Loading.Preloaders;
 using UnityEngine.UI;
 

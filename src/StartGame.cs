@@ -1,7 +1,6 @@
 using System.Collections;
 using DG.Tweening;
 using Febucci.UI.Core;
-using TarodevController;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.Serialization;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using LansaLix;
 using LansaLix.Logging;
-using TooltipDesigner;
+using static TooltipDesigner;
 using UnityEngine;
 
 public sealed class StatusEffectManager : MonoBehaviour, IProvider, IClient

@@ -1,6 +1,6 @@
 using System.Collections;
 using LansaLix;
-using LansaLix.CoreSignals;
+using static LansaLix.CoreSignals;
 using UnityEngine;
 
 [SearchWindowPath("Core")]

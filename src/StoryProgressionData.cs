@@ -1,4 +1,3 @@
-using Hades.Core;
 using UnityEngine;
 using LansaLix;
 using LansaLix.Collections;
