@@ -1,20 +1,7 @@
 using System;
 using System.Linq;
-using Abilities;
-using CardActions;
-using CardActions.Chars;
-using Cards;
-using Cards.Enums;
-using Characters;
-using Core;
-using Data;
-using Data.CardSelections;
-using DependentFunctionalityLocks;
-using Logging;
-using QuestSystem;
 using LansaLix;
 using LansaLix.Logging;
-using Sound;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using static QuestSystem.QuestState;
@@ -504,7 +491,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
             UpdateLifetimeRunStats();
         }
-        var dlc = GetRunType() == RunType.RegionRun ? DLC.Railforged : DLC.Base;
+        var dlc = GetRunType() == RunType.RegionRun ? DLC.Railforged : DLC.None;
         RollCharacterDialogue(dlc);   
         ResetSave(activeRunType, activeSharecode, true, false);
     }
