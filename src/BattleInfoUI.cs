@@ -1,4 +1,3 @@
-using Febucci.UI.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

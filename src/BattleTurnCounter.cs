@@ -1,5 +1,4 @@
 using Febucci.UI;
-using Febucci.UI.Core;
 using LansaLix;
 using TMPro;
 using UnityEngine;

@@ -7,7 +7,6 @@ using UnityEngine.Serialization;
 using UnityEngine.UI;
 using TMPro;
 using Febucci.UI;
-using Febucci.UI.Core;
 using DG.Tweening;
 using LansaLix;
 using LansaLix.Loading;

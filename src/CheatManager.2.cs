@@ -2,13 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Febucci.UI.Actions;
 using I2.Loc;
 using LansaLix;
 using LansaLix.Logging;
 using Spine;
 using Spine.Unity;
-using Spine.Unity.Examples;
 using UnityEngine;
 
 public static partial class CheatManager

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-using Febucci.TextAnimator.TMP;
 using LansaLix.Logging;
 using TMPro;
 using UnityEngine;

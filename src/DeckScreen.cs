@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
 using Febucci.UI;
-using Febucci.UI.Core;
 using Malee;
 using LansaLix;
 using LansaLix.Analytics;

@@ -1,5 +1,4 @@
 using Febucci.UI;
-using Febucci.UI.Core;
 using I2.Loc;
 using UnityEngine;
 using Path = System.IO.Path;

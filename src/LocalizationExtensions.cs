@@ -2,7 +2,6 @@ using I2.Loc;
 using LansaLix;
 using LansaLix.Loc;
 using LansaLix.Logging;
-using Febucci.UI.Core.Parsing;
 
 public static class LocalizationExtensions
 {

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using I2.Loc;
-using I2.Loc.SimpleJSON;
 using LansaLix;
 using LansaLix.Logging;
 using UnityEngine;

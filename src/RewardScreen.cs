@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
-using Febucci.UI.Effects;
 using LansaLix;
 using LansaLix.Analytics;
 using LansaLix.Audio;

@@ -1,5 +1,4 @@
 using Spine.Unity;
-using Spine.Unity.AttachmentTools;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.Serialization;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Febucci.UI.Styles;
 using LansaLix;
 using LansaLix.Ares;
 using LansaLix.FTUE;

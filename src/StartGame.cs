@@ -1,6 +1,5 @@
 using System.Collections;
 using DG.Tweening;
-using Febucci.UI.Core;
 using TarodevController;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;

@@ -1,5 +1,6 @@
 // Stand-in for the DOTween tweening plug-in: tweens, their timeline (delay, loops, ease) and callbacks.
 using System;
+using DG.Tweening.Core;
 using UnityEngine;
 
 namespace DG.Tweening

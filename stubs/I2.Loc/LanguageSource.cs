@@ -167,16 +167,6 @@ namespace I2.Loc
             }
         }
 
-        internal TermData FindTermIgnoringCase(string term)
-        {
-            foreach (TermData data in mTerms)
-            {
-                if (data != null && string.Equals(data.Term, term, StringComparison.OrdinalIgnoreCase))
-                    return data;
-            }
-            return null;
-        }
-
         static string WithoutRegion(string language)
         {
             int cut = language.IndexOfAny(new[] { '(', '[' });

@@ -1,4 +1,4 @@
-// Stand-in for the I2 Localization plug-in (namespace I2.Loc), in the game's own form of it: the term lookup over the registered language sources, the current language, and the parameters and plural forms of a translation, resolved through the registered parameter managers and the caller's context.
+// Stand-in for the I2 Localization plug-in (namespace I2.Loc), in the game's own form of it, kept with the game's code since it calls game types: the term lookup over the registered language sources, the current language, and the parameters and plural forms of a translation, resolved through the registered parameter managers and the caller's context.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -190,7 +190,7 @@ namespace I2.Loc
             string language = string.IsNullOrEmpty(ForceLanguage) ? CurrentLanguage : ForceLanguage;
             foreach (LanguageSourceData source in Sources)
             {
-                TermData data = source.GetTermData(Term) ?? (isCaseSensitive ? null : source.FindTermIgnoringCase(Term));
+                TermData data = source.GetTermData(Term) ?? (isCaseSensitive ? null : source.mTerms.Find(t => t != null && string.Equals(t.Term, Term, StringComparison.OrdinalIgnoreCase)));
                 if (data == null)
                     continue;
                 int index = source.GetLanguageIndex(language, true, false);

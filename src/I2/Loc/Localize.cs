@@ -1,4 +1,4 @@
-// Stand-in for the I2 Localization plug-in (namespace I2.Loc): the component that shows its term's translation on the TextMeshPro label beside it, and the label target's font-material lookup.
+// Stand-in for the I2 Localization plug-in (namespace I2.Loc), kept with the game's code beside the LocalizationManager it calls: the component that shows its term's translation on the TextMeshPro label beside it, and the label target's font-material lookup.
 using TMPro;
 using UnityEngine;
 
