@@ -105,7 +105,7 @@ public static class LocalizationUtil
 	
 	public static CultureInfo CurrentCulture => LocalizationManager.CurrentCulture;
 
-	public static LanguageSourceData GetLanguageSource(string key)
+	public static LanguageSourceData GetLanguageSource(this string key)
 	{
 		Log.Assert(!string.IsNullOrWhiteSpace(key), LogGroups.Tools);
 		if ( ! IsInkKeyFormat(key) )

@@ -396,9 +396,7 @@ namespace DG.Tweening.Core
 
         internal void SetFrom(T2 fromValue, bool setImmediately, bool relative)
         {
-            T2 current = math.ToStart(getter());
-            endValue = current;
-            startValue = relative ? math.Add(current, fromValue) : fromValue;
+            startValue = relative ? math.Add(math.ToStart(getter()), fromValue) : fromValue;
             hasFromValue = true;
             if (setImmediately)
                 setter(math.Evaluate(this, startValue, endValue, 0f));

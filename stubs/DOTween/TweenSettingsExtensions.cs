@@ -82,7 +82,7 @@ namespace DG.Tweening
             return t;
         }
 
-        /// <summary>Plays the tween from the given value to the target's value at this moment.</summary>
+        /// <summary>Starts the tween from the given value (added to the target's value when relative) rather than from the target's value.</summary>
         public static TweenerCore<T1, T2, TPlugOptions> From<T1, T2, TPlugOptions>(this TweenerCore<T1, T2, TPlugOptions> t, T2 fromValue, bool setImmediately = true, bool isRelative = false) where TPlugOptions : struct
         {
             if (t != null && t.active && !t.startupDone)
