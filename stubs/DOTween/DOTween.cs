@@ -36,6 +36,32 @@ namespace DG.Tweening
     }
 }
 
+namespace DG.Tweening
+{
+    /// <summary>Tweens of no target: a delayed call, and a float handed to a callback.</summary>
+    public static class DOVirtual
+    {
+        /// <summary>Calls back after the delay (by default on the clock that the game's time scale doesn't slow).</summary>
+        public static Tween DelayedCall(float delay, TweenCallback callback, bool ignoreTimeScale = true)
+        {
+            Sequence s = DOTween.Sequence().AppendInterval(delay).OnComplete(callback);
+            s.isIndependentUpdate = ignoreTimeScale;
+            return s;
+        }
+
+        /// <summary>Tweens a value from one float to another, handing each step to the callback.</summary>
+        public static Tweener Float(float from, float to, float duration, TweenCallback<float> onVirtualUpdate)
+        {
+            float value = from;
+            return DOTween.To(() => value, x =>
+            {
+                value = x;
+                onVirtualUpdate(x);
+            }, to, duration);
+        }
+    }
+}
+
 namespace DG.Tweening.Core
 {
     using DG.Tweening;
@@ -108,7 +134,7 @@ namespace DG.Tweening.Core
             foreach (Tween t in s_tweens.ToArray())
             {
                 if (t.active && t.isPlaying)
-                    t.Advance(deltaTime * t.timeScale);
+                    t.Advance((t.isIndependentUpdate ? unscaledDeltaTime : deltaTime) * t.timeScale);
             }
             s_tweens.RemoveAll(t => !t.active);
         }

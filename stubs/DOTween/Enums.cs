@@ -3,6 +3,8 @@ namespace DG.Tweening
 {
     public delegate void TweenCallback();
 
+    public delegate void TweenCallback<in T>(T value);
+
     public enum Ease
     {
         Unset,

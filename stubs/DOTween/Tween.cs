@@ -21,6 +21,7 @@ namespace DG.Tweening
         internal AnimationCurve easeCurve;
         internal float easeOvershoot = 1.70158f;
         internal bool autoKill = true;
+        internal bool isIndependentUpdate;
         internal bool isRelative;
         internal bool isPlaying = true;
         internal bool isComplete;

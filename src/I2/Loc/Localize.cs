@@ -37,6 +37,11 @@ namespace I2.Loc
         {
         }
 
+        /// <summary>Puts the label back on the language's own font; as above, the stand-in has no font to change.</summary>
+        public void ResetFont()
+        {
+        }
+
         /// <summary>Puts the term's translation on the label; a component with no term leaves the label alone.</summary>
         public void OnLocalize(bool Force = false)
         {
