@@ -781,7 +781,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
                             monsterManager.DoStartOfCombatWireup(new ICoreGameManagers[] { allGameManagers.GetCoreManagers() });
 
                             string monsterNameString = LocalizationExtensions.Localize(monsterAssetName);
-                            roomManager.SetBossText(string.Format(LocalizationManager.Instance.GetLocalizedValue("name_scenario_boss"), monsterNameString));
+                            roomManager.SetBossText(string.Format(LocalizationExtensions.Localize("name_scenario_boss"), monsterNameString));
 
                             saveManager.SetMonsterState(monsters);
 
