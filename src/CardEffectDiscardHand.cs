@@ -3,9 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using LansaLix.Loading;
-using AssetReferenceCharacterData = LansaLix.Loading.SmartAssetReference<CharacterData>;
-using AssetReferenceCharacterInterface = LansaLix.Loading.SmartAssetReference<CharacterInterface>;
-using AssetReferenceClassData = LansaLix.Loading.SmartAssetReference<ClassData>;
 using LansaLix;
 using RelicVisual = UnityEngine.Object;
 

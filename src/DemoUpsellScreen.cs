@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using LansaLix;
-using Hades;
 using TMPro;
 
 public sealed class DemoUpsellScreen : UIScreen

@@ -1,7 +1,6 @@
 using I2.Loc;
 using LansaLix;
 using LansaLix.Logging;
-using Febucci.UI.Core.Parsing;
 
 public static class LocalizationExtensions
 {

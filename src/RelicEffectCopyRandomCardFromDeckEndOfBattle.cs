@@ -1,4 +1,3 @@
-using Assets.Scripts.Content;
 using LansaLix;
 using UnityEngine;
 using Log = LansaLix.Logging.Log;
@@ -15,7 +14,7 @@ public sealed class RelicEffectCopyRandomCardFromDeckEndOfBattle : RelicEffectBa
     public override PropDescriptions CreateEditorInspectorDescriptions()
     {
         PropDescriptions propDescriptions = new PropDescriptions();
-        propDescriptions[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamCardFilter)] = new PropDescription(header: "Card Filter");
+        propDescriptions[RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamCardFilter)] = new PropDescription(name: "Card Filter");
         return propDescriptions;
     }
 

@@ -1,5 +1,6 @@
 using DepInjection;
 using LansaLix;
+using UnityEngine.AddressableAssets;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -767,7 +768,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
                         ICoreGameManagers cachedManagers = allGameManagers.GetCoreManagers();
                         // The boss graphic loads asynchronously, so its UI setup, wiring and
                         // SetMonsterState can finish after this coroutine has already returned.
-                        Addressables.InstantiateAsync(newBoss.GetMonsterGraphicAssetName(), CharacterUI.UIContainer.transform).OnCompletion((asset) =>
+                        Addressables.InstantiateAsync(newBoss.GetMonsterGraphicAssetName(), CharacterUI.UIContainer.transform).Completed += (asset) =>
                         {
                             CharacterUI character = asset.Result.GetComponent<CharacterUI>();
                             character.SetupMonster(newBoss, combatManager, 0, false);
@@ -780,7 +781,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
                             monsterManager.DoStartOfCombatWireup(new ICoreGameManagers[] { allGameManagers.GetCoreManagers() });
 
                             string monsterNameString = LocalizationExtensions.Localize(monsterAssetName);
-                            roomManager.SetBossText(string.Format(LocalizationManager.Instance.GetLocalizedValue("name_scenario_boss"), monsterNameString));
+                            roomManager.SetBossText(string.Format(LocalizationExtensions.Localize("name_scenario_boss"), monsterNameString));
 
                             saveManager.SetMonsterState(monsters);
 
@@ -791,7 +792,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
                                     monsterManager.CaptureFactionCooldownsAtStart();
                                     break;
                             }
-                        });
+                        };
                         soulSaviorMutatorsWithMiniBossHandlers.Add(mutator);
                     }
                 }

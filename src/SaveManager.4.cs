@@ -1,4 +1,3 @@
-using Febucci.UI.Core.Parsing;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,7 +5,6 @@ using System.Linq;
 using LansaLix.Logging;
 using LansaLix.Loading;
 using TMPro;
-using Services.Logging;
 using I2.Loc;
 using LansaLix.Analytics;
 using LansaLix;
