@@ -6,7 +6,7 @@ using LansaLix.Loading;
 using UnityEngine;
 using UnityEngine.Events;
 
-public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, global::LansaLix.IHasWeakRef<global::CharacterState>
+public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, IHasWeakRef<global::CharacterState>
 {
     /// <summary>
     /// Picks the unit ability for a newly spawned unit. A purified spawner card starts from no

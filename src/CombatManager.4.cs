@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using static Damage;
+using static TelleLin.Sts2.Core.Entities.Damage.Damage;
 using static IExtendedStatusEffect;
 using Debug = UnityEngine.Debug;
 

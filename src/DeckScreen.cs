@@ -2655,7 +2655,7 @@ public sealed class DeckScreen : UIScreen
         );
     }
 
-    bool TryCloseScreen(InputManager.CoreInputControlMapping mapping, IGameUIComponent triggeredUI, InputManager.Controls triggeredMappingID)
+    bool TryCloseScreen(CoreInputControlMapping mapping, IGameUIComponent triggeredUI, InputManager.Controls triggeredMappingID)
     {
         if (!cancelButton.gameObject.activeSelf)
         {
@@ -2695,7 +2695,7 @@ public sealed class DeckScreen : UIScreen
     /// While an animation runs all input is swallowed. The sort dropdown and close inputs are
     /// handled before card input so they take precedence.
     /// </summary>
-    public override bool ApplyScreenInput(InputManager.CoreInputControlMapping mapping, IGameUIComponent triggeredUI, InputManager.Controls triggeredMappingID)
+    public override bool ApplyScreenInput(CoreInputControlMapping mapping, IGameUIComponent triggeredUI, InputManager.Controls triggeredMappingID)
     {
         if (waitingForAnimation)
         {

@@ -1,6 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using static LansaLix.Merchants;
 
 [System.Serializable]
 public class MerchantGoodState : RewardState

@@ -35,7 +35,7 @@ public class StatusEffectValor : StatusEffectState
         yield break;
     }
 
-    public override void OnStacksAdded(LansaLix.CharacterState character, int numStacksAdded, LansaLix.CharacterState.AddStatusEffectParams addStatusEffectParams, LansaLix.ICoreGameManagers coreGameManagers)
+    public override void OnStacksAdded(CharacterState character, int numStacksAdded, CharacterState.AddStatusEffectParams addStatusEffectParams, ICoreGameManagers coreGameManagers)
     {
         // Attack changes track stack deltas, so adding and removing the same count leaves attack
         // unchanged; dead units are skipped both ways.
@@ -56,7 +56,7 @@ public class StatusEffectValor : StatusEffectState
         }
     }
 
-    public override void OnStacksRemoved(LansaLix.CharacterState character, int numStacksRemoved, LansaLix.ICoreGameManagers coreGameManagers)
+    public override void OnStacksRemoved(CharacterState character, int numStacksRemoved, ICoreGameManagers coreGameManagers)
     {
         if (character == null)
         {
@@ -110,7 +110,7 @@ public class StatusEffectValor : StatusEffectState
         }
     }
 
-    private void ChangeCharacterArmor(LansaLix.CharacterState character, int targetAmount)
+    private void ChangeCharacterArmor(CharacterState character, int targetAmount)
     {
         int currentArmor = character.GetStatusEffectStacks("armor");
         // Armor is raised to the target but never lowered: current 5 and target 3 adds 0, current
