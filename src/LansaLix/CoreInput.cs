@@ -64,7 +64,7 @@ namespace LansaLix
 		/// Returned in place of null when nothing matches, so callers can read isSignaled without a
 		/// null check.
 		/// </summary>
-		public static readonly CoreInputControlMapping invalidMapping = new CoreInputControlMapping(new MappingID(), InputDeviceType.Invalid, InputType.Invalid, InputFilter.None, InputGesture.None);
+		public static readonly CoreInputControlMapping invalidMapping = new CoreInputControlMapping(new MappingID(), InputDeviceType.Invalid, InputType.Invalid, InputGesture.None);
 
 		public static readonly Rect hitboxFullScreen = new Rect(0f, 0f, 1f, 1f);
 
@@ -681,7 +681,7 @@ namespace LansaLix
 			// Throws if allKeyCodes has not been assigned.
 			for (int i = 0; i < allKeyCodes.Count; i++)
 			{
-				EnumValuesCache<KeyCode>.Elem elem = allKeyCodes[i];
+				EnumValuesCache<KeyCode>.Elem<KeyCode> elem = allKeyCodes[i];
 				if (Input.GetKeyDown(elem.value) && !elem.name.StartsWith("Joystick"))
 				{
 					return true;
@@ -865,7 +865,7 @@ namespace LansaLix
 					{
 						CoreInputDataButton button = IKeyboard().GetButton(coreInputControlMapping.keyCode);
 						coreInputControlMapping.isSignaled = button?.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat) ?? false;
-						coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputData)button) : ((CoreInputData)invalidButtonData));
+						coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)button) : ((CoreInputDataButton)invalidButtonData));
 					}
 					break;
 				case InputDeviceType.Mouse:
@@ -883,14 +883,14 @@ namespace LansaLix
 								// inside the mapping's hitbox.
 								coreInputControlMapping.isSignaled = coreInputControlMapping.hitboxNrml.Contains(button.GetPosNormalized());
 							}
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputData)button) : ((CoreInputData)invalidButtonData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)button) : ((CoreInputDataButton)invalidButtonData));
 							break;
 						}
 						case InputType.Axis:
 						{
 							CoreInputDataAxis axis = IMouse().GetAxis(coreInputControlMapping.mouseAxisID);
 							coreInputControlMapping.isSignaled = axis?.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID) ?? false;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputData)axis) : ((CoreInputData)invalidAxisData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)axis) : ((CoreInputDataButton)invalidAxisData));
 							break;
 						}
 						}
@@ -921,7 +921,7 @@ namespace LansaLix
 								}
 							}
 							coreInputControlMapping.isSignaled = coreInputDataButton2 != null;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputData)coreInputDataButton2) : ((CoreInputData)invalidButtonData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)coreInputDataButton2) : ((CoreInputDataButton)invalidButtonData));
 							break;
 						}
 						case InputType.Axis:
@@ -941,7 +941,7 @@ namespace LansaLix
 								}
 							}
 							coreInputControlMapping.isSignaled = coreInputDataAxis != null;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputData)coreInputDataAxis) : ((CoreInputData)invalidAxisData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)coreInputDataAxis) : ((CoreInputDataButton)invalidAxisData));
 							break;
 						}
 						}

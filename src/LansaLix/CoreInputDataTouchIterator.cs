@@ -22,7 +22,7 @@ namespace LansaLix
                 return;
             foreach (CoreInputDataTouch contact in surface.contacts)
             {
-                if (contact == null || !contact.IsGestureSignaled(gesture, InputFilter.None))
+                if (contact == null || !contact.IsGestureSignaled(gesture, InputFilter.None, false))
                     continue;
                 var normalized = new Vector2(contact.position.x / Mathf.Max(1, Screen.width), contact.position.y / Mathf.Max(1, Screen.height));
                 if (hitboxNrml.Contains(normalized))

@@ -47,7 +47,7 @@ namespace LansaLix
             CoreInputDataButton button;
             if (_keyData.TryGetValue(code, out button))
             {
-                return button.IsGestureSignaled(gesture);
+                return button.IsGestureSignaled(gesture, InputFilter.None);
             }
 
             return false;

@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace LansaLix
 {
     /// <summary>
@@ -122,5 +124,17 @@ namespace LansaLix
         Default,
         XBOX,
         XboxSeries,
+    }
+
+    public static class KeyCodeExtensions
+    {
+        /// <summary>
+        /// The mouse button a key code stands for (Mouse0 to Mouse2), or None.
+        /// </summary>
+        public static MouseButton GetMouseButton(this KeyCode keyCode)
+        {
+            int index = (int)keyCode - (int)KeyCode.Mouse0;
+            return index >= 0 && index < (int)MouseButton.None ? (MouseButton)index : MouseButton.None;
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace LansaLix
         private readonly List<T> _available = new List<T>();
         private readonly List<T> _inUse = new List<T>();
 
-        public ObjectPool(Func<T> factory, uint minCount, uint growSize) : this(factory, minCount, growSize, 0u)
+        public ObjectPool(Func<T> factory, uint minCount, uint growSize = 0u) : this(factory, minCount, growSize, 0u)
         {
         }
 
