@@ -210,7 +210,7 @@ public sealed class CompendiumSectionChecklist : PaginatedCompendiumSection
         finally
         {
             // The pooled list goes back to the pool even if populating throws.
-            GenericPools.Return(ref winstreaks);
+            GenericPools.ReleaseList(winstreaks);
         }
     }
 

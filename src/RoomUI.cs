@@ -274,12 +274,12 @@ public sealed class RoomUI : MonoBehaviour, IProvider, IClient
         {
             // The wheel is handled separately and moves the camera anchor gradually instead of
             // jumping straight to a room.
-            case (CoreInputControlMapping.MappingType)InputManager.Controls.ScrollWheel when IsScrollingAllowed():
+            case (uint)InputManager.Controls.ScrollWheel when IsScrollingAllowed():
                 {
                     HandleScrollWheel(mapping.data.GetPos().y);
                     break;
                 }
-            case (CoreInputControlMapping.MappingType)InputManager.Controls.PointerEnter:
+            case (uint)InputManager.Controls.PointerEnter:
                 {
                     if (triggeredUI != null)
                     {
@@ -295,7 +295,7 @@ public sealed class RoomUI : MonoBehaviour, IProvider, IClient
                     }
                     break;
                 }
-            case (CoreInputControlMapping.MappingType)InputManager.Controls.PointerExit:
+            case (uint)InputManager.Controls.PointerExit:
                 {
                     if (triggeredUI != null)
                     {
@@ -307,7 +307,7 @@ public sealed class RoomUI : MonoBehaviour, IProvider, IClient
                     }
                     break;
                 }
-            case (CoreInputControlMapping.MappingType)InputManager.Controls.Clicked:
+            case (uint)InputManager.Controls.Clicked:
                 {
                     if (triggeredUI != null && !_handUI.GetSelectionBehaviour().IsCardFocusedOrSelected() && IsScrollingAllowed())
                     {

@@ -26,7 +26,7 @@ public class TooltipHoverComponent : MonoBehaviour
 
     public void ApplyScreenInput(CoreInputControlMapping mapping, IGameUIComponent triggeredUI, InputManager.Controls triggeredMappingID)
     {
-        switch (mapping.GetID())
+        switch ((InputManager.Controls)mapping.GetID())
         {
             case InputManager.Controls.PointerEnter:
                 IDraftableUI draftableUI = triggeredUI?.GetUISubComponent<IDraftableUI>();
