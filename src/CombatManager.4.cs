@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using static Damage;
-using static IExtendedStatusEffect;
 using Debug = UnityEngine.Debug;
 
 public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, ICharacterNotifications

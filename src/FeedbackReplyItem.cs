@@ -1,3 +1,4 @@
+using Assets.Scripts.Networking;
 using TMPro;
 using UnityEngine;
 

@@ -9,7 +9,6 @@ using LansaLix.Logging;
 using UnityEngine;
 using UnityEngine.UI;
 using static SaveData;
-using static UIScreenSpriteFader;
 
 public sealed class MapSection : MonoBehaviour, INavigationLayer
 {

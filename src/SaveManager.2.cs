@@ -4,7 +4,6 @@ using LansaLix;
 using LansaLix.Logging;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using static QuestSystem.QuestState;
 
 public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 {

@@ -14,7 +14,6 @@ using System;
 using LansaLix.Async;
 using UnityEngine.AddressableAssets;
 using LansaLix.Loading.Adapters;
-using static MetaUtility;
 
 public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
 
