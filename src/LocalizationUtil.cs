@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using I2.Loc;
-using I2.Loc.SimpleJSON;
 using LansaLix;
 using LansaLix.Logging;
 using UnityEngine;
@@ -105,7 +104,7 @@ public static class LocalizationUtil
 	
 	public static CultureInfo CurrentCulture => LocalizationManager.CurrentCulture;
 
-	public static LanguageSourceData GetLanguageSource(string key)
+	public static LanguageSourceData GetLanguageSource(this string key)
 	{
 		Log.Assert(!string.IsNullOrWhiteSpace(key), LogGroups.Tools);
 		if ( ! IsInkKeyFormat(key) )

@@ -1,6 +1,5 @@
 using System.Collections;
 using DG.Tweening;
-using Febucci.UI.Core;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.Serialization;
