@@ -8,8 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using static TelleLin.Sts2.Core.Entities.Damage.Damage;
-using static IExtendedStatusEffect;
 using Debug = UnityEngine.Debug;
 
 public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, ICharacterNotifications
