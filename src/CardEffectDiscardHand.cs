@@ -5,7 +5,6 @@ using UnityEngine;
 using LansaLix.Loading;
 using LansaLix;
 using RelicVisual = UnityEngine.Object;
-using LansaLix.SM;
 
 [SearchWindowPath("Cards")]
 public sealed class CardEffectDiscardHand : CardEffectBase, ICardEffectDiscards

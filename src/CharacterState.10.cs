@@ -1,7 +1,6 @@
 using DG.Tweening;
 using LansaLix;
 using LansaLix.Loading;
-using LansaLix.SharedTypes.DataAccess;
 using Spine;
 using Spine.Unity;
 using System;

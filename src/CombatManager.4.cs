@@ -1,7 +1,6 @@
 using DG.Tweening;
 using LansaLix;
 using LansaLix.Audio;
-using LansaLix.CoreGameplay;
 using static LansaLix.CoreSignals;
 using LansaLix.Logging;
 using System;
@@ -9,7 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using static Damage;
+using static TelleLin.Sts2.Core.Entities.Damage.Damage;
 using static IExtendedStatusEffect;
 using Debug = UnityEngine.Debug;
 

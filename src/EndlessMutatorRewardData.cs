@@ -2,7 +2,6 @@
 using I2.Loc;
 using LansaLix.Analytics;
 using LansaLix.Logging;
-using LansaLix.SyncQuests;
 using UnityEngine;
 
 /// <summary>

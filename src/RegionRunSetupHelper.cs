@@ -1,7 +1,6 @@
 using System;
 using LansaLix;
 using LansaLix.Logging;
-using LansaLix.UI;
 using System.Collections.Generic;
 using Spine;
 

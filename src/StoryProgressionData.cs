@@ -1,6 +1,5 @@
 using UnityEngine;
 using LansaLix;
-using LansaLix.Collections;
 
 /// <summary>
 /// One story milestone: a dialogue plus a reward, both gated by progressionCondition.
