@@ -1,6 +1,7 @@
 using DG.Tweening;
 using LansaLix;
 using LansaLix.Audio;
+using LansaLix.CoreGameplay;
 using static LansaLix.CoreSignals;
 using LansaLix.Logging;
 using System;
@@ -8,8 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using static TelleLin.Sts2.Core.Entities.Damage.Damage;
-using static IExtendedStatusEffect;
 using Debug = UnityEngine.Debug;
 
 public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, ICharacterNotifications

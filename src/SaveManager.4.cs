@@ -10,7 +10,6 @@ using LansaLix.Analytics;
 using LansaLix;
 using System;
 using UnityEngine.AddressableAssets;
-using static MetaUtility;
 
 public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
 

@@ -1,41 +1,29 @@
 using System;
-using UnityEngine;
 
 namespace Assets.Scripts.Networking
 {
     /// <summary>
-    /// A reply from the developers to feedback the player sent, as the backend returns it.
+    /// A reply from the developers to feedback the player sent, as the feedback service returns
+    /// it. Times are the service's UTC timestamps as text.
     /// </summary>
     [Serializable]
     public sealed class PlayerMessage
     {
-        [SerializeField] private bool isNew;
-        [SerializeField] private string platformUserId;
-        [SerializeField] private string originalFeedbackCreatedUtc;
-        [SerializeField] private string originalFeedbackMessage;
-        [SerializeField] private string createdUtc;
-        [SerializeField] private string message;
-        [SerializeField] private string threadReference;
+        public string PlatformUserId;
+        public string ThreadReference;
+        public string OriginalFeedbackMessage;
+        public string OriginalFeedbackCreatedUtc;
+        public string Message;
+        public string CreatedUtc;
 
-        public bool IsNew => isNew;
-        public string PlatformUserId => platformUserId;
-        public string OriginalFeedbackCreatedUtc => originalFeedbackCreatedUtc;
-        public string OriginalFeedbackMessage => originalFeedbackMessage;
-        public string CreatedUtc => createdUtc;
-        public string Message => message;
-        public string ThreadReference => threadReference;
-    }
+        /// <summary>
+        /// Whether the player has not read the reply yet.
+        /// </summary>
+        public bool IsNew;
 
-    /// <summary>
-    /// A backend response body that may carry the player's messages; NetworkCaller keeps them
-    /// when it does.
-    /// </summary>
-    [Serializable]
-    public sealed class PlayerMessagesWrapper
-    {
-        [SerializeField] private PlayerMessage[] playerMessages;
-
-        public bool IsPlayerMessagesResponse => playerMessages != null;
-        public PlayerMessage[] PlayerMessages => playerMessages;
+        public void MarkAsRead()
+        {
+            IsNew = false;
+        }
     }
 }
