@@ -9,7 +9,6 @@ using I2.Loc;
 using LansaLix;
 using LansaLix.Logging;
 using UnityEngine;
-using TextPluralsType = System.Collections.Generic.List<I2.Loc.TranslationItem>;
 
 public static class LocalizationUtil
 {

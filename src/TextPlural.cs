@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using LansaLix;
 using LansaLix.Logging;
-using TextPluralsType = System.Collections.Generic.List<I2.Loc.TranslationItem>;
 
 /// <summary>
 /// Since I2localization uses substring operations so much, we have to make a specific effort to avoid creating
