@@ -13,7 +13,7 @@ public sealed class CardTraitData : ICardTraitDataOrState, ILocalizationEffectPo
     [SerializeField] private string paramStr;
 
     [SerializeField]
-    [LocalizedTextKey(includeBold: false, includeColor: true)]
+    [LocalizedTextKey(false, true)]
     private string paramDescription;
 
     [SerializeField] private StatusEffectStackData[] paramStatusEffects;

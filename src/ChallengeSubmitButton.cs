@@ -23,14 +23,14 @@ public class ChallengeSubmitButton : MonoBehaviour
     [SerializeField] private TMP_Text timeLeftLabel;
 
     [SerializeField] private TooltipProviderComponent tooltipProvider;
-    [SerializeField, LocalizedTextKey(isCaseSensitive: true)]
+    [SerializeField, LocalizedTextKey(true)]
     private string tooltipRailforgeDlcLockedKey = string.Empty;
 
     [Space]
-    [SerializeField, LocalizedTextKey(isCaseSensitive: true)] private string timeLeftFormatKey;
-    [SerializeField, LocalizedTextKey(isCaseSensitive: true)] private string startRunButtonKey;
-    [SerializeField, LocalizedTextKey(isCaseSensitive: true)] private string challengeOverKey;
-    [SerializeField, LocalizedTextKey(isCaseSensitive: true)] private string submitChallengeKey;
+    [SerializeField, LocalizedTextKey(true)] private string timeLeftFormatKey;
+    [SerializeField, LocalizedTextKey(true)] private string startRunButtonKey;
+    [SerializeField, LocalizedTextKey(true)] private string challengeOverKey;
+    [SerializeField, LocalizedTextKey(true)] private string submitChallengeKey;
 
     private ChallengeDetailsScreen.Mode mode;
 

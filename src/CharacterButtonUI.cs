@@ -25,7 +25,7 @@ public sealed class CharacterButtonUI : MonoBehaviour, IDataView<EnemyLogbookSor
 	private ColorSwapper bgColorSwapper;
 
 	[SerializeField]
-	[LocalizedTextKey(isEncrypted: false, isLocalized: true)]
+	[LocalizedTextKey(false, true)]
 	private string undiscoveredKey = string.Empty;
 
 	public GameUISelectableButton Button => button;

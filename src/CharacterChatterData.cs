@@ -19,7 +19,7 @@ public class CharacterChatterData : ScriptableObject
 	public class ChatterExpressionData 
 	{
 		[SerializeField]
-		[LocalizedTextKey(useActiveLocFile: false, lowerCase: true)]
+		[LocalizedTextKey(false, true)]
 		public string locKey;
 	}
 

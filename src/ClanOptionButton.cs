@@ -31,7 +31,7 @@ public sealed class ClanOptionButton : MonoBehaviour
 	private Color baseSelectedColor;
 
 	[SerializeField]
-	[LocalizedTextKey(mustExistInCsv: true)]
+	[LocalizedTextKey(true)]
 	private string railforgedDlcLockedKey = string.Empty;
 
 	[SerializeField]

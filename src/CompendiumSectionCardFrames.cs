@@ -28,11 +28,11 @@ public sealed class CompendiumSectionCardFrames : PaginatedCompendiumSection
 	private int optionsPerPage = 4;
 
 	[SerializeField]
-	[LocalizedTextKey(mustExistInCsv: true)]
+	[LocalizedTextKey(true)]
 	private string disableMasteryButtonKey = string.Empty;
 
 	[SerializeField]
-	[LocalizedTextKey(mustExistInCsv: true)]
+	[LocalizedTextKey(true)]
 	private string masteryDisabledKey = string.Empty;
 
 	private List<MasteryFrameType> frameTypes = new List<MasteryFrameType>();

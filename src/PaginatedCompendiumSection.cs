@@ -6,7 +6,7 @@ public abstract class PaginatedCompendiumSection : CompendiumSection
 {
 	[SerializeField, AssertNotNull]
 	protected TextMeshProUGUI pageCountLabel;
-	[SerializeField, LocalizedTextKey(canBeEmpty: false)]
+	[SerializeField, LocalizedTextKey(false)]
 	protected string pageCountKey = string.Empty;
 	
 	public Signal PageCountChangedSignal { get; } = new Signal();

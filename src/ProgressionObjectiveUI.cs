@@ -9,7 +9,7 @@ using UnityEngine.UI;
 public sealed class ProgressionObjectiveUI : MonoBehaviour
 {
 	[SerializeField]
-	[LocalizedTextKey(localizeIsOptional: false, isNumeric: true)]
+	[LocalizedTextKey(false, true)]
 	private string numericKey = string.Empty;
 
 	[SerializeField, AssertNotNull]

@@ -1,41 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 
-public enum RelicEffectFieldNames : int
-{
-  ParamInt = 0,
-  ParamInt2,
-  ParamInt3,
-
-  ParamCardTag,
-  ParamClassType,
-  ParamCovenant,
-  ParamCardEffectState,
-  ParamCardUpgradeData,
-  ParamCardSetData,
-  ParamCardData,
-  ParamCardFilter,
-  ParamCardPile,
-  ParamCovenantFilterData,
-  ParamSubtypes,
-  ParamExcludeCharacterSubtypes,
-  ParamStatusEffects,
-  ParamTargetColor,
-  ParamRelatedStatusEffect,
-  ParamGrantedCard,
-  ParamGrantableReward,
-  ParamClassFlavor,
-
-  ParamTraceNode,
-  ParamRoomData,
-  ParamMapGenRoom,
-  AppliedVfx,
-
-  ParamTrigger,
-  ParamSourceTeam,
-  ParamTargetTeam
-}
-
 public static class RelicEffectFieldNamesHelper
 {
   private static List<string> fieldNames = new List<string>();

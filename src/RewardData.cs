@@ -6,8 +6,8 @@ using UnityEngine.Serialization;
 public abstract class RewardData : GameData {
     [Header("Reward Data")]
     [SerializeField] protected Sprite _rewardSprite;
-    [SerializeField, LocalizedTextKey(emptyCheck: true)] protected string _rewardTitleKey;
-    [SerializeField, LocalizedTextKey(emptyCheck: true)] protected string _rewardDescriptionKey;
+    [SerializeField, LocalizedTextKey(true)] protected string _rewardTitleKey;
+    [SerializeField, LocalizedTextKey(true)] protected string _rewardDescriptionKey;
     [SerializeField] protected string _collectSFXCueName;
     [SerializeField] protected int[] costs;
     [SerializeField] protected bool _showRewardFlowInEvent;

@@ -47,7 +47,7 @@ public sealed class RoomCorruptionIndicator : MonoBehaviour
 
     [SerializeField]
     [Header("Max Properties")]
-    [LocalizedTextKey(false, true, 0)]
+    [LocalizedTextKey(false, true)]
     private string maxRoomSizeTextKey;
 
     [SerializeField]

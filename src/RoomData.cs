@@ -14,11 +14,11 @@ using UnityEngine.AddressableAssets;
 public class RoomData : GameData, IAssetKey, IAddressableAssetOwner, IHasUnlockCriteria, IDataID, ICheatSearchable
 {
     [SerializeField]
-    [LocalizedTextKey(false, true, 0)]
+    [LocalizedTextKey(false, true)]
     private string nameKey;
 
     [SerializeField]
-    [LocalizedTextKey(false, true, 0)]
+    [LocalizedTextKey(false, true)]
     private string overrideRoomDescriptionKey;
 
     [SerializeField]

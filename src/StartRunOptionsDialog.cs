@@ -21,7 +21,7 @@ public sealed class StartRunOptionsDialog : GameModeOptionsDialog
 	private GameModeOption customChallengeOption;
 
 	[SerializeField]
-	[LocalizedTextKey(localizeIsOptional: false, isNumeric: true)]
+	[LocalizedTextKey(false, true)]
 	private string storySpoilerWarningKey = string.Empty;
 
 	[SerializeField, AssertNotNull]

@@ -10,7 +10,7 @@ using UnityEngine;
 public sealed class UnlockCriteria : ILocalizationParameterContext
 {
     [SerializeField]
-    [LocalizedTextKey(isTooltip: false, revealLocInKeyOnHover: true)]
+    [LocalizedTextKey(false, true)]
     [Tooltip("Use [paramInt] to reference the number that the unlock uses.")]
     private string descriptionKey = string.Empty;
     [SerializeField]
