@@ -1,7 +1,6 @@
 using DG.Tweening;
 using LansaLix;
 using LansaLix.Audio;
-using LansaLix.CoreGameplay;
 using static LansaLix.CoreSignals;
 using LansaLix.Logging;
 using System;
