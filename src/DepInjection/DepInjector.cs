@@ -6,7 +6,8 @@ using DepInjection;
 /// The game's registry of providers and clients. A provider added here is announced to every
 /// client, first as available and then as fully installed; a client added here hears of every
 /// provider already present, in the order they were added. An object that is both hears of the
-/// others when it is added either way. Single-threaded, like the rest of the game.
+/// others when it is added either way. MapProvider and UnmapProvider can also be called on the
+/// provider itself. Single-threaded, like the rest of the game.
 /// </summary>
 public static class DepInjector
 {
@@ -85,7 +86,7 @@ public static class DepInjector
     /// <summary>
     /// Stores newProvider in value when it is a T. Returns whether it was.
     /// </summary>
-    public static bool MapProvider<T>(IProvider newProvider, ref T value) where T : class
+    public static bool MapProvider<T>(this IProvider newProvider, ref T value) where T : class
     {
         if (newProvider is T mapped)
         {
@@ -98,7 +99,7 @@ public static class DepInjector
     /// <summary>
     /// Stores newProvider in value when it is a TProvider, seen through the interface TValue.
     /// </summary>
-    public static bool MapProvider<TProvider, TValue>(IProvider newProvider, ref TValue value) where TProvider : class, TValue where TValue : class
+    public static bool MapProvider<TProvider, TValue>(this IProvider newProvider, ref TValue value) where TProvider : class, TValue where TValue : class
     {
         if (newProvider is TProvider mapped)
         {
@@ -112,7 +113,7 @@ public static class DepInjector
     /// Clears value when it holds the removed provider. onUnmapped runs first, while value still
     /// holds it. Returns whether it did.
     /// </summary>
-    public static bool UnmapProvider<T>(IProvider removeProvider, ref T value, Action<T> onUnmapped = null) where T : class
+    public static bool UnmapProvider<T>(this IProvider removeProvider, ref T value, Action<T> onUnmapped = null) where T : class
     {
         if (value == null || !ReferenceEquals(value, removeProvider))
             return false;

@@ -209,7 +209,7 @@ namespace LansaLix
         {
             switch (shakeLevel)
             {
-                case CharacterState.DamageShake.None:
+                case CharacterState.DamageShake.NONE:
                     break;
 
                 case CharacterState.DamageShake.Small:

@@ -211,7 +211,7 @@ namespace LansaLix {
 		}
 
 		public override void UpdateClipBottom( CharacterState characterState, CameraControls gameCamera, RoomManager roomManager ) {
-			_clipAgainstRoom?.UpdateClipBottom( characterState, gameCamera, roomManager, _clonedMaterial );
+			_clipAgainstRoom?.UpdateClipBottom( characterState, gameCamera, roomManager, _clonedMaterial, null );
 		}
 
 		public override void UpdateGradientEffect() {

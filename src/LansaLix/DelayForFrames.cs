@@ -9,18 +9,22 @@ namespace LansaLix
     public sealed class DelayForFrames
     {
         private readonly UnityEngine.Coroutine _coroutine;
+        private readonly Action _onStopped;
+        private bool _done;
 
-        private DelayForFrames(int numFrames, Action action)
+        private DelayForFrames(int numFrames, Action action, Action onStopped)
         {
-            _coroutine = GlobalMonoBehavior.Inst.StartCoroutine(Run(numFrames, action));
+            _onStopped = onStopped;
+            _coroutine = GlobalMonoBehavior.Inst.StartCoroutine(Run(numFrames, () => { _done = true; action?.Invoke(); }));
         }
 
         /// <summary>
-        /// Runs on GlobalMonoBehavior; Stop on the returned delay cancels the call.
+        /// Runs on GlobalMonoBehavior; Stop on the returned delay cancels the call, and calls
+        /// onStopped instead.
         /// </summary>
-        public static DelayForFrames Start(int numFrames, Action action)
+        public static DelayForFrames Start(int numFrames, Action action, Action onStopped = null)
         {
-            return new DelayForFrames(numFrames, action);
+            return new DelayForFrames(numFrames, action, onStopped);
         }
 
         /// <summary>
@@ -35,8 +39,12 @@ namespace LansaLix
 
         public void Stop()
         {
+            if (_done)
+                return;
+            _done = true;
             if (_coroutine != null)
                 GlobalMonoBehavior.Inst.StopCoroutine(_coroutine);
+            _onStopped?.Invoke();
         }
     }
 }

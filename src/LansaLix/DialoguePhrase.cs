@@ -44,7 +44,7 @@ namespace LansaLix
 		/// </summary>
 		public string GetLocalizedText()
 		{
-			return englishText.LocalizeInk();
+			return englishText.LocalizeInk(null);
 		}
 	}
 }

@@ -1,4 +1,6 @@
+using System;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace LansaLix
 {
@@ -43,18 +45,31 @@ namespace LansaLix
 
     /// <summary>
     /// A pool of whole copies of a prefab GameObject, made under parent. A copy is active while
-    /// handed out and inactive in the pool.
+    /// handed out and inactive in the pool; setupFunc is given each copy as it is made.
     /// </summary>
     public class ObjectPoolWholePrefabs : ObjectPool<GameObject>
     {
         private readonly Transform _parent;
         private readonly bool _reparentOnRelease;
 
-        public ObjectPoolWholePrefabs(GameObject prefab, Transform parent, uint initialSize, uint growSize, bool reparentOnRelease)
-            : base(() => Object.Instantiate(prefab, parent), initialSize, growSize, 0u)
+        /// <summary>
+        /// The id of the addressable prefab the copies are made from; 0 for none.
+        /// </summary>
+        public int AddressablePrefabId { get; }
+
+        public ObjectPoolWholePrefabs(GameObject prefab, Transform parent, uint initialSize, uint growSize, bool reparentOnRelease = false, int addressablePrefabId = 0, Action<GameObject> setupFunc = null)
+            : base(() => Create(prefab, parent, setupFunc), initialSize, growSize, 0u)
         {
             _parent = parent;
             _reparentOnRelease = reparentOnRelease;
+            AddressablePrefabId = addressablePrefabId;
+        }
+
+        private static GameObject Create(GameObject prefab, Transform parent, Action<GameObject> setupFunc)
+        {
+            GameObject instance = Object.Instantiate(prefab, parent);
+            setupFunc?.Invoke(instance);
+            return instance;
         }
 
         protected override void OnCreate(GameObject instance)

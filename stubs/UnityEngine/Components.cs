@@ -210,6 +210,7 @@ namespace UnityEngine
 
     public sealed class TrailRenderer : Renderer
     {
+        public float time { get; set; } = 5f;
         public void Clear() { }
     }
 
@@ -285,7 +286,11 @@ namespace UnityEngine
         public bool isPlaying => m_playing && (m_loop || Time.time - m_startedAt < m_duration);
         public bool isStopped => !isPlaying;
         public bool isEmitting => isPlaying && m_emissionEnabled;
-        public float time => m_playing ? Time.time - m_startedAt : 0f;
+        public float time
+        {
+            get => m_playing ? Time.time - m_startedAt : 0f;
+            set => m_startedAt = Time.time - value;
+        }
         public int particleCount => 0;
 
         IEnumerable<ParticleSystem> Targets(bool withChildren) =>

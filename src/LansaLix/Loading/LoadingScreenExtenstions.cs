@@ -35,7 +35,7 @@ namespace LansaLix.Loading {
         /// </summary>
         public static bool DoesBlockInteractions(this LoadingScreen.DisplayStyle style) {
             switch (style) {
-                case LoadingScreen.DisplayStyle.None:
+                case LoadingScreen.DisplayStyle.BackgroundInvisible:
                 case LoadingScreen.DisplayStyle.Background:
                 case LoadingScreen.DisplayStyle.BackgroundFullScreen:
                     return false;
