@@ -381,7 +381,7 @@ namespace LansaLix.Logging
         /// <summary>
         /// -1 sets every bit, so every group, including ones added later, is enabled.
         /// </summary>
-        protected void EnableAllLogGroups() => _enabledLogGroups = (LogGroups)-1;
+        protected void EnableAllLogGroups() => _enabledLogGroups = (LogGroups)(-1);
 
         /// <summary>
         /// Every bit of group must be enabled, so a multi-group value passes only when all its

@@ -11,7 +11,7 @@ namespace LansaLix.Logging
         /// </summary>
         private readonly LogSettings RuntimeLogSettings = new LogSettings()
         {
-            logGroups = (LogGroups)-1,
+            logGroups = (LogGroups)(-1),
             logLevel = LogLevel.All,
             showDebugLogs = ShowDebugLogs.ShowRecent,
             logToFile = true,

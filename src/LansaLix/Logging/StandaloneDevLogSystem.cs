@@ -7,7 +7,7 @@ namespace LansaLix.Logging
         /// </summary>
         private readonly LogSettings RuntimeLogSettings = new LogSettings()
         {
-            logGroups = (LogGroups)-1,
+            logGroups = (LogGroups)(-1),
             logLevel = LogLevel.All,
             showDebugLogs = ShowDebugLogs.Show,
             logToFile = true,

@@ -8,7 +8,7 @@ namespace LansaLix.Logging
         
         private readonly LogSettings RuntimeLogSettings = new LogSettings()
         {
-            logGroups = (LogGroups)-1,
+            logGroups = (LogGroups)(-1),
             logLevel = LogLevel.All,
             showDebugLogs = ShowDebugLogs.ShowRecent,
             logToFile = true,
