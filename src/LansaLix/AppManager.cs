@@ -33,12 +33,12 @@ namespace LansaLix
         /// <summary>
         /// A replay to play back, from -replay on the command line; null without it.
         /// </summary>
-        public static string ReplayFilePath { get; private set; }
+        public static string ReplayFilePath { get; set; }
 
         /// <summary>
         /// The run to open, from -runId on the command line; null without it.
         /// </summary>
-        public static string RunId { get; private set; }
+        public static string RunId { get; set; }
 
         /// <summary>
         /// The kind of run the player launched the game into, from -gameIntent on the command

@@ -42,6 +42,7 @@ namespace LansaLix
         public static implicit operator MappingID(Enum value) => new MappingID(value);
 
         public bool IsEnum() => m_evalue != null;
+        public bool IsEnum<T>() where T : Enum => m_evalue is T;
     }
 
     public class FakePointerEventData : PointerEventData

@@ -38,5 +38,6 @@ namespace LansaLix
         IGameUIComponent GetGameUIComponent();
         bool IsCurrentlyHighlighted();
         Navigation GetCachedNavigation();
+        Navigation ClearCachedNavigation();
     }
 }

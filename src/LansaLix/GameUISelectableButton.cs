@@ -14,12 +14,26 @@ namespace LansaLix
     [Serializable]
     public class GameUISelectableButton : Button, IGameUIComponent, IGameUISelectableCommon, IExplicitNavElement
     {
+        /// <summary>
+        /// The screens name the same four states in their own words; those names are aliases.
+        /// </summary>
         public enum State
         {
             Enabled,
             Disabled,
             Locked,
-            Activated
+            Activated,
+            Normal = Enabled,
+            Default = Enabled,
+            Idle = Enabled,
+            Static = Enabled,
+            NotSelected = Enabled,
+            Inactive = Disabled,
+            Selected = Activated,
+            SelectedFallback = Activated,
+            Toggled_On = Activated,
+            Active = Activated,
+            Hover = Activated
         }
 
         [SerializeField]

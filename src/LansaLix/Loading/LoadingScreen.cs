@@ -813,6 +813,8 @@ namespace LansaLix.Loading
       Dialog,
       BackgroundFullScreen,
       FullScreen,
+      Default = Background,
+      Hidden = BackgroundInvisible,
     }
 
     public enum State
