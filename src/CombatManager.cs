@@ -650,7 +650,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
 
         soundManager.PlaySfx("CameraZoom");
 
-        LansaLix.CoreSignals.CameraArrivedAtDestination.AddOneTimeListener(() =>
+        LansaLix.CoreSignals.CameraArrivedAtDestination.AddOnce(() =>
         {
             cameraReachedPoint = true;
         });
@@ -719,7 +719,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
     }
     public bool IsCombatCoroutineExecuting()
     {
-        return (mainCombatLoop != null && mainCombatLoop.IsExecuting());
+        return (mainCombatLoop != null && mainCombatLoop.IsRunning());
     }
 
     private void SetCombatPhase(Phase newPhase)

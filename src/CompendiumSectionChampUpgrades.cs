@@ -200,13 +200,13 @@ public sealed class CompendiumSectionChampUpgrades : CompendiumSection
 
     private void RefreshAreAssetsLoaded()
     {
-        Log.Assert(saveManager != null, LogGroups.UI, "{0} has no SaveManager wired", name);
+        Log.Assert(saveManager != null, LogGroups.UI, string.Format("{0} has no SaveManager wired", name));
         if (saveManager == null)
         {
             return;
         }
 
-        Log.Assert(assetLoadingManager != null, LogGroups.UI, "{0} has no AssetLoadingManager wired", name);
+        Log.Assert(assetLoadingManager != null, LogGroups.UI, string.Format("{0} has no AssetLoadingManager wired", name));
         if (assetLoadingManager == null)
         {
             return;

@@ -294,7 +294,7 @@ public class MapScreen : UIScreen
         {
             fadingInAfterLoadingComplete = false;
             startMusicCoroutine?.Stop();
-            startMusicCoroutine = StartCoroutineController(WaitAndStartMusic());
+            startMusicCoroutine = this.StartCoroutineController(WaitAndStartMusic());
         }
         if (victorySectionState != SaveManager.VictorySectionState.Victory)
         {

@@ -74,7 +74,7 @@ public class RelicEffectDrawOnPreOpeningDraw : RelicEffectBase, IPreOpeningDrawR
     /// </summary>
     protected int AddCardsToHand(CardUpgradeMaskData cardFilter, int numCardsToDraw, RelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers, CardManager cardManager)
     {
-        using GenericPools.UsingGenericPoolObject<List<CardState>> _ = GenericPools.GetList<CardState>(out List<CardState> validDrawCards);
+        using UsingGenericPoolObject<List<CardState>> _ = GenericPools.GetList<CardState>(out List<CardState> validDrawCards);
         
         // assemble list of valid cards
         foreach (CardState cardState in coreGameManagers.GetCardManager().GetDrawPile())

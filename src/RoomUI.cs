@@ -662,11 +662,11 @@ public sealed class RoomUI : MonoBehaviour, IProvider, IClient
         // order they come.
         cameraReachedAtRoom = false;
         cameraLookingAtRoom = false;
-        CoreSignals.CameraArrivedAtDestination.AddOneTimeListener(delegate {
+        CoreSignals.CameraArrivedAtDestination.AddOnce(delegate {
             cameraReachedAtRoom = true;
             OnSettledOnRoom(mode);
         });
-        CoreSignals.CameraLookingAtDestinationDirection.AddOneTimeListener(delegate
+        CoreSignals.CameraLookingAtDestinationDirection.AddOnce(delegate
         {
             cameraLookingAtRoom = true;
             OnSettledOnRoom(mode);

@@ -369,14 +369,14 @@ public sealed class SoulSaviorRunSetupScreen : UIScreen
         fadingInAfterLoadingComplete = false;
 
         startMusicCoroutine?.Stop();
-        startMusicCoroutine = StartCoroutineController(WaitAndStartMusic());
+        startMusicCoroutine = this.StartCoroutineController(WaitAndStartMusic());
 
         OnMainNavButtonsStateChanged();
 
         showIntroDialogsCoroutine?.Stop();
         // Intro tips run as one sequence so each one-time message waits for the previous dialog to
         // close.
-        showIntroDialogsCoroutine = StartCoroutineController(ShowIntroDialogsCoroutine());
+        showIntroDialogsCoroutine = this.StartCoroutineController(ShowIntroDialogsCoroutine());
 
         TryShowZoomButton();
     }

@@ -120,7 +120,7 @@ public sealed class SoulSaviorScreen : UIScreen
         // Any earlier music wait is stopped first so re-initializing never leaves two coroutines
         // starting the music.
         startMusicCoroutine?.Stop();
-        startMusicCoroutine = StartCoroutineController(WaitAndStartMusic());
+        startMusicCoroutine = this.StartCoroutineController(WaitAndStartMusic());
         soundManager.StopAllSfxByTag("TrainLoop");
         soundManager.PlayAllSfxByTag("OutpostLoop");
 
@@ -145,7 +145,7 @@ public sealed class SoulSaviorScreen : UIScreen
 
         //Sequence of dialogue events
         showDialogueCoroutine?.Stop();
-        showDialogueCoroutine = StartCoroutineController(ShowDialogueCoroutine());
+        showDialogueCoroutine = this.StartCoroutineController(ShowDialogueCoroutine());
     }
 
     private void FadingInAfterLoadingComplete()
@@ -193,7 +193,7 @@ public sealed class SoulSaviorScreen : UIScreen
         if ((((showDialogueCoroutine == null || !showDialogueCoroutine.IsRunning()) &&
                 AllowUINavigation()) && setInteractable && !wasInteractable))
         {
-            showDialogueCoroutine = StartCoroutineController(ShowDialogueCoroutine());
+            showDialogueCoroutine = this.StartCoroutineController(ShowDialogueCoroutine());
         }
     }
 
