@@ -23,6 +23,9 @@ namespace UnityEngine.AddressableAssets
 
         public string DebugName => m_AssetGUID;
 
+        /// <summary>True when the reference names no asset.</summary>
+        public bool IsNull() => string.IsNullOrEmpty(m_AssetGUID);
+
         /// <summary>The loaded asset, null until a loader sets it.</summary>
         public Object Asset => m_Asset;
 

@@ -38,7 +38,7 @@ namespace UnityEngine.Rendering
     }
 
     /// <summary>A list of rendering commands; nothing is drawn, so each command is accepted and dropped.</summary>
-    public class CommandBuffer
+    public class CommandBuffer : System.IDisposable
     {
         public string name { get; set; } = "";
 
@@ -50,5 +50,6 @@ namespace UnityEngine.Rendering
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
         public void SetGlobalTexture(string name, RenderTargetIdentifier value) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
+        public void Dispose() { }
     }
 }
