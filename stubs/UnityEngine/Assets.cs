@@ -70,19 +70,44 @@ namespace UnityEngine
 
         public void Apply() { }
 
-        /// <summary>No image codec in the stand-in: returns the raw RGBA bytes.</summary>
-        public byte[] EncodeToJPG()
+        // The stand-in has no image codec: its "encoded" image is the width, the height and the raw RGBA bytes.
+        internal byte[] EncodeRaw()
         {
-            var bytes = new byte[m_pixels.Length * 4];
+            var bytes = new byte[8 + m_pixels.Length * 4];
+            BitConverter.GetBytes(m_width).CopyTo(bytes, 0);
+            BitConverter.GetBytes(m_height).CopyTo(bytes, 4);
             for (int i = 0; i < m_pixels.Length; i++)
             {
-                bytes[i * 4] = m_pixels[i].r;
-                bytes[i * 4 + 1] = m_pixels[i].g;
-                bytes[i * 4 + 2] = m_pixels[i].b;
-                bytes[i * 4 + 3] = m_pixels[i].a;
+                bytes[8 + i * 4] = m_pixels[i].r;
+                bytes[8 + i * 4 + 1] = m_pixels[i].g;
+                bytes[8 + i * 4 + 2] = m_pixels[i].b;
+                bytes[8 + i * 4 + 3] = m_pixels[i].a;
             }
             return bytes;
         }
+
+        internal bool DecodeRaw(byte[] data)
+        {
+            if (data == null || data.Length < 8)
+                return false;
+            int w = BitConverter.ToInt32(data, 0), h = BitConverter.ToInt32(data, 4);
+            if (w < 0 || h < 0 || (long)w * h * 4 != data.Length - 8)
+                return false;
+            m_width = w;
+            m_height = h;
+            m_pixels = new Color32[w * h];
+            for (int i = 0; i < m_pixels.Length; i++)
+                m_pixels[i] = new Color32(data[8 + i * 4], data[8 + i * 4 + 1], data[8 + i * 4 + 2], data[8 + i * 4 + 3]);
+            return true;
+        }
+
+        public byte[] EncodeToJPG() => EncodeRaw();
+    }
+
+    public static class ImageConversion
+    {
+        /// <summary>Reads what the stand-in's encoders write; false for anything else, leaving the texture as it was.</summary>
+        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.DecodeRaw(data);
     }
 
     public enum RenderTextureFormat

@@ -22,6 +22,8 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
 
+        public bool isActiveAndEnabled => !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy && (!(this is Behaviour b) || b.enabled);
+
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
@@ -55,8 +57,6 @@ namespace UnityEngine
                 World.EnabledChanged(this);
             }
         }
-
-        public bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -86,7 +86,7 @@ namespace UnityEngine
             string dir = System.IO.Path.GetDirectoryName(filename);
             if (!string.IsNullOrEmpty(dir))
                 System.IO.Directory.CreateDirectory(dir);
-            System.IO.File.WriteAllBytes(filename, CaptureScreenshotAsTexture().EncodeToJPG());
+            System.IO.File.WriteAllBytes(filename, CaptureScreenshotAsTexture().EncodeRaw());
         }
     }
 }
