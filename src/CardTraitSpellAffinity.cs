@@ -13,7 +13,7 @@ public sealed class CardTraitSpellAffinity : CardTraitState
         // A single non-spell in hand blocks play. An empty hand passes.
         foreach (CardState handCard in cardManager.GetHand())
         {
-            if (handCard.GetCardType() != CardData.CardType.Spell)
+            if (handCard.GetCardType() != CardType.Spell)
             {
                 selectionError = CommonSelectionBehavior.SelectionError.SpellAffinity;
                 return false;

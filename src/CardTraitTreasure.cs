@@ -16,7 +16,7 @@ public sealed class CardTraitTreasure : CardTraitState
         CardState card = discardCardParams.discardCard;
 
         // Non-spells are refused with a warning, and nothing is played.
-        if (card.GetCardType() != CardData.CardType.Spell)
+        if (card.GetCardType() != CardType.Spell)
         {
             Log.Warning(LogGroups.Gameplay, "Preventing triggering of CardTraitTreasure on '" + card.GetTitle() + "', this trait is supported for spell cards only.");
             yield break;

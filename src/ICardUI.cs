@@ -1,3 +1,4 @@
+using LansaLix;
 using UnityEngine;
 
 /// <summary>
@@ -8,6 +9,8 @@ public interface ICardUI
     Transform transform { get; }
 
     bool IsAnimating { get; }
+
+    IGameUIComponent SelectableUI { get; }
 
     CardState GetCardState();
 

@@ -8,7 +8,7 @@ using UnityEngine.Assertions;
 /// <summary>
 /// Room ability shown as a card. Most IDraftableUI members do nothing here or only store a flag.
 /// </summary>
-public sealed class RoomAbilityCardUI : MonoBehaviour, IDraftableUI
+public sealed class RoomAbilityCardUI : MonoBehaviour, IDraftableUI, ICardUI
 {
     [SerializeField] private Canvas cardCanvas;
     [SerializeField] private AllGameData allGameData;

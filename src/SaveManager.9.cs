@@ -26,7 +26,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         if (num)
         {
             // Only plain spell cards count. Spell cards that are abilities are left out.
-            if (damageSourceCard != null && damageSourceCard.GetCardType() == CardData.CardType.Spell &&
+            if (damageSourceCard != null && damageSourceCard.GetCardType() == CardType.Spell &&
                 !damageSourceCard.IsAnyAbility())
             {
                 IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.EnemiesDefeatedWithSpells);

@@ -16,7 +16,7 @@ public class StatusEffectSpellShieldState : StatusEffectState
         // Zero damage, non-spell sources and piercing spells pass through; otherwise the whole hit
         // is cancelled, regardless of the amount.
         if (isPiercingDamage == false && inputTriggerParams.damage > 0 &&
-            inputTriggerParams.damageSourceCard != null && inputTriggerParams.damageSourceCard.GetCardType() == CardData.CardType.Spell)
+            inputTriggerParams.damageSourceCard != null && inputTriggerParams.damageSourceCard.GetCardType() == CardType.Spell)
         {
             outputTriggerParams.damage = 0;
             return true;

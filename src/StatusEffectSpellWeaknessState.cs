@@ -7,7 +7,7 @@ public sealed class StatusEffectSpellWeaknessState : StatusEffectState
     
     public override bool TestTrigger(InputTriggerParams inputTriggerParams, OutputTriggerParams outputTriggerParams, ICoreGameManagers coreGameManagers)
     {
-        if (inputTriggerParams.damageSourceCard != null && inputTriggerParams.damageSourceCard.GetCardType() == CardData.CardType.Spell)
+        if (inputTriggerParams.damageSourceCard != null && inputTriggerParams.damageSourceCard.GetCardType() == CardType.Spell)
         {
             // Only a living target is boosted; a dead or missing one returns false before damage
             // changes.
