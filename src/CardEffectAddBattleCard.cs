@@ -153,10 +153,9 @@ public sealed class CardEffectAddBattleCard : CardEffectBase, ICardEffectAddsCar
                     for (int tIndex = 0; tIndex < targetsList.Count; tIndex++)
                     {
                         CharacterState curTargetState = targetsList[tIndex];
-                        using (SimpleListPoolUsing<CharacterTriggerState> usingList = SimpleListPool<CharacterTriggerState>.Get())
+                        using (GenericPools.GetList(out List<CharacterTriggerState> triggerList, curTargetState.GetTriggers()))
                         {
-                            curTargetState.GetTriggers().CopyTo(usingList.list);
-                            foreach (CharacterTriggerState curTrigger in usingList.list)
+                            foreach (CharacterTriggerState curTrigger in triggerList)
                             {
                                 List<CardEffectState> curEffectStates = curTrigger.GetEffects(true);
 

@@ -689,8 +689,8 @@ public static partial class CheatManager
     {
         if (TrySearchForGameData(dialogueName, out DialogueData dialogueData, true, "dialogues", null))
         {
-            // Railforged dialogues are tagged with that DLC, and every other dialogue type uses
-            // Base. The same mapping is used when setting and clearing completion.
+            // Railforged dialogues are tagged with that DLC, and every other dialogue type uses the
+            // base game (None). The same mapping is used when setting and clearing completion.
             var dlc = dialogueData.GetDialogueType() == DialogueData.DialogueType.Railforged ? DLC.Railforged : DLC.None;
 
             // IsBusy is cleared only after the assets load and the dialogue screen opens. If the

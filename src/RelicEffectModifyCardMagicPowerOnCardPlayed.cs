@@ -89,7 +89,7 @@ public class RelicEffectModifyCardMagicPowerOnCardPlayed : RelicEffectBase, ICar
 			if (card.CanScaleWithMagicPower ())
 			{
 				int powerMod = powerModifier * card.GetMagicPowerMultiplierFromTraits();
-				TemporaryCardStateModifiers temporaryModifiers = card.GetTemporaryCardStateModifiers ();
+				CardStateModifiers temporaryModifiers = card.GetTemporaryCardStateModifiers ();
 				temporaryModifiers.IncrementAdditionalHeal (powerMod);
 				temporaryModifiers.IncrementAdditionalDamage (powerMod);
 				card.UpdateDamageText();

@@ -34,7 +34,7 @@ public sealed class RelicEffectModifyCardMagicalPowerScaling : RelicEffectBase, 
 		// Only for spells
 		if (!cardState.CanScaleWithMagicPower ())
 			return false;
-		TemporaryCardStateModifiers temporaryModifiers = cardState.GetTemporaryCardStateModifiers ();
+		CardStateModifiers temporaryModifiers = cardState.GetTemporaryCardStateModifiers ();
 		// Heal and damage get the same bonus, scaled by the card's trait multiplier, so a spell
 		// shows the bonus whichever of the two it deals.
 		temporaryModifiers.IncrementAdditionalHeal (GetPowerModifier(saveManager) * cardState.GetMagicPowerMultiplierFromTraits());

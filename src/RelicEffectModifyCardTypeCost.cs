@@ -53,7 +53,7 @@ public sealed class RelicEffectModifyCardTypeCost : RelicEffectBase, ICardModifi
 				return false;
 		}
 
-		TemporaryCardStateModifiers temporaryModifiers = cardState.GetTemporaryCardStateModifiers ();
+		CardStateModifiers temporaryModifiers = cardState.GetTemporaryCardStateModifiers ();
 		temporaryModifiers.IncrementAdditionalCost (costModifier);
 		// X cost moves opposite to regular cost, so a modifier of -1 lowers cost by 1 and adds 1
 		// to X cost.
