@@ -40,7 +40,7 @@ public sealed class CardEffectDamageWithTrample : CardEffectDamage
 
             if (trampleDamage > 0)
             {
-                CharacterState farmostEnemy = CardHelper.FindTrampleTarget(null, target, trampleTargets);
+                CharacterState farmostEnemy = StatusEffectTrampleState.FindTrampleTarget(null, target);
                 if (farmostEnemy != null)
                 {
                     // The carried hit is typed Trample and passes no played card, relic or
