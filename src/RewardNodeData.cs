@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using LansaLix.Logging;
-using LansaLix.SavedGame;
 
 [Serializable]
 [CreateAssetMenu(fileName = "RewardNodeData", menuName = "Hades/Rewards/RewardNodeData", order = 2104)]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DG.Tweening;
-using LansaLix.Ui;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -48,7 +47,7 @@ public sealed class RoomCorruptionIndicator : MonoBehaviour
 
     [SerializeField]
     [Header("Max Properties")]
-    [LocalizedTextKey(false, true, 0)]
+    [LocalizedTextKey(false, true)]
     private string maxRoomSizeTextKey;
 
     [SerializeField]

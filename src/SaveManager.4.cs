@@ -7,12 +7,9 @@ using LansaLix.Loading;
 using TMPro;
 using I2.Loc;
 using LansaLix.Analytics;
-using LansaLix.Network;
 using LansaLix;
 using System;
-using LansaLix.Async;
 using UnityEngine.AddressableAssets;
-using LansaLix.Loading.Adapters;
 
 public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
 
