@@ -5,7 +5,6 @@ using LansaLix;
 using LansaLix.Loading;
 using LansaLix.Logging;
 using SickDev.CommandSystem;
-using SickDev.DevConsole;
 using System;
 using System.Collections;
 using System.Collections.Generic;

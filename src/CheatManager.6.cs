@@ -6,7 +6,6 @@ using System.Linq;
 using LansaLix;
 using LansaLix.Logging;
 using SickDev.CommandSystem;
-using SickDev.DevConsole;
 using UnityEngine;
 
 public static partial class CheatManager {

@@ -4,7 +4,6 @@ using LansaLix.Logging;
 using LansaLix.Loading;
 using I2.Loc;
 using SickDev.CommandSystem;
-using SickDev.DevConsole;
 using System;
 using System.Collections;
 using System.Collections.Generic;

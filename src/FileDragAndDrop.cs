@@ -1,4 +1,4 @@
-using SickDev.DevConsole;
+using SickDev.CommandSystem;
 using UnityEngine;
 
 public sealed class FileDragAndDrop : MonoBehaviour

@@ -1,4 +1,5 @@
 using System;
+using Assets.IUnified;
 
 /// <summary>
 /// Serialized wrapper that exposes ObjectField as an interface type; Result is cached after the

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Assets.IUnified;
 
 /// <summary>
 /// List view over a list of containers fetched anew on every call; each write wraps the item in a

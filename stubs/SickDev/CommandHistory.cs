@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace SickDev.DevConsole
+namespace SickDev.CommandSystem
 {
     public class CommandHistory
     {

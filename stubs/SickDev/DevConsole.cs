@@ -1,10 +1,10 @@
 // Stand-in for the SickDev DevConsole: the in-game developer console (no window is drawn); it keeps the commands added to it, runs a typed line by alias with its arguments, and keeps the line history.
+// The game reaches it through "using SickDev.CommandSystem" and as SickDev.CommandSystem.DevConsole, so it lives in that namespace.
 using System;
 using System.Collections.Generic;
-using SickDev.CommandSystem;
 using UnityEngine;
 
-namespace SickDev.DevConsole
+namespace SickDev.CommandSystem
 {
     public class DevConsole : MonoBehaviour
     {
