@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using LansaLix;
-using UnityEditor;
 using UnityEngine;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections;
 using LansaLix;
-using UnityEditor;
 
 [SearchWindowPath("Misc")]
 public sealed class CardEffectFeederRules : CardEffectBase

@@ -175,34 +175,6 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 	}
 
 	/// <summary>
-	/// Removes every true final boss in the active list, yielding on each in turn, and hands the
-	/// last-death-in-set flag only to the last one processed.
-	/// </summary>
-	public IEnumerator RemoveCharacter(bool death, bool vanishUnit, List<CharacterState> activeList, List<CharacterState> removeList, RoomUI roomUI, bool isLastDeathInSet, bool ignoreTriggers = false, bool doNotFullyRemove = false, bool fireRemovedSignal = true)
-	{
-		AssertNotDestroyed(DestroyedState.InRemoveList);
-		using (GenericPools.GetList<CharacterState>(out var trueFinalBosses))
-		{
-			foreach (CharacterState item in activeList)
-			{
-				if (item.IsTrueFinalBoss())
-				{
-					trueFinalBosses.Add(item);
-				}
-			}
-			// Bosses flagged as the last death sort to the end so they are removed after the
-			// others.
-			trueFinalBosses.Sort((CharacterState a, CharacterState b) => a.GetIsTrueFinalBossLastDeath() ? 1 : (-1));
-			foreach (CharacterState each in trueFinalBosses)
-			{
-				// isLastDeathInSet holds only for the final boss in the sorted order, and only if
-				// the caller passed it in as true.
-				yield return each.RemoveCharacterInner(death, vanishUnit, activeList, removeList, roomUI, isLastDeathInSet && each == trueFinalBosses[trueFinalBosses.Count - 1], ignoreTriggers, doNotFullyRemove, fireRemovedSignal);
-			}
-		}
-	}
-
-	/// <summary>
 	/// Syncs the unit's moon-phase mask with the current phase and queues a gain or loss trigger
 	/// only when a bit actually changes, so repeat calls with no change fire nothing.
 	/// </summary>

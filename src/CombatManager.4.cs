@@ -1,7 +1,6 @@
 using DG.Tweening;
 using LansaLix;
 using LansaLix.Audio;
-using LansaLix.CoreGameplay;
 using static LansaLix.CoreSignals;
 using LansaLix.Logging;
 using System;
@@ -961,41 +960,6 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
     }
 
     /******** Card Player Health Handling *********/
-
-    // update/deactivate/discard monster using their charstate information
-    public System.Collections.IEnumerator RemoveDeadCharacters(List<CharacterState> overrideList = null, bool ignoreTriggers = false, bool doNotFullyRemove = false)
-    {
-        if (overrideList == null)
-        {
-            _deadCharactersToCheck.Clear();
-            CopyDeadCharactersToListForRemoval(monsterManager, ref _deadCharactersToCheck);
-            CopyDeadCharactersToListForRemoval(heroManager, ref _deadCharactersToCheck);
-            CopyDeadCharactersToListForRemoval(trinketAndRelicManager, ref _deadCharactersToCheck);
-            CopyDeadCharactersToListForRemoval(voidcallerManager, ref _deadCharactersToCheck);
-            CopyDeadCharactersToListForRemoval(environmentsManager, ref _deadCharactersToCheck);
-
-            foreach (var stateKVP in _characterRegisteredStates)
-            {
-                ICharacterManager manager = stateKVP.Value.guardianManager;
-                CopyDeadCharactersToListForRemoval(manager, ref _deadCharactersToCheck);
-            }
-
-            CopyDeadCharactersToListForRemoval(environmentsManager, ref _deadCharactersToCheck);
-        }
-        else
-        {
-            // The override list is used directly as the removal list, and the next call without an
-            // override clears that same list.
-            _deadCharactersToCheck = overrideList;
-        }
-
-        foreach (var deadCharacter in _deadCharactersToCheck)
-        {
-            deadCharacter.FullyRemoveCharacter();
-        }
-
-        yield return null;
-    }
 
     /******** Spawning And Upgrading Units *********/
 

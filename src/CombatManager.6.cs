@@ -8,67 +8,6 @@ using UnityEngine;
 
 public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, ICharacterNotifications
 {
-    private sealed partial class AttackRoutine : IEnumerator<object>, IEnumerator, IDisposable
-    {
-        private int state;
-
-        private object current;
-
-        public RoomState attackRoom;
-
-        public CombatManager combatManager;
-
-        public CharacterState attackerState;
-
-        public CharacterState target;
-
-        public ICharacterManager targetsManager;
-
-        public ICharacterManager attackersManager;
-
-        public Action ifAttackKillsBoss;
-
-        private UsingGenericPoolObject<List<CharacterState>> encounterOrderCharacterStatesPool;
-
-        private List<CharacterState> teamList;
-
-        private bool flag;
-
-        private List<CharacterState>.Enumerator characterEnumerator;
-
-        [DebuggerHidden]
-        public AttackRoutine(int initialState)
-        {
-            state = initialState;
-        }
-
-        [DebuggerHidden]
-        void IDisposable.Dispose()
-        {
-            // Only states -4, -3 and 1 to 4 hold pooled resources, so any other state has nothing
-            // to release when disposed early.
-            int currentState = state;
-            if (currentState == -4 || currentState == -3 || (currentState >= 1 && currentState <= 4))
-            {
-                try
-                {
-                    // The character enumerator is live only in states -4 and 4, so it is disposed
-                    // before the pooled list it walks is released.
-                    if (currentState == -4 || currentState == 4)
-                    {
-                        DisposeCharacterEnumerator();
-                    }
-                }
-                finally
-                {
-                    // The pooled team list is released in finally, so it is returned even if
-                    // disposing the enumerator throws.
-                    ReleaseCharacterList();
-                }
-            }
-        }
-    }
-
     public IEnumerator ApplyEffects(List<CardEffectState> effects, CardState playedCard, int selectedRoom, SpawnPoint dropLocation, bool fromPlayedCard, CharacterState selfTarget, CharacterState triggeredCharacter, CharacterState dyingCharacter, bool ignoreDeadInTargeting, RelicState sourceRelic, int fireCount, CardTriggerType triggerType, bool fromTrigger, CharacterTriggerState sourceCharacterTriggerState, CharacterState characterThatActivatedAbility, RoomState roomThatActivatedAbility, bool isFromHiddenTrigger, bool disableLastSpawnedCharacterTargeting, CharacterState overrideLastSpawnedCharacter, CharacterState overrideTargetCharacter, bool alwaysFirePostEffects, ApplyPreEffectsAction onPreEffectsFired, ApplyPreEffectsVfxAction onPreEffectsFiredVfx, ApplyEffectsAction onEffectsFired)
     {
         ApplyEffectsSharedState sharedState = new ApplyEffectsSharedState();

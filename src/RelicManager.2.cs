@@ -344,52 +344,6 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         }
     }
 
-    /// <summary>
-    /// Coroutine: effects run one after another, each yielded to completion before its trigger is
-    /// notified.
-    /// </summary>
-    public IEnumerator ApplyCardPlayedRelicEffects(CardState cardState, int roomIndex, SpawnPoint dropLocation, List<CharacterState> targets, bool fromDirectPlay = true)
-    {
-        var cardPlayedRelicEffectParams = new CardPlayedRelicEffectParams(this.relicEffectParams)
-        {
-            cardState = cardState,
-            roomIndex = roomIndex,
-            dropLocation = dropLocation,
-            targets = targets,
-            cardStatistics = cardStatistics,
-            fromDirectPlay = fromDirectPlay
-        };
-
-        using (GenericPools.GetList(out var currentRelicStates))
-        {
-            GetCurrentRelics(currentRelicStates);
-
-            foreach (var relic in currentRelicStates)
-            {
-                if (relic.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
-                {
-                    continue;
-                }
-
-                foreach (var effect in relic.GetEffects())
-                {
-                    if (effect is IRelicEffectOnCardPlayed onCardPlayedEffect)
-                    {
-                        if (!saveManager.PreviewMode || onCardPlayedEffect.CanApplyInPreviewMode)
-                        {
-                            if (onCardPlayedEffect.AreConditionsTrue(cardStatistics))
-                            {
-                                yield return onCardPlayedEffect.ApplyEffectOnCardPlayed(cardPlayedRelicEffectParams, allGameManagers.GetCoreManagers());
-
-                                NotifyRelicTriggered(triggeredRelic: relic, triggeredEffect: onCardPlayedEffect);
-                            }
-                        }
-                    }
-                }
-            }
-        }
-    }
-
     public void HandleDiscardModifierRelicEffects(CardState playedCard, CardManager.DiscardCardParams discardCardParams)
     {
         var discardRelicEffectParams = new DiscardModifierRelicEffectParams(relicEffectParams)

@@ -111,30 +111,6 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         }
     }
 
-    public IEnumerator ApplyEndOfCombatRelicEffects()
-    {
-        // Each effect's result is awaited before the next one is checked.
-        using var _ = LansaLix.GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-
-        foreach (var relic in currentRelics)
-        {
-            foreach (var effect in relic.GetEffects())
-            {
-                if (effect is ITurnPhaseEndOfCombatRelicEffect relicEffect)
-                {
-                    if (effect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (relicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            yield return relicEffect.ExecuteResultEnumerator(combatManager);
-                        }
-                    }
-                }
-            }
-        }
-    }
-
     public void ApplyEndOfBattleRelicEffects(ScenarioData scenario)
     {
         using var _ = LansaLix.GenericPools.GetList<RelicState>(out var currentRelics);
@@ -427,28 +403,6 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 			}
 		}
 	}
-
-	public IEnumerator ApplyCorruptionAddedRelicEffects(int roomIndex)
-    {
-        CorruptionAddedRelicEffectParams corruptionAddedRelicEffectParams = new CorruptionAddedRelicEffectParams(relicEffectParams) { roomIndex = roomIndex };
-        
-        using var _ = LansaLix.GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        
-        foreach (var relic in currentRelics)
-        {
-            foreach (var effect in relic.GetEffects())
-            {
-                if (effect is ICorruptionAddedRelicEffect relicEffect)
-                {
-                    if (effect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        yield return relicEffect.ExecuteResult(corruptionAddedRelicEffectParams);
-                    }
-                }
-            }
-        }
-    }
 
     public IEnumerator ApplyAdjustedGoldRelicEffects()
     {

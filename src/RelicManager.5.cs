@@ -11,7 +11,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 	/// in that list's order, then every other held relic runs in held order. Each relic is
 	/// processed once.
 	/// </summary>
-	private IEnumerator ApplyCardPlayedRelicEffects(CardState cardState, int roomIndex, SpawnPoint dropLocation, List<CharacterState> targets, bool fromDirectPlay)
+	public IEnumerator ApplyCardPlayedRelicEffects(CardState cardState, int roomIndex, SpawnPoint dropLocation, List<CharacterState> targets, bool fromDirectPlay)
 	{
 		// A negative room index means the caller gave no room, so the currently selected room is
 		// used.
@@ -101,7 +101,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 					yield return CoreUtil.WaitForSecondsOrBreak(ActiveTiming.RelicEffectPreFire);
 					// Every qualifying effect is awaited in turn, with a pause before and after,
 					// so one card play can run for several pause lengths when many relics fire.
-					yield return relicEffect.ApplyCardPlayedEffect(cardPlayedRelicEffectParams, allGameManagers.GetCoreManagers());
+					yield return relicEffect.ApplyEffectOnCardPlayed(cardPlayedRelicEffectParams, allGameManagers.GetCoreManagers());
 					yield return CoreUtil.WaitForSecondsOrBreak(ActiveTiming.RelicEffectPostFire);
 				}
 			}

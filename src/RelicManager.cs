@@ -1072,31 +1072,6 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         yield return null;
     }
 
-    public IEnumerator ApplyCharacterKilledRelicEffects(CharacterState characterState, ICoreGameManagers coreManagers)
-    {
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        ICoreGameManagers coreGameManagers = allGameManagers.GetCoreManagers();
-        foreach (RelicState heroBlessing in currentRelics)
-        {
-            foreach (IRelicEffect relicEffect in heroBlessing.GetEffects())
-            {
-                if (relicEffect is ICharacterKilledRelicEffect relicEffectCharacterKilled)
-                {
-                    if (relicEffectCharacterKilled.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (relicEffectCharacterKilled.AreConditionsTrue(cardStatistics))
-                        {
-                            yield return relicEffectCharacterKilled.ApplyEffect(characterState, coreGameManagers, relicEffectParams);
-                            NotifyRelicTriggered(heroBlessing, relicEffect);
-                        }
-                    }
-                }
-            }
-        }
-        yield return null;
-    }
-
     /// <summary>
     /// Applies relics that happen after the draw phase is over and the monster/blessing spawn animation has happened
     /// </summary>
