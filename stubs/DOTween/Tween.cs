@@ -32,7 +32,7 @@ namespace DG.Tweening
 
         internal TweenCallback onStart;
         internal TweenCallback onUpdate;
-        internal TweenCallback onComplete;
+        public TweenCallback onComplete;
         internal TweenCallback onKill;
 
         // Time within the current loop (0..duration) and the loops done so far.
