@@ -83,10 +83,10 @@ public sealed class CardEffectAddRunCard : CardEffectBase, ICardEffectAddsCards
 		// a relic trigger, a plain new card is added.
 		if (playedCard != null)
 		{
-			cardManager.AddNewCardCopy(card, playedCard, cardPile, true, addCardUpgradingInfo, checkForThrowFlyIn: true);
+			cardManager.AddNewCardCopy(card, playedCard, cardPile, true, addCardUpgradingInfo, animate: true);
 		} else 
 		{ 
-			cardManager.AddNewCard(card, cardPile, false, true, addCardUpgradingInfo, checkForThrowFlyIn: true); 
+			cardManager.AddNewCard(card, cardPile, false, true, addCardUpgradingInfo, animate: true); 
 		}
 		
 

@@ -23,7 +23,7 @@ public class CardEffectAddStatusEffectIfNoPlayerUnits : CardEffectAddStatusEffec
 
 			using (GenericPools.GetList(out System.Collections.Generic.List<CharacterState> heroCharactersList))
 			{
-				roomState.AddCharactersToList(heroCharactersList, Team.Type.Heroes, includeDead: false);
+				roomState.AddCharactersToList(heroCharactersList, Team.Type.Heroes, allowDead: false);
 				bool result = heroCharactersList.Count == 0;
 				return result;
 			}

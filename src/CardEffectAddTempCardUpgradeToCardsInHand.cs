@@ -85,7 +85,7 @@ public sealed class CardEffectAddTempCardUpgradeToCardsInHand : CardEffectBase
 	public override void CreateAdditionalTooltips(CardEffectState cardEffectState, TooltipContainer tooltipContainer, SaveManager saveManager)
 	{
 		CardUpgradeState cardUpgradeState = new CardUpgradeState();
-		cardUpgradeState.Setup(cardEffectState.GetParamCardUpgradeData(), randomlyGenerated: false, setRank: false);
+		cardUpgradeState.Setup(cardEffectState.GetParamCardUpgradeData(), skipPersistentData: false, setIsFromHiddenTrigger: false);
 		tooltipContainer.AddTooltipsCardUpgrade(CardState.None, cardUpgradeState, saveManager);
 		tooltipContainer.AddTooltipsUpgradedCardTraits(cardUpgradeState);
 	}

@@ -66,7 +66,7 @@ public sealed class CardEffectAddTempCardUpgradeToDeckScreenChosenCard : CardEff
 			chosenCardState.UpdateCardBodyText();
 			// The card manager may be null here, so the hand refresh is optional. The modifier is
 			// added either way.
-			cardManager?.RefreshCardInHand(chosenCardState, animate: true);
+			cardManager?.RefreshCardInHand(chosenCardState, cleanupTweens: true);
 		}
 	}
 

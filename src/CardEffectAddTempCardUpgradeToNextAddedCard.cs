@@ -44,7 +44,7 @@ public sealed class CardEffectAddTempCardUpgradeToNextAddedCard : CardEffectBase
 	public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)
 	{
 		CardUpgradeState cardUpgradeState = new CardUpgradeState();
-		cardUpgradeState.Setup(cardEffectState.GetParamCardUpgradeData(), randomlyGenerated: false, cardEffectParams.isFromHiddenTrigger);
+		cardUpgradeState.Setup(cardEffectState.GetParamCardUpgradeData(), skipPersistentData: false, cardEffectParams.isFromHiddenTrigger);
 		if (cardEffectState.GetAdditionalParamInt1() == 1)
 		{
 			// Prefers the first explicit target and falls back to the caster. Only the first

@@ -49,7 +49,7 @@ public sealed class CardEffectAddTempCardUpgradeToNextDrawnCard : CardEffectBase
 			yield return coreGameManagers.GetPlayerManager().AdjustGold(-goldCost);
 		}
 		CardUpgradeState cardUpgradeState = new CardUpgradeState();
-		cardUpgradeState.Setup(cardEffectState.GetParamCardUpgradeData(), randomlyGenerated: false, cardEffectParams.isFromHiddenTrigger);
+		cardUpgradeState.Setup(cardEffectState.GetParamCardUpgradeData(), skipPersistentData: false, cardEffectParams.isFromHiddenTrigger);
 		coreGameManagers.GetCardManager().AddTempCardUpgradeToNextDrawnCard(cardUpgradeState);
 	}
 

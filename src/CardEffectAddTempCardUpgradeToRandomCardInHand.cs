@@ -75,7 +75,7 @@ public sealed class CardEffectAddTempCardUpgradeToRandomCardInHand : CardEffectB
 	public override void CreateAdditionalTooltips(CardEffectState cardEffectState, TooltipContainer tooltipContainer, SaveManager saveManager)
 	{
 		CardUpgradeState cardUpgradeState = new CardUpgradeState();
-		cardUpgradeState.Setup(cardEffectState.GetParamCardUpgradeData(), randomlyGenerated: false, setRank: false);
+		cardUpgradeState.Setup(cardEffectState.GetParamCardUpgradeData(), skipPersistentData: false, setIsFromHiddenTrigger: false);
 		tooltipContainer.AddTooltipsCardUpgrade(CardState.None, cardUpgradeState, saveManager);
 		tooltipContainer.AddTooltipsUpgradedCardTraits(cardUpgradeState);
 	}

@@ -62,8 +62,8 @@ public class CardEffectAddTempCardUpgradeToUnitsWithStatusEffect : CardEffectBas
 					if (!target.HasUpgrade(paramCardUpgradeData))
 					{
 						CardUpgradeState cardUpgradeState = new CardUpgradeState();
-						cardUpgradeState.Setup(paramCardUpgradeData, randomlyGenerated: false, setRank: false);
-						yield return target.ApplyCardUpgrade(cardUpgradeState, applySkipStateUpdate: false, "");
+						cardUpgradeState.Setup(paramCardUpgradeData, skipPersistentData: false, setIsFromHiddenTrigger: false);
+						yield return target.ApplyCardUpgrade(cardUpgradeState, fromSpawn: false, "");
 						// Only the default lifetime mirrors the upgrade onto the spawning card's
 						// temporary modifiers. Other lifetimes affect the unit alone.
 						if (unitUpgradeLifetimeTempOnly == default(UnitUpgradeLifetimeTempOnly))
@@ -81,7 +81,7 @@ public class CardEffectAddTempCardUpgradeToUnitsWithStatusEffect : CardEffectBas
 					// A fresh state built from the same data is passed for removal, so matching
 					// presumably relies on the upgrade data rather than the instance.
 					CardUpgradeState cardUpgradeState = new CardUpgradeState();
-					cardUpgradeState.Setup(paramCardUpgradeData, randomlyGenerated: false, setRank: false);
+					cardUpgradeState.Setup(paramCardUpgradeData, skipPersistentData: false, setIsFromHiddenTrigger: false);
 					yield return target.RemoveCardUpgrade(cardUpgradeState, "", true, null);
 					if (unitUpgradeLifetimeTempOnly == default(UnitUpgradeLifetimeTempOnly))
 					{

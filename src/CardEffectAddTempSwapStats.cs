@@ -38,7 +38,7 @@ public sealed class CardEffectAddTempSwapStats : CardEffectBase
 			// Cancels the existing damage buff so the swapped attack equals the old HP exactly.
 			upgradeState.SetAttackDamageBuff(-target.GetDamageBuff());
 			upgradeState.SetAdditionalHP(additionalHP);
-			yield return target.ApplyCardUpgrade(upgradeState, applySkipStateUpdate: false, "");
+			yield return target.ApplyCardUpgrade(upgradeState, fromSpawn: false, "");
 			// Heals to the new max after the upgrade so the unit ends at full health.
 			yield return target.ApplyHeal(target.GetMaxHP() - target.GetHP());
 			CardState spawnerCard = target.GetSpawnerCard();

@@ -33,7 +33,7 @@ public sealed class CardEffectAddTrigger : CardEffectBase
 		{
 			for (int j = 0; j < effectTriggers.Count; j++)
 			{
-				cardEffectParams.targets[i].AddTrigger(effectTriggers[j], "", manuallyTriggered: true, randomlyGenerated: false, 0, paramBool);
+				cardEffectParams.targets[i].AddTrigger(effectTriggers[j], "", displayIcon: true, prepend: false, 0, paramBool);
 			}
 		}
 	}

@@ -96,7 +96,7 @@ public sealed class CardEffectBalatroConvertCard : CardEffectBase, ICardEffectCo
         // A count of zero or less purges the original card and adds nothing.
         for (int i = 0; i < numCards; i++)
         {
-            cardManager.AddNewCard(destinationCard, targetPile, doPostCreateNotification: true, fullRestore: true);
+            cardManager.AddNewCard(destinationCard, targetPile, fromRelic: true, permanent: true);
         }
     }
 
@@ -118,6 +118,6 @@ public sealed class CardEffectBalatroConvertCard : CardEffectBase, ICardEffectCo
 
     public CardState GetGeneratedCardStateForTooltip(ICardEffectDataOrState cardEffect)
     {
-        return new CardState(cardEffect.GetParamCardData(), null, mockElementManager: true);
+        return new CardState(cardEffect.GetParamCardData(), null, setupStartingUpgrades: true);
     }
 }

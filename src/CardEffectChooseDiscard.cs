@@ -130,7 +130,7 @@ public sealed class CardEffectChooseDiscard : CardEffectBase, ICardEffectUiDialo
             instantApplyDelay = coreGameManagers.GetAllGameData().GetBalanceData().GetAnimationTimingData().cardDrawAnimationDuration,
             disableIneligibleCards = true,
             selectionHandState = CardUI.CardUIState.HandDiscardCard,
-        }, waitForDrawAnimations: true);
+        }, automaticallySelectLastCard: true);
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ public sealed class CardEffectDuplicateCardInHand : CardEffectBase, ICardEffectU
 		}
 		bool result = false;
 		CardUpgradeMaskData paramCardFilter = cardEffectState.GetParamCardFilter();
-		List<CardState> hand = cardManager.GetHand(checkBastardSheetMod: false);
+		List<CardState> hand = cardManager.GetHand(shouldCopy: false);
 		for (int i = 0; i < hand.Count; i++)
 		{
 			CardState cardState = hand[i];
@@ -94,7 +94,7 @@ public sealed class CardEffectDuplicateCardInHand : CardEffectBase, ICardEffectU
 			CardData cardData = coreGameManagers.GetAllGameData().FindCardData(cardDataID);
 			// Card data is looked up again by ID. Modifiers come from the chosen card through
 			// copyModifiersFromCard.
-			CardState cardState = cardManager.AddNewCardCopy(cardData, chosenCard, CardPile.HandPile, spawnAtDrawPile: false, addCardCopyUpgradingInfo);
+			CardState cardState = cardManager.AddNewCardCopy(cardData, chosenCard, CardPile.HandPile, permanent: false, addCardCopyUpgradingInfo);
 			if (cardState != null)
 			{
 				cardState.UpdateDamageText();

@@ -84,7 +84,7 @@ public class CardEffectMixRandom : CardEffectBase, ICardEffectStatuslessTooltip,
         upgradingInfo.copyModifiersFromCard = elixirInProgress;
         // A fresh card of the base data is added to hand, copying modifiers from the upgraded
         // elixir.
-        cardManager.AddNewCard(cardDataInProgress, CardPile.HandPile, false, includeInRunStatistics: false, upgradingInfo: upgradingInfo);
+        cardManager.AddNewCard(cardDataInProgress, CardPile.HandPile, false, permanent: false, addCardUpgradingInfo: upgradingInfo);
         
         // Call new mix
         int numMixes = GetAdditionalMixes(cardEffectState, coreGameManagers);

@@ -672,8 +672,8 @@ public sealed class CardEffectRecursion : CardEffectBase, ICardTargetingCardEffe
                 false,
                 false,
                 new RemoveFromStandByCondition(() => cardManager.CheckMonsterRemoveFromStandByCondition(monster), null),
-                discardEffect: HandUI.DiscardEffect.None,
-                returnToOrigin: wasRestoredExhaustedOrEaten);
+                overrideDiscardEffect: HandUI.DiscardEffect.None,
+                wasRestoredExhaustedOrEaten: wasRestoredExhaustedOrEaten);
         }
     }
 
@@ -693,8 +693,8 @@ public sealed class CardEffectRecursion : CardEffectBase, ICardTargetingCardEffe
                 var info = new CardAnimator.CardUpgradeAnimationInfo(
                     toCardState, 
                     upgrade, 
-                    origin: CardPile.None,
-                    destination: CardPile.DeckPileTop,
+                    sourcePile: CardPile.None,
+                    targetPile: CardPile.DeckPileTop,
                     1, 1);
                 CardAnimator.DoAddRecentCardUpgrade.Dispatch(info);
                 

@@ -40,7 +40,7 @@ public sealed class CardEffectResetCooldown : CardEffectBase
             {
                 // Overrides immunity so units immune to statuses still get the cooldown.
                 CharacterState.AddStatusEffectParams cooldownParams = new CharacterState.AddStatusEffectParams { sourceRelicState = cardEffectParams.sourceRelic, sourceCardState = cardEffectParams.playedCard, sourceIsHero = cardEffectState.GetSourceTeamType() == Team.Type.Heroes, overrideImmunity = true };
-                target.AddStatusEffect(StatusEffectConsts.cooldown, cooldownCount, cooldownParams, isHiddenFromTriggers: cardEffectParams.isFromHiddenTrigger, showFloatingStatusNotification: true);
+                target.AddStatusEffect(StatusEffectConsts.cooldown, cooldownCount, cooldownParams, isFromHiddenTrigger: cardEffectParams.isFromHiddenTrigger);
             }
         }
         yield break;

@@ -40,7 +40,7 @@ public sealed class CardEffectSacrificeOrFeed : CardEffectBase
                 var combatManager = coreGameManagers.GetCombatManager();
                 owner.GetCharacterUI().ShowEffectVFX(owner, combatManager.FeedingVFX);
                 combatManager.QueueTrigger(owner, CharacterTriggerData.Trigger.OnFeed);
-                yield return combatManager.ApplyCardTriggers(CardTriggerType.OnFeed, owner.GetSpawnerCard(), selfTarget: owner);
+                yield return combatManager.ApplyCardTriggers(CardTriggerType.OnFeed, owner.GetSpawnerCard(), triggeredCharacter: owner);
                 yield return combatManager.RunTriggerQueue();
             }
         }

@@ -43,7 +43,7 @@ public sealed class CardEffectSpawnHero : CardEffectBase
 
         CharacterState summonedCharacterState = null;
         // The summonedCharacterState local is passed by value and stays null here.
-        yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, cardEffectParams.selectedRoom, summonedCharacter: summonedCharacterState, onlyShowUiInPreview: coreGameManagers.GetSaveManager().PreviewMode);
+        yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, cardEffectParams.selectedRoom, outCharacterState: summonedCharacterState, createInPreviewState: coreGameManagers.GetSaveManager().PreviewMode);
         // The room's unit order is refreshed after the spawn.
         yield return coreGameManagers.GetRoomManager().HandleRoomUnitOrderPossiblyChanged();
     }

@@ -29,7 +29,7 @@ public class CardEffectSpawnHeroIfNoOtherHeroUnits : CardEffectBase
             }
 
             using (LansaLix.GenericPools.GetList<CharacterState>(out var otherAllyUnits)) {
-                room.AddCharactersToList(otherAllyUnits, Team.Type.Heroes, addNull: false);   
+                room.AddCharactersToList(otherAllyUnits, Team.Type.Heroes, allowDead: false);   
                 // A count of 1 or less allows play, so the self unit alone still passes.
                 return otherAllyUnits.Count <= 1;
             }
@@ -64,7 +64,7 @@ public class CardEffectSpawnHeroIfNoOtherHeroUnits : CardEffectBase
         }
 
         CharacterState summonedCharacterState = null;
-        yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, cardEffectParams.selectedRoom, summonedCharacter: summonedCharacterState, onlyShowUiInPreview: coreGameManagers.GetSaveManager().PreviewMode);
+        yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, cardEffectParams.selectedRoom, outCharacterState: summonedCharacterState, createInPreviewState: coreGameManagers.GetSaveManager().PreviewMode);
         yield return coreGameManagers.GetRoomManager().HandleRoomUnitOrderPossiblyChanged();
     }
 }

@@ -260,7 +260,7 @@ public sealed class CardEffectSpawnMonster : CardEffectBase, ICardEffectMonsterS
                 // card's own spawn presentation. Every other spawn shows the spawn visuals.
                 bool spawnVisuals = isDead || normalMonstersSpawned > 0 || cardStateToUse == null;
                 yield return monsterManager.CreateMonsterState(characterDataToSpawn, cardStateToUse, cardEffectParams.selectedRoom, (CharacterState a) => newMonster = a, spawnMode, monsterPoint, null, false,
-                    monsterSetupCallback: null, onBeforeSetupReferences: null, characterSetupCallback: null, spawnVisuals: spawnVisuals, spawnerCharacter: null, forceSpawnedOutOfTurn: true, spawnSourceCard: cardEffectParams.playedCard); // Always forceSpawnedOutOfTurn = true, even though it's also true by default. This prevents monsters that spawn with onSpawnCharacterIntentCardData from prematurely playing these intent cards.
+                    originalCharacterData: null, startingStatusEffects: null, startingStatusEffectParams: null, afterCharacterSetup: null, expectToFindSpawnPoint: true, fromPlayedCard: cardEffectParams.playedCard); // Always forceSpawnedOutOfTurn = true, even though it's also true by default. This prevents monsters that spawn with onSpawnCharacterIntentCardData from prematurely playing these intent cards.
 
                 CardUpgradeData cardUpgradeData = cardEffectState.GetParamCardUpgradeData();
                 if (newMonster != null && cardUpgradeData != null)

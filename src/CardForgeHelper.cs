@@ -154,7 +154,7 @@ public static class CardForgeHelper
                     // Each preview upgrade gets a unique id so the temporary upgrades can be told
                     // apart when they are applied and removed below.
                     cardUpgradeState.SetCardUpgradeDataId(Guid.NewGuid().ToString());
-                    chosenCardState.ApplyTemporaryUpgrade(cardUpgradeState: cardUpgradeState, entityId: null, cardManager: null);
+                    chosenCardState.ApplyTemporaryUpgrade(upgradeState: cardUpgradeState, saveManager: null, id: null);
                 }
                 // The hand UI is drawn while the upgrades are on the card; removing them
                 // afterwards leaves the card state as it was before the preview.
@@ -191,17 +191,17 @@ public static class CardForgeHelper
             // instance many times, one entry per point.
             foreach (CardUpgradeState cardUpgradeState in forgeUpgradeStates)
             {
-                chosenCardState.ApplyTemporaryUpgrade(cardUpgradeState: cardUpgradeState, entityId: null, cardManager: null);
+                chosenCardState.ApplyTemporaryUpgrade(upgradeState: cardUpgradeState, saveManager: null, id: null);
             }
             foreach (CardUpgradeState cardUpgradeState in permForgeUpgradeStates)
             {
-                chosenCardState.ApplyPermanentUpgrade(cardUpgradeState, saveManager, updateCharactersInPlay: true);
+                chosenCardState.ApplyPermanentUpgrade(cardUpgradeState, saveManager, ignoreUpgradeAnimation: true);
             }
 
             // Body text and hand UI are refreshed before on-forge triggers run, so triggers see
             // the upgraded card.
             chosenCardState.UpdateCardBodyText();
-            cardManager.RefreshCardInHand(chosenCardState, instant: true, animateCostChange: false);
+            cardManager.RefreshCardInHand(chosenCardState, cleanupTweens: true, resetHandState: false);
 
             CombatManager combatManager = coreGameManagers.GetCombatManager();
             yield return combatManager.ApplyCardTriggers(CardTriggerType.OnForge, chosenCardState);
@@ -288,7 +288,7 @@ public static class CardForgeHelper
 
         CardManager cardManager = coreGameManagers.GetCardManager();
 
-        foreach (CardState cardState in cardManager.GetHand(onlyVisualCards: false))
+        foreach (CardState cardState in cardManager.GetHand(shouldCopy: false))
         {
             if (!CardForgeHelper.RejectCardFilterFunc(cardState, forgeUpgradeData, forgeUpgradeFilter))
             {
@@ -309,7 +309,7 @@ public static class CardForgeHelper
         CardManager cardManager = coreGameManagers.GetCardManager();
 
         // The deck here means draw pile and discard pile; cards in hand are not included.
-        foreach (CardState cardState in cardManager.GetDrawPile(returnReference: false))
+        foreach (CardState cardState in cardManager.GetDrawPile(shouldCopy: false))
         {
             if (!CardForgeHelper.RejectCardFilterFunc(cardState, forgeUpgradeData, forgeUpgradeFilter))
             {
@@ -317,7 +317,7 @@ public static class CardForgeHelper
             }
         }
 
-        foreach (CardState cardState in cardManager.GetDiscardPile(returnReference: false))
+        foreach (CardState cardState in cardManager.GetDiscardPile(shouldCopy: false))
         {
             if (!CardForgeHelper.RejectCardFilterFunc(cardState, forgeUpgradeData, forgeUpgradeFilter))
             {
@@ -364,7 +364,7 @@ public static class CardForgeHelper
     {
         CardManager cardManager = coreGameManagers.GetCardManager();
 
-        foreach (CardState cardState in cardManager.GetHand(onlyVisualCards: false))
+        foreach (CardState cardState in cardManager.GetHand(shouldCopy: false))
         {
             if (!CardForgeHelper.RejectCardFilterFunc(cardState, forgeUpgradeData, forgeUpgradeFilter))
             {
@@ -383,7 +383,7 @@ public static class CardForgeHelper
     {
         CardManager cardManager = coreGameManagers.GetCardManager();
 
-        foreach (CardState cardState in cardManager.GetDrawPile(returnReference: false))
+        foreach (CardState cardState in cardManager.GetDrawPile(shouldCopy: false))
         {
             if (!CardForgeHelper.RejectCardFilterFunc(cardState, forgeUpgradeData, forgeUpgradeFilter))
             {
@@ -391,7 +391,7 @@ public static class CardForgeHelper
             }
         }
 
-        foreach (CardState cardState in cardManager.GetDiscardPile(returnReference: false))
+        foreach (CardState cardState in cardManager.GetDiscardPile(shouldCopy: false))
         {
             if (!CardForgeHelper.RejectCardFilterFunc(cardState, forgeUpgradeData, forgeUpgradeFilter))
             {
@@ -855,7 +855,7 @@ public static class CardForgeHelper
         }
 
         chosenCardState.UpdateCardBodyText();
-        cardManager.RefreshCardInHand(chosenCardState, instant: true, animateCostChange: false);
+        cardManager.RefreshCardInHand(chosenCardState, cleanupTweens: true, resetHandState: false);
     }
 
     public static IEnumerator ApplyForgePointsUpgradeToUnit(CharacterState chosenUnit, SpawnPoint dropLocation, UnitUpgradeLifetime upgradeLifetime, ICoreGameManagers coreGameManagers)
@@ -908,7 +908,7 @@ public static class CardForgeHelper
                     if (spawnerCard == null)
                         break;
                     foreach (CardUpgradeState cardUpgradeState in forgeUpgradeStates)
-                        spawnerCard.ApplyTemporaryUpgrade(cardUpgradeState: cardUpgradeState, entityId: null, cardManager: null);
+                        spawnerCard.ApplyTemporaryUpgrade(upgradeState: cardUpgradeState, saveManager: null, id: null);
                     yield return combatManager.ApplyCardTriggers(CardTriggerType.OnForge, spawnerCard);
                     break;
                 case UnitUpgradeLifetime.Permanent:
@@ -916,7 +916,7 @@ public static class CardForgeHelper
                     if (spawnerCardForPermanent == null)
                         break;
                     foreach (CardUpgradeState cardUpgradeState in forgeUpgradeStates)
-                        spawnerCardForPermanent.ApplyPermanentUpgrade(cardUpgradeState, saveManager, updateCharactersInPlay: false);
+                        spawnerCardForPermanent.ApplyPermanentUpgrade(cardUpgradeState, saveManager, ignoreUpgradeAnimation: false);
                     yield return combatManager.ApplyCardTriggers(CardTriggerType.OnForge, spawnerCardForPermanent);
                     break;
                 default:

@@ -2290,7 +2290,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 				discardEffect = discardCardParams.overrideDiscardEffect;
 			}
 			handUI.RemoveCard(cardIndex, discardCardParams.wasPlayed, discardCardParams.handDiscarded, discardEffect, discardCardParams.effectDelay,
-				cardState: discardCardParams.discardCard, triggeredByCard: discardCardParams.triggeredByCard, dropLocation: discardCardParams.dropLocation);
+				cardDiscarded: discardCardParams.discardCard, triggeredByCard: discardCardParams.triggeredByCard, dropLocation: discardCardParams.dropLocation);
 		}
 	}
 
@@ -3242,7 +3242,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 		// Add TempAppliedUpgrade cards
 		foreach (CardUpgradeState cardUpgradeState in nextAddedTempCardUpgrades)
 		{
-			CardUpgradeHelper.TryApplyUpgradeToCard(cardState, null, cardUpgradeState, temporaryUpgrade: true, checkUpgradeFilters: false, allGameManagers.GetCoreManagers());
+			CardUpgradeHelper.TryApplyUpgradeToCard(cardState, null, cardUpgradeState, isTemporaryUpgrade: true, isFromHiddenTrigger: false, allGameManagers.GetCoreManagers());
 		}
 
 		nextAddedTempCardUpgrades.Clear();

@@ -1514,7 +1514,7 @@ public sealed partial class CardState : ILocalizationEffectPower, IFromFileLoada
                     int strikeCountModifedByRelics = effect.count;
                     if (relicManager != null)
                     {
-                        strikeCountModifedByRelics = relicManager.GetStatusEffectStacksModifiedByRelics(effect, silent: true);
+                        strikeCountModifedByRelics = relicManager.GetStatusEffectStacksModifiedByRelics(effect);
                     }
                     numStrikes += strikeCountModifedByRelics;
                     break;
@@ -1537,7 +1537,7 @@ public sealed partial class CardState : ILocalizationEffectPower, IFromFileLoada
                     int burstCountModifedByRelics = effect.count;
                     if (relicManager != null)
                     {
-                        burstCountModifedByRelics = relicManager.GetStatusEffectStacksModifiedByRelics(effect, silent: true);
+                        burstCountModifedByRelics = relicManager.GetStatusEffectStacksModifiedByRelics(effect);
                     }
                     numStrikes += burstCountModifedByRelics;
                     break;

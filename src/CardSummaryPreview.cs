@@ -49,8 +49,8 @@ public sealed class CardSummaryPreview : PreviewTooltip
                 uiState = CardUI.CardUIState.Screen,
                 saveManager = saveManager
             });
-            cardUI.SetFocus(null, showingPreview: true, CardTooltipContainer.LoreTooltipSetting.Never);
-            cardUI.EnableInteractivity(value: false);
+            cardUI.SetFocus(null, showTooltips: true, CardTooltipContainer.LoreTooltipSetting.Never);
+            cardUI.EnableInteractivity(isInteractive: false);
         }
     }
 

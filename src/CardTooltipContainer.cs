@@ -632,7 +632,7 @@ public sealed class CardTooltipContainer : TooltipContainer {
             var tooltipStatusEffectUI = InstantiateTooltipStatusEffect("unit_ability", StatusEffectManager.Instance);
             tooltipStatusEffectUI?.InitUnitAbilityFromStatus("unit_ability", abilityCardData, StatusEffectManager.Instance, (body) => {
                 // The status body is replaced by the ability description rather than added to.
-                return TooltipUI.AppendUnitAbilityDescToStatusEffectBody(string.Empty, abilityCardState, rootCardState: rootCardState);
+                return TooltipUI.AppendUnitAbilityDescToStatusEffectBody(string.Empty, abilityCardState, parentCardState: rootCardState);
             });
             // Add tooltips for effects _inside_ the ability card
             AddTooltipsForCardState(abilityCardState, _saveManager);

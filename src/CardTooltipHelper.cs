@@ -253,7 +253,7 @@ public static class CardTooltipHelper
             {
                 // A throwaway trigger state is built only to render the text. Callers that pass a
                 // state get its current text instead.
-                cardState = new CardState(cardData, null, isTrigger: true);
+                cardState = new CardState(cardData, null, setupStartingUpgrades: true);
             }
             // Paragraph breaks are collapsed into the item separator so the card text stays
             // compact inside a tooltip body.

@@ -49,7 +49,7 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
         CardState thisCard = GetCard();
         if (thisCard != null && thisCard.GetCardType() == CardType.Spell)
         {
-            thisCard.RemoveUpgrade(upgradeState: GetCachedTraitUpgradeState(), cardModifiers: thisCard.GetCardStateModifiers());
+            thisCard.RemoveUpgrade(upgradeStateToRemove: GetCachedTraitUpgradeState(), modifiers: thisCard.GetCardStateModifiers());
         }
         upgradeActive = false;
     }
@@ -305,16 +305,16 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
         switch (upgradeTrigger)
         {
             case UpgradeManagementTrigger.addUpgrade:
-                yield return target.ApplyCardUpgrade(traitUpgradeState, addToDeckAsPowerUp: false, cardUpgradeStateId: traitUpgradeState.GetCardUpgradeDataId(), causedByCharacterTrait: true);
+                yield return target.ApplyCardUpgrade(traitUpgradeState, fromSpawn: false, upgradeId: traitUpgradeState.GetCardUpgradeDataId(), addRoomStateModifiers: true);
                 upgradeActive = true;
                 break;
             case UpgradeManagementTrigger.removeUpgrade:
-                yield return target.RemoveCardUpgrade(traitUpgradeState, traitUpgradeState.GetCardUpgradeDataId(), causedByCharacterTrait: true);
+                yield return target.RemoveCardUpgrade(traitUpgradeState, traitUpgradeState.GetCardUpgradeDataId(), removeRoomStateModifiers: true);
                 upgradeActive = false;
                 break;
             case UpgradeManagementTrigger.resetUpgrade:
                 // If resetUpgrade reached here its a bug. Reset should not apply for character.
-                yield return target.RemoveCardUpgrade(traitUpgradeState, traitUpgradeState.GetCardUpgradeDataId(), causedByCharacterTrait: true);
+                yield return target.RemoveCardUpgrade(traitUpgradeState, traitUpgradeState.GetCardUpgradeDataId(), removeRoomStateModifiers: true);
                 upgradeActive = false;
                 break;
         }
@@ -351,6 +351,6 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
         // so the text and cost shown in hand stay in step.
         thisCard.ReapplyMagicPowerScalingFromTraitsToAllExistingUpgrades(coreGameManagers);
         thisCard.UpdateCardBodyText();
-        cardManager.RefreshCardInHand(thisCard, hideFX: false);
+        cardManager.RefreshCardInHand(thisCard);
     }
 }

@@ -99,7 +99,7 @@ public sealed class CardTraitCopyOnPlay : CardTraitState
             upgradeInfo.ignoreTempUpgrades = false;
             upgradeInfo.copyModifiersFromCard = cardState;
 
-            cardManager.AddNewCardCopy(cardData, cardState, CardPile.HandPile, useSplashAddEffect: false, upgradeInfo);
+            cardManager.AddNewCardCopy(cardData, cardState, CardPile.HandPile, permanent: false, upgradeInfo);
         }
     }
 

@@ -201,7 +201,7 @@ public sealed class CardTraitDamageOverflow : CardTraitState
         if(overflow <= 0)
             yield break;
 
-        RoomState room = damageParams.targetCharacter.GetCurrentRoom(useSwapped: false);
+        RoomState room = damageParams.targetCharacter.GetCurrentRoom(allowLastKnownRoom: false);
         if (room == null)
             yield break;
         else
@@ -220,7 +220,7 @@ public sealed class CardTraitDamageOverflow : CardTraitState
 
             using (GenericPools.GetList(out List<CharacterState> targetsContext))
             {
-                room.AddCharactersToList(targetsContext, creaturesTargetted: targetTeam, roomAbstractAndElevator: false);
+                room.AddCharactersToList(targetsContext, onTeam: targetTeam, allowDead: false);
                 
                 // The struck unit is removed so that it does not take the overflow as well.
                 targetsContext.Remove(damageParams.targetCharacter);

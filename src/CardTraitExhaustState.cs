@@ -50,7 +50,7 @@ public sealed class CardTraitExhaustState : CardTraitState
 				// runs.
 				isExhausted = true;
 				exhaustedCard = discardCardParams.discardCard;
-				cardManager.MoveToStandByPile(discardCardParams.discardCard, discardCardParams.wasPlayed, delayable: true, condition, discardCardParams);
+				cardManager.MoveToStandByPile(discardCardParams.discardCard, discardCardParams.wasPlayed, wasExhausted: true, condition, discardCardParams);
 				yield return combatManager.TryExhaustIntroFtue();
 			}
 		}

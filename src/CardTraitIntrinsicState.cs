@@ -13,7 +13,7 @@ public sealed class CardTraitIntrinsicState : CardTraitState
 	{
 		CardManager cardManager = coreGameManagers.GetCardManager();
 		// Drawn from the deck before the opening hand, without animation.
-		cardManager.DrawSpecificCard(thisCard, animate: false, HandUI.DrawSource.Deck);
+		cardManager.DrawSpecificCard(thisCard, useEffectDelay: false, HandUI.DrawSource.Deck);
 	}
 
 	public override string GetCardText()

@@ -20,7 +20,7 @@ public sealed class CardTraitMagneticState : CardTraitState
 		{
 			return 0;
 		}
-		if (!cardManager.DrawSpecificCard(thisCard, animate: false, HandUI.DrawSource.Deck))
+		if (!cardManager.DrawSpecificCard(thisCard, useEffectDelay: false, HandUI.DrawSource.Deck))
 		{
 			return 0;
 		}

@@ -35,7 +35,7 @@ public sealed class CardTraitRetain : CardTraitState
 		retained = false;
 		if (!cardManager.GetHand().Contains(thisCard))
 		{
-			cardManager.DrawSpecificCard(thisCard, animate: false, HandUI.DrawSource.Deck);
+			cardManager.DrawSpecificCard(thisCard, useEffectDelay: false, HandUI.DrawSource.Deck);
 			// Reduces the normal draw by one to make up for the returned card.
 			cardManager.AdjustDrawCountModifier(-1);
 		}

@@ -23,7 +23,7 @@ public sealed class CardTraitSalvage : CardTraitState
 		CardManager cardManager = coreGameManagers.GetCardManager();
 		CombatManager combatManager = coreGameManagers.GetCombatManager();
 		// Flagged as a salvage play; the -1 and null parameters keep the default values.
-		cardManager.PlayAnyCard(discardCard, out var _, null, null, fromSalvageEffect: true, cardPlayedAsFreeCopyForMonster: false, fromPocketWatch: false, null, null, -1);
+		cardManager.PlayAnyCard(discardCard, out var _, null, null, ignoreCost: true, discardCard: false, fromDirectPlay: false, null, null, -1);
 		// Effects must resolve before exhausted-card triggers run.
 		yield return combatManager.ManuallyProcessEffectsQueue();
 		yield return cardManager.RunCardExhaustedCharacterTriggers();

@@ -76,7 +76,7 @@ public sealed class CardTriggerUpgradeEffect : ICardTriggerEffect
             foreach (CharacterState characterState in characters)
             {
                 // The empty display name is passed as it stands.
-                yield return characterState.ApplyCardUpgrade(cardUpgradeState, false, displayName: "");
+                yield return characterState.ApplyCardUpgrade(cardUpgradeState, false, upgradeId: "");
             }
         }
     }

@@ -1196,7 +1196,7 @@ public sealed class CardUI : MonoBehaviour, IDataView<CardUI.StateParams>, IData
         }
         else
         {
-            cardState.GenerateCardBodyText(out inCombatFormattedCardText, highlightUpgrades:true);
+            cardState.GenerateCardBodyText(out inCombatFormattedCardText, highlightEntireUpgrades:true);
         }
         // Converts the custom highlight tags into TextMesh Pro colour tags, or strips them, before
         // the text reaches the frame.

@@ -60,7 +60,7 @@ public sealed class ChallengeCardMasteryRewardItemUI : MonoBehaviour, IDataView<
         }
         else
         {
-            cardFrameUI.Set(frameType, setCurrentFrameAsFocused: true);
+            cardFrameUI.Set(frameType, hideIfNone: true);
         }
         
         // Moved to the end each time it is set, so tiles follow the order in which Set is called.

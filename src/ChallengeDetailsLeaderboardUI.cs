@@ -325,7 +325,7 @@ public sealed class ChallengeDetailsLeaderboardUI : MonoBehaviour
                 {
                     if (waitingDialog != null)
                     {
-                        waitingDialog.Close(ignoreCallbacks: false);
+                        waitingDialog.Close(isBaseScreenChange: false);
                     }
 
                     screenManager.ShowScreen(ScreenName.RunSummary,
@@ -361,7 +361,7 @@ public sealed class ChallengeDetailsLeaderboardUI : MonoBehaviour
                 {
                     if (waitingDialog != null)
                     {
-                        waitingDialog.Close(ignoreCallbacks: false);
+                        waitingDialog.Close(isBaseScreenChange: false);
                     }
 
                     string responseLocalizationKey = error.GetResponseLocalizationKey("Message_RunSummaryLoadFailed");
@@ -435,14 +435,14 @@ public sealed class ChallengeDetailsLeaderboardUI : MonoBehaviour
         
         // Switching tabs always reloads from the player's own page rather than keeping the current
         // page number.
-        if (allEntriesButton && allEntriesButton.TryTrigger(mapping, triggeredUI, triggeredMappingID, ignoreState: false))
+        if (allEntriesButton && allEntriesButton.TryTrigger(mapping, triggeredUI, triggeredMappingID, allowInactive: false))
         {
             SelectedTab = TabType.Global;
             FetchLeaderboardEntries(FETCH_PLAYER_PAGE);
             return true;
         }
         
-        if (friendsOnlyButton && friendsOnlyButton.TryTrigger(mapping, triggeredUI, triggeredMappingID, ignoreState: false))
+        if (friendsOnlyButton && friendsOnlyButton.TryTrigger(mapping, triggeredUI, triggeredMappingID, allowInactive: false))
         {
             SelectedTab = TabType.Friends;
             FetchLeaderboardEntries(FETCH_PLAYER_PAGE);

@@ -439,8 +439,8 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 				if (CurrentChallenge != null)
 				{
 					CurrentChallenge.Button.Select();
-					CurrentChallenge.SetSelected(isSelected: true);
-					CurrentChallenge.SetHovered(isHovered: false);
+					CurrentChallenge.SetSelected(setSelected: true);
+					CurrentChallenge.SetHovered(setHovered: false);
 				}
 			}
 			else

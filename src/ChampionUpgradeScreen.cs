@@ -183,7 +183,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		this.targetChampionClassId = targetChampionClassId;
 		// tryAll lets the screen initialize here, since the upgrade tree needed by CanInitialize
 		// is only set just above.
-		TryInitialize(tryAll: true);
+		TryInitialize(requireInitialization: true);
 		foreach (UpgradeCardChoiceItem upgradeChoiceItem in upgradeChoiceItems)
 		{
 			upgradeChoiceItem.transform.localScale = Vector3.one;
@@ -208,7 +208,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		{
 			// The permanent upgrade is applied before the earlier tree upgrades are removed, so
 			// the new upgrade is in place when the tree prunes what it replaces.
-			preCardState.ApplyPermanentUpgrade(data.upgradeState, saveManager, applyFireCardStateModifiedTrigger: false);
+			preCardState.ApplyPermanentUpgrade(data.upgradeState, saveManager, ignoreUpgradeAnimation: false);
 			num = preCardState.GetCardStateModifiers().GetCardUpgrades().Count;
 			preCardState.RemoveEarlierTreeUpgrades(data.upgradeState, upgradeTree);
 		}
@@ -218,7 +218,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 			{
 				// Each allied champion gets its upgrade pruned against its own tree, not the
 				// target champion's tree.
-				additionalChampUpgrade.cardToUpgrade.ApplyPermanentUpgrade(additionalChampUpgrade.upgradeToApply, saveManager, applyFireCardStateModifiedTrigger: false);
+				additionalChampUpgrade.cardToUpgrade.ApplyPermanentUpgrade(additionalChampUpgrade.upgradeToApply, saveManager, ignoreUpgradeAnimation: false);
 				additionalChampUpgrade.cardToUpgrade.RemoveEarlierTreeUpgrades(additionalChampUpgrade.upgradeToApply, additionalChampUpgrade.upgradeTreeToPrune);
 			}
 		}
@@ -414,7 +414,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 					continue;
 				}
 				CardUpgradeState cardUpgradeState = new CardUpgradeState();
-				cardUpgradeState.Setup(randomChoices2[0], shouldAttach: false, shouldDestroy: false);
+				cardUpgradeState.Setup(randomChoices2[0], skipPersistentData: false, setIsFromHiddenTrigger: false);
 				additionalChampionUpgrades.Add(new AdditionalChampionUpgradeData
 				{
 					cardToUpgrade = item,
@@ -426,7 +426,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		foreach (CardUpgradeData item2 in randomChoices)
 		{
 			CardUpgradeState cardUpgradeState2 = new CardUpgradeState();
-			cardUpgradeState2.Setup(item2, shouldAttach: false, shouldDestroy: false);
+			cardUpgradeState2.Setup(item2, skipPersistentData: false, setIsFromHiddenTrigger: false);
 			CardState upgradedCardState = CardManager.GetUpgradedCardState(cardData, cardState, cardUpgradeState2, saveManager, saveManager.GetAllGameData());
 			CardUpgradeState mostRecentUpgrade = upgradedCardState.GetTemporaryCardStateModifiers().GetMostRecentUpgrade();
 			// The preview state merges earlier tree upgrades into the newest one so that the shown
@@ -458,7 +458,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		{
 			// A failed character spawn is swallowed so the options stay usable; champion then
 			// keeps its old reference, and that object was already destroyed above.
-			champion = InstantiateCharacter(cardState.GetSpawnCharacterData(), championRoot, supportsAnimations: false, defaultCharacterPrefab, characterRimLights);
+			champion = InstantiateCharacter(cardState.GetSpawnCharacterData(), championRoot, isInSilhouette: false, defaultCharacterPrefab, characterRimLights);
 		}
 		catch
 		{
@@ -594,7 +594,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		{
 			focusedCard?.ResetFocus();
 			focusedCard = card;
-			UIScreen.FocusCardInLayoutGroup(focusedCard, optionsLayoutGroup, CardTooltipContainer.LoreTooltipSetting.Never, transformAnim: false);
+			UIScreen.FocusCardInLayoutGroup(focusedCard, optionsLayoutGroup, CardTooltipContainer.LoreTooltipSetting.Never, skipTooltipDelay: false);
 			zoomButton.SetActive(focusedCard != null && InputManager.Inst.currentInputDeviceMode != InputDeviceType.Mouse);
 		}
 	}
@@ -603,9 +603,9 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 	{
 		if (focusedOption != option)
 		{
-			focusedOption?.SetFocused(show: false);
+			focusedOption?.SetFocused(focused: false);
 			focusedOption = option;
-			focusedOption?.SetFocused(show: true);
+			focusedOption?.SetFocused(focused: true);
 		}
 	}
 

@@ -132,9 +132,9 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 				{
 					// A room in its relentless phase can keep effects that opt out of removal; a
 					// unit with no current room never counts as relentless.
-					bool value = GetCurrentRoom(forceCurrent: false) != null && roomManager.RoomIsInRelentlessPhase(GetCurrentRoom(forceCurrent: false), combatManager);
+					bool value = GetCurrentRoom(allowLastKnownRoom: false) != null && roomManager.RoomIsInRelentlessPhase(GetCurrentRoom(allowLastKnownRoom: false), combatManager);
 					RelicState result;
-					if (relicManager.GetShouldRemove(removeOn: true, statusEffect.Value.State.GetStatusId(), this, out result) && (!value || !statusEffect.Value.State.PreventRemovalDuringRelentlessPhase))
+					if (relicManager.GetShouldRemove(removeAtContext: true, statusEffect.Value.State.GetStatusId(), this, out result) && (!value || !statusEffect.Value.State.PreventRemovalDuringRelentlessPhase))
 					{
 						// One stack always goes, plus whatever the effect adds from its current
 						// count; with 3 stacks and 1 extra, 2 are removed.
@@ -163,7 +163,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 					// current room index.
 					yield return roomUI.SetSelectedRoom(spawnPoint?.GetRoomOwner().GetRoomIndex() ?? GetCurrentRoomIndex());
 				}
-				RemoveStatusEffect(item.Key, item.Value, removeEvenIfInfinite: true);
+				RemoveStatusEffect(item.Key, item.Value, allowModification: true);
 				// The entry is removed only once it reaches zero, so effects that kept stacks stay
 				// listed.
 				if (PrimaryStateInformation.statusEffects[item.Key].Count == 0)

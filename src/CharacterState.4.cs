@@ -894,12 +894,12 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
             {
                 if (isInFront && !PrimaryStateInformation.deathWishSources.Contains(characterTrigger))
                 {
-                    combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnDeathwish, triggerState: characterTrigger);
+                    combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnDeathwish, exclusiveTrigger: characterTrigger);
                     PrimaryStateInformation.deathWishSources.Add(characterTrigger);
                 }
                 else if (!isInFront && PrimaryStateInformation.deathWishSources.Contains(characterTrigger))
                 {
-                    combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnDeathwishLost, triggerState: characterTrigger);
+                    combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnDeathwishLost, exclusiveTrigger: characterTrigger);
                     PrimaryStateInformation.deathWishSources.Remove(characterTrigger);
                 }
             }

@@ -279,7 +279,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 				statusId = statusStackData.statusId
 			};
 			int relicCount = relicManager.GetStatusEffectStacksModifiedByRelics(fakeStatu, this,
-				addStatusEffectParams.fromEffectType, addPermanentUpgradeCount: true);
+				addStatusEffectParams.fromEffectType, includeAdders: true);
 			if (relicCount > 0)
 			{
 				AddStatusEffect(statusId, relicCount, addStatusEffectParams, triggeredByCharacter, false,

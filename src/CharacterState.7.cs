@@ -659,7 +659,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         if (GetTeamType() == Team.Type.Monsters || fromCard)
         {
             worldMovementData.position = destinationPos;
-            destinationSpawnPoint.GetRoomOwner()?.UpdateSpawnPointPositions(GetTeamType(), -1, false, suppressAudio: true);
+            destinationSpawnPoint.GetRoomOwner()?.UpdateSpawnPointPositions(GetTeamType(), -1, false, resetPositions: true);
             SetWorldPosition(worldMovementData, null, true);
             allGameManagers.GetAchievementManager().CharacterBumped(this);
 

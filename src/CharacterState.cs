@@ -491,7 +491,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 			{
 				if (TryGetCharacterTriggerEffectStates(CharacterTriggerData.Trigger.OnMoonLit, out var effectStates, upgradeId))
 				{
-					yield return combatManager.ApplyEffects((List<CardEffectState>)effectStates, GetCurrentRoomIndex(), GetSpawnerCard(), preview: false, sourceRelic: null, target: this, skipWhenNull: true);
+					yield return combatManager.ApplyEffects((List<CardEffectState>)effectStates, GetCurrentRoomIndex(), GetSpawnerCard(), fromPlayedCard: false, sourceRelic: null, selfTarget: this);
 				}
 			}
 
@@ -499,7 +499,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 			{
 				if (TryGetCharacterTriggerEffectStates(CharacterTriggerData.Trigger.OnMoonShade, out var effectStates, upgradeId))
 				{
-					yield return combatManager.ApplyEffects((List<CardEffectState>)effectStates, GetCurrentRoomIndex(), GetSpawnerCard(), preview: false, sourceRelic: null, target: this, skipWhenNull: true);
+					yield return combatManager.ApplyEffects((List<CardEffectState>)effectStates, GetCurrentRoomIndex(), GetSpawnerCard(), fromPlayedCard: false, sourceRelic: null, selfTarget: this);
 				}
 			}
 		}
@@ -799,7 +799,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 		AssertNotDestroyed(DestroyedState.InRemoveList);
 
 		var triggerState = new CharacterTriggerState();
-		triggerState.Setup(triggerData, teamType, saveManager, userCreated: false, isBoss: false);
+		triggerState.Setup(triggerData, teamType, saveManager, suppressTriggerNotificationOverride: false, isFromEquipment: false);
 		triggerState.canDisplayOnCharacter = displayIcon;
 		triggerState.tooltipPriority = tooltipPriority;
 		triggerState.isNoCountModifiersAllowed = isNoCountModifiersAllowed;
@@ -838,7 +838,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 			{
 				if (triggerState.GetTrigger() == CharacterTriggerData.Trigger.OnDeathwishLost)
 				{
-					yield return combatManager.QueueAndRunTrigger(this, triggerState.GetTrigger(), null, nonStackable: true, bypassChecks: true, null, 1, triggerState);
+					yield return combatManager.QueueAndRunTrigger(this, triggerState.GetTrigger(), null, canAttackOrHeal: true, canFireTriggers: true, null, 1, triggerState);
 				}
 				triggers.RemoveAt(i);
 			}

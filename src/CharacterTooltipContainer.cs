@@ -126,13 +126,13 @@ public sealed class CharacterTooltipContainer : TooltipContainer
 		ShowTooltip(CharacterTooltipHelper.GetMainTooltipContent(characterState));
 		List<(TooltipContent content, bool isPriority)> tooltips = CharacterTooltipHelper.GetAdditionalTooltipContents(
 			characterState, 
-			overrideEmptiness: false,
+			isFromCompendium: false,
 			_statusEffectManager,
 			_saveManager
 		);
 		foreach ((TooltipContent content, bool isPriority) in tooltips)
 		{
-			ShowTooltip(content, isPriorityTooltip: isPriority);
+			ShowTooltip(content);
 		}
 
 		if (enableTooltips)
@@ -287,7 +287,7 @@ public sealed class CharacterTooltipContainer : TooltipContainer
 		if (!InputManager.Inst.currentInputModeUsesNavigation)
 		{
 			// if we moved the camera while over a character, keep showing the tooltips
-			SpawnPointUI charUIEnter = CoreInput.GetUIComponentAtScreenPos<SpawnPointUI>(Input.mousePosition, distanceLimit:false);
+			SpawnPointUI charUIEnter = CoreInput.GetUIComponentAtScreenPos<SpawnPointUI>(Input.mousePosition, ignoreBlockers:false);
 			if (charUIEnter != null && ShouldEnableTooltips(charUIEnter.GetParentRoom().GetRoomIndex()) && charUIEnter.GetParentSpawnPoint().GetCharacterState() != null)
 			{
 				CharacterState characterState = charUIEnter.GetParentSpawnPoint().GetCharacterState();

@@ -90,7 +90,7 @@ public static class CharacterTooltipHelper
         {
             var equipmentCardState = equipment[i];
             
-            TooltipContent tooltipContent = TooltipUI.GetEquipmentContent(equipmentCardState, addHeldEquipmentPrefix: true);
+            TooltipContent tooltipContent = TooltipUI.GetEquipmentContent(equipmentCardState, fullDescription: true);
             // The equipment id replaces whatever id the content had, so each piece gets its own
             // id, and it is always yielded as unstackable.
             tooltipContent.tooltipId = equipmentCardState.GetID();

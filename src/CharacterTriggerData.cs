@@ -333,8 +333,8 @@ public sealed class CharacterTriggerData : ILocalizationEffectPower
 			return false;
 		}
 		// English is used, so a match does not depend on the player's language.
-		string text = a.GetDescriptionKey().LocalizeEnglish(emptyIsError: true, new CardEffectLocalizationContext(a));
-		string text2 = b.GetDescriptionKey().LocalizeEnglish(emptyIsError: true, new CardEffectLocalizationContext(b));
+		string text = a.GetDescriptionKey().LocalizeEnglish(applyParameters: true, new CardEffectLocalizationContext(a));
+		string text2 = b.GetDescriptionKey().LocalizeEnglish(applyParameters: true, new CardEffectLocalizationContext(b));
 		return a.trigger == b.trigger && text == text2;
 	}
 

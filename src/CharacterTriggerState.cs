@@ -319,7 +319,7 @@ public sealed class CharacterTriggerState : ILocalizationEffectPower
 	public string GetLocalizationParameterValue(TranslationToken token, RelicManager relicManager, SaveManager saveManager, CharacterState characterContext, CardState cardContext)
 	{
 		// The text is resolved in notification mode, unlike the data class.
-		return CardState.GetCardTextReplacementValue(this, relicManager, saveManager, characterContext, token, cardContext, forNotifications: true);
+		return CardState.GetCardTextReplacementValue(this, relicManager, saveManager, characterContext, token, cardContext, suppressHighlight: true);
 	}
 
 	public int? GetLocalizationParameterPluralAmount(TranslationToken token, RelicManager relicManager, SaveManager saveManager, CharacterState characterContext, CardState cardContext)

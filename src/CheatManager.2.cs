@@ -39,7 +39,7 @@ public static partial class CheatManager
                 var dlc = dialogue.GetDialogueType() == DialogueData.DialogueType.Railforged ? DLC.Railforged : DLC.None;
                 if (!printedData.Contains(dialogue) &&
                     !saveManager.GetMetagameSave().IsDialogueCompleted(dialogue.GetID(), dlc) &&
-                    dialogue.DoesMeetConditions(saveManager, isPeeked:false, dlc))
+                    dialogue.DoesMeetConditions(saveManager, priorityOnly:false, dlc))
                 {
                     printedData.Add(dialogue);
                     Log.Info(LogGroups.Tools, dialogue.name + (dialogue.GetDialogueType() == DialogueData.DialogueType.Clan ? "" : " (priority)"));
@@ -196,7 +196,7 @@ public static partial class CheatManager
         saveManager.GetMetagameSave().Cheat_UnlockAllClasses(saveManager, onlyCrew);
         foreach (var classData in saveManager.GetBalanceData().GetClassDatas())
         {
-            if (saveManager.IsClassUnlockedInMetagame(classData, dlcUnlocked:false))
+            if (saveManager.IsClassUnlockedInMetagame(classData, skipClassUnlockedCheck:false))
             {
                 saveManager.unlockClassSignal?.Dispatch(classData);
             }
@@ -304,7 +304,7 @@ public static partial class CheatManager
 
     private static void PrintFeature(MetagameSaveData.UnlockedFeature feature)
     {
-        LogSuccess($"{feature}: {saveManager.GetMetagameSave().IsFeatureUnlocked(feature)}", screenLog: true);
+        LogSuccess($"{feature}: {saveManager.GetMetagameSave().IsFeatureUnlocked(feature)}", log: true);
     }
 
     [CheatCommand("ListClanLevels", "List the metagame level of each clan", CheatCommandFlag.DontSaveToReplay)]
@@ -312,13 +312,13 @@ public static partial class CheatManager
     {
         foreach (var classData in saveManager.GetBalanceData().GetClassDatas())
         {
-            if (saveManager.IsClassUnlockedInMetagame(classData, dlcUnlocked:false))
+            if (saveManager.IsClassUnlockedInMetagame(classData, skipClassUnlockedCheck:false))
             {
-                LogSuccess($"{classData.GetTitle()}: {saveManager.GetClassLevelInMetagame(classData.GetID())}", screenLog: true);
+                LogSuccess($"{classData.GetTitle()}: {saveManager.GetClassLevelInMetagame(classData.GetID())}", log: true);
             }
             else
             {
-                LogSuccess($"{classData.GetTitle()}: Locked", screenLog: true);
+                LogSuccess($"{classData.GetTitle()}: Locked", log: true);
             }
         }
     }
@@ -336,15 +336,15 @@ public static partial class CheatManager
         {
             if (saveManager.IsClassUnlockedInRun(classData))
             {
-                LogSuccess($"{classData.GetTitle()}: {saveManager.GetClassLevelInRun(classData.GetID())}", screenLog: true);
+                LogSuccess($"{classData.GetTitle()}: {saveManager.GetClassLevelInRun(classData.GetID())}", log: true);
             }
             else
             {
-                LogSuccess($"{classData.GetTitle()}: Locked ({saveManager.GetClassLevelInRun(classData.GetID())})", screenLog: true);
+                LogSuccess($"{classData.GetTitle()}: Locked ({saveManager.GetClassLevelInRun(classData.GetID())})", log: true);
             }
         }
         var unlockingConditions = saveManager.GetStartingConditions().GetUnlockInfoCopy();
-        LogSuccess($"TFB unlocked: {unlockingConditions.tfb}", screenLog: true);
+        LogSuccess($"TFB unlocked: {unlockingConditions.tfb}", log: true);
     }
 
     [CheatCommand("UnlockAllCardFrames", "Unlock all card frames.", CheatCommandFlag.DontSaveToReplay)]

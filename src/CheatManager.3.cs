@@ -292,12 +292,12 @@ public static partial class CheatManager
     {
         // Unit and room abilities are filtered out of the search, so this command cannot add them
         // as playable cards. SetUnitAbility is the route for unit abilities.
-        if (TrySearchForGameData<CardData>(card, out var cardData, showForcePrefab: true, "cards", (data) => !(data.IsUnitAbility() || data.IsRoomAbility())))
+        if (TrySearchForGameData<CardData>(card, out var cardData, logError: true, "cards", (data) => !(data.IsUnitAbility() || data.IsRoomAbility())))
         {
             // IsBusy stays set until the Addressables load callback runs. A script waits for the
             // card to actually arrive before continuing.
             IsBusy = true;
-            LoadingScreen.AddTask(new LoadAdditionalCards(cardData, Addressables: true, LoadingScreen.DisplayStyle.Spinner, () =>
+            LoadingScreen.AddTask(new LoadAdditionalCards(cardData, loadSpawnedCharacters: true, LoadingScreen.DisplayStyle.Spinner, () =>
             {
                 CardState cardState = saveManager.AddCardToDeck(cardData);
 
@@ -371,7 +371,7 @@ public static partial class CheatManager
         // The pooled lists and dictionary are released at the end of the method through the using
         // declarations, so they must not be kept in the coroutine lambdas below.
         using var _m1 = GenericPools.GetList<CardData>(out var cardData);
-        if (!TrySearchForGameData(cardName, cardData, printFailureMessage: true, "card data", null))
+        if (!TrySearchForGameData(cardName, cardData, logError: true, "card data", null))
         {
             return;
         }
@@ -467,7 +467,7 @@ public static partial class CheatManager
             // IsBusy stays set.
             foreach (var cardData in cardsToAdd)
             {
-                LoadingScreen.AddTask(new LoadAdditionalCards(cardData, Addressables: true, LoadingScreen.DisplayStyle.Spinner, () =>
+                LoadingScreen.AddTask(new LoadAdditionalCards(cardData, loadSpawnedCharacters: true, LoadingScreen.DisplayStyle.Spinner, () =>
                 {
                     saveManager.AddCardToDeck(cardData);
                     addedCount++;
@@ -490,7 +490,7 @@ public static partial class CheatManager
     [CheatCommand("Artifact", "Add artifact. Parameter is either <b>GUID</b> or <b>Asset Name</b>.")]
     public static void Command_AddArtifact(string artifact)
     {
-        if (TrySearchForGameData<CollectableRelicData>(artifact, out var gameData, showForcePrefab: true, "blessings"))
+        if (TrySearchForGameData<CollectableRelicData>(artifact, out var gameData, logError: true, "blessings"))
         {
             saveManager.AddRelic(gameData);
             LogSuccess($"Adding <b>{gameData.Cheat_GetNameEnglish()}</b> to inventory.");
@@ -500,7 +500,7 @@ public static partial class CheatManager
     [CheatCommand("RemoveArtifact", "Remove artifact. Parameter is either <b>GUID</b> or <b>Asset Name</b>.")]
     static void Command_RemoveArtifact(string artifact)
     {
-        if (TrySearchForGameData<CollectableRelicData>(artifact, out var gameData, showForcePrefab: true, "blessings"))
+        if (TrySearchForGameData<CollectableRelicData>(artifact, out var gameData, logError: true, "blessings"))
         {
             var relicState = saveManager.GetRelicStateFromCollection(gameData);
             if (relicState != null)
@@ -518,7 +518,7 @@ public static partial class CheatManager
     [CheatCommand("Mutator", "Add mutator. Parameter is either <b>GUID</b> or <b>Asset Name</b>.")]
     static void Command_AddMutator(string mutator)
     {
-        if (TrySearchForGameData<MutatorData>(mutator, out var gameData, showForcePrefab: true, "mutators"))
+        if (TrySearchForGameData<MutatorData>(mutator, out var gameData, logError: true, "mutators"))
         {
             saveManager.AddMutator(gameData);
             LogSuccess($"Adding <b>{gameData.Cheat_GetNameEnglish()}</b> to inventory.");
@@ -528,7 +528,7 @@ public static partial class CheatManager
     [CheatCommand("Sin", "Add sin. Parameter is either <b>GUID</b> or <b>Asset Name</b>. Only usable in battle.")]
     static void Command_AddSin(string sin)
     {
-        if (TrySearchForGameData<SinsData>(sin, out var gameData, showForcePrefab: true, "sins"))
+        if (TrySearchForGameData<SinsData>(sin, out var gameData, logError: true, "sins"))
         {
             if (!saveManager.IsInBattle())
             {
@@ -545,7 +545,7 @@ public static partial class CheatManager
     [CheatCommand("EndlessMutator", "Add an endless mutator. Parameter is either <b>GUID</b> or <b>Asset Name</b>.")]
     static void Command_AddEndlessMutator(string sin)
     {
-        if (TrySearchForGameData<EndlessMutatorData>(sin, out var gameData, showForcePrefab: true, "mutators"))
+        if (TrySearchForGameData<EndlessMutatorData>(sin, out var gameData, logError: true, "mutators"))
         {
             saveManager.AddRelic(gameData);
             LogSuccess($"Adding <b>{gameData.Cheat_GetNameEnglish()}</b> to artifacts.");
@@ -565,7 +565,7 @@ public static partial class CheatManager
         // same name check tells EnableTestScenario that it is the blank battle.
         battleName = string.IsNullOrEmpty(battleName) ? "CheatCommandEmptyLevel" : battleName;
 
-        if (TrySearchForGameData<ScenarioData>(battleName, out var battle, showForcePrefab: true, "battles"))
+        if (TrySearchForGameData<ScenarioData>(battleName, out var battle, logError: true, "battles"))
         {
             IsBusy = true;
             // The asset loads are queued from inside the first task's callback, after the test
@@ -591,12 +591,12 @@ public static partial class CheatManager
                         }
                         else
                         {
-                            saveManager.SetGameSequence(SaveData.GameSequence.InBattle, immediately: true);
+                            saveManager.SetGameSequence(SaveData.GameSequence.InBattle, writeToFile: true);
                             screenManager.ShowScreen(ScreenName.Game, (_) => IsBusy = false);
                             LogSuccess($"Started battle scenario <b>{battle.name}</b>");
                         }
                     }), true);
-            }, saveCurrentRun: false), true);
+            }, flushable: false), true);
         }
     }
 
@@ -631,7 +631,7 @@ public static partial class CheatManager
             LogError("You must be in a run to open a story event.");
             return;
         }
-        if (TrySearchForGameData<StoryEventData>(eventName, out var data, showForcePrefab: true, "story events"))
+        if (TrySearchForGameData<StoryEventData>(eventName, out var data, logError: true, "story events"))
         {
             IsBusy = true;
             screenManager.ShowStoryEventScreen(data, saveManager.IsRegionRun, () =>
@@ -657,7 +657,7 @@ public static partial class CheatManager
         IsBusy = true;
         // On success IsBusy is cleared by onComplete. On a failure result the callback may never
         // fire, so each failure branch clears IsBusy itself to keep scripts from stalling.
-        saveManager.Cheat_KillUnit(unitId, onComplete: () =>
+        saveManager.Cheat_KillUnit(unitId, doneCallback: () =>
         {
             IsBusy = false;
         }, out var result);
@@ -687,7 +687,7 @@ public static partial class CheatManager
         }
 
         IsBusy = true;
-        saveManager.Cheat_UnitActivateAbility(unitId, onComplete: () =>
+        saveManager.Cheat_UnitActivateAbility(unitId, doneCallback: () =>
         {
             IsBusy = false;
         }, out var result);
@@ -717,7 +717,7 @@ public static partial class CheatManager
             return;
         }
 
-        if (!TrySearchForGameData<CardData>(cardName, out var cardData, showForcePrefab: true, "cards"))
+        if (!TrySearchForGameData<CardData>(cardName, out var cardData, logError: true, "cards"))
         {
             return;
         }
@@ -731,7 +731,7 @@ public static partial class CheatManager
         }
 
         IsBusy = true;
-        saveManager.Cheat_SetUnitAbility(unitId, cardData, onComplete: () =>
+        saveManager.Cheat_SetUnitAbility(unitId, cardData, doneCallback: () =>
         {
             IsBusy = false;
         }, out var result);
@@ -762,7 +762,7 @@ public static partial class CheatManager
         }
 
         IsBusy = true;
-        saveManager.Cheat_RemoveUnitAbility(unitId, onComplete: () =>
+        saveManager.Cheat_RemoveUnitAbility(unitId, doneCallback: () =>
         {
             IsBusy = false;
         }, out var result);
@@ -802,7 +802,7 @@ public static partial class CheatManager
             }
         }
         IsBusy = true;
-        saveManager.Cheat_AllUnitsClearStatus("cooldown", onComplete: () =>
+        saveManager.Cheat_AllUnitsClearStatus("cooldown", doneCallback: () =>
         {
             IsBusy = false;
         }, out var result);

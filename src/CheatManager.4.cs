@@ -910,7 +910,7 @@ public static partial class CheatManager
         IsBusy = true;
         // Passing null for the max value means only the current amount is set. ChargedEchoesMax
         // does the reverse.
-        saveManager.StartCoroutine(saveManager.Cheat_SetCorruption(set_amount: amountInt, set_max_amount: null, roomIndex: roomIndex, onComplete: () =>
+        saveManager.StartCoroutine(saveManager.Cheat_SetCorruption(corruption: amountInt, corruptionMax: null, roomIndex: roomIndex, doneCallback: () =>
         {
             IsBusy = false;
         }));
@@ -923,7 +923,7 @@ public static partial class CheatManager
             return;
 
         IsBusy = true;
-        saveManager.StartCoroutine(saveManager.Cheat_SetCorruption(set_amount: null, set_max_amount: amountInt, roomIndex: roomIndex, onComplete: () =>
+        saveManager.StartCoroutine(saveManager.Cheat_SetCorruption(corruption: null, corruptionMax: amountInt, roomIndex: roomIndex, doneCallback: () =>
         {
             IsBusy = false;
         }));

@@ -680,7 +680,7 @@ public static partial class CheatManager
         ResetSoulSelectionUI();
         // The unlock check runs after everything is locked and the UI reset, forcing a notice for
         // each soul it finds unlocked.
-        saveManager.CheckForNewlyUnlockedSouls(forceNoticeOnAll: true);
+        saveManager.CheckForNewlyUnlockedSouls(starterSoulsOnly: true);
 
         LogSuccess("Locked all Souls.");
     }
@@ -795,7 +795,7 @@ public static partial class CheatManager
         }
 
         // The soul must already be selected, since effects attach from its selected state.
-        SoulHelper.AttachSoulEffect(selectedSoulState, attachVisuals: true,
+        SoulHelper.AttachSoulEffect(selectedSoulState, playerInitiated: true,
             allGameManagers.GetRelicManager(), saveManager);
 
         // conveniently close the console once we've attached the soul
@@ -910,7 +910,7 @@ public static partial class CheatManager
                 case InputSign.Positive:
                     // Added energy skips mutators and permanent effects, so the amount given is
                     // exactly what is added.
-                    playerManager.AddEnergy(value, applyMutatorsAndPermanents: false);
+                    playerManager.AddEnergy(value, suppressSignal: false);
                     break;
                 case InputSign.Negative:
                     // The parsed value is already negative here, so it is negated to pass a

@@ -145,7 +145,7 @@ public sealed class CheatScreen : UIScreen, IProvider
 			cheat.trigger();
 			if( cheat.closeCheatScreenOnTrigger )
 			{
-				screenManager.SetScreenActive( GetScreenName(), isActive: false );
+				screenManager.SetScreenActive( GetScreenName(), active: false );
 			}
 		}
 	}

@@ -24,7 +24,7 @@ public sealed class ClassIconUI : MonoBehaviour
         // Dereferences classData, so a null class fails here before the later null check is
         // reached.
         SetWithoutLevel(classData);
-        classLevelMeter.ShowXp(level, 0, instant: true, balanceData);
+        classLevelMeter.ShowXp(level, 0, isUnlocked: true, balanceData);
         if (TryGetComponent<TooltipProviderComponent>(out var component))
         {
             // Old tooltips are always cleared first, so a reused icon never keeps a previous class

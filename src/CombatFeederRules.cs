@@ -163,7 +163,7 @@ public static class CombatFeederRules
         {
             combatManager.QueueTrigger(frontFeederUnit, CharacterTriggerData.Trigger.OnFeed);
             yield return (combatManager.ApplyCardTriggers(CardTriggerType.OnFeed, frontFeederUnit.GetSpawnerCard(),
-                false, -1, true, characterSource: frontFeederUnit));
+                false, -1, true, triggeredCharacter: frontFeederUnit));
         }
 
         // Stats and unlocks update only in real play and only for the monster team.

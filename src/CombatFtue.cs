@@ -67,7 +67,7 @@ public class CombatFtue : IClient
                     showOverlay = false,
                     sfxCueToPlayOnOpen = "FTUE_DialogOpen"
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.PyreIntro);
             }
         }
@@ -121,7 +121,7 @@ public class CombatFtue : IClient
                         overlayOpacity = 0.85f,
                         outline = true,
                     };
-                    yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                    yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                     saveManager.MarkOneTimeMessageComplete(OneTimeMessage.Undo);
                 }
             }
@@ -156,7 +156,7 @@ public class CombatFtue : IClient
                     showOverlay = false,
                     sfxCueToPlayOnOpen = "FTUE_DialogOpen"
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.EnemyMovementIntro);
             }
         }
@@ -191,7 +191,7 @@ public class CombatFtue : IClient
                     pos = screenChestSpot,
                     sizeFactor = new Vector2(0.5f, 0f)
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.BigBossIntro);
             }
         }
@@ -237,7 +237,7 @@ public class CombatFtue : IClient
                     pos = screenEyeSpot,
                     sizeFactor = new Vector2(0.4f, 0f)
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.RelentlessIntro);
             }
         }
@@ -282,7 +282,7 @@ public class CombatFtue : IClient
                     targetRectTransform = targetTransform,
                     outline = true,
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.Capacity);
             }
         }
@@ -312,7 +312,7 @@ public class CombatFtue : IClient
                 targetRectTransform = blessingTransform,
                 outline = true,
             };
-            yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+            yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
             saveManager.MarkOneTimeMessageComplete(OneTimeMessage.FirstWurmkinPlayed);
         }
     }
@@ -340,7 +340,7 @@ public class CombatFtue : IClient
                 targetRectTransform = targetTransform,
                 outline = true,
             };
-            yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+            yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
             saveManager.MarkOneTimeMessageComplete(OneTimeMessage.ChargedEchoesCapacity);
         }
     }
@@ -392,7 +392,7 @@ public class CombatFtue : IClient
                     overlayOpacity = 0.9f,
                     outline = true
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
             }
         }
     }
@@ -424,7 +424,7 @@ public class CombatFtue : IClient
                     pos = screenChestSpot,
                     sizeFactor = new Vector2(0.5f, 0f)
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.UnitAbilityReplace);
             }
         }
@@ -457,7 +457,7 @@ public class CombatFtue : IClient
                     overlayOpacity = 0.9f,
                     outline = true,
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
 
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.ExhaustIntro);
             }
@@ -501,7 +501,7 @@ public class CombatFtue : IClient
                         overlayOpacity = 0.9f,
                         outline = true,
                     };
-                    yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                    yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
 
                     saveManager.MarkOneTimeMessageComplete(OneTimeMessage.SpeedUpCombat);
                 }
@@ -535,7 +535,7 @@ public class CombatFtue : IClient
                     pos = charScreenSpot,
                     sizeFactor = new Vector2(0.275f, 0f)
                 };
-                yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.TriggerUnit);
             }
         }
@@ -614,7 +614,7 @@ public class CombatFtue : IClient
                     overlayOpacity = 0.9f,
                     outline = true
                 };
-                yield return screenManager.WaitForDialog(dialogData, cutoutData, forceClose: false);
+                yield return screenManager.WaitForDialog(dialogData, cutoutData, continueIfBaseScreenChanges: false);
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.BattlePreviewIntro);
             }
         }
@@ -655,7 +655,7 @@ public class CombatFtue : IClient
                         showOverlay = false,
                         sfxCueToPlayOnOpen = "FTUE_DialogOpen"
                     };
-                    yield return screenManager.WaitForDialog(dialogData, forceClose: false);
+                    yield return screenManager.WaitForDialog(dialogData, continueIfBaseScreenChanges: false);
                     saveManager.MarkOneTimeMessageComplete(OneTimeMessage.FullRoomSituation);
                     // Only the first full room found is shown, and the loop stops there.
                     yield break;
@@ -692,7 +692,7 @@ public class CombatFtue : IClient
                         targetRectTransform = hudScreen.GetLunaCovenUITransform(),
                         outline = true
                     };
-                    yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                    yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 }
             }
         }
@@ -728,7 +728,7 @@ public class CombatFtue : IClient
                         targetRectTransform = hudScreen.GetForgePointsUITransform(),
                         outline = true
                     };
-                    yield return screenManager.WaitForDialog(data, cutoutData, forceClose: false);
+                    yield return screenManager.WaitForDialog(data, cutoutData, continueIfBaseScreenChanges: false);
                 }
             }
         }

@@ -36,7 +36,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
                     canFireTriggers:        data.canFireTriggers,
                     fireTriggersData:       data.fireTriggersData,
                     triggerCount:           data.triggerCount,
-                    ignoreFireCountRelics:  true,
+                    fromRunningTriggerQueue:  true,
                     exclusiveTrigger:       data.exclusiveTrigger
                 );
                 data.character.SetAllowDestroyedAccess(previousAccess);
@@ -684,7 +684,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
 
         for (int i = 0; i < unitCombatHeroes.Count; i++)
         {
-            yield return RunUnitTurn(unitCombatHeroes[i], heroManager, monsterManager, room.GetRoomIndex(), isHeroTurn: true);
+            yield return RunUnitTurn(unitCombatHeroes[i], heroManager, monsterManager, room.GetRoomIndex(), allowTheft: true);
         }
 
         unitCombatMonsters.Clear();

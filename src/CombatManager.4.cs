@@ -223,8 +223,8 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
                                 {
                                     // Animation and sfx will happen due to prepareMovement being true
                                     attackerState.DoMovementAttacking(
-                                        windUpDuration: ActiveTiming.UnitAttackWindUpDuration,
-                                        duration: ActiveTiming.UnitAttackDuration,
+                                        beforeStrikeTime: ActiveTiming.UnitAttackWindUpDuration,
+                                        afterStrikeTime: ActiveTiming.UnitAttackDuration,
                                         CharacterState.MovementActionType.Attack, null, CharacterUI.Anim.Attack);
 
                                     // spawn projectile after target/atk info and backgrounds anims are setup
@@ -564,7 +564,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
             roomManager.ClearCurrentlyPreviewedTrainRoomAttachments();
 
             card?.RemoveEquippedCharacterState();
-            cardManager.RefreshCardInHand(card, animateCardGlow: true);
+            cardManager.RefreshCardInHand(card, cleanupTweens: true);
             roomManager.ShowRoomUIDisplay();
         }
 
@@ -635,7 +635,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
     private System.Collections.IEnumerator OnCardPreviewPlayed(CardState card, RoomState room, SpawnPoint dropLocation = null, CharacterState characterThatActivatedAbility = null)
     {
         // Handle any special preview-only effects
-        yield return ApplyCardTriggers(CardTriggerType.OnCast, card, false, -1, true, null, spawnPoint: dropLocation);
+        yield return ApplyCardTriggers(CardTriggerType.OnCast, card, false, -1, true, null, dropLocation: dropLocation);
         yield return cardManager.FireUnitTriggersForCardPlayed(monsterManager, card, room.GetRoomIndex(), toPreviewCharacters, characterThatActivatedAbility);
         yield return cardManager.FireUnitTriggersForCardPlayed(heroManager, card, room.GetRoomIndex(), toPreviewCharacters, characterThatActivatedAbility);
     }

@@ -357,8 +357,8 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
                                 foreach (CharacterState hero in heroUnits)
                                 {
                                     hero.PreviewMode = true;
-                                    hero.ShowCombatPreviewResults(showHealthBar: true,
-                                                                  showsCovered: pyreHeart != null ? pyreHeart.WillDieInPreview() : false);
+                                    hero.ShowCombatPreviewResults(linkedStateDeath: true,
+                                                                  pyreWillDieFirst: pyreHeart != null ? pyreHeart.WillDieInPreview() : false);
                                 }
                             }
                         }

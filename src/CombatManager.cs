@@ -760,7 +760,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         _allowExternalInput = true;
         if (_reEnableHandUiInput && handUI != null)
         {
-            handUI.GetSelectionBehaviour().FocusDefaultCard(selectFirstCard: true);
+            handUI.GetSelectionBehaviour().FocusDefaultCard(cardRemoved: true);
         }
 
         // Dead characters are cleared once more even when the queue was empty, so deaths from

@@ -1351,7 +1351,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
       return;
     }
 
-    int currentMonsterCount = selectedRoom.GetNumCharacters(Team.Type.Monsters, ignoreSpawnPoints: true);
+    int currentMonsterCount = selectedRoom.GetNumCharacters(Team.Type.Monsters, includeOuterTrainBoss: true);
     // Spell-driven spawns always preview at the first monster point, index 0, and skip when the
     // room is at max spawn points.
     if (isSpellEffectClassSpawn) {
@@ -1366,9 +1366,9 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
       var isTargetScreenCard = IsCardOutOfHand();
       if (isTargetScreenCard || (InputManager.Inst.currentInputModeUsesNavigation && IsCardSelected())) {
         roomTargetingUI.CharacterPlacementPreview(spellDropLocation, activeCard?.GetSpawnCharacterData(), monsterManager);
-        selectedRoom.SetSpawnPlacementPreviewsCharacterVisible(true, 0, 1, occupied: true);
+        selectedRoom.SetSpawnPlacementPreviewsCharacterVisible(true, 0, 1, ignoreCapacity: true);
       } else {
-        selectedRoom.SetSpawnPlacementPreviewsCharacterVisible(true, -1, 1, occupied: true);
+        selectedRoom.SetSpawnPlacementPreviewsCharacterVisible(true, -1, 1, ignoreCapacity: true);
       }
       
       // Positions are laid out for one more monster than present, e.g. 3 becomes 4, to open a gap
@@ -1407,7 +1407,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     // The drop point is the next one after the hovered point, wrapping, and falls back to the
     // first empty monster point.
     var newDropLocation = roomManager.GetNextDropLocation(selectedSpawnPointUI.GetParentSpawnPoint(),
-                            roomManager.GetSelectedRoom(), allowWrap: true)
+                            roomManager.GetSelectedRoom(), allowShifts: true)
                           ?? roomManager.GetFirstEmptyMonsterPoint(roomManager.GetSelectedRoom());
     var currentSpawnPoint = activeValidator.IsTeleportCard()
                               ? GameObjectUtil.OrNull(GetCurrentAbilityCharacterState())?.GetSpawnPoint(false)

@@ -67,8 +67,8 @@ public class CompendiumRunStatsPage : CompendiumPage {
     // exactly one streak.
     if (this.isRunTypesStats) {
       MetagameSaveData metagameSave = this.saveManager.GetMetagameSave();
-      List<WinStreak> cleanWinStreaks = metagameSave.GetBestMaxAscensionTrueFinalBossWinStreaks(trueFinalBoss: true);
-      List<WinStreak> winStreaks = metagameSave.GetBestMaxAscensionTrueFinalBossWinStreaks(trueFinalBoss: false);
+      List<WinStreak> cleanWinStreaks = metagameSave.GetBestMaxAscensionTrueFinalBossWinStreaks(isClean: true);
+      List<WinStreak> winStreaks = metagameSave.GetBestMaxAscensionTrueFinalBossWinStreaks(isClean: false);
       DailyChallengeRunStreak dailyChallengeRunStreak = metagameSave.GetCurrentDailyChallengeRunStreak();
 
       foreach (var section in runStatSections) {

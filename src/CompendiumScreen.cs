@@ -167,7 +167,7 @@ public sealed class CompendiumScreen : UIScreen
 			Log.Info(LogGroups.Gameflow, "Entered Logbook");
 			base.Initialize();
 			saveManager.UpdateUnlockedMasteryCriteria();
-			AppManager.PlayerStatsManager.RefreshFriendStats(forceReload: true);
+			AppManager.PlayerStatsManager.RefreshFriendStats(shouldBypassNetworkOfflineIndicator: true);
 			foreach (KeyValuePair<Section, CompendiumSection> item in pagesBySection)
 			{
 				item.Value.Initialize(this, screenManager, saveManager, assetLoadingManager, statusEffectManager, soundManager);
@@ -237,7 +237,7 @@ public sealed class CompendiumScreen : UIScreen
 			// Stats that failed to load are fetched again each time the Stats tab is opened.
 			if (section == Section.Stats && AppManager.PlayerStatsManager.ErrorRetrievingStats)
 			{
-				AppManager.PlayerStatsManager.RefreshFriendStats(forceReload: true);
+				AppManager.PlayerStatsManager.RefreshFriendStats(shouldBypassNetworkOfflineIndicator: true);
 			}
 		}
 	}

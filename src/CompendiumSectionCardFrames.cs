@@ -129,7 +129,7 @@ public sealed class CompendiumSectionCardFrames : PaginatedCompendiumSection
 
 			if (selectableButton != null && selectableButton.CanBeSelected())
 			{
-				InputManager.Inst.SelectGameUIComponent(selectableButton, playSfx: true);
+				InputManager.Inst.SelectGameUIComponent(selectableButton, allowClearingSelection: true);
 			}
 		}
 	}

@@ -264,7 +264,7 @@ public sealed class CompendiumSectionCards : PaginatedCompendiumSection
 		
 		if (cardUI != null)
 		{
-			UIScreen.FocusCardInLayoutGroup(cardUI, cardLayoutGroup, CardTooltipContainer.LoreTooltipSetting.Always, setLastSelectedGameUISubComponent: true);
+			UIScreen.FocusCardInLayoutGroup(cardUI, cardLayoutGroup, CardTooltipContainer.LoreTooltipSetting.Always, skipTooltipDelay: true);
 			InputManager.cursorStyleRequest.Dispatch(InputManager.CursorStyle.Examine);
 			focusedCardUI = cardUI;
 		}
@@ -466,7 +466,7 @@ public sealed class CompendiumSectionCards : PaginatedCompendiumSection
 			cardUI = cardUIPool.SpawnCardUI();
 			cardUI.SetCardVisibleAndInteractable(true);
 			cardUI.SetUIState(CardUI.CardUIState.Screen);
-			cardUI.ApplyStateToUI(cardState, null, null, null, null, saveManager, saveManager.GetMastery(cardState), isLibrary: true);
+			cardUI.ApplyStateToUI(cardState, null, null, null, null, saveManager, saveManager.GetMastery(cardState), cleanupTweens: true);
 			cardUI.transform.SetSiblingIndex(index);
 			// On screens wider than 2:1 only the last column shows its tooltip on the right;
 			// otherwise the last two columns do, which keeps tooltips on screen.

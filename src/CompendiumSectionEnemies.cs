@@ -253,7 +253,7 @@ public sealed class CompendiumSectionEnemies : CompendiumSection
             lastSelectedBaseGameCharacterButtonUI = button;
             if (selectCharacterButton)
             {
-                InputManager.Inst.SelectGameUIComponent(lastSelectedBaseGameCharacterButtonUI.Button, playSfx: true, sendHintEnableSignal: false);
+                InputManager.Inst.SelectGameUIComponent(lastSelectedBaseGameCharacterButtonUI.Button, allowClearingSelection: true, reselect: false);
             }
 
             // Rank 0 means no covenant, so the lookups are skipped and every bonus is zero.
@@ -361,7 +361,7 @@ public sealed class CompendiumSectionEnemies : CompendiumSection
             lastSelectedRailforgedCharacterButtonUI = button;
             if (selectCharacterButton)
             {
-                InputManager.Inst.SelectGameUIComponent(lastSelectedRailforgedCharacterButtonUI.Button, playSfx: true, sendHintEnableSignal: false);
+                InputManager.Inst.SelectGameUIComponent(lastSelectedRailforgedCharacterButtonUI.Button, allowClearingSelection: true, reselect: false);
             }
 
             // Tier index 0 is treated as the base tier with no added stats, in the same way as

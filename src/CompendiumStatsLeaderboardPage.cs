@@ -224,7 +224,7 @@ public class CompendiumStatsLeaderboardPage : CompendiumPage {
   }
 
   private void RefreshNavigation() {
-    this.playersNavGroup.ResetNavChildren(includeInactive: false);
+    this.playersNavGroup.ResetNavChildren(recursively: false);
     this.statsLeaderboardPageNavGroup.RefreshNavigation();
   }
 

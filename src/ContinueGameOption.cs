@@ -109,7 +109,7 @@ public sealed class ContinueGameOption : GameModeOption
 		if (trueFinalBossWinStreakUI != null)
 		{
 			trueFinalBossWinStreakUI.gameObject.SetActive(saveManager.IsTrueFinalBossFeatureUnlocked());
-			trueFinalBossWinStreakUI.Refresh(saveManager.GetWinStreakDataForActiveRunType(isTrueFinalBossRun: true));
+			trueFinalBossWinStreakUI.Refresh(saveManager.GetWinStreakDataForActiveRunType(trueFinalBossStreak: true));
 			// The true-final-boss streak only shows at the last win-streak bucket level, even when
 			// the feature is unlocked.
 			if (saveManager.GetAscensionLevel() != MetagameSaveData.WINSTREAK_BUCKET_START_LEVELS[MetagameSaveData.WINSTREAK_BUCKET_START_LEVELS.Count - 1])

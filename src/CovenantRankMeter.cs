@@ -51,7 +51,7 @@ public class CovenantRankMeter : MonoBehaviour
             // numbers, e.g. level 4 of 3.
             string titleString = currentLevel > maxLevel ? LocalizationExtensions.Localize(tooltipMaxLevelTitleKey) : string.Format(LocalizationExtensions.Localize(tooltipTitleFormatKey), currentLevel, maxLevel);
             string bodyString = $"<i>{LocalizationExtensions.Localize(tooltipDescriptionKey)}</i>";
-            tooltipProvider.SetTooltipLocalized(titleString, bodyString, tooltipDesignType: TooltipDesigner.TooltipDesignType.Default);
+            tooltipProvider.SetTooltipLocalized(titleString, bodyString, tooltipDesign: TooltipDesigner.TooltipDesignType.Default);
         }
 
         this.currentPlayerId = currentPlayerId;

@@ -689,8 +689,8 @@ public sealed class DeckScreen : UIScreen
         UIScreen.FocusCardInLayoutGroup(cardUI,
                                         cardRootLayoutReplacer,
                                         GetLoreTooltipSetting(),
-                                        shouldCenterCardInList: false,
-                                        enlargeBottomRow: !InputManager.Inst.currentInputModeUsesNavigation);
+                                        skipTooltipDelay: false,
+                                        showTooltips: !InputManager.Inst.currentInputModeUsesNavigation);
         cardUI.SetFocusedScale(1.2f);
 
         // If we mouse over a selected card, bump that confirm button to the top again
@@ -1165,8 +1165,8 @@ public sealed class DeckScreen : UIScreen
                                                cardUI.gameObject.SetActive(false);
                                            },
                                cardGrid.transform,
-                               poolMaxSize: 20,
-                               stackWidthPerPrespawnedCard: 5,
+                               poolMinCount: 20,
+                               poolGrowSize: 5,
                                selectablesCollection: selectablesCollection);
     }
 
@@ -1290,14 +1290,14 @@ public sealed class DeckScreen : UIScreen
         var appliedCardUpgradeStates = IsCardSelected(cardIndex) ? cardUpgradeStates : null;
         relicManager.PreviewPermanentUpgradeChangeRelicEffects(cardState, appliedCardUpgradeStates);
         cardUI.ApplyStateToUI(cardState: cardState,
-                              cardStatistics: cardStatistics,
+                              cardStats: cardStatistics,
                               monsterManager: monsterManager,
                               heroManager: heroManager,
                               relicManager: relicManager,
                               saveManager: saveManager,
-                              cardMasteryData: saveManager.GetMastery(cardState),
-                              visible: true,
-                              useCurrentHitPoints: false,
+                              masteryType: saveManager.GetMastery(cardState),
+                              cleanupTweens: true,
+                              resetJuice: false,
                               cardUpgradeStates: appliedCardUpgradeStates);
         cardUI.EnableInteractivity(!cardState.IsCurrentlyDisabled());
     }
@@ -1812,7 +1812,7 @@ public sealed class DeckScreen : UIScreen
 
             Log.Info(LogGroups.Gameplay, $"Purging card {cardInfos[index].cardState.GetAssetName()}");
 
-            CardAnimator.DoCardMovementAnimation.Dispatch(CardAnimator.CardAnimationParameters.FromExistingCardUI(cardInfos[index].cardUI, purged: HandUI.DiscardEffect.Purged));
+            CardAnimator.DoCardMovementAnimation.Dispatch(CardAnimator.CardAnimationParameters.FromExistingCardUI(cardInfos[index].cardUI, discardEffect: HandUI.DiscardEffect.Purged));
             const float animationDuration = 1.2f;
             remainingUses -= 1;
             RefreshUsesRemainingInstructions();
@@ -1861,11 +1861,11 @@ public sealed class DeckScreen : UIScreen
         // selected.
         if (cardInfos.HasIndex(index + 1))
         {
-            inputManager.SelectGameUIComponent(cardInfos[index + 1].cardUI.SelectableUI, doClick: true);
+            inputManager.SelectGameUIComponent(cardInfos[index + 1].cardUI.SelectableUI, allowClearingSelection: true);
         }
         else if (cardInfos.HasIndex(index - 1))
         {
-            inputManager.SelectGameUIComponent(cardInfos[index - 1].cardUI.SelectableUI, doClick: true);
+            inputManager.SelectGameUIComponent(cardInfos[index - 1].cardUI.SelectableUI, allowClearingSelection: true);
         }
     }
 
@@ -1998,7 +1998,7 @@ public sealed class DeckScreen : UIScreen
             CardUI cardUI = cardInfos[index].cardUI;
             Log.Info(LogGroups.Gameplay, $"Purifying card {targetCard.GetAssetName()}");
             CardData cardData = allGameData.FindCardData(targetCard.GetCardDataID());
-            CardState newCard = saveManager.AddCardToDeck(cardData, null, false, 0, forceAddToDeck: true);
+            CardState newCard = saveManager.AddCardToDeck(cardData, null, false, 0);
 
             // We need to copy the upgraded stats to the base stats so they aren't lost when we purge CardModifiers
             CardManager.CopyUpgradedCardStatsToCardStateBaseStats(newCard, targetCard, cardStatistics, monsterManager, relicManager);
@@ -2320,7 +2320,7 @@ public sealed class DeckScreen : UIScreen
             {
                 CardState card = sourceCards[i];
                 using var _ = GenericPools.GetList<IModifyCardUpgradeSlotCountRelicEffect>(out var upgradeSlotModificationEffects);
-                int numExistingUpgrades = card.GetVisibleUpgradeCount(considerBaseUpgrades: considerUpgradeType == UpgradeType.Default, considerRegionRunUpgrades: considerUpgradeType == UpgradeType.RegionRun);
+                int numExistingUpgrades = card.GetVisibleUpgradeCount(includeMainUpgrades: considerUpgradeType == UpgradeType.Default, includeRegionRunUpgrades: considerUpgradeType == UpgradeType.RegionRun);
                 // Region-run upgrades always have exactly one slot. Example: a card with 2 visible
                 // upgrades and 2 slots is removed, or shown disabled as NoSlots.
                 int upgradeSlots = considerUpgradeType == UpgradeType.Default ? allGameData.GetBalanceData().GetUpgradeSlots(card, relicManager?.GetRelicEffects(upgradeSlotModificationEffects), relicManager) : 1;

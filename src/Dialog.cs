@@ -168,7 +168,7 @@ public sealed class Dialog : MonoBehaviour, IDataView<Dialog.Data>, IDataViewBas
 		SetWaiting(waiting: false);
 		// The close callbacks run after the transition ends, and data is cleared last so callbacks
 		// can still read it.
-		transition.SetActive(active: false, base.gameObject, null, delegate
+		transition.SetActive(setActive: false, base.gameObject, null, delegate
 		{
 			// A base-screen change fires only callbackBaseScreenChanged, so the stack-removal hook
 			// in callbackClose does not run for it.
@@ -187,7 +187,7 @@ public sealed class Dialog : MonoBehaviour, IDataView<Dialog.Data>, IDataViewBas
 	public Dialog Show(Data data)
 	{
 		base.gameObject.SetActive(value: true);
-		transition.SetActive(active: true);
+		transition.SetActive(setActive: true);
 		this.data = data;
 		TextMeshProHelper.SetTextSafe(contentLabel, data.content);
 		buttonsRoot.gameObject.SetActive(!data.hideAllButtons);
@@ -222,7 +222,7 @@ public sealed class Dialog : MonoBehaviour, IDataView<Dialog.Data>, IDataViewBas
 						button1.interactable = true;
 					}
 					button1Label.gameObject.SetActive(value: true);
-					button1Spinner.Toggle(toggle: false);
+					button1Spinner.Toggle(show: false);
 				});
 			}
 		}

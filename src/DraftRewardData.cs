@@ -180,7 +180,7 @@ public sealed class DraftRewardData : GrantableRewardData {
                 // Single-card grants take the first drafted card. This assumes at least one card
                 // was found for the rarity range.
                 saveManager.AddCardToDeck(selectedCards[0]);
-                grantParams.rewardGrantedCallback?.Invoke(new GrantResult(selectedCards[0].GetID(), selectedCards[0].GetAssetKey(), grantResultSubTypeString: "CardDraft"));
+                grantParams.rewardGrantedCallback?.Invoke(new GrantResult(selectedCards[0].GetID(), selectedCards[0].GetAssetKey(), typeAnalyticsName: "CardDraft"));
                 grantParams.interactionCompleteCallback?.Invoke();
             } else {
                 var fromRewardNodeData = grantParams.correspondingReward?.FromRewardNode;

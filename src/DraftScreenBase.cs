@@ -230,7 +230,7 @@ public abstract class DraftScreenBase : UIScreen
         else
         {
             int goldAmount = saveManager.GetAdjustedGoldAmount(
-                GetGoldForSkipping(saveManager.GetBalanceData().GetGoldForSkippingRewards()), addToSharedGold: true);
+                GetGoldForSkipping(saveManager.GetBalanceData().GetGoldForSkippingRewards()), isReward: true);
             // A label with no gold suffix is shown when the adjusted amount is zero or less.
             if (goldAmount > 0)
             {
@@ -457,7 +457,7 @@ public abstract class DraftScreenBase : UIScreen
                 lastTween = flipTween;
             }
 
-            GameObject vfx = gameVfxManager?.SpawnVfx(itemRevealFX.gameObject, itemUI.rootTransform.position, playOnSpawn: i == 0);
+            GameObject vfx = gameVfxManager?.SpawnVfx(itemRevealFX.gameObject, itemUI.rootTransform.position, playSfx: i == 0);
             vfx?.transform.SetParentKeepLocalScale(transform);
 
             yield return CoreUtil.WaitForSecondsOrBreak(timing.draftCardFlipDelay * animateInDurationMultiplier);
@@ -649,7 +649,7 @@ public abstract class DraftScreenBase : UIScreen
         if (DoesSkipCostPyreHealthFromRelicEffect())
         {
             int pyreHealthCost = GetPyreHealthCostForSkippingFromRelicEffect();
-            playerManager.AdjustTowerHP(-pyreHealthCost, handlePlayerDeath: true);
+            playerManager.AdjustTowerHP(-pyreHealthCost, triggerDamageTakenRelicEffects: true);
             return;
         }
 
@@ -668,7 +668,7 @@ public abstract class DraftScreenBase : UIScreen
             FloatingRewardUI.Data floatingReward = new FloatingRewardUI.Data
             {
                 type = RewardType.Gold,
-                count = saveManager.GetAdjustedGoldAmount(adjustedAmount, addToSharedGold: true),
+                count = saveManager.GetAdjustedGoldAmount(adjustedAmount, isReward: true),
                 startPos = skipButton.transform.position,
                 useAlternateYTween = true
             };

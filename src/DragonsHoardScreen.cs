@@ -281,7 +281,7 @@ public sealed class DragonsHoardScreen : UIScreen
                     UnclaimedRewards.ToList(),
                     GrantableRewardData.Source.Battle,
                     HandleRewardGranted,
-                    startFromBeginning: false);
+                    grantImmediately: false);
             });
 
         screenManager.OnScreenCompleted(ScreenName.Reward,

@@ -28,7 +28,7 @@ public class DuplicatorRewardData : GrantableRewardData {
                 grantParams.correspondingReward.RemainingUses -= 1;
 
                 // Claim the parent reward, ignoring the auto-redeem setting because this reward has multiple uses
-                grantParams.correspondingReward.ClaimReward(applyAutoRedeem: false);
+                grantParams.correspondingReward.ClaimReward(increment: false);
             });
         }, RewardGrantedCallbackTiming.OnItemChosen);
     }

@@ -230,7 +230,7 @@ public sealed class ElixirDraftScreen : DraftScreenBase
             // upgrades carry over.
             var resultCardState = cardManager.AddNewCardWithSpecialTimescale(card, CardPile.HandPile, 
                 false, 
-                forceAddToActiveNode:false, 
+                permanent:false, 
                 addCardUpgradingInfo,
                 animationTimescale);
 
@@ -280,7 +280,7 @@ public sealed class ElixirDraftScreen : DraftScreenBase
         CardUI cardUI = item as CardUI;
         if (cardUI != null)
         {
-            FocusCardInLayoutGroup(cardUI, itemLayout, CardTooltipContainer.LoreTooltipSetting.Preferences, autoExpandItems: false);
+            FocusCardInLayoutGroup(cardUI, itemLayout, CardTooltipContainer.LoreTooltipSetting.Preferences, skipTooltipDelay: false);
             if (InputManager.Inst.currentInputModeUsesNavigation)
             {
                 cardUI.SetEdgeFxActive(EdgeHighlight.Selected);

@@ -33,7 +33,7 @@ public static class ElixirHelper
         List<CardUpgradeData> usedUpgrades,
         out CardUpgradeData initialUpgrade)
     {
-        CardState resultCardState = new CardState(baseCard, saveManager, showModifiersInBody: true, initialSetup: false);
+        CardState resultCardState = new CardState(baseCard, saveManager, setupStartingUpgrades: true, setPurified: false);
 
         initialUpgrade = null;
         // A configured base upgrade always wins; the random pool is used only when none exists.
@@ -65,7 +65,7 @@ public static class ElixirHelper
             }
         }
         
-        relicManager.ApplyCardStateModifiers(resultCardState, applyPermanentModifiers: true);
+        relicManager.ApplyCardStateModifiers(resultCardState, resetTempCardModifiers: true);
         return resultCardState;
     }
 
@@ -87,7 +87,7 @@ public static class ElixirHelper
         // Rebuilt from base data rather than cloned, then existing upgrades are copied so the new
         // one stacks on top.
         result = new CardState();
-        result.Setup(baseCardData, saveManager, showModifiersInBody: true, initialSetup: false);
+        result.Setup(baseCardData, saveManager, setupStartingUpgrades: true, setPurified: false);
 
         result.CopyPermanentUpgrades(elixirInProgress.GetCardStateModifiers(), allGameData, saveManager, null);
         result.CopyTemporaryUpgrades(elixirInProgress.GetTemporaryCardStateModifiers(), allGameData, saveManager, null);

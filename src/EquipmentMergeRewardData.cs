@@ -140,7 +140,7 @@ public sealed class EquipmentMergeRewardData : GrantableRewardData, IGrantableDa
                 displayedSpellCard.CollectButtonLabelOverride = temporaryReward ? "Confirm".Localize() : string.Format("ScreenReward_GoldForConfirmMergeFormat".Localize(), grantParams.displayedCost);
                 displayedSpellCard.SkipButtonLabelKeyOverride = "Cancel";
                 List<IRewardDisplayable> displayableRewards = new List<IRewardDisplayable>() { displayedSpellCard };
-                (screen as RewardScreen).ShowDisplayableRewards(displayableRewards, source: GrantableRewardData.Source.Merchant, dismissCallback: (GrantResult rewardResult) => {
+                (screen as RewardScreen).ShowDisplayableRewards(displayableRewards, source: GrantableRewardData.Source.Merchant, rewardGrantedCallback: (GrantResult rewardResult) => {
                     // With a custom callback the caller receives the chosen cards and the deck is
                     // left untouched; no analytics, grant callback or claim happen here.
                     if(customCallback != null)
@@ -214,9 +214,9 @@ public sealed class EquipmentMergeRewardData : GrantableRewardData, IGrantableDa
         return CardStateHelper.CreateCardStateFromData(
                     GetCardData(),
                     modifiers,
-                    includeSourceRewardsForPreview: true,
-                    includeSourceMergeCardsForPreview: true,
-                    includeGraftedEquipmentForPreview: false,
+                    applyExistingRelicModifiers: true,
+                    setupStartingUpgrades: true,
+                    setPurified: false,
                     relicManager,
                     saveManager,
                     allGameData);
@@ -231,7 +231,7 @@ public sealed class EquipmentMergeRewardData : GrantableRewardData, IGrantableDa
         {
             saveManager.RemoveCardFromDeck(card);
         }
-        saveManager.AddCardToDeck(GetCardData(), startingModifiers, showUpgradeAnimation: true, showAddedAnimation: ShowRewardAnimationInEvent, playHealAnimIfUnitHasHealUpgrade: true);
+        saveManager.AddCardToDeck(GetCardData(), startingModifiers, showAnimation: ShowRewardAnimationInEvent);
     }
 
     /// <summary>

@@ -99,13 +99,13 @@ public sealed class EquipmentRandomGraftRewardData : GrantableRewardData, IGrant
 
             CardState cardChosenState = this._unitCardChosen;
             CardState equipmentState = new();
-            equipmentState.Setup(cardData: equipmentCardData, saveManager: this.saveManager);
+            equipmentState.Setup(setCardData: equipmentCardData, saveManager: this.saveManager);
             // The equipment state is registered with the save first; the unit stores only the
             // returned graft ID.
             int uniqueGraftId = this.saveManager.AddGraftedCardState(equipmentState);
             cardChosenState.GetCardStateModifiers().GraftEquipment(uniqueGraftId, this.saveManager);
             this._equipmentCardDrafted = equipmentState;
-            this.saveManager.ShowCardAddedAnimation(cardDisplayed: cardChosenState);
+            this.saveManager.ShowCardAddedAnimation(cardState: cardChosenState);
         }
     }
 

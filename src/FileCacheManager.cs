@@ -145,7 +145,7 @@ public class FileCacheManager : MonoBehaviour, IProvider
                         {
                             success = true;
                         },
-                        onError: (NetworkErrorInformation networkErrorInformation) =>
+                        onFailure: (NetworkErrorInformation networkErrorInformation) =>
                         {
                             success = false;
                             networkErrorInformationResult = networkErrorInformation;

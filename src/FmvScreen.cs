@@ -108,7 +108,7 @@ public abstract class FmvScreen : UIScreen
 
         subtitlesPlayer.StartSubtitles(_videoPlayer);
 
-        InputManager.Inst.SelectGameUIComponent(fullScreenButton, shouldAssert: false);
+        InputManager.Inst.SelectGameUIComponent(fullScreenButton);
 
         skipHint.OrNull()?.gameObject.SetActive(false);
     }

@@ -60,14 +60,14 @@ public class GameModeOptionsDialog : MonoBehaviour, INavigationLayer
 	/// </summary>
 	public virtual void Open(OnDialogCompleted callback = null)
 	{
-		screenTransition.SetActive(show: true, base.gameObject);
+		screenTransition.SetActive(setActive: true, base.gameObject);
 		completedAction = callback;
 	}
 
 	public void Close()
 	{
 		SoundManager.PlaySfxSignal.Dispatch("UI_Cancel");
-		screenTransition.SetActive(show: false, base.gameObject);
+		screenTransition.SetActive(setActive: false, base.gameObject);
 		completedAction?.Invoke();
 	}
 

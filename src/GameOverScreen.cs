@@ -404,7 +404,7 @@ public sealed class GameOverScreen : UIScreen
 
         if (currentRunAllowXpGain)
         {
-            if (saveManager.IsClassUnlockedInMetagame(mainClass, considerRastariOverridesForClassLock: false))
+            if (saveManager.IsClassUnlockedInMetagame(mainClass, skipClassUnlockedCheck: false))
             {
                 mainClassXpData = new ClassXpData(
                     mainClass, saveManager.GetMainClassLevelInMetagame(), 
@@ -412,7 +412,7 @@ public sealed class GameOverScreen : UIScreen
                     );
             }
 
-            if (saveManager.IsClassUnlockedInMetagame(subClass, considerRastariOverridesForClassLock: false))
+            if (saveManager.IsClassUnlockedInMetagame(subClass, skipClassUnlockedCheck: false))
             {
                 subClassXpData = new ClassXpData(
                     subClass, saveManager.GetSubClassLevelInMetagame(), 
@@ -429,7 +429,7 @@ public sealed class GameOverScreen : UIScreen
         }
 
         ResetContent();
-        soundManager.StopMusic(transitionTime: 0.25f);
+        soundManager.StopMusic(stopTimeSeconds: 0.25f);
 
         // The start-of-run progress is copied now because FinishRun follows. Both CollectAndSort
         // methods read this copy later.
@@ -1148,7 +1148,7 @@ public sealed class GameOverScreen : UIScreen
 
             // Get all souls and their current tier.
             var listOfSoulsData = new List<SoulData>();
-            SoulHelper.GetDisplayableSouls(saveManager, listOfSoulsData, multiTierSoulOnly: true);
+            SoulHelper.GetDisplayableSouls(saveManager, listOfSoulsData, includeTier1Locked: true);
             
             using var usePooledList2 = GenericPools.GetList(out List<SoulUnlockProgressInfo> sortedByProgress);
             foreach (SoulData data in listOfSoulsData)
@@ -1438,7 +1438,7 @@ public sealed class GameOverScreen : UIScreen
         // Setting skipCoroutine first makes any wait that is still pending finish at once.
         skipCoroutine = true;
         KillCoroutines();
-        soundManager.StopMusic(transitionTime: 0.25f);
+        soundManager.StopMusic(stopTimeSeconds: 0.25f);
         soundManager.StopAllSfxByTag("battle_end");
         soundManager.StopAllSfxByTag("LevelTicker");
         soundManager.StopAllSfxByTag("BattleIntroLoop");

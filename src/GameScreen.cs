@@ -475,7 +475,7 @@ public sealed class GameScreen : UIScreen, ICharacterNotifications, IProvider {
 
         LoadingScreen.AddTask(new LoadTrainAssets(), true);
 
-        LoadingScreen.AddTask(new LoadScenarioAssets(loadScenarioData, loadBossCharacterData, callback: callback), true);
+        LoadingScreen.AddTask(new LoadScenarioAssets(loadScenarioData, loadBossCharacterData, doneCallback: callback), true);
     }
 
     void ShowLoadingScreenBeforeVictoryUI(Action callback)

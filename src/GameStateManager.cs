@@ -253,7 +253,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
                     screenManager.ShowScreen(ScreenName.RunSetup);
                 }
             }), 
-            bypassFadeToBlack:true);
+            blocking:true);
         }
         else
         {
@@ -1052,7 +1052,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
                     saveManager.SendToNetwork(null);
                     EraseRun(callback);
                     InnerTriggerAbandonRun(runType);
-                }, null, hadConfirmation: hadConfirmation);
+                }, null, defaultIsButton1: hadConfirmation);
             }
         }
         else
@@ -1097,7 +1097,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
             // finished run.
             saveManager.SetGameSequence(SaveData.GameSequence.GameOver);
 
-            LoadingScreen.AddTask(new LoadInstantly(style:LoadingScreen.DisplayStyle.FullScreen, onComplete:() =>
+            LoadingScreen.AddTask(new LoadInstantly(screenStyle:LoadingScreen.DisplayStyle.FullScreen, doneCallback:() =>
             {
                 CleanUpScreensOnRunTermination();
 
@@ -1594,7 +1594,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
         {
             LansaLix.AppManager.PlatformServices.MultiplayerActivity.ClearActiveRunType();
             LeaveGame();
-            LoadingScreen.AddTask(new LoadInstantly(LoadingScreen.DisplayStyle.Spinner, bypassFadeToBlack: true));
+            LoadingScreen.AddTask(new LoadInstantly(LoadingScreen.DisplayStyle.Spinner, flushable: true));
         }
     }
 

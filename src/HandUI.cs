@@ -694,13 +694,13 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
         if (discardEffect != DiscardEffect.None)
         {
             CardAnimator.CardAnimationParameters cardAnimationParameters = CardAnimator.CardAnimationParameters.FromExistingCardUI(
-                removeCard: removeCard,
+                cardUI: removeCard,
                 handUI: this,
-                fitInFront: wasPlayed || shouldKeepCardSelected,
+                wasPlayed: wasPlayed || shouldKeepCardSelected,
                 discardEffect: discardEffect,
                 effectDelay: effectDelay,
-                endPos: gamescreen.GetDiscardPileLocation(),
-                onAnimationCompleted
+                targetLocation: gamescreen.GetDiscardPileLocation(),
+                animCompleteCallback
                     : () => cardPool.DespawnCardUI(removeCard)
                 );
             cardAnimationParameters.dropLocation = dropLocation;
@@ -730,13 +730,13 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
         if (showAnimation)
         {
             CardAnimator.CardAnimationParameters cardAnimationParameters = CardAnimator.CardAnimationParameters.FromExistingCardUI(
-                removeCard: removeCard,
+                cardUI: removeCard,
                 handUI: this,
-                fitInFront: false,
+                wasPlayed: false,
                 discardEffect: DiscardEffect.Default,
                 effectDelay: effectDelay,
-                endPos: gamescreen.GetDrawPileLocation(),
-                onAnimationCompleted
+                targetLocation: gamescreen.GetDrawPileLocation(),
+                animCompleteCallback
                     : () => cardPool.DespawnCardUI(removeCard)
                 );
 

@@ -856,7 +856,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
         Log.Info(LogGroups.Gameplay, $"Entering hero PreCombat phase");
         foreach (CharacterState characterState in activeHeroes)
         {
-            combatManager.QueueTrigger(characterState, CharacterTriggerData.Trigger.PreCombat, null, shouldBreakIfCharDead: true,
+            combatManager.QueueTrigger(characterState, CharacterTriggerData.Trigger.PreCombat, null, canAttackOrHeal: true,
                 fireTriggersData: new CharacterState.FireTriggersData
                 {
                     isReplayable = false,
@@ -908,7 +908,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
         Log.Info(LogGroups.Gameplay, $"Entering hero EndTurnPreHandDiscard phase");
         foreach (CharacterState characterState in activeHeroes)
         {
-            combatManager.QueueTrigger(characterState, CharacterTriggerData.Trigger.EndTurnPreHandDiscard, null, shouldBreakIfCharDead: true,
+            combatManager.QueueTrigger(characterState, CharacterTriggerData.Trigger.EndTurnPreHandDiscard, null, canAttackOrHeal: true,
                 fireTriggersData: new CharacterState.FireTriggersData
                 {
                     isReplayable = false,
@@ -2237,7 +2237,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
             characterSprite = CharacterData.GetSpriteFromCharacterPrefab(characterInstantiate),
             allGameManagers = allGameManagers,
 
-        }, gameWorkstate: null, createInPreviewState: createInPreviewState);
+        }, startingSpawnPoint: null, createInPreviewState: createInPreviewState);
 
         newCharacterState.SetIsSpawning(true);
         newCharacterState.GetCharacterUI().DisplayCheatIds(combatManager.CheatUnitInfoEnabled);

@@ -628,27 +628,27 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 		AddGamepadButtonMapping(Controls.GameSpeedToggle, GamepadButton.LeftBumper, InputGesture.Pressed);
 		AddGamepadButtonMapping(Controls.Minimap, GamepadButton.RightBumper, InputGesture.Pressed);
 		AddGamepadButtonMapping(Controls.DragonsHoard, GamepadButton.RightStickButton, InputGesture.Pressed);
-		AddGamepadButtonMapping(Controls.TabLeft, GamepadButton.LeftBumper, InputGesture.Pressed, InputFilter.None, repeat: false, isSharedWithUnfocusable: true);
-		AddGamepadButtonMapping(Controls.TabRight, GamepadButton.RightBumper, InputGesture.Pressed, InputFilter.None, repeat: false, isSharedWithUnfocusable: true);
+		AddGamepadButtonMapping(Controls.TabLeft, GamepadButton.LeftBumper, InputGesture.Pressed, InputFilter.None, doesRepeat: false);
+		AddGamepadButtonMapping(Controls.TabRight, GamepadButton.RightBumper, InputGesture.Pressed, InputFilter.None, doesRepeat: false);
 		// The right trigger raises both ShowCardPreview and NextPage, and the left trigger raises
 		// both PreviousPage and SecondaryTooltips.
 		AddGamepadAxisMapping(Controls.ShowCardPreview, GamepadAxis.RightTrigger, InputGesture.Pressed);
 		AddGamepadAxisMapping(Controls.NextPage, GamepadAxis.RightTrigger, InputGesture.Pressed);
 		AddGamepadAxisMapping(Controls.PreviousPage, GamepadAxis.LeftTrigger, InputGesture.Pressed);
-		AddGamepadAxisMapping(Controls.ScrollUp, GamepadAxis.RightStickY, InputGesture.Pressed, InputFilter.PositiveAxis, repeat: false, isSharedWithUnfocusable: true);
-		AddGamepadAxisMapping(Controls.ScrollDown, GamepadAxis.RightStickY, InputGesture.Pressed, InputFilter.NegativeAxis, repeat: false, isSharedWithUnfocusable: true);
-		AddGamepadAxisMapping(Controls.ScrollLeft, GamepadAxis.RightStickX, InputGesture.Pressed, InputFilter.NegativeAxis, repeat: false, isSharedWithUnfocusable: true);
-		AddGamepadAxisMapping(Controls.ScrollRight, GamepadAxis.RightStickX, InputGesture.Pressed, InputFilter.PositiveAxis, repeat: false, isSharedWithUnfocusable: true);
+		AddGamepadAxisMapping(Controls.ScrollUp, GamepadAxis.RightStickY, InputGesture.Pressed, InputFilter.PositiveAxis, doesRepeat: false);
+		AddGamepadAxisMapping(Controls.ScrollDown, GamepadAxis.RightStickY, InputGesture.Pressed, InputFilter.NegativeAxis, doesRepeat: false);
+		AddGamepadAxisMapping(Controls.ScrollLeft, GamepadAxis.RightStickX, InputGesture.Pressed, InputFilter.NegativeAxis, doesRepeat: false);
+		AddGamepadAxisMapping(Controls.ScrollRight, GamepadAxis.RightStickX, InputGesture.Pressed, InputFilter.PositiveAxis, doesRepeat: false);
 		// Stick and d-pad directions repeat while held, so holding a direction keeps moving the
 		// selection.
-		AddGamepadAxisMapping(Controls.Left, GamepadAxis.LeftStickX, InputGesture.Pressed, InputFilter.NegativeAxis, repeat: true, isSharedWithUnfocusable: true);
-		AddGamepadAxisMapping(Controls.Right, GamepadAxis.LeftStickX, InputGesture.Pressed, InputFilter.PositiveAxis, repeat: true, isSharedWithUnfocusable: true);
-		AddGamepadAxisMapping(Controls.Up, GamepadAxis.LeftStickY, InputGesture.Pressed, InputFilter.PositiveAxis, repeat: true, isSharedWithUnfocusable: true);
-		AddGamepadAxisMapping(Controls.Down, GamepadAxis.LeftStickY, InputGesture.Pressed, InputFilter.NegativeAxis, repeat: true, isSharedWithUnfocusable: true);
-		AddGamepadButtonMapping(Controls.Left, GamepadButton.DpadLeft, InputGesture.Pressed, InputFilter.None, repeat: true, isSharedWithUnfocusable: true);
-		AddGamepadButtonMapping(Controls.Right, GamepadButton.DpadRight, InputGesture.Pressed, InputFilter.None, repeat: true, isSharedWithUnfocusable: true);
-		AddGamepadButtonMapping(Controls.Up, GamepadButton.DpadUp, InputGesture.Pressed, InputFilter.None, repeat: true, isSharedWithUnfocusable: true);
-		AddGamepadButtonMapping(Controls.Down, GamepadButton.DpadDown, InputGesture.Pressed, InputFilter.None, repeat: true, isSharedWithUnfocusable: true);
+		AddGamepadAxisMapping(Controls.Left, GamepadAxis.LeftStickX, InputGesture.Pressed, InputFilter.NegativeAxis, doesRepeat: true);
+		AddGamepadAxisMapping(Controls.Right, GamepadAxis.LeftStickX, InputGesture.Pressed, InputFilter.PositiveAxis, doesRepeat: true);
+		AddGamepadAxisMapping(Controls.Up, GamepadAxis.LeftStickY, InputGesture.Pressed, InputFilter.PositiveAxis, doesRepeat: true);
+		AddGamepadAxisMapping(Controls.Down, GamepadAxis.LeftStickY, InputGesture.Pressed, InputFilter.NegativeAxis, doesRepeat: true);
+		AddGamepadButtonMapping(Controls.Left, GamepadButton.DpadLeft, InputGesture.Pressed, InputFilter.None, doesRepeat: true);
+		AddGamepadButtonMapping(Controls.Right, GamepadButton.DpadRight, InputGesture.Pressed, InputFilter.None, doesRepeat: true);
+		AddGamepadButtonMapping(Controls.Up, GamepadButton.DpadUp, InputGesture.Pressed, InputFilter.None, doesRepeat: true);
+		AddGamepadButtonMapping(Controls.Down, GamepadButton.DpadDown, InputGesture.Pressed, InputFilter.None, doesRepeat: true);
 		AddButtonMapping(Controls.PointerPress, KeyCode.Mouse0, InputGesture.Pressed);
 		AddButtonMapping(Controls.PointerPress, KeyCode.Mouse0, InputGesture.Released);
 		AddButtonMapping(Controls.PointerPress, KeyCode.Mouse0, InputGesture.Held);
@@ -669,14 +669,14 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 		AddGamepadButtonMapping(Controls.SafeZoneDecr, GamepadButton.DpadDown, InputGesture.Released);
 		AddGamepadButtonMapping(Controls.AdvanceDialogue, GamepadButton.Action1, InputGesture.Pressed);
 		AddGamepadButtonMapping(Controls.SkipDialogue, GamepadButton.Action2, InputGesture.Pressed);
-		AddButtonMapping(Controls.TabLeft, KeyCode.LeftBracket, InputGesture.Pressed, InputFilter.None, repeat: false, isSharedWithUnfocusable: true);
-		AddButtonMapping(Controls.TabRight, KeyCode.RightBracket, InputGesture.Pressed, InputFilter.None, repeat: false, isSharedWithUnfocusable: true);
+		AddButtonMapping(Controls.TabLeft, KeyCode.LeftBracket, InputGesture.Pressed, InputFilter.None, doesRepeat: false);
+		AddButtonMapping(Controls.TabRight, KeyCode.RightBracket, InputGesture.Pressed, InputFilter.None, doesRepeat: false);
 		// These are string-named mappings for the event system's own axes and buttons, separate
 		// from the Controls ids.
-		AddButtonMapping("Horizontal", KeyCode.LeftArrow, InputGesture.Held, InputFilter.NegativeAxis, repeat: true);
-		AddButtonMapping("Horizontal", KeyCode.RightArrow, InputGesture.Held, InputFilter.PositiveAxis, repeat: true);
-		AddButtonMapping("Vertical", KeyCode.UpArrow, InputGesture.Held, InputFilter.PositiveAxis, repeat: true);
-		AddButtonMapping("Vertical", KeyCode.DownArrow, InputGesture.Held, InputFilter.NegativeAxis, repeat: true);
+		AddButtonMapping("Horizontal", KeyCode.LeftArrow, InputGesture.Held, InputFilter.NegativeAxis, doesRepeat: true);
+		AddButtonMapping("Horizontal", KeyCode.RightArrow, InputGesture.Held, InputFilter.PositiveAxis, doesRepeat: true);
+		AddButtonMapping("Vertical", KeyCode.UpArrow, InputGesture.Held, InputFilter.PositiveAxis, doesRepeat: true);
+		AddButtonMapping("Vertical", KeyCode.DownArrow, InputGesture.Held, InputFilter.NegativeAxis, doesRepeat: true);
 		AddButtonMapping("Submit", KeyCode.Return, InputGesture.Held);
 		AddButtonMapping("Cancel", KeyCode.Escape, InputGesture.Pressed);
 		// Escape is grouped with Settings and Cancel, and Close with Close and Cancel.

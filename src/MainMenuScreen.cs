@@ -460,7 +460,7 @@ public sealed class MainMenuScreen : UIScreen
 				yield return screenManager.WaitForDialog(tutorialDialog, new CutoutOverlay.Data {
 					targetRectTransform = trainCustomizationButton.GetTutorialHighlightRect(),
 					shape = CutoutOverlay.Shape.Rectangle
-				}, showBlockInputVeil:false);
+				}, continueIfBaseScreenChanges:false);
 			}
 		}
 	}
@@ -489,7 +489,7 @@ public sealed class MainMenuScreen : UIScreen
 				yield return screenManager.WaitForDialog(tutorialDialog, new CutoutOverlay.Data {
 					targetRectTransform = expertChallengesButton.GetTutorialHighlightRect(),
 					shape = CutoutOverlay.Shape.Rectangle
-				}, showBlockInputVeil:false);
+				}, continueIfBaseScreenChanges:false);
 			}
 		}
 	}
@@ -517,7 +517,7 @@ public sealed class MainMenuScreen : UIScreen
 				yield return screenManager.WaitForDialog(tutorialDialog, new CutoutOverlay.Data {
 					targetRectTransform = progressionObjectiveUI.transform as RectTransform,
 					shape = CutoutOverlay.Shape.Rectangle
-				}, showBlockInputVeil: false);
+				}, continueIfBaseScreenChanges: false);
 			}
 		}
 	}

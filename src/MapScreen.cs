@@ -853,7 +853,7 @@ public class MapScreen : UIScreen
                                     {
                                         saveManager.SetEndlessStartRunDraftCompleted();
                                     },
-                                    postMessageCallback: null,
+                                    interactionCompleteCallback: null,
                                     GrantableRewardData.Source.Map);
             screenManager.OnScreenCompleted(ScreenName.EndlessMutatorDraft, _ => { HandleCurrentGameSequence(); });
             return true;

@@ -174,7 +174,7 @@ public sealed class MerchantScreen : UIScreen
 		soundManager.TransitionToSnapshot("Merchant");
 		List<MerchantGoodState> goods = new List<MerchantGoodState>();
 		// Cancelling removal keeps goods at this distance available while the screen is open.
-		goods.AddRange(saveManager.GetMerchantGoodsAtDistance(merchantLocation, shouldCancelRemoval: true));
+		goods.AddRange(saveManager.GetMerchantGoodsAtDistance(merchantLocation, activeOnly: true));
 		goods.ForEach(delegate(MerchantGoodState g)
 		{
 			g.LoadRewardData(saveManager);
@@ -439,7 +439,7 @@ public sealed class MerchantScreen : UIScreen
 			GrantGood(goodUI, prepaid: false);
 		}
 		// Counted for every attempt that got past the checks, before the grant has finished.
-		saveManager.IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.SoulMerchantPurchases, 1, shouldRecordCurrentValue: false);
+		saveManager.IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.SoulMerchantPurchases, 1, afterCrewUnlocked: false);
 	}
 
 	private void GrantGood(MerchantGoodUIBase goodUI, bool prepaid)
@@ -456,7 +456,7 @@ public sealed class MerchantScreen : UIScreen
 		good.GrantReward(saveManager, playerManager, screenManager, allGameManagers, delegate(GrantResult grantResult)
 		{
 			RefreshGoods(animateClaimed: true);
-			character?.PlaySFX(MerchantCharacterData.MerchantChatterSFX.Merchant_Purchase, isBlocking: true);
+			character?.PlaySFX(MerchantCharacterData.MerchantChatterSFX.Merchant_Purchase, ignoreSfxTimeout: true);
 			if (!prepaid)
 			{
 				saveManager.PurchaseReward(good.RewardData, cost, currency);
@@ -619,7 +619,7 @@ public sealed class MerchantScreen : UIScreen
 	{
 		List<MerchantGoodState> currentGoods = new List<MerchantGoodState>();
 		// Services are removed so only items are rerolled and repopulated.
-		currentGoods.AddRange(saveManager.GetMerchantGoodsAtDistance(merchantLocation, shouldCancelRemoval: true));
+		currentGoods.AddRange(saveManager.GetMerchantGoodsAtDistance(merchantLocation, activeOnly: true));
 		for (int i = currentGoods.Count - 1; i >= 0; i--)
 		{
 			if (currentGoods[i].IsService)
@@ -629,7 +629,7 @@ public sealed class MerchantScreen : UIScreen
 		}
 		saveManager.RerollMerchantGoodsAtCurrentDistance(merchantLocation, currentGoods);
 		List<MerchantGoodState> rerolledGoods = new List<MerchantGoodState>();
-		rerolledGoods.AddRange(saveManager.GetMerchantGoodsAtDistance(merchantLocation, shouldCancelRemoval: true));
+		rerolledGoods.AddRange(saveManager.GetMerchantGoodsAtDistance(merchantLocation, activeOnly: true));
 		for (int j = rerolledGoods.Count - 1; j >= 0; j--)
 		{
 			if (rerolledGoods[j].IsService)
@@ -804,7 +804,7 @@ public sealed class MerchantScreen : UIScreen
 				{
 					if (screen is CardDetailsScreen cardDetailsScreen)
 					{
-						CardState cardState = new CardState(saveManager.GetAllGameData().FindCardDataByName(cardRewardData.GetCardData().GetAssetKey()), saveManager, isPreview: true);
+						CardState cardState = new CardState(saveManager.GetAllGameData().FindCardDataByName(cardRewardData.GetCardData().GetAssetKey()), saveManager, setupStartingUpgrades: true);
 						cardDetailsScreen.ShowCard(cardState);
 						focusedRewardData = null;
 						GameObjectUtil.OrNull(cardTooltipHelper)?.ResetFocusedUI();

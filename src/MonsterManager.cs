@@ -196,7 +196,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			if (flag2)
 			{
 				activeMonsters.RemoveAt(num);
-				characterState.SetAdditionalInformationHidden(isHidden: true);
+				characterState.SetAdditionalInformationHidden(setHidden: true);
 				characterState.RemoveFromSpawnPoint();
 				characterState.HideUnit(removeMonsters);
 				flag = true;
@@ -218,7 +218,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			if (characterState.SpawnedInPreviewMode)
 			{
 				activeMonsters.RemoveAt(num);
-				characterState.SetAdditionalInformationHidden(isHidden: true);
+				characterState.SetAdditionalInformationHidden(setHidden: true);
 				characterState.RemoveFromSpawnPoint();
 				characterState.HideUnit(removeMonsters);
 				flag = true;
@@ -234,7 +234,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 	{
 		foreach (CharacterState activeMonster in activeMonsters)
 		{
-			activeMonster.SetWasDamagedByLastAction(non: false);
+			activeMonster.SetWasDamagedByLastAction(value: false);
 		}
 	}
 
@@ -436,9 +436,9 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			yield break;
 		}
 		yield return removeCharacter.RemoveCharacter(death, vanishUnit, activeMonsters, removeMonsters, roomUI, isLastDeathInSet, ignoreTriggers, doNotFullyRemove, fireRemovedSignal);
-		removeCharacter.SetAllowDestroyedAccess(newValue: true);
+		removeCharacter.SetAllowDestroyedAccess(allow: true);
 		yield return SendRemovedNotifications(removeCharacter, removeCharacter.GetSpawnPoint());
-		removeCharacter.SetAllowDestroyedAccess(newValue: false);
+		removeCharacter.SetAllowDestroyedAccess(allow: false);
 	}
 
 	public void FilterIgnoredCharacters(List<CharacterState> otherList)
@@ -608,12 +608,12 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 				}
 				else
 				{
-					createCharacter.SetVisible(isVisible: false);
+					createCharacter.SetVisible(setVisible: false);
 				}
 				ownerRoom.ShiftSpawnPointsAfterMonsterSpawn(spawnMode, spawnPoint);
 				yield return createCharacter.Setup(characterStateSetup, spawnPoint, new CharacterState.SetupVfxData(spawnVFXPrefab, saveManager.PreviewMode), saveManager.PreviewMode);
 				activeMonsters.Add(createCharacter);
-				createCharacter.SetIsSpawning(isSpawning: true);
+				createCharacter.SetIsSpawning(setValue: true);
 				afterCharacterSetup?.Invoke(createCharacter);
 				if (isCardless)
 				{
@@ -688,7 +688,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 				ownerRoom.AddCharactersToList(toProcessCharactersCMS, Team.Type.Monsters);
 				foreach (CharacterState item4 in toProcessCharactersCMS)
 				{
-					combatManager.QueueTrigger(item4, CharacterTriggerData.Trigger.AfterSpawnEnchant, null, queueAtFront: true);
+					combatManager.QueueTrigger(item4, CharacterTriggerData.Trigger.AfterSpawnEnchant, null, canAttackOrHeal: true);
 				}
 				roomManager.UpdateDeathwish();
 				if (isCardless)
@@ -707,11 +707,11 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 					}
 				}
 				yield return combatManager.RunTriggerQueue();
-				createCharacter.SetIsSpawning(isSpawning: false);
+				createCharacter.SetIsSpawning(setValue: false);
 				toProcessCharactersCMS.Clear();
 				if (fromPlayedCard != null)
 				{
-					saveManager.IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.SoulUnitsSummoned, 1, isRun: false);
+					saveManager.IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.SoulUnitsSummoned, 1, afterCrewUnlocked: false);
 				}
 				createCharacter = null;
 				ownerRoom = null;
@@ -858,7 +858,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 		Log.Info(LogGroups.Gameplay, "Entering monster PreCombat phase");
 		foreach (CharacterState activeMonster in activeMonsters)
 		{
-			combatManager.QueueTrigger(activeMonster, CharacterTriggerData.Trigger.PreCombat, null, queueAtFront: true, skipAliveCheck: true, new CharacterState.FireTriggersData
+			combatManager.QueueTrigger(activeMonster, CharacterTriggerData.Trigger.PreCombat, null, canAttackOrHeal: true, canFireTriggers: true, new CharacterState.FireTriggersData
 			{
 				isReplayable = false
 			});
@@ -871,7 +871,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 		Log.Info(LogGroups.Gameplay, "Entering monster EndTurnPreHandDiscard phase");
 		foreach (CharacterState activeMonster in activeMonsters)
 		{
-			combatManager.QueueTrigger(activeMonster, CharacterTriggerData.Trigger.EndTurnPreHandDiscard, null, queueAtFront: true);
+			combatManager.QueueTrigger(activeMonster, CharacterTriggerData.Trigger.EndTurnPreHandDiscard, null, canAttackOrHeal: true);
 		}
 		yield return combatManager.RunTriggerQueue();
 	}
@@ -891,7 +891,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 		room.AddCharactersToList(toProcessCharacters, Team.Type.Monsters);
 		foreach (CharacterState toProcessCharacter in toProcessCharacters)
 		{
-			combatManager.QueueTrigger(toProcessCharacter, CharacterTriggerData.Trigger.OnTeamTurnBegin, null, queueAtFront: true);
+			combatManager.QueueTrigger(toProcessCharacter, CharacterTriggerData.Trigger.OnTeamTurnBegin, null, canAttackOrHeal: true);
 		}
 		yield return combatManager.RunTriggerQueue();
 	}
@@ -901,7 +901,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 		Log.Info(LogGroups.Gameplay, "Encounter complete effects");
 		foreach (CharacterState activeMonster in activeMonsters)
 		{
-			combatManager.QueueTrigger(activeMonster, CharacterTriggerData.Trigger.OnEncounterComplete, null, queueAtFront: true);
+			combatManager.QueueTrigger(activeMonster, CharacterTriggerData.Trigger.OnEncounterComplete, null, canAttackOrHeal: true);
 		}
 		yield return combatManager.RunTriggerQueue();
 	}
@@ -998,7 +998,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			if (!activeMonster.IsDead)
 			{
 				yield return activeMonster.UpdateMoonPhaseUnderstanding();
-				combatManager.QueueTrigger(activeMonster, CharacterTriggerData.Trigger.OnMoonPhaseShift, null, queueAtFront: true);
+				combatManager.QueueTrigger(activeMonster, CharacterTriggerData.Trigger.OnMoonPhaseShift, null, canAttackOrHeal: true);
 				if (activeMonster.GetHasEquipment())
 				{
 					CardData lunaCyclestaffEquipment = allGameManagers.GetAllGameData().GetRunStatsData().GetLunaCyclestaffEquipment();

@@ -47,7 +47,7 @@ public class MusicNotificationHandler : MonoBehaviour
 		notificationUI.transform.SetAsFirstSibling();
 		notificationUI.Show(content, balanceData.GetAnimationTimingData());
 		// Snaps the main dimensions, then tweens the alternative ones over the fade duration.
-		transformResizer.ApplyAlternativeDimensions(applyToMainDimensions: true);
-		transformResizer.ApplyAlternativeDimensions(applyToMainDimensions: false, balanceData.GetAnimationTimingData().presenceNotificationTweenDuration);
+		transformResizer.ApplyAlternativeDimensions(alternative: true);
+		transformResizer.ApplyAlternativeDimensions(alternative: false, balanceData.GetAnimationTimingData().presenceNotificationTweenDuration);
 	}
 }

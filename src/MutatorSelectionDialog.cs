@@ -238,7 +238,7 @@ public sealed class MutatorSelectionDialog : MonoBehaviour {
             var uiScreen = this.GetComponentInParent<UIScreen>();
             var selectFirstButton = uiScreen == null || uiScreen.AllowUINavigation();
             if (selectFirstButton) {
-                InputManager.Inst.SelectGameUIComponent(mutatorButtons[0].Button, selectButtonOnly: true);
+                InputManager.Inst.SelectGameUIComponent(mutatorButtons[0].Button, allowClearingSelection: true);
             }
         }
     }

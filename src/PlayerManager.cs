@@ -488,7 +488,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 		isMoonPhaseTrackingActive = saveManager.GetDeckHasMoonPhaseCardEffect();
 		ResetMoonPhase();
 		isForgeTrackingActive = saveManager.GetDeckHasForgeCardEffect();
-		saveManager.SetForgeToggleActive(active: true);
+		saveManager.SetForgeToggleActive(isActive: true);
 	}
 
 	public IEnumerator OnCombatStart()

@@ -175,7 +175,7 @@ public sealed class PreferencesManager : MonoBehaviour, IProvider
 				return;
 			}
 			_loading = true;
-			LoadingScreen.AddTask(new SaveDataFileTask((SaveDataFileTaskBase loadingTask) => LoadPreferencesAsync(loadingTask), LoadingScreen.DisplayStyle.Spinner, $"Load-{GetType().Name}", AppManager.PlatformServices.GetPlayerUniquePlatformID(), throwException: false, 2, delegate(Exception ex)
+			LoadingScreen.AddTask(new SaveDataFileTask((SaveDataFileTaskBase loadingTask) => LoadPreferencesAsync(loadingTask), LoadingScreen.DisplayStyle.Spinner, $"Load-{GetType().Name}", AppManager.PlatformServices.GetPlayerUniquePlatformID(), flushable: false, 2, delegate(Exception ex)
 			{
 				SaveManager.LogFileIOError(ex, "SaveManager_SaveErrorText", Path.Combine(GetPreferencesDirectory(), GetPreferencesFileName()));
 			}, delegate
@@ -184,7 +184,7 @@ public sealed class PreferencesManager : MonoBehaviour, IProvider
 				// is always cleared and later calls can retry.
 				_loading = false;
 				doneCallback?.Invoke();
-			}), suppressWarningIfNotUninterruptable: true);
+			}), blocking: true);
 		}
 
 		private async Task LoadPreferencesAsync(SaveDataFileTaskBase loadingTask)
@@ -231,10 +231,10 @@ public sealed class PreferencesManager : MonoBehaviour, IProvider
 			// The JSON is built now, not when the queued task runs, so each save writes the values
 			// as they were at this call. Later changes queue their own save.
 			string dataAsJson = JsonUtility.ToJson(Preferences);
-			LoadingScreen.AddTask(new SaveDataFileTask((SaveDataFileTaskBase loadingTask) => SavePreferencesAsync(loadingTask, dataAsJson), LoadingScreen.DisplayStyle.Background, $"Save-{GetType().Name}", AppManager.PlatformServices.GetPlayerUniquePlatformID(), throwException: true, 2, delegate(Exception ex)
+			LoadingScreen.AddTask(new SaveDataFileTask((SaveDataFileTaskBase loadingTask) => SavePreferencesAsync(loadingTask, dataAsJson), LoadingScreen.DisplayStyle.Background, $"Save-{GetType().Name}", AppManager.PlatformServices.GetPlayerUniquePlatformID(), flushable: true, 2, delegate(Exception ex)
 			{
 				SaveManager.LogFileIOError(ex, "SaveManager_SaveErrorText", Path.Combine(GetPreferencesDirectory(), GetPreferencesFileName()));
-			}), suppressWarningIfNotUninterruptable: true);
+			}), blocking: true);
 		}
 
 		private async Task SavePreferencesAsync(SaveDataFileTaskBase loadingTask, string dataAsJson)

@@ -110,16 +110,15 @@ public sealed class PyreRoomState : RoomState
                     : null;
                 character.SetPyreHeart(bodyColor);
             },
-            rollHp: false,
-            savewiseLivingMonsters: null,
-            postSpawnCallback: (character) =>
+            recruitedUnit: false,
+            originalCharacterData: null,
+            afterCharacterSetup: (character) =>
                 {
                     pyreHeart = character;
                     character.SetAttackDamage(cachedPyreDamage);
                     character.SetHealth(cachedPyreHP, cachedPyreMaxHP);
                     character.UpdateCharacterStateUI();
-                },
-            playPreSpawnSound: true);
+                });
 
         // need to listen to damage done to the tower
         pyreHeart!.AddHpChangedListener(cachedCoreGameManagers.GetCombatManager().AttackTower);
@@ -139,7 +138,7 @@ public sealed class PyreRoomState : RoomState
         var previousAccess = pyreHeart!.SetAllowDestroyedAccess(true);
 
         // lock when destroying
-        yield return roomManager.GetRoomUI().SetSelectedRoom(GetRoomIndex(), animateFromCurrentPosition: false);
+        yield return roomManager.GetRoomUI().SetSelectedRoom(GetRoomIndex(), fromPlayerInput: false);
 
         // The death effect plays only if the source data defines death VFX.
         if (!pyreHeart!.GetSourceCharacterData().GetDeathVfx().IsEmpty())

@@ -43,7 +43,7 @@ public class RegionRewardUpgradeRewardData : GrantableRewardData
 					{
 						// The return value is discarded.
 						runState.GetNumBranchesAtDistance(distance);
-						NodeState nodeState = runState.GetNodeStateAtDistance(distance, includeHidden: false);
+						NodeState nodeState = runState.GetNodeStateAtDistance(distance, canBeFinalSection: false);
 						// Only distances with exactly two branch groups qualify; others are
 						// skipped.
 						if (nodeState != null && nodeState.mapNodes.Count == 2) // 2 of these needed if we're curr picking map nodes

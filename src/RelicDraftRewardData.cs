@@ -80,7 +80,7 @@ public sealed class RelicDraftRewardData : GrantableRewardData
 					?? RewardTitle;
 				bool canBeSkipped = grantParams.correspondingReward?.CanBeSkipped ?? true;
 				relicScreen.Setup(selectedRelics, rewardTitle, canBeSkipped,
-					onRelicChoiceSelected: (relicData) =>
+					setRelicChosenCallback: (relicData) =>
 					{
 						relicScreenSetupConfirmation.Invoke(new GrantResult(relicData?.GetID(), relicData?.GetAssetKey(), "Blessing"));
 

@@ -88,7 +88,7 @@ public sealed class RelicEffectAddEffectOnUnitDeath : RelicEffectBase, ICharacte
 		int currentRoomIndex = characterState.GetCurrentRoomIndex();
 		// The room index is read from the dead unit, so the effects land in the room where it
 		// died.
-		yield return combatManager.ApplyEffects(_effects, currentRoomIndex, null, dontPlaySides: false, _srcRelicState, characterState, null, cloneAndLogCardEffects: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
+		yield return combatManager.ApplyEffects(_effects, currentRoomIndex, null, fromPlayedCard: false, _srcRelicState, characterState, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 	}
 
 	private IEnumerator OnEffectsApplied(CharacterState characterState, List<CharacterState> targets, RelicManager relicManager)

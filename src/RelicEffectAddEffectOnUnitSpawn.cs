@@ -71,7 +71,7 @@ public sealed class RelicEffectAddEffectOnUnitSpawn : RelicEffectBase, ICharacte
 		int currentRoomIndex = characterState.GetCurrentRoomIndex();
 		// The spawned unit is passed as the effect source and its current room sets where the
 		// effects apply.
-		yield return combatManager.ApplyEffects(_effects, currentRoomIndex, null, dontPlaySides: false, _srcRelicState, characterState, null, cloneAndLogCardEffects: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
+		yield return combatManager.ApplyEffects(_effects, currentRoomIndex, null, fromPlayedCard: false, _srcRelicState, characterState, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 	}
 
 	private IEnumerator OnEffectsApplied(CharacterState characterState, List<CharacterState> targets, RelicManager relicManager)

@@ -83,7 +83,7 @@ public sealed class RelicEffectAddEffectPerPileStartOfTurn : RelicEffectBase, IT
 
 	public override bool CreateAdditionalDynamicTooltips(List<TooltipContent> content, StatusEffectManager statusEffectManager, SaveManager saveManager)
 	{
-		content.Add(new TooltipContent(CardPileHelper.GetLocalizedTooltipTitle(), CardPileHelper.GetLocalizedTooltipText(pileType, showCombatCount: false)));
+		content.Add(new TooltipContent(CardPileHelper.GetLocalizedTooltipTitle(), CardPileHelper.GetLocalizedTooltipText(pileType, appendPileCountText: false)));
 		return true;
 	}
 
@@ -106,7 +106,7 @@ public sealed class RelicEffectAddEffectPerPileStartOfTurn : RelicEffectBase, IT
 			{
 				for (int j = 0; j < num; j++)
 				{
-					yield return combatManager.ApplyEffects(_effects, i, null, dontPlaySides: false, _srcRelicState, null, null, cloneAndLogCardEffects: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
+					yield return combatManager.ApplyEffects(_effects, i, null, fromPlayedCard: false, _srcRelicState, null, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 				}
 			}
 		}
@@ -114,7 +114,7 @@ public sealed class RelicEffectAddEffectPerPileStartOfTurn : RelicEffectBase, IT
 		{
 			for (int i = 0; i < num; i++)
 			{
-				yield return combatManager.ApplyEffects(_effects, roomManager.GetSelectedRoom(), null, dontPlaySides: false, _srcRelicState, null, null, cloneAndLogCardEffects: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
+				yield return combatManager.ApplyEffects(_effects, roomManager.GetSelectedRoom(), null, fromPlayedCard: false, _srcRelicState, null, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 			}
 		}
 		// Repeated effects can kill units, so dead units are cleared once after all applications

@@ -86,7 +86,7 @@ public sealed class RelicEffectAddEffectStartOfTurn : RelicEffectBase, ITurnPhas
 		switch (roomAppliedMode)
 		{
 		case RoomAppliedMode.ApplyToCurrentRoom:
-			yield return combatManager.ApplyEffects(_effects, roomManager.GetSelectedRoom(), null, dontPlaySides: false, _srcRelicState, null, null, cloneAndLogCardEffects: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
+			yield return combatManager.ApplyEffects(_effects, roomManager.GetSelectedRoom(), null, fromPlayedCard: false, _srcRelicState, null, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 			break;
 		case RoomAppliedMode.ApplyToAllRooms:
 		{
@@ -94,7 +94,7 @@ public sealed class RelicEffectAddEffectStartOfTurn : RelicEffectBase, ITurnPhas
 			// effects.
 			for (int roomIndex = 0; roomIndex < roomManager.GetNumRooms() - 1; roomIndex++)
 			{
-				yield return combatManager.ApplyEffects(_effects, roomIndex, null, dontPlaySides: false, _srcRelicState, null, null, cloneAndLogCardEffects: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
+				yield return combatManager.ApplyEffects(_effects, roomIndex, null, fromPlayedCard: false, _srcRelicState, null, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 			}
 			break;
 		}
@@ -121,7 +121,7 @@ public sealed class RelicEffectAddEffectStartOfTurn : RelicEffectBase, ITurnPhas
 					// stream.
 					int index = RandomManager.Range(0, result.Count, RngId.Battle);
 					int index2 = result[index];
-					yield return combatManager.ApplyEffects(_effects, index2, null, dontPlaySides: false, _srcRelicState, null, null, cloneAndLogCardEffects: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
+					yield return combatManager.ApplyEffects(_effects, index2, null, fromPlayedCard: false, _srcRelicState, null, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 				}
 				break;
 			}

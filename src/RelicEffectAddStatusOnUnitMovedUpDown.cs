@@ -103,7 +103,7 @@ public class RelicEffectAddStatusOnUnitMovedUpDown : RelicEffectBase, ICharacter
 		string text = GetActivatedDescription();
 		// The chosen stack data becomes format argument 0 of the activated description.
 		text = string.Format(text, paramStatusEffects[index]);
-		NotifyRelicTriggered(relicEffectParams.relicManager, character.GetCharacterUI(), text, showNotification: false, 0f);
+		NotifyRelicTriggered(relicEffectParams.relicManager, character.GetCharacterUI(), text, screenCenter: false, 0f);
 		yield break;
 	}
 

@@ -78,7 +78,7 @@ public sealed class RelicEffectAddTrigger : RelicEffectBase, ITriggerRelicEffect
             {
                 // With the flag set, other artifacts that amplify trigger counts do not affect
                 // this trigger.
-                character.AddTrigger(triggerData, noCountModifiersAllowed: noCountModifiersAllowed);
+                character.AddTrigger(triggerData, isNoCountModifiersAllowed: noCountModifiersAllowed);
             }
         }
     }

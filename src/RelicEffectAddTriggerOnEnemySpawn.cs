@@ -58,7 +58,7 @@ public sealed class RelicEffectAddTriggerOnEnemySpawn : RelicEffectBase
             {
                 foreach (var triggerData in triggers)
                 {
-                    character.AddTrigger(triggerData, "", true, false, 0, noCountModifiersAllowed: noCountModifiersAllowed);
+                    character.AddTrigger(triggerData, "", true, false, 0, isNoCountModifiersAllowed: noCountModifiersAllowed);
                 }
             }
             

@@ -26,7 +26,7 @@ public sealed class RelicEffectFreezeRandomCards : RelicEffectBase, ITurnPhaseEn
   {
     var cardManager = coreGameManagers.GetCardManager();
 
-    var handCards = cardManager.GetHand(filterExclusion: true);
+    var handCards = cardManager.GetHand(shouldCopy: true);
     CardEffectFreezeRandomCard.FilterCards(handCards);
 
     // Fires only when the count and the filtered hand are both above zero.
@@ -39,7 +39,7 @@ public sealed class RelicEffectFreezeRandomCards : RelicEffectBase, ITurnPhaseEn
   {
     var cardManager = coreGameManagers.GetCardManager();
 
-    var handCards = cardManager.GetHand(filterExclusion: true);
+    var handCards = cardManager.GetHand(shouldCopy: true);
     CardEffectFreezeRandomCard.FilterCards(handCards);
     // Shuffling with the battle RNG before taking the first entries gives a random pick with no
     // repeats.

@@ -74,7 +74,7 @@ public sealed class RelicEffectHealOnMoonPhase : RelicEffectBase, IMoonPhaseReli
             foreach (CharacterState target in targets)
             {
                 // Heals run one after another; each waits for the previous heal to finish.
-                yield return target.ApplyHeal(healthAmount, spawnVfx: true, null, _srcRelicState);
+                yield return target.ApplyHeal(healthAmount, triggerOnHeal: true, null, _srcRelicState);
             }
         }
     }

@@ -108,7 +108,7 @@ public sealed class RelicEffectHealStartOfTurn : RelicEffectBase, ITurnPhaseStar
                 if (num > 0)
                 {
                     NotifyRelicTriggered(relicEffectParams.relicManager, item);
-                    yield return item.ApplyHeal(num, spawnVfx: true, null, _srcRelicState);
+                    yield return item.ApplyHeal(num, triggerOnHeal: true, null, _srcRelicState);
                 }
             }
         }

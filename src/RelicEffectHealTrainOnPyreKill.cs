@@ -74,7 +74,7 @@ public sealed class RelicEffectHealTrainOnPyreKill : RelicEffectBase, ITurnPhase
                     // popup show the amount.
                     attackingCharacter.GetCharacterUI().ShowEffectVFX(attackingCharacter, _srcRelicEffectData.GetAppliedVfx(), 0);
                     PlayerManager.healPlayerSignal.Dispatch(healAmount);
-                    attackingCharacter.GetCharacterUI().ApplyStateToUI(attackingCharacter, deathParams.popupNotificationManager, healAmount, isDamage: false, isHeal: true, _srcRelicState);
+                    attackingCharacter.GetCharacterUI().ApplyStateToUI(attackingCharacter, deathParams.popupNotificationManager, healAmount, doingDamage: false, showNumber: true, _srcRelicState);
                     NotifyRelicTriggered(relicManager, attackingCharacter);
                 }
                 else

@@ -60,7 +60,7 @@ public sealed class RelicEffectHealthChangeOnExhaust : RelicEffectBase, ICardPla
 		PlayerManager playerManager = coreGameManagers.GetPlayerManager();
 		NotifyRelicTriggered(relicManager);
 		// Applied as is, so a negative value damages the tower and shows a damage notification.
-		playerManager.AdjustTowerHP(healthChange, showDamageNotification: true);
+		playerManager.AdjustTowerHP(healthChange, triggerDamageTakenRelicEffects: true);
 		yield break;
 	}
 }

@@ -63,7 +63,7 @@ public sealed class RelicEffectModifyBackInRoomCharacterMaxAttackEachTurn : Reli
         // The last entry in the room's list is treated as the rearmost character.
         CharacterState characterState = roomCharacters[roomCharacters.Count - 1];
         // Selects the target's room before the timing waits, the buff and the notification.
-        yield return roomManager.GetRoomUI().SetSelectedRoom(characterState.GetCurrentRoomIndex(), moveCamera: false);
+        yield return roomManager.GetRoomUI().SetSelectedRoom(characterState.GetCurrentRoomIndex(), fromPlayerInput: false);
         yield return TimingYieldIfNonCovenant(RelicEffectBase.TimingContext.PreFire, saveManager);
         characterState.BuffDamage(attackAmount, _srcRelicState);
         NotifyRelicTriggered(relicManager, characterState);

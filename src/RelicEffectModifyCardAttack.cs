@@ -234,11 +234,11 @@ public sealed class RelicEffectModifyCardAttack : RelicEffectBase, ICardModifier
          // DebuffDamage(2).
          if (modifiedAttack < 0)
          {
-            character.DebuffDamage(math.abs(modifiedAttack), _srcRelicState, isTemporary: false);
+            character.DebuffDamage(math.abs(modifiedAttack), _srcRelicState, fromStatusEffect: false);
          }
          else
          {
-            character.BuffDamage(modifiedAttack, _srcRelicState, isTemporary: false);
+            character.BuffDamage(modifiedAttack, _srcRelicState, fromStatusEffect: false);
          }
 
          // For these two relic IDs the buff is still applied, but no trigger notification is sent.

@@ -87,7 +87,7 @@ public sealed class RelicEffectModifyCharacterMaxHealth : RelicEffectBase, ITurn
 
 				if (fromCard != null)
 					fromCard.GetTemporaryCardStateModifiers ().IncrementAdditionalHP (healAmount);
-				yield return character.BuffMaxHP (healAmount, silent: false, _srcRelicState, skipNotification: true);
+				yield return character.BuffMaxHP (healAmount, triggerOnHeal: false, _srcRelicState, heal: true);
 				NotifyRelicTriggered(coreGameManagers.GetRelicManager(), character);
 
 				yield return this.TimingYieldIfNonCovenant(TimingContext.PostFire, this.saveManager);
@@ -144,7 +144,7 @@ public sealed class RelicEffectModifyCharacterMaxHealth : RelicEffectBase, ITurn
 			}
 
 			yield return CoreUtil.WaitForSecondsOrBreak (saveManager.GetActiveTiming().RelicEffectPreFire);
-			yield return attacker.BuffMaxHP (healAmount, true, _srcRelicState, skipNotification: true);
+			yield return attacker.BuffMaxHP (healAmount, true, _srcRelicState, heal: true);
 			yield return CoreUtil.WaitForSecondsOrBreak (saveManager.GetActiveTiming().RelicEffectPostFire);
 		}
 	}

@@ -67,7 +67,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPerRarityType : RelicEffe
 		// Counted when the buff fires, so it follows the deck as it is now: scaling 2 with 5
 		// matching cards gives +10. With no matching cards it gives +0.
 		totalHealAmount = baseHealModifier * saveManager.GetNumCardsOfRarityInDeck(rarityType);
-		yield return character.BuffMaxHP(totalHealAmount, increaseCurrentHP: false, _srcRelicState, playBuffPredictionFX: true);
+		yield return character.BuffMaxHP(totalHealAmount, triggerOnHeal: false, _srcRelicState, heal: true);
 		NotifyRelicTriggered(coreGameManagers.GetRelicManager(), character);
 		yield return TimingYieldIfNonCovenant(TimingContext.PostFire, saveManager);
 	}

@@ -92,7 +92,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPerRarityTypeTrigger : Re
 				// Records the bonus on the card so later spawns from it include it.
 				fromCard.GetTemporaryCardStateModifiers().IncrementAdditionalHP(totalHealAmount);
 			}
-			yield return character.BuffMaxHP(totalHealAmount, increaseCurrentHP: false, _srcRelicState, playBuffPredictionFX: true);
+			yield return character.BuffMaxHP(totalHealAmount, triggerOnHeal: false, _srcRelicState, heal: true);
 			NotifyRelicTriggered(coreGameManagers.GetRelicManager(), character);
 			yield return TimingYieldIfNonCovenant(TimingContext.PostFire, saveManager);
 		}

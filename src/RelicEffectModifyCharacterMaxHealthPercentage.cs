@@ -108,7 +108,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 					// the same card.
 					fromCard.GetTemporaryCardStateModifiers().IncrementAdditionalHP(maxHpIncrementAmount);
 				}
-				yield return character.BuffMaxHP(maxHpIncrementAmount, increaseCurrentHP: false, _srcRelicState);
+				yield return character.BuffMaxHP(maxHpIncrementAmount, triggerOnHeal: false, _srcRelicState);
 				NotifyRelicTriggered(coreGameManagers.GetRelicManager(), character);
 				yield return TimingYieldIfNonCovenant(TimingContext.PostFire, saveManager);
 			}
@@ -145,7 +145,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 			yield break;
 		}
 		yield return CoreUtil.WaitForSecondsOrBreak(saveManager.GetActiveTiming().RelicEffectPreFire);
-		yield return attacker.BuffMaxHP(maxHpIncrementAmount, increaseCurrentHP: false, _srcRelicState);
+		yield return attacker.BuffMaxHP(maxHpIncrementAmount, triggerOnHeal: false, _srcRelicState);
 		yield return CoreUtil.WaitForSecondsOrBreak(saveManager.GetActiveTiming().RelicEffectPostFire);
 	}
 

@@ -87,7 +87,7 @@ ITurnPhaseStartOfBattleRelicEffect, ICharacterActionRelicEffect, ITurnPhaseEndOf
             {
                 // ignoreBonuses keeps other gold modifiers from scaling this amount, so the player
                 // gets exactly goldChange.
-                coreGameManagers.GetSaveManager().AdjustGold(goldChange, ignoreBonuses: true, showPopup: false);
+                coreGameManagers.GetSaveManager().AdjustGold(goldChange);
             }
         }
 	}

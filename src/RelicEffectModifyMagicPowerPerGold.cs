@@ -104,6 +104,6 @@ public sealed class RelicEffectModifyMagicPowerPerGold : RelicEffectBase,
 		
 		cardState.UpdateDamageText();
 		cardState.UpdateCardBodyText();
-		coreGameManagers.GetCardManager()?.RefreshCardInHand(cardState, animate: true);
+		coreGameManagers.GetCardManager()?.RefreshCardInHand(cardState, cleanupTweens: true);
 	}
 }

@@ -30,7 +30,7 @@ public class RelicEffectModifyMerchantAddGoods : RelicEffectBase,
         {
             result = new MerchantRewardData(
                 rewardData: rewardToAdd, 
-                forSale: null, 
+                requiredMutator: null, 
                 oncePerVisit: oncePerVisit);
 
             return true;

@@ -100,7 +100,7 @@ public sealed class RelicEffectMonsterSpellSingleToTeamTargeting : RelicEffectBa
                     // loop.
                     if (combatManager.TestEffects(cardStateSpellCastCopy.GetEffectStates(), roomIndex, cardStateSpellCastCopy, null, point, null, null, out CommonSelectionBehavior.SelectionError selectionError))
                     {
-                        yield return combatManager.ApplyEffects(cardStateSpellCastCopy.GetEffectStates(), roomIndex, cardStateSpellCastCopy, forceApplyImmediately: false, _srcRelicState, spawnPoint: point);
+                        yield return combatManager.ApplyEffects(cardStateSpellCastCopy.GetEffectStates(), roomIndex, cardStateSpellCastCopy, fromPlayedCard: false, _srcRelicState, dropLocation: point);
                         yield return combatManager.ApplyCardTriggers(CardTriggerType.OnCast, cardStateSpellCastCopy, false, -1, true, null, null, null, point, null);
                     }
                 }
@@ -238,7 +238,7 @@ public sealed class RelicEffectMonsterSpellSingleToTeamTargeting : RelicEffectBa
 
         // The copy is recorded with the original's unmodified played cost and its last played
         // cost, so cost-scaled effects match the original.
-        cardStatistics.UpdateCardPlayedCost(cardStateCopy, cardStatistics.GetCardPlayedCost(cardState, applyMods: false));
+        cardStatistics.UpdateCardPlayedCost(cardStateCopy, cardStatistics.GetCardPlayedCost(cardState, allowModifications: false));
         
         cardStateCopy.SetLastPlayedCost(cardState.GetLastPlayedCost());
 

@@ -57,12 +57,12 @@ public sealed class RelicEffectPayCardCostWithPyreHealth : RelicEffectBase, IPay
         // Example: scale 3 and a card costing 2 takes 6 pyre health.
         int health = healthCostScale * cost;
 
-        playerManager.AdjustTowerHP(-health, triggerEvents: true);
+        playerManager.AdjustTowerHP(-health, triggerDamageTakenRelicEffects: true);
 
         CharacterState pyreHeart = coreGameManagers.GetRoomManager().GetPyreRoom().GetPyreHeart();
 		// Fires the pyre heart's on-hit trigger with the health lost, so hit reactions run as if
 		// it was damaged.
-		coreGameManagers.GetCombatManager().QueueTrigger(pyreHeart, CharacterTriggerData.Trigger.OnHit, null, doCleanup: true, queuedEmpowerment: true, new CharacterState.FireTriggersData
+		coreGameManagers.GetCombatManager().QueueTrigger(pyreHeart, CharacterTriggerData.Trigger.OnHit, null, canAttackOrHeal: true, canFireTriggers: true, new CharacterState.FireTriggersData
         {paramInt = health, paramInt2 = 0});
     }
 }

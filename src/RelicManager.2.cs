@@ -516,7 +516,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         }
     }
 
-    public int GetStatusEffectStacksModifiedByRelics(StatusEffectStackData statusEffectStackData, CharacterState onCharacter, Type fromEffectType, bool includeAdders = true, bool deferred = false)
+    public int GetStatusEffectStacksModifiedByRelics(StatusEffectStackData statusEffectStackData, CharacterState onCharacter = null, Type fromEffectType = null, bool includeAdders = true, bool deferred = false)
     {
         // The caller's stack data is copied so this query never changes it.
         var modifiedStatusEffectStackData = statusEffectStackData.Copy();

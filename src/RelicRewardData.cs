@@ -237,7 +237,7 @@ public class RelicRewardData : GrantableRewardData, IGrantableDataFromFileLoadab
                 (screen => {
                     RewardScreen showRewardScreen = screen as RewardScreen;
                     showRewardScreen.ShowDisplayableRewards(rewards, Source.Event,
-                        null, ignoreAnimation: true);
+                        null, showMultipleRewardsAtOnce: true);
                 }));
         }
 

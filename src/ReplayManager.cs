@@ -329,13 +329,13 @@ public sealed class ReplayManager : MonoBehaviour, IProvider, IClient
 
 			// The buffered entries are written before the new one so the saved order matches the
 			// order they were recorded in.
-			replayData.AddToReplay(bufferedReplayEntry.bytesBase64, bufferedReplayEntry.entry.GetEntryType(), isAddedInBattle: isSaveInBattle);
+			replayData.AddToReplay(bufferedReplayEntry.bytesBase64, bufferedReplayEntry.entry.GetEntryType(), isInBattle: isSaveInBattle);
 
 			// While in battle, every completed entry forces a save with backup, so an interrupted
 			// battle can be resumed or undone from the saved log.
 			if (saveManager.GetGameSequence() == SaveData.GameSequence.InBattle)
 			{
-				saveManager.Save(allowBackup: true, force: true);
+				saveManager.Save(writeToFile: true, saveReplayOnly: true);
 			}
 
 			LansaLix.Logging.Log.Info(LansaLix.Logging.LogGroups.Engine, $"Replay recorded to save: #{replayData.GetReplayEntries().Count} {bufferedReplayEntry.entry}");

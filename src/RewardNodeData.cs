@@ -181,7 +181,7 @@ public sealed class RewardNodeData : MapNodeData, IRewardGiver
 
         // The callback runs either when the reward screen completes or at once when nothing is
         // left unclaimed, so the caller is always resumed.
-        var rewards = saveManager.GetRewardsAtDistance(location, doNotIncludeClaimed:true);
+        var rewards = saveManager.GetRewardsAtDistance(location, unclaimedOnly:true);
         if (rewards.Count > 0)
         {
             rewards.ForEach((reward) =>

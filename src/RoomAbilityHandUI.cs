@@ -513,11 +513,7 @@ public sealed class RoomAbilitySelectionBehaviour : CommonSelectionBehavior
 			out SelectionError error,
 			characterState,
 			hoveredSpawnPoint,
-			showMissingBezeled: false,
-			fakePlay: false,
-			playEmbellishments: true,
-			targetTeam: null,
-			ownerRoomState: ownerRoomState);
+			roomThatActivatedAbility: ownerRoomState);
 
 		SetState(BehaviorState.NoFocus);
 

@@ -500,7 +500,7 @@ public class RoomState : MonoBehaviour, IGameUISubComponent, IPopupNotificationS
     {
         var bossAnchor = GetCurrentBossAnchor(bossCharacter);
         var bossSpawnPoint = bossAnchor.SpawnPoint;
-        bossCharacter.SetSpawnPoint(bossSpawnPoint, autoPosition: true);
+        bossCharacter.SetSpawnPoint(bossSpawnPoint, setPosition: true);
 
         bossAnchor.AttachCharacter(bossCharacter, showCharacter);
     }
@@ -2746,7 +2746,7 @@ public class RoomState : MonoBehaviour, IGameUISubComponent, IPopupNotificationS
                 var character = spawnPoint.GetCharacterState();
                 if (character != null)
                 {
-                    character.SetSpawnPoint(spawnPoint, !PreviewMode, autoPosition: true);
+                    character.SetSpawnPoint(spawnPoint, !PreviewMode, setPosition: true);
                 }
             }
         }

@@ -20,7 +20,7 @@ public sealed class RoomStateMagicalPowerModifier : RoomStateSpellUpgradeModifie
 			// Trait states are built by type name, so a wrong name in the data fails here at
 			// runtime.
 			CardTraitState obj = (CardTraitState)Activator.CreateInstance(LansaLix.TypeNameCache.GetType(traitDataUpgrade.GetTraitStateName()));
-			obj.Setup(traitDataUpgrade, CardState.None, requestingForTooltipPurposes: false);
+			obj.Setup(traitDataUpgrade, CardState.None, isTemporaryReplacement: false);
 			num += obj.GetMagicPowerAdditive(coreGameManagers.GetCardManager());
 		}
 		return num;

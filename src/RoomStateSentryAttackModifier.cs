@@ -134,7 +134,7 @@ public sealed class RoomStateSentryAttackModifier : RoomStateModifierBase, IRoom
                 // so temporarily remove disabled status effects here
                 modOwnerCharacter.Ref.RemoveStatusEffect("inert", inertCount, true);
             }
-            yield return combatManager.RunUnitTurn(modOwnerCharacter.Ref, monsterManager, heroManager, room.GetRoomIndex(), false, forceMovePiles: cachedSentryTargets);
+            yield return combatManager.RunUnitTurn(modOwnerCharacter.Ref, monsterManager, heroManager, room.GetRoomIndex(), false, overrideTargets: cachedSentryTargets);
             if (inertCount > 0)
             {
                 // Restores exactly the inert stacks that were removed, so the owner's status is

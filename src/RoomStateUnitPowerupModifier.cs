@@ -36,7 +36,7 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 		cardUpgradeData = roomModifierData.GetParamCardUpgradeData();
 		if (cardUpgradeData != null)
 		{
-			cardUpgradeState.Setup(cardUpgradeData, isNurtured: false, isPetrified: false);
+			cardUpgradeState.Setup(cardUpgradeData, skipPersistentData: false, setIsFromHiddenTrigger: false);
 			// Offsetting the upgrade id by the instance id keeps GetAppliedUpgradeCount per
 			// instance; without it two modifiers would read each other's stacks.
 			cardUpgradeState.SetCardUpgradeDataId(cardUpgradeData.GetID() + thisInstTrackingId);
@@ -292,7 +292,7 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 		{
 			for (int i = 0; i < count; i++)
 			{
-				yield return character.ApplyCardUpgrade(cardUpgradeState, triggerEvents: false, "");
+				yield return character.ApplyCardUpgrade(cardUpgradeState, fromSpawn: false, "");
 			}
 		}
 	}

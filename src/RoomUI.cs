@@ -74,7 +74,7 @@ public sealed class RoomUI : MonoBehaviour, IProvider, IClient
     private Tween tooltipDelayTween;
     private int _roomDelayedSelection = -1;
     private int _roomCurrentHovered = -1;
-    private ExpirationTimer _selectionDelay = new ExpirationTimer(registerToUpdateManager: true, 0);
+    private ExpirationTimer _selectionDelay = new ExpirationTimer(useRealTime: true, 0);
     private Vector3 _currentRoomPos;
     private Bounds _currentRoomBounds;
     private HashSet<int> _destroyedRooms = new HashSet<int>();

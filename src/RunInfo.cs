@@ -126,7 +126,7 @@ public class RunInfo : MonoBehaviour
 		if (trueFinalBossWinStreakUI != null)
 		{
 			trueFinalBossWinStreakUI.gameObject.SetActive(saveManager.IsTrueFinalBossFeatureUnlocked());
-			trueFinalBossWinStreakUI.Refresh(saveManager.GetWinStreakDataForActiveRunType(useTrueFinalBoss: true));
+			trueFinalBossWinStreakUI.Refresh(saveManager.GetWinStreakDataForActiveRunType(trueFinalBossStreak: true));
 			int ascensionLevel = saveManager.GetAscensionLevel();
 			// The true-final-boss streak only shows at the last winstreak bucket level; below it
 			// the panel is hidden even when the feature is unlocked, overriding the earlier

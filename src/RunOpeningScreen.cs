@@ -90,7 +90,7 @@ public class RunOpeningScreen : UIScreen
 		base.Initialize();
 		// Re-arms Close, which runs only once per opening because it clears this flag.
 		open = true;
-		overlay.Set(useOverlay: true);
+		overlay.Set(on: true);
 		contentCanvasGroup.alpha = 1f;
 		contentCanvasGroup.interactable = true;
 		confirmButton.interactable = true;

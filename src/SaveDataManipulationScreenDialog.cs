@@ -121,7 +121,7 @@ public sealed class SaveDataManipulationScreenDialog : ScreenDialog, IClient {
                 // AddCardToDeck runs in the load callback rather than right away, so the card is
                 // not in the deck until loading completes.
                 LoadingScreen.AddTask(new LoadAdditionalCards(targetCard, true, LoadingScreen.DisplayStyle.Spinner, () => {
-                    _saveManager.AddCardToDeck(targetCard, null, playNarrative: true);
+                    _saveManager.AddCardToDeck(targetCard, null);
                 }), true);
             }
             // Hiding happens whether or not a card matched, so an empty or unknown choice just
@@ -141,7 +141,7 @@ public sealed class SaveDataManipulationScreenDialog : ScreenDialog, IClient {
                 LoadingScreen.AddTask(new LoadAdditionalCards(targetCard, true, LoadingScreen.DisplayStyle.Spinner, () => {
                     // The state returned by AddCardToDeck is what gets drawn, so the card has to
                     // be added to the deck before DrawSpecificCard runs.
-                    CardState createdCardState = _saveManager.AddCardToDeck(targetCard, null, playNarrative: true);
+                    CardState createdCardState = _saveManager.AddCardToDeck(targetCard, null);
                     _saveManager.DrawSpecificCard(createdCardState);
                 }), true);
             }

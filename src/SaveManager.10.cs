@@ -106,7 +106,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             return;
         }
 
-        var eventData = new FollowupEventData(tfbEvent, isRequired: true, Array.Empty<FollowupConditionData>());
+        var eventData = new FollowupEventData(tfbEvent, setCanShowAfterVictory: true, Array.Empty<FollowupConditionData>());
         var eventState = new FollowupEventState(eventData, currentDistance);
         ActiveSaveData.AddFollowupEvent(eventState);
     }

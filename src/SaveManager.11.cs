@@ -126,12 +126,12 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
       : platformServices.GetPlayerDisplayName();
     feedbackData.Initialize
     (
-      userId: playerUniquePlatformID,
-      username: playerDisplayName,
-      buildVersion: AppManager.BuildVersion,
-      isGameplayScreenOpen: gameplayScreenActive,
-      activeSaveDataId: activeSaveData?.GetID(),
-      activeSaveDataStartingConditions: activeSaveData?.GetStartingConditionsCopy(),
+      platformUserId: playerUniquePlatformID,
+      platformUserDisplayName: playerDisplayName,
+      setBuildVersion: AppManager.BuildVersion,
+      isGameplayActive: gameplayScreenActive,
+      saveId: activeSaveData?.GetID(),
+      startingConditions: activeSaveData?.GetStartingConditionsCopy(),
       feedbackText: feedbackText,
       errorHashes: AppManager.CollectedErrorHashes
     );
@@ -167,10 +167,10 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     // Sent without callbacks, so the caller gets no result, and the returned task completes once
     // the request is handed off.
     HadesNetworkCaller.SaveFeedback(
-      feedbackData: feedbackData,
+      data: feedbackData,
       formDataFiles: formDataFiles,
-      networkResponseCallback: null,
-      callback: null
+      onSuccess: null,
+      onFailure: null
     );
   }
 
@@ -468,7 +468,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         {
           metagameSaveData.UnlockMasteryFrameType(frameType);
           if (masteryCriteriaForType != null)
-            AddPendingUnlock(MetagameSaveData.UnlockedFeature.MasteryCardFrame, intParam: (int)frameType);
+            AddPendingUnlock(MetagameSaveData.UnlockedFeature.MasteryCardFrame, index: (int)frameType);
         }
       }
     }
@@ -541,7 +541,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
   {
     if (!this.GetHasSeenFtueScenario())
     {
-      this.gameStateManager.StartNewRun(RunType.Class, string.Empty, multiVictoryConditions: true);
+      this.gameStateManager.StartNewRun(RunType.Class, string.Empty, autoConfirm: true);
     }
     else
     {
@@ -666,7 +666,6 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     (
       runType: runType,
       sharecode: sharecode,
-      multiVictoryConditions: false,
       onRunLoaded: () =>
       {
         runLoaded = true;

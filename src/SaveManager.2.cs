@@ -68,49 +68,49 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 {
                     CheatManager.SubmitCommand("UnlockAll");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             cheatScreen.AddCheat("Unlock All Clans", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("UnlockAllClasses");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             cheatScreen.AddCheat("Logbook: Discover All", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("DiscoverAll");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             cheatScreen.AddCheat("Logbook: Master All", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("MasterAllCards");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             cheatScreen.AddCheat("Win All Clan Combos", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("WinWithAllClassCombos");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             cheatScreen.AddCheat("Delete Local Run History", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("DeleteLocalRunHistory");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             cheatScreen.AddCheat("Unlock All Card Frames", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("UnlockAllCardFrames");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
 
             cheatScreen.AddCheat("Set Tutorials Seen", "SaveManager",
@@ -118,7 +118,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 {
                     CheatManager.SubmitCommand("SeeAllOneTimeMessages");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             
             cheatScreen.AddCheat("Unlock All Challenges", "SaveManager",
@@ -126,7 +126,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 {
                     CheatManager.SubmitCommand("UnlockAllChallenges");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
 
             cheatScreen.AddCheat("Lock All Challenges", "SaveManager",
@@ -134,7 +134,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                  {
                      CheatManager.SubmitCommand("LockAllChallenges");
                  },
-                 requiresActiveRun: false,
+                 closeCheatScreenOnTrigger: false,
                  layoutGroup: CheatScreen.LayoutGroup.Metagame);
 
             cheatScreen.AddCheat("Discover All Enemies", "SaveManager",
@@ -142,14 +142,14 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 {
                     CheatManager.SubmitCommand("EncounterAllEnemies");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             cheatScreen.AddCheat("Clear All Discovered Enemies", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("ClearAllEncounteredEnemies");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             
             cheatScreen.AddCheat("Unlock All Pyre Hearts", "SaveManager",
@@ -157,7 +157,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 {
                     CheatManager.SubmitCommand("UnlockAllPyreHearts");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
 
             cheatScreen.AddCheat("Unlock All Train Cosmetics", "SaveManager",
@@ -166,14 +166,14 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                     CheatManager.SubmitCommand("UnlockAllTrainCosmetics");
                     CheatManager.SubmitCommand("UnlockAllRoomCosmetics");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
             cheatScreen.AddCheat("Complete Story", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("CompleteAllStoryProgression");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Metagame);
 
             // Run Cheats
@@ -184,105 +184,105 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 {
                     CheatManager.SubmitCommand("WinRun");
                 },
-                requiresActiveRun: true,
+                closeCheatScreenOnTrigger: true,
                 layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("Lose Run", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("GameOver");
                 },
-                requiresActiveRun: true,
+                closeCheatScreenOnTrigger: true,
                 layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("Modify Deck/Artifacts", "SaveManager",
                     delegate
                     {
                         cheatScreen.OpenSaveManipulationDialog();
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("-1 HP", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("PyreHP -1");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("HP = 1", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("PyreHP 1");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("+1 HP", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("PyreHP +1");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("+10 Gold", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("Gold +10");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("+100 Gold", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("Gold +100");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("-100 Gold", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("Gold -100");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("+100 Class XP", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("XP +100");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("Class Level +1", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("ClassLevel +1");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("Class Level -1", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("ClassLevel -1");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("Get All Equipment", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("GetAllEquipment");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("Get Random Artifact", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("GetRandomArtifact");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
                 cheatScreen.AddCheat("Get Random Card", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("GetRandomCard");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Run);
             }
 
@@ -294,14 +294,14 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                     {
                         CheatManager.SubmitCommand("EndBattle");
                     },
-                    requiresActiveRun: true,
+                    closeCheatScreenOnTrigger: true,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
                 cheatScreen.AddCheat("Draw Card", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("DrawCards 1");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
                 
                 const string ENABLE_UNLIMITED_EMBER = "Enable Unlimited Ember";
@@ -325,21 +325,21 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
                         CheatManager.SubmitCommand("GodEmber");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
                 cheatScreen.AddCheat("+1 Ember", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("Ember +1");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Battle); 
                 cheatScreen.AddCheat("Clear Ember", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("Ember 0");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
                 cheatScreen.AddCheat(godModeLabel, "SaveManager",
                     delegate
@@ -355,35 +355,35 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
                         CheatManager.SubmitCommand("GodMonsters");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
                 cheatScreen.AddCheat("Discard Hand", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("DiscardAll");
                     },
-                    requiresActiveRun: true,
+                    closeCheatScreenOnTrigger: true,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
                 cheatScreen.AddCheat("Clear Ability Cooldowns", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("ClearAllAbilityCooldowns");
                     },
-                    requiresActiveRun: true,
+                    closeCheatScreenOnTrigger: true,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
                 cheatScreen.AddCheat("Spawn Spam Friendlies", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("SpawnSpamFriendlies");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
                 cheatScreen.AddCheat("Spawn Spam Enemies", "SaveManager",
                     delegate
                     {
                         CheatManager.SubmitCommand("SpawnSpamEnemies");
                     },
-                    requiresActiveRun: false,
+                    closeCheatScreenOnTrigger: false,
                     layoutGroup: CheatScreen.LayoutGroup.Battle);
             }
 
@@ -393,42 +393,42 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 {
                     CheatManager.SubmitCommand("ShowBundles");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
             cheatScreen.AddCheat("Toggle Train Chasis", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("ToggleTrainChasis");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
             cheatScreen.AddCheat("Toggle Train Chasis Particles", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("ToggleTrainChasisParticles");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
             cheatScreen.AddCheat("Toggle Train Room Background", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("ToggleTrainRoomBackground");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
             cheatScreen.AddCheat("Toggle Train Room Particles", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("ToggleTrainRoomParticles");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
             cheatScreen.AddCheat("Toggle Background", "SaveManager",
                 delegate
                 {
                     CheatManager.SubmitCommand("ToggleBackground");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
             
             var allGfxSettingNames = new[] 
@@ -442,7 +442,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                         cheatScreen.Relabel("Enable " + settingName, "Disable " + settingName);
                     CheatManager.SubmitCommand("EnableAllGraphicsSettings");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
             cheatScreen.AddCheat("Disable All Gfx", "SaveManager",
                 delegate
@@ -451,7 +451,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                         cheatScreen.Relabel("Disable " + settingName, "Enable " + settingName);
                     CheatManager.SubmitCommand("DisableAllGraphicsSettings");
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
 
             AddGlobalSettingToggle(() => preferencesManager.GraphicsQuality.msaa, "MSAA", "MSAA");
@@ -473,7 +473,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                     cheatScreen.Relabel(disableLabel, enableLabel);
                     CheatManager.SubmitCommand(cheatCommandName);
                 },
-                requiresActiveRun: false,
+                closeCheatScreenOnTrigger: false,
                 layoutGroup: CheatScreen.LayoutGroup.Global);
         }
     }

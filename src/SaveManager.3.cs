@@ -41,12 +41,12 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
     public void StartResetAll(bool keepMetagameSave, Action doneCallback)
     {
-        Log.Assert(condition: (AppManager.PlatformServices.HasPlayerID() || !AppManager.PlatformServices.IsPlayerIDNeededForPlay()), group: LogGroups.Save, "StartResetAll: No player is signed in");
+        Log.Assert(exprTrue: (AppManager.PlatformServices.HasPlayerID() || !AppManager.PlatformServices.IsPlayerIDNeededForPlay()), group: LogGroups.Save, "StartResetAll: No player is signed in");
         LoadingScreen.AddTask(new SaveDataFileTask((loadingTask) =>
         {
             return this.ResetAllAsync(loadingTask, keepMetagameSave);
 
-        }, LoadingScreen.DisplayStyle.Spinner, "ResetAll", AppManager.PlatformServices.GetPlayerUniquePlatformID(), false, callback: doneCallback, onError: (Exception ex) =>
+        }, LoadingScreen.DisplayStyle.Spinner, "ResetAll", AppManager.PlatformServices.GetPlayerUniquePlatformID(), false, doneCallback: doneCallback, errorHandler: (Exception ex) =>
         {
             LogFileIOError(ex, FileIOErrorLocKey, string.Empty);
         }), block: true);
@@ -187,7 +187,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             }
 
             screenManager.ShowScreen(ScreenName.BattleIntro);
-        }), block: true);
+        }), blocking: true);
     }
 
     public void ResetRandomState()
@@ -851,7 +851,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     public CardState AddCardToDeck(CardData cardData, CardStateModifiers startingModifiers = null, bool applyExistingRelicModifiers = false, int extraCopies = 0, bool applyExtraCopiesMutator = false, bool showAnimation = false, bool setupStartingUpgrades = true, bool setPurified = false, bool notifyDeckCount = true)
     {
         metagameSaveData.MarkCardDiscovered(cardData);
-        CardState card = AddCardStateFromData(cardData, startingModifiers, applyExistingRelicModifiers, extraCopies, applyExtraCopiesMutator, notifyDeckCount: (!showAnimation && notifyDeckCount), setupStartingUpgrades: setupStartingUpgrades, setPurified: setPurified);
+        CardState card = AddCardStateFromData(cardData, startingModifiers, applyExistingRelicModifiers, extraCopies, applyExtraCopiesMutator, notifyDeckCounts: (!showAnimation && notifyDeckCount), setupStartingUpgrades: setupStartingUpgrades, setPurified: setPurified);
         if (showAnimation)
         {
             ShowCardAddedAnimation(card);
@@ -883,7 +883,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     {
         if (cardManager != null)
         {
-            cardManager.DrawSpecificCard(card, forceDraw: false, drawSource: HandUI.DrawSource.Deck);
+            cardManager.DrawSpecificCard(card, useEffectDelay: false, drawSource: HandUI.DrawSource.Deck);
         }
     }
 

@@ -190,7 +190,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 			{
 				// regenerateReward makes the relic rewards be drawn again rather than reusing
 				// earlier pregenerated ones.
-				item.GetReward(i).RewardData.PregenerateRelicRewards(item, new RewardState.Location(distance, branch, i), this, regenerateReward: true);
+				item.GetReward(i).RewardData.PregenerateRelicRewards(item, new RewardState.Location(distance, branch, i), this, fromReroll: true);
 			}
 		}
 	}
@@ -234,7 +234,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 			GrantableRewardData trialReward = GetTrialReward(list);
 			if (trialReward != null)
 			{
-				ActivateRewardForIndex(trialReward, currentDistance, -2, -2).SetTrialID(GetTrialData(asReference: true)?.GetID());
+				ActivateRewardForIndex(trialReward, currentDistance, -2, -2).SetTrialID(GetTrialData(onlyIfEnabled: true)?.GetID());
 			}
 			if (IsTitanTrialEnabled())
 			{
@@ -599,7 +599,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 		if (currency == MerchantData.Currency.Gold)
 		{
 			// Only gold purchases change gold here, and they never raise the maximum gold.
-			AdjustGold(-value, adjustMaxGold: false, isForced: false);
+			AdjustGold(-value, isReward: false, applyTrialDataModifiers: false);
 		}
 	}
 
@@ -669,7 +669,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 			switch (additionalChampions)
 			{
 			case RelicManager.AdditionalChampions.AlliedOnly:
-				AddCardToDeck(GetSubClass().GetChampionCard(GetSubChampionIndex()), null, fromStarterDeck: false, 0, fromMerchant: false, fromBoss: false, ignoreMaxDeckSize: true, fromPack: false);
+				AddCardToDeck(GetSubClass().GetChampionCard(GetSubChampionIndex()), null, applyExistingRelicModifiers: false, 0, applyExtraCopiesMutator: false, showAnimation: false, setupStartingUpgrades: true, setPurified: false);
 				break;
 			case RelicManager.AdditionalChampions.AllFour:
 			{
@@ -677,9 +677,9 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 				// champions and the other one is selected.
 				int otherMainIndex = ((GetMainChampionIndex() == 0) ? 1 : 0);
 				int otherSubIndex = ((GetSubChampionIndex() == 0) ? 1 : 0);
-				AddCardToDeck(GetMainClass().GetChampionCard(otherMainIndex), null, fromStarterDeck: false, 0, fromMerchant: false, fromBoss: false, ignoreMaxDeckSize: true, fromPack: false);
-				AddCardToDeck(GetSubClass().GetChampionCard(otherSubIndex), null, fromStarterDeck: false, 0, fromMerchant: false, fromBoss: false, ignoreMaxDeckSize: true, fromPack: false);
-				AddCardToDeck(GetSubClass().GetChampionCard(GetSubChampionIndex()), null, fromStarterDeck: false, 0, fromMerchant: false, fromBoss: false, ignoreMaxDeckSize: true, fromPack: false);
+				AddCardToDeck(GetMainClass().GetChampionCard(otherMainIndex), null, applyExistingRelicModifiers: false, 0, applyExtraCopiesMutator: false, showAnimation: false, setupStartingUpgrades: true, setPurified: false);
+				AddCardToDeck(GetSubClass().GetChampionCard(otherSubIndex), null, applyExistingRelicModifiers: false, 0, applyExtraCopiesMutator: false, showAnimation: false, setupStartingUpgrades: true, setPurified: false);
+				AddCardToDeck(GetSubClass().GetChampionCard(GetSubChampionIndex()), null, applyExistingRelicModifiers: false, 0, applyExtraCopiesMutator: false, showAnimation: false, setupStartingUpgrades: true, setPurified: false);
 				break;
 			}
 			}
@@ -705,7 +705,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 		NeedToShowOffMutators = GetMutatorCount() > 0 && !IsRegionRun;
 		SpellDraftedThisRun = false;
 		UnitDraftedThisRun = false;
-		ActiveSaveData.SetEndlessStartRunDraftCompleted(hasBeenCompleted: false);
+		ActiveSaveData.SetEndlessStartRunDraftCompleted(setIsEndlessStartRunDraftCompleted: false);
 		if (IsRegionRun)
 		{
 			foreach (SoulState selectedSoul in GetSelectedSouls())

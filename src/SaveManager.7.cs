@@ -112,10 +112,10 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
         LoadingScreen.AddTask(new SaveDataFileTask(
             loadingTask => LoadOrResetAsync(loadingTask, runType, sharecode),
             LoadingScreen.DisplayStyle.Spinner,
-            saveDataFileName: $"LoadOrReset-{runType}-{sharecode}",
-            playerPlatformID: AppManager.PlatformServices.GetPlayerUniquePlatformID(),
-            displayError: false,
-            exceptionHandler: ex => {
+            debugName: $"LoadOrReset-{runType}-{sharecode}",
+            userId: AppManager.PlatformServices.GetPlayerUniquePlatformID(),
+            flushable: false,
+            errorHandler: ex => {
                 // Errors are logged against the file path that this run type and sharecode map to.
                 LogFileIOError(ex, saveErrorTextKey, GetGameSavePath(RunTypeUtil.GetFileName(runType, sharecode)));
             }));
@@ -149,10 +149,10 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
         LoadingScreen.AddTask(new SaveDataFileReturnValueTask<bool>(
             loadingTask => LoadAsync(loadingTask, runType, sharecode),
             LoadingScreen.DisplayStyle.FullScreen,
-            saveDataFileName: $"Load-{runType}-{sharecode}",
-            playerPlatformID: AppManager.PlatformServices.GetPlayerUniquePlatformID(),
-            displayError: false,
-            exceptionHandler: ex => {
+            debugName: $"Load-{runType}-{sharecode}",
+            userId: AppManager.PlatformServices.GetPlayerUniquePlatformID(),
+            flushable: false,
+            errorHandler: ex => {
                 LogFileIOError(ex, saveErrorTextKey, GetGameSavePath(RunTypeUtil.GetFileName(runType, sharecode)));
             },
             doneCallback: doneCallback));
@@ -235,7 +235,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
             // A load never resumes in the middle of a section transition. It is moved straight to
             // the destination-reached state.
             if (GetGameSequence() == SaveData.GameSequence.TransitioningIntoSection) {
-                SetGameSequence(SaveData.GameSequence.DestinationReached, useControlOverride: true);
+                SetGameSequence(SaveData.GameSequence.DestinationReached, writeToFile: true);
             }
 
             // The random state is restored before any other state is rebuilt. The loaders then run
@@ -475,10 +475,10 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
             LoadingScreen.AddTask(new SaveDataFileTask(
                 loadingTask => WriteSaveFileAsync(loadingTask, saveFilePath, dataAsJson),
                 LoadingScreen.DisplayStyle.Background,
-                saveDataFileName: "WriteSaveFile-" + Path.GetFileName(saveFilePath),
-                playerPlatformID: AppManager.PlatformServices.GetPlayerUniquePlatformID(),
-                blockSignOutUntilFinished: true,
-                exceptionHandler: errorHandler));
+                debugName: "WriteSaveFile-" + Path.GetFileName(saveFilePath),
+                userId: AppManager.PlatformServices.GetPlayerUniquePlatformID(),
+                flushable: true,
+                errorHandler: errorHandler));
         } catch (Exception ex) {
             // Serialization or queueing failures are sent to the same handler as failures during
             // the write.
@@ -578,10 +578,10 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
         LoadingScreen.AddTask(new SaveDataFileTask(
             loadingTask => LoadMetagameAsync(loadingTask, fileName),
             LoadingScreen.DisplayStyle.Spinner,
-            saveDataFileName: "LoadMetagame",
-            playerPlatformID: AppManager.PlatformServices.GetPlayerUniquePlatformID(),
-            displayError: false,
-            exceptionHandler: ex => {
+            debugName: "LoadMetagame",
+            userId: AppManager.PlatformServices.GetPlayerUniquePlatformID(),
+            flushable: false,
+            errorHandler: ex => {
                 LogFileIOError(ex, saveErrorTextKey, GetMetagameSavePath(fileName));
             }));
     }

@@ -321,7 +321,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             int trackedValue2 =
                 metagameSaveData.GetNumTrackedWonWith(
                     MetagameSaveData.TrackedWonWithType.WhichSeraphsDefeated,
-                    onlyAtMaxAscension: false);
+                    mustHaveWonAtMaxCovenant: false);
             // This brings the stored counter up to the number of distinct defeated boss scenarios
             // by adding the difference. For example, a stored 2 and a count of 3 adds 1. Adding
             // the difference instead of setting the value keeps unlock checks inside
@@ -337,7 +337,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             trackedValue2 =
                 metagameSaveData.GetNumTrackedWonWith(
                     MetagameSaveData.TrackedWonWithType.WhichSeraphsDefeated,
-                    onlyAtMaxAscension: true);
+                    mustHaveWonAtMaxCovenant: true);
             // This works the same way as the check above, but counts only wins recorded at max
             // ascension.
             if (trackedValue2 != trackedValue)

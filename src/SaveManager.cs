@@ -534,7 +534,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         var maxHandSize = GetBalanceData().GetMaxHandSize();
         // The starting hand size is clamped to between 1 and the maximum hand size. For example, a
         // base of 5 with a rule of -10 gives 1.
-        return mutableRules.GetRule(MutableRules.Condition.ChangeStartingHandSize, numCards, minVal: 1, maxVal: maxHandSize);
+        return mutableRules.GetRule(MutableRules.Condition.ChangeStartingHandSize, numCards, min: 1, max: maxHandSize);
     }
 
     public int GetNumberTreasureUnitSpawns(int count)

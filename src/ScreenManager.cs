@@ -1175,7 +1175,7 @@ public sealed class ScreenManager : MonoBehaviour, IProvider, IClient {
             return;
         }
 
-        var dialogueData = this.saveManager.GetAllGameData().FindDialogueData(rolledDialogue.dialogueDataId, abortIfNull: true);
+        var dialogueData = this.saveManager.GetAllGameData().FindDialogueData(rolledDialogue.dialogueDataId, expectToFind: true);
 
         if (dialogueData == null) {
             return;

@@ -48,7 +48,7 @@ public sealed class SlotTargetValidator : TargetValidator
     public override void HighlightDropTarget(RoomTargetingUI targetingUI, SelectionStyle highlightColor, SpawnPointUI spawnPointUITarget, RoomState selectedRoom)
     {
         // A null drop target is ignored.
-        spawnPointUITarget?.SetHighlightEnabled(enabled: true, highlightColor.OutlineColor);
+        spawnPointUITarget?.SetHighlightEnabled(setVisible: true, highlightColor.OutlineColor);
     }
 
     public override void HighlightPossibleTargets(RoomTargetingUI targetingUI, SelectionStyle highlightColor, List<TargetWrapper> spawnPointTargets, RoomState selectedRoom)
@@ -59,7 +59,7 @@ public sealed class SlotTargetValidator : TargetValidator
         }
         foreach (var spawnPointTarget in spawnPointTargets)
         {
-            spawnPointTarget.GetParamSpawnPointUI()?.SetHighlightEnabled(enabled: true, highlightColor.OutlineColor);
+            spawnPointTarget.GetParamSpawnPointUI()?.SetHighlightEnabled(setVisible: true, highlightColor.OutlineColor);
         }
     }
     

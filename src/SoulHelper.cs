@@ -18,7 +18,7 @@ public static class SoulHelper
     
     public static bool HasMetUnlockCriteria(SoulData soulData, SaveManager saveManager)
     {
-        return saveManager.IsUnlockCriteriaMet(soulData.GetUnlockCriteria(), coerceToSaveData: true);
+        return saveManager.IsUnlockCriteriaMet(soulData.GetUnlockCriteria(), noneValue: true);
     }
     
     public static bool HasUnlockedSoul(SoulData soulData, SaveManager saveManager)
@@ -479,9 +479,9 @@ public static class SoulHelper
         }
 
         CardUpgradeState cardUpgradeState = new CardUpgradeState();
-        cardUpgradeState.Setup(upgradeData, railRepeater: false, force: false);
+        cardUpgradeState.Setup(upgradeData, skipPersistentData: false, setIsFromHiddenTrigger: false);
         // Traits the card already has are kept rather than replaced by the soul upgrade's traits.
-        cardUpgradeState.SetAvoidClobberingExistingTraits(avoidClobberingExistingTraits: true);
+        cardUpgradeState.SetAvoidClobberingExistingTraits(value: true);
         cardState.ApplyPermanentUpgrade(cardUpgradeState, saveManager);
         Log.Info(LogGroups.Gameplay, $"[Soul] attached {soulState.GetName()} to card '{cardState.GetAssetName()}'");
     }

@@ -869,7 +869,7 @@ public sealed class SoulSaviorRunSetupScreen : UIScreen
 
         // Saved before the run starts, so the same choices are offered on the next visit.
         SaveState();
-        gameStateManager.StartRun(RunType.RegionRun, null, CreateStartingConditions(), alwaysShowGroupHelper: !saveManager.GetHasSeenFtueScenario());
+        gameStateManager.StartRun(RunType.RegionRun, null, CreateStartingConditions(), isFtue: !saveManager.GetHasSeenFtueScenario());
     }
 
     private void SaveState()
@@ -877,7 +877,7 @@ public sealed class SoulSaviorRunSetupScreen : UIScreen
         if (saveManager != null)
         {
             StartingConditions startingConditions = CreateStartingConditions();
-            saveManager.SetClassSelectState(startingConditions, isSubClass: false, updateAssignmentType: true);
+            saveManager.SetClassSelectState(startingConditions, setAscensionLevel: false, setRegionRunDifficultyTier: true);
             saveManager.SetEquippedPyreCharacterData(startingConditions.PyreOriginalCharacterId);
         }
     }
@@ -933,7 +933,7 @@ public sealed class SoulSaviorRunSetupScreen : UIScreen
     {
         if (championData != null)
         {
-            soundManager.PlaySfx(championData.championSelectedCue, overrideDelayAmountSecs: 0f);
+            soundManager.PlaySfx(championData.championSelectedCue, fadeInSeconds: 0f);
             // Marks the initial cue as done so WaitAndStartMusic does not play it a second time.
             alreadyPlayedInitialMainChampion = true;
         }

@@ -181,7 +181,7 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
 
     // Unlocked Souls
 
-    SoulHelper.GetDisplayableSouls(saveManager, unlockedSoulData, onlyDisplayUnlocked: false);
+    SoulHelper.GetDisplayableSouls(saveManager, unlockedSoulData, includeTier1Locked: false);
 
     // Sorted by name so list order, and therefore each tab's first item, is stable between opens.
     unlockedSoulStates = unlockedSoulData
@@ -191,7 +191,7 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
 
     // All Displayed Souls
 
-    SoulHelper.GetDisplayableSouls(saveManager, displayableSoulData, onlyDisplayUnlocked: true);
+    SoulHelper.GetDisplayableSouls(saveManager, displayableSoulData, includeTier1Locked: true);
 
     displayableSoulStates = displayableSoulData
       .OrderBy(n => n.GetName())
@@ -322,7 +322,7 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
       var screen = GetComponentInParent<UIScreen>();
       if (screen == null || screen.AllowUINavigation()) {
         // Assumes the unit tab always has at least one item; an empty unit tab would throw here.
-        InputManager.Inst.SelectGameUIComponent(unitSoulItems[0].Button, permitOnDisabled: true);
+        InputManager.Inst.SelectGameUIComponent(unitSoulItems[0].Button, allowClearingSelection: true);
       }
     }
 
@@ -348,7 +348,7 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
 
         // A tab can hold no souls, so the count check keeps an empty list from throwing.
         if (soulItems.Count > 0) {
-          InputManager.Inst.SelectGameUIComponent(soulItems[0].Button, permitOnDisabled: true);
+          InputManager.Inst.SelectGameUIComponent(soulItems[0].Button, allowClearingSelection: true);
         }
       }
     }
@@ -606,16 +606,16 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
       var screen = GetComponentInParent<UIScreen>();
       if (screen == null || screen.AllowUINavigation()) {
         if (soulPreviewNavLayer.PreviouslySelectedUI != null && soulPreviewNavLayer.PreviouslySelectedUI.CanBeSelected()) {
-          InputManager.Inst.SelectGameUIComponent(soulPreviewNavLayer.PreviouslySelectedUI, permitOnDisabled: true);
+          InputManager.Inst.SelectGameUIComponent(soulPreviewNavLayer.PreviouslySelectedUI, allowClearingSelection: true);
         }
         else if (soulSelectable1.gameObject.activeSelf && soulSelectable1.interactable) {
-          InputManager.Inst.SelectGameUIComponent(soulSelectable1, permitOnDisabled: true);
+          InputManager.Inst.SelectGameUIComponent(soulSelectable1, allowClearingSelection: true);
         }
         else if (soulSelectable2.gameObject.activeSelf && soulSelectable2.interactable) {
-          InputManager.Inst.SelectGameUIComponent(soulSelectable2, permitOnDisabled: true);
+          InputManager.Inst.SelectGameUIComponent(soulSelectable2, allowClearingSelection: true);
         }
         else if (soulSelectable3.gameObject.activeSelf && soulSelectable3.interactable) {
-          InputManager.Inst.SelectGameUIComponent(soulSelectable3, permitOnDisabled: true);
+          InputManager.Inst.SelectGameUIComponent(soulSelectable3, allowClearingSelection: true);
         }
       }
     }

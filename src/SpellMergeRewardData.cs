@@ -168,7 +168,7 @@ public sealed class SpellMergeRewardData : GrantableRewardData, IGrantableDataFr
             cardStateModifiers.AddSourceMergeCard(sourceCardState, grantParams.coreGameManagers.GetSaveManager());
         }
 
-        grantParams.coreGameManagers.GetSaveManager().AddCardToDeck(GetCardData(), cardStateModifiers, true, upgradeTier: 0, rarityOverride: false, showRewardAnimationInEvent: ShowRewardAnimationInEvent, revealOnComplete: true);
+        grantParams.coreGameManagers.GetSaveManager().AddCardToDeck(GetCardData(), cardStateModifiers, true, extraCopies: 0, applyExtraCopiesMutator: false, showAnimation: ShowRewardAnimationInEvent, setupStartingUpgrades: true);
     }
 
     private MergeCardData GetMergeCardData(CardTargetMode targetMode)

@@ -14,7 +14,7 @@ public sealed class StatusEffectDamageReductionState : StatusEffectState {
 		if (!DamageHelper.IsPiercingDamage(inputTriggerParams.damageSourceCard,
 			inputTriggerParams.damageSourceRelic,
 			coreGameManagers,
-			pierceDamageType : inputTriggerParams.damageType)) {
+			damageType : inputTriggerParams.damageType)) {
 			if (inputTriggerParams.damage > 0) {
 				// Non-piercing hits are halved and rounded up, to at least 1. Example: 5 becomes
 				// 3, and 1 stays 1.

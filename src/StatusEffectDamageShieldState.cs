@@ -14,7 +14,7 @@ public sealed class StatusEffectDamageShieldState : StatusEffectState {
 		if (!DamageHelper.IsPiercingDamage(inputTriggerParams.damageSourceCard,
 			inputTriggerParams.damageSourceRelic,
 			coreGameManagers,
-			pierceDamageType : inputTriggerParams.damageType)) {
+			damageType : inputTriggerParams.damageType)) {
 			// Non-piercing damage above 0 is blocked in full. No stack is removed here.
 			if (inputTriggerParams.damage > 0) {
 				outputTriggerParams.damage        = 0;

@@ -21,7 +21,7 @@ public sealed class StatusEffectEphemeralState : StatusEffectState
 			{
 				character.SetWillBurnout();
 				// Burnout triggers are forced to fire before the sacrifice.
-				yield return coreGameManagers.GetCombatManager().QueueAndRunTrigger(character, CharacterTriggerData.Trigger.OnBurnout, null, forceFire: true);
+				yield return coreGameManagers.GetCombatManager().QueueAndRunTrigger(character, CharacterTriggerData.Trigger.OnBurnout, null, canAttackOrHeal: true);
 				yield return character.Sacrifice();
 			}
 		}

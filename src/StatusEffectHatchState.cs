@@ -16,7 +16,7 @@ public sealed class StatusEffectHatchState : StatusEffectState
 		// Once the last stack is removed, OnHatched is queued and forced to fire.
 		if (character.GetStatusEffectStacks("hatch") <= 0)
 		{
-			character.GetCombatManager().QueueTrigger(character, CharacterTriggerData.Trigger.OnHatched, null, forceFire: true);
+			character.GetCombatManager().QueueTrigger(character, CharacterTriggerData.Trigger.OnHatched, null, canAttackOrHeal: true);
 		}
 	}
 }

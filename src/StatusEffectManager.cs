@@ -251,11 +251,11 @@ public sealed class StatusEffectManager : MonoBehaviour, IProvider, IClient
 					// then end of turn, then immediate removal of the stacks the trigger reported.
 					if (statusEffectState.GetRemoveWhenTriggeredAfterCardPlayed())
 					{
-						statusEffectState.SetMarkForRemovalAfterCardPlayed(markForRemovalAfterPlay: true);
+						statusEffectState.SetMarkForRemovalAfterCardPlayed(setMarked: true);
 					}
 					else if (statusEffectState.GetRemoveAtEndOfTurnIfTriggered())
 					{
-						statusEffectState.SetRemoveAtEndOfTurn(shouldRemove: true);
+						statusEffectState.SetRemoveAtEndOfTurn(value: true);
 					}
 					else
 					{
@@ -285,7 +285,7 @@ public sealed class StatusEffectManager : MonoBehaviour, IProvider, IClient
 						{
 							yield return roomManager.GetRoomUI().SetSelectedRoom(characterState.GetCurrentRoom().GetRoomIndex());
 						}
-						characterState.ShowStatusEffectIcon(statusEffectState.GetStatusId(), ignoreLocalizationKeyOverride: false);
+						characterState.ShowStatusEffectIcon(statusEffectState.GetStatusId(), removed: false);
 					}
 				}
 				inputTriggerParams.suppressingRelic = suppressingRelic;

@@ -20,7 +20,7 @@ public sealed class StatusEffectMassState : StatusEffectState
 		}
 		else if (numStacksAdded > 0)
 		{
-			character.BuffDamage(DamageValue(numStacksAdded), null, allowPreview: true);
+			character.BuffDamage(DamageValue(numStacksAdded), null, fromStatusEffect: true);
 		}
 	}
 
@@ -34,7 +34,7 @@ public sealed class StatusEffectMassState : StatusEffectState
 		_ = GetParamInt();
 		if (numStacksRemoved > 0)
 		{
-			character.DebuffDamage(DamageValue(numStacksRemoved), null, allowPreview: true);
+			character.DebuffDamage(DamageValue(numStacksRemoved), null, fromStatusEffect: true);
 		}
 	}
 

@@ -23,7 +23,7 @@ public sealed class StatusEffectSplashState : StatusEffectState
         {
             int numStacks = inputTriggerParams.attacker.GetStatusEffectStacks(GetStatusId());
 
-            RoomState parentRoom = inputTriggerParams.attacker.GetCurrentRoom(autoTarget: false);
+            RoomState parentRoom = inputTriggerParams.attacker.GetCurrentRoom(allowLastKnownRoom: false);
 
             Team.Type oppositeTeam = Team.GetOppositeTeam(inputTriggerParams.attacker.GetTeamType());
 
@@ -31,7 +31,7 @@ public sealed class StatusEffectSplashState : StatusEffectState
             // early return inside it.
             using (GenericPools.GetList<CharacterState>(out var charactersInRoom))
             {
-                parentRoom.AddCharactersToList(charactersInRoom, oppositeTeam, allowPlayAreaBacklines: false, ignoreMaxRoomSlot: true);
+                parentRoom.AddCharactersToList(charactersInRoom, oppositeTeam, allowDead: false, allowIsSpawning: true);
 
                 foreach (CharacterState character in charactersInRoom)
                 {
@@ -52,13 +52,13 @@ public sealed class StatusEffectSplashState : StatusEffectState
         // stacks.
         int numStacks = inputTriggerParams.attacker.GetStatusEffectStacks(GetStatusId());
 
-        RoomState parentRoom = inputTriggerParams.attacker.GetCurrentRoom(autoTarget: false);
+        RoomState parentRoom = inputTriggerParams.attacker.GetCurrentRoom(allowLastKnownRoom: false);
 
         Team.Type oppositeTeam = Team.GetOppositeTeam(inputTriggerParams.attacker.GetTeamType());
 
         using (GenericPools.GetList<CharacterState>(out List<CharacterState> charactersInRoom))
         {
-            parentRoom.AddCharactersToList(charactersInRoom, oppositeTeam, allowPlayAreaBacklines: false, ignoreMaxRoomSlot: true);
+            parentRoom.AddCharactersToList(charactersInRoom, oppositeTeam, allowDead: false, allowIsSpawning: true);
             foreach (CharacterState character in charactersInRoom)
             {
                 // Skips units that were destroyed earlier in this loop, since each hit runs in
@@ -340,7 +340,7 @@ public abstract class StatusEffectState
     }
     public virtual string GetDisplayName(bool inBold = false)
     {
-        return StatusEffectManager.GetLocalizedName(statusId, stacks: 1, inBold);
+        return StatusEffectManager.GetLocalizedName(statusId, stackCount: 1, inBold);
     }
     public virtual bool TestTrigger(InputTriggerParams inputTriggerParams, OutputTriggerParams outputTriggerParams, ICoreGameManagers coreGameManagers)
     {
@@ -686,9 +686,9 @@ public sealed class StatusEffectTrampleState : StatusEffectState
         using (GenericPools.GetList<CharacterState>(out var charactersInRoom))
         {
             roomState.AddCharactersToList(charactersInRoom,
-                allTeamTypes: attacked != null ? attacked.GetTeamType() : Team.Type.Heroes,
-                allowPlayAreaBacklines: false,
-                ignoreMaxRoomSlot: true);
+                onTeam: attacked != null ? attacked.GetTeamType() : Team.Type.Heroes,
+                allowDead: false,
+                allowIsSpawning: true);
 
             if (attacked != null)
             {

@@ -482,7 +482,7 @@ public sealed class StoryEventScreen : UIScreen, IInkReader
         // Clearing the previous selection makes the default selection land on the continue button
         // or the first choice, not on a stale button.
         PreviouslySelectedUI = null;
-        screenManager.SelectDefaultGameObject(force: false, updatePreviouslySelectedUI: false);
+        screenManager.SelectDefaultGameObject(keepCurSelection: false, useCurHighlighted: false);
 
         var firstChoice = GameObjectUtil.OrNull(GetDefaultGameUISelectable()?.component)?.GetComponent<StoryChoiceItem>();
         // Only navigation input, not pointer input, gets a preview without hovering, because no
@@ -553,7 +553,7 @@ public sealed class StoryEventScreen : UIScreen, IInkReader
         {
             // Every button is made non-interactable so the choice cannot be picked twice. Only the
             // chosen one stays visible.
-            item.SetInteractable(false, visible: (item.choiceIndex == choiceIndex));
+            item.SetInteractable(false, markAsChosen: (item.choiceIndex == choiceIndex));
             if (item.choiceIndex == choiceIndex)
             {
                 choice = item.choice;

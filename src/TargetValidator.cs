@@ -85,7 +85,7 @@ public abstract class TargetValidator
 			}
 			if (paramCharacterState != null)
 			{
-				return paramCharacterState.GetSpawnPoint(isLeaping: false);
+				return paramCharacterState.GetSpawnPoint(allowLastKnownSpawnPoint: false);
 			}
 			return null;
 		}

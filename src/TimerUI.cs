@@ -33,7 +33,7 @@ public class TimerUI : MonoBehaviour
 		if (time != null)
 		{
 			// Rounds up so the label reads 1 until the time truly hits zero, e.g. 0.2 s shows "1".
-			TextMeshProHelper.SetTextSafe(time, Math.Ceiling(timeRemaining).ToString(), doAutoSize: true);
+			TextMeshProHelper.SetTextSafe(time, Math.Ceiling(timeRemaining).ToString(), localize: true);
 		}
 	}
 }

@@ -85,7 +85,7 @@ public class TooltipProviderComponent : MonoBehaviour, ITooltipProvider
         if (!string.IsNullOrEmpty(title) || !string.IsNullOrEmpty(body))
         {
             ClearTooltips();
-            AddTooltip(new TooltipContent(title, body, tooltipDesign, null, isSelfManaged: false, autoSizeTitle));
+            AddTooltip(new TooltipContent(title, body, tooltipDesign, null, allowSecondaryPlacement: false, autoSizeTitle));
         }
     }
 

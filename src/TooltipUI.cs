@@ -331,7 +331,7 @@ public sealed class TooltipUI : MonoBehaviour {
         int magnitude = 1;
         if (statusEffectManager)
         {
-            magnitude = statusEffectManager.GetStatusEffectDataById(statusId, useCachedLookup: true).GetParamInt();
+            magnitude = statusEffectManager.GetStatusEffectDataById(statusId, expectToFind: true).GetParamInt();
             if (statusEffectManager.GetRelicManager())
             {
                 // Relics add a per-stack bonus on top of the base parameter, so a base of 2 with a

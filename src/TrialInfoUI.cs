@@ -30,7 +30,7 @@ public sealed class TrialInfoUI : MonoBehaviour, IDataView<TrialData, TrialInfo>
                 if (rewardTitleLabel != null)
                 {
                     // Fields are optional per prefab, so each is null-checked before use.
-                    rewardTitleLabel.SetTextSafe(grantableReward.RewardTitle, clean: true);
+                    rewardTitleLabel.SetTextSafe(grantableReward.RewardTitle, localize: true);
                 }
                 if (rewardIcon != null)
                 {
@@ -53,7 +53,7 @@ public sealed class TrialInfoUI : MonoBehaviour, IDataView<TrialData, TrialInfo>
     public void Set(TfbUnlockRelicData setRelicData, string descriptionText)
     {
         base.gameObject.SetActive(value: true);
-        rewardTitleLabel.SetTextSafe(descriptionText, clean: false);
+        rewardTitleLabel.SetTextSafe(descriptionText, localize: false);
         if (rewardIcon != null)
         {
             rewardIcon.enabled = setRelicData != null;

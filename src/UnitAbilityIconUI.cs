@@ -25,7 +25,7 @@ public sealed class UnitAbilityIconUI : MonoBehaviour, IGameUISubComponent
 		// ones.
 		foreach (var (tooltip, _) in CharacterTooltipHelper.GetAbilityTooltips(characterState, statusEffectManager, saveManager))
 		{
-			tooltipProvider.AddTooltip(tooltip, clearBefore: false);
+			tooltipProvider.AddTooltip(tooltip, displayFirst: false);
 		}
 	}
 }
