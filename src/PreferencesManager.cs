@@ -184,7 +184,7 @@ public sealed class PreferencesManager : MonoBehaviour, IProvider
 				// is always cleared and later calls can retry.
 				_loading = false;
 				doneCallback?.Invoke();
-			}), suppressWarningIfNotUninterruptable: true);
+			}), blocking: true);
 		}
 
 		private async Task LoadPreferencesAsync(SaveDataFileTaskBase loadingTask)
@@ -234,7 +234,7 @@ public sealed class PreferencesManager : MonoBehaviour, IProvider
 			LoadingScreen.AddTask(new SaveDataFileTask((SaveDataFileTaskBase loadingTask) => SavePreferencesAsync(loadingTask, dataAsJson), LoadingScreen.DisplayStyle.Background, $"Save-{GetType().Name}", AppManager.PlatformServices.GetPlayerUniquePlatformID(), flushable: true, 2, delegate(Exception ex)
 			{
 				SaveManager.LogFileIOError(ex, "SaveManager_SaveErrorText", Path.Combine(GetPreferencesDirectory(), GetPreferencesFileName()));
-			}), suppressWarningIfNotUninterruptable: true);
+			}), blocking: true);
 		}
 
 		private async Task SavePreferencesAsync(SaveDataFileTaskBase loadingTask, string dataAsJson)
