@@ -162,7 +162,7 @@ namespace DG.Tweening.Core
             ToStart = v => v,
             Add = (a, b) => a + b,
             Sub = (a, b) => a - b,
-            Evaluate = (t, a, b, p) => a + (b - a) * p,
+            Evaluate = (t, a, b, p) => p == 1f ? b : a + (b - a) * p,
         };
 
         internal static readonly TweenMath<Vector2, Vector2> Vector2 = new TweenMath<Vector2, Vector2>
@@ -170,7 +170,7 @@ namespace DG.Tweening.Core
             ToStart = v => v,
             Add = (a, b) => a + b,
             Sub = (a, b) => a - b,
-            Evaluate = (t, a, b, p) => a + (b - a) * p,
+            Evaluate = (t, a, b, p) => p == 1f ? b : a + (b - a) * p,
         };
 
         internal static readonly TweenMath<Vector3, Vector3> Vector3 = new TweenMath<Vector3, Vector3>
@@ -178,7 +178,7 @@ namespace DG.Tweening.Core
             ToStart = v => v,
             Add = (a, b) => a + b,
             Sub = (a, b) => a - b,
-            Evaluate = (t, a, b, p) => a + (b - a) * p,
+            Evaluate = (t, a, b, p) => p == 1f ? b : a + (b - a) * p,
         };
 
         internal static readonly TweenMath<Color, Color> Color = new TweenMath<Color, Color>
@@ -186,7 +186,7 @@ namespace DG.Tweening.Core
             ToStart = v => v,
             Add = (a, b) => a + b,
             Sub = (a, b) => a - b,
-            Evaluate = (t, a, b, p) => a + (b - a) * p,
+            Evaluate = (t, a, b, p) => p == 1f ? b : a + (b - a) * p,
         };
     }
 }

@@ -76,7 +76,7 @@ namespace DG.Tweening
                 ToStart = v => v,
                 Add = (a, b) => a + b,
                 Sub = (a, b) => a - b,
-                Evaluate = (t, a, b, p) => a + (b - a) * p + Vector3.up * (jumpPower * Mathf.Abs(Mathf.Sin(Mathf.PI * jumps * p))),
+                Evaluate = (t, a, b, p) => p == 1f ? b : a + (b - a) * p + Vector3.up * (jumpPower * Mathf.Abs(Mathf.Sin(Mathf.PI * jumps * p))),
             };
             TweenerCore<Vector3, Vector3, VectorOptions> hop = Make(target, () => target.localPosition, v => target.localPosition = Snap(v, snapping), endValue, duration, jump);
             hop.easeType = Ease.Linear;
@@ -240,7 +240,7 @@ namespace DG.Tweening.Core
             ToStart = v => v,
             Add = (a, b) => a + b,
             Sub = (a, b) => a - b,
-            Evaluate = (t, a, b, p) => a + new Vector3(Mathf.DeltaAngle(a.x, b.x), Mathf.DeltaAngle(a.y, b.y), Mathf.DeltaAngle(a.z, b.z)) * p,
+            Evaluate = (t, a, b, p) => p == 1f ? b : a + new Vector3(Mathf.DeltaAngle(a.x, b.x), Mathf.DeltaAngle(a.y, b.y), Mathf.DeltaAngle(a.z, b.z)) * p,
         };
 
         internal static readonly TweenMath<Quaternion, Quaternion> Rotation = new TweenMath<Quaternion, Quaternion>
@@ -248,7 +248,7 @@ namespace DG.Tweening.Core
             ToStart = q => q,
             Add = (a, b) => a * b,
             Sub = (a, b) => Quaternion.Inverse(b) * a,
-            Evaluate = (t, a, b, p) => Quaternion.Slerp(a, b, p),
+            Evaluate = (t, a, b, p) => p == 1f ? b : Quaternion.Slerp(a, b, p),
         };
     }
 }
