@@ -20,12 +20,6 @@ namespace UnityEngine
         Trilinear = 2
     }
 
-    public enum TextureWrapMode
-    {
-        Repeat = 0,
-        Clamp = 1
-    }
-
     public class Texture : Object
     {
         protected int m_width;
@@ -33,8 +27,6 @@ namespace UnityEngine
 
         public virtual int width { get => m_width; set => m_width = value; }
         public virtual int height { get => m_height; set => m_height = value; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
     }
 
     public sealed class Texture2D : Texture
@@ -52,14 +44,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < m_width && y < m_height)
-                m_pixels[y * m_width + x] = color;
-        }
 
         public void LoadRawTextureData(byte[] data)
         {
@@ -199,11 +183,8 @@ namespace UnityEngine
             return id;
         }
 
-        public static Shader Find(string name) => new Shader { name = name };
-
         public static void EnableKeyword(string keyword) => s_globalKeywords.Add(keyword);
         public static void DisableKeyword(string keyword) => s_globalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_globalKeywords.Contains(keyword);
     }
 
     public class Material : Object
@@ -264,7 +245,6 @@ namespace UnityEngine
         public TextAsset(string text) { m_bytes = Encoding.UTF8.GetBytes(text ?? ""); }
 
         public string text => Encoding.UTF8.GetString(m_bytes);
-        public byte[] bytes => m_bytes;
     }
 
     public sealed class Mesh : Object

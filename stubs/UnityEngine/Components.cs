@@ -116,8 +116,6 @@ namespace UnityEngine
         public Vector3 ScreenToWorldPoint(Vector3 position) =>
             ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
 
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-
         public Ray ScreenPointToRay(Vector3 pos)
         {
             Vector3 near = ScreenToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane));
@@ -131,10 +129,8 @@ namespace UnityEngine
         Material[] m_materials = new Material[0];
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public int lightmapIndex { get; set; } = -1;
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -172,21 +168,9 @@ namespace UnityEngine
             }
         }
 
-        public Material[] materials
-        {
-            get => m_materials;
-            set => m_materials = value;
-        }
-
         MaterialPropertyBlock m_block;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => m_block = properties?.Copy();
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.Clear();
-            m_block?.CopyTo(dest);
-        }
     }
 
     public sealed class MeshRenderer : Renderer
@@ -204,8 +188,6 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public Vector2 size { get; set; }
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
     }
 
     public sealed class TrailRenderer : Renderer
@@ -284,14 +266,11 @@ namespace UnityEngine
         public EmissionModule emission => new EmissionModule(this);
 
         public bool isPlaying => m_playing && (m_loop || Time.time - m_startedAt < m_duration);
-        public bool isStopped => !isPlaying;
-        public bool isEmitting => isPlaying && m_emissionEnabled;
         public float time
         {
             get => m_playing ? Time.time - m_startedAt : 0f;
             set => m_startedAt = Time.time - value;
         }
-        public int particleCount => 0;
 
         IEnumerable<ParticleSystem> Targets(bool withChildren) =>
             withChildren ? gameObject.GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
@@ -330,10 +309,8 @@ namespace UnityEngine
     {
         public float speed { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
         public int shortNameHash { get; internal set; }
         public int fullPathHash { get; internal set; }
-        public bool IsName(string name) => shortNameHash == Animator.StringToHash(name) || fullPathHash == Animator.StringToHash(name);
     }
 
     public class RuntimeAnimatorController : Object
@@ -352,18 +329,10 @@ namespace UnityEngine
         public static int StringToHash(string name) => name == null ? 0 : name.GetHashCode();
 
         public void SetTrigger(string name) => m_params[StringToHash(name)] = true;
-        public void SetTrigger(int id) => m_params[id] = true;
-        public void ResetTrigger(string name) => m_params.Remove(StringToHash(name));
         public void SetBool(string name, bool value) => m_params[StringToHash(name)] = value;
-        public bool GetBool(string name) => m_params.TryGetValue(StringToHash(name), out object v) && v is bool b && b;
         public void SetInteger(string name, int value) => m_params[StringToHash(name)] = value;
-        public int GetInteger(string name) => m_params.TryGetValue(StringToHash(name), out object v) && v is int i ? i : 0;
-        public void SetFloat(string name, float value) => m_params[StringToHash(name)] = value;
-        public float GetFloat(string name) => m_params.TryGetValue(StringToHash(name), out object v) && v is float f ? f : 0f;
 
-        public void Play(string stateName) => Play(stateName, -1, 0f);
-        public void Play(string stateName, int layer) => Play(stateName, layer, 0f);
-        public void Play(string stateName, int layer, float normalizedTime) => m_stateHash = StringToHash(stateName);
+        public void Play(string stateName, int layer) => m_stateHash = StringToHash(stateName);
 
         public bool IsInTransition(int layerIndex) => false;
 
@@ -383,23 +352,18 @@ namespace UnityEngine
     public sealed class Light : Behaviour
     {
         public float intensity { get; set; } = 1f;
-        public Color color { get; set; } = Color.white;
         public LightShadows shadows { get; set; }
-        public float range { get; set; } = 10f;
     }
 
     public sealed class AudioClip : Object
     {
         public float length { get; private set; }
-        public int samples { get; private set; }
-        public int channels { get; private set; } = 1;
-        public int frequency { get; private set; } = 44100;
 
+        /// <summary>How the host makes a clip of a given length (the engine's own runtime-clip call).</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency };
+            new AudioClip { name = name, length = (float)lengthSamples / frequency };
 
         public bool UnloadAudioData() => true;
-        public bool LoadAudioData() => true;
     }
 
     /// <summary>Keeps its clip and play state on the engine's clock; nothing is heard.</summary>
@@ -412,10 +376,7 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
-        public int priority { get; set; } = 128;
 
         public float time
         {
@@ -437,14 +398,7 @@ namespace UnityEngine
 
         public void PlayScheduled(double time) => m_startedAt = Time.unscaledTime + Math.Max(0.0, time - AudioSettings.dspTime);
 
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
-
         public void Stop() => m_startedAt = -1;
-
-        public void Pause() => m_startedAt = -1;
-
-        public void UnPause() { }
     }
 
     public static class AudioSettings
@@ -455,7 +409,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public sealed class BoxCollider : Collider

@@ -40,18 +40,6 @@ namespace UnityEngine
 
         public AnimationCurve() : this(new Keyframe[0]) { }
 
-        public Keyframe[] keys
-        {
-            get => (Keyframe[])m_Curve.Clone();
-            set
-            {
-                m_Curve = (Keyframe[])value.Clone();
-                Array.Sort(m_Curve, (a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public int length => m_Curve.Length;
-
         /// <summary>Cubic Hermite between the neighbouring keys; clamped outside the keyed range.</summary>
         public float Evaluate(float time)
         {
@@ -76,15 +64,6 @@ namespace UnityEngine
             float h00 = 2f * t3 - 3f * t2 + 1f, h10 = t3 - 2f * t2 + t, h01 = -2f * t3 + 3f * t2, h11 = t3 - t2;
             return h00 * k0.value + h10 * dt * k0.outTangent + h01 * k1.value + h11 * dt * k1.inTangent;
         }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float slope = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
     }
 
     [Serializable]

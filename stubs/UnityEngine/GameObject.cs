@@ -37,7 +37,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public Scene scene => m_transform.parent == null ? m_scene : m_transform.root.gameObject.scene;
-        public bool isStatic { get; set; }
 
         internal void SetScene(Scene scene) => m_scene = scene;
 
@@ -213,8 +212,5 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) => World.LiveGameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
     }
 }

@@ -40,21 +40,10 @@ namespace UnityEngine
         Mouse2 = 325
     }
 
-    public enum TouchPhase
-    {
-        Began = 0,
-        Moved = 1,
-        Stationary = 2,
-        Ended = 3,
-        Canceled = 4
-    }
-
     public struct Touch
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
-        public TouchPhase phase { get; set; }
     }
 
     public static class Input
@@ -63,12 +52,10 @@ namespace UnityEngine
         public static bool anyKeyDown => false;
         public static bool multiTouchEnabled { get; set; } = true;
         public static int touchCount => 0;
-        public static Touch[] touches => new Touch[0];
 
         public static Touch GetTouch(int index) => throw new UnityException("Index out of bounds.");
         public static bool GetKey(KeyCode key) => false;
         public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
         public static bool GetMouseButtonUp(int button) => false;

@@ -40,7 +40,6 @@ namespace UnityEngine
 
         public static int width => s_width;
         public static int height => s_height;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
 
         public static bool fullScreen
@@ -61,9 +60,6 @@ namespace UnityEngine
             s_height = height;
             fullScreenMode = fullscreenMode;
         }
-
-        public static void SetResolution(int width, int height, bool fullscreen) =>
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
     public static class QualitySettings
@@ -96,14 +92,10 @@ namespace UnityEngine
     public sealed class Display
     {
         public static Display[] displays { get; } = { new Display() };
-        public static Display main => displays[0];
-
         public bool active { get; private set; } = true;
         public int renderingWidth => Screen.width;
         public int renderingHeight => Screen.height;
         public int systemWidth => Screen.currentResolution.width;
         public int systemHeight => Screen.currentResolution.height;
-
-        public void Activate() => active = true;
     }
 }

@@ -10,13 +10,9 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time - s_levelLoadTime;
         public static int frameCount { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float smoothDeltaTime => deltaTime;
 
         public static float timeScale
         {
@@ -24,17 +20,12 @@ namespace UnityEngine
             set => s_timeScale = value < 0f ? 0f : value;
         }
 
-        static float s_levelLoadTime;
-
         internal static void ResetClock()
         {
             time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
             frameCount = 0;
             s_timeScale = 1f;
-            s_levelLoadTime = 0f;
         }
-
-        internal static void MarkLevelLoad() => s_levelLoadTime = time;
 
         internal static void Advance(float dt)
         {

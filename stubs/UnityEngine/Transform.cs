@@ -157,12 +157,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_children.ToArray())
-                c.SetParent(null, true);
-        }
-
         // ---- placement ----
 
         public Vector3 localPosition
@@ -218,19 +212,12 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);
 
@@ -239,7 +226,6 @@ namespace UnityEngine
             position += relativeTo == Space.World ? translation : TransformDirection(translation);
         }
 
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
 
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
 
@@ -252,23 +238,6 @@ namespace UnityEngine
                 rotation = q * rotation;
         }
 
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self)
-                m_localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
-            else
-                rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
-
-        public bool hasChanged { get; set; }
     }
 
     public sealed class RectTransform : Transform
@@ -277,14 +246,6 @@ namespace UnityEngine
         {
             Horizontal = 0,
             Vertical = 1
-        }
-
-        public enum Edge
-        {
-            Left = 0,
-            Right = 1,
-            Top = 2,
-            Bottom = 3
         }
 
         Vector2 m_anchorMin = new Vector2(0.5f, 0.5f);
@@ -350,12 +311,6 @@ namespace UnityEngine
         }
         public Vector2 pivot { get => m_pivot; set => m_pivot = value; }
 
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_anchoredPosition.x, m_anchoredPosition.y, m_z);
-            set { m_anchoredPosition = value; m_z = value.z; }
-        }
-
         public Rect rect
         {
             get
@@ -395,20 +350,6 @@ namespace UnityEngine
             sizeDelta = sd;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            Vector2 amin = m_anchorMin, amax = m_anchorMax, sd = m_sizeDelta, ap = m_anchoredPosition;
-            amin[axis] = anchor;
-            amax[axis] = anchor;
-            sd[axis] = size;
-            ap[axis] = end ? -inset - size * (1f - m_pivot[axis]) : inset + size * m_pivot[axis];
-            m_anchorMin = amin; m_anchorMax = amax; m_anchoredPosition = ap;
-            sizeDelta = sd;
-        }
-
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect;
@@ -425,7 +366,5 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++)
                 fourCornersArray[i] = m.MultiplyPoint3x4(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }

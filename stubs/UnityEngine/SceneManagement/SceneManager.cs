@@ -18,10 +18,8 @@ namespace UnityEngine.SceneManagement
 
         internal Scene(int handle) { m_Handle = handle; }
 
-        public int handle => m_Handle;
         public string name => SceneManager.Info(this)?.name;
         public bool isLoaded => SceneManager.Info(this)?.loaded ?? false;
-        public int buildIndex => -1;
         public bool IsValid() => SceneManager.Info(this) != null;
 
         public GameObject[] GetRootGameObjects()
@@ -29,8 +27,6 @@ namespace UnityEngine.SceneManagement
             Scene self = this;
             return World.LiveGameObjects().Where(g => g.transform.parent == null && g.scene == self).ToArray();
         }
-
-        public int rootCount => GetRootGameObjects().Length;
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
@@ -141,7 +137,6 @@ namespace UnityEngine.SceneManagement
                 Info(scene).loaded = true;
                 if (mode == LoadSceneMode.Single)
                     SetActiveScene(scene);
-                Time.MarkLevelLoad();
                 sceneLoaded?.Invoke(scene, mode);
                 op.Complete();
             });
