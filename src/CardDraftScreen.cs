@@ -247,7 +247,7 @@ public sealed class CardDraftScreen : DraftScreenBase
     }
     else
     {
-      CommonAnalyticsRunProperties properties = this.saveManager.GetCommonAnalyticsRunProperties();
+      AnalyticsEvent.CommonRunProperties properties = this.saveManager.GetCommonAnalyticsRunProperties();
       AnalyticsEvent.CardPickEvent cardPickEvent = new AnalyticsEvent.CardPickEvent(properties);
       cardPickEvent.string1 = this.draftItems.Count > 0 ? (this.draftItems[0] as CardUI).GetCardState().GetID() : (string) null;
       cardPickEvent.string2 = this.draftItems.Count > 1 ? (this.draftItems[1] as CardUI).GetCardState().GetID() : (string) null;

@@ -58,7 +58,7 @@ public sealed class CardEffectAddStatsFromSelf : CardEffectBase
         spawnerCard.UpdateCardBodyText();
 
         cardManager.RefreshCardInHand(spawnerCard);
-        CardController cardInHand = cardManager.GetCardInHand(spawnerCard);
+        CardUI cardInHand = cardManager.GetCardInHand(spawnerCard);
         // The card may not be in hand, in which case no effect is shown.
         cardInHand?.ShowEnhanceFX();
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LansaLix;
+using LansaLix.Logging;
 using UnityEngine;
 
 /// <summary>

@@ -67,7 +67,7 @@ public class CardEffectRewardGold : CardEffectBase
         {
             if (saveManager != null)
             {
-                return saveManager.GetAdjustedGoldAmount(nonAdjustedGoldReward, true, false, QualifierPriority.Low);
+                return saveManager.GetAdjustedGoldAmount(nonAdjustedGoldReward, true, false);
             }
         }
         return unmodifiedGoldReward;

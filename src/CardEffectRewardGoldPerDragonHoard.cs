@@ -93,7 +93,7 @@ public class CardEffectRewardGoldPerDragonHoard : CardEffectBase
         if (saveManager == null) {
             return string.Empty;
         }
-        var adjusted = saveManager.GetAdjustedGoldAmount(unmodifiedGoldReward, true, false, QualifierPriority.Low);
+        var adjusted = saveManager.GetAdjustedGoldAmount(unmodifiedGoldReward, true, false);
         return "CardTraitScalingRewardGold_CurrentScaling_CardText".Localize(adjusted);
     }
 }

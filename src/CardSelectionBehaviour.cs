@@ -201,7 +201,7 @@ public sealed class CardSelectionBehaviour : CommonSelectionBehavior
 		if (InputManager.Inst.currentInputModeUsesNavigation && gamescreen != null && gamescreen.AllowUINavigation())
 		{
 			// If we're currently on the tower component, don't change to the card (give that to the room tooltips after we exit the tower)
-			InputManager.ISelectable currentSelectable = InputManager.Inst.GetSelectedGameUIComponent();
+			IGameUIComponent currentSelectable = InputManager.Inst.GetSelectedGameUIComponent();
 			// When the tower is selected, the current selection is kept, so leaving the tower can
 			// hand focus to the room tooltips.
 			if (!(currentSelectable?.IsGameUIComponent(towerSelectable) ?? false))

@@ -17,7 +17,7 @@ public sealed class CardTriggerEffectBuffSpellDamage : ICardTriggerEffect
 
         // Only persisted triggers count toward run stats, and only for the two tracked cards;
         // other cards still get the damage.
-        if (triggerEffectState.GetPersistenceMode() == CardTriggerPersistenceMode.Persisted)
+        if (triggerEffectState.GetPersistenceMode() == PersistenceMode.SingleRun)
         {
             RunStatsData runStatsData = coreGameManagers.GetAllGameData().GetRunStatsData();
             if (cardState.GetCardDataID() == runStatsData.GetFanningTheFlameCard().GetID())

@@ -268,7 +268,7 @@ public sealed class CardUpgradeMaskData : ScriptableObject
             // count as the card's own effects. Other triggers are ignored.
             foreach (CardTriggerEffectData cardTriggerEffectData in card.GetCardTriggers())
             {
-                if (cardTriggerEffectData.GetTrigger() == RelicTrigger.OnCardPlayed)
+                if (cardTriggerEffectData.GetTrigger() == CardTriggerType.OnCast)
                 {
                     foreach (CardEffectData cardEffectData in cardTriggerEffectData.GetCardEffects())
                     {
@@ -284,7 +284,7 @@ public sealed class CardUpgradeMaskData : ScriptableObject
                 {
                     foreach (CardTriggerEffectData cardTriggerEffectData in cardUpgrade.GetCardTriggerUpgrades())
                     {
-                        if (cardTriggerEffectData.GetTrigger() == RelicTrigger.OnCardPlayed)
+                        if (cardTriggerEffectData.GetTrigger() == CardTriggerType.OnCast)
                         {
                             foreach (CardEffectData cardEffectData in cardTriggerEffectData.GetCardEffects())
                             {

@@ -86,7 +86,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
     public void PlayDeathVfx()
     {
         CharacterUI characterUi = this.GetCharacterUI();
-        CombatManager.CharacterFacing facing = this.GetFacing();
+        float facing = this.GetFacing();
         float num = 0.0f;
         if (this.characterData.IsDeathSlidesBackwards())
             num = this.GetBalanceData().GetCharacterAnimationData().deathSlideDist;

@@ -472,8 +472,8 @@ public class CombatFtue : IClient
             // If the player already uses a speed other than normal, the tip is recorded as seen
             // without being shown. This tip only points at a setting the player has not changed
             // yet.
-            GameSpeedMode gameSpeedModeCache = preferencesManager.GameSpeedMode;
-            if (gameSpeedModeCache != GameSpeedMode.Normal)
+            SaveManager.GameSpeed gameSpeedModeCache = preferencesManager.GameSpeedMode;
+            if (gameSpeedModeCache != SaveManager.GameSpeed.Normal)
             {
                 saveManager.MarkOneTimeMessageComplete(OneTimeMessage.SpeedUpCombat);
             }

@@ -623,9 +623,9 @@ public sealed class CompendiumSectionCards : PaginatedCompendiumSection
 			{
 				focusedCardUIIndex = -1;
 				CardUI triggeredCardUI = triggeredUI?.GetUISubComponent<CardUI>();
-				// For directional input, leaving a card keeps its focus visuals until the next
-				// card gets focus.
-				if (triggeredCardUI != null && mapping.inputTypeID != CoreInputTypeID.Directional)
+				// For directional input (its exits are the fake pointer exits, of input type None),
+				// leaving a card keeps its focus visuals until the next card gets focus.
+				if (triggeredCardUI != null && mapping.inputTypeID != InputType.None)
 				{
 					ResetFocusedCard();
 					return true;

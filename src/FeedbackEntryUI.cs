@@ -1,5 +1,6 @@
 using System.IO;
 using LansaLix;
+using LansaLix.Logging;
 using UnityEngine;
 
 public sealed class FeedbackEntryUI : UIScreen

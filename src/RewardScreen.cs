@@ -216,9 +216,9 @@ public sealed class RewardScreen : UIScreen
             case InputManager.Controls.PointerExit:
                 var exitingCardState = (triggeredUI as IGameUIComponent)?.GetUISubComponent<CardUI>();
 
-                // Pointer devices keep the last hovered card on exit; only other input types clear
-                // it.
-                if (exitingCardState != null && mapping.inputTypeID != CorePlayerInput.InputType.PointerDevice)
+                // Pointer devices (their exits come as Axis mappings) keep the last hovered card on
+                // exit; only other input types clear it.
+                if (exitingCardState != null && mapping.inputTypeID != InputType.Axis)
                 {
                     currentlySelectedCardUI = null;
                     zoomButton.SetActive(false);
@@ -410,7 +410,7 @@ public sealed class RewardScreen : UIScreen
             // The label shows the adjusted gold, summed per reward. For example, two rewards worth
             // 10 gold each, with an adjustment that makes each 12, show 24.
             totalGoldForSkipping += saveManager.GetAdjustedGoldAmount(
-                reward.GetGoldForSkipping(saveManager.GetBalanceData()), true, false, GoldGainEventData.GoldGainSourceType.Treasure);
+                reward.GetGoldForSkipping(saveManager.GetBalanceData()), true, false);
 
             RewardDetailsUI rewardUI = rewardDetailsUIs[i];
 
@@ -624,7 +624,7 @@ public sealed class RewardScreen : UIScreen
             floatingRewardManager.CreateFloatingReward(new FloatingRewardUI.Data
             {
                 type = RewardType.Gold,
-                count = saveManager.GetAdjustedGoldAmount(actualGoldFromSkipping, true, false, GoldGainEventData.GoldGainSourceType.Treasure),
+                count = saveManager.GetAdjustedGoldAmount(actualGoldFromSkipping, true, false),
                 startPos = skipButton.transform.position
             }, HandleRewardCollected);
         }

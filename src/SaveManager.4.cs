@@ -944,7 +944,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
 
 	public bool IsRegionRun => GetRunType() == RunType.RegionRun;
 	
-	public bool HasAlliedChampion => relicManager.GetShouldAddAlliedChampionCardToStartingDeck() != HasAlliedChampionForCardInDeckState.No;
+	public bool HasAlliedChampion => relicManager.GetShouldAddAlliedChampionCardToStartingDeck() != RelicManager.AdditionalChampions.None;
 
 	public void SetEndlessRun()
 	{

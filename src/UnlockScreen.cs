@@ -380,7 +380,7 @@ public sealed class UnlockScreen : UIScreen
 
         if (currentIndex == 0)
         {
-            soundManager.PlaySfx("Unlock_Stinger", Audio.AudioSfxPriority.Normal);
+            soundManager.PlaySfx("Unlock_Stinger", LansaLix.Audio.AudioSfxPriority.Normal);
         }
 
         if (currentIndex >= unlockedItems.Count)
@@ -646,7 +646,7 @@ public sealed class UnlockScreen : UIScreen
             classData = classData,
             prevLevel = newLevel - 1,
             nextLevel = newLevel,
-            bypassDlcCheck = classData.GetRequiredDlc() != DlcType.None
+            bypassDlcCheck = classData.GetRequiredDlc() != DLC.None
         };
 
         foreach (CardData cardDatum in CardPoolHelper.GetCardsUnlockedByClassLevelUp(cardParameters))
@@ -661,7 +661,7 @@ public sealed class UnlockScreen : UIScreen
             classData = classData,
             prevLevel = newLevel - 1,
             nextLevel = newLevel,
-            bypassDlcCheck = classData.GetRequiredDlc() != DlcType.None
+            bypassDlcCheck = classData.GetRequiredDlc() != DLC.None
         };
 
         foreach (CollectableRelicData relicDatum in RelicPoolHelper.GetRelicsUnlockedByClassLevelUp(relicParameters))

@@ -70,6 +70,15 @@ namespace UnityEngine
 
         public void Apply() { }
 
+        /// <summary>New size; as in the engine, the pixels after it are not the old ones (here: all clear).</summary>
+        public bool Reinitialize(int width, int height)
+        {
+            m_width = width;
+            m_height = height;
+            m_pixels = new Color32[Math.Max(0, width * height)];
+            return true;
+        }
+
         /// <summary>No image codec in the stand-in: returns the raw RGBA bytes.</summary>
         public byte[] EncodeToJPG()
         {
