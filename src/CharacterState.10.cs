@@ -132,9 +132,9 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 				{
 					// A room in its relentless phase can keep effects that opt out of removal; a
 					// unit with no current room never counts as relentless.
-					bool value = GetCurrentRoom(forceCurrent: false) != null && roomManager.RoomIsInRelentlessPhase(GetCurrentRoom(forceCurrent: false), combatManager);
+					bool value = GetCurrentRoom(allowLastKnownRoom: false) != null && roomManager.RoomIsInRelentlessPhase(GetCurrentRoom(allowLastKnownRoom: false), combatManager);
 					RelicState result;
-					if (relicManager.GetShouldRemove(removeOn: true, statusEffect.Value.State.GetStatusId(), this, out result) && (!value || !statusEffect.Value.State.PreventRemovalDuringRelentlessPhase))
+					if (relicManager.GetShouldRemove(removeAtContext: true, statusEffect.Value.State.GetStatusId(), this, out result) && (!value || !statusEffect.Value.State.PreventRemovalDuringRelentlessPhase))
 					{
 						// One stack always goes, plus whatever the effect adds from its current
 						// count; with 3 stacks and 1 extra, 2 are removed.
@@ -163,41 +163,13 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 					// current room index.
 					yield return roomUI.SetSelectedRoom(spawnPoint?.GetRoomOwner().GetRoomIndex() ?? GetCurrentRoomIndex());
 				}
-				RemoveStatusEffect(item.Key, item.Value, removeEvenIfInfinite: true);
+				RemoveStatusEffect(item.Key, item.Value, allowModification: true);
 				// The entry is removed only once it reaches zero, so effects that kept stacks stay
 				// listed.
 				if (PrimaryStateInformation.statusEffects[item.Key].Count == 0)
 				{
 					PrimaryStateInformation.statusEffects.Remove(item.Key);
 				}
-			}
-		}
-	}
-
-	/// <summary>
-	/// Removes every true final boss in the active list, yielding on each in turn, and hands the
-	/// last-death-in-set flag only to the last one processed.
-	/// </summary>
-	public IEnumerator RemoveCharacter(bool death, bool vanishUnit, List<CharacterState> activeList, List<CharacterState> removeList, RoomUI roomUI, bool isLastDeathInSet, bool ignoreTriggers = false, bool doNotFullyRemove = false, bool fireRemovedSignal = true)
-	{
-		AssertNotDestroyed(DestroyedState.InRemoveList);
-		using (GenericPools.GetList<CharacterState>(out var trueFinalBosses))
-		{
-			foreach (CharacterState item in activeList)
-			{
-				if (item.IsTrueFinalBoss())
-				{
-					trueFinalBosses.Add(item);
-				}
-			}
-			// Bosses flagged as the last death sort to the end so they are removed after the
-			// others.
-			trueFinalBosses.Sort((CharacterState a, CharacterState b) => a.GetIsTrueFinalBossLastDeath() ? 1 : (-1));
-			foreach (CharacterState each in trueFinalBosses)
-			{
-				// isLastDeathInSet holds only for the final boss in the sorted order, and only if
-				// the caller passed it in as true.
-				yield return each.RemoveCharacterInner(death, vanishUnit, activeList, removeList, roomUI, isLastDeathInSet && each == trueFinalBosses[trueFinalBosses.Count - 1], ignoreTriggers, doNotFullyRemove, fireRemovedSignal);
 			}
 		}
 	}

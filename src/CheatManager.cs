@@ -4,7 +4,6 @@ using LansaLix.Logging;
 using LansaLix.Loading;
 using I2.Loc;
 using SickDev.CommandSystem;
-using SickDev.DevConsole;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -680,7 +679,7 @@ public static partial class CheatManager
         ResetSoulSelectionUI();
         // The unlock check runs after everything is locked and the UI reset, forcing a notice for
         // each soul it finds unlocked.
-        saveManager.CheckForNewlyUnlockedSouls(forceNoticeOnAll: true);
+        saveManager.CheckForNewlyUnlockedSouls(starterSoulsOnly: true);
 
         LogSuccess("Locked all Souls.");
     }
@@ -795,7 +794,7 @@ public static partial class CheatManager
         }
 
         // The soul must already be selected, since effects attach from its selected state.
-        SoulHelper.AttachSoulEffect(selectedSoulState, attachVisuals: true,
+        SoulHelper.AttachSoulEffect(selectedSoulState, playerInitiated: true,
             allGameManagers.GetRelicManager(), saveManager);
 
         // conveniently close the console once we've attached the soul
@@ -910,7 +909,7 @@ public static partial class CheatManager
                 case InputSign.Positive:
                     // Added energy skips mutators and permanent effects, so the amount given is
                     // exactly what is added.
-                    playerManager.AddEnergy(value, applyMutatorsAndPermanents: false);
+                    playerManager.AddEnergy(value, suppressSignal: false);
                     break;
                 case InputSign.Negative:
                     // The parsed value is already negative here, so it is negated to pass a

@@ -1,7 +1,6 @@
 using DG.Tweening;
 using LansaLix;
 using LansaLix.Audio;
-using LansaLix.CoreGameplay;
 using static LansaLix.CoreSignals;
 using LansaLix.Logging;
 using System;
@@ -224,8 +223,8 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
                                 {
                                     // Animation and sfx will happen due to prepareMovement being true
                                     attackerState.DoMovementAttacking(
-                                        windUpDuration: ActiveTiming.UnitAttackWindUpDuration,
-                                        duration: ActiveTiming.UnitAttackDuration,
+                                        beforeStrikeTime: ActiveTiming.UnitAttackWindUpDuration,
+                                        afterStrikeTime: ActiveTiming.UnitAttackDuration,
                                         CharacterState.MovementActionType.Attack, null, CharacterUI.Anim.Attack);
 
                                     // spawn projectile after target/atk info and backgrounds anims are setup
@@ -565,7 +564,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
             roomManager.ClearCurrentlyPreviewedTrainRoomAttachments();
 
             card?.RemoveEquippedCharacterState();
-            cardManager.RefreshCardInHand(card, animateCardGlow: true);
+            cardManager.RefreshCardInHand(card, cleanupTweens: true);
             roomManager.ShowRoomUIDisplay();
         }
 
@@ -636,7 +635,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
     private System.Collections.IEnumerator OnCardPreviewPlayed(CardState card, RoomState room, SpawnPoint dropLocation = null, CharacterState characterThatActivatedAbility = null)
     {
         // Handle any special preview-only effects
-        yield return ApplyCardTriggers(CardTriggerType.OnCast, card, false, -1, true, null, spawnPoint: dropLocation);
+        yield return ApplyCardTriggers(CardTriggerType.OnCast, card, false, -1, true, null, dropLocation: dropLocation);
         yield return cardManager.FireUnitTriggersForCardPlayed(monsterManager, card, room.GetRoomIndex(), toPreviewCharacters, characterThatActivatedAbility);
         yield return cardManager.FireUnitTriggersForCardPlayed(heroManager, card, room.GetRoomIndex(), toPreviewCharacters, characterThatActivatedAbility);
     }
@@ -961,41 +960,6 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
     }
 
     /******** Card Player Health Handling *********/
-
-    // update/deactivate/discard monster using their charstate information
-    public System.Collections.IEnumerator RemoveDeadCharacters(List<CharacterState> overrideList = null, bool ignoreTriggers = false, bool doNotFullyRemove = false)
-    {
-        if (overrideList == null)
-        {
-            _deadCharactersToCheck.Clear();
-            CopyDeadCharactersToListForRemoval(monsterManager, ref _deadCharactersToCheck);
-            CopyDeadCharactersToListForRemoval(heroManager, ref _deadCharactersToCheck);
-            CopyDeadCharactersToListForRemoval(trinketAndRelicManager, ref _deadCharactersToCheck);
-            CopyDeadCharactersToListForRemoval(voidcallerManager, ref _deadCharactersToCheck);
-            CopyDeadCharactersToListForRemoval(environmentsManager, ref _deadCharactersToCheck);
-
-            foreach (var stateKVP in _characterRegisteredStates)
-            {
-                ICharacterManager manager = stateKVP.Value.guardianManager;
-                CopyDeadCharactersToListForRemoval(manager, ref _deadCharactersToCheck);
-            }
-
-            CopyDeadCharactersToListForRemoval(environmentsManager, ref _deadCharactersToCheck);
-        }
-        else
-        {
-            // The override list is used directly as the removal list, and the next call without an
-            // override clears that same list.
-            _deadCharactersToCheck = overrideList;
-        }
-
-        foreach (var deadCharacter in _deadCharactersToCheck)
-        {
-            deadCharacter.FullyRemoveCharacter();
-        }
-
-        yield return null;
-    }
 
     /******** Spawning And Upgrading Units *********/
 

@@ -294,7 +294,7 @@ public class MapScreen : UIScreen
         {
             fadingInAfterLoadingComplete = false;
             startMusicCoroutine?.Stop();
-            startMusicCoroutine = StartCoroutineController(WaitAndStartMusic());
+            startMusicCoroutine = this.StartCoroutineController(WaitAndStartMusic());
         }
         if (victorySectionState != SaveManager.VictorySectionState.Victory)
         {
@@ -853,7 +853,7 @@ public class MapScreen : UIScreen
                                     {
                                         saveManager.SetEndlessStartRunDraftCompleted();
                                     },
-                                    postMessageCallback: null,
+                                    interactionCompleteCallback: null,
                                     GrantableRewardData.Source.Map);
             screenManager.OnScreenCompleted(ScreenName.EndlessMutatorDraft, _ => { HandleCurrentGameSequence(); });
             return true;
