@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -41,22 +40,6 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         public int triggerCount;
         public CharacterTriggerState exclusiveTrigger;
     }
-
-    /// <summary>
-    /// Called before each effect of a played card applies, to show its VFX.
-    /// </summary>
-    public delegate void ApplyPreEffectsVfxAction(CardEffectState effectState, CardEffectParams cardEffectParams);
-
-    /// <summary>
-    /// Run once before a batch of card effects applies.
-    /// </summary>
-    public delegate IEnumerator ApplyPreEffectsAction();
-
-    /// <summary>
-    /// Run once after a batch of card effects applied, with the character the batch summoned and
-    /// every character it hit.
-    /// </summary>
-    public delegate IEnumerator ApplyEffectsAction(CharacterState characterSummoned, List<CharacterState> targets);
 
     /// <summary>
     /// Queued data for one batch of card effects and the context they were started from.
