@@ -370,7 +370,7 @@ public sealed class CardEffectChooseDiscard : CardEffectBase, ICardEffectUiDialo
             // keeping its modifiers.
             if (allChoices.Count > 0)
             {
-                CardData randomChoice = allChoices.RandomElement(LansaLix.RngId.Battle);
+                CardData randomChoice = allChoices.RandomElement(RngId.Battle);
                 cardManager.AddNewCard(randomChoice, CardPile.HandPile);
                 cardManager.RefreshHandCards(true);
             }
