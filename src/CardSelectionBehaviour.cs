@@ -1,3 +1,4 @@
+using LansaLix;
 using UnityEngine;
 
 /// <summary>
