@@ -45,6 +45,23 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
 
+        /// <summary>New size; as in the engine, the pixels after it are not the old ones (here: all clear).</summary>
+        public bool Reinitialize(int width, int height)
+        {
+            m_width = width;
+            m_height = height;
+            m_pixels = new Color32[Math.Max(0, width * height)];
+            return true;
+        }
+
+        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x >= 0 && y >= 0 && x < m_width && y < m_height)
+                m_pixels[y * m_width + x] = color;
+        }
+
         public void LoadRawTextureData(byte[] data)
         {
             int n = Math.Min(m_pixels.Length, data.Length / 4);
