@@ -215,7 +215,7 @@ public sealed class BalanceData: ScriptableObject
     /// Every clan in the list is given the highest class level the xp table allows, using the same
     /// level for all.
     /// </summary>
-    public StartingConditions.UnlockInfo CreateStartingConditionMaxClassLevels(bool isTrueFinalBossUnlocked)
+    public StartingConditions.UnlockInfo CreateStartingConditionMaxClassLevels(bool isTrueFinalBossUnlocked = false)
     {
         int maxLevel = GetMaximumClassLevel();
         List<StartingConditions.ClassLevelInfo> list = new List<StartingConditions.ClassLevelInfo>(classDatas.Count);
@@ -245,7 +245,7 @@ public sealed class BalanceData: ScriptableObject
     /// Checked in a fixed order, so if several flags are set FTUE wins over endless and endless
     /// over region run; with none set the primary run data is used.
     /// </summary>
-    public RunData GetRunData(bool forFtue, bool forEndless, bool forRegionRun)
+    public RunData GetRunData(bool forFtue = false, bool forEndless = false, bool forRegionRun = false)
 	{
         if (forFtue)
         {

@@ -48,7 +48,7 @@ public sealed class CardAnimator : MonoBehaviour, IClient
         public static CardAnimationParameters FromCardState(CardState card,
             HandUI handUI,
             Vector3 target,
-            Vector3 targetRotation,
+            Vector3 targetRotation = default,
             HandUI.DiscardEffect discardEffect = HandUI.DiscardEffect.Default)
         {
             return new CardAnimationParameters
@@ -71,11 +71,11 @@ public sealed class CardAnimator : MonoBehaviour, IClient
         }
 
         public static CardAnimationParameters FromExistingCardUI(CardUI  cardUI,
-                                                                 HandUI  handUI,
-                                                                 bool    wasPlayed,
-                                                                 HandUI.DiscardEffect discardEffect,
-                                                                 float                 effectDelay,
-                                                                 Vector3               targetLocation,
+                                                                 HandUI  handUI = null,
+                                                                 bool    wasPlayed = false,
+                                                                 HandUI.DiscardEffect discardEffect = HandUI.DiscardEffect.Default,
+                                                                 float                 effectDelay = 0f,
+                                                                 Vector3               targetLocation = default,
                                                                  Action                animCompleteCallback = null)
         {
             return new CardAnimationParameters

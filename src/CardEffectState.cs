@@ -647,7 +647,7 @@ public sealed class CardEffectState : ICardEffectDataOrState
 
             if (card != null)
             {
-                generatedCardStateForTooltip = new(card);
+                generatedCardStateForTooltip = new(card, null);
             }
         }
 

@@ -2952,7 +2952,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 	/// card is also added to the exhausted list, so it is in two collections until it leaves
 	/// standby.
 	/// </summary>
-	public void MoveToStandByPile(CardState cardState, bool wasPlayed, bool wasExhausted, RemoveFromStandByCondition condition = null, DiscardCardParams discardParams = null, HandUI.DiscardEffect overrideDiscardEffect = HandUI.DiscardEffect.None, bool wasRestoredExhaustedOrEaten = false)
+	public void MoveToStandByPile(CardState cardState, bool wasPlayed = false, bool wasExhausted = false, RemoveFromStandByCondition condition = null, DiscardCardParams discardParams = null, HandUI.DiscardEffect overrideDiscardEffect = HandUI.DiscardEffect.None, bool wasRestoredExhaustedOrEaten = false)
 	{
 		bool removedFromDeck = pileDeck.Remove(cardState);
 		// Read before Remove, because the hand UI removes by index.
@@ -3139,7 +3139,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
         DispatchCardPilesChangedSignal();
 	}
 
-	public CardState AddNewCard(CardData cardData, CardPile targetPile, bool fromRelic, bool permanent, AddCardUpgradingInfo addCardUpgradingInfo = null, bool animate = true)
+	public CardState AddNewCard(CardData cardData, CardPile targetPile, bool fromRelic = false, bool permanent = false, AddCardUpgradingInfo addCardUpgradingInfo = null, bool animate = true)
 	{
 		return AddCardImpl(cardData, targetPile, 1, 1, fromRelic, permanent, false, addCardUpgradingInfo, animate, 1);
 	}

@@ -14,7 +14,7 @@ public sealed class CardPoolUtility
     Action<CardUI> onInstantiate,
     Transform poolRoot,
     uint poolMinCount,
-    uint poolGrowSize,
+    uint poolGrowSize = 1,
     SelectablesCollection selectablesCollection = null)
   {
     // Later calls are ignored, so the first prefab, root and sizes stay in place until the pool is

@@ -1170,7 +1170,7 @@ public sealed partial class CardState : ILocalizationEffectPower, IFromFileLoada
     /// calling this again does not compound. Upgrades flagged as scaled by a non-magic-power trait,
     /// and non-positive bonuses, are left alone.
     /// </summary>
-    public void ReapplyMagicPowerScalingFromTraitsToAllExistingUpgrades(ICoreGameManagers coreGameManagers)
+    public void ReapplyMagicPowerScalingFromTraitsToAllExistingUpgrades(ICoreGameManagers coreGameManagers = null)
     {
 
 	int magicPowerMultiplier = this.GetMagicPowerMultiplierFromTraits();

@@ -136,7 +136,7 @@ public static class CardTextHelper
 		stringBuilder.Append(str);
 	}
 
-	public static string FormatTextAsUpgrade(string text, bool isTempModifier, bool useUpgradeHighlightTextTags)
+	public static string FormatTextAsUpgrade(string text, bool isTempModifier = false, bool useUpgradeHighlightTextTags = true)
 	{
 		if (useUpgradeHighlightTextTags)
 		{

@@ -192,7 +192,7 @@ public sealed class ChallengeDetailsScreen : UIScreen, IProvider {
         }
     }
 
-    public void SetChallenge(RunType challengeType, ChallengeData challengeData, bool editable) {
+    public void SetChallenge(RunType challengeType, ChallengeData challengeData, bool editable = false) {
         this.challengeType = challengeType;
         this.editable = editable;
 

@@ -37,7 +37,7 @@ public sealed class CharacterClipAgainstRoom
 		KillClipTween();
 	}
 
-	public void UpdateClipBottom(CharacterState characterState, CameraControls gameCamera, RoomManager roomManager, Material material, CharacterUIMeshSpine charMeshSpine)
+	public void UpdateClipBottom(CharacterState characterState, CameraControls gameCamera, RoomManager roomManager, Material material, CharacterUIMeshSpine charMeshSpine = null)
 	{
 		if (characterState == null || gameCamera == null || roomManager == null)
 		{

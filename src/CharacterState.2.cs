@@ -505,7 +505,7 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
         return this.PrimaryStateInformation.wasDamagedByLastAction;
     }
 
-    public void SetWasDamagedByLastAction(bool value)
+    public void SetWasDamagedByLastAction(bool value = true)
     {
         this.PrimaryStateInformation.wasDamagedByLastAction = value;
     }
@@ -986,7 +986,7 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
     /// runs before the empty-effects check, so a card with no effects still gets its traits added
     /// but is never equipped.
     /// </summary>
-    public IEnumerator AddEquipment(CardState equipmentCard, ICoreGameManagers coreGameManagers, bool grafted)
+    public IEnumerator AddEquipment(CardState equipmentCard, ICoreGameManagers coreGameManagers, bool grafted = false)
     {
         this.AssertNotDestroyed(CharacterState.DestroyedState.InRemoveList);
         if (this.PreviewMode)

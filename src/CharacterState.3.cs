@@ -205,7 +205,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
     /// second equipment ability keeps the original innate one rather than the first equipment
     /// ability.
     /// </summary>
-    public IEnumerator SetUnitAbility(CardData unitAbilityToAdd, bool isFromEquipment) {
+    public IEnumerator SetUnitAbility(CardData unitAbilityToAdd, bool isFromEquipment = false) {
         if (unitAbilityToAdd == null || !unitAbilityToAdd.IsUnitAbility()) {
             Log.Warning(LogGroups.Gameplay, $"CharacterState.SetUnitAbility didn't set ability because it's not marked as an ability [DDI] {unitAbilityToAdd?.name}");
             yield break;
@@ -385,7 +385,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         return damageShake;
     }
     
-    public void ShowNotification(string message, PopupNotificationUI.Source source, RelicState sourceRelicState = null) {
+    public void ShowNotification(string message, PopupNotificationUI.Source source = PopupNotificationUI.Source.General, RelicState sourceRelicState = null) {
         AssertNotDestroyed(DestroyedState.InRemoveList);
 
         if (PreviewMode) {
@@ -444,7 +444,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
     /// death checks. The attacker's OnKill fires before the death triggers, unlike the order in
     /// ApplyDamage.
     /// </summary>
-    public IEnumerator Sacrifice(CardState damageSourceCard, bool ignoreTriggers = false, bool doNotFullyRemove = false, CharacterState attacker = null) {
+    public IEnumerator Sacrifice(CardState damageSourceCard = null, bool ignoreTriggers = false, bool doNotFullyRemove = false, CharacterState attacker = null) {
         AssertNotDestroyed(DestroyedState.InRemoveList);
 
         // The sacrifice flag and source card are set before any trigger runs, so death handlers

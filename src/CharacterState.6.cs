@@ -729,7 +729,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 					MasterLogger.LogWarning("status debug: (TODO: remove this later) Character Remove Status Effect " + statusEffect.Value.State.GetPersistentID() + " killcharacter bool: " + statusEffect.Value.State.KillCharacterTest());
 				}
 				statusEffect.Value.State.SetRemoveAtEndOfTurn(false);
-				statusEffect.Value.State.OnStacksRemoved(this, statusEffect.Value.Count);
+				statusEffect.Value.State.OnStacksRemoved(this, statusEffect.Value.Count, allGameManagers.GetCoreManagers());
 				if (statusEffect.Value.Count != 0 && !PreviewMode)
 				{
 					charUI.RemoveStatusEffect(this, statusEffect.Value, statusEffect.Value.Count, popupNotificationManager);
@@ -838,7 +838,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 		yield return combatManager.TryCapacityFtue();
 	}
 
-	public IEnumerator OnSpawnCovenantEffects(CardState fromCard)
+	public IEnumerator OnSpawnCovenantEffects(CardState fromCard = null)
 	{
 		AssertNotDestroyed(DestroyedState.InRemoveList);
 		yield return relicManager.CharacterAdded(this, fromCard);

@@ -216,7 +216,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
     /// Fires OnHarvest on the room owner, with the dead unit as the subject.
     /// </summary>
     private IEnumerator ApplyHarvestTriggers(SpawnPoint spawnPoint,
-        bool runTriggerQueue)
+        bool runTriggerQueue = true)
     {
         yield return combatManager.QueueAndRunAutoTrigger(
           spawnPoint.GetRoomOwner(),
@@ -348,7 +348,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 
     public MovementDoneToken DoMovementBackgroundOut(
       float timeFade,
-      int sortingOrder,
+      int sortingOrder = 0,
       MovementDoneCallback callback = null)
     {
         this.CheckTransitionValidity(MovementState.Idle | MovementState.Background | MovementState.BackgroundOut, MovementState.BackgroundOut);

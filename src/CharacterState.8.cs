@@ -567,7 +567,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         /// The current movement is finished as interrupted first, so its callback fires with true
         /// before the new state replaces it.
         /// </summary>
-        public void IncrState(MovementState stateNew, MovementDoneCallback callback)
+        public void IncrState(MovementState stateNew, MovementDoneCallback callback = null)
         {
             SetDone(true);
             _statePrev = _state;

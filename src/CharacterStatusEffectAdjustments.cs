@@ -38,7 +38,7 @@ public class CharacterStatusEffectAdjustments
         return 0;
     }
 
-    public int GetAdjustmentForStatus(string statusId, CharacterTriggerData sourceTriggerData, int cardEffectIndex, int statusEffectIndex)
+    public int GetAdjustmentForStatus(string statusId, CharacterTriggerData sourceTriggerData = null, int cardEffectIndex = -1, int statusEffectIndex = -1)
     {
         var statusEffectApplicationId = new StatusEffectApplicationIdentifier
         {

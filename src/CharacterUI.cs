@@ -690,7 +690,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         return healthBarUI;
     }
     
-    public void SetShowMaxAttack(CharacterState state, bool show)
+    public void SetShowMaxAttack(CharacterState state, bool show = true)
     {
         AssertNotDestroyed();
         // The max attack is shown only while a buff or debuff is present.
@@ -766,7 +766,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
     /// Returns projectile start point based on a <see cref="VfxAtLoc.Location"/>
     /// Character/Bone location.
     /// </summary>
-    public Vector3 GetProjectileStartPt(VfxAtLoc.Location startLoc)
+    public Vector3 GetProjectileStartPt(VfxAtLoc.Location startLoc = VfxAtLoc.Location.CharacterCenter)
     {
         AssertNotDestroyed();
         Vector3 startPt;
@@ -1420,7 +1420,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         RefreshUnitAbilityUI(characterState);
     }
 
-    public void RemoveStatusEffect(CharacterState characterState, CharacterState.StatusEffectStack statusEffectStack, int numStacksRemoved, PopupNotificationManager popupNotificationManager, RelicState relicState)
+    public void RemoveStatusEffect(CharacterState characterState, CharacterState.StatusEffectStack statusEffectStack, int numStacksRemoved, PopupNotificationManager popupNotificationManager, RelicState relicState = null)
     {
         AssertNotDestroyed();
         if (characterState.PreviewMode || (saveManager != null && saveManager.PreviewMode))

@@ -55,7 +55,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
 
     // Note override targets should most likely be empty but it WILL prune dead targets if they are not
     public System.Collections.IEnumerator RunUnitTurn(CharacterState attackerState, ICharacterManager attackersManager, ICharacterManager targetsManager,
-        int roomIndex, bool allowTheft, List<CharacterState> overrideTargets = null, bool ignoreAttackPrevention = false)
+        int roomIndex, bool allowTheft = false, List<CharacterState> overrideTargets = null, bool ignoreAttackPrevention = false)
     {
         unitCombatAttackerCharacters.Clear();
         unitCombatTargetCharacters.Clear();
@@ -739,7 +739,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
     #region Unit Combat
 
     private System.Collections.IEnumerator RunActionPhase(
-        CharacterTriggerData.Trigger trigger, CharacterState attackerState, bool canAttackOrHeal, bool canFireTriggers)
+        CharacterTriggerData.Trigger trigger, CharacterState attackerState, bool canAttackOrHeal = true, bool canFireTriggers = true)
     {
         yield return QueueAndRunTrigger(attackerState, trigger, null, canAttackOrHeal, canFireTriggers);
         yield return RemoveDeadCharacters();

@@ -516,7 +516,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         mainCombatLoop = null;
     }
 
-    public IEnumerator StopCombat(bool combatWon)
+    public IEnumerator StopCombat(bool combatWon = false)
     {
         Log.Info(LogGroups.Gameplay, $"Stopping combat - combatWon: {combatWon}, runningCombat: {GetIsRunningCombat()}");
 

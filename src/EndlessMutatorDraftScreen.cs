@@ -245,7 +245,7 @@ public sealed class EndlessMutatorDraftScreen : DraftScreenBase
 									CardAnimator.DoRecentCardUpgradeAnimations.Dispatch(() =>
 									{
 										doneCallback(rewardState);
-									});
+									}, null);
 								}
 							},
 							() =>
@@ -275,7 +275,7 @@ public sealed class EndlessMutatorDraftScreen : DraftScreenBase
 							CardAnimator.DoRecentCardUpgradeAnimations.Dispatch(() =>
 							{
 								doneCallback(rewardState);
-							});
+							}, null);
 						}
 					},
 					() =>

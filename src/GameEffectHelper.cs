@@ -16,7 +16,7 @@ public static class GameEffectHelper
     /// Collects targets only to test playability, then restores the caller's original target lists,
     /// so a test leaves the params unchanged.
     /// </summary>
-    public static bool TestEffect(CardEffectState effectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, bool previewMode)
+    public static bool TestEffect(CardEffectState effectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, bool previewMode = false)
     {
         originalTargetsList.Clear();
         originalTargetsList.AddRange(cardEffectParams.targets);

@@ -109,7 +109,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
     /// this type first, and the old run is tracked as a defeat and reset. With autoConfirm, any
     /// existing save is left for the run setup to overwrite.
     /// </summary>
-    public void StartNewRun(RunType runType, string sharecode, Action onRunLoaded = null, bool autoConfirm = false)
+    public void StartNewRun(RunType runType, string sharecode = "", Action onRunLoaded = null, bool autoConfirm = false)
     {
         if (autoConfirm == false)
         {
@@ -135,7 +135,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
     /// Only Share and Daily runs ask before continuing. For any other run type this just sets the
     /// active run type and does nothing else.
     /// </summary>
-    public void ContinueExistingRun(RunType runType, string sharecode, Action onRunLoaded = null)
+    public void ContinueExistingRun(RunType runType, string sharecode = "", Action onRunLoaded = null)
     {
         // This is set before the dialog so that the save queries made from the callbacks use this
         // run type.

@@ -717,7 +717,7 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
         }
     }
 
-    public void MoveCardFromHandToDeck(int atIndex, bool showAnimation, float effectDelay = 0)
+    public void MoveCardFromHandToDeck(int atIndex, bool showAnimation = true, float effectDelay = 0)
     {
         CardUI removeCard = cardUIs[atIndex];
 
@@ -1259,7 +1259,7 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
         return true;
     }
 
-    public bool InputDeselect(CoreInputControlMapping mapping, IGameUIComponent triggeredUI)
+    public bool InputDeselect(CoreInputControlMapping mapping = null, IGameUIComponent triggeredUI = null)
     {
         bool didInput = false;
 

@@ -239,7 +239,7 @@ public sealed class HealthBarUI : MonoBehaviour
         this.modifiable = modifiable;
     }
 
-    public void SetHealth(int health, int armor, int maxHp, bool keepArmorIfNoStacks = false)
+    public void SetHealth(int health, int armor, int maxHp = 0, bool keepArmorIfNoStacks = false)
     {
         // While locked, incoming values are not cached either. After unlocking, the display stays
         // stale until the next SetHealth call.

@@ -280,7 +280,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
         saveManager.SetupRelicWithMutableRules(newRelicState, relicData);
 
         heroBlessings.Add(newRelicState);
-        RelicManager.RelicAdded.Dispatch(heroBlessings, newRelicState, Team.Type.Heroes);
+        RelicManager.RelicAdded.Dispatch(heroBlessings, newRelicState, Team.Type.Heroes, false);
     }
 
     public IEnumerator ShowOffEnemyRelics(ScreenManager screenManager)
@@ -660,7 +660,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
         return false;
     }
 
-    public CharacterState FindCompanionBoss(bool includeOuterTrainBoss)
+    public CharacterState FindCompanionBoss(bool includeOuterTrainBoss = false)
     {
         using (GenericPools.GetList<CharacterState>(out var characters))
         {

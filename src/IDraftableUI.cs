@@ -18,7 +18,7 @@ public interface IDraftableUI : IGameUISubComponent
 	/// Sets the revealed state at once with no animation, where AnimateReveal plays it out over
 	/// time.
 	/// </summary>
-	void SetRevealed(bool revealed);
+	void SetRevealed(bool revealed = true);
 
 	Tween AnimateReveal();
 

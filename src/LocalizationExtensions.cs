@@ -13,7 +13,7 @@ public static class LocalizationExtensions
     {
         return LocalizationManager.GetTranslation(key, parameterContext: context);
     }
-    public static string LocalizeInk(this string englishText, ILocalizationParameterContext context)
+    public static string LocalizeInk(this string englishText, ILocalizationParameterContext context = null)
     {
         // With ink localization off, the English line is kept but its parameters are still
         // substituted.

@@ -1881,7 +1881,7 @@ public sealed class MetagameSaveData
 		}
 	}
 
-	public List<WinStreak> GetBestWinStreaks(bool trueFinalBossStreak)
+	public List<WinStreak> GetBestWinStreaks(bool trueFinalBossStreak = false)
 	{
 		return trueFinalBossStreak ? trueFinalBossBestWinStreaks : bestWinStreaks;
 	}
@@ -1902,7 +1902,7 @@ public sealed class MetagameSaveData
 		SetDirty();
 	}
 
-	public WinStreak GetCurrentWinStreakForLevel(int ascensionLevel, bool trueFinalBossStreak, bool createIfMissing = false)
+	public WinStreak GetCurrentWinStreakForLevel(int ascensionLevel, bool trueFinalBossStreak = false, bool createIfMissing = false)
 	{
 		var streak = trueFinalBossStreak ? GetWinStreakForLevel(trueFinalBossWinStreaks, ascensionLevel, createIfMissing) : GetWinStreakForLevel(winStreaks, ascensionLevel, createIfMissing);
 		if (streak != null)
@@ -1931,7 +1931,7 @@ public sealed class MetagameSaveData
 		return streak;
 	}
 
-	public WinStreak GetBestWinStreakForLevel(int ascensionLevel, bool trueFinalBossStreak, bool createIfMissing = false)
+	public WinStreak GetBestWinStreakForLevel(int ascensionLevel, bool trueFinalBossStreak = false, bool createIfMissing = false)
 	{
 		var streak = trueFinalBossStreak ? GetWinStreakForLevel(trueFinalBossBestWinStreaks, ascensionLevel, createIfMissing) : GetWinStreakForLevel(bestWinStreaks, ascensionLevel, createIfMissing);
 		if (streak != null)

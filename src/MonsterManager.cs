@@ -1050,7 +1050,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 		return null;
 	}
 
-	public void CollectCharactersWithAvailableAbility(List<CharacterState> charactersFound, bool includePreviewCharacters, bool includePyres)
+	public void CollectCharactersWithAvailableAbility(List<CharacterState> charactersFound, bool includePreviewCharacters = false, bool includePyres = false)
 	{
 		foreach (CharacterState activeMonster in activeMonsters)
 		{
@@ -1061,7 +1061,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 		}
 	}
 
-	public int GetNumCharactersWithAvailableAbility(bool includePreviewCharacters, bool includePyres)
+	public int GetNumCharactersWithAvailableAbility(bool includePreviewCharacters = false, bool includePyres = false)
 	{
 		using (LansaLix.GenericPools.GetList<CharacterState>(out var result))
 		{

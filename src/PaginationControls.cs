@@ -68,7 +68,7 @@ public sealed class PaginationControls : MonoBehaviour
 
     private void RequestPage(int page) => pageRequestSignal.Dispatch(page);
 
-    public void SetPage(int page, int lastPage, int playerPage)
+    public void SetPage(int page, int lastPage, int playerPage = -1)
     {
         CurrentPage = page;
         LastPage = lastPage;

@@ -27,7 +27,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             cardState = addedCard
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -70,7 +70,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     /// </summary>
     public IEnumerator ApplyOnPurgeRelicEffectsInCombat(CardState purgedCardState, ICoreGameManagers coreGameManagers, Action onComplete = null)
     {
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -109,7 +109,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     /// </summary>
     public IEnumerator ApplyOnPurgeRelicEffectsNotInCombat(CardState purgedCardState, RelicManager relicManager, Action onComplete = null)
     {
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -205,7 +205,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             return;
         }
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -314,7 +314,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             fromDirectPlay = fromDirectPlay
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -352,7 +352,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             triggeredByCard = discardCardParams.triggeredByCard,
             triggeredCard = discardCardParams.triggeredCard
         };
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -390,7 +390,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             fromEffectType = fromEffectType,
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -441,7 +441,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             fromEffectType = fromEffectType,
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -486,7 +486,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             fromCardUpgrade = removeParams.fromCardUpgrade,
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -546,7 +546,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         // nor preview mode.
         var newStatusEffectStackData = statusEffectStackData.Copy();
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -571,7 +571,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     {
         var newStatusEffectStackData = statusEffectStackData.Copy();
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -614,7 +614,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             return unitSpawnCount;
         }
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -651,7 +651,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     {
         int attackStat = 0;
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -679,7 +679,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     {
         float attackMultiplier = 1f;
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -707,7 +707,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     {
         bool isRoomBlocked = false;
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -756,7 +756,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             statusId = statusId,
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -798,7 +798,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             cardTraitData = cardTraitData
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -829,7 +829,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             cardStatistics = cardStatistics
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -869,7 +869,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             cardState = cardState
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -896,7 +896,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public AdditionalChampions GetShouldAddAlliedChampionCardToStartingDeck()
     {
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -924,7 +924,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         // one.
         using (GenericPools.GetList(out List<ITowerDamageTakenModifiedRelicEffect> modifiedTowerDamageEffects))
         {
-            using (GenericPools.GetList(out var currentRelicStates))
+            using (GenericPools.GetList<RelicState>(out var currentRelicStates))
             {
                 GetCurrentRelics(currentRelicStates);
 
@@ -960,9 +960,9 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         } // using portion
     } // ApplyTowerDamageTakenModifiedRelicEffects
 
-    public int ApplyTowerDamageDealtModifiedRelicEffects(int damage, bool triggerRelics, CharacterState targetCharacter)
+    public int ApplyTowerDamageDealtModifiedRelicEffects(int damage, bool triggerRelics, CharacterState targetCharacter = null)
     {
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -1002,7 +1002,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
         using (GenericPools.GetList(out List<ITowerDamageTakenRelicEffect> damageTakenEffects))
         {
-            using (GenericPools.GetList(out var currentRelicStates))
+            using (GenericPools.GetList<RelicState>(out var currentRelicStates))
             {
                 GetCurrentRelics(currentRelicStates);
 

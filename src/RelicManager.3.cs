@@ -707,7 +707,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     /// <summary>
     /// Sums the per-stack changes from all matching effects. With none, it returns 0.
     /// </summary>
-    public int GetModifiedStatusMagnitudePerStack(string statusId, Team.Type characterTeam)
+    public int GetModifiedStatusMagnitudePerStack(string statusId, Team.Type characterTeam = Team.Type.None)
     {
         int result = 0;
 

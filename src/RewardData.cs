@@ -30,7 +30,7 @@ public abstract class RewardData : GameData {
     }
 
     public abstract void GatherGrantableRewards(ICollection<GrantableRewardData> rewardsList, SaveManager saveManager,
-        PregeneratedRewardID pregenId, ICollection<GrantableRewardData> excludeList = null, bool fromReroll = false);
+        PregeneratedRewardID pregenId = default, ICollection<GrantableRewardData> excludeList = null, bool fromReroll = false);
     public abstract void GatherAllPossibleRewards(ICollection<GrantableRewardData> rewardsList);
 
     public virtual int RewardValue => 0;

@@ -405,7 +405,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
 
   public void ToggleInteractivity(bool interactive) => this.cardUI.OrNull()?.EnableInteractivity(interactive);
 
-  public void JoinTweenInToSequence(Sequence sequence, float duration)
+  public void JoinTweenInToSequence(Sequence sequence, float duration = 0.5f)
   {
     // The container starts at zero scale so the tween grows it from nothing; the NaN argument is
     // passed for the third axis.

@@ -765,7 +765,7 @@ public sealed class RoomManager : MonoBehaviour, IRoomSelectionNotifications, IP
         }
     }
 
-    public IEnumerator UpdateTrainRoomAttachments(bool updateAttachmentVisual)
+    public IEnumerator UpdateTrainRoomAttachments(bool updateAttachmentVisual = true)
     {
         foreach (var room in rooms)
         {

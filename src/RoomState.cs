@@ -727,7 +727,7 @@ public class RoomState : MonoBehaviour, IGameUISubComponent, IPopupNotificationS
         return null;
     }
 
-    public SpawnPoint GetHeroPoint(int atIndex)
+    public SpawnPoint GetHeroPoint(int atIndex = 0)
     {
         heroSpawnPointGroup.GetAtIndex(atIndex, out var spawnPoint, out var _);
 
@@ -826,7 +826,7 @@ public class RoomState : MonoBehaviour, IGameUISubComponent, IPopupNotificationS
         return null;
     }
 
-    public SpawnPoint GetMonsterPoint(int atIndex)
+    public SpawnPoint GetMonsterPoint(int atIndex = 0)
     {
         monsterSpawnPointGroup.GetAtIndex(atIndex, out var spawnPoint, out var _);
 

@@ -429,7 +429,7 @@ public class SaveData : BaseSaveData
 	    wasDevCheatUsed = wasUsed;
     }
 
-    public List<MerchantGoodState> GetMerchantGoodStates(RewardState.Location location, bool activeOnly = false)
+    public List<MerchantGoodState> GetMerchantGoodStates(RewardState.Location location = null, bool activeOnly = false)
     {
 	    // Without activeOnly the live list is returned, including goods at other locations, and
 	    // the location argument is ignored.

@@ -425,7 +425,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     }
   }
 
-  public void IncrementRunStat(RunStat.StatType statType, int value, string subType = null) => ActiveSaveData.IncrementRunStat(statType, value, subType);
+  public void IncrementRunStat(RunStat.StatType statType, int value = 1, string subType = null) => ActiveSaveData.IncrementRunStat(statType, value, subType);
   /// <summary>
   /// Increments the run stat by the lifetime run-type value plus one, read from the metagame save
   /// at the time of the call.

@@ -25,7 +25,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         }
     }
 
-    public WinStreak GetWinStreakDataForActiveRunType(bool trueFinalBossStreak)
+    public WinStreak GetWinStreakDataForActiveRunType(bool trueFinalBossStreak = false)
     {
         if (RunTypeUtil.AllowWinStreak(GetRunType()) && !IsEndlessRun)
         {

@@ -545,7 +545,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
 	/// </summary>
 	/// <param name="pyreHeartCharacterId">The pyre heart character identifier.</param>
 	/// <param name="loading">If the game is loading from a save file</param>
-	public void SetActiveSavePyreCharacter(string pyreHeartCharacterId, string randomId, bool loading)
+	public void SetActiveSavePyreCharacter(string pyreHeartCharacterId, string randomId, bool loading = false)
 	{
 		// Get whatever pyre they intended to be
 		CharacterData pyreHeartCharacterData = GetPyreCharacterDataFromId(pyreHeartCharacterId);

@@ -465,7 +465,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         }
     }
 
-    public void AdjustForgePoints(int amount, CardState cardStatePlayed)
+    public void AdjustForgePoints(int amount, CardState cardStatePlayed = null)
     {
         int newAmount = GetForgePoints() + amount;
 

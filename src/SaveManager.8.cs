@@ -394,7 +394,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     }
 
     // <return>Returns Time Span of the last leg of run time accumulation</return>
-    private TimeSpan UpdateRunTimeAccumulator(SaveData saveData)
+    private TimeSpan UpdateRunTimeAccumulator(SaveData saveData = null)
     {
         TimeSpan timeSinceLastCall = TimeSpan.Zero;
         if (IsRunTimeAccumulating())

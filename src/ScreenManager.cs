@@ -395,7 +395,7 @@ public sealed class ScreenManager : MonoBehaviour, IProvider, IClient {
         ShowScreen(screenToShow);
     }
 
-    public void SetScreenActive(ScreenName name, bool active, ScreenActiveCallback screenActiveCallback = null) {
+    public void SetScreenActive(ScreenName name, bool active = true, ScreenActiveCallback screenActiveCallback = null) {
         CoreSignals.HideAllTooltips.Dispatch();
         Log.Info(LogGroups.Gameplay, string.Format("{0} screen {1}", active ? "Showing" : "Hiding", name));
 
@@ -1052,7 +1052,7 @@ public sealed class ScreenManager : MonoBehaviour, IProvider, IClient {
         }
     }
 
-    public void UpdateInteractable(bool skipDeselect) {
+    public void UpdateInteractable(bool skipDeselect = false) {
         bool allowInteractable = true;
         // Screens are ordered from Top->Bottom priority
         foreach (var screenData in activeScreensSorted) {

@@ -313,7 +313,7 @@ public class SoulProgressItemUI : MonoBehaviour, IDataView<GameOverScreen.SoulUn
         }
     }
 
-    public void SetProgressSliderVFXActive(bool isActive, float duration)
+    public void SetProgressSliderVFXActive(bool isActive, float duration = 0f)
     {
         progressIconVfxRoot.SetActive(isActive);
 

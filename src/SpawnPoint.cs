@@ -534,7 +534,7 @@ public sealed class SpawnPointGroup
         }
     }
 
-    public void UpdateSpawnPointPositions(int groupCount, int numMonsters, int monsterCapacity, Team.Type team, bool shouldUseSpawnColliders)
+    public void UpdateSpawnPointPositions(int groupCount, int numMonsters, int monsterCapacity, Team.Type team, bool shouldUseSpawnColliders = false)
     {
         groupCount = Mathf.Min(groupCount, this.NumSpawnPoints);
         numMonsters = Mathf.Min(numMonsters, this.NumSpawnPoints);

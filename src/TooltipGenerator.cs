@@ -26,7 +26,7 @@ public static class TooltipGenerator
     /// </summary>
     private const string ADDITIONAL_TEXT_SIZE_MARKER = "ADDITIONAL_TEXT_SIZE";
 
-    public static void GetRelicTooltips(List<TooltipContent> tooltips, RelicState relicState, StatusEffectManager statusEffectManager, RelicManager relicManager, OptionalFlags flags = OptionalFlags.Lore, SaveManager saveManager = null)
+    public static void GetRelicTooltips(List<TooltipContent> tooltips, RelicState relicState, StatusEffectManager statusEffectManager, RelicManager relicManager = null, OptionalFlags flags = OptionalFlags.Lore, SaveManager saveManager = null)
     {
         // The caller's list is cleared on every call, even when the guard below returns early, so
         // an early return leaves it empty.

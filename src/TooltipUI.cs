@@ -208,7 +208,7 @@ public sealed class TooltipUI : MonoBehaviour {
         Set(tooltipContent.title, tooltipContent.body);
     }
 
-    public static TooltipContent GetCardTriggerTooltipContent(CardTriggerEffectState trigger, bool includeTriggerEffects, StringBuilder stringBuilder) {
+    public static TooltipContent GetCardTriggerTooltipContent(CardTriggerEffectState trigger, bool includeTriggerEffects, StringBuilder stringBuilder = null) {
         // Callers may pass null, in which case a temporary builder is used.
         stringBuilder = stringBuilder ?? new StringBuilder();
         stringBuilder.Clear();
@@ -464,7 +464,7 @@ public sealed class TooltipUI : MonoBehaviour {
     /// Used for generated cards.
     /// </param>
     /// <returns></returns>
-    public static string AppendUnitAbilityDescToStatusEffectBody(string body, CardState abilityCardState, CharacterState characterState, CardState parentCardState = null)
+    public static string AppendUnitAbilityDescToStatusEffectBody(string body, CardState abilityCardState, CharacterState characterState = null, CardState parentCardState = null)
     {
         StringBuilder stringBuilder = new StringBuilder();
 
@@ -698,7 +698,7 @@ public sealed class TooltipUI : MonoBehaviour {
         );
     }
 
-    public static TooltipContent GetEquipmentContent(CardState equipmentCardState, bool fullDescription)
+    public static TooltipContent GetEquipmentContent(CardState equipmentCardState, bool fullDescription = false)
     {
         string title = equipmentCardState.GetTitle() ?? "";
         StringBuilder stringBuilder = new StringBuilder();

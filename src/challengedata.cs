@@ -306,7 +306,7 @@ public sealed class ChallengeLeaderboardData
 		/// In streamer mode the name is derived from the player id so the real display name is
 		/// never shown.
 		/// </summary>
-		public string GetPlayerName(bool isStreamerMode)
+		public string GetPlayerName(bool isStreamerMode = false)
 		{
 			if (isStreamerMode)
 			{

@@ -46,8 +46,8 @@ namespace LansaLix {
 		public abstract CharacterUI.Anim GetCurrentAnim();
 		public abstract bool HasAnim( CharacterUI.Anim animType );
 		public abstract float GetAnimDuration( CharacterUI.Anim animType );
-		public abstract void PlayAnim( CharacterUI.Anim animType, float duration, float startTime, Action<CharacterUI.AnimNote> animCallback );
-		public abstract void PlayAnimLoop( CharacterUI.Anim animType, float startTime, Action<CharacterUI.AnimNote> animCallback = null );
+		public abstract void PlayAnim( CharacterUI.Anim animType, float duration, float startTime = 0f, Action<CharacterUI.AnimNote> animCallback = null );
+		public abstract void PlayAnimLoop( CharacterUI.Anim animType, float startTime = 0f, Action<CharacterUI.AnimNote> animCallback = null );
 		public abstract void GetVfxPositions( List<Vector3> positionsFound, VfxAtLoc.Location location );
 		public abstract void SpawnPersistentVFX( List<GameObject> vfxSpawned, VfxAtLoc vfxAtLoc );
 		public abstract void SetRimLight( RimLight rimLight );

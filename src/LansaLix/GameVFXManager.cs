@@ -63,7 +63,7 @@ public class GameVFXManager : MonoBehaviour, IProvider, IClient
 	/// Prefabs without a root ParticleSystem are ignored. When a pool already exists for this name,
 	/// all the arguments are ignored, including canBeCleanedUp.
 	/// </summary>
-	public void SetupVfxPool(GameObject prefab, Transform parentContainer, uint min = 1, uint growsize = 0, bool canBeCleanedUp = false)
+	public void SetupVfxPool(GameObject prefab, Transform parentContainer = null, uint min = 1, uint growsize = 0, bool canBeCleanedUp = false)
 	{
 		if (prefab == null)
 		{

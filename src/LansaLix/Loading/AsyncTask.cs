@@ -55,7 +55,7 @@ namespace LansaLix.Loading {
         public FlushAnalyticsTask(
             Func<LoadingTask, Task> coroutineFn,
             LoadingScreen.DisplayStyle screenStyle,
-            Action doneCallback)
+            Action doneCallback = null)
             : base(coroutineFn, screenStyle, doneCallback)
         {
         }

@@ -13,8 +13,8 @@ namespace LansaLix.Loading {
 
         public LoadCardsForCompendium(
             IEnumerable<CardData> setCardsToLoad,
-            LoadingScreen.DisplayStyle screenStyle,
-            Action doneCallback)
+            LoadingScreen.DisplayStyle screenStyle = LoadingScreen.DisplayStyle.BackgroundInvisible,
+            Action doneCallback = null)
             : base(screenStyle, doneCallback) {
             // The enumerable is read once here, so later changes to the source are not seen.
             this.cardsToLoad = new List<CardData>(setCardsToLoad);

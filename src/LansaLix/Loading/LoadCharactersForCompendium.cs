@@ -14,7 +14,7 @@ namespace LansaLix.Loading {
         public LoadCharactersForCompendium(
             IEnumerable<CharacterData> setCharactersToLoad,
             LoadingScreen.DisplayStyle screenStyle,
-            Action doneCallback)
+            Action doneCallback = null)
             : base(screenStyle, doneCallback) {
             this.charactersToLoad = new List<CharacterData>(setCharactersToLoad);
         }

@@ -8,7 +8,7 @@ namespace LansaLix.Loading {
     /// always-loaded and boxed cards.
     /// </summary>
     public class LoadClassAssets : LoadingTask {
-        public LoadClassAssets(LoadingScreen.DisplayStyle screenStyle, Action doneCallback)
+        public LoadClassAssets(LoadingScreen.DisplayStyle screenStyle = LoadingScreen.DisplayStyle.FullScreen, Action doneCallback = null)
             : base(screenStyle, doneCallback) {
         }
 

@@ -11,7 +11,7 @@ namespace LansaLix.Loading
     {
         private bool _flushable;
 
-        public LoadInstantly(LoadingScreen.DisplayStyle screenStyle, Action doneCallback, bool flushable = false)
+        public LoadInstantly(LoadingScreen.DisplayStyle screenStyle, Action doneCallback = null, bool flushable = false)
             : base(screenStyle, doneCallback)
         {
             _flushable = flushable;

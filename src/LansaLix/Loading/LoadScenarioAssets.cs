@@ -15,8 +15,8 @@ namespace LansaLix.Loading {
         public LoadScenarioAssets(
             ScenarioData scenarioData,
             CharacterData bossCharacterData,
-            LoadingScreen.DisplayStyle screenStyle,
-            Action doneCallback)
+            LoadingScreen.DisplayStyle screenStyle = LoadingScreen.DisplayStyle.FullScreen,
+            Action doneCallback = null)
             : base(screenStyle, doneCallback) {
             this.scenarioData = scenarioData;
             this.bossCharacterData = bossCharacterData;

@@ -8,7 +8,7 @@ namespace LansaLix.Loading {
     /// Loads the default train and the room data for the current rooms.
     /// </summary>
     public class LoadTrainAssets : LoadingTask {
-        public LoadTrainAssets(LoadingScreen.DisplayStyle screenStyle, Action doneCallback)
+        public LoadTrainAssets(LoadingScreen.DisplayStyle screenStyle = LoadingScreen.DisplayStyle.FullScreen, Action doneCallback = null)
             : base(screenStyle, doneCallback) {
         }
 

@@ -5,7 +5,7 @@ namespace LansaLix.Loading {
     public class LoadWaitFrames : LoadingTask {
         private int numFrames;
 
-        public LoadWaitFrames(int numFrames, LoadingScreen.DisplayStyle screenStyle, Action doneCallback)
+        public LoadWaitFrames(int numFrames, LoadingScreen.DisplayStyle screenStyle, Action doneCallback = null)
             : base(screenStyle, doneCallback) {
             // Clamped so a zero or negative count still waits one frame.
             this.numFrames = Math.Max(1, numFrames);

@@ -156,7 +156,7 @@ namespace LansaLix.Loading
     {
         private Func<SaveDataFileTaskBase, Task> _asyncFn;
 
-        public SaveDataFileTask(Func<SaveDataFileTaskBase, Task> asyncFn, LoadingScreen.DisplayStyle screenStyle, string debugName, string userId, bool flushable, int numRetries, Action<Exception> errorHandler, Action doneCallback = default)
+        public SaveDataFileTask(Func<SaveDataFileTaskBase, Task> asyncFn, LoadingScreen.DisplayStyle screenStyle, string debugName, string userId, bool flushable = false, int numRetries = 0, Action<Exception> errorHandler = null, Action doneCallback = default)
             : base(screenStyle, debugName, userId, flushable, numRetries, errorHandler)
         {
             _asyncFn = asyncFn;
@@ -186,7 +186,7 @@ namespace LansaLix.Loading
         private Func<SaveDataFileTaskBase, Task<T>> _asyncFn;
         private T _result;
 
-        public SaveDataFileReturnValueTask(Func<SaveDataFileTaskBase, Task<T>> asyncFn, LoadingScreen.DisplayStyle screenStyle, string debugName, string userId, bool flushable, int numRetries, Action<Exception> errorHandler, Action<T> doneCallback = default)
+        public SaveDataFileReturnValueTask(Func<SaveDataFileTaskBase, Task<T>> asyncFn, LoadingScreen.DisplayStyle screenStyle, string debugName, string userId, bool flushable = false, int numRetries = 0, Action<Exception> errorHandler = null, Action<T> doneCallback = default)
             : base(screenStyle, debugName, userId, flushable, numRetries, errorHandler)
         {
             _asyncFn = asyncFn;

@@ -10,7 +10,7 @@ namespace LansaLix.Loading {
     public sealed class UnloadClassSelectionAssets : LoadingTask {
         private AssetLoadingManager.LoadLayer loadLayer;
 
-        public UnloadClassSelectionAssets(AssetLoadingManager.LoadLayer setLoadLayer, Action doneCallback)
+        public UnloadClassSelectionAssets(AssetLoadingManager.LoadLayer setLoadLayer, Action doneCallback = null)
             : base(LoadingScreen.DisplayStyle.FullScreen, doneCallback) {
             this.loadLayer = setLoadLayer;
         }

@@ -7,7 +7,7 @@ namespace LansaLix.Loading {
     /// Releases the run summary assets at once and always runs full screen.
     /// </summary>
     public class UnloadRunSummaryAssets : LoadingTask {
-        public UnloadRunSummaryAssets(Action doneCallback)
+        public UnloadRunSummaryAssets(Action doneCallback = null)
             : base(LoadingScreen.DisplayStyle.FullScreen, doneCallback) {
         }
 

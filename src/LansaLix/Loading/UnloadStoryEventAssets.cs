@@ -7,7 +7,7 @@ namespace LansaLix.Loading {
     /// Releases the story event assets synchronously and always runs full screen.
     /// </summary>
     public class UnloadStoryEventAssets : LoadingTask {
-        public UnloadStoryEventAssets(Action doneCallback)
+        public UnloadStoryEventAssets(Action doneCallback = null)
             : base(LoadingScreen.DisplayStyle.FullScreen, doneCallback) {
         }
 

@@ -259,7 +259,7 @@ namespace LansaLix.Logging
         /// built only on failure.
         /// </summary>
         public static void Assert(bool exprTrue, 
-                                  LogGroups group, 
+                                  LogGroups group = LogGroups.None, 
                                   string message = "", 
                                   LogOptions options = LogOptions.None,
                                   [CallerMemberName] string methodName = "???",
