@@ -53,7 +53,7 @@ public sealed class MainMenuButton
 		button.SetState(locked
 			? GameUISelectableButton.State.Locked
 			: GameUISelectableButton.State.Normal
-			, broadcast: false);
+			, forceRefresh: false);
 	}
 
 	public bool IsLocked()

@@ -133,7 +133,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
       saveId: activeSaveData?.GetID(),
       startingConditions: activeSaveData?.GetStartingConditionsCopy(),
       feedbackText: feedbackText,
-      errorHashes: AppManager.CollectedErrorHashes
+      collectedErrorHashes: AppManager.CollectedErrorHashes
     );
     feedbackData.SetRunType(runType);
 

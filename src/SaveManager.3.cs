@@ -49,7 +49,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         }, LoadingScreen.DisplayStyle.Spinner, "ResetAll", AppManager.PlatformServices.GetPlayerUniquePlatformID(), false, doneCallback: doneCallback, errorHandler: (Exception ex) =>
         {
             LogFileIOError(ex, FileIOErrorLocKey, string.Empty);
-        }), block: true);
+        }), blocking: true);
     }
 
     async Task ResetAllAsync(SaveDataFileTaskBase loadingTask, bool keepMetagameSave)
