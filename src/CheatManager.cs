@@ -51,6 +51,7 @@ public static partial class CheatManager
         allGameData = _saveManager.GetAllGameData();
         screenManager = _screenManager;
 
+        CreateManualEntries();
         isInitialized = true;
     }
 
@@ -144,10 +145,12 @@ public static partial class CheatManager
     #region REGISTERED COMMAND
     public static void RegisterConsoleCommandAction(string commandName, Action command)
     {
+        RegisteredCommandActions[commandName] = command;
     }
 
     public static void UnregisterConsoleCommandAction(string commandName)
     {
+        RegisteredCommandActions.Remove(commandName);
     }
     #endregion
 
@@ -158,6 +161,28 @@ public static partial class CheatManager
 
     public static void SubmitCommand(string consoleCommand, bool addToHistory = true)
     {
+        if (!TryGetManualEntry(consoleCommand, out ManualEntry manualEntry))
+        {
+            LogError($"Could not find command <b>{consoleCommand}</b>");
+            return;
+        }
+
+        if (addToHistory)
+        {
+            AddCommandToHistoryFile(consoleCommand);
+        }
+        ReplayRecordCheatCommand(consoleCommand);
+
+        // The words after the alias are the command's arguments, split as TryGetManualEntry splits.
+        string[] arguments = consoleCommand.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray();
+        try
+        {
+            manualEntry.command.Execute(arguments);
+        }
+        catch (Exception e)
+        {
+            LogError(e.Message);
+        }
     }
 
     static void LogVerbose(string msg)
@@ -167,6 +192,7 @@ public static partial class CheatManager
 
     static void LogDebug(string msg)
     {
+        Log.Info(LogGroups.Console, msg);
     }
 
     static void LogSuccess(string msg, bool log = false)
@@ -179,10 +205,12 @@ public static partial class CheatManager
 
     static void LogWarning(string msg)
     {
+        Log.Warning(LogGroups.Console, msg);
     }
 
     static void LogError(string msg)
     {
+        Log.Error(LogGroups.Console, msg);
     }
 
     static bool ValidatePositiveNegativeStringInput(string input, out int output, out InputSign inputSign)
