@@ -26,15 +26,11 @@ namespace Malee
 
         public void Add(T item) => array.Add(item);
 
-        public void AddRange(IEnumerable<T> items) => array.AddRange(items);
-
         public void Insert(int index, T item) => array.Insert(index, item);
 
         public bool Remove(T item) => array.Remove(item);
 
         public void RemoveAt(int index) => array.RemoveAt(index);
-
-        public int RemoveAll(Predicate<T> match) => array.RemoveAll(match);
 
         public void Clear() => array.Clear();
 
@@ -44,9 +40,7 @@ namespace Malee
 
         public void CopyTo(T[] target, int arrayIndex) => array.CopyTo(target, arrayIndex);
 
-        public List<T>.Enumerator GetEnumerator() => array.GetEnumerator();
-
-        IEnumerator<T> IEnumerable<T>.GetEnumerator() => array.GetEnumerator();
+        public IEnumerator<T> GetEnumerator() => array.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => array.GetEnumerator();
     }
