@@ -408,8 +408,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
 
         yield return relicManager.ApplyEndOfTurnPreDiscardRelicEffects();
         yield return cardManager.TriggerOnUnplayedCardsInHand(false);
-        // The hand is discarded only when a relic requires it or on turn 0; otherwise it is kept
-        // into the next turn.
+        // The hand is discarded unless a relic effect cleared the flag, and always on turn 0.
         if (relicManager.GetShouldDiscardHand() || turnCounter == 0)
         {
             yield return cardManager.DiscardHand(); // discard hand right before changing turn so unplayed cards see they got played first

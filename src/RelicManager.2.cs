@@ -64,76 +64,14 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         }
     }
 
-    /// <summary>
-    /// Coroutine: each purge effect finishes before the next starts, and onComplete runs only after
-    /// all of them.
-    /// </summary>
     public IEnumerator ApplyOnPurgeRelicEffectsInCombat(CardState purgedCardState, ICoreGameManagers coreGameManagers, Action onComplete = null)
     {
-        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
-        {
-            GetCurrentRelics(currentRelicStates);
-
-            foreach (var relic in currentRelicStates)
-            {
-                if (relic.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
-                {
-                    continue;
-                }
-
-                foreach (var effect in relic.GetEffects())
-                {
-                    if (effect is IRelicEffectOnPurge condition)
-                    {
-                        if (!saveManager.PreviewMode || condition.CanApplyInPreviewMode)
-                        {
-                            if (condition.AreConditionsTrue(cardStatistics))
-                            {
-                                yield return condition.OnPurge(purgedCardState, coreGameManagers);
-
-                                // Unlike add-to-deck, a trigger is notified for every effect that
-                                // ran, whatever it did.
-                                NotifyRelicTriggered(triggeredRelic: relic, triggeredEffect: condition);
-                            }
-                        }
-                    }
-                }
-            }
-        }
-
-        onComplete?.Invoke();
+        return TriggerOnPurgeInCombat(purgedCardState, coreGameManagers, onComplete);
     }
 
-    /// <summary>
-    /// Used outside combat, so no placement-phase filter applies here.
-    /// </summary>
     public IEnumerator ApplyOnPurgeRelicEffectsNotInCombat(CardState purgedCardState, RelicManager relicManager, Action onComplete = null)
     {
-        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
-        {
-            GetCurrentRelics(currentRelicStates);
-
-            foreach (var relic in currentRelicStates)
-            {
-                foreach (var effect in relic.GetEffects())
-                {
-                    if (effect is IRelicEffectOnPurgeNotInCombat condition)
-                    {
-                        if (!saveManager.PreviewMode || condition.CanApplyInPreviewMode)
-                        {
-                            if (condition.AreConditionsTrue(cardStatistics))
-                            {
-                                yield return condition.OnPurgeNotInCombat(purgedCardState, relicManager);
-
-                                NotifyRelicTriggered(triggeredRelic: relic, triggeredEffect: condition);
-                            }
-                        }
-                    }
-                }
-            }
-        }
-
-        onComplete?.Invoke();
+        return TriggerOnPurgeNotInCombat(purgedCardState, relicManager, onComplete);
     }
 
     /// <summary>

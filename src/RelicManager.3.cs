@@ -42,73 +42,14 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         }
     }
 
-    /// <summary>
-    /// Runs in two passes: every matching effect first gets the shared params, then each one's
-    /// result is executed. This way every effect has adjusted the params before any result plays
-    /// out.
-    /// </summary>
     public IEnumerator ApplyEndOfTurnPreDiscardRelicEffects()
     {
-        if (cachedEndTurnPreHandDiscardRelicEffectParams == null)
-        {
-            yield break;
-        }
-
-        // The default is to discard the hand. Effects may clear this flag in the first pass, and
-        // GetShouldDiscardHand reads it while the results execute.
-        cachedEndTurnPreHandDiscardRelicEffectParams.outDiscardHand = true;
-
-        using var _ = LansaLix.GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-
-        foreach (var relic in currentRelics)
-        {
-            foreach (var effect in relic.GetEffects())
-            {
-                if (effect is IEndOfTurnPreDiscardRelicEffect relicEffect)
-                {
-                    if (effect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        relicEffect.ApplyEffectEndOfTurnPreDiscard(cachedEndTurnPreHandDiscardRelicEffectParams);
-                    }
-                }
-            }
-        }
-
-        foreach (var relic in currentRelics)
-        {
-            foreach (var effect in relic.GetEffects())
-            {
-                if (effect is IEndOfTurnPreDiscardRelicEffect relicEffect)
-                {
-                    yield return relicEffect.ExecuteResultEnumerator(combatManager);
-                }
-            }
-        }
-
-        // Reset after all results have run, so GetShouldDiscardHand returns false outside this
-        // sequence.
-        cachedEndTurnPreHandDiscardRelicEffectParams.outDiscardHand = false;
+        return TriggerRelicsEndTurnPreHandDiscard(allGameManagers.GetCoreManagers());
     }
 
     public IEnumerator ApplyEndOfTurnRelicEffects(RoomState roomState)
     {
-        using var _ = LansaLix.GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-
-        foreach (var relic in currentRelics)
-        {
-            foreach (var effect in relic.GetEffects())
-            {
-                if (effect is IEndOfTurnPreDiscardRelicEffect relicEffect)
-                {
-                    if (effect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        yield return relicEffect.ExecuteResultEnumerator(roomState);
-                    }
-                }
-            }
-        }
+        return TriggerRelicsEndOfTurn(roomState);
     }
 
     public void ApplyEndOfBattleRelicEffects(ScenarioData scenario)
@@ -137,46 +78,9 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         RelicAdded.Dispatch(saveManager.GetCollectedRelics(), null, Team.Type.Monsters, false);
     }
 
-    /// <summary>
-    /// An iterator, so the body runs only when the caller enumerates it. It never yields a value.
-    /// </summary>
     public IEnumerator ApplyOnMonsterCardReturnedRelicEffects(CardState card, CardPile cardPile, CharacterState characterState)
     {
-        // Captured before any effect runs, so every effect receives the pile the card was in when
-        // the call started.
-        var startingCardPile = card.CurrentPile;
-        
-        using var _ = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-
-        foreach (var relic in currentRelics)
-        {
-            if (relic.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
-            {
-                continue;
-            }
-
-            foreach (IRelicEffect effect in relic.GetEffects())
-            {
-                if (effect is IOnMonsterCardReturnedRelicEffect relicEffectOnMonsterCardReturned)
-                {
-                    // Built per effect, so each effect gets its own params object.
-                    CardInstanceRelicEffectParams cardInstanceParams = new CardInstanceRelicEffectParams(relicEffectParams)
-                    {
-                        cardState = card,
-                        cardPile = startingCardPile,
-                        characterState = characterState
-                    };
-
-                    if (effect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        relicEffectOnMonsterCardReturned.ApplyMonsterCardReturn(cardInstanceParams, cardPile, allGameManagers.GetCoreManagers());
-                    }
-                }
-            }
-        }
-
-        yield break;
+        return HandleCardReturnedToMonsterDeck(card, cardPile, characterState, allGameManagers.GetCoreManagers());
     }
 
     public void OnDraftCardChosen(CardState cardState)
@@ -406,25 +310,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator ApplyAdjustedGoldRelicEffects()
     {
-        using var _ = LansaLix.GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-
-        foreach (var relic in currentRelics)
-        {
-            foreach (var effect in relic.GetEffects())
-            {
-                if (effect is IAdjustedGoldRelicEffect relicEffect)
-                {
-                    if (effect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (relicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            yield return relicEffect.ExecuteResult(relicEffectParams);
-                        }
-                    }
-                }
-            }
-        }
+        return ApplyRelicEffectsForAdjustingGold();
     }
 
     /// <summary>
@@ -521,34 +407,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator ApplyMoonPhaseChangedRelicEffects()
     {
-        MoonPhaseChangedRelicEffectParams moonPhaseChangedRelicEffectParamsparams;
-        // Reads combatManager directly, so this needs an active combat manager.
-        moonPhaseChangedRelicEffectParamsparams = new MoonPhaseChangedRelicEffectParams(relicEffectParams) 
-        { 
-            oldMoonPhaseIndex = combatManager.OldCustomMoonPhaseIndex,
-            newMoonPhaseIndex = combatManager.CurrentCustomMoonPhaseIndex
-        };
-
-
-        using var _ = LansaLix.GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-
-        foreach (var relic in currentRelics)
-        {
-            foreach (var effect in relic.GetEffects())
-            {
-                if (effect is IMoonPhaseChangedRelicEffect relicEffect)
-                {
-                    if (effect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (relicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            yield return relicEffect.ExecuteResult(moonPhaseChangedRelicEffectParamsparams);
-                        }
-                    }
-                }
-            }
-        }
+        return TriggerRelicsMoonPhase(allGameManagers.GetCoreManagers());
     }
 
     public void ApplySelectedCardUpdateRelicEffects(SpawnPoint spawnPoint, CardState selectedCardState)
@@ -679,8 +538,8 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 	}
 
     /// <summary>
-    /// Returns the flag set up by ApplyEndOfTurnPreDiscardRelicEffects. It is true from the start
-    /// of that sequence until its end, unless an effect clears it.
+    /// Returns the flag of the params that ApplyEndOfTurnPreDiscardRelicEffects last set up. It is
+    /// true unless an effect cleared it.
     /// </summary>
     public bool GetShouldDiscardHand()
     {

@@ -184,65 +184,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator CharacterAdded(CharacterState character, CardState fromCard, bool onlyCovenants)
     {
-        // Preview mode is read once when the coroutine starts, so a change while it is suspended
-        // does not affect the rest of this pass.
-        bool IS_PREVIEW_MODE = this.saveManager.PreviewMode;
-
-        using (GenericPools.GetList(out List<RelicState> relics))
-        {
-            this.GetCurrentRelics(relics);
-            foreach (RelicState relicState in relics)
-            {
-                foreach (IRelicEffect effect in relicState.GetEffects())
-                {
-                    // This placement-phase check depends only on relicState, so when it holds,
-                    // every effect of that relic is skipped. A null combatManager never blocks an
-                    // effect.
-                    if (relicState.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
-                        continue;
-
-                    // With onlyCovenants set, only effects that are CovenantState run. The other
-                    // effects of the same relic are skipped.
-                    if (onlyCovenants && !(effect is CovenantState))
-                        continue;
-
-                    // An effect runs only for characters on its own team, only when its conditions
-                    // pass against cardStatistics, and in preview mode only if it opts in.
-                    if (effect is ICharacterSpawnedRelicEffect spawned
-                        && (spawned.CanApplyInPreviewMode || !IS_PREVIEW_MODE)
-                        && spawned.OnlyRunForTeamType == character.Team
-                        && spawned.AreConditionsTrue(this.cardStatistics))
-                    {
-                        // The test call gets a fresh RelicEffectParams, while the apply call below
-                        // gets the shared one carrying the triggering character and card.
-                        if (spawned.TestOnCharacterSpawnedEffect(this.allGameManagers.GetCoreManagers(), new RelicEffectParams(), character, fromCard))
-                        {
-                            yield return CoreUtil.WaitForSecondsOrBreak(ActiveTiming.RelicEffectPreFire, "C:\\jenkins\\workspace\\LansaLix_titan_production\\TitanClient\\Assets\\Scripts\\Relics\\RelicManager.cs", 232);
-
-                            // relicRunOptions is the same shared relicEffectParams instance, not a
-                            // copy, so these trigger fields stay set after this effect runs and
-                            // are overwritten by the next spawn.
-                            RelicEffectParams relicRunOptions = relicEffectParams;
-                            relicRunOptions.triggeringCharacter = character;
-                            relicRunOptions.triggeringCard = fromCard;
-
-                            // The delayed display is requested at most once while
-                            // GameState.IsPreDraft is false, because setting it to true stops
-                            // later effects from dispatching it again.
-                            if(!GameState.IsPreDraft && effect.DelayedRelicEffectDisplayIfNecessary())
-                            {
-                                DelayedDisplayRequest.Dispatch(RewardType.Relic);
-                                GameState.IsPreDraft = true;
-                            }
-
-                            yield return spawned.ApplyOnCharacterSpawnedEffect(relicRunOptions, allGameManagers.GetCoreManagers());
-
-                            yield return CoreUtil.WaitForSecondsOrBreak(ActiveTiming.RelicEffectPostFire, "C:\\jenkins\\workspace\\LansaLix_titan_production\\TitanClient\\Assets\\Scripts\\Relics\\RelicManager.cs", 236);
-                        }
-                    }
-                }
-            }
-        }
+        return OnCharacterAddedCo(character, fromCard, onlyCovenants);
     }
 
     public void CharacterSpawnPointChanged(CharacterState character, SpawnPoint prev, SpawnPoint current)

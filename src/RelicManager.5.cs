@@ -315,27 +315,4 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 		yield break;
 	}
 
-	public IEnumerator ApplyEndTurnPreHandDiscardRelicEffects()
-	{
-		List<RelicState> relics;
-		using (GenericPools.GetList<RelicState>(out relics))
-		{
-			GetCurrentRelics(relics);
-			foreach (RelicState relicState in relics)
-			{
-				foreach (IRelicEffect relicEffect in relicState.GetEffects())
-				{
-					ITurnPhaseEndTurnPreHandDiscardRelicEffect preHandDiscardRelicEffect = relicEffect as ITurnPhaseEndTurnPreHandDiscardRelicEffect;
-					if (preHandDiscardRelicEffect != null)
-					{
-						// This handler skips the preview-mode, condition and placement checks and
-						// the pauses. It also builds fresh params per effect, and it relies on
-						// combatManager being non-null.
-						yield return preHandDiscardRelicEffect.ApplyEffectEndTurnPreHandDiscard(combatManager.CreateEndOfCombatRelicEffectParams(true), allGameManagers.GetCoreManagers());
-					}
-				}
-			}
-		}
-		yield break;
-	}
 }

@@ -459,9 +459,9 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
                 {
                     if (turnStartRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode)
                     {
-                        if (turnStartRelicEffect.AreConditionsTrue(cardStatistics))
+                        if (turnStartRelicEffect.AreConditionsTrue(cardStatistics) && turnStartRelicEffect.TestEffectTurnPhaseTiming(relicEffectParams, coreGameManagers))
                         {
-                            turnStartRelicEffect.ApplyEffect(saveManager, cardManager, roomManager, coreGameManagers);
+                            yield return turnStartRelicEffect.ApplyEffectTurnPhaseTiming(relicEffectParams, coreGameManagers);
                             NotifyRelicTriggered(heroBlessing, relicEffect);
                         }
                     }
@@ -469,7 +469,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             }
         }
 
-        ICoreGameManagersBattle coreGameManagersBattle = allGameManagers.GetCoreManagersBattle();
+        ICoreGameManagers coreGameManagersBattle = allGameManagers.GetCoreManagers();
         RelicEffectSatisfyWinConditionParams param = new RelicEffectSatisfyWinConditionParams
         {
             cardManager = cardManager,
@@ -506,51 +506,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator CharacterFloorRearranged(CharacterState characterState, CardState playedCard = null)
     {
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        ICoreGameManagers allGameManagers = this.allGameManagers.GetCoreManagers();
-
-        // A played card becomes the display params' target for this pass, and the params are reset
-        // at the end. Without the reset, the target would carry over to later floor-arrangement
-        // calls that have no card.
-        if (playedCard != null)
-        {
-            cachedDisplayPlayCardRelicEffectParams.currentCardPlayTarget = characterState;
-        }
-
-        // Without a card, the shared params are used as they are. With a card, a copy carrying
-        // that card is made so the shared instance is left unchanged.
-        RelicEffectParams paramsWithCardState = playedCard == null ?
-            relicEffectParams : new RelicEffectParams(relicEffectParams, false, playedCard);
-
-        foreach (RelicState relicState in currentRelics)
-        {
-            foreach (IRelicEffect relicEffect in relicState.GetEffects())
-            {
-                if (relicEffect is IOnFloorArrangedRelicEffect floorRearrangedRelicEffect)
-                {
-                    if (floorRearrangedRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (floorRearrangedRelicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            // The trigger is tested first so the display and apply steps that
-                            // follow can use its result. The order test, display, apply must be
-                            // kept.
-                            floorRearrangedRelicEffect.TestTrigger(cachedDisplayPlayCardRelicEffectParams, paramsWithCardState);
-                            floorRearrangedRelicEffect.ApplyDisplayEffect(cachedDisplayPlayCardRelicEffectParams, paramsWithCardState, allGameManagers);
-                            floorRearrangedRelicEffect.ApplyEffect(cachedPlayCardRelicEffectParams, paramsWithCardState, allGameManagers);
-                            NotifyRelicTriggered(relicState, relicEffect);
-                            yield return null;
-                        }
-                    }
-                }
-            }
-        }
-
-        if (playedCard != null)
-        {
-            cachedDisplayPlayCardRelicEffectParams.Reset();
-        }
+        return ApplyRelicEffectOnPreAffectFloorRearrangement(characterState, playedCard);
     }
 
     public void ApplyStartOfRunRelicEffects(
@@ -705,127 +661,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator ApplyStartOfBattleRelicEffects()
     {
-        List<ITurnPhaseStartOfBattleRelicEffect> startOfBattleRelicEffects = new List<ITurnPhaseStartOfBattleRelicEffect>();
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-
-        // because RPG provides a mutator effect that can provide mini-boss relics (and they should be treated as mutators), we have to handle it apart from the other relics
-        List<RelicState> soulSaviorMutatorsWithMiniBossHandlers = new List<RelicState>();
-        // In region runs, a soul savior scaling mutator can swap the next fight for a mini-boss.
-        // Those mutators are collected here so the regular start-of-battle pass below skips them.
-        if (saveManager.GetRunType() == RunType.RegionRun)
-        {
-            ISoulSaviorManager soulSaviorManager = DepInjector.GetInstance<ISoulSaviorManager>(DepTypeIDs.API);
-            // This is a copy of the mutator list, so removing relics during the loop does not
-            // change the sequence being walked.
-            List<RelicState> mutators = new List<RelicState>(saveManager.GetAllMutators());
-            foreach (RelicState mutator in mutators)
-            {
-                if (mutator is MutatorState mutatorState && mutatorState.IsSoulSaviorScalingRelic())
-                {
-                    string sceneId = $"soulsavior_scaling_relic_{soulSaviorManager.GetCurrentEpisode()}";
-                    string artifactId = mutatorState.GetRelicDataId();
-                    miniBoss_handler_data miniBossHandler = RelicUtilRpg.GetMiniBossHandler(sceneId, artifactId);
-                    if (miniBossHandler != null)
-                    {
-                        foreach (string artifactToRemove in miniBossHandler.artifactIdsToRemove)
-                        {
-                            // This walks currentRelics while saveManager.RemoveRelic runs, so the
-                            // pooled list is not touched until it is refreshed after the mutator
-                            // loop.
-                            foreach (RelicState existingRelic in currentRelics)
-                            {
-                                if (existingRelic.GetRelicDataId() == artifactToRemove)
-                                {
-                                    saveManager.RemoveRelic(existingRelic, Team.Type.Monsters);
-                                }
-                            }
-                        }
-
-                        string monsterID = miniBossHandler.dataId;
-                        string monsterAssetName = miniBossHandler.dataId;
-
-                        // we have unique edge cases where we add monsters at battle start or otherwise modify their effects in some way, so we need to accommodate that
-                        Monsters monsters = new Monsters(Team.Type.Monsters, saveManager.GetDifficultyScaling());
-                        monsters.AddCharacter(allGameData.FindMonsterData(monsterID), Team.Type.Monsters, saveManager.GetDifficultyScaling(), OverrideOnSpawnTriggerType.OnSpawnNotFromCard);
-                        MonsterState newBoss = monsters.GetCharacters()[0];
-
-                        var node = saveManager.GetCurrentRunState().GetCurrentNode();
-                        // Moves the run to the current node's first linked node, so the node must
-                        // have at least one link. The region's boss scenario then becomes the
-                        // active scenario.
-                        node.m_Index = node.m_LinkedNodes[0];
-                        var scenarioRun = allGameData.FindScenarioData(allGameData.GetRegionData(monsters.GetTeamType(), saveManager.GetRegionIndexForRewards()).GetRegionBossScenario());
-                        allGameData.SetupScenario(scenarioRun, monsters.GetTeamType(), false);
-                        saveManager.SetScenarioDataId(scenarioRun.name);
-
-                        using (var reService = DepInjectionBlockHelper.NewReService())
-                        {
-                            var params_ = new CharacterSetupParams(newBoss.GetTeamType(), 0);
-                            CharacterSetup.SetupRandomMetadata(scenarioRun, monsters, params_);
-                        }
-
-                        ICoreGameManagers cachedManagers = allGameManagers.GetCoreManagers();
-                        // The boss graphic loads asynchronously, so its UI setup, wiring and
-                        // SetMonsterState can finish after this coroutine has already returned.
-                        Addressables.InstantiateAsync(newBoss.GetMonsterGraphicAssetName(), CharacterUI.UIContainer.transform).Completed += (asset) =>
-                        {
-                            CharacterUI character = asset.Result.GetComponent<CharacterUI>();
-                            character.SetupMonster(newBoss, combatManager, 0, false);
-                            var component = character.gameObject.AddComponent<MonsterRelics>();
-                            component.SetupMonster(cachedManagers, monsters.GetTeamType());
-
-                            monsterManager.SetupCharacter(monsters.GetTeamType(), newBoss, 0, character, onSpawnNotFromCardTrigger: true);
-
-                            // have to wire up the event manually because we don't use the same cached ICoreGameManagers object for this guy
-                            monsterManager.DoStartOfCombatWireup(new ICoreGameManagers[] { allGameManagers.GetCoreManagers() });
-
-                            string monsterNameString = LocalizationExtensions.Localize(monsterAssetName);
-                            roomManager.SetBossText(string.Format(LocalizationExtensions.Localize("name_scenario_boss"), monsterNameString));
-
-                            saveManager.SetMonsterState(monsters);
-
-                            // sometimes we need to change other state because of the monsters we add to the battle
-                            switch (miniBossHandler.action)
-                            {
-                                case miniBoss_handler_data.SpecialAction.AdjustFactionCooldowns:
-                                    monsterManager.CaptureFactionCooldownsAtStart();
-                                    break;
-                            }
-                        };
-                        soulSaviorMutatorsWithMiniBossHandlers.Add(mutator);
-                    }
-                }
-            }
-        }
-
-        // Refreshed because mini-boss handling may have removed relics from the save.
-        GetCurrentRelics(currentRelics);
-
-        foreach (RelicState relicState in currentRelics)
-        {
-            if (soulSaviorMutatorsWithMiniBossHandlers.Contains(relicState))
-            {
-                // we already handled that relic after we found it above
-                continue;
-            }
-
-            foreach (IRelicEffect relicEffect in relicState.GetEffects())
-            {
-                if (relicEffect is ITurnPhaseStartOfBattleRelicEffect startOfBattleRelicEffect &&
-                    startOfBattleRelicEffect.AreConditionsTrue(cardStatistics))
-                {
-                    startOfBattleRelicEffects.Add(startOfBattleRelicEffect);
-                }
-            }
-        }
-        // Effects are collected first and applied afterwards, so an effect that changes relics or
-        // stats cannot alter which effects qualified in this pass.
-        foreach (ITurnPhaseStartOfBattleRelicEffect startOfBattleRelicEffect in startOfBattleRelicEffects)
-        {
-            startOfBattleRelicEffect.ApplyEffect(relicEffectParams);
-        }
-        yield break;
+        return DoStartOfBattle();
     }
 
     #endregion Turn Timing Effects
@@ -868,30 +704,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator ApplyOnTurnStartRelicEffects()
     {
-        //Update stats relevant to the relic effect
-        cachedEndTurnPreHandDiscardRelicEffectParams.combatTurnTrackedState.numCardsDrawn = playerManager.CardsDrawnForCurrentTurn;
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-
-        ICoreGameManagers allGameManagers = this.allGameManagers.GetCoreManagers();
-        foreach (RelicState heroBlessing in currentRelics)
-        {
-            foreach (IRelicEffect relicEffect in heroBlessing.GetEffects())
-            {
-                if (relicEffect is IOnTurnStartRelicEffect turnStartRelicEffect)
-                {
-                    if (turnStartRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (turnStartRelicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            turnStartRelicEffect.ApplyEffect(cachedEndTurnPreHandDiscardRelicEffectParams, allGameManagers);
-                            NotifyRelicTriggered(heroBlessing, relicEffect);
-                        }
-                    }
-                }
-            }
-        }
-        yield break;
+        return DoStartOfTurn();
     }
 
     #endregion Turn Timing Relics
@@ -932,53 +745,12 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator ApplyPreOpeningDrawRelicEffects()
     {
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        ICoreGameManagers allGameManagers = this.allGameManagers.GetCoreManagers();
-        foreach (RelicState heroBlessing in currentRelics)
-        {
-            foreach (IRelicEffect relicEffect in heroBlessing.GetEffects())
-            {
-                if (relicEffect is IBeforeOpeningHandDrawnRelicEffect beforeOpeningDrawRelicEffect)
-                {
-                    if (beforeOpeningDrawRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (beforeOpeningDrawRelicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            beforeOpeningDrawRelicEffect.ApplyEffect(cachedPreOpeningHandDrawRelicEffectParams, allGameManagers);
-                            NotifyRelicTriggered(heroBlessing, relicEffect);
-                            // Yields a frame after each applied effect so its result can show
-                            // before the next one runs.
-                            yield return null;
-                        }
-                    }
-                }
-            }
-        }
+        return DoEffectOnPreOpeningDraw();
     }
 
     public IEnumerator ApplyPostOpeningDrawRelicEffects()
     {
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        ICoreGameManagers allGameManagers = this.allGameManagers.GetCoreManagers();
-        foreach (RelicState heroBlessing in currentRelics)
-        {
-            foreach (IRelicEffect relicEffect in heroBlessing.GetEffects())
-            {
-                if (relicEffect is IAfterOpeningHandDrawnRelicEffect afterOpeningDrawRelicEffect)
-                {
-                    if (afterOpeningDrawRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (afterOpeningDrawRelicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            afterOpeningDrawRelicEffect.ApplyEffect(cachedPostOpeningHandDrawRelicEffectParams, allGameManagers);
-                            yield return null;
-                        }
-                    }
-                }
-            }
-        }
+        return DoEffectOnPostOpeningDraw();
     }
 
     /// <summary>
@@ -1015,109 +787,17 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator ApplyCharacterTriggerRelicEffect(CharacterTriggerData.Trigger trigger, CharacterState characterState, int paramInt, int paramInt2, string paramString)
     {
-        ICoreGameManagers coreGameManagers = allGameManagers.GetCoreManagers();
-
-        CharacterTriggerRelicEffectParams param = new CharacterTriggerRelicEffectParams(relicEffectParams);
-        param.characterState = characterState;
-        param.trigger = trigger;
-        param.paramInt = paramInt;
-        param.paramInt2 = paramInt2;
-        param.paramString = paramString;
-
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        foreach (RelicState heroBlessing in currentRelics)
-        {
-            foreach (IRelicEffect relicEffect in heroBlessing.GetEffects())
-            {
-                if (relicEffect is ICharacterTriggerRelicEffect charaTriggerRelicEffect)
-                {
-                    if (charaTriggerRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (charaTriggerRelicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            // The trigger is tested first, and the display coroutine runs to
-                            // completion before the effect is applied.
-                            charaTriggerRelicEffect.TestCharacterTrigger(param);
-                            yield return charaTriggerRelicEffect.ApplyDisplayEffect(param, coreGameManagers);
-                            charaTriggerRelicEffect.ApplyEffect(param, coreGameManagers);
-                        }
-                    }
-                }
-            }
-        }
+        return ApplyCharacterTriggerRelicEffects(characterState, trigger, paramInt, paramInt2, paramString);
     }
 
     public IEnumerator ApplyCharacterRoomChangeRelicEffect(CharacterState characterState, CharacterTriggerData.Trigger trigger)
     {
-        ICoreGameManagers coreGameManagers = allGameManagers.GetCoreManagers();
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        foreach (RelicState heroBlessing in currentRelics)
-        {
-            foreach (IRelicEffect relicEffect in heroBlessing.GetEffects())
-            {
-                if (relicEffect is ICharacterRoomChangeRelicEffect characterRoomChangeRelicEffect)
-                {
-                    if (characterRoomChangeRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (characterRoomChangeRelicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            characterRoomChangeRelicEffect.ApplyEffect(characterState, trigger, coreGameManagers);
-                        }
-                    }
-                }
-            }
-        }
-        yield return null;
+        return ApplyCharacterRoomChangeRelicEffects(characterState, trigger);
     }
 
-    /// <summary>
-    /// Applies relics that happen after the draw phase is over and the monster/blessing spawn animation has happened
-    /// </summary>
     public IEnumerator ApplyPostHeroGroupSpawnRelicEffect(ICoreGameManagers coreGameManagers)
     {
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        // A fresh params object is built from the managers passed in, so this pass does not use
-        // the shared relicEffectParams.
-        RelicEffectParams relicEffectParams = new RelicEffectParams
-        {
-            coreGameManagers = coreGameManagers,
-            roomManager = roomManager,
-            saveManager = saveManager,
-            cardManager = cardManager,
-            combatManager = combatManager,
-            monsterManager = monsterManager,
-            heroManager = heroManager,
-            playerManager = playerManager,
-            cardStatistics = cardStatistics,
-            relicManager = this
-
-        };
-        // The player unit is set as the active character only when it has hero graphics.
-        if (playerManager.PlayerUnit.heroGraphicData != null)
-        {
-            relicEffectParams.CurrentActivateCharacter = playerManager.PlayerUnit;
-        }
-        foreach (RelicState heroBlessing in currentRelics)
-        {
-            foreach (IRelicEffect relicEffect in heroBlessing.GetEffects())
-            {
-                if (relicEffect is IPostHeroSpawnRelicEffect relicEffectPostHeroSpawnRelicEffect)
-                {
-                    if (relicEffectPostHeroSpawnRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (relicEffectPostHeroSpawnRelicEffect.AreConditionsTrue(cardStatistics))
-                        {
-                            yield return relicEffectPostHeroSpawnRelicEffect.ApplyEffect(relicEffectParams);
-                            NotifyRelicTriggered(heroBlessing, relicEffect);
-                        }
-                    }
-                }
-            }
-        }
-        yield return null;
+        return DoPostHeroGroupSpawn(coreGameManagers);
     }
 
     #endregion Character Triggers
@@ -1236,62 +916,13 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public IEnumerator ApplyOnDiscardRelicEffects(CardManager.DiscardCardParams discardCardParams)
     {
-        using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
-        GetCurrentRelics(currentRelics);
-        ICoreGameManagers coreGameManagers = allGameManagers.GetCoreManagers();
-        var param = cachedPostDiscardRelicEffectParams;
-        param.discardCardParams = discardCardParams;
-        param.relicManager = this;
-        param.relicEffectParams = relicEffectParams;
-
-        foreach (RelicState heroBlessing in currentRelics)
-        {
-            // Skip relic purge effects during placement if they are marked to do that
-            if (heroBlessing.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
-            {
-                continue;
-            }
-
-            foreach (IRelicEffect relicEffect in heroBlessing.GetEffects())
-            {
-                if (relicEffect is IOnDiscardRandomRelicEffect relicEffectOnCardDiscarded)
-                {
-                    if (relicEffectOnCardDiscarded.CanApplyInPreviewMode || !saveManager.PreviewMode)
-                    {
-                        if (relicEffectOnCardDiscarded.AreConditionsTrue(cardStatistics))
-                        {
-                            relicEffectOnCardDiscarded.TestOnPlayCardPreDiscard(relicEffectParams);
-                            // The effect is applied once for each character affected by the
-                            // discarded card, with a frame yielded after each one. A card with no
-                            // affected characters triggers nothing.
-                            foreach (ICharacterState character in discardCardParams.affectedCardState.GetAffectedCharacters())
-                            {
-                                param.discardCard = character;
-                                relicEffectOnCardDiscarded.ApplyEffect(param, coreGameManagers);
-                                // The effect reports through outRelicTriggered whether it fired.
-                                // Listeners are notified only then.
-                                if (param.outRelicTriggered)
-                                {
-                                    NotifyRelicTriggered(heroBlessing, relicEffect);
-                                }
-
-                                yield return null;
-                            }
-                        }
-                    }
-                }
-            }
-        }
+        return HandleCardDiscarded(discardCardParams, allGameManagers.GetCoreManagers());
     }
 
     public void ApplyOnPostDiscardRelicEffects(CardState cardState)
     {
-        CardPostDiscardRelicEffectParams param = cachedCardPostDiscardRelicEffectParm;
+        CardPostDiscardRelicEffectParams param = new CardPostDiscardRelicEffectParams(relicEffectParams);
         param.cardState = cardState;
-        param.relicEffectParams = relicEffectParams;
-        // Post-discard effects always get the default discard params, because the original discard
-        // details are not passed into this method.
-        param.discardCardParams = CardManager.DiscardCardParams.Default;
 
         using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
         GetCurrentRelics(currentRelics);
@@ -1330,11 +961,9 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public void NotifyOnCardRemovedFromDeck(CardState purgedCardState)
     {
-        // The cached params object is reused, so the card and base params are overwritten on every
-        // call. Effects report firing through outRelicTriggered.
-        CardPurgedRelicEffectParams param = cachedOnCardPurgedRelicEffectParm;
+        // Effects report firing through outRelicTriggered.
+        CardPurgedRelicEffectParams param = new CardPurgedRelicEffectParams(relicEffectParams);
         param.purgedCardState = purgedCardState;
-        param.relicEffectParams = relicEffectParams;
 
         using var holder = GenericPools.GetList<RelicState>(out var currentRelics);
         GetCurrentRelics(currentRelics);
