@@ -83,8 +83,8 @@ public sealed class CardEffectRecursion : CardEffectBase, ICardTargetingCardEffe
                 break;
             case TargetMode.Discard:
                 trackedValueType = isSubtypeTarget
-                    ? CardStatistics.TrackedValueType.SubtypeInDiscard
-                    : CardStatistics.TrackedValueType.TypeInDiscard;
+                    ? CardStatistics.TrackedValueType.SubtypeInDiscardPile
+                    : CardStatistics.TrackedValueType.TypeInDiscardPile;
                 break;
             case TargetMode.Exhaust:
                 trackedValueType = isSubtypeTarget

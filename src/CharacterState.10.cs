@@ -178,7 +178,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 	/// Syncs the unit's moon-phase mask with the current phase and queues a gain or loss trigger
 	/// only when a bit actually changes, so repeat calls with no change fire nothing.
 	/// </summary>
-	private IEnumerator UpdateMoonPhases()
+	public IEnumerator UpdateMoonPhaseUnderstanding()
 	{
 		if (allGameManagers == null || IsDestroyed)
 		{
@@ -189,22 +189,22 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 		bool hadFullMoon = GetMoonPhaseMask().HasFlag(PlayerManager.MoonPhase.Full);
 		bool hadNewMoon = GetMoonPhaseMask().HasFlag(PlayerManager.MoonPhase.New);
 		// Full and new moon are tested independently, so both bits can be set together.
-		if (!hadFullMoon && playerManager.CurrentMoonPhaseMatches(PlayerManager.MoonPhase.Full, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreManagers))
+		if (!hadFullMoon && playerManager.CurrentMoonPhaseMatches((int)PlayerManager.MoonPhase.Full, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreManagers))
 		{
 			PrimaryStateInformation.moonPhaseMask |= PlayerManager.MoonPhase.Full;
 			combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnMoonLit);
 		}
-		else if (hadFullMoon && !playerManager.CurrentMoonPhaseMatches(PlayerManager.MoonPhase.Full, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreManagers))
+		else if (hadFullMoon && !playerManager.CurrentMoonPhaseMatches((int)PlayerManager.MoonPhase.Full, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreManagers))
 		{
 			PrimaryStateInformation.moonPhaseMask &= ~PlayerManager.MoonPhase.Full;
 			combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnMoonlitLost);
 		}
-		if (!hadNewMoon && playerManager.CurrentMoonPhaseMatches(PlayerManager.MoonPhase.New, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreManagers))
+		if (!hadNewMoon && playerManager.CurrentMoonPhaseMatches((int)PlayerManager.MoonPhase.New, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreManagers))
 		{
 			PrimaryStateInformation.moonPhaseMask |= PlayerManager.MoonPhase.New;
 			combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnMoonShade);
 		}
-		else if (hadNewMoon && !playerManager.CurrentMoonPhaseMatches(PlayerManager.MoonPhase.New, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreManagers))
+		else if (hadNewMoon && !playerManager.CurrentMoonPhaseMatches((int)PlayerManager.MoonPhase.New, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreManagers))
 		{
 			PrimaryStateInformation.moonPhaseMask &= ~PlayerManager.MoonPhase.New;
 			combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnMoonshadeLost);

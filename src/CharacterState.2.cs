@@ -577,7 +577,7 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
     {
         get
         {
-            return this.destroyedState > CharacterState.DestroyedState.NotDestroyed;
+            return this.destroyedState > CharacterState.DestroyedState.None;
         }
     }
 

@@ -31,7 +31,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
             this.characterState = setCharacterState;
             this.hasAllowed = false;
 
-            if (!onlyIfDestroyed || this.characterState.destroyedState != DestroyedState.NotDestroyed)
+            if (!onlyIfDestroyed || this.characterState.destroyedState != DestroyedState.None)
             {
                 var wasAlreadyOverridden = this.characterState.SetAllowDestroyedAccess(true);
                 this.hasAllowed = !wasAlreadyOverridden;

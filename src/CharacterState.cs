@@ -111,7 +111,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 	CoreSoundEffectData soundEffectData;
 
 	Team.Type teamType;
-	DestroyedState destroyedState = DestroyedState.NotDestroyed;
+	DestroyedState destroyedState = DestroyedState.None;
 	bool allowDestroyedAccess;
 	CardState spawnerCard;
 	CharacterData characterData;
@@ -487,7 +487,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 
 			// An OnMoonLit or OnMoonShade trigger gained while that phase is already active fires
 			// at once. Only the effects tagged with this upgradeId are applied.
-			if (trigger.GetTrigger() == CharacterTriggerData.Trigger.OnMoonLit && playerManager.CurrentMoonPhaseMatches(PlayerManager.MoonPhase.Light, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreGameManagers))
+			if (trigger.GetTrigger() == CharacterTriggerData.Trigger.OnMoonLit && playerManager.CurrentMoonPhaseMatches((int)PlayerManager.MoonPhase.Full, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreGameManagers))
 			{
 				if (TryGetCharacterTriggerEffectStates(CharacterTriggerData.Trigger.OnMoonLit, out var effectStates, upgradeId))
 				{
@@ -495,7 +495,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 				}
 			}
 
-			if (trigger.GetTrigger() == CharacterTriggerData.Trigger.OnMoonShade && playerManager.CurrentMoonPhaseMatches(PlayerManager.MoonPhase.Shade, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreGameManagers))
+			if (trigger.GetTrigger() == CharacterTriggerData.Trigger.OnMoonShade && playerManager.CurrentMoonPhaseMatches((int)PlayerManager.MoonPhase.New, PlayerManager.MoonPhaseModifierMode.Additive, GetCurrentRoomIndex(), coreGameManagers))
 			{
 				if (TryGetCharacterTriggerEffectStates(CharacterTriggerData.Trigger.OnMoonShade, out var effectStates, upgradeId))
 				{
@@ -611,7 +611,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 
 		// Triggers, ability and room modifiers are removed using the passed upgrade's data, not
 		// the data of the tier that was removed from the list.
-		var uniqueTriggers = upgradeData.GetTriggerUpgrades();
+		var uniqueTriggers = upgradeData.GetCardTriggerUpgrades();
 		foreach (var uniqueTrigger in uniqueTriggers)
 		{
 			yield return RemoveTrigger(uniqueTrigger, upgradeId);

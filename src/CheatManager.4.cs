@@ -64,7 +64,7 @@ public static partial class CheatManager
                 // Operator precedence groups this as (PostCombat and the Reward screen is active)
                 // or PreCombat or MonsterTurn or EndOfCombat, so PostCombat only counts once the
                 // Reward screen is showing.
-                if (phase == CombatManager.Phase.PostCombat && screenManager.GetScreenActive(ScreenName.Reward) || phase == CombatManager.Phase.PreCombat || phase == CombatManager.Phase.MonsterTurn || phase == CombatManager.Phase.EndOfCombat)
+                if (phase == CombatManager.Phase.EndOfCombat && screenManager.GetScreenActive(ScreenName.Reward) || phase == CombatManager.Phase.PreCombat || phase == CombatManager.Phase.MonsterTurn || phase == CombatManager.Phase.EndOfCombat)
                 {
                     inPostBattle = true;
                 }

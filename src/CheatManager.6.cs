@@ -217,7 +217,7 @@ public static partial class CheatManager {
 			// The score is 0 unless the file came from run aggregate data. Verifying against any
 			// other format therefore compares with 0.
 			ReplayManager.ReplayStartParams replayParams = new ReplayManager.ReplayStartParams {
-				verificationMode = ((!verify) ? ReplayManager.VerificationMode.NotVerifying : ReplayManager.VerificationMode.Verifying),
+				verificationMode = ((!verify) ? ReplayManager.VerificationMode.None : ReplayManager.VerificationMode.Verify),
 				verificationScore = verificationScore,
 				allowPlaybackFast = true,
 				playbackFast = playbackFast,

@@ -724,7 +724,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         temporaryTriggerQueueEnabled = enable;
         saveManager.PreviewMode = enable;
         playerManager.PreviewMode = enable;
-        roomManager.SetPreviewState(enable ? CharacterState.CombatPreviewState.Preview : CharacterState.CombatPreviewState.None);
+        roomManager.SetPreviewState(enable ? CharacterState.CombatPreviewState.Preview : CharacterState.CombatPreviewState.Off);
         characters.ForEach(character => character.TemporaryPreviewsEnabled = enable);
 
         // A card preview updates its own UI afterwards, so the general refresh runs only for other

@@ -1963,8 +1963,8 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     if (activeValidator is RoomTargetValidator) {
       RoomTargetPos newTargetPosition =
         incr > 0 ?
-          RoomTargetPos.CharacterRightPos :
-          RoomTargetPos.CharacterLeftPos;
+          RoomTargetPos.Right :
+          RoomTargetPos.Left;
       // Room targets use fixed slots, so the index is set from the RoomTargetPos value rather than
       // stepped; it only has meaning with the room validator's target list.
       keyboardSelectedTargetIndex = (int)newTargetPosition;

@@ -269,7 +269,7 @@ public sealed class GameScreen : UIScreen, ICharacterNotifications, IProvider {
                     !handUI.GetSelectionBehaviour().IsCardSelected() &&
                     !handUI.GetUnitAbilitySelectionBehavior().IsCardSelected() &&
 	                !handUI.GetRoomAbilitySelectionBehavior().IsCardSelected() &&
-                    handUI.CurrentState == HandUI.State.Hidden)
+                    handUI.CurrentState == HandUI.HandState.Hidden)
                 {
                     var isRoomUIHighlight = handUI.GetSelectionBehaviour().IsNavigatingTower() ||
                                             handUI.GetSelectionBehaviour().IsViewingRoomTooltips();

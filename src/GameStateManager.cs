@@ -1446,7 +1446,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
 
     void GoToMainMenuIfNecessaryOnNetworkErrorOrCancel()
     {
-        if (screenManager.GetTopFullScreen() == ScreenName.None)
+        if (screenManager.GetTopFullScreen() == ScreenName.NONE)
         {
             LansaLix.AppManager.PlatformServices.MultiplayerActivity.ClearActiveRunType();
             screenManager.ShowScreen(ScreenName.MainMenu);

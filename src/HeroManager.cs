@@ -1231,8 +1231,8 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
     {
         CharacterTriggerData.Trigger trigger = attempt ?
             direction == CardEffectBump.BumpDirection.Up ?
-                CharacterTriggerData.Trigger.PostAscensionAttempt :
-                CharacterTriggerData.Trigger.PostDescensionAttempt :
+                CharacterTriggerData.Trigger.PostAttemptedAscension :
+                CharacterTriggerData.Trigger.PostAttemptedDescension :
             direction == CardEffectBump.BumpDirection.Up ?
                 CharacterTriggerData.Trigger.PostAscension :
                 CharacterTriggerData.Trigger.PostDescension;

@@ -179,7 +179,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 		{
 			bool flag2 = false;
 			CharacterState characterState = activeMonsters[num];
-			if (previewState == CharacterState.CombatPreviewState.None)
+			if (previewState == CharacterState.CombatPreviewState.Off)
 			{
 				characterState.DisableCombatPreviews();
 				flag2 = characterState.SpawnedInPreviewMode;

@@ -54,7 +54,7 @@ public sealed class RelicEffectDamageEnemyOnFriendlyTrigger : RelicEffectBase, I
             }
             // On Ascension, a living character passes only when paramInt is 1. A dead character
             // skips this check.
-            if (trigger == CharacterTriggerData.Trigger.Ascension && character.IsAlive && relicEffectParams.paramInt != 1)
+            if (trigger == CharacterTriggerData.Trigger.PostAscension && character.IsAlive && relicEffectParams.paramInt != 1)
             {
                 return false;
             }

@@ -58,7 +58,7 @@ public sealed class RelicEffectDrawOnTrigger : RelicEffectBase, ICharacterAction
                 }
             }
             // On a Death trigger, the character must no longer be alive for the effect to apply.
-            if (trigger == CharacterTriggerData.Trigger.Death && relicEffectParams.characterState.IsAlive)
+            if (trigger == CharacterTriggerData.Trigger.OnDeath && relicEffectParams.characterState.IsAlive)
             {
                 return false;
             }

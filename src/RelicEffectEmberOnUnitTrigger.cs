@@ -36,7 +36,7 @@ public sealed class RelicEffectEmberOnUnitTrigger : RelicEffectBase, ICharacterA
                 return false;
             }
             // A Death trigger only counts once the character is no longer alive.
-            if (trigger == CharacterTriggerData.Trigger.Death && characterState.IsAlive)
+            if (trigger == CharacterTriggerData.Trigger.OnDeath && characterState.IsAlive)
             {
                 return false;
             }

@@ -108,13 +108,13 @@ public sealed class ReplayEntryClickMapNode : ReplayEntry
 			this.requiredNextEntryTypes.Add(ReplayEntryType.MergeCard);
 			this.requiredNextEntryTypes.Add(ReplayEntryType.ReviveChampion);
 			this.requiredNextEntryTypes.Add(ReplayEntryType.ReplenishChampion);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.ChampionUpgradeDraftChoice);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.ChampionUpgradeChoice);
 			this.requiredNextEntryTypes.Add(ReplayEntryType.PurgeCard);
 			return;
 		}
 		if (mapNodeData is StoryEventPoolData)
 		{
-			this.requiredNextEntryTypes.Add(ReplayEntryType.StoryChoice);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.StoryChoiceButton);
 			return;
 		}
 		if (mapNodeData is RewardNodeData rewardNodeData)
@@ -138,7 +138,7 @@ public sealed class ReplayEntryClickMapNode : ReplayEntry
 				}
 				else if (rewardData is ChampionUpgradeRewardData)
 				{
-					this.requiredNextEntryTypes.Add(ReplayEntryType.ChampionUpgradeDraftChoice);
+					this.requiredNextEntryTypes.Add(ReplayEntryType.ChampionUpgradeChoice);
 				}
 				else if (ReplayManager.IsDuplicatorReward(rewardData))
 				{

@@ -1662,7 +1662,7 @@ public class RoomState : MonoBehaviour, IGameUISubComponent, IPopupNotificationS
 
     public int GetRoomStateCardPlayedCostStatModifier(CardState cardState, CardStatistics cardStatistics)
     {
-        if (cardState == null || cardState.GetCardType() != CardData.Type.Spell || !cardState.IsConsumeRemainingEnergyCostType())
+        if (cardState == null || cardState.GetCardType() != CardType.Spell || !cardState.IsConsumeRemainingEnergyCostType())
         {
             return 0;
         }

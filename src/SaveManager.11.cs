@@ -636,7 +636,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
       return;
 
     // Undo replays the saved run without its last choice, and is hidden unless visible is set.
-    this.restartBattleCoroutine = this.StartCoroutineController(this.ContinueRunCoroutine(this.GetRunType(), this.GetShareCode(), null, true, visible));
+    this.restartBattleCoroutine = this.StartCoroutineController(this.ContinueRunCoroutine(this.GetRunType(), this.GetShareCode(), true, visible, null));
   }
 
   public void ContinueRunWithReplay(RunType runType, string sharecode = "", Action onRunLoaded = null, bool visible=false)
@@ -644,92 +644,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     if (this.restartBattleCoroutine != null && this.restartBattleCoroutine.IsRunning())
       return;
 
-    this.restartBattleCoroutine = this.StartCoroutineController(this.ContinueRunCoroutine(runType, sharecode, onRunLoaded, false, visible));
-  }
-
-  private IEnumerator ContinueRunCoroutine(RunType runType, string sharecode, Action onRunLoaded, bool undo, bool visible)
-  {
-    this.IsInRestartBattleMode = true;
-
-    this.gameStateManager.LeaveGame();
-    screenManager.ReturnToMainMenu();
-    // ensure that the main menu has already transitioned
-    yield return new WaitUntil(() => screenManager.GetScreenActive(ScreenName.MainMenu));
-
-    // fixes an issue with partially loaded scenes causing the clickable objects to be messed up
-    yield return null;
-    yield return null;
-    yield return null;
-
-    bool runLoaded = false;
-    this.gameStateManager.ContinueRun
-    (
-      runType: runType,
-      sharecode: sharecode,
-      onRunLoaded: () =>
-      {
-        runLoaded = true;
-        onRunLoaded?.Invoke();
-      }
-    );
-
-    // It takes multiple frames for the run to start
-    yield return new WaitUntil(() => runLoaded);
-    // Logic for Backend To Track Replay of combat
-    if (undo)
-    {
-      // Undo counts the use and drops only the most recent choice, so the replay stops one choice
-      // earlier.
-      this.ActiveSaveData.GetReplayData().IncrementUndosUsedThisRun();
-      this.ActiveSaveData.GetReplayData().RemoveLastChoice();
-    }
-    else
-    {
-      var choices = this.GetReplayData().GetChoices();
-      // Keeps every choice but the last, then marks the replay as re-simulating while the
-      // remaining choices are played back.
-      this.ActiveSaveData.GetReplayData().PruneChoices(choices.Count - 1);
-      this.ActiveSaveData.GetReplayData().ReSimulating = true;
-    }
-
-    while (this.combatManager == null || this.combatManager.GetCombatPhase() == CombatManager.CombatPhase.Inactive)
-      yield return null;
-    this.IsInRestartBattleMode = false;
-
-    // re-sim battle
-    combatManager.skipAnimation = !visible;   // we want animations to be skip if we are not visible
-    // On each frame, selects the first selectable card, or else makes the first available move.
-    // The loop ends when combat state is gone or no choice remains.
-    while (true)
-    {
-      var combatPhase = combatManager.GetCombatPhase();
-      if ( combatPhase == CombatManager.CombatPhase.PlayerTurnPostActions ||  true )
-      {
-	      if (combatManager.combatStateManager == null)
-	        break;
-
-	      if(combatManager.GetSelectableCards().Count > 0)
-	      {
-		      BaseCard card = combatManager.GetSelectableCards()[0];
-          card.SetIsSelected(true);
-	      }
-	      else if (combatManager.GetAvailableMoves().Count > 0)
-	      {
-		      var move = combatManager.GetAvailableMoves()[0];
-          combatManager.MoveActorManually(move.source, move.tile);
-	      }
-	      else
-	      {
-					// we ran out of choices to make, end the Replay
-          ActiveSaveData.GetReplayData().ReSimulating = false;
-		      // ReSimulating is cleared only when choices run out. Leaving through the null combat
-		      // state check keeps it set.
-		      break;
-	      }
-	    }
-
-      yield return null;
-    }
+    this.restartBattleCoroutine = this.StartCoroutineController(this.ContinueRunCoroutine(runType, sharecode, false, visible, onRunLoaded));
   }
 
   public void SetRegionVisited(int regionIndex)

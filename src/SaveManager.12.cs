@@ -334,7 +334,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         bool replayDone = false;
         replayManager.StartPlayback(replayEntries, new ReplayManager.ReplayStartParams
         {
-            verificationMode = undo ? ReplayManager.VerificationMode.Undo : ReplayManager.VerificationMode.Restart,
+            verificationMode = undo ? ReplayManager.VerificationMode.Undo : ReplayManager.VerificationMode.ContinueRun,
             numEntriesToSkip = numEntriesToSkip,
             numEntriesToTrim = numEntriesToTrim,
             verificationCallback = (success, desc) =>
@@ -359,7 +359,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         {
             // Settled if there is no combat manager, if the phase is PreCombat or MonsterTurn, or
             // if the reward screen shows in RunRewards; otherwise only at EndOfCombat.
-            if (combatManager != null && (combatManager.GetCombatPhase() != CombatManager.Phase.RunRewards || !screenManager.GetScreenActive(ScreenName.Reward)) && combatManager.GetCombatPhase() != CombatManager.Phase.PreCombat && combatManager.GetCombatPhase() != CombatManager.Phase.MonsterTurn)
+            if (combatManager != null && (combatManager.GetCombatPhase() != CombatManager.Phase.EndOfCombat || !screenManager.GetScreenActive(ScreenName.Reward)) && combatManager.GetCombatPhase() != CombatManager.Phase.PreCombat && combatManager.GetCombatPhase() != CombatManager.Phase.MonsterTurn)
             {
                 return combatManager.GetCombatPhase() == CombatManager.Phase.EndOfCombat;
             }

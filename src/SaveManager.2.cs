@@ -737,7 +737,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 TrackEndlessClassDefeat();
             }
 
-            if(GetRunType() == RunType.DailyChallengeRun)
+            if(GetRunType() == RunType.Daily)
             {
                 IncrementRunTypeStat(RunStat.StatType.DailyChallengeRuns);
                 metagameSaveData.TrackDailyChallengeCompleted(ActiveSaveData.GetChallengeId(), balanceData.GetDailyChallengeCovenantLevel().AscensionLevel);

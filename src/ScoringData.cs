@@ -277,15 +277,15 @@ public sealed class ScoringData : ScriptableObject
       {
         // Any difficulty not listed scores as a normal battle.
         default:
-          variant = lostAnyHealth ? ScoreEvent.NORMAL_BATTLE_LOSS : ScoreEvent.NORMAL_BATTLE_NO_DAMAGE;
+          variant = lostAnyHealth ? ScoreEvent.NormalBattleLoss : ScoreEvent.NormalBattleNoDamage;
           break;
         
         case ScenarioDifficulty.Hard:
-          variant = lostAnyHealth ? ScoreEvent.HARD_BATTLE_LOSS : ScoreEvent.HARD_BATTLE_NO_DAMAGE;
+          variant = lostAnyHealth ? ScoreEvent.HardBattleLoss : ScoreEvent.HardBattleNoDamage;
           break;
         
         case ScenarioDifficulty.Boss:
-          variant = lostAnyHealth ? ScoreEvent.BOSS_BATTLE_LOSS : ScoreEvent.BOSS_BATTLE_NO_DAMAGE;
+          variant = lostAnyHealth ? ScoreEvent.BossBattleLoss : ScoreEvent.BossBattleNoDamage;
           break;
       }
 
