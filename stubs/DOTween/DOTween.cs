@@ -9,7 +9,7 @@ namespace DG.Tweening
 {
     public static class DOTween
     {
-        public static Ease defaultEaseType = Ease.OutQuad;
+        internal static readonly Ease defaultEaseType = Ease.OutQuad;
 
         public static Sequence Sequence()
         {

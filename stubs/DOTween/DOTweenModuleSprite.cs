@@ -12,14 +12,12 @@ namespace DG.Tweening
         {
             Color end = target.color;
             end.a = endValue;
-            TweenerCore<Color, Color, ColorOptions> t = ShortcutExtensions.Make<Color, ColorOptions>(target, () => target.color, c =>
+            return ShortcutExtensions.Make<Color, ColorOptions>(target, () => target.color, c =>
             {
                 Color now = target.color;
                 now.a = c.a;
                 target.color = now;
             }, end, duration, TweenMaths.Color);
-            t.plugOptions.alphaOnly = true;
-            return t;
         }
     }
 }

@@ -42,17 +42,14 @@ namespace DG.Tweening.Plugins.Options
 {
     public struct FloatOptions
     {
-        public bool snapping;
     }
 
     public struct VectorOptions
     {
-        public bool snapping;
     }
 
     public struct ColorOptions
     {
-        public bool alphaOnly;
     }
 
     public struct QuaternionOptions

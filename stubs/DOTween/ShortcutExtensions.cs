@@ -13,8 +13,6 @@ namespace DG.Tweening
         /// <summary>Kills the tweens that target this component; returns how many.</summary>
         public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
 
-        public static int DOKill(this Material target, bool complete = false) => DOTween.Kill(target, complete);
-
         // ---- Transform: position ----
 
         public static TweenerCore<Vector3, Vector3, VectorOptions> DOMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)

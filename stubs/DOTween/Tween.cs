@@ -9,7 +9,7 @@ namespace DG.Tweening
     {
         public float timeScale = 1f;
         public object id;
-        public object target;
+        internal object target;
         public bool active { get; internal set; } = true;
 
         internal float delay;
@@ -354,12 +354,11 @@ namespace DG.Tweening.Core
     /// <summary>A tween of one value, read with a getter and written with a setter.</summary>
     public sealed class TweenerCore<T1, T2, TPlugOptions> : Tweener where TPlugOptions : struct
     {
-        public T2 startValue;
-        public T2 endValue;
-        public T2 changeValue;
-        public TPlugOptions plugOptions;
-        public DOGetter<T1> getter;
-        public DOSetter<T1> setter;
+        internal T2 startValue;
+        internal T2 endValue;
+        internal T2 changeValue;
+        internal DOGetter<T1> getter;
+        internal DOSetter<T1> setter;
 
         internal readonly TweenMath<T1, T2> math;
         internal bool hasFromValue;

@@ -110,7 +110,7 @@ namespace Ink.Runtime
             throw new StoryException("Can't continue - should check canContinue before calling Continue");
         }
 
-        public void ChoosePathString(string path, bool resetCallstack = true, params object[] arguments)
+        public void ChoosePathString(string path)
         {
             if (string.IsNullOrEmpty(path))
                 throw new ArgumentException("Path is empty", nameof(path));

@@ -20,22 +20,6 @@ namespace Spine
             Items = new T[Math.Max(0, capacity)];
         }
 
-        public T this[int index]
-        {
-            get
-            {
-                if ((uint)index >= (uint)Count)
-                    throw new ArgumentOutOfRangeException(nameof(index));
-                return Items[index];
-            }
-            set
-            {
-                if ((uint)index >= (uint)Count)
-                    throw new ArgumentOutOfRangeException(nameof(index));
-                Items[index] = value;
-            }
-        }
-
         public void Add(T item)
         {
             if (Count == Items.Length)
@@ -44,13 +28,6 @@ namespace Spine
                 Array.Resize(ref Items, Count + 1);
             }
             Items[Count++] = item;
-        }
-
-        public void Clear()
-        {
-            Array.Clear(Items, 0, Items.Length);
-            Items = new T[0];
-            Count = 0;
         }
 
         public IEnumerator<T> GetEnumerator()
@@ -97,8 +74,6 @@ namespace Spine
         public float WorldX => Data.X + (Parent?.WorldX ?? 0f);
 
         public float WorldY => Data.Y + (Parent?.WorldY ?? 0f);
-
-        public override string ToString() => Data.Name;
     }
 
     public class EventData
@@ -109,8 +84,6 @@ namespace Spine
         }
 
         public string Name { get; }
-
-        public override string ToString() => Name;
     }
 
     public class Event
@@ -123,8 +96,6 @@ namespace Spine
 
         public EventData Data { get; }
         public float Time { get; }
-
-        public override string ToString() => Data.Name;
     }
 
     public abstract class Timeline
@@ -166,7 +137,7 @@ namespace Spine
 
         public string Name { get; }
         public ExposedList<Timeline> Timelines { get; }
-        public float Duration { get; set; }
+        public float Duration { get; }
 
         /// <summary>The events with lastTime &lt; time &lt;= time (inclusive of both ends when lastTime is the start).</summary>
         internal void CollectEvents(float lastTime, float time, bool fromStart, List<Event> found)
@@ -187,8 +158,6 @@ namespace Spine
             }
             found.Sort((a, b) => a.Time.CompareTo(b.Time));
         }
-
-        public override string ToString() => Name;
     }
 
     public class SkeletonData
@@ -207,15 +176,6 @@ namespace Spine
             return null;
         }
 
-        public BoneData FindBone(string boneName)
-        {
-            if (boneName == null)
-                throw new ArgumentNullException(nameof(boneName));
-            foreach (BoneData b in Bones)
-                if (b.Name == boneName)
-                    return b;
-            return null;
-        }
     }
 
     public class Skeleton
@@ -265,9 +225,8 @@ namespace Spine
         float trackTime;
 
         public Animation Animation { get; internal set; }
-        public int TrackIndex { get; internal set; }
         public bool Loop { get; set; }
-        public float Delay { get; set; }
+        internal float Delay { get; set; }
 
         /// <summary>Time on the track since the entry began; setting it skips the events in between.</summary>
         public float TrackTime
@@ -282,16 +241,7 @@ namespace Spine
             }
         }
 
-        public event AnimationState.TrackEntryDelegate Complete;
-        public event AnimationState.TrackEntryEventDelegate Event;
-
         internal void Advance(float delta) => trackTime += delta;
-
-        internal void OnComplete() => Complete?.Invoke(this);
-
-        internal void OnEvent(Event e) => Event?.Invoke(this, e);
-
-        public override string ToString() => Animation?.Name ?? "<none>";
     }
 
     /// <summary>Plays animations on tracks over time, firing their events and completions.</summary>
@@ -330,7 +280,7 @@ namespace Spine
         {
             if (animation == null)
                 throw new ArgumentNullException(nameof(animation));
-            TrackEntry entry = NewEntry(trackIndex, animation, loop);
+            TrackEntry entry = NewEntry(animation, loop);
             SetCurrent(trackIndex, entry);
             entry.started = true;
             return entry;
@@ -345,12 +295,12 @@ namespace Spine
         }
 
         /// <summary>Queues an animation after the last one on the track; a delay of 0 or less counts from the end of that one.</summary>
-        public TrackEntry AddAnimation(int trackIndex, Animation animation, bool loop, float delay)
+        TrackEntry AddAnimation(int trackIndex, Animation animation, bool loop, float delay)
         {
             if (animation == null)
                 throw new ArgumentNullException(nameof(animation));
             TrackEntry last = GetCurrent(trackIndex);
-            TrackEntry entry = NewEntry(trackIndex, animation, loop);
+            TrackEntry entry = NewEntry(animation, loop);
             if (last == null)
             {
                 SetCurrent(trackIndex, entry);
@@ -417,9 +367,9 @@ namespace Spine
             }
         }
 
-        TrackEntry NewEntry(int trackIndex, Animation animation, bool loop)
+        static TrackEntry NewEntry(Animation animation, bool loop)
         {
-            return new TrackEntry { Animation = animation, Loop = loop, TrackIndex = trackIndex };
+            return new TrackEntry { Animation = animation, Loop = loop };
         }
 
         void SetCurrent(int trackIndex, TrackEntry entry)
@@ -469,7 +419,6 @@ namespace Spine
         {
             foreach (Event e in eventBuffer.ToArray())
             {
-                entry.OnEvent(e);
                 Event?.Invoke(entry, e);
             }
         }
@@ -477,7 +426,6 @@ namespace Spine
         void Completed(TrackEntry entry)
         {
             entry.completedOnce = true;
-            entry.OnComplete();
             Complete?.Invoke(entry);
         }
     }

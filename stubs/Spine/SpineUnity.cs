@@ -29,11 +29,11 @@ namespace Spine.Unity
         public Skeleton skeleton;
 
         [System.NonSerialized]
-        public bool valid;
+        internal bool valid;
 
         public SkeletonDataAsset SkeletonDataAsset => skeletonDataAsset;
 
-        public Skeleton Skeleton
+        internal Skeleton Skeleton
         {
             get
             {
@@ -42,19 +42,19 @@ namespace Spine.Unity
             }
         }
 
-        public virtual void Awake()
+        void Awake()
         {
             Initialize(false);
         }
 
-        public virtual void Clear()
+        internal virtual void Clear()
         {
             skeleton = null;
             valid = false;
         }
 
         /// <summary>Builds the skeleton from the data asset; again only when overwrite is asked.</summary>
-        public virtual void Initialize(bool overwrite)
+        internal void Initialize(bool overwrite)
         {
             if (valid && !overwrite)
                 return;
@@ -75,7 +75,7 @@ namespace Spine.Unity
     /// <summary>A skeleton whose animation state advances with the frame loop.</summary>
     public class SkeletonAnimation : SkeletonRenderer, IAnimationStateComponent
     {
-        public AnimationState state;
+        AnimationState state;
 
         public AnimationState AnimationState
         {
@@ -86,7 +86,7 @@ namespace Spine.Unity
             }
         }
 
-        public override void Clear()
+        internal override void Clear()
         {
             base.Clear();
             state = null;
@@ -97,7 +97,7 @@ namespace Spine.Unity
             state = new AnimationState(new AnimationStateData(data));
         }
 
-        public virtual void Update()
+        void Update()
         {
             if (valid && state != null)
                 state.Update(Time.deltaTime);
@@ -112,15 +112,6 @@ namespace Spine.Unity
         Skeleton skeleton;
         AnimationState state;
 
-        public Skeleton Skeleton
-        {
-            get
-            {
-                Initialize(false);
-                return skeleton;
-            }
-        }
-
         public AnimationState AnimationState
         {
             get
@@ -130,7 +121,7 @@ namespace Spine.Unity
             }
         }
 
-        public virtual void Awake()
+        void Awake()
         {
             Initialize(false);
         }
@@ -153,7 +144,7 @@ namespace Spine.Unity
             state = new AnimationState(new AnimationStateData(data));
         }
 
-        public virtual void Update()
+        void Update()
         {
             if (state != null)
                 state.Update(Time.deltaTime);
@@ -163,11 +154,13 @@ namespace Spine.Unity
     /// <summary>Keeps its transform on a bone of a skeleton.</summary>
     public class BoneFollower : MonoBehaviour
     {
-        public SkeletonRenderer skeletonRenderer;
-        public string boneName;
+        [SerializeField]
+        SkeletonRenderer skeletonRenderer;
 
-        [System.NonSerialized]
-        public Bone bone;
+        [SerializeField]
+        string boneName;
+
+        Bone bone;
 
         public SkeletonRenderer SkeletonRenderer
         {
@@ -191,7 +184,7 @@ namespace Spine.Unity
             return bone != null;
         }
 
-        public virtual void LateUpdate()
+        void LateUpdate()
         {
             if (skeletonRenderer == null)
                 return;

@@ -26,7 +26,7 @@ namespace I2.Loc
         public static List<ILocalizationParamsManager> ParamManagers = new List<ILocalizationParamsManager>();
 
         /// <summary>The names of the language source assets that UpdateSources loads from the resources.</summary>
-        public static string[] GlobalSources = { "I2Languages" };
+        static readonly string[] GlobalSources = { "I2Languages" };
 
         /// <summary>When set, a term with no translation shows as &gt;&gt;term&lt;&lt; so that it stands out.</summary>
         public static bool WrapUntranslatedText;
@@ -105,7 +105,7 @@ namespace I2.Loc
             }
         }
 
-        public static void AddSource(LanguageSourceData source)
+        static void AddSource(LanguageSourceData source)
         {
             if (source != null && !Sources.Contains(source))
                 Sources.Add(source);
