@@ -26,12 +26,6 @@ namespace TMPro
             set => m_OnValueChanged = value;
         }
 
-        public TMP_Text textComponent
-        {
-            get => m_TextComponent;
-            set => m_TextComponent = value;
-        }
-
         /// <summary>The text; a change is shown on the text component and reported through onValueChanged.</summary>
         public string text
         {

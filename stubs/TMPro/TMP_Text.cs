@@ -16,7 +16,6 @@ namespace TMPro
 
         [SerializeField] protected string m_text = string.Empty;
         [SerializeField] protected float m_fontSize = 36f;
-        [SerializeField] protected float m_fontSizeMin = 18f;
         [SerializeField] protected float m_fontSizeMax = 72f;
         [SerializeField] protected bool m_enableAutoSizing;
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
@@ -97,12 +96,6 @@ namespace TMPro
                 m_fontSize = value;
                 SetVerticesDirty();
             }
-        }
-
-        public float fontSizeMin
-        {
-            get => m_fontSizeMin;
-            set => m_fontSizeMin = value;
         }
 
         public float fontSizeMax

@@ -14,7 +14,6 @@ namespace UnityEngine
         [SerializeField] Camera m_Camera;
         [SerializeField] int m_SortingOrder;
         [SerializeField] int m_SortingLayerID;
-        [SerializeField] bool m_OverrideSorting;
 
         public RenderMode renderMode
         {
@@ -39,14 +38,6 @@ namespace UnityEngine
             get => m_SortingLayerID;
             set => m_SortingLayerID = value;
         }
-
-        public bool overrideSorting
-        {
-            get => m_OverrideSorting;
-            set => m_OverrideSorting = value;
-        }
-
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
 
         public Canvas rootCanvas
         {

@@ -1,6 +1,4 @@
 // Stand-in for the Unity UI's event data: what the event system hands to the handler interfaces.
-using System.Collections.Generic;
-
 namespace UnityEngine.EventSystems
 {
     public enum MoveDirection
@@ -59,58 +57,28 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
         {
             eligibleForClick = false;
-            pointerId = -1;
             button = InputButton.Left;
         }
 
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
-        public List<GameObject> hovered = new List<GameObject>();
         public bool eligibleForClick { get; set; }
-        public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
-        public float clickTime { get; set; }
-        public int clickCount { get; set; }
-        public Vector2 scrollDelta { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
     }
 
     public struct RaycastResult
     {
-        GameObject m_GameObject;
-
-        public GameObject gameObject
-        {
-            get => m_GameObject;
-            set => m_GameObject = value;
-        }
+        public GameObject gameObject { get; set; }
 
         public BaseRaycaster module;
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
-
-        public bool isValid => module != null && m_GameObject != null;
-
-        public void Clear()
-        {
-            this = default;
-        }
-
-        public override string ToString() => isValid ? "Name: " + m_GameObject.name + ", module: " + module.name : "";
     }
 }

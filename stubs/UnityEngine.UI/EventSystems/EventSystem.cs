@@ -15,17 +15,7 @@ namespace UnityEngine.EventSystems
         BaseInputModule m_CurrentInputModule;
 
         /// <summary>The most recently enabled event system.</summary>
-        public static EventSystem current
-        {
-            get => s_Systems.Count > 0 ? s_Systems[s_Systems.Count - 1] : null;
-            set
-            {
-                if (value == null)
-                    return;
-                s_Systems.Remove(value);
-                s_Systems.Add(value);
-            }
-        }
+        public static EventSystem current => s_Systems.Count > 0 ? s_Systems[s_Systems.Count - 1] : null;
 
         public GameObject firstSelectedGameObject
         {
@@ -37,11 +27,7 @@ namespace UnityEngine.EventSystems
 
         public bool alreadySelecting => m_SelectionGuard;
 
-        public bool sendNavigationEvents
-        {
-            get => m_sendNavigationEvents;
-            set => m_sendNavigationEvents = value;
-        }
+        internal bool sendNavigationEvents => m_sendNavigationEvents;
 
         public BaseInputModule currentInputModule => m_CurrentInputModule;
 

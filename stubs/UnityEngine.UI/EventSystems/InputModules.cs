@@ -148,7 +148,7 @@ namespace UnityEngine.EventSystems
         void ProcessMouse(EventSystem system)
         {
             if (m_Pointer == null)
-                m_Pointer = new PointerEventData(system) { pointerId = -1 };
+                m_Pointer = new PointerEventData(system);
             PointerEventData pointer = m_Pointer;
 
             Vector2 position = input.mousePosition;
@@ -157,17 +157,15 @@ namespace UnityEngine.EventSystems
             pointer.button = PointerEventData.InputButton.Left;
 
             system.RaycastAll(pointer, m_RaycastResults);
-            RaycastResult hit = default;
+            GameObject over = null;
             foreach (RaycastResult result in m_RaycastResults)
             {
                 if (result.gameObject != null)
                 {
-                    hit = result;
+                    over = result.gameObject;
                     break;
                 }
             }
-            pointer.pointerCurrentRaycast = hit;
-            GameObject over = hit.gameObject;
 
             UpdateHover(pointer, over);
 
@@ -177,7 +175,6 @@ namespace UnityEngine.EventSystems
                 pointer.delta = Vector2.zero;
                 pointer.dragging = false;
                 pointer.pressPosition = position;
-                pointer.pointerPressRaycast = hit;
 
                 // Clicking somewhere that cannot be selected drops the current selection.
                 if (ExecuteEvents.GetEventHandler<ISelectHandler>(over) != system.currentSelectedGameObject)
@@ -187,15 +184,7 @@ namespace UnityEngine.EventSystems
                 if (pressed == null)
                     pressed = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
 
-                float time = Time.unscaledTime;
-                if (pressed != null && pressed == pointer.pointerPress && time - pointer.clickTime < 0.3f)
-                    pointer.clickCount++;
-                else
-                    pointer.clickCount = 1;
-                pointer.clickTime = time;
-
                 pointer.pointerPress = pressed;
-                pointer.rawPointerPress = over;
                 pointer.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(over);
             }
 
@@ -226,7 +215,6 @@ namespace UnityEngine.EventSystems
 
                 pointer.eligibleForClick = false;
                 pointer.pointerPress = null;
-                pointer.rawPointerPress = null;
                 pointer.pointerDrag = null;
                 pointer.dragging = false;
             }
@@ -242,14 +230,12 @@ namespace UnityEngine.EventSystems
             for (Transform t = pointer.pointerEnter != null ? pointer.pointerEnter.transform : null; t != null && t != common; t = t.parent)
             {
                 ExecuteEvents.Execute(t.gameObject, pointer, ExecuteEvents.pointerExitHandler);
-                pointer.hovered.Remove(t.gameObject);
             }
 
             pointer.pointerEnter = over;
             for (Transform t = over != null ? over.transform : null; t != null && t != common; t = t.parent)
             {
                 ExecuteEvents.Execute(t.gameObject, pointer, ExecuteEvents.pointerEnterHandler);
-                pointer.hovered.Add(t.gameObject);
             }
         }
 

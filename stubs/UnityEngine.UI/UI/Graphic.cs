@@ -44,8 +44,6 @@ namespace UnityEngine.UI
 
         public virtual Material materialForRendering => material;
 
-        public virtual Texture mainTexture => null;
-
         public RectTransform rectTransform => m_RectTransform != null ? m_RectTransform : (m_RectTransform = GetComponent<RectTransform>());
 
         public Canvas canvas => GetComponentInParent<Canvas>();
@@ -84,10 +82,6 @@ namespace UnityEngine.UI
         protected virtual void UpdateGeometry() { }
 
         public virtual void SetNativeSize() { }
-
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
 
         /// <summary>Whether a raycast at the screen point hits this graphic: inside its rect and let through by the raycast filters above it.</summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
@@ -188,8 +182,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
-
         /// <summary>Sizes the rect to the sprite's pixel size.</summary>
         public override void SetNativeSize()
         {
@@ -217,7 +209,5 @@ namespace UnityEngine.UI
                 SetAllDirty();
             }
         }
-
-        public override Texture mainTexture => m_Texture;
     }
 }

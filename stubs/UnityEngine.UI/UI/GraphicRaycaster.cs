@@ -45,9 +45,7 @@ namespace UnityEngine.UI
                     gameObject = graphic.gameObject,
                     module = this,
                     depth = i,
-                    sortingLayer = c.sortingLayerID,
                     sortingOrder = c.sortingOrder,
-                    screenPosition = eventData.position,
                     index = resultAppendList.Count
                 });
             }

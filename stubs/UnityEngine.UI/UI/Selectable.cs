@@ -37,30 +37,15 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         [SerializeField] Color m_NormalColor;
-        [SerializeField] Color m_HighlightedColor;
-        [SerializeField] Color m_PressedColor;
-        [SerializeField] Color m_SelectedColor;
         [SerializeField] Color m_DisabledColor;
-        [SerializeField] float m_ColorMultiplier;
-        [SerializeField] float m_FadeDuration;
 
         public Color normalColor { get => m_NormalColor; set => m_NormalColor = value; }
-        public Color highlightedColor { get => m_HighlightedColor; set => m_HighlightedColor = value; }
-        public Color pressedColor { get => m_PressedColor; set => m_PressedColor = value; }
-        public Color selectedColor { get => m_SelectedColor; set => m_SelectedColor = value; }
         public Color disabledColor { get => m_DisabledColor; set => m_DisabledColor = value; }
-        public float colorMultiplier { get => m_ColorMultiplier; set => m_ColorMultiplier = value; }
-        public float fadeDuration { get => m_FadeDuration; set => m_FadeDuration = value; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             m_NormalColor = Color.white,
-            m_HighlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
-            m_PressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
-            m_SelectedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
-            m_DisabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            m_ColorMultiplier = 1f,
-            m_FadeDuration = 0.1f
+            m_DisabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f)
         };
     }
 
@@ -113,8 +98,6 @@ namespace UnityEngine.UI
         bool hasSelection;
 
         public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-
-        public static int allSelectableCount => s_Selectables.Count;
 
         public Navigation navigation
         {
@@ -267,47 +250,30 @@ namespace UnityEngine.UI
             DoStateTransition(currentSelectionState, false);
         }
 
-        /// <summary>Shows the state on the target graphic: a tint or a swapped sprite.</summary>
+        /// <summary>Shows the state on the target graphic; of the transitions only a swapped sprite is kept (a tint or an animation would only be drawn).</summary>
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
             if (!gameObject.activeInHierarchy)
                 return;
 
-            Color tint;
-            Sprite sprite;
+            if (m_Transition != Transition.SpriteSwap || image == null)
+                return;
             switch (state)
             {
                 case SelectionState.Highlighted:
-                    tint = m_Colors.highlightedColor;
-                    sprite = m_SpriteState.highlightedSprite;
+                    image.overrideSprite = m_SpriteState.highlightedSprite;
                     break;
                 case SelectionState.Pressed:
-                    tint = m_Colors.pressedColor;
-                    sprite = m_SpriteState.pressedSprite;
+                    image.overrideSprite = m_SpriteState.pressedSprite;
                     break;
                 case SelectionState.Selected:
-                    tint = m_Colors.selectedColor;
-                    sprite = m_SpriteState.selectedSprite;
+                    image.overrideSprite = m_SpriteState.selectedSprite;
                     break;
                 case SelectionState.Disabled:
-                    tint = m_Colors.disabledColor;
-                    sprite = m_SpriteState.disabledSprite;
+                    image.overrideSprite = m_SpriteState.disabledSprite;
                     break;
                 default:
-                    tint = m_Colors.normalColor;
-                    sprite = null;
-                    break;
-            }
-
-            switch (m_Transition)
-            {
-                case Transition.ColorTint:
-                    if (m_TargetGraphic != null)
-                        m_TargetGraphic.CrossFadeColor(tint * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
-                    break;
-                case Transition.SpriteSwap:
-                    if (image != null)
-                        image.overrideSprite = sprite;
+                    image.overrideSprite = null;
                     break;
             }
         }

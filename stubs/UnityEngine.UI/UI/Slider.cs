@@ -11,7 +11,6 @@ namespace UnityEngine.UI
 
         [SerializeField] float m_MinValue;
         [SerializeField] float m_MaxValue = 1f;
-        [SerializeField] bool m_WholeNumbers;
         [SerializeField] protected float m_Value;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
@@ -41,35 +40,15 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool wholeNumbers
-        {
-            get => m_WholeNumbers;
-            set
-            {
-                m_WholeNumbers = value;
-                Set(m_Value);
-            }
-        }
-
         public virtual float value
         {
             get => ClampValue(m_Value);
             set => Set(value);
         }
 
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
-            set => this.value = Mathf.Lerp(minValue, maxValue, value);
-        }
-
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
-        float ClampValue(float input)
-        {
-            float clamped = Mathf.Clamp(input, minValue, maxValue);
-            return wholeNumbers ? Mathf.Round(clamped) : clamped;
-        }
+        float ClampValue(float input) => Mathf.Clamp(input, minValue, maxValue);
 
         protected virtual void Set(float input, bool sendCallback = true)
         {
