@@ -24,6 +24,7 @@ namespace UnityEngine
             Application.ResetEvents();
             PlayerPrefs.ResetAll();
             Random.InitState(seed);
+            Screen.ResetDisplay();
             s_assets.Clear();
             SceneManagement.SceneManager.ResetScenes();
         }

@@ -38,6 +38,13 @@ namespace UnityEngine
         static int s_width = 1920;
         static int s_height = 1080;
 
+        internal static void ResetDisplay()
+        {
+            s_width = 1920;
+            s_height = 1080;
+            fullScreenMode = FullScreenMode.FullScreenWindow;
+        }
+
         public static int width => s_width;
         public static int height => s_height;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
