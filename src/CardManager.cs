@@ -1559,7 +1559,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 		if (HasSoulUpgradeOnCard(card))
 		{
 			// Check for Equipment
-			List<RelicState> relics = saveManager.GetCollectedRelics();
+			IReadOnlyList<RelicState> relics = saveManager.GetCollectedRelics();
 			foreach (RelicState relic in relics)
 			{
 				foreach (IRelicEffect effect in relic.GetEffects())
@@ -3540,7 +3540,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 
 	public float GetHandCardVfxDuration(HandUI.HandVFX vfxType)
 	{
-		if (vfxType == HandUI.HandVFX.Frozen)
+		if (vfxType == HandUI.HandVFX.Freeze)
 		{
 			return allGameData.GetBalanceData().GetAnimationTimingData().cardFrozenAnimationDuration;
 		}
@@ -3669,14 +3669,14 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 			cardState.ResetTraits();
 		}
 
-		List<CardState> graftedCards = saveManager.GetGraftedCardStates();
+		IReadOnlyList<CardState> graftedCards = saveManager.GetGraftedCardStates();
 		for (int i = 0; i < graftedCards.Count; i++)
 		{
 			CardState cardState = graftedCards[i];
 			cardState.ResetTraits();
 		}
 
-		List<CardState> boxedCards = saveManager.GetBoxedCardStates();
+		IReadOnlyList<CardState> boxedCards = saveManager.GetBoxedCardStates();
 		for (int i = 0; i < boxedCards.Count; i++)
 		{
 			CardState cardState = boxedCards[i];

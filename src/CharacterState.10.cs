@@ -58,7 +58,8 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 		None,
 		BeginDestroy,
 		InRemoveList,
-		Destroyed
+		Destroyed,
+		Recycled
 	}
 
 	public enum MovementActionType
@@ -111,7 +112,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 	/// Removes end-of-turn status stacks; called once before and once after post-combat, and each
 	/// effect is handled only on the pass matching its own after-post-combat setting.
 	/// </summary>
-	private IEnumerator RunAfterRoomRolledOver(bool runningAfterPostCombat)
+	public IEnumerator ClearStatusEffects(bool runningAfterPostCombat)
 	{
 		AssertNotDestroyed(DestroyedState.InRemoveList);
 		if (combatManager.IsPlacementPhase)

@@ -102,11 +102,11 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
             // Duality is read once before the loop, so a duality stack added within this same
             // batch does not change hasDuality for the rest of it; that is why the caller sorts
             // duality first.
-            bool hasDuality = CharacterState.CharacterHasDuality(this);
+            bool hasDuality = CharacterHasDuality(this);
             foreach (StatusEffectStackData statusEffectStackData in statusEffectStacks)
             {
                 int count = statusEffectStackData.count;
-                if (applyDuality && hasDuality && CharacterState.IsStatusEffectedByDuality(statusEffectStackData.statusId))
+                if (applyDuality && hasDuality && IsStatusEffectedByDuality(statusEffectStackData.statusId))
                 {
                     count *= 2;
                 }
@@ -982,9 +982,7 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
     }
 
     /// <summary>
-    /// Attaches equipment. Preview units and cards already equipped are ignored. Trait handling
-    /// runs before the empty-effects check, so a card with no effects still gets its traits added
-    /// but is never equipped.
+    /// Attaches equipment. Preview units and cards already equipped are ignored.
     /// </summary>
     public IEnumerator AddEquipment(CardState equipmentCard, ICoreGameManagers coreGameManagers, bool grafted = false)
     {
@@ -997,47 +995,7 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
         {
             yield break;
         }
-        List<CardEffectData> effects = equipmentCard.GetEffects();
-        yield return coreGameManagers.GetCardManager().AddTraitHelper(equipmentCard, false);
-        if (effects == null || effects.Count <= 0)
-        {
-            DebugLogWrapper.LogWarning("somehow there are no effects on this equipment...wtf... " + equipmentCard.GetTitle());
-            yield break;
-        }
-        // Room is made before the card is added to the list, so the limit check counts the old
-        // equipment only.
-        yield return this.RemoveEquipmentToMakeRoomForNewEquipment(equipmentCard, coreGameManagers);
-        this.PrimaryStateInformation.equipment.Add(equipmentCard);
-        if (equipmentCard.HasTrait(typeof(CardTraitUberEquipment)))
-        {
-            this.SpawnOrUpgradeCloneLinkedToOriginal(equipmentCard.GetID());
-        }
-        using (List<CardEffectData>.Enumerator enumerator = effects.GetEnumerator())
-        {
-            while (enumerator.MoveNext())
-            {
-                CardEffectData cardEffectData = enumerator.Current;
-                CardUpgradeData equipUpgradeData = cardEffectData.GetParamCardUpgradeData();
-                if (equipUpgradeData != null)
-                {
-                    CardUpgradeState tempUpgradeState = new CardUpgradeState();
-                    tempUpgradeState.Setup(equipUpgradeData, false, false);
-                    // Each effect that carries an upgrade is applied under the card's id, so
-                    // RemoveEquipment can take off exactly these upgrades later.
-                    yield return this.ApplyCardUpgrade(tempUpgradeState, equipmentCard.GetID(), null, null, false, true, true);
-                    this.charUI.AddEquipment(this, equipUpgradeData);
-                    tempUpgradeState = null;
-                }
-            }
-        }
-        // Only one unit_grafted_equipment stack is kept, however many grafted cards are attached.
-        if (grafted && !this.HasStatusEffect("unit_grafted_equipment"))
-        {
-            this.AddStatusEffect("unit_grafted_equipment", 1, true);
-        }
-        this.statusEffectManager.RegisterAddingEquipment(this, equipmentCard);
-        this.combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnEquipmentAdded, null, true, false, null, 1, null);
-        yield break;
+        yield return this.EquipmentCardEffectsCoroutine(equipmentCard, coreGameManagers, grafted);
     }
 
     /// <summary>

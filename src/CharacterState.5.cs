@@ -517,7 +517,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         yield return this.combatManager.ApplyEffects(effects, casterRoomIndex, this.GetSpawnerCard(), false, null, this, null, true, preEffectsVfxAction, null, onEffectsFired, false, null, dyingCharacter, fireCount, overrideTargetCharacter, false, CardTriggerType.Spawn, sourceCharacterTriggerState, null, null, isFromHiddenTrigger, disableLastSpawnedCharacterTargeting, overrideLastSpawnedCharacter);
         yield break;
     }
-    public void AddStatusEffect(string statusId, int numStacks, CharacterState triggeredByCharacter = null, bool allowModification = true, bool isFromHiddenTrigger = false)
+    public void AddStatusEffect(string statusId, int numStacks = 1, CharacterState triggeredByCharacter = null, bool allowModification = true, bool isFromHiddenTrigger = false)
     {
         this.AddStatusEffect(statusId, numStacks, CharacterState.defaultAddStatusEffectParams, triggeredByCharacter, allowModification, isFromHiddenTrigger, true, false, false);
     }

@@ -313,7 +313,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 	/// <summary>
 	/// This overload uses the default remove parameters. A numStacks of -1 means remove all stacks.
 	/// </summary>
-	public void RemoveStatusEffect(string statusId, int numStacks, bool allowModification = true)
+	public void RemoveStatusEffect(string statusId, int numStacks = -1, bool allowModification = true)
 	{
 		RemoveStatusEffect(statusId, numStacks, defaultRemoveStatusEffectParams, allowModification);
 	}
@@ -712,47 +712,6 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 			}
 			yield return item.Value.State.OnPostClearStatusEffects(coreGameManagers);
 		}
-	}
-
-	/// <summary>
-	/// Clears every effect that matches the pass. The count is zeroed but the entry stays in the
-	/// dictionary, and the dirty list may receive duplicates here.
-	/// </summary>
-	public IEnumerator ClearStatusEffects(bool runningAfterPostCombat)
-	{
-		foreach (var statusEffect in PrimaryStateInformation.statusEffects)
-		{
-			if (statusEffect.Value.State.GetRemoveAtEndOfTurnAfterPostCombat() == runningAfterPostCombat)
-			{
-				if (!PreviewMode)
-				{
-					MasterLogger.LogWarning("status debug: (TODO: remove this later) Character Remove Status Effect " + statusEffect.Value.State.GetPersistentID() + " killcharacter bool: " + statusEffect.Value.State.KillCharacterTest());
-				}
-				statusEffect.Value.State.SetRemoveAtEndOfTurn(false);
-				statusEffect.Value.State.OnStacksRemoved(this, statusEffect.Value.Count, allGameManagers.GetCoreManagers());
-				if (statusEffect.Value.Count != 0 && !PreviewMode)
-				{
-					charUI.RemoveStatusEffect(this, statusEffect.Value, statusEffect.Value.Count, popupNotificationManager);
-				}
-				statusEffect.Value.Count = 0;
-				_primaryStateInformation.statusEffectsDirtied.Add(statusEffect.Key);
-				if (!PreviewMode)
-				{
-					PrimaryStateInformation.statusEffectChangedSignal.Dispatch(statusEffect.Key, 0);
-				}
-				combatManager.QueueTrigger(this, CharacterTriggerData.Trigger.OnStatusEffectChanged, null, true, true,
-					new FireTriggersData
-					{ paramString = statusEffect.Key, paramInt = 0 });
-				// Clearing an effect may kill the character. If it is removed, the loop stops so
-				// no further work is done on a removed character.
-				yield return statusEffect.Value.State.KillCharacterTest();
-				if (IsRemoved())
-				{
-					yield break;
-				}
-			}
-		}
-		yield break;
 	}
 
 	public void ShowStatusEffectIcon(string statusID, bool removed = false)

@@ -266,7 +266,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 
             // Only standard damage that produced visible damage marks the unit as hurt by the last
             // action, whether it came from a spell or from the unit hitting itself.
-            if (damageParams.damageType == Damage.Type.Standard && visualDamage > 0)
+            if (damageParams.damageType == Damage.Type.Default && visualDamage > 0)
             {
                 if (damageParams.damageSourceCard != null && damageParams.damageSourceCard.GetCardType() == CardType.Spell)
                 {
@@ -360,7 +360,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
             // block or soak skips them.
             if (damageToApply > 0 || damageBlocked > 0 || titanSkinSoaked > 0)
             {
-                yield return this.combatManager.QueueAndRunTrigger(this, CharacterTriggerData.Trigger.OnDamageTaken, null, true, true, new FireTriggersData
+                yield return this.combatManager.QueueAndRunTrigger(this, CharacterTriggerData.Trigger.OnHit, null, true, true, new FireTriggersData
                 {
                     paramInt = damageToApply,
                     paramInt2 = (int) damageParams.damageType
@@ -386,43 +386,4 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         }
     }
 
-    /// <summary>
-    /// Runs trigger effects when a hero enters a room or before the enemy turn for other teams.
-    /// There is one charge by default plus one more for each extra fire count any status stack
-    /// grants.
-    /// </summary>
-    private IEnumerator DoOnRoomOrBeforeEnemyTurnStatusEffects(SpawnPoint spawnPoint, bool runTriggerQueue)
-    {
-        if (spawnPoint == null || spawnPoint.GetRoomOwner() == null)
-        {
-            yield break;
-        }
-
-        var roomIndex = spawnPoint.GetRoomOwner().GetRoomIndex();
-        
-        using UsingGenericPoolObject<List<StatusEffectStack>> statusEffectListPoolObj = GenericPools.GetList(out List<StatusEffectStack> listOfStatusStacks);
-        this.GetStatusEffects(ref listOfStatusStacks);
-        
-        int numTriggerCharges = 1;
-        CharacterTriggerData.Trigger characterTrigger = this.GetTeamType() == Team.Type.Heroes
-                                                            ? CharacterTriggerData.Trigger.OnRoomEnteredAfterMove
-                                                            : CharacterTriggerData.Trigger.OnBeforeEnemyTurnStart;
-        foreach (CharacterState.StatusEffectStack sfxStack in listOfStatusStacks)
-        {
-            numTriggerCharges += sfxStack.State.GetAdditionalTriggerFireCountPerStack(this, characterTrigger, sfxStack.Count);
-        }
-
-        yield return this.combatManager.ApplyCharacterEffectsForRoom(characterTrigger, roomIndex, runTriggerQueue, numTriggerCharges, this);
-
-        
-        // The charge count is reset and recomputed for the death-on-floor trigger, because
-        // statuses can grant different counts per trigger.
-        numTriggerCharges = 1;
-        foreach (CharacterState.StatusEffectStack sfxStack in listOfStatusStacks)
-        {
-            numTriggerCharges += sfxStack.State.GetAdditionalTriggerFireCountPerStack(this, CharacterTriggerData.Trigger.OnAnyUnitDeathOnFloor, sfxStack.Count);
-        }
-
-        yield return this.combatManager.ApplyCharacterEffectsForRoom(CharacterTriggerData.Trigger.OnAnyUnitDeathOnFloor, roomIndex, runTriggerQueue, numTriggerCharges, this);
-    }
 }

@@ -611,7 +611,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 
 		// Triggers, ability and room modifiers are removed using the passed upgrade's data, not
 		// the data of the tier that was removed from the list.
-		var uniqueTriggers = upgradeData.GetCardTriggerUpgrades();
+		var uniqueTriggers = upgradeData.GetCharacterTriggerUpgrades();
 		foreach (var uniqueTrigger in uniqueTriggers)
 		{
 			yield return RemoveTrigger(uniqueTrigger, upgradeId);

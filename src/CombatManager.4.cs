@@ -210,7 +210,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
                                 }
 
                                 // initial run preview trigger
-                                yield return RunBossKillPreview(attackRoom, target, attackerState, targetsManager, attackersManager, () =>
+                                yield return ApplyDamageToBossIfPlayerControl(attackRoom, target, targetsManager, attackerState, attackersManager, () =>
                                 {
                                     // this frames boss kill detection as true
                                     attackKillsBoss = true;
@@ -373,20 +373,6 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
 
         // Every queued trigger should have run by the end of a turn.
         VerifyTriggerQueueEmpty();
-    }
-
-    private System.Collections.IEnumerator RunBossKillPreview(RoomState attackRoom, CharacterState target, CharacterState attackerState,
-        ICharacterManager targetsManager, ICharacterManager attackersManager, System.Action ifAttackKillsBoss)
-    {
-        unitCombatTargetCharacters.Clear();
-        attackRoom.AddCharactersToList(unitCombatTargetCharacters, Team.Type.Monsters);
-        int attackDamage = attackerState.IsDestroyed ? 0 : attackerState.GetAttackDamage();
-        yield return ApplyDamageCoroutine(target, null, false, null, targetsManager, attackerState, attackersManager, attackDamage);
-        // Ethereal bosses and bosses that are not the final boss never start the kill pause.
-        if (target.IsDead && target.IsBoss && !target.IsEthereal() && saveManager.IsFinalBoss(target, false))
-        {
-            ifAttackKillsBoss?.Invoke();
-        }
     }
 
     /// <summary>
@@ -605,26 +591,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
 
     private System.Collections.IEnumerator CardPlayPreviewStack(EffectQueueData queueData, CardState card, RoomState room, bool allowEffects)
     {
-        // always clear trigger queue, could have been left over from a previous queue during a preview
-        VerifyTriggerQueueEmpty(true);
-
-        yield return CardPlayStack(queueData);
-
-        if (allowEffects)
-        {
-            // Account for cases where CardPlayStack early-returns without invoking EffectsFiredDelayAction (e.g. hyper incompatibility)
-            // Ensure OnCardPreviewPlayed still executes so preview stats capture cost/pyre and other pipeline values.
-            if (!_primaryTriggerQueue.Any(et => et.eff != CombatManager.EffectQueueId.EffectsFired))
-            {
-                VerifyTriggerQueueEmpty(true);
-                _primaryTriggerQueue.Enqueue(new CombatManager.TriggerQueueData { eff = CombatManager.EffectQueueId.EffectsFired, queueData = queueData });
-                yield return RunTriggerQueue();
-            }
-        }
-        else
-        {
-            VerifyTriggerQueueEmpty(true);
-        }
+        return ApplyPreviewEffects(queueData, card, room, allowEffects);
     }
 
     private System.Collections.IEnumerator OnBeforeCardPreviewPlayed(CardState card, int roomIndex, CharacterState characterThatActivatedAbility)
@@ -724,7 +691,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         temporaryTriggerQueueEnabled = enable;
         saveManager.PreviewMode = enable;
         playerManager.PreviewMode = enable;
-        roomManager.SetPreviewState(enable ? CharacterState.CombatPreviewState.Preview : CharacterState.CombatPreviewState.Off);
+        roomManager.SetPreviewState(enable ? CharacterState.CombatPreviewState.On : CharacterState.CombatPreviewState.Off);
         characters.ForEach(character => character.TemporaryPreviewsEnabled = enable);
 
         // A card preview updates its own UI afterwards, so the general refresh runs only for other
@@ -870,7 +837,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
                 bool monstersToTarget = false;
                 bool heroesToTarget = false;
                 List<CharacterState> allCharacters = new List<CharacterState>();
-                room.AddCharactersToList(allCharacters);
+                room.AddCharactersToList(allCharacters, Team.Type.Heroes | Team.Type.Monsters);
 
                 foreach (CharacterState character in allCharacters)
                 {

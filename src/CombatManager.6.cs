@@ -160,7 +160,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         }
     }
 
-    private IEnumerator ClearStatusEffectsInRoom(RoomState room, bool runningAfterPostCombat)
+    private IEnumerator ClearStatusEffects(RoomState room, bool runningAfterPostCombat)
     {
         using (GenericPools.GetList<CharacterState>(out var characters))
         {

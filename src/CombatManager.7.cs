@@ -432,7 +432,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         yield return CoreUtil.WaitForSecondsOrBreak(ActiveTiming.MonsterTeamTurnEnd);
     }
 
-    public IEnumerator QueueSentryTriggersForMovedCharacter(int roomIndex, CharacterState movedCharacter, bool runTriggerQueue)
+    public IEnumerator SentryCharacterTrigger(CharacterState movedCharacter, int roomIndex, bool runTriggerQueue = true)
     {
         RoomState room = roomManager.GetRoom(roomIndex);
         if (room == null)

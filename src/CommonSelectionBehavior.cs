@@ -1277,7 +1277,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     }
 
     if (roomTargetingUI != null) {
-      roomTargetingUI.CharacterPlacementPreview(null, null, monsterManager);
+      roomTargetingUI.CharacterPlacementPreview(null, (CharacterData)null, monsterManager);
       selectedRoom?.SetSpawnPlacementPreviewsCharacterVisible(false);
     }
     if (selectedRoom != null) {

@@ -507,7 +507,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
         {
             return;
         }
-        else if (saveManager.GetGameSequence() == SaveData.GameSequence.None)
+        else if (saveManager.GetGameSequence() == SaveData.GameSequence.Initial)
         {
             Debug.LogWarning("Aborting EndGame because we just restarted the run.");
             return;
@@ -853,7 +853,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
                     FinishGameOver();
                 });
             }
-            else if (saveManager.GetGameSequence() != SaveData.GameSequence.None)
+            else if (saveManager.GetGameSequence() != SaveData.GameSequence.Initial)
             {
                 saveManager.StartLoad(runType, sharecode, success =>
                 {

@@ -622,7 +622,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 				createCharacter.GetCharacterUI().DisplayCheatIds(combatManager.CheatUnitInfoEnabled);
 				if (!saveManager.PreviewMode)
 				{
-					gameCamera?.Shake(saveManager.GetCameraShakeEnabled());
+					gameCamera?.Shake(saveManager.GetCameraShakeEnabled(), new ScreenManager.CameraShakeParams());
 					if (!createCharacter.IsPyreHeart())
 					{
 						saveManager.IncrementRunStat(RunStat.StatType.UnitsSummoned);

@@ -1153,10 +1153,6 @@ public sealed class ReplayManager : MonoBehaviour, IProvider, IClient
 		CombatManager.Phase combatPhase = combatManager?.GetCombatPhase() ?? CombatManager.Phase.MonsterTurn;
 
 		if (combatPhase == CombatManager.Phase.MonsterTurn ||
-			combatPhase == CombatManager.Phase.PlayEnemyCards ||
-			combatPhase == CombatManager.Phase.BeginEnemyCardPlayback ||
-			combatPhase == CombatManager.Phase.PlayPlayerCards ||
-			combatPhase == CombatManager.Phase.BeginPlayerCardPlayback ||
 			combatPhase == CombatManager.Phase.EndOfCombat)
 		{
 			return false;
@@ -1167,7 +1163,7 @@ public sealed class ReplayManager : MonoBehaviour, IProvider, IClient
 
 		// The player has control only once the hand for this turn has been drawn, no card is still
 		// animating, and a combat phase is active.
-		if (!isDrawHandComplete || areCardsStillAnimating || combatPhase == CombatManager.Phase.None)
+		if (!isDrawHandComplete || areCardsStillAnimating || combatPhase == CombatManager.Phase.Start)
 		{
 			return false;
 		}
@@ -1181,7 +1177,7 @@ public sealed class ReplayManager : MonoBehaviour, IProvider, IClient
 
 		if (screenManager != null && screenManager.GetScreenActive(screenName))
 		{
-			UIScreen uiScreen = screenManager.GetScreen(screenName);
+			UIScreen uiScreen = screenManager.GetScreen(screenName) as UIScreen;
 
 			// The screen must be active, of type T, and interactable; otherwise screen stays null
 			// and the method returns false.

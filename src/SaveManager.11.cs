@@ -623,7 +623,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     this.Save(true, true);
     // The restart mode flag stays set until combat leaves the Inactive phase, not just until the
     // run loads.
-    while (this.combatManager == null || this.combatManager.GetCombatPhase() == CombatManager.CombatPhase.Inactive)
+    while (this.combatManager == null || this.combatManager.GetCombatPhase() == CombatManager.Phase.Start)
       yield return null;
     this.IsInRestartBattleMode = false;
   }

@@ -983,7 +983,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     public void IncrementTrackedValueBuffsApplied(int amount, string statusEffectId)
     {
         StatusEffectData statusEffectData = allGameManagers.GetStatusEffectManager().GetStatusEffectDataById(statusEffectId);
-        if (statusEffectData != null && statusEffectData.GetDisplayCategory() == StatusEffectData.DisplayCategory.Beneficial)
+        if (statusEffectData != null && statusEffectData.GetDisplayCategory() == StatusEffectData.DisplayCategory.Positive)
         {
             IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.SoulBuffsApplied);
             CheckForNewUnlocks();

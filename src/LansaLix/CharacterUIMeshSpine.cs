@@ -324,7 +324,7 @@ namespace LansaLix
 
             // The dissolve tween survives while the character is only in the remove list, so a
             // death dissolve can finish. Color and grayscale tweens are always killed.
-            if (destroyedState >= CharacterState.DestroyedState.TransferList)
+            if (destroyedState >= CharacterState.DestroyedState.Destroyed)
             {
                 KillTween(ref _dissolveTweener);
             }
