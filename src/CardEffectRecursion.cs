@@ -88,13 +88,13 @@ public sealed class CardEffectRecursion : CardEffectBase, ICardTargetingCardEffe
                 break;
             case TargetMode.Exhaust:
                 trackedValueType = isSubtypeTarget
-                    ? CardStatistics.TrackedValueType.SubtypeInConsumed
-                    : CardStatistics.TrackedValueType.TypeInConsumed;
+                    ? CardStatistics.TrackedValueType.SubtypeInExhaustPile
+                    : CardStatistics.TrackedValueType.TypeInExhaustPile;
                 break;
             case TargetMode.Eaten:
                 trackedValueType = isSubtypeTarget
-                    ? CardStatistics.TrackedValueType.SubtypeEaten
-                    : CardStatistics.TrackedValueType.TypeEaten;
+                    ? CardStatistics.TrackedValueType.SubtypeInEatenPile
+                    : CardStatistics.TrackedValueType.TypeInEatenPile;
                 break;
         }
 

@@ -1012,7 +1012,7 @@ public sealed partial class CardState : ILocalizationEffectPower, IFromFileLoada
     /// With includeCurrentTraitEffectText the text is regenerated with this card as its parent.
     /// Otherwise the cached text from the last UpdateCardBodyText is returned.
     /// </summary>
-    public string GetCardText(CardStatistics cardStatistics, SaveManager saveManager = null, bool includeCurrentTraitEffectText = false)
+    public string GetCardText(CardStatistics cardStatistics = null, SaveManager saveManager = null, bool includeCurrentTraitEffectText = false)
     {
         if (includeCurrentTraitEffectText)
         {

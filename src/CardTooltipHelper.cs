@@ -79,7 +79,7 @@ public static class CardTooltipHelper
                 yield return value;
             }
         }
-        using LansaLix.UsingGenericPoolObject<List<string>> usingGenericPoolObject = LansaLix.GenericPools.GetList(out var result);
+        using LansaLix.UsingGenericPoolObject<List<string>> usingGenericPoolObject = LansaLix.GenericPools.GetList<string>(out var result);
         // When tooltips are suppressed, the list stays empty and the loop below yields nothing.
         if (!cardEffectState.GetStatusEffectTooltipsSuppressed())
         {
@@ -157,7 +157,7 @@ public static class CardTooltipHelper
         // A state type that cannot be resolved leaves this null. The trigger check below then
         // simply finds no match, and nothing is logged here.
         Type effectStateType = LansaLix.TypeNameCache.GetType(cardEffectData.GetEffectStateName());
-        using LansaLix.UsingGenericPoolObject<List<string>> usingGenericPoolObject = LansaLix.GenericPools.GetList(out var result);
+        using LansaLix.UsingGenericPoolObject<List<string>> usingGenericPoolObject = LansaLix.GenericPools.GetList<string>(out var result);
         if (!cardEffectData.GetStatusEffectTooltipsSuppressed())
         {
             foreach (StatusEffectStackData paramStatusEffect in cardEffectData.GetParamStatusEffects())

@@ -770,7 +770,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
     {
         AssertNotDestroyed();
         Vector3 startPt;
-        using (GenericPools.GetList(out var boneLocationsFound))
+        using (GenericPools.GetList<Vector3>(out var boneLocationsFound))
         {
             GetVfxPositions(boneLocationsFound, startLoc);
             if (boneLocationsFound.Count > 0)
@@ -1711,7 +1711,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         // A pool of 2 is ensured for the prefab before spawning.
         vfxManager.SetupVfxPool(vfxPrefab, null, 2, 2);
 
-        using (GenericPools.GetList(out var locationsFound))
+        using (GenericPools.GetList<Vector3>(out var locationsFound))
         {
             GetVfxPositions(locationsFound, vfxAtLoc.GetSpawnLocation());
             GetSpecialCaseVfxPositions(characterState, reason, locationsFound, out Transform specialAttachTransform, out CharacterState specialAttachCharacter);

@@ -158,7 +158,7 @@ public static partial class CheatManager
             ForceManual(nameof(Command_AdjustGold));
             return;
         }
-        if (sign != InputSign.None)
+        if (sign != InputSign.Neutral)
         {
             saveManager.AdjustGold(number);
         }

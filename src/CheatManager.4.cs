@@ -615,7 +615,7 @@ public static partial class CheatManager
 
         // A value with "+" or "-" is passed to AdjustTowerHP, which depends on numee already
         // carrying the sign from the parse. A bare number sets the HP exactly.
-        if (operationType != InputSign.None)
+        if (operationType != InputSign.Neutral)
         {
             saveManager.AdjustTowerHP(numee);
         }
@@ -668,7 +668,7 @@ public static partial class CheatManager
     {
         // A sign is required here. A bare number is rejected because this command only adjusts the
         // level by an amount.
-        if (!ValidatePositiveNegativeStringInput(amount, out int numee, out var operationType) || operationType == InputSign.None)
+        if (!ValidatePositiveNegativeStringInput(amount, out int numee, out var operationType) || operationType == InputSign.Neutral)
         {
             ForceManual(nameof(Command_AdjustClassLevel));
             return;
@@ -788,7 +788,7 @@ public static partial class CheatManager
 
         saveManager.Cheat_UnitValidateAttack(unitId, atk, out CheatTestResult result);
 
-        if (result == CheatTestResult.ValidationOk)
+        if (result == CheatTestResult.Pass)
         {
             LogSuccess($"SUCCESS");
         }
@@ -812,7 +812,7 @@ public static partial class CheatManager
 
         saveManager.Cheat_UnitValidateHp(unitId, hp, out CheatTestResult result);
 
-        if (result == CheatTestResult.ValidationOk)
+        if (result == CheatTestResult.Pass)
         {
             LogSuccess($"SUCCESS");
         }
@@ -853,7 +853,7 @@ public static partial class CheatManager
         Team.Type team_type = team == "monster" || team == "player" ? Team.Type.Monsters : Team.Type.Heroes;
         saveManager.Cheat_RoomValidateEmpty(team_type, roomIndex, out CheatTestResult result);
 
-        if (result == CheatTestResult.ValidationOk)
+        if (result == CheatTestResult.Pass)
         {
             LogSuccess($"SUCCESS");
         }

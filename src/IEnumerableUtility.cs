@@ -55,8 +55,8 @@ public static class IEnumerableUtility
         return count;
     }
 
-    public static T RandomElement<T>(this IEnumerable<T> list, RngId rngId) => list.ElementAt(RandomManager.Range(0, list.Count(), rngId));
-    public static T RandomElement<T>(this List<T> list, RngId rngId)        => list.ElementAt(RandomManager.Range(0, list.Count, rngId));
+    public static T RandomElement<T>(this IEnumerable<T> list, RngId rngId = RngId.NonDeterministic) => list.ElementAt(RandomManager.Range(0, list.Count(), rngId));
+    public static T RandomElement<T>(this List<T> list, RngId rngId = RngId.NonDeterministic)        => list.ElementAt(RandomManager.Range(0, list.Count, rngId));
 
     /// <summary>
     /// A successful pop removes the picked item, so the list shrinks by one. On null or empty it
