@@ -1093,6 +1093,21 @@ public sealed partial class CardState : ILocalizationEffectPower, IFromFileLoada
             
         return false;
     }
+
+    public bool TryGetTraitState<T>(out T traitState) where T : class
+    {
+        foreach (var cardTraitState in GetTraitStates())
+        {
+            if (cardTraitState is T found)
+            {
+                traitState = found;
+                return true;
+            }
+        }
+
+        traitState = null;
+        return false;
+    }
     
     /// <summary>
     /// Exact type match only. Subclasses of the given type do not count.

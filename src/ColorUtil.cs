@@ -33,7 +33,7 @@ public static class ColorUtil
     /// ColorUtility.ToHtmlStringRGB, kept per colour so that rich text built every frame does not
     /// format the same colour again.
     /// </summary>
-    public static string ToHtmlStringRGBCached(Color color)
+    public static string ToHtmlStringRGBCached(this Color color)
     {
         if (!htmlStringRGBCache.TryGetValue(color, out string html))
         {

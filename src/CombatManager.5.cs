@@ -840,28 +840,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
 
     private IEnumerator MoveAllTFBBossesIntoFinalAnimationAsync(CharacterState dyingCharacter)
     {
-        // Each boss that reacts waits this fade delay first, so the reactions play one after
-        // another.
-        float attackFadeDelayHead = ActiveTiming.BackgroundFadeDelay;
-        using var _ = GenericPools.GetList<CharacterState>(out var tfbBosses);
-        GetAllTFBBosses(tfbBosses, heroManager);
-
-        foreach (CharacterState tfbBoss in tfbBosses)
-        {
-            // The dying boss and bosses in other rooms are skipped.
-            if (dyingCharacter == tfbBoss) continue;
-            if (tfbBoss.GetCurrentRoomIndex() != dyingCharacter.GetCurrentRoomIndex()) continue;
-
-            if (tfbBoss != null && tfbBoss.GetSourceCharacterData())
-            {
-                if (attackFadeDelayHead > 0f)
-                {
-                    yield return new WaitForSeconds(attackFadeDelayHead);
-                }
-
-                tfbBoss.GetCharacterUI().PlayBossFinalThoughts(allGameManagers.GetAllGameData().GetBalanceData().GetPerCharacterAnimationTransitionDelay());
-            }
-        }
+        return PlayTfbBossDeathSequence(dyingCharacter);
     }
 
     private void GetAllTFBBosses(List<CharacterState> results, HeroManager heroManager)

@@ -54,7 +54,7 @@ public static class CoreUtil
     /// <summary>
     /// Whether min &lt;= value &lt;= max.
     /// </summary>
-    public static bool INRANGE(int value, int min, int max) => value >= min && value <= max;
+    public static bool INRANGE(this int value, int min, int max) => value >= min && value <= max;
 
     /// <summary>
     /// Whether min &lt;= value &lt;= max.

@@ -300,7 +300,7 @@ public static class LocalizationUtil
 		return LanguageNameKeyPrefix + languageCode;
 	}
 
-	public static string FormatNumber(int number)
+	public static string FormatNumber(this int number)
 	{
 		// "n0" groups thousands with no decimals, e.g. 12345 shows as "12,345" in English.
 		return number.ToString("n0", CurrentCulture);
@@ -345,7 +345,7 @@ public static class LocalizationUtil
 		return string.Format(formatKey.Localize(), FormatNumber(number));
 	}
 
-	public static string LocalizeWithNumberPlural(string formatKey, int number)
+	public static string LocalizeWithNumberPlural(this string formatKey, int number)
 	{
 		// The displayed text is the culture-formatted number, while the raw int drives plural
 		// selection.
