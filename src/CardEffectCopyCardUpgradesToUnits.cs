@@ -65,7 +65,7 @@ public sealed class CardEffectCopyCardUpgradesToUnits : CardEffectBase
                 // Only visible, stackable effects in the Default display category are copied.
                 if(visualStatusEffectStack.State.IsHidden() 
                     || !visualStatusEffectStack.State.IsStackable() 
-                    || visualStatusEffectStack.State.GetDisplayCategory() != StatusEffectData.DisplayCategory.Default)
+                    || visualStatusEffectStack.State.GetDisplayCategory() != StatusEffectData.DisplayCategory.Positive)
                 {
                     statusEffectStacks.RemoveAt(i);
                 }

@@ -241,8 +241,8 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
     private static readonly Dictionary<Team.Type, string> TeamToCheatFormatString =
         new Dictionary<Team.Type, string>
         {
-            {Team.Type.Monsters, "E{0}"},
-            {Team.Type.Players, "P{0}"}
+            {Team.Type.Heroes, "E{0}"},
+            {Team.Type.Monsters, "P{0}"}
         };
 
     // Scale applied per step of size difference from the source character's size.
@@ -1260,7 +1260,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         {
             if (showNumber)
             {
-                var notif = new PopupNotificationUI.NotificationData() { text = damage.ToString(), colorType = doingDamage ? ColorDisplayData.ColorType.DAMAGE : ColorDisplayData.ColorType.HEAL, outerTrainBoss = charState.IsOuterTrainBoss(), source = PopupNotificationUI.Source.DamageHeal, sprite = relicState?.GetIcon()};
+                var notif = new PopupNotificationUI.NotificationData() { text = damage.ToString(), colorType = doingDamage ? ColorDisplayData.ColorType.Negative : ColorDisplayData.ColorType.Positive, outerTrainBoss = charState.IsOuterTrainBoss(), source = PopupNotificationUI.Source.DamageHeal, sprite = relicState?.GetIcon()};
                 popupNotificationManager.ShowNotification(notif, this);
             }
             if (doingDamage)
