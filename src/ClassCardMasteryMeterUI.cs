@@ -23,7 +23,7 @@ public class ClassCardMasteryMeterUI : MonoBehaviour, IDataView<ClassCardMastery
     {
         // A missing collection, or one with zero cards, hides the entry, so the meter never shows
         // a share of an empty set.
-        if (data == null || data.cardData == null || data.cardData.totalCards == 0)
+        if (data == null || data.cardData.totalCards == 0)
         {
             Clear();
             return;

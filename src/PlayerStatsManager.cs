@@ -94,11 +94,11 @@ public class PlayerStatsManager
         statComparisonResult = null;
         
         MetagameSaveData.LastStatHighlight lastStatHighlight = _saveManager.GetLastStatHighlight();
-        StatComparisonType lastType = lastStatHighlight?.comparisonType ?? StatComparisonType.All;
-        StatResultType lastFriendResult = lastStatHighlight?.friendResultType ?? StatResultType.All;
+        StatComparisonType lastType = lastStatHighlight?.comparisonType ?? StatComparisonType.None;
+        StatResultType lastFriendResult = lastStatHighlight?.friendResultType ?? StatResultType.None;
 
         // Compare against friends
-        if (lastType == StatComparisonType.Local || lastType == StatComparisonType.All)
+        if (lastType == StatComparisonType.Local || lastType == StatComparisonType.None)
         {
             List<IStatComparisonResult> friendStats = GetFriendStatComparisons(currentRunData);
 
@@ -116,7 +116,7 @@ public class PlayerStatsManager
 
             // Also runs when the narrow-loss search above found nothing, so it can fall back to a
             // random friend the player beat.
-            if (lastFriendResult == StatResultType.Worse || lastFriendResult == StatResultType.All ||
+            if (lastFriendResult == StatResultType.Worse || lastFriendResult == StatResultType.None ||
                 statComparisonResult == null)
             {
                 IEnumerable<IStatComparisonResult> filteredFriendStats =

@@ -310,8 +310,8 @@ public sealed class UnitAbilitySelectionBehaviour : CommonSelectionBehavior
 		}
 		else
 		{
-			// Rewrite ActionStepError to UnitAbilityError so the combat script can be more exact about what errors can happen here.
-			lastSelectionError = cardError != SelectionError.None ? cardError : SelectionError.UnitAbilityError;
+			// A failed play must always report an error; None becomes Invalid.
+			lastSelectionError = cardError != SelectionError.None ? cardError : SelectionError.Invalid;
 
 			if( cardError == SelectionError.InvalidTarget )
             {
