@@ -101,7 +101,7 @@ public sealed class AbilityCounterUI : MonoBehaviour, IClient, ICharacterNotific
             return;
         }
 
-        var count = monsterManager.GetNumCharactersWithAvailableAbility();
+        var count = monsterManager.GetNumCharactersWithAvailableAbility(false, false);
         bool shouldShow = !combatManager.IsPlacementPhase &&
                           combatManager.GetCombatPhase() == CombatManager.Phase.MonsterTurn && 
                           count > 0;
@@ -192,7 +192,7 @@ public sealed class AbilityCounterUI : MonoBehaviour, IClient, ICharacterNotific
         // is stopped.
         using (LansaLix.GenericPools.GetList<CharacterState>(out var characters))
         {
-            monsterManager.CollectCharactersWithAvailableAbility(characters);
+            monsterManager.CollectCharactersWithAvailableAbility(characters, false, false);
             var currentRoom = roomManager.CurrentSelectedRoom;
             int nearestRoom = -1;
             foreach (var character in characters)

@@ -250,9 +250,9 @@ public class AnimateCardEffects : MonoBehaviour
         // A layer with no texture takes the base size. The base itself falls back to 972 x 1176.
         var baseWidth = isBase ? LayerTransformInfo.defaultWidth : baseLayerTransInfo.textureWidth;
         var baseHeight = isBase ? LayerTransformInfo.defaultHeight : baseLayerTransInfo.textureHeight;
-        // For a moving texture layer, the layer transform is sized by the MovingTextureTex
-        // texture. The moving transform further down is sized by Tex.
-        var textureId = layerTransInfo.effectType == CardEffectsMaterial.EffectType.MovingTexture ? CardEffectsMaterial.ShaderPropSuffix.MovingTextureTex : CardEffectsMaterial.ShaderPropSuffix.Tex;
+        // For a moving texture layer, the layer transform is sized by the Mask texture. The
+        // moving transform further down is sized by Tex.
+        var textureId = layerTransInfo.effectType == CardEffectsMaterial.EffectType.MovingTexture ? CardEffectsMaterial.ShaderPropSuffix.Mask : CardEffectsMaterial.ShaderPropSuffix.Tex;
         var texture = _material.GetTexture(CardEffectsMaterial.ShaderPropName(layer + CardEffectsMaterial.FIRST_LAYER_ID, textureId));
         layerTransInfo.textureWidth = texture != null ? texture.width : baseWidth;
         layerTransInfo.textureHeight = texture != null ? texture.height : baseHeight;

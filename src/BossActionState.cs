@@ -184,7 +184,7 @@ public class BossActionState
         {
             CardEffectState state = new CardEffectState();
 
-            state.Setup(actionEffects[i], Team.Type.Monsters);
+            state.Setup(actionEffects[i], Team.Type.Monsters, null);
 
             _actionEffects.Add(state);
         }

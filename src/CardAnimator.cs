@@ -360,8 +360,8 @@ public sealed class CardAnimator : MonoBehaviour, IClient
         if (parameters.showingReform) trailType = TrailType.Consume;
         else if (parameters.discardEffect != HandUI.DiscardEffect.Default) trailType = TrailType.Discard;
 
-        // Cards spawned here get a centered trail; existing hand cards trail from where they are.
-        var trailLocation = parameters.NewCardCreated() ? CardTrailManager.TrailLocation.Center : CardTrailManager.TrailLocation.FromPosition;
+        // Animated cards, new or existing, trail in the hand's space.
+        var trailLocation = CardTrailManager.TrailLocation.Hand;
         var cardTrailFX = gameVfxManager.CardTrailManager.AttachTrail(cardUI.transform, trailType, trailLocation);
 
         VFXData cardFXToPlay = null;

@@ -57,10 +57,10 @@ public class CardChoiceItem : MonoBehaviour, IDataView<CardData>, IDataViewBase,
 			cardState = new CardState(cardData, saveManager);
 
 		if (cardState != null) {
-			// enable selects ScreenDisabled and false selects DevotionFission, as the code stands.
+			// An enabled choice shows as a screen card, a disabled one as ineligible.
 			cardUI.SetUIState(enable
-					? CardUI.CardUIState.ScreenDisabled
-					: CardUI.CardUIState.DevotionFission);
+					? CardUI.CardUIState.Screen
+					: CardUI.CardUIState.Ineligible);
 			// Relic modifiers are applied to the state before it is rendered.
 			relicManager.ApplyCardStateModifiers(cardState);
 			cardUI.ApplyStateToUI(cardState, cardStats, monsterManager, heroManager,

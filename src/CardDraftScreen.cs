@@ -318,7 +318,7 @@ public sealed class CardDraftScreen : DraftScreenBase
       else
         cardDraftBgItem.gameObject.SetActive(false);
     }
-    this.resizer.ApplyDimensions((float) activeDraftCards, 0.0f, Ease.Unset, 0.0f);
+    this.resizer.ApplyDimensions(activeDraftCards, 0.0f, Ease.Unset, 0.0f);
   }
 
   public override bool ApplyScreenInput(

@@ -55,7 +55,7 @@ public class CardEffectAddStatusEffect : CardEffectBase
 		{
 			// Tests draw from the preview stream so they do not change what real battle rolls
 			// produce.
-			var rngId = isTest ? RngId.BattlePreview : RngId.Battle;
+			var rngId = isTest ? RngId.BattleTest : RngId.Battle;
 			statusEffectStack = CoreUtil.RandomElement(paramStatusEffectDatas, rngId);
 		}
 
@@ -175,7 +175,7 @@ public class CardEffectAddStatusEffect : CardEffectBase
 			for (int index = cardEffectParams.targets.Count - 1; index >= 0; index--)			
 			{			
 				CharacterState target = cardEffectParams.targets[index];					
-				RngId rngId = coreGameManagers.GetSaveManager().PreviewMode ? RngId.BattlePreview : RngId.Battle;					
+				RngId rngId = coreGameManagers.GetSaveManager().PreviewMode ? RngId.BattleTest : RngId.Battle;					
 				if (cardEffectId == 0 || RandomManager.Range(0, 100, rngId) < cardEffectId)	
 				{	
 					int newIntRange = statusEffectStack.count;		

@@ -70,7 +70,7 @@ public class CardEffectAttackTargetsWithSelfUnit : CardEffectBase
         if (!coreGameManagers.GetSaveManager().PreviewMode)
         {
             TargetHelper.AttackInfo attackInfo = new TargetHelper.AttackInfo();
-            room.AddCharactersToList(attackInfo.othersInRoom, Team.Type.Players);
+            room.AddCharactersToList(attackInfo.othersInRoom, Team.Type.Monsters);
             yield return combatManager.DoForegroundMoveAnimations(attackInfo);
         }
     }

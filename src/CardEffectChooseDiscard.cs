@@ -304,7 +304,7 @@ public sealed class CardEffectChooseDiscard : CardEffectBase, ICardEffectUiDialo
                     // unlike ConsumeAndForge, no forge notification is shown.
                     if (totalSmelt > 0)
                     {
-                        saveManager.AdjustForgePoints(totalSmelt);
+                        saveManager.AdjustForgePoints(totalSmelt, null);
                     }
 
                     if (totalEmber > 0)
@@ -321,7 +321,7 @@ public sealed class CardEffectChooseDiscard : CardEffectBase, ICardEffectUiDialo
                     // Progress Forge based on destroyed card cost
                     if (TryGetSmeltedCardForgeAmount(chosenCard, selectedRoom, coreGameManagers, out int smeltedForgeAmount))
                     {
-                        saveManager.AdjustForgePoints(smeltedForgeAmount);
+                        saveManager.AdjustForgePoints(smeltedForgeAmount, null);
                         CardForgeHelper.ShowRoomForgedNotification(smeltedForgeAmount, selectedRoom, sysManagers);
                     }
 
@@ -370,8 +370,8 @@ public sealed class CardEffectChooseDiscard : CardEffectBase, ICardEffectUiDialo
             // keeping its modifiers.
             if (allChoices.Count > 0)
             {
-                CardData randomChoice = allChoices.RandomElement(LansaLix.RngId.Battle);
-                cardManager.AddNewCard(randomChoice, CardPile.HandPile);
+                CardData randomChoice = allChoices.RandomElement(RngId.Battle);
+                cardManager.AddNewCard(randomChoice, CardPile.HandPile, false, false);
                 cardManager.RefreshHandCards(true);
             }
             else 

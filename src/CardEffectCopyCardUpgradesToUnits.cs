@@ -62,10 +62,10 @@ public sealed class CardEffectCopyCardUpgradesToUnits : CardEffectBase
             for (int i = statusEffectStacks.Count - 1; i >= 0; --i)
             {
                 CharacterState.StatusEffectStack visualStatusEffectStack = statusEffectStacks[i];
-                // Only visible, stackable effects in the Default display category are copied.
+                // Only visible, stackable effects in the Positive display category are copied.
                 if(visualStatusEffectStack.State.IsHidden() 
                     || !visualStatusEffectStack.State.IsStackable() 
-                    || visualStatusEffectStack.State.GetDisplayCategory() != StatusEffectData.DisplayCategory.Default)
+                    || visualStatusEffectStack.State.GetDisplayCategory() != StatusEffectData.DisplayCategory.Positive)
                 {
                     statusEffectStacks.RemoveAt(i);
                 }

@@ -40,7 +40,7 @@ public sealed class CardEffectDamageWithTrample : CardEffectDamage
 
             if (trampleDamage > 0)
             {
-                CharacterState farmostEnemy = StatusEffectTrampleState.FindTrampleTarget(null, target);
+                CharacterState farmostEnemy = StatusEffectTrampleState.FindTrampleTarget((CharacterState)null, target);
                 if (farmostEnemy != null)
                 {
                     // The carried hit is typed Trample and passes no played card, relic or

@@ -33,7 +33,7 @@ public sealed class CardEffectDespawnCharacter : CardEffectBase
         RelicManager relicManager = AllGameManagers.Instance?.GetRelicManager();
         bool shouldDisableEffect = ShouldDisableEffect(cardEffectData.GetParamBool(), relicManager);
         
-        outText = !shouldDisableEffect ? string.Format("CardEffectDespawnCharacter_CardText".Localize(), cardEffectData.GetIntInRange()) : string.Empty;
+        outText = !shouldDisableEffect ? string.Format("CardEffectDespawnCharacter_CardText".Localize(), cardEffectData.GetIntInRange(RngId.NonDeterministic)) : string.Empty;
     }
 
     public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)

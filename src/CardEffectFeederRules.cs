@@ -59,7 +59,7 @@ public sealed class CardEffectFeederRules : CardEffectBase
 		RoomState currentRoom = cardEffectParams.targets[0].GetCurrentRoom();
 		using (GenericPools.GetList(out var foodTargets, cardEffectParams.targets))
 		{
-			using (GenericPools.GetList(out var roomMonsters))
+			using (GenericPools.GetList<CharacterState>(out var roomMonsters))
 			{
 				currentRoom.AddCharactersToList(roomMonsters, Team.Type.Monsters);
 				// The room is selected in the UI and the rules run only when a monster in that

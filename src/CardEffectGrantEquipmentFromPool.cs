@@ -59,7 +59,7 @@ public class CardEffectGrantEquipmentFromPool : CardEffectBase, ICardEffectAddsC
         }
 
         // Attach the equipment immediately upon adding.
-        yield return target.AddEquipment(cardState, coreGameManagers);
+        yield return target.AddEquipment(cardState, coreGameManagers, false);
 
         // Remove the card from the standby pile once it is no longer needed. This is because
         // custom logic is used to attach and detach the card.
@@ -113,7 +113,7 @@ public class CardEffectGrantEquipmentFromPool : CardEffectBase, ICardEffectAddsC
             CardData randomCardData = cardPool.GetCardAtIndex(randomCardIndex);
             
             // Add a new card to the game.
-            return cardManager.AddNewCard(randomCardData, CardPile.DiscardPile);
+            return cardManager.AddNewCard(randomCardData, CardPile.DiscardPile, false, false);
         }
 
         return null;

@@ -36,7 +36,7 @@ public sealed class CardEffectMultiplyAllPositiveStatusEffects : CardEffectBase
                     {
                         // Only positive-category stacks are multiplied, and "horde" is always left
                         // alone.
-                        if (statusEffectStack.State.GetStatusId() == "horde" || statusEffectStack.State.GetDisplayCategory() != DisplayCategory.Positive)
+                        if (statusEffectStack.State.GetStatusId() == "horde" || statusEffectStack.State.GetDisplayCategory() != StatusEffectData.DisplayCategory.Positive)
                         {
                             continue;
                         }

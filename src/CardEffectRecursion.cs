@@ -83,18 +83,18 @@ public sealed class CardEffectRecursion : CardEffectBase, ICardTargetingCardEffe
                 break;
             case TargetMode.Discard:
                 trackedValueType = isSubtypeTarget
-                    ? CardStatistics.TrackedValueType.SubtypeInDiscard
-                    : CardStatistics.TrackedValueType.TypeInDiscard;
+                    ? CardStatistics.TrackedValueType.SubtypeInDiscardPile
+                    : CardStatistics.TrackedValueType.TypeInDiscardPile;
                 break;
             case TargetMode.Exhaust:
                 trackedValueType = isSubtypeTarget
-                    ? CardStatistics.TrackedValueType.SubtypeInConsumed
-                    : CardStatistics.TrackedValueType.TypeInConsumed;
+                    ? CardStatistics.TrackedValueType.SubtypeInExhaustPile
+                    : CardStatistics.TrackedValueType.TypeInExhaustPile;
                 break;
             case TargetMode.Eaten:
                 trackedValueType = isSubtypeTarget
-                    ? CardStatistics.TrackedValueType.SubtypeEaten
-                    : CardStatistics.TrackedValueType.TypeEaten;
+                    ? CardStatistics.TrackedValueType.SubtypeInEatenPile
+                    : CardStatistics.TrackedValueType.TypeInEatenPile;
                 break;
         }
 

@@ -55,7 +55,7 @@ public sealed class CardEffectSacrifice : CardEffectBase, ICardEffectStatuslessT
         if (cardEffectParams.targets.Count > 0) {
             // Preview mode uses a separate random stream, so previewing does not move the gameplay
             // random sequence.
-            var rngId = saveManager.PreviewMode ? RngId.CollectEffectTargets : RngId.AbilityEffect_GameState;
+            var rngId = saveManager.PreviewMode ? RngId.BattleTest : RngId.Battle;
             var randomTarget = cardEffectParams.targets[RandomManager.Range(0, cardEffectParams.targets.Count, rngId)];
             // The list is reduced to one chosen unit. If every candidate fails the subtype check,
             // it stays empty and the test fails.

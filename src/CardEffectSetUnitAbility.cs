@@ -27,7 +27,7 @@ public sealed class CardEffectSetUnitAbility : CardEffectBase
         // Targets are processed from last to first.
         for (int i = cardEffectParams.targets.Count - 1; i >= 0; i--)
         {
-            yield return cardEffectParams.targets[i].SetUnitAbility(cardEffectState.GetParamCardData());
+            yield return cardEffectParams.targets[i].SetUnitAbility(cardEffectState.GetParamCardData(), false);
         }
     }
 }

@@ -76,9 +76,9 @@ public sealed class CardEffectSpawnMonster : CardEffectBase, ICardEffectMonsterS
         RoomManager roomManager = coreGameManagers.GetRoomManager();
         CardStatistics cardStatistics = coreGameManagers.GetCardStatistics();
         AllGameData allGameData = coreGameManagers.GetAllGameData();
-        // A drop location means the player picked a slot. Otherwise any free slot is used. A death
+        // A drop location means the player picked a slot. Otherwise the front slot is used. A death
         // spawn always switches to the selected slot below.
-        SpawnMode spawnMode = cardEffectParams.dropLocation != null ? SpawnMode.SelectedSlot : SpawnMode.FreeSlot;
+        SpawnMode spawnMode = cardEffectParams.dropLocation != null ? SpawnMode.SelectedSlot : SpawnMode.FrontSlot;
 
         RoomState selectedRoom = cardEffectParams.GetSelectedRoom(roomManager);
         if (selectedRoom == null)

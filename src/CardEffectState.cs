@@ -16,7 +16,7 @@ public sealed class CardEffectState : ICardEffectDataOrState
     /// Setup with no card leaves sourceTeamType as the caller set it, which is how the team-type
     /// overload works.
     /// </summary>
-    public void Setup(CardEffectData cardEffectData, CardState sourceCardState, SaveManager saveManager = null)
+    public void Setup(CardEffectData cardEffectData, CardState sourceCardState = null, SaveManager saveManager = null)
     {
         SaveManager = saveManager;
         sourceCardEffectData = cardEffectData;
@@ -647,7 +647,7 @@ public sealed class CardEffectState : ICardEffectDataOrState
 
             if (card != null)
             {
-                generatedCardStateForTooltip = new(card);
+                generatedCardStateForTooltip = new(card, SaveManager);
             }
         }
 

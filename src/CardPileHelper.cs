@@ -50,6 +50,29 @@ public static class CardPileHelper
     }
   }
 
+  /// <summary>
+  /// Sum of the pile-count modifiers of the card's traits of type T; 0 without a card.
+  /// </summary>
+  public static int GetCardTraitModifierPerPileFromCardState<T>(
+    CardState cardState,
+    CardManager cardManager,
+    SaveManager saveManager)
+    where T : ICardTraitModifierPerPile
+  {
+    int modifier = 0;
+    if (cardState != null)
+    {
+      foreach (CardTraitState cardTraitState in cardState.GetTraitStates())
+      {
+        if (cardTraitState is T perPile)
+        {
+          modifier += perPile.GetPileCountModifier(cardManager, saveManager);
+        }
+      }
+    }
+    return modifier;
+  }
+
   public static bool TryGetLocKey(CardPile pileType, out string locId)
   {
     return CardPileHelper.cardPileLocKeyTable.TryGetValue(pileType, out locId);

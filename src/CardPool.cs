@@ -25,7 +25,7 @@ public sealed class CardPool : ScriptableObject, PoolRewardData.IRewardPool<Card
     // choice data supplies a save manager.
     List<CardData> filteredChoices = PoolRewardData.GetFilteredChoices<CardData>(new PoolRewardData.RandomChoiceParameters<CardData>()
     {
-      list = (IEnumerable<CardData>) this.cardDataList,
+      list = this.cardDataList,
       randomChoiceData = randomChoiceData,
       rarityTicketType = RarityTicketType.Card
     });

@@ -27,7 +27,7 @@ public sealed class CardPoolUtility
       if ((UnityEngine.Object) cardUi != (UnityEngine.Object) null && onInstantiate != null)
         onInstantiate(cardUi);
       // Each new instance is registered for selection once, at the moment it is created.
-      selectablesCollection?.AddSelectables((UnityEngine.Component) cardUi.transform);
+      selectablesCollection?.AddSelectables(cardUi.transform);
       // New instances start marked as pooled until SpawnCardUI hands them out.
       cardUi.SetInPool(true);
       return cardUi;

@@ -79,7 +79,7 @@ public static class CardTooltipHelper
                 yield return value;
             }
         }
-        using LansaLix.UsingGenericPoolObject<List<string>> usingGenericPoolObject = LansaLix.GenericPools.GetList(out var result);
+        using LansaLix.UsingGenericPoolObject<List<string>> usingGenericPoolObject = LansaLix.GenericPools.GetList<string>(out var result);
         // When tooltips are suppressed, the list stays empty and the loop below yields nothing.
         if (!cardEffectState.GetStatusEffectTooltipsSuppressed())
         {
@@ -157,7 +157,7 @@ public static class CardTooltipHelper
         // A state type that cannot be resolved leaves this null. The trigger check below then
         // simply finds no match, and nothing is logged here.
         Type effectStateType = LansaLix.TypeNameCache.GetType(cardEffectData.GetEffectStateName());
-        using LansaLix.UsingGenericPoolObject<List<string>> usingGenericPoolObject = LansaLix.GenericPools.GetList(out var result);
+        using LansaLix.UsingGenericPoolObject<List<string>> usingGenericPoolObject = LansaLix.GenericPools.GetList<string>(out var result);
         if (!cardEffectData.GetStatusEffectTooltipsSuppressed())
         {
             foreach (StatusEffectStackData paramStatusEffect in cardEffectData.GetParamStatusEffects())
@@ -257,7 +257,7 @@ public static class CardTooltipHelper
             }
             // Paragraph breaks are collapsed into the item separator so the card text stays
             // compact inside a tooltip body.
-            _stringBuilder.Append(cardState.GetCardText().Replace("<br><br>", spaceBetweenItems));
+            _stringBuilder.Append(cardState.GetCardText((CardStatistics)null).Replace("<br><br>", spaceBetweenItems));
         }
         return _stringBuilder.ToString();
     }

@@ -146,7 +146,7 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
         desc = LocalizationExtensions.Localize(desc, new CardEffectLocalizationContext(this, null, thisCard, null, null));
         if (upgradeActive)
         {
-            desc = CardTextHelper.FormatTextAsUpgrade(desc);
+            desc = CardTextHelper.FormatTextAsUpgrade(desc, true, true);
         }
 
         return desc;
@@ -162,11 +162,11 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
         // Only Moonlit and Moonshade have tooltips. Any other phase value gives an empty id, so no
         // tooltip is shown.
         int paramInt = GetParamInt();
-        if(paramInt == (int)PlayerManager.MoonPhase.Moonlit)
+        if(paramInt == (int)PlayerManager.MoonPhase.Full)
         {
             return "CardTraitMoonlit";
         }
-        else if (paramInt == (int)PlayerManager.MoonPhase.Moonshade)
+        else if (paramInt == (int)PlayerManager.MoonPhase.New)
         {
             return "CardTraitMoonshade";
         }
@@ -182,11 +182,11 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
         }
 
         int paramInt = GetParamInt();
-        if (paramInt == (int)PlayerManager.MoonPhase.Moonlit)
+        if (paramInt == (int)PlayerManager.MoonPhase.Full)
         {
             return LocalizationExtensions.Localize("CardTraitMoonlit_TooltipText");
         }
-        else if (paramInt == (int)PlayerManager.MoonPhase.Moonshade)
+        else if (paramInt == (int)PlayerManager.MoonPhase.New)
         {
             return LocalizationExtensions.Localize("CardTraitMoonshade_TooltipText");
         }
@@ -204,14 +204,14 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
         if (!GetParamBool()) return string.Empty;
 
         int paramInt = GetParamInt();
-        if (paramInt == (int)PlayerManager.MoonPhase.Moonlit)
+        if (paramInt == (int)PlayerManager.MoonPhase.Full)
         {
             string p3StatusIcon = statusEffectManager.GetTMPSpriteTag(CharacterTriggerData.Trigger.OnMoonLit);
             return TooltipUI.FormatTitleWithIcon(
                 LocalizationExtensions.Localize("CardTraitMoonlit_TooltipTitle"),
                 p3StatusIcon);
         }
-        else if (paramInt == (int)PlayerManager.MoonPhase.Moonshade)
+        else if (paramInt == (int)PlayerManager.MoonPhase.New)
         {
             string p3StatusIcon = statusEffectManager.GetTMPSpriteTag(CharacterTriggerData.Trigger.OnMoonShade);
             return TooltipUI.FormatTitleWithIcon(
@@ -224,11 +224,11 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
     public override string GetCharacterDisplayDataIdentifier()
     {
         int paramInt = GetParamInt();
-        if (paramInt == (int)PlayerManager.MoonPhase.Moonlit)
+        if (paramInt == (int)PlayerManager.MoonPhase.Full)
         {
             return "CardTraitAddCardUpgradeOnMoonPhase_Moonlit";
         }
-        else if (paramInt == (int)PlayerManager.MoonPhase.Moonshade)
+        else if (paramInt == (int)PlayerManager.MoonPhase.New)
         {
             return "CardTraitAddCardUpgradeOnMoonPhase_Moonshade";
         }

@@ -30,7 +30,7 @@ public class CardTraitJuice : CardTraitState
 		// Only scales upgrades that this card itself applies.
 		if (upgradingCardSource != null && upgradingCardSource == GetCard())
 		{
-			StatusEffectStackData[] statusEffectUpgrades = cardUpgradeState.GetStatusEffectUpgrades();
+			var statusEffectUpgrades = cardUpgradeState.GetStatusEffectUpgrades();
 			foreach (StatusEffectStackData statusEffectStackData in statusEffectUpgrades)
 			{
 				// Mutates the upgrade's stack data in place; a second call multiplies again.

@@ -34,7 +34,7 @@ using LansaLix.Logging;
 			{ CardTriggerType.OnForge, "Trigger_OnForge" },
 		};
 
-		public static void GetLocalizedName(CardTriggerType cardTriggerType, out string localizedName, bool inBold=false) {
+		public static void GetLocalizedName(this CardTriggerType cardTriggerType, out string localizedName, bool inBold=false) {
 			// An unmapped trigger logs an error and falls back to the enum name, so cards still
 			// show some text.
 			if(!TriggerToLocalizationExpression.ContainsKey(cardTriggerType)) {
@@ -61,7 +61,7 @@ using LansaLix.Logging;
 			localizedName = stringBuilder.ToString();
 		}
 
-		public static void GetLocalizedTooltipText(CardTriggerType cardTriggerType, out string localizedText) {
+		public static void GetLocalizedTooltipText(this CardTriggerType cardTriggerType, out string localizedText) {
 			if(!TriggerToLocalizationExpression.ContainsKey(cardTriggerType)) {
 				Log.Error(LogGroups.Gameplay, "Missing localizaiton expression to form localization key for card trigger: " + cardTriggerType.ToString());
 				localizedText = cardTriggerType.ToString();
@@ -95,7 +95,7 @@ using LansaLix.Logging;
 		/// Reverse of GetAssociatedCharacterTrigger; the two switches must be kept in step so a
 		/// round trip returns the same value.
 		/// </summary>
-		public static CardTriggerType? GetAssociatedCardTrigger(CharacterTriggerData.Trigger charTrigger) {
+		public static CardTriggerType? GetAssociatedCardTrigger(this CharacterTriggerData.Trigger charTrigger) {
 			switch(charTrigger) {
 				case CharacterTriggerData.Trigger.OnAnyHeroDeathOnFloor:	return CardTriggerType.OnAnyHeroDeathOnFloor;
 				case CharacterTriggerData.Trigger.OnAnyMonsterDeathOnFloor:	return CardTriggerType.OnAnyMonsterDeathOnFloor;

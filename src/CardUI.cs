@@ -1267,7 +1267,7 @@ public sealed class CardUI : MonoBehaviour, IDataView<CardUI.StateParams>, IData
     {
         // A disabled reason only tints in selection-style screens. In hand or normal screen states
         // the reason is ignored.
-        bool disabled = disabledReason != CardState.UpgradeDisabledReason.None && (currentUIState == CardUIState.ScreenUpgrade
+        bool disabled = disabledReason != CardState.UpgradeDisabledReason.NONE && (currentUIState == CardUIState.ScreenUpgrade
             || currentUIState == CardUIState.SpellMergeSelection || currentUIState == CardUIState.HandDuplicateCard
             || currentUIState == CardUIState.Ineligible || currentUIState == CardUIState.HandDiscardCard);
         // The duplicate and discard hand states are turned into Ineligible after the check,

@@ -83,9 +83,9 @@ public sealed class ChallengeDetailsUI : MonoBehaviour
             );
         }
         
-        // Basic runs that cannot be edited hide the covenant panel. When editable, the player's
+        // Class runs that cannot be edited hide the covenant panel. When editable, the player's
         // own enabled DLCs decide the options; otherwise the DLCs stored with the challenge do.
-        bool showCovenantRoot = editable || runType != RunType.Basic;
+        bool showCovenantRoot = editable || runType != RunType.Class;
         
         covenantRoot.SetActive(showCovenantRoot);
 
@@ -128,7 +128,7 @@ public sealed class ChallengeDetailsUI : MonoBehaviour
             isRandomPyre ? string.Empty : pyreHeartInfo.PyreHeartCharacterData.GetID(), 
             isRandomPyre ? "random" : string.Empty);
 
-        startingConditions.SetClassLevelsAndUnlocks(BalanceData.CreateStartingConditionMaxClassLevels());
+        startingConditions.SetClassLevelsAndUnlocks(BalanceData.CreateStartingConditionMaxClassLevels(true));
         
         startingConditions.AddRelicData(StartingConditions.RelicListType.Mutators, mutatorRoot.GetMutators());
         

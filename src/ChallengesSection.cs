@@ -101,12 +101,10 @@ public sealed class ChallengesSection : MonoBehaviour, IDataView<ChallengesSecti
             var current = challengeEntries[i];
             var trigger = i - 1 >= 0 ? challengeEntries[i - 1] : null;
             var destination = i + 1 < challengeEntries.Count ? challengeEntries[i + 1] : null;
-            current.Button.SetNavigation(
-                trigger != null ? trigger.Button : null,
-                destination != null ? destination.Button : null,
-                null,
-                null,
-                UnityEngine.UI.Navigation.Mode.Explicit);
+            current.Button.SetNavigation(new UnityEngine.UI.Navigation {
+                selectOnUp = trigger != null ? trigger.Button : null,
+                selectOnDown = destination != null ? destination.Button : null,
+                mode = UnityEngine.UI.Navigation.Mode.Explicit });
         }
     }
 

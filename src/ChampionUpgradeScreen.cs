@@ -523,8 +523,8 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 			break;
 		}
 		case InputManager.Controls.PointerExit:
-			// Pointer exits that come from Delta2d input leave the focus as it is.
-			if (mapping.inputTypeID != InputManager.InputID.Delta2d)
+			// Pointer exits from directional input (input type None) leave the focus as it is.
+			if (mapping.inputTypeID != InputType.None)
 			{
 				SetFocusedOption(null);
 				SetFocusedCard(null);

@@ -59,7 +59,7 @@ public sealed class CharacterData : GameData, IAssetKey, ISpriteQueryable, IAddr
     private bool isMiniboss = false;
 
     [SerializeField]
-    private CharacterDeathVFX.Type deathType = CharacterDeathVFX.Type.LowerBelowGroundAndFlicker;
+    private CharacterDeathVFX.Type deathType = CharacterDeathVFX.Type.Normal;
 
     [SerializeField]
     private bool canAttack = true;
@@ -580,7 +580,7 @@ public sealed class CharacterData : GameData, IAssetKey, ISpriteQueryable, IAddr
             int covenantCount = TooltipGenerator.GetStatusEffectStacksAddedByCovenants(data.statusId, this, saveManager);
             if (statusEffectAdjustments != null) 
             { 
-                covenantCount += statusEffectAdjustments.GetAdjustmentForStatus(data.statusId);
+                covenantCount += statusEffectAdjustments.GetAdjustmentForStatus(data.statusId, null, -1, -1);
             }
 
             string localizedName =

@@ -88,7 +88,7 @@ public sealed class CharacterEquipmentDisplayElement : MonoBehaviour
                 }
             }
 
-            List<TooltipContent> upgradesToCreateTooltipsFor = CardTooltipHelper.GenerateTooltipContentForInternalUpgrades(upgradeDataInEquipment);
+            IEnumerable<TooltipContent> upgradesToCreateTooltipsFor = CardTooltipHelper.GenerateTooltipContentForInternalUpgrades(upgradeDataInEquipment);
 
             foreach (TooltipContent cardUpgradeTooltipContent in upgradesToCreateTooltipsFor)
             {

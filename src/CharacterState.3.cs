@@ -385,7 +385,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         return damageShake;
     }
     
-    public void ShowNotification(string message, PopupNotificationUI.Source source, RelicState sourceRelicState = null) {
+    public void ShowNotification(string message, PopupNotificationUI.Source source = PopupNotificationUI.Source.General, RelicState sourceRelicState = null) {
         AssertNotDestroyed(DestroyedState.InRemoveList);
 
         if (PreviewMode) {

@@ -124,7 +124,7 @@ public sealed class CharacterTooltipContainer : TooltipContainer
 		_cachedCharacterState = characterState;
 		
 		ShowTooltip(CharacterTooltipHelper.GetMainTooltipContent(characterState));
-		List<(TooltipContent content, bool isPriority)> tooltips = CharacterTooltipHelper.GetAdditionalTooltipContents(
+		IEnumerable<(TooltipContent content, bool isPriority)> tooltips = CharacterTooltipHelper.GetAdditionalTooltipContents(
 			characterState, 
 			isFromCompendium: false,
 			_statusEffectManager,

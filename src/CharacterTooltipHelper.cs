@@ -139,7 +139,7 @@ public static class CharacterTooltipHelper
             yield return content;
         }
 
-        TooltipUI.TitleStyle titleStyle = isFromCompendium ? TooltipUI.TitleStyle.CenteredNoIcon : TooltipUI.TitleStyle.Normal;
+        TooltipUI.TitleStyle titleStyle = isFromCompendium ? TooltipUI.TitleStyle.Inline : TooltipUI.TitleStyle.Normal;
 
         // A higher tooltipPriority comes first; OrderByDescending is stable, so equal priorities
         // keep their stored order.
@@ -331,9 +331,8 @@ public static class CharacterTooltipHelper
             yield return new TooltipContent(null, PyreExplainerKey.Localize(), TooltipDesigner.TooltipDesignType.Default, PyreExplainerKey);
             // Display the currently active artifacts, but don't include Flux
             var tooltips = new List<TooltipContent>();
-            // SuppressFlux keeps Flux out of the artifact list, and the flags also add action
-            // keywords.
-            TooltipGenerator.GetRelicTooltips(tooltips, saveManager.GetActiveSavePyreArtifactState(), statusEffectManager, saveManager.RelicManager, TooltipGenerator.OptionalFlags.IncludeActionKeyword | TooltipGenerator.OptionalFlags.SuppressFlux, saveManager);
+            // The main item gives the artifact's name and description.
+            TooltipGenerator.GetRelicTooltips(tooltips, saveManager.GetActiveSavePyreArtifactState(), statusEffectManager, saveManager.RelicManager, TooltipGenerator.OptionalFlags.MainItem, saveManager);
             foreach (var tooltip in tooltips)
             {
                 yield return tooltip;

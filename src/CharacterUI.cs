@@ -241,8 +241,8 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
     private static readonly Dictionary<Team.Type, string> TeamToCheatFormatString =
         new Dictionary<Team.Type, string>
         {
-            {Team.Type.Monsters, "E{0}"},
-            {Team.Type.Players, "P{0}"}
+            {Team.Type.Heroes, "E{0}"},
+            {Team.Type.Monsters, "P{0}"}
         };
 
     // Scale applied per step of size difference from the source character's size.
@@ -766,11 +766,11 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
     /// Returns projectile start point based on a <see cref="VfxAtLoc.Location"/>
     /// Character/Bone location.
     /// </summary>
-    public Vector3 GetProjectileStartPt(VfxAtLoc.Location startLoc)
+    public Vector3 GetProjectileStartPt(VfxAtLoc.Location startLoc = VfxAtLoc.Location.CharacterCenter)
     {
         AssertNotDestroyed();
         Vector3 startPt;
-        using (GenericPools.GetList(out var boneLocationsFound))
+        using (GenericPools.GetList<Vector3>(out var boneLocationsFound))
         {
             GetVfxPositions(boneLocationsFound, startLoc);
             if (boneLocationsFound.Count > 0)
@@ -1006,7 +1006,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
                     {
                         continue;
                     }
-                    iconDisplayData.tooltipContent = TooltipUI.GetCardTriggerTooltipContent(triggerState, true);
+                    iconDisplayData.tooltipContent = TooltipUI.GetCardTriggerTooltipContent(triggerState, true, null);
 
                     if(iconDisplayData.isStateModifier) {
                         passiveTriggersToDisplay.Add(iconDisplayData);
@@ -1260,7 +1260,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         {
             if (showNumber)
             {
-                var notif = new PopupNotificationUI.NotificationData() { text = damage.ToString(), colorType = doingDamage ? ColorDisplayData.ColorType.DAMAGE : ColorDisplayData.ColorType.HEAL, outerTrainBoss = charState.IsOuterTrainBoss(), source = PopupNotificationUI.Source.DamageHeal, sprite = relicState?.GetIcon()};
+                var notif = new PopupNotificationUI.NotificationData() { text = damage.ToString(), colorType = doingDamage ? ColorDisplayData.ColorType.Negative : ColorDisplayData.ColorType.Positive, outerTrainBoss = charState.IsOuterTrainBoss(), source = PopupNotificationUI.Source.DamageHeal, sprite = relicState?.GetIcon()};
                 popupNotificationManager.ShowNotification(notif, this);
             }
             if (doingDamage)
@@ -1279,7 +1279,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         }
         else
         {
-            healthBarUI.SetHealth(0, 0);
+            healthBarUI.SetHealth(0, 0, 0);
             // Only a permanent death detaches the finite vfx. A revivable death keeps them
             // attached.
             if(charState.IsDeadAndUnrevivable)
@@ -1711,7 +1711,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         // A pool of 2 is ensured for the prefab before spawning.
         vfxManager.SetupVfxPool(vfxPrefab, null, 2, 2);
 
-        using (GenericPools.GetList(out var locationsFound))
+        using (GenericPools.GetList<Vector3>(out var locationsFound))
         {
             GetVfxPositions(locationsFound, vfxAtLoc.GetSpawnLocation());
             GetSpecialCaseVfxPositions(characterState, reason, locationsFound, out Transform specialAttachTransform, out CharacterState specialAttachCharacter);

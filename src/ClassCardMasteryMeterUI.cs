@@ -21,9 +21,9 @@ public class ClassCardMasteryMeterUI : MonoBehaviour, IDataView<ClassCardMastery
     
     public void Set(Data data, int index)
     {
-        // A missing collection, or one with zero cards, hides the entry, so the meter never shows
+        // Missing data, or a collection with zero cards, hides the entry, so the meter never shows
         // a share of an empty set.
-        if (data == null || data.cardData == null || data.cardData.totalCards == 0)
+        if (data == null || data.cardData.totalCards == 0)
         {
             Clear();
             return;

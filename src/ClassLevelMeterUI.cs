@@ -115,7 +115,7 @@ public sealed class ClassLevelMeterUI : GameUISelectable, ITooltipProvider
             // The meter shows xp out of the XP needed for the next level, for example 40 of 100.
             // At the last level it fills completely and shows the max-level text.
             int num = balanceData.GetXPRequiredForNextClassLevel(level);
-            this.xpMeter.ShowValueOutOfTotal((float)xp, (float)num);
+            this.xpMeter.ShowValueOutOfTotal(xp, num);
             return;
         }
         this.xpMeter.ShowContent(1f, this.maxLevelKey.Localize(null));

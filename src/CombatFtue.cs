@@ -1069,7 +1069,7 @@ public class CombatFtue : IClient
                                 switch (triggeredMappingID)
                                 {
                                     case InputManager.Controls.Up:
-                                        if (roomTargetPos != RoomTargetPos.Back)
+                                        if (roomTargetPos != RoomTargetPos.Center)
                                         {
                                             handUI.ShiftSelectedRoomTargetCardUp();
                                             validKeypress = true;

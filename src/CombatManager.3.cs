@@ -340,7 +340,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         }
     }
 
-    public IEnumerator ApplyCardTriggers(CardTriggerType triggerType, CardState playedCard, bool fireAllMonsterTriggersInRoom, int roomIndex = -1,
+    public IEnumerator ApplyCardTriggers(CardTriggerType triggerType, CardState playedCard, bool fireAllMonsterTriggersInRoom = false, int roomIndex = -1,
                                         bool ignoreDeadInTargeting = true, CharacterState triggeredCharacter = null, CharacterState dyingCharacter = null, System.Action cardTriggerFiredCallback = null,
                                         SpawnPoint dropLocation = null, ApplyPreEffectsVfxAction onPreEffectsFiredVfx = null)
     {

@@ -1243,7 +1243,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
         if (cardEffect.GetShouldTest()) {
           // We can have effects that are valid for both upgradeable and non-upgradeable targets
           if (TargetHelper.TargetPassesHealthFilter(commonCEP.selfTarget, cardEffect.GetTargetModeHealthFilter()) 
-              && GameEffectHelper.TestEffect(cardEffect, commonCEP, allGameMangers.GetCoreManagers())) {
+              && GameEffectHelper.TestEffect(cardEffect, commonCEP, allGameMangers.GetCoreManagers(), saveManager.PreviewMode)) {
             hasValidEffect = true;
           }
           else if (cardEffect.GetCardEffect() is CardEffectAttachEquipment) {
@@ -1277,7 +1277,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     }
 
     if (roomTargetingUI != null) {
-      roomTargetingUI.CharacterPlacementPreview(null, null, monsterManager);
+      roomTargetingUI.CharacterPlacementPreview(null, (CharacterData)null, monsterManager);
       selectedRoom?.SetSpawnPlacementPreviewsCharacterVisible(false);
     }
     if (selectedRoom != null) {
@@ -1487,7 +1487,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
         else if (canPlayCard) {
           // Hovering over the right target, and can play the card
           style = isSpawnerCard || !isCardUnplayed ? colorSelectionDefault : colorSelectionValid;
-          edgeSparkles = isSpawnerCard ? CardUI.EdgeHighlight.Persistent : CardUI.EdgeHighlight.Selected;
+          edgeSparkles = isSpawnerCard ? CardUI.EdgeHighlight.Castable : CardUI.EdgeHighlight.Selected;
         }
       }
       handUI.SetFocusedCardEdgeFx(edgeSparkles);
@@ -1630,7 +1630,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     else if (hoveredSpawnPointUI != null && handUIMain.HasControlOfRoomVisuals(this)) {
       CharacterState character = hoveredSpawnPointUI.GetParentSpawnPoint().GetCharacterState();
       if (character != null && character.IsAlive && !character.IsPyreHeart()) {
-        character.GetCharacterUI().SetShowMaxAttack(character);
+        character.GetCharacterUI().SetShowMaxAttack(character, true);
         character.GetCharacterUI().GetHealthBarUI().SetShowMaxHp(true);
         character.GetCharacterUI().ToggleCharacterHover(true, character);
       }
@@ -1963,8 +1963,8 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     if (activeValidator is RoomTargetValidator) {
       RoomTargetPos newTargetPosition =
         incr > 0 ?
-          RoomTargetPos.CharacterRightPos :
-          RoomTargetPos.CharacterLeftPos;
+          RoomTargetPos.Right :
+          RoomTargetPos.Left;
       // Room targets use fixed slots, so the index is set from the RoomTargetPos value rather than
       // stepped; it only has meaning with the room validator's target list.
       keyboardSelectedTargetIndex = (int)newTargetPosition;
@@ -1991,7 +1991,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     if (!(activeValidator is RoomTargetValidator)) {
       return false;
     }
-    keyboardSelectedTargetIndex = (int)RoomTargetPos.EnergyBar;
+    keyboardSelectedTargetIndex = (int)RoomTargetPos.Center;
     MoveTargetingCursorToKeyboardSelectedTarget();
     return true;
   }
@@ -2003,7 +2003,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     if (!(activeValidator is RoomTargetValidator)) {
       return false;
     }
-    keyboardSelectedTargetIndex = (int)RoomTargetPos.RoomPos;
+    keyboardSelectedTargetIndex = (int)RoomTargetPos.Low;
     MoveTargetingCursorToKeyboardSelectedTarget();
     return true;
   }

@@ -15,7 +15,7 @@ public class CompendiumRelicUI : RelicTooltipProvider, IDataView<CollectableReli
 
     public override TooltipSide TooltipSide => TooltipSide.HorizontalAuto;
     public override float TooltipSidePivot => 1f;
-    protected override TooltipGenerator.OptionalFlags tooltipFlags => TooltipGenerator.OptionalFlags.PinTooltip | TooltipGenerator.OptionalFlags.ShowWithAlt;
+    protected override TooltipGenerator.OptionalFlags tooltipFlags => TooltipGenerator.OptionalFlags.MainItem | TooltipGenerator.OptionalFlags.Lore;
 
     public void Set(CollectableRelicData data, int index)
     {

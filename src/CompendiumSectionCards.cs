@@ -170,7 +170,7 @@ public sealed class CompendiumSectionCards : PaginatedCompendiumSection
 			{
 				toggleObjectOnSelect.enabled = true;
 			}
-		}, cardLayoutGroup.transform, (uint)cardsPerPage);
+		}, cardLayoutGroup.transform, (uint)cardsPerPage, 1);
 
 		if (lockedCardUIPool == null)
 		{

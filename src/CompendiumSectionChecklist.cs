@@ -185,7 +185,7 @@ public sealed class CompendiumSectionChecklist : PaginatedCompendiumSection
         {
             foreach (int levelBucket in MetagameSaveData.WINSTREAK_BUCKET_START_LEVELS)
             {
-                winstreaks.Add(metagameSave.GetBestWinStreakForLevel(levelBucket));
+                winstreaks.Add(metagameSave.GetBestWinStreakForLevel(levelBucket, false));
             }
 
             if (saveManager != null && saveManager.IsTrueFinalBossFeatureUnlocked())

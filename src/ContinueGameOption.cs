@@ -105,7 +105,7 @@ public sealed class ContinueGameOption : GameModeOption
 			}
 		}
 
-		GameObjectUtil.OrNull(winStreakUI)?.Refresh(saveManager.GetWinStreakDataForActiveRunType());
+		GameObjectUtil.OrNull(winStreakUI)?.Refresh(saveManager.GetWinStreakDataForActiveRunType(false));
 		if (trueFinalBossWinStreakUI != null)
 		{
 			trueFinalBossWinStreakUI.gameObject.SetActive(saveManager.IsTrueFinalBossFeatureUnlocked());

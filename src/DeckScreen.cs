@@ -1812,7 +1812,7 @@ public sealed class DeckScreen : UIScreen
 
             Log.Info(LogGroups.Gameplay, $"Purging card {cardInfos[index].cardState.GetAssetName()}");
 
-            CardAnimator.DoCardMovementAnimation.Dispatch(CardAnimator.CardAnimationParameters.FromExistingCardUI(cardInfos[index].cardUI, discardEffect: HandUI.DiscardEffect.Purged));
+            CardAnimator.DoCardMovementAnimation.Dispatch(CardAnimator.CardAnimationParameters.FromExistingCardUI(cardInfos[index].cardUI, null, false, HandUI.DiscardEffect.Purged, 0f, Vector3.zero));
             const float animationDuration = 1.2f;
             remainingUses -= 1;
             RefreshUsesRemainingInstructions();
@@ -2275,7 +2275,7 @@ public sealed class DeckScreen : UIScreen
                     }
                 }
 
-                upgradedTargetCard.ReapplyMagicPowerScalingFromTraitsToAllExistingUpgrades();
+                upgradedTargetCard.ReapplyMagicPowerScalingFromTraitsToAllExistingUpgrades(null);
                 cardInfos[i].cardStateApplied = upgradedTargetCard;
             }
             else
@@ -2676,7 +2676,7 @@ public sealed class DeckScreen : UIScreen
             switch (triggeredMappingID)
             {
                 case InputManager.Controls.DiscardPile: // L trigger
-                case InputManager.Controls.Hand: // Y 
+                case InputManager.Controls.AccessHud: // Y 
                 case InputManager.Controls.Deck: // R Trigger
                     stateChange = true;
                     break;
@@ -2831,7 +2831,7 @@ public sealed class DeckScreen : UIScreen
                 {
                     // With mouse input, leaving a card always unfocuses it; in view-only modes
                     // without an input type focus is kept.
-                    if (mapping.inputTypeID != InputManager.InputTypes.None || ModeAllowsSelect())
+                    if (mapping.inputTypeID != InputType.None || ModeAllowsSelect())
                     {
                         ResetFocusedCard();
                     }

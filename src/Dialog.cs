@@ -195,8 +195,8 @@ public sealed class Dialog : MonoBehaviour, IDataView<Dialog.Data>, IDataViewBas
 		TextMeshProHelper.SetTextSafe(button2Label, data.button2Text);
 		button1Hint.SetDefaultMapping(data.button1ControlMapping);
 		button2Hint.SetDefaultMapping(data.button2ControlMapping);
-		button1Hint.SetActive(!data.hideButtonHints && data.button1ControlMapping != InputManager.Controls.INVALID && !data.hideAllButtons);
-		button2Hint.SetActive(!data.hideButtonHints && data.button2ControlMapping != InputManager.Controls.INVALID && !string.IsNullOrEmpty(data.button2Text) && !data.hideAllButtons);
+		button1Hint.SetActive(!data.hideButtonHints && data.button1ControlMapping != InputManager.Controls.NONE && !data.hideAllButtons);
+		button2Hint.SetActive(!data.hideButtonHints && data.button2ControlMapping != InputManager.Controls.NONE && !string.IsNullOrEmpty(data.button2Text) && !data.hideAllButtons);
 		button1.gameObject.SetActive(!data.hideAllButtons);
 		button2.gameObject.SetActive(!string.IsNullOrEmpty(data.button2Text) && !data.hideAllButtons);
 		if (!data.hideAllButtons)

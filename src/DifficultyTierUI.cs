@@ -11,7 +11,7 @@ public sealed class DifficultyTierUI : MonoBehaviour
     [SerializeField, AssertNotNull] private UnityEngine.UI.Image icon = null;
     [SerializeField] private TooltipProviderComponent tooltipProvider = null;
     [SerializeField] private TooltipProviderComponent tooltipProviderSelectable = null;
-    [SerializeField, AssertNotNull] private DifficultyTierDisplayData.IconSize iconSize = DifficultyTierDisplayData.IconSize.IconSmall;
+    [SerializeField, AssertNotNull] private DifficultyTierDisplayData.IconSize iconSize = DifficultyTierDisplayData.IconSize.Small;
 
     public TooltipProviderComponent TooltipProvider => tooltipProvider;
 

@@ -712,7 +712,7 @@ public abstract class DraftScreenBase : UIScreen
         {
             // Always forces every item into its revealed state, even when no animation was
             // running.
-            ui.SetRevealed();
+            ui.SetRevealed(true);
         }
     }
 

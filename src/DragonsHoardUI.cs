@@ -185,10 +185,10 @@ public class DragonsHoardUI : HudCountUI, IGameUISubComponent
 				return false;
 			}
 			break;
-		case SaveData.GameSequence.NotInGame:
-		case SaveData.GameSequence.RegionVisit:
-		case SaveData.GameSequence.RuinDialog:
-		case SaveData.GameSequence.BonusDialog:
+		case SaveData.GameSequence.Initial:
+		case SaveData.GameSequence.InBattle:
+		case SaveData.GameSequence.BattlePostCombatRewards:
+		case SaveData.GameSequence.DestinationReached:
 			break;
 		}
 		ScreenName topScreen = screenManager.GetTopScreen();
@@ -254,8 +254,8 @@ public class DragonsHoardUI : HudCountUI, IGameUISubComponent
 		}
 		switch (saveManager.GetGameSequence())
 		{
-		case SaveData.GameSequence.RegionVisit:
-		case SaveData.GameSequence.RuinDialog:
+		case SaveData.GameSequence.InBattle:
+		case SaveData.GameSequence.BattlePostCombatRewards:
 			return false;
 		}
 		switch (screenManager.GetTopScreen())

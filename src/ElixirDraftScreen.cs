@@ -220,7 +220,7 @@ public sealed class ElixirDraftScreen : DraftScreenBase
             // added, so the hand never holds both.
             if (elixirInProgress != null)
             {
-                cardManager.MoveToStandByPile(elixirInProgress);
+                cardManager.MoveToStandByPile(elixirInProgress, false, false);
             }
 
             float animationTimescale = elixirInProgress == null
@@ -436,7 +436,7 @@ public sealed class ElixirDraftScreen : DraftScreenBase
         
         // Interactability is refreshed after visibility changes because DoesBlockInteractions
         // reads the content state.
-        screenManager.UpdateInteractable();
+        screenManager.UpdateInteractable(false);
 
         handUI.GetSelectionBehaviour().UnFocusCard();
         handUI.RequestExitViewCharactersMode();

@@ -155,7 +155,7 @@ public sealed class EndlessMutatorDraftScreen : DraftScreenBase
 	void GrantReward(RewardData rewardData, Action<RewardState?> doneCallback)
 	{
 		var grantableRewardDatas = new List<GrantableRewardData>();
-		rewardData.GatherGrantableRewards(grantableRewardDatas, saveManager);
+		rewardData.GatherGrantableRewards(grantableRewardDatas, saveManager, null);
 
 		CardAnimator.DoClearRecentCardUpgrades
 			.Dispatch(); // any card upgrade animation currently playing is invalid because the reward is being granted
@@ -245,7 +245,7 @@ public sealed class EndlessMutatorDraftScreen : DraftScreenBase
 									CardAnimator.DoRecentCardUpgradeAnimations.Dispatch(() =>
 									{
 										doneCallback(rewardState);
-									});
+									}, null);
 								}
 							},
 							() =>
@@ -275,7 +275,7 @@ public sealed class EndlessMutatorDraftScreen : DraftScreenBase
 							CardAnimator.DoRecentCardUpgradeAnimations.Dispatch(() =>
 							{
 								doneCallback(rewardState);
-							});
+							}, null);
 						}
 					},
 					() =>

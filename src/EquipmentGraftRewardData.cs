@@ -103,7 +103,7 @@ public sealed class EquipmentGraftRewardData : GrantableRewardData, IGrantableDa
 			GraftCards();
 
 			LansaLix.Analytics.Analytics.Track(new LansaLix.Analytics.AnalyticsEvent.EquipmentGraftedToUnitEvent(saveManager.GetCommonAnalyticsRunProperties()) { string1 = name, string2 = cardsChosen[0].GetID(), string3 = cardsChosen[1].GetID() });
-			grantParams.rewardGrantedCallback?.Invoke();
+			grantParams.rewardGrantedCallback?.Invoke(new GrantResult());
 			grantParams.correspondingReward.ClaimReward();
 
 			var dr = saveManager.GetAllGameData().FindCardData(cardsChosen[0].GetCardDataID());

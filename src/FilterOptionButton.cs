@@ -78,7 +78,7 @@ public class FilterOptionButton : MonoBehaviour, IDataView<OptionsFilter.OptionD
             if(isLockedWithoutDlc)
                 Tooltips.Add(new TooltipContent(display.tooltipContent,display.tooltipBody));
             else
-                Tooltips.Add(new TooltipContent(display.tooltipContent));
+                Tooltips.Add(new TooltipContent(display.tooltipContent, null));
 
             // Buttons before the set index show tooltips above, the rest below.
             TooltipSide = index < showTooltipsOnTopBeforeIndex ? TooltipSide.Top : TooltipSide.Bottom;

@@ -93,7 +93,7 @@ public sealed class FocusableNavigationLayer : BaseNavigationLayer
             SetFocused(false);
             return true;
         }
-        else if (toggleFocusControl != InputManager.Controls.None && triggeredMappingID == toggleFocusControl)
+        else if (toggleFocusControl != InputManager.Controls.NONE && triggeredMappingID == toggleFocusControl)
         {
             SetFocused(!Focused);
             return true;

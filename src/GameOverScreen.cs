@@ -280,7 +280,7 @@ public sealed class GameOverScreen : UIScreen
         currentChallengeId = saveManager.GetChallengeOrShareId();
         currentRunData = saveManager.CreateRunAggregateData();
         currentRunAllowXpGain = saveManager.AllowXpGain();
-        if (currentRunType == RunType.Challenge)
+        if (currentRunType == RunType.Share)
         {
             string? sharedGuid = saveManager.GetChallengeOrShareId();
         }
@@ -385,7 +385,7 @@ public sealed class GameOverScreen : UIScreen
         // never in endless runs.
         bool shouldShowWinStreak = RunTypeUtil.AllowWinStreak(currentRunType) && victoryType > 0 && liveWinStreak != null && !endlessRun;
         // This streak needs the true final boss victory type specifically, not just any victory.
-        bool shouldShowTrueFinalBossWinStreak = RunTypeUtil.AllowWinStreak(saveManager.GetAscensionLevel(), currentRunType) && victoryType == SaveManager.VictoryType.TrueFinalBoss && trueFinalBossWinStreak != null && !endlessRun;
+        bool shouldShowTrueFinalBossWinStreak = RunTypeUtil.AllowWinStreak(currentRunType) && victoryType == SaveManager.VictoryType.TrueFinalBoss && trueFinalBossWinStreak != null && !endlessRun;
         bool showDailyChallengeRun = currentRunType == RunType.Daily && currentDailyChallengeRunStreak.shouldShow;
 
         winStreakUI.Clear();

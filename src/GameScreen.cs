@@ -233,7 +233,7 @@ public sealed class GameScreen : UIScreen, ICharacterNotifications, IProvider {
 
     public void DropHandUISelect()
     {
-        handUI.InputDeselect();
+        handUI.InputDeselect(null, null);
         handUI.GetSelectionBehaviour().UnFocusCard();
     }
 
@@ -269,7 +269,7 @@ public sealed class GameScreen : UIScreen, ICharacterNotifications, IProvider {
                     !handUI.GetSelectionBehaviour().IsCardSelected() &&
                     !handUI.GetUnitAbilitySelectionBehavior().IsCardSelected() &&
 	                !handUI.GetRoomAbilitySelectionBehavior().IsCardSelected() &&
-                    handUI.CurrentState == HandUI.State.Hidden)
+                    handUI.CurrentState == HandUI.HandState.Hidden)
                 {
                     var isRoomUIHighlight = handUI.GetSelectionBehaviour().IsNavigatingTower() ||
                                             handUI.GetSelectionBehaviour().IsViewingRoomTooltips();
@@ -520,7 +520,7 @@ public sealed class GameScreen : UIScreen, ICharacterNotifications, IProvider {
     /// </summary>
     IEnumerator EndCombat()
     {
-        yield return combatManager.StopCombat();
+        yield return combatManager.StopCombat(true);
         yield return combatManager.RemoveDeadCharacters();
         
         Log.Info(LogGroups.Gameplay, "EndCombat - Combat No Longer Running");

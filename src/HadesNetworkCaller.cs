@@ -654,7 +654,7 @@ public static class HadesNetworkCaller
             platformIds.Add(entry.GetPlayerId());
             if (!platformNames.ContainsKey(entry.GetPlayerId()))
             {
-                platformNames.Add(entry.GetPlayerId(), entry.GetPlayerName());
+                platformNames.Add(entry.GetPlayerId(), entry.GetPlayerName(false));
             }
         }
 
@@ -683,7 +683,7 @@ public static class HadesNetworkCaller
             {
                 foreach (var entry in leaderboardData.GetChallengeLeaderboardData().GetLeaderboardEntries())
                 {
-                    if (Array.Exists(invalidNames, n => n == entry.GetPlayerName()))
+                    if (Array.Exists(invalidNames, n => n == entry.GetPlayerName(false)))
                     {
                         // For leaderboard entries the replacement comes from GetPlayerName(true),
                         // not from StreamSafeIdUtility as in the other updaters.

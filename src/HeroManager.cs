@@ -2297,10 +2297,11 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
     }
 
     /// <summary>
-    /// outCharacterState is a value parameter, so the caller never sees the new unit through it.
+    /// outCharacterState is a value parameter, so the caller never sees the new unit through it;
+    /// onSpawned is handed the new unit.
     /// Nothing is spawned if the room is full.
     /// </summary>
-    public IEnumerator SpawnHeroInRoom(CharacterData heroData, int roomIndex, CharacterState outCharacterState, bool createInPreviewState = false, CharacterState copyStatsFromCharacter = null)
+    public IEnumerator SpawnHeroInRoom(CharacterData heroData, int roomIndex, CharacterState outCharacterState, bool createInPreviewState = false, CharacterState copyStatsFromCharacter = null, Action<CharacterState> onSpawned = null)
     {
         RoomState room = roomManager.GetRoom(roomIndex);
         room.UpdateSpawnPointPositions();
@@ -2332,6 +2333,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
 
             activeHeroes.Add(newHeroState);
             outCharacterState = newHeroState;
+            onSpawned?.Invoke(newHeroState);
         }
     }
 

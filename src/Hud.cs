@@ -1232,7 +1232,7 @@ public sealed class Hud : UIScreen, IRelicNotifications
             gameScreenPreviouslyCachedComponent = InputManager.Inst.GetSelectedGameUIComponent();
         }
 
-        screenManager.UpdateInteractable();
+        screenManager.UpdateInteractable(false);
         
         if (gameScreen != null)
         {

@@ -496,7 +496,7 @@ public sealed class InkWriter : MonoBehaviour, IProvider, IClient
         foreach (var rewardData in rewardDatas)
         {
             grantableRewardsResults.Clear();
-            rewardData.GatherGrantableRewards(grantableRewardsResults, _saveManager);
+            rewardData.GatherGrantableRewards(grantableRewardsResults, _saveManager, null);
 
             CardAnimator.DoClearRecentCardUpgrades.Dispatch();
             SoundManager.PlaySfxSignal.Dispatch(rewardData.CollectSFXCueName);

@@ -11,8 +11,6 @@ public static class InputHelper
         {
             case InputManager.Controls.Close:
             case InputManager.Controls.Cancel:
-            case InputManager.Controls.Controller2_Cancel:
-            case InputManager.Controls.Controller2_Start:
                 return true;
             default:
                 return false;

@@ -576,7 +576,7 @@ public static class LocalizationUtil
 				9,  // Japanese
 			};
 			
-	public static int GetDisplayOrder(string languageCode) {
+	public static int GetDisplayOrder(this string languageCode) {
 		int languageIndex = GetMainLanguageSource().GetLanguageIndexFromCode(languageCode);
 		// Unknown or missing codes get 99 and sort after all listed languages.
 		if (!languageDisplayOrder.HasIndex(languageIndex)) {

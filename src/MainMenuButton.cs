@@ -49,11 +49,9 @@ public sealed class MainMenuButton
 	public void SetLocked(bool locked)
 	{
 		isLockedStateInitialized = true;
-		// The state is set without broadcasting, so listeners are not told of this change.
 		button.SetState(locked
 			? GameUISelectableButton.State.Locked
-			: GameUISelectableButton.State.Normal
-			, broadcast: false);
+			: GameUISelectableButton.State.Normal);
 	}
 
 	public bool IsLocked()

@@ -125,7 +125,7 @@ public class MapObstacleSorter : MonoBehaviour
     {
         if (nextSectionSorter != null)
         {
-            using (GenericPools.GetList(out var trainsToMove))
+            using (GenericPools.GetList<Transform>(out var trainsToMove))
             {
                 foreach (var kvp in lastTrainPositions)
                 {

@@ -454,7 +454,7 @@ public class MapScreen : UIScreen
         }
         else switch (gameSequence)
         {
-            case SaveData.GameSequence.NotStarted:
+            case SaveData.GameSequence.Initial:
                 SetUpBranchChoice();
                 break;
             case SaveData.GameSequence.BattleIntro:
@@ -490,7 +490,7 @@ public class MapScreen : UIScreen
     {
         // After battle or at a new run start, the train sits at the section's entry point.
         // Otherwise it is already at the stop.
-        if (gameSequence == SaveData.GameSequence.NotStarted
+        if (gameSequence == SaveData.GameSequence.Initial
             || gameSequence == SaveData.GameSequence.LeavingBattle)
         {
             return MapPath.TravelState.Entering;
@@ -626,11 +626,11 @@ public class MapScreen : UIScreen
 
         allowManualScrolling = false;
         var victorySectionState = saveManager.GetVictorySectionState();
-        // Past the regular run, the train uses the victory travel path instead of visiting a
+        // Past the regular run, the train takes the leaving travel path instead of visiting a
         // section.
         var travelState = victorySectionState == SaveManager.VictorySectionState.NotReached
             ? MapPath.TravelState.Visiting
-            : MapPath.TravelState.Victory;
+            : MapPath.TravelState.Leaving;
         var modifications = MapTrain.RouteModification.None;
         var delay = 0f;
 

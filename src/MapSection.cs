@@ -516,12 +516,12 @@ public sealed class MapSection : MonoBehaviour, INavigationLayer
                 else if (gameSequence == GameSequence.DestinationReached)
                 {
                     // After arriving, only the branch the player is on can be used, and the other
-                    // branch is locked.
-                    branchState = playerBranch == branch ? MapNodeUI.BranchState.Available : MapNodeUI.BranchState.Locked;
+                    // branch is unchosen.
+                    branchState = playerBranch == branch ? MapNodeUI.BranchState.Available : MapNodeUI.BranchState.Unchosen;
                 }
                 else if (highlightedBranch != MapScreen.BranchSelection.NoBranch)
                 {
-                    branchState = highlightedBranch == branch ? MapNodeUI.BranchState.Selected : MapNodeUI.BranchState.Deselected;
+                    branchState = highlightedBranch == branch ? MapNodeUI.BranchState.Highlighted : MapNodeUI.BranchState.Unhighlighted;
                 }
                 else
                 {
@@ -792,7 +792,6 @@ public sealed class MapSection : MonoBehaviour, INavigationLayer
                 switch (triggeredMappingID)
                 {
                     case InputManager.Controls.PointerEnter:
-                    case InputManager.Controls.SelectInDirectionOrPassThroughAdjacent:
                         if (mapNodeUI.CanActivate)
                         {
                             if (!isSharedNode && mapNodeUI.GetBranch() != MapScreen.BranchSelection.NoBranch)

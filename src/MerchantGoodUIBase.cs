@@ -40,7 +40,7 @@ public abstract class MerchantGoodUIBase : MonoBehaviour, IDataView<MerchantGood
 
         // Affordability depends on gold only for GOLD currency; other currencies always count as
         // affordable before the pyre check.
-        Affordable = currency == MerchantData.Currency.GOLD ? ownedGold >= GoodState.GetCost(merchantData)
+        Affordable = currency == MerchantData.Currency.Gold ? ownedGold >= GoodState.GetCost(merchantData)
             : true;
 
         // Check to make sure we are able to purchase with the amount of damage that will be dealt to the pyre.

@@ -316,7 +316,7 @@ public sealed class MerchantScreen : UIScreen
 					// destroyed before the call fires, since Unity objects compare equal to null
 					// once destroyed.
 					goodUI.Set(good, sourceMerchantData, goodIndex);
-					goodUI.ShowAsClaimed(animate: false);
+					goodUI.ShowAsClaimed(good.Claimed, animate: false);
 					goodUI.transform.DOScale(1f, 0.1f);
 					DOVirtual.DelayedCall(0.1f, delegate
 					{

@@ -20,14 +20,14 @@ public static class MetagameSaveDataTrackedValue
 	}
 
 	/// <summary>
-	/// The three rung-boss completions and None are left out of the tutorial cap.
+	/// The three Lifemother tier kills and None are left out of the tutorial cap.
 	/// </summary>
 	public static bool ShouldFtueCapProgress(this MetagameSaveData.TrackedValue trackedValue)
 	{
 		if (trackedValue == MetagameSaveData.TrackedValue.None || 
-			trackedValue == MetagameSaveData.TrackedValue.CompletedRungBoss3 ||
-			trackedValue == MetagameSaveData.TrackedValue.CompletedRungBoss6 ||
-			trackedValue == MetagameSaveData.TrackedValue.CompletedRungBoss9)
+			trackedValue == MetagameSaveData.TrackedValue.KillLifemotherTier1 ||
+			trackedValue == MetagameSaveData.TrackedValue.KillLifemotherTier2 ||
+			trackedValue == MetagameSaveData.TrackedValue.KillLifemotherTier3)
 		{
 			return false;
 		}

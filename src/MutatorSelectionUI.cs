@@ -74,7 +74,7 @@ public class MutatorSelectionUI : MonoBehaviour
         }
 
         // Only show the mutator warning if this isn't the default run type
-        mutatorWarningRoot.SetActive(runType != RunType.Default);
+        mutatorWarningRoot.SetActive(runType != RunType.Class);
 
         this.editable = editable;
         addMutatorButton.interactable = editable;

@@ -9,7 +9,7 @@ public sealed class MutatorState : RelicState
     /// <summary>
     /// The required DLC is copied here so it can be read without going back to the data.
     /// </summary>
-    public MutatorState(MutatorData mutatorData, MutableRules mutableRules)
+    public MutatorState(MutatorData mutatorData, MutableRules mutableRules = null)
     {
         Setup(mutatorData, mutableRules);
         requiredDLC = mutatorData.GetRequiredDLC();

@@ -252,7 +252,7 @@ public class PauseDialog : ScreenDialog
         {
             // Once the card reward has been dismissed, abandoning just leaves to the hub for this
             // run type, with no defeat and no confirmation.
-            if (saveManager.GetGameSequence() == SaveData.GameSequence.SelectedCardRewardDismissed)
+            if (saveManager.GetGameSequence() == SaveData.GameSequence.GameOver)
             {
                 soundManager.StopMusic(saveManager.GetBalanceData().GetMusicStopBeforeLoadScreenCrossFadeTimeSecs());
                 switch (saveManager.GetRunType())

@@ -25,6 +25,8 @@ public sealed class PregeneratedRewardID
 
     public PregeneratedRewardID(IRewardGiver giver, int distance, int branch, int index) : this(giver.GetRewardGiverID(), new RewardState.Location(distance, branch, index)) { }
 
+    public PregeneratedRewardID(IRewardGiver giver, int distance) : this(giver, distance, 0, 0) { }
+
     public override bool Equals(object obj)
     {
         return obj is PregeneratedRewardID id

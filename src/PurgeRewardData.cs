@@ -106,7 +106,7 @@ public class PurgeRewardData : GrantableRewardData, IRewardWithSecondaryCosts
 
         return new DeckScreen.Params
         {
-            mode = purgeRandomCard ? DeckScreen.Mode.Tutorial : DeckScreen.Mode.Purge,
+            mode = purgeRandomCard ? DeckScreen.Mode.PreselectedPurge : DeckScreen.Mode.Purge,
             showCancel = !isCompulsory && (grantParams.source != Source.Event || _showCancelOverride),
             rewardSource = grantParams.source,
             confirmCost = grantParams.displayedCost,

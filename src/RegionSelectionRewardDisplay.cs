@@ -53,7 +53,7 @@ public class RegionSelectionRewardDisplay : MonoBehaviour
             // provider's list in place.
             RelicState relicState = new RelicState(relicData);
 
-            TooltipGenerator.GetRelicTooltips(tooltipProvider.Tooltips, relicState, StatusEffectManager.Instance, flags: TooltipGenerator.OptionalFlags.DynamicInfo);
+            TooltipGenerator.GetRelicTooltips(tooltipProvider.Tooltips, relicState, StatusEffectManager.Instance, StatusEffectManager.Instance.GetRelicManager(), flags: TooltipGenerator.OptionalFlags.DynamicInfo);
         }
     }
 }

@@ -46,11 +46,11 @@ public sealed class RelicEffectAddBattleCardToHandOnUnitTrigger : RelicEffectAdd
         {
             if (relicEffectParams.characterState.GetTeamType() == sourceTeam)
             {
-                if (trigger == CharacterTriggerData.Trigger.CharacterDied)
+                if (trigger == CharacterTriggerData.Trigger.OnDeath)
                 {
                     if (relicEffectParams.characterState.IsAlive) // character already alive, meaning this character was revived
                     {
-                        // For a revived character, CharacterDied fires this only when paramInt is
+                        // For a revived character, OnDeath fires this only when paramInt is
                         // 1.
                         if (relicEffectParams.paramInt != 1)
                         {

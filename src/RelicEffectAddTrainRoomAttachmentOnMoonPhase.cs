@@ -84,7 +84,7 @@ public sealed class RelicEffectAddTrainRoomAttachmentOnMoonPhase : RelicEffectBa
                 continue;
             }
 
-            if (coreGameManagers.GetPlayerManager().CurrentMoonPhaseMatches(upgradeActivePhasesMask, modifierMode: PlayerManager.MoonPhaseModifierMode.Ignore, coreGameManagers: coreGameManagers))
+            if (coreGameManagers.GetPlayerManager().CurrentMoonPhaseMatches(upgradeActivePhasesMask, PlayerManager.MoonPhaseModifierMode.Ignore, -1, coreGameManagers))
             {
                 // Prevents stacking a second attachment in a room that already has one from an
                 // earlier phase change.

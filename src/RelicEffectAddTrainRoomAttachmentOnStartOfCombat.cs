@@ -27,7 +27,7 @@ public sealed class RelicEffectAddTrainRoomAttachmentOnStartOfCombat : RelicEffe
         base.Initialize(relicState, relicData, relicEffectData);
 
         // All and None both become heroes plus monsters; any other value is used as given.
-        if (relicEffectData.GetParamSourceTeam() == Team.Type.All) {
+        if (relicEffectData.GetParamSourceTeam() == (Team.Type.Heroes | Team.Type.Monsters)) {
             targetTeam = Team.Type.Heroes | Team.Type.Monsters;
         }
         else {

@@ -52,9 +52,9 @@ public sealed class RelicEffectDamageEnemyOnFriendlyTrigger : RelicEffectBase, I
                     return false;
                 }
             }
-            // On Ascension, a living character passes only when paramInt is 1. A dead character
+            // On PostAscension, a living character passes only when paramInt is 1. A dead character
             // skips this check.
-            if (trigger == CharacterTriggerData.Trigger.Ascension && character.IsAlive && relicEffectParams.paramInt != 1)
+            if (trigger == CharacterTriggerData.Trigger.PostAscension && character.IsAlive && relicEffectParams.paramInt != 1)
             {
                 return false;
             }

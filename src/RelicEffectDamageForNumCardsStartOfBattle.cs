@@ -31,7 +31,7 @@ public sealed class RelicEffectDamageForNumCardsStartOfBattle : RelicEffectBase,
         int damageAmount = GetDamageAmount(coreGameManagers);
         if (damageAmount > 0)
         {
-            NotifyRelicTriggered(relicManager, null);
+            NotifyRelicTriggered(relicManager);
             playerManager.AdjustTowerHP(-damageAmount);
         }
 

@@ -108,7 +108,7 @@ public class RelicEffectDrawOnPreOpeningDraw : RelicEffectBase, IPreOpeningDrawR
                     // The upgrade is added as a temporary modifier and the body text is refreshed
                     // so the hand shows the upgraded values.
                     cardState.GetTemporaryCardStateModifiers().AddUpgrade(cardUpgradeState);
-                    cardState.UpdateCardBodyText(cardState.GetBodyTextInsertDataForEntireDeck(cardManager.GetEntireDeck()));
+                    cardState.UpdateCardBodyText();
                 }
                 
                 cardManager.DrawSpecificCard(cardState, false, HandUI.DrawSource.Deck);

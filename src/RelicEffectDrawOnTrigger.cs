@@ -57,8 +57,8 @@ public sealed class RelicEffectDrawOnTrigger : RelicEffectBase, ICharacterAction
                     return false;
                 }
             }
-            // On a Death trigger, the character must no longer be alive for the effect to apply.
-            if (trigger == CharacterTriggerData.Trigger.Death && relicEffectParams.characterState.IsAlive)
+            // On an OnDeath trigger, the character must no longer be alive for the effect to apply.
+            if (trigger == CharacterTriggerData.Trigger.OnDeath && relicEffectParams.characterState.IsAlive)
             {
                 return false;
             }

@@ -35,8 +35,8 @@ public sealed class RelicEffectEmberOnUnitTrigger : RelicEffectBase, ICharacterA
                 Debug.Log($"{characterState} is not {subtypeData.LocalizedName}");
                 return false;
             }
-            // A Death trigger only counts once the character is no longer alive.
-            if (trigger == CharacterTriggerData.Trigger.Death && characterState.IsAlive)
+            // An OnDeath trigger only counts once the character is no longer alive.
+            if (trigger == CharacterTriggerData.Trigger.OnDeath && characterState.IsAlive)
             {
                 return false;
             }

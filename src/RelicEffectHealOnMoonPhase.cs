@@ -70,7 +70,7 @@ public sealed class RelicEffectHealOnMoonPhase : RelicEffectBase, IMoonPhaseReli
                 ignorePyre = true,
                 ignoreDead = true
             };
-            TargetHelper.CollectTargets(in data, coreGameManagers, ref targets);
+            TargetHelper.CollectTargets(data, coreGameManagers, ref targets);
             foreach (CharacterState target in targets)
             {
                 // Heals run one after another; each waits for the previous heal to finish.

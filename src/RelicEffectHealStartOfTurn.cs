@@ -89,7 +89,7 @@ public sealed class RelicEffectHealStartOfTurn : RelicEffectBase, ITurnPhaseStar
         {
             // The room is read on every apply because the selected room can change between turns.
             targetsData.roomIndex = roomManager.GetSelectedRoom();
-            TargetHelper.CollectTargets(in targetsData, coreGameManagers, ref result);
+            TargetHelper.CollectTargets(targetsData, coreGameManagers, ref result);
             foreach (CharacterState item in result)
             {
                 int num = 0;

@@ -50,7 +50,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPerRarityTypeTrigger : Re
 		baseHealModifier = relicEffectData.GetParamInt();
 		rarityType = relicEffectData.GetParamCardRarityType();
 		trigger = relicEffectData.GetParamTrigger();
-		if (trigger != CharacterTriggerData.Trigger.OnSpawn && trigger != CharacterTriggerData.Trigger.OnSpawnNotFromCard && trigger != CharacterTriggerData.Trigger.EndOfBattle && trigger != CharacterTriggerData.Trigger.OnUnscaledSpawn)
+		if (trigger != CharacterTriggerData.Trigger.OnSpawn && trigger != CharacterTriggerData.Trigger.OnSpawnNotFromCard && trigger != CharacterTriggerData.Trigger.OnKill && trigger != CharacterTriggerData.Trigger.OnUnscaledSpawn)
 		{
 			Log.Warning(LogGroups.Gameplay, $"Relic effect {GetType()} configured with a trigger event ({trigger}) that is not supported!");
 		}

@@ -6,7 +6,7 @@ using UnityEngine;
 
 /// <summary>
 /// Raises max HP by a percentage of current max HP, either when a matching unit spawns or, with
-/// EndOfBattle, on the unit that kills an enemy.
+/// OnKill, on the unit that kills an enemy.
 /// </summary>
 public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectBase, ITurnPhaseStartOfPlayerTurnBeforeDrawRelicEffect, ITurnPhaseTimingRelicEffect, IRelicEffect, ICharacterStatAdjustmentRelicEffect
 {
@@ -58,7 +58,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 		trigger = relicEffectData.GetParamTrigger();
 		// Only these four triggers are recognised; any other value only logs a warning, and the
 		// effect then never fires in OnCharacterAdded.
-		if (trigger != CharacterTriggerData.Trigger.OnSpawn && trigger != CharacterTriggerData.Trigger.OnSpawnNotFromCard && trigger != CharacterTriggerData.Trigger.EndOfBattle && trigger != CharacterTriggerData.Trigger.OnUnscaledSpawn)
+		if (trigger != CharacterTriggerData.Trigger.OnSpawn && trigger != CharacterTriggerData.Trigger.OnSpawnNotFromCard && trigger != CharacterTriggerData.Trigger.OnKill && trigger != CharacterTriggerData.Trigger.OnUnscaledSpawn)
 		{
 			Log.Warning(LogGroups.Gameplay, $"Relic effect {GetType()} configured with a trigger event ({trigger}) that is not supported!");
 		}
@@ -113,9 +113,9 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 				yield return TimingYieldIfNonCovenant(TimingContext.PostFire, saveManager);
 			}
 		}
-		else if (trigger == CharacterTriggerData.Trigger.EndOfBattle && character.GetTeamType() != sourceTeam)
+		else if (trigger == CharacterTriggerData.Trigger.OnKill && character.GetTeamType() != sourceTeam)
 		{
-			// For EndOfBattle, each unit not on the source team gets a death hook; the buff goes
+			// For OnKill, each unit not on the source team gets a death hook; the buff goes
 			// to whoever kills it.
 			character.AddDeathSignal(OnEnemyDeath);
 		}

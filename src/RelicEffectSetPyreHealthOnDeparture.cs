@@ -39,6 +39,6 @@ public sealed class RelicEffectSetPyreHealthOnDeparture : RelicEffectBase, IDepa
         int diff = pyreHealth - currentHp;
         relicEffectParams.saveManager.AdjustTowerHP(diff);
         
-        NotifyRelicTriggered(relicEffectParams.relicManager, null);
+        NotifyRelicTriggered(relicEffectParams.relicManager);
     }
 }

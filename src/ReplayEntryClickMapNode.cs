@@ -101,20 +101,20 @@ public sealed class ReplayEntryClickMapNode : ReplayEntry
 		// A merchant allows any one of its services next.
 		if (mapNodeData is MerchantData)
 		{
-			this.requiredNextEntryTypes.Add(ReplayEntryType.UpgradeCard);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.TransformCard);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.VariableHaloCharge);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.ReplicateCard);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.MergeCard);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.ReviveChampion);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.ReplenishChampion);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.ChampionUpgradeDraftChoice);
-			this.requiredNextEntryTypes.Add(ReplayEntryType.PurgeCard);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.MerchantButtonBuyEnhancer);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.MerchantButtonBuyCard);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.MerchantButtonReroll);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.MerchantButtonDuplicate);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.MerchantButtonMerge);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.MerchantButtonBuyRelic);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.MerchantButtonDeployableUpgrade);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.ChampionUpgradeChoice);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.MerchantButtonPurge);
 			return;
 		}
 		if (mapNodeData is StoryEventPoolData)
 		{
-			this.requiredNextEntryTypes.Add(ReplayEntryType.StoryChoice);
+			this.requiredNextEntryTypes.Add(ReplayEntryType.StoryChoiceButton);
 			return;
 		}
 		if (mapNodeData is RewardNodeData rewardNodeData)
@@ -130,7 +130,7 @@ public sealed class ReplayEntryClickMapNode : ReplayEntry
 				}
 				else if (rewardData is PurgeRewardData)
 				{
-					this.requiredNextEntryTypes.Add(ReplayEntryType.PurgeCardChoice);
+					this.requiredNextEntryTypes.Add(ReplayEntryType.ChooseCardPurge);
 				}
 				else if (rewardData is DraftRewardData)
 				{
@@ -138,11 +138,11 @@ public sealed class ReplayEntryClickMapNode : ReplayEntry
 				}
 				else if (rewardData is ChampionUpgradeRewardData)
 				{
-					this.requiredNextEntryTypes.Add(ReplayEntryType.ChampionUpgradeDraftChoice);
+					this.requiredNextEntryTypes.Add(ReplayEntryType.ChampionUpgradeChoice);
 				}
 				else if (ReplayManager.IsDuplicatorReward(rewardData))
 				{
-					this.requiredNextEntryTypes.Add(ReplayEntryType.DuplicatorChoice);
+					this.requiredNextEntryTypes.Add(ReplayEntryType.ChooseCardDuplicate);
 				}
 			}
 		}

@@ -292,7 +292,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     this.cardUI.SetCardVisibleAndInteractable(true, null);
     this.cardUI.ApplyStateToUI(new CardUI.StateParams()
     {
-      uiState = this.locked ? CardUI.CardUIState.Locked : CardUI.CardUIState.Preview,
+      uiState = this.locked ? CardUI.CardUIState.Locked : CardUI.CardUIState.Screen,
       cardState = cardState,
       masteryType = saveManager.OrNull()?.GetMastery(cardState) ?? CardUI.MasteryType.None,
       saveManager = saveManager,

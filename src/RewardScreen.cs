@@ -416,7 +416,7 @@ public sealed class RewardScreen : UIScreen
 
             rewardUI.MarkUnlocked(reward.Unlocked);
             reward.SetUpDisplay(rewardUI, saveManager);
-            rewardUI.JoinTweenInToSequence(sequence);
+            rewardUI.JoinTweenInToSequence(sequence, 0.3f);
         }
 
         collectButton.gameObject.SetActive(true);

@@ -195,7 +195,7 @@ public sealed class RoomAbilityCardUI : MonoBehaviour, IDraftableUI, ICardUI
 
     public void SetRevealed(bool revealed)
     {
-        SetUIState(revealed ? CardUI.CardUIState.Screen : CardUI.CardUIState.Back);
+        SetUIState(revealed ? CardUI.CardUIState.Screen : CardUI.CardUIState.FaceDown);
     }
 
     public Tween AnimateReveal()

@@ -408,7 +408,7 @@ public sealed class RoomAbilitySelectionBehaviour : CommonSelectionBehavior
 			// card is focused again.
 			if (!doesControlCard && currentRoomAttachmentDisplay != null)
 			{
-				FocusCard();
+				FocusCard(0);
 			}
 		}
 
@@ -529,8 +529,8 @@ public sealed class RoomAbilitySelectionBehaviour : CommonSelectionBehavior
 		else
 		{
 			// A failed play must always report an error. When the card manager gives None,
-			// SpawnPointNotFound is used.
-			lastSelectionError = (error != SelectionError.None) ? error : SelectionError.SpawnPointNotFound;
+			// Invalid is used.
+			lastSelectionError = (error != SelectionError.None) ? error : SelectionError.Invalid;
 			
 			if (error == SelectionError.InvalidTarget)
 			{
@@ -653,7 +653,7 @@ public sealed class RoomAbilitySelectionBehaviour : CommonSelectionBehavior
 		// The hand card and the focused card both show the same attachment, so they stay in step.
 		roomAbilityHandUI.GetCardUIList()[0].ApplyStateToUI(newRoomAttachment, relicManager, saveManager);
 		roomAbilityHandUI.GetFocusedCardUI().ApplyStateToUI(newRoomAttachment, relicManager, saveManager);
-		FocusCard();
+		FocusCard(0);
 	}
 
 	//------------------------------------------------------------------------------------------------

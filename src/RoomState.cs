@@ -1662,7 +1662,7 @@ public class RoomState : MonoBehaviour, IGameUISubComponent, IPopupNotificationS
 
     public int GetRoomStateCardPlayedCostStatModifier(CardState cardState, CardStatistics cardStatistics)
     {
-        if (cardState == null || cardState.GetCardType() != CardData.Type.Spell || !cardState.IsConsumeRemainingEnergyCostType())
+        if (cardState == null || cardState.GetCardType() != CardType.Spell || !cardState.IsConsumeRemainingEnergyCostType())
         {
             return 0;
         }
@@ -2515,7 +2515,7 @@ public class RoomState : MonoBehaviour, IGameUISubComponent, IPopupNotificationS
             monsterSpawnPointGroup.UpdateSpawnPointPositions(monsterCharacters.Count + 1, monsterCharacters.Count + 1, roomCapacity, Team.Type.Monsters, true);
 
             var numHeroes = heroSpawnPointGroup.GetCharacters(false).Count;
-            heroSpawnPointGroup.UpdateSpawnPointPositions(numHeroes, monsterCharacters.Count + 1, roomCapacity, Team.Type.Heroes);
+            heroSpawnPointGroup.UpdateSpawnPointPositions(numHeroes, monsterCharacters.Count + 1, roomCapacity, Team.Type.Heroes, false);
 
             if (!shift)
             {

@@ -46,7 +46,7 @@ public class RoomStateNewMoonAlwaysActiveModifier : RoomStateModifierBase, IRoom
 	{
 		if (supportCardState != null)
 		{
-			coreGameManagers.GetCombatManager().QueueEffect(supportCardState);
+			coreGameManagers.GetCombatManager().QueueEffect(supportCardState, coreGameManagers.GetRoomManager().GetSelectedRoom(), null, null, false, null, null, null, null, null);
 		}
 	}
 }

@@ -146,7 +146,7 @@ public class RoomStateRecastSpellModifier : RoomStateModifierBase, IRoomStateCar
 
                 var handUI = coreGameManagers.GetHandUI();
                 var cardAnimationParams = CardAnimator.CardAnimationParameters.FromCardState(cardStateSpellCastCopy,
-                    handUI, discardPileLocation);
+                    handUI, discardPileLocation, Vector3.zero);
                 cardAnimationParams.sourcePile = CardPile.DiscardPile;
                 cardAnimationParams.dropLocation = dropLocationRecast;
                 CardAnimator.DoCardMovementAnimation.Dispatch(cardAnimationParams);
@@ -289,8 +289,9 @@ public class RoomStateRecastSpellModifier : RoomStateModifierBase, IRoomStateCar
 
 
     /// <summary>
-    /// An empty in-room slot at an index above 0 is swapped for the room's hero or monster point,
-    /// because the original target slot may no longer be a sensible place to drop the copy.
+    /// An empty in-room slot at an index above 0 is swapped for the room's hero or monster point
+    /// at index 0, because the original target slot may no longer be a sensible place to drop the
+    /// copy.
     /// </summary>
     private SpawnPoint ValidateDropLocation(SpawnPoint dropLocation, RoomManager roomManager)
     {
@@ -305,7 +306,7 @@ public class RoomStateRecastSpellModifier : RoomStateModifierBase, IRoomStateCar
         {
             return dropLocation;
         }
-        return dropLocation.GetTeam() != Team.Type.Monsters ? room.GetHeroPoint() : room.GetMonsterPoint();
+        return dropLocation.GetTeam() != Team.Type.Monsters ? room.GetHeroPoint(0) : room.GetMonsterPoint(0);
     }
 
     private IEnumerator RecastSpell(RoomState roomStateSpellCast, SpawnPoint dropLocationRecast,

@@ -541,7 +541,7 @@ public sealed class RoomUI : MonoBehaviour, IProvider, IClient
             // prevSelectedRoom is updated only after the notifications are sent, so listeners
             // receive the true previous and new rooms.
             saveManager.SelectedRoomFromUserInput = fromPlayerInput;
-            SendSelectionNotifications(prevSelectedRoom, selectedRoom, fromPlayerInput ? RoomState.SelectionMode.PlayerInput : RoomState.SelectionMode.Normal);
+            SendSelectionNotifications(prevSelectedRoom, selectedRoom, fromPlayerInput ? RoomState.SelectionMode.Player : RoomState.SelectionMode.Normal);
 
             prevSelectedRoom = selectedRoom;
             if (fromPlayerInput)

@@ -314,7 +314,7 @@ public sealed class RunAggregateData : BaseSaveData
         isFull = true;
         isModded = false;
         // Called once for normal win streaks and once with true for the other kind.
-        playerStats = new PlayerStats(saveData.GetPlatformUserId(), metagameSaveData.GetClassStats(), metagameSaveData.GetBestWinStreaks(), metagameSaveData.GetBestWinStreaks(true));
+        playerStats = new PlayerStats(saveData.GetPlatformUserId(), metagameSaveData.GetClassStats(), metagameSaveData.GetBestWinStreaks(false), metagameSaveData.GetBestWinStreaks(true));
     }
 
 #endregion

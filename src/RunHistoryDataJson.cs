@@ -254,7 +254,7 @@ public sealed class RunHistoryDataJson : IRunHistoryData
             "RunHistoryJson",
             AppManager.PlatformServices.GetPlayerUniquePlatformID(),
 	        true,
-            LoadPriority.SaveItem,
+            0,
             (ex) =>
             {
                 SaveManager.LogFileIOError(ex,

@@ -309,7 +309,7 @@ public sealed class RunHistoryUI : MonoBehaviour
         }
 
         // The page number comes from the reply, so the pager shows the page the server returned.
-        paginationControls.SetPage(runDatas.GetCurrentPage(), runDatas.GetTotalPageCount());
+        paginationControls.SetPage(runDatas.GetCurrentPage(), runDatas.GetTotalPageCount(), PaginationControls.NoPage);
         SetFetchingGameRuns(false);
 
         List<RunHistoryEntryUI.InitData> initData =

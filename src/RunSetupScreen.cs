@@ -826,9 +826,9 @@ public sealed class RunSetupScreen : UIScreen
             return;
         }
 
-        // Choices are saved before the run starts. A non-empty mutator list makes the run Mutated.
+        // Choices are saved before the run starts. A non-empty mutator list makes the run Custom.
         SaveState();
-        var runType = this.mutatorIds.Count > 0 ? RunType.Mutated : RunType.Normal;
+        var runType = this.mutatorIds.Count > 0 ? RunType.Custom : RunType.Class;
         gameStateManager.StartRun(runType, null, CreateStartingConditions(), !saveManager.GetHasSeenFtueScenario());
     }
 
@@ -1003,7 +1003,7 @@ public sealed class RunSetupScreen : UIScreen
     private void RefreshWinStreak()
     {
         if (saveManager == null) { return; }
-        var normalRunWinStreak = saveManager.GetMetagameSave().GetCurrentWinStreakForLevel(covenantSelectionUI.CurrentLevel);
+        var normalRunWinStreak = saveManager.GetMetagameSave().GetCurrentWinStreakForLevel(covenantSelectionUI.CurrentLevel, false);
         winStreakUI.Refresh(normalRunWinStreak);
         
         var trueFinalBossWinStreak = saveManager.GetMetagameSave().GetCurrentWinStreakForLevel(covenantSelectionUI.CurrentLevel, true);

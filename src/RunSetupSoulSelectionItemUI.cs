@@ -84,8 +84,8 @@ public sealed class RunSetupSoulSelectionItemUI : MonoBehaviour, IDataView<SoulS
 
         // Chosen overrides locked for the name colour; an unchosen locked soul falls back to the
         // Locked colour rather than Default.
-        ColorSwapper.Color colorTarget =
-            chosen ? ColorSwapper.Color.Highlight : IsLocked ? ColorSwapper.Color.Locked : ColorSwapper.Color.Default;
+        // The swapper's colours by index: 0 default, 1 locked, 2 highlight.
+        int colorTarget = chosen ? 2 : IsLocked ? 1 : 0;
 
         nameColorSwapper.SetColor(colorTarget, 0f);
     }
@@ -97,7 +97,7 @@ public sealed class RunSetupSoulSelectionItemUI : MonoBehaviour, IDataView<SoulS
             bool unlocked = SoulHelper.HasUnlockedSoul(soulData, saveManager);
             lockedRoot.SetActive(!unlocked);
             
-            ColorSwapper.Color colorTarget = unlocked ? ColorSwapper.Color.Default : ColorSwapper.Color.Locked;
+            int colorTarget = unlocked ? 0 : 1;
             // A duration of 0 applies the colour at once, so nothing animates while the list is
             // being populated.
             iconColorSwapper.SetColor(colorTarget, 0f);

@@ -190,7 +190,7 @@ public sealed class RunState
     }
 
     // Convenience method to get the map node at a distance of type MerchantData
-    public List<MerchantData> MerchantsAtDistance(int distance, int branch, int index)
+    public List<MerchantData> MerchantsAtDistance(int distance, int branch, int index = INVALID_INDEX)
     {
         return GetMapNodesAtDistanceOfType<MerchantData>(distance, branch, index);
     }

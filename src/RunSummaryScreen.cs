@@ -148,7 +148,7 @@ public sealed class RunSummaryScreen : UIScreen
     {
         if (!active)
         {
-            LoadingScreen.AddTask(new UnloadRunSummaryAssets());
+            LoadingScreen.AddTask(new UnloadRunSummaryAssets(null));
         }
 
         base.SetScreenActive(active);

@@ -841,7 +841,7 @@ public class SaveData : BaseSaveData
 		    }
 	    }
 
-	    return battlesWon.Contains(tfbDistance) ? SaveManager.VictoryType.Perfect : SaveManager.VictoryType.Normal;
+	    return battlesWon.Contains(tfbDistance) ? SaveManager.VictoryType.TrueFinalBoss : SaveManager.VictoryType.Standard;
     }
 
     public int GetNumBattlesWon()

@@ -24,7 +24,7 @@ public class ScoreEntryUI : MonoBehaviour, IDataView<ScoreEntryUI.Data>, IDataVi
         /// </summary>
         public override string ToString()
 		{
-            return String.Format("TextFormat_Colon".Localize(), textContent, function == ScoreModifierData.Function.Addition ? LocalizationUtil.LocalizeWithNumberPlural("ScoreEvent_Format_AddPoints", (int)score) : LocalizationUtil.FormatNumberWithFunction(score, function));
+            return String.Format("TextFormat_Colon".Localize(), textContent, function == ScoreModifierData.Function.Add ? LocalizationUtil.LocalizeWithNumberPlural("ScoreEvent_Format_AddPoints", (int)score) : LocalizationUtil.FormatNumberWithFunction(score, function));
         }
 	}
 

@@ -36,7 +36,7 @@ public sealed class ScoringData : ScriptableObject
     {
       return scoreEventData;
     }
-    Logging.Log.Error(Logging.LogGroups.Gameplay, "No data has been set up for ScoreEvent " + scoreEvent.ToString(), Logging.LogOptions.None);
+    Log.Error(LogGroups.Gameplay, "No data has been set up for ScoreEvent " + scoreEvent.ToString(), LogOptions.None);
     return null;
   }
   
@@ -277,15 +277,15 @@ public sealed class ScoringData : ScriptableObject
       {
         // Any difficulty not listed scores as a normal battle.
         default:
-          variant = lostAnyHealth ? ScoreEvent.NORMAL_BATTLE_LOSS : ScoreEvent.NORMAL_BATTLE_NO_DAMAGE;
+          variant = lostAnyHealth ? ScoreEvent.NormalBattleWithDamage : ScoreEvent.NormalBattleNoDamage;
           break;
         
         case ScenarioDifficulty.Hard:
-          variant = lostAnyHealth ? ScoreEvent.HARD_BATTLE_LOSS : ScoreEvent.HARD_BATTLE_NO_DAMAGE;
+          variant = lostAnyHealth ? ScoreEvent.HardBattleWithDamage : ScoreEvent.HardBattleNoDamage;
           break;
         
         case ScenarioDifficulty.Boss:
-          variant = lostAnyHealth ? ScoreEvent.BOSS_BATTLE_LOSS : ScoreEvent.BOSS_BATTLE_NO_DAMAGE;
+          variant = lostAnyHealth ? ScoreEvent.BossBattleWithDamage : ScoreEvent.BossBattleNoDamage;
           break;
       }
 

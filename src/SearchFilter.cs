@@ -37,7 +37,7 @@ public sealed class SearchFilter : Filter
         }
 
         // Search description
-        string description = card.GetCardText();
+        string description = card.GetCardText((CardStatistics)null);
         if (search.IsMatch(description)) {
             return true;
         }

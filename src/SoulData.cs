@@ -97,7 +97,7 @@ public sealed class SoulData : RelicData, IUnlockableData, IHasUnlockCriteria, I
 
 	public bool HasUnlockCondition()
 	{
-		return unlockData.GetUnlockCondition() != MetagameSaveData.TrackedValue.NONE_DISABLED;
+		return unlockData.GetUnlockCondition() != MetagameSaveData.TrackedValue.None;
 	}
 
 	/// <summary>
@@ -194,9 +194,9 @@ public sealed class SoulData : RelicData, IUnlockableData, IHasUnlockCriteria, I
 		{
 			return true;
 		}
-		// NONE_DISABLED defers to the next tier, so the chain above is searched. Any other
+		// None defers to the next tier, so the chain above is searched. Any other
 		// condition ends the search.
-		if (unlockData.GetUnlockCondition() == MetagameSaveData.TrackedValue.NONE_DISABLED)
+		if (unlockData.GetUnlockCondition() == MetagameSaveData.TrackedValue.None)
 		{
 			return GetNextTier()?.TierSetUsesUnlockCondition(valueType) ?? false;
 		}

@@ -92,9 +92,9 @@ public sealed class SoulDraftRewardData : GrantableRewardData
     {
         // Class flags on the asset map one-to-one onto pool class flags; no flags give a zero
         // filter.
-        PoolRewardData.GrantableClass classFilter = (classType.HasFlag(RunState.ClassType.MainClass) ? PoolRewardData.GrantableClass.MainClass : 0) |
-                                               (classType.HasFlag(RunState.ClassType.SubClass) ? PoolRewardData.GrantableClass.SubClass : 0) |
-                                               (classType.HasFlag(RunState.ClassType.NonClass) ? PoolRewardData.GrantableClass.NonClass : 0);
+        PoolRewardData.GrantableClass classFilter = (classType.HasFlag(RunState.ClassType.MainClass) ? PoolRewardData.GrantableClass.Main : 0) |
+                                               (classType.HasFlag(RunState.ClassType.SubClass) ? PoolRewardData.GrantableClass.Sub : 0) |
+                                               (classType.HasFlag(RunState.ClassType.NonClass) ? PoolRewardData.GrantableClass.Generic : 0);
         var choiceData = new PoolRewardData.RandomChoiceData
         {
             saveManager = saveManager,

@@ -183,9 +183,9 @@ public sealed class SoulDraftScreen : DraftScreenBase
                     this.CreateFloatingReward(this.soulChosenUI, this.Close);
                     return;
 
-                // Upgrades and draw attach events will always trigger after we pick one.
-                case SoulData.SoulType.DrawAttach:
-                case SoulData.SoulType.Upgrade:
+                // Unit and spell souls will always trigger after we pick one.
+                case SoulData.SoulType.Unit:
+                case SoulData.SoulType.Spell:
 
                     this.CreateFloatingReward(this.soulChosenUI);
                     SoulHelper.AttachSoulEffect(soulData, false, this.relicManager, this.saveManager, this.Close);

@@ -21,7 +21,7 @@ public class SoulEquipUI : HudCountUI, IGameUISubComponent
 	private GameUIControlMapping hintButton = null;
 	private List<SoulHudItemUI> soulHudItems = new List<SoulHudItemUI>();
 	
-	public void SetSoulEquipUI(List<SoulState> soulStates, SaveManager saveManager)
+	public void SetSoulEquipUI(IReadOnlyList<SoulState> soulStates, SaveManager saveManager)
 	{
 		// Cleared before repopulating so stale items are never returned when the list ends empty.
 		soulHudItems.Clear();

@@ -288,7 +288,7 @@ public static class SoulHelper
                 // Otherwise the deck screen would have nothing to offer.
                 return saveManager.GetIsSoulSelected(soulState) && HasValidTargetCardInDeck(soulState, saveManager);
             default:
-                LansaLix.Debug.LogFatalError($"Unhandled soul state type:{soulState.GetSoulType()}");
+                Log.Error(LogGroups.Gameplay, $"Unhandled soul state type:{soulState.GetSoulType()}");
                 return false;
         }
     }
@@ -328,7 +328,7 @@ public static class SoulHelper
             }
             default:
             {
-                LansaLix.Debug.LogFatalError($"Unhandled soul state type:{soulState.GetSoulType()}");
+                Log.Error(LogGroups.Gameplay, $"Unhandled soul state type:{soulState.GetSoulType()}");
                 return false;
             }
         }
@@ -397,7 +397,7 @@ public static class SoulHelper
             }
             default:
             {
-                LansaLix.Debug.LogFatalError($"Unhandled soul state type:{soulState.GetSoulType()}");
+                Log.Error(LogGroups.Gameplay, $"Unhandled soul state type:{soulState.GetSoulType()}");
                 break;
             }
         }
@@ -450,7 +450,7 @@ public static class SoulHelper
                         cardState.RemoveUpgrade(upgradeData.GetID(), cardStateModifiers);
                         // Magic power scaling is reapplied to the upgrades that remain, so the
                         // removed upgrade no longer counts toward it.
-                        cardState.ReapplyMagicPowerScalingFromTraitsToAllExistingUpgrades();
+                        cardState.ReapplyMagicPowerScalingFromTraitsToAllExistingUpgrades(null);
                         Log.Info(LogGroups.Gameplay, $"[Soul] detached {soulState.GetName()} from '{cardState.GetAssetName()}'");
                     }
                 }
@@ -459,7 +459,7 @@ public static class SoulHelper
             }
             default:
             {
-                LansaLix.Debug.LogFatalError($"Unhandled soul state type:{soulState.GetSoulType()}");
+                Log.Error(LogGroups.Gameplay, $"Unhandled soul state type:{soulState.GetSoulType()}");
                 break;
             }
         }
@@ -586,7 +586,7 @@ public static class SoulHelper
                 }
                 default:
                 {
-                    LansaLix.Debug.LogFatalError($"Unhandled soul state type:{soulState.GetSoulType()}");
+                    Log.Error(LogGroups.Gameplay, $"Unhandled soul state type:{soulState.GetSoulType()}");
                     break;
                 }
             }

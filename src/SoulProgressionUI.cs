@@ -232,7 +232,7 @@ public class SoulProgressionUI : MonoBehaviour
             int maxVal = unlockProgressInfo.unlockValue;
         
             ui.SetNumericValue(currVal, maxVal);
-            ui.SetProgressSliderVFXActive(false);
+            ui.SetProgressSliderVFXActive(false, 0f);
             
             ui.gameObject.SetActive(true);
             ui.transform.SetScale(1, 1, 1);

@@ -57,7 +57,7 @@ public sealed class SoulSaviorScreen : UIScreen
         // providers arriving later don't re-activate it.
         if (DepInjector.MapProvider<ScreenManager>(provider, ref screenManager))
         {
-            screenManager.SetScreenActive(ScreenName.SoulSavior);
+            screenManager.SetScreenActive(ScreenName.SoulSavior, true);
         }
 
         DepInjector.MapProvider<SaveManager>(provider, ref saveManager);
@@ -382,7 +382,7 @@ public sealed class SoulSaviorScreen : UIScreen
             }
             else
             {
-                gameStateManager.StartNewRun(RunType.RegionRun);
+                gameStateManager.StartNewRun(RunType.RegionRun, string.Empty);
                 SelectButton(startSoulSaviorRunButton, ScreenName.SoulSaviorRunSetup);
             }
         }
@@ -393,12 +393,12 @@ public sealed class SoulSaviorScreen : UIScreen
         }
         else if (mainMenuButton.Button.TryTrigger(mapping, triggeredUI, triggeredMappingID))
         {
-            screenManager.SetScreenActive(ScreenName.MainMenu);
+            screenManager.SetScreenActive(ScreenName.MainMenu, true);
             SelectButton(mainMenuButton, ScreenName.MainMenu);
         }
         else if (soulforgeButton.Button.TryTrigger(mapping, triggeredUI, triggeredMappingID))
         {
-            screenManager.SetScreenActive(ScreenName.Soulforge);
+            screenManager.SetScreenActive(ScreenName.Soulforge, true);
             SelectButton(soulforgeButton, ScreenName.Soulforge);
         }
         else
@@ -521,7 +521,7 @@ public sealed class SoulSaviorScreen : UIScreen
         }
         if (triggeredMappingID == InputManager.Controls.Close || triggeredMappingID == InputManager.Controls.Cancel)
         {
-            screenManager.SetScreenActive(ScreenName.MainMenu);
+            screenManager.SetScreenActive(ScreenName.MainMenu, true);
             SoundManager.PlaySfxSignal.Dispatch("UI_Click");
             SelectButton(mainMenuButton, ScreenName.MainMenu);
             return true;

@@ -244,7 +244,7 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
       soulPreviewLockedRoot3.SetActive(true);
 
       // The hint shows the threshold count itself, not how many more unlocks are still needed.
-      soulPreviewTooltip3.SetTooltipLocalized(string.Format(unlockSoulsHintKey.Localize(), soulsNeededFor3rdSoul.ToString()));
+      soulPreviewTooltip3.SetTooltipLocalized(null, string.Format(unlockSoulsHintKey.Localize(), soulsNeededFor3rdSoul.ToString()));
 
       TextMeshProHelper.SetTextSafe(descriptionLabel, string.Format(chooseSoulsDescriptionKey.Localize(), maxSouls) + " " + unitAndSpellSoulsDescriptionKey.Localize());
     }
@@ -254,8 +254,8 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
       soulPreviewLockedRoot2.SetActive(true);
       soulPreviewLockedRoot3.SetActive(true);
 
-      soulPreviewTooltip2.SetTooltipLocalized(string.Format(unlockSoulsHintKey.Localize(), soulsNeededFor2ndSoul.ToString()));
-      soulPreviewTooltip3.SetTooltipLocalized(string.Format(unlockSoulsHintKey.Localize(), soulsNeededFor3rdSoul.ToString()));
+      soulPreviewTooltip2.SetTooltipLocalized(null, string.Format(unlockSoulsHintKey.Localize(), soulsNeededFor2ndSoul.ToString()));
+      soulPreviewTooltip3.SetTooltipLocalized(null, string.Format(unlockSoulsHintKey.Localize(), soulsNeededFor3rdSoul.ToString()));
 
       TextMeshProHelper.SetTextSafe(descriptionLabel, string.Format(chooseSoulDescriptionKey.Localize(), maxSouls) + " " + unitAndSpellSoulsDescriptionKey.Localize());
     }
@@ -506,7 +506,7 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
     List<RelicData> chosenSoulDatas = chosenSouls.Select(id => {
       var soulData = allGameData.FindSoulData(id);
       return soulData;
-    }).Where(d => d != null).ToList();
+    }).Where(d => d != null).ToList<RelicData>();
 
     soulPreviewIcon1.gameObject.SetActive(false);
     soulPreviewIcon2.gameObject.SetActive(false);

@@ -85,7 +85,7 @@ public sealed class StartRunOptionsDialog : GameModeOptionsDialog
 					bool isOutdated = saveManager.GetChallengeOrShareId() != ChallengeData.GenerateLatestDailyChallengeId();
 					if (hasDailyRun && !isOutdated)
 					{
-						gameStateManager.ContinueExistingRun(RunType.Daily);
+						gameStateManager.ContinueExistingRun(RunType.Daily, null);
 					}
 					else
 					{

@@ -10,7 +10,7 @@ public sealed class StatusEffectDoomState : StatusEffectState
 	{
 		if (character.GetStatusEffectStacks("doom") <= 0)
 		{
-			character.Sacrifice();
+			coreGameManagers.GetCombatManager().StartCoroutine(character.Sacrifice(null));
 			character.ShowNotification("StatusEffect_Doom_NotificationText".Localize());
 		}
 	}

@@ -15,14 +15,14 @@ public sealed class StatusEffectEphemeralState : StatusEffectState
 			{
 				yield return character.ReviveFromUndyingStatus();
 				// Reapplies the effect after revival, so the character stays ephemeral.
-				character.AddStatusEffect("ephemeral");
+				character.AddStatusEffect("ephemeral", 1);
 			}
 			else
 			{
 				character.SetWillBurnout();
 				// Burnout triggers are forced to fire before the sacrifice.
 				yield return coreGameManagers.GetCombatManager().QueueAndRunTrigger(character, CharacterTriggerData.Trigger.OnBurnout, null, canAttackOrHeal: true);
-				yield return character.Sacrifice();
+				yield return character.Sacrifice(null);
 			}
 		}
 	}

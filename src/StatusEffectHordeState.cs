@@ -171,7 +171,7 @@ public sealed class StatusEffectHordeState : StatusEffectState
       cardStatistics.OnCharacterDeathSimulated(character, null, stacksDelta);
     }
 
-    // Fire OnMonsterSpawned/OnUnitSpawned|Moved|Death triggers
+    // Fire the room's spawn (AfterSpawnEnchant) or death (OnAny...DeathOnFloor) triggers
     TargetHelper.CollectTargetsData collectTargetsData = new TargetHelper.CollectTargetsData()
     {
       targetMode = TargetMode.Room,
@@ -207,12 +207,12 @@ public sealed class StatusEffectHordeState : StatusEffectState
 
         if (add)
         {
-          combatManager.QueueTrigger(coreTarget, TriggerType.OnMonsterSpawned, null, true, true, fireTriggersData, stacksDelta);
+          combatManager.QueueTrigger(coreTarget, TriggerType.AfterSpawnEnchant, null, true, true, fireTriggersData, stacksDelta);
         }
         else
         {
-          combatManager.QueueTrigger(coreTarget, TriggerType.OnUnitSpawnedMovedOrDeathInSameRoom, GetAssociatedCharacter(), true, true, null, stacksDelta);
-          combatManager.QueueTrigger(coreTarget, TriggerType.OnPlayUnitDeathControlledInSameRoom, GetAssociatedCharacter(), true, true, null, stacksDelta);
+          combatManager.QueueTrigger(coreTarget, TriggerType.OnAnyUnitDeathOnFloor, GetAssociatedCharacter(), true, true, null, stacksDelta);
+          combatManager.QueueTrigger(coreTarget, TriggerType.OnAnyMonsterDeathOnFloor, GetAssociatedCharacter(), true, true, null, stacksDelta);
         }
       }
     }

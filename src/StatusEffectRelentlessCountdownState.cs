@@ -14,7 +14,7 @@ public sealed class StatusEffectRelentlessCountdownState : StatusEffectState
         if (state.GetStatusEffectStacks(StatusId) <= 0 &&
             state.GetStatusEffectStacks(StatusEffectRelentlessState.StatusId) <= 0)
         {
-            state.AddStatusEffect(StatusEffectRelentlessState.StatusId);
+            state.AddStatusEffect(StatusEffectRelentlessState.StatusId, 1);
         }
 
         yield break;

@@ -11,10 +11,9 @@ public sealed class StatusEffectSilencedState : StatusEffectState
         var triggerType = inputTriggerParams.triggerType;
         // Status-change triggers are let through so silencing can itself be applied, removed or
         // changed.
-        if (triggerType == CharacterTriggerData.Trigger.StatusEffectApplied ||
-            triggerType == CharacterTriggerData.Trigger.StatusEffectRemoved ||
-            triggerType == CharacterTriggerData.Trigger.StatusEffectUpgraded ||
-            triggerType == CharacterTriggerData.Trigger.StatusEffectDowngraded)
+        if (triggerType == CharacterTriggerData.Trigger.OnSilence ||
+            triggerType == CharacterTriggerData.Trigger.OnSilenceLost ||
+            triggerType == CharacterTriggerData.Trigger.OnStatusEffectChanged)
         {
             return false;
         }

@@ -597,7 +597,7 @@ public sealed class StatusEffectTimebombState : StatusEffectState
         if (timebombStacks <= 0)
         {
             yield return coreGameManagers.GetCombatManager().QueueAndRunTrigger(character, CharacterTriggerData.Trigger.OnTimebomb);
-            yield return character.Sacrifice();
+            yield return character.Sacrifice(null);
         }
     }
 }

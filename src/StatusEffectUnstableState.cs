@@ -32,7 +32,7 @@ public sealed class StatusEffectUnstableState : StatusEffectState, IDamageStatus
         }
     }
 
-    public override int GetTriggerOrder() { return (int)TriggerOrder.DAMAGE; }
+    public override int GetTriggerOrder() { return (int)TriggerOrder.Unstable; }
 
     public override bool TestTrigger(InputTriggerParams inputTriggerParams, OutputTriggerParams outputTriggerParams, ICoreGameManagers coreGameManagers)
     {

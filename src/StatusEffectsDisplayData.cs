@@ -191,7 +191,7 @@ public sealed class StatusEffectsDisplayData : ScriptableObject
             bgSprite = iconBgData?.bannerSprite,
             fallbackSprite = defaultStatusEffectBg,
             defaultColor = iconBgData?.defaultBannerColor ?? UNSET_DEFAULT_COLOR,
-            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.TitleBlue,
+            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.Default,
             accessibilityColors = accessibilityColors
         };
     }
@@ -207,7 +207,7 @@ public sealed class StatusEffectsDisplayData : ScriptableObject
             bgSprite = iconBgData?.bannerSprite,
             fallbackSprite = defaultStatusEffectBg,
             defaultColor = iconBgData?.defaultBannerColor ?? UNSET_DEFAULT_COLOR,
-            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.TitleBlue,
+            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.Default,
             accessibilityColors = accessibilityColors
         };
     }
@@ -232,7 +232,7 @@ public sealed class StatusEffectsDisplayData : ScriptableObject
             bgSprite = iconBgData?.bannerSprite,
             fallbackSprite = defaultStatusEffectBg,
             defaultColor = iconBgData?.defaultBannerColor ?? UNSET_DEFAULT_COLOR,
-            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.TitleBlue,
+            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.Default,
             accessibilityColors = accessibilityColors,
             notificationText = (isHidden ? string.Empty : StatusEffectManager.GetLocalizedNotificationText(statusEffectData?.GetStatusId())),
             allowSecondaryIconDisplayPosition = statusEffectData?.GetAllowSecondaryUIPlacement() ?? false
@@ -249,7 +249,7 @@ public sealed class StatusEffectsDisplayData : ScriptableObject
             bgSprite = iconBgData?.bannerSprite,
             fallbackSprite = defaultStatusEffectBg,
             defaultColor = iconBgData?.defaultBannerColor ?? UNSET_DEFAULT_COLOR,
-            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.TitleBlue,
+            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.Default,
             accessibilityColors = accessibilityColors,
             notificationText = StatusEffectManager.GetLocalizedNotificationText(statusEffectState?.GetStatusId()),
         };
@@ -281,7 +281,7 @@ public sealed class StatusEffectsDisplayData : ScriptableObject
             bgSprite = iconBgData?.bannerSprite,
             fallbackSprite = defaultStatusEffectBg,
             defaultColor = iconBgData?.defaultBannerColor ?? UNSET_DEFAULT_COLOR,
-            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.TitleBlue,
+            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.Default,
             accessibilityColors = accessibilityColors
         };
     }
@@ -311,7 +311,7 @@ public sealed class StatusEffectsDisplayData : ScriptableObject
             bgSprite = iconBgData?.bannerSprite,
             fallbackSprite = defaultStatusEffectBg,
             defaultColor = iconBgData?.defaultBannerColor ?? UNSET_DEFAULT_COLOR,
-            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.TitleBlue,
+            colorType = iconBgData?.colorType ?? ColorDisplayData.ColorType.Default,
             accessibilityColors = accessibilityColors
         };
     }
@@ -404,7 +404,7 @@ public sealed class StatusEffectsDisplayData : ScriptableObject
 
     /// <summary>
     /// Returns null and logs when a category is unconfigured; callers fall back to
-    /// UNSET_DEFAULT_COLOR and TitleBlue.
+    /// UNSET_DEFAULT_COLOR and the Default colour type.
     /// </summary>
     private IconBgData GetIconBgData(StatusEffectData.DisplayCategory statusEffectCategory)
     {

@@ -86,7 +86,7 @@ public sealed class StoryEventScreen : UIScreen, IInkReader
         soundManager?.StopSfx(scribbleAudioHandle);
         
         // Unloading event assets is queued even if the screen never finished initializing.
-        LoadingScreen.AddTask(new UnloadStoryEventAssets(), true);
+        LoadingScreen.AddTask(new UnloadStoryEventAssets(null), true);
 
         textAppearTween?.Kill();
         virtualStartTween?.Kill();
@@ -136,7 +136,7 @@ public sealed class StoryEventScreen : UIScreen, IInkReader
         currentEventState = EventState.Arriving;
         rewardPreview.SetUp(saveManager, statusEffectManager, relicManager);
         soundManager.PlaySfx(Sfx.UI_Event_TrainStop);
-        soundManager.TransitionToSnapshot(SoundManager.Snapshot.Event);
+        soundManager.TransitionToSnapshot("Alt");
         saveManager.gameSequenceChangedSignal.AddListener(HandleGameSequenceChange);
 
         Reset();
@@ -269,7 +269,7 @@ public sealed class StoryEventScreen : UIScreen, IInkReader
     private void ReturnToMap()
     {
         soundManager.StopSfx(scribbleAudioHandle);
-        soundManager.TransitionToSnapshot(SoundManager.Snapshot.Map);
+        soundManager.TransitionToSnapshot("Base");
         // Clearing the story stops CanInitialize from passing again with the finished event.
         storyContent = null;
         // When the screen was opened with deactivate callbacks, it closes itself and leaves those

@@ -739,7 +739,7 @@ public static class TargetHelper
                             case TargetMode.RandomFromAnyRoom:
                                 // Testing draws from its own random stream, so previews or tests
                                 // do not advance the gameplay stream.
-                                RngId rngIdTestMode = isTesting ? RngId.Testing : RngId.SimCompanion;
+                                RngId rngIdTestMode = isTesting ? RngId.BattleTest : RngId.Battle;
                                 if (targetsBuffer.Count > 0)
                                 {
                                     // Range's upper bound is the list count, and each index is
@@ -849,7 +849,7 @@ public static class TargetHelper
                                     targetsOut.AddRange(targetsBuffer);
                                     break;
                                 case TargetMode.RandomInRoom:
-                                    RngId rngIdTestMode = isTesting ? RngId.Testing : RngId.SimCompanion;
+                                    RngId rngIdTestMode = isTesting ? RngId.BattleTest : RngId.Battle;
                                     if (targetsBuffer.Count > 0)
                                     {
                                         targetsOut.Add(targetsBuffer[RandomManager.Range(0, targetsBuffer.Count, rngIdTestMode)]);

@@ -65,10 +65,10 @@ public sealed class TooltipDesigner : ScriptableObject
     private static readonly Dictionary<StatusEffectData.DisplayCategory, TooltipDesignType>
         StatusCategoryToTooltipDesign = new()
         {
-            {  StatusEffectData.DisplayCategory.Normal,  TooltipDesignType.Positive },
-            { StatusEffectData.DisplayCategory.Normal_Bad,  TooltipDesignType.Negative },
-            { StatusEffectData.DisplayCategory.Normal_Persistent,  TooltipDesignType.Persistent },
-            { StatusEffectData.DisplayCategory.Normal_Ability,  TooltipDesignType.Ability }
+            {  StatusEffectData.DisplayCategory.Positive,  TooltipDesignType.Positive },
+            { StatusEffectData.DisplayCategory.Negative,  TooltipDesignType.Negative },
+            { StatusEffectData.DisplayCategory.Persistent,  TooltipDesignType.Persistent },
+            { StatusEffectData.DisplayCategory.Ability,  TooltipDesignType.Ability }
         };
 
     private static readonly Dictionary<CharacterTriggerData.DisplayCategory, TooltipDesignType>

@@ -336,7 +336,7 @@ public sealed class TooltipUI : MonoBehaviour {
             {
                 // Relics add a per-stack bonus on top of the base parameter, so a base of 2 with a
                 // relic bonus of 1 is localized as 3.
-                magnitude += statusEffectManager.GetRelicManager().GetModifiedStatusMagnitudePerStack(statusId);
+                magnitude += statusEffectManager.GetRelicManager().GetModifiedStatusMagnitudePerStack(statusId, Team.Type.None);
             }
         }
         // Inline style folds the name into the body and clears the title, so Set hides the title
@@ -464,7 +464,7 @@ public sealed class TooltipUI : MonoBehaviour {
     /// Used for generated cards.
     /// </param>
     /// <returns></returns>
-    public static string AppendUnitAbilityDescToStatusEffectBody(string body, CardState abilityCardState, CharacterState characterState, CardState parentCardState = null)
+    public static string AppendUnitAbilityDescToStatusEffectBody(string body, CardState abilityCardState, CharacterState characterState = null, CardState parentCardState = null)
     {
         StringBuilder stringBuilder = new StringBuilder();
 
@@ -698,7 +698,7 @@ public sealed class TooltipUI : MonoBehaviour {
         );
     }
 
-    public static TooltipContent GetEquipmentContent(CardState equipmentCardState, bool fullDescription)
+    public static TooltipContent GetEquipmentContent(CardState equipmentCardState, bool fullDescription = false)
     {
         string title = equipmentCardState.GetTitle() ?? "";
         StringBuilder stringBuilder = new StringBuilder();

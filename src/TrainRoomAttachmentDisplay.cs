@@ -136,7 +136,7 @@ public class TrainRoomAttachmentDisplay : MonoBehaviour {
             if (attachmentState != null) {
                 if (HasRoomAbility) {
                     // Only a cooldown of exactly 0 counts as available.
-                    CharacterState.UnitAbilityAvailability availability = attachmentState.CurrentAbilityCooldown == 0 ? CharacterState.UnitAbilityAvailability.Available : CharacterState.UnitAbilityAvailability.WaitingForCooldown;
+                    CharacterState.UnitAbilityAvailability availability = attachmentState.CurrentAbilityCooldown == 0 ? CharacterState.UnitAbilityAvailability.CanActivate : CharacterState.UnitAbilityAvailability.Cooldown;
                     abilityUi.Set(UnitAbilityUIState.Create(availability, true, attachmentState.CurrentAbilityCooldown, false));
                 } else {
                     abilityUi.Hide();

@@ -238,7 +238,7 @@ public sealed class UnitAbilityCardUI : MonoBehaviour, IDraftableUI, IGameUISubC
 	{
 		// revealed maps to the Screen state and hidden maps to the Back state, matching what
 		// AnimateReveal flips to.
-		SetUIState(revealed ? CardUI.CardUIState.Screen : CardUI.CardUIState.Back);
+		SetUIState(revealed ? CardUI.CardUIState.Screen : CardUI.CardUIState.FaceDown);
 	}
 	public Tween AnimateReveal()
 	{

@@ -310,8 +310,8 @@ public sealed class UnitAbilitySelectionBehaviour : CommonSelectionBehavior
 		}
 		else
 		{
-			// Rewrite ActionStepError to UnitAbilityError so the combat script can be more exact about what errors can happen here.
-			lastSelectionError = cardError != SelectionError.None ? cardError : SelectionError.UnitAbilityError;
+			// A failed ability with no error from the card reports the default Invalid error.
+			lastSelectionError = cardError != SelectionError.None ? cardError : SelectionError.Invalid;
 
 			if( cardError == SelectionError.InvalidTarget )
             {

@@ -53,7 +53,7 @@ public sealed class UpgradeTreeUI : MonoBehaviour
             // A fresh CardState is built for each level, and exactly one upgrade is applied to
             // each.
             cardState.Setup(cardData, null, true, false);
-            cardState.ApplyPermanentUpgrade(cardUpgradeState);
+            cardState.ApplyPermanentUpgrade(cardUpgradeState, null);
             upgradedCardStates.Add
             (
                 new CardUI.StateParams
