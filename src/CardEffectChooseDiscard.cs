@@ -371,7 +371,7 @@ public sealed class CardEffectChooseDiscard : CardEffectBase, ICardEffectUiDialo
             if (allChoices.Count > 0)
             {
                 CardData randomChoice = allChoices.RandomElement(RngId.Battle);
-                cardManager.AddNewCard(randomChoice, CardPile.HandPile, false, false);
+                cardManager.AddNewCard(randomChoice, CardPile.HandPile);
                 cardManager.RefreshHandCards(true);
             }
             else 

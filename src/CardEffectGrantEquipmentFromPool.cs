@@ -113,7 +113,7 @@ public class CardEffectGrantEquipmentFromPool : CardEffectBase, ICardEffectAddsC
             CardData randomCardData = cardPool.GetCardAtIndex(randomCardIndex);
             
             // Add a new card to the game.
-            return cardManager.AddNewCard(randomCardData, CardPile.DiscardPile, false, false);
+            return cardManager.AddNewCard(randomCardData, CardPile.DiscardPile);
         }
 
         return null;

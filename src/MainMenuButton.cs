@@ -51,7 +51,8 @@ public sealed class MainMenuButton
 		isLockedStateInitialized = true;
 		button.SetState(locked
 			? GameUISelectableButton.State.Locked
-			: GameUISelectableButton.State.Normal);
+			: GameUISelectableButton.State.Normal
+			, forceRefresh: false);
 	}
 
 	public bool IsLocked()

@@ -27,7 +27,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             cardState = addedCard
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -64,76 +64,14 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         }
     }
 
-    /// <summary>
-    /// Coroutine: each purge effect finishes before the next starts, and onComplete runs only after
-    /// all of them.
-    /// </summary>
     public IEnumerator ApplyOnPurgeRelicEffectsInCombat(CardState purgedCardState, ICoreGameManagers coreGameManagers, Action onComplete = null)
     {
-        using (GenericPools.GetList(out var currentRelicStates))
-        {
-            GetCurrentRelics(currentRelicStates);
-
-            foreach (var relic in currentRelicStates)
-            {
-                if (relic.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
-                {
-                    continue;
-                }
-
-                foreach (var effect in relic.GetEffects())
-                {
-                    if (effect is IRelicEffectOnPurge condition)
-                    {
-                        if (!saveManager.PreviewMode || condition.CanApplyInPreviewMode)
-                        {
-                            if (condition.AreConditionsTrue(cardStatistics))
-                            {
-                                yield return condition.OnPurge(purgedCardState, coreGameManagers);
-
-                                // Unlike add-to-deck, a trigger is notified for every effect that
-                                // ran, whatever it did.
-                                NotifyRelicTriggered(triggeredRelic: relic, triggeredEffect: condition);
-                            }
-                        }
-                    }
-                }
-            }
-        }
-
-        onComplete?.Invoke();
+        return TriggerOnPurgeInCombat(purgedCardState, coreGameManagers, onComplete);
     }
 
-    /// <summary>
-    /// Used outside combat, so no placement-phase filter applies here.
-    /// </summary>
     public IEnumerator ApplyOnPurgeRelicEffectsNotInCombat(CardState purgedCardState, RelicManager relicManager, Action onComplete = null)
     {
-        using (GenericPools.GetList(out var currentRelicStates))
-        {
-            GetCurrentRelics(currentRelicStates);
-
-            foreach (var relic in currentRelicStates)
-            {
-                foreach (var effect in relic.GetEffects())
-                {
-                    if (effect is IRelicEffectOnPurgeNotInCombat condition)
-                    {
-                        if (!saveManager.PreviewMode || condition.CanApplyInPreviewMode)
-                        {
-                            if (condition.AreConditionsTrue(cardStatistics))
-                            {
-                                yield return condition.OnPurgeNotInCombat(purgedCardState, relicManager);
-
-                                NotifyRelicTriggered(triggeredRelic: relic, triggeredEffect: condition);
-                            }
-                        }
-                    }
-                }
-            }
-        }
-
-        onComplete?.Invoke();
+        return TriggerOnPurgeNotInCombat(purgedCardState, relicManager, onComplete);
     }
 
     /// <summary>
@@ -205,7 +143,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             return;
         }
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -314,7 +252,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             fromDirectPlay = fromDirectPlay
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -352,7 +290,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             triggeredByCard = discardCardParams.triggeredByCard,
             triggeredCard = discardCardParams.triggeredCard
         };
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -390,7 +328,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             fromEffectType = fromEffectType,
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -441,7 +379,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             fromEffectType = fromEffectType,
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -486,7 +424,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             fromCardUpgrade = removeParams.fromCardUpgrade,
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -546,7 +484,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         // nor preview mode.
         var newStatusEffectStackData = statusEffectStackData.Copy();
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -571,7 +509,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     {
         var newStatusEffectStackData = statusEffectStackData.Copy();
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -614,7 +552,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             return unitSpawnCount;
         }
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -651,7 +589,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     {
         int attackStat = 0;
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -679,7 +617,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     {
         float attackMultiplier = 1f;
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -707,7 +645,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
     {
         bool isRoomBlocked = false;
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -756,7 +694,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             statusId = statusId,
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -798,7 +736,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             cardTraitData = cardTraitData
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -829,7 +767,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             cardStatistics = cardStatistics
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -869,7 +807,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             cardState = cardState
         };
 
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -896,7 +834,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
     public AdditionalChampions GetShouldAddAlliedChampionCardToStartingDeck()
     {
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -924,7 +862,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         // one.
         using (GenericPools.GetList(out List<ITowerDamageTakenModifiedRelicEffect> modifiedTowerDamageEffects))
         {
-            using (GenericPools.GetList(out var currentRelicStates))
+            using (GenericPools.GetList<RelicState>(out var currentRelicStates))
             {
                 GetCurrentRelics(currentRelicStates);
 
@@ -960,9 +898,9 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
         } // using portion
     } // ApplyTowerDamageTakenModifiedRelicEffects
 
-    public int ApplyTowerDamageDealtModifiedRelicEffects(int damage, bool triggerRelics, CharacterState targetCharacter)
+    public int ApplyTowerDamageDealtModifiedRelicEffects(int damage, bool triggerRelics, CharacterState targetCharacter = null)
     {
-        using (GenericPools.GetList(out var currentRelicStates))
+        using (GenericPools.GetList<RelicState>(out var currentRelicStates))
         {
             GetCurrentRelics(currentRelicStates);
 
@@ -1002,7 +940,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 
         using (GenericPools.GetList(out List<ITowerDamageTakenRelicEffect> damageTakenEffects))
         {
-            using (GenericPools.GetList(out var currentRelicStates))
+            using (GenericPools.GetList<RelicState>(out var currentRelicStates))
             {
                 GetCurrentRelics(currentRelicStates);
 

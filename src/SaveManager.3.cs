@@ -25,7 +25,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         }
     }
 
-    public WinStreak GetWinStreakDataForActiveRunType(bool trueFinalBossStreak)
+    public WinStreak GetWinStreakDataForActiveRunType(bool trueFinalBossStreak = false)
     {
         if (RunTypeUtil.AllowWinStreak(GetRunType()) && !IsEndlessRun)
         {
@@ -49,7 +49,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         }, LoadingScreen.DisplayStyle.Spinner, "ResetAll", AppManager.PlatformServices.GetPlayerUniquePlatformID(), false, doneCallback: doneCallback, errorHandler: (Exception ex) =>
         {
             LogFileIOError(ex, FileIOErrorLocKey, string.Empty);
-        }), block: true);
+        }), blocking: true);
     }
 
     async Task ResetAllAsync(SaveDataFileTaskBase loadingTask, bool keepMetagameSave)

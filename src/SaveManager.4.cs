@@ -545,7 +545,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
 	/// </summary>
 	/// <param name="pyreHeartCharacterId">The pyre heart character identifier.</param>
 	/// <param name="loading">If the game is loading from a save file</param>
-	public void SetActiveSavePyreCharacter(string pyreHeartCharacterId, string randomId, bool loading)
+	public void SetActiveSavePyreCharacter(string pyreHeartCharacterId, string randomId, bool loading = false)
 	{
 		// Get whatever pyre they intended to be
 		CharacterData pyreHeartCharacterData = GetPyreCharacterDataFromId(pyreHeartCharacterId);
@@ -944,7 +944,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient {
 
 	public bool IsRegionRun => GetRunType() == RunType.RegionRun;
 	
-	public bool HasAlliedChampion => relicManager.GetShouldAddAlliedChampionCardToStartingDeck() != HasAlliedChampionForCardInDeckState.No;
+	public bool HasAlliedChampion => relicManager.GetShouldAddAlliedChampionCardToStartingDeck() != RelicManager.AdditionalChampions.None;
 
 	public void SetEndlessRun()
 	{

@@ -208,7 +208,7 @@ public sealed class TooltipUI : MonoBehaviour {
         Set(tooltipContent.title, tooltipContent.body);
     }
 
-    public static TooltipContent GetCardTriggerTooltipContent(CardTriggerEffectState trigger, bool includeTriggerEffects, StringBuilder stringBuilder) {
+    public static TooltipContent GetCardTriggerTooltipContent(CardTriggerEffectState trigger, bool includeTriggerEffects, StringBuilder stringBuilder = null) {
         // Callers may pass null, in which case a temporary builder is used.
         stringBuilder = stringBuilder ?? new StringBuilder();
         stringBuilder.Clear();
