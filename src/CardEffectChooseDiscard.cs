@@ -304,7 +304,7 @@ public sealed class CardEffectChooseDiscard : CardEffectBase, ICardEffectUiDialo
                     // unlike ConsumeAndForge, no forge notification is shown.
                     if (totalSmelt > 0)
                     {
-                        saveManager.AdjustForgePoints(totalSmelt);
+                        saveManager.AdjustForgePoints(totalSmelt, null);
                     }
 
                     if (totalEmber > 0)
@@ -321,7 +321,7 @@ public sealed class CardEffectChooseDiscard : CardEffectBase, ICardEffectUiDialo
                     // Progress Forge based on destroyed card cost
                     if (TryGetSmeltedCardForgeAmount(chosenCard, selectedRoom, coreGameManagers, out int smeltedForgeAmount))
                     {
-                        saveManager.AdjustForgePoints(smeltedForgeAmount);
+                        saveManager.AdjustForgePoints(smeltedForgeAmount, null);
                         CardForgeHelper.ShowRoomForgedNotification(smeltedForgeAmount, selectedRoom, sysManagers);
                     }
 

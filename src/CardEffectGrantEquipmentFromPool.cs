@@ -59,7 +59,7 @@ public class CardEffectGrantEquipmentFromPool : CardEffectBase, ICardEffectAddsC
         }
 
         // Attach the equipment immediately upon adding.
-        yield return target.AddEquipment(cardState, coreGameManagers);
+        yield return target.AddEquipment(cardState, coreGameManagers, false);
 
         // Remove the card from the standby pile once it is no longer needed. This is because
         // custom logic is used to attach and detach the card.

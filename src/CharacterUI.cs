@@ -1006,7 +1006,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
                     {
                         continue;
                     }
-                    iconDisplayData.tooltipContent = TooltipUI.GetCardTriggerTooltipContent(triggerState, true);
+                    iconDisplayData.tooltipContent = TooltipUI.GetCardTriggerTooltipContent(triggerState, true, null);
 
                     if(iconDisplayData.isStateModifier) {
                         passiveTriggersToDisplay.Add(iconDisplayData);
@@ -1279,7 +1279,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         }
         else
         {
-            healthBarUI.SetHealth(0, 0);
+            healthBarUI.SetHealth(0, 0, 0);
             // Only a permanent death detaches the finite vfx. A revivable death keeps them
             // attached.
             if(charState.IsDeadAndUnrevivable)

@@ -21,7 +21,7 @@ public class ClassCardMasteryMeterUI : MonoBehaviour, IDataView<ClassCardMastery
     
     public void Set(Data data, int index)
     {
-        // A missing collection, or one with zero cards, hides the entry, so the meter never shows
+        // Missing data, or a collection with zero cards, hides the entry, so the meter never shows
         // a share of an empty set.
         if (data == null || data.cardData.totalCards == 0)
         {

@@ -233,7 +233,7 @@ public sealed class GameScreen : UIScreen, ICharacterNotifications, IProvider {
 
     public void DropHandUISelect()
     {
-        handUI.InputDeselect();
+        handUI.InputDeselect(null, null);
         handUI.GetSelectionBehaviour().UnFocusCard();
     }
 
@@ -520,7 +520,7 @@ public sealed class GameScreen : UIScreen, ICharacterNotifications, IProvider {
     /// </summary>
     IEnumerator EndCombat()
     {
-        yield return combatManager.StopCombat();
+        yield return combatManager.StopCombat(true);
         yield return combatManager.RemoveDeadCharacters();
         
         Log.Info(LogGroups.Gameplay, "EndCombat - Combat No Longer Running");

@@ -194,7 +194,7 @@ public sealed class SoulData : RelicData, IUnlockableData, IHasUnlockCriteria, I
 		{
 			return true;
 		}
-		// NONE_DISABLED defers to the next tier, so the chain above is searched. Any other
+		// None defers to the next tier, so the chain above is searched. Any other
 		// condition ends the search.
 		if (unlockData.GetUnlockCondition() == MetagameSaveData.TrackedValue.None)
 		{

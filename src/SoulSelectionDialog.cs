@@ -506,7 +506,7 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
     List<RelicData> chosenSoulDatas = chosenSouls.Select(id => {
       var soulData = allGameData.FindSoulData(id);
       return soulData;
-    }).Where(d => d != null).ToList();
+    }).Where(d => d != null).ToList<RelicData>();
 
     soulPreviewIcon1.gameObject.SetActive(false);
     soulPreviewIcon2.gameObject.SetActive(false);

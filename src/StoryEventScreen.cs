@@ -86,7 +86,7 @@ public sealed class StoryEventScreen : UIScreen, IInkReader
         soundManager?.StopSfx(scribbleAudioHandle);
         
         // Unloading event assets is queued even if the screen never finished initializing.
-        LoadingScreen.AddTask(new UnloadStoryEventAssets(), true);
+        LoadingScreen.AddTask(new UnloadStoryEventAssets(null), true);
 
         textAppearTween?.Kill();
         virtualStartTween?.Kill();
