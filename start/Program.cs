@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+namespace Start
+{
+    /// <summary>
+    /// The host's part: sets the stand-in engine going, builds the boot scene from the game's own
+    /// classes (see <see cref="Boot"/>), then runs frames until the game quits, or for --frames N
+    /// and then asks the game to quit as closing the window would.
+    /// Arguments: --data DIR (the data folder; default: a folder under the system temp dir),
+    /// --frames N, --seed N. The rest goes to the game's own command line (-replay, -runId, -gameIntent).
+    /// </summary>
+    public static class Program
+    {
+        const int QuitFrames = 600;
+
+        public static int Main(string[] args)
+        {
+            string dataPath = Path.Combine(Path.GetTempPath(), "program-start");
+            int frames = -1;
+            int seed = 0;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--data" && i + 1 < args.Length)
+                    dataPath = args[++i];
+                else if (args[i] == "--frames" && i + 1 < args.Length)
+                    frames = int.Parse(args[++i]);
+                else if (args[i] == "--seed" && i + 1 < args.Length)
+                    seed = int.Parse(args[++i]);
+            }
+
+            Boot.Start(dataPath, seed);
+
+            if (frames < 0)
+            {
+                while (!EngineHost.QuitRequested)
+                    EngineHost.RunFrame();
+            }
+            else
+            {
+                EngineHost.RunFrames(frames);
+                if (!EngineHost.QuitRequested)
+                {
+                    Console.WriteLine($"[start] {frames} frames run; closing the window");
+                    Application.Quit();
+                    EngineHost.RunUntil(() => EngineHost.QuitRequested, QuitFrames);
+                }
+            }
+
+            Console.WriteLine(EngineHost.QuitRequested ? "[start] the game has quit" : "[start] the game did not quit");
+            return EngineHost.QuitRequested ? 0 : 1;
+        }
+    }
+}
