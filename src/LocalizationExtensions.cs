@@ -9,17 +9,17 @@ public static class LocalizationExtensions
     /// A null context means only global parameters such as replacement strings and controller
     /// buttons can be resolved.
     /// </summary>
-    public static string Localize(this string key, ILocalizationParameterContext context = null)
+    public static string Localize(this string text, ILocalizationParameterContext context = null)
     {
-        return LocalizationManager.GetTranslation(key, parameterContext: context);
+        return LocalizationManager.GetTranslation(text, parameterContext: context);
     }
 
     /// <summary>
     /// The number fills the term's {[codeint0]} parameter and picks its plural form.
     /// </summary>
-    public static string Localize(this string key, int number)
+    public static string Localize(this string text, int number)
     {
-        return LocalizationUtil.LocalizeWithNumberPlural(key, number);
+        return LocalizationUtil.LocalizeWithNumberPlural(text, number);
     }
     public static string LocalizeInk(this string englishText, ILocalizationParameterContext context = null)
     {
