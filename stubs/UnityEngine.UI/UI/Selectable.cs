@@ -155,6 +155,9 @@ namespace UnityEngine.UI
             set => m_TargetGraphic = value;
         }
 
+        /// <summary>The Animator on this object, which an Animation transition drives.</summary>
+        public Animator animator => GetComponent<Animator>();
+
         public bool interactable
         {
             get => m_Interactable;
