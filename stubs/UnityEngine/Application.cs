@@ -74,7 +74,10 @@ namespace UnityEngine
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
 
-        public static void Quit()
+        public static void Quit() => Quit(0);
+
+        /// <summary>Asks the wantsToQuit handlers; if none refuses, the host is told to stop (with the exit code).</summary>
+        public static void Quit(int exitCode)
         {
             Func<bool> handlers = wantsToQuit;
             if (handlers != null)
@@ -83,6 +86,7 @@ namespace UnityEngine
                         return;
             quitting?.Invoke();
             World.SendToAll("OnApplicationQuit");
+            EngineHost.ExitCode = exitCode;
             EngineHost.QuitRequested = true;
         }
 

@@ -11,12 +11,16 @@ namespace UnityEngine
 
         public static bool QuitRequested { get; internal set; }
 
+        /// <summary>The code the game gave Application.Quit.</summary>
+        public static int ExitCode { get; internal set; }
+
         /// <summary>A fresh world: no live objects, time 0, PlayerPrefs cleared, paths under dataPath, Random seeded, no assets.</summary>
         public static void Reset(string dataPath = null, int seed = 0)
         {
             World.Clear();
             Time.ResetClock();
             QuitRequested = false;
+            ExitCode = 0;
             if (string.IsNullOrEmpty(dataPath))
                 dataPath = Path.Combine(Path.GetTempPath(), "engine-standin-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataPath);
