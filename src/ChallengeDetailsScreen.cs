@@ -490,7 +490,7 @@ public sealed class ChallengeDetailsScreen : UIScreen, IProvider {
             // A daily run is already in progress. If its enabled DLCs differ from this
             // challenge's, the player must confirm first. SendToNetwork is then called before
             // starting.
-            if (SaveManager.GetRunType() == RunType.Daily && SaveManager.GetGameSequence() != GameSequence.None && challengeData != null) {
+            if (SaveManager.GetRunType() == RunType.Daily && SaveManager.GetGameSequence() != SaveData.GameSequence.Initial && challengeData != null) {
                 var incompleteRunDlcs = new HashSet<DLC>(challengeData.GetStartingConditions().GetEnabledDlcs());
                 var queuedRunDlcs = new HashSet<DLC>(SaveManager.GetStartingConditions().GetEnabledDlcs());
                 

@@ -218,7 +218,7 @@ public static partial class CheatManager
     private static void ReplayRecordCheatCommand( string command )
     {
         // Cheat commands can change the savedata payload, and we don't want to allow that after a run has started. We can allow it in the metagame since that payload doesn't get used in runs
-        if (saveManager.GetGameSequence() != GameSequence.Metagame)
+        if (saveManager.GetGameSequence() != SaveData.GameSequence.Initial)
         {
             // skip this cheat in replays if the attribute has the DontSaveToReplay option
             if (GetCommandFlags( command ).HasFlag( CheatCommandFlag.DontSaveToReplay ))

@@ -34,11 +34,11 @@ public sealed class RelicEffectDrawCardAndGainEmberOnDrawType : RelicEffectBase,
     {
         CardManager cardManager = coreGameManagers.GetCardManager();
         PlayerManager playerManager = coreGameManagers.GetPlayerManager();
+        int numCardsDrawn = 0;
 
         // Both filters are required; with either one null the effect never triggers.
         if (cardTriggerFilter != null && cardDrawFilter != null && cardTriggerFilter.FilterCard(relicEffectParams.cardState, relicEffectParams.relicManager))
         {
-            int numCardsDrawn = 0;
             var drawPile = cardManager.GetDrawPile(true);
             var discardPile = cardManager.GetDiscardPile(true);
 

@@ -343,7 +343,7 @@ public class TooltipContainer : MonoBehaviour, IClient
 
         if (trigger == CharacterTriggerData.Trigger.AfterSpawnEnchant)
         {
-            StatusEffectManager.DisplayCategory displayCategory = statusEffectManager.GetDisplayCategory(characterTriggerData);
+            CharacterTriggerData.DisplayCategory displayCategory = statusEffectManager.GetDisplayCategory(characterTriggerData);
             TooltipDesigner.TooltipDesignType tooltipDesignType = TooltipDesigner.GetTooltipDesignType(displayCategory);
             return InstantiateTooltip(trigger.ToString(), tooltipDesignType);
         }
