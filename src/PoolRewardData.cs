@@ -23,7 +23,7 @@ public sealed class PregeneratedRewardID
         this.location = location.Copy();
     }
 
-    public PregeneratedRewardID(IRewardGiver giver, int distance, int branch, int index) : this(giver.GetRewardGiverID(), new RewardState.Location(distance, branch, index)) { }
+    public PregeneratedRewardID(IRewardGiver giver, int distance, int branch = 0, int index = -1) : this(giver.GetRewardGiverID(), new RewardState.Location(distance, branch, index)) { }
 
     public override bool Equals(object obj)
     {

@@ -504,7 +504,7 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
     // Update UI for the Previewed Souls
 
     List<RelicData> chosenSoulDatas = chosenSouls.Select(id => {
-      var soulData = allGameData.FindSoulData(id);
+      RelicData soulData = allGameData.FindSoulData(id);
       return soulData;
     }).Where(d => d != null).ToList();
 
