@@ -257,7 +257,7 @@ public static class CardTooltipHelper
             }
             // Paragraph breaks are collapsed into the item separator so the card text stays
             // compact inside a tooltip body.
-            _stringBuilder.Append(cardState.GetCardText().Replace("<br><br>", spaceBetweenItems));
+            _stringBuilder.Append(cardState.GetCardText((CardStatistics)null).Replace("<br><br>", spaceBetweenItems));
         }
         return _stringBuilder.ToString();
     }

@@ -280,7 +280,7 @@ public sealed class GameOverScreen : UIScreen
         currentChallengeId = saveManager.GetChallengeOrShareId();
         currentRunData = saveManager.CreateRunAggregateData();
         currentRunAllowXpGain = saveManager.AllowXpGain();
-        if (currentRunType == RunType.Challenge)
+        if (currentRunType == RunType.Share)
         {
             string? sharedGuid = saveManager.GetChallengeOrShareId();
         }

@@ -52,7 +52,7 @@ public sealed class RelicEffectDamageEnemyOnFriendlyTrigger : RelicEffectBase, I
                     return false;
                 }
             }
-            // On Ascension, a living character passes only when paramInt is 1. A dead character
+            // On PostAscension, a living character passes only when paramInt is 1. A dead character
             // skips this check.
             if (trigger == CharacterTriggerData.Trigger.PostAscension && character.IsAlive && relicEffectParams.paramInt != 1)
             {

@@ -94,7 +94,7 @@ public sealed class SoulDraftRewardData : GrantableRewardData
         // filter.
         PoolRewardData.GrantableClass classFilter = (classType.HasFlag(RunState.ClassType.MainClass) ? PoolRewardData.GrantableClass.Main : 0) |
                                                (classType.HasFlag(RunState.ClassType.SubClass) ? PoolRewardData.GrantableClass.Sub : 0) |
-                                               (classType.HasFlag(RunState.ClassType.NonClass) ? PoolRewardData.GrantableClass.NonClass : 0);
+                                               (classType.HasFlag(RunState.ClassType.NonClass) ? PoolRewardData.GrantableClass.Generic : 0);
         var choiceData = new PoolRewardData.RandomChoiceData
         {
             saveManager = saveManager,

@@ -336,7 +336,7 @@ public sealed class TooltipUI : MonoBehaviour {
             {
                 // Relics add a per-stack bonus on top of the base parameter, so a base of 2 with a
                 // relic bonus of 1 is localized as 3.
-                magnitude += statusEffectManager.GetRelicManager().GetModifiedStatusMagnitudePerStack(statusId);
+                magnitude += statusEffectManager.GetRelicManager().GetModifiedStatusMagnitudePerStack(statusId, Team.Type.None);
             }
         }
         // Inline style folds the name into the body and clears the title, so Set hides the title
