@@ -621,7 +621,7 @@ public sealed class BattleHud : MonoBehaviour, IClient
         if (undoTurnButton.Button.IsHeld(mapping, triggeredUI, triggeredMappingID) && !saveManager.IsUndoDisabledByMutator())
         {
             // A held peek key only counts once it has been released since the last undo
-            if (!(undoTurnButton.Button.IsOnClickedMappingID(triggeredMappingID) && mapping.GetID() == InputManager.Controls.Undo) || !shouldDebounceUndoKey)
+            if (!(undoTurnButton.Button.IsOnClickedMappingID(triggeredMappingID) && (InputManager.Controls)mapping.GetID() == InputManager.Controls.Undo) || !shouldDebounceUndoKey)
             {
                 if (undoHeldSoundHandle.Handle <= 0 && soundManager != null)
                 {
@@ -637,7 +637,7 @@ public sealed class BattleHud : MonoBehaviour, IClient
         
         // The peek key counts as released once it is the clicked mapping and not held, which
         // re-enables it for undo.
-        if (shouldDebounceUndoKey && undoTurnButton.Button.IsOnClickedMappingID(triggeredMappingID) && mapping.GetID() == InputManager.Controls.Undo && mapping.IsNotHeld())
+        if (shouldDebounceUndoKey && undoTurnButton.Button.IsOnClickedMappingID(triggeredMappingID) && (InputManager.Controls)mapping.GetID() == InputManager.Controls.Undo && mapping.IsNotHeld())
         {
             shouldDebounceUndoKey = false;
         }

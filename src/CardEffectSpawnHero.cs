@@ -42,8 +42,7 @@ public sealed class CardEffectSpawnHero : CardEffectBase
         }
 
         CharacterState summonedCharacterState = null;
-        // The summonedCharacterState local is passed by value and stays null here.
-        yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, cardEffectParams.selectedRoom, outCharacterState: summonedCharacterState, createInPreviewState: coreGameManagers.GetSaveManager().PreviewMode);
+        yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, cardEffectParams.selectedRoom, onCharacterSpawned: spawned => summonedCharacterState = spawned, createInPreviewState: coreGameManagers.GetSaveManager().PreviewMode);
         // The room's unit order is refreshed after the spawn.
         yield return coreGameManagers.GetRoomManager().HandleRoomUnitOrderPossiblyChanged();
     }

@@ -64,7 +64,7 @@ public class CardEffectSpawnHeroIfNoOtherHeroUnits : CardEffectBase
         }
 
         CharacterState summonedCharacterState = null;
-        yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, cardEffectParams.selectedRoom, outCharacterState: summonedCharacterState, createInPreviewState: coreGameManagers.GetSaveManager().PreviewMode);
+        yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, cardEffectParams.selectedRoom, onCharacterSpawned: spawned => summonedCharacterState = spawned, createInPreviewState: coreGameManagers.GetSaveManager().PreviewMode);
         yield return coreGameManagers.GetRoomManager().HandleRoomUnitOrderPossiblyChanged();
     }
 }

@@ -226,7 +226,7 @@ public sealed class CardUI : MonoBehaviour, IDataView<CardUI.StateParams>, IData
         Sequence sequence = DOTween.Sequence();
         // The punch is skipped at double game speed or faster, and whenever no save manager
         // exists.
-        if (saveManager != null && saveManager.GetActiveGameSpeed() < GameSpeed.Double && juiceController.PlayPunchIntensity > Mathf.Epsilon)
+        if (saveManager != null && saveManager.GetActiveGameSpeed() < SaveManager.GameSpeed.Fast && juiceController.PlayPunchIntensity > Mathf.Epsilon)
         {
             sequence.Append(transform.DOPunchScale(Vector3.one * juiceController.PlayPunchIntensity, juiceController.PlayPunchDuration));
         }

@@ -532,7 +532,7 @@ public sealed class CardUpgradeData : GameData, IUnlockableData, IHasRarity, ILo
 
 	public TranslationToken ParseLocalizationParameter(string param)
 	{
-		return this.ParseCardTextReplacementIntegerParam(param);
+		return CardTextReplacements.ParseCardTextReplacementIntegerParam(this, param);
 	}
 
 	public RoomModifierData GetRoomModifierData(int index)
@@ -552,7 +552,7 @@ public sealed class CardUpgradeData : GameData, IUnlockableData, IHasRarity, ILo
 	public int? GetLocalizationParameterPluralAmount(TranslationToken token, RelicManager relicManager, SaveManager saveManager, CharacterState characterContext, CardState cardContext)
 	{
 		bool flag;
-		return this.GetCardTextReplacementIntegerValue(relicManager, saveManager, characterContext, token, cardContext, out flag);
+		return CardTextReplacements.GetCardTextReplacementIntegerValue(this, relicManager, saveManager, characterContext, token, cardContext, out flag);
 	}
 
 	public int GetCardPlayedCostStatModifier()
@@ -584,11 +584,11 @@ public sealed class CardUpgradeData : GameData, IUnlockableData, IHasRarity, ILo
 	/// </summary>
 	public static string GetCardTextReplacementValueForCardUpgrade(CardUpgradeData cardData, RelicManager relicManager, SaveManager saveManager, CharacterState characterContext, TranslationToken token, CardState cardState, bool suppressHighlight = false)
 	{
-		string cardTextReplacementStringValue = cardData.GetCardTextReplacementStringValue(relicManager, token, out var paramModified);
+		string cardTextReplacementStringValue = CardTextReplacements.GetCardTextReplacementStringValue(cardData, relicManager, token, out var paramModified);
 		bool flag = false;
 		if (cardTextReplacementStringValue.IsNullOrEmpty())
 		{
-			int? cardTextReplacementIntegerValue = cardData.GetCardTextReplacementIntegerValue(relicManager, saveManager, characterContext, token, cardState, out paramModified);
+			int? cardTextReplacementIntegerValue = CardTextReplacements.GetCardTextReplacementIntegerValue(cardData, relicManager, saveManager, characterContext, token, cardState, out paramModified);
 			if (!cardTextReplacementIntegerValue.HasValue)
 			{
 				return string.Empty;

@@ -124,7 +124,7 @@ public sealed class CharacterTooltipContainer : TooltipContainer
 		_cachedCharacterState = characterState;
 		
 		ShowTooltip(CharacterTooltipHelper.GetMainTooltipContent(characterState));
-		IEnumerable<(TooltipContent content, bool isPriority)> tooltips = CharacterTooltipHelper.GetAdditionalTooltipContents(
+		var tooltips = CharacterTooltipHelper.GetAdditionalTooltipContents(
 			characterState, 
 			isFromCompendium: false,
 			_statusEffectManager,

@@ -907,7 +907,7 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
     private CardUI SpawnCardUI()
     {
         CardUI cardUI = cardPool.SpawnCardUI();
-        cardUI?.transform.ApplyUniformScale(cardUIScale);
+        cardUI?.transform.SetScale(cardUIScale);
         cardUI?.SetUIState(CardUI.CardUIState.Hand);
         cardUI?.ResetEnhanceFX();
         cardUI?.SetCardVisibleAndInteractable(false);

@@ -2297,11 +2297,9 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
     }
 
     /// <summary>
-    /// outCharacterState is a value parameter, so the caller never sees the new unit through it;
-    /// onSpawned is handed the new unit.
-    /// Nothing is spawned if the room is full.
+    /// onCharacterSpawned receives the new unit. Nothing is spawned if the room is full.
     /// </summary>
-    public IEnumerator SpawnHeroInRoom(CharacterData heroData, int roomIndex, CharacterState outCharacterState, bool createInPreviewState = false, CharacterState copyStatsFromCharacter = null, Action<CharacterState> onSpawned = null)
+    public IEnumerator SpawnHeroInRoom(CharacterData heroData, int roomIndex, Action<CharacterState> onCharacterSpawned = null, bool createInPreviewState = false, CharacterState copyStatsFromCharacter = null)
     {
         RoomState room = roomManager.GetRoom(roomIndex);
         room.UpdateSpawnPointPositions();
@@ -2332,8 +2330,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
             }
 
             activeHeroes.Add(newHeroState);
-            outCharacterState = newHeroState;
-            onSpawned?.Invoke(newHeroState);
+            onCharacterSpawned?.Invoke(newHeroState);
         }
     }
 

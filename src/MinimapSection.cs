@@ -306,10 +306,10 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 	{
 		List<UnityEngine.UI.Selectable> leftSelectables = (from n in leftNodeMarkers
 			where n.SelectableUI.CanBeNavigated()
-			select n.SelectableUI).Reverse().ToList<UnityEngine.UI.Selectable>();
+			select (UnityEngine.UI.Selectable)n.SelectableUI).Reverse().ToList();
 		List<UnityEngine.UI.Selectable> rightSelectables = (from n in rightNodeMarkers
 			where n.SelectableUI.CanBeNavigated()
-			select n.SelectableUI).Reverse().ToList<UnityEngine.UI.Selectable>();
+			select (UnityEngine.UI.Selectable)n.SelectableUI).Reverse().ToList();
 		SetBranchNodesNavigation(externalNav, leftSelectables, rightSelectables, onLeft: true, 1);
 		SetBranchNodesNavigation(externalNav, rightSelectables, leftSelectables, onLeft: false, -1);
 		UnityEngine.UI.Navigation battleNav = externalNav;

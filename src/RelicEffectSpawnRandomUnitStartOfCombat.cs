@@ -44,7 +44,7 @@ public sealed class RelicEffectSpawnRandomUnitStartOfCombat : RelicEffectBase, I
         {
             CharacterData characterData = GetRandomCharacterFromParams();
             CharacterState characterState = null;
-            yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, roomIndex, null, onSpawned: character =>
+            yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom(characterData, roomIndex, character =>
             {
                 characterState = character;
             });

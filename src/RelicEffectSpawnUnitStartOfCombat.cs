@@ -38,7 +38,7 @@ public sealed class RelicEffectSpawnUnitStartOfCombat : RelicEffectBase, ITurnPh
         if ( targetTeam.HasFlag(Team.Type.Heroes) ) {
             foreach ( CharacterData charData in paramCharacters ) {
                 CharacterState wasSummoned = null;
-                yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom( charData, roomIndex, wasSummoned, false, onSpawned: (CharacterState spawnedCharacter) => {
+                yield return coreGameManagers.GetHeroManager().SpawnHeroInRoom( charData, roomIndex, (CharacterState spawnedCharacter) => {
                     wasSummoned = spawnedCharacter;
                 });
                 

@@ -36,7 +36,7 @@ public sealed class ScoringData : ScriptableObject
     {
       return scoreEventData;
     }
-    Log.Error(LogGroups.Gameplay, "No data has been set up for ScoreEvent " + scoreEvent.ToString(), LogOptions.None);
+    LansaLix.Logging.Log.Error(LansaLix.Logging.LogGroups.Gameplay, "No data has been set up for ScoreEvent " + scoreEvent.ToString(), LansaLix.Logging.LogOptions.None);
     return null;
   }
   
