@@ -146,7 +146,7 @@ public sealed class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState, IMoonPh
         desc = LocalizationExtensions.Localize(desc, new CardEffectLocalizationContext(this, null, thisCard, null, null));
         if (upgradeActive)
         {
-            desc = CardTextHelper.FormatTextAsUpgrade(desc, true, true);
+            desc = CardTextHelper.FormatTextAsUpgrade(desc);
         }
 
         return desc;

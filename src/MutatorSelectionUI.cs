@@ -357,7 +357,7 @@ public class MutatorSelectionUI : MonoBehaviour
     private void ClearCurrentMutator()
     {
         // Nothing to clear when the dropdown was opened from the add button.
-        if (!currentMutatorStates.IsIndexInRange(editingMutatorIndex))
+        if (!currentMutatorStates.HasIndex(editingMutatorIndex))
         {
             return;
         }
@@ -371,7 +371,7 @@ public class MutatorSelectionUI : MonoBehaviour
     {
         // Replace the slot being edited, else append if there is room, else refuse and keep the
         // dropdown open.
-        if (currentMutatorStates.IsIndexInRange(editingMutatorIndex))
+        if (currentMutatorStates.HasIndex(editingMutatorIndex))
         {
             currentMutatorStates[editingMutatorIndex] = mutatorState;
         }
