@@ -408,7 +408,7 @@ public sealed class RoomAbilitySelectionBehaviour : CommonSelectionBehavior
 			// card is focused again.
 			if (!doesControlCard && currentRoomAttachmentDisplay != null)
 			{
-				FocusCard(0);
+				FocusCard(roomAbilityHandUI.GetCardUIList()[0]);
 			}
 		}
 
@@ -653,7 +653,7 @@ public sealed class RoomAbilitySelectionBehaviour : CommonSelectionBehavior
 		// The hand card and the focused card both show the same attachment, so they stay in step.
 		roomAbilityHandUI.GetCardUIList()[0].ApplyStateToUI(newRoomAttachment, relicManager, saveManager);
 		roomAbilityHandUI.GetFocusedCardUI().ApplyStateToUI(newRoomAttachment, relicManager, saveManager);
-		FocusCard(0);
+		FocusCard(roomAbilityHandUI.GetCardUIList()[0]);
 	}
 
 	//------------------------------------------------------------------------------------------------

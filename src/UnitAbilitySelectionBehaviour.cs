@@ -310,7 +310,7 @@ public sealed class UnitAbilitySelectionBehaviour : CommonSelectionBehavior
 		}
 		else
 		{
-			// A failed ability with no error from the card reports the default Invalid error.
+			// A failed play must always report an error; None becomes Invalid.
 			lastSelectionError = cardError != SelectionError.None ? cardError : SelectionError.Invalid;
 
 			if( cardError == SelectionError.InvalidTarget )
