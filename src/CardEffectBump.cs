@@ -226,7 +226,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 							if (!key.IsOuterTrainBoss())
 							{
 								yield return heroManager.ShiftCharacterTrigger(key);
-								yield return combatManager.QueueSentryTriggersForMovedCharacter(num, key, true);
+								yield return combatManager.SentryCharacterTrigger(key, num, true);
 							}
 						}
 						aliveUnits.Clear();
@@ -239,7 +239,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 							if (!key.IsOuterTrainBoss())
 							{
 								yield return heroManager.ShiftCharacterTrigger(key);
-								yield return combatManager.QueueSentryTriggersForMovedCharacter(num2, key, true);
+								yield return combatManager.SentryCharacterTrigger(key, num2, true);
 							}
 						}
 						yield return bumpedCharacter.UpdateMoonPhaseUnderstanding();
@@ -379,7 +379,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 								if (!key.IsOuterTrainBoss())
 								{
 									yield return heroManager.ShiftCharacterTrigger(key);
-									yield return combatManager.QueueSentryTriggersForMovedCharacter(num5, key, true);
+									yield return combatManager.SentryCharacterTrigger(key, num5, true);
 								}
 							}
 							aliveUnits.Clear();
@@ -392,7 +392,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 								if (!key.IsOuterTrainBoss())
 								{
 									yield return heroManager.ShiftCharacterTrigger(key);
-									yield return combatManager.QueueSentryTriggersForMovedCharacter(num6, key, true);
+									yield return combatManager.SentryCharacterTrigger(key, num6, true);
 								}
 							}
 							yield return bumpedCharacter.UpdateMoonPhaseUnderstanding();

@@ -183,7 +183,7 @@ public sealed class CardEffectFloorRearrange : CardEffectBase, ICardEffectChange
 						{
 							yield return coreGameManagers.GetHeroManager().ShiftCharacterTrigger(movedCharacter);
 						}
-						yield return combatManager.QueueSentryTriggersForMovedCharacter(room.GetRoomIndex(), movedCharacter, true);
+						yield return combatManager.SentryCharacterTrigger(movedCharacter, room.GetRoomIndex(), true);
 					}
 					yield return coreGameManagers.GetRoomManager().HandleRoomUnitOrderPossiblyChanged();
 					// Unlock counters are skipped in preview mode. They grow by one per rearrange,

@@ -80,6 +80,11 @@ public static class CoreUtil
     }
 
     /// <summary>
+    /// A copy of the array, or null for null.
+    /// </summary>
+    public static T[] CopyNullable<T>(this T[] array) => array == null ? null : (T[])array.Clone();
+
+    /// <summary>
     /// Copies as much of the length as both arrays have room for, and returns how many elements
     /// were copied.
     /// </summary>

@@ -24,6 +24,8 @@ public static class GameObjectUtil
         return obj;
     }
 
+    public static bool IsNullOrDestroyed<T>(this T obj) where T : class => obj.OrNull() == null;
+
     public static bool IsDestroyedOrInactive(this Component component)
     {
         return component == null || !component.gameObject.activeInHierarchy;
@@ -47,6 +49,15 @@ public static class GameObjectUtil
     public static void SetPosition(this Transform transform, float x = float.NaN, float y = float.NaN, float z = float.NaN)
     {
         transform.position = WithAxes(transform.position, x, y, z);
+    }
+
+    /// <summary>
+    /// Sets the anchored position's given axes; NaN leaves an axis as it is.
+    /// </summary>
+    public static void SetAnchoredPosition(this RectTransform rectTransform, float x = float.NaN, float y = float.NaN)
+    {
+        Vector2 position = rectTransform.anchoredPosition;
+        rectTransform.anchoredPosition = new Vector2(float.IsNaN(x) ? position.x : x, float.IsNaN(y) ? position.y : y);
     }
 
     /// <summary>
