@@ -149,7 +149,7 @@ public sealed class CardTraitAddDamagePerStatusEffect : CardTraitState
         {
             if(extraDamage > 0)
             {
-                return string.Format(LocalizationExtensions.Localize(key: "CardTraitScalingAddDamage_ExtraDamage_XCostOutsideBattle_CardText"), extraDamage, CardUpgradeState.HighlightColorCardDescriptionTag);
+                return string.Format(LocalizationExtensions.Localize(text: "CardTraitScalingAddDamage_ExtraDamage_XCostOutsideBattle_CardText"), extraDamage, CardUpgradeState.HighlightColorCardDescriptionTag);
             }
 
             return string.Empty;
@@ -159,10 +159,10 @@ public sealed class CardTraitAddDamagePerStatusEffect : CardTraitState
         {
             if(!CardStatistics.GetTrackedValueIsValidOutsideBattle(StatValueData.trackedValue) && !cardStats.GetIsInActiveBattle())
             {
-                return string.Format(LocalizationExtensions.Localize(key: "CardTraitScalingAddDamage_ExtraDamage_XCostOutsideBattle_CardText"), extraDamage, CardUpgradeState.HighlightColorCardDescriptionTag);
+                return string.Format(LocalizationExtensions.Localize(text: "CardTraitScalingAddDamage_ExtraDamage_XCostOutsideBattle_CardText"), extraDamage, CardUpgradeState.HighlightColorCardDescriptionTag);
             }
 
-            return string.Format(LocalizationExtensions.Localize(key: "CardTraitScalingAddDamage_ExtraDamage_CardText", new LocalizedInteger(damage, damage + extraDamage)), extraDamage, CardUpgradeState.HighlightColorCardDescriptionTag);
+            return string.Format(LocalizationExtensions.Localize(text: "CardTraitScalingAddDamage_ExtraDamage_CardText", new LocalizedInteger(damage, damage + extraDamage)), extraDamage, CardUpgradeState.HighlightColorCardDescriptionTag);
         }
 
         return string.Empty;
