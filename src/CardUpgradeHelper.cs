@@ -39,6 +39,32 @@ public static class CardUpgradeHelper
 	}
 
 	/// <summary>
+	/// The first applied state with the given data id, or null; an empty id matches nothing.
+	/// </summary>
+	public static CardUpgradeState GetUpgradeStateWithDataId(this List<CardUpgradeState> upgradeList, string upgradeDataId)
+	{
+		if (string.IsNullOrEmpty(upgradeDataId))
+		{
+			return null;
+		}
+		return upgradeList.Find((CardUpgradeState x) => x.GetCardUpgradeDataId() == upgradeDataId);
+	}
+
+	/// <summary>
+	/// The data of the applied upgrade that stands for upgradeData. Upgrade data has no tiers, so
+	/// an upgrade's family is the upgrades with its id; null when none of them is applied.
+	/// </summary>
+	public static CardUpgradeData GetCardUpgradeInSameFamilyWithHighestTier(List<CardUpgradeState> upgradeList, CardUpgradeData upgradeData)
+	{
+		if (upgradeData == null)
+		{
+			return null;
+		}
+		CardUpgradeState upgradeState = upgradeList.GetUpgradeStateWithDataId(upgradeData.GetID());
+		return upgradeState != null ? upgradeData : null;
+	}
+
+	/// <summary>
 	/// Applies a fresh state built from upgradeData. Every filter must pass, then every trait must
 	/// accept the upgrade. The trait check uses the source card's traits when a source card is
 	/// given, otherwise the target card's own traits.

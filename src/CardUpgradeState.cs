@@ -331,6 +331,8 @@ public sealed class CardUpgradeState : IFromFileLoadable
     public int GetAttackDamage() { return attackDamage; }
 
     public void SetAttackDamageBuff( int setAttackDamageBuff ) { attackDamageBuff = setAttackDamageBuff; }
+    // The damage buff is the only value set at runtime rather than from data or a save.
+    public void ClearRuntimeData() { attackDamageBuff = 0; }
     public int GetAttackDamageBuff() { return attackDamageBuff; }
 
     public void SetAdditionalHP( int setAdditionalHP ) { additionalHP = setAdditionalHP; }

@@ -125,6 +125,35 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
     }
 
     /// <summary>
+    /// Undoes AddStatusEffectStacks for the same batch: added stacks are removed and removed
+    /// stacks are given back, doubled the same way under duality.
+    /// </summary>
+    private void RemoveStatusEffectStacks(IEnumerable<StatusEffectStackData> statusEffectStacks, bool applyDuality = false)
+    {
+        if (statusEffectStacks == null)
+        {
+            return;
+        }
+        bool hasDuality = CharacterHasDuality(this);
+        foreach (StatusEffectStackData statusEffectStackData in statusEffectStacks)
+        {
+            int count = statusEffectStackData.count;
+            if (applyDuality && hasDuality && IsStatusEffectedByDuality(statusEffectStackData.statusId))
+            {
+                count *= 2;
+            }
+            if (count > 0)
+            {
+                this.RemoveStatusEffect(statusEffectStackData.statusId, count, true);
+            }
+            else if (count < 0)
+            {
+                this.AddStatusEffect(statusEffectStackData.statusId, -count);
+            }
+        }
+    }
+
+    /// <summary>
     /// Builds the full starting status list: the unit_ability marker if an ability exists, the
     /// character's own statuses unless the spawner is purified, then statuses merged in from
     /// permanent and then temporary card upgrades.

@@ -264,6 +264,20 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
     }
 
     /// <summary>
+    /// Removes the unit ability only when it is the given one, so an ability that an upgrade did
+    /// not replace stays.
+    /// </summary>
+    public IEnumerator RemoveAbility(CardData unitAbility) {
+        if (PrimaryStateInformation.unitAbilityCardData == unitAbility) {
+            yield return RemoveUnitAbility();
+        }
+    }
+
+    public void RemoveAbilityCard() {
+        StartCoroutine(RemoveUnitAbility());
+    }
+
+    /// <summary>
     /// The caller must have cleared any existing ability first, otherwise this logs and does
     /// nothing.
     /// </summary>

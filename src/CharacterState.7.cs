@@ -218,11 +218,11 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
     private IEnumerator ApplyHarvestTriggers(SpawnPoint spawnPoint,
         bool runTriggerQueue = true)
     {
-        yield return combatManager.QueueAndRunAutoTrigger(
-          spawnPoint.GetRoomOwner(),
-          CharacterTriggerData.Trigger.OnHarvest,
-          this,
-          fromCommandOrOnDeath: runTriggerQueue);
+        yield return combatManager.ApplyCharacterEffectsForRoom(
+          CharacterTriggerData.Trigger.OnAnyUnitDeathOnFloor,
+          spawnPoint.GetRoomOwner().GetRoomIndex(),
+          runTriggerQueue,
+          dyingCharacter: this);
     }
 
     public bool IsInCurrentSelectedRoom()

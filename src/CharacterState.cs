@@ -545,10 +545,10 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 
 	public IEnumerator RemoveCardUpgrade(CardUpgradeState cardUpgradeState, string upgradeId = "", bool removeRoomStateModifiers = true, TrainRoomAttachmentState sourceTrainRoomAttachment = null)
 	{
-		CardUpgradeData upgradeData = cardUpgradeState.GetUpgrade();
+		CardUpgradeData upgradeData = cardUpgradeState.GetSourceCardUpgradeData();
 		// Removal targets the highest-tier upgrade of the same family that is present. This may
 		// not be the exact state passed in.
-		CardUpgradeData upgradeToRemove = clUtil.GetCardUpgradeInSameFamilyWithHighestTier(PrimaryStateInformation.appliedCardUpgrades, upgradeData);
+		CardUpgradeData upgradeToRemove = CardUpgradeHelper.GetCardUpgradeInSameFamilyWithHighestTier(PrimaryStateInformation.appliedCardUpgrades, upgradeData);
 		CardUpgradeState upgradeStateToRemove = upgradeToRemove != null
 			? CardUpgradeHelper.GetUpgradeStateWithDataId(PrimaryStateInformation.appliedCardUpgrades, upgradeToRemove.GetID())
 			: null;
@@ -560,7 +560,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 		int sizeDelta = upgradeStateToRemove != null ? -upgradeStateToRemove.GetAdditionalSize() : 0;
 		// A room never shrinks when an upgrade is removed. Only positive size deltas from removal
 		// would apply there.
-		if (sizeDelta < 0 && IsRoom())
+		if (sizeDelta < 0 && IsPyreHeart())
 		{
 			sizeDelta = 0;
 		}
@@ -611,27 +611,27 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 
 		// Triggers, ability and room modifiers are removed using the passed upgrade's data, not
 		// the data of the tier that was removed from the list.
-		var uniqueTriggers = upgradeData.GetCharacterTriggerUpgrades();
+		var uniqueTriggers = cardUpgradeState.GetTriggerUpgrades();
 		foreach (var uniqueTrigger in uniqueTriggers)
 		{
 			yield return RemoveTrigger(uniqueTrigger, upgradeId);
 		}
 
-		if (upgradeData.GetUnitAbilityUpgrade() != null)
+		if (cardUpgradeState.GetUnitAbilityUpgrade() != null)
 		{
-			yield return RemoveAbility(upgradeData.GetUnitAbilityUpgrade());
+			yield return RemoveAbility(cardUpgradeState.GetUnitAbilityUpgrade());
 		}
 
 		if (removeRoomStateModifiers)
 		{
-			List<RoomModifierData> roomModifiers = upgradeData.GetRoomModifierUpgrades();
+			List<RoomModifierData> roomModifiers = cardUpgradeState.GetRoomModifierUpgrades();
 			foreach (var roomModifier in roomModifiers)
 			{
 				RemoveCharacterRoomModifier(roomModifier);
 			}
 		}
 
-		List<StatusEffectStackData> statusEffectUpgrades = upgradeData.GetStatusEffectUpgrades();
+		List<StatusEffectStackData> statusEffectUpgrades = cardUpgradeState.GetStatusEffectUpgrades();
 		RemoveStatusEffectStacks(statusEffectUpgrades, sourceTrainRoomAttachment == null);
 
 		yield break;

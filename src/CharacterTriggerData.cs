@@ -83,7 +83,8 @@ public sealed class CharacterTriggerData : ILocalizationEffectPower
 		OnSilence = 67,
 		OnSilenceLost = 68,
 		OnPreOwnAbilityActivated = 69,
-		OnReinforced = 70
+		OnReinforced = 70,
+		OnExhaustedUnitSpawned = 71
 	}
 
 	/// <summary>

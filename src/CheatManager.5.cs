@@ -309,13 +309,13 @@ public static partial class CheatManager
     [CheatCommand("SpawnSpamFriendlies", "Spawn a friendly unit on each floor.")]
     public static void Command_SpawnSpamFriendlies()
     {
-        saveManager.StartCoroutine(Process_Command_SpawnSpamFriendliesRoutine());
+        saveManager.StartCoroutine(AddSpamUnitsToFriendlyTeam());
     }
 
     [CheatCommand("SpawnSpamEnemies", "Spawn an enemy unit on each floor.")]
     public static void Command_SpawnSpamEnemies()
     {
-        saveManager.StartCoroutine(Process_Command_SpawnSpamEnemiesRoutine());
+        saveManager.StartCoroutine(AddSpamUnitsToEnemyTeam());
     }
 
     [CheatCommand("GetRandomArtifact", "Give a random artifact, avoiding dupes.")]
@@ -386,7 +386,7 @@ public static partial class CheatManager
 
         // Granting the card runs as a coroutine on the save manager, so it finishes after this
         // method returns.
-        saveManager.StartCoroutine(Process_Command_GiveRandomCard_Routine(randomCard));
+        saveManager.StartCoroutine(AddCardToHand(randomCard));
     }
 
     [CheatCommand(
@@ -738,7 +738,7 @@ public static partial class CheatManager
         {
             // The Invalid entry is skipped. Soul difficulty tier values are printed once for each
             // tier, 1 to 3, rather than as one number.
-            if (enumValue.value != MetagameSaveData.TrackedValue.Invalid)
+            if (enumValue.value != MetagameSaveData.TrackedValue.None)
             {
                 if (MetagameSaveDataTrackedValue.IsSoulDifficultyTierTrackedValue(enumValue.value))
                 {

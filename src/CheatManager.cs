@@ -364,7 +364,7 @@ public static partial class CheatManager
             yield break;
         }
 
-        if (combatManager.Cheat_TryGetCharacterById(unitId, out CharacterState character) != CombatManager.CheatOperationResult.Success)
+        if (combatManager.Cheat_TryGetCharacterById(unitId, out CharacterState character) != CheatTestResult.Pass)
         {
             LogError($"Unit with id {unitId} not found.");
             yield break;
@@ -481,7 +481,7 @@ public static partial class CheatManager
             if (saveManager != null)
             {
                 // close the debug window we launched the screenshot from
-                if (!SafeExecute(() => { saveManager.CloseAllDebugWindows(); }))
+                if (!TrySubmitFeedback(() => { saveManager.CloseAllDebugWindows(); }))
                 {
                     yield break;
                 }
@@ -489,7 +489,7 @@ public static partial class CheatManager
                 // allow the debug window the launched us to close
                 yield return new WaitForEndOfFrame();
 
-                if (!SafeExecute(() => { screenManager.SetScreenActive(ScreenName.Cheat, false); }))
+                if (!TrySubmitFeedback(() => { screenManager.SetScreenActive(ScreenName.Cheat, false); }))
                 {
                     yield break;
                 }
@@ -505,7 +505,7 @@ public static partial class CheatManager
                 yield return new WaitForEndOfFrame();
                 byte[] screenshotJpgBytes = null;
 
-                if (!SafeExecute(() =>
+                if (!TrySubmitFeedback(() =>
                 {
                     Texture2D screenCapture = ScreenCapture.CaptureScreenshotAsTexture();
                     try
@@ -686,7 +686,7 @@ public static partial class CheatManager
         foreach (var soul in allSoulDatas)
         {
             // Souls with no unlock condition start unlocked and are left as they are.
-            if (soul.GetUnlockCriteria().GetUnlockCondition() == MetagameSaveData.UnlockCondition.None)
+            if (soul.GetUnlockCriteria().GetUnlockCondition() == MetagameSaveData.TrackedValue.None)
             {
                 continue;   // can't lock initial souls...
             }

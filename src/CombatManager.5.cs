@@ -450,6 +450,17 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         return value == null ? CheatManager.CheatTestResult.UnitNotFound : CheatManager.CheatTestResult.Pass;
     }
 
+    public void Cheat_SetUnitAbility(CharacterState characterState, CardData cardData, Action callback)
+    {
+        StartCoroutine(Cheat_SetUnitAbilityCoroutine(characterState, cardData, callback));
+    }
+
+    IEnumerator Cheat_SetUnitAbilityCoroutine(CharacterState characterState, CardData cardData, Action callback)
+    {
+        yield return characterState.SetUnitAbility(cardData);
+        yield return Cheat_OnEffectsFiredCallback(callback, characterState, null);
+    }
+
     public IEnumerable<CharacterState> Cheat_GetAllCharacters()
     {
         foreach (CharacterState character in heroManager.GetCharactersReadOnly())

@@ -196,7 +196,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         {
             // The tutorial waits until nothing is holding up the turn, so it does not start in the
             // middle of an animation.
-            yield return new WaitUntil(() => !GetShouldHoldUpTurn());
+            yield return new WaitUntil(() => !screenManager.IsScreenActiveThatCausesWaitBeforeShowingFtue());
 
             using(GameStateManager.FtueSequenceActive activeFtuePause = new GameStateManager.FtueSequenceActive().SetActive())
             {

@@ -593,6 +593,21 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         return isWaitingToStopCombatLoop;
     }
 
+    /// <summary>
+    /// The battle is over once the pyre has fallen, or once the combat loop is being stopped;
+    /// combatWon is true only in the second case.
+    /// </summary>
+    public bool TestBattleOver(out bool combatWon)
+    {
+        combatWon = false;
+        if (saveManager.GetTowerHP() <= 0)
+        {
+            return true;
+        }
+        combatWon = isWaitingToStopCombatLoop;
+        return combatWon;
+    }
+
     IEnumerator StopCombatLoop()
     {
         replayManager.OnStopCombatBegin();

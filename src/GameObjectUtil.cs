@@ -26,6 +26,8 @@ public static class GameObjectUtil
 
     public static bool IsNullOrDestroyed<T>(this T obj) where T : class => obj.OrNull() == null;
 
+    public static bool IsNotNull<T>(this T obj) where T : class => obj.OrNull() != null;
+
     public static bool IsDestroyedOrInactive(this Component component)
     {
         return component == null || !component.gameObject.activeInHierarchy;

@@ -76,7 +76,7 @@ public class GraphicsSettingsMainSceneManager : MonoBehaviour, IProvider, IClien
 
         if (mainTrainLight != null)
         {
-            mainTrainLight.shadows = graphicsQuality.shadows ? LightShadows.Soft : LightShadows.None;
+            mainTrainLight.shadows = graphicsQuality.LightsCastShadows ? LightShadows.Soft : LightShadows.None;
         }
     }
 

@@ -699,7 +699,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 					{
 						if (item5 != createCharacter)
 						{
-							combatManager.QueueTrigger(item5, CharacterTriggerData.Trigger.OnExhaustedUnitSpawned, null, queueAtFront: true, skipAliveCheck: true, new CharacterState.FireTriggersData
+							combatManager.QueueTrigger(item5, CharacterTriggerData.Trigger.OnExhaustedUnitSpawned, null, canAttackOrHeal: true, canFireTriggers: true, new CharacterState.FireTriggersData
 							{
 								overrideLastSpawnedCharacter = createCharacter
 							});

@@ -90,7 +90,7 @@ public sealed class RunHistoryManager : MonoBehaviour, IProvider, IClient
             "DeleteLocalRunHistory",
             AppManager.PlatformServices.GetPlayerUniquePlatformID(),
 	        false,
-            LoadPriority.SaveItem,
+            SaveManager.NumFileIORetries,
             (ex) =>
             {
                 SaveManager.LogFileIOError(ex,
@@ -139,7 +139,7 @@ public sealed class RunHistoryManager : MonoBehaviour, IProvider, IClient
                     "RunHistoryInitUser",
                     AppManager.PlatformServices.GetPlayerUniquePlatformID(),
 	                false,
-                    LoadPriority.SaveItem,
+                    SaveManager.NumFileIORetries,
                     (ex) => 
                     {
                         SaveManager.LogFileIOError(ex,

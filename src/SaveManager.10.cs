@@ -551,7 +551,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
     public void Cheat_ReturnToMainMenu()
     {
-        MultiplayerActivity.ClearActiveRunType();
+        AppManager.PlatformServices.MultiplayerActivity.ClearActiveRunType();
         gameStateManager.LeaveGame();
         screenManager.ReturnToMainMenu();
     }

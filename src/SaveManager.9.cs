@@ -357,14 +357,14 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         // Every boss scenario must be defeated, so the target equals the number of boss scenario
         // datas.
         int numScenarioDatas = GetBalanceData().GetRunData()
-            .GetDistanceData(BalanceData.DistanceType.Boss).GetNumScenarioDatas();
+            .GetDistanceData(GetRunLengthWithoutTrueFinalBoss(false, false, false, GetBalanceData()) - 1).GetNumScenarioDatas();
         this.trackedValueTargets[MetagameSaveData.TrackedValue.DefeatedAllSeraphVariants] = numScenarioDatas;
         this.trackedValueTargets[MetagameSaveData.TrackedValue.DefeatedAllSeraphVariantsAtMaxCovenant] =
             numScenarioDatas;
         // Crew classes count toward the class goals only once the Crew feature is unlocked.
         ClassData.ClanEra maxClassEra = ((!metagameSaveData.IsFeatureUnlocked(MetagameSaveData.UnlockedFeature.Crew))
-            ? ClassData.ClanEra.Cultists
-            : ClassData.ClanEra.CultistsAndCrew);
+            ? ClassData.ClanEra.Young
+            : ClassData.ClanEra.All);
         int num = GetBalanceData().GetNumClasses(maxClassEra, true);
         // Each target counts ordered main/sub pairs of two different classes, doubled. For
         // example, 5 classes gives 5 * 2 * 4 = 40. If the Crew feature is unlocked, the class

@@ -93,7 +93,10 @@ namespace LansaLix
     public interface IActivityState
     {
         void TriggerResetAllActivities();
+        void TriggerPlayCampaignSetActivityStarted();
         void TriggerPlayCampaignSetActivityComplete();
+        void TriggerPlayCampaignSetActivityAbandoned();
+        void TriggerPlayCampaignSetActivityFailed();
     }
 
     /// <summary>

@@ -136,5 +136,25 @@ namespace LansaLix
             int index = (int)keyCode - (int)KeyCode.Mouse0;
             return index >= 0 && index < (int)MouseButton.None ? (MouseButton)index : MouseButton.None;
         }
+
+        /// <summary>
+        /// The key's name for the key mapping screen: its translation under
+        /// "ScreenKeyMapping_Key_" and the key code's name when there is one, else that name.
+        /// </summary>
+        public static string GetLocalizedDisplayName(this KeyCode keyCode)
+        {
+            string locKey = "ScreenKeyMapping_Key_" + keyCode;
+            return locKey.HasTranslation() ? locKey.Localize() : keyCode.ToString();
+        }
+
+        /// <summary>
+        /// The short name for input hints, under "ScreenKeyMapping_KeyShort_"; the display name
+        /// when there is no short one.
+        /// </summary>
+        public static string GetLocalizedShortDisplayName(this KeyCode keyCode)
+        {
+            string locKey = "ScreenKeyMapping_KeyShort_" + keyCode;
+            return locKey.HasTranslation() ? locKey.Localize() : keyCode.GetLocalizedDisplayName();
+        }
     }
 }
