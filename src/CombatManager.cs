@@ -594,8 +594,8 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
     }
 
     /// <summary>
-    /// The battle is over once the pyre has fallen, or once the combat loop is being stopped;
-    /// combatWon is true only in the second case.
+    /// The battle is over once the pyre has fallen, or once the combat loop is stopping or has
+    /// stopped; combatWon is true only in the second case.
     /// </summary>
     public bool TestBattleOver(out bool combatWon)
     {
@@ -604,7 +604,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         {
             return true;
         }
-        combatWon = isWaitingToStopCombatLoop;
+        combatWon = isWaitingToStopCombatLoop || !GetIsRunningCombat();
         return combatWon;
     }
 
