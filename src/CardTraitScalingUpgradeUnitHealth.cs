@@ -29,7 +29,7 @@ public sealed class CardTraitScalingUpgradeUnitHealth : CardTraitState
     {
         // Trait has this param, meaning that it should only have an impact on spawn
         // characterTriggerState == null means the trait is triggered with card spawn
-        if (GetParamInt3() == (int)UnitUpgradeScalingRestriction.RestrictToOnSpawnOnly &&
+        if (GetParamInt3() == (int)UnitUpgradeScalingRestriction.ApplyScalingOnSpawnOnly &&
             characterTriggerState != null && characterTriggerState.GetTrigger() != CharacterTriggerData.Trigger.OnSpawn)
         {
             return;

@@ -42,7 +42,7 @@ public sealed class CardTriggerEffectBuffCharacterDamage : ICardTriggerEffect
 
                 if (showNotification)
                 {
-                    characterState.ShowNotification("CardUpgrade_AttackDamage".Localize().AddSpaceIfUnset().FormatText(additionalAmount));
+                    characterState.ShowNotification(LocalizationUtil.LocalizeWithNumber("CardUpgrade_AttackDamage", additionalAmount));
                 }
             }
         }
