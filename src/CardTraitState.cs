@@ -393,7 +393,7 @@ public abstract class CardTraitState : ICardTraitDataOrState, IOverridesEditorIn
     public enum UnitUpgradeScalingRestriction
     {
         None,
-        RestrictToOnSpawnOnly,
+        ApplyScalingOnSpawnOnly,
     }
 
     /// <summary>
