@@ -3111,6 +3111,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 
 		saveManager.RemoveCardFromDeck(cardState);
 
+		pileDeck.Remove(cardState);
 		pileDiscardBuffer.Remove(cardState);
 		pileDiscard.Remove(cardState);
 		exhaustedCards.Remove(cardState);

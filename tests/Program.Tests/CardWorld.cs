@@ -1,0 +1,52 @@
+using System.IO;
+using Start;
+using UnityEngine;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The booted game with a fresh single-player save, for the card tests, and the plainest card
+    /// data that the game's own classes make.
+    /// </summary>
+    internal static class CardWorld
+    {
+        public static SaveManager Save => Boot.Get<SaveManager>();
+        public static CardManager Cards => Boot.Get<CardManager>();
+
+        public static void Start(int seed = 1)
+        {
+            Boot.Start(Path.Combine(Path.GetTempPath(), "cardtests"), seed);
+            for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
+                Boot.Frame();
+            if (Save.GetAllGameData().GetBalanceData().GetSubtypesData() == null)
+            {
+                Boot.SetField(Save.GetAllGameData().GetBalanceData(), "subtypesData", Boot.Deserialized(ScriptableObject.CreateInstance<SubtypeManager>()));
+                SubtypeManager.Initialize(Save.GetAllGameData());
+            }
+            RoomManager rooms = Boot.Get<RoomManager>();
+            if (Boot.GetField(rooms, "roomUI") as RoomUI == null)
+            {
+                var go = new GameObject("RoomUI");
+                go.SetActive(false);
+                go.transform.SetParent(rooms.transform);
+                Boot.SetField(rooms, "roomUI", Boot.Deserialized(go.AddComponent<RoomUI>()));
+            }
+            Save.ResetSave(RunType.Class);
+        }
+
+        /// <summary>A card as the inspector would set it, from the JSON of its serialized fields.</summary>
+        public static CardData Card(string json)
+        {
+            var data = Boot.Deserialized(ScriptableObject.CreateInstance<CardData>());
+            JsonUtility.FromJsonOverwrite(json, data);
+            return data;
+        }
+
+        public static CardUpgradeData Upgrade(string json)
+        {
+            var data = Boot.Deserialized(ScriptableObject.CreateInstance<CardUpgradeData>());
+            JsonUtility.FromJsonOverwrite(json, data);
+            return data;
+        }
+    }
+}
