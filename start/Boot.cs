@@ -1,21 +1,334 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using LansaLix;
+using LansaLix.Audio;
+using LansaLix.Loading;
+using LansaLix.Logging;
+using I2.Loc;
 using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace Start
 {
     /// <summary>
-    /// Does what the engine does when it loads the first scene: a fresh world, then the scene's
-    /// objects made from the game's own classes, with what the scene would have set on them.
-    /// Shared by the start and the tests.
+    /// Does what the engine does when it loads the first scene: a fresh world, the scene's objects
+    /// made from the game's own classes, with what the scene would have set on them (their
+    /// serialized fields), then the load-time hooks. Screen scenes that the game loads later get
+    /// their screen object the same way. Shared by the start and the tests.
     /// </summary>
     public static class Boot
     {
+        const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        const float FrameTime = 1f / 60f;
+
+        /// <summary>The screens that the boot opens, each in its own scene, and how they load.</summary>
+        static readonly (ScreenName name, ScreenManager.LoadScreenMode mode, Type screen)[] ScreenScenes =
+        {
+            (ScreenName.IntroStart, ScreenManager.LoadScreenMode.Single, typeof(IntroStartScreen)),
+        };
+
+        /// <summary>The boot scene's objects, one of each type, in the order they start.</summary>
+        static readonly List<Component> s_scene = new List<Component>();
+
+        /// <summary>The root objects made for the boot scene and the screen scenes.</summary>
+        static readonly List<GameObject> s_objects = new List<GameObject>();
+
+        /// <summary>The assets that the scene references.</summary>
+        static readonly List<ScriptableObject> s_assets = new List<ScriptableObject>();
+
+        /// <summary>A compiled ink story with nothing in it.</summary>
+        const string EmptyStory = "{\"inkVersion\":21,\"root\":[],\"listDefs\":{}}";
+
+        static readonly Assembly GameAssembly = typeof(AllGameManagers).Assembly;
+
+        static readonly Stopwatch s_clock = new Stopwatch();
+        static int s_frames;
+
         public static void Start(string dataPath, int seed = 0)
         {
+            Unload();
             EngineHost.Reset(dataPath, seed);
+
+            // The game logs to a file under the data folder; its console provider shows the log too.
+            Log.AddProvider(new LogProviderUnityConsole(false));
+
+            RunInitializeOnLoadMethods(RuntimeInitializeLoadType.BeforeSceneLoad);
+
+            // The assets that the scene references: the plainest ones that the game's own classes make.
+            AllGameData allGameData = Asset<AllGameData>();
+            BalanceData balanceData = Asset<BalanceData>();
+            SetField(balanceData, "masterStoryFile", new TextAsset(EmptyStory));
+            // The data that saves refer to by id keep the same id from run to run.
+            CharacterData pyre = Asset<CharacterData>("DefaultPyre");
+            SetField(balanceData, "defaultPyre", pyre);
+            ((List<CharacterData>)GetField(balanceData, "pyreHeartDatas")).Add(pyre);
+            SetField(pyre.GetPyreHeartData(), "pyreArtifact", Asset<PyreArtifactData>("DefaultPyreArtifact"));
+            ((List<CharacterData>)GetField(allGameData, "characterDatas")).Add(pyre);
+            ((List<RoomData>)GetField(allGameData, "roomDatas")).Add(Asset<RoomData>("DefaultRoom"));
+            ((List<TrainData>)GetField(allGameData, "trainDatas")).Add(Asset<TrainData>("DefaultTrain"));
+            // A run of two distances: the last battle, and the node before the true final boss.
+            RunData runData = Asset<RunData>();
+            var distances = (ICollection<NodeDistanceData>)GetField(runData, "nodeDistanceData");
+            for (int i = 0; i < 2; i++)
+                distances.Add(Deserialized(new NodeDistanceData()));
+            ScoringData scoringData = Asset<ScoringData>();
+            SetField(scoringData, "scoresPerLevelCompleted", new float[distances.Count]);
+            SetField(scoringData, "scoresPerCoinsPerLevelCompleted", new float[distances.Count]);
+            CoreAudioSystemData audioSystemData = Asset<CoreAudioSystemData>();
+            audioSystemData.MainMixer = new AudioMixer();
+            audioSystemData.MusicMixer = new AudioMixer();
+            Asset<AssetLoadingData>();
+            Asset<BundlesAlwaysLoaded>();
+            var languages = ScriptableObject.CreateInstance<LanguageSourceAsset>();
+            languages.mSource.mLanguages.Add(new LanguageData { Name = "English", Code = "en" });
+            EngineHost.RegisterAsset("I2Languages", languages);
+
+            // The boot scene, in the order its objects start. Everything is deserialized before
+            // anything awakes, as in a scene load.
+            Add<AppManager>();
+            Add<LoadingScreen>().gameObject.AddComponent<Canvas>();
+            Add<InputManager>();
+            Add<ScreenManager>();
+            Add<PreferencesManager>();
+            Add<LanguageManager>();
+            Add<AssetLoadingManager>();
+            Add<SaveManager>();
+            Beside<InkWriter>(Add<StoryManager>());
+            Add<RunHistoryManager>();
+            Add<GameStateManager>();
+            Beside<CoreAudioSystem>(Add<SoundManager>());
+            Add<AnalyticsManager>();
+            Add<AchievementManager>();
+            Add<StatusEffectManager>();
+            Add<RelicManager>();
+            Add<CardStatistics>();
+            Add<PlayerManager>();
+            Add<ReplayManager>();
+            Add<TimeScaleManager>();
+            Add<ScenarioManager>();
+            Add<GameVFXManager>();
+            Add<SceneVFXManager>();
+            Add<CameraControls>();
+            Add<CombatManager>();
+            Add<HeroManager>();
+            Add<MonsterManager>();
+            Add<RoomManager>();
+            Add<CardManager>();
+            Add<HandUI>();
+            Add<AllGameManagers>();
+            Add<StartGame>();
+
+            foreach (UnityEngine.Object each in s_scene.Concat<UnityEngine.Object>(s_assets))
+                Wire(each);
+            Placeholders(Get<LoadingScreen>());
+            SetScreenScenes(Get<ScreenManager>());
+            SceneManager.sceneLoaded += LoadScreenScene;
+
+            // The hand belongs to the game screen, which the boot doesn't show: it waits inactive.
+            foreach (Component component in s_scene)
+                component.gameObject.SetActive(!(component is HandUI));
+            RunInitializeOnLoadMethods(RuntimeInitializeLoadType.AfterSceneLoad);
+            s_frames = 0;
+            s_clock.Restart();
+        }
+
+        /// <summary>
+        /// The objects of the boot and of the screen scenes go, as the engine unloads them at the
+        /// end, and tell the game's registry; so does the platform's provider.
+        /// </summary>
+        public static void Unload()
+        {
+            foreach (GameObject go in s_objects)
+                UnityEngine.Object.DestroyImmediate(go);
+            if (AppManager.PlatformServices is IProvider platform)
+                DepInjector.Remove(platform);
+            s_objects.Clear();
+            s_scene.Clear();
+            s_assets.Clear();
+        }
+
+        /// <summary>One frame, then a wait that keeps frames to the engine's rate of 60 a second (the game's file tasks run on the clock).</summary>
+        public static void Frame()
+        {
+            EngineHost.RunFrame(FrameTime);
+            int ahead = (int)(++s_frames * FrameTime * 1000f - s_clock.ElapsedMilliseconds);
+            if (ahead > 0)
+                Thread.Sleep(ahead);
+        }
+
+        public static T Get<T>() where T : Component => s_scene.OfType<T>().FirstOrDefault();
+
+        static T Add<T>() where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.SetActive(false);
+            s_objects.Add(go);
+            return Beside<T>(go.transform);
+        }
+
+        /// <summary>A component on the same object as another one of the scene.</summary>
+        static T Beside<T>(Component other) where T : Component
+        {
+            T component = other.gameObject.AddComponent<T>();
+            s_scene.Add(component);
+            return component;
+        }
+
+        static T Asset<T>(string id = null) where T : ScriptableObject
+        {
+            T asset = ScriptableObject.CreateInstance<T>();
+            Deserialize(asset);
+            if (id != null)
+                SetField(asset, "id", id);
+            s_assets.Add(asset);
+            return asset;
+        }
+
+        /// <summary>
+        /// The scene's references: a serialized field of one of the game's types that the scene
+        /// holds, or of one of the assets above, points at it.
+        /// </summary>
+        static void Wire(UnityEngine.Object target)
+        {
+            Deserialize(target);
+            foreach (FieldInfo field in SerializedFields(target.GetType()))
+            {
+                if (field.FieldType.Assembly != GameAssembly || field.GetValue(target) is UnityEngine.Object set && set != null)
+                    continue;
+                UnityEngine.Object found = s_scene.Concat<UnityEngine.Object>(s_assets).FirstOrDefault(o => field.FieldType.IsInstanceOfType(o));
+                if (found != null)
+                    field.SetValue(target, found);
+            }
+        }
+
+        /// <summary>
+        /// A UI object's parts, as blank placeholders: a child object with the component that each
+        /// empty serialized reference of its class names (prefabs stay empty), their own parts likewise.
+        /// </summary>
+        static void Placeholders(Component owner, int depth = 0)
+        {
+            foreach (FieldInfo field in SerializedFields(owner.GetType()).Where(f => f.DeclaringType == owner.GetType()))
+            {
+                Type type = field.FieldType;
+                if (field.GetValue(owner) is UnityEngine.Object set && set != null || field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0)
+                    continue;
+                if (type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
+                    continue;
+                var go = new GameObject(field.Name);
+                go.transform.SetParent(owner.transform);
+                if (type == typeof(GameObject))
+                {
+                    field.SetValue(owner, go);
+                    continue;
+                }
+                Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
+                field.SetValue(owner, part);
+                Deserialize(part);
+                if (depth < 2 && part.GetType().Assembly == GameAssembly)
+                    Placeholders(part, depth + 1);
+            }
+        }
+
+        /// <summary>The screen scenes that ScreenManager loads by name, as its scene entry lists them.</summary>
+        static void SetScreenScenes(ScreenManager screenManager)
+        {
+            FieldInfo field = typeof(ScreenManager).GetField("screenScenes", Fields);
+            var list = (IList)Activator.CreateInstance(field.FieldType);
+            Type entryType = field.FieldType.GetGenericArguments()[0];
+            foreach (var (name, mode, _) in ScreenScenes)
+            {
+                object entry = Activator.CreateInstance(entryType, true);
+                SetField(entry, "name", name);
+                SetField(entry, "loadMode", mode);
+                SetField(entry, "sceneName", name.ToString());
+                list.Add(entry);
+            }
+            field.SetValue(screenManager, list);
+        }
+
+        /// <summary>A screen scene holds a canvas with the screen on it.</summary>
+        static void LoadScreenScene(Scene scene, LoadSceneMode mode)
+        {
+            foreach (var (name, _, screen) in ScreenScenes)
+            {
+                if (scene.name != name.ToString())
+                    continue;
+                var go = new GameObject(name.ToString());
+                go.SetActive(false);
+                s_objects.Add(go);
+                SceneManager.MoveGameObjectToScene(go, scene);
+                go.AddComponent<Canvas>();
+                Component component = go.AddComponent(screen);
+                Deserialize(component);
+                go.SetActive(true);
+            }
+        }
+
+        static void RunInitializeOnLoadMethods(RuntimeInitializeLoadType loadType)
+        {
+            foreach (Type type in GameAssembly.GetTypes())
+                foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } attribute && attribute.loadType == loadType)
+                        method.Invoke(null, null);
+        }
+
+        /// <summary>What the engine's deserializer gives a serialized field that the scene leaves empty: an empty list or array, a fresh serializable object.</summary>
+        static void Deserialize(object target, int depth = 0)
+        {
+            if (depth > 7)
+                return;
+            foreach (FieldInfo field in SerializedFields(target.GetType()))
+            {
+                if (field.GetValue(target) != null)
+                    continue;
+                Type type = field.FieldType;
+                if (type.IsArray)
+                    field.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
+                else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                    field.SetValue(target, Activator.CreateInstance(type));
+                else if (type.IsClass && !type.IsAbstract && type.IsSerializable && type != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Fields, null, Type.EmptyTypes, null) != null)
+                {
+                    object value = Activator.CreateInstance(type, true);
+                    field.SetValue(target, value);
+                    Deserialize(value, depth + 1);
+                }
+            }
+        }
+
+        static IEnumerable<FieldInfo> SerializedFields(Type type)
+        {
+            for (Type t = type; t != null && t.Assembly == GameAssembly; t = t.BaseType)
+                foreach (FieldInfo field in t.GetFields(Fields | BindingFlags.DeclaredOnly))
+                    if (!field.IsInitOnly && !field.IsNotSerialized && (field.IsPublic || field.IsDefined(typeof(SerializeField))))
+                        yield return field;
+        }
+
+        static T Deserialized<T>(T target)
+        {
+            Deserialize(target);
+            return target;
+        }
+
+        static void SetField(object target, string name, object value) => Field(target, name).SetValue(target, value);
+
+        static object GetField(object target, string name) => Field(target, name).GetValue(target);
+
+        static FieldInfo Field(object target, string name)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo field = t.GetField(name, Fields | BindingFlags.DeclaredOnly);
+                if (field != null)
+                    return field;
+            }
+            throw new MissingFieldException(target.GetType().Name, name);
         }
     }
 }

@@ -6,10 +6,10 @@ namespace Start
 {
     /// <summary>
     /// The host's part: sets the stand-in engine going, builds the boot scene from the game's own
-    /// classes (see <see cref="Boot"/>), then runs frames until the game quits, or for --frames N
-    /// and then asks the game to quit as closing the window would.
+    /// classes (see <see cref="Boot"/>), then runs frames at 60 a second until the game quits, or
+    /// for --frames N and then asks the game to quit as closing the window would.
     /// Arguments: --data DIR (the data folder; default: a folder under the system temp dir),
-    /// --frames N, --seed N. The rest goes to the game's own command line (-replay, -runId, -gameIntent).
+    /// --frames N, --seed N. The game reads its own (-replay, -runId, -gameIntent) from the command line.
     /// </summary>
     public static class Program
     {
@@ -32,20 +32,15 @@ namespace Start
 
             Boot.Start(dataPath, seed);
 
-            if (frames < 0)
+            int frame = 0;
+            for (; !EngineHost.QuitRequested && (frames < 0 || frame < frames); frame++)
+                Boot.Frame();
+            if (!EngineHost.QuitRequested)
             {
-                while (!EngineHost.QuitRequested)
-                    EngineHost.RunFrame();
-            }
-            else
-            {
-                EngineHost.RunFrames(frames);
-                if (!EngineHost.QuitRequested)
-                {
-                    Console.WriteLine($"[start] {frames} frames run; closing the window");
-                    Application.Quit();
-                    EngineHost.RunUntil(() => EngineHost.QuitRequested, QuitFrames);
-                }
+                Console.WriteLine($"[start] {frame} frames run; closing the window");
+                Application.Quit();
+                for (int i = 0; i < QuitFrames && !EngineHost.QuitRequested; i++)
+                    Boot.Frame();
             }
 
             Console.WriteLine(EngineHost.QuitRequested ? "[start] the game has quit" : "[start] the game did not quit");

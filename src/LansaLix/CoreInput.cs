@@ -90,7 +90,7 @@ namespace LansaLix
 
 		private static bool isApplicationFocused = true;
 
-		public static EnumValuesCache<KeyCode> allKeyCodes;
+		public static EnumValuesCache<KeyCode> allKeyCodes = new EnumValuesCache<KeyCode>();
 
 		private InputDeviceType _currentInputDeviceMode;
 
@@ -678,7 +678,6 @@ namespace LansaLix
 
 		public static bool IsAnyNonJoystickKeyDown()
 		{
-			// Throws if allKeyCodes has not been assigned.
 			for (int i = 0; i < allKeyCodes.Count; i++)
 			{
 				EnumValuesCache<KeyCode>.Elem<KeyCode> elem = allKeyCodes[i];

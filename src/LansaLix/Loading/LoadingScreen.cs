@@ -780,8 +780,8 @@ namespace LansaLix.Loading
       CoreSignals.QuittingApplicationSignal.Dispatch();
       // This task is added after EndGatheringSaves, so it goes to the normal queue and sets the
       // done flag only once the flush queue has emptied.
-      LoadingScreen.AddTask((LoadingTask) new LoadInstantly(LoadingScreen.DisplayStyle.Background, (System.Action) (() => loadingScreen._isSavingBeforeQuitDone = true)));
       LoadingScreen.EndGatheringSaves();
+      LoadingScreen.AddTask((LoadingTask) new LoadInstantly(LoadingScreen.DisplayStyle.Background, (System.Action) (() => loadingScreen._isSavingBeforeQuitDone = true)));
       yield return (object) new WaitUntil((Func<bool>) (() => loadingScreen._isSavingBeforeQuitDone));
       Log.Info(LogGroups.LoadingScreen, "SavingBeforeQuitCoroutine done.  Now quitting game.");
       Application.Quit();

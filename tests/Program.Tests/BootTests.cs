@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class BootTests
+    {
+        [Fact]
+        public void TheBootMapsTheManagersAndOpensTheFirstScreen()
+        {
+            Start.Boot.Start(Path.Combine(Path.GetTempPath(), "boot-test-" + Guid.NewGuid().ToString("N")));
+            try
+            {
+                ScreenManager screenManager = Start.Boot.Get<ScreenManager>();
+                for (int frame = 0; frame < 600 && screenManager.GetTopFullScreen() != ScreenName.IntroStart; frame++)
+                    Start.Boot.Frame();
+
+                Assert.Equal(ScreenName.IntroStart, screenManager.GetTopFullScreen());
+                Assert.IsType<IntroStartScreen>(screenManager.GetScreen(ScreenName.IntroStart));
+                AllGameManagers managers = AllGameManagers.Instance;
+                Assert.Same(Start.Boot.Get<AllGameManagers>(), managers);
+                Assert.Same(screenManager, managers.GetScreenManager());
+                Assert.All(new object[]
+                {
+                    managers.GetSaveManager(), managers.GetPreferencesManager(), managers.GetInputManager(),
+                    managers.GetLanguageManager(), managers.GetGameStateManager(), managers.GetSoundManager(),
+                    managers.GetAssetLoadingManager(), managers.GetStatusEffectManager(), managers.GetRelicManager(),
+                    managers.GetPlayerManager(), managers.GetCardStatistics(), managers.GetCombatManager(),
+                    managers.GetHeroManager(), managers.GetMonsterManager(), managers.GetRoomManager(),
+                    managers.GetCardManager(),
+                }, Assert.NotNull);
+            }
+            finally
+            {
+                Start.Boot.Unload();
+            }
+        }
+    }
+}
