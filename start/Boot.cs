@@ -280,7 +280,7 @@ namespace Start
         }
 
         /// <summary>What the engine's deserializer gives a serialized field that the scene leaves empty: an empty list or array, a fresh serializable object.</summary>
-        static void Deserialize(object target, int depth = 0)
+        public static void Deserialize(object target, int depth = 0)
         {
             if (depth > 7)
                 return;
@@ -310,15 +310,15 @@ namespace Start
                         yield return field;
         }
 
-        static T Deserialized<T>(T target)
+        public static T Deserialized<T>(T target)
         {
             Deserialize(target);
             return target;
         }
 
-        static void SetField(object target, string name, object value) => Field(target, name).SetValue(target, value);
+        public static void SetField(object target, string name, object value) => Field(target, name).SetValue(target, value);
 
-        static object GetField(object target, string name) => Field(target, name).GetValue(target);
+        public static object GetField(object target, string name) => Field(target, name).GetValue(target);
 
         static FieldInfo Field(object target, string name)
         {

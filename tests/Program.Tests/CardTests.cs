@@ -7,8 +7,10 @@ using Xunit;
 
 namespace Program.Tests
 {
-    public class CardTests
+    public class CardTests : System.IDisposable
     {
+        public void Dispose() => Boot.Unload();
+
         const string Strike = "{\"nameKey\":\"Strike\",\"cost\":2,\"cardType\":0,\"effects\":[{\"effectStateName\":\"CardEffectDamage\",\"paramInt\":5,\"targetMode\":0}]}";
 
         static ICoreGameManagers Core => AllGameManagers.Instance.GetCoreManagers();

@@ -15,7 +15,7 @@ namespace Program.Tests
 
         public static void Start(int seed = 1)
         {
-            Boot.Start(Path.Combine(Path.GetTempPath(), "cardtests"), seed);
+            Boot.Start(Path.Combine(Path.GetTempPath(), "card-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
             if (Save.GetAllGameData().GetBalanceData().GetSubtypesData() == null)
