@@ -40,6 +40,25 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ConsumedCardIsExhaustedAndCanBeRestoredToTheDrawPile()
+        {
+            CardWorld.Start();
+            List<CardState> deck = Deck(3);
+            CardWorld.Cards.SetupCards();
+
+            CardWorld.Cards.StartCoroutine(CardWorld.Cards.ConsumeCardWithoutPlaying(new CardManager.DiscardCardParams { discardCard = deck[0] }));
+            Boot.Frame();
+
+            Assert.Equal(CardPile.ExhaustedPile, CardWorld.Cards.GetCardPileLocation(deck[0]));
+            Assert.False(CardWorld.Cards.IsCardInStandByPile(deck[0]));
+            Assert.Equal(2, CardWorld.Cards.GetDrawPile().Count);
+
+            Assert.True(CardWorld.Cards.RestoreNextExhaustedCard());
+            Assert.Equal(CardPile.DeckPile, CardWorld.Cards.GetCardPileLocation(deck[0]));
+            Assert.False(CardWorld.Cards.RestoreNextExhaustedCard());
+        }
+
+        [Fact]
         public void PermanentUpgradeRaisesDamageAndLowersCost()
         {
             CardWorld.Start();
