@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The game's backend for the platform tests: an HTTP listener on 127.0.0.1 at a free port,
+    /// which records each request and answers it with what the test set for its path (200 "{}"
+    /// unless set).
+    /// </summary>
+    public sealed class BackendListener : IDisposable
+    {
+        public sealed class Request
+        {
+            public string Method;
+            public string Path;
+            public Dictionary<string, string> Headers;
+            public string Body;
+        }
+
+        private readonly HttpListener listener = new HttpListener();
+        private readonly ConcurrentQueue<Request> requests = new ConcurrentQueue<Request>();
+        private readonly ConcurrentDictionary<string, ConcurrentQueue<(int status, string body)>> replies = new ConcurrentDictionary<string, ConcurrentQueue<(int, string)>>();
+
+        public BackendListener()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://127.0.0.1:{port}";
+            listener.Prefixes.Add(Url + "/");
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public string Url { get; }
+
+        public Request[] Requests => requests.ToArray();
+
+        public IEnumerable<Request> To(string path) => Requests.Where(r => r.Path == path);
+
+        /// <summary>The next requests to this path get these answers, in turn; after them, 200 "{}".</summary>
+        public void Reply(string path, int status, string body)
+        {
+            replies.GetOrAdd(path, _ => new ConcurrentQueue<(int, string)>()).Enqueue((status, body));
+        }
+
+        private void Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                var request = new Request
+                {
+                    Method = context.Request.HttpMethod,
+                    Path = context.Request.Url.AbsolutePath,
+                    Headers = context.Request.Headers.AllKeys.ToDictionary(k => k, k => context.Request.Headers[k]),
+                    Body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd(),
+                };
+                (int status, string body) reply = (200, "{}");
+                if (replies.TryGetValue(request.Path, out var queue) && queue.TryDequeue(out var set))
+                    reply = set;
+                requests.Enqueue(request);
+                byte[] bytes = Encoding.UTF8.GetBytes(reply.body);
+                context.Response.StatusCode = reply.status;
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using LansaLix;
+using LansaLix.Analytics;
+using LansaLix.Logging;
+using LansaLix.Networking;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class PlatformTests : IDisposable
+    {
+        /// <summary>
+        /// The first scene's AppManager, awake, with the environment config and build number that
+        /// a build ships.
+        /// </summary>
+        private static AppManager StartApp(string dataPath, string environmentConfigJson, string buildNumber = "1234,abcdef")
+        {
+            EngineHost.Reset(dataPath);
+            Directory.CreateDirectory(Application.streamingAssetsPath);
+            File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "EnvironmentConfig.json"), environmentConfigJson);
+            EngineHost.RegisterAsset("build_number", new TextAsset(buildNumber));
+            return new GameObject("AppManager").AddComponent<AppManager>();
+        }
+
+        private static string ConfigFor(string apiRoot, string environment = "Development") =>
+            $"{{\"apiRoot\":\"{apiRoot}\",\"apiVersion\":\"v9\",\"environment\":\"{environment}\",\"environmentAuthenticationKey\":\"env-key\"}}";
+
+        private static bool WaitFor(Func<bool> done) =>
+            EngineHost.RunUntil(() => { Thread.Sleep(2); return done(); }, 3000);
+
+        private static string TempDir() => Path.Combine(Path.GetTempPath(), "platform-tests-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            AppManager.EnableErrorCollection(false);
+            if (AppManager.PlatformServices is IProvider services)
+                DepInjector.Remove(services);
+        }
+
+        [Fact]
+        public void AppStartReadsItsConfigAndBuildAndKeepsThePlayerIdAcrossLaunches()
+        {
+            string dataPath = TempDir();
+            StartApp(dataPath, ConfigFor("http://127.0.0.1:1", "Staging"), "1234, abcdef");
+
+            Assert.Equal("http://127.0.0.1:1", AppManager.EnvironmentConfig.ApiRoot);
+            Assert.Equal(EnvironmentConfig.NetworkEnvironment.Staging, AppManager.EnvironmentConfig.Environment);
+            Assert.Equal("1234", AppManager.BuildNumber);
+            Assert.Equal("abcdef", AppManager.BuildVersion.commitHash);
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
+            Assert.StartsWith("SSGuid-", playerId);
+            // The id is kept in the environment's own save folder.
+            Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "staging-save", "standalone-uid.txt")));
+
+            Dispose();
+            StartApp(dataPath, ConfigFor("http://127.0.0.1:1", "Staging"));
+            Assert.Equal(playerId, AppManager.PlatformServices.GetPlayerUniquePlatformID());
+        }
+
+        [Fact]
+        public void LoggedErrorIsReportedToTheBackendOnceCollectionIsEnabled()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/errors", 200, "{\"hashText\":\"hash-1\"}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+
+            Log.Error(LogGroups.Engine, "before collection");
+            AppManager.EnableErrorCollection(true);
+            Log.Error(LogGroups.Engine, "reported error");
+
+            Assert.True(WaitFor(() => AppManager.CollectedErrorHashes.Contains("hash-1")));
+            BackendListener.Request report = Assert.Single(backend.To("/v9/errors"));
+            Assert.Contains("reported error", report.Body);
+            Assert.Contains(AppManager.PlatformServices.GetPlayerUniquePlatformID(), report.Body);
+            Assert.Equal("1234", report.Headers["LansaLix-BuildNumber"]);
+            Assert.Equal("env-key", report.Headers["LansaLix-Environment-AuthKey"]);
+            Assert.DoesNotContain(backend.Requests, r => r.Body.Contains("before collection"));
+        }
+    }
+}
