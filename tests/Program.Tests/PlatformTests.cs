@@ -37,6 +37,7 @@ namespace Program.Tests
         public void Dispose()
         {
             AppManager.EnableErrorCollection(false);
+            Analytics.EnableTracking(false, false);
             if (AppManager.PlatformServices is IProvider services)
                 DepInjector.Remove(services);
         }
@@ -79,6 +80,59 @@ namespace Program.Tests
             Assert.Equal("1234", report.Headers["LansaLix-BuildNumber"]);
             Assert.Equal("env-key", report.Headers["LansaLix-Environment-AuthKey"]);
             Assert.DoesNotContain(backend.Requests, r => r.Body.Contains("before collection"));
+        }
+    
+
+        private static string[] AnalyticsLines()
+        {
+            Analytics.Shutdown();
+            string file = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "analytics"), "*.txt").Single();
+            return File.ReadAllLines(file);
+        }
+
+        [Fact]
+        public void TrackedEventsAreWrittenByTheFileProviderOnceTheBackendEnablesTracking()
+        {
+            EngineHost.Reset(TempDir());
+            SaveManager.WasDevCheatUsed = false;
+            Analytics.Init();
+            Analytics.SetCommonProperties(new AnalyticsEvent.CommonProperties { buildNumber = "1234", producerId = "player-1" });
+
+            Analytics.Track(new AnalyticsEvent.BootEvent());
+            // The backend's configuration turns tracking on; its stream goes to the Firehose
+            // stand-in, which nothing reaches, and the file still gets the events.
+            AnalyticsHelper.Configure(new HadesNetworkCaller.AnalyticsConfiguration { isEnabled = true, streamName = "stream" });
+            Analytics.Track(new AnalyticsEvent.BootEvent());
+            Analytics.Flush().Wait();
+
+            string line = Assert.Single(AnalyticsLines());
+            Assert.Contains("\"commonTrackingEvent\":\"Boot\"", line);
+            Assert.Contains("\"commonProducerId\":\"player-1\"", line);
+        }
+
+        [Theory]
+        [InlineData(false, false, 2)]
+        [InlineData(true, false, 1)]
+        [InlineData(false, true, 0)]
+        public void TrackingKeepsOnlyBootWhenBootOnlyAndNothingAfterADevCheat(bool trackBootOnly, bool devCheatUsed, int written)
+        {
+            EngineHost.Reset(TempDir());
+            Analytics.Init();
+            Analytics.SetCommonProperties(new AnalyticsEvent.CommonProperties { buildNumber = "1234", producerId = "player-1" });
+            AnalyticsHelper.Configure(new HadesNetworkCaller.AnalyticsConfiguration { isEnabled = true, trackBootOnly = trackBootOnly });
+            SaveManager.WasDevCheatUsed = devCheatUsed;
+            try
+            {
+                Analytics.Track(new AnalyticsEvent.BootEvent());
+                Analytics.Track(new AnalyticsEvent.RunStartEvent(default));
+                Analytics.Flush().Wait();
+            }
+            finally
+            {
+                SaveManager.WasDevCheatUsed = false;
+            }
+
+            Assert.Equal(written, AnalyticsLines().Length);
         }
     }
 }
