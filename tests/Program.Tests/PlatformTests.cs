@@ -83,6 +83,53 @@ namespace Program.Tests
         }
     
 
+        [Fact]
+        public void CallWithAnExpiredTokenFetchesANewTokenAndIsRetriedOnce()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/errors", 401, "{\"message\":\"Token expired\"}");
+            backend.Reply("/v9/errors", 200, "{\"hashText\":\"hash-retried\"}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            AppManager.EnableErrorCollection(true);
+
+            AppManager.SendErrorTracking("report");
+
+            Assert.True(WaitFor(() => AppManager.CollectedErrorHashes.Contains("hash-retried")));
+            string[] paths = backend.Requests.Select(r => r.Path).ToArray();
+            int first = Array.IndexOf(paths, "/v9/errors");
+            Assert.Equal(2, paths.Count(p => p == "/v9/errors"));
+            Assert.Contains("/v9/access/authenticate", paths.Skip(first + 1).TakeWhile(p => p != "/v9/errors"));
+        }
+
+        [Fact]
+        public void FailedReportMarksTheGameOfflineAndIsNotReportedAgain()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/errors", 503, "{\"message\":\"unavailable\"}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            AppManager.EnableErrorCollection(true);
+
+            AppManager.SendErrorTracking("report");
+
+            Assert.True(WaitFor(() => HadesNetworkCaller.IsNetworkOffline()));
+            EngineHost.RunFrames(30);
+            Assert.Single(backend.To("/v9/errors"));
+        }
+
+        [Fact]
+        public void ReplyListingPlayerMessagesMakesThemTheNewMessages()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/errors", 200, "{\"hashText\":\"h\",\"PlayerMessages\":[{\"Message\":\"Thanks, fixed.\",\"IsNew\":true}]}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            AppManager.EnableErrorCollection(true);
+
+            AppManager.SendErrorTracking("report");
+
+            Assert.True(WaitFor(NetworkCaller.HasNewPlayerMessage));
+            Assert.Equal("Thanks, fixed.", Assert.Single(NetworkCaller.PlayerMessages).Message);
+        }
+
         private static string[] AnalyticsLines()
         {
             Analytics.Shutdown();
