@@ -16,7 +16,14 @@ namespace LansaLix
         [SerializeField]
         private CrossScenePrefabList crossScenePrefabList;
 
+        /// <summary>
+        /// Warnings are collected as they are logged and sent to the backend in one batch this
+        /// often.
+        /// </summary>
+        private const float WarningFlushIntervalSeconds = 60f;
+
         private static bool errorCollectionEnabled;
+        private readonly ExpirationTimer warningFlushTimer = new ExpirationTimer(true);
         private SaveManager saveManager;
 
         public static IPlatformServices PlatformServices { get; private set; }
@@ -58,7 +65,8 @@ namespace LansaLix
         }
 
         /// <summary>
-        /// The backend decides at sign-in whether errors are sent to it; until then none is.
+        /// The backend decides at sign-in whether errors and warnings are sent to it; until then
+        /// none is.
         /// </summary>
         public static void EnableErrorCollection(bool enable)
         {
@@ -116,6 +124,12 @@ namespace LansaLix
         private void Update()
         {
             PlatformServices?.UpdatePlatform();
+
+            if (errorCollectionEnabled && warningFlushTimer.IsTimerExpired())
+            {
+                Log.FlushCollectedWarnings();
+                warningFlushTimer.SetExpireDuration(WarningFlushIntervalSeconds);
+            }
         }
 
         private void OnDestroy()

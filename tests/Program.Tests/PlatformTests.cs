@@ -84,6 +84,25 @@ namespace Program.Tests
     
 
         [Fact]
+        public void CollectedWarningsGoToTheBackendInOneBatchOnceCollectionIsEnabled()
+        {
+            using var backend = new BackendListener();
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            EngineHost.RunFrame();
+            Log.Warning(LogGroups.Engine, "low on memory");
+            Log.Warning(LogGroups.Engine, "low on memory");
+            EngineHost.RunFrames(3);
+            Assert.Empty(backend.To("/v9/errors/warnings"));
+
+            AppManager.EnableErrorCollection(true);
+
+            Assert.True(WaitFor(() => backend.To("/v9/errors/warnings").Any()));
+            BackendListener.Request batch = Assert.Single(backend.To("/v9/errors/warnings"));
+            Assert.Contains("low on memory", batch.Body);
+            Assert.Contains("\"count\":2", batch.Body);
+        }
+
+        [Fact]
         public void CallWithAnExpiredTokenFetchesANewTokenAndIsRetriedOnce()
         {
             using var backend = new BackendListener();
