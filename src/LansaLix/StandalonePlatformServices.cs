@@ -195,11 +195,12 @@ namespace LansaLix
         #region Emulation/Testing functions of platformer services
 
         /// <summary>
-        /// Every DLC counts as installed, so content gated on DLC is always reachable here.
+        /// Ownership of a DLC comes from a store, and this platform has none, so no DLC counts as
+        /// installed and content gated on DLC stays locked.
         /// </summary>
         public bool IsDlcInstalled(DLC dlc)
         {
-            return true;
+            return false;
         }
 
         /// <summary>

@@ -79,6 +79,8 @@ namespace Program.Tests
             Assert.Contains(AppManager.PlatformServices.GetPlayerUniquePlatformID(), report.Body);
             Assert.Equal("1234", report.Headers["LansaLix-BuildNumber"]);
             Assert.Equal("env-key", report.Headers["LansaLix-Environment-AuthKey"]);
+            // No store answers for the DLC here, so the backend hears that none is owned.
+            Assert.Equal("", report.Headers["LansaLix-Installed-DLCs"]);
             Assert.DoesNotContain(backend.Requests, r => r.Body.Contains("before collection"));
         }
     
