@@ -24,6 +24,17 @@ namespace LansaLix
 		List<string> bundlesLoaded = new List<string>();
 		Dictionary<string, float> bundleTimeLoaded = new Dictionary<string, float>();
 
+		void Awake()
+		{
+			inst = this;
+			DepInjector.AddClient( this );
+		}
+
+		void OnDestroy()
+		{
+			DepInjector.Remove( this );
+		}
+
 		public void NewProviderAvailable( IProvider newProvider )
 		{
 			// soundManager is static, so mapping from any instance updates the reference shared by

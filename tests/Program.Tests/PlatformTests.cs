@@ -63,6 +63,19 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void CommandLineTakesQuotedValuesBareFlagsAndEnumsAsTheAppReadsThem()
+        {
+            var args = new CommandLineArgs("Game.exe -replay \"my runs/a b.rep\" -gameIntent daily -fast -runId r1 -runId r2");
+
+            Assert.Equal("my runs/a b.rep", args.GetArgValue("-replay"));
+            Assert.Equal(RunType.Daily, args.GetArgValueEnum("-gameIntent", RunType.None));
+            Assert.True(args.GetArgValueBool("-fast"));
+            Assert.Equal("r2", args.GetArgValue("-runId"));
+            Assert.Null(args.GetArgValue("-missing"));
+            Assert.Equal(RunType.None, new CommandLineArgs("-gameIntent nonsense").GetArgValueEnum("-gameIntent", RunType.None));
+        }
+
+        [Fact]
         public void LoggedErrorIsReportedToTheBackendOnceCollectionIsEnabled()
         {
             using var backend = new BackendListener();
