@@ -277,15 +277,15 @@ public sealed class ScoringData : ScriptableObject
       {
         // Any difficulty not listed scores as a normal battle.
         default:
-          variant = lostAnyHealth ? ScoreEvent.NormalBattleLoss : ScoreEvent.NormalBattleNoDamage;
+          variant = lostAnyHealth ? ScoreEvent.NormalBattleWithDamage : ScoreEvent.NormalBattleNoDamage;
           break;
         
         case ScenarioDifficulty.Hard:
-          variant = lostAnyHealth ? ScoreEvent.HardBattleLoss : ScoreEvent.HardBattleNoDamage;
+          variant = lostAnyHealth ? ScoreEvent.HardBattleWithDamage : ScoreEvent.HardBattleNoDamage;
           break;
         
         case ScenarioDifficulty.Boss:
-          variant = lostAnyHealth ? ScoreEvent.BossBattleLoss : ScoreEvent.BossBattleNoDamage;
+          variant = lostAnyHealth ? ScoreEvent.BossBattleWithDamage : ScoreEvent.BossBattleNoDamage;
           break;
       }
 
