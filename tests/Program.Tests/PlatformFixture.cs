@@ -91,3 +91,26 @@ namespace Program.Tests
         }
     }
 }
+
+namespace Program.Tests
+{
+    public static class BackendSession
+    {
+        const System.Reflection.BindingFlags Statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+
+        /// <summary>
+        /// The game's session with its backend as a fresh process has it: no token, none being
+        /// fetched, online, no player messages. (A test that ends with a request on the way leaves
+        /// the fetch marked as running, since the world it would finish in is gone.)
+        /// </summary>
+        public static void Reset()
+        {
+            typeof(TitanAuthorization).GetField("cachedAuthorizationToken", Statics).SetValue(null, null);
+            typeof(TitanAuthorization).GetField("isRequestInFlight", Statics).SetValue(null, false);
+            typeof(TitanAuthorization).GetField("previousApiAuthData", Statics).SetValue(null, null);
+            ((System.Collections.IList)typeof(TitanAuthorization).GetField("queuedRequests", Statics).GetValue(null)).Clear();
+            typeof(LansaLix.Networking.NetworkCaller).GetProperty("NetworkOffline", Statics).SetValue(null, false);
+            typeof(LansaLix.Networking.NetworkCaller).GetProperty("PlayerMessages", Statics).SetValue(null, new Assets.Scripts.Networking.PlayerMessage[0]);
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -6,6 +7,7 @@ using LansaLix;
 using LansaLix.Analytics;
 using LansaLix.Logging;
 using LansaLix.Networking;
+using Start;
 using UnityEngine;
 using Xunit;
 
@@ -13,6 +15,11 @@ namespace Program.Tests
 {
     public class PlatformTests : IDisposable
     {
+        public PlatformTests()
+        {
+            BackendSession.Reset();
+        }
+
         /// <summary>
         /// The first scene's AppManager, awake, with the environment config and build number that
         /// a build ships.
@@ -23,7 +30,34 @@ namespace Program.Tests
             Directory.CreateDirectory(Application.streamingAssetsPath);
             File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "EnvironmentConfig.json"), environmentConfigJson);
             EngineHost.RegisterAsset("build_number", new TextAsset(buildNumber));
-            return new GameObject("AppManager").AddComponent<AppManager>();
+            app = new GameObject("AppManager").AddComponent<AppManager>();
+            return app;
+        }
+
+        private static AppManager app;
+
+        /// <summary>
+        /// The game from its start (the boot scene), with its backend at apiRoot, once the first
+        /// screen is up.
+        /// </summary>
+        private static void BootGame(string apiRoot = "http://127.0.0.1:1")
+        {
+            string dataPath = TempDir();
+            Directory.CreateDirectory(Path.Combine(dataPath, "data", "StreamingAssets"));
+            File.WriteAllText(Path.Combine(dataPath, "data", "StreamingAssets", "EnvironmentConfig.json"), ConfigFor(apiRoot));
+            Boot.Start(dataPath);
+            Assert.True(WaitFor(() => Boot.Get<ScreenManager>().GetTopFullScreen() == ScreenName.IntroStart));
+        }
+
+        /// <summary>What a store's platform services would be handed achievements and presence as.</summary>
+        private sealed class PlatformReceiver : IProvider, IAchievementReceiver, IRichPresenceReceiver
+        {
+            public readonly List<string> achievements = new List<string>();
+            public readonly List<RichPresenceManager.RichPresenceData> presence = new List<RichPresenceManager.RichPresenceData>();
+
+            public void FireAchievement(AchievementManager.AchievementPlatformKey achievementKey) => achievements.Add(achievementKey.sKey);
+
+            public void UpdatePresence(RichPresenceManager.RichPresenceData data) => presence.Add(data);
         }
 
         private static string ConfigFor(string apiRoot, string environment = "Development") =>
@@ -36,8 +70,14 @@ namespace Program.Tests
 
         public void Dispose()
         {
+            if (app != null)
+                UnityEngine.Object.DestroyImmediate(app.gameObject);
+            app = null;
+            Boot.Unload();
             AppManager.EnableErrorCollection(false);
+            // Analytics is off again, as the game leaves it when the player has none.
             Analytics.EnableTracking(false, false);
+            Analytics.InitNone();
             if (AppManager.PlatformServices is IProvider services)
                 DepInjector.Remove(services);
         }
@@ -162,6 +202,94 @@ namespace Program.Tests
 
             Assert.True(WaitFor(NetworkCaller.HasNewPlayerMessage));
             Assert.Equal("Thanks, fixed.", Assert.Single(NetworkCaller.PlayerMessages).Message);
+        }
+
+        [Fact]
+        public void ConsoleCommandRunsOnceTheGameIsUpAndMarksADevCheat()
+        {
+            BootGame();
+            Application.targetFrameRate = 60;
+            SaveManager.WasDevCheatUsed = false;
+            try
+            {
+                CheatManager.SubmitCommand("targetframerate 500");
+
+                Assert.Equal(240, Application.targetFrameRate);
+                Assert.True(SaveManager.WasDevCheatUsed);
+            }
+            finally
+            {
+                SaveManager.WasDevCheatUsed = false;
+            }
+        }
+
+        [Fact]
+        public void UnlockedFeatureGrantsItsAchievementToThePlatformReceiver()
+        {
+            BootGame();
+            var receiver = new PlatformReceiver();
+            DepInjector.AddProvider(receiver);
+            try
+            {
+                CheatManager.SubmitCommand("UnlockFeature TrueFinalBoss");
+
+                Assert.Equal(new[] { "ACH_TRUE_FINAL_BOSS_UNLOCK" }, receiver.achievements);
+            }
+            finally
+            {
+                DepInjector.Remove(receiver);
+            }
+        }
+
+        [Fact]
+        public void DlcContentStaysRefusedWithoutOwnershipEvenWhenEnabled()
+        {
+            BootGame();
+            SaveManager saveManager = Boot.Get<SaveManager>();
+            var baseClass = ScriptableObject.CreateInstance<ClassData>();
+            var dlcClass = ScriptableObject.CreateInstance<ClassData>();
+            typeof(ClassData).GetField("requiredDlc", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(dlcClass, DLC.Railforged);
+            var classDatas = (List<ClassData>)typeof(BalanceData).GetField("classDatas", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(saveManager.GetBalanceData());
+            classDatas.Add(baseClass);
+            classDatas.Add(dlcClass);
+
+            CheatManager.SubmitCommand("DLC Railforged");
+
+            Assert.True(saveManager.GetMetagameSave().IsDlcEnabled(DLC.Railforged));
+            Assert.Equal(new[] { baseClass }, saveManager.GetClassDatasWithDlcAvailableWhenStartingRun());
+            Assert.Equal(new[] { baseClass }, saveManager.GetClassDatasWithDlcInstalled());
+        }
+
+        [Fact]
+        public void FeedbackFromTheConsoleReachesTheBackendWithItsAttachments()
+        {
+            using var backend = new BackendListener();
+            BootGame(backend.Url);
+
+            CheatManager.SubmitCommand("Feedback");
+
+            Assert.True(WaitFor(() => backend.To("/v9/feedback").Any()));
+            string body = backend.To("/v9/feedback").Single().Body;
+            Assert.Contains("\"text\":\"Feedback sent from cheat menu\"", body);
+            Assert.Contains(AppManager.PlatformServices.GetPlayerUniquePlatformID(), body);
+            Assert.Contains("name=\"screenshot\"", body);
+            Assert.Contains("name=\"logFile\"", body);
+        }
+
+        [Fact]
+        public void FriendStatsAreDownloadedFromTheBackend()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/access/authenticate", 200, "{\"token\":\"token-1\"}");
+            BootGame(backend.Url);
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
+            backend.Reply("/v9/players/friendruns", 200, $"{{\"friendIds\":[\"{playerId}\"]}}");
+            backend.Reply("/v9/players/stats", 200, $"{{\"playerStatsJson\":[\"{{\\\"playerId\\\":\\\"{playerId}\\\"}}\"]}}");
+
+            AppManager.PlayerStatsManager.RefreshFriendStats();
+
+            Assert.True(WaitFor(() => AppManager.PlayerStatsManager.AllStatsDownloaded));
+            Assert.Equal(playerId, Assert.Single(AppManager.PlayerStatsManager.GetFriendsPlayerStats()).PlayerId);
         }
 
         private static string[] AnalyticsLines()
