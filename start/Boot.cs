@@ -316,9 +316,9 @@ namespace Start
             return target;
         }
 
-        static void SetField(object target, string name, object value) => Field(target, name).SetValue(target, value);
+        public static void SetField(object target, string name, object value) => Field(target, name).SetValue(target, value);
 
-        static object GetField(object target, string name) => Field(target, name).GetValue(target);
+        public static object GetField(object target, string name) => Field(target, name).GetValue(target);
 
         static FieldInfo Field(object target, string name)
         {

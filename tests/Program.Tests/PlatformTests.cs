@@ -242,14 +242,51 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void RichPresenceTellsThePlatformReceiverThePlayerIsInNoRunAtTheMenu()
+        {
+            BootGame();
+            var receiver = new PlatformReceiver();
+            DepInjector.AddProvider(receiver);
+            // The presence manager as its scene sets it: a line for each state.
+            var go = new GameObject("RichPresenceManager");
+            go.SetActive(false);
+            var richPresenceManager = go.AddComponent<RichPresenceManager>();
+            var states = new List<RichPresenceManager.StateData>();
+            foreach (RichPresenceManager.RichPresenceState state in Enum.GetValues(typeof(RichPresenceManager.RichPresenceState)))
+            {
+                var stateData = new RichPresenceManager.StateData();
+                Boot.SetField(stateData, "state", state);
+                Boot.SetField(stateData, "stateDescriptionKey", state.ToString());
+                Boot.SetField(stateData, "detailsDescriptionKey", "at {0}");
+                states.Add(stateData);
+            }
+            Boot.SetField(richPresenceManager, "_stateData", states);
+            Boot.SetField(richPresenceManager, "oneLineDescriptionKey", "{0}, {1}");
+            try
+            {
+                go.SetActive(true);
+                EngineHost.RunFrame();
+
+                RichPresenceManager.RichPresenceData presence = receiver.presence.Last();
+                Assert.Equal(RichPresenceManager.RichPresenceState.NoRun, presence.state);
+                Assert.Equal("NoRun, at 0", presence.oneLineDescription);
+            }
+            finally
+            {
+                DepInjector.Remove(receiver);
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        [Fact]
         public void DlcContentStaysRefusedWithoutOwnershipEvenWhenEnabled()
         {
             BootGame();
             SaveManager saveManager = Boot.Get<SaveManager>();
             var baseClass = ScriptableObject.CreateInstance<ClassData>();
             var dlcClass = ScriptableObject.CreateInstance<ClassData>();
-            typeof(ClassData).GetField("requiredDlc", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(dlcClass, DLC.Railforged);
-            var classDatas = (List<ClassData>)typeof(BalanceData).GetField("classDatas", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(saveManager.GetBalanceData());
+            Boot.SetField(dlcClass, "requiredDlc", DLC.Railforged);
+            var classDatas = (List<ClassData>)Boot.GetField(saveManager.GetBalanceData(), "classDatas");
             classDatas.Add(baseClass);
             classDatas.Add(dlcClass);
 
