@@ -13,7 +13,6 @@ using I2.Loc;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace Start
 {
@@ -48,6 +47,8 @@ namespace Start
 
         static readonly Assembly GameAssembly = typeof(AllGameManagers).Assembly;
 
+        static readonly MainThreadContext s_mainThread = new MainThreadContext();
+        static SynchronizationContext s_outerContext;
         static readonly Stopwatch s_clock = new Stopwatch();
         static int s_frames;
 
@@ -55,6 +56,8 @@ namespace Start
         {
             Unload();
             EngineHost.Reset(dataPath, seed);
+            s_outerContext = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(s_mainThread);
 
             // The game logs to a file under the data folder; its console provider shows the log too.
             Log.AddProvider(new LogProviderUnityConsole(false));
@@ -141,7 +144,8 @@ namespace Start
 
         /// <summary>
         /// The objects of the boot and of the screen scenes go, as the engine unloads them at the
-        /// end, and tell the game's registry; so does the platform's provider.
+        /// end, and tell the game's registry; so does the platform's provider. The thread gets its
+        /// own context back.
         /// </summary>
         public static void Unload()
         {
@@ -149,6 +153,8 @@ namespace Start
                 UnityEngine.Object.DestroyImmediate(go);
             if (AppManager.PlatformServices is IProvider platform)
                 DepInjector.Remove(platform);
+            if (SynchronizationContext.Current == s_mainThread)
+                SynchronizationContext.SetSynchronizationContext(s_outerContext);
             s_objects.Clear();
             s_scene.Clear();
             s_assets.Clear();
@@ -157,6 +163,7 @@ namespace Start
         /// <summary>One frame, then a wait that keeps frames to the engine's rate of 60 a second (the game's file tasks run on the clock).</summary>
         public static void Frame()
         {
+            s_mainThread.RunPosted();
             EngineHost.RunFrame(FrameTime);
             int ahead = (int)(++s_frames * FrameTime * 1000f - s_clock.ElapsedMilliseconds);
             if (ahead > 0)
@@ -293,7 +300,7 @@ namespace Start
                     field.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
                 else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
                     field.SetValue(target, Activator.CreateInstance(type));
-                else if (type.IsClass && !type.IsAbstract && type.IsSerializable && type != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Fields, null, Type.EmptyTypes, null) != null)
+                else if (type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false) && type != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Fields, null, Type.EmptyTypes, null) != null)
                 {
                     object value = Activator.CreateInstance(type, true);
                     field.SetValue(target, value);
@@ -306,7 +313,7 @@ namespace Start
         {
             for (Type t = type; t != null && t.Assembly == GameAssembly; t = t.BaseType)
                 foreach (FieldInfo field in t.GetFields(Fields | BindingFlags.DeclaredOnly))
-                    if (!field.IsInitOnly && !field.IsNotSerialized && (field.IsPublic || field.IsDefined(typeof(SerializeField))))
+                    if (!field.IsInitOnly && !field.IsDefined(typeof(NonSerializedAttribute)) && (field.IsPublic || field.IsDefined(typeof(SerializeField))))
                         yield return field;
         }
 
