@@ -18,6 +18,7 @@ namespace UnityEngine
         public static void Reset(string dataPath = null, int seed = 0)
         {
             World.Clear();
+            MainThreadContext.Install();
             Time.ResetClock();
             QuitRequested = false;
             ExitCode = 0;

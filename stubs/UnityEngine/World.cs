@@ -308,6 +308,7 @@ namespace UnityEngine
             UpdatePass("Update");
             foreach (Coroutine c in s_coroutines.ToArray())
                 Step(c, Phase.Frame);
+            MainThreadContext.ExecuteTasks();
             UpdatePass("LateUpdate");
             foreach (Coroutine c in s_coroutines.ToArray())
                 if (c.m_wait == Coroutine.Wait.EndOfFrame)
