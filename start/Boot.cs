@@ -47,7 +47,6 @@ namespace Start
 
         static readonly Assembly GameAssembly = typeof(AllGameManagers).Assembly;
 
-        static readonly MainThreadContext s_mainThread = new MainThreadContext();
         static SynchronizationContext s_outerContext;
         static readonly Stopwatch s_clock = new Stopwatch();
         static int s_frames;
@@ -55,9 +54,8 @@ namespace Start
         public static void Start(string dataPath, int seed = 0)
         {
             Unload();
-            EngineHost.Reset(dataPath, seed);
             s_outerContext = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(s_mainThread);
+            EngineHost.Reset(dataPath, seed);
 
             // The game logs to a file under the data folder; its console provider shows the log too.
             Log.AddProvider(new LogProviderUnityConsole(false));
@@ -153,8 +151,7 @@ namespace Start
                 UnityEngine.Object.DestroyImmediate(go);
             if (AppManager.PlatformServices is IProvider platform)
                 DepInjector.Remove(platform);
-            if (SynchronizationContext.Current == s_mainThread)
-                SynchronizationContext.SetSynchronizationContext(s_outerContext);
+            SynchronizationContext.SetSynchronizationContext(s_outerContext);
             s_objects.Clear();
             s_scene.Clear();
             s_assets.Clear();
@@ -163,7 +160,6 @@ namespace Start
         /// <summary>One frame, then a wait that keeps frames to the engine's rate of 60 a second (the game's file tasks run on the clock).</summary>
         public static void Frame()
         {
-            s_mainThread.RunPosted();
             EngineHost.RunFrame(FrameTime);
             int ahead = (int)(++s_frames * FrameTime * 1000f - s_clock.ElapsedMilliseconds);
             if (ahead > 0)

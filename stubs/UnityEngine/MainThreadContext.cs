@@ -45,7 +45,16 @@ namespace UnityEngine
             if (Current != context)
                 SetSynchronizationContext(context);
             for (int count = context.m_posted.Count; count > 0 && context.m_posted.TryDequeue(out var work); count--)
-                work.callback(work.state);
+            {
+                try
+                {
+                    work.callback(work.state);
+                }
+                catch (System.Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
         }
     }
 }
