@@ -72,6 +72,20 @@ namespace Program.Tests
             Assert.Single(card.GetCardStateModifiers().GetCardUpgrades());
         }
 
+        [Theory]
+        [InlineData(3, 99, 0)] // a full cost reduction
+        [InlineData(1, -2, 3)] // a negative reduction raises the cost
+        public void UpgradeCostReductionStaysInTheCostRange(int cost, int reduction, int expected)
+        {
+            CardWorld.Start();
+            CardState card = Deck(1, Strike.Replace("\"cost\":2", $"\"cost\":{cost}"))[0];
+
+            CardUpgradeHelper.TryApplyUpgradeToCard(card, null, CardWorld.Upgrade($"{{\"costReduction\":{reduction}}}"), false, false, Core, out _);
+
+            Assert.Equal(expected, card.GetCost(null, null, null));
+            Assert.Equal(reduction >= 99, card.GetCardStateModifiers().HasFullCostReduction());
+        }
+
         [Fact]
         public void TemporaryUpgradeGoesWhenTheCardIsDiscarded()
         {
