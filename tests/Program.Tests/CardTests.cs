@@ -138,6 +138,25 @@ namespace Program.Tests
             Assert.Equal(expected, deck[0].GetCost(Boot.Get<CardStatistics>(), null, null));
         }
 
+        [Theory]
+        [InlineData(0, 1, 3)] // this turn's plays count until the turn ends
+        [InlineData(1, 3, 1)] // the previous turn's plays count once the turn has ended
+        public void PlayedCardsLowerTheCostForTheirTurn(int duration, int costThisTurn, int costNextTurn)
+        {
+            CardWorld.Start();
+            string json = Strike.Replace("\"cost\":2", $"\"cost\":3,\"traits\":[{{\"traitStateName\":\"CardTraitScalingReduceCost\",\"paramInt\":1,\"paramTrackedValue\":12,\"paramCardType\":0,\"paramEntryDuration\":{duration}}}]");
+            CardState scaling = Deck(1, json)[0];
+            List<CardState> played = Deck(2);
+            var statistics = Boot.Get<CardStatistics>();
+
+            foreach (CardState card in played)
+                statistics.IncrementStat(card, CardStatistics.TrackedValueType.TimesPlayed);
+            Assert.Equal(costThisTurn, scaling.GetCost(statistics, null, null));
+
+            statistics.UpdateStatsForNextTurn();
+            Assert.Equal(costNextTurn, scaling.GetCost(statistics, null, null));
+        }
+
         [Fact]
         public void PurgedCardLeavesTheDeckAndThePiles()
         {
