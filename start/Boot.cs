@@ -195,7 +195,7 @@ namespace Start
         /// The scene's references: a serialized field of one of the game's types that the scene
         /// holds, or of one of the assets above, points at it.
         /// </summary>
-        static void Wire(UnityEngine.Object target)
+        public static void Wire(UnityEngine.Object target)
         {
             Deserialize(target);
             foreach (FieldInfo field in SerializedFields(target.GetType()))
@@ -212,14 +212,20 @@ namespace Start
         /// A UI object's parts, as blank placeholders: a child object with the component that each
         /// empty serialized reference of its class names (prefabs stay empty), their own parts likewise.
         /// </summary>
-        static void Placeholders(Component owner, int depth = 0)
+        public static void Placeholders(Component owner, int depth = 0)
         {
             foreach (FieldInfo field in SerializedFields(owner.GetType()).Where(f => f.DeclaringType == owner.GetType()))
             {
                 Type type = field.FieldType;
                 if (field.GetValue(owner) is UnityEngine.Object set && set != null || field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0)
                     continue;
+                // An abstract part (a text, a graphic) is the first kind of it that its library makes.
+                if (type.IsAbstract && typeof(Component).IsAssignableFrom(type))
+                    type = type.Assembly.GetTypes().FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? type;
                 if (type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
+                    continue;
+                // A manager is the scene's own: a second one would register itself in its place.
+                if (typeof(IProvider).IsAssignableFrom(type))
                     continue;
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
@@ -280,7 +286,7 @@ namespace Start
         }
 
         /// <summary>What the engine's deserializer gives a serialized field that the scene leaves empty: an empty list or array, a fresh serializable object.</summary>
-        static void Deserialize(object target, int depth = 0)
+        public static void Deserialize(object target, int depth = 0)
         {
             if (depth > 7)
                 return;
@@ -316,9 +322,9 @@ namespace Start
             return target;
         }
 
-        static void SetField(object target, string name, object value) => Field(target, name).SetValue(target, value);
+        public static void SetField(object target, string name, object value) => Field(target, name).SetValue(target, value);
 
-        static object GetField(object target, string name) => Field(target, name).GetValue(target);
+        public static object GetField(object target, string name) => Field(target, name).GetValue(target);
 
         static FieldInfo Field(object target, string name)
         {

@@ -1,0 +1,212 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using Start;
+using UnityEngine;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The battle scene for the combat tests: the boot scene, a fresh run save, then the game
+    /// scene's combat objects (the hand, the room UI, the train with its rooms, a unit prefab) as
+    /// the scene and the loaded assets hand them over, with the plainest data.
+    /// </summary>
+    static class CombatWorld
+    {
+        public static CombatManager Combat => AllGameManagers.Instance.GetCombatManager();
+        public static HeroManager Heroes => AllGameManagers.Instance.GetHeroManager();
+        public static MonsterManager Monsters => AllGameManagers.Instance.GetMonsterManager();
+        public static RoomManager Rooms => AllGameManagers.Instance.GetRoomManager();
+        public static SaveManager Save => AllGameManagers.Instance.GetSaveManager();
+        public static PlayerManager Player => AllGameManagers.Instance.GetPlayerManager();
+
+        /// <summary>The exceptions that the game's code threw (and the engine caught) since the start.</summary>
+        public static readonly List<string> Exceptions = new List<string>();
+
+        static GameObject s_prefabs;
+
+        public static void Start(params StatusEffectData[] statusEffects)
+        {
+            Boot.Start(null, 1);
+            Exceptions.Clear();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (type == LogType.Exception)
+                    Exceptions.Add(message + "\n" + stack);
+            };
+            // The boot loads the saves on the game's file tasks.
+            for (int frame = 0; frame < 600 && (AllGameManagers.Instance?.GetSaveManager() == null || LansaLix.Loading.LoadingScreen.IsWorking()); frame++)
+                Boot.Frame();
+
+            // The balance data's parts that a battle reads, in their plainest form.
+            BalanceData balance = AllGameManagers.Instance.GetAllGameData().GetBalanceData();
+            foreach (FieldInfo field in typeof(BalanceData).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+                if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(balance) == null)
+                    field.SetValue(balance, Data(field.FieldType));
+            SubtypeManager.Initialize(AllGameManagers.Instance.GetAllGameData());
+            var statusEffectsData = Data<StatusEffectsData>("{}");
+            Boot.SetField(statusEffectsData, "statusEffectData", new List<StatusEffectData>(statusEffects));
+            Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "statusEffectsData", statusEffectsData);
+
+            // A run starts; the game scene comes in.
+            Save.ResetSave(RunType.Class);
+            s_prefabs = new GameObject("Prefabs");
+            s_prefabs.SetActive(false);
+
+            var camera = AllGameManagers.Instance.GetGameCamera();
+            Boot.Placeholders(camera);
+            ((GameObject)Boot.GetField(camera, "_cameraGameObject")).AddComponent<Camera>();
+            RoomUI roomUI = New<RoomUI>(null, ui => Boot.SetField(ui, "trainRoomAttachmentDisplays", new List<TrainRoomAttachmentDisplay> { New<TrainRoomAttachmentDisplay>(ui.transform) }));
+            foreach (Component manager in new Component[] { Combat, Heroes, Monsters, Rooms, Boot.Get<ScenarioManager>() })
+                SetFieldIfAny(manager, "roomUI", roomUI);
+            // The scene's other parts that the managers name.
+            foreach (Component manager in new Component[] { Combat, Heroes, Monsters, Rooms, Boot.Get<ScenarioManager>() })
+                foreach (FieldInfo field in manager.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+                    if (field.IsDefined(typeof(SerializeField)) && typeof(MonoBehaviour).IsAssignableFrom(field.FieldType) && !typeof(IProvider).IsAssignableFrom(field.FieldType)
+                        && !field.FieldType.IsAbstract && !field.Name.Contains("Prefab") && field.GetValue(manager) as Object == null)
+                        field.SetValue(manager, New(field.FieldType, null));
+            Boot.Placeholders(Boot.Get<HandUI>());
+            Boot.Get<HandUI>().gameObject.SetActive(true);
+
+            // The unit prefab.
+            GameObject unit = Prefab("Character");
+            CharacterUI characterUI = New<CharacterUI>(unit.transform, ui =>
+            {
+                // The unit's panels are canvases.
+                foreach (string panel in new[] { "primaryAbilityDisplay", "healthBarUI", "statusEffectIconContainer" })
+                    ((Component)Boot.GetField(ui, panel)).gameObject.AddComponent<Canvas>();
+                // Its art: a blank sprite on a mesh.
+                ((SpriteRenderer)Boot.GetField(ui, "spriteRenderer")).sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0f, 0f, 100f, 100f), new Vector2(0.5f, 0f));
+                var mesh = new GameObject("Mesh");
+                mesh.transform.SetParent(ui.transform);
+                mesh.AddComponent<MeshFilter>().mesh = new Mesh();
+                mesh.AddComponent<MeshRenderer>().material = new Material((Shader)null);
+                mesh.AddComponent<LansaLix.CharacterUIMesh>();
+            });
+            Boot.SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
+            PointPartsAtTheirOwner(unit);
+            Boot.SetField(Heroes, "defaultCharacterPrefab", unit);
+            Boot.SetField(Monsters, "defaultCharacterPrefab", unit);
+
+            // The train and its rooms, their prefabs loaded.
+            Boot.SetField(Rooms, "spawnPointUIPrefab", New<SpawnPointUI>(Prefab("SpawnPointUI").transform));
+            Boot.SetField(Rooms, "trainRoomAttachmentPointUIPrefab", New<SpawnPointUI>(Prefab("AttachmentPointUI").transform));
+            foreach (string preview in new[] { "placementPreviewUnselectedPrefab", "placementPreviewSelectedPrefab", "trainRoomAttachmentPlacementPreviewUnselectedPrefab", "trainRoomAttachmentPlacementPreviewSelectedPrefab" })
+                Boot.SetField(Rooms, preview, Prefab(preview));
+            GameObject train = Prefab("Train");
+            Part(train.AddComponent<LansaLix.Ediface>());
+            for (int i = 0; i < RoomManager.NumRooms; i++)
+                New<LansaLix.RoomAnchor>(train.transform).transform.position = new Vector3(0f, i * 10f, 0f);
+            Loaded(Save.GetDefaultTrainData(), train);
+            Boot.SetField(Save.GetDefaultTrainData(), "pyreRoom", Loaded(Data<RoomData>("{\"isPyreRoom\":true}"), RoomPrefab<PyreRoomState>("PyreRoom")));
+            Loaded(Save.GetDefaultRoomData(), RoomPrefab<RoomState>("Room"));
+            Boot.SetField(Save, "bossRoomVfxData", Data<BossRoomVfxData>("{}"));
+
+            Assert(EngineHost.RunUntil(() => AllGameManagers.Instance.AreMainSceneOnlyManagersInitialized(), 60), "managers");
+        }
+
+        /// <summary>A data asset with its serialized fields given as JSON.</summary>
+        public static T Data<T>(string json) where T : ScriptableObject
+        {
+            var data = (T)Data(typeof(T));
+            JsonUtility.FromJsonOverwrite(json, data);
+            return data;
+        }
+
+        static ScriptableObject Data(System.Type type)
+        {
+            ScriptableObject data = ScriptableObject.CreateInstance(type);
+            Boot.Deserialize(data);
+            return data;
+        }
+
+        /// <summary>The data's prefab, as the asset loading leaves it once loaded.</summary>
+        static T Loaded<T>(T data, GameObject prefab) where T : ScriptableObject
+        {
+            ((UnityEngine.AddressableAssets.AssetReference)Boot.GetField(data, "prefabRef")).SetAsset(prefab);
+            return data;
+        }
+
+        static GameObject RoomPrefab<T>(string name) where T : RoomState
+        {
+            GameObject room = Prefab(name);
+            Part(room.AddComponent<T>());
+            return room;
+        }
+
+        static GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_prefabs.transform);
+            return go;
+        }
+
+        /// <summary>
+        /// A component on its own object, as a scene or prefab holds it: its serialized values and
+        /// its parts set before it wakes (under a prefab it stays asleep).
+        /// </summary>
+        static T New<T>(Transform parent, System.Action<T> setUp = null) where T : Component => (T)New(typeof(T), parent, c => setUp?.Invoke((T)c));
+
+        static Component New(System.Type type, Transform parent, System.Action<Component> setUp = null)
+        {
+            var go = new GameObject(type.Name);
+            go.SetActive(false);
+            go.transform.SetParent(parent);
+            Component component = Part(go.AddComponent(type));
+            setUp?.Invoke(component);
+            go.SetActive(true);
+            return component;
+        }
+
+        static T Part<T>(T component) where T : Component
+        {
+            Boot.Wire(component);
+            Boot.Placeholders(component);
+            return component;
+        }
+
+        /// <summary>
+        /// A prefab's parts refer to the prefab's own unit and its UI, where the placeholders made
+        /// blank ones.
+        /// </summary>
+        static void PointPartsAtTheirOwner(GameObject prefab)
+        {
+            var owners = new Component[] { prefab.GetComponent<CharacterState>(), prefab.GetComponentInChildren<CharacterUI>(true) };
+            foreach (Component part in prefab.GetComponentsInChildren<Component>(true))
+                for (System.Type t = part.GetType(); t != null && t.Assembly == owners[0].GetType().Assembly; t = t.BaseType)
+                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                        foreach (Component owner in owners)
+                            if (field.FieldType == owner.GetType() && field.GetValue(part) is Component blank && blank != owner)
+                            {
+                                Object.DestroyImmediate(blank.gameObject);
+                                field.SetValue(part, owner);
+                            }
+        }
+
+        static void SetFieldIfAny(object target, string name, object value)
+        {
+            FieldInfo field = target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            field?.SetValue(target, value);
+        }
+
+        /// <summary>Runs a game coroutine on the combat manager until it ends.</summary>
+        public static void Run(IEnumerator routine, int maxFrames = 3000)
+        {
+            bool done = false;
+            Combat.StartCoroutine(Then(routine, () => done = true));
+            Assert(EngineHost.RunUntil(() => done, maxFrames), "the coroutine did not finish: " + string.Join("\n", Exceptions));
+        }
+
+        static IEnumerator Then(IEnumerator routine, System.Action done)
+        {
+            yield return routine;
+            done();
+        }
+
+        static void Assert(bool condition, string what)
+        {
+            if (!condition)
+                throw new System.InvalidOperationException(what);
+        }
+    }
+}
