@@ -52,6 +52,7 @@ public static partial class CheatManager
         screenManager = _screenManager;
 
         CreateManualEntries();
+        ReadCommandHistoryFile();
         isInitialized = true;
     }
 

@@ -40,9 +40,9 @@ namespace Program.Tests
         /// The game from its start (the boot scene), with its backend at apiRoot, once the first
         /// screen is up.
         /// </summary>
-        private static void BootGame(string apiRoot = "http://127.0.0.1:1")
+        private static void BootGame(string apiRoot = "http://127.0.0.1:1", string dataPath = null)
         {
-            string dataPath = TempDir();
+            dataPath ??= TempDir();
             Directory.CreateDirectory(Path.Combine(dataPath, "data", "StreamingAssets"));
             File.WriteAllText(Path.Combine(dataPath, "data", "StreamingAssets", "EnvironmentConfig.json"), ConfigFor(apiRoot));
             Boot.Start(dataPath);
@@ -78,6 +78,7 @@ namespace Program.Tests
             // Analytics is off again, as the game leaves it when the player has none.
             Analytics.EnableTracking(false, false);
             Analytics.InitNone();
+            SaveManager.WasDevCheatUsed = false;
             if (AppManager.PlatformServices is IProvider services)
                 DepInjector.Remove(services);
         }
@@ -210,17 +211,27 @@ namespace Program.Tests
             BootGame();
             Application.targetFrameRate = 60;
             SaveManager.WasDevCheatUsed = false;
-            try
-            {
-                CheatManager.SubmitCommand("targetframerate 500");
 
-                Assert.Equal(240, Application.targetFrameRate);
-                Assert.True(SaveManager.WasDevCheatUsed);
-            }
-            finally
-            {
-                SaveManager.WasDevCheatUsed = false;
-            }
+            CheatManager.SubmitCommand("targetframerate 500");
+
+            Assert.Equal(240, Application.targetFrameRate);
+            Assert.True(SaveManager.WasDevCheatUsed);
+        }
+
+        [Fact]
+        public void ConsoleHistoryIsKeptAcrossLaunches()
+        {
+            string dataPath = TempDir();
+            BootGame(dataPath: dataPath);
+            CheatManager.SubmitCommand("targetframerate 30");
+            Boot.Unload();
+
+            BootGame(dataPath: dataPath);
+            Assert.Contains("targetframerate 30", SickDev.CommandSystem.DevConsole.singleton.history.GetMostRecentCommands(10));
+            CheatManager.SubmitCommand("targetframerate 40");
+
+            Assert.Equal(new[] { "targetframerate 30", "targetframerate 40" },
+                File.ReadAllLines(Path.Combine(Application.persistentDataPath, "DebugConsoleHistory.txt")));
         }
 
         [Fact]
@@ -367,16 +378,10 @@ namespace Program.Tests
             Analytics.SetCommonProperties(new AnalyticsEvent.CommonProperties { buildNumber = "1234", producerId = "player-1" });
             AnalyticsHelper.Configure(new HadesNetworkCaller.AnalyticsConfiguration { isEnabled = true, trackBootOnly = trackBootOnly });
             SaveManager.WasDevCheatUsed = devCheatUsed;
-            try
-            {
-                Analytics.Track(new AnalyticsEvent.BootEvent());
-                Analytics.Track(new AnalyticsEvent.RunStartEvent(default));
-                Analytics.Flush().Wait();
-            }
-            finally
-            {
-                SaveManager.WasDevCheatUsed = false;
-            }
+
+            Analytics.Track(new AnalyticsEvent.BootEvent());
+            Analytics.Track(new AnalyticsEvent.RunStartEvent(default));
+            Analytics.Flush().Wait();
 
             Assert.Equal(written, AnalyticsLines().Length);
         }
