@@ -872,5 +872,6 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     private IEnumerator TryAutoRunscriptAfterInitializationDelay()
     {
         yield return null;
+        CheatManager.TryAutoRunscriptWhenLoaded();
     }
 }

@@ -235,6 +235,20 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AutorunScriptRunsItsCommandsWhenTheGameHasLoaded()
+        {
+            string dataPath = TempDir();
+            string scripts = Path.Combine(dataPath, "persistent", "editor-save", "run-scripts");
+            Directory.CreateDirectory(scripts);
+            File.WriteAllLines(Path.Combine(scripts, "_autorun.txt"), new[] { "# frame rate for this machine", "targetframerate 45" });
+            Application.targetFrameRate = 60;
+
+            BootGame(dataPath: dataPath);
+
+            Assert.True(WaitFor(() => Application.targetFrameRate == 45));
+        }
+
+        [Fact]
         public void UnlockedFeatureGrantsItsAchievementToThePlatformReceiver()
         {
             BootGame();
