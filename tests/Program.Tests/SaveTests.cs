@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using LansaLix.Loading;
+using Start;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// Saving and the meta game, through launches of the game on one data folder: what one launch
+    /// writes, the next one loads.
+    /// </summary>
+    public sealed class SaveTests : IDisposable
+    {
+        private readonly string dataPath = Path.Combine(Path.GetTempPath(), "save-tests-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            Boot.Unload();
+            try
+            {
+                Directory.Delete(dataPath, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        /// <summary>A launch: the boot scene, run until the user's saves are loaded and what the load wrote is on disk.</summary>
+        private SaveManager Launch()
+        {
+            Boot.Start(dataPath);
+            SaveManager save = Boot.Get<SaveManager>();
+            Assert.True(Frames(() => save.UserState == SaveManager.SaveManagerUserState.UserLoaded && Boot.Get<RunHistoryManager>().HasData()));
+            Settle();
+            return save;
+        }
+
+        private static bool Frames(Func<bool> done, int max = 600)
+        {
+            for (int frame = 0; frame < max; frame++)
+            {
+                if (done())
+                    return true;
+                Boot.Frame();
+            }
+            return done();
+        }
+
+        /// <summary>Frames until the game's queued file tasks have run (the metagame is saved in the frame after it changes).</summary>
+        private static void Settle()
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                Boot.Frame();
+                Assert.True(Frames(() => !LoadingScreen.IsWorking()));
+            }
+        }
+
+        private static string SaveFolder => Path.Combine(Application.persistentDataPath, "development-save");
+
+        private static string MetagamePath => Path.Combine(SaveFolder, "metagameSave.json");
+
+        private static string RunSavePath => Path.Combine(SaveFolder, "saves", "save-singlePlayer.json");
+
+        private static T FromFile<T>(string path) where T : new()
+        {
+            var data = new T();
+            JsonUtility.FromJsonOverwrite(File.ReadAllText(path), data);
+            return data;
+        }
+
+        private static void SetField(object target, string name, object value)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo field = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (field != null)
+                {
+                    field.SetValue(target, value);
+                    return;
+                }
+            }
+            throw new MissingFieldException(target.GetType().Name, name);
+        }
+
+        /// <summary>A clan as the balance data lists it: locked behind a tracked value, with level costs.</summary>
+        private static ClassData AddClass(SaveManager save, string id, MetagameSaveData.TrackedValue unlockCondition, int unlockParam)
+        {
+            var unlock = new UnlockCriteria();
+            SetField(unlock, "unlockCondition", unlockCondition);
+            SetField(unlock, "paramInt", unlockParam);
+            var classData = ScriptableObject.CreateInstance<ClassData>();
+            SetField(classData, "id", id);
+            SetField(classData, "unlockData", unlock);
+            BalanceData balance = save.GetBalanceData();
+            ((List<ClassData>)typeof(BalanceData).GetField("classDatas", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(balance)).Add(classData);
+            ((List<ClassData>)typeof(AllGameData).GetField("classDatas", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(save.GetAllGameData())).Add(classData);
+            SetField(balance, "xpRequiredPerClassLevel", new List<int> { 0, 100, 200, 300 });
+            return classData;
+        }
+
+        [Fact]
+        public void FirstLaunchCreatesAndSavesANewProfile()
+        {
+            SaveManager save = Launch();
+
+            Assert.False(save.HasRun(RunType.Class));
+            MetagameSaveData profile = FromFile<MetagameSaveData>(MetagamePath);
+            Assert.Equal(SaveManager.SaveVersion, profile.saveVersion);
+            // The default pyre heart that a new profile starts with is in the file.
+            Assert.True(profile.HasUnlockedPyreHeart(save.GetDefaultPyreCharacterData().GetID()));
+            Assert.True(File.Exists(Path.Combine(SaveFolder, "preferences.json")));
+            Assert.True(File.Exists(Path.Combine(SaveFolder, "preferences-local.json")));
+            Assert.Equal(SaveManager.SaveVersion, FromFile<SaveData>(RunSavePath).GetVersion());
+        }
+
+        [Fact]
+        public void UnlocksAndClassProgressionPersistAcrossLaunches()
+        {
+            SaveManager save = Launch();
+            ClassData clan = AddClass(save, "clan-a", MetagameSaveData.TrackedValue.KillEnemies, 3);
+            save.ResetSave(RunType.Class);
+            Assert.False(save.IsClassUnlockedInMetagame(clan));
+
+            save.IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.KillEnemies, 3);
+            save.CheckForNewUnlocks();
+            Assert.True(save.IsClassUnlockedInMetagame(clan));
+            save.AddXPToClass("clan-a", 250, true);
+            Assert.True(save.UnlockPyreHeart("pyre-b"));
+            Settle();
+
+            save = Launch();
+            clan = AddClass(save, "clan-a", MetagameSaveData.TrackedValue.KillEnemies, 3);
+            Assert.True(save.IsClassUnlockedInMetagame(clan));
+            Assert.Equal(2, save.GetClassLevelInMetagame("clan-a"));
+            Assert.Equal(50, save.GetClassXP("clan-a"));
+            Assert.Equal(3, save.GetTrackedValue(MetagameSaveData.TrackedValue.KillEnemies));
+            Assert.True(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-b"));
+        }
+
+        private static float MusicMixerLevel()
+        {
+            var audio = (LansaLix.Audio.CoreAudioSystemData)typeof(LansaLix.Audio.CoreAudioSystem).GetField("AudioSystemData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Get<LansaLix.Audio.CoreAudioSystem>());
+            Assert.True(audio.MainMixer.GetFloat("MusicVolume", out float level));
+            return level;
+        }
+
+        [Fact]
+        public void PreferencesAreSavedAndRestoredAtTheNextLaunch()
+        {
+            Launch();
+            PreferencesManager preferences = Boot.Get<PreferencesManager>();
+            float defaultLevel = MusicMixerLevel();
+            preferences.MusicAudioVolume = 0.25f;
+            preferences.GameSpeedMode = SaveManager.GameSpeed.Ultra;
+            preferences.ColorblindMode = PreferencesManager.AccessibilityColorMode.BlueYellow;
+            preferences.GraphicsQuality = GraphicsSettingsManager.GraphicsQuality.CreateLowQuality();
+            float level = MusicMixerLevel();
+            Assert.NotEqual(defaultLevel, level);
+            Settle();
+
+            SaveManager save = Launch();
+            preferences = Boot.Get<PreferencesManager>();
+            Assert.Equal(0.25f, preferences.MusicAudioVolume);
+            Assert.Equal(SaveManager.GameSpeed.Ultra, save.GetActiveGameSpeed());
+            Assert.Equal(PreferencesManager.AccessibilityColorMode.BlueYellow, preferences.ColorblindMode);
+            Assert.False(preferences.HighGraphicsQuality);
+            // The sound takes the restored volume.
+            Assert.Equal(level, MusicMixerLevel());
+        }
+    }
+}
