@@ -47,7 +47,6 @@ namespace Start
 
         static readonly Assembly GameAssembly = typeof(AllGameManagers).Assembly;
 
-        static readonly MainThreadContext s_mainThread = new MainThreadContext();
         static SynchronizationContext s_outerContext;
         static readonly Stopwatch s_clock = new Stopwatch();
         static int s_frames;
@@ -55,9 +54,8 @@ namespace Start
         public static void Start(string dataPath, int seed = 0)
         {
             Unload();
-            EngineHost.Reset(dataPath, seed);
             s_outerContext = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(s_mainThread);
+            EngineHost.Reset(dataPath, seed);
 
             // The game logs to a file under the data folder; its console provider shows the log too.
             Log.AddProvider(new LogProviderUnityConsole(false));
@@ -153,8 +151,7 @@ namespace Start
                 UnityEngine.Object.DestroyImmediate(go);
             if (AppManager.PlatformServices is IProvider platform)
                 DepInjector.Remove(platform);
-            if (SynchronizationContext.Current == s_mainThread)
-                SynchronizationContext.SetSynchronizationContext(s_outerContext);
+            SynchronizationContext.SetSynchronizationContext(s_outerContext);
             s_objects.Clear();
             s_scene.Clear();
             s_assets.Clear();
@@ -163,7 +160,6 @@ namespace Start
         /// <summary>One frame, then a wait that keeps frames to the engine's rate of 60 a second (the game's file tasks run on the clock).</summary>
         public static void Frame()
         {
-            s_mainThread.RunPosted();
             EngineHost.RunFrame(FrameTime);
             int ahead = (int)(++s_frames * FrameTime * 1000f - s_clock.ElapsedMilliseconds);
             if (ahead > 0)
@@ -202,7 +198,7 @@ namespace Start
         /// The scene's references: a serialized field of one of the game's types that the scene
         /// holds, or of one of the assets above, points at it.
         /// </summary>
-        static void Wire(UnityEngine.Object target)
+        public static void Wire(UnityEngine.Object target)
         {
             Deserialize(target);
             foreach (FieldInfo field in SerializedFields(target.GetType()))
@@ -219,14 +215,20 @@ namespace Start
         /// A UI object's parts, as blank placeholders: a child object with the component that each
         /// empty serialized reference of its class names (prefabs stay empty), their own parts likewise.
         /// </summary>
-        static void Placeholders(Component owner, int depth = 0)
+        public static void Placeholders(Component owner, int depth = 0)
         {
             foreach (FieldInfo field in SerializedFields(owner.GetType()).Where(f => f.DeclaringType == owner.GetType()))
             {
                 Type type = field.FieldType;
                 if (field.GetValue(owner) is UnityEngine.Object set && set != null || field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0)
                     continue;
+                // An abstract part (a text, a graphic) is the first kind of it that its library makes.
+                if (type.IsAbstract && typeof(Component).IsAssignableFrom(type))
+                    type = type.Assembly.GetTypes().FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? type;
                 if (type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
+                    continue;
+                // A manager is the scene's own: a second one would register itself in its place.
+                if (typeof(IProvider).IsAssignableFrom(type))
                     continue;
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
