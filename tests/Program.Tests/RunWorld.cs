@@ -1,7 +1,9 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Start;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Program.Tests
 {
@@ -40,6 +42,35 @@ namespace Program.Tests
             pulls.Add(StarterPull(RunState.ClassType.SubClass));
             Boot.SetField(Balance, "initialStarterDeck", deck);
             Map();
+            Hud();
+        }
+
+        /// <summary>
+        /// The HUD's floating-reward manager, with its prefab. The HUD itself isn't up, so a reward
+        /// flies only where it has no art, and lands at once.
+        /// </summary>
+        static void Hud()
+        {
+            var hud = new GameObject("Hud");
+            hud.SetActive(false);
+            var prefab = new GameObject("FloatingReward");
+            prefab.transform.SetParent(hud.transform);
+            Boot.Placeholders(Boot.Deserialized(prefab.AddComponent<FloatingRewardUI>()));
+            var manager = Boot.Deserialized(hud.AddComponent<FloatingRewardManager>());
+            Boot.SetField(manager, "floatingRewardPrefab", prefab.GetComponent<FloatingRewardUI>());
+            Boot.SetField(manager, "balanceData", Balance);
+            hud.SetActive(true);
+        }
+
+        /// <summary>The reward screen, with one slot for a reward; the slot has no art for generic rewards.</summary>
+        public static void RewardScreen()
+        {
+            ScreenScene<RewardScreen>(ScreenName.Reward, parts: screen =>
+            {
+                var slot = Part<RewardDetailsUI>(screen);
+                Boot.SetField(slot, "genericRewardUI", null);
+                List<RewardDetailsUI>(screen, "rewardDetailsUIs").Add(slot);
+            });
         }
 
         public static RunData Run => Balance.GetRunData();
@@ -89,6 +120,43 @@ namespace Program.Tests
             Boot.SetField(gold, "_amount", amount);
             List<GrantableRewardData>(Data, "rewardDatas").Add(gold);
             return gold;
+        }
+
+        /// <summary>
+        /// A screen's scene, as the boot makes its own: an entry in the screen manager's scene list,
+        /// and when the scene loads, a canvas with the screen and blank placeholders for its parts.
+        /// </summary>
+        public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null) where T : Component
+        {
+            var list = (IList)Boot.GetField(Screens, "screenScenes");
+            object entry = System.Activator.CreateInstance(list.GetType().GetGenericArguments()[0], true);
+            Boot.SetField(entry, "name", name);
+            Boot.SetField(entry, "loadMode", mode);
+            Boot.SetField(entry, "sceneName", name.ToString());
+            list.Add(entry);
+            SceneManager.sceneLoaded += (scene, _) =>
+            {
+                if (scene.name != name.ToString())
+                    return;
+                var go = new GameObject(scene.name);
+                go.SetActive(false);
+                SceneManager.MoveGameObjectToScene(go, scene);
+                go.AddComponent<Canvas>();
+                T screen = Boot.Deserialized(go.AddComponent<T>());
+                Boot.Placeholders(screen);
+                parts?.Invoke(screen);
+                go.SetActive(true);
+            };
+        }
+
+        /// <summary>A part of a UI object that the scene would hold: a child with the component and blank placeholders for its own parts.</summary>
+        public static T Part<T>(Component owner) where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.transform.SetParent(owner.transform);
+            T part = Boot.Deserialized(go.AddComponent<T>());
+            Boot.Placeholders(part);
+            return part;
         }
 
         public static T Asset<T>(string id) where T : ScriptableObject
@@ -153,6 +221,23 @@ namespace Program.Tests
             conditions.SetPyreCharacterId(Save.GetDefaultPyreCharacterData().GetID());
             conditions.SetAscensionLevel(ascension);
             GameState.StartRun(RunType.Class, null, conditions, false);
+        }
+
+        /// <summary>The screen once it is up and its input is open.</summary>
+        public static T Screen<T>(ScreenName name) where T : Component
+        {
+            RunFrames(() => Screens.GetScreenActive(name) && Screens.GetScreen(name) is T);
+            return Screens.GetScreen(name) as T;
+        }
+
+        /// <summary>A click on one of a screen's buttons, as the input manager hands it to the screen, once the screen takes input.</summary>
+        public static void Click(object screen, string button)
+        {
+            var ui = (LansaLix.IGameUIComponent)Boot.GetField(screen, button);
+            RunFrames(() => ((Component)ui).gameObject.activeInHierarchy, 120);
+            for (int i = 0; i < 60; i++)
+                Boot.Frame();
+            ((IScreen)screen).ApplyScreenInput(new LansaLix.CoreInputControlMapping(), ui, InputManager.Controls.Clicked);
         }
 
         public static bool RunFrames(System.Func<bool> done, int max = 600)
