@@ -6,7 +6,7 @@ namespace Program.Tests
 {
     public class RunTests : System.IDisposable
     {
-        public void Dispose() => Boot.Unload();
+        public void Dispose() => RunWorld.Unload();
 
         [Fact]
         public void StartingARunGivesTheClansDeckRelicsGoldAndMap()
@@ -14,7 +14,6 @@ namespace Program.Tests
             RunWorld.Start();
             var relic = RunWorld.Relic("StarterRelic", "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}");
             RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(relic);
-            RunWorld.ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single);
 
             RunWorld.StartRun();
 
@@ -25,14 +24,13 @@ namespace Program.Tests
             Assert.Equal(100, save.GetGold());
             Assert.Equal(0, save.GetCurrentDistance());
             Assert.True(save.GetRunState().IsSetUp());
-            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map));
+            Assert.Equal(ScreenName.Map, RunWorld.Screens.GetTopFullScreen());
         }
     
         [Fact]
         public void ARewardNodeOnTheMapGrantsItsGoldOnce()
         {
             RunWorld.Start();
-            RunWorld.RewardScreen();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
             var location = new RewardState.Location(0, 0, 0);
@@ -48,6 +46,33 @@ namespace Program.Tests
             Assert.Equal(110, save.GetGold());
             Assert.False(RunWorld.GoldNode.CanBeTriggered(location, save));
             Assert.True(RunWorld.GoldNode.HasBeenVisited(location, save));
+        }
+    
+        [Fact]
+        public void WinningABattleRecordsItMovesOnAndOffersItsRewards()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+            Assert.Equal("Battle0", save.GetCurrentScenarioData().GetID());
+
+            // The scenario starts, then the battle is won (ScenarioManager and GameScreen).
+            save.SetGameSequence(SaveData.GameSequence.InBattle);
+            save.GeneratePostBattleRewards(save.GetCurrentScenarioData());
+            save.BattleComplete();
+
+            Assert.Equal(1, save.GetCurrentDistance());
+            Assert.Equal("Battle1", save.GetCurrentScenarioData().GetID());
+            Assert.NotNull(save.GetBattleRecord(0));
+            var rewards = save.GetPostBattleRewardsAtDistance(0);
+            Assert.Equal(new[] { "BattleGold" }, rewards.Select(r => r.RewardData.GetID()));
+
+            // The victory screen's collect opens the reward screen with them.
+            RunWorld.Screens.ShowScreen(ScreenName.Reward, screen => ((RewardScreen)screen).Show(rewards, GrantableRewardData.Source.Battle));
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
+            Assert.Equal(125, save.GetGold());
+            Assert.True(rewards[0].Claimed);
         }
     }
 }

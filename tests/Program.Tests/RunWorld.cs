@@ -23,8 +23,25 @@ namespace Program.Tests
 
         public static ClassData MainClass, SubClass;
 
+        static readonly List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>> s_sceneHooks = new List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>>();
+
+        /// <summary>The root objects that the screen scenes and the HUD made here.</summary>
+        static readonly List<GameObject> s_objects = new List<GameObject>();
+
+        /// <summary>The world ends: the objects made here go as the engine unloads them, then the boot's.</summary>
+        public static void Unload()
+        {
+            foreach (GameObject go in s_objects)
+                Object.DestroyImmediate(go);
+            s_objects.Clear();
+            Boot.Unload();
+        }
+
         public static void Start(int seed = 1)
         {
+            foreach (var hook in s_sceneHooks)
+                SceneManager.sceneLoaded -= hook;
+            s_sceneHooks.Clear();
             Boot.Start(Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
@@ -43,6 +60,15 @@ namespace Program.Tests
             Boot.SetField(Balance, "initialStarterDeck", deck);
             Map();
             Hud();
+            RewardScreen();
+            ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single);
+            // The screens that the map preloads.
+            ScreenScene<DialogScreen>(ScreenName.Dialog);
+            ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck => Boot.SetField(deck, "cardPrefab", Prefab<CardUI>(deck)));
+            ScreenScene<CardDetailsScreen>(ScreenName.CardDetails);
+            ScreenScene<MerchantScreen>(ScreenName.Merchant);
+            ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
+            ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice);
         }
 
         /// <summary>
@@ -53,6 +79,8 @@ namespace Program.Tests
         {
             var hud = new GameObject("Hud");
             hud.SetActive(false);
+            s_objects.Add(hud);
+            Object.DontDestroyOnLoad(hud);
             var prefab = new GameObject("FloatingReward");
             prefab.transform.SetParent(hud.transform);
             Boot.Placeholders(Boot.Deserialized(prefab.AddComponent<FloatingRewardUI>()));
@@ -63,7 +91,7 @@ namespace Program.Tests
         }
 
         /// <summary>The reward screen, with one slot for a reward; the slot has no art for generic rewards.</summary>
-        public static void RewardScreen()
+        static void RewardScreen()
         {
             ScreenScene<RewardScreen>(ScreenName.Reward, parts: screen =>
             {
@@ -129,17 +157,21 @@ namespace Program.Tests
         public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null) where T : Component
         {
             var list = (IList)Boot.GetField(Screens, "screenScenes");
+            foreach (object each in list)
+                if ((ScreenName)Boot.GetField(each, "name") == name)
+                    return;
             object entry = System.Activator.CreateInstance(list.GetType().GetGenericArguments()[0], true);
             Boot.SetField(entry, "name", name);
             Boot.SetField(entry, "loadMode", mode);
             Boot.SetField(entry, "sceneName", name.ToString());
             list.Add(entry);
-            SceneManager.sceneLoaded += (scene, _) =>
+            UnityEngine.Events.UnityAction<Scene, LoadSceneMode> load = (scene, _) =>
             {
                 if (scene.name != name.ToString())
                     return;
                 var go = new GameObject(scene.name);
                 go.SetActive(false);
+                s_objects.Add(go);
                 SceneManager.MoveGameObjectToScene(go, scene);
                 go.AddComponent<Canvas>();
                 T screen = Boot.Deserialized(go.AddComponent<T>());
@@ -147,6 +179,8 @@ namespace Program.Tests
                 parts?.Invoke(screen);
                 go.SetActive(true);
             };
+            SceneManager.sceneLoaded += load;
+            s_sceneHooks.Add(load);
         }
 
         /// <summary>A part of a UI object that the scene would hold: a child with the component and blank placeholders for its own parts.</summary>
@@ -156,6 +190,14 @@ namespace Program.Tests
             go.transform.SetParent(owner.transform);
             T part = Boot.Deserialized(go.AddComponent<T>());
             Boot.Placeholders(part);
+            return part;
+        }
+
+        /// <summary>A prefab that the scene references: an inactive part, which its copies leave behind.</summary>
+        public static T Prefab<T>(Component owner) where T : Component
+        {
+            T part = Part<T>(owner);
+            part.gameObject.SetActive(false);
             return part;
         }
 
@@ -221,6 +263,7 @@ namespace Program.Tests
             conditions.SetPyreCharacterId(Save.GetDefaultPyreCharacterData().GetID());
             conditions.SetAscensionLevel(ascension);
             GameState.StartRun(RunType.Class, null, conditions, false);
+            RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && !LansaLix.Loading.LoadingScreen.IsWorking());
         }
 
         /// <summary>The screen once it is up and its input is open.</summary>
