@@ -155,11 +155,11 @@ public sealed class MerchantScreen : UIScreen
 
 	/// <summary>
 	/// Initialization waits until the save, status effect and player managers have all been
-	/// injected.
+	/// injected, and until SetData has named the merchant.
 	/// </summary>
 	protected override bool CanInitialize()
 	{
-		if (base.CanInitialize() && saveManager != null && statusEffectManager != null)
+		if (base.CanInitialize() && saveManager != null && statusEffectManager != null && sourceMerchantData != null)
 		{
 			return playerManager != null;
 		}

@@ -74,5 +74,27 @@ namespace Program.Tests
             Assert.Equal(125, save.GetGold());
             Assert.True(rewards[0].Claimed);
         }
+    
+        [Fact]
+        public void TheMerchantSellsItsRelicForGoldOnce()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+            var location = new RewardState.Location(0, 0, 0);
+            Assert.Single(save.GetMerchantGoodsAtDistance(location, true));
+
+            RunWorld.Merchant.TriggerNode(location, save, RunWorld.Screens);
+            var screen = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
+            var good = screen.GetComponentInChildren<MerchantGoodDetailsUI>();
+            Assert.Equal(50, good.GoodState.GetCost(RunWorld.Merchant));
+            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), good.SelectableUI, InputManager.Controls.Submit);
+            RunWorld.RunFrames(() => false, 30);
+            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), good.SelectableUI, InputManager.Controls.Submit);
+
+            Assert.Equal(50, save.GetGold());
+            Assert.Single(save.GetCollectedRelics(), r => r.GetRelicDataID() == "ShopRelic");
+            Assert.True(good.GoodState.Claimed);
+        }
     }
 }

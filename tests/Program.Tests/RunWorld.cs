@@ -4,6 +4,7 @@ using System.IO;
 using Start;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace Program.Tests
 {
@@ -61,14 +62,18 @@ namespace Program.Tests
             Map();
             Hud();
             RewardScreen();
-            ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single);
+            ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single, MapSections);
             // The screens that the map preloads.
             ScreenScene<DialogScreen>(ScreenName.Dialog);
-            ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck => Boot.SetField(deck, "cardPrefab", Prefab<CardUI>(deck)));
+            ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck => Boot.SetField(deck, "cardPrefab", Prefab<CardUI>()));
             ScreenScene<CardDetailsScreen>(ScreenName.CardDetails);
-            ScreenScene<MerchantScreen>(ScreenName.Merchant);
+            ScreenScene<MerchantScreen>(ScreenName.Merchant, alwaysUnload: true);
             ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
-            ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice);
+            ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice, parts: draft =>
+            {
+                foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
+                    Boot.SetField(draft, fx, Part<VFXData>(draft));
+            });
         }
 
         /// <summary>
@@ -77,6 +82,10 @@ namespace Program.Tests
         /// </summary>
         static void Hud()
         {
+            // The card trails' manager, beside the VFX manager as the scene has it, with no trails set.
+            var vfx = Boot.Get<LansaLix.GameVFXManager>();
+            Boot.SetField(vfx, "_cardTrailManager", Boot.Deserialized(vfx.gameObject.AddComponent<LansaLix.CardTrailManager>()));
+
             var hud = new GameObject("Hud");
             hud.SetActive(false);
             s_objects.Add(hud);
@@ -103,6 +112,7 @@ namespace Program.Tests
 
         public static RunData Run => Balance.GetRunData();
         public static GoldRewardData BattleGold;
+        public static CollectableRelicData ShopRelic;
         public static RewardNodeData GoldNode;
         public static MerchantData Merchant;
 
@@ -124,9 +134,20 @@ namespace Program.Tests
                 List<ScenarioData>(distances[i], "battleDatas").Add(scenario);
             }
 
+            ShopRelic = Relic("ShopRelic");
+            var relicReward = Asset<RelicRewardData>("ShopRelicReward");
+            Boot.SetField(relicReward, "_relicData", ShopRelic);
+            Boot.SetField(relicReward, "costs", new[] { 50 });
+            List<GrantableRewardData>(Data, "rewardDatas").Add(relicReward);
+
             GoldNode = Asset<RewardNodeData>("GoldNode");
             List<RewardData>(GoldNode, "rewards").Add(Gold("NodeGold", 10));
             Merchant = Asset<MerchantData>("Merchant");
+            ((ICollection<MerchantRewardData>)Boot.GetField(Merchant, "rewards")).Add(new MerchantRewardData(relicReward, null, true));
+            Boot.SetField(Merchant, "merchantScreenContentPrefab", MerchantContent());
+            var merchantCharacter = Asset<MerchantCharacterData>(null);
+            merchantCharacter.greetings.Add(new MerchantCharacterData.MerchantChatter { dialogue = "Greeting" });
+            Boot.SetField(Merchant, "characterData", merchantCharacter);
             var bucketList = Asset<MapNodeBucketList>(null);
             foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant })
             {
@@ -142,6 +163,52 @@ namespace Program.Tests
             ((ICollection<CardDraftRarityBucketData>)Boot.GetField(Run, "cardRarityBucketList")).Add(rarities);
         }
 
+        /// <summary>
+        /// The map's sections, as its scene lays them out: one a distance, and the last one (the
+        /// true final boss), each with two places for nodes that all branches share.
+        /// </summary>
+        static void MapSections(MapScreen map)
+        {
+            var train = (MapTrain)Boot.GetField(map, "playerTrain");
+            Boot.SetField(train, "path", Boot.GetField(map, "mapPath"));
+            Boot.SetField(train, "balanceData", Balance);
+            foreach (string image in new[] { "trainImage", "emoteImage" })
+                Boot.SetField(train, image, Part<Image>(train));
+            var root = (Transform)Boot.GetField(map, "sectionsRoot");
+            for (int i = 0; i <= Run.GetNumDistances(); i++)
+            {
+                var section = Part<MapSection>(root);
+                // Its track: a straight line up through the section, for each branch.
+                for (int b = 0; b < 3; b++)
+                {
+                    var track = Part<PathCreation.PathCreator>(section);
+                    Boot.SetField(track, "points", new List<Vector3> { Vector3.zero, new Vector3(0f, 100f, 0f) });
+                    List<PathCreation.PathCreator>(section, "trainPaths").Add(track);
+                }
+                for (int n = 0; n < 2; n++)
+                    List<MapNodeUI>(section, "sharedMapNodes").Add(Part<MapNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
+                foreach (string battleNode in new[] { "previousBattleNode", "nextBattleNodeOverride" })
+                    Boot.SetField(section, battleNode, Part<MapBattleNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
+            }
+        }
+
+        /// <summary>The merchant's content prefab: its goods' row with one slot, and its character.</summary>
+        static GameObject MerchantContent()
+        {
+            var prefab = new GameObject("MerchantContent");
+            prefab.transform.SetParent(Prefabs);
+            var content = Boot.Deserialized(prefab.AddComponent<MerchantScreenContent>());
+            Boot.Placeholders(content);
+            Boot.SetField(content, "character", Part<MerchantCharacterUI>(content));
+            var row = Part<HorizontalLayoutGroup>(content);
+            Boot.SetField(content, "goodsContainer", row);
+            var good = Part<MerchantGoodDetailsUI>(row);
+            Boot.SetField(Boot.GetField(good, "rewardUI"), "cardUI", null);
+            Boot.SetField(good, "buyButton", Part<BuyButton>(good));
+            ((Component)Boot.GetField(good, "buyButton")).gameObject.AddComponent<LansaLix.GameUISelectableButton>();
+            return prefab;
+        }
+
         public static GoldRewardData Gold(string id, int amount)
         {
             var gold = Asset<GoldRewardData>(id);
@@ -154,7 +221,7 @@ namespace Program.Tests
         /// A screen's scene, as the boot makes its own: an entry in the screen manager's scene list,
         /// and when the scene loads, a canvas with the screen and blank placeholders for its parts.
         /// </summary>
-        public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null) where T : Component
+        public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null, bool alwaysUnload = false) where T : Component
         {
             var list = (IList)Boot.GetField(Screens, "screenScenes");
             foreach (object each in list)
@@ -164,6 +231,7 @@ namespace Program.Tests
             Boot.SetField(entry, "name", name);
             Boot.SetField(entry, "loadMode", mode);
             Boot.SetField(entry, "sceneName", name.ToString());
+            Boot.SetField(entry, "alwaysUnload", alwaysUnload);
             list.Add(entry);
             UnityEngine.Events.UnityAction<Scene, LoadSceneMode> load = (scene, _) =>
             {
@@ -174,7 +242,8 @@ namespace Program.Tests
                 s_objects.Add(go);
                 SceneManager.MoveGameObjectToScene(go, scene);
                 go.AddComponent<Canvas>();
-                T screen = Boot.Deserialized(go.AddComponent<T>());
+                T screen = go.AddComponent<T>();
+                Boot.Wire(screen);
                 Boot.Placeholders(screen);
                 parts?.Invoke(screen);
                 go.SetActive(true);
@@ -184,21 +253,44 @@ namespace Program.Tests
         }
 
         /// <summary>A part of a UI object that the scene would hold: a child with the component and blank placeholders for its own parts.</summary>
-        public static T Part<T>(Component owner) where T : Component
+        public static T Part<T>(Component owner, params System.Type[] beside) where T : Component
         {
             var go = new GameObject(typeof(T).Name);
+            go.AddComponent<RectTransform>();
             go.transform.SetParent(owner.transform);
+            foreach (System.Type type in beside)
+                Boot.Placeholders((Component)Boot.Deserialized(go.AddComponent(type)));
             T part = Boot.Deserialized(go.AddComponent<T>());
             Boot.Placeholders(part);
             return part;
         }
 
-        /// <summary>A prefab that the scene references: an inactive part, which its copies leave behind.</summary>
-        public static T Prefab<T>(Component owner) where T : Component
+        /// <summary>A prefab: a part kept under an inactive holder that outlives the scenes, so it doesn't run, and its copies do.</summary>
+        public static T Prefab<T>() where T : Component
         {
-            T part = Part<T>(owner);
-            part.gameObject.SetActive(false);
+            var go = new GameObject(typeof(T).Name);
+            go.transform.SetParent(Prefabs);
+            T part = Boot.Deserialized(go.AddComponent<T>());
+            Boot.Placeholders(part);
             return part;
+        }
+
+        static Transform s_prefabs;
+
+        static Transform Prefabs
+        {
+            get
+            {
+                if (s_prefabs == null)
+                {
+                    var holder = new GameObject("Prefabs");
+                    holder.SetActive(false);
+                    Object.DontDestroyOnLoad(holder);
+                    s_objects.Add(holder);
+                    s_prefabs = holder.transform;
+                }
+                return s_prefabs;
+            }
         }
 
         public static T Asset<T>(string id) where T : ScriptableObject
@@ -269,7 +361,7 @@ namespace Program.Tests
         /// <summary>The screen once it is up and its input is open.</summary>
         public static T Screen<T>(ScreenName name) where T : Component
         {
-            RunFrames(() => Screens.GetScreenActive(name) && Screens.GetScreen(name) is T);
+            RunFrames(() => Screens.GetScreenActive(name) && Screens.GetScreen(name) is T && !LansaLix.Loading.LoadingScreen.IsDisplaying());
             return Screens.GetScreen(name) as T;
         }
 
