@@ -28,32 +28,42 @@ namespace Program.Tests
         }
     
         [Fact]
-        public void ARewardNodeOnTheMapGrantsItsGoldOnce()
+        public void ChoosingARewardNodeOnTheMapGrantsItsGoldOnce()
         {
             RunWorld.Start();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
-            var location = new RewardState.Location(0, 0, 0);
-            Assert.Contains(RunWorld.GoldNode, save.GetRunState().RewardsAtDistance(0, 0));
-            Assert.True(RunWorld.GoldNode.CanBeTriggered(location, save));
-            bool done = false;
+            var map = (MapScreen)RunWorld.Screens.GetScreen(ScreenName.Map);
+            Assert.True(RunWorld.RunFrames(() => save.GetGameSequence() == SaveData.GameSequence.DestinationReached));
+            MapNodeUI node = map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == RunWorld.GoldNode);
 
-            RunWorld.GoldNode.TriggerNode(location, save, RunWorld.Screens, () => done = true);
-            var screen = RunWorld.Screen<RewardScreen>(ScreenName.Reward);
-            RunWorld.Click(screen, "collectButton");
+            RunWorld.Submit(map, node);
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
+            RunWorld.Submit(map, node);
 
-            Assert.True(RunWorld.RunFrames(() => done));
             Assert.Equal(110, save.GetGold());
-            Assert.False(RunWorld.GoldNode.CanBeTriggered(location, save));
-            Assert.True(RunWorld.GoldNode.HasBeenVisited(location, save));
+            Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.Reward));
+            Assert.True(RunWorld.GoldNode.HasBeenVisited(new RewardState.Location(0, 0, 0), save));
         }
-    
+
         [Fact]
-        public void WinningABattleRecordsItMovesOnAndOffersItsRewards()
+        public void TheBattleNodeLeadsToTheBattleWhoseWinRecordsItMovesOnAndOffersItsRewards()
         {
             RunWorld.Start();
+            // The map's nodes may be passed by without a warning.
+            foreach (MapNodeData node in new MapNodeData[] { RunWorld.GoldNode, RunWorld.Merchant })
+                Start.Boot.SetField(node, "skipCheckSettings", MapNodeData.SkipCheckSettings.Always);
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
+            var map = (MapScreen)RunWorld.Screens.GetScreen(ScreenName.Map);
+            Assert.True(RunWorld.RunFrames(() => save.GetGameSequence() == SaveData.GameSequence.DestinationReached));
+
+            // The next battle's node sits at the foot of the next section.
+            var battleNode = (MapBattleNodeUI)Start.Boot.GetField(map.GetComponentsInChildren<MapSection>()[1], "previousBattleNode");
+            RunWorld.Submit(map, battleNode);
+            Assert.Equal(SaveData.GameSequence.BattleIntro, save.GetGameSequence());
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.BattleIntro) && !LansaLix.Loading.LoadingScreen.IsWorking()));
             Assert.Equal("Battle0", save.GetCurrentScenarioData().GetID());
 
             // The scenario starts, then the battle is won (ScenarioManager and GameScreen).
@@ -76,21 +86,20 @@ namespace Program.Tests
         }
     
         [Fact]
-        public void TheMerchantSellsItsRelicForGoldOnce()
+        public void TheMerchantOnTheMapSellsItsRelicForGoldOnce()
         {
             RunWorld.Start();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
-            var location = new RewardState.Location(0, 0, 0);
-            Assert.Single(save.GetMerchantGoodsAtDistance(location, true));
+            var map = (MapScreen)RunWorld.Screens.GetScreen(ScreenName.Map);
+            Assert.True(RunWorld.RunFrames(() => save.GetGameSequence() == SaveData.GameSequence.DestinationReached));
 
-            RunWorld.Merchant.TriggerNode(location, save, RunWorld.Screens);
+            RunWorld.Submit(map, map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == RunWorld.Merchant));
             var screen = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
             var good = screen.GetComponentInChildren<MerchantGoodDetailsUI>();
             Assert.Equal(50, good.GoodState.GetCost(RunWorld.Merchant));
-            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), good.SelectableUI, InputManager.Controls.Submit);
-            RunWorld.RunFrames(() => false, 30);
-            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), good.SelectableUI, InputManager.Controls.Submit);
+            RunWorld.Submit(screen, good.SelectableUI.component);
+            RunWorld.Submit(screen, good.SelectableUI.component);
 
             Assert.Equal(50, save.GetGold());
             Assert.Single(save.GetCollectedRelics(), r => r.GetRelicDataID() == "ShopRelic");

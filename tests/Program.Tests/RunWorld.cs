@@ -63,6 +63,13 @@ namespace Program.Tests
             Hud();
             RewardScreen();
             ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single, MapSections);
+            ScreenScene<BattleIntroScreen>(ScreenName.BattleIntro, ScreenManager.LoadScreenMode.Single,
+                intro =>
+                {
+                    intro.gameObject.AddComponent<Animator>();
+                    Boot.SetField(intro, "battleDescriptionLabel", Part<MultilineTextFitter>(intro, typeof(TMPro.TextMeshProUGUI)));
+                });
+            ScreenScene<MinimapScreen>(ScreenName.Minimap, parts: minimap => Boot.SetField(minimap, "mapDisplayData", Asset<MapDisplayData>(null)));
             // The screens that the map preloads.
             ScreenScene<DialogScreen>(ScreenName.Dialog);
             ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck => Boot.SetField(deck, "cardPrefab", Prefab<CardUI>()));
@@ -165,7 +172,7 @@ namespace Program.Tests
 
         /// <summary>
         /// The map's sections, as its scene lays them out: one a distance, and the last one (the
-        /// true final boss), each with two places for nodes that all branches share.
+        /// true final boss), each with two places for nodes on each branch and two shared ones.
         /// </summary>
         static void MapSections(MapScreen map)
         {
@@ -185,8 +192,9 @@ namespace Program.Tests
                     Boot.SetField(track, "points", new List<Vector3> { Vector3.zero, new Vector3(0f, 100f, 0f) });
                     List<PathCreation.PathCreator>(section, "trainPaths").Add(track);
                 }
-                for (int n = 0; n < 2; n++)
-                    List<MapNodeUI>(section, "sharedMapNodes").Add(Part<MapNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
+                foreach (string nodes in new[] { "leftMapNodes", "rightMapNodes", "sharedMapNodes" })
+                    for (int n = 0; n < 2; n++)
+                        List<MapNodeUI>(section, nodes).Add(Part<MapNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
                 foreach (string battleNode in new[] { "previousBattleNode", "nextBattleNodeOverride" })
                     Boot.SetField(section, battleNode, Part<MapBattleNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
             }
@@ -219,7 +227,7 @@ namespace Program.Tests
 
         /// <summary>
         /// A screen's scene, as the boot makes its own: an entry in the screen manager's scene list,
-        /// and when the scene loads, a canvas with the screen and blank placeholders for its parts.
+        /// and when the scene loads, a canvas holding the screen, with blank placeholders for its parts.
         /// </summary>
         public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null, bool alwaysUnload = false) where T : Component
         {
@@ -237,16 +245,20 @@ namespace Program.Tests
             {
                 if (scene.name != name.ToString())
                     return;
-                var go = new GameObject(scene.name);
-                go.SetActive(false);
-                s_objects.Add(go);
-                SceneManager.MoveGameObjectToScene(go, scene);
-                go.AddComponent<Canvas>();
+                var root = new GameObject(scene.name);
+                root.SetActive(false);
+                s_objects.Add(root);
+                SceneManager.MoveGameObjectToScene(root, scene);
+                root.AddComponent<Canvas>();
+                root.AddComponent<CanvasScaler>();
+                var go = new GameObject(typeof(T).Name);
+                go.AddComponent<RectTransform>();
+                go.transform.SetParent(root.transform);
                 T screen = go.AddComponent<T>();
                 Boot.Wire(screen);
                 Boot.Placeholders(screen);
                 parts?.Invoke(screen);
-                go.SetActive(true);
+                root.SetActive(true);
             };
             SceneManager.sceneLoaded += load;
             s_sceneHooks.Add(load);
@@ -373,6 +385,14 @@ namespace Program.Tests
             for (int i = 0; i < 60; i++)
                 Boot.Frame();
             ((IScreen)screen).ApplyScreenInput(new LansaLix.CoreInputControlMapping(), ui, InputManager.Controls.Clicked);
+        }
+
+        /// <summary>The player picks a part of a screen (a node of the map, a good of the merchant) with the controller's submit.</summary>
+        public static void Submit(IScreen screen, Component part)
+        {
+            var ui = part.GetComponent<LansaLix.IGameUIComponent>();
+            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), ui, InputManager.Controls.Submit);
+            Boot.Frame();
         }
 
         public static bool RunFrames(System.Func<bool> done, int max = 600)
