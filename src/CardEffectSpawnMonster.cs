@@ -256,11 +256,11 @@ public sealed class CardEffectSpawnMonster : CardEffectBase, ICardEffectMonsterS
                     }
                 }
 
-                // When this is false, only the very first spawn of a living card play uses the
-                // card's own spawn presentation. Every other spawn shows the spawn visuals.
+                // When this is false, only the very first spawn of a living card play would use the
+                // card's own spawn presentation; CreateMonsterState takes no such option, so it is unused.
                 bool spawnVisuals = isDead || normalMonstersSpawned > 0 || cardStateToUse == null;
                 yield return monsterManager.CreateMonsterState(characterDataToSpawn, cardStateToUse, cardEffectParams.selectedRoom, (CharacterState a) => newMonster = a, spawnMode, monsterPoint, null, false,
-                    originalCharacterData: null, startingStatusEffects: null, startingStatusEffectParams: null, afterCharacterSetup: null, expectToFindSpawnPoint: true, fromPlayedCard: cardEffectParams.playedCard); // Always forceSpawnedOutOfTurn = true, even though it's also true by default. This prevents monsters that spawn with onSpawnCharacterIntentCardData from prematurely playing these intent cards.
+                    originalCharacterData: null, startingStatusEffects: null, startingStatusEffectParams: null, afterCharacterSetup: null, expectToFindSpawnPoint: true, fromPlayedCard: cardEffectParams.playedCard);
 
                 CardUpgradeData cardUpgradeData = cardEffectState.GetParamCardUpgradeData();
                 if (newMonster != null && cardUpgradeData != null)

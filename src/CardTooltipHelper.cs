@@ -251,7 +251,7 @@ public static class CardTooltipHelper
             _stringBuilder.AppendLine();
             if (cardState == null)
             {
-                // A throwaway trigger state is built only to render the text. Callers that pass a
+                // A throwaway card state is built only to render the text. Callers that pass a
                 // state get its current text instead.
                 cardState = new CardState(cardData, null, setupStartingUpgrades: true);
             }

@@ -12,7 +12,7 @@ public sealed class CardTraitIntrinsicState : CardTraitState
 	public override void OnPreOpeningHand(CardState thisCard, ICoreGameManagers coreGameManagers)
 	{
 		CardManager cardManager = coreGameManagers.GetCardManager();
-		// Drawn from the deck before the opening hand, without animation.
+		// Drawn from the deck before the opening hand, with no draw stagger delay.
 		cardManager.DrawSpecificCard(thisCard, useEffectDelay: false, HandUI.DrawSource.Deck);
 	}
 

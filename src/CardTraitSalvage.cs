@@ -22,7 +22,8 @@ public sealed class CardTraitSalvage : CardTraitState
 		}
 		CardManager cardManager = coreGameManagers.GetCardManager();
 		CombatManager combatManager = coreGameManagers.GetCombatManager();
-		// Flagged as a salvage play; the -1 and null parameters keep the default values.
+		// Played free of cost, not discarded again and not as a direct play; the -1 and null
+		// parameters keep the default values.
 		cardManager.PlayAnyCard(discardCard, out var _, null, null, ignoreCost: true, discardCard: false, fromDirectPlay: false, null, null, -1);
 		// Effects must resolve before exhausted-card triggers run.
 		yield return combatManager.ManuallyProcessEffectsQueue();

@@ -75,7 +75,7 @@ public sealed class CardTriggerUpgradeEffect : ICardTriggerEffect
             coreGameManagers.GetMonsterManager().AddCharactersSpawnedByCardToList(characters, triggerParams.playedCard);
             foreach (CharacterState characterState in characters)
             {
-                // The empty display name is passed as it stands.
+                // An empty upgrade id is passed.
                 yield return characterState.ApplyCardUpgrade(cardUpgradeState, false, upgradeId: "");
             }
         }

@@ -181,8 +181,8 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		rewardGrantedCallback = callback;
 		this.upgradeTree = upgradeTree;
 		this.targetChampionClassId = targetChampionClassId;
-		// tryAll lets the screen initialize here, since the upgrade tree needed by CanInitialize
-		// is only set just above.
+		// requireInitialization makes the screen initialize again here, since the upgrade tree
+		// needed by CanInitialize is only set just above.
 		TryInitialize(requireInitialization: true);
 		foreach (UpgradeCardChoiceItem upgradeChoiceItem in upgradeChoiceItems)
 		{

@@ -318,7 +318,7 @@ public sealed class CharacterTriggerState : ILocalizationEffectPower
 
 	public string GetLocalizationParameterValue(TranslationToken token, RelicManager relicManager, SaveManager saveManager, CharacterState characterContext, CardState cardContext)
 	{
-		// The text is resolved in notification mode, unlike the data class.
+		// The text is resolved without the upgrade highlight, unlike the data class.
 		return CardState.GetCardTextReplacementValue(this, relicManager, saveManager, characterContext, token, cardContext, suppressHighlight: true);
 	}
 

@@ -654,7 +654,7 @@ public static partial class CheatManager
         }
 
         IsBusy = true;
-        // On success IsBusy is cleared by onComplete. On a failure result the callback may never
+        // On success IsBusy is cleared by doneCallback. On a failure result the callback may never
         // fire, so each failure branch clears IsBusy itself to keep scripts from stalling.
         saveManager.Cheat_KillUnit(unitId, doneCallback: () =>
         {

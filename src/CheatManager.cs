@@ -706,8 +706,8 @@ public static partial class CheatManager
         saveManager.GetMetagameSave().ClearLastSelectedSoulIDs();
 
         ResetSoulSelectionUI();
-        // The unlock check runs after everything is locked and the UI reset, forcing a notice for
-        // each soul it finds unlocked.
+        // The unlock check runs after everything is locked and the UI reset, unlocking again only
+        // the starter souls, with no notice.
         saveManager.CheckForNewlyUnlockedSouls(starterSoulsOnly: true);
 
         LogSuccess("Locked all Souls.");
@@ -936,8 +936,8 @@ public static partial class CheatManager
                     playerManager.CheatSetEnergy(value);
                     break;
                 case InputSign.Positive:
-                    // Added energy skips mutators and permanent effects, so the amount given is
-                    // exactly what is added.
+                    // Added energy goes through no mutators or permanent effects, so the amount
+                    // given is what is added, up to the maximum.
                     playerManager.AddEnergy(value, suppressSignal: false);
                     break;
                 case InputSign.Negative:

@@ -17,7 +17,7 @@ public sealed class ClassIconUI : MonoBehaviour
     private bool useMediumClassIcon;
 
     /// <summary>
-    /// Shows a class at a level with zero progress into it, drawn instantly with no fill animation.
+    /// Shows a class as unlocked, at a level with zero progress into it.
     /// </summary>
     public void Set(ClassData classData, int level, BalanceData balanceData)
     {

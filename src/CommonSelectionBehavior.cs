@@ -1404,7 +1404,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
       return;
     }
 
-    // The drop point is the next one after the hovered point, wrapping, and falls back to the
+    // The drop point follows the push-up rules from the hovered point, and falls back to the
     // first empty monster point.
     var newDropLocation = roomManager.GetNextDropLocation(selectedSpawnPointUI.GetParentSpawnPoint(),
                             roomManager.GetSelectedRoom(), allowShifts: true)

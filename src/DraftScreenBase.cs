@@ -450,8 +450,8 @@ public abstract class DraftScreenBase : UIScreen
             IDraftableUI itemUI = draftItems[i];
 
             Tween flipTween = itemUI.AnimateReveal();
-            // Only the first item's flip tween is tracked, and only the first reveal VFX plays on
-            // spawn.
+            // Only the first item's flip tween is tracked, and only the first reveal VFX plays its
+            // sound.
             if (i == 0)
             {
                 lastTween = flipTween;
@@ -645,7 +645,7 @@ public abstract class DraftScreenBase : UIScreen
     protected virtual void SkipDraft()
     {
         // When a relic makes skipping cost pyre health, no gold is given at all. The screen is not
-        // closed here, and handlePlayerDeath lets the HP loss end the run.
+        // closed here, and the HP loss also triggers the damage-taken relic effects.
         if (DoesSkipCostPyreHealthFromRelicEffect())
         {
             int pyreHealthCost = GetPyreHealthCostForSkippingFromRelicEffect();

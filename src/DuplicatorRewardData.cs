@@ -27,7 +27,7 @@ public class DuplicatorRewardData : GrantableRewardData {
                 // sees the reduced count.
                 grantParams.correspondingReward.RemainingUses -= 1;
 
-                // Claim the parent reward, ignoring the auto-redeem setting because this reward has multiple uses
+                // Claim the parent reward without incrementing, because this reward has multiple uses
                 grantParams.correspondingReward.ClaimReward(increment: false);
             });
         }, RewardGrantedCallbackTiming.OnItemChosen);

@@ -623,8 +623,7 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 		AddGamepadButtonMapping(Controls.Settings, GamepadButton.Start, InputGesture.Pressed);
 		AddGamepadButtonMapping(Controls.Deck, GamepadButton.Back, InputGesture.Pressed);
 		AddGamepadButtonMapping(Controls.Cheat, GamepadButton.CheatCombo, InputGesture.Pressed);
-		// The bumpers also drive TabLeft and TabRight below. Those entries are marked as shared
-		// with unfocusable elements.
+		// The bumpers also drive TabLeft and TabRight below.
 		AddGamepadButtonMapping(Controls.GameSpeedToggle, GamepadButton.LeftBumper, InputGesture.Pressed);
 		AddGamepadButtonMapping(Controls.Minimap, GamepadButton.RightBumper, InputGesture.Pressed);
 		AddGamepadButtonMapping(Controls.DragonsHoard, GamepadButton.RightStickButton, InputGesture.Pressed);

@@ -173,7 +173,7 @@ public sealed class MerchantScreen : UIScreen
 		PreviouslySelectedUI = null;
 		soundManager.TransitionToSnapshot("Merchant");
 		List<MerchantGoodState> goods = new List<MerchantGoodState>();
-		// Cancelling removal keeps goods at this distance available while the screen is open.
+		// Only the goods still active at this distance are listed.
 		goods.AddRange(saveManager.GetMerchantGoodsAtDistance(merchantLocation, activeOnly: true));
 		goods.ForEach(delegate(MerchantGoodState g)
 		{

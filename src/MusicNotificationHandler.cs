@@ -46,7 +46,8 @@ public class MusicNotificationHandler : MonoBehaviour
 		// Moved to first sibling, which draws it behind later siblings in the same parent.
 		notificationUI.transform.SetAsFirstSibling();
 		notificationUI.Show(content, balanceData.GetAnimationTimingData());
-		// Snaps the main dimensions, then tweens the alternative ones over the fade duration.
+		// Snaps the alternative dimensions, then tweens back to the default ones over the tween
+		// duration.
 		transformResizer.ApplyAlternativeDimensions(alternative: true);
 		transformResizer.ApplyAlternativeDimensions(alternative: false, balanceData.GetAnimationTimingData().presenceNotificationTweenDuration);
 	}

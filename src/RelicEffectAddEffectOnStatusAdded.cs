@@ -104,7 +104,7 @@ public sealed class RelicEffectAddEffectOnStatusAdded : RelicEffectBase, ICharac
 		RelicManager relicManager = coreGameManagers.GetRelicManager();
 		CharacterState characterState = relicEffectParams.characterState;
 		int currentRoomIndex = characterState.GetCurrentRoomIndex();
-		// Cloned and logged effects run from the unit's own room with the unit as the source. The
+		// The effects run from the unit's own room with the unit as the source. The
 		// relic notification only comes from the callback once they have applied.
 		yield return combatManager.ApplyEffects(_effects, currentRoomIndex, null, fromPlayedCard: false, _srcRelicState, characterState, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 	}

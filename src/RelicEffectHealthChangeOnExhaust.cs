@@ -59,7 +59,8 @@ public sealed class RelicEffectHealthChangeOnExhaust : RelicEffectBase, ICardPla
 		RelicManager relicManager = relicEffectParams.relicManager;
 		PlayerManager playerManager = coreGameManagers.GetPlayerManager();
 		NotifyRelicTriggered(relicManager);
-		// Applied as is, so a negative value damages the tower and shows a damage notification.
+		// Applied as is, so a negative value damages the tower and triggers the damage-taken
+		// relic effects.
 		playerManager.AdjustTowerHP(healthChange, triggerDamageTakenRelicEffects: true);
 		yield break;
 	}

@@ -85,7 +85,7 @@ ITurnPhaseStartOfBattleRelicEffect, ICharacterActionRelicEffect, ITurnPhaseEndOf
             }
             else
             {
-                // ignoreBonuses keeps other gold modifiers from scaling this amount, so the player
+                // Not adjusted as a reward, so no gold modifier scales this amount and the player
                 // gets exactly goldChange.
                 coreGameManagers.GetSaveManager().AdjustGold(goldChange);
             }

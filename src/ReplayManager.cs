@@ -331,8 +331,8 @@ public sealed class ReplayManager : MonoBehaviour, IProvider, IClient
 			// order they were recorded in.
 			replayData.AddToReplay(bufferedReplayEntry.bytesBase64, bufferedReplayEntry.entry.GetEntryType(), isInBattle: isSaveInBattle);
 
-			// While in battle, every completed entry forces a save with backup, so an interrupted
-			// battle can be resumed or undone from the saved log.
+			// While in battle, every completed entry writes the replay into the save file, so an
+			// interrupted battle can be resumed or undone from the saved log.
 			if (saveManager.GetGameSequence() == SaveData.GameSequence.InBattle)
 			{
 				saveManager.Save(writeToFile: true, saveReplayOnly: true);

@@ -188,8 +188,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 		{
 			for (int i = 0; i < item.GetNumRewards(); i++)
 			{
-				// regenerateReward makes the relic rewards be drawn again rather than reusing
-				// earlier pregenerated ones.
+				// fromReroll keeps these relic picks apart from the earlier pregenerated ones.
 				item.GetReward(i).RewardData.PregenerateRelicRewards(item, new RewardState.Location(distance, branch, i), this, fromReroll: true);
 			}
 		}
@@ -598,7 +597,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 	{
 		if (currency == MerchantData.Currency.Gold)
 		{
-			// Only gold purchases change gold here, and they never raise the maximum gold.
+			// Only gold purchases change gold here, and the cost is not adjusted as a reward.
 			AdjustGold(-value, isReward: false, applyTrialDataModifiers: false);
 		}
 	}

@@ -20,8 +20,8 @@ public sealed class StatusEffectEphemeralState : StatusEffectState
 			else
 			{
 				character.SetWillBurnout();
-				// Burnout triggers are forced to fire before the sacrifice.
-				yield return coreGameManagers.GetCombatManager().QueueAndRunTrigger(character, CharacterTriggerData.Trigger.OnBurnout, null, canAttackOrHeal: true);
+				// Burnout triggers fire before the sacrifice.
+				yield return coreGameManagers.GetCombatManager().QueueAndRunTrigger(character, CharacterTriggerData.Trigger.OnBurnout, null, canFireTriggers: true);
 				yield return character.Sacrifice(null);
 			}
 		}

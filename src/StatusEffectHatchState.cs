@@ -13,10 +13,10 @@ public sealed class StatusEffectHatchState : StatusEffectState
 
 	public override void OnStacksRemoved(CharacterState character, int numStacksRemoved, ICoreGameManagers coreGameManagers)
 	{
-		// Once the last stack is removed, OnHatched is queued and forced to fire.
+		// Once the last stack is removed, OnHatched is queued to fire.
 		if (character.GetStatusEffectStacks("hatch") <= 0)
 		{
-			character.GetCombatManager().QueueTrigger(character, CharacterTriggerData.Trigger.OnHatched, null, canAttackOrHeal: true);
+			character.GetCombatManager().QueueTrigger(character, CharacterTriggerData.Trigger.OnHatched, null, canFireTriggers: true);
 		}
 	}
 }

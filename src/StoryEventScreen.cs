@@ -552,7 +552,7 @@ public sealed class StoryEventScreen : UIScreen, IInkReader
         foreach (var item in currentChoiceItems)
         {
             // Every button is made non-interactable so the choice cannot be picked twice. Only the
-            // chosen one stays visible.
+            // chosen one stays at full alpha.
             item.SetInteractable(false, markAsChosen: (item.choiceIndex == choiceIndex));
             if (item.choiceIndex == choiceIndex)
             {

@@ -21,8 +21,8 @@ public sealed class UnitAbilityIconUI : MonoBehaviour, IGameUISubComponent
 	public void RefreshTooltips(StatusEffectManager statusEffectManager, SaveManager saveManager)
 	{
 		tooltipProvider.ClearTooltips();
-		// All ability tooltips are added in order after one clear; clearBefore false keeps earlier
-		// ones.
+		// All ability tooltips are added in order after one clear; displayFirst false appends each
+		// after the earlier ones.
 		foreach (var (tooltip, _) in CharacterTooltipHelper.GetAbilityTooltips(characterState, statusEffectManager, saveManager))
 		{
 			tooltipProvider.AddTooltip(tooltip, displayFirst: false);
