@@ -20,7 +20,7 @@ namespace Program.Tests
         public static SaveManager Save => AllGameManagers.Instance.GetSaveManager();
         public static PlayerManager Player => AllGameManagers.Instance.GetPlayerManager();
 
-        /// <summary>The exceptions that the game's code threw (and the engine caught) since the start.</summary>
+        /// <summary>The exceptions and errors logged since the battle scene was ready.</summary>
         public static readonly List<string> Exceptions = new List<string>();
 
         static GameObject s_prefabs;
@@ -31,7 +31,7 @@ namespace Program.Tests
             Exceptions.Clear();
             Application.logMessageReceived += (message, stack, type) =>
             {
-                if (type == LogType.Exception)
+                if (type == LogType.Exception || type == LogType.Error)
                     Exceptions.Add(message + "\n" + stack);
             };
             // The boot loads the saves on the game's file tasks.
@@ -48,15 +48,33 @@ namespace Program.Tests
             Boot.SetField(statusEffectsData, "statusEffectData", new List<StatusEffectData>(statusEffects));
             Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "statusEffectsData", statusEffectsData);
 
+            ((List<SoundManager.BattleMusicTrack>)Boot.GetField(AllGameManagers.Instance.GetSoundManager(), "battleMusicTracks")).Add(new SoundManager.BattleMusicTrack());
+
             // A run starts; the game scene comes in.
+            // A player past the tutorial battle and its tips.
+            Save.GetMetagameSave().SetHasSeenFtueScenario();
+            foreach (OneTimeMessage message in System.Enum.GetValues(typeof(OneTimeMessage)))
+                Save.MarkOneTimeMessageComplete(message);
             Save.ResetSave(RunType.Class);
+            Save.SetActiveSavePyreCharacter("DefaultPyre", "");
+            var clans = new StartingConditions();
+            clans.SetMainClass(Clan("MainClan").GetID(), 0);
+            clans.SetSubClass(Clan("SubClan").GetID(), 0);
+            Save.LoadClassesFromStartingConditions(clans);
             s_prefabs = new GameObject("Prefabs");
             s_prefabs.SetActive(false);
 
             var camera = AllGameManagers.Instance.GetGameCamera();
             Boot.Placeholders(camera);
             ((GameObject)Boot.GetField(camera, "_cameraGameObject")).AddComponent<Camera>();
-            RoomUI roomUI = New<RoomUI>(null, ui => Boot.SetField(ui, "trainRoomAttachmentDisplays", new List<TrainRoomAttachmentDisplay> { New<TrainRoomAttachmentDisplay>(ui.transform) }));
+            RoomUI roomUI = New<RoomUI>(null, ui =>
+            {
+                Boot.SetField(ui, "trainRoomAttachmentDisplays", new List<TrainRoomAttachmentDisplay> { New<TrainRoomAttachmentDisplay>(ui.transform) });
+                // Its panels are canvases.
+                foreach (RoomUIDisplayBase panel in ui.GetComponentsInChildren<RoomUIDisplayBase>(true))
+                    panel.gameObject.AddComponent<Canvas>();
+                BlankPrefabs(ui);
+            });
             foreach (Component manager in new Component[] { Combat, Heroes, Monsters, Rooms, Boot.Get<ScenarioManager>() })
                 SetFieldIfAny(manager, "roomUI", roomUI);
             // The scene's other parts that the managers name.
@@ -65,6 +83,11 @@ namespace Program.Tests
                     if (field.IsDefined(typeof(SerializeField)) && typeof(MonoBehaviour).IsAssignableFrom(field.FieldType) && !typeof(IProvider).IsAssignableFrom(field.FieldType)
                         && !field.FieldType.IsAbstract && !field.Name.Contains("Prefab") && field.GetValue(manager) as Object == null)
                         field.SetValue(manager, New(field.FieldType, null));
+            // As the game screen hands them over when it comes in.
+            Heroes.SetVFXManager(AllGameManagers.Instance.GetGameVfxManager());
+            Heroes.SetSoundManager(AllGameManagers.Instance.GetSoundManager());
+            Monsters.SetVFXManager(AllGameManagers.Instance.GetGameVfxManager());
+            Monsters.SetSoundManager(AllGameManagers.Instance.GetSoundManager());
             Boot.Placeholders(Boot.Get<HandUI>());
             Boot.Get<HandUI>().gameObject.SetActive(true);
 
@@ -96,13 +119,69 @@ namespace Program.Tests
             GameObject train = Prefab("Train");
             Part(train.AddComponent<LansaLix.Ediface>());
             for (int i = 0; i < RoomManager.NumRooms; i++)
+            {
                 New<LansaLix.RoomAnchor>(train.transform).transform.position = new Vector3(0f, i * 10f, 0f);
+                // The doors by which units enter and leave each floor.
+                foreach (string doors in new[] { "_enterDoorAnchors", "_exitDoorAnchors" })
+                    ((List<LansaLix.DoorAnchor>)Boot.GetField(train.GetComponent<LansaLix.Ediface>(), doors)).Add(New<LansaLix.DoorAnchor>(train.transform));
+            }
             Loaded(Save.GetDefaultTrainData(), train);
             Boot.SetField(Save.GetDefaultTrainData(), "pyreRoom", Loaded(Data<RoomData>("{\"isPyreRoom\":true}"), RoomPrefab<PyreRoomState>("PyreRoom")));
             Loaded(Save.GetDefaultRoomData(), RoomPrefab<RoomState>("Room"));
             Boot.SetField(Save, "bossRoomVfxData", Data<BossRoomVfxData>("{}"));
 
             Assert(EngineHost.RunUntil(() => AllGameManagers.Instance.AreMainSceneOnlyManagersInitialized(), 60), "managers");
+            Exceptions.Clear();
+        }
+
+        /// <summary>
+        /// The faults of the battle's own code (the game logs those that its coroutines catch),
+        /// leaving out those of the hand and card UI and the look-up of the map node of a run that
+        /// has no map.
+        /// </summary>
+        public static List<string> Faults => Exceptions.FindAll(e => !e.Contains("CardUI.") && !e.Contains("HandUI.") && !e.Contains("GetNodeAtDistance"));
+
+        /// <summary>A unit's data: its stats, and its other serialized fields as JSON.</summary>
+        public static CharacterData Unit(int health, int attack, int size = 1, string json = null)
+        {
+            var unit = Data<CharacterData>(json ?? "{}");
+            JsonUtility.FromJsonOverwrite($"{{\"health\":{health},\"attackDamage\":{attack},\"size\":{size}}}", unit);
+            return unit;
+        }
+
+        /// <summary>A battle whose waves bring these heroes, in order.</summary>
+        public static ScenarioData Scenario(params CharacterData[][] waves)
+        {
+            var scenario = Data<ScenarioData>("{}");
+            var pattern = (SpawnPatternData)Boot.GetField(scenario, "spawnPattern");
+            foreach (CharacterData[] wave in waves)
+            {
+                var group = new SpawnGroupData();
+                Boot.Deserialize(group);
+                foreach (CharacterData hero in wave)
+                {
+                    var slot = new SpawnGroupData.CharacterDataContainer();
+                    Boot.Deserialize(slot);
+                    Boot.SetField(slot, "characterData", hero);
+                    ((IList)Boot.GetField(Boot.GetField(group, "characterDataContainerList"), "array")).Add(slot);
+                }
+                var pool = new SpawnGroupPoolData();
+                Boot.Deserialize(pool);
+                ((IList)Boot.GetField(Boot.GetField(pool, "possibleGroups"), "array")).Add(group);
+                ((IList)Boot.GetField(Boot.GetField(pattern, "spawnGroupWaves"), "array")).Add(pool);
+            }
+            return scenario;
+        }
+
+        static ClassData Clan(string id)
+        {
+            var clan = Data<ClassData>("{\"id\":\"" + id + "\"}");
+            // Its champion's card, the one card that every run's deck holds.
+            var champion = Data<ChampionData>("{}");
+            champion.championCardData = Data<CardData>("{\"id\":\"" + id + "Champion\"}");
+            ((List<ChampionData>)Boot.GetField(clan, "champions")).Add(champion);
+            ((List<ClassData>)Boot.GetField(AllGameManagers.Instance.GetAllGameData(), "classDatas")).Add(clan);
+            return clan;
         }
 
         /// <summary>A data asset with its serialized fields given as JSON.</summary>
@@ -183,6 +262,22 @@ namespace Program.Tests
                             }
         }
 
+        /// <summary>The prefabs that the parts under this object name, as blank ones.</summary>
+        static void BlankPrefabs(Component root)
+        {
+            foreach (Component part in root.GetComponentsInChildren<Component>(true))
+                for (System.Type t = part.GetType(); t != null && t.Assembly == typeof(CharacterState).Assembly; t = t.BaseType)
+                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                    {
+                        System.Type type = field.FieldType;
+                        if (!field.IsDefined(typeof(SerializeField)) || field.Name.IndexOf("prefab", System.StringComparison.OrdinalIgnoreCase) < 0
+                            || field.GetValue(part) as Object != null || type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
+                            continue;
+                        GameObject prefab = Prefab(field.Name);
+                        field.SetValue(part, type == typeof(GameObject) ? prefab : (object)Part(prefab.AddComponent(type)));
+                    }
+        }
+
         static void SetFieldIfAny(object target, string name, object value)
         {
             FieldInfo field = target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
@@ -194,7 +289,7 @@ namespace Program.Tests
         {
             bool done = false;
             Combat.StartCoroutine(Then(routine, () => done = true));
-            Assert(EngineHost.RunUntil(() => done, maxFrames), "the coroutine did not finish: " + string.Join("\n", Exceptions));
+            Assert(EngineHost.RunUntil(() => done, maxFrames), "the coroutine did not finish: " + string.Join("\n", Faults));
         }
 
         static IEnumerator Then(IEnumerator routine, System.Action done)
