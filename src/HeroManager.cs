@@ -581,7 +581,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
         }
         else
         {
-            // The win is decided before removal, while the unit still counts in activeHeroes.
+            // The win is decided before removal, while the unit is still in activeHeroes.
             // Replay and boss-defeat relics run before the death, and the finish signal fires
             // after it.
             bool willWin = CheckWinCondition(removeCharacter);
@@ -635,8 +635,8 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
 
     /// <summary>
     /// The battle is won when no true-final bosses remain queued, and either every wave is spent
-    /// with no heroes left, or the removed unit is a boss or miniboss with no living companion
-    /// boss.
+    /// with no heroes left but the removed one, or the removed unit is a boss or miniboss with no
+    /// living companion boss.
     /// </summary>
     public bool CheckWinCondition(CharacterState removeCharacter)
     {
@@ -645,7 +645,7 @@ public sealed class HeroManager : MonoBehaviour, ICharacterManager, IClient, IPr
             return false;
         }
 
-        if (GetSpawnQueueEmpty() && activeHeroes.Count == 0)
+        if (GetSpawnQueueEmpty() && activeHeroes.TrueForAll(hero => hero == removeCharacter))
         {
             return true;
         }
