@@ -1,0 +1,403 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using LansaLix;
+using LansaLix.Analytics;
+using LansaLix.Logging;
+using LansaLix.Networking;
+using Start;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class PlatformTests : IDisposable
+    {
+        public PlatformTests()
+        {
+            BackendSession.Reset();
+        }
+
+        /// <summary>
+        /// The first scene's AppManager, awake, with the environment config and build number that
+        /// a build ships.
+        /// </summary>
+        private static AppManager StartApp(string dataPath, string environmentConfigJson, string buildNumber = "1234,abcdef")
+        {
+            EngineHost.Reset(dataPath);
+            Directory.CreateDirectory(Application.streamingAssetsPath);
+            File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "EnvironmentConfig.json"), environmentConfigJson);
+            EngineHost.RegisterAsset("build_number", new TextAsset(buildNumber));
+            app = new GameObject("AppManager").AddComponent<AppManager>();
+            return app;
+        }
+
+        private static AppManager app;
+
+        /// <summary>
+        /// The game from its start (the boot scene), with its backend at apiRoot, once the first
+        /// screen is up.
+        /// </summary>
+        private static void BootGame(string apiRoot = "http://127.0.0.1:1", string dataPath = null)
+        {
+            dataPath ??= TempDir();
+            Directory.CreateDirectory(Path.Combine(dataPath, "data", "StreamingAssets"));
+            File.WriteAllText(Path.Combine(dataPath, "data", "StreamingAssets", "EnvironmentConfig.json"), ConfigFor(apiRoot));
+            Boot.Start(dataPath);
+            Assert.True(WaitFor(() => Boot.Get<ScreenManager>().GetTopFullScreen() == ScreenName.IntroStart));
+        }
+
+        /// <summary>What a store's platform services would be handed achievements and presence as.</summary>
+        private sealed class PlatformReceiver : IProvider, IAchievementReceiver, IRichPresenceReceiver
+        {
+            public readonly List<string> achievements = new List<string>();
+            public readonly List<RichPresenceManager.RichPresenceData> presence = new List<RichPresenceManager.RichPresenceData>();
+
+            public void FireAchievement(AchievementManager.AchievementPlatformKey achievementKey) => achievements.Add(achievementKey.sKey);
+
+            public void UpdatePresence(RichPresenceManager.RichPresenceData data) => presence.Add(data);
+        }
+
+        private static string ConfigFor(string apiRoot, string environment = "Development") =>
+            $"{{\"apiRoot\":\"{apiRoot}\",\"apiVersion\":\"v9\",\"environment\":\"{environment}\",\"environmentAuthenticationKey\":\"env-key\"}}";
+
+        private static bool WaitFor(Func<bool> done) =>
+            EngineHost.RunUntil(() => { Thread.Sleep(2); return done(); }, 3000);
+
+        private static string TempDir() => Path.Combine(Path.GetTempPath(), "platform-tests-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (app != null)
+                UnityEngine.Object.DestroyImmediate(app.gameObject);
+            app = null;
+            Boot.Unload();
+            AppManager.EnableErrorCollection(false);
+            // Analytics is off again, as the game leaves it when the player has none.
+            Analytics.EnableTracking(false, false);
+            Analytics.InitNone();
+            SaveManager.WasDevCheatUsed = false;
+            if (AppManager.PlatformServices is IProvider services)
+                DepInjector.Remove(services);
+        }
+
+        [Fact]
+        public void AppStartReadsItsConfigAndBuildAndKeepsThePlayerIdAcrossLaunches()
+        {
+            string dataPath = TempDir();
+            StartApp(dataPath, ConfigFor("http://127.0.0.1:1", "Staging"), "1234, abcdef");
+
+            Assert.Equal("http://127.0.0.1:1", AppManager.EnvironmentConfig.ApiRoot);
+            Assert.Equal(EnvironmentConfig.NetworkEnvironment.Staging, AppManager.EnvironmentConfig.Environment);
+            Assert.Equal("1234", AppManager.BuildNumber);
+            Assert.Equal("abcdef", AppManager.BuildVersion.commitHash);
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
+            Assert.StartsWith("SSGuid-", playerId);
+            // The id is kept in the environment's own save folder.
+            Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "staging-save", "standalone-uid.txt")));
+
+            Dispose();
+            StartApp(dataPath, ConfigFor("http://127.0.0.1:1", "Staging"));
+            Assert.Equal(playerId, AppManager.PlatformServices.GetPlayerUniquePlatformID());
+        }
+
+        [Fact]
+        public void CommandLineTakesQuotedValuesBareFlagsAndEnumsAsTheAppReadsThem()
+        {
+            var args = new CommandLineArgs("Game.exe -replay \"my runs/a b.rep\" -gameIntent daily -fast -runId r1 -runId r2");
+
+            Assert.Equal("my runs/a b.rep", args.GetArgValue("-replay"));
+            Assert.Equal(RunType.Daily, args.GetArgValueEnum("-gameIntent", RunType.None));
+            Assert.True(args.GetArgValueBool("-fast"));
+            Assert.Equal("r2", args.GetArgValue("-runId"));
+            Assert.Null(args.GetArgValue("-missing"));
+            Assert.Equal(RunType.None, new CommandLineArgs("-gameIntent nonsense").GetArgValueEnum("-gameIntent", RunType.None));
+        }
+
+        [Fact]
+        public void LoggedErrorIsReportedToTheBackendOnceCollectionIsEnabled()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/errors", 200, "{\"hashText\":\"hash-1\"}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+
+            Log.Error(LogGroups.Engine, "before collection");
+            AppManager.EnableErrorCollection(true);
+            Log.Error(LogGroups.Engine, "reported error");
+
+            Assert.True(WaitFor(() => AppManager.CollectedErrorHashes.Contains("hash-1")));
+            BackendListener.Request report = Assert.Single(backend.To("/v9/errors"));
+            Assert.Contains("reported error", report.Body);
+            Assert.Contains(AppManager.PlatformServices.GetPlayerUniquePlatformID(), report.Body);
+            Assert.Equal("1234", report.Headers["LansaLix-BuildNumber"]);
+            Assert.Equal("env-key", report.Headers["LansaLix-Environment-AuthKey"]);
+            // No store answers for the DLC here, so the backend hears that none is owned.
+            Assert.Equal("", report.Headers["LansaLix-Installed-DLCs"]);
+            Assert.DoesNotContain(backend.Requests, r => r.Body.Contains("before collection"));
+        }
+    
+
+        [Fact]
+        public void CollectedWarningsGoToTheBackendInOneBatchOnceCollectionIsEnabled()
+        {
+            using var backend = new BackendListener();
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            EngineHost.RunFrame();
+            Log.Warning(LogGroups.Engine, "low on memory");
+            Log.Warning(LogGroups.Engine, "low on memory");
+            EngineHost.RunFrames(3);
+            Assert.Empty(backend.To("/v9/errors/warnings"));
+
+            AppManager.EnableErrorCollection(true);
+
+            Assert.True(WaitFor(() => backend.To("/v9/errors/warnings").Any()));
+            BackendListener.Request batch = Assert.Single(backend.To("/v9/errors/warnings"));
+            Assert.Contains("low on memory", batch.Body);
+            Assert.Contains("\"count\":2", batch.Body);
+        }
+
+        [Fact]
+        public void CallWithAnExpiredTokenFetchesANewTokenAndIsRetriedOnce()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/errors", 401, "{\"message\":\"Token expired\"}");
+            backend.Reply("/v9/errors", 200, "{\"hashText\":\"hash-retried\"}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            AppManager.EnableErrorCollection(true);
+
+            AppManager.SendErrorTracking("report");
+
+            Assert.True(WaitFor(() => AppManager.CollectedErrorHashes.Contains("hash-retried")));
+            string[] paths = backend.Requests.Select(r => r.Path).ToArray();
+            int first = Array.IndexOf(paths, "/v9/errors");
+            Assert.Equal(2, paths.Count(p => p == "/v9/errors"));
+            Assert.Contains("/v9/access/authenticate", paths.Skip(first + 1).TakeWhile(p => p != "/v9/errors"));
+        }
+
+        [Fact]
+        public void FailedReportMarksTheGameOfflineAndIsNotReportedAgain()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/errors", 503, "{\"message\":\"unavailable\"}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            AppManager.EnableErrorCollection(true);
+
+            AppManager.SendErrorTracking("report");
+
+            Assert.True(WaitFor(() => HadesNetworkCaller.IsNetworkOffline()));
+            EngineHost.RunFrames(30);
+            Assert.Single(backend.To("/v9/errors"));
+        }
+
+        [Fact]
+        public void ReplyListingPlayerMessagesMakesThemTheNewMessages()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/errors", 200, "{\"hashText\":\"h\",\"PlayerMessages\":[{\"Message\":\"Thanks, fixed.\",\"IsNew\":true}]}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            AppManager.EnableErrorCollection(true);
+
+            AppManager.SendErrorTracking("report");
+
+            Assert.True(WaitFor(NetworkCaller.HasNewPlayerMessage));
+            Assert.Equal("Thanks, fixed.", Assert.Single(NetworkCaller.PlayerMessages).Message);
+        }
+
+        [Fact]
+        public void ConsoleCommandRunsOnceTheGameIsUpAndMarksADevCheat()
+        {
+            BootGame();
+            Application.targetFrameRate = 60;
+            SaveManager.WasDevCheatUsed = false;
+
+            CheatManager.SubmitCommand("targetframerate 500");
+
+            Assert.Equal(240, Application.targetFrameRate);
+            Assert.True(SaveManager.WasDevCheatUsed);
+        }
+
+        [Fact]
+        public void ConsoleHistoryIsKeptAcrossLaunches()
+        {
+            string dataPath = TempDir();
+            BootGame(dataPath: dataPath);
+            CheatManager.SubmitCommand("targetframerate 30");
+            Boot.Unload();
+
+            BootGame(dataPath: dataPath);
+            Assert.Contains("targetframerate 30", SickDev.CommandSystem.DevConsole.singleton.history.GetMostRecentCommands(10));
+            CheatManager.SubmitCommand("targetframerate 40");
+
+            Assert.Equal(new[] { "targetframerate 30", "targetframerate 40" },
+                File.ReadAllLines(Path.Combine(Application.persistentDataPath, "DebugConsoleHistory.txt")));
+        }
+
+        [Fact]
+        public void AutorunScriptRunsItsCommandsWhenTheGameHasLoaded()
+        {
+            string dataPath = TempDir();
+            string scripts = Path.Combine(dataPath, "persistent", "editor-save", "run-scripts");
+            Directory.CreateDirectory(scripts);
+            File.WriteAllLines(Path.Combine(scripts, "_autorun.txt"), new[] { "# frame rate for this machine", "targetframerate 45" });
+            Application.targetFrameRate = 60;
+
+            BootGame(dataPath: dataPath);
+
+            Assert.True(WaitFor(() => Application.targetFrameRate == 45));
+        }
+
+        [Fact]
+        public void UnlockedFeatureGrantsItsAchievementToThePlatformReceiver()
+        {
+            BootGame();
+            var receiver = new PlatformReceiver();
+            DepInjector.AddProvider(receiver);
+            try
+            {
+                CheatManager.SubmitCommand("UnlockFeature TrueFinalBoss");
+
+                Assert.Equal(new[] { "ACH_TRUE_FINAL_BOSS_UNLOCK" }, receiver.achievements);
+            }
+            finally
+            {
+                DepInjector.Remove(receiver);
+            }
+        }
+
+        [Fact]
+        public void RichPresenceTellsThePlatformReceiverThePlayerIsInNoRunAtTheMenu()
+        {
+            BootGame();
+            var receiver = new PlatformReceiver();
+            DepInjector.AddProvider(receiver);
+            // The presence manager as its scene sets it: a line for each state.
+            var go = new GameObject("RichPresenceManager");
+            go.SetActive(false);
+            var richPresenceManager = go.AddComponent<RichPresenceManager>();
+            var states = new List<RichPresenceManager.StateData>();
+            foreach (RichPresenceManager.RichPresenceState state in Enum.GetValues(typeof(RichPresenceManager.RichPresenceState)))
+            {
+                var stateData = new RichPresenceManager.StateData();
+                Boot.SetField(stateData, "state", state);
+                Boot.SetField(stateData, "stateDescriptionKey", state.ToString());
+                Boot.SetField(stateData, "detailsDescriptionKey", "at {0}");
+                states.Add(stateData);
+            }
+            Boot.SetField(richPresenceManager, "_stateData", states);
+            Boot.SetField(richPresenceManager, "oneLineDescriptionKey", "{0}, {1}");
+            try
+            {
+                go.SetActive(true);
+                EngineHost.RunFrame();
+
+                RichPresenceManager.RichPresenceData presence = receiver.presence.Last();
+                Assert.Equal(RichPresenceManager.RichPresenceState.NoRun, presence.state);
+                Assert.Equal("NoRun, at 0", presence.oneLineDescription);
+            }
+            finally
+            {
+                DepInjector.Remove(receiver);
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        [Fact]
+        public void DlcContentStaysRefusedWithoutOwnershipEvenWhenEnabled()
+        {
+            BootGame();
+            SaveManager saveManager = Boot.Get<SaveManager>();
+            var baseClass = ScriptableObject.CreateInstance<ClassData>();
+            var dlcClass = ScriptableObject.CreateInstance<ClassData>();
+            Boot.SetField(dlcClass, "requiredDlc", DLC.Railforged);
+            var classDatas = (List<ClassData>)Boot.GetField(saveManager.GetBalanceData(), "classDatas");
+            classDatas.Add(baseClass);
+            classDatas.Add(dlcClass);
+
+            CheatManager.SubmitCommand("DLC Railforged");
+
+            Assert.True(saveManager.GetMetagameSave().IsDlcEnabled(DLC.Railforged));
+            Assert.Equal(new[] { baseClass }, saveManager.GetClassDatasWithDlcAvailableWhenStartingRun());
+            Assert.Equal(new[] { baseClass }, saveManager.GetClassDatasWithDlcInstalled());
+        }
+
+        [Fact]
+        public void FeedbackFromTheConsoleReachesTheBackendWithItsAttachments()
+        {
+            using var backend = new BackendListener();
+            BootGame(backend.Url);
+
+            CheatManager.SubmitCommand("Feedback");
+
+            Assert.True(WaitFor(() => backend.To("/v9/feedback").Any()));
+            string body = backend.To("/v9/feedback").Single().Body;
+            Assert.Contains("\"text\":\"Feedback sent from cheat menu\"", body);
+            Assert.Contains(AppManager.PlatformServices.GetPlayerUniquePlatformID(), body);
+            Assert.Contains("name=\"screenshot\"", body);
+            Assert.Contains("name=\"logFile\"", body);
+        }
+
+        [Fact]
+        public void FriendStatsAreDownloadedFromTheBackend()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/access/authenticate", 200, "{\"token\":\"token-1\"}");
+            BootGame(backend.Url);
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
+            backend.Reply("/v9/players/friendruns", 200, $"{{\"friendIds\":[\"{playerId}\"]}}");
+            backend.Reply("/v9/players/stats", 200, $"{{\"playerStatsJson\":[\"{{\\\"playerId\\\":\\\"{playerId}\\\"}}\"]}}");
+
+            AppManager.PlayerStatsManager.RefreshFriendStats();
+
+            Assert.True(WaitFor(() => AppManager.PlayerStatsManager.AllStatsDownloaded));
+            Assert.Equal(playerId, Assert.Single(AppManager.PlayerStatsManager.GetFriendsPlayerStats()).PlayerId);
+        }
+
+        private static string[] AnalyticsLines()
+        {
+            Analytics.Shutdown();
+            string file = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "analytics"), "*.txt").Single();
+            return File.ReadAllLines(file);
+        }
+
+        [Fact]
+        public void TrackedEventsAreWrittenByTheFileProviderOnceTheBackendEnablesTracking()
+        {
+            EngineHost.Reset(TempDir());
+            SaveManager.WasDevCheatUsed = false;
+            Analytics.Init();
+            Analytics.SetCommonProperties(new AnalyticsEvent.CommonProperties { buildNumber = "1234", producerId = "player-1" });
+
+            Analytics.Track(new AnalyticsEvent.BootEvent());
+            // The backend's configuration turns tracking on; its stream goes to the Firehose
+            // stand-in, which nothing reaches, and the file still gets the events.
+            AnalyticsHelper.Configure(new HadesNetworkCaller.AnalyticsConfiguration { isEnabled = true, streamName = "stream" });
+            Analytics.Track(new AnalyticsEvent.BootEvent());
+            Analytics.Flush().Wait();
+
+            string line = Assert.Single(AnalyticsLines());
+            Assert.Contains("\"commonTrackingEvent\":\"Boot\"", line);
+            Assert.Contains("\"commonProducerId\":\"player-1\"", line);
+        }
+
+        [Theory]
+        [InlineData(false, false, 2)]
+        [InlineData(true, false, 1)]
+        [InlineData(false, true, 0)]
+        public void TrackingKeepsOnlyBootWhenBootOnlyAndNothingAfterADevCheat(bool trackBootOnly, bool devCheatUsed, int written)
+        {
+            EngineHost.Reset(TempDir());
+            Analytics.Init();
+            Analytics.SetCommonProperties(new AnalyticsEvent.CommonProperties { buildNumber = "1234", producerId = "player-1" });
+            AnalyticsHelper.Configure(new HadesNetworkCaller.AnalyticsConfiguration { isEnabled = true, trackBootOnly = trackBootOnly });
+            SaveManager.WasDevCheatUsed = devCheatUsed;
+
+            Analytics.Track(new AnalyticsEvent.BootEvent());
+            Analytics.Track(new AnalyticsEvent.RunStartEvent(default));
+            Analytics.Flush().Wait();
+
+            Assert.Equal(written, AnalyticsLines().Length);
+        }
+    }
+}
