@@ -63,8 +63,18 @@ namespace Program.Tests
         private static string ConfigFor(string apiRoot, string environment = "Development") =>
             $"{{\"apiRoot\":\"{apiRoot}\",\"apiVersion\":\"v9\",\"environment\":\"{environment}\",\"environmentAuthenticationKey\":\"env-key\"}}";
 
-        private static bool WaitFor(Func<bool> done) =>
-            EngineHost.RunUntil(() => { Thread.Sleep(2); return done(); }, 3000);
+        /// <summary>Frames, as the start runs them, until done; the backend answers on its own thread.</summary>
+        private static bool WaitFor(Func<bool> done)
+        {
+            for (int frame = 0; frame < 3000; frame++)
+            {
+                if (done())
+                    return true;
+                Boot.Frame();
+                Thread.Sleep(1);
+            }
+            return done();
+        }
 
         private static string TempDir() => Path.Combine(Path.GetTempPath(), "platform-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -290,7 +300,7 @@ namespace Program.Tests
             try
             {
                 go.SetActive(true);
-                EngineHost.RunFrame();
+                Boot.Frame();
 
                 RichPresenceManager.RichPresenceData presence = receiver.presence.Last();
                 Assert.Equal(RichPresenceManager.RichPresenceState.NoRun, presence.state);
