@@ -72,6 +72,20 @@ namespace Program.Tests
             Assert.Single(card.GetCardStateModifiers().GetCardUpgrades());
         }
 
+        [Theory]
+        [InlineData(3, 99, 0)] // a full cost reduction
+        [InlineData(1, -2, 3)] // a negative reduction raises the cost
+        public void UpgradeCostReductionStaysInTheCostRange(int cost, int reduction, int expected)
+        {
+            CardWorld.Start();
+            CardState card = Deck(1, Strike.Replace("\"cost\":2", $"\"cost\":{cost}"))[0];
+
+            CardUpgradeHelper.TryApplyUpgradeToCard(card, null, CardWorld.Upgrade($"{{\"costReduction\":{reduction}}}"), false, false, Core, out _);
+
+            Assert.Equal(expected, card.GetCost(null, null, null));
+            Assert.Equal(reduction >= 99, card.GetCardStateModifiers().HasFullCostReduction());
+        }
+
         [Fact]
         public void TemporaryUpgradeGoesWhenTheCardIsDiscarded()
         {
@@ -122,6 +136,25 @@ namespace Program.Tests
             CardWorld.Cards.SetupCards();
 
             Assert.Equal(expected, deck[0].GetCost(Boot.Get<CardStatistics>(), null, null));
+        }
+
+        [Theory]
+        [InlineData(0, 1, 3)] // this turn's plays count until the turn ends
+        [InlineData(1, 3, 1)] // the previous turn's plays count once the turn has ended
+        public void PlayedCardsLowerTheCostForTheirTurn(int duration, int costThisTurn, int costNextTurn)
+        {
+            CardWorld.Start();
+            string json = Strike.Replace("\"cost\":2", $"\"cost\":3,\"traits\":[{{\"traitStateName\":\"CardTraitScalingReduceCost\",\"paramInt\":1,\"paramTrackedValue\":12,\"paramCardType\":0,\"paramEntryDuration\":{duration}}}]");
+            CardState scaling = Deck(1, json)[0];
+            List<CardState> played = Deck(2);
+            var statistics = Boot.Get<CardStatistics>();
+
+            foreach (CardState card in played)
+                statistics.IncrementStat(card, CardStatistics.TrackedValueType.TimesPlayed);
+            Assert.Equal(costThisTurn, scaling.GetCost(statistics, null, null));
+
+            statistics.UpdateStatsForNextTurn();
+            Assert.Equal(costNextTurn, scaling.GetCost(statistics, null, null));
         }
 
         [Fact]
