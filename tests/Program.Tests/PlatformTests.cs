@@ -186,6 +186,28 @@ namespace Program.Tests
             Assert.Contains("/v9/access/authenticate", paths.Skip(first + 1).TakeWhile(p => p != "/v9/errors"));
         }
 
+        [Theory]
+        [InlineData(false, 1)]
+        [InlineData(true, 2)]
+        public void FetchedRunIsServedFromTheCacheUnlessCachingIsOff(bool disableCaching, int requests)
+        {
+            using var backend = new BackendListener();
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            string runId = Guid.NewGuid().ToString("N");
+            string path = "/v9/gameruns/" + runId;
+            backend.Reply(path, 200, $"{{\"id\":\"{runId}\"}}");
+            backend.Reply(path, 200, $"{{\"id\":\"{runId}\"}}");
+            var fetched = new List<RunAggregateData>();
+
+            HadesNetworkCaller.GetGameRun(runId, fetched.Add, null, disableCaching);
+            Assert.True(WaitFor(() => fetched.Count == 1));
+            HadesNetworkCaller.GetGameRun(runId, fetched.Add, null, disableCaching);
+            Assert.True(WaitFor(() => fetched.Count == 2));
+
+            Assert.All(fetched, run => Assert.Equal(runId, run.GetID()));
+            Assert.Equal(requests, backend.To(path).Count());
+        }
+
         [Fact]
         public void FailedReportMarksTheGameOfflineAndIsNotReportedAgain()
         {
