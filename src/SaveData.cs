@@ -1524,7 +1524,7 @@ public class SaveData : BaseSaveData
 	    int currentVersion = 68;
 	    int fileVersion = GetVersion();
 
-	    for (int version = fileVersion; version < currentVersion; version++)
+	    for (int version = fileVersion; version < currentVersion && version == GetVersion(); version++)
 	    {
 		    // The 65 and 67 steps only bump the version number and change no data.
 		    if (version == 65)

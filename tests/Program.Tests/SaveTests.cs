@@ -142,6 +142,92 @@ namespace Program.Tests
             Assert.True(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-b"));
         }
 
+        /// <summary>Loads the single-player run as continuing it does, and says whether a run was there.</summary>
+        private static bool LoadRun(SaveManager save)
+        {
+            bool? loaded = null;
+            save.StartLoad(RunType.Class, "", ok => loaded = ok);
+            Assert.True(Frames(() => loaded != null));
+            return loaded.Value;
+        }
+
+        [Fact]
+        public void RunInProgressIsSavedAndLoadedBackAtTheNextLaunch()
+        {
+            SaveManager save = Launch();
+            save.ResetSave(RunType.Class);
+            save.SetGold(77);
+            // A run saved on its way into a section is continued at the destination.
+            save.SetGameSequence(SaveData.GameSequence.TransitioningIntoSection);
+            Settle();
+            Assert.Equal(77, FromFile<SaveData>(RunSavePath).GetGold());
+
+            save = Launch();
+            Assert.True(LoadRun(save));
+            Assert.Equal(RunType.Class, save.GetRunType());
+            Assert.Equal(77, save.GetGold());
+            Assert.Equal(SaveData.GameSequence.DestinationReached, save.GetGameSequence());
+        }
+
+        [Fact]
+        public void UnreadableProfileFallsBackToItsBackup()
+        {
+            SaveManager save = Launch();
+            save.UnlockPyreHeart("pyre-b");
+            Settle();
+            save.UnlockPyreHeart("pyre-c");
+            Settle();
+            File.WriteAllText(MetagamePath, "{\"saveVersion\":");
+
+            save = Launch();
+            // The backup is the profile as it was saved before the last save.
+            Assert.True(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-b"));
+            Assert.False(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-c"));
+        }
+
+        /// <summary>What a run save holds when the next launch reads it, and whether the run is kept.</summary>
+        public static IEnumerable<object[]> RunSaveFiles => new[]
+        {
+            new object[] { "missing", false },
+            new object[] { "empty", false },
+            new object[] { "unreadable", false },
+            // A version with no upgrade step is dropped; the one before the current one is upgraded.
+            new object[] { "version 64", false },
+            new object[] { "version 67", true },
+            new object[] { "current", true },
+        };
+
+        [Theory]
+        [MemberData(nameof(RunSaveFiles))]
+        public void RunSaveIsKeptOrReplacedByANewRunAsItsFileAllows(string file, bool kept)
+        {
+            SaveManager save = Launch();
+            save.ResetSave(RunType.Class);
+            save.SetGold(77);
+            save.Save();
+            Settle();
+            string json = File.ReadAllText(RunSavePath);
+            switch (file)
+            {
+                case "missing": File.Delete(RunSavePath); break;
+                case "empty": File.WriteAllText(RunSavePath, ""); break;
+                case "unreadable": File.WriteAllText(RunSavePath, json.Substring(0, json.Length / 2)); break;
+                case "version 64": File.WriteAllText(RunSavePath, json.Replace("\"saveVersion\":68", "\"saveVersion\":64")); break;
+                case "version 67": File.WriteAllText(RunSavePath, json.Replace("\"saveVersion\":68", "\"saveVersion\":67")); break;
+            }
+
+            save = Launch();
+            Assert.True(LoadRun(save));
+            Assert.Equal(kept ? 77 : 0, save.GetGold());
+            if (!kept)
+            {
+                // The run that wasn't kept is replaced by a new one, on disk at the current version.
+                SaveData onDisk = FromFile<SaveData>(RunSavePath);
+                Assert.Equal(SaveManager.SaveVersion, onDisk.GetVersion());
+                Assert.Equal(0, onDisk.GetGold());
+            }
+        }
+
         private static float MusicMixerLevel()
         {
             var audio = (LansaLix.Audio.CoreAudioSystemData)typeof(LansaLix.Audio.CoreAudioSystem).GetField("AudioSystemData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Get<LansaLix.Audio.CoreAudioSystem>());
