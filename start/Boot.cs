@@ -31,6 +31,16 @@ namespace Start
         static readonly (ScreenName name, ScreenManager.LoadScreenMode mode, Type screen)[] ScreenScenes =
         {
             (ScreenName.IntroStart, ScreenManager.LoadScreenMode.Single, typeof(IntroStartScreen)),
+            (ScreenName.FirstTimeSettings, ScreenManager.LoadScreenMode.Single, typeof(FirstTimeSettingsScreen)),
+            (ScreenName.IntroFmv, ScreenManager.LoadScreenMode.Single, typeof(IntroFmvScreen)),
+            (ScreenName.MainMenu, ScreenManager.LoadScreenMode.Single, typeof(MainMenuScreen)),
+            (ScreenName.Settings, ScreenManager.LoadScreenMode.Additive, typeof(SettingsScreen)),
+            (ScreenName.KeyMapping, ScreenManager.LoadScreenMode.Additive, typeof(KeyMappingScreen)),
+            (ScreenName.Dialog, ScreenManager.LoadScreenMode.Additive, typeof(DialogScreen)),
+            (ScreenName.Compendium, ScreenManager.LoadScreenMode.AdditiveFullScreen, typeof(CompendiumScreen)),
+            (ScreenName.CardDetails, ScreenManager.LoadScreenMode.Additive, typeof(CardDetailsScreen)),
+            (ScreenName.Credits, ScreenManager.LoadScreenMode.Single, typeof(CreditsScreen)),
+            (ScreenName.RunSetup, ScreenManager.LoadScreenMode.Single, typeof(RunSetupScreen)),
         };
 
         /// <summary>The boot scene's objects, one of each type, in the order they start.</summary>
@@ -88,6 +98,8 @@ namespace Start
             audioSystemData.MainMixer = new AudioMixer();
             audioSystemData.MusicMixer = new AudioMixer();
             Asset<AssetLoadingData>();
+            Asset<FmvPathsData>();
+            Asset<DialogueCollectionData>();
             Asset<BundlesAlwaysLoaded>();
             var languages = ScriptableObject.CreateInstance<LanguageSourceAsset>();
             languages.mSource.mLanguages.Add(new LanguageData { Name = "English", Code = "en" });
@@ -97,7 +109,10 @@ namespace Start
             // anything awakes, as in a scene load.
             Add<AppManager>();
             Add<LoadingScreen>().gameObject.AddComponent<Canvas>();
-            Add<InputManager>();
+            // The input manager's device drivers sit with it; the start scene's event system turns
+            // the input into UI events through the game's input module.
+            Beside<CoreInputDriverGamepad>(Beside<CoreInputDriverMouse>(Beside<CoreInputDriverKeyboard>(Add<InputManager>())));
+            Beside<GameInputModuleBridge>(Beside<CustomStandaloneInputModule>(Add<UnityEngine.EventSystems.EventSystem>()));
             Add<ScreenManager>();
             Add<PreferencesManager>();
             Add<LanguageManager>();
@@ -107,6 +122,8 @@ namespace Start
             Add<RunHistoryManager>();
             Add<GameStateManager>();
             Beside<CoreAudioSystem>(Add<SoundManager>());
+            Add<FileCacheManager>();
+            Add<GraphicsSettingsManager>();
             Add<AnalyticsManager>();
             Add<AchievementManager>();
             Add<StatusEffectManager>();
@@ -215,16 +232,37 @@ namespace Start
             }
         }
 
+        /// <summary>The parts that a screen's scene holds as a subclass of the type that their field names.</summary>
+        static readonly Dictionary<(Type owner, string field), Type> PartTypes = new Dictionary<(Type, string), Type>
+        {
+            { (typeof(MainMenuScreen), "startRunOptionsDialog"), typeof(StartRunOptionsDialog) },
+            { (typeof(Dialog), "transition"), typeof(ScreenFadeTransition) },
+        };
+
+        /// <summary>The prefabs that a screen's scene references: a template (kept inactive) of the game's class that the field names.</summary>
+        static readonly HashSet<(Type owner, string field)> Prefabs = new HashSet<(Type, string)>
+        {
+            (typeof(DialogScreen), "dialogPrefab"),
+        };
+
         /// <summary>
         /// A UI object's parts, as blank placeholders: a child object with the component that each
-        /// empty serialized reference of its class names (prefabs stay empty), their own parts likewise.
+        /// empty serialized reference of its class names (prefabs stay empty unless listed above),
+        /// their own parts likewise. A prefab's template, and a dialog or navigation layer that the
+        /// screen opens itself, wait hidden.
         /// </summary>
         static void Placeholders(Component owner, int depth = 0)
         {
-            foreach (FieldInfo field in SerializedFields(owner.GetType()).Where(f => f.DeclaringType == owner.GetType()))
+            foreach (FieldInfo field in SerializedFields(owner.GetType()))
             {
-                Type type = field.FieldType;
-                if (field.GetValue(owner) is UnityEngine.Object set && set != null || field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0)
+                Type type = PartTypes.TryGetValue((owner.GetType(), field.Name), out Type partType) ? partType : field.FieldType;
+                // A label that names the abstract text type is a UI text in the scene.
+                if (type == typeof(TMPro.TMP_Text))
+                    type = typeof(TMPro.TextMeshProUGUI);
+                if (field.GetValue(owner) is UnityEngine.Object set && set != null)
+                    continue;
+                bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (prefab && !Prefabs.Contains((owner.GetType(), field.Name)))
                     continue;
                 if (type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
                     continue;
@@ -238,7 +276,9 @@ namespace Start
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
                 field.SetValue(owner, part);
                 Deserialize(part);
-                if (depth < 2 && part.GetType().Assembly == GameAssembly)
+                if (prefab || part is INavigationLayer || part is ScreenDialog)
+                    go.SetActive(false);
+                if (depth < 3 && part.GetType().Assembly == GameAssembly)
                     Placeholders(part, depth + 1);
             }
         }
@@ -272,8 +312,13 @@ namespace Start
                 s_objects.Add(go);
                 SceneManager.MoveGameObjectToScene(go, scene);
                 go.AddComponent<Canvas>();
+                go.AddComponent<UnityEngine.UI.GraphicRaycaster>();
                 Component component = go.AddComponent(screen);
-                Deserialize(component);
+                Wire(component);
+                Placeholders(component);
+                // A video screen names the file that it plays (nothing is decoded).
+                if (component is FmvScreen fmv)
+                    fmv.SetFmv(name + ".mp4");
                 go.SetActive(true);
             }
         }

@@ -717,6 +717,15 @@ namespace LansaLix
 
 		public virtual void Awake()
 		{
+			// The gestures' windows (seconds) and deadzones (screen-normalized, or stick travel for
+			// Held and Tilt) that the drivers and the input data read; the gamepad driver reads Held
+			// as it registers below.
+			SetGestureSensitivity(InputGesture.Tap, new GestureSensitivity(0.3f, 0.02f));
+			SetGestureSensitivity(InputGesture.DoubleTap, new GestureSensitivity(0.4f, 0.02f));
+			SetGestureSensitivity(InputGesture.Drag, new GestureSensitivity(0f, 0.01f));
+			SetGestureSensitivity(InputGesture.Swipe, new GestureSensitivity(0.3f, 0.1f));
+			SetGestureSensitivity(InputGesture.Held, new GestureSensitivity(0f, 0.25f));
+			SetGestureSensitivity(InputGesture.Tilt, new GestureSensitivity(0f, 0.5f));
 			// Without mouse-and-keyboard support those drivers are disabled and left unregistered,
 			// so their slots stay null. Touch is never registered here.
 			if (AppManager.PlatformServices.SupportsFeature(PlatformFeature.MouseAndKeyboard))

@@ -30,6 +30,7 @@ namespace UnityEngine
             PlayerPrefs.ResetAll();
             Random.InitState(seed);
             Screen.ResetDisplay();
+            Input.ResetDevices();
             s_assets.Clear();
             SceneManagement.SceneManager.ResetScenes();
         }
@@ -39,6 +40,7 @@ namespace UnityEngine
         {
             Time.Advance(deltaTime);
             World.RunFrame();
+            Input.EndFrame();
         }
 
         public static int RunFrames(int count)
@@ -59,6 +61,11 @@ namespace UnityEngine
             }
             return done();
         }
+
+        /// <summary>Presses (down) or lets go of a key or mouse button, as a player would before the next frame.</summary>
+        public static void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);
+
+        public static void SetMousePosition(Vector2 position) => Input.SetMousePosition(position);
 
         public static void RegisterAsset(string key, object asset)
         {

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's Input: no device is attached, so no key, button or touch is ever down.
+// Stand-in for the Unity engine's Input: the keyboard and mouse that the host works through EngineHost (SetKey, SetMousePosition); no touch.
 namespace UnityEngine
 {
     public enum KeyCode
@@ -48,17 +48,47 @@ namespace UnityEngine
 
     public static class Input
     {
-        public static Vector3 mousePosition => Vector3.zero;
-        public static bool anyKeyDown => false;
+        static readonly System.Collections.Generic.HashSet<KeyCode> s_held = new System.Collections.Generic.HashSet<KeyCode>();
+        static readonly System.Collections.Generic.HashSet<KeyCode> s_down = new System.Collections.Generic.HashSet<KeyCode>();
+        static readonly System.Collections.Generic.HashSet<KeyCode> s_up = new System.Collections.Generic.HashSet<KeyCode>();
+        static Vector3 s_mousePosition;
+
+        public static Vector3 mousePosition => s_mousePosition;
+        public static bool anyKeyDown => s_down.Count > 0;
         public static bool multiTouchEnabled { get; set; } = true;
         public static int touchCount => 0;
 
         public static Touch GetTouch(int index) => throw new UnityException("Index out of bounds.");
-        public static bool GetKey(KeyCode key) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
+        public static bool GetKey(KeyCode key) => s_held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => s_up.Contains(KeyCode.Mouse0 + button);
+
+        /// <summary>The host presses or lets go of a key or mouse button; it counts as down (or up) for the next frame.</summary>
+        internal static void SetKey(KeyCode key, bool down)
+        {
+            if (down && s_held.Add(key))
+                s_down.Add(key);
+            else if (!down && s_held.Remove(key))
+                s_up.Add(key);
+        }
+
+        internal static void SetMousePosition(Vector2 position) => s_mousePosition = position;
+
+        /// <summary>The frame is over: presses and releases are no longer new.</summary>
+        internal static void EndFrame()
+        {
+            s_down.Clear();
+            s_up.Clear();
+        }
+
+        internal static void ResetDevices()
+        {
+            s_held.Clear();
+            EndFrame();
+            s_mousePosition = Vector3.zero;
+        }
     }
 
     public enum CursorMode
