@@ -213,7 +213,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
     }
 
     /// <summary>
-    /// Fires OnHarvest on the room owner, with the dead unit as the subject.
+    /// Fires the harvest trigger, OnAnyUnitDeathOnFloor, on the units in the dead unit's room.
     /// </summary>
     private IEnumerator ApplyHarvestTriggers(SpawnPoint spawnPoint,
         bool runTriggerQueue = true)

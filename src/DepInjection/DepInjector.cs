@@ -24,7 +24,6 @@ public static class DepInjector
             AddClient(client);
 
         providers.Add(provider);
-        DepInjectionBlockHelper.OnProviderAdded(provider);
 
         // Every client hears of the new provider before any is told that it is fully installed.
         foreach (IClient each in clients.ToArray())
