@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -66,6 +67,7 @@ namespace Start
             Unload();
             s_outerContext = SynchronizationContext.Current;
             EngineHost.Reset(dataPath, seed);
+            ShipStreamingAssets();
 
             // The game logs to a file under the data folder; its console provider shows the log too.
             Log.AddProvider(new LogProviderUnityConsole(false));
@@ -181,6 +183,24 @@ namespace Start
             int ahead = (int)(++s_frames * FrameTime * 1000f - s_clock.ElapsedMilliseconds);
             if (ahead > 0)
                 Thread.Sleep(ahead);
+        }
+
+        /// <summary>
+        /// The files a build ships in its StreamingAssets folder (the backend's address and the
+        /// like), where the engine reads them; a file already in the data folder stays.
+        /// </summary>
+        static void ShipStreamingAssets()
+        {
+            string shipped = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+            if (!Directory.Exists(shipped))
+                return;
+            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(Application.streamingAssetsPath, Path.GetRelativePath(shipped, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                if (!File.Exists(target))
+                    File.Copy(file, target);
+            }
         }
 
         public static T Get<T>() where T : Component => s_scene.OfType<T>().FirstOrDefault();
