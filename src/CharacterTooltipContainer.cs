@@ -132,7 +132,7 @@ public sealed class CharacterTooltipContainer : TooltipContainer
 		);
 		foreach ((TooltipContent content, bool isPriority) in tooltips)
 		{
-			ShowTooltip(content);
+			ShowTooltip(content, allowDuplicates: isPriority);
 		}
 
 		if (enableTooltips)

@@ -256,8 +256,8 @@ public sealed class PreferencesManager : MonoBehaviour, IProvider
 			}
 			catch (Exception exception)
 			{
-				// Write errors are logged here and not rethrown, even though the save task is
-				// created with throwException true.
+				// Write errors are logged here and not rethrown, so the save task's own error
+				// handler does not see them.
 				SaveManager.LogFileIOError(exception, "SaveManager_SaveErrorText", GetPreferencesFileName());
 			}
 		}
