@@ -57,10 +57,12 @@ namespace Program.Tests
                 Save.MarkOneTimeMessageComplete(message);
             Save.ResetSave(RunType.Class);
             Save.SetActiveSavePyreCharacter("DefaultPyre", "");
+            JsonUtility.FromJsonOverwrite("{\"health\":80,\"size\":1}", Save.GetActiveSavePyreCharacterData());
             var clans = new StartingConditions();
             clans.SetMainClass(Clan("MainClan").GetID(), 0);
             clans.SetSubClass(Clan("SubClan").GetID(), 0);
             Save.LoadClassesFromStartingConditions(clans);
+            Save.SetGameSequence(SaveData.GameSequence.InBattle);
             s_prefabs = new GameObject("Prefabs");
             s_prefabs.SetActive(false);
 
@@ -140,6 +142,42 @@ namespace Program.Tests
         /// has no map.
         /// </summary>
         public static List<string> Faults => Exceptions.FindAll(e => !e.Contains("CardUI.") && !e.Contains("HandUI.") && !e.Contains("GetNodeAtDistance"));
+
+        /// <summary>
+        /// The battle of these waves, as the game screen starts it, run to the deployment turn's
+        /// point where the player has control.
+        /// </summary>
+        public static void StartBattle(params CharacterData[][] waves)
+        {
+            Run(AllGameManagers.Instance.GetScenarioManager().StartNewScenario(Scenario(waves)));
+            Assert(EngineHost.RunUntil(() => Combat.ShouldShowEndTurnButton(), 3000), "the player never got control: " + string.Join("\n", Faults));
+        }
+
+        /// <summary>The player ends the turn; the battle runs on until the player has control again or it ends.</summary>
+        public static void EndTurn()
+        {
+            int turn = Combat.GetTurnCount();
+            Combat.EndMonsterTurn(null);
+            Assert(EngineHost.RunUntil(() => !Combat.GetIsRunningCombat() || Combat.GetTurnCount() > turn && Combat.ShouldShowEndTurnButton(), 6000),
+                "the turn did not come back: " + string.Join("\n", Faults));
+        }
+
+        /// <summary>A monster put on a floor, as a played unit card puts it.</summary>
+        public static CharacterState SpawnMonster(CharacterData data, int room)
+        {
+            CharacterState monster = null;
+            Run(Monsters.CreateMonsterState(data, null, room, made => monster = made));
+            return monster;
+        }
+
+        /// <summary>A status effect's data: its id, the class of its state, and its other serialized fields as JSON.</summary>
+        public static StatusEffectData Status(string id, string stateName, string json = "{}")
+        {
+            var status = JsonUtility.FromJson<StatusEffectData>(json);
+            Boot.SetField(status, "statusId", id);
+            Boot.SetField(status, "statusEffectStateName", stateName);
+            return status;
+        }
 
         /// <summary>A unit's data: its stats, and its other serialized fields as JSON.</summary>
         public static CharacterData Unit(int health, int attack, int size = 1, string json = null)
