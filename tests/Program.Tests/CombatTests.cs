@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Start;
+using TelleLin.Sts2.Core.Entities.Damage;
 using UnityEngine;
 using Xunit;
 
@@ -102,6 +103,98 @@ namespace Program.Tests
             Assert.Equal(0, CombatWorld.Save.GetTowerHP());
             Assert.Equal(CombatManager.Phase.EndOfCombat, Combat.GetCombatPhase());
             Assert.Equal(SaveData.GameSequence.GameOver, CombatWorld.Save.GetGameSequence());
+        }
+
+        static StatusEffectData Armor => CombatWorld.Status("armor", "StatusEffectArmorState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPreAttackedArmor},\"paramInt\":1,\"removeWhenTriggered\":true}}");
+        static StatusEffectData Poison => CombatWorld.Status("poison", "StatusEffectPoisonState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPostCombatPoison},\"paramInt\":1,\"removeStackAtEndOfTurn\":true}}");
+        static StatusEffectData Spikes => CombatWorld.Status("spikes", "StatusEffectSpikesState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnAttacked},\"paramInt\":1}}");
+        static StatusEffectData Piercing => CombatWorld.Status("piercing", "StatusEffectPiercingState");
+
+        /// <summary>A battle on its first turn with a hero, and a monster on the hero's floor.</summary>
+        static (CharacterState hero, CharacterState monster) HeroAndMonster(CharacterData hero, CharacterData monster)
+        {
+            CombatWorld.StartBattle(new[] { hero });
+            CharacterState spawned = CombatWorld.SpawnMonster(monster, 0);
+            CombatWorld.EndTurn();
+            return (CombatWorld.Heroes.GetCharacter(0), spawned);
+        }
+
+        static void Damage(int amount, CharacterState target, CharacterState attacker = null, Damage.Type type = TelleLin.Sts2.Core.Entities.Damage.Damage.Type.Default)
+        {
+            CombatWorld.Run(Combat.ApplyDamageToTarget(amount, target, new CombatManager.ApplyDamageToTargetParameters { selfTarget = attacker, damageType = type }));
+        }
+
+        [Theory]
+        [InlineData(3, false, 0, 2)]
+        [InlineData(8, false, 3, 0)]
+        [InlineData(3, true, 3, 5)]
+        public void ArmorSoaksDamageAndSpendsTheStacksItUsesUnlessTheAttackPierces(int damage, bool piercing, int hpLost, int armorLeft)
+        {
+            CombatWorld.Start(Armor, Piercing);
+            var (hero, monster) = HeroAndMonster(CombatWorld.Unit(30, 0), CombatWorld.Unit(20, 0));
+            monster.AddStatusEffect("armor", 2);
+            monster.AddStatusEffect("armor", 3);
+            if (piercing)
+                hero.AddStatusEffect("piercing", 1);
+
+            Damage(damage, monster, hero, TelleLin.Sts2.Core.Entities.Damage.Damage.Type.DirectAttack);
+
+            Assert.Equal(20 - hpLost, monster.GetHP());
+            Assert.Equal(armorLeft, monster.GetStatusEffectStacks("armor"));
+        }
+
+        [Theory]
+        [InlineData(TelleLin.Sts2.Core.Entities.Damage.Damage.Type.DirectAttack, 2)]
+        [InlineData(TelleLin.Sts2.Core.Entities.Damage.Damage.Type.Trample, 2)]
+        [InlineData(TelleLin.Sts2.Core.Entities.Damage.Damage.Type.Default, 0)]
+        [InlineData(TelleLin.Sts2.Core.Entities.Damage.Damage.Type.Poison, 0)]
+        public void SpikesHurtTheAttackerOnlyForBlowsThatStrikeTheUnit(Damage.Type type, int attackerHpLost)
+        {
+            CombatWorld.Start(Spikes);
+            var (hero, monster) = HeroAndMonster(CombatWorld.Unit(30, 0), CombatWorld.Unit(20, 0));
+            monster.AddStatusEffect("spikes", 2);
+
+            Damage(3, monster, hero, type);
+
+            Assert.Equal(17, monster.GetHP());
+            Assert.Equal(30 - attackerHpLost, hero.GetHP());
+        }
+
+        [Fact]
+        public void PoisonStacksHurtsAfterEachCombatAndLosesAStackAtEachTurnsEnd()
+        {
+            CombatWorld.Start(Poison);
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(10, 0) });
+            CombatWorld.EndTurn();
+            CharacterState hero = CombatWorld.Heroes.GetCharacter(0);
+            hero.AddStatusEffect("poison", 1);
+            hero.AddStatusEffect("poison", 1);
+            Assert.Equal(2, hero.GetStatusEffectStacks("poison"));
+
+            CombatWorld.EndTurn();
+            Assert.Equal(8, hero.GetHP());
+            Assert.Equal(1, hero.GetStatusEffectStacks("poison"));
+
+            CombatWorld.EndTurn();
+            Assert.Equal(7, hero.GetHP());
+            Assert.False(hero.HasStatusEffect("poison"));
+        }
+
+        [Fact]
+        public void AUnitsTriggersFireWhenItIsHitAndWhenItDies()
+        {
+            CombatWorld.Start(Armor);
+            string armorWhenHit = $"{{\"triggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnHit},\"effects\":[{{\"effectStateName\":\"CardEffectAddStatusEffect\",\"targetMode\":{(int)TargetMode.Self},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":2}}]}}]}}]}}";
+            string damageWhenDying = $"{{\"triggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnDeath},\"effects\":[{{\"effectStateName\":\"CardEffectDamage\",\"targetMode\":{(int)TargetMode.Room},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramInt\":4}}]}}]}}";
+            var (hero, monster) = HeroAndMonster(CombatWorld.Unit(5, 3, json: damageWhenDying), CombatWorld.Unit(20, 10, json: armorWhenHit));
+
+            CombatWorld.EndTurn();
+
+            // The hero's blow (3) gives the monster 2 armor; the dying hero's 4 damage spends it
+            // (2 get through) and, as a hit, gives 2 more.
+            Assert.True(hero.IsDead);
+            Assert.Equal(20 - 3 - 2, monster.GetHP());
+            Assert.Equal(2, monster.GetStatusEffectStacks("armor"));
         }
 
         sealed class NoMoreHeroesListener : ICharacterNotifications

@@ -47,6 +47,16 @@ namespace Program.Tests
             var statusEffectsData = Data<StatusEffectsData>("{}");
             Boot.SetField(statusEffectsData, "statusEffectData", new List<StatusEffectData>(statusEffects));
             Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "statusEffectsData", statusEffectsData);
+            // The look of the statuses' and triggers' icons: one plain background for each kind.
+            var display = Data<StatusEffectsDisplayData>("{}");
+            var statusBackgrounds = (StatusEffectsDisplayData.StatusEffectBgDict)Boot.GetField(display, "statusEffectBackgroundData");
+            foreach (StatusEffectData.DisplayCategory category in System.Enum.GetValues(typeof(StatusEffectData.DisplayCategory)))
+                statusBackgrounds[category] = new StatusEffectsDisplayData.IconBgData();
+            var triggerBackgrounds = (StatusEffectsDisplayData.TriggerBgDict)Boot.GetField(display, "triggerBackgroundData");
+            foreach (CharacterTriggerData.DisplayCategory category in System.Enum.GetValues(typeof(CharacterTriggerData.DisplayCategory)))
+                triggerBackgrounds[category] = new StatusEffectsDisplayData.IconBgData();
+            Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "displayData", display);
+            Boot.SetField(AllGameManagers.Instance.GetPreferencesManager(), "colorDisplayData", Data<ColorDisplayData>("{}"));
 
             ((List<SoundManager.BattleMusicTrack>)Boot.GetField(AllGameManagers.Instance.GetSoundManager(), "battleMusicTracks")).Add(new SoundManager.BattleMusicTrack());
 
