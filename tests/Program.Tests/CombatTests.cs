@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Start;
-using TelleLin.Sts2.Core.Entities.Damage;
+using DamageType = TelleLin.Sts2.Core.Entities.Damage.Damage.Type;
 using UnityEngine;
 using Xunit;
 
@@ -119,7 +119,8 @@ namespace Program.Tests
             return (CombatWorld.Heroes.GetCharacter(0), spawned);
         }
 
-        static void Damage(int amount, CharacterState target, CharacterState attacker = null, Damage.Type type = TelleLin.Sts2.Core.Entities.Damage.Damage.Type.Default)
+        /// <summary>Damage dealt to a unit as an effect deals it, by the attacker if one is given.</summary>
+        static void Strike(int amount, CharacterState target, CharacterState attacker, DamageType type)
         {
             CombatWorld.Run(Combat.ApplyDamageToTarget(amount, target, new CombatManager.ApplyDamageToTargetParameters { selfTarget = attacker, damageType = type }));
         }
@@ -137,24 +138,24 @@ namespace Program.Tests
             if (piercing)
                 hero.AddStatusEffect("piercing", 1);
 
-            Damage(damage, monster, hero, TelleLin.Sts2.Core.Entities.Damage.Damage.Type.DirectAttack);
+            Strike(damage, monster, hero, DamageType.DirectAttack);
 
             Assert.Equal(20 - hpLost, monster.GetHP());
             Assert.Equal(armorLeft, monster.GetStatusEffectStacks("armor"));
         }
 
         [Theory]
-        [InlineData(TelleLin.Sts2.Core.Entities.Damage.Damage.Type.DirectAttack, 2)]
-        [InlineData(TelleLin.Sts2.Core.Entities.Damage.Damage.Type.Trample, 2)]
-        [InlineData(TelleLin.Sts2.Core.Entities.Damage.Damage.Type.Default, 0)]
-        [InlineData(TelleLin.Sts2.Core.Entities.Damage.Damage.Type.Poison, 0)]
-        public void SpikesHurtTheAttackerOnlyForBlowsThatStrikeTheUnit(Damage.Type type, int attackerHpLost)
+        [InlineData(DamageType.DirectAttack, 2)]
+        [InlineData(DamageType.Trample, 2)]
+        [InlineData(DamageType.Default, 0)]
+        [InlineData(DamageType.Poison, 0)]
+        public void SpikesHurtTheAttackerOnlyForBlowsThatStrikeTheUnit(DamageType type, int attackerHpLost)
         {
             CombatWorld.Start(Spikes);
             var (hero, monster) = HeroAndMonster(CombatWorld.Unit(30, 0), CombatWorld.Unit(20, 0));
             monster.AddStatusEffect("spikes", 2);
 
-            Damage(3, monster, hero, type);
+            Strike(3, monster, hero, type);
 
             Assert.Equal(17, monster.GetHP());
             Assert.Equal(30 - attackerHpLost, hero.GetHP());
