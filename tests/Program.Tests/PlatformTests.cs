@@ -63,8 +63,18 @@ namespace Program.Tests
         private static string ConfigFor(string apiRoot, string environment = "Development") =>
             $"{{\"apiRoot\":\"{apiRoot}\",\"apiVersion\":\"v9\",\"environment\":\"{environment}\",\"environmentAuthenticationKey\":\"env-key\"}}";
 
-        private static bool WaitFor(Func<bool> done) =>
-            EngineHost.RunUntil(() => { Thread.Sleep(2); return done(); }, 3000);
+        /// <summary>Frames, as the start runs them, until done; the backend answers on its own thread.</summary>
+        private static bool WaitFor(Func<bool> done)
+        {
+            for (int frame = 0; frame < 3000; frame++)
+            {
+                if (done())
+                    return true;
+                Boot.Frame();
+                Thread.Sleep(1);
+            }
+            return done();
+        }
 
         private static string TempDir() => Path.Combine(Path.GetTempPath(), "platform-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -174,6 +184,28 @@ namespace Program.Tests
             int first = Array.IndexOf(paths, "/v9/errors");
             Assert.Equal(2, paths.Count(p => p == "/v9/errors"));
             Assert.Contains("/v9/access/authenticate", paths.Skip(first + 1).TakeWhile(p => p != "/v9/errors"));
+        }
+
+        [Theory]
+        [InlineData(false, 1)]
+        [InlineData(true, 2)]
+        public void FetchedRunIsServedFromTheCacheUnlessCachingIsOff(bool disableCaching, int requests)
+        {
+            using var backend = new BackendListener();
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            string runId = Guid.NewGuid().ToString("N");
+            string path = "/v9/gameruns/" + runId;
+            backend.Reply(path, 200, $"{{\"id\":\"{runId}\"}}");
+            backend.Reply(path, 200, $"{{\"id\":\"{runId}\"}}");
+            var fetched = new List<RunAggregateData>();
+
+            HadesNetworkCaller.GetGameRun(runId, fetched.Add, null, disableCaching);
+            Assert.True(WaitFor(() => fetched.Count == 1));
+            HadesNetworkCaller.GetGameRun(runId, fetched.Add, null, disableCaching);
+            Assert.True(WaitFor(() => fetched.Count == 2));
+
+            Assert.All(fetched, run => Assert.Equal(runId, run.GetID()));
+            Assert.Equal(requests, backend.To(path).Count());
         }
 
         [Fact]
@@ -290,7 +322,7 @@ namespace Program.Tests
             try
             {
                 go.SetActive(true);
-                EngineHost.RunFrame();
+                Boot.Frame();
 
                 RichPresenceManager.RichPresenceData presence = receiver.presence.Last();
                 Assert.Equal(RichPresenceManager.RichPresenceState.NoRun, presence.state);
