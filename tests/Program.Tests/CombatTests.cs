@@ -105,6 +105,30 @@ namespace Program.Tests
             Assert.Equal(SaveData.GameSequence.GameOver, CombatWorld.Save.GetGameSequence());
         }
 
+        [Fact]
+        public void AnOuterTrainBossFollowsTheWavesTurnsRelentlessWhenTheyAreSpentAndItsDeathWinsTheBattle()
+        {
+            CombatWorld.Start(CombatWorld.Status("relentless", "StatusEffectRelentlessState"));
+            string actions = "{\"isOuterTrainBoss\":true,\"bossActionGroups\":[{\"_actions\":[{\"_actionBehaviorName\":\"RandomBossActionBehavior\",\"_actionEffects\":[]}]}]}";
+            CombatWorld.StartBattle(CombatWorld.BossScenario(CombatWorld.Unit(15, 2, json: actions), new[] { CombatWorld.Unit(3, 1) }));
+            CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(50, 20), 0);
+            bool won = false;
+            Combat.combatFinishedSignal.AddListener(() => won = true);
+
+            CombatWorld.EndTurn();
+            CharacterState boss = CombatWorld.Heroes.GetOuterTrainBossCharacter();
+            Assert.NotNull(boss);
+            Assert.Equal(monster.GetCurrentRoomIndex(), boss.GetCurrentRoomIndex());
+            Assert.Equal(BossState.AttackPhase.Relentless, boss.GetBossState().GetCurrentAttackPhase());
+            Assert.True(boss.HasStatusEffect("relentless"));
+
+            while (!boss.IsDead && Combat.GetTurnCount() < 4)
+                CombatWorld.EndTurn();
+
+            Assert.True(boss.IsDead);
+            Assert.True(won);
+        }
+
         static StatusEffectData Armor => CombatWorld.Status("armor", "StatusEffectArmorState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPreAttackedArmor},\"paramInt\":1,\"removeWhenTriggered\":true}}");
         static StatusEffectData Poison => CombatWorld.Status("poison", "StatusEffectPoisonState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPostCombatPoison},\"paramInt\":1,\"removeStackAtEndOfTurn\":true}}");
         static StatusEffectData Spikes => CombatWorld.Status("spikes", "StatusEffectSpikesState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnAttacked},\"paramInt\":1}}");

@@ -115,7 +115,7 @@ namespace Program.Tests
                 var mesh = new GameObject("Mesh");
                 mesh.transform.SetParent(ui.transform);
                 mesh.AddComponent<MeshFilter>().mesh = new Mesh();
-                mesh.AddComponent<MeshRenderer>().material = new Material((Shader)null);
+                mesh.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
                 mesh.AddComponent<LansaLix.CharacterUIMesh>();
             });
             Boot.SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
@@ -140,7 +140,16 @@ namespace Program.Tests
             Loaded(Save.GetDefaultTrainData(), train);
             Boot.SetField(Save.GetDefaultTrainData(), "pyreRoom", Loaded(Data<RoomData>("{\"isPyreRoom\":true}"), RoomPrefab<PyreRoomState>("PyreRoom")));
             Loaded(Save.GetDefaultRoomData(), RoomPrefab<RoomState>("Room"));
-            Boot.SetField(Save, "bossRoomVfxData", Data<BossRoomVfxData>("{}"));
+            // The rooms' effects for a boss of each affinity.
+            var bossRoomVfx = Data<BossRoomVfxData>("{}");
+            foreach (TitanAffinity affinity in System.Enum.GetValues(typeof(TitanAffinity)))
+            {
+                var affinityVfx = new BossRoomAffinityVfxData();
+                Boot.Deserialize(affinityVfx);
+                Boot.SetField(affinityVfx, "affinity", affinity);
+                ((List<BossRoomAffinityVfxData>)Boot.GetField(bossRoomVfx, "affinityVfxDatas")).Add(affinityVfx);
+            }
+            Boot.SetField(Save, "bossRoomVfxData", bossRoomVfx);
 
             Assert(EngineHost.RunUntil(() => AllGameManagers.Instance.AreMainSceneOnlyManagersInitialized(), 60), "managers");
             Exceptions.Clear();
@@ -157,9 +166,11 @@ namespace Program.Tests
         /// The battle of these waves, as the game screen starts it, run to the deployment turn's
         /// point where the player has control.
         /// </summary>
-        public static void StartBattle(params CharacterData[][] waves)
+        public static void StartBattle(params CharacterData[][] waves) => StartBattle(Scenario(waves));
+
+        public static void StartBattle(ScenarioData scenario)
         {
-            Run(AllGameManagers.Instance.GetScenarioManager().StartNewScenario(Scenario(waves)));
+            Run(AllGameManagers.Instance.GetScenarioManager().StartNewScenario(scenario));
             Assert(EngineHost.RunUntil(() => Combat.ShouldShowEndTurnButton(), 3000), "the player never got control: " + string.Join("\n", Faults));
         }
 
@@ -232,6 +243,16 @@ namespace Program.Tests
             return clan;
         }
 
+        /// <summary>A battle whose waves end with an outer train boss.</summary>
+        public static ScenarioData BossScenario(CharacterData boss, params CharacterData[][] waves)
+        {
+            ScenarioData scenario = Scenario(waves);
+            var pattern = (SpawnPatternData)Boot.GetField(scenario, "spawnPattern");
+            Boot.SetField(pattern, "bossType", SpawnPatternData.BossType.OuterTrainBoss);
+            Boot.SetField(pattern, "bossCharacter", boss);
+            return scenario;
+        }
+
         /// <summary>A data asset with its serialized fields given as JSON.</summary>
         public static T Data<T>(string json) where T : ScriptableObject
         {
@@ -257,7 +278,14 @@ namespace Program.Tests
         static GameObject RoomPrefab<T>(string name) where T : RoomState
         {
             GameObject room = Prefab(name);
-            Part(room.AddComponent<T>());
+            T state = Part(room.AddComponent<T>());
+            // Where an outer train boss stands in each of its phases, and how the camera shows it.
+            var anchors = new List<LansaLix.BossAnchor>();
+            foreach (BossState.AttackPhase phase in System.Enum.GetValues(typeof(BossState.AttackPhase)))
+                anchors.Add(New<LansaLix.BossAnchor>(room.transform, anchor => Boot.SetField(anchor, "_attackPhase", phase)));
+            Boot.SetField(state, "_bossAnchors", anchors.ToArray());
+            foreach (SpawnPatternData.BossType boss in System.Enum.GetValues(typeof(SpawnPatternData.BossType)))
+                ((List<RoomState.BossCameraInfo>)Boot.GetField(state, "_bossCameraInfo")).Add(new RoomState.BossCameraInfo { bossType = boss });
             return room;
         }
 
