@@ -84,6 +84,26 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TheBattlePreviewForeseesTheRoomCombatWithoutChangingTheUnits()
+        {
+            CombatWorld.Start();
+            var (hero, monster) = HeroAndMonster(CombatWorld.Unit(5, 3), CombatWorld.Unit(20, 10));
+
+            Assert.True(EngineHost.RunUntil(() => Combat.CombatPreviewState == CharacterState.CombatPreviewState.On, 120));
+            Assert.Equal(17, monster.PreviewHP());
+            Assert.Equal(-3, monster.PreviewDamageDelta);
+            Assert.True(hero.WillDieInPreview());
+            Assert.Equal(20, monster.GetHP());
+            Assert.Equal(5, hero.GetHP());
+            Assert.False(CombatWorld.Save.PreviewMode);
+
+            CombatWorld.EndTurn();
+
+            Assert.Equal(17, monster.GetHP());
+            Assert.True(hero.IsDead);
+        }
+
+        [Fact]
         public void AHeroClimbsAFloorEachTurnAndDestroyingThePyreLosesTheBattle()
         {
             CombatWorld.Start();
