@@ -149,6 +149,21 @@ namespace Program.Tests
             Assert.True(won);
         }
 
+        [Theory]
+        [InlineData(3, true)]
+        [InlineData(4, false)]
+        public void AFloorTakesAUnitOnlyIfItsSizeStillFitsTheFloorsCapacity(int size, bool fits)
+        {
+            CombatWorld.Start();
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 1) });
+            CombatWorld.SpawnMonster(CombatWorld.Unit(10, 1, size: 2), 1);
+            Assert.Equal(5, CombatWorld.Save.GetCharacterCapacityPerFloor());
+
+            SpawnPoint drop = CombatWorld.Rooms.GetFirstEmptyMonsterPoint(1);
+
+            Assert.Equal(fits, CombatWorld.Monsters.GetCanSpawnMonster(1, drop, size));
+        }
+
         static StatusEffectData Armor => CombatWorld.Status("armor", "StatusEffectArmorState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPreAttackedArmor},\"paramInt\":1,\"removeWhenTriggered\":true}}");
         static StatusEffectData Poison => CombatWorld.Status("poison", "StatusEffectPoisonState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPostCombatPoison},\"paramInt\":1,\"removeStackAtEndOfTurn\":true}}");
         static StatusEffectData Spikes => CombatWorld.Status("spikes", "StatusEffectSpikesState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnAttacked},\"paramInt\":1}}");
