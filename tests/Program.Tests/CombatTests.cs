@@ -240,6 +240,21 @@ namespace Program.Tests
             Assert.False(hero.HasStatusEffect("poison"));
         }
 
+        [Theory]
+        [InlineData("{}", 3)]
+        [InlineData("{\"removeStackAtEndOfTurn\":true}", 2)]
+        [InlineData("{\"removeAtEndOfTurn\":true}", 0)]
+        public void AtTheTurnsEndAStatusLosesAStackOrAllOfThemOrNoneAsItsDataSays(string json, int stacksLeft)
+        {
+            CombatWorld.Start(CombatWorld.Status("buff", "StatusEffectBuffState", json));
+            var (_, monster) = HeroAndMonster(CombatWorld.Unit(30, 0), CombatWorld.Unit(20, 0));
+            monster.AddStatusEffect("buff", 3);
+
+            CombatWorld.EndTurn();
+
+            Assert.Equal(stacksLeft, monster.GetStatusEffectStacks("buff"));
+        }
+
         [Fact]
         public void AUnitsTriggersFireWhenItIsHitAndWhenItDies()
         {
