@@ -60,8 +60,8 @@ namespace Program.Tests
 
             ((List<SoundManager.BattleMusicTrack>)Boot.GetField(AllGameManagers.Instance.GetSoundManager(), "battleMusicTracks")).Add(new SoundManager.BattleMusicTrack());
 
-            // A run starts; the game scene comes in.
-            // A player past the tutorial battle and its tips.
+            // A player past the tutorial battle and its tips starts a run, in battle; the game
+            // scene comes in.
             Save.GetMetagameSave().SetHasSeenFtueScenario();
             foreach (OneTimeMessage message in System.Enum.GetValues(typeof(OneTimeMessage)))
                 Save.MarkOneTimeMessageComplete(message);
@@ -87,14 +87,15 @@ namespace Program.Tests
                     panel.gameObject.AddComponent<Canvas>();
                 BlankPrefabs(ui);
             });
+            // The room UI and the scene's other parts that the managers name.
             foreach (Component manager in new Component[] { Combat, Heroes, Monsters, Rooms, Boot.Get<ScenarioManager>() })
+            {
                 SetFieldIfAny(manager, "roomUI", roomUI);
-            // The scene's other parts that the managers name.
-            foreach (Component manager in new Component[] { Combat, Heroes, Monsters, Rooms, Boot.Get<ScenarioManager>() })
                 foreach (FieldInfo field in manager.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
                     if (field.IsDefined(typeof(SerializeField)) && typeof(MonoBehaviour).IsAssignableFrom(field.FieldType) && !typeof(IProvider).IsAssignableFrom(field.FieldType)
                         && !field.FieldType.IsAbstract && !field.Name.Contains("Prefab") && field.GetValue(manager) as Object == null)
                         field.SetValue(manager, New(field.FieldType, null));
+            }
             // As the game screen hands them over when it comes in.
             Heroes.SetVFXManager(AllGameManagers.Instance.GetGameVfxManager());
             Heroes.SetSoundManager(AllGameManagers.Instance.GetSoundManager());
