@@ -220,6 +220,20 @@ namespace Program.Tests
             Assert.Equal(30 - attackerHpLost, hero.GetHP());
         }
 
+        [Theory]
+        [InlineData(DamageType.DirectAttack, true, true)]
+        [InlineData(DamageType.Splash, true, true)]
+        [InlineData(DamageType.Trample, true, true)]
+        [InlineData(DamageType.Default, true, false)]
+        [InlineData(DamageType.Spikes, false, false)]
+        [InlineData(DamageType.Poison, false, false)]
+        [InlineData(DamageType.Corruption, true, false)]
+        public void OnlyBlowsCountAsAttacksAndOnlySpikesAndPoisonSpareTheOnAttackedStatuses(DamageType type, bool triggersOnAttacked, bool isAnAttack)
+        {
+            Assert.Equal(triggersOnAttacked, TelleLin.Sts2.Core.Entities.Damage.Damage.CheckTypeTriggersOnAttackedStatuses(type));
+            Assert.Equal(isAnAttack, TelleLin.Sts2.Core.Entities.Damage.Damage.CheckTypeCompatibleWithOnAttackingTrigger(type));
+        }
+
         [Fact]
         public void PoisonStacksHurtsAfterEachCombatAndLosesAStackAtEachTurnsEnd()
         {
