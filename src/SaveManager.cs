@@ -872,6 +872,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     private IEnumerator TryAutoRunscriptAfterInitializationDelay()
     {
         yield return null;
+        yield return new WaitUntil(() => hasLoadedMetagame);
         CheatManager.TryAutoRunscriptWhenLoaded();
     }
 }
