@@ -241,6 +241,30 @@ namespace Start
             (typeof(DialogScreen), "dialogPrefab"),
         };
 
+        /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
+        static readonly Dictionary<(Type owner, string field), string> SharedParts = new Dictionary<(Type, string), string>
+        {
+            { (typeof(SettingsScreen), "screenTransition"), "pauseDialog" },
+        };
+
+        /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
+        static readonly HashSet<(Type owner, string field)> GroupedParts = new HashSet<(Type, string)>
+        {
+            (typeof(PauseDialog), "restartBattleButton"),
+        };
+
+        /// <summary>The lists of parts that a screen's scene fills, with how many it holds.</summary>
+        static readonly Dictionary<(Type owner, string field), int> ListParts = new Dictionary<(Type, string), int>
+        {
+            { (typeof(CompendiumSectionChecklist), "checklistPages"), 2 },
+        };
+
+        /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
+        static readonly Dictionary<(Type owner, string field), Type> ListViews = new Dictionary<(Type, string), Type>
+        {
+            { (typeof(KeyMappingScreen), "layout"), typeof(KeyMappingRow) },
+        };
+
         /// <summary>
         /// A UI object's parts, as blank placeholders: a child object with the component that each
         /// empty serialized reference of its class names (prefabs stay empty unless listed above),
@@ -255,8 +279,28 @@ namespace Start
                 // A label that names the abstract text type is a UI text in the scene.
                 if (type == typeof(TMPro.TMP_Text))
                     type = typeof(TMPro.TextMeshProUGUI);
+                if (ListParts.TryGetValue((owner.GetType(), field.Name), out int count))
+                {
+                    var list = (IList)field.GetValue(owner);
+                    Type itemType = field.FieldType.GetGenericArguments()[0];
+                    for (int i = list.Count; i < count; i++)
+                    {
+                        var item = new GameObject(field.Name + i);
+                        item.transform.SetParent(owner.transform);
+                        Component itemPart = item.AddComponent(itemType);
+                        Deserialize(itemPart);
+                        list.Add(itemPart);
+                        Placeholders(itemPart, depth + 1);
+                    }
+                    continue;
+                }
                 if (field.GetValue(owner) is UnityEngine.Object set && set != null)
                     continue;
+                if (SharedParts.TryGetValue((owner.GetType(), field.Name), out string shared))
+                {
+                    field.SetValue(owner, GetField(owner, shared));
+                    continue;
+                }
                 bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
                 if (prefab && !Prefabs.Contains((owner.GetType(), field.Name)))
                     continue;
@@ -270,6 +314,12 @@ namespace Start
                     continue;
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
+                if (GroupedParts.Contains((owner.GetType(), field.Name)))
+                {
+                    var group = new GameObject(field.Name + "Group");
+                    group.transform.SetParent(owner.transform);
+                    go.transform.SetParent(group.transform);
+                }
                 if (type == typeof(GameObject))
                 {
                     field.SetValue(owner, go);
@@ -282,6 +332,14 @@ namespace Start
                     go.SetActive(false);
                 if (depth < 3 && part.GetType().Assembly == GameAssembly)
                     Placeholders(part, depth + 1);
+                if (ListViews.TryGetValue((owner.GetType(), field.Name), out Type viewType))
+                {
+                    var view = new GameObject(viewType.Name);
+                    view.transform.SetParent(part.transform);
+                    Component viewPart = view.AddComponent(viewType);
+                    Deserialize(viewPart);
+                    Placeholders(viewPart, depth + 1);
+                }
             }
         }
 

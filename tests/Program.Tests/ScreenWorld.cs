@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using LansaLix.Loading;
+using Start;
+using UnityEngine;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The booted game on its title screen, for the screen tests, and the player's hands: keys, the
+    /// mouse, and a click on a part of a screen.
+    /// </summary>
+    internal static class ScreenWorld
+    {
+        public static ScreenManager Screens => Boot.Get<ScreenManager>();
+        public static SaveManager Save => Boot.Get<SaveManager>();
+        public static PreferencesManager Preferences => Boot.Get<PreferencesManager>();
+
+        /// <summary>Boots; <paramref name="beforeFrames"/> sees the world before its first frame.</summary>
+        public static void ToTitle(Action beforeFrames = null)
+        {
+            Boot.Start(Path.Combine(Path.GetTempPath(), "screen-test-" + Guid.NewGuid().ToString("N")));
+            beforeFrames?.Invoke();
+            Until(() => Screens.GetTopFullScreen() == ScreenName.IntroStart && !LoadingScreen.IsWorking());
+        }
+
+        /// <summary>A player who has played the first run, so the game no longer sends them into it.</summary>
+        public static void ReturningPlayer()
+        {
+            Save.GetMetagameSave().SetHasSeenFtueScenario();
+            Save.ResetSave(RunType.Class, string.Empty);
+        }
+
+        public static MainMenuScreen ToMainMenu()
+        {
+            ReturningPlayer();
+            Screens.ShowScreen(ScreenName.MainMenu);
+            Until(() => Screens.GetScreen(ScreenName.MainMenu) is MainMenuScreen menu && menu.IsInteractable() && !LoadingScreen.IsWorking());
+            return (MainMenuScreen)Screens.GetScreen(ScreenName.MainMenu);
+        }
+
+        public static bool Until(Func<bool> done, int maxFrames = 600)
+        {
+            for (int i = 0; i < maxFrames && !done(); i++)
+                Boot.Frame();
+            return done();
+        }
+
+        public static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+                Boot.Frame();
+        }
+
+        public static void Press(KeyCode key)
+        {
+            EngineHost.SetKey(key, true);
+            Boot.Frame();
+            EngineHost.SetKey(key, false);
+            Boot.Frame();
+        }
+
+        /// <summary>
+        /// A mouse click on a part of a screen: the part gets a drawn, hit-tested rect at the middle
+        /// of the screen (the scene's art), and the mouse goes there and clicks.
+        /// </summary>
+        public static void Click(Component part)
+        {
+            var rect = part.GetComponent<RectTransform>() ?? part.gameObject.AddComponent<RectTransform>();
+            rect.position = new Vector3(960f, 540f, 0f);
+            if (part.GetComponent<UnityEngine.UI.Graphic>() == null)
+                part.gameObject.AddComponent<UnityEngine.UI.Image>();
+            EngineHost.SetMousePosition(new Vector2(960f, 540f));
+            Boot.Frame();
+            Press(KeyCode.Mouse0);
+            // Off again, so that the next click's part is the only one under the mouse.
+            rect.position = new Vector3(-1000f, -1000f, 0f);
+        }
+
+        /// <summary>A part of a screen, as its scene sets it.</summary>
+        public static T Part<T>(object owner, string field) => (T)Boot.GetField(owner, field);
+    }
+}
