@@ -66,6 +66,8 @@ namespace Start
             Unload();
             s_outerContext = SynchronizationContext.Current;
             EngineHost.Reset(dataPath, seed);
+            // The localization plug-in's sources were the old world's assets; the new world loads its own.
+            LocalizationManager.Sources.Clear();
 
             // The game logs to a file under the data folder; its console provider shows the log too.
             Log.AddProvider(new LogProviderUnityConsole(false));
@@ -257,19 +259,21 @@ namespace Start
         static readonly Dictionary<(Type owner, string field), int> ListParts = new Dictionary<(Type, string), int>
         {
             { (typeof(CompendiumSectionChecklist), "checklistPages"), 2 },
+            { (typeof(SpriteSwapper), "sprites"), 2 },
         };
 
         /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
-        static readonly Dictionary<(Type owner, string field), Type> ListViews = new Dictionary<(Type, string), Type>
+        static readonly Dictionary<(Type owner, string field), Type[]> ListViews = new Dictionary<(Type, string), Type[]>
         {
-            { (typeof(KeyMappingScreen), "layout"), typeof(KeyMappingRow) },
+            { (typeof(KeyMappingScreen), "layout"), new[] { typeof(KeyMappingRow) } },
+            { (typeof(GameUISelectableDropdown), "dropdownList"), new[] { typeof(SettableLabel), typeof(GameUISelectableButton) } },
         };
 
         /// <summary>
         /// A UI object's parts, as blank placeholders: a child object with the component that each
         /// empty serialized reference of its class names (prefabs stay empty unless listed above),
-        /// their own parts likewise. A prefab's template, and a dialog or navigation layer that the
-        /// screen opens itself, wait hidden.
+        /// their own parts likewise. A prefab's template, and a navigation layer (a dialog that the
+        /// screen opens itself), wait hidden.
         /// </summary>
         public static void Placeholders(Component owner, int depth = 0)
         {
@@ -285,6 +289,12 @@ namespace Start
                     Type itemType = field.FieldType.GetGenericArguments()[0];
                     for (int i = list.Count; i < count; i++)
                     {
+                        // Missing art: a blank sprite.
+                        if (itemType == typeof(Sprite))
+                        {
+                            list.Add(Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero));
+                            continue;
+                        }
                         var item = new GameObject(field.Name + i);
                         item.transform.SetParent(owner.transform);
                         Component itemPart = item.AddComponent(itemType);
@@ -323,23 +333,32 @@ namespace Start
                 if (type == typeof(GameObject))
                 {
                     field.SetValue(owner, go);
+                    ListView(owner, field, go, depth);
                     continue;
                 }
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
                 field.SetValue(owner, part);
                 Deserialize(part);
-                if (prefab || part is INavigationLayer || part is ScreenDialog)
+                if (prefab || part is INavigationLayer)
                     go.SetActive(false);
                 if (depth < 3 && part.GetType().Assembly == GameAssembly)
                     Placeholders(part, depth + 1);
-                if (ListViews.TryGetValue((owner.GetType(), field.Name), out Type viewType))
-                {
-                    var view = new GameObject(viewType.Name);
-                    view.transform.SetParent(part.transform);
-                    Component viewPart = view.AddComponent(viewType);
-                    Deserialize(viewPart);
-                    Placeholders(viewPart, depth + 1);
-                }
+                ListView(owner, field, go, depth);
+            }
+        }
+
+        /// <summary>The one view that a list of the scene holds for the screen to copy.</summary>
+        static void ListView(Component owner, FieldInfo field, GameObject list, int depth)
+        {
+            if (!ListViews.TryGetValue((owner.GetType(), field.Name), out Type[] viewTypes))
+                return;
+            var view = new GameObject(viewTypes[0].Name);
+            view.transform.SetParent(list.transform);
+            foreach (Type viewType in viewTypes)
+            {
+                Component viewPart = view.AddComponent(viewType);
+                Deserialize(viewPart);
+                Placeholders(viewPart, depth + 1);
             }
         }
 

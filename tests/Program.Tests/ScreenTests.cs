@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using I2.Loc;
 using LansaLix;
 using LansaLix.Loading;
 using Start;
@@ -229,6 +230,59 @@ namespace Program.Tests
             }
             finally
             {
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
+        public void ChoosingALanguageInTheSettingsRelabelsTheGame()
+        {
+            ToTitle(() =>
+            {
+                // The game's languages as its main language source holds them, before the language manager reads them.
+                EngineHost.TryGetAsset("I2Languages", out object asset);
+                LanguageSourceData source = ((LanguageSourceAsset)asset).mSource;
+                source.mLanguages.Add(new LanguageData { Name = "French", Code = "fr" });
+                TermData term = source.AddTerm("ScreenMainMenu_Settings", eTermType.Text, false);
+                term.Languages = new[] { "Settings", "Options" };
+            });
+            try
+            {
+                MainMenuScreen menu = ToMainMenu();
+                var label = new GameObject("label").AddComponent<TMPro.TextMeshProUGUI>();
+                label.transform.SetParent(menu.transform);
+                label.SetLocKey("ScreenMainMenu_Settings");
+                Assert.Equal("Settings", label.text);
+                int changes = 0;
+                void Changed() => changes++;
+                CoreSignals.LanguageChanged.AddListener(Changed);
+                try
+                {
+                    Click(Part<MainMenuButton>(menu, "settingsButton").Button);
+                    Until(() => Screens.GetTopScreen() == ScreenName.Settings);
+                    var settings = Screens.GetScreen(ScreenName.Settings);
+                    Click(Part<Component>(Part<PauseDialog>(settings, "pauseDialog"), "settingsButton"));
+                    var dropdown = Part<GameUISelectableDropdown>(Part<SettingsDialog>(settings, "settingsDialog"), "languageDropdown");
+                    Click(dropdown);
+                    SettableLabel french = null;
+                    foreach (SettableLabel option in dropdown.GetComponentsInChildren<SettableLabel>())
+                        if (option.content.languageCode == "fr")
+                            french = option;
+                    Click(french);
+
+                    Assert.Equal("fr", Preferences.Language);
+                    Assert.Equal("fr", LocalizationManager.CurrentLanguageCode);
+                    Assert.Equal(1, changes);
+                    Assert.Equal("Options", label.text);
+                }
+                finally
+                {
+                    CoreSignals.LanguageChanged.RemoveListener(Changed);
+                }
+            }
+            finally
+            {
+                LocalizationManager.CurrentLanguageCode = "en";
                 Boot.Unload();
             }
         }
