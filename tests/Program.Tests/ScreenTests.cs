@@ -1,10 +1,13 @@
 using System.Collections;
 using System.Collections.Generic;
 using I2.Loc;
+using System.Linq;
 using LansaLix;
+using LansaLix.Audio;
 using LansaLix.Loading;
 using Start;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
 using Xunit;
 using static Program.Tests.ScreenWorld;
@@ -283,6 +286,164 @@ namespace Program.Tests
             finally
             {
                 LocalizationManager.CurrentLanguageCode = "en";
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
+        public void RebindingAControlInKeyMappingMovesItToTheNewKey()
+        {
+            ToTitle();
+            var submits = new List<KeyCode>();
+            void Triggered(CoreInputControlMapping mapping)
+            {
+                if (mapping.IsID(InputManager.Controls.Submit))
+                    submits.Add(mapping.keyCode);
+            }
+            CoreSignals.ControlMappingTriggered.AddListener(Triggered);
+            try
+            {
+                MainMenuScreen menu = ToMainMenu();
+                Click(Part<MainMenuButton>(menu, "settingsButton").Button);
+                Until(() => Screens.GetTopScreen() == ScreenName.Settings);
+                var settings = Screens.GetScreen(ScreenName.Settings);
+                Click(Part<Component>(Part<PauseDialog>(settings, "pauseDialog"), "settingsButton"));
+                Click(Part<Component>(Part<SettingsDialog>(settings, "settingsDialog"), "keyMappingButton"));
+                Assert.True(Until(() => Screens.GetTopScreen() == ScreenName.KeyMapping));
+
+                KeyMappingRow submitOnE = null;
+                foreach (KeyMappingRow row in Part<List<KeyMappingRow>>(Screens.GetScreen(ScreenName.KeyMapping), "rows"))
+                    if (row.keyMappingData.mappingDef.control == InputManager.Controls.Submit && row.keyMappingData.keyDef?.keyCode == KeyCode.E)
+                        submitOnE = row;
+                Click(Part<Component>(submitOnE, "rebindButton"));
+                Press(KeyCode.G);
+                Frames(2);
+
+                Assert.True(Preferences.KeyMappings.FindMappingDef("Submit").HasKey("G"));
+                Assert.False(Preferences.KeyMappings.FindMappingDef("Submit").HasKey("E"));
+                submits.Clear();
+                Press(KeyCode.E);
+                Assert.Empty(submits);
+                Press(KeyCode.G);
+                Assert.Contains(KeyCode.G, submits);
+            }
+            finally
+            {
+                CoreSignals.ControlMappingTriggered.RemoveListener(Triggered);
+                Boot.Unload();
+            }
+        }
+
+        static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 1000f), 1, 1000, false);
+
+        /// <summary>The game's sound data as its audio assets hold it: two cues and two music tracks, with the mixers' snapshots.</summary>
+        static void Sounds()
+        {
+            var data = Part<CoreAudioSystemData>(Boot.Get<CoreAudioSystem>(), "AudioSystemData");
+            CoreSoundEffectData.SoundCueDefinition Cue(string name, float seconds) => new CoreSoundEffectData.SoundCueDefinition
+            {
+                Name = name, Clips = new[] { Clip(name, seconds) }, VolumeMin = 1f, VolumeMax = 1f, PitchMin = 1f, PitchMax = 1f, Tags = new string[0],
+            };
+            CoreMusicData.MusicDefinition Track(string name) => new CoreMusicData.MusicDefinition
+            {
+                Name = name, Mixer = new AudioMixer(), Snapshots = new CoreMusicData.MusicSnapshotDefinition[0],
+                Clips = new[] { new CoreMusicData.MusicClipDefinition { Clip = Clip(name, 60f) } },
+            };
+            data.GlobalSoundEffectData = ScriptableObject.CreateInstance<CoreSoundEffectData>();
+            data.GlobalSoundEffectData.Sounds = new[] { Cue("UI_Click_SplashScreen", 0.5f), Cue("UI_Click", 0.2f) };
+            data.MusicDefData = ScriptableObject.CreateInstance<CoreMusicData>();
+            data.MusicDefData.Tracks = new[] { Track("Outpost"), Track("Alt") };
+            data.MusicMixer.snapshots.Add(new AudioMixerSnapshot { name = "Track1" });
+            data.MusicMixer.snapshots.Add(new AudioMixerSnapshot { name = "Track2" });
+            data.MusicMixMuteSnapshot = new AudioMixerSnapshot { name = "Mute" };
+        }
+
+        static AudioSource Playing(string clip) =>
+            Boot.Get<CoreAudioSystem>().GetComponentsInChildren<AudioSource>().FirstOrDefault(source => source.isPlaying && source.clip?.name == clip);
+
+        [Fact]
+        public void TheTitlePlaysItsMusicAndItsClickThroughTheAudioSystem()
+        {
+            ToTitle(Sounds);
+            try
+            {
+                SoundManager sound = Boot.Get<SoundManager>();
+                Assert.Equal("Outpost", sound.GetCurrentMusicTrackName());
+                Assert.True(Playing("Outpost").loop);
+
+                Press(KeyCode.Space);
+                AudioSource click = Playing("UI_Click_SplashScreen");
+                Assert.NotNull(click);
+                // Once its clip has played, the source goes back to the pool.
+                Frames(40);
+                Assert.Null(click.clip);
+
+                sound.PlayMusic("Alt", 0.25f);
+                Assert.True(Until(() => Playing("Outpost") == null));
+                Assert.Equal("Alt", sound.GetCurrentMusicTrackName());
+                Assert.NotNull(Playing("Alt"));
+                sound.StopMusic(0.25f);
+                Assert.True(Until(() => Playing("Alt") == null));
+                Assert.Equal(string.Empty, sound.GetCurrentMusicTrackName());
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
+        public void AudioPreferencesSetTheMixerLevels()
+        {
+            ToTitle();
+            try
+            {
+                AudioMixer mixer = Part<CoreAudioSystemData>(Boot.Get<CoreAudioSystem>(), "AudioSystemData").MainMixer;
+                float Level(string name) => mixer.GetFloat(name, out float value) ? value : float.NaN;
+
+                // Channel volume times the global volume (0.7 by default), in decibels.
+                Preferences.SfxAudioVolume = 0.5f;
+                Assert.Equal(20f * Mathf.Log10(0.35f), Level("SfxVolume"), 3);
+                Assert.Equal(20f * Mathf.Log10(0.7f), Level("MusicVolume"), 3);
+
+                Preferences.MusicAudioMuted = true;
+                Assert.Equal(-80f, Level("MusicVolume"));
+                Assert.Equal(20f * Mathf.Log10(0.35f), Level("SfxVolume"), 3);
+
+                Preferences.MusicAudioMuted = false;
+                Preferences.GlobalAudioMuted = true;
+                Assert.Equal(-80f, Level("SfxVolume"));
+                Assert.Equal(-80f, Level("MusicVolume"));
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
+        public void ACueRepeatedWithinItsWindowOrUnderAGateIsHeldBack()
+        {
+            ToTitle(Sounds);
+            try
+            {
+                SoundManager sound = Boot.Get<SoundManager>();
+                Assert.NotEqual(0, sound.PlaySfx("UI_Click").Handle);
+                Assert.Equal(0, sound.PlaySfx("UI_Click").Handle);
+                Assert.Equal(0, sound.PlaySfx("No_Such_Cue").Handle);
+                Frames(2);
+                Assert.NotEqual(0, sound.PlaySfx("UI_Click").Handle);
+
+                int gate = sound.IgnoreDuplicateSoundCues();
+                Frames(2);
+                Assert.NotEqual(0, sound.PlaySfx("UI_Click").Handle);
+                Frames(2);
+                Assert.Equal(0, sound.PlaySfx("UI_Click").Handle);
+                sound.ReleaseIgnoreDuplicateCuesHandle(gate);
+                Assert.NotEqual(0, sound.PlaySfx("UI_Click").Handle);
+            }
+            finally
+            {
                 Boot.Unload();
             }
         }
