@@ -249,6 +249,12 @@ namespace Start
             { (typeof(SettingsScreen), "screenTransition"), "pauseDialog" },
         };
 
+        /// <summary>The components that a part of a screen's scene has beside it, by the part's class.</summary>
+        static readonly Dictionary<Type, Type> PartsBeside = new Dictionary<Type, Type>
+        {
+            { typeof(ProcessingSpinnerButton), typeof(GameUISelectableButton) },
+        };
+
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
         static readonly HashSet<(Type owner, string field)> GroupedParts = new HashSet<(Type, string)>
         {
@@ -336,12 +342,14 @@ namespace Start
                     ListView(owner, field, go, depth);
                     continue;
                 }
+                if (PartsBeside.TryGetValue(type, out Type besideType))
+                    Deserialize(go.AddComponent(besideType));
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
                 field.SetValue(owner, part);
                 Deserialize(part);
                 if (prefab || part is INavigationLayer)
                     go.SetActive(false);
-                if (depth < 3 && part.GetType().Assembly == GameAssembly)
+                if (depth < 4 && part.GetType().Assembly == GameAssembly)
                     Placeholders(part, depth + 1);
                 ListView(owner, field, go, depth);
             }

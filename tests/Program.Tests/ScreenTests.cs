@@ -117,7 +117,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void KeyboardSelectsTheDefaultButtonAndSubmitOpensTheRunDialog()
+        public void KeyboardSelectsTheDefaultButtonAndSubmitOpensTheRunDialogThatLeadsToRunSetup()
         {
             ToTitle();
             try
@@ -132,6 +132,11 @@ namespace Program.Tests
 
                 Press(KeyCode.Return);
                 Assert.True(menu.IsStartRunOptionsDialogOpen());
+
+                // The standard run leads to the run setup.
+                var dialog = Part<StartRunOptionsDialog>(menu, "startRunOptionsDialog");
+                Click(Part<ProcessingSpinnerButton>(Part<GameModeOption>(dialog, "standardRunOption"), "playButton").Button);
+                Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.RunSetup && !LoadingScreen.IsWorking()));
             }
             finally
             {
