@@ -452,5 +452,130 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
+
+        [Fact]
+        public void EscapeReachesScreensAsOneControlAndTypingKeepsTheMouseMode()
+        {
+            ToTitle();
+            var triggered = new List<InputManager.Controls>();
+            void Triggered(CoreInputControlMapping mapping)
+            {
+                if (mapping.id.IsEnum<InputManager.Controls>())
+                    triggered.Add((InputManager.Controls)mapping.GetID());
+            }
+            CoreSignals.ControlMappingTriggered.AddListener(Triggered);
+            try
+            {
+                // Escape is bound to both Settings and Cancel; screens get the one Escape control.
+                Press(KeyCode.Escape);
+                Assert.Equal(new[] { InputManager.Controls.Escape }, triggered);
+
+                // Close alone is left as it is.
+                triggered.Clear();
+                Press(KeyCode.Q);
+                Assert.Equal(new[] { InputManager.Controls.Close }, triggered);
+
+                // Keys that don't navigate leave the mouse mode as it is; a direction switches to the keyboard.
+                Assert.Equal(InputDeviceType.Mouse, InputManager.Inst.currentInputDeviceMode);
+                Press(KeyCode.Z);
+                Assert.Equal(InputDeviceType.Mouse, InputManager.Inst.currentInputDeviceMode);
+                Press(KeyCode.LeftArrow);
+                Assert.Equal(InputDeviceType.Keyboard, InputManager.Inst.currentInputDeviceMode);
+            }
+            finally
+            {
+                CoreSignals.ControlMappingTriggered.RemoveListener(Triggered);
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
+        public void AScreensActivationAndCompletionCallbacksRunOnceEach()
+        {
+            ToTitle();
+            try
+            {
+                var activated = new List<IScreen>();
+                int completed = 0;
+                // Asked for before the screen's scene has loaded.
+                Screens.OnScreenActivated(ScreenName.Dialog, screen => activated.Add(screen));
+                Screens.OnScreenCompleted(ScreenName.Dialog, _ => completed++);
+
+                Screens.ShowNotificationDialog("Saved");
+                Assert.True(Until(() => Screens.GetTopScreen() == ScreenName.Dialog));
+                Assert.Equal(new[] { Screens.GetScreen(ScreenName.Dialog) }, activated);
+                Assert.Equal(0, completed);
+
+                Press(KeyCode.Q);
+                Assert.True(Until(() => !Screens.GetScreenActive(ScreenName.Dialog)));
+                Assert.Equal(1, completed);
+
+                Screens.ShowNotificationDialog("Saved again");
+                Until(() => Screens.GetTopScreen() == ScreenName.Dialog);
+                Press(KeyCode.Q);
+                Assert.True(Until(() => !Screens.GetScreenActive(ScreenName.Dialog)));
+                Assert.Single(activated);
+                Assert.Equal(1, completed);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Theory]
+        [InlineData(LoadingScreen.DisplayStyle.Background, false)]
+        [InlineData(LoadingScreen.DisplayStyle.BackgroundFullScreen, false)]
+        [InlineData(LoadingScreen.DisplayStyle.Spinner, true)]
+        public void ALoadBlocksTheScreensUnderItUnlessItRunsInTheBackground(LoadingScreen.DisplayStyle style, bool blocks)
+        {
+            ToTitle();
+            try
+            {
+                LoadingScreen.AddTask(new LoadWaitFrames(30, style));
+                Frames(5);
+                Assert.True(LoadingScreen.IsWorking());
+                Assert.Equal(!blocks, Screens.GetScreen(ScreenName.IntroStart).IsInteractable());
+                Assert.True(Until(() => !LoadingScreen.IsDisplaying()));
+                Assert.True(Screens.GetScreen(ScreenName.IntroStart).IsInteractable());
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
+        public void TheLanguageChangesOnlyToASupportedOneAndOnlyOnce()
+        {
+            ToTitle(() =>
+            {
+                EngineHost.TryGetAsset("I2Languages", out object asset);
+                ((LanguageSourceAsset)asset).mSource.mLanguages.Add(new LanguageData { Name = "French", Code = "fr" });
+            });
+            int changes = 0;
+            void Changed() => changes++;
+            CoreSignals.LanguageChanged.AddListener(Changed);
+            try
+            {
+                Preferences.Language = "de";
+                Assert.Equal("en", LocalizationManager.CurrentLanguageCode);
+                Assert.Equal(0, changes);
+
+                Preferences.Language = "fr";
+                Assert.Equal("fr", LocalizationManager.CurrentLanguageCode);
+                Assert.Equal(1, changes);
+
+                // Setting the current language again tells no one.
+                Boot.Get<LanguageManager>().HandleLanguageChanged("fr");
+                Assert.Equal(1, changes);
+            }
+            finally
+            {
+                CoreSignals.LanguageChanged.RemoveListener(Changed);
+                LocalizationManager.CurrentLanguageCode = "en";
+                Boot.Unload();
+            }
+        }
     }
 }
