@@ -42,6 +42,7 @@ namespace Start
             (ScreenName.CardDetails, ScreenManager.LoadScreenMode.Additive, typeof(CardDetailsScreen)),
             (ScreenName.Credits, ScreenManager.LoadScreenMode.Single, typeof(CreditsScreen)),
             (ScreenName.RunSetup, ScreenManager.LoadScreenMode.Single, typeof(RunSetupScreen)),
+            (ScreenName.Map, ScreenManager.LoadScreenMode.Single, typeof(MapScreen)),
         };
 
         /// <summary>The boot scene's objects, one of each type, in the order they start.</summary>
@@ -147,8 +148,11 @@ namespace Start
             Add<AllGameManagers>();
             Add<StartGame>();
 
+            Asset<GamepadLayout>();
             foreach (UnityEngine.Object each in s_scene.Concat<UnityEngine.Object>(s_assets))
                 Wire(each);
+            // The gamepad driver reads pads through the configuration that the scene gives it.
+            ((List<UnGamepadConfig>)GetField(Get<CoreInputDriverGamepad>(), "_unGamepadConfigs")).Add(new UnGamepadConfig());
             Placeholders(Get<LoadingScreen>());
             SetScreenScenes(Get<ScreenManager>());
             SceneManager.sceneLoaded += LoadScreenScene;

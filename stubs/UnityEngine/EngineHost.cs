@@ -31,6 +31,7 @@ namespace UnityEngine
             Random.InitState(seed);
             Screen.ResetDisplay();
             Input.ResetDevices();
+            XInputDotNetPure.GamePad.DisconnectAll();
             s_assets.Clear();
             SceneManagement.SceneManager.ResetScenes();
         }
@@ -66,6 +67,9 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);
 
         public static void SetMousePosition(Vector2 position) => Input.SetMousePosition(position);
+
+        /// <summary>Connects pad 0-3 if need be and presses (down) or lets go of one of its buttons (A, B, X, Y, Start, Back, LeftShoulder, RightShoulder, or the pad's Up, Down, Left, Right).</summary>
+        public static void SetGamepadButton(int pad, string button, bool down) => XInputDotNetPure.GamePad.SetButton((XInputDotNetPure.PlayerIndex)pad, button, down);
 
         public static void RegisterAsset(string key, object asset)
         {

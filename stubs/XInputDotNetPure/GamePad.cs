@@ -1,4 +1,4 @@
-// Stand-in for the XInputDotNetPure gamepad wrapper: no XInput device is present, so every pad reads as disconnected, with nothing pressed.
+// Stand-in for the XInputDotNetPure gamepad wrapper: a pad reads as connected, with its buttons down, only as the host presses them (EngineHost.SetGamepadButton); otherwise disconnected.
 namespace XInputDotNetPure
 {
     public enum PlayerIndex
@@ -51,6 +51,12 @@ namespace XInputDotNetPure
             Triggers = default;
         }
 
+        internal GamePadState(GamePadButtons buttons, GamePadDPad dpad) : this(true)
+        {
+            Buttons = buttons;
+            DPad = dpad;
+        }
+
         public bool IsConnected { get; }
         public GamePadButtons Buttons { get; }
         public GamePadDPad DPad { get; }
@@ -60,9 +66,32 @@ namespace XInputDotNetPure
 
     public static class GamePad
     {
+        static readonly GamePadState?[] s_states = new GamePadState?[4];
+
         public static GamePadState GetState(PlayerIndex playerIndex)
         {
-            return new GamePadState(false);
+            return s_states[(int)playerIndex] ?? new GamePadState(false);
+        }
+
+        /// <summary>The host connects a pad and presses or lets go of one of its buttons (A, B, X, Y, Start, Back, LeftShoulder, RightShoulder, Up, Down, Left, Right).</summary>
+        internal static void SetButton(PlayerIndex playerIndex, string button, bool down)
+        {
+            GamePadState state = GetState(playerIndex);
+            object buttons = state.IsConnected ? state.Buttons : new GamePadState(true).Buttons;
+            object dpad = state.IsConnected ? state.DPad : new GamePadState(true).DPad;
+            ButtonState value = down ? ButtonState.Pressed : ButtonState.Released;
+            System.Reflection.FieldInfo field = typeof(GamePadButtons).GetField(button);
+            if (field != null)
+                field.SetValue(buttons, value);
+            else
+                typeof(GamePadDPad).GetField(button).SetValue(dpad, value);
+            s_states[(int)playerIndex] = new GamePadState((GamePadButtons)buttons, (GamePadDPad)dpad);
+        }
+
+        internal static void DisconnectAll()
+        {
+            for (int i = 0; i < s_states.Length; i++)
+                s_states[i] = null;
         }
     }
 }

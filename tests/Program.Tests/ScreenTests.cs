@@ -577,5 +577,35 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
+
+        static void PressPad(string button)
+        {
+            EngineHost.SetGamepadButton(0, button, true);
+            Boot.Frame();
+            EngineHost.SetGamepadButton(0, button, false);
+            Boot.Frame();
+        }
+
+        [Fact]
+        public void AGamepadSelectsWithItsPadOpensWithAAndClosesWithB()
+        {
+            ToTitle();
+            try
+            {
+                MainMenuScreen menu = ToMainMenu();
+                PressPad("Down");
+                Assert.Equal(InputDeviceType.Gamepad, InputManager.Inst.currentInputDeviceMode);
+                Assert.Same(Part<MainMenuButton>(menu, "startRunButton").Button, InputManager.Inst.GetSelectedGameUIComponent());
+
+                PressPad("A");
+                Assert.True(menu.IsStartRunOptionsDialogOpen());
+                PressPad("B");
+                Assert.False(menu.IsStartRunOptionsDialogOpen());
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
     }
 }
