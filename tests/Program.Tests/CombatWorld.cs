@@ -47,20 +47,32 @@ namespace Program.Tests
             var statusEffectsData = Data<StatusEffectsData>("{}");
             Boot.SetField(statusEffectsData, "statusEffectData", new List<StatusEffectData>(statusEffects));
             Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "statusEffectsData", statusEffectsData);
+            // The look of the statuses' and triggers' icons: one plain background for each kind.
+            var display = Data<StatusEffectsDisplayData>("{}");
+            var statusBackgrounds = (StatusEffectsDisplayData.StatusEffectBgDict)Boot.GetField(display, "statusEffectBackgroundData");
+            foreach (StatusEffectData.DisplayCategory category in System.Enum.GetValues(typeof(StatusEffectData.DisplayCategory)))
+                statusBackgrounds[category] = new StatusEffectsDisplayData.IconBgData();
+            var triggerBackgrounds = (StatusEffectsDisplayData.TriggerBgDict)Boot.GetField(display, "triggerBackgroundData");
+            foreach (CharacterTriggerData.DisplayCategory category in System.Enum.GetValues(typeof(CharacterTriggerData.DisplayCategory)))
+                triggerBackgrounds[category] = new StatusEffectsDisplayData.IconBgData();
+            Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "displayData", display);
+            Boot.SetField(AllGameManagers.Instance.GetPreferencesManager(), "colorDisplayData", Data<ColorDisplayData>("{}"));
 
             ((List<SoundManager.BattleMusicTrack>)Boot.GetField(AllGameManagers.Instance.GetSoundManager(), "battleMusicTracks")).Add(new SoundManager.BattleMusicTrack());
 
-            // A run starts; the game scene comes in.
-            // A player past the tutorial battle and its tips.
+            // A player past the tutorial battle and its tips starts a run, in battle; the game
+            // scene comes in.
             Save.GetMetagameSave().SetHasSeenFtueScenario();
             foreach (OneTimeMessage message in System.Enum.GetValues(typeof(OneTimeMessage)))
                 Save.MarkOneTimeMessageComplete(message);
             Save.ResetSave(RunType.Class);
             Save.SetActiveSavePyreCharacter("DefaultPyre", "");
+            JsonUtility.FromJsonOverwrite("{\"health\":80,\"size\":1}", Save.GetActiveSavePyreCharacterData());
             var clans = new StartingConditions();
             clans.SetMainClass(Clan("MainClan").GetID(), 0);
             clans.SetSubClass(Clan("SubClan").GetID(), 0);
             Save.LoadClassesFromStartingConditions(clans);
+            Save.SetGameSequence(SaveData.GameSequence.InBattle);
             s_prefabs = new GameObject("Prefabs");
             s_prefabs.SetActive(false);
 
@@ -75,14 +87,15 @@ namespace Program.Tests
                     panel.gameObject.AddComponent<Canvas>();
                 BlankPrefabs(ui);
             });
+            // The room UI and the scene's other parts that the managers name.
             foreach (Component manager in new Component[] { Combat, Heroes, Monsters, Rooms, Boot.Get<ScenarioManager>() })
+            {
                 SetFieldIfAny(manager, "roomUI", roomUI);
-            // The scene's other parts that the managers name.
-            foreach (Component manager in new Component[] { Combat, Heroes, Monsters, Rooms, Boot.Get<ScenarioManager>() })
                 foreach (FieldInfo field in manager.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
                     if (field.IsDefined(typeof(SerializeField)) && typeof(MonoBehaviour).IsAssignableFrom(field.FieldType) && !typeof(IProvider).IsAssignableFrom(field.FieldType)
                         && !field.FieldType.IsAbstract && !field.Name.Contains("Prefab") && field.GetValue(manager) as Object == null)
                         field.SetValue(manager, New(field.FieldType, null));
+            }
             // As the game screen hands them over when it comes in.
             Heroes.SetVFXManager(AllGameManagers.Instance.GetGameVfxManager());
             Heroes.SetSoundManager(AllGameManagers.Instance.GetSoundManager());
@@ -103,7 +116,7 @@ namespace Program.Tests
                 var mesh = new GameObject("Mesh");
                 mesh.transform.SetParent(ui.transform);
                 mesh.AddComponent<MeshFilter>().mesh = new Mesh();
-                mesh.AddComponent<MeshRenderer>().material = new Material((Shader)null);
+                mesh.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
                 mesh.AddComponent<LansaLix.CharacterUIMesh>();
             });
             Boot.SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
@@ -128,7 +141,16 @@ namespace Program.Tests
             Loaded(Save.GetDefaultTrainData(), train);
             Boot.SetField(Save.GetDefaultTrainData(), "pyreRoom", Loaded(Data<RoomData>("{\"isPyreRoom\":true}"), RoomPrefab<PyreRoomState>("PyreRoom")));
             Loaded(Save.GetDefaultRoomData(), RoomPrefab<RoomState>("Room"));
-            Boot.SetField(Save, "bossRoomVfxData", Data<BossRoomVfxData>("{}"));
+            // The rooms' effects for a boss of each affinity.
+            var bossRoomVfx = Data<BossRoomVfxData>("{}");
+            foreach (TitanAffinity affinity in System.Enum.GetValues(typeof(TitanAffinity)))
+            {
+                var affinityVfx = new BossRoomAffinityVfxData();
+                Boot.Deserialize(affinityVfx);
+                Boot.SetField(affinityVfx, "affinity", affinity);
+                ((List<BossRoomAffinityVfxData>)Boot.GetField(bossRoomVfx, "affinityVfxDatas")).Add(affinityVfx);
+            }
+            Boot.SetField(Save, "bossRoomVfxData", bossRoomVfx);
 
             Assert(EngineHost.RunUntil(() => AllGameManagers.Instance.AreMainSceneOnlyManagersInitialized(), 60), "managers");
             Exceptions.Clear();
@@ -140,6 +162,44 @@ namespace Program.Tests
         /// has no map.
         /// </summary>
         public static List<string> Faults => Exceptions.FindAll(e => !e.Contains("CardUI.") && !e.Contains("HandUI.") && !e.Contains("GetNodeAtDistance"));
+
+        /// <summary>
+        /// The battle of these waves, as the game screen starts it, run to the deployment turn's
+        /// point where the player has control.
+        /// </summary>
+        public static void StartBattle(params CharacterData[][] waves) => StartBattle(Scenario(waves));
+
+        public static void StartBattle(ScenarioData scenario)
+        {
+            Run(AllGameManagers.Instance.GetScenarioManager().StartNewScenario(scenario));
+            Assert(EngineHost.RunUntil(() => Combat.ShouldShowEndTurnButton(), 3000), "the player never got control: " + string.Join("\n", Faults));
+        }
+
+        /// <summary>The player ends the turn; the battle runs on until the player has control again or it ends.</summary>
+        public static void EndTurn()
+        {
+            int turn = Combat.GetTurnCount();
+            Combat.EndMonsterTurn(null);
+            Assert(EngineHost.RunUntil(() => !Combat.GetIsRunningCombat() || Combat.GetTurnCount() > turn && Combat.ShouldShowEndTurnButton(), 6000),
+                "the turn did not come back: " + string.Join("\n", Faults));
+        }
+
+        /// <summary>A monster put on a floor, as a played unit card puts it.</summary>
+        public static CharacterState SpawnMonster(CharacterData data, int room)
+        {
+            CharacterState monster = null;
+            Run(Monsters.CreateMonsterState(data, null, room, made => monster = made));
+            return monster;
+        }
+
+        /// <summary>A status effect's data: its id, the class of its state, and its other serialized fields as JSON.</summary>
+        public static StatusEffectData Status(string id, string stateName, string json = "{}")
+        {
+            var status = JsonUtility.FromJson<StatusEffectData>(json);
+            Boot.SetField(status, "statusId", id);
+            Boot.SetField(status, "statusEffectStateName", stateName);
+            return status;
+        }
 
         /// <summary>A unit's data: its stats, and its other serialized fields as JSON.</summary>
         public static CharacterData Unit(int health, int attack, int size = 1, string json = null)
@@ -184,6 +244,16 @@ namespace Program.Tests
             return clan;
         }
 
+        /// <summary>A battle whose waves end with an outer train boss.</summary>
+        public static ScenarioData BossScenario(CharacterData boss, params CharacterData[][] waves)
+        {
+            ScenarioData scenario = Scenario(waves);
+            var pattern = (SpawnPatternData)Boot.GetField(scenario, "spawnPattern");
+            Boot.SetField(pattern, "bossType", SpawnPatternData.BossType.OuterTrainBoss);
+            Boot.SetField(pattern, "bossCharacter", boss);
+            return scenario;
+        }
+
         /// <summary>A data asset with its serialized fields given as JSON.</summary>
         public static T Data<T>(string json) where T : ScriptableObject
         {
@@ -209,7 +279,14 @@ namespace Program.Tests
         static GameObject RoomPrefab<T>(string name) where T : RoomState
         {
             GameObject room = Prefab(name);
-            Part(room.AddComponent<T>());
+            T state = Part(room.AddComponent<T>());
+            // Where an outer train boss stands in each of its phases, and how the camera shows it.
+            var anchors = new List<LansaLix.BossAnchor>();
+            foreach (BossState.AttackPhase phase in System.Enum.GetValues(typeof(BossState.AttackPhase)))
+                anchors.Add(New<LansaLix.BossAnchor>(room.transform, anchor => Boot.SetField(anchor, "_attackPhase", phase)));
+            Boot.SetField(state, "_bossAnchors", anchors.ToArray());
+            foreach (SpawnPatternData.BossType boss in System.Enum.GetValues(typeof(SpawnPatternData.BossType)))
+                ((List<RoomState.BossCameraInfo>)Boot.GetField(state, "_bossCameraInfo")).Add(new RoomState.BossCameraInfo { bossType = boss });
             return room;
         }
 
