@@ -42,6 +42,7 @@ namespace Start
             (ScreenName.CardDetails, ScreenManager.LoadScreenMode.Additive, typeof(CardDetailsScreen)),
             (ScreenName.Credits, ScreenManager.LoadScreenMode.Single, typeof(CreditsScreen)),
             (ScreenName.RunSetup, ScreenManager.LoadScreenMode.Single, typeof(RunSetupScreen)),
+            (ScreenName.Map, ScreenManager.LoadScreenMode.Single, typeof(MapScreen)),
         };
 
         /// <summary>The boot scene's objects, one of each type, in the order they start.</summary>
@@ -68,6 +69,8 @@ namespace Start
             s_outerContext = SynchronizationContext.Current;
             EngineHost.Reset(dataPath, seed);
             ShipStreamingAssets();
+            // The localization plug-in's sources were the old world's assets; the new world loads its own.
+            LocalizationManager.Sources.Clear();
 
             // The game logs to a file under the data folder; its console provider shows the log too.
             Log.AddProvider(new LogProviderUnityConsole(false));
@@ -145,8 +148,11 @@ namespace Start
             Add<AllGameManagers>();
             Add<StartGame>();
 
+            Asset<GamepadLayout>();
             foreach (UnityEngine.Object each in s_scene.Concat<UnityEngine.Object>(s_assets))
                 Wire(each);
+            // The gamepad driver reads pads through the configuration that the scene gives it.
+            ((List<UnGamepadConfig>)GetField(Get<CoreInputDriverGamepad>(), "_unGamepadConfigs")).Add(new UnGamepadConfig());
             Placeholders(Get<LoadingScreen>());
             SetScreenScenes(Get<ScreenManager>());
             SceneManager.sceneLoaded += LoadScreenScene;
@@ -261,11 +267,43 @@ namespace Start
             (typeof(DialogScreen), "dialogPrefab"),
         };
 
+        /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
+        static readonly Dictionary<(Type owner, string field), string> SharedParts = new Dictionary<(Type, string), string>
+        {
+            { (typeof(SettingsScreen), "screenTransition"), "pauseDialog" },
+        };
+
+        /// <summary>The components that a part of a screen's scene has beside it, by the part's class.</summary>
+        static readonly Dictionary<Type, Type> PartsBeside = new Dictionary<Type, Type>
+        {
+            { typeof(ProcessingSpinnerButton), typeof(GameUISelectableButton) },
+        };
+
+        /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
+        static readonly HashSet<(Type owner, string field)> GroupedParts = new HashSet<(Type, string)>
+        {
+            (typeof(PauseDialog), "restartBattleButton"),
+        };
+
+        /// <summary>The lists of parts that a screen's scene fills, with how many it holds.</summary>
+        static readonly Dictionary<(Type owner, string field), int> ListParts = new Dictionary<(Type, string), int>
+        {
+            { (typeof(CompendiumSectionChecklist), "checklistPages"), 2 },
+            { (typeof(SpriteSwapper), "sprites"), 2 },
+        };
+
+        /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
+        static readonly Dictionary<(Type owner, string field), Type[]> ListViews = new Dictionary<(Type, string), Type[]>
+        {
+            { (typeof(KeyMappingScreen), "layout"), new[] { typeof(KeyMappingRow) } },
+            { (typeof(GameUISelectableDropdown), "dropdownList"), new[] { typeof(SettableLabel), typeof(GameUISelectableButton) } },
+        };
+
         /// <summary>
         /// A UI object's parts, as blank placeholders: a child object with the component that each
         /// empty serialized reference of its class names (prefabs stay empty unless listed above),
-        /// their own parts likewise. A prefab's template, and a dialog or navigation layer that the
-        /// screen opens itself, wait hidden.
+        /// their own parts likewise. A prefab's template, and a navigation layer (a dialog that the
+        /// screen opens itself), wait hidden.
         /// </summary>
         public static void Placeholders(Component owner, int depth = 0)
         {
@@ -275,8 +313,34 @@ namespace Start
                 // A label that names the abstract text type is a UI text in the scene.
                 if (type == typeof(TMPro.TMP_Text))
                     type = typeof(TMPro.TextMeshProUGUI);
+                if (ListParts.TryGetValue((owner.GetType(), field.Name), out int count))
+                {
+                    var list = (IList)field.GetValue(owner);
+                    Type itemType = field.FieldType.GetGenericArguments()[0];
+                    for (int i = list.Count; i < count; i++)
+                    {
+                        // Missing art: a blank sprite.
+                        if (itemType == typeof(Sprite))
+                        {
+                            list.Add(Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero));
+                            continue;
+                        }
+                        var item = new GameObject(field.Name + i);
+                        item.transform.SetParent(owner.transform);
+                        Component itemPart = item.AddComponent(itemType);
+                        Deserialize(itemPart);
+                        list.Add(itemPart);
+                        Placeholders(itemPart, depth + 1);
+                    }
+                    continue;
+                }
                 if (field.GetValue(owner) is UnityEngine.Object set && set != null)
                     continue;
+                if (SharedParts.TryGetValue((owner.GetType(), field.Name), out string shared))
+                {
+                    field.SetValue(owner, GetField(owner, shared));
+                    continue;
+                }
                 bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
                 if (prefab && !Prefabs.Contains((owner.GetType(), field.Name)))
                     continue;
@@ -290,18 +354,43 @@ namespace Start
                     continue;
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
+                if (GroupedParts.Contains((owner.GetType(), field.Name)))
+                {
+                    var group = new GameObject(field.Name + "Group");
+                    group.transform.SetParent(owner.transform);
+                    go.transform.SetParent(group.transform);
+                }
                 if (type == typeof(GameObject))
                 {
                     field.SetValue(owner, go);
+                    ListView(owner, field, go, depth);
                     continue;
                 }
+                if (PartsBeside.TryGetValue(type, out Type besideType))
+                    Deserialize(go.AddComponent(besideType));
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
                 field.SetValue(owner, part);
                 Deserialize(part);
-                if (prefab || part is INavigationLayer || part is ScreenDialog)
+                if (prefab || part is INavigationLayer)
                     go.SetActive(false);
-                if (depth < 3 && part.GetType().Assembly == GameAssembly)
+                if (depth < 4 && part.GetType().Assembly == GameAssembly)
                     Placeholders(part, depth + 1);
+                ListView(owner, field, go, depth);
+            }
+        }
+
+        /// <summary>The one view that a list of the scene holds for the screen to copy.</summary>
+        static void ListView(Component owner, FieldInfo field, GameObject list, int depth)
+        {
+            if (!ListViews.TryGetValue((owner.GetType(), field.Name), out Type[] viewTypes))
+                return;
+            var view = new GameObject(viewTypes[0].Name);
+            view.transform.SetParent(list.transform);
+            foreach (Type viewType in viewTypes)
+            {
+                Component viewPart = view.AddComponent(viewType);
+                Deserialize(viewPart);
+                Placeholders(viewPart, depth + 1);
             }
         }
 
