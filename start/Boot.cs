@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -31,6 +32,17 @@ namespace Start
         static readonly (ScreenName name, ScreenManager.LoadScreenMode mode, Type screen)[] ScreenScenes =
         {
             (ScreenName.IntroStart, ScreenManager.LoadScreenMode.Single, typeof(IntroStartScreen)),
+            (ScreenName.FirstTimeSettings, ScreenManager.LoadScreenMode.Single, typeof(FirstTimeSettingsScreen)),
+            (ScreenName.IntroFmv, ScreenManager.LoadScreenMode.Single, typeof(IntroFmvScreen)),
+            (ScreenName.MainMenu, ScreenManager.LoadScreenMode.Single, typeof(MainMenuScreen)),
+            (ScreenName.Settings, ScreenManager.LoadScreenMode.Additive, typeof(SettingsScreen)),
+            (ScreenName.KeyMapping, ScreenManager.LoadScreenMode.Additive, typeof(KeyMappingScreen)),
+            (ScreenName.Dialog, ScreenManager.LoadScreenMode.Additive, typeof(DialogScreen)),
+            (ScreenName.Compendium, ScreenManager.LoadScreenMode.AdditiveFullScreen, typeof(CompendiumScreen)),
+            (ScreenName.CardDetails, ScreenManager.LoadScreenMode.Additive, typeof(CardDetailsScreen)),
+            (ScreenName.Credits, ScreenManager.LoadScreenMode.Single, typeof(CreditsScreen)),
+            (ScreenName.RunSetup, ScreenManager.LoadScreenMode.Single, typeof(RunSetupScreen)),
+            (ScreenName.Map, ScreenManager.LoadScreenMode.Single, typeof(MapScreen)),
         };
 
         /// <summary>The boot scene's objects, one of each type, in the order they start.</summary>
@@ -56,6 +68,9 @@ namespace Start
             Unload();
             s_outerContext = SynchronizationContext.Current;
             EngineHost.Reset(dataPath, seed);
+            ShipStreamingAssets();
+            // The localization plug-in's sources were the old world's assets; the new world loads its own.
+            LocalizationManager.Sources.Clear();
 
             // The game logs to a file under the data folder; its console provider shows the log too.
             Log.AddProvider(new LogProviderUnityConsole(false));
@@ -86,6 +101,8 @@ namespace Start
             audioSystemData.MainMixer = new AudioMixer();
             audioSystemData.MusicMixer = new AudioMixer();
             Asset<AssetLoadingData>();
+            Asset<FmvPathsData>();
+            Asset<DialogueCollectionData>();
             Asset<BundlesAlwaysLoaded>();
             var languages = ScriptableObject.CreateInstance<LanguageSourceAsset>();
             languages.mSource.mLanguages.Add(new LanguageData { Name = "English", Code = "en" });
@@ -95,7 +112,10 @@ namespace Start
             // anything awakes, as in a scene load.
             Add<AppManager>();
             Add<LoadingScreen>().gameObject.AddComponent<Canvas>();
-            Add<InputManager>();
+            // The input manager's device drivers sit with it; the start scene's event system turns
+            // the input into UI events through the game's input module.
+            Beside<CoreInputDriverGamepad>(Beside<CoreInputDriverMouse>(Beside<CoreInputDriverKeyboard>(Add<InputManager>())));
+            Beside<GameInputModuleBridge>(Beside<CustomStandaloneInputModule>(Add<UnityEngine.EventSystems.EventSystem>()));
             Add<ScreenManager>();
             Add<PreferencesManager>();
             Add<LanguageManager>();
@@ -105,6 +125,8 @@ namespace Start
             Add<RunHistoryManager>();
             Add<GameStateManager>();
             Beside<CoreAudioSystem>(Add<SoundManager>());
+            Add<FileCacheManager>();
+            Add<GraphicsSettingsManager>();
             Add<AnalyticsManager>();
             Add<AchievementManager>();
             Add<StatusEffectManager>();
@@ -126,8 +148,11 @@ namespace Start
             Add<AllGameManagers>();
             Add<StartGame>();
 
+            Asset<GamepadLayout>();
             foreach (UnityEngine.Object each in s_scene.Concat<UnityEngine.Object>(s_assets))
                 Wire(each);
+            // The gamepad driver reads pads through the configuration that the scene gives it.
+            ((List<UnGamepadConfig>)GetField(Get<CoreInputDriverGamepad>(), "_unGamepadConfigs")).Add(new UnGamepadConfig());
             Placeholders(Get<LoadingScreen>());
             SetScreenScenes(Get<ScreenManager>());
             SceneManager.sceneLoaded += LoadScreenScene;
@@ -164,6 +189,24 @@ namespace Start
             int ahead = (int)(++s_frames * FrameTime * 1000f - s_clock.ElapsedMilliseconds);
             if (ahead > 0)
                 Thread.Sleep(ahead);
+        }
+
+        /// <summary>
+        /// The files a build ships in its StreamingAssets folder (the backend's address and the
+        /// like), where the engine reads them; a file already in the data folder stays.
+        /// </summary>
+        static void ShipStreamingAssets()
+        {
+            string shipped = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+            if (!Directory.Exists(shipped))
+                return;
+            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(Application.streamingAssetsPath, Path.GetRelativePath(shipped, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                if (!File.Exists(target))
+                    File.Copy(file, target);
+            }
         }
 
         public static T Get<T>() where T : Component => s_scene.OfType<T>().FirstOrDefault();
@@ -211,16 +254,95 @@ namespace Start
             }
         }
 
+        /// <summary>The parts that a screen's scene holds as a subclass of the type that their field names.</summary>
+        static readonly Dictionary<(Type owner, string field), Type> PartTypes = new Dictionary<(Type, string), Type>
+        {
+            { (typeof(MainMenuScreen), "startRunOptionsDialog"), typeof(StartRunOptionsDialog) },
+            { (typeof(Dialog), "transition"), typeof(ScreenFadeTransition) },
+        };
+
+        /// <summary>The prefabs that a screen's scene references: a template (kept inactive) of the game's class that the field names.</summary>
+        static readonly HashSet<(Type owner, string field)> Prefabs = new HashSet<(Type, string)>
+        {
+            (typeof(DialogScreen), "dialogPrefab"),
+        };
+
+        /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
+        static readonly Dictionary<(Type owner, string field), string> SharedParts = new Dictionary<(Type, string), string>
+        {
+            { (typeof(SettingsScreen), "screenTransition"), "pauseDialog" },
+        };
+
+        /// <summary>The components that a part of a screen's scene has beside it, by the part's class.</summary>
+        static readonly Dictionary<Type, Type> PartsBeside = new Dictionary<Type, Type>
+        {
+            { typeof(ProcessingSpinnerButton), typeof(GameUISelectableButton) },
+        };
+
+        /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
+        static readonly HashSet<(Type owner, string field)> GroupedParts = new HashSet<(Type, string)>
+        {
+            (typeof(PauseDialog), "restartBattleButton"),
+        };
+
+        /// <summary>The lists of parts that a screen's scene fills, with how many it holds.</summary>
+        static readonly Dictionary<(Type owner, string field), int> ListParts = new Dictionary<(Type, string), int>
+        {
+            { (typeof(CompendiumSectionChecklist), "checklistPages"), 2 },
+            { (typeof(SpriteSwapper), "sprites"), 2 },
+        };
+
+        /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
+        static readonly Dictionary<(Type owner, string field), Type[]> ListViews = new Dictionary<(Type, string), Type[]>
+        {
+            { (typeof(KeyMappingScreen), "layout"), new[] { typeof(KeyMappingRow) } },
+            { (typeof(GameUISelectableDropdown), "dropdownList"), new[] { typeof(SettableLabel), typeof(GameUISelectableButton) } },
+        };
+
         /// <summary>
         /// A UI object's parts, as blank placeholders: a child object with the component that each
-        /// empty serialized reference of its class names (prefabs stay empty), their own parts likewise.
+        /// empty serialized reference of its class names (prefabs stay empty unless listed above),
+        /// their own parts likewise. A prefab's template, and a navigation layer (a dialog that the
+        /// screen opens itself), wait hidden.
         /// </summary>
         public static void Placeholders(Component owner, int depth = 0)
         {
-            foreach (FieldInfo field in SerializedFields(owner.GetType()).Where(f => f.DeclaringType == owner.GetType()))
+            foreach (FieldInfo field in SerializedFields(owner.GetType()))
             {
-                Type type = field.FieldType;
-                if (field.GetValue(owner) is UnityEngine.Object set && set != null || field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0)
+                Type type = PartTypes.TryGetValue((owner.GetType(), field.Name), out Type partType) ? partType : field.FieldType;
+                // A label that names the abstract text type is a UI text in the scene.
+                if (type == typeof(TMPro.TMP_Text))
+                    type = typeof(TMPro.TextMeshProUGUI);
+                if (ListParts.TryGetValue((owner.GetType(), field.Name), out int count))
+                {
+                    var list = (IList)field.GetValue(owner);
+                    Type itemType = field.FieldType.GetGenericArguments()[0];
+                    for (int i = list.Count; i < count; i++)
+                    {
+                        // Missing art: a blank sprite.
+                        if (itemType == typeof(Sprite))
+                        {
+                            list.Add(Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero));
+                            continue;
+                        }
+                        var item = new GameObject(field.Name + i);
+                        item.transform.SetParent(owner.transform);
+                        Component itemPart = item.AddComponent(itemType);
+                        Deserialize(itemPart);
+                        list.Add(itemPart);
+                        Placeholders(itemPart, depth + 1);
+                    }
+                    continue;
+                }
+                if (field.GetValue(owner) is UnityEngine.Object set && set != null)
+                    continue;
+                if (SharedParts.TryGetValue((owner.GetType(), field.Name), out string shared))
+                {
+                    field.SetValue(owner, GetField(owner, shared));
+                    continue;
+                }
+                bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (prefab && !Prefabs.Contains((owner.GetType(), field.Name)))
                     continue;
                 // An abstract part (a text, a graphic) is the first kind of it that its library makes.
                 if (type.IsAbstract && typeof(Component).IsAssignableFrom(type))
@@ -232,16 +354,43 @@ namespace Start
                     continue;
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
+                if (GroupedParts.Contains((owner.GetType(), field.Name)))
+                {
+                    var group = new GameObject(field.Name + "Group");
+                    group.transform.SetParent(owner.transform);
+                    go.transform.SetParent(group.transform);
+                }
                 if (type == typeof(GameObject))
                 {
                     field.SetValue(owner, go);
+                    ListView(owner, field, go, depth);
                     continue;
                 }
+                if (PartsBeside.TryGetValue(type, out Type besideType))
+                    Deserialize(go.AddComponent(besideType));
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
                 field.SetValue(owner, part);
                 Deserialize(part);
-                if (depth < 2 && part.GetType().Assembly == GameAssembly)
+                if (prefab || part is INavigationLayer)
+                    go.SetActive(false);
+                if (depth < 4 && part.GetType().Assembly == GameAssembly)
                     Placeholders(part, depth + 1);
+                ListView(owner, field, go, depth);
+            }
+        }
+
+        /// <summary>The one view that a list of the scene holds for the screen to copy.</summary>
+        static void ListView(Component owner, FieldInfo field, GameObject list, int depth)
+        {
+            if (!ListViews.TryGetValue((owner.GetType(), field.Name), out Type[] viewTypes))
+                return;
+            var view = new GameObject(viewTypes[0].Name);
+            view.transform.SetParent(list.transform);
+            foreach (Type viewType in viewTypes)
+            {
+                Component viewPart = view.AddComponent(viewType);
+                Deserialize(viewPart);
+                Placeholders(viewPart, depth + 1);
             }
         }
 
@@ -274,8 +423,13 @@ namespace Start
                 s_objects.Add(go);
                 SceneManager.MoveGameObjectToScene(go, scene);
                 go.AddComponent<Canvas>();
+                go.AddComponent<UnityEngine.UI.GraphicRaycaster>();
                 Component component = go.AddComponent(screen);
-                Deserialize(component);
+                Wire(component);
+                Placeholders(component);
+                // A video screen names the file that it plays (nothing is decoded).
+                if (component is FmvScreen fmv)
+                    fmv.SetFmv(name + ".mp4");
                 go.SetActive(true);
             }
         }
