@@ -227,24 +227,36 @@ namespace Program.Tests
 
         /// <summary>
         /// A screen's scene, as the boot makes its own: an entry in the screen manager's scene list,
-        /// and when the scene loads, a canvas holding the screen, with blank placeholders for its parts.
+        /// and when the scene loads, a canvas holding the screen, with blank placeholders for its
+        /// parts and the parts given here. A screen that the boot already makes gets these parts.
         /// </summary>
         public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null, bool alwaysUnload = false) where T : Component
         {
             var list = (IList)Boot.GetField(Screens, "screenScenes");
+            bool booted = false;
             foreach (object each in list)
-                if ((ScreenName)Boot.GetField(each, "name") == name)
-                    return;
-            object entry = System.Activator.CreateInstance(list.GetType().GetGenericArguments()[0], true);
-            Boot.SetField(entry, "name", name);
-            Boot.SetField(entry, "loadMode", mode);
-            Boot.SetField(entry, "sceneName", name.ToString());
-            Boot.SetField(entry, "alwaysUnload", alwaysUnload);
-            list.Add(entry);
+                booted |= (ScreenName)Boot.GetField(each, "name") == name;
+            if (!booted)
+            {
+                object entry = System.Activator.CreateInstance(list.GetType().GetGenericArguments()[0], true);
+                Boot.SetField(entry, "name", name);
+                Boot.SetField(entry, "loadMode", mode);
+                Boot.SetField(entry, "sceneName", name.ToString());
+                Boot.SetField(entry, "alwaysUnload", alwaysUnload);
+                list.Add(entry);
+            }
             UnityEngine.Events.UnityAction<Scene, LoadSceneMode> load = (scene, _) =>
             {
                 if (scene.name != name.ToString())
                     return;
+                // A scene that the boot makes gets only the parts named here.
+                if (booted)
+                {
+                    foreach (GameObject each in scene.GetRootGameObjects())
+                        if (each.GetComponentInChildren<T>(true) is T booted)
+                            parts?.Invoke(booted);
+                    return;
+                }
                 var root = new GameObject(scene.name);
                 root.SetActive(false);
                 s_objects.Add(root);
