@@ -105,5 +105,44 @@ namespace Program.Tests
             Assert.Single(save.GetCollectedRelics(), r => r.GetRelicDataID() == "ShopRelic");
             Assert.True(good.GoodState.Claimed);
         }
+    
+        [Fact]
+        public void WinningTheLastBattleEndsTheRunInVictoryWithItsScore()
+        {
+            RunWorld.Start();
+            var scoring = RunWorld.Balance.GetScoringData();
+            Start.Boot.SetField(scoring, "scoresPerLevelCompleted", new[] { 100f, 300f });
+            Start.Boot.SetField(scoring, "scoresPerCoinsPerLevelCompleted", new[] { 0.5f, 0.5f });
+            Start.Boot.SetField(scoring, "maxCoinScore", 1000);
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            Assert.False(save.IsAlive());
+            Assert.Equal(SaveManager.VictoryType.Standard, save.GetVictoryTypeAfterGameOver());
+            // The won battle's 100, and half the 100 gold.
+            Assert.Equal(150, save.GetScore());
+        }
+
+        [Fact]
+        public void LosingABattleEndsTheRunInDefeat()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+
+            RunWorld.ToBattle();
+            save.SetGameSequence(SaveData.GameSequence.InBattle);
+            // The pyre falls (CombatManager).
+            RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            Assert.False(save.IsAlive());
+            Assert.False(save.GetBattleRecord(0).WonBattle());
+            Assert.Equal(SaveManager.VictoryType.None, save.GetVictoryTypeAfterGameOver());
+        }
     }
 }

@@ -69,6 +69,7 @@ namespace Program.Tests
                     intro.gameObject.AddComponent<Animator>();
                     Boot.SetField(intro, "battleDescriptionLabel", Part<MultilineTextFitter>(intro, typeof(TMPro.TextMeshProUGUI)));
                 });
+            ScreenScene<GameOverScreen>(ScreenName.GameOver, ScreenManager.LoadScreenMode.Single);
             ScreenScene<MinimapScreen>(ScreenName.Minimap, parts: minimap => Boot.SetField(minimap, "mapDisplayData", Asset<MapDisplayData>(null)));
             // The screens that the map preloads.
             ScreenScene<DialogScreen>(ScreenName.Dialog);
@@ -172,10 +173,21 @@ namespace Program.Tests
 
         /// <summary>
         /// The map's sections, as its scene lays them out: one a distance, and the last one (the
-        /// true final boss), each with two places for nodes on each branch and two shared ones.
+        /// true final boss), each with two places for nodes on each branch and two shared ones;
+        /// its train on its path, and the objects of its closing animations.
         /// </summary>
         static void MapSections(MapScreen map)
         {
+            // The victory and final-boss animations' objects.
+            object finale = Boot.GetField(map, "vfxFinalBattleData");
+            foreach (var field in finale.GetType().GetFields())
+                if (field.FieldType == typeof(GameObject))
+                {
+                    var animation = new GameObject(field.Name);
+                    animation.SetActive(false);
+                    animation.transform.SetParent(map.transform);
+                    field.SetValue(finale, animation);
+                }
             var train = (MapTrain)Boot.GetField(map, "playerTrain");
             Boot.SetField(train, "path", Boot.GetField(map, "mapPath"));
             Boot.SetField(train, "balanceData", Balance);
@@ -380,6 +392,31 @@ namespace Program.Tests
             conditions.SetAscensionLevel(ascension);
             GameState.StartRun(RunType.Class, null, conditions, false);
             RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && !LansaLix.Loading.LoadingScreen.IsWorking());
+        }
+
+        /// <summary>On the map, the player passes the nodes by and picks the next battle's node; the battle's intro comes up.</summary>
+        public static void ToBattle()
+        {
+            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant })
+                Boot.SetField(node, "skipCheckSettings", MapNodeData.SkipCheckSettings.Always);
+            var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
+            RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
+            int next = Save.GetCurrentDistance() + 1;
+            Submit(map, (MapBattleNodeUI)Boot.GetField(map.GetComponentsInChildren<MapSection>()[next], "previousBattleNode"));
+            RunFrames(() => Screens.GetScreenActive(ScreenName.BattleIntro) && !LansaLix.Loading.LoadingScreen.IsWorking());
+        }
+
+        /// <summary>
+        /// The battle, as the combat plays it: the scenario starts (ScenarioManager), is won
+        /// (GameScreen.EndCombat), and the game screen sends the player on to the map.
+        /// </summary>
+        public static void WinBattle()
+        {
+            Save.SetGameSequence(SaveData.GameSequence.InBattle);
+            Save.GeneratePostBattleRewards(Save.GetCurrentScenarioData());
+            Save.BattleComplete();
+            Save.SetGameSequence(SaveData.GameSequence.LeavingBattle);
+            Screens.OpenMap(false);
         }
 
         /// <summary>The screen once it is up and its input is open.</summary>
