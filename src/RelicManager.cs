@@ -275,24 +275,21 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
                     }
                     else
                     {
-                        // If we are clearing all we don't want to include OnSpawn stuff that isn't from card since that will cause them to go off again from being summoned.
-                        if (triggerType == CharacterTriggerData.Trigger.OnSpawnNotFromCard || triggerType == CharacterTriggerData.Trigger.OnUnscaledSpawn)
+                        foreach (object trigger in System.Enum.GetValues(typeof(CharacterTriggerData.Trigger)))
                         {
-                            continue;
-                        }
-                        else
-                        {
-                            foreach (object trigger in System.Enum.GetValues(typeof(CharacterTriggerData.Trigger)))
+                            triggerType = (CharacterTriggerData.Trigger)trigger;
+                            // If we are clearing all we don't want to include OnSpawn stuff that isn't from card since that will cause them to go off again from being summoned.
+                            if (triggerType == CharacterTriggerData.Trigger.OnSpawnNotFromCard || triggerType == CharacterTriggerData.Trigger.OnUnscaledSpawn)
                             {
-                                triggerType = (CharacterTriggerData.Trigger)trigger;
-                                if (triggerFireCountModifiers.ContainsKey(triggerType))
-                                {
-                                    triggerFireCountModifiers[triggerType] += relicEffectModifyTriggerCount.GetTriggerCountModifier();
-                                }
-                                else
-                                {
-                                    triggerFireCountModifiers.Add(triggerType, relicEffectModifyTriggerCount.GetTriggerCountModifier());
-                                }
+                                continue;
+                            }
+                            if (triggerFireCountModifiers.ContainsKey(triggerType))
+                            {
+                                triggerFireCountModifiers[triggerType] += relicEffectModifyTriggerCount.GetTriggerCountModifier();
+                            }
+                            else
+                            {
+                                triggerFireCountModifiers.Add(triggerType, relicEffectModifyTriggerCount.GetTriggerCountModifier());
                             }
                         }
                     }

@@ -21,6 +21,7 @@ namespace Program.Tests
             var deck = save.GetDeckState().Select(c => c.GetCardDataID()).OrderBy(id => id).ToList();
             Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "SubClanStarter", "SubClanStarter" }, deck);
             Assert.Contains(save.GetCollectedRelics(), r => r.GetRelicDataID() == "StarterRelic");
+            Assert.Equal(save.GetDefaultPyreCharacterData().GetPyreHeartData().GetStartingHP() + 5, save.GetMaxTowerHP());
             Assert.Equal(100, save.GetGold());
             Assert.Equal(0, save.GetCurrentDistance());
             Assert.True(save.GetRunState().IsSetUp());
@@ -143,6 +144,19 @@ namespace Program.Tests
             Assert.False(save.IsAlive());
             Assert.False(save.GetBattleRecord(0).WonBattle());
             Assert.Equal(SaveManager.VictoryType.None, save.GetVictoryTypeAfterGameOver());
+        }
+    
+        [Fact]
+        public void ARelicThatAddsToEveryTriggerLeavesOutTheSpawnsNotFromCards()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+
+            RunWorld.Save.AddRelic(RunWorld.Relic("Echo", "{\"relicEffectClassName\":\"RelicEffectModifyTriggerCount\",\"paramInt\":1,\"paramBool\":true,\"paramSourceTeam\":3}"));
+
+            Assert.Equal(1, RunWorld.Relics.GetTriggerFireCountModifier(CharacterTriggerData.Trigger.OnDeath));
+            Assert.Equal(0, RunWorld.Relics.GetTriggerFireCountModifier(CharacterTriggerData.Trigger.OnSpawnNotFromCard));
+            Assert.Equal(0, RunWorld.Relics.GetTriggerFireCountModifier(CharacterTriggerData.Trigger.OnUnscaledSpawn));
         }
     }
 }
