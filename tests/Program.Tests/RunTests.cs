@@ -158,5 +158,19 @@ namespace Program.Tests
             Assert.Equal(0, RunWorld.Relics.GetTriggerFireCountModifier(CharacterTriggerData.Trigger.OnSpawnNotFromCard));
             Assert.Equal(0, RunWorld.Relics.GetTriggerFireCountModifier(CharacterTriggerData.Trigger.OnUnscaledSpawn));
         }
+    
+        [Fact]
+        public void ARunAtACovenantLevelTakesTheCovenantsUpToItLessThoseThatTheyDisable()
+        {
+            RunWorld.Start();
+            for (int level = 1; level <= 3; level++)
+                RunWorld.Covenant("Covenant" + level, level);
+            Start.Boot.SetField(RunWorld.Covenant("Covenant2Harder", 2), "disablesCovenant", "Covenant1");
+
+            RunWorld.StartRun(ascension: 2);
+
+            Assert.Equal(2, RunWorld.Save.GetAscensionLevel());
+            Assert.Equal(new[] { "Covenant2", "Covenant2Harder" }, RunWorld.Save.GetCovenants().Select(c => c.GetRelicDataID()).OrderBy(id => id));
+        }
     }
 }

@@ -360,6 +360,14 @@ namespace Program.Tests
             return relic;
         }
 
+        public static CovenantData Covenant(string id, int level)
+        {
+            var covenant = Asset<CovenantData>(id);
+            Boot.SetField(covenant, "ascensionLevel", level);
+            List<CovenantData>(Data, "covenantDatas").Add(covenant);
+            return covenant;
+        }
+
         static ClassData Clan(string id)
         {
             var clan = Asset<ClassData>(id);
