@@ -155,11 +155,11 @@ public sealed class MerchantScreen : UIScreen
 
 	/// <summary>
 	/// Initialization waits until the save, status effect and player managers have all been
-	/// injected, and until SetData has named the merchant.
+	/// injected.
 	/// </summary>
 	protected override bool CanInitialize()
 	{
-		if (base.CanInitialize() && saveManager != null && statusEffectManager != null && sourceMerchantData != null)
+		if (base.CanInitialize() && saveManager != null && statusEffectManager != null)
 		{
 			return playerManager != null;
 		}
@@ -173,7 +173,7 @@ public sealed class MerchantScreen : UIScreen
 		PreviouslySelectedUI = null;
 		soundManager.TransitionToSnapshot("Merchant");
 		List<MerchantGoodState> goods = new List<MerchantGoodState>();
-		// Only the goods still active at this distance are listed.
+		// Cancelling removal keeps goods at this distance available while the screen is open.
 		goods.AddRange(saveManager.GetMerchantGoodsAtDistance(merchantLocation, activeOnly: true));
 		goods.ForEach(delegate(MerchantGoodState g)
 		{

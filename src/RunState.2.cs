@@ -357,11 +357,14 @@ public sealed class RunState
             List<int> validScenarios = new List<int>();
             dist.GetAllScenarioDatas(scenarioList);
 
-            // Every scenario index is listed here, even null entries. GetRandomValidIndex skips
-            // nulls but gives back the position in the full list.
+            // Only the indices of scenarios that are set are listed; the pick is then a position in
+            // the full list.
             for (int index = 0; index < scenarioList.Count; index++)
             {
-                validScenarios.Add(index);
+                if (scenarioList[index] != null)
+                {
+                    validScenarios.Add(index);
+                }
             }
 
             // Assign a scenario index that matches the scenarios that are valid at this distance.

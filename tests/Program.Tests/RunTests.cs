@@ -172,5 +172,24 @@ namespace Program.Tests
             Assert.Equal(2, RunWorld.Save.GetAscensionLevel());
             Assert.Equal(new[] { "Covenant2", "Covenant2Harder" }, RunWorld.Save.GetCovenants().Select(c => c.GetRelicDataID()).OrderBy(id => id));
         }
+    
+        [Fact]
+        public void TheMapTakesEachDistancesBattleFromItsSetScenariosAndItsNodesFromTheBucketsInRange()
+        {
+            RunWorld.Start();
+            var distances = (System.Collections.Generic.IList<NodeDistanceData>)Start.Boot.GetField(RunWorld.Run, "nodeDistanceData");
+            RunWorld.List<ScenarioData>(distances[0], "battleDatas").InsertRange(0, new ScenarioData[20]);
+
+            RunWorld.StartRun();
+
+            RunState map = RunWorld.Save.GetRunState();
+            Assert.Equal(2, map.GetRunLength());
+            Assert.Equal(20, map.GetScenarioIndex(0));
+            Assert.Equal("Battle0", RunWorld.Save.GetCurrentScenarioData().GetID());
+            Assert.Equal(new[] { RunWorld.GoldNode }, map.RewardsAtDistance(0, 0));
+            Assert.Equal(new[] { RunWorld.Merchant }, map.MerchantsAtDistance(0, 0));
+            Assert.Empty(map.RewardsAtDistance(1, 0));
+            Assert.Empty(map.MerchantsAtDistance(1, 0));
+        }
     }
 }

@@ -75,6 +75,7 @@ namespace Program.Tests
             ScreenScene<DialogScreen>(ScreenName.Dialog);
             ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck => Boot.SetField(deck, "cardPrefab", Prefab<CardUI>()));
             ScreenScene<CardDetailsScreen>(ScreenName.CardDetails);
+            // The merchant's scene goes when it closes, so that each visit's screen starts from the merchant it's given.
             ScreenScene<MerchantScreen>(ScreenName.Merchant, alwaysUnload: true);
             ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
             ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice, parts: draft =>
