@@ -34,18 +34,31 @@ namespace Program.Tests
             RunWorld.Start();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
-            var map = (MapScreen)RunWorld.Screens.GetScreen(ScreenName.Map);
-            Assert.True(RunWorld.RunFrames(() => save.GetGameSequence() == SaveData.GameSequence.DestinationReached));
-            MapNodeUI node = map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == RunWorld.GoldNode);
 
-            RunWorld.Submit(map, node);
+            RunWorld.ChooseNode(RunWorld.GoldNode);
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
-            RunWorld.Submit(map, node);
+            RunWorld.ChooseNode(RunWorld.GoldNode);
 
             Assert.Equal(110, save.GetGold());
             Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.Reward));
             Assert.True(RunWorld.GoldNode.HasBeenVisited(new RewardState.Location(0, 0, 0), save));
+        }
+
+        [Fact]
+        public void AMutatorOfACustomRunMultipliesItsGoldRewards()
+        {
+            RunWorld.Start();
+            RunWorld.Mutator("Riches", "{\"relicEffectClassName\":\"RelicEffectChangeGoldReward\",\"paramFloat\":2.5}");
+            RunWorld.StartRun(0, "Riches");
+            Assert.Equal(RunType.Custom, RunWorld.Save.GetRunType());
+
+            RunWorld.ChooseNode(RunWorld.GoldNode);
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
+
+            // 10 times 2.5, to the nearest 5.
+            Assert.Equal(125, RunWorld.Save.GetGold());
         }
 
         [Fact]
@@ -92,10 +105,7 @@ namespace Program.Tests
             RunWorld.Start();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
-            var map = (MapScreen)RunWorld.Screens.GetScreen(ScreenName.Map);
-            Assert.True(RunWorld.RunFrames(() => save.GetGameSequence() == SaveData.GameSequence.DestinationReached));
-
-            RunWorld.Submit(map, map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == RunWorld.Merchant));
+            RunWorld.ChooseNode(RunWorld.Merchant);
             var screen = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
             var good = screen.GetComponentInChildren<MerchantGoodDetailsUI>();
             Assert.Equal(50, good.GoodState.GetCost(RunWorld.Merchant));

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Start;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -361,6 +362,15 @@ namespace Program.Tests
             return relic;
         }
 
+        public static MutatorData Mutator(string id, params string[] effects)
+        {
+            var mutator = Asset<MutatorData>(id);
+            foreach (string effect in effects)
+                List<RelicEffectData>(mutator, "effects").Add(Boot.Deserialized(JsonUtility.FromJson<RelicEffectData>(effect)));
+            List<MutatorData>(Data, "mutatorDatas").Add(mutator);
+            return mutator;
+        }
+
         public static CovenantData Covenant(string id, int level)
         {
             var covenant = Asset<CovenantData>(id);
@@ -391,7 +401,7 @@ namespace Program.Tests
         }
 
         /// <summary>Starts a run as the run setup screen does, with the two clans.</summary>
-        public static void StartRun(int ascension = 0)
+        public static void StartRun(int ascension = 0, params string[] mutators)
         {
             var conditions = new StartingConditions();
             conditions.SetMainClass(MainClass.GetID());
@@ -399,7 +409,8 @@ namespace Program.Tests
             conditions.SetClassLevelsAndUnlocks(Save.CreateStartingConditionClassLevelsAndUnlocks());
             conditions.SetPyreCharacterId(Save.GetDefaultPyreCharacterData().GetID());
             conditions.SetAscensionLevel(ascension);
-            GameState.StartRun(RunType.Class, null, conditions, false);
+            conditions.SetMutatorIds(mutators);
+            GameState.StartRun(mutators.Length > 0 ? RunType.Custom : RunType.Class, null, conditions, false);
             RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && !LansaLix.Loading.LoadingScreen.IsWorking());
         }
 
@@ -426,6 +437,14 @@ namespace Program.Tests
             Save.BattleComplete();
             Save.SetGameSequence(SaveData.GameSequence.LeavingBattle);
             Screens.OpenMap(false);
+        }
+
+        /// <summary>On the map, the player picks the node of the given data.</summary>
+        public static void ChooseNode(MapNodeData data)
+        {
+            var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
+            RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
+            Submit(map, map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == data));
         }
 
         /// <summary>The screen once it is up and its input is open.</summary>
