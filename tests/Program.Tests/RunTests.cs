@@ -201,5 +201,26 @@ namespace Program.Tests
             Assert.Empty(map.RewardsAtDistance(1, 0));
             Assert.Empty(map.MerchantsAtDistance(1, 0));
         }
+    
+        [Fact]
+        public void TheMapsEventNodeTakesAnEventThatIsAllowedAtItsDistance()
+        {
+            RunWorld.Start();
+            var events = (System.Collections.Generic.ICollection<StoryEventData>)Start.Boot.GetField(RunWorld.EventNode, "storyEvents");
+            foreach (var (id, min, max) in new[] { ("Later", 1, 1), ("Here", 0, 0) })
+            {
+                var storyEvent = RunWorld.Asset<StoryEventData>(id);
+                Start.Boot.SetField(storyEvent, "minDistanceAllowed", min);
+                Start.Boot.SetField(storyEvent, "maxDistanceAllowed", max);
+                Start.Boot.SetField(storyEvent, "priorityTicketCount", 50);
+                events.Add(storyEvent);
+            }
+
+            RunWorld.StartRun();
+
+            var location = new RewardState.Location(0, 0, 0);
+            Assert.Equal("Here", RunWorld.Save.GetStoryEventAtDistance(0, 0).StoryEventData.GetID());
+            Assert.True(RunWorld.EventNode.CanBeTriggered(location, RunWorld.Save));
+        }
     }
 }

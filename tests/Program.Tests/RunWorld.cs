@@ -125,10 +125,12 @@ namespace Program.Tests
         public static CollectableRelicData ShopRelic;
         public static RewardNodeData GoldNode;
         public static MerchantData Merchant;
+        public static StoryEventPoolData EventNode;
 
         /// <summary>
         /// The run's map: a battle at each of the two distances, 25 gold after the first, and at the
-        /// first distance a node of 10 gold and a merchant, each from its own bucket.
+        /// first distance a node of 10 gold, a merchant and a story event's node (with no events
+        /// until a test gives it some), each from its own bucket.
         /// </summary>
         static void Map()
         {
@@ -159,7 +161,8 @@ namespace Program.Tests
             merchantCharacter.greetings.Add(new MerchantCharacterData.MerchantChatter { dialogue = "Greeting" });
             Boot.SetField(Merchant, "characterData", merchantCharacter);
             var bucketList = Asset<MapNodeBucketList>(null);
-            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant })
+            EventNode = Asset<StoryEventPoolData>("EventNode");
+            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant, EventNode })
             {
                 List<MapNodeData>(Data, "mapNodeDatas").Add(node);
                 var container = Boot.Deserialized(new MapNodeBucketContainer());
@@ -175,7 +178,7 @@ namespace Program.Tests
 
         /// <summary>
         /// The map's sections, as its scene lays them out: one a distance, and the last one (the
-        /// true final boss), each with two places for nodes on each branch and two shared ones;
+        /// true final boss), each with three places for nodes on each branch and three shared ones;
         /// its train on its path, and the objects of its closing animations.
         /// </summary>
         static void MapSections(MapScreen map)
@@ -207,7 +210,7 @@ namespace Program.Tests
                     List<PathCreation.PathCreator>(section, "trainPaths").Add(track);
                 }
                 foreach (string nodes in new[] { "leftMapNodes", "rightMapNodes", "sharedMapNodes" })
-                    for (int n = 0; n < 2; n++)
+                    for (int n = 0; n < 3; n++)
                         List<MapNodeUI>(section, nodes).Add(Part<MapNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
                 foreach (string battleNode in new[] { "previousBattleNode", "nextBattleNodeOverride" })
                     Boot.SetField(section, battleNode, Part<MapBattleNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
@@ -417,7 +420,7 @@ namespace Program.Tests
         /// <summary>On the map, the player passes the nodes by and picks the next battle's node; the battle's intro comes up.</summary>
         public static void ToBattle()
         {
-            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant })
+            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant, EventNode })
                 Boot.SetField(node, "skipCheckSettings", MapNodeData.SkipCheckSettings.Always);
             var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
             RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
