@@ -263,10 +263,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
             startingConditions.SetSubClass(ftueSubClass.GetID(), 0);
             startingConditions.SetClassLevelsAndUnlocks(saveManager.CreateStartingConditionClassLevelsAndUnlocks());
            
-            // StartRun already fires the start-run activity trigger, so this second call triggers
-            // it again for FTUE runs.
             StartRun(runType, sharecode, startingConditions, true);
-            InnerTriggerStartRun(runType);    
         }
     }
 

@@ -222,5 +222,40 @@ namespace Program.Tests
             Assert.Equal("Here", RunWorld.Save.GetStoryEventAtDistance(0, 0).StoryEventData.GetID());
             Assert.True(RunWorld.EventNode.CanBeTriggered(location, RunWorld.Save));
         }
+    
+        /// <summary>The platform's activities, where the platform has them: counts what it's told.</summary>
+        sealed class Activities : IProvider, LansaLix.IActivityState
+        {
+            public int Started;
+            public void TriggerResetAllActivities() { }
+            public void TriggerPlayCampaignSetActivityStarted() => Started++;
+            public void TriggerPlayCampaignSetActivityComplete() { }
+            public void TriggerPlayCampaignSetActivityAbandoned() { }
+            public void TriggerPlayCampaignSetActivityFailed() { }
+        }
+
+        [Fact]
+        public void ThePlayersFirstRunStartsWithTheFirstRunsClansAndTellsThePlatformOnce()
+        {
+            RunWorld.Start();
+            Start.Boot.SetField(RunWorld.GameState, "ftueMainClass", RunWorld.MainClass);
+            Start.Boot.SetField(RunWorld.GameState, "ftueSubClass", RunWorld.SubClass);
+            var activities = new Activities();
+            DepInjector.AddProvider(activities);
+            try
+            {
+                Assert.False(RunWorld.Save.GetHasSeenFtueScenario());
+
+                RunWorld.GameState.StartNewRun(RunType.Class, "", autoConfirm: true);
+
+                Assert.True(RunWorld.Save.IsFtueRun);
+                Assert.Equal("MainClan", RunWorld.Save.GetMainClass().GetID());
+                Assert.Equal(1, activities.Started);
+            }
+            finally
+            {
+                DepInjector.Remove(activities);
+            }
+        }
     }
 }
