@@ -97,7 +97,7 @@ namespace DG.Tweening
             {
                 playedOnce = true;
                 if (fireComplete)
-                    onStart?.Invoke();
+                    Fire(onStart);
                 if (!active)
                     return;
             }
@@ -148,12 +148,12 @@ namespace DG.Tweening
             if (!active)
                 return;
             if (callbacks || fireComplete)
-                onUpdate?.Invoke();
+                Fire(onUpdate);
             if (reachEnd && !isComplete)
             {
                 isComplete = true;
                 if (fireComplete && active)
-                    onComplete?.Invoke();
+                    Fire(onComplete);
                 if (autoKill && parent == null)
                     TweenManager.Kill(this);
             }
@@ -188,11 +188,24 @@ namespace DG.Tweening
             active = false;
             isPlaying = false;
             Killed();
-            onKill?.Invoke();
+            Fire(onKill);
         }
 
         internal virtual void Killed()
         {
+        }
+
+        /// <summary>Runs a callback; one that throws is logged and counts as run, so it doesn't fire again.</summary>
+        internal static void Fire(TweenCallback callback)
+        {
+            try
+            {
+                callback?.Invoke();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
         }
 
         internal virtual bool HasTarget(object targetOrId) => Equals(target, targetOrId) || (id != null && Equals(id, targetOrId));
@@ -290,7 +303,7 @@ namespace DG.Tweening
                     {
                         bool crossed = (item.at > from || (inclusiveStart && item.at == from)) && item.at <= to;
                         if (crossed && callbacks)
-                            item.callback?.Invoke();
+                            Fire(item.callback);
                         continue;
                     }
                     float end = item.at + item.tween.SequencedLength;
@@ -308,7 +321,7 @@ namespace DG.Tweening
                     {
                         bool crossed = item.at < from && item.at >= to;
                         if (crossed && callbacks)
-                            item.callback?.Invoke();
+                            Fire(item.callback);
                         continue;
                     }
                     float end = item.at + item.tween.SequencedLength;
