@@ -259,6 +259,7 @@ namespace Start
         {
             { (typeof(MainMenuScreen), "startRunOptionsDialog"), typeof(StartRunOptionsDialog) },
             { (typeof(Dialog), "transition"), typeof(ScreenFadeTransition) },
+            { (typeof(UIScreen), "screenTransition"), typeof(ScreenFadeTransition) },
         };
 
         /// <summary>The prefabs that a screen's scene references: a template (kept inactive) of the game's class that the field names.</summary>
@@ -309,7 +310,7 @@ namespace Start
         {
             foreach (FieldInfo field in SerializedFields(owner.GetType()))
             {
-                Type type = PartTypes.TryGetValue((owner.GetType(), field.Name), out Type partType) ? partType : field.FieldType;
+                Type type = PartTypes.TryGetValue((owner.GetType(), field.Name), out Type partType) || PartTypes.TryGetValue((field.DeclaringType, field.Name), out partType) ? partType : field.FieldType;
                 // A label that names the abstract text type is a UI text in the scene.
                 if (type == typeof(TMPro.TMP_Text))
                     type = typeof(TMPro.TextMeshProUGUI);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -10,6 +11,12 @@ namespace Program.Tests
         public void TheBootMapsTheManagersAndOpensTheFirstScreen()
         {
             Start.Boot.Start(Path.Combine(Path.GetTempPath(), "boot-test-" + Guid.NewGuid().ToString("N")));
+            var exceptions = new List<string>();
+            UnityEngine.Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (type == UnityEngine.LogType.Exception)
+                    exceptions.Add(message);
+            };
             try
             {
                 ScreenManager screenManager = Start.Boot.Get<ScreenManager>();
@@ -30,6 +37,8 @@ namespace Program.Tests
                     managers.GetHeroManager(), managers.GetMonsterManager(), managers.GetRoomManager(),
                     managers.GetCardManager(),
                 }, Assert.NotNull);
+                // No part of the scene or of the first screen threw on its way up.
+                Assert.Empty(exceptions);
             }
             finally
             {
