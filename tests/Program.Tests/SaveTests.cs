@@ -228,6 +228,33 @@ namespace Program.Tests
             }
         }
 
+        private static RunAggregateData[] RunHistory(SaveManager save)
+        {
+            RunAggregateDatas runs = null;
+            save.RunHistoryManager.GetGameRuns(1, 10, onSuccess: found => runs = found);
+            Assert.True(Frames(() => runs != null));
+            return runs.GetRuns();
+        }
+
+        /// <summary>A run that ends is sent to the run history; one with no score is left out unless it's endless.</summary>
+        [Theory]
+        [InlineData(true, true)]
+        [InlineData(false, false)]
+        public void FinishedRunGoesIntoTheRunHistoryOfTheNextLaunches(bool endless, bool inHistory)
+        {
+            SaveManager save = Launch();
+            save.ResetSave(RunType.Class);
+            if (endless)
+                save.SetEndlessRun();
+            string runId = save.GetRunId();
+            save.SendToNetwork();
+            Settle();
+
+            save = Launch();
+            RunAggregateData[] runs = RunHistory(save);
+            Assert.Equal(inHistory ? new[] { runId } : new string[0], Array.ConvertAll(runs, run => run.GetID()));
+        }
+
         private static float MusicMixerLevel()
         {
             var audio = (LansaLix.Audio.CoreAudioSystemData)typeof(LansaLix.Audio.CoreAudioSystem).GetField("AudioSystemData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Get<LansaLix.Audio.CoreAudioSystem>());
