@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using LansaLix.Loading;
 using Start;
@@ -152,19 +153,37 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void RunInProgressIsSavedAndLoadedBackAtTheNextLaunch()
+        public void RunInProgressIsContinuedAtTheNextLaunch()
+        {
+            RunWorld.Start(1, dataPath);
+            RunWorld.StartRun();
+            RunWorld.Save.AdjustGold(23);
+            // The map's first destination is reached, which saves the run.
+            RunWorld.Save.SetGameSequence(SaveData.GameSequence.DestinationReached);
+            Settle();
+
+            RunWorld.Start(1, dataPath);
+            SaveManager save = RunWorld.Save;
+            Assert.True(save.HasRun(RunType.Class));
+            RunWorld.GameState.ContinueRun(RunType.Class);
+            Settle();
+            Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "SubClanStarter", "SubClanStarter" },
+                save.GetDeckState().ConvertAll(card => card.GetCardDataID()).OrderBy(id => id));
+            Assert.Equal(123, save.GetGold());
+            Assert.Equal(0, save.GetCurrentDistance());
+        }
+
+        [Fact]
+        public void RunSavedOnItsWayIntoASectionIsLoadedAtTheDestination()
         {
             SaveManager save = Launch();
             save.ResetSave(RunType.Class);
             save.SetGold(77);
-            // A run saved on its way into a section is continued at the destination.
             save.SetGameSequence(SaveData.GameSequence.TransitioningIntoSection);
             Settle();
-            Assert.Equal(77, FromFile<SaveData>(RunSavePath).GetGold());
 
             save = Launch();
             Assert.True(LoadRun(save));
-            Assert.Equal(RunType.Class, save.GetRunType());
             Assert.Equal(77, save.GetGold());
             Assert.Equal(SaveData.GameSequence.DestinationReached, save.GetGameSequence());
         }
