@@ -274,6 +274,51 @@ namespace Program.Tests
             Assert.Equal(inHistory ? new[] { runId } : new string[0], Array.ConvertAll(runs, run => run.GetID()));
         }
 
+        private static ReplayEntryType[] EntryTypes(IEnumerable<string> entries) =>
+            entries.Select(entry => (ReplayEntryType)Convert.FromBase64String(entry)[0]).ToArray();
+
+        [Fact]
+        public void RunIsRecordedIntoItsSaveAndItsBattleSetApartForReplayWhenLoaded()
+        {
+            SaveManager save = Launch();
+            ReplayManager replay = Boot.Get<ReplayManager>();
+            save.ResetSave(RunType.Class);
+            save.SetGameSequence(SaveData.GameSequence.DestinationReached);
+            replay.RecordEntry(new ReplayEntryClickBattleNode(0));
+            save.SetGameSequence(SaveData.GameSequence.InBattle);
+            replay.RecordEntry(new ReplayEntryEndTurn());
+            replay.RecordEntry(new ReplayEntryEndTurn());
+            Settle();
+            // Each battle action is written at once; the language the run is played in comes first.
+            Assert.Equal(new[] { ReplayEntryType.Language, ReplayEntryType.ClickBattleNode, ReplayEntryType.EndTurn, ReplayEntryType.EndTurn },
+                EntryTypes(FromFile<SaveData>(RunSavePath).GetReplayData().GetReplayEntries()));
+
+            save = Launch();
+            Assert.True(LoadRun(save));
+            ReplayData.IExternalAccess loaded = save.GetReplayData();
+            // Continuing replays the battle from its start: what came before it is skipped.
+            Assert.Equal(2, loaded.GetNumEntriesUpUntilBattle());
+            Assert.Equal(new[] { ReplayEntryType.Language, ReplayEntryType.ClickBattleNode }, EntryTypes(loaded.GetReplayEntries()));
+            Assert.Equal(new[] { ReplayEntryType.EndTurn, ReplayEntryType.EndTurn }, EntryTypes(loaded.GetDuringBattleEntries()));
+        }
+
+        /// <summary>An action that needs a follow-up is held until it comes, and dropped when something else comes instead.</summary>
+        [Theory]
+        [InlineData(ReplayEntryType.ChooseCardPurge, new[] { ReplayEntryType.MerchantButtonPurge, ReplayEntryType.ChooseCardPurge })]
+        [InlineData(ReplayEntryType.MerchantButtonReroll, new[] { ReplayEntryType.MerchantButtonReroll })]
+        public void ActionWaitingForItsFollowUpIsRecordedOnlyWithIt(ReplayEntryType next, ReplayEntryType[] recorded)
+        {
+            SaveManager save = Launch();
+            ReplayManager replay = Boot.Get<ReplayManager>();
+            save.ResetSave(RunType.Class);
+            save.SetGameSequence(SaveData.GameSequence.DestinationReached);
+            replay.RecordEntry(new ReplayEntryMerchantButtonPurge());
+            Assert.Equal(new[] { ReplayEntryType.Language }, EntryTypes(save.GetReplayData().GetReplayEntries()));
+
+            replay.RecordEntry(next == ReplayEntryType.ChooseCardPurge ? new ReplayEntryChooseCardPurge(1, "card") : new ReplayEntryMerchantButtonReroll());
+            Assert.Equal(new[] { ReplayEntryType.Language }.Concat(recorded), EntryTypes(save.GetReplayData().GetReplayEntries()));
+        }
+
         private static float MusicMixerLevel()
         {
             var audio = (LansaLix.Audio.CoreAudioSystemData)typeof(LansaLix.Audio.CoreAudioSystem).GetField("AudioSystemData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Get<LansaLix.Audio.CoreAudioSystem>());
