@@ -188,20 +188,31 @@ namespace Program.Tests
             Assert.Equal(SaveData.GameSequence.DestinationReached, save.GetGameSequence());
         }
 
-        [Fact]
-        public void UnreadableProfileFallsBackToItsBackup()
+        /// <summary>
+        /// An unreadable profile falls back to the copy that its last save replaced, then to the
+        /// copy that the last launch archived, then to a new profile.
+        /// </summary>
+        [Theory]
+        [InlineData(new[] { "" }, "pyre-c")]
+        [InlineData(new[] { "", ".backup" }, "pyre-b")]
+        [InlineData(new[] { "", ".backup", ".1" }, null)]
+        public void UnreadableProfileFallsBackToItsBackups(string[] unreadable, string lastUnlock)
         {
             SaveManager save = Launch();
             save.UnlockPyreHeart("pyre-b");
             Settle();
+            save = Launch();
             save.UnlockPyreHeart("pyre-c");
             Settle();
-            File.WriteAllText(MetagamePath, "{\"saveVersion\":");
+            save.UnlockPyreHeart("pyre-d");
+            Settle();
+            foreach (string file in unreadable)
+                File.WriteAllText(MetagamePath + file, "{\"saveVersion\":");
 
             save = Launch();
-            // The backup is the profile as it was saved before the last save.
-            Assert.True(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-b"));
-            Assert.False(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-c"));
+            string[] unlocks = { "pyre-b", "pyre-c", "pyre-d" };
+            int count = lastUnlock == null ? 0 : Array.IndexOf(unlocks, lastUnlock) + 1;
+            Assert.Equal(unlocks.Take(count), unlocks.Where(save.GetMetagameSave().HasUnlockedPyreHeart));
         }
 
         /// <summary>What a run save holds when the next launch reads it, and whether the run is kept.</summary>
