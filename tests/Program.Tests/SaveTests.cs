@@ -272,12 +272,14 @@ namespace Program.Tests
         [InlineData(false, false)]
         public void FinishedRunGoesIntoTheRunHistoryOfTheNextLaunches(bool endless, bool inHistory)
         {
-            SaveManager save = Launch();
-            save.ResetSave(RunType.Class);
+            RunWorld.Start(1, dataPath);
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
             if (endless)
                 save.SetEndlessRun();
+            save.SetGameSequence(SaveData.GameSequence.DestinationReached);
             string runId = save.GetRunId();
-            save.SendToNetwork();
+            RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
             Settle();
 
             save = Launch();
