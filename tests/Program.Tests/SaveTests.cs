@@ -173,6 +173,30 @@ namespace Program.Tests
             Assert.Equal(0, save.GetCurrentDistance());
         }
 
+        /// <summary>Quitting saves the run first; in a battle, only the run's time is saved.</summary>
+        [Theory]
+        [InlineData(SaveData.GameSequence.DestinationReached, 123)]
+        [InlineData(SaveData.GameSequence.InBattle, 100)]
+        public void QuittingSavesTheRunOutsideBattle(SaveData.GameSequence sequence, int goldAfter)
+        {
+            RunWorld.Start(1, dataPath);
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+            save.SetGameSequence(sequence);
+            Settle();
+            // Some seconds of play (the run's time is kept in whole seconds).
+            Frames(() => false, 90);
+            save.AdjustGold(23);
+
+            Application.Quit();
+            Assert.True(Frames(() => EngineHost.QuitRequested));
+
+            save = Launch();
+            Assert.True(LoadRun(save));
+            Assert.Equal(goldAfter, save.GetGold());
+            Assert.True(save.GetRunTime() > TimeSpan.Zero);
+        }
+
         [Fact]
         public void RunSavedOnItsWayIntoASectionIsLoadedAtTheDestination()
         {
