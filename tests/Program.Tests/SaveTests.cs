@@ -364,6 +364,28 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ResettingAllProgressStartsTheNextLaunchOnANewProfile()
+        {
+            SaveManager save = Launch();
+            save.UnlockPyreHeart("pyre-b");
+            save.ResetSave(RunType.Class);
+            save.SetGold(77);
+            save.SetGameSequence(SaveData.GameSequence.DestinationReached);
+            Settle();
+
+            bool done = false;
+            save.StartResetAll(false, () => done = true);
+            Assert.True(Frames(() => done));
+            Settle();
+
+            save = Launch();
+            Assert.False(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-b"));
+            Assert.True(save.GetMetagameSave().HasUnlockedPyreHeart(save.GetDefaultPyreCharacterData().GetID()));
+            Assert.True(LoadRun(save));
+            Assert.Equal(SaveData.GameSequence.Initial, save.GetGameSequence());
+        }
+
+        [Fact]
         public void PreferencesAreSavedAndRestoredAtTheNextLaunch()
         {
             Launch();
