@@ -356,6 +356,40 @@ namespace Program.Tests
             Assert.Equal(new[] { ReplayEntryType.Language }.Concat(recorded), EntryTypes(save.GetReplayData().GetReplayEntries()));
         }
 
+        /// <summary>A run's record as the backend and the run history hold it.</summary>
+        private static RunAggregateData Run(int number, bool full = true)
+        {
+            var run = new RunAggregateData();
+            JsonUtility.FromJsonOverwrite($"{{\"id\":\"run{number:D3}\",\"score\":{number + 1},\"saveDate\":\"2024-01-01 00:{number / 60:D2}:{number % 60:D2}.000000\",\"isFull\":{(full ? "true" : "false")},\"replayData\":{{}}}}", run);
+            return run;
+        }
+
+        [Fact]
+        public void RunHistoryKeepsTheNewestRunsAndTheStarredOnes()
+        {
+            SaveManager save = Launch();
+            RunHistoryManager history = save.RunHistoryManager;
+            for (int i = 0; i < 100; i++)
+                history.AddRun(Run(i));
+            history.SetStarred("run000", true);
+            // A full history makes room by dropping its oldest run that isn't starred.
+            history.AddRun(Run(100));
+            // A partial record of a run doesn't replace its full one.
+            history.AddRun(Run(2, full: false));
+            Settle();
+
+            save = Launch();
+            RunAggregateDatas runs = null;
+            save.RunHistoryManager.GetGameRuns(1, 200, HadesNetworkCaller.SortFieldName.SaveDate, HadesNetworkCaller.SortDirection.Asc, found => runs = found);
+            Assert.True(Frames(() => runs != null));
+            string[] ids = Array.ConvertAll(runs.GetRuns(), run => run.GetID());
+            Assert.Equal(100, ids.Length);
+            Assert.Equal(new[] { "run000", "run002" }, ids.Take(2));
+            Assert.Equal("run100", ids.Last());
+            Assert.True(save.RunHistoryManager.IsStarred("run000"));
+            Assert.True(runs.GetRuns()[1].IsFull());
+        }
+
         private static float MusicMixerLevel()
         {
             var audio = (LansaLix.Audio.CoreAudioSystemData)typeof(LansaLix.Audio.CoreAudioSystem).GetField("AudioSystemData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Get<LansaLix.Audio.CoreAudioSystem>());
