@@ -390,6 +390,20 @@ namespace Program.Tests
             Assert.True(runs.GetRuns()[1].IsFull());
         }
 
+        /// <summary>The device's preferences from before they kept the UI scale take it from the player's.</summary>
+        [Theory]
+        [InlineData("{\"uiScaleMode\":0}", PreferencesManager.UIScaleMode.Large)]
+        [InlineData("{\"uiScaleMode\":1,\"version\":1}", PreferencesManager.UIScaleMode.Default)]
+        public void DevicePreferencesFromAnOlderVersionTakeThePlayersUIScale(string localPreferences, PreferencesManager.UIScaleMode scale)
+        {
+            Launch();
+            File.WriteAllText(Path.Combine(SaveFolder, "preferences.json"), "{\"uiScaleMode\":2,\"version\":1}");
+            File.WriteAllText(Path.Combine(SaveFolder, "preferences-local.json"), localPreferences);
+
+            Launch();
+            Assert.Equal(scale, Boot.Get<PreferencesManager>().GetUIScaleMode());
+        }
+
         private static float MusicMixerLevel()
         {
             var audio = (LansaLix.Audio.CoreAudioSystemData)typeof(LansaLix.Audio.CoreAudioSystem).GetField("AudioSystemData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Get<LansaLix.Audio.CoreAudioSystem>());
