@@ -155,7 +155,9 @@ namespace Program.Tests
         [Fact]
         public void RunInProgressIsContinuedAtTheNextLaunch()
         {
+            const string relic = "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}";
             RunWorld.Start(1, dataPath);
+            RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(RunWorld.Relic("StarterRelic", relic));
             RunWorld.StartRun();
             RunWorld.Save.AdjustGold(23);
             // The map's first destination is reached, which saves the run.
@@ -163,6 +165,7 @@ namespace Program.Tests
             Settle();
 
             RunWorld.Start(1, dataPath);
+            RunWorld.Relic("StarterRelic", relic);
             SaveManager save = RunWorld.Save;
             Assert.True(save.HasRun(RunType.Class));
             RunWorld.GameState.ContinueRun(RunType.Class);
@@ -171,6 +174,8 @@ namespace Program.Tests
                 save.GetDeckState().ConvertAll(card => card.GetCardDataID()).OrderBy(id => id));
             Assert.Equal(123, save.GetGold());
             Assert.Equal(0, save.GetCurrentDistance());
+            Assert.Equal(new[] { "StarterRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()));
+            Assert.Equal("DefaultPyre", save.GetActiveSavePyreCharacterData().GetID());
         }
 
         /// <summary>Quitting saves the run first; in a battle, only the run's time is saved.</summary>
