@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using LansaLix.Loading;
 using Start;
 using UnityEngine;
@@ -74,33 +73,18 @@ namespace Program.Tests
             return data;
         }
 
-        private static void SetField(object target, string name, object value)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo field = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (field != null)
-                {
-                    field.SetValue(target, value);
-                    return;
-                }
-            }
-            throw new MissingFieldException(target.GetType().Name, name);
-        }
-
         /// <summary>A clan as the balance data lists it: locked behind a tracked value, with level costs.</summary>
         private static ClassData AddClass(SaveManager save, string id, MetagameSaveData.TrackedValue unlockCondition, int unlockParam)
         {
             var unlock = new UnlockCriteria();
-            SetField(unlock, "unlockCondition", unlockCondition);
-            SetField(unlock, "paramInt", unlockParam);
-            var classData = ScriptableObject.CreateInstance<ClassData>();
-            SetField(classData, "id", id);
-            SetField(classData, "unlockData", unlock);
+            Boot.SetField(unlock, "unlockCondition", unlockCondition);
+            Boot.SetField(unlock, "paramInt", unlockParam);
+            var classData = RunWorld.Asset<ClassData>(id);
+            Boot.SetField(classData, "unlockData", unlock);
             BalanceData balance = save.GetBalanceData();
-            ((List<ClassData>)typeof(BalanceData).GetField("classDatas", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(balance)).Add(classData);
-            ((List<ClassData>)typeof(AllGameData).GetField("classDatas", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(save.GetAllGameData())).Add(classData);
-            SetField(balance, "xpRequiredPerClassLevel", new List<int> { 0, 100, 200, 300 });
+            RunWorld.List<ClassData>(balance, "classDatas").Add(classData);
+            RunWorld.List<ClassData>(save.GetAllGameData(), "classDatas").Add(classData);
+            Boot.SetField(balance, "xpRequiredPerClassLevel", new List<int> { 0, 100, 200, 300 });
             return classData;
         }
 
@@ -411,7 +395,7 @@ namespace Program.Tests
 
         private static float MusicMixerLevel()
         {
-            var audio = (LansaLix.Audio.CoreAudioSystemData)typeof(LansaLix.Audio.CoreAudioSystem).GetField("AudioSystemData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Get<LansaLix.Audio.CoreAudioSystem>());
+            var audio = (LansaLix.Audio.CoreAudioSystemData)Boot.GetField(Boot.Get<LansaLix.Audio.CoreAudioSystem>(), "AudioSystemData");
             Assert.True(audio.MainMixer.GetFloat("MusicVolume", out float level));
             return level;
         }
