@@ -21,9 +21,9 @@ namespace Program.Tests
 
         public static ClassData MainClass, SubClass;
 
-        public static void Start(int seed = 1, string dataPath = null)
+        public static void Start(int seed = 1)
         {
-            Boot.Start(dataPath ?? Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
+            Boot.Start(Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
             if (Balance.GetSubtypesData() == null)

@@ -15,7 +15,7 @@ namespace Program.Tests
     /// </summary>
     public sealed class SaveTests : IDisposable
     {
-        private readonly string dataPath = Path.Combine(Path.GetTempPath(), "save-tests-" + Guid.NewGuid().ToString("N"));
+        private string dataPath = Path.Combine(Path.GetTempPath(), "save-tests-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
         {
@@ -27,6 +27,15 @@ namespace Program.Tests
             catch (IOException)
             {
             }
+        }
+
+        /// <summary>
+        /// A run of the run world's game data: the next launches are on its data folder.
+        /// </summary>
+        private void StartRunWorld()
+        {
+            RunWorld.Start();
+            dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
         }
 
         /// <summary>A launch: the boot scene, run until the user's saves are loaded and what the load wrote is on disk.</summary>
@@ -56,7 +65,7 @@ namespace Program.Tests
             for (int i = 0; i < 3; i++)
             {
                 Boot.Frame();
-                Assert.True(Frames(() => !LoadingScreen.IsWorking()));
+                Assert.True(Frames(() => !LoadingScreen.HasTask<SaveDataFileTaskBase>()));
             }
         }
 
@@ -140,7 +149,7 @@ namespace Program.Tests
         public void RunInProgressIsContinuedAtTheNextLaunch()
         {
             const string relic = "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}";
-            RunWorld.Start(1, dataPath);
+            StartRunWorld();
             RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(RunWorld.Relic("StarterRelic", relic));
             RunWorld.StartRun();
             RunWorld.Save.AdjustGold(23);
@@ -148,9 +157,19 @@ namespace Program.Tests
             RunWorld.Save.SetGameSequence(SaveData.GameSequence.DestinationReached);
             Settle();
 
-            RunWorld.Start(1, dataPath);
+            // The next launch, with the same game data: the player's saves are loaded as at launch.
+            string played = SaveFolder;
+            RunWorld.Start();
             RunWorld.Relic("StarterRelic", relic);
+            foreach (string file in Directory.GetFiles(played, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(SaveFolder, Path.GetRelativePath(played, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
+            }
             SaveManager save = RunWorld.Save;
+            save.InitUser();
+            Settle();
             Assert.True(save.HasRun(RunType.Class));
             RunWorld.GameState.ContinueRun(RunType.Class);
             Settle();
@@ -168,7 +187,7 @@ namespace Program.Tests
         [InlineData(SaveData.GameSequence.InBattle, 100)]
         public void QuittingSavesTheRunOutsideBattle(SaveData.GameSequence sequence, int goldAfter)
         {
-            RunWorld.Start(1, dataPath);
+            StartRunWorld();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
             save.SetGameSequence(sequence);
@@ -285,7 +304,7 @@ namespace Program.Tests
         [InlineData(false, false)]
         public void FinishedRunGoesIntoTheRunHistoryOfTheNextLaunches(bool endless, bool inHistory)
         {
-            RunWorld.Start(1, dataPath);
+            StartRunWorld();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
             if (endless)
