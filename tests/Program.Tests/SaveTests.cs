@@ -183,14 +183,15 @@ namespace Program.Tests
 
         /// <summary>Quitting saves the run first; in a battle, only the run's time is saved.</summary>
         [Theory]
-        [InlineData(SaveData.GameSequence.DestinationReached, 123)]
-        [InlineData(SaveData.GameSequence.InBattle, 100)]
+        [InlineData(SaveData.GameSequence.DestinationReached, 23)]
+        [InlineData(SaveData.GameSequence.InBattle, 0)]
         public void QuittingSavesTheRunOutsideBattle(SaveData.GameSequence sequence, int goldAfter)
         {
-            StartRunWorld();
-            RunWorld.StartRun();
-            SaveManager save = RunWorld.Save;
+            SaveManager save = Launch();
+            save.ResetSave(RunType.Class);
             save.SetGameSequence(sequence);
+            // The run is played: its time counts from here, as when the game starts it.
+            save.RestartRunTimeAccumulator();
             Settle();
             // Some seconds of play (the run's time is kept in whole seconds).
             Frames(() => false, 90);
