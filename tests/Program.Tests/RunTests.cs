@@ -6,15 +6,14 @@ namespace Program.Tests
 {
     public class RunTests : System.IDisposable
     {
-        public RunTests() => RunWorld.Start();
-        public void Dispose() => Boot.Unload();
+        public void Dispose() => RunWorld.Unload();
 
         [Fact]
         public void StartingARunGivesTheClansDeckRelicsGoldAndMap()
         {
+            RunWorld.Start();
             var relic = RunWorld.Relic("StarterRelic", "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}");
             RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(relic);
-            int hp = 0;
 
             RunWorld.StartRun();
 
@@ -22,10 +21,241 @@ namespace Program.Tests
             var deck = save.GetDeckState().Select(c => c.GetCardDataID()).OrderBy(id => id).ToList();
             Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "SubClanStarter", "SubClanStarter" }, deck);
             Assert.Contains(save.GetCollectedRelics(), r => r.GetRelicDataID() == "StarterRelic");
+            Assert.Equal(save.GetDefaultPyreCharacterData().GetPyreHeartData().GetStartingHP() + 5, save.GetMaxTowerHP());
             Assert.Equal(100, save.GetGold());
             Assert.Equal(0, save.GetCurrentDistance());
             Assert.True(save.GetRunState().IsSetUp());
-            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map));
+            Assert.Equal(ScreenName.Map, RunWorld.Screens.GetTopFullScreen());
+        }
+    
+        [Fact]
+        public void ChoosingARewardNodeOnTheMapGrantsItsGoldOnce()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+
+            RunWorld.ChooseNode(RunWorld.GoldNode);
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
+            RunWorld.ChooseNode(RunWorld.GoldNode);
+
+            Assert.Equal(110, save.GetGold());
+            Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.Reward));
+            Assert.True(RunWorld.GoldNode.HasBeenVisited(new RewardState.Location(0, 0, 0), save));
+        }
+
+        [Fact]
+        public void AMutatorOfACustomRunMultipliesItsGoldRewards()
+        {
+            RunWorld.Start();
+            RunWorld.Mutator("Riches", "{\"relicEffectClassName\":\"RelicEffectChangeGoldReward\",\"paramFloat\":2.5}");
+            RunWorld.StartRun(0, "Riches");
+            Assert.Equal(RunType.Custom, RunWorld.Save.GetRunType());
+
+            RunWorld.ChooseNode(RunWorld.GoldNode);
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
+
+            // 10 times 2.5, to the nearest 5.
+            Assert.Equal(125, RunWorld.Save.GetGold());
+        }
+
+        [Fact]
+        public void TheBattleNodeLeadsToTheBattleWhoseWinRecordsItMovesOnAndOffersItsRewards()
+        {
+            RunWorld.Start();
+            // The map's nodes may be passed by without a warning.
+            foreach (MapNodeData node in new MapNodeData[] { RunWorld.GoldNode, RunWorld.Merchant })
+                Start.Boot.SetField(node, "skipCheckSettings", MapNodeData.SkipCheckSettings.Always);
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+            var map = (MapScreen)RunWorld.Screens.GetScreen(ScreenName.Map);
+            Assert.True(RunWorld.RunFrames(() => save.GetGameSequence() == SaveData.GameSequence.DestinationReached));
+
+            // The next battle's node sits at the foot of the next section.
+            var battleNode = (MapBattleNodeUI)Start.Boot.GetField(map.GetComponentsInChildren<MapSection>()[1], "previousBattleNode");
+            RunWorld.Submit(map, battleNode);
+            Assert.Equal(SaveData.GameSequence.BattleIntro, save.GetGameSequence());
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.BattleIntro) && !LansaLix.Loading.LoadingScreen.IsWorking()));
+            Assert.Equal("Battle0", save.GetCurrentScenarioData().GetID());
+
+            // The scenario starts, then the battle is won (ScenarioManager and GameScreen).
+            save.SetGameSequence(SaveData.GameSequence.InBattle);
+            save.GeneratePostBattleRewards(save.GetCurrentScenarioData());
+            save.BattleComplete();
+
+            Assert.Equal(1, save.GetCurrentDistance());
+            Assert.Equal("Battle1", save.GetCurrentScenarioData().GetID());
+            Assert.NotNull(save.GetBattleRecord(0));
+            var rewards = save.GetPostBattleRewardsAtDistance(0);
+            Assert.Equal(new[] { "BattleGold" }, rewards.Select(r => r.RewardData.GetID()));
+
+            // The victory screen's collect opens the reward screen with them.
+            RunWorld.Screens.ShowScreen(ScreenName.Reward, screen => ((RewardScreen)screen).Show(rewards, GrantableRewardData.Source.Battle));
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
+            Assert.Equal(125, save.GetGold());
+            Assert.True(rewards[0].Claimed);
+        }
+    
+        [Fact]
+        public void TheMerchantOnTheMapSellsItsRelicForGoldOnce()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+            RunWorld.ChooseNode(RunWorld.Merchant);
+            var screen = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
+            var good = screen.GetComponentInChildren<MerchantGoodDetailsUI>();
+            Assert.Equal(50, good.GoodState.GetCost(RunWorld.Merchant));
+            RunWorld.Submit(screen, good.SelectableUI.component);
+            RunWorld.Submit(screen, good.SelectableUI.component);
+
+            Assert.Equal(50, save.GetGold());
+            Assert.Single(save.GetCollectedRelics(), r => r.GetRelicDataID() == "ShopRelic");
+            Assert.True(good.GoodState.Claimed);
+        }
+    
+        [Fact]
+        public void WinningTheLastBattleEndsTheRunInVictoryWithItsScore()
+        {
+            RunWorld.Start();
+            var scoring = RunWorld.Balance.GetScoringData();
+            Start.Boot.SetField(scoring, "scoresPerLevelCompleted", new[] { 100f, 300f });
+            Start.Boot.SetField(scoring, "scoresPerCoinsPerLevelCompleted", new[] { 0.5f, 0.5f });
+            Start.Boot.SetField(scoring, "maxCoinScore", 1000);
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            Assert.False(save.IsAlive());
+            Assert.Equal(SaveManager.VictoryType.Standard, save.GetVictoryTypeAfterGameOver());
+            // The won battle's 100, and half the 100 gold.
+            Assert.Equal(150, save.GetScore());
+        }
+
+        [Fact]
+        public void LosingABattleEndsTheRunInDefeat()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+
+            RunWorld.ToBattle();
+            save.SetGameSequence(SaveData.GameSequence.InBattle);
+            // The pyre falls (CombatManager).
+            RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            Assert.False(save.IsAlive());
+            Assert.False(save.GetBattleRecord(0).WonBattle());
+            Assert.Equal(SaveManager.VictoryType.None, save.GetVictoryTypeAfterGameOver());
+        }
+    
+        [Fact]
+        public void ARelicThatAddsToEveryTriggerLeavesOutTheSpawnsNotFromCards()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+
+            RunWorld.Save.AddRelic(RunWorld.Relic("Echo", "{\"relicEffectClassName\":\"RelicEffectModifyTriggerCount\",\"paramInt\":1,\"paramBool\":true,\"paramSourceTeam\":3}"));
+
+            Assert.Equal(1, RunWorld.Relics.GetTriggerFireCountModifier(CharacterTriggerData.Trigger.OnDeath));
+            Assert.Equal(0, RunWorld.Relics.GetTriggerFireCountModifier(CharacterTriggerData.Trigger.OnSpawnNotFromCard));
+            Assert.Equal(0, RunWorld.Relics.GetTriggerFireCountModifier(CharacterTriggerData.Trigger.OnUnscaledSpawn));
+        }
+    
+        [Fact]
+        public void ARunAtACovenantLevelTakesTheCovenantsUpToItLessThoseThatTheyDisable()
+        {
+            RunWorld.Start();
+            for (int level = 1; level <= 3; level++)
+                RunWorld.Covenant("Covenant" + level, level);
+            Start.Boot.SetField(RunWorld.Covenant("Covenant2Harder", 2), "disablesCovenant", "Covenant1");
+
+            RunWorld.StartRun(ascension: 2);
+
+            Assert.Equal(2, RunWorld.Save.GetAscensionLevel());
+            Assert.Equal(new[] { "Covenant2", "Covenant2Harder" }, RunWorld.Save.GetCovenants().Select(c => c.GetRelicDataID()).OrderBy(id => id));
+        }
+    
+        [Fact]
+        public void TheMapTakesEachDistancesBattleFromItsSetScenariosAndItsNodesFromTheBucketsInRange()
+        {
+            RunWorld.Start();
+            var distances = (System.Collections.Generic.IList<NodeDistanceData>)Start.Boot.GetField(RunWorld.Run, "nodeDistanceData");
+            RunWorld.List<ScenarioData>(distances[0], "battleDatas").InsertRange(0, new ScenarioData[20]);
+
+            RunWorld.StartRun();
+
+            RunState map = RunWorld.Save.GetRunState();
+            Assert.Equal(2, map.GetRunLength());
+            Assert.Equal(20, map.GetScenarioIndex(0));
+            Assert.Equal("Battle0", RunWorld.Save.GetCurrentScenarioData().GetID());
+            Assert.Equal(new[] { RunWorld.GoldNode }, map.RewardsAtDistance(0, 0));
+            Assert.Equal(new[] { RunWorld.Merchant }, map.MerchantsAtDistance(0, 0));
+            Assert.Empty(map.RewardsAtDistance(1, 0));
+            Assert.Empty(map.MerchantsAtDistance(1, 0));
+        }
+    
+        [Fact]
+        public void TheMapsEventNodeTakesAnEventThatIsAllowedAtItsDistance()
+        {
+            RunWorld.Start();
+            var events = (System.Collections.Generic.ICollection<StoryEventData>)Start.Boot.GetField(RunWorld.EventNode, "storyEvents");
+            foreach (var (id, min, max) in new[] { ("Later", 1, 1), ("Here", 0, 0) })
+            {
+                var storyEvent = RunWorld.Asset<StoryEventData>(id);
+                Start.Boot.SetField(storyEvent, "minDistanceAllowed", min);
+                Start.Boot.SetField(storyEvent, "maxDistanceAllowed", max);
+                Start.Boot.SetField(storyEvent, "priorityTicketCount", 50);
+                events.Add(storyEvent);
+            }
+
+            RunWorld.StartRun();
+
+            var location = new RewardState.Location(0, 0, 0);
+            Assert.Equal("Here", RunWorld.Save.GetStoryEventAtDistance(0, 0).StoryEventData.GetID());
+            Assert.True(RunWorld.EventNode.CanBeTriggered(location, RunWorld.Save));
+        }
+    
+        /// <summary>The platform's activities, where the platform has them: counts what it's told.</summary>
+        sealed class Activities : IProvider, LansaLix.IActivityState
+        {
+            public int Started;
+            public void TriggerResetAllActivities() { }
+            public void TriggerPlayCampaignSetActivityStarted() => Started++;
+            public void TriggerPlayCampaignSetActivityComplete() { }
+            public void TriggerPlayCampaignSetActivityAbandoned() { }
+            public void TriggerPlayCampaignSetActivityFailed() { }
+        }
+
+        [Fact]
+        public void ThePlayersFirstRunStartsWithTheFirstRunsClansAndTellsThePlatformOnce()
+        {
+            RunWorld.Start();
+            Start.Boot.SetField(RunWorld.GameState, "ftueMainClass", RunWorld.MainClass);
+            Start.Boot.SetField(RunWorld.GameState, "ftueSubClass", RunWorld.SubClass);
+            var activities = new Activities();
+            DepInjector.AddProvider(activities);
+            try
+            {
+                Assert.False(RunWorld.Save.GetHasSeenFtueScenario());
+
+                RunWorld.GameState.StartNewRun(RunType.Class, "", autoConfirm: true);
+
+                Assert.True(RunWorld.Save.IsFtueRun);
+                Assert.Equal("MainClan", RunWorld.Save.GetMainClass().GetID());
+                Assert.Equal(1, activities.Started);
+            }
+            finally
+            {
+                DepInjector.Remove(activities);
+            }
         }
     }
 }
