@@ -19,7 +19,7 @@ namespace Program.Tests
 
         public void Dispose()
         {
-            Boot.Unload();
+            RunWorld.Unload();
             try
             {
                 Directory.Delete(dataPath, true);
@@ -151,10 +151,10 @@ namespace Program.Tests
             const string relic = "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}";
             StartRunWorld();
             RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(RunWorld.Relic("StarterRelic", relic));
+            // The run starts; on the map, the train reaches its first destination.
             RunWorld.StartRun();
             RunWorld.Save.AdjustGold(23);
-            // The map's first destination is reached, which saves the run.
-            RunWorld.Save.SetGameSequence(SaveData.GameSequence.DestinationReached);
+            RunWorld.Save.Save();
             Settle();
 
             // The next launch, with the same game data: the player's saves are loaded as at launch.
@@ -301,16 +301,22 @@ namespace Program.Tests
 
         /// <summary>A run that ends is sent to the run history; one with no score is left out unless it's endless.</summary>
         [Theory]
-        [InlineData(true, true)]
-        [InlineData(false, false)]
-        public void FinishedRunGoesIntoTheRunHistoryOfTheNextLaunches(bool endless, bool inHistory)
+        [InlineData(true, false, true)]
+        [InlineData(false, false, false)]
+        [InlineData(false, true, true)]
+        public void FinishedRunGoesIntoTheRunHistoryOfTheNextLaunches(bool wonABattle, bool endless, bool inHistory)
         {
             StartRunWorld();
+            Boot.SetField(RunWorld.Balance.GetScoringData(), "scoresPerLevelCompleted", new float[] { 100f, 200f });
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
+            if (wonABattle)
+            {
+                RunWorld.ToBattle();
+                RunWorld.WinBattle();
+            }
             if (endless)
                 save.SetEndlessRun();
-            save.SetGameSequence(SaveData.GameSequence.DestinationReached);
             string runId = save.GetRunId();
             RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
             Settle();
@@ -318,6 +324,8 @@ namespace Program.Tests
             save = Launch();
             RunAggregateData[] runs = RunHistory(save);
             Assert.Equal(inHistory ? new[] { runId } : new string[0], Array.ConvertAll(runs, run => run.GetID()));
+            if (wonABattle)
+                Assert.Equal(100, runs[0].GetScore());
         }
 
         private static ReplayEntryType[] EntryTypes(IEnumerable<string> entries) =>
