@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using LansaLix.Loading;
 using Start;
 using UnityEngine;
@@ -15,11 +15,11 @@ namespace Program.Tests
     /// </summary>
     public sealed class SaveTests : IDisposable
     {
-        private readonly string dataPath = Path.Combine(Path.GetTempPath(), "save-tests-" + Guid.NewGuid().ToString("N"));
+        private string dataPath = Path.Combine(Path.GetTempPath(), "save-tests-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
         {
-            Boot.Unload();
+            RunWorld.Unload();
             try
             {
                 Directory.Delete(dataPath, true);
@@ -27,6 +27,15 @@ namespace Program.Tests
             catch (IOException)
             {
             }
+        }
+
+        /// <summary>
+        /// A run of the run world's game data: the next launches are on its data folder.
+        /// </summary>
+        private void StartRunWorld()
+        {
+            RunWorld.Start();
+            dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
         }
 
         /// <summary>A launch: the boot scene, run until the user's saves are loaded and what the load wrote is on disk.</summary>
@@ -56,7 +65,7 @@ namespace Program.Tests
             for (int i = 0; i < 3; i++)
             {
                 Boot.Frame();
-                Assert.True(Frames(() => !LoadingScreen.IsWorking()));
+                Assert.True(Frames(() => !LoadingScreen.HasTask<SaveDataFileTaskBase>()));
             }
         }
 
@@ -73,33 +82,18 @@ namespace Program.Tests
             return data;
         }
 
-        private static void SetField(object target, string name, object value)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo field = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (field != null)
-                {
-                    field.SetValue(target, value);
-                    return;
-                }
-            }
-            throw new MissingFieldException(target.GetType().Name, name);
-        }
-
         /// <summary>A clan as the balance data lists it: locked behind a tracked value, with level costs.</summary>
         private static ClassData AddClass(SaveManager save, string id, MetagameSaveData.TrackedValue unlockCondition, int unlockParam)
         {
             var unlock = new UnlockCriteria();
-            SetField(unlock, "unlockCondition", unlockCondition);
-            SetField(unlock, "paramInt", unlockParam);
-            var classData = ScriptableObject.CreateInstance<ClassData>();
-            SetField(classData, "id", id);
-            SetField(classData, "unlockData", unlock);
+            Boot.SetField(unlock, "unlockCondition", unlockCondition);
+            Boot.SetField(unlock, "paramInt", unlockParam);
+            var classData = RunWorld.Asset<ClassData>(id);
+            Boot.SetField(classData, "unlockData", unlock);
             BalanceData balance = save.GetBalanceData();
-            ((List<ClassData>)typeof(BalanceData).GetField("classDatas", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(balance)).Add(classData);
-            ((List<ClassData>)typeof(AllGameData).GetField("classDatas", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(save.GetAllGameData())).Add(classData);
-            SetField(balance, "xpRequiredPerClassLevel", new List<int> { 0, 100, 200, 300 });
+            RunWorld.List<ClassData>(balance, "classDatas").Add(classData);
+            RunWorld.List<ClassData>(save.GetAllGameData(), "classDatas").Add(classData);
+            Boot.SetField(balance, "xpRequiredPerClassLevel", new List<int> { 0, 100, 200, 300 });
             return classData;
         }
 
@@ -152,37 +146,106 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void RunInProgressIsSavedAndLoadedBackAtTheNextLaunch()
+        public void RunInProgressIsContinuedAtTheNextLaunch()
+        {
+            const string relic = "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}";
+            StartRunWorld();
+            RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(RunWorld.Relic("StarterRelic", relic));
+            // The run starts; on the map, the train reaches its first destination.
+            RunWorld.StartRun();
+            RunWorld.Save.AdjustGold(23);
+            RunWorld.Save.Save();
+            Settle();
+
+            // The next launch, with the same game data: the player's saves are loaded as at launch.
+            string played = SaveFolder;
+            RunWorld.Start();
+            RunWorld.Relic("StarterRelic", relic);
+            foreach (string file in Directory.GetFiles(played, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(SaveFolder, Path.GetRelativePath(played, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
+            }
+            SaveManager save = RunWorld.Save;
+            save.InitUser();
+            Settle();
+            Assert.True(save.HasRun(RunType.Class));
+            RunWorld.GameState.ContinueRun(RunType.Class);
+            Settle();
+            Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "SubClanStarter", "SubClanStarter" },
+                save.GetDeckState().ConvertAll(card => card.GetCardDataID()).OrderBy(id => id));
+            Assert.Equal(123, save.GetGold());
+            Assert.Equal(0, save.GetCurrentDistance());
+            Assert.Equal(new[] { "StarterRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()));
+            Assert.Equal("DefaultPyre", save.GetActiveSavePyreCharacterData().GetID());
+        }
+
+        /// <summary>Quitting saves the run first; in a battle, only the run's time is saved.</summary>
+        [Theory]
+        [InlineData(SaveData.GameSequence.DestinationReached, 23)]
+        [InlineData(SaveData.GameSequence.InBattle, 0)]
+        public void QuittingSavesTheRunOutsideBattle(SaveData.GameSequence sequence, int goldAfter)
+        {
+            SaveManager save = Launch();
+            save.ResetSave(RunType.Class);
+            save.SetGameSequence(sequence);
+            // The run is played: its time counts from here, as when the game starts it.
+            save.RestartRunTimeAccumulator();
+            Settle();
+            // Some seconds of play (the run's time is kept in whole seconds).
+            Frames(() => false, 90);
+            save.AdjustGold(23);
+
+            Application.Quit();
+            Assert.True(Frames(() => EngineHost.QuitRequested));
+
+            save = Launch();
+            Assert.True(LoadRun(save));
+            Assert.Equal(goldAfter, save.GetGold());
+            Assert.True(save.GetRunTime() > TimeSpan.Zero);
+        }
+
+        [Fact]
+        public void RunSavedOnItsWayIntoASectionIsLoadedAtTheDestination()
         {
             SaveManager save = Launch();
             save.ResetSave(RunType.Class);
             save.SetGold(77);
-            // A run saved on its way into a section is continued at the destination.
             save.SetGameSequence(SaveData.GameSequence.TransitioningIntoSection);
             Settle();
-            Assert.Equal(77, FromFile<SaveData>(RunSavePath).GetGold());
 
             save = Launch();
             Assert.True(LoadRun(save));
-            Assert.Equal(RunType.Class, save.GetRunType());
             Assert.Equal(77, save.GetGold());
             Assert.Equal(SaveData.GameSequence.DestinationReached, save.GetGameSequence());
         }
 
-        [Fact]
-        public void UnreadableProfileFallsBackToItsBackup()
+        /// <summary>
+        /// An unreadable profile falls back to the copy that its last save replaced, then to the
+        /// copy that the last launch archived, then to a new profile.
+        /// </summary>
+        [Theory]
+        [InlineData(new[] { "" }, "pyre-c")]
+        [InlineData(new[] { "", ".backup" }, "pyre-b")]
+        [InlineData(new[] { "", ".backup", ".1" }, null)]
+        public void UnreadableProfileFallsBackToItsBackups(string[] unreadable, string lastUnlock)
         {
             SaveManager save = Launch();
             save.UnlockPyreHeart("pyre-b");
             Settle();
+            save = Launch();
             save.UnlockPyreHeart("pyre-c");
             Settle();
-            File.WriteAllText(MetagamePath, "{\"saveVersion\":");
+            save.UnlockPyreHeart("pyre-d");
+            Settle();
+            foreach (string file in unreadable)
+                File.WriteAllText(MetagamePath + file, "{\"saveVersion\":");
 
             save = Launch();
-            // The backup is the profile as it was saved before the last save.
-            Assert.True(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-b"));
-            Assert.False(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-c"));
+            string[] unlocks = { "pyre-b", "pyre-c", "pyre-d" };
+            int count = lastUnlock == null ? 0 : Array.IndexOf(unlocks, lastUnlock) + 1;
+            Assert.Equal(unlocks.Take(count), unlocks.Where(save.GetMetagameSave().HasUnlockedPyreHeart));
         }
 
         /// <summary>What a run save holds when the next launch reads it, and whether the run is kept.</summary>
@@ -228,11 +291,163 @@ namespace Program.Tests
             }
         }
 
+        private static RunAggregateData[] RunHistory(SaveManager save)
+        {
+            RunAggregateDatas runs = null;
+            save.RunHistoryManager.GetGameRuns(1, 10, onSuccess: found => runs = found);
+            Assert.True(Frames(() => runs != null));
+            return runs.GetRuns();
+        }
+
+        /// <summary>A run that ends is sent to the run history; one with no score is left out unless it's endless.</summary>
+        [Theory]
+        [InlineData(true, false, true)]
+        [InlineData(false, false, false)]
+        [InlineData(false, true, true)]
+        public void FinishedRunGoesIntoTheRunHistoryOfTheNextLaunches(bool wonABattle, bool endless, bool inHistory)
+        {
+            StartRunWorld();
+            Boot.SetField(RunWorld.Balance.GetScoringData(), "scoresPerLevelCompleted", new float[] { 100f, 200f });
+            RunWorld.StartRun();
+            SaveManager save = RunWorld.Save;
+            if (wonABattle)
+            {
+                RunWorld.ToBattle();
+                RunWorld.WinBattle();
+            }
+            if (endless)
+                save.SetEndlessRun();
+            string runId = save.GetRunId();
+            RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
+            Settle();
+
+            save = Launch();
+            RunAggregateData[] runs = RunHistory(save);
+            Assert.Equal(inHistory ? new[] { runId } : new string[0], Array.ConvertAll(runs, run => run.GetID()));
+            if (wonABattle)
+                Assert.Equal(100, runs[0].GetScore());
+        }
+
+        private static ReplayEntryType[] EntryTypes(IEnumerable<string> entries) =>
+            entries.Select(entry => (ReplayEntryType)Convert.FromBase64String(entry)[0]).ToArray();
+
+        [Fact]
+        public void RunIsRecordedIntoItsSaveAndItsBattleSetApartForReplayWhenLoaded()
+        {
+            SaveManager save = Launch();
+            ReplayManager replay = Boot.Get<ReplayManager>();
+            save.ResetSave(RunType.Class);
+            save.SetGameSequence(SaveData.GameSequence.DestinationReached);
+            replay.RecordEntry(new ReplayEntryClickBattleNode(0));
+            save.SetGameSequence(SaveData.GameSequence.InBattle);
+            replay.RecordEntry(new ReplayEntryEndTurn());
+            replay.RecordEntry(new ReplayEntryEndTurn());
+            Settle();
+            // Each battle action is written at once; the language the run is played in comes first.
+            Assert.Equal(new[] { ReplayEntryType.Language, ReplayEntryType.ClickBattleNode, ReplayEntryType.EndTurn, ReplayEntryType.EndTurn },
+                EntryTypes(FromFile<SaveData>(RunSavePath).GetReplayData().GetReplayEntries()));
+
+            save = Launch();
+            Assert.True(LoadRun(save));
+            ReplayData.IExternalAccess loaded = save.GetReplayData();
+            // Continuing replays the battle from its start: what came before it is skipped.
+            Assert.Equal(2, loaded.GetNumEntriesUpUntilBattle());
+            Assert.Equal(new[] { ReplayEntryType.Language, ReplayEntryType.ClickBattleNode }, EntryTypes(loaded.GetReplayEntries()));
+            Assert.Equal(new[] { ReplayEntryType.EndTurn, ReplayEntryType.EndTurn }, EntryTypes(loaded.GetDuringBattleEntries()));
+        }
+
+        /// <summary>An action that needs a follow-up is held until it comes, and dropped when something else comes instead.</summary>
+        [Theory]
+        [InlineData(ReplayEntryType.ChooseCardPurge, new[] { ReplayEntryType.MerchantButtonPurge, ReplayEntryType.ChooseCardPurge })]
+        [InlineData(ReplayEntryType.MerchantButtonReroll, new[] { ReplayEntryType.MerchantButtonReroll })]
+        public void ActionWaitingForItsFollowUpIsRecordedOnlyWithIt(ReplayEntryType next, ReplayEntryType[] recorded)
+        {
+            SaveManager save = Launch();
+            ReplayManager replay = Boot.Get<ReplayManager>();
+            save.ResetSave(RunType.Class);
+            save.SetGameSequence(SaveData.GameSequence.DestinationReached);
+            replay.RecordEntry(new ReplayEntryMerchantButtonPurge());
+            Assert.Equal(new[] { ReplayEntryType.Language }, EntryTypes(save.GetReplayData().GetReplayEntries()));
+
+            replay.RecordEntry(next == ReplayEntryType.ChooseCardPurge ? new ReplayEntryChooseCardPurge(1, "card") : new ReplayEntryMerchantButtonReroll());
+            Assert.Equal(new[] { ReplayEntryType.Language }.Concat(recorded), EntryTypes(save.GetReplayData().GetReplayEntries()));
+        }
+
+        /// <summary>A run's record as the backend and the run history hold it.</summary>
+        private static RunAggregateData Run(int number, bool full = true)
+        {
+            var run = new RunAggregateData();
+            JsonUtility.FromJsonOverwrite($"{{\"id\":\"run{number:D3}\",\"score\":{number + 1},\"saveDate\":\"2024-01-01 00:{number / 60:D2}:{number % 60:D2}.000000\",\"isFull\":{(full ? "true" : "false")},\"replayData\":{{}}}}", run);
+            return run;
+        }
+
+        [Fact]
+        public void RunHistoryKeepsTheNewestRunsAndTheStarredOnes()
+        {
+            SaveManager save = Launch();
+            RunHistoryManager history = save.RunHistoryManager;
+            for (int i = 0; i < 100; i++)
+                history.AddRun(Run(i));
+            history.SetStarred("run000", true);
+            // A full history makes room by dropping its oldest run that isn't starred.
+            history.AddRun(Run(100));
+            // A partial record of a run doesn't replace its full one.
+            history.AddRun(Run(2, full: false));
+            Settle();
+
+            save = Launch();
+            RunAggregateDatas runs = null;
+            save.RunHistoryManager.GetGameRuns(1, 200, HadesNetworkCaller.SortFieldName.SaveDate, HadesNetworkCaller.SortDirection.Asc, found => runs = found);
+            Assert.True(Frames(() => runs != null));
+            string[] ids = Array.ConvertAll(runs.GetRuns(), run => run.GetID());
+            Assert.Equal(100, ids.Length);
+            Assert.Equal(new[] { "run000", "run002" }, ids.Take(2));
+            Assert.Equal("run100", ids.Last());
+            Assert.True(save.RunHistoryManager.IsStarred("run000"));
+            Assert.True(runs.GetRuns()[1].IsFull());
+        }
+
+        /// <summary>The device's preferences from before they kept the UI scale take it from the player's.</summary>
+        [Theory]
+        [InlineData("{\"uiScaleMode\":0}", PreferencesManager.UIScaleMode.Large)]
+        [InlineData("{\"uiScaleMode\":1,\"version\":1}", PreferencesManager.UIScaleMode.Default)]
+        public void DevicePreferencesFromAnOlderVersionTakeThePlayersUIScale(string localPreferences, PreferencesManager.UIScaleMode scale)
+        {
+            Launch();
+            File.WriteAllText(Path.Combine(SaveFolder, "preferences.json"), "{\"uiScaleMode\":2,\"version\":1}");
+            File.WriteAllText(Path.Combine(SaveFolder, "preferences-local.json"), localPreferences);
+
+            Launch();
+            Assert.Equal(scale, Boot.Get<PreferencesManager>().GetUIScaleMode());
+        }
+
         private static float MusicMixerLevel()
         {
-            var audio = (LansaLix.Audio.CoreAudioSystemData)typeof(LansaLix.Audio.CoreAudioSystem).GetField("AudioSystemData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Get<LansaLix.Audio.CoreAudioSystem>());
+            var audio = (LansaLix.Audio.CoreAudioSystemData)Boot.GetField(Boot.Get<LansaLix.Audio.CoreAudioSystem>(), "AudioSystemData");
             Assert.True(audio.MainMixer.GetFloat("MusicVolume", out float level));
             return level;
+        }
+
+        [Fact]
+        public void ResettingAllProgressStartsTheNextLaunchOnANewProfile()
+        {
+            SaveManager save = Launch();
+            save.UnlockPyreHeart("pyre-b");
+            save.ResetSave(RunType.Class);
+            save.SetGold(77);
+            save.SetGameSequence(SaveData.GameSequence.DestinationReached);
+            Settle();
+
+            bool done = false;
+            save.StartResetAll(false, () => done = true);
+            Assert.True(Frames(() => done));
+            Settle();
+
+            save = Launch();
+            Assert.False(save.GetMetagameSave().HasUnlockedPyreHeart("pyre-b"));
+            Assert.True(save.GetMetagameSave().HasUnlockedPyreHeart(save.GetDefaultPyreCharacterData().GetID()));
+            Assert.True(LoadRun(save));
+            Assert.Equal(SaveData.GameSequence.Initial, save.GetGameSequence());
         }
 
         [Fact]
