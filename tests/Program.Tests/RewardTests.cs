@@ -59,6 +59,57 @@ namespace Program.Tests
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
         }
 
+
+        /// <summary>The relic draft's screen gets a relic view in its row for the screen to copy.</summary>
+        static void RelicDraftScreen()
+        {
+            RunWorld.ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice, parts: draft =>
+                RunWorld.Part<RelicInfoUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton)));
+        }
+
+        /// <summary>The merchant sells the given service alone, in its content's one service slot.</summary>
+        static void MerchantService(GrantableRewardData service, int cost)
+        {
+            Boot.SetField(service, "_isServiceMerchantReward", true);
+            Boot.SetField(service, "costs", new[] { cost });
+            RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(service);
+            var goods = (ICollection<MerchantRewardData>)Boot.GetField(RunWorld.Merchant, "rewards");
+            goods.Clear();
+            goods.Add(new MerchantRewardData(service, null, true));
+            var content = ((GameObject)Boot.GetField(RunWorld.Merchant, "merchantScreenContentPrefab")).GetComponent<MerchantScreenContent>();
+            var slot = RunWorld.Part<MerchantServiceUI>(content);
+            Boot.SetField(slot, "buyButton", RunWorld.Part<BuyButton>(slot));
+            ((Component)Boot.GetField(slot, "buyButton")).gameObject.AddComponent<LansaLix.GameUISelectableButton>();
+            content.ServiceUIs.Add(slot);
+            // The deck screen's card views show cards of the game's data.
+            RunWorld.ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck =>
+            {
+                var card = (CardUI)Boot.GetField(deck, "cardPrefab");
+                Boot.SetField(card, "allGameData", RunWorld.Data);
+                ((GameObject)Boot.GetField(card, "cardBack")).AddComponent<UnityEngine.UI.Image>();
+                card.gameObject.AddComponent<LansaLix.GameUISelectableButton>();
+            });
+        }
+
+        /// <summary>A click, as the input manager hands it to a screen.</summary>
+        static void Click(IScreen screen, Component part)
+        {
+            var ui = part.GetComponentInChildren<LansaLix.IGameUIComponent>();
+            var click = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Clicked), LansaLix.InputDeviceType.Mouse, LansaLix.InputType.Button, LansaLix.InputFilter.None, LansaLix.InputGesture.Pressed, LansaLix.MouseButton.Left);
+            screen.ApplyScreenInput(click, ui, InputManager.Controls.Clicked);
+            Boot.Frame();
+        }
+
+        /// <summary>On the deck screen, the player clicks the card and then confirms.</summary>
+        static void ChooseOnDeckScreen(string cardId)
+        {
+            var deck = RunWorld.Screen<DeckScreen>(ScreenName.Deck);
+            RunWorld.RunFrames(() => !(bool)Boot.GetField(deck, "waitingForAnimation"), 120);
+            var card = deck.GetComponentsInChildren<CardUI>().First(c => c.GetCardState()?.GetCardDataID() == cardId);
+            Click(deck, card);
+            Click(deck, (Component)Boot.GetField(deck, "confirmButton"));
+        }
+
         [Fact]
         public void PickingACardOfTheDraftAddsItToTheDeck()
         {
@@ -76,6 +127,56 @@ namespace Program.Tests
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
             Assert.Single(Save.GetDeckState(), c => c.GetCardDataID() == "Drafted");
+        }
+
+        [Fact]
+        public void PickingARelicOfTheRelicDraftGivesIt()
+        {
+            RunWorld.Start();
+            RelicDraftScreen();
+            var pool = RunWorld.Asset<RelicPool>(null);
+            ((IList<CollectableRelicData>)Boot.GetField(pool, "relicDataList")).Add(RunWorld.Relic("Drafted"));
+            var draft = RunWorld.Asset<RelicDraftRewardData>("RelicDraft");
+            Boot.SetField(draft, "draftPool", pool);
+            Boot.SetField(draft, "ignoreClassFilter", true);
+            RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(draft);
+            RunWorld.StartRun();
+
+            Collect(draft);
+            var screen = RunWorld.Screen<RelicDraftScreen>(ScreenName.RelicChoice);
+            RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
+            RunWorld.Submit(screen, screen.GetComponentsInChildren<RelicInfoUI>().Single(r => r.relicData != null));
+
+            // The relic flies to the HUD's relic bar, which isn't up here.
+            Assert.Single(Save.GetCollectedRelics(), r => r.GetRelicDataID() == "Drafted");
+        }
+
+        [Fact]
+        public void TheMerchantsEnhancerUpgradesTheCardChosenOnTheDeckScreen()
+        {
+            RunWorld.Start();
+            var upgrade = RunWorld.Asset<CardUpgradeData>("Sharpened");
+            Boot.SetField(upgrade, "bonusDamage", 3);
+            var enhancer = RunWorld.Asset<EnhancerData>("Whetstone");
+            var effect = Boot.Deserialized(JsonUtility.FromJson<RelicEffectData>("{\"relicEffectClassName\":\"RelicEffectCardUpgrade\"}"));
+            Boot.SetField(effect, "paramCardUpgradeData", upgrade);
+            RunWorld.List<RelicEffectData>(enhancer, "effects").Add(effect);
+            RunWorld.List<EnhancerData>(RunWorld.Data, "enhancerDatas").Add(enhancer);
+            var reward = RunWorld.Asset<EnhancerRewardData>("WhetstoneReward");
+            Boot.SetField(reward, "_enhancerData", enhancer);
+            MerchantService(reward, 30);
+            RunWorld.StartRun();
+
+            RunWorld.ChooseNode(RunWorld.Merchant);
+            var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
+            var service = merchant.GetComponentInChildren<MerchantServiceUI>();
+            RunWorld.Submit(merchant, service.SelectableUI.component);
+            RunWorld.Submit(merchant, service.SelectableUI.component);
+            ChooseOnDeckScreen("SubClanStarter");
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Deck)));
+            var upgraded = Save.GetDeckState().Where(c => c.GetCardStateModifiers().GetCardUpgrades().Any(u => u.GetCardUpgradeDataId() == "Sharpened"));
+            Assert.Equal(new[] { "SubClanStarter" }, upgraded.Select(c => c.GetCardDataID()));
         }
     }
 }
