@@ -278,6 +278,7 @@ namespace Start
         static readonly Dictionary<Type, Type> PartsBeside = new Dictionary<Type, Type>
         {
             { typeof(ProcessingSpinnerButton), typeof(GameUISelectableButton) },
+            { typeof(UnityEngine.UI.GridLayoutGroup), typeof(UnityEngine.UI.ScrollRect) },
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>

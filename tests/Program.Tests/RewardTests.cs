@@ -171,12 +171,12 @@ namespace Program.Tests
             var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
             var service = merchant.GetComponentInChildren<MerchantServiceUI>();
             RunWorld.Submit(merchant, service.SelectableUI.component);
-            RunWorld.Submit(merchant, service.SelectableUI.component);
             ChooseOnDeckScreen("SubClanStarter");
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Deck)));
             var upgraded = Save.GetDeckState().Where(c => c.GetCardStateModifiers().GetCardUpgrades().Any(u => u.GetCardUpgradeDataId() == "Sharpened"));
             Assert.Equal(new[] { "SubClanStarter" }, upgraded.Select(c => c.GetCardDataID()));
+            Assert.Equal(70, Save.GetGold());
         }
     }
 }
