@@ -20,8 +20,15 @@ namespace Program.Tests
             {
                 foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
                     Boot.SetField(draft, fx, RunWorld.Part<VFXData>(draft));
-                RunWorld.Part<CardUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton));
+                CardView(RunWorld.Part<CardUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton)));
             });
+        }
+
+        /// <summary>A card view shows cards of the game's data, on its card back's image.</summary>
+        static void CardView(CardUI card)
+        {
+            Boot.SetField(card, "allGameData", RunWorld.Data);
+            ((GameObject)Boot.GetField(card, "cardBack")).AddComponent<UnityEngine.UI.Image>();
         }
 
         /// <summary>A common card of the main clan, in a draft reward's pool.</summary>
@@ -85,8 +92,7 @@ namespace Program.Tests
             RunWorld.ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck =>
             {
                 var card = (CardUI)Boot.GetField(deck, "cardPrefab");
-                Boot.SetField(card, "allGameData", RunWorld.Data);
-                ((GameObject)Boot.GetField(card, "cardBack")).AddComponent<UnityEngine.UI.Image>();
+                CardView(card);
                 card.gameObject.AddComponent<LansaLix.GameUISelectableButton>();
             });
         }
@@ -127,6 +133,28 @@ namespace Program.Tests
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
             Assert.Single(Save.GetDeckState(), c => c.GetCardDataID() == "Drafted");
+        }
+
+        [Fact]
+        public void SkippingTheCardDraftGivesItsGold()
+        {
+            RunWorld.Start();
+            DraftScreen();
+            var draft = CardDraft("Drafted");
+            var skipGold = Boot.GetField(RunWorld.Balance, "goldForSkippingRewards");
+            Boot.SetField(skipGold, "cardDraft", 15);
+            Boot.SetField(RunWorld.Balance, "goldForSkippingRewards", skipGold);
+            RunWorld.StartRun();
+            Preload(ScreenName.Draft);
+
+            Collect(draft);
+            var screen = RunWorld.Screen<CardDraftScreen>(ScreenName.Draft);
+            RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
+            RunWorld.Submit(screen, (Component)Boot.GetField(screen, "skipButton"));
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
+            Assert.Equal(115, Save.GetGold());
+            Assert.DoesNotContain(Save.GetDeckState(), c => c.GetCardDataID() == "Drafted");
         }
 
         [Fact]
