@@ -206,5 +206,23 @@ namespace Program.Tests
             Assert.Equal(new[] { "SubClanStarter" }, upgraded.Select(c => c.GetCardDataID()));
             Assert.Equal(70, Save.GetGold());
         }
+
+        [Fact]
+        public void TheMerchantsPurgeTakesTheCardChosenOnTheDeckScreenOutOfTheDeck()
+        {
+            RunWorld.Start();
+            MerchantService(RunWorld.Asset<PurgeRewardData>("Purge"), 25);
+            RunWorld.StartRun();
+            int copies = Save.GetDeckState().Count(c => c.GetCardDataID() == "MainClanStarter");
+
+            RunWorld.ChooseNode(RunWorld.Merchant);
+            var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
+            RunWorld.Submit(merchant, merchant.GetComponentInChildren<MerchantServiceUI>().SelectableUI.component);
+            ChooseOnDeckScreen("MainClanStarter");
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Deck)));
+            Assert.Equal(copies - 1, Save.GetDeckState().Count(c => c.GetCardDataID() == "MainClanStarter"));
+            Assert.Equal(75, Save.GetGold());
+        }
     }
 }
