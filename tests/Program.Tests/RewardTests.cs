@@ -224,5 +224,49 @@ namespace Program.Tests
             Assert.Equal(copies - 1, Save.GetDeckState().Count(c => c.GetCardDataID() == "MainClanStarter"));
             Assert.Equal(75, Save.GetGold());
         }
+
+        [Fact]
+        public void ChoosingAChampionUpgradeGivesItToTheChampionCard()
+        {
+            RunWorld.Start();
+            // The main clan's champion card spawns a champion unit, whose upgrade tree holds one upgrade.
+            if (!SubtypeManager.AllData.Any(s => s.IsChampion))
+            {
+                var subtype = new SubtypeData();
+                Boot.SetField(subtype, "_subtype", "Champion");
+                Boot.SetField(subtype, "_isChampion", true);
+                SubtypeManager.AllData.Add(subtype);
+            }
+            var unit = RunWorld.Asset<CharacterData>("MainClanChampionUnit");
+            RunWorld.List<string>(unit, "subtypeKeys").Add(SubtypeManager.AllData.First(s => s.IsChampion).Key);
+            RunWorld.List<CharacterData>(RunWorld.Data, "characterDatas").Add(unit);
+            ChampionData champion = RunWorld.List<ChampionData>(RunWorld.MainClass, "champions")[0];
+            Boot.SetField(champion.championCardData, "cardType", CardType.Monster);
+            Boot.SetField(champion.championCardData, "linkedClass", RunWorld.MainClass);
+            RunWorld.List<CardEffectData>(champion.championCardData, "effects").Add(new CardEffectData("CardEffectSpawnMonster", unit, Team.Type.Monsters));
+            var branch = Boot.Deserialized(new CardUpgradeTreeData.UpgradeTree());
+            RunWorld.List<CardUpgradeData>(branch, "cardUpgrades").Add(RunWorld.Asset<CardUpgradeData>("Empowered"));
+            champion.upgradeTree = RunWorld.Asset<CardUpgradeTreeData>(null);
+            champion.upgradeTree.GetUpgradeTrees().Add(branch);
+            var reward = RunWorld.Asset<ChampionUpgradeRewardData>("ChampionUpgrade");
+            RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(reward);
+            RunWorld.ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade, parts: screen =>
+            {
+                Boot.SetField(screen, "merchantCharacterUI", RunWorld.Part<MerchantCharacterUI>(screen));
+                Boot.SetField(screen, "merchantCharacterData", Boot.GetField(RunWorld.Merchant, "characterData"));
+                var option = RunWorld.Part<UpgradeCardChoiceItem>((Component)Boot.GetField(screen, "optionsLayoutGroup"));
+                Boot.SetField(option, "_cardUI", RunWorld.Part<CardUI>(option, typeof(LansaLix.GameUISelectableButton)));
+                CardView(option.cardUI);
+            });
+            RunWorld.StartRun();
+
+            Collect(reward);
+            var screen = RunWorld.Screen<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
+            RunWorld.Submit(screen, (Component)screen.GetComponentInChildren<UpgradeCardChoiceItem>().SelectableUI);
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.ChampionUpgrade)));
+            var card = Save.GetDeckState().Single(c => c.IsChampionCard());
+            Assert.Equal(new[] { "Empowered" }, card.GetCardStateModifiers().GetCardUpgrades().Select(u => u.GetCardUpgradeDataId()));
+        }
     }
 }
