@@ -119,7 +119,6 @@ namespace Start
             Add<ScreenManager>();
             Add<PreferencesManager>();
             Add<LanguageManager>();
-            Add<AssetLoadingManager>();
             Add<SaveManager>();
             Beside<InkWriter>(Add<StoryManager>());
             Add<RunHistoryManager>();
@@ -145,6 +144,9 @@ namespace Start
             Add<RoomManager>();
             Add<CardManager>();
             Add<HandUI>();
+            // The draft screens register once the asset loading manager is there (CanRegister), and
+            // set up at once with the managers above.
+            Add<AssetLoadingManager>();
             Add<AllGameManagers>();
             Add<StartGame>();
 

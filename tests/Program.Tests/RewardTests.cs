@@ -145,7 +145,6 @@ namespace Program.Tests
             Boot.SetField(skipGold, "cardDraft", 15);
             Boot.SetField(RunWorld.Balance, "goldForSkippingRewards", skipGold);
             RunWorld.StartRun();
-            Preload(ScreenName.Draft);
 
             Collect(draft);
             var screen = RunWorld.Screen<CardDraftScreen>(ScreenName.Draft);
