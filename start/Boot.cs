@@ -43,6 +43,15 @@ namespace Start
             (ScreenName.Credits, ScreenManager.LoadScreenMode.Single, typeof(CreditsScreen)),
             (ScreenName.RunSetup, ScreenManager.LoadScreenMode.Single, typeof(RunSetupScreen)),
             (ScreenName.Map, ScreenManager.LoadScreenMode.Single, typeof(MapScreen)),
+            (ScreenName.Game, ScreenManager.LoadScreenMode.Single, typeof(GameScreen)),
+            // The screens that the game screen preloads for the battle's end, and its loss.
+            (ScreenName.Reward, ScreenManager.LoadScreenMode.Additive, typeof(RewardScreen)),
+            (ScreenName.Draft, ScreenManager.LoadScreenMode.Additive, typeof(CardDraftScreen)),
+            (ScreenName.Deck, ScreenManager.LoadScreenMode.Additive, typeof(DeckScreen)),
+            (ScreenName.SoulChoice, ScreenManager.LoadScreenMode.Additive, typeof(SoulDraftScreen)),
+            (ScreenName.RelicChoice, ScreenManager.LoadScreenMode.Additive, typeof(RelicDraftScreen)),
+            (ScreenName.Elixir, ScreenManager.LoadScreenMode.Additive, typeof(ElixirDraftScreen)),
+            (ScreenName.GameOver, ScreenManager.LoadScreenMode.Single, typeof(GameOverScreen)),
         };
 
         /// <summary>The boot scene's objects, one of each type, in the order they start.</summary>
@@ -87,8 +96,10 @@ namespace Start
             ((List<CharacterData>)GetField(balanceData, "pyreHeartDatas")).Add(pyre);
             SetField(pyre.GetPyreHeartData(), "pyreArtifact", Asset<PyreArtifactData>("DefaultPyreArtifact"));
             ((List<CharacterData>)GetField(allGameData, "characterDatas")).Add(pyre);
-            ((List<RoomData>)GetField(allGameData, "roomDatas")).Add(Asset<RoomData>("DefaultRoom"));
-            ((List<TrainData>)GetField(allGameData, "trainDatas")).Add(Asset<TrainData>("DefaultTrain"));
+            RoomData roomData = Asset<RoomData>("DefaultRoom");
+            ((List<RoomData>)GetField(allGameData, "roomDatas")).Add(roomData);
+            TrainData trainData = Asset<TrainData>("DefaultTrain");
+            ((List<TrainData>)GetField(allGameData, "trainDatas")).Add(trainData);
             // A run of two distances: the last battle, and the node before the true final boss.
             RunData runData = Asset<RunData>();
             var distances = (ICollection<NodeDistanceData>)GetField(runData, "nodeDistanceData");
@@ -136,7 +147,8 @@ namespace Start
             Add<ReplayManager>();
             Add<TimeScaleManager>();
             Add<ScenarioManager>();
-            Add<GameVFXManager>();
+            // The card trails are drawn by a part of the effects manager.
+            Beside<CardTrailManager>(Add<GameVFXManager>());
             Add<SceneVFXManager>();
             Add<CameraControls>();
             Add<CombatManager>();
@@ -144,16 +156,24 @@ namespace Start
             Add<MonsterManager>();
             Add<RoomManager>();
             Add<CardManager>();
-            Add<HandUI>();
+            // The hand is laid out in a canvas of its own.
+            Add<HandUI>().gameObject.AddComponent<Canvas>();
+            Add<PopupNotificationManagerScreenSpace>();
             Add<AllGameManagers>();
             Add<StartGame>();
 
             Asset<GamepadLayout>();
+            Asset<HandUITransformData>();
+            List<Component> battleParts = BattleParts();
             foreach (UnityEngine.Object each in s_scene.Concat<UnityEngine.Object>(s_assets))
                 Wire(each);
             // The gamepad driver reads pads through the configuration that the scene gives it.
             ((List<UnGamepadConfig>)GetField(Get<CoreInputDriverGamepad>(), "_unGamepadConfigs")).Add(new UnGamepadConfig());
             Placeholders(Get<LoadingScreen>());
+            Placeholders(Get<CardTrailManager>());
+            Placeholders(Get<HandUI>());
+            Placeholders(Get<PopupNotificationManagerScreenSpace>());
+            BattleScene(battleParts, trainData, roomData);
             SetScreenScenes(Get<ScreenManager>());
             SceneManager.sceneLoaded += LoadScreenScene;
 
@@ -211,18 +231,25 @@ namespace Start
 
         public static T Get<T>() where T : Component => s_scene.OfType<T>().FirstOrDefault();
 
-        static T Add<T>() where T : Component
+        /// <summary>An asset that the scene references, that game data refers to as well.</summary>
+        public static T Shared<T>() where T : ScriptableObject => s_assets.OfType<T>().FirstOrDefault();
+
+        static T Add<T>() where T : Component => (T)Add(typeof(T));
+
+        static Component Add(Type type)
         {
-            var go = new GameObject(typeof(T).Name);
+            var go = new GameObject(type.Name);
             go.SetActive(false);
             s_objects.Add(go);
-            return Beside<T>(go.transform);
+            return Beside(go.transform, type);
         }
 
         /// <summary>A component on the same object as another one of the scene.</summary>
-        static T Beside<T>(Component other) where T : Component
+        static T Beside<T>(Component other) where T : Component => (T)Beside(other, typeof(T));
+
+        static Component Beside(Component other, Type type)
         {
-            T component = other.gameObject.AddComponent<T>();
+            Component component = other.gameObject.AddComponent(type);
             s_scene.Add(component);
             return component;
         }
@@ -241,14 +268,14 @@ namespace Start
         /// The scene's references: a serialized field of one of the game's types that the scene
         /// holds, or of one of the assets above, points at it.
         /// </summary>
-        public static void Wire(UnityEngine.Object target)
+        public static void Wire(UnityEngine.Object target, bool assetsOnly = false)
         {
             Deserialize(target);
             foreach (FieldInfo field in SerializedFields(target.GetType()))
             {
                 if (field.FieldType.Assembly != GameAssembly || field.GetValue(target) is UnityEngine.Object set && set != null)
                     continue;
-                UnityEngine.Object found = s_scene.Concat<UnityEngine.Object>(s_assets).FirstOrDefault(o => field.FieldType.IsInstanceOfType(o));
+                UnityEngine.Object found = (assetsOnly ? new List<Component>() : s_scene).Concat<UnityEngine.Object>(s_assets).FirstOrDefault(o => field.FieldType.IsInstanceOfType(o));
                 if (found != null)
                     field.SetValue(target, found);
             }
@@ -259,12 +286,34 @@ namespace Start
         {
             { (typeof(MainMenuScreen), "startRunOptionsDialog"), typeof(StartRunOptionsDialog) },
             { (typeof(Dialog), "transition"), typeof(ScreenFadeTransition) },
+            // A screen fades in and out.
+            { (typeof(UIScreen), "screenTransition"), typeof(ScreenFadeTransition) },
         };
 
         /// <summary>The prefabs that a screen's scene references: a template (kept inactive) of the game's class that the field names.</summary>
         static readonly HashSet<(Type owner, string field)> Prefabs = new HashSet<(Type, string)>
         {
             (typeof(DialogScreen), "dialogPrefab"),
+            (typeof(HandUI), "cardPrefab"),
+            (typeof(DeckScreen), "cardPrefab"),
+            (typeof(PopupNotificationManagerBase), "notificationPrefab"),
+            (typeof(TooltipContainer), "tooltipsPrefab"),
+        };
+
+        /// <summary>The prefabs and parts that a field names as a GameObject, by the component of the game's that they carry.</summary>
+        static readonly Dictionary<(Type owner, string field), Type> GameObjectParts = new Dictionary<(Type, string), Type>
+        {
+            { (typeof(HandUI), "cardPrefab"), typeof(CardUI) },
+            { (typeof(CardUI), "cardBack"), typeof(UnityEngine.UI.Image) },
+            { (typeof(TooltipContainer), "tooltipsPrefab"), typeof(TooltipUI) },
+            { (typeof(Chatter), "expressionExampleObject"), typeof(ChatterExpression) },
+        };
+
+        /// <summary>The parts that the scene keeps hidden until the screen shows them.</summary>
+        static readonly HashSet<(Type owner, string field)> HiddenParts = new HashSet<(Type, string)>
+        {
+            (typeof(GameScreen), "victoryUI"),
+            (typeof(Chatter), "expressionExampleObject"),
         };
 
         /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
@@ -274,9 +323,13 @@ namespace Start
         };
 
         /// <summary>The components that a part of a screen's scene has beside it, by the part's class.</summary>
-        static readonly Dictionary<Type, Type> PartsBeside = new Dictionary<Type, Type>
+        static readonly Dictionary<Type, Type[]> PartsBeside = new Dictionary<Type, Type[]>
         {
-            { typeof(ProcessingSpinnerButton), typeof(GameUISelectableButton) },
+            { typeof(ProcessingSpinnerButton), new[] { typeof(GameUISelectableButton) } },
+            { typeof(EndTurnUI), new[] { typeof(GameUISelectableButton) } },
+            { typeof(UndoTurnUI), new[] { typeof(GameUISelectableButton) } },
+            // A card is laid out in a rect, and is its own selectable.
+            { typeof(CardUI), new[] { typeof(RectTransform), typeof(GameUISelectableButton) } },
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
@@ -290,6 +343,8 @@ namespace Start
         {
             { (typeof(CompendiumSectionChecklist), "checklistPages"), 2 },
             { (typeof(SpriteSwapper), "sprites"), 2 },
+            { (typeof(RoomUI), "trainRoomAttachmentDisplays"), 1 },
+            { (typeof(RewardScreen), "rewardDetailsUIs"), 1 },
         };
 
         /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
@@ -305,11 +360,14 @@ namespace Start
         /// their own parts likewise. A prefab's template, and a navigation layer (a dialog that the
         /// screen opens itself), wait hidden.
         /// </summary>
-        public static void Placeholders(Component owner, int depth = 0)
+        public static void Placeholders(Component owner, int depth = 0, Transform prefabRoot = null)
         {
             foreach (FieldInfo field in SerializedFields(owner.GetType()))
             {
-                Type type = PartTypes.TryGetValue((owner.GetType(), field.Name), out Type partType) ? partType : field.FieldType;
+                Type type = PartTypes.TryGetValue((owner.GetType(), field.Name), out Type partType) || PartTypes.TryGetValue((field.DeclaringType, field.Name), out partType) ? partType : field.FieldType;
+                bool carrier = GameObjectParts.TryGetValue((owner.GetType(), field.Name), out Type carried) || GameObjectParts.TryGetValue((field.DeclaringType, field.Name), out carried);
+                if (carrier)
+                    type = carried;
                 // A label that names the abstract text type is a UI text in the scene.
                 if (type == typeof(TMPro.TMP_Text))
                     type = typeof(TMPro.TextMeshProUGUI);
@@ -330,7 +388,7 @@ namespace Start
                         Component itemPart = item.AddComponent(itemType);
                         Deserialize(itemPart);
                         list.Add(itemPart);
-                        Placeholders(itemPart, depth + 1);
+                        Placeholders(itemPart, depth + 1, prefabRoot);
                     }
                     continue;
                 }
@@ -341,8 +399,15 @@ namespace Start
                     field.SetValue(owner, GetField(owner, shared));
                     continue;
                 }
+                // A part's reference to the object of the game's that holds it, of the class that
+                // the field names, is that object (a card's tooltips name their card).
+                if (field.FieldType.Assembly == GameAssembly && Enclosing(owner, field.FieldType, prefabRoot) is Component enclosing)
+                {
+                    field.SetValue(owner, enclosing);
+                    continue;
+                }
                 bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
-                if (prefab && !Prefabs.Contains((owner.GetType(), field.Name)))
+                if (prefab && !Prefabs.Contains((owner.GetType(), field.Name)) && !Prefabs.Contains((field.DeclaringType, field.Name)))
                     continue;
                 // An abstract part (a text, a graphic) is the first kind of it that its library makes.
                 if (type.IsAbstract && typeof(Component).IsAssignableFrom(type))
@@ -354,6 +419,14 @@ namespace Start
                     continue;
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
+                // A prefab lies under a holder that keeps it asleep; its copies wake where they are put.
+                if (prefab)
+                {
+                    var holder = new GameObject(field.Name + "Holder");
+                    holder.SetActive(false);
+                    holder.transform.SetParent(owner.transform);
+                    go.transform.SetParent(holder.transform);
+                }
                 if (GroupedParts.Contains((owner.GetType(), field.Name)))
                 {
                     var group = new GameObject(field.Name + "Group");
@@ -366,17 +439,34 @@ namespace Start
                     ListView(owner, field, go, depth);
                     continue;
                 }
-                if (PartsBeside.TryGetValue(type, out Type besideType))
-                    Deserialize(go.AddComponent(besideType));
+                if (PartsBeside.TryGetValue(type, out Type[] besideTypes))
+                    foreach (Type besideType in besideTypes)
+                        Deserialize(go.AddComponent(besideType));
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
-                field.SetValue(owner, part);
-                Deserialize(part);
-                if (prefab || part is INavigationLayer)
+                field.SetValue(owner, carrier ? (object)part.gameObject : part);
+                // A prefab references assets only, and its own parts.
+                Wire(part, prefab || prefabRoot != null);
+                if (part is INavigationLayer || HiddenParts.Contains((owner.GetType(), field.Name)))
                     go.SetActive(false);
                 if (depth < 4 && part.GetType().Assembly == GameAssembly)
-                    Placeholders(part, depth + 1);
+                    Placeholders(part, depth + 1, prefab ? go.transform : prefabRoot);
                 ListView(owner, field, go, depth);
             }
+        }
+
+        /// <summary>The object of the class that holds the part, within the part's prefab if it is in one.</summary>
+        static Component Enclosing(Component part, Type type, Transform prefabRoot)
+        {
+            if (part.transform == prefabRoot)
+                return null;
+            for (Transform t = part.transform.parent; t != null; t = t.parent)
+            {
+                if (t.GetComponent(type) is Component found && found != null)
+                    return found;
+                if (t == prefabRoot)
+                    break;
+            }
+            return null;
         }
 
         /// <summary>The one view that a list of the scene holds for the screen to copy.</summary>
@@ -425,6 +515,8 @@ namespace Start
                 go.AddComponent<Canvas>();
                 go.AddComponent<UnityEngine.UI.GraphicRaycaster>();
                 Component component = go.AddComponent(screen);
+                if (component is GameScreen game)
+                    GameScene(game);
                 Wire(component);
                 Placeholders(component);
                 // A video screen names the file that it plays (nothing is decoded).
@@ -432,6 +524,223 @@ namespace Start
                     fmv.SetFmv(name + ".mp4");
                 go.SetActive(true);
             }
+        }
+
+        /// <summary>The combat managers of the boot scene; it holds the battle's parts that they name as well.</summary>
+        static readonly Type[] CombatManagers = { typeof(CombatManager), typeof(HeroManager), typeof(MonsterManager), typeof(RoomManager), typeof(ScenarioManager) };
+
+        /// <summary>The parts of the scene that hear of units added and removed, on the unit managers' lists of listeners.</summary>
+        static readonly Type[] UnitListeners = { typeof(CardManager), typeof(Chatter), typeof(CommonSelectionBehavior), typeof(GameScreen) };
+
+        static Transform s_prefabs;
+
+        /// <summary>
+        /// The parts of the battle's scene that the combat managers name (the room UI, the messages,
+        /// the chatter …): objects of the scene, wired with the rest before anything awakes.
+        /// </summary>
+        static List<Component> BattleParts()
+        {
+            var parts = new List<Component>();
+            foreach (Component manager in s_scene.Where(c => CombatManagers.Contains(c.GetType())).ToList())
+                foreach (FieldInfo field in SerializedFields(manager.GetType()))
+                {
+                    Type type = field.FieldType;
+                    if (typeof(MonoBehaviour).IsAssignableFrom(type) && !type.IsAbstract
+                        && field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) < 0 && !s_scene.Any(type.IsInstanceOfType))
+                        parts.Add(Add(type));
+                }
+            return parts;
+        }
+
+        /// <summary>
+        /// The battle's parts get their own, the game camera its camera, and the prefabs that the
+        /// managers and the train data name are made: the unit (its UI with blank art), the spawn
+        /// points, the placement previews, and the train and its rooms, which the start registers
+        /// as the assets that the data's references name.
+        /// </summary>
+        static void BattleScene(List<Component> parts, TrainData trainData, RoomData roomData)
+        {
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            s_objects.Add(prefabs);
+            s_prefabs = prefabs.transform;
+
+            CameraControls camera = Get<CameraControls>();
+            Placeholders(camera);
+            ((GameObject)GetField(camera, "_cameraGameObject")).AddComponent<Camera>();
+            foreach (Component part in parts)
+                Placeholders(part);
+            // The room UI's panels are canvases.
+            foreach (RoomUIDisplayBase panel in Get<RoomUI>().GetComponentsInChildren<RoomUIDisplayBase>(true))
+                panel.gameObject.AddComponent<Canvas>();
+            BlankPrefabs(Get<RoomUI>());
+
+            GameObject unit = Prefab("Character");
+            CharacterUI characterUI = New<CharacterUI>(unit.transform, ui =>
+            {
+                // The unit's panels are canvases.
+                foreach (string panel in new[] { "primaryAbilityDisplay", "healthBarUI", "statusEffectIconContainer" })
+                    ((Component)GetField(ui, panel)).gameObject.AddComponent<Canvas>();
+                // Its art: a blank sprite on a mesh.
+                ((SpriteRenderer)GetField(ui, "spriteRenderer")).sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0f, 0f, 100f, 100f), new Vector2(0.5f, 0f));
+                var mesh = new GameObject("Mesh");
+                mesh.transform.SetParent(ui.transform);
+                mesh.AddComponent<MeshFilter>().mesh = new Mesh();
+                mesh.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+                mesh.AddComponent<CharacterUIMesh>();
+            });
+            SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
+            PointPartsAtTheirOwner(unit);
+            SetField(Get<HeroManager>(), "defaultCharacterPrefab", unit);
+            SetField(Get<MonsterManager>(), "defaultCharacterPrefab", unit);
+
+            RoomManager rooms = Get<RoomManager>();
+            SetField(rooms, "spawnPointUIPrefab", New<SpawnPointUI>(Prefab("SpawnPointUI").transform));
+            SetField(rooms, "trainRoomAttachmentPointUIPrefab", New<SpawnPointUI>(Prefab("AttachmentPointUI").transform));
+            foreach (string preview in new[] { "placementPreviewUnselectedPrefab", "placementPreviewSelectedPrefab", "trainRoomAttachmentPlacementPreviewUnselectedPrefab", "trainRoomAttachmentPlacementPreviewSelectedPrefab" })
+                SetField(rooms, preview, Prefab(preview));
+            GameObject train = Prefab("Train");
+            Part(train.AddComponent<Ediface>());
+            for (int i = 0; i < RoomManager.NumRooms; i++)
+            {
+                New<RoomAnchor>(train.transform).transform.position = new Vector3(0f, i * 10f, 0f);
+                // The doors by which units enter and leave each floor.
+                foreach (string doors in new[] { "_enterDoorAnchors", "_exitDoorAnchors" })
+                    ((List<DoorAnchor>)GetField(train.GetComponent<Ediface>(), doors)).Add(New<DoorAnchor>(train.transform));
+            }
+            Registered(trainData, train);
+            RoomData pyreRoom = Asset<RoomData>("PyreRoom");
+            SetField(pyreRoom, "isPyreRoom", true);
+            SetField(trainData, "pyreRoom", Registered(pyreRoom, RoomPrefab<PyreRoomState>("PyreRoom")));
+            Registered(roomData, RoomPrefab<RoomState>("Room"));
+
+            // The rooms' effects for a boss of each affinity.
+            var bossRoomVfx = Asset<BossRoomVfxData>();
+            foreach (TitanAffinity affinity in Enum.GetValues(typeof(TitanAffinity)))
+            {
+                var affinityVfx = Deserialized(new BossRoomAffinityVfxData());
+                SetField(affinityVfx, "affinity", affinity);
+                ((List<BossRoomAffinityVfxData>)GetField(bossRoomVfx, "affinityVfxDatas")).Add(affinityVfx);
+            }
+            SetField(Get<SaveManager>(), "bossRoomVfxData", bossRoomVfx);
+            // The art that a card without art of its own shows: blank.
+            var cardArt = Prefab("CardArt");
+            cardArt.AddComponent<RectTransform>();
+            SetField(Asset<FallbackData>(), "defaultCardPrefab", cardArt);
+            // The music of a battle.
+            ((List<SoundManager.BattleMusicTrack>)GetField(Get<SoundManager>(), "battleMusicTracks")).Add(new SoundManager.BattleMusicTrack());
+        }
+
+        /// <summary>
+        /// The game screen's scene holds, beside the screen, the notifications that pop up over
+        /// the units, with their prefab; the hand of the boot scene comes in with it. The parts
+        /// that hear of units are on the unit managers' lists, in place of those of the scene
+        /// loaded before.
+        /// </summary>
+        static void GameScene(GameScreen screen)
+        {
+            s_scene.RemoveAll(c => c == null);
+            Component popups = Beside<PopupNotificationManager>(screen);
+            Wire(popups);
+            Placeholders(popups);
+            Get<HandUI>().gameObject.SetActive(true);
+
+            var listeners = UnitListeners.SelectMany(type => s_scene.Concat(Get<HandUI>().GetComponentsInChildren<Component>(true)).Append(screen).Where(type.IsInstanceOfType)).Distinct().ToList();
+            foreach (Component manager in new Component[] { Get<HeroManager>(), Get<MonsterManager>() })
+            {
+                var list = (List<ICharacterNotificationsContainer>)GetField(manager, "charactersNotifications");
+                list.RemoveAll(listener => listener.Result is UnityEngine.Object gone && gone == null);
+                foreach (Component listener in listeners)
+                    if (!list.Any(each => each.Result == (object)listener))
+                        list.Add(new ICharacterNotificationsContainer { Result = (ICharacterNotifications)listener });
+            }
+        }
+
+        /// <summary>The data's prefab, registered as the asset that its reference names (a key made from the data's id).</summary>
+        static T Registered<T>(T data, GameObject prefab) where T : ScriptableObject
+        {
+            var reference = (UnityEngine.AddressableAssets.AssetReference)GetField(data, "prefabRef");
+            byte[] hash = System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes((string)GetField(data, "id")));
+            SetField(reference, "m_AssetGUID", string.Concat(hash.Select(b => b.ToString("x2"))));
+            prefab.AddComponent<AddressableAssetPrefab>();
+            EngineHost.RegisterAsset(reference.RuntimeKey.ToString(), prefab);
+            return data;
+        }
+
+        static GameObject RoomPrefab<T>(string name) where T : RoomState
+        {
+            GameObject room = Prefab(name);
+            T state = Part(room.AddComponent<T>());
+            // Where an outer train boss stands in each of its phases, and how the camera shows it.
+            var anchors = new List<BossAnchor>();
+            foreach (BossState.AttackPhase phase in Enum.GetValues(typeof(BossState.AttackPhase)))
+                anchors.Add(New<BossAnchor>(room.transform, anchor => SetField(anchor, "_attackPhase", phase)));
+            SetField(state, "_bossAnchors", anchors.ToArray());
+            foreach (SpawnPatternData.BossType boss in Enum.GetValues(typeof(SpawnPatternData.BossType)))
+                ((List<RoomState.BossCameraInfo>)GetField(state, "_bossCameraInfo")).Add(new RoomState.BossCameraInfo { bossType = boss });
+            return room;
+        }
+
+        /// <summary>A prefab: an object under the inactive root of prefabs, which its copies leave behind.</summary>
+        static GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_prefabs);
+            return go;
+        }
+
+        /// <summary>
+        /// A component on its own object, as a scene or prefab holds it: its serialized values and
+        /// its parts set before it wakes (under a prefab it stays asleep).
+        /// </summary>
+        public static T New<T>(Transform parent, Action<T> setUp = null) where T : Component => (T)New(typeof(T), parent, c => setUp?.Invoke((T)c));
+
+        static Component New(Type type, Transform parent, Action<Component> setUp = null)
+        {
+            var go = new GameObject(type.Name);
+            go.SetActive(false);
+            go.transform.SetParent(parent);
+            Component component = Part(go.AddComponent(type));
+            setUp?.Invoke(component);
+            go.SetActive(true);
+            return component;
+        }
+
+        static T Part<T>(T component) where T : Component
+        {
+            Wire(component);
+            Placeholders(component);
+            return component;
+        }
+
+        /// <summary>A prefab's parts refer to the prefab's own unit and its UI, where the placeholders made blank ones.</summary>
+        static void PointPartsAtTheirOwner(GameObject prefab)
+        {
+            var owners = new Component[] { prefab.GetComponent<CharacterState>(), prefab.GetComponentInChildren<CharacterUI>(true) };
+            foreach (Component part in prefab.GetComponentsInChildren<Component>(true))
+                for (Type t = part.GetType(); t != null && t.Assembly == GameAssembly; t = t.BaseType)
+                    foreach (FieldInfo field in t.GetFields(Fields | BindingFlags.DeclaredOnly))
+                        foreach (Component owner in owners)
+                            if (field.FieldType == owner.GetType() && field.GetValue(part) is Component blank && blank != owner)
+                            {
+                                UnityEngine.Object.DestroyImmediate(blank.gameObject);
+                                field.SetValue(part, owner);
+                            }
+        }
+
+        /// <summary>The prefabs that the parts under this object name, as blank ones.</summary>
+        static void BlankPrefabs(Component root)
+        {
+            foreach (Component part in root.GetComponentsInChildren<Component>(true))
+                foreach (FieldInfo field in SerializedFields(part.GetType()))
+                {
+                    Type type = field.FieldType;
+                    if (field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) < 0 || field.GetValue(part) as UnityEngine.Object != null
+                        || type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
+                        continue;
+                    GameObject prefab = Prefab(field.Name);
+                    field.SetValue(part, type == typeof(GameObject) ? prefab : (object)Part(prefab.AddComponent(type)));
+                }
         }
 
         static void RunInitializeOnLoadMethods(RuntimeInitializeLoadType loadType)

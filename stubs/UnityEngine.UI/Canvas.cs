@@ -8,6 +8,8 @@ namespace UnityEngine
         WorldSpace = 2
     }
 
+    // A canvas is laid out in a rect, as the engine's is.
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         [SerializeField] RenderMode m_RenderMode;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using Start;
 using DamageType = TelleLin.Sts2.Core.Entities.Damage.Damage.Type;
@@ -68,8 +67,6 @@ namespace Program.Tests
             CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 10), 0);
             bool won = false;
             Combat.combatFinishedSignal.AddListener(() => won = true);
-            var listener = new NoMoreHeroesListener();
-            CombatWorld.Heroes.AddCharactersNotification(listener);
 
             CombatWorld.EndTurn();
             Assert.False(won);
@@ -80,7 +77,7 @@ namespace Program.Tests
             Assert.True(hero.IsDead);
             Assert.Equal(0, CombatWorld.Heroes.GetNumCharacters());
             Assert.True(won);
-            Assert.Equal(1, listener.Calls);
+            Assert.False(Combat.GetIsRunningCombat());
         }
 
         [Fact]
@@ -284,16 +281,6 @@ namespace Program.Tests
             Assert.True(hero.IsDead);
             Assert.Equal(20 - 3 - 2, monster.GetHP());
             Assert.Equal(2, monster.GetStatusEffectStacks("armor"));
-        }
-
-        sealed class NoMoreHeroesListener : ICharacterNotifications
-        {
-            public int Calls;
-            public IEnumerator CharacterAdded(CharacterState character, CardState fromCard) { yield break; }
-            public IEnumerator CharacterRemoved(CharacterState character, SpawnPoint usedPoint) { yield break; }
-            public void CharacterStatusEffectApplied(CharacterState character, StatusEffectState statusEffect, bool spawnEffect) { }
-            public void CharacterSpawnPointChanged(CharacterState character, SpawnPoint prev, SpawnPoint current) { }
-            public IEnumerator NoMoreHeroes() { Calls++; yield break; }
         }
     }
 }

@@ -7,9 +7,8 @@ using UnityEngine;
 namespace Program.Tests
 {
     /// <summary>
-    /// The battle scene for the combat tests: the boot scene, a fresh run save, then the game
-    /// scene's combat objects (the hand, the room UI, the train with its rooms, a unit prefab) as
-    /// the scene and the loaded assets hand them over, with the plainest data.
+    /// The battle for the combat tests: the boot scene (with the battle's scene and prefabs), a
+    /// fresh run save with the plainest data, and the battle that the game screen starts.
     /// </summary>
     static class CombatWorld
     {
@@ -22,8 +21,6 @@ namespace Program.Tests
 
         /// <summary>The exceptions and errors logged since the battle scene was ready.</summary>
         public static readonly List<string> Exceptions = new List<string>();
-
-        static GameObject s_prefabs;
 
         public static void Start(params StatusEffectData[] statusEffects)
         {
@@ -58,8 +55,6 @@ namespace Program.Tests
             Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "displayData", display);
             Boot.SetField(AllGameManagers.Instance.GetPreferencesManager(), "colorDisplayData", Data<ColorDisplayData>("{}"));
 
-            ((List<SoundManager.BattleMusicTrack>)Boot.GetField(AllGameManagers.Instance.GetSoundManager(), "battleMusicTracks")).Add(new SoundManager.BattleMusicTrack());
-
             // A player past the tutorial battle and its tips starts a run, in battle; the game
             // scene comes in.
             Save.GetMetagameSave().SetHasSeenFtueScenario();
@@ -73,95 +68,11 @@ namespace Program.Tests
             clans.SetSubClass(Clan("SubClan").GetID(), 0);
             Save.LoadClassesFromStartingConditions(clans);
             Save.SetGameSequence(SaveData.GameSequence.InBattle);
-            s_prefabs = new GameObject("Prefabs");
-            s_prefabs.SetActive(false);
-
-            var camera = AllGameManagers.Instance.GetGameCamera();
-            Boot.Placeholders(camera);
-            ((GameObject)Boot.GetField(camera, "_cameraGameObject")).AddComponent<Camera>();
-            RoomUI roomUI = New<RoomUI>(null, ui =>
-            {
-                Boot.SetField(ui, "trainRoomAttachmentDisplays", new List<TrainRoomAttachmentDisplay> { New<TrainRoomAttachmentDisplay>(ui.transform) });
-                // Its panels are canvases.
-                foreach (RoomUIDisplayBase panel in ui.GetComponentsInChildren<RoomUIDisplayBase>(true))
-                    panel.gameObject.AddComponent<Canvas>();
-                BlankPrefabs(ui);
-            });
-            // The room UI and the scene's other parts that the managers name.
-            foreach (Component manager in new Component[] { Combat, Heroes, Monsters, Rooms, Boot.Get<ScenarioManager>() })
-            {
-                SetFieldIfAny(manager, "roomUI", roomUI);
-                foreach (FieldInfo field in manager.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-                    if (field.IsDefined(typeof(SerializeField)) && typeof(MonoBehaviour).IsAssignableFrom(field.FieldType) && !typeof(IProvider).IsAssignableFrom(field.FieldType)
-                        && !field.FieldType.IsAbstract && !field.Name.Contains("Prefab") && field.GetValue(manager) as Object == null)
-                        field.SetValue(manager, New(field.FieldType, null));
-            }
-            // As the game screen hands them over when it comes in.
-            Heroes.SetVFXManager(AllGameManagers.Instance.GetGameVfxManager());
-            Heroes.SetSoundManager(AllGameManagers.Instance.GetSoundManager());
-            Monsters.SetVFXManager(AllGameManagers.Instance.GetGameVfxManager());
-            Monsters.SetSoundManager(AllGameManagers.Instance.GetSoundManager());
-            Boot.Placeholders(Boot.Get<HandUI>());
-            Boot.Get<HandUI>().gameObject.SetActive(true);
-
-            // The unit prefab.
-            GameObject unit = Prefab("Character");
-            CharacterUI characterUI = New<CharacterUI>(unit.transform, ui =>
-            {
-                // The unit's panels are canvases.
-                foreach (string panel in new[] { "primaryAbilityDisplay", "healthBarUI", "statusEffectIconContainer" })
-                    ((Component)Boot.GetField(ui, panel)).gameObject.AddComponent<Canvas>();
-                // Its art: a blank sprite on a mesh.
-                ((SpriteRenderer)Boot.GetField(ui, "spriteRenderer")).sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0f, 0f, 100f, 100f), new Vector2(0.5f, 0f));
-                var mesh = new GameObject("Mesh");
-                mesh.transform.SetParent(ui.transform);
-                mesh.AddComponent<MeshFilter>().mesh = new Mesh();
-                mesh.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
-                mesh.AddComponent<LansaLix.CharacterUIMesh>();
-            });
-            Boot.SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
-            PointPartsAtTheirOwner(unit);
-            Boot.SetField(Heroes, "defaultCharacterPrefab", unit);
-            Boot.SetField(Monsters, "defaultCharacterPrefab", unit);
-
-            // The train and its rooms, their prefabs loaded.
-            Boot.SetField(Rooms, "spawnPointUIPrefab", New<SpawnPointUI>(Prefab("SpawnPointUI").transform));
-            Boot.SetField(Rooms, "trainRoomAttachmentPointUIPrefab", New<SpawnPointUI>(Prefab("AttachmentPointUI").transform));
-            foreach (string preview in new[] { "placementPreviewUnselectedPrefab", "placementPreviewSelectedPrefab", "trainRoomAttachmentPlacementPreviewUnselectedPrefab", "trainRoomAttachmentPlacementPreviewSelectedPrefab" })
-                Boot.SetField(Rooms, preview, Prefab(preview));
-            GameObject train = Prefab("Train");
-            Part(train.AddComponent<LansaLix.Ediface>());
-            for (int i = 0; i < RoomManager.NumRooms; i++)
-            {
-                New<LansaLix.RoomAnchor>(train.transform).transform.position = new Vector3(0f, i * 10f, 0f);
-                // The doors by which units enter and leave each floor.
-                foreach (string doors in new[] { "_enterDoorAnchors", "_exitDoorAnchors" })
-                    ((List<LansaLix.DoorAnchor>)Boot.GetField(train.GetComponent<LansaLix.Ediface>(), doors)).Add(New<LansaLix.DoorAnchor>(train.transform));
-            }
-            Loaded(Save.GetDefaultTrainData(), train);
-            Boot.SetField(Save.GetDefaultTrainData(), "pyreRoom", Loaded(Data<RoomData>("{\"isPyreRoom\":true}"), RoomPrefab<PyreRoomState>("PyreRoom")));
-            Loaded(Save.GetDefaultRoomData(), RoomPrefab<RoomState>("Room"));
-            // The rooms' effects for a boss of each affinity.
-            var bossRoomVfx = Data<BossRoomVfxData>("{}");
-            foreach (TitanAffinity affinity in System.Enum.GetValues(typeof(TitanAffinity)))
-            {
-                var affinityVfx = new BossRoomAffinityVfxData();
-                Boot.Deserialize(affinityVfx);
-                Boot.SetField(affinityVfx, "affinity", affinity);
-                ((List<BossRoomAffinityVfxData>)Boot.GetField(bossRoomVfx, "affinityVfxDatas")).Add(affinityVfx);
-            }
-            Boot.SetField(Save, "bossRoomVfxData", bossRoomVfx);
-
-            Assert(EngineHost.RunUntil(() => AllGameManagers.Instance.AreMainSceneOnlyManagersInitialized(), 60), "managers");
             Exceptions.Clear();
         }
 
-        /// <summary>
-        /// The faults of the battle's own code (the game logs those that its coroutines catch),
-        /// leaving out those of the hand and card UI and the look-up of the map node of a run that
-        /// has no map.
-        /// </summary>
-        public static List<string> Faults => Exceptions.FindAll(e => !e.Contains("CardUI.") && !e.Contains("HandUI.") && !e.Contains("GetNodeAtDistance"));
+        /// <summary>The faults of the battle's own code (the game logs those that its coroutines catch).</summary>
+        public static List<string> Faults => Exceptions;
 
         /// <summary>
         /// The battle of these waves, as the game screen starts it, run to the deployment turn's
@@ -171,7 +82,17 @@ namespace Program.Tests
 
         public static void StartBattle(ScenarioData scenario)
         {
-            Run(AllGameManagers.Instance.GetScenarioManager().StartNewScenario(scenario));
+            // The run's battles are this one (and its map has no nodes); the game screen starts the
+            // first as it comes in after the battle intro.
+            RunData run = Save.GetRunData();
+            for (int distance = 0; distance < run.GetNumDistances(); distance++)
+                ((List<ScenarioData>)Boot.GetField(run.GetDistanceData(distance), "battleDatas")).Add(scenario);
+            ((ICollection<MapNodeBucketList>)Boot.GetField(run, "mapNodeBucketLists")).Add(Data<MapNodeBucketList>("{}"));
+            var rarities = Boot.Deserialized(new CardDraftRarityBucketData());
+            ((List<CollectableRarity>)Boot.GetField(rarities, "_rarities")).Add(CollectableRarity.Common);
+            ((ICollection<CardDraftRarityBucketData>)Boot.GetField(run, "cardRarityBucketList")).Add(rarities);
+            Save.SetupRun();
+            AllGameManagers.Instance.GetScreenManager().ShowScreen(ScreenName.Game);
             Assert(EngineHost.RunUntil(() => Combat.ShouldShowEndTurnButton(), 3000), "the player never got control: " + string.Join("\n", Faults));
         }
 
@@ -239,6 +160,7 @@ namespace Program.Tests
             // Its champion's card, the one card that every run's deck holds.
             var champion = Data<ChampionData>("{}");
             champion.championCardData = Data<CardData>("{\"id\":\"" + id + "Champion\"}");
+            ((List<CardData>)Boot.GetField(AllGameManagers.Instance.GetAllGameData(), "cardDatas")).Add(champion.championCardData);
             ((List<ChampionData>)Boot.GetField(clan, "champions")).Add(champion);
             ((List<ClassData>)Boot.GetField(AllGameManagers.Instance.GetAllGameData(), "classDatas")).Add(clan);
             return clan;
@@ -266,99 +188,10 @@ namespace Program.Tests
         {
             ScriptableObject data = ScriptableObject.CreateInstance(type);
             Boot.Deserialize(data);
+            // A card shows the blank art that a card without art of its own shows.
+            if (data is CardData)
+                Boot.SetField(data, "fallbackData", Boot.Shared<FallbackData>());
             return data;
-        }
-
-        /// <summary>The data's prefab, as the asset loading leaves it once loaded.</summary>
-        static T Loaded<T>(T data, GameObject prefab) where T : ScriptableObject
-        {
-            ((UnityEngine.AddressableAssets.AssetReference)Boot.GetField(data, "prefabRef")).SetAsset(prefab);
-            return data;
-        }
-
-        static GameObject RoomPrefab<T>(string name) where T : RoomState
-        {
-            GameObject room = Prefab(name);
-            T state = Part(room.AddComponent<T>());
-            // Where an outer train boss stands in each of its phases, and how the camera shows it.
-            var anchors = new List<LansaLix.BossAnchor>();
-            foreach (BossState.AttackPhase phase in System.Enum.GetValues(typeof(BossState.AttackPhase)))
-                anchors.Add(New<LansaLix.BossAnchor>(room.transform, anchor => Boot.SetField(anchor, "_attackPhase", phase)));
-            Boot.SetField(state, "_bossAnchors", anchors.ToArray());
-            foreach (SpawnPatternData.BossType boss in System.Enum.GetValues(typeof(SpawnPatternData.BossType)))
-                ((List<RoomState.BossCameraInfo>)Boot.GetField(state, "_bossCameraInfo")).Add(new RoomState.BossCameraInfo { bossType = boss });
-            return room;
-        }
-
-        static GameObject Prefab(string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(s_prefabs.transform);
-            return go;
-        }
-
-        /// <summary>
-        /// A component on its own object, as a scene or prefab holds it: its serialized values and
-        /// its parts set before it wakes (under a prefab it stays asleep).
-        /// </summary>
-        static T New<T>(Transform parent, System.Action<T> setUp = null) where T : Component => (T)New(typeof(T), parent, c => setUp?.Invoke((T)c));
-
-        static Component New(System.Type type, Transform parent, System.Action<Component> setUp = null)
-        {
-            var go = new GameObject(type.Name);
-            go.SetActive(false);
-            go.transform.SetParent(parent);
-            Component component = Part(go.AddComponent(type));
-            setUp?.Invoke(component);
-            go.SetActive(true);
-            return component;
-        }
-
-        static T Part<T>(T component) where T : Component
-        {
-            Boot.Wire(component);
-            Boot.Placeholders(component);
-            return component;
-        }
-
-        /// <summary>
-        /// A prefab's parts refer to the prefab's own unit and its UI, where the placeholders made
-        /// blank ones.
-        /// </summary>
-        static void PointPartsAtTheirOwner(GameObject prefab)
-        {
-            var owners = new Component[] { prefab.GetComponent<CharacterState>(), prefab.GetComponentInChildren<CharacterUI>(true) };
-            foreach (Component part in prefab.GetComponentsInChildren<Component>(true))
-                for (System.Type t = part.GetType(); t != null && t.Assembly == owners[0].GetType().Assembly; t = t.BaseType)
-                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-                        foreach (Component owner in owners)
-                            if (field.FieldType == owner.GetType() && field.GetValue(part) is Component blank && blank != owner)
-                            {
-                                Object.DestroyImmediate(blank.gameObject);
-                                field.SetValue(part, owner);
-                            }
-        }
-
-        /// <summary>The prefabs that the parts under this object name, as blank ones.</summary>
-        static void BlankPrefabs(Component root)
-        {
-            foreach (Component part in root.GetComponentsInChildren<Component>(true))
-                for (System.Type t = part.GetType(); t != null && t.Assembly == typeof(CharacterState).Assembly; t = t.BaseType)
-                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-                    {
-                        System.Type type = field.FieldType;
-                        if (!field.IsDefined(typeof(SerializeField)) || field.Name.IndexOf("prefab", System.StringComparison.OrdinalIgnoreCase) < 0
-                            || field.GetValue(part) as Object != null || type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
-                            continue;
-                        GameObject prefab = Prefab(field.Name);
-                        field.SetValue(part, type == typeof(GameObject) ? prefab : (object)Part(prefab.AddComponent(type)));
-                    }
-        }
-
-        static void SetFieldIfAny(object target, string name, object value)
-        {
-            FieldInfo field = target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            field?.SetValue(target, value);
         }
 
         /// <summary>Runs a game coroutine on the combat manager until it ends.</summary>
