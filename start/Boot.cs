@@ -108,9 +108,13 @@ namespace Start
             ScoringData scoringData = Asset<ScoringData>();
             SetField(scoringData, "scoresPerLevelCompleted", new float[distances.Count]);
             SetField(scoringData, "scoresPerCoinsPerLevelCompleted", new float[distances.Count]);
+            // A battle's score has an entry for each kind of event.
+            foreach (ScoreEvent scoreEvent in Enum.GetValues(typeof(ScoreEvent)))
+                ((List<ScoreEventData>)GetField(scoringData, "scoreEventData")).Add(new ScoreEventData { scoreEvent = scoreEvent });
             CoreAudioSystemData audioSystemData = Asset<CoreAudioSystemData>();
             audioSystemData.MainMixer = new AudioMixer();
             audioSystemData.MusicMixer = new AudioMixer();
+            audioSystemData.MusicMixMuteSnapshot = new AudioMixerSnapshot();
             Asset<AssetLoadingData>();
             Asset<FmvPathsData>();
             Asset<DialogueCollectionData>();
@@ -156,8 +160,11 @@ namespace Start
             Add<MonsterManager>();
             Add<RoomManager>();
             Add<CardManager>();
-            // The hand is laid out in a canvas of its own.
-            Add<HandUI>().gameObject.AddComponent<Canvas>();
+            // The hand is laid out in a canvas of its own, which the UI camera shows.
+            Canvas handCanvas = Add<HandUI>().gameObject.AddComponent<Canvas>();
+            handCanvas.renderMode = RenderMode.ScreenSpaceCamera;
+            handCanvas.worldCamera = new GameObject("UICamera").AddComponent<Camera>();
+            handCanvas.worldCamera.transform.SetParent(handCanvas.transform);
             Add<PopupNotificationManagerScreenSpace>();
             Add<AllGameManagers>();
             Add<StartGame>();
@@ -435,6 +442,9 @@ namespace Start
                 }
                 if (type == typeof(GameObject))
                 {
+                    // An object of a UI is laid out in a rect, as its owner is.
+                    if (owner.transform is RectTransform)
+                        go.AddComponent<RectTransform>();
                     field.SetValue(owner, go);
                     ListView(owner, field, go, depth);
                     continue;
@@ -623,6 +633,8 @@ namespace Start
                 ((List<BossRoomAffinityVfxData>)GetField(bossRoomVfx, "affinityVfxDatas")).Add(affinityVfx);
             }
             SetField(Get<SaveManager>(), "bossRoomVfxData", bossRoomVfx);
+            // What units without chatter of their own say: nothing, on either side.
+            SetField(Get<Chatter>(), "defaultData", new[] { Team.Type.Heroes, Team.Type.Monsters }.Select(team => new DefaultChatterData { team = team, chatterData = Asset<CharacterChatterData>() }).ToArray());
             // The art that a card without art of its own shows: blank.
             var cardArt = Prefab("CardArt");
             cardArt.AddComponent<RectTransform>();

@@ -159,11 +159,19 @@ namespace Program.Tests
             var clan = Data<ClassData>("{\"id\":\"" + id + "\"}");
             // Its champion's card, the one card that every run's deck holds.
             var champion = Data<ChampionData>("{}");
-            champion.championCardData = Data<CardData>("{\"id\":\"" + id + "Champion\"}");
-            ((List<CardData>)Boot.GetField(AllGameManagers.Instance.GetAllGameData(), "cardDatas")).Add(champion.championCardData);
+            champion.championCardData = Card(id + "Champion", "{}");
             ((List<ChampionData>)Boot.GetField(clan, "champions")).Add(champion);
             ((List<ClassData>)Boot.GetField(AllGameManagers.Instance.GetAllGameData(), "classDatas")).Add(clan);
             return clan;
+        }
+
+        /// <summary>A card of the game's data: its id, and its other serialized fields as JSON.</summary>
+        public static CardData Card(string id, string json)
+        {
+            var card = Data<CardData>(json);
+            Boot.SetField(card, "id", id);
+            ((List<CardData>)Boot.GetField(AllGameManagers.Instance.GetAllGameData(), "cardDatas")).Add(card);
+            return card;
         }
 
         /// <summary>A battle whose waves end with an outer train boss.</summary>
