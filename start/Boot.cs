@@ -335,6 +335,7 @@ namespace Start
             { typeof(ProcessingSpinnerButton), new[] { typeof(GameUISelectableButton) } },
             { typeof(EndTurnUI), new[] { typeof(GameUISelectableButton) } },
             { typeof(UndoTurnUI), new[] { typeof(GameUISelectableButton) } },
+            { typeof(CardPileCountUI), new[] { typeof(GameUISelectableButton) } },
             // A card is laid out in a rect, and is its own selectable.
             { typeof(CardUI), new[] { typeof(RectTransform), typeof(GameUISelectableButton) } },
         };

@@ -100,7 +100,12 @@ namespace UnityEngine
         public bool interactable
         {
             get => m_Interactable;
-            set => m_Interactable = value;
+            set
+            {
+                m_Interactable = value;
+                // The UI under the group hears of the change, as the engine tells it.
+                World.SendTo(gameObject.Walk(false), "OnCanvasGroupChanged");
+            }
         }
 
         public bool blocksRaycasts

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Start;
+using UnityEngine;
 using Xunit;
 
 namespace Program.Tests
@@ -94,7 +95,11 @@ namespace Program.Tests
             CombatWorld.EndTurn();
             List<CardState> firstHand = Cards.GetHand(true);
 
-            CombatWorld.EndTurn();
+            // The player presses the battle HUD's end turn button.
+            GameScreen screen = AllGameManagers.Instance.GetGameScreen();
+            Assert.True(UnityEngine.EngineHost.RunUntil(() => screen.IsInteractable() && ((Component)screen.GetEndTurnButton()).GetComponent<EndTurnUI>().Active, 600));
+            ScreenWorld.Click(screen.GetEndTurnButton());
+            Assert.True(UnityEngine.EngineHost.RunUntil(() => CombatWorld.Combat.GetTurnCount() == 2 && CombatWorld.Combat.ShouldShowEndTurnButton(), 3000));
 
             Assert.Equal(firstHand.OrderBy(Id), Cards.GetDiscardPile().OrderBy(Id));
             Assert.Equal(5, Cards.GetNumCardsInHand());

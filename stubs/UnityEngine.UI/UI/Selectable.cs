@@ -238,6 +238,9 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
+        /// <summary>A CanvasGroup above changed: the groups are read again.</summary>
+        protected virtual void OnCanvasGroupChanged() => EvaluateAndTransitionToSelectionState();
+
         /// <summary>The stand-in has no hierarchy-change callback, so CanvasGroups are read again on every change.</summary>
         void OnSetProperty()
         {
