@@ -1,7 +1,11 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Start;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace Program.Tests
 {
@@ -21,8 +25,25 @@ namespace Program.Tests
 
         public static ClassData MainClass, SubClass;
 
+        static readonly List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>> s_sceneHooks = new List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>>();
+
+        /// <summary>The root objects that the screen scenes and the HUD made here.</summary>
+        static readonly List<GameObject> s_objects = new List<GameObject>();
+
+        /// <summary>The world ends: the objects made here go as the engine unloads them, then the boot's.</summary>
+        public static void Unload()
+        {
+            foreach (GameObject go in s_objects)
+                Object.DestroyImmediate(go);
+            s_objects.Clear();
+            Boot.Unload();
+        }
+
         public static void Start(int seed = 1)
         {
+            foreach (var hook in s_sceneHooks)
+                SceneManager.sceneLoaded -= hook;
+            s_sceneHooks.Clear();
             Boot.Start(Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
@@ -40,16 +61,76 @@ namespace Program.Tests
             pulls.Add(StarterPull(RunState.ClassType.SubClass));
             Boot.SetField(Balance, "initialStarterDeck", deck);
             Map();
+            Hud();
+            RewardScreen();
+            ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single, MapSections);
+            ScreenScene<BattleIntroScreen>(ScreenName.BattleIntro, ScreenManager.LoadScreenMode.Single,
+                intro =>
+                {
+                    intro.gameObject.AddComponent<Animator>();
+                    Boot.SetField(intro, "battleDescriptionLabel", Part<MultilineTextFitter>(intro, typeof(TMPro.TextMeshProUGUI)));
+                });
+            ScreenScene<GameOverScreen>(ScreenName.GameOver, ScreenManager.LoadScreenMode.Single);
+            ScreenScene<MinimapScreen>(ScreenName.Minimap, parts: minimap => Boot.SetField(minimap, "mapDisplayData", Asset<MapDisplayData>(null)));
+            // The screens that the map preloads.
+            ScreenScene<DialogScreen>(ScreenName.Dialog);
+            ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck => Boot.SetField(deck, "cardPrefab", Prefab<CardUI>()));
+            ScreenScene<CardDetailsScreen>(ScreenName.CardDetails);
+            // The merchant's scene goes when it closes, so that each visit's screen starts from the merchant it's given.
+            ScreenScene<MerchantScreen>(ScreenName.Merchant, alwaysUnload: true);
+            ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
+            ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice, parts: draft =>
+            {
+                foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
+                    Boot.SetField(draft, fx, Part<VFXData>(draft));
+            });
+        }
+
+        /// <summary>
+        /// The HUD's floating-reward manager, with its prefab. The HUD itself isn't up, so a reward
+        /// flies only where it has no art, and lands at once.
+        /// </summary>
+        static void Hud()
+        {
+            // The card trails' manager, beside the VFX manager as the scene has it, with no trails set.
+            var vfx = Boot.Get<LansaLix.GameVFXManager>();
+            Boot.SetField(vfx, "_cardTrailManager", Boot.Deserialized(vfx.gameObject.AddComponent<LansaLix.CardTrailManager>()));
+
+            var hud = new GameObject("Hud");
+            hud.SetActive(false);
+            s_objects.Add(hud);
+            Object.DontDestroyOnLoad(hud);
+            var prefab = new GameObject("FloatingReward");
+            prefab.transform.SetParent(hud.transform);
+            Boot.Placeholders(Boot.Deserialized(prefab.AddComponent<FloatingRewardUI>()));
+            var manager = Boot.Deserialized(hud.AddComponent<FloatingRewardManager>());
+            Boot.SetField(manager, "floatingRewardPrefab", prefab.GetComponent<FloatingRewardUI>());
+            Boot.SetField(manager, "balanceData", Balance);
+            hud.SetActive(true);
+        }
+
+        /// <summary>The reward screen, with one slot for a reward; the slot has no art for generic rewards.</summary>
+        static void RewardScreen()
+        {
+            ScreenScene<RewardScreen>(ScreenName.Reward, parts: screen =>
+            {
+                var slot = Part<RewardDetailsUI>(screen);
+                Boot.SetField(slot, "genericRewardUI", null);
+                List<RewardDetailsUI>(screen, "rewardDetailsUIs").Add(slot);
+            });
         }
 
         public static RunData Run => Balance.GetRunData();
         public static GoldRewardData BattleGold;
+        public static CollectableRelicData ShopRelic;
         public static RewardNodeData GoldNode;
         public static MerchantData Merchant;
+        public static StoryEventPoolData EventNode;
 
         /// <summary>
         /// The run's map: a battle at each of the two distances, 25 gold after the first, and at the
-        /// first distance a node of 10 gold and a merchant, each from its own bucket.
+        /// first distance a node of 10 gold, a merchant and a story event's node (with no events
+        /// until a test gives it some), each from its own bucket.
         /// </summary>
         static void Map()
         {
@@ -65,11 +146,23 @@ namespace Program.Tests
                 List<ScenarioData>(distances[i], "battleDatas").Add(scenario);
             }
 
+            ShopRelic = Relic("ShopRelic");
+            var relicReward = Asset<RelicRewardData>("ShopRelicReward");
+            Boot.SetField(relicReward, "_relicData", ShopRelic);
+            Boot.SetField(relicReward, "costs", new[] { 50 });
+            List<GrantableRewardData>(Data, "rewardDatas").Add(relicReward);
+
             GoldNode = Asset<RewardNodeData>("GoldNode");
             List<RewardData>(GoldNode, "rewards").Add(Gold("NodeGold", 10));
             Merchant = Asset<MerchantData>("Merchant");
+            ((ICollection<MerchantRewardData>)Boot.GetField(Merchant, "rewards")).Add(new MerchantRewardData(relicReward, null, true));
+            Boot.SetField(Merchant, "merchantScreenContentPrefab", MerchantContent());
+            var merchantCharacter = Asset<MerchantCharacterData>(null);
+            merchantCharacter.greetings.Add(new MerchantCharacterData.MerchantChatter { dialogue = "Greeting" });
+            Boot.SetField(Merchant, "characterData", merchantCharacter);
             var bucketList = Asset<MapNodeBucketList>(null);
-            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant })
+            EventNode = Asset<StoryEventPoolData>("EventNode");
+            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant, EventNode })
             {
                 List<MapNodeData>(Data, "mapNodeDatas").Add(node);
                 var container = Boot.Deserialized(new MapNodeBucketContainer());
@@ -83,12 +176,162 @@ namespace Program.Tests
             ((ICollection<CardDraftRarityBucketData>)Boot.GetField(Run, "cardRarityBucketList")).Add(rarities);
         }
 
+        /// <summary>
+        /// The map's sections, as its scene lays them out: one a distance, and the last one (the
+        /// true final boss), each with three places for nodes on each branch and three shared ones;
+        /// its train on its path, and the objects of its closing animations.
+        /// </summary>
+        static void MapSections(MapScreen map)
+        {
+            // The victory and final-boss animations' objects.
+            object finale = Boot.GetField(map, "vfxFinalBattleData");
+            foreach (var field in finale.GetType().GetFields())
+                if (field.FieldType == typeof(GameObject))
+                {
+                    var animation = new GameObject(field.Name);
+                    animation.SetActive(false);
+                    animation.transform.SetParent(map.transform);
+                    field.SetValue(finale, animation);
+                }
+            var train = (MapTrain)Boot.GetField(map, "playerTrain");
+            Boot.SetField(train, "path", Boot.GetField(map, "mapPath"));
+            Boot.SetField(train, "balanceData", Balance);
+            foreach (string image in new[] { "trainImage", "emoteImage" })
+                Boot.SetField(train, image, Part<Image>(train));
+            var root = (Transform)Boot.GetField(map, "sectionsRoot");
+            for (int i = 0; i <= Run.GetNumDistances(); i++)
+            {
+                var section = Part<MapSection>(root);
+                // Its track: a straight line up through the section, for each branch.
+                for (int b = 0; b < 3; b++)
+                {
+                    var track = Part<PathCreation.PathCreator>(section);
+                    Boot.SetField(track, "points", new List<Vector3> { Vector3.zero, new Vector3(0f, 100f, 0f) });
+                    List<PathCreation.PathCreator>(section, "trainPaths").Add(track);
+                }
+                foreach (string nodes in new[] { "leftMapNodes", "rightMapNodes", "sharedMapNodes" })
+                    for (int n = 0; n < 3; n++)
+                        List<MapNodeUI>(section, nodes).Add(Part<MapNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
+                foreach (string battleNode in new[] { "previousBattleNode", "nextBattleNodeOverride" })
+                    Boot.SetField(section, battleNode, Part<MapBattleNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
+            }
+        }
+
+        /// <summary>The merchant's content prefab: its goods' row with one slot, and its character.</summary>
+        static GameObject MerchantContent()
+        {
+            var prefab = new GameObject("MerchantContent");
+            prefab.transform.SetParent(Prefabs);
+            var content = Boot.Deserialized(prefab.AddComponent<MerchantScreenContent>());
+            Boot.Placeholders(content);
+            Boot.SetField(content, "character", Part<MerchantCharacterUI>(content));
+            var row = Part<HorizontalLayoutGroup>(content);
+            Boot.SetField(content, "goodsContainer", row);
+            var good = Part<MerchantGoodDetailsUI>(row);
+            Boot.SetField(Boot.GetField(good, "rewardUI"), "cardUI", null);
+            Boot.SetField(good, "buyButton", Part<BuyButton>(good));
+            ((Component)Boot.GetField(good, "buyButton")).gameObject.AddComponent<LansaLix.GameUISelectableButton>();
+            return prefab;
+        }
+
         public static GoldRewardData Gold(string id, int amount)
         {
             var gold = Asset<GoldRewardData>(id);
             Boot.SetField(gold, "_amount", amount);
             List<GrantableRewardData>(Data, "rewardDatas").Add(gold);
             return gold;
+        }
+
+        /// <summary>
+        /// A screen's scene, as the boot makes its own: an entry in the screen manager's scene list,
+        /// and when the scene loads, a canvas holding the screen, with blank placeholders for its
+        /// parts and the parts given here. A screen that the boot already makes gets these parts.
+        /// </summary>
+        public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null, bool alwaysUnload = false) where T : Component
+        {
+            var list = (IList)Boot.GetField(Screens, "screenScenes");
+            bool booted = false;
+            foreach (object each in list)
+                booted |= (ScreenName)Boot.GetField(each, "name") == name;
+            if (!booted)
+            {
+                object entry = System.Activator.CreateInstance(list.GetType().GetGenericArguments()[0], true);
+                Boot.SetField(entry, "name", name);
+                Boot.SetField(entry, "loadMode", mode);
+                Boot.SetField(entry, "sceneName", name.ToString());
+                Boot.SetField(entry, "alwaysUnload", alwaysUnload);
+                list.Add(entry);
+            }
+            UnityEngine.Events.UnityAction<Scene, LoadSceneMode> load = (scene, _) =>
+            {
+                if (scene.name != name.ToString())
+                    return;
+                // A scene that the boot makes gets only the parts named here.
+                if (booted)
+                {
+                    foreach (GameObject each in scene.GetRootGameObjects())
+                        if (each.GetComponentInChildren<T>(true) is T booted)
+                            parts?.Invoke(booted);
+                    return;
+                }
+                var root = new GameObject(scene.name);
+                root.SetActive(false);
+                s_objects.Add(root);
+                SceneManager.MoveGameObjectToScene(root, scene);
+                root.AddComponent<Canvas>();
+                root.AddComponent<CanvasScaler>();
+                var go = new GameObject(typeof(T).Name);
+                go.AddComponent<RectTransform>();
+                go.transform.SetParent(root.transform);
+                T screen = go.AddComponent<T>();
+                Boot.Wire(screen);
+                Boot.Placeholders(screen);
+                parts?.Invoke(screen);
+                root.SetActive(true);
+            };
+            SceneManager.sceneLoaded += load;
+            s_sceneHooks.Add(load);
+        }
+
+        /// <summary>A part of a UI object that the scene would hold: a child with the component and blank placeholders for its own parts.</summary>
+        public static T Part<T>(Component owner, params System.Type[] beside) where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.AddComponent<RectTransform>();
+            go.transform.SetParent(owner.transform);
+            foreach (System.Type type in beside)
+                Boot.Placeholders((Component)Boot.Deserialized(go.AddComponent(type)));
+            T part = Boot.Deserialized(go.AddComponent<T>());
+            Boot.Placeholders(part);
+            return part;
+        }
+
+        /// <summary>A prefab: a part kept under an inactive holder that outlives the scenes, so it doesn't run, and its copies do.</summary>
+        public static T Prefab<T>() where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.transform.SetParent(Prefabs);
+            T part = Boot.Deserialized(go.AddComponent<T>());
+            Boot.Placeholders(part);
+            return part;
+        }
+
+        static Transform s_prefabs;
+
+        static Transform Prefabs
+        {
+            get
+            {
+                if (s_prefabs == null)
+                {
+                    var holder = new GameObject("Prefabs");
+                    holder.SetActive(false);
+                    Object.DontDestroyOnLoad(holder);
+                    s_objects.Add(holder);
+                    s_prefabs = holder.transform;
+                }
+                return s_prefabs;
+            }
         }
 
         public static T Asset<T>(string id) where T : ScriptableObject
@@ -122,6 +365,23 @@ namespace Program.Tests
             return relic;
         }
 
+        public static MutatorData Mutator(string id, params string[] effects)
+        {
+            var mutator = Asset<MutatorData>(id);
+            foreach (string effect in effects)
+                List<RelicEffectData>(mutator, "effects").Add(Boot.Deserialized(JsonUtility.FromJson<RelicEffectData>(effect)));
+            List<MutatorData>(Data, "mutatorDatas").Add(mutator);
+            return mutator;
+        }
+
+        public static CovenantData Covenant(string id, int level)
+        {
+            var covenant = Asset<CovenantData>(id);
+            Boot.SetField(covenant, "ascensionLevel", level);
+            List<CovenantData>(Data, "covenantDatas").Add(covenant);
+            return covenant;
+        }
+
         static ClassData Clan(string id)
         {
             var clan = Asset<ClassData>(id);
@@ -144,7 +404,7 @@ namespace Program.Tests
         }
 
         /// <summary>Starts a run as the run setup screen does, with the two clans.</summary>
-        public static void StartRun(int ascension = 0)
+        public static void StartRun(int ascension = 0, params string[] mutators)
         {
             var conditions = new StartingConditions();
             conditions.SetMainClass(MainClass.GetID());
@@ -152,7 +412,67 @@ namespace Program.Tests
             conditions.SetClassLevelsAndUnlocks(Save.CreateStartingConditionClassLevelsAndUnlocks());
             conditions.SetPyreCharacterId(Save.GetDefaultPyreCharacterData().GetID());
             conditions.SetAscensionLevel(ascension);
-            GameState.StartRun(RunType.Class, null, conditions, false);
+            conditions.SetMutatorIds(mutators);
+            GameState.StartRun(mutators.Length > 0 ? RunType.Custom : RunType.Class, null, conditions, false);
+            RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && !LansaLix.Loading.LoadingScreen.IsWorking());
+        }
+
+        /// <summary>On the map, the player passes the nodes by and picks the next battle's node; the battle's intro comes up.</summary>
+        public static void ToBattle()
+        {
+            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant, EventNode })
+                Boot.SetField(node, "skipCheckSettings", MapNodeData.SkipCheckSettings.Always);
+            var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
+            RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
+            int next = Save.GetCurrentDistance() + 1;
+            Submit(map, (MapBattleNodeUI)Boot.GetField(map.GetComponentsInChildren<MapSection>()[next], "previousBattleNode"));
+            RunFrames(() => Screens.GetScreenActive(ScreenName.BattleIntro) && !LansaLix.Loading.LoadingScreen.IsWorking());
+        }
+
+        /// <summary>
+        /// The battle, as the combat plays it: the scenario starts (ScenarioManager), is won
+        /// (GameScreen.EndCombat), and the game screen sends the player on to the map.
+        /// </summary>
+        public static void WinBattle()
+        {
+            Save.SetGameSequence(SaveData.GameSequence.InBattle);
+            Save.GeneratePostBattleRewards(Save.GetCurrentScenarioData());
+            Save.BattleComplete();
+            Save.SetGameSequence(SaveData.GameSequence.LeavingBattle);
+            Screens.OpenMap(false);
+        }
+
+        /// <summary>On the map, the player picks the node of the given data.</summary>
+        public static void ChooseNode(MapNodeData data)
+        {
+            var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
+            RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
+            Submit(map, map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == data));
+        }
+
+        /// <summary>The screen once it is up and its input is open.</summary>
+        public static T Screen<T>(ScreenName name) where T : Component
+        {
+            RunFrames(() => Screens.GetScreenActive(name) && Screens.GetScreen(name) is T && !LansaLix.Loading.LoadingScreen.IsDisplaying());
+            return Screens.GetScreen(name) as T;
+        }
+
+        /// <summary>A click on one of a screen's buttons, as the input manager hands it to the screen, once the screen takes input.</summary>
+        public static void Click(object screen, string button)
+        {
+            var ui = (LansaLix.IGameUIComponent)Boot.GetField(screen, button);
+            RunFrames(() => ((Component)ui).gameObject.activeInHierarchy, 120);
+            for (int i = 0; i < 60; i++)
+                Boot.Frame();
+            ((IScreen)screen).ApplyScreenInput(new LansaLix.CoreInputControlMapping(), ui, InputManager.Controls.Clicked);
+        }
+
+        /// <summary>The player picks a part of a screen (a node of the map, a good of the merchant) with the controller's submit.</summary>
+        public static void Submit(IScreen screen, Component part)
+        {
+            var ui = part.GetComponent<LansaLix.IGameUIComponent>();
+            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), ui, InputManager.Controls.Submit);
+            Boot.Frame();
         }
 
         public static bool RunFrames(System.Func<bool> done, int max = 600)
