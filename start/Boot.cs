@@ -352,7 +352,6 @@ namespace Start
             { (typeof(CompendiumSectionChecklist), "checklistPages"), 2 },
             { (typeof(SpriteSwapper), "sprites"), 2 },
             { (typeof(RoomUI), "trainRoomAttachmentDisplays"), 1 },
-            { (typeof(RewardScreen), "rewardDetailsUIs"), 1 },
         };
 
         /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
