@@ -101,10 +101,13 @@ namespace Program.Tests
             ScreenWorld.Click(screen.GetEndTurnButton());
             Assert.True(UnityEngine.EngineHost.RunUntil(() => CombatWorld.Combat.GetTurnCount() == 2 && CombatWorld.Combat.ShouldShowEndTurnButton(), 3000));
 
+            // The enemy's turn came between: the hero climbed a floor.
+            Assert.Equal(1, CombatWorld.Heroes.GetCharacter(0).GetCurrentRoomIndex());
             Assert.Equal(firstHand.OrderBy(Id), Cards.GetDiscardPile().OrderBy(Id));
             Assert.Equal(5, Cards.GetNumCardsInHand());
             Assert.Empty(Cards.GetHand().Intersect(firstHand));
             Assert.Equal(Cards.GetHand(), Hand.GetCardUIList().Select(ui => ui.GetCardState()));
+            Assert.Empty(CombatWorld.Faults);
         }
 
         [Fact]
@@ -126,6 +129,7 @@ namespace Program.Tests
             Assert.Equal(4, Cards.GetHand().Intersect(firstHand).Count());
             Assert.Single(Cards.GetDrawPile());
             Assert.Empty(Cards.GetDiscardPile());
+            Assert.Empty(CombatWorld.Faults);
         }
 
         [Fact]
