@@ -293,7 +293,6 @@ namespace Start
         {
             { (typeof(MainMenuScreen), "startRunOptionsDialog"), typeof(StartRunOptionsDialog) },
             { (typeof(Dialog), "transition"), typeof(ScreenFadeTransition) },
-            // A screen fades in and out.
             { (typeof(UIScreen), "screenTransition"), typeof(ScreenFadeTransition) },
         };
 
