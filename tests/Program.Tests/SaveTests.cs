@@ -20,6 +20,9 @@ namespace Program.Tests
         public void Dispose()
         {
             RunWorld.Unload();
+            // The game's log file stays open for the whole process, in the first launch's folder.
+            if (LansaLix.Logging.Log.LogPath.StartsWith(dataPath))
+                return;
             try
             {
                 Directory.Delete(dataPath, true);
