@@ -62,6 +62,23 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void APlayerWhoLeavesTheFirstRunIsSentBackIntoItFromTheMainMenu()
+        {
+            RunWorld.Start();
+            RunWorld.GameState.StartNewRun(RunType.Class, "", autoConfirm: true);
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.Map) && !LoadingScreen.IsWorking()));
+            Assert.True(Save.IsFtueRun);
+
+            RunWorld.Screens.ShowScreen(ScreenName.MainMenu);
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.MainMenu), 1200));
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map && !LoadingScreen.IsWorking(), 1200));
+            Assert.True(Save.IsFtueRun);
+            Assert.Equal("MainClan", Save.GetMainClass().GetID());
+            Assert.False(Save.GetHasSeenFtueScenario());
+        }
+
+        [Fact]
         public void SoulSaviorStaysShutWithoutItsAddOn()
         {
             ScreenWorld.ToTitle();
@@ -107,6 +124,96 @@ namespace Program.Tests
             Assert.Equal(1, Save.GetRunState().GetLoopIndex());
             Assert.Equal(0, Save.GetCurrentDistance());
             Assert.Equal("Battle0", Save.GetCurrentScenarioData().GetID());
+        }
+
+        /// <summary>An endless draft offers two pairs of unobtained boons and banes; short of either, it is skipped and the flow goes on.</summary>
+        [Theory]
+        [InlineData(1, 2, 0)]
+        [InlineData(2, 1, 0)]
+        [InlineData(2, 2, 1)]
+        public void AnEndlessDraftShortOfTwoUnobtainedPairsIsSkipped(int boons, int banes, int obtainedBoons)
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            var reward = RunWorld.Asset<EndlessMutatorPairRewardData>("EndlessDraft");
+            foreach ((string pool, string kind, int count) in new[] { ("positiveMutatorsPool", "Boon", boons), ("negativeMutatorsPool", "Bane", banes) })
+            {
+                var rewards = RunWorld.Asset<RewardPool>(null);
+                for (int i = 0; i < count; i++)
+                    RunWorld.List<RewardData>(rewards, "rewardDataList").Add(RunWorld.Asset<MutatorRewardData>(kind + i));
+                Boot.SetField(reward, pool, rewards);
+            }
+            for (int i = 0; i < obtainedBoons; i++)
+                Save.MarkEndlessRewardAsObtained("Boon" + i);
+            bool done = false, granted = false;
+
+            // As the map offers the endless run's first draft.
+            new RewardState(reward, Save).GrantReward(Save, Boot.Get<PlayerManager>(), RunWorld.Screens, Boot.Get<AllGameManagers>(),
+                _ => granted = true, () => done = true, GrantableRewardData.Source.Map);
+
+            Assert.True(done);
+            Assert.False(granted);
+            Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.EndlessMutatorDraft));
+        }
+
+        /// <summary>The hoard holds from none up to its cap, and its cap from none up to the balance's greatest hoard.</summary>
+        [Theory]
+        [InlineData(3, 2, 5, 3)]
+        [InlineData(3, 2, -5, 0)]
+        [InlineData(3, 0, 2, 2)]
+        public void TheHoardStaysWithinItsCap(int cap, int amount, int adjust, int expected)
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            Save.SetDragonsHoardCap(cap);
+            Save.AdjustDragonsHoardOutOfCombat(amount);
+
+            Save.AdjustDragonsHoardOutOfCombat(adjust);
+
+            Assert.Equal(expected, Save.GetDragonsHoardAmount());
+        }
+
+        /// <summary>The hoard's cap stays between none and the balance's greatest hoard (10).</summary>
+        [Theory]
+        [InlineData(5, 2, 7)]
+        [InlineData(8, 5, 10)]
+        [InlineData(2, -5, 0)]
+        public void TheHoardsCapStaysWithinTheGreatestHoard(int cap, int raise, int expected)
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            Save.SetDragonsHoardCap(cap);
+
+            Save.AdjustDragonsHoardCap(raise);
+
+            Assert.Equal(expected, Save.GetDragonsHoardCap());
+        }
+
+        /// <summary>The first run counts as seen once the player is past its first battle, or when forced at its start; never from another run type.</summary>
+        [Theory]
+        [InlineData(RunType.Class, false, false, false)]
+        [InlineData(RunType.Class, true, false, true)]
+        [InlineData(RunType.Class, false, true, true)]
+        [InlineData(RunType.Custom, true, true, false)]
+        public void TheFirstRunCountsAsSeenOnceAdvanced(RunType runType, bool pastFirstBattle, bool force, bool seen)
+        {
+            RunWorld.Start();
+            var conditions = new StartingConditions();
+            conditions.SetMainClass(RunWorld.MainClass.GetID());
+            conditions.SetSubClass(RunWorld.SubClass.GetID());
+            conditions.SetClassLevelsAndUnlocks(Save.CreateStartingConditionClassLevelsAndUnlocks());
+            conditions.SetPyreCharacterId(Save.GetDefaultPyreCharacterData().GetID());
+            RunWorld.GameState.StartRun(runType, null, conditions, runType == RunType.Class);
+            RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.Map) && !LoadingScreen.IsWorking());
+            if (pastFirstBattle)
+            {
+                RunWorld.ToBattle();
+                RunWorld.WinBattle();
+            }
+
+            Save.SetFtueScenarioSeenIfAdvanced(force);
+
+            Assert.Equal(seen, Save.GetHasSeenFtueScenario());
         }
     }
 }

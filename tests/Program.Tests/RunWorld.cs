@@ -55,6 +55,9 @@ namespace Program.Tests
             Boot.SetField(Balance, "startingGold", 100);
             MainClass = Clan("MainClan");
             SubClass = Clan("SubClan");
+            // The first run's clans, as the boot scene's game state names them.
+            Boot.SetField(GameState, "ftueMainClass", MainClass);
+            Boot.SetField(GameState, "ftueSubClass", SubClass);
             var deck = Asset<CardSetBuilder>(null);
             List<CardPull> pulls = List<CardPull>(deck, "paramCardPulls");
             pulls.Add(StarterPull(RunState.ClassType.MainClass));
