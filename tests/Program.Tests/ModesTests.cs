@@ -11,7 +11,25 @@ namespace Program.Tests
     /// <summary>The game's modes beyond the plain run: the first run, endless, the Dragon's Hoard, Soul Savior.</summary>
     public class ModesTests : System.IDisposable
     {
-        public void Dispose() => RunWorld.Unload();
+        public void Dispose()
+        {
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= WireCovenants;
+            RunWorld.Unload();
+        }
+
+        /// <summary>The covenant level's icons that the scenes' run info shows, from the game's data, as the scenes reference it.</summary>
+        static void CovenantIcons()
+        {
+            Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += WireCovenants;
+        }
+
+        static void WireCovenants(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        {
+            foreach (GameObject root in scene.GetRootGameObjects())
+                foreach (ChallengeCovenantUI covenant in root.GetComponentsInChildren<ChallengeCovenantUI>(true))
+                    Boot.SetField(covenant, "allGameData", RunWorld.Data);
+        }
 
         static SaveManager Save => RunWorld.Save;
 
@@ -79,6 +97,53 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AnExpertChallengeStartedAtThePortalRunsWithItsClansMutatorsAndCovenants()
+        {
+            RunWorld.Start();
+            var challenge = RunWorld.Asset<SpChallengeData>("Challenge");
+            Boot.SetField(challenge, "mainClan", RunWorld.SubClass);
+            Boot.SetField(challenge, "alliedClan", RunWorld.MainClass);
+            Boot.SetField(challenge, "pyreHeartCharacterData", Save.GetDefaultPyreCharacterData());
+            Boot.SetField(challenge, "covenantLevel", 2);
+            RunWorld.List<MutatorData>(challenge, "mutators").Add(RunWorld.Mutator("ChallengeMutator"));
+            RunWorld.List<SpChallengeData>(RunWorld.Data, "spChallengeDatas").Add(challenge);
+            RunWorld.List<SpChallengeData>(RunWorld.Balance, "spChallenges").Add(challenge);
+            RunWorld.ScreenScene<ChallengeProgressScreen>(ScreenName.ChallengeProgress, ScreenManager.LoadScreenMode.Single, screen =>
+            {
+                // The portal's one challenge node, in the standard set; the echoes' set is empty.
+                foreach (string set in new[] { "challengeSelectionUI", "challengeSelectionUIEchoes" })
+                {
+                    var selection = (Component)Boot.GetField(screen, set);
+                    var nodes = RunWorld.Part<RectTransform>(selection);
+                    Boot.SetField(selection, "challengeNodesContainer", nodes.gameObject);
+                    var resizer = (LansaLix.TransformResizer)Boot.GetField(selection, "transformResizer");
+                    foreach (string place in new[] { "default", "left", "right" })
+                        resizer.storedDimensions.Add(new LansaLix.TransformResizer.DimensionsItem { name = place });
+                    if (set != "challengeSelectionUI")
+                        continue;
+                    var node = RunWorld.Part<ChallengeNode>(nodes);
+                    Boot.SetField(node, "challenge", challenge);
+                    Boot.SetField(node, "isAlwaysUnlocked", true);
+                }
+                // The challenge's rewards wait hidden until the player opens them.
+                ((Component)Boot.GetField(Boot.GetField(screen, "challengeDetailsAndLaunchUI"), "challengeRewardsUI")).gameObject.SetActive(false);
+            });
+
+            CovenantIcons();
+
+            RunWorld.Screens.ReturnToDimensionalPortal(challenge);
+            var portal = RunWorld.Screen<ChallengeProgressScreen>(ScreenName.ChallengeProgress);
+            RunWorld.Submit(portal, (Component)Boot.GetField(Boot.GetField(portal, "challengeDetailsAndLaunchUI"), "startButton"));
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.Map) && !LoadingScreen.IsWorking(), 1200));
+            Assert.Equal(RunType.MalickaChallenge, Save.GetRunType());
+            Assert.Equal("Challenge", Save.GetSpChallengeId());
+            Assert.Equal("SubClan", Save.GetMainClass().GetID());
+            Assert.Equal(2, Save.GetAscensionLevel());
+            Assert.Contains(Save.GetMutators(), m => m.GetRelicDataID() == "ChallengeMutator");
+        }
+
+        [Fact]
         public void SoulSaviorStaysShutWithoutItsAddOn()
         {
             ScreenWorld.ToTitle();
@@ -102,21 +167,12 @@ namespace Program.Tests
         public void AfterAWonRunTheEndlessButtonLoopsTheRunAsAnEndlessOne()
         {
             RunWorld.Start();
-            // The game-over scene's run info shows the run's covenant level from the game's data.
-            Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
-            UnityEngine.Events.UnityAction<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> covenants = (scene, _) =>
-            {
-                foreach (GameObject root in scene.GetRootGameObjects())
-                    foreach (ChallengeCovenantUI covenant in root.GetComponentsInChildren<ChallengeCovenantUI>(true))
-                        Boot.SetField(covenant, "allGameData", RunWorld.Data);
-            };
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += covenants;
+            CovenantIcons();
             RunWorld.StartRun();
             RunWorld.ToBattle();
             RunWorld.WinBattle();
             var gameOver = RunWorld.Screen<GameOverScreen>(ScreenName.GameOver);
 
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= covenants;
             RunWorld.Submit(gameOver, (Component)Boot.GetField(gameOver, "endlessButton"));
 
             Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.BattleIntro) && !LoadingScreen.IsWorking(), 1200));
