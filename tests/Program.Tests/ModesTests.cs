@@ -13,22 +13,30 @@ namespace Program.Tests
     {
         public void Dispose()
         {
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= WireCovenants;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= SceneParts;
             RunWorld.Unload();
         }
 
-        /// <summary>The covenant level's icons that the scenes' run info shows, from the game's data, as the scenes reference it.</summary>
-        static void CovenantIcons()
+        /// <summary>
+        /// What the screens' scenes hold beside their parts: the covenant level's icons that their
+        /// run info shows, from the game's data, and a rect for each of their graphics and layouts.
+        /// </summary>
+        static void SceneArt()
         {
             Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += WireCovenants;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += SceneParts;
         }
 
-        static void WireCovenants(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        static void SceneParts(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
         {
             foreach (GameObject root in scene.GetRootGameObjects())
+            {
                 foreach (ChallengeCovenantUI covenant in root.GetComponentsInChildren<ChallengeCovenantUI>(true))
                     Boot.SetField(covenant, "allGameData", RunWorld.Data);
+                foreach (Component part in root.GetComponentsInChildren<Component>(true))
+                    if ((part is Graphic || part is LayoutGroup) && part.GetComponent<RectTransform>() == null)
+                        part.gameObject.AddComponent<RectTransform>();
+            }
         }
 
         static SaveManager Save => RunWorld.Save;
@@ -129,7 +137,7 @@ namespace Program.Tests
                 ((Component)Boot.GetField(Boot.GetField(screen, "challengeDetailsAndLaunchUI"), "challengeRewardsUI")).gameObject.SetActive(false);
             });
 
-            CovenantIcons();
+            SceneArt();
 
             RunWorld.Screens.ReturnToDimensionalPortal(challenge);
             var portal = RunWorld.Screen<ChallengeProgressScreen>(ScreenName.ChallengeProgress);
@@ -141,6 +149,7 @@ namespace Program.Tests
             Assert.Equal("SubClan", Save.GetMainClass().GetID());
             Assert.Equal(2, Save.GetAscensionLevel());
             Assert.Contains(Save.GetMutators(), m => m.GetRelicDataID() == "ChallengeMutator");
+
         }
 
         [Fact]
@@ -167,7 +176,7 @@ namespace Program.Tests
         public void AfterAWonRunTheEndlessButtonLoopsTheRunAsAnEndlessOne()
         {
             RunWorld.Start();
-            CovenantIcons();
+            SceneArt();
             RunWorld.StartRun();
             RunWorld.ToBattle();
             RunWorld.WinBattle();
