@@ -13,6 +13,8 @@ namespace Program.Tests
     {
         public void Dispose()
         {
+            if (s_cardAnimator != null)
+                Object.DestroyImmediate(s_cardAnimator);
             UnityEngine.SceneManagement.SceneManager.sceneLoaded -= SceneParts;
             RunWorld.Unload();
         }
@@ -191,6 +193,76 @@ namespace Program.Tests
             Assert.Equal("Battle0", Save.GetCurrentScenarioData().GetID());
         }
 
+        /// <summary>An endless draft's reward: pools of boons and banes, each a mutator's reward.</summary>
+        static EndlessMutatorPairRewardData EndlessDraft(int boons, int banes)
+        {
+            var reward = RunWorld.Asset<EndlessMutatorPairRewardData>("EndlessDraft");
+            foreach ((string pool, string kind, int count) in new[] { ("positiveMutatorsPool", "Boon", boons), ("negativeMutatorsPool", "Bane", banes) })
+            {
+                var rewards = RunWorld.Asset<RewardPool>(null);
+                for (int i = 0; i < count; i++)
+                {
+                    var mutator = RunWorld.Asset<MutatorRewardData>(kind + i);
+                    Boot.SetField(mutator, "_mutatorData", RunWorld.Mutator(kind + "Mutator" + i));
+                    RunWorld.List<RewardData>(rewards, "rewardDataList").Add(mutator);
+                }
+                Boot.SetField(reward, pool, rewards);
+            }
+            return reward;
+        }
+
+        static GameObject s_cardAnimator;
+
+        /// <summary>The HUD's card animator, which plays the upgrades that a reward made to cards (none here), with its card prefab and effects.</summary>
+        static void CardAnimator()
+        {
+            s_cardAnimator = new GameObject("CardAnimator");
+            s_cardAnimator.SetActive(false);
+            Object.DontDestroyOnLoad(s_cardAnimator);
+            var animator = Boot.Deserialized(s_cardAnimator.AddComponent<global::CardAnimator>());
+            Boot.SetField(animator, "balanceData", RunWorld.Balance);
+            Boot.SetField(animator, "cardPrefab", RunWorld.Prefab<CardUI>());
+            Boot.SetField(animator, "cardPrefabPoolRoot", s_cardAnimator.transform);
+            Boot.SetField(animator, "addedCardArea", s_cardAnimator.transform);
+            Boot.Placeholders(animator);
+            s_cardAnimator.SetActive(true);
+        }
+
+        /// <summary>As the map offers the endless run's first draft: through the reward's state.</summary>
+        static void OfferEndlessDraft(GrantableRewardData reward, System.Action granted, System.Action done)
+        {
+            new RewardState(reward, Save).GrantReward(Save, Boot.Get<PlayerManager>(), RunWorld.Screens, Boot.Get<AllGameManagers>(),
+                _ => granted(), done, GrantableRewardData.Source.Map);
+        }
+
+        [Fact]
+        public void PickingAPairOfTheEndlessDraftGivesBothItsMutators()
+        {
+            RunWorld.Start();
+            RunWorld.ScreenScene<EndlessMutatorDraftScreen>(ScreenName.EndlessMutatorDraft, parts: draft =>
+            {
+                foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
+                    Boot.SetField(draft, fx, RunWorld.Part<VFXData>(draft));
+                RunWorld.Part<EndlessMutatorPairUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton));
+            });
+            var reward = EndlessDraft(2, 2);
+            CardAnimator();
+            RunWorld.StartRun();
+            bool granted = false;
+
+            OfferEndlessDraft(reward, () => granted = true, null);
+            var screen = RunWorld.Screen<EndlessMutatorDraftScreen>(ScreenName.EndlessMutatorDraft);
+            RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
+            var pair = System.Linq.Enumerable.First(screen.GetComponentsInChildren<EndlessMutatorPairUI>(), p => p.MutatorPair != null);
+            RunWorld.Submit(screen, pair);
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.EndlessMutatorDraft)));
+            Assert.True(granted);
+            // An endless mutator goes with the run's relics.
+            foreach (RewardData half in new[] { pair.MutatorPair.positive, pair.MutatorPair.negative })
+                Assert.Contains(Save.GetCollectedRelics(), r => r.GetRelicDataID() == ((MutatorRewardData)half).GetRelicData().GetID());
+        }
+
         /// <summary>An endless draft offers two pairs of unobtained boons and banes; short of either, it is skipped and the flow goes on.</summary>
         [Theory]
         [InlineData(1, 2, 0)]
@@ -200,21 +272,12 @@ namespace Program.Tests
         {
             RunWorld.Start();
             RunWorld.StartRun();
-            var reward = RunWorld.Asset<EndlessMutatorPairRewardData>("EndlessDraft");
-            foreach ((string pool, string kind, int count) in new[] { ("positiveMutatorsPool", "Boon", boons), ("negativeMutatorsPool", "Bane", banes) })
-            {
-                var rewards = RunWorld.Asset<RewardPool>(null);
-                for (int i = 0; i < count; i++)
-                    RunWorld.List<RewardData>(rewards, "rewardDataList").Add(RunWorld.Asset<MutatorRewardData>(kind + i));
-                Boot.SetField(reward, pool, rewards);
-            }
+            var reward = EndlessDraft(boons, banes);
             for (int i = 0; i < obtainedBoons; i++)
                 Save.MarkEndlessRewardAsObtained("Boon" + i);
             bool done = false, granted = false;
 
-            // As the map offers the endless run's first draft.
-            new RewardState(reward, Save).GrantReward(Save, Boot.Get<PlayerManager>(), RunWorld.Screens, Boot.Get<AllGameManagers>(),
-                _ => granted = true, () => done = true, GrantableRewardData.Source.Map);
+            OfferEndlessDraft(reward, () => granted = true, () => done = true);
 
             Assert.True(done);
             Assert.False(granted);
