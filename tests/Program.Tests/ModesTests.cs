@@ -343,5 +343,41 @@ namespace Program.Tests
 
             Assert.Equal(seen, Save.GetHasSeenFtueScenario());
         }
+
+        /// <summary>
+        /// A new elixir of the draft starts with its configured base upgrade; without one, with an
+        /// upgrade of its own list that this draft hasn't used yet, which it then counts as used.
+        /// </summary>
+        [Theory]
+        [InlineData(true, 0, "Base")]
+        [InlineData(false, 1, "Second")]
+        [InlineData(false, 2, null)]
+        public void ANewElixirStartsWithItsBaseOrAnUnusedUpgrade(bool hasBase, int used, string expected)
+        {
+            CardWorld.Start();
+            var elixir = CardWorld.Card("{\"id\":\"Elixir\"}");
+            var upgrades = new[] { CardWorld.Upgrade("{\"upgradeTitleKey\":\"First\"}"), CardWorld.Upgrade("{\"upgradeTitleKey\":\"Second\"}") };
+            upgrades[0].name = "First";
+            upgrades[1].name = "Second";
+            var data = Boot.Deserialized(new ElixirData());
+            Boot.SetField(data, "elixir", elixir);
+            RunWorld.List<CardUpgradeData>(data, "upgrades").AddRange(upgrades);
+            if (hasBase)
+            {
+                var baseUpgrade = CardWorld.Upgrade("{}");
+                baseUpgrade.name = "Base";
+                Boot.SetField(data, "baseUpgrade", baseUpgrade);
+            }
+            var configuration = Boot.Deserialized(ScriptableObject.CreateInstance<ElixirConfigurationData>());
+            RunWorld.List<ElixirData>(configuration, "elixirs").Add(data);
+            var usedUpgrades = new List<CardUpgradeData>(System.Linq.Enumerable.Take(upgrades, used));
+
+            CardState made = ElixirHelper.GenerateNewElixir(elixir, configuration, CardWorld.Save, Boot.Get<RelicManager>(), usedUpgrades, out CardUpgradeData initial);
+
+            Assert.Equal(expected, initial?.name);
+            Assert.Equal("Elixir", made.GetCardDataID());
+            Assert.Equal(expected == null ? 0 : 1, made.GetCardStateModifiers().GetCardUpgrades().Count);
+            Assert.Equal(!hasBase && expected != null, usedUpgrades.Contains(initial));
+        }
     }
 }
