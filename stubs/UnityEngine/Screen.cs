@@ -43,6 +43,8 @@ namespace UnityEngine
             s_width = 1920;
             s_height = 1080;
             fullScreenMode = FullScreenMode.FullScreenWindow;
+            QualitySettings.Reset();
+            Application.targetFrameRate = -1;
         }
 
         public static int width => s_width;
@@ -57,7 +59,11 @@ namespace UnityEngine
 
         static Resolution Make(int w, int h) => new Resolution { width = w, height = h, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
 
-        public static Resolution currentResolution => Make(s_width, s_height);
+        /// <summary>The monitor's own size, which the game's window or display mode doesn't change.</summary>
+        internal static readonly Resolution Monitor = Make(1920, 1080);
+
+        /// <summary>The desktop's resolution, or the display mode that an exclusive full screen sets.</summary>
+        public static Resolution currentResolution => fullScreenMode == FullScreenMode.ExclusiveFullScreen ? Make(s_width, s_height) : Monitor;
 
         public static Resolution[] resolutions => new[] { Make(1280, 720), Make(1920, 1080) };
 
@@ -72,6 +78,8 @@ namespace UnityEngine
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;
+
+        internal static void Reset() => vSyncCount = 1;
     }
 
     public static class SystemInfo
@@ -102,7 +110,7 @@ namespace UnityEngine
         public bool active { get; private set; } = true;
         public int renderingWidth => Screen.width;
         public int renderingHeight => Screen.height;
-        public int systemWidth => Screen.currentResolution.width;
-        public int systemHeight => Screen.currentResolution.height;
+        public int systemWidth => Screen.Monitor.width;
+        public int systemHeight => Screen.Monitor.height;
     }
 }

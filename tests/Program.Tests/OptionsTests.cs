@@ -1,0 +1,78 @@
+using System.IO;
+using System.Linq;
+using LansaLix;
+using LansaLix.Loading;
+using Start;
+using UnityEngine;
+using Xunit;
+using static Program.Tests.ScreenWorld;
+
+namespace Program.Tests
+{
+    /// <summary>The player's options (graphics, game speed, the other settings) and the compendium's content.</summary>
+    public class OptionsTests
+    {
+        /// <summary>The settings dialog, opened from the main menu's settings.</summary>
+        static SettingsDialog OpenSettingsDialog()
+        {
+            MainMenuScreen menu = ToMainMenu();
+            Click(Part<MainMenuButton>(menu, "settingsButton").Button);
+            Until(() => Screens.GetTopScreen() == ScreenName.Settings);
+            var settings = Screens.GetScreen(ScreenName.Settings);
+            Click(Part<Component>(Part<PauseDialog>(settings, "pauseDialog"), "settingsButton"));
+            return Part<SettingsDialog>(settings, "settingsDialog");
+        }
+
+        /// <summary>Opens a dropdown of the dialog and clicks the option that shows <paramref name="text"/>.</summary>
+        static void Choose(SettingsDialog dialog, string dropdownField, string text)
+        {
+            var dropdown = Part<GameUISelectableDropdown>(dialog, dropdownField);
+            Click(dropdown);
+            Click(dropdown.GetComponentsInChildren<SettableLabel>().Single(option => option.content.text == text));
+        }
+
+        /// <summary>Frames until the game's file tasks have run.</summary>
+        static void Settle()
+        {
+            Frames(3);
+            Assert.True(Until(() => !LoadingScreen.IsWorking()));
+        }
+
+        [Fact]
+        public void ScreenSettingsChosenInTheSettingsAreAppliedAndKeptForTheNextLaunch()
+        {
+            ToTitle();
+            string dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
+            try
+            {
+                SettingsDialog dialog = OpenSettingsDialog();
+                Choose(dialog, "resolutionDropdown", "1280 x 720");
+                Assert.True(Until(() => Screen.width == 1280));
+                Choose(dialog, "fullScreenDropdown", GraphicsSettingsManager.FullscreenOptions.Exclusive.GetLocKey());
+                Assert.True(Until(() => Screen.fullScreenMode == FullScreenMode.ExclusiveFullScreen));
+                Click(Part<Component>(dialog, "vsyncToggle"));
+                Assert.Equal(0, QualitySettings.vSyncCount);
+                Frames(5);
+                Assert.Equal(1280, Screen.width);
+                Assert.Equal(720, Screen.height);
+                Settle();
+                Boot.Unload();
+
+                Boot.Start(dataPath);
+                Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.IntroStart && !LoadingScreen.IsWorking()));
+                Assert.Equal(1280, Screen.width);
+                Assert.Equal(720, Screen.height);
+                Assert.Equal(FullScreenMode.ExclusiveFullScreen, Screen.fullScreenMode);
+                Assert.Equal(0, QualitySettings.vSyncCount);
+
+                // The monitor is as large as before: its full size can be chosen again.
+                Choose(OpenSettingsDialog(), "resolutionDropdown", "1920 x 1080");
+                Assert.True(Until(() => Screen.width == 1920 && Screen.height == 1080));
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+    }
+}
