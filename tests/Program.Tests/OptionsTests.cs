@@ -74,5 +74,75 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
+        [Fact]
+        public void TheGraphicsQualityToggleSetsTheGameCamerasEffects()
+        {
+            ToTitle();
+            try
+            {
+                SettingsDialog dialog = OpenSettingsDialog();
+                // The game scene's camera, with its post-processing volume, and the train's light.
+                var camera = new GameObject("GameCamera").AddComponent<Camera>();
+                var volume = new GameObject("Volume").AddComponent<UnityEngine.Rendering.PostProcessing.PostProcessVolume>();
+                volume.transform.SetParent(camera.transform);
+                volume.sharedProfile = ScriptableObject.CreateInstance<UnityEngine.Rendering.PostProcessing.PostProcessProfile>();
+                var bloom = ScriptableObject.CreateInstance<UnityEngine.Rendering.PostProcessing.Bloom>();
+                volume.sharedProfile.settings.Add(bloom);
+                var light = new GameObject("TrainLight").AddComponent<Light>();
+                var sceneObject = new GameObject("GraphicsSettings");
+                sceneObject.SetActive(false);
+                var graphics = sceneObject.AddComponent<GraphicsSettingsMainSceneManager>();
+                Boot.SetField(graphics, "gameCamera", camera);
+                Boot.SetField(graphics, "mainTrainLight", light);
+                sceneObject.SetActive(true);
+                Frames(2);
+                Assert.True(bloom.enabled.value);
+                Assert.Equal(LightShadows.Soft, light.shadows);
+
+                Click(Part<Component>(dialog, "graphicsQualityToggle"));
+
+                Assert.False(Preferences.HighGraphicsQuality);
+                Assert.False(camera.allowMSAA);
+                Assert.False(bloom.enabled.value);
+                Assert.Equal(LightShadows.None, light.shadows);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
+        public void AFasterGameSpeedRunsTheBattlesTurnInFewerFrames()
+        {
+            CombatWorld.Start();
+            try
+            {
+                // Each speed's pauses, as the balance data gives them.
+                BalanceData balance = CombatWorld.Save.GetBalanceData();
+                JsonUtility.FromJsonOverwrite("{\"heroTurnBeginPause\":1,\"heroTeamTurnEnd\":1,\"roomCombatPause\":1}", balance.GetNormalTimingData());
+                JsonUtility.FromJsonOverwrite("{\"heroTurnBeginPause\":0.1,\"heroTeamTurnEnd\":0.1,\"roomCombatPause\":0.1}", balance.GetFastTimingData());
+                CombatWorld.StartBattle(new[] { CombatWorld.Unit(50, 1) }, new[] { CombatWorld.Unit(50, 1) });
+                int Turn()
+                {
+                    int start = Time.frameCount;
+                    CombatWorld.EndTurn();
+                    return Time.frameCount - start;
+                }
+                int normal = Turn();
+
+                // The battle HUD's speed button.
+                CombatWorld.Save.ToggleGameSpeed();
+                Assert.Equal(SaveManager.GameSpeed.Fast, CombatWorld.Save.GetActiveGameSpeed());
+                int fast = Turn();
+
+                Assert.True(fast + 60 < normal, $"normal {normal} frames, fast {fast}");
+                Assert.Empty(CombatWorld.Faults);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
     }
 }
