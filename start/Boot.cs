@@ -278,6 +278,7 @@ namespace Start
         static readonly Dictionary<Type, Type> PartsBeside = new Dictionary<Type, Type>
         {
             { typeof(ProcessingSpinnerButton), typeof(GameUISelectableButton) },
+            { typeof(CompendiumTab), typeof(GameUISelectableButton) },
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
@@ -298,6 +299,20 @@ namespace Start
         {
             { (typeof(KeyMappingScreen), "layout"), new[] { typeof(KeyMappingRow) } },
             { (typeof(GameUISelectableDropdown), "dropdownList"), new[] { typeof(SettableLabel), typeof(GameUISelectableButton) } },
+            { (typeof(CompendiumRelicCollection), "relicRoot"), new[] { typeof(CompendiumRelicUI) } },
+        };
+
+        /// <summary>
+        /// The parts of a screen's scene that no field names (the screen finds them among its
+        /// children), with their scene values as JSON and the one view that each holds to copy.
+        /// </summary>
+        static readonly Dictionary<Type, (Type part, string json, Type view)[]> ChildParts = new Dictionary<Type, (Type, string, Type)[]>
+        {
+            { typeof(CompendiumScreen), new[]
+            {
+                (typeof(CompendiumTab), "{\"section\":4}", (Type)null),
+                (typeof(CompendiumSectionBlessings), "{\"_section\":4}", typeof(CompendiumRelicCollection)),
+            } },
         };
 
         /// <summary>
@@ -383,8 +398,12 @@ namespace Start
         /// <summary>The one view that a list of the scene holds for the screen to copy.</summary>
         static void ListView(Component owner, FieldInfo field, GameObject list, int depth)
         {
-            if (!ListViews.TryGetValue((owner.GetType(), field.Name), out Type[] viewTypes))
-                return;
+            if (ListViews.TryGetValue((owner.GetType(), field.Name), out Type[] viewTypes))
+                ListView(list, viewTypes, depth);
+        }
+
+        static void ListView(GameObject list, Type[] viewTypes, int depth)
+        {
             var view = new GameObject(viewTypes[0].Name);
             view.transform.SetParent(list.transform);
             foreach (Type viewType in viewTypes)
@@ -427,6 +446,19 @@ namespace Start
                 go.AddComponent<UnityEngine.UI.GraphicRaycaster>();
                 Component component = go.AddComponent(screen);
                 Wire(component);
+                foreach (var (partType, json, viewType) in ChildParts.TryGetValue(screen, out var parts) ? parts : Array.Empty<(Type, string, Type)>())
+                {
+                    Component part = new GameObject(partType.Name).AddComponent(partType);
+                    part.transform.SetParent(go.transform);
+                    JsonUtility.FromJsonOverwrite(json, part);
+                    Deserialize(part);
+                    // A part's field that names the component beside it points at that one.
+                    if (PartsBeside.TryGetValue(partType, out Type besideType))
+                        SerializedFields(partType).First(f => f.FieldType == besideType).SetValue(part, Deserialized(part.gameObject.AddComponent(besideType)));
+                    Placeholders(part, 1);
+                    if (viewType != null)
+                        ListView(part.gameObject, new[] { viewType }, 1);
+                }
                 Placeholders(component);
                 // A video screen names the file that it plays (nothing is decoded).
                 if (component is FmvScreen fmv)

@@ -144,5 +144,49 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
+        [Fact]
+        public void TheCompendiumsBlessingsPageListsTheGamesRelicsAndCountsThoseDiscovered()
+        {
+            ToTitle();
+            try
+            {
+                MainMenuScreen menu = ToMainMenu();
+                // The game data's relics, as the story's rewards give them.
+                var relics = new System.Collections.Generic.List<CollectableRelicData>();
+                var rewards = ScriptableObject.CreateInstance<RewardDataList>();
+                rewards.Rewards = new System.Collections.Generic.List<RewardData>();
+                foreach (string id in new[] { "RelicA", "RelicB", "RelicC" })
+                {
+                    CollectableRelicData relic = Boot.Deserialized(ScriptableObject.CreateInstance<CollectableRelicData>());
+                    Boot.SetField(relic, "id", id);
+                    Boot.SetField(relic, "rarity", CollectableRarity.Common);
+                    RelicRewardData reward = Boot.Deserialized(ScriptableObject.CreateInstance<RelicRewardData>());
+                    Boot.SetField(reward, "_relicData", relic);
+                    rewards.Rewards.Add(reward);
+                    relics.Add(relic);
+                }
+                Boot.SetField(Save.GetAllGameData(), "storyRewardList", rewards);
+                // The run's map, which holds no rewards here.
+                var map = (System.Collections.Generic.ICollection<MapNodeBucketList>)Boot.GetField(Save.GetBalanceData().GetRunData(), "mapNodeBucketLists");
+                map.Add(Boot.Deserialized(ScriptableObject.CreateInstance<MapNodeBucketList>()));
+                Save.GetMetagameSave().MarkRelicDiscovered(relics[1]);
+
+                Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
+                Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.Compendium && !LoadingScreen.IsWorking()));
+                var compendium = (CompendiumScreen)Screens.GetScreen(ScreenName.Compendium);
+                var page = compendium.GetComponentInChildren<CompendiumSectionBlessings>(true);
+                Assert.False(page.gameObject.activeSelf);
+                Click(compendium.GetComponentInChildren<CompendiumTab>());
+
+                Assert.True(page.gameObject.activeSelf);
+                var listed = page.GetComponentsInChildren<CompendiumRelicUI>().Where(ui => ui.collectableRelicData != null).ToList();
+                Assert.Equal(relics.OrderBy(r => r.Cheat_GetNameEnglish()), listed.Select(ui => ui.collectableRelicData));
+                Assert.Equal(1f / 3f, Part<UnityEngine.UI.Image>(page, "countFill").fillAmount, 3);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
     }
 }
