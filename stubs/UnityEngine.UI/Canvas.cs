@@ -8,6 +8,8 @@ namespace UnityEngine
         WorldSpace = 2
     }
 
+    // A canvas is laid out in a rect, as the engine's is.
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         [SerializeField] RenderMode m_RenderMode;
@@ -98,7 +100,12 @@ namespace UnityEngine
         public bool interactable
         {
             get => m_Interactable;
-            set => m_Interactable = value;
+            set
+            {
+                m_Interactable = value;
+                // The UI under the group hears of the change, as the engine tells it.
+                World.SendTo(gameObject.Walk(false), "OnCanvasGroupChanged");
+            }
         }
 
         public bool blocksRaycasts
