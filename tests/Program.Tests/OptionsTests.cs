@@ -52,6 +52,9 @@ namespace Program.Tests
                 Assert.True(Until(() => Screen.fullScreenMode == FullScreenMode.ExclusiveFullScreen));
                 Click(Part<Component>(dialog, "vsyncToggle"));
                 Assert.Equal(0, QualitySettings.vSyncCount);
+                // Without vsync, the frame rate is capped at the rate chosen.
+                Choose(dialog, "framerateDropdown", "30");
+                Assert.Equal(30, Application.targetFrameRate);
                 Frames(5);
                 Assert.Equal(1280, Screen.width);
                 Assert.Equal(720, Screen.height);
@@ -64,6 +67,7 @@ namespace Program.Tests
                 Assert.Equal(720, Screen.height);
                 Assert.Equal(FullScreenMode.ExclusiveFullScreen, Screen.fullScreenMode);
                 Assert.Equal(0, QualitySettings.vSyncCount);
+                Assert.Equal(30, Application.targetFrameRate);
 
                 // The monitor is as large as before: its full size can be chosen again.
                 Choose(OpenSettingsDialog(), "resolutionDropdown", "1920 x 1080");
@@ -182,6 +186,158 @@ namespace Program.Tests
                 var listed = page.GetComponentsInChildren<CompendiumRelicUI>().Where(ui => ui.collectableRelicData != null).ToList();
                 Assert.Equal(relics.OrderBy(r => r.Cheat_GetNameEnglish()), listed.Select(ui => ui.collectableRelicData));
                 Assert.Equal(1f / 3f, Part<UnityEngine.UI.Image>(page, "countFill").fillAmount, 3);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+        [Theory]
+        [InlineData("cameraShakeToggle", nameof(PreferencesManager.CameraShakeEnabled))]
+        [InlineData("streamerModeToggle", nameof(PreferencesManager.StreamerModeEnabled))]
+        [InlineData("googlyEyesToggle", nameof(PreferencesManager.GooglyEyesEnabled))]
+        [InlineData("roomScrollToggle", nameof(PreferencesManager.RoomDragScroll))]
+        [InlineData("backgroundScrollToggle", nameof(PreferencesManager.BattleBackgroundStaticEnabled))]
+        [InlineData("backgroundMuteToggle", nameof(PreferencesManager.MutedInBackground))]
+        [InlineData("titanTrialDefaultToggle", nameof(PreferencesManager.TitanTrialDefault))]
+        public void ASettingsToggleFlipsItsPreference(string toggle, string preference)
+        {
+            ToTitle();
+            try
+            {
+                SettingsDialog dialog = OpenSettingsDialog();
+                bool Value() => (bool)typeof(PreferencesManager).GetProperty(preference).GetValue(Preferences);
+                bool before = Value();
+                Assert.Equal(before, Part<GameUISelectableToggle>(dialog, toggle).isOn);
+
+                Click(Part<Component>(dialog, toggle));
+
+                Assert.Equal(!before, Value());
+                Assert.Equal(!before, Part<GameUISelectableToggle>(dialog, toggle).isOn);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Theory]
+        [InlineData("gameSpeedDropdown", "GameSpeed_Ultra", nameof(PreferencesManager.GameSpeedMode), SaveManager.GameSpeed.Ultra)]
+        [InlineData("dialogueSpeedDropdown", "Enum_DialogueSpeed_Instant", nameof(PreferencesManager.DialogueSpeed), DialogueSpeed.Instant)]
+        [InlineData("colorblindModeDropdown", "ScreenSettings_ColorBlindness_RedGreen", nameof(PreferencesManager.ColorblindMode), PreferencesManager.AccessibilityColorMode.RedGreen)]
+        public void ASettingsDropdownSetsItsPreferenceToTheOptionChosen(string dropdown, string option, string preference, object expected)
+        {
+            ToTitle();
+            try
+            {
+                Choose(OpenSettingsDialog(), dropdown, option);
+                Assert.Equal(expected, typeof(PreferencesManager).GetProperty(preference).GetValue(Preferences));
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
+        public void TheUIScaleChosenIsTheOneThePreferencesGive()
+        {
+            ToTitle();
+            try
+            {
+                Choose(OpenSettingsDialog(), "uiScaleDropdown", PreferencesManager.UIScaleMode.Large.GetLocKey());
+                Assert.True(Preferences.UseLargeUIScale());
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Theory]
+        [InlineData(false, false)]
+        [InlineData(true, false)]
+        [InlineData(true, true)]
+        public void ResettingTheSaveTakesTwoConfirmationsAndGoesBackToTheTitle(bool confirmFirst, bool confirmSecond)
+        {
+            ToTitle();
+            try
+            {
+                SettingsDialog dialog = OpenSettingsDialog();
+                Click(Part<Component>(dialog, "resetSaveButton"));
+                Assert.True(Until(() => Screens.GetTopScreen() == ScreenName.Dialog));
+                var dialogs = Part<System.Collections.Generic.List<Dialog>>(Screens.GetScreen(ScreenName.Dialog), "activeDialogStack");
+                Dialog first = dialogs[0];
+                // The close key is the dialog's cancel.
+                void Answer(Dialog dialog, bool confirm)
+                {
+                    if (confirm)
+                        Click(dialog.GetButton1());
+                    else
+                        Press(KeyCode.Q);
+                }
+                Answer(first, confirmFirst);
+                if (confirmFirst)
+                {
+                    Assert.True(Until(() => dialogs.Count == 1 && dialogs[0] != first));
+                    Answer(dialogs[0], confirmSecond);
+                }
+                Assert.True(Until(() => !Screens.GetScreenActive(ScreenName.Dialog)));
+
+                bool reset = confirmFirst && confirmSecond;
+                Assert.True(Until(() => !LoadingScreen.IsWorking() && (!reset || Screens.GetTopFullScreen() == ScreenName.IntroStart)));
+                Assert.Equal(!reset, Save.GetMetagameSave().GetHasSeenFtueScenario());
+                Assert.Equal(reset ? ScreenName.IntroStart : ScreenName.MainMenu, Screens.GetTopFullScreen());
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        /// <summary>The window mode options as the dropdown lists them, chosen in turn from the launch's borderless full screen.</summary>
+        [Theory]
+        [InlineData(new[] { GraphicsSettingsManager.FullscreenOptions.No }, 1280, 720, FullScreenMode.Windowed)]
+        [InlineData(new[] { GraphicsSettingsManager.FullscreenOptions.No, GraphicsSettingsManager.FullscreenOptions.Borderless }, 1920, 1080, FullScreenMode.FullScreenWindow)]
+        [InlineData(new[] { GraphicsSettingsManager.FullscreenOptions.Exclusive }, 1920, 1080, FullScreenMode.ExclusiveFullScreen)]
+        public void GoingWindowedShrinksTheWindowBelowTheMonitorAndFullScreenTakesTheLargestSize(GraphicsSettingsManager.FullscreenOptions[] choices, int width, int height, FullScreenMode mode)
+        {
+            ToTitle();
+            try
+            {
+                SettingsDialog dialog = OpenSettingsDialog();
+                Assert.Equal(FullScreenMode.FullScreenWindow, Screen.fullScreenMode);
+                foreach (GraphicsSettingsManager.FullscreenOptions choice in choices)
+                {
+                    Choose(dialog, "fullScreenDropdown", choice.GetLocKey());
+                    Frames(3);
+                }
+                Assert.Equal((width, height, mode), (Screen.width, Screen.height, Screen.fullScreenMode));
+                Assert.Equal(mode, Boot.Get<GraphicsSettingsManager>().CurrentScreenSettings.FullScreenMode);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Theory]
+        [InlineData(SaveManager.GameSpeed.Normal, SaveManager.GameSpeed.Fast)]
+        [InlineData(SaveManager.GameSpeed.Fast, SaveManager.GameSpeed.Ultra)]
+        [InlineData(SaveManager.GameSpeed.Ultra, SaveManager.GameSpeed.SuperUltra)]
+        [InlineData(SaveManager.GameSpeed.SuperUltra, SaveManager.GameSpeed.Normal)]
+        public void TheSpeedButtonStepsToTheNextSpeedAndWrapsAround(SaveManager.GameSpeed from, SaveManager.GameSpeed to)
+        {
+            ToTitle();
+            try
+            {
+                Preferences.GameSpeedMode = from;
+                int changes = 0;
+                Save.gameSpeedChangedSignal.AddListener(() => changes++);
+                Save.ToggleGameSpeed();
+                Assert.Equal(to, Save.GetActiveGameSpeed());
+                Assert.Equal(to, Preferences.GameSpeedMode);
+                Assert.True(changes > 0);
             }
             finally
             {
