@@ -302,6 +302,7 @@ namespace Start
             (typeof(DialogScreen), "dialogPrefab"),
             (typeof(HandUI), "cardPrefab"),
             (typeof(DeckScreen), "cardPrefab"),
+            (typeof(CompendiumSectionCards), "cardPrefab"),
             (typeof(PopupNotificationManagerBase), "notificationPrefab"),
             (typeof(TooltipContainer), "tooltipsPrefab"),
         };
@@ -372,6 +373,8 @@ namespace Start
             {
                 (typeof(CompendiumTab), "{\"section\":4}", (Type)null),
                 (typeof(CompendiumSectionBlessings), "{\"_section\":4}", typeof(CompendiumRelicCollection)),
+                (typeof(CompendiumTab), "{\"section\":2}", (Type)null),
+                (typeof(CompendiumSectionCards), "{\"_section\":2,\"cardsPerPage\":12}", (Type)null),
             } },
         };
 

@@ -148,6 +148,13 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
+        /// <summary>The run's map, which the compendium reads for the rewards that a run can give (none here).</summary>
+        static void RunMap()
+        {
+            var map = (System.Collections.Generic.ICollection<MapNodeBucketList>)Boot.GetField(Save.GetBalanceData().GetRunData(), "mapNodeBucketLists");
+            map.Add(Boot.Deserialized(ScriptableObject.CreateInstance<MapNodeBucketList>()));
+        }
+
         [Fact]
         public void TheCompendiumsBlessingsPageListsTheGamesRelicsAndCountsThoseDiscovered()
         {
@@ -170,9 +177,7 @@ namespace Program.Tests
                     relics.Add(relic);
                 }
                 Boot.SetField(Save.GetAllGameData(), "storyRewardList", rewards);
-                // The run's map, which holds no rewards here.
-                var map = (System.Collections.Generic.ICollection<MapNodeBucketList>)Boot.GetField(Save.GetBalanceData().GetRunData(), "mapNodeBucketLists");
-                map.Add(Boot.Deserialized(ScriptableObject.CreateInstance<MapNodeBucketList>()));
+                RunMap();
                 Save.GetMetagameSave().MarkRelicDiscovered(relics[1]);
 
                 Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
@@ -192,6 +197,38 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
+        [Fact]
+        public void TheCompendiumsCardsPageShowsTheDiscoveredCardsAndLocksTheOthers()
+        {
+            ToTitle();
+            try
+            {
+                MainMenuScreen menu = ToMainMenu();
+                // The game's cards; the player has discovered one.
+                CardData[] cards = { RunWorld.Card("CardA"), RunWorld.Card("CardB"), RunWorld.Card("CardC") };
+                foreach (CardData card in cards)
+                    Boot.Wire(card);
+                Save.GetMetagameSave().MarkCardDiscovered(cards[1]);
+                RunMap();
+
+                Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
+                Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.Compendium && !LoadingScreen.IsWorking()));
+                var compendium = (CompendiumScreen)Screens.GetScreen(ScreenName.Compendium);
+                var page = compendium.GetComponentInChildren<CompendiumSectionCards>(true);
+                Click(compendium.GetComponentsInChildren<CompendiumTab>().Single(tab => tab.Section == CompendiumScreen.Section.Cards));
+                // The pool's cards wait with no card.
+                CardUI[] Shown() => page.GetComponentsInChildren<CardUI>().Where(ui => ui.GetCardState() != null).ToArray();
+                Assert.True(Until(() => !LoadingScreen.IsWorking() && Shown().Length > 0));
+
+                Assert.Equal(new[] { "CardB" }, Shown().Select(ui => ui.GetCardState().GetCardDataID()));
+                Assert.Equal(2, page.GetComponentsInChildren<LockedCardUI>().Length);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
         [Theory]
         [InlineData("cameraShakeToggle", nameof(PreferencesManager.CameraShakeEnabled))]
         [InlineData("streamerModeToggle", nameof(PreferencesManager.StreamerModeEnabled))]
