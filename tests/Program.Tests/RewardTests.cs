@@ -20,8 +20,15 @@ namespace Program.Tests
             {
                 foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
                     Boot.SetField(draft, fx, RunWorld.Part<VFXData>(draft));
-                RunWorld.Part<CardUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton));
+                CardView(RunWorld.Part<CardUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton)));
             });
+        }
+
+        /// <summary>A card view shows cards of the game's data, on its card back's image.</summary>
+        static void CardView(CardUI card)
+        {
+            Boot.SetField(card, "allGameData", RunWorld.Data);
+            ((GameObject)Boot.GetField(card, "cardBack")).AddComponent<UnityEngine.UI.Image>();
         }
 
         /// <summary>A common card of the main clan, in a draft reward's pool.</summary>
@@ -85,8 +92,7 @@ namespace Program.Tests
             RunWorld.ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck =>
             {
                 var card = (CardUI)Boot.GetField(deck, "cardPrefab");
-                Boot.SetField(card, "allGameData", RunWorld.Data);
-                ((GameObject)Boot.GetField(card, "cardBack")).AddComponent<UnityEngine.UI.Image>();
+                CardView(card);
                 card.gameObject.AddComponent<LansaLix.GameUISelectableButton>();
             });
         }
@@ -127,6 +133,27 @@ namespace Program.Tests
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
             Assert.Single(Save.GetDeckState(), c => c.GetCardDataID() == "Drafted");
+        }
+
+        [Fact]
+        public void SkippingTheCardDraftGivesItsGold()
+        {
+            RunWorld.Start();
+            DraftScreen();
+            var draft = CardDraft("Drafted");
+            var skipGold = Boot.GetField(RunWorld.Balance, "goldForSkippingRewards");
+            Boot.SetField(skipGold, "cardDraft", 15);
+            Boot.SetField(RunWorld.Balance, "goldForSkippingRewards", skipGold);
+            RunWorld.StartRun();
+
+            Collect(draft);
+            var screen = RunWorld.Screen<CardDraftScreen>(ScreenName.Draft);
+            RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
+            RunWorld.Submit(screen, (Component)Boot.GetField(screen, "skipButton"));
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
+            Assert.Equal(115, Save.GetGold());
+            Assert.DoesNotContain(Save.GetDeckState(), c => c.GetCardDataID() == "Drafted");
         }
 
         [Fact]
@@ -171,12 +198,74 @@ namespace Program.Tests
             var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
             var service = merchant.GetComponentInChildren<MerchantServiceUI>();
             RunWorld.Submit(merchant, service.SelectableUI.component);
-            RunWorld.Submit(merchant, service.SelectableUI.component);
             ChooseOnDeckScreen("SubClanStarter");
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Deck)));
             var upgraded = Save.GetDeckState().Where(c => c.GetCardStateModifiers().GetCardUpgrades().Any(u => u.GetCardUpgradeDataId() == "Sharpened"));
             Assert.Equal(new[] { "SubClanStarter" }, upgraded.Select(c => c.GetCardDataID()));
+            Assert.Equal(70, Save.GetGold());
+        }
+
+        [Fact]
+        public void TheMerchantsPurgeTakesTheCardChosenOnTheDeckScreenOutOfTheDeck()
+        {
+            RunWorld.Start();
+            MerchantService(RunWorld.Asset<PurgeRewardData>("Purge"), 25);
+            RunWorld.StartRun();
+            int copies = Save.GetDeckState().Count(c => c.GetCardDataID() == "MainClanStarter");
+
+            RunWorld.ChooseNode(RunWorld.Merchant);
+            var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
+            RunWorld.Submit(merchant, merchant.GetComponentInChildren<MerchantServiceUI>().SelectableUI.component);
+            ChooseOnDeckScreen("MainClanStarter");
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Deck)));
+            Assert.Equal(copies - 1, Save.GetDeckState().Count(c => c.GetCardDataID() == "MainClanStarter"));
+            Assert.Equal(75, Save.GetGold());
+        }
+
+        [Fact]
+        public void ChoosingAChampionUpgradeGivesItToTheChampionCard()
+        {
+            RunWorld.Start();
+            // The main clan's champion card spawns a champion unit, whose upgrade tree holds one upgrade.
+            if (!SubtypeManager.AllData.Any(s => s.IsChampion))
+            {
+                var subtype = new SubtypeData();
+                Boot.SetField(subtype, "_subtype", "Champion");
+                Boot.SetField(subtype, "_isChampion", true);
+                SubtypeManager.AllData.Add(subtype);
+            }
+            var unit = RunWorld.Asset<CharacterData>("MainClanChampionUnit");
+            RunWorld.List<string>(unit, "subtypeKeys").Add(SubtypeManager.AllData.First(s => s.IsChampion).Key);
+            RunWorld.List<CharacterData>(RunWorld.Data, "characterDatas").Add(unit);
+            ChampionData champion = RunWorld.List<ChampionData>(RunWorld.MainClass, "champions")[0];
+            Boot.SetField(champion.championCardData, "cardType", CardType.Monster);
+            Boot.SetField(champion.championCardData, "linkedClass", RunWorld.MainClass);
+            RunWorld.List<CardEffectData>(champion.championCardData, "effects").Add(new CardEffectData("CardEffectSpawnMonster", unit, Team.Type.Monsters));
+            var branch = Boot.Deserialized(new CardUpgradeTreeData.UpgradeTree());
+            RunWorld.List<CardUpgradeData>(branch, "cardUpgrades").Add(RunWorld.Asset<CardUpgradeData>("Empowered"));
+            champion.upgradeTree = RunWorld.Asset<CardUpgradeTreeData>(null);
+            champion.upgradeTree.GetUpgradeTrees().Add(branch);
+            var reward = RunWorld.Asset<ChampionUpgradeRewardData>("ChampionUpgrade");
+            RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(reward);
+            RunWorld.ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade, parts: screen =>
+            {
+                Boot.SetField(screen, "merchantCharacterUI", RunWorld.Part<MerchantCharacterUI>(screen));
+                Boot.SetField(screen, "merchantCharacterData", Boot.GetField(RunWorld.Merchant, "characterData"));
+                var option = RunWorld.Part<UpgradeCardChoiceItem>((Component)Boot.GetField(screen, "optionsLayoutGroup"));
+                Boot.SetField(option, "_cardUI", RunWorld.Part<CardUI>(option, typeof(LansaLix.GameUISelectableButton)));
+                CardView(option.cardUI);
+            });
+            RunWorld.StartRun();
+
+            Collect(reward);
+            var screen = RunWorld.Screen<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
+            RunWorld.Submit(screen, (Component)screen.GetComponentInChildren<UpgradeCardChoiceItem>().SelectableUI);
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.ChampionUpgrade)));
+            var card = Save.GetDeckState().Single(c => c.IsChampionCard());
+            Assert.Equal(new[] { "Empowered" }, card.GetCardStateModifiers().GetCardUpgrades().Select(u => u.GetCardUpgradeDataId()));
         }
     }
 }
