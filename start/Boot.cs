@@ -304,6 +304,7 @@ namespace Start
             (typeof(DialogScreen), "dialogPrefab"),
             (typeof(HandUI), "cardPrefab"),
             (typeof(DeckScreen), "cardPrefab"),
+            (typeof(CompendiumSectionCards), "cardPrefab"),
             (typeof(PopupNotificationManagerBase), "notificationPrefab"),
             (typeof(TooltipContainer), "tooltipsPrefab"),
         };
@@ -336,6 +337,7 @@ namespace Start
             { typeof(ProcessingSpinnerButton), new[] { typeof(GameUISelectableButton) } },
             { typeof(EndTurnUI), new[] { typeof(GameUISelectableButton) } },
             { typeof(UndoTurnUI), new[] { typeof(GameUISelectableButton) } },
+            { typeof(CompendiumTab), new[] { typeof(GameUISelectableButton) } },
             { typeof(CardPileCountUI), new[] { typeof(GameUISelectableButton) } },
             // A card is laid out in a rect, and is its own selectable.
             { typeof(CardUI), new[] { typeof(RectTransform), typeof(GameUISelectableButton) } },
@@ -362,6 +364,22 @@ namespace Start
         {
             { (typeof(KeyMappingScreen), "layout"), new[] { typeof(KeyMappingRow) } },
             { (typeof(GameUISelectableDropdown), "dropdownList"), new[] { typeof(SettableLabel), typeof(GameUISelectableButton) } },
+            { (typeof(CompendiumRelicCollection), "relicRoot"), new[] { typeof(CompendiumRelicUI) } },
+        };
+
+        /// <summary>
+        /// The parts of a screen's scene that no field names (the screen finds them among its
+        /// children), with their scene values as JSON and the one view that each holds to copy.
+        /// </summary>
+        static readonly Dictionary<Type, (Type part, string json, Type view)[]> ChildParts = new Dictionary<Type, (Type, string, Type)[]>
+        {
+            { typeof(CompendiumScreen), new[]
+            {
+                (typeof(CompendiumTab), "{\"section\":4}", (Type)null),
+                (typeof(CompendiumSectionBlessings), "{\"_section\":4}", typeof(CompendiumRelicCollection)),
+                (typeof(CompendiumTab), "{\"section\":2}", (Type)null),
+                (typeof(CompendiumSectionCards), "{\"_section\":2,\"cardsPerPage\":12}", (Type)null),
+            } },
         };
 
         /// <summary>
@@ -485,8 +503,12 @@ namespace Start
         /// <summary>The one view that a list of the scene holds for the screen to copy.</summary>
         static void ListView(Component owner, FieldInfo field, GameObject list, int depth)
         {
-            if (!ListViews.TryGetValue((owner.GetType(), field.Name), out Type[] viewTypes))
-                return;
+            if (ListViews.TryGetValue((owner.GetType(), field.Name), out Type[] viewTypes))
+                ListView(list, viewTypes, depth);
+        }
+
+        static void ListView(GameObject list, Type[] viewTypes, int depth)
+        {
             var view = new GameObject(viewTypes[0].Name);
             view.transform.SetParent(list.transform);
             foreach (Type viewType in viewTypes)
@@ -531,6 +553,20 @@ namespace Start
                 if (component is GameScreen game)
                     GameScene(game);
                 Wire(component);
+                foreach (var (partType, json, viewType) in ChildParts.TryGetValue(screen, out var parts) ? parts : Array.Empty<(Type, string, Type)>())
+                {
+                    Component part = new GameObject(partType.Name).AddComponent(partType);
+                    part.transform.SetParent(go.transform);
+                    JsonUtility.FromJsonOverwrite(json, part);
+                    Deserialize(part);
+                    // A part's field that names the component beside it points at that one.
+                    if (PartsBeside.TryGetValue(partType, out Type[] besideTypes))
+                        foreach (Type besideType in besideTypes)
+                            SerializedFields(partType).First(f => f.FieldType == besideType).SetValue(part, Deserialized(part.gameObject.AddComponent(besideType)));
+                    Placeholders(part, 1);
+                    if (viewType != null)
+                        ListView(part.gameObject, new[] { viewType }, 1);
+                }
                 Placeholders(component);
                 // A video screen names the file that it plays (nothing is decoded).
                 if (component is FmvScreen fmv)
