@@ -105,6 +105,8 @@ namespace Start
             var distances = (ICollection<NodeDistanceData>)GetField(runData, "nodeDistanceData");
             for (int i = 0; i < 2; i++)
                 distances.Add(Deserialized(new NodeDistanceData()));
+            // Its map, with no nodes (the compendium reads the rewards that a run's map can give).
+            ((ICollection<MapNodeBucketList>)GetField(runData, "mapNodeBucketLists")).Add(Asset<MapNodeBucketList>());
             ScoringData scoringData = Asset<ScoringData>();
             SetField(scoringData, "scoresPerLevelCompleted", new float[distances.Count]);
             SetField(scoringData, "scoresPerCoinsPerLevelCompleted", new float[distances.Count]);
@@ -345,6 +347,12 @@ namespace Start
             { typeof(UnityEngine.UI.GridLayoutGroup), new[] { typeof(UnityEngine.UI.ScrollRect) } },
         };
 
+        /// <summary>The parts of a screen's scene that the screen lays out by their rect.</summary>
+        static readonly HashSet<(Type owner, string field)> RectParts = new HashSet<(Type, string)>
+        {
+            (typeof(CovenantRankMeter), "fillImage"),
+        };
+
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
         static readonly HashSet<(Type owner, string field)> GroupedParts = new HashSet<(Type, string)>
         {
@@ -357,6 +365,7 @@ namespace Start
             { (typeof(CompendiumSectionChecklist), "checklistPages"), 2 },
             { (typeof(SpriteSwapper), "sprites"), 2 },
             { (typeof(RoomUI), "trainRoomAttachmentDisplays"), 1 },
+            { (typeof(CovenantRankMeter), "labelTransforms"), 11 },
         };
 
         /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
@@ -470,6 +479,8 @@ namespace Start
                     ListView(owner, field, go, depth);
                     continue;
                 }
+                if (RectParts.Contains((owner.GetType(), field.Name)))
+                    go.AddComponent<RectTransform>();
                 if (PartsBeside.TryGetValue(type, out Type[] besideTypes))
                     foreach (Type besideType in besideTypes)
                         Deserialize(go.AddComponent(besideType));

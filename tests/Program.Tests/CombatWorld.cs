@@ -87,7 +87,6 @@ namespace Program.Tests
             RunData run = Save.GetRunData();
             for (int distance = 0; distance < run.GetNumDistances(); distance++)
                 ((List<ScenarioData>)Boot.GetField(run.GetDistanceData(distance), "battleDatas")).Add(scenario);
-            ((ICollection<MapNodeBucketList>)Boot.GetField(run, "mapNodeBucketLists")).Add(Data<MapNodeBucketList>("{}"));
             var rarities = Boot.Deserialized(new CardDraftRarityBucketData());
             ((List<CollectableRarity>)Boot.GetField(rarities, "_rarities")).Add(CollectableRarity.Common);
             ((ICollection<CardDraftRarityBucketData>)Boot.GetField(run, "cardRarityBucketList")).Add(rarities);

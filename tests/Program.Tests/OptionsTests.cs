@@ -148,12 +148,6 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
-        /// <summary>The run's map, which the compendium reads for the rewards that a run can give (none here).</summary>
-        static void RunMap()
-        {
-            var map = (System.Collections.Generic.ICollection<MapNodeBucketList>)Boot.GetField(Save.GetBalanceData().GetRunData(), "mapNodeBucketLists");
-            map.Add(Boot.Deserialized(ScriptableObject.CreateInstance<MapNodeBucketList>()));
-        }
 
         [Fact]
         public void TheCompendiumsBlessingsPageListsTheGamesRelicsAndCountsThoseDiscovered()
@@ -177,7 +171,6 @@ namespace Program.Tests
                     relics.Add(relic);
                 }
                 Boot.SetField(Save.GetAllGameData(), "storyRewardList", rewards);
-                RunMap();
                 Save.GetMetagameSave().MarkRelicDiscovered(relics[1]);
 
                 Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
@@ -209,7 +202,6 @@ namespace Program.Tests
                 foreach (CardData card in cards)
                     Boot.Wire(card);
                 Save.GetMetagameSave().MarkCardDiscovered(cards[1]);
-                RunMap();
 
                 Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
                 Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.Compendium && !LoadingScreen.IsWorking()));

@@ -173,7 +173,9 @@ namespace Program.Tests
                 ((ICollection<MapNodeBucketData>)Boot.GetField(container, "mapNodeBucketContainerList")).Add(new MapNodeBucketData(new List<MapNodeData> { node }));
                 bucketList.BucketList.Add(container);
             }
-            ((ICollection<MapNodeBucketList>)Boot.GetField(Run, "mapNodeBucketLists")).Add(bucketList);
+            var bucketLists = (ICollection<MapNodeBucketList>)Boot.GetField(Run, "mapNodeBucketLists");
+            bucketLists.Clear();
+            bucketLists.Add(bucketList);
             var rarities = Boot.Deserialized(new CardDraftRarityBucketData());
             List<CollectableRarity>(rarities, "_rarities").Add(CollectableRarity.Common);
             ((ICollection<CardDraftRarityBucketData>)Boot.GetField(Run, "cardRarityBucketList")).Add(rarities);

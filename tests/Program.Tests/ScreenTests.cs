@@ -70,12 +70,19 @@ namespace Program.Tests
         public void TheCompendiumCoversTheMainMenuUntilItIsClosed()
         {
             ToTitle();
+            var exceptions = new List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (type == LogType.Exception)
+                    exceptions.Add(message + "\n" + stack);
+            };
             try
             {
                 MainMenuScreen menu = ToMainMenu();
                 Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
 
                 Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.Compendium && !LoadingScreen.IsWorking()));
+                Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
                 Assert.True(Screens.GetScreenActive(ScreenName.MainMenu));
                 Assert.False(menu.GetComponentInParent<Canvas>().enabled);
 
