@@ -188,8 +188,12 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>Interactable itself and not switched off by a CanvasGroup above it.</summary>
-        public virtual bool IsInteractable() => m_GroupsAllowInteraction && m_Interactable;
+        /// <summary>Interactable itself and not switched off by a CanvasGroup above it (read now: a group tells no Selectable when it changes).</summary>
+        public virtual bool IsInteractable()
+        {
+            UpdateGroupsAllowInteraction();
+            return m_GroupsAllowInteraction && m_Interactable;
+        }
 
         void UpdateGroupsAllowInteraction()
         {

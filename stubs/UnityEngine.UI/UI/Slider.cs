@@ -4,6 +4,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class Slider : Selectable
     {
         [Serializable]
