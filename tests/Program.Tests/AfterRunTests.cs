@@ -21,17 +21,23 @@ namespace Program.Tests
             Boot.SetField(scoring, "scoresPerLevelCompleted", new[] { 100f, 300f });
             Boot.SetField(scoring, "scoresPerCoinsPerLevelCompleted", new[] { 0.5f, 0.5f });
             Boot.SetField(scoring, "maxCoinScore", 1000);
-            RunWorld.ScreenScene<RunSummaryScreen>(ScreenName.RunSummary, ScreenManager.LoadScreenMode.Single);
-            RunWorld.ScreenScene<UnlockScreen>(ScreenName.Unlock);
-            // The run's info bar shows its covenant's icons from the game's data; the score rows' timings are the balance's.
             Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
-            RunWorld.ScreenScene<GameOverScreen>(ScreenName.GameOver, parts: gameOver =>
-            {
-                foreach (var covenant in gameOver.GetComponentsInChildren<ChallengeCovenantUI>(true))
-                    Boot.SetField(covenant, "allGameData", RunWorld.Data);
-                foreach (var score in gameOver.GetComponentsInChildren<ScoreModifierDisplay>(true))
-                    Boot.SetField(score, "balanceData", RunWorld.Balance);
-            });
+            RunWorld.ScreenScene<GameOverScreen>(ScreenName.GameOver, parts: GameData);
+            RunWorld.ScreenScene<RunSummaryScreen>(ScreenName.RunSummary, ScreenManager.LoadScreenMode.Single, GameData);
+            RunWorld.ScreenScene<UnlockScreen>(ScreenName.Unlock);
+        }
+
+        /// <summary>The game's data that a screen's parts name in its scene: the covenant icons', the scores' and the history rows'.</summary>
+        static void GameData(UnityEngine.Component screen)
+        {
+            foreach (var covenant in screen.GetComponentsInChildren<ChallengeCovenantUI>(true))
+                Boot.SetField(covenant, "allGameData", RunWorld.Data);
+            foreach (var row in screen.GetComponentsInChildren<RunHistoryEntryUI>(true))
+                Boot.SetField(row, "allGameData", RunWorld.Data);
+            foreach (var score in screen.GetComponentsInChildren<ScoreModifierDisplay>(true))
+                Boot.SetField(score, "balanceData", RunWorld.Balance);
+            foreach (var score in screen.GetComponentsInChildren<CurrencyScoreRow>(true))
+                Boot.SetField(score, "balanceData", RunWorld.Balance);
         }
 
         /// <summary>The run is won at its last battle; the game over screen comes up.</summary>
@@ -105,6 +111,39 @@ namespace Program.Tests
             RunWorld.Submit(screen, (LansaLix.GameUISelectableButton)Boot.GetField(screen, button));
 
             Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == next && !LansaLix.Loading.LoadingScreen.IsWorking(), 1200));
+        }
+
+        [Fact]
+        public void TheRunHistoryListsAPastRunAndOpensItsSummary()
+        {
+            Start();
+            RunWorld.ScreenScene<RunHistoryScreen>(ScreenName.RunHistory, ScreenManager.LoadScreenMode.Single, history =>
+            {
+                // The list's page of ten rows, and the row that its scene holds for the list to copy.
+                var ui = Boot.GetField(history, "runHistoryUI");
+                Boot.SetField(ui, "maxRows", 10);
+                RunWorld.Part<RunHistoryEntryUI>((UnityEngine.Component)Boot.GetField(ui, "rowsRoot"));
+                GameData(history);
+            });
+            RunWorld.StartRun();
+            RunWorld.Save.SetGold(80);
+            // The run ends: it goes into the local history (as SendToNetwork does before its upload, which has no server here).
+            Assert.True(RunWorld.Save.RunHistoryManager.AddRun(RunWorld.Save.CreateRunAggregateData(), false));
+
+            // The pause menu's run history button.
+            RunWorld.Screens.ShowScreen(ScreenName.RunHistory, screen => ((RunHistoryScreen)screen).Setup(RunWorld.Save));
+            var history = RunWorld.Screen<RunHistoryScreen>(ScreenName.RunHistory);
+            var rows = history.GetComponentsInChildren<RunHistoryEntryUI>();
+            Assert.True(RunWorld.RunFrames(() => (rows = history.GetComponentsInChildren<RunHistoryEntryUI>()).Length == 1));
+            string runId = rows[0].GetRunData().GetID();
+            Assert.Equal(RunWorld.Save.CreateRunAggregateData().GetID(), runId);
+
+            // The controller's submit on the row's info button.
+            var info = (LansaLix.GameUISelectableButton)Boot.GetField(rows[0], "infoButton");
+            history.ApplyScreenInput(new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit)), info, InputManager.Controls.Submit);
+
+            var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
+            Assert.Equal(runId, ((RunAggregateData)Boot.GetField(summary, "runData")).GetID());
         }
     }
 }
