@@ -145,5 +145,41 @@ namespace Program.Tests
             var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
             Assert.Equal(runId, ((RunAggregateData)Boot.GetField(summary, "runData")).GetID());
         }
+
+        /// <summary>
+        /// A story event on the map. The Ink runtime is a stand-in and runs no story content, so
+        /// the event has no lines, choices or rewards to give: the train stops, the player clicks
+        /// through its arrival and departure, and the event is recorded as seen on the way back to the map.
+        /// </summary>
+        [Fact]
+        public void AStoryEventOnTheMapIsVisitedAndLeadsBackToTheMap()
+        {
+            Start();
+            RunWorld.ScreenScene<StoryEventScreen>(ScreenName.StoryEvent, ScreenManager.LoadScreenMode.Single, story => story.gameObject.AddComponent<UnityEngine.Animator>());
+            var storyEvent = RunWorld.Asset<StoryEventData>("Here");
+            Boot.SetField(storyEvent, "priorityTicketCount", 50);
+            Boot.SetField(storyEvent, "knotName", "Here");
+            // Its art: a frame registered as the asset its reference names.
+            var frame = RunWorld.Prefab<StoryEventAssetFrame>();
+            frame.gameObject.AddComponent<AddressableAssetPrefab>();
+            var art = Boot.GetField(storyEvent, "eventPrefab");
+            Boot.SetField(art, "m_AssetGUID", "0123456789abcdef0123456789abcdef");
+            UnityEngine.EngineHost.RegisterAsset(((UnityEngine.AddressableAssets.AssetReference)art).RuntimeKey.ToString(), frame.gameObject);
+            ((ICollection<StoryEventData>)Boot.GetField(RunWorld.EventNode, "storyEvents")).Add(storyEvent);
+            RunWorld.StartRun();
+
+            RunWorld.ChooseNode(RunWorld.EventNode);
+            var screen = RunWorld.Screen<StoryEventScreen>(ScreenName.StoryEvent);
+            // The player's clicks skip the door's opening, then its closing.
+            for (int i = 0; i < 2; i++)
+            {
+                screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Clicked)), null, InputManager.Controls.Clicked);
+                Boot.Frame();
+            }
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map && !LansaLix.Loading.LoadingScreen.IsWorking()));
+            Assert.Equal(1, RunWorld.Save.GetStoryRecord().GetTotalTimesSeen(storyEvent));
+            Assert.True(RunWorld.EventNode.HasBeenVisited(new RewardState.Location(0, 0, 0), RunWorld.Save));
+        }
     }
 }
