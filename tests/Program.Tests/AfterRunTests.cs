@@ -27,9 +27,13 @@ namespace Program.Tests
             RunWorld.ScreenScene<UnlockScreen>(ScreenName.Unlock);
         }
 
-        /// <summary>The game's data that a screen's parts name in its scene: the covenant icons', the scores' and the history rows'.</summary>
+        /// <summary>What a screen's parts have in its scene: their rects, and the game's data that the covenant icons, the scores and the history rows name.</summary>
         static void GameData(UnityEngine.Component screen)
         {
+            // Its graphics, layouts and sliders are laid out in the scene's rects.
+            foreach (var part in screen.GetComponentsInChildren<UnityEngine.EventSystems.UIBehaviour>(true))
+                if (part is UnityEngine.UI.Graphic || part is UnityEngine.UI.LayoutGroup || part is UnityEngine.UI.Slider)
+                    part.gameObject.AddComponent<UnityEngine.RectTransform>();
             foreach (var covenant in screen.GetComponentsInChildren<ChallengeCovenantUI>(true))
                 Boot.SetField(covenant, "allGameData", RunWorld.Data);
             foreach (var row in screen.GetComponentsInChildren<RunHistoryEntryUI>(true))

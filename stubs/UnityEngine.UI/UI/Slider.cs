@@ -4,7 +4,6 @@ using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
-    [RequireComponent(typeof(RectTransform))]
     public class Slider : Selectable
     {
         [Serializable]
