@@ -134,7 +134,6 @@ namespace Start
             Add<ScreenManager>();
             Add<PreferencesManager>();
             Add<LanguageManager>();
-            Add<AssetLoadingManager>();
             Add<SaveManager>();
             Beside<InkWriter>(Add<StoryManager>());
             Add<RunHistoryManager>();
@@ -166,6 +165,9 @@ namespace Start
             handCanvas.worldCamera = new GameObject("UICamera").AddComponent<Camera>();
             handCanvas.worldCamera.transform.SetParent(handCanvas.transform);
             Add<PopupNotificationManagerScreenSpace>();
+            // The draft screens register once the asset loading manager is there (CanRegister), and
+            // set up at once with the managers above.
+            Add<AssetLoadingManager>();
             Add<AllGameManagers>();
             Add<StartGame>();
 
@@ -337,6 +339,8 @@ namespace Start
             { typeof(CardPileCountUI), new[] { typeof(GameUISelectableButton) } },
             // A card is laid out in a rect, and is its own selectable.
             { typeof(CardUI), new[] { typeof(RectTransform), typeof(GameUISelectableButton) } },
+            // The deck screen's card grid is the content of its scroll view.
+            { typeof(UnityEngine.UI.GridLayoutGroup), new[] { typeof(UnityEngine.UI.ScrollRect) } },
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
