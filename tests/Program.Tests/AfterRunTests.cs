@@ -24,7 +24,7 @@ namespace Program.Tests
             Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
             RunWorld.ScreenScene<GameOverScreen>(ScreenName.GameOver, parts: GameData);
             RunWorld.ScreenScene<RunSummaryScreen>(ScreenName.RunSummary, ScreenManager.LoadScreenMode.Single, GameData);
-            RunWorld.ScreenScene<UnlockScreen>(ScreenName.Unlock);
+            RunWorld.ScreenScene<UnlockScreen>(ScreenName.Unlock, parts: GameData);
         }
 
         /// <summary>What a screen's parts have in its scene: their rects, and the game's data that the covenant icons, the scores and the history rows name.</summary>
@@ -100,6 +100,28 @@ namespace Program.Tests
             var details = Boot.GetField(summary, "summaryDetailsUI");
             Assert.Equal("150", ((TMPro.TextMeshProUGUI)Boot.GetField(details, "scoreLabel")).text);
             Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.GameOver));
+        }
+
+        [Fact]
+        public void TheRunsScoreLevelsItsClanUpAndTheUnlockScreenShowsTheLevelsCard()
+        {
+            Start();
+            // Level 2 of a clan costs 100 xp and is its last; the main clan's card of level 2.
+            Boot.SetField(RunWorld.Balance, "xpRequiredPerClassLevel", new List<int> { 0, 100, 100 });
+            Boot.SetField(RunWorld.Balance, "subClanXpFactor", 0f);
+            CardData card = RunWorld.Card("LevelTwoCard");
+            Boot.SetField(card, "linkedClass", RunWorld.MainClass);
+            Boot.SetField(card, "unlockLevel", 2);
+            var screen = WinRun();
+
+            var shown = PlayOn(screen);
+
+            var levelUp = Assert.Single(shown, u => u.source == UnlockScreen.UnlockSource.ClanLevelUp);
+            Assert.Equal(card, levelUp.unlockedCardData);
+            Assert.Equal(2, levelUp.headerLevel);
+            // The score's 150 xp is capped at what the last level takes.
+            Assert.Equal(2, RunWorld.Save.GetClassLevelInMetagame("MainClan"));
+            Assert.Equal(1, RunWorld.Save.GetClassLevelInMetagame("SubClan"));
         }
 
         /// <summary>Each of the game over screen's ways on: back to the main menu, or a new run of the same kind from its setup.</summary>
