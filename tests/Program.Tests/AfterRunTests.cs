@@ -207,5 +207,43 @@ namespace Program.Tests
             Assert.Equal(1, RunWorld.Save.GetStoryRecord().GetTotalTimesSeen(storyEvent));
             Assert.True(RunWorld.EventNode.HasBeenVisited(new RewardState.Location(0, 0, 0), RunWorld.Save));
         }
+
+        [Fact]
+        public void TheMinimapShowsEachSectionOfTheRunWithItsNodesAndCloses()
+        {
+            Start();
+            RunWorld.ScreenScene<MinimapScreen>(ScreenName.Minimap, parts: minimap =>
+            {
+                // A section a distance and the last, each laying its nodes out in three slots; the section that the list copies.
+                var display = (MapDisplayData)Boot.GetField(minimap, "mapDisplayData");
+                for (int i = 0; i <= RunWorld.Run.GetNumDistances(); i++)
+                {
+                    var section = Boot.Deserialized(new MapDisplayData.SectionDisplayData());
+                    Boot.SetField(section, "leftNodeSlotOrder", "1,2,3");
+                    Boot.SetField(section, "rightNodeSlotOrder", "1,2,3");
+                    RunWorld.List<MapDisplayData.SectionDisplayData>(display, "sectionDisplayData").Add(section);
+                }
+                var view = RunWorld.Part<MinimapSection>((UnityEngine.Component)Boot.GetField(minimap, "sectionLayout"));
+                foreach (string layout in new[] { "leftNodeLayout", "rightNodeLayout" })
+                    RunWorld.Part<MinimapNodeMarker>((UnityEngine.Component)Boot.GetField(view, layout));
+                GameData(minimap);
+            });
+            RunWorld.StartRun();
+
+            // The HUD's minimap button.
+            RunWorld.Screens.ShowScreen(ScreenName.Minimap, null);
+            var screen = RunWorld.Screen<MinimapScreen>(ScreenName.Minimap);
+
+            var sections = (List<MinimapSection>)Boot.GetField(screen, "sections");
+            Assert.Equal(3, sections.Count);
+            // The first distance's section (its single track) shows its three nodes.
+            var first = sections.Single(s => ((UnityEngine.GameObject)Boot.GetField(s, "singleTrack")).activeSelf);
+            var shown = first.GetComponentsInChildren<MinimapNodeMarker>().Select(m => (MapNodeData)Boot.GetField(m, "mapNodeData"));
+            Assert.Equal(new MapNodeData[] { RunWorld.GoldNode, RunWorld.Merchant, RunWorld.EventNode }.OrderBy(n => n.name), shown.Where(n => n != null).Distinct().OrderBy(n => n.name));
+
+            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), null, InputManager.Controls.Cancel);
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Minimap)));
+            Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.Map));
+        }
     }
 }
