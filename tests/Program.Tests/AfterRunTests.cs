@@ -245,5 +245,40 @@ namespace Program.Tests
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Minimap)));
             Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.Map));
         }
+
+        [Fact]
+        public void ARoomStyleChosenForTheTrainStaysEquipped()
+        {
+            Start();
+            var defaultRoom = RunWorld.Data.GetAllRoomData()[0];
+            Boot.SetField(RunWorld.Save, "defaultRoom", defaultRoom);
+            var fancy = RunWorld.Asset<RoomData>("FancyRoom");
+            RunWorld.List<RoomData>(RunWorld.Data, "roomDatas").Add(fancy);
+            Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
+            RunWorld.ScreenScene<TrainCosmeticsScreen>(ScreenName.TrainCosmetics, ScreenManager.LoadScreenMode.Single, cosmetics =>
+            {
+                // The room styles' dialog lists the styles in its sort order, from the one row its scene holds.
+                var dialog = Boot.GetField(cosmetics, "roomSelectionDialog");
+                var styles = RunWorld.Asset<TrainRoomCosmeticsSortData>(null);
+                RunWorld.List<RoomData>(styles, "trainRoomCosmeticDatas").AddRange(new[] { defaultRoom, fancy });
+                Boot.SetField(dialog, "trainRoomCosmeticsSortData", styles);
+                RunWorld.Part<TrainCosmeticRoomSelectionItemUI>((UnityEngine.Component)Boot.GetField(dialog, "roomLayoutGroup"));
+                GameData(cosmetics);
+            });
+            var submit = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit));
+
+            // From the main menu's train button: the top room's edit button, then the fancy style.
+            RunWorld.Screens.ShowScreen(ScreenName.TrainCosmetics);
+            var screen = RunWorld.Screen<TrainCosmeticsScreen>(ScreenName.TrainCosmetics);
+            var top = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "topRoomSelectionUI");
+            Assert.True(screen.ApplyScreenInput(submit, top.EditCosmeticButton, InputManager.Controls.Submit));
+            Boot.Frame();
+            var item = screen.GetComponentsInChildren<TrainCosmeticRoomSelectionItemUI>().Single(i => i.RoomData == fancy);
+            Assert.True(screen.ApplyScreenInput(submit, (LansaLix.IGameUIComponent)Boot.GetField(item, "button"), InputManager.Controls.Submit));
+
+            Assert.Equal(fancy, RunWorld.Save.GetCurrentRoomData(2));
+            Assert.Equal(defaultRoom, RunWorld.Save.GetCurrentRoomData(1));
+            Assert.Equal(fancy, Boot.GetField(screen, "topRoomData"));
+        }
     }
 }
