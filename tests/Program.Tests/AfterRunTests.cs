@@ -280,5 +280,46 @@ namespace Program.Tests
             Assert.Equal(defaultRoom, RunWorld.Save.GetCurrentRoomData(1));
             Assert.Equal(fancy, Boot.GetField(screen, "topRoomData"));
         }
+
+        [Fact]
+        public void ACharactersDialoguePlaysPhraseByPhraseAndIsRecordedAsHeard()
+        {
+            Start();
+            RunWorld.ScreenScene<CharacterDialogueScreen>(ScreenName.CharacterDialogue);
+            var dialogue = RunWorld.Asset<LansaLix.DialogueData>("Greeting");
+            var phrases = RunWorld.List<LansaLix.DialoguePhrase>(dialogue, "phrases");
+            phrases.Add(new LansaLix.DialoguePhrase("Hello.", "Conductor", new List<LansaLix.DialogueCommand>()));
+            phrases.Add(new LansaLix.DialoguePhrase("Goodbye.", "Conductor", new List<LansaLix.DialogueCommand>()));
+            RunWorld.List<LansaLix.DialogueData>(RunWorld.Data, "dialogueDatas").Add(dialogue);
+            // The outpost's pool of optional dialogues holds it.
+            var collection = RunWorld.Asset<LansaLix.DialogueCollectionData>(null);
+            var pool = Boot.Deserialized((LansaLix.DialoguePool)System.Activator.CreateInstance(typeof(LansaLix.DialoguePool), true));
+            Boot.SetField(Boot.GetField(pool, "trigger"), "type", LansaLix.DialogueTriggerType.OptionalOutpostAppearance);
+            RunWorld.List<LansaLix.DialogueData>(pool, "dialogues").Add(dialogue);
+            RunWorld.List<LansaLix.DialoguePool>(collection, "dialoguePools").Add(pool);
+            Boot.SetField(RunWorld.Data, "dialogueCollectionData", collection);
+            // The dialogue that the game rolled for the outpost's third rail.
+            RunWorld.List<MetagameSaveData.RolledDialogue>(RunWorld.Save.GetMetagameSave(), "currentRolledDialogues").Add(new MetagameSaveData.RolledDialogue
+            {
+                triggerType = LansaLix.DialogueTriggerType.OptionalOutpostAppearance,
+                slotType = LansaLix.DialogueSlotType.TheThirdRail,
+                dialogueDataId = "Greeting",
+            });
+
+            // The main menu's third rail.
+            RunWorld.Screens.TryShowCharacterDialogueScreen(LansaLix.DialogueTriggerType.OptionalOutpostAppearance, LansaLix.DialogueSlotType.TheThirdRail, LansaLix.DLC.None);
+            var screen = RunWorld.Screen<CharacterDialogueScreen>(ScreenName.CharacterDialogue);
+            var label = (TMPro.TextMeshProUGUI)Boot.GetField(screen, "phraseLabel");
+            Assert.Equal(phrases[0].GetLocalizedText(), label.text);
+            var click = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Clicked));
+            screen.ApplyScreenInput(click, null, InputManager.Controls.Clicked);
+            Assert.Equal(phrases[1].GetLocalizedText(), label.text);
+            Assert.False(RunWorld.Save.GetMetagameSave().IsDialogueCompleted("Greeting", LansaLix.DLC.None));
+            screen.ApplyScreenInput(click, null, InputManager.Controls.Clicked);
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.CharacterDialogue)));
+            Assert.True(RunWorld.Save.GetMetagameSave().IsDialogueCompleted("Greeting", LansaLix.DLC.None));
+            Assert.Null(RunWorld.Save.FindDialogueToShow(LansaLix.DialogueTriggerType.OptionalOutpostAppearance, LansaLix.DialogueSlotType.TheThirdRail, LansaLix.DLC.None));
+        }
     }
 }
