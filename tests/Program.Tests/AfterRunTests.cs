@@ -1,0 +1,325 @@
+using System.Collections.Generic;
+using System.Linq;
+using Start;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>What comes after and around a run: the game over screen, its summary, unlocks, history and the meta screens.</summary>
+    public class AfterRunTests : System.IDisposable
+    {
+        public void Dispose() => RunWorld.Unload();
+
+        /// <summary>
+        /// The run world with the screens that follow a run; the scoring of a two-battle run
+        /// (100 for the first battle, half the gold).
+        /// </summary>
+        static void Start()
+        {
+            RunWorld.Start();
+            var scoring = RunWorld.Balance.GetScoringData();
+            Boot.SetField(scoring, "scoresPerLevelCompleted", new[] { 100f, 300f });
+            Boot.SetField(scoring, "scoresPerCoinsPerLevelCompleted", new[] { 0.5f, 0.5f });
+            Boot.SetField(scoring, "maxCoinScore", 1000);
+            Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
+            RunWorld.ScreenScene<GameOverScreen>(ScreenName.GameOver, parts: GameData);
+            RunWorld.ScreenScene<RunSummaryScreen>(ScreenName.RunSummary, ScreenManager.LoadScreenMode.Single, GameData);
+            RunWorld.ScreenScene<UnlockScreen>(ScreenName.Unlock, parts: GameData);
+        }
+
+        /// <summary>What a screen's parts have in its scene: their rects, and the game's data that the covenant icons, the scores and the history rows name.</summary>
+        static void GameData(UnityEngine.Component screen)
+        {
+            // Its graphics, layouts and sliders are laid out in the scene's rects.
+            foreach (var part in screen.GetComponentsInChildren<UnityEngine.EventSystems.UIBehaviour>(true))
+                if (part is UnityEngine.UI.Graphic || part is UnityEngine.UI.LayoutGroup || part is UnityEngine.UI.Slider)
+                    part.gameObject.AddComponent<UnityEngine.RectTransform>();
+            foreach (var covenant in screen.GetComponentsInChildren<ChallengeCovenantUI>(true))
+                Boot.SetField(covenant, "allGameData", RunWorld.Data);
+            foreach (var row in screen.GetComponentsInChildren<RunHistoryEntryUI>(true))
+                Boot.SetField(row, "allGameData", RunWorld.Data);
+            foreach (var score in screen.GetComponentsInChildren<ScoreModifierDisplay>(true))
+                Boot.SetField(score, "balanceData", RunWorld.Balance);
+            foreach (var score in screen.GetComponentsInChildren<CurrencyScoreRow>(true))
+                Boot.SetField(score, "balanceData", RunWorld.Balance);
+        }
+
+        /// <summary>The run is won at its last battle; the game over screen comes up.</summary>
+        static GameOverScreen WinRun()
+        {
+            // A player past the first run, who has seen the tip on endless runs.
+            RunWorld.Save.GetMetagameSave().SetHasSeenFtueScenario();
+            RunWorld.Save.MarkOneTimeMessageComplete(OneTimeMessage.StartEndless);
+            RunWorld.StartRun();
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+            return RunWorld.Screen<GameOverScreen>(ScreenName.GameOver);
+        }
+
+        /// <summary>
+        /// The game over screen plays on: the player collects each unlock that the unlock screen
+        /// shows and closes the checklist; returns the unlocks shown.
+        /// </summary>
+        static List<UnlockScreen.UnlockDisplayData> PlayOn(GameOverScreen screen)
+        {
+            var shown = new List<UnlockScreen.UnlockDisplayData>();
+            // A click off the buttons fast-forwards the score's animation.
+            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), null, InputManager.Controls.Clicked);
+            while (RunWorld.RunFrames(() => Boot.GetField(screen, "animationCoroutine") == null
+                || RunWorld.Screens.GetScreenActive(ScreenName.Unlock) || RunWorld.Screens.GetScreenActive(ScreenName.Compendium), 3000)
+                && Boot.GetField(screen, "animationCoroutine") != null)
+            {
+                if (RunWorld.Screens.GetScreenActive(ScreenName.Compendium))
+                {
+                    var compendium = (IScreen)RunWorld.Screen<UnityEngine.Component>(ScreenName.Compendium);
+                    compendium.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), null, InputManager.Controls.Cancel);
+                    RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Compendium));
+                    continue;
+                }
+                var unlock = RunWorld.Screen<UnlockScreen>(ScreenName.Unlock);
+                var items = new List<UnlockScreen.UnlockDisplayData>((List<UnlockScreen.UnlockDisplayData>)Boot.GetField(unlock, "unlockedItems"));
+                shown.AddRange(items);
+                foreach (var _ in items)
+                    RunWorld.Click(unlock, "collectButton");
+                Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Unlock)));
+            }
+            return shown;
+        }
+
+        [Fact]
+        public void TheGameOverScreenShowsTheRunsScoreAndLeadsToItsSummary()
+        {
+            Start();
+            var screen = WinRun();
+            PlayOn(screen);
+            Assert.Equal("150", ((TMPro.TextMeshProUGUI)Boot.GetField(screen, "finalScoreStatLabel")).text);
+
+            RunWorld.Submit(screen, (LansaLix.GameUISelectableButton)Boot.GetField(screen, "runSummaryButton"));
+
+            var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
+            var details = Boot.GetField(summary, "summaryDetailsUI");
+            Assert.Equal("150", ((TMPro.TextMeshProUGUI)Boot.GetField(details, "scoreLabel")).text);
+            Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.GameOver));
+        }
+
+        [Fact]
+        public void TheRunsScoreLevelsItsClanUpAndTheUnlockScreenShowsTheLevelsCard()
+        {
+            Start();
+            // Level 2 of a clan costs 100 xp and is its last; the main clan's card of level 2.
+            Boot.SetField(RunWorld.Balance, "xpRequiredPerClassLevel", new List<int> { 0, 100, 100 });
+            Boot.SetField(RunWorld.Balance, "subClanXpFactor", 0f);
+            CardData card = RunWorld.Card("LevelTwoCard");
+            Boot.SetField(card, "linkedClass", RunWorld.MainClass);
+            Boot.SetField(card, "unlockLevel", 2);
+            var screen = WinRun();
+
+            var shown = PlayOn(screen);
+
+            var levelUp = Assert.Single(shown, u => u.source == UnlockScreen.UnlockSource.ClanLevelUp);
+            Assert.Equal(card, levelUp.unlockedCardData);
+            Assert.Equal(2, levelUp.headerLevel);
+            // The score's 150 xp is capped at what the last level takes.
+            Assert.Equal(2, RunWorld.Save.GetClassLevelInMetagame("MainClan"));
+            Assert.Equal(1, RunWorld.Save.GetClassLevelInMetagame("SubClan"));
+        }
+
+        /// <summary>Each of the game over screen's ways on: back to the main menu, or a new run of the same kind from its setup.</summary>
+        [Theory]
+        [InlineData("backButton", ScreenName.MainMenu)]
+        [InlineData("restartButton", ScreenName.RunSetup)]
+        public void TheGameOverScreenLeadsOnWhereItsButtonSays(string button, ScreenName next)
+        {
+            Start();
+            var screen = WinRun();
+            PlayOn(screen);
+
+            RunWorld.Submit(screen, (LansaLix.GameUISelectableButton)Boot.GetField(screen, button));
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == next && !LansaLix.Loading.LoadingScreen.IsWorking(), 1200));
+        }
+
+        [Fact]
+        public void TheRunHistoryListsAPastRunAndOpensItsSummary()
+        {
+            Start();
+            RunWorld.ScreenScene<RunHistoryScreen>(ScreenName.RunHistory, ScreenManager.LoadScreenMode.Single, history =>
+            {
+                // The list's page of ten rows, and the row that its scene holds for the list to copy.
+                var ui = Boot.GetField(history, "runHistoryUI");
+                Boot.SetField(ui, "maxRows", 10);
+                RunWorld.Part<RunHistoryEntryUI>((UnityEngine.Component)Boot.GetField(ui, "rowsRoot"));
+                GameData(history);
+            });
+            RunWorld.StartRun();
+            RunWorld.Save.SetGold(80);
+            // The run ends: it goes into the local history (as SendToNetwork does before its upload, which has no server here).
+            Assert.True(RunWorld.Save.RunHistoryManager.AddRun(RunWorld.Save.CreateRunAggregateData(), false));
+
+            // The pause menu's run history button.
+            RunWorld.Screens.ShowScreen(ScreenName.RunHistory, screen => ((RunHistoryScreen)screen).Setup(RunWorld.Save));
+            var history = RunWorld.Screen<RunHistoryScreen>(ScreenName.RunHistory);
+            var rows = history.GetComponentsInChildren<RunHistoryEntryUI>();
+            Assert.True(RunWorld.RunFrames(() => (rows = history.GetComponentsInChildren<RunHistoryEntryUI>()).Length == 1));
+            string runId = rows[0].GetRunData().GetID();
+            Assert.Equal(RunWorld.Save.CreateRunAggregateData().GetID(), runId);
+
+            // The controller's submit on the row's info button.
+            var info = (LansaLix.GameUISelectableButton)Boot.GetField(rows[0], "infoButton");
+            history.ApplyScreenInput(new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit)), info, InputManager.Controls.Submit);
+
+            var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
+            Assert.Equal(runId, ((RunAggregateData)Boot.GetField(summary, "runData")).GetID());
+        }
+
+        /// <summary>
+        /// A story event on the map. The Ink runtime is a stand-in and runs no story content, so
+        /// the event has no lines, choices or rewards to give: the train stops, the player clicks
+        /// through its arrival and departure, and the event is recorded as seen on the way back to the map.
+        /// </summary>
+        [Fact]
+        public void AStoryEventOnTheMapIsVisitedAndLeadsBackToTheMap()
+        {
+            Start();
+            RunWorld.ScreenScene<StoryEventScreen>(ScreenName.StoryEvent, ScreenManager.LoadScreenMode.Single, story => story.gameObject.AddComponent<UnityEngine.Animator>());
+            var storyEvent = RunWorld.Asset<StoryEventData>("Here");
+            Boot.SetField(storyEvent, "priorityTicketCount", 50);
+            Boot.SetField(storyEvent, "knotName", "Here");
+            // Its art: a frame registered as the asset its reference names.
+            var frame = RunWorld.Prefab<StoryEventAssetFrame>();
+            frame.gameObject.AddComponent<AddressableAssetPrefab>();
+            var art = Boot.GetField(storyEvent, "eventPrefab");
+            Boot.SetField(art, "m_AssetGUID", "0123456789abcdef0123456789abcdef");
+            UnityEngine.EngineHost.RegisterAsset(((UnityEngine.AddressableAssets.AssetReference)art).RuntimeKey.ToString(), frame.gameObject);
+            ((ICollection<StoryEventData>)Boot.GetField(RunWorld.EventNode, "storyEvents")).Add(storyEvent);
+            RunWorld.StartRun();
+
+            RunWorld.ChooseNode(RunWorld.EventNode);
+            var screen = RunWorld.Screen<StoryEventScreen>(ScreenName.StoryEvent);
+            // The player's clicks skip the door's opening, then its closing.
+            for (int i = 0; i < 2; i++)
+            {
+                screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Clicked)), null, InputManager.Controls.Clicked);
+                Boot.Frame();
+            }
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map && !LansaLix.Loading.LoadingScreen.IsWorking()));
+            Assert.Equal(1, RunWorld.Save.GetStoryRecord().GetTotalTimesSeen(storyEvent));
+            Assert.True(RunWorld.EventNode.HasBeenVisited(new RewardState.Location(0, 0, 0), RunWorld.Save));
+        }
+
+        [Fact]
+        public void TheMinimapShowsEachSectionOfTheRunWithItsNodesAndCloses()
+        {
+            Start();
+            RunWorld.ScreenScene<MinimapScreen>(ScreenName.Minimap, parts: minimap =>
+            {
+                // A section a distance and the last, each laying its nodes out in three slots; the section that the list copies.
+                var display = (MapDisplayData)Boot.GetField(minimap, "mapDisplayData");
+                for (int i = 0; i <= RunWorld.Run.GetNumDistances(); i++)
+                {
+                    var section = Boot.Deserialized(new MapDisplayData.SectionDisplayData());
+                    Boot.SetField(section, "leftNodeSlotOrder", "1,2,3");
+                    Boot.SetField(section, "rightNodeSlotOrder", "1,2,3");
+                    RunWorld.List<MapDisplayData.SectionDisplayData>(display, "sectionDisplayData").Add(section);
+                }
+                var view = RunWorld.Part<MinimapSection>((UnityEngine.Component)Boot.GetField(minimap, "sectionLayout"));
+                foreach (string layout in new[] { "leftNodeLayout", "rightNodeLayout" })
+                    RunWorld.Part<MinimapNodeMarker>((UnityEngine.Component)Boot.GetField(view, layout));
+                GameData(minimap);
+            });
+            RunWorld.StartRun();
+
+            // The HUD's minimap button.
+            RunWorld.Screens.ShowScreen(ScreenName.Minimap, null);
+            var screen = RunWorld.Screen<MinimapScreen>(ScreenName.Minimap);
+
+            var sections = (List<MinimapSection>)Boot.GetField(screen, "sections");
+            Assert.Equal(3, sections.Count);
+            // The first distance's section (its single track) shows its three nodes.
+            var first = sections.Single(s => ((UnityEngine.GameObject)Boot.GetField(s, "singleTrack")).activeSelf);
+            var shown = first.GetComponentsInChildren<MinimapNodeMarker>().Select(m => (MapNodeData)Boot.GetField(m, "mapNodeData"));
+            Assert.Equal(new MapNodeData[] { RunWorld.GoldNode, RunWorld.Merchant, RunWorld.EventNode }.OrderBy(n => n.name), shown.Where(n => n != null).Distinct().OrderBy(n => n.name));
+
+            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), null, InputManager.Controls.Cancel);
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Minimap)));
+            Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.Map));
+        }
+
+        [Fact]
+        public void ARoomStyleChosenForTheTrainStaysEquipped()
+        {
+            Start();
+            var defaultRoom = RunWorld.Data.GetAllRoomData()[0];
+            Boot.SetField(RunWorld.Save, "defaultRoom", defaultRoom);
+            var fancy = RunWorld.Asset<RoomData>("FancyRoom");
+            RunWorld.List<RoomData>(RunWorld.Data, "roomDatas").Add(fancy);
+            Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
+            RunWorld.ScreenScene<TrainCosmeticsScreen>(ScreenName.TrainCosmetics, ScreenManager.LoadScreenMode.Single, cosmetics =>
+            {
+                // The room styles' dialog lists the styles in its sort order, from the one row its scene holds.
+                var dialog = Boot.GetField(cosmetics, "roomSelectionDialog");
+                var styles = RunWorld.Asset<TrainRoomCosmeticsSortData>(null);
+                RunWorld.List<RoomData>(styles, "trainRoomCosmeticDatas").AddRange(new[] { defaultRoom, fancy });
+                Boot.SetField(dialog, "trainRoomCosmeticsSortData", styles);
+                RunWorld.Part<TrainCosmeticRoomSelectionItemUI>((UnityEngine.Component)Boot.GetField(dialog, "roomLayoutGroup"));
+                GameData(cosmetics);
+            });
+            var submit = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit));
+
+            // From the main menu's train button: the top room's edit button, then the fancy style.
+            RunWorld.Screens.ShowScreen(ScreenName.TrainCosmetics);
+            var screen = RunWorld.Screen<TrainCosmeticsScreen>(ScreenName.TrainCosmetics);
+            var top = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "topRoomSelectionUI");
+            Assert.True(screen.ApplyScreenInput(submit, top.EditCosmeticButton, InputManager.Controls.Submit));
+            Boot.Frame();
+            var item = screen.GetComponentsInChildren<TrainCosmeticRoomSelectionItemUI>().Single(i => i.RoomData == fancy);
+            Assert.True(screen.ApplyScreenInput(submit, (LansaLix.IGameUIComponent)Boot.GetField(item, "button"), InputManager.Controls.Submit));
+
+            Assert.Equal(fancy, RunWorld.Save.GetCurrentRoomData(2));
+            Assert.Equal(defaultRoom, RunWorld.Save.GetCurrentRoomData(1));
+            Assert.Equal(fancy, Boot.GetField(screen, "topRoomData"));
+        }
+
+        [Fact]
+        public void ACharactersDialoguePlaysPhraseByPhraseAndIsRecordedAsHeard()
+        {
+            Start();
+            RunWorld.ScreenScene<CharacterDialogueScreen>(ScreenName.CharacterDialogue);
+            var dialogue = RunWorld.Asset<LansaLix.DialogueData>("Greeting");
+            var phrases = RunWorld.List<LansaLix.DialoguePhrase>(dialogue, "phrases");
+            phrases.Add(new LansaLix.DialoguePhrase("Hello.", "Conductor", new List<LansaLix.DialogueCommand>()));
+            phrases.Add(new LansaLix.DialoguePhrase("Goodbye.", "Conductor", new List<LansaLix.DialogueCommand>()));
+            RunWorld.List<LansaLix.DialogueData>(RunWorld.Data, "dialogueDatas").Add(dialogue);
+            // The outpost's pool of optional dialogues holds it.
+            var collection = RunWorld.Asset<LansaLix.DialogueCollectionData>(null);
+            var pool = Boot.Deserialized((LansaLix.DialoguePool)System.Activator.CreateInstance(typeof(LansaLix.DialoguePool), true));
+            Boot.SetField(Boot.GetField(pool, "trigger"), "type", LansaLix.DialogueTriggerType.OptionalOutpostAppearance);
+            RunWorld.List<LansaLix.DialogueData>(pool, "dialogues").Add(dialogue);
+            RunWorld.List<LansaLix.DialoguePool>(collection, "dialoguePools").Add(pool);
+            Boot.SetField(RunWorld.Data, "dialogueCollectionData", collection);
+            // The dialogue that the game rolled for the outpost's third rail.
+            RunWorld.List<MetagameSaveData.RolledDialogue>(RunWorld.Save.GetMetagameSave(), "currentRolledDialogues").Add(new MetagameSaveData.RolledDialogue
+            {
+                triggerType = LansaLix.DialogueTriggerType.OptionalOutpostAppearance,
+                slotType = LansaLix.DialogueSlotType.TheThirdRail,
+                dialogueDataId = "Greeting",
+            });
+
+            // The main menu's third rail.
+            RunWorld.Screens.TryShowCharacterDialogueScreen(LansaLix.DialogueTriggerType.OptionalOutpostAppearance, LansaLix.DialogueSlotType.TheThirdRail, LansaLix.DLC.None);
+            var screen = RunWorld.Screen<CharacterDialogueScreen>(ScreenName.CharacterDialogue);
+            var label = (TMPro.TextMeshProUGUI)Boot.GetField(screen, "phraseLabel");
+            Assert.Equal(phrases[0].GetLocalizedText(), label.text);
+            var click = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Clicked));
+            screen.ApplyScreenInput(click, null, InputManager.Controls.Clicked);
+            Assert.Equal(phrases[1].GetLocalizedText(), label.text);
+            Assert.False(RunWorld.Save.GetMetagameSave().IsDialogueCompleted("Greeting", LansaLix.DLC.None));
+            screen.ApplyScreenInput(click, null, InputManager.Controls.Clicked);
+
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.CharacterDialogue)));
+            Assert.True(RunWorld.Save.GetMetagameSave().IsDialogueCompleted("Greeting", LansaLix.DLC.None));
+            Assert.Null(RunWorld.Save.FindDialogueToShow(LansaLix.DialogueTriggerType.OptionalOutpostAppearance, LansaLix.DialogueSlotType.TheThirdRail, LansaLix.DLC.None));
+        }
+    }
+}
