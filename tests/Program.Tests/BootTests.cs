@@ -11,12 +11,7 @@ namespace Program.Tests
         public void TheBootMapsTheManagersAndOpensTheFirstScreen()
         {
             Start.Boot.Start(Path.Combine(Path.GetTempPath(), "boot-test-" + Guid.NewGuid().ToString("N")));
-            var exceptions = new List<string>();
-            UnityEngine.Application.logMessageReceived += (message, stack, type) =>
-            {
-                if (type == UnityEngine.LogType.Exception)
-                    exceptions.Add(message);
-            };
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
             try
             {
                 ScreenManager screenManager = Start.Boot.Get<ScreenManager>();

@@ -70,12 +70,7 @@ namespace Program.Tests
         public void TheCompendiumCoversTheMainMenuUntilItIsClosed()
         {
             ToTitle();
-            var exceptions = new List<string>();
-            Application.logMessageReceived += (message, stack, type) =>
-            {
-                if (type == LogType.Exception)
-                    exceptions.Add(message + "\n" + stack);
-            };
+            List<string> exceptions = LoggedExceptions();
             try
             {
                 MainMenuScreen menu = ToMainMenu();

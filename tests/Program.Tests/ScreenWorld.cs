@@ -17,6 +17,18 @@ namespace Program.Tests
         public static PreferencesManager Preferences => Boot.Get<PreferencesManager>();
 
         /// <summary>Boots; <paramref name="beforeFrames"/> sees the world before its first frame.</summary>
+        /// <summary>The exceptions that the game logs from now on (the engine's log events go with the next boot).</summary>
+        public static System.Collections.Generic.List<string> LoggedExceptions()
+        {
+            var exceptions = new System.Collections.Generic.List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (type == LogType.Exception)
+                    exceptions.Add(message + "\n" + stack);
+            };
+            return exceptions;
+        }
+
         public static void ToTitle(Action beforeFrames = null)
         {
             Boot.Start(Path.Combine(Path.GetTempPath(), "screen-test-" + Guid.NewGuid().ToString("N")));
