@@ -31,17 +31,30 @@ namespace Program.Tests
 
         public BackendListener()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}";
+            Url = FreeUrl();
             listener.Prefixes.Add(Url + "/");
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
         public string Url { get; }
+
+        /// <summary>An address on this machine at a port that nothing listens at.</summary>
+        public static string FreeUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return $"http://127.0.0.1:{port}";
+        }
+
+        /// <summary>
+        /// The game's server as its stand-in (stubs/Backend) runs it, at the address (a free port
+        /// unless given) with its folder (a new one unless given).
+        /// </summary>
+        public static Backend.BackendServer StandIn(string url = null, string folder = null) =>
+            new Backend.BackendServer(url ?? FreeUrl(), folder ?? Path.Combine(Path.GetTempPath(), "backend-" + Guid.NewGuid().ToString("N")));
 
         public Request[] Requests => requests.ToArray();
 

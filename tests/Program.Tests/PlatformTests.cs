@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
 using LansaLix;
 using LansaLix.Analytics;
@@ -42,11 +43,25 @@ namespace Program.Tests
         /// </summary>
         private static void BootGame(string apiRoot = "http://127.0.0.1:1", string dataPath = null)
         {
+            Boot.Start(DataFolder(apiRoot, dataPath));
+            Assert.True(WaitFor(() => Boot.Get<ScreenManager>().GetTopFullScreen() == ScreenName.IntroStart));
+        }
+
+        /// <summary>The game's data folder (a new one unless given), with the config that points it at its backend at apiRoot.</summary>
+        private static string DataFolder(string apiRoot, string dataPath = null)
+        {
             dataPath ??= TempDir();
             Directory.CreateDirectory(Path.Combine(dataPath, "data", "StreamingAssets"));
             File.WriteAllText(Path.Combine(dataPath, "data", "StreamingAssets", "EnvironmentConfig.json"), ConfigFor(apiRoot));
-            Boot.Start(dataPath);
-            Assert.True(WaitFor(() => Boot.Get<ScreenManager>().GetTopFullScreen() == ScreenName.IntroStart));
+            return dataPath;
+        }
+
+        /// <summary>What the server stand-in keeps of a kind (runs, feedback ...), once it has kept what the test waits for.</summary>
+        private static JsonObject[] Kept(Backend.BackendServer server, string kind, string waitFor = "")
+        {
+            string file = Path.Combine(server.Folder, kind + ".jsonl");
+            Assert.True(WaitFor(() => File.Exists(file) && File.ReadAllText(file).Contains(waitFor)));
+            return File.ReadAllLines(file).Select(line => JsonNode.Parse(line).AsObject()).ToArray();
         }
 
         /// <summary>What a store's platform services would be handed achievements and presence as.</summary>
@@ -83,7 +98,7 @@ namespace Program.Tests
             if (app != null)
                 UnityEngine.Object.DestroyImmediate(app.gameObject);
             app = null;
-            Boot.Unload();
+            RunWorld.Unload();
             AppManager.EnableErrorCollection(false);
             // Analytics is off again, as the game leaves it when the player has none.
             Analytics.EnableTracking(false, false);
@@ -355,35 +370,31 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void FeedbackFromTheConsoleReachesTheBackendWithItsAttachments()
+        public void FeedbackFromTheConsoleIsKeptByTheServerAndItsReplyIsTheNewMessageAtTheNextStart()
         {
-            using var backend = new BackendListener();
-            BootGame(backend.Url);
+            using var server = BackendListener.StandIn();
+            string dataPath = TempDir();
+            BootGame(server.Url, dataPath);
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
 
             CheatManager.SubmitCommand("Feedback");
 
-            Assert.True(WaitFor(() => backend.To("/v9/feedback").Any()));
-            string body = backend.To("/v9/feedback").Single().Body;
-            Assert.Contains("\"text\":\"Feedback sent from cheat menu\"", body);
-            Assert.Contains(AppManager.PlatformServices.GetPlayerUniquePlatformID(), body);
-            Assert.Contains("name=\"screenshot\"", body);
-            Assert.Contains("name=\"logFile\"", body);
-        }
+            JsonObject feedback = Assert.Single(Kept(server, "feedback", playerId));
+            Assert.Equal("Feedback sent from cheat menu", (string)feedback["text"]);
+            Assert.Contains("screenshot", feedback["attachments"].AsArray().Select(name => (string)name));
+            Assert.Contains("logFile", feedback["attachments"].AsArray().Select(name => (string)name));
+            Assert.False(NetworkCaller.HasNewPlayerMessage());
+            // The team answers it; the player's next start hears the reply.
+            File.WriteAllText(Path.Combine(server.Folder, "replies.json"),
+                $"[{{\"PlatformUserId\":\"{playerId}\",\"ThreadReference\":\"{feedback["threadReference"]}\",\"Message\":\"Fixed, thanks.\"}}]");
+            Boot.Unload();
+            BackendSession.Reset();
+            BootGame(server.Url, dataPath);
 
-        [Fact]
-        public void FriendStatsAreDownloadedFromTheBackend()
-        {
-            using var backend = new BackendListener();
-            backend.Reply("/v9/access/authenticate", 200, "{\"token\":\"token-1\"}");
-            BootGame(backend.Url);
-            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
-            backend.Reply("/v9/players/friendruns", 200, $"{{\"friendIds\":[\"{playerId}\"]}}");
-            backend.Reply("/v9/players/stats", 200, $"{{\"playerStatsJson\":[\"{{\\\"playerId\\\":\\\"{playerId}\\\"}}\"]}}");
-
-            AppManager.PlayerStatsManager.RefreshFriendStats();
-
-            Assert.True(WaitFor(() => AppManager.PlayerStatsManager.AllStatsDownloaded));
-            Assert.Equal(playerId, Assert.Single(AppManager.PlayerStatsManager.GetFriendsPlayerStats()).PlayerId);
+            Assert.True(WaitFor(NetworkCaller.HasNewPlayerMessage));
+            Assets.Scripts.Networking.PlayerMessage reply = Assert.Single(NetworkCaller.PlayerMessages);
+            Assert.Equal("Fixed, thanks.", reply.Message);
+            Assert.Equal("Feedback sent from cheat menu", reply.OriginalFeedbackMessage);
         }
 
         private static string[] AnalyticsLines()
@@ -403,7 +414,7 @@ namespace Program.Tests
 
             Analytics.Track(new AnalyticsEvent.BootEvent());
             // The backend's configuration turns tracking on; its stream goes to the Firehose
-            // stand-in, which nothing reaches, and the file still gets the events.
+            // stand-in, and the file gets the events as well.
             AnalyticsHelper.Configure(new HadesNetworkCaller.AnalyticsConfiguration { isEnabled = true, streamName = "stream" });
             Analytics.Track(new AnalyticsEvent.BootEvent());
             Analytics.Flush().Wait();
@@ -430,6 +441,105 @@ namespace Program.Tests
             Analytics.Flush().Wait();
 
             Assert.Equal(written, AnalyticsLines().Length);
+        }
+
+        [Fact]
+        public void AFinishedRunIsUploadedToTheServerWhichGivesBackItsSummaryAndThePlayersStats()
+        {
+            using var server = BackendListener.StandIn();
+            RunWorld.Start(dataPath: DataFolder(server.Url));
+            RunWorld.StartRun();
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
+
+            JsonObject run = Assert.Single(Kept(server, "runs", playerId));
+            Assert.Equal(RunWorld.Save.GetScore(), (int)run["score"]);
+            var summaries = new List<RunAggregateData>();
+            HadesNetworkCaller.GetGameRunSummary((string)run["id"], summaries.Add, null);
+            Assert.True(WaitFor(() => summaries.Count == 1));
+            Assert.Equal(RunWorld.Save.GetScore(), summaries[0].GetScore());
+            Assert.True(summaries[0].GetVictory());
+            AppManager.PlayerStatsManager.RefreshFriendStats();
+            Assert.True(WaitFor(() => AppManager.PlayerStatsManager.AllStatsDownloaded));
+            Assert.Equal(playerId, Assert.Single(AppManager.PlayerStatsManager.GetFriendsPlayerStats()).PlayerId);
+        }
+
+        [Fact]
+        public void TheServersDailyChallengeIsPlayedAndItsRunRankedOnItsLeaderboard()
+        {
+            using var server = BackendListener.StandIn();
+            RunWorld.Start(dataPath: DataFolder(server.Url));
+            // The covenant level that daily challenges are counted at, and a score for the won battle.
+            Boot.SetField(RunWorld.Balance, "dailyChallengeCovenantLevel", RunWorld.Covenant("DailyCovenant", 0));
+            Boot.SetField(RunWorld.Balance.GetScoringData(), "scoresPerLevelCompleted", new[] { 100f, 300f });
+            ChallengeData daily = null;
+            HadesNetworkCaller.GetDailyChallenge(challenge => daily = challenge);
+            Assert.True(WaitFor(() => daily != null));
+            Assert.Equal(ChallengeData.GenerateLatestDailyChallengeId(), daily.GetID());
+
+            RunWorld.GameState.StartChallengeRun(RunType.Daily, daily);
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.Map) && !LansaLix.Loading.LoadingScreen.IsWorking(), 1200));
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+
+            JsonObject run = Assert.Single(Kept(server, "runs", daily.GetID()));
+            Assert.Equal("Daily", (string)run["runType"]);
+            ChallengeLeaderboardData leaderboard = null;
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
+            HadesNetworkCaller.GetChallengeLeaderboard(RunType.Daily, daily.GetID(), playerId, new string[0], false, 0, 10, board => leaderboard = board, null);
+            Assert.True(WaitFor(() => leaderboard != null));
+            ChallengeLeaderboardData.LeaderEntry entry = Assert.Single(leaderboard.GetLeaderboardEntries());
+            Assert.Equal((playerId, 1, 100), (entry.GetPlayerId(), entry.GetRank(), entry.GetScore()));
+            Assert.Equal(1, leaderboard.GetTargetPlayerInfo().rank);
+        }
+
+        [Fact]
+        public void ARunsAnalyticsEventsArriveInTheDeliveryStreamThatTheServerNames()
+        {
+            using var server = BackendListener.StandIn();
+            RunWorld.Start(dataPath: DataFolder(server.Url));
+            // Tracking as the analytics manager starts it on a platform that sends analytics (the
+            // standalone build sends none); the server's answer to the next sign-in configures it.
+            SaveManager.WasDevCheatUsed = false;
+            Analytics.Init();
+            Analytics.SetCommonProperties(new AnalyticsEvent.CommonProperties { buildNumber = AppManager.BuildNumber, producerId = AppManager.PlatformServices.GetPlayerUniquePlatformID() });
+            string token = null;
+            TitanAuthorization.ForceRefetchAuthorizationToken(false, signedIn => token = signedIn, null);
+            Assert.True(WaitFor(() => token != null));
+
+            RunWorld.StartRun();
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            Analytics.Flush().Wait();
+
+            string[] records = File.ReadAllLines(Path.Combine(Application.persistentDataPath, "firehose", Backend.BackendServer.AnalyticsStream + ".jsonl"));
+            Assert.Contains(records, record => record.Contains("\"commonTrackingEvent\":\"RunStart\""));
+            Assert.Contains(records, record => record.Contains("\"commonTrackingEvent\":\"RunEnd\""));
+        }
+
+        [Fact]
+        public void ARunFinishedWhileTheServerIsDownIsKeptAndUploadedWhenTheCacheIsNextProcessed()
+        {
+            string url = BackendListener.FreeUrl();
+            RunWorld.Start(dataPath: DataFolder(url));
+            RunWorld.StartRun();
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+
+            // The upload finds no server: the game is offline and keeps the run to send again.
+            Assert.True(WaitFor(() => RunWorld.Save.HasCachedSaveFilesToUpload));
+            Assert.True(HadesNetworkCaller.IsNetworkOffline());
+            using var server = BackendListener.StandIn(url);
+            RunWorld.Save.ProcessSaveFileCache();
+
+            Assert.True(WaitFor(() => !RunWorld.Save.ProcessingSaveFileCache));
+            Assert.False(RunWorld.Save.HasCachedSaveFilesToUpload);
+            Assert.Single(Kept(server, "runs", AppManager.PlatformServices.GetPlayerUniquePlatformID()));
         }
     }
 }
