@@ -497,6 +497,35 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ASharedChallengeIsKeptUnderItsCodeAndListedAfterTheFeaturedOnes()
+        {
+            using var server = BackendListener.StandIn();
+            BootGame(server.Url);
+            var conditions = new StartingConditions();
+            conditions.SetSeed(77);
+            conditions.SetMainClass("MainClan");
+            var shareCodeData = new ShareCodeData();
+            shareCodeData.Initialize(AppManager.PlatformServices.GetPlayerUniquePlatformID(), "Player", null, conditions, AppManager.BuildVersion);
+            ChallengeData shared = null;
+            HadesNetworkCaller.SaveShareCodeData(shareCodeData, null, challenge => shared = challenge);
+            Assert.True(WaitFor(() => shared != null));
+            string code = shared.GetInitiatorData().ShareCode;
+
+            ChallengeData found = null;
+            HadesNetworkCaller.GetChallenge(RunType.Share, code, challenge => found = challenge, null);
+            Assert.True(WaitFor(() => found != null));
+            Assert.Equal((code, 77, "MainClan"), (found.GetSharecodeOrID(), found.GetStartingConditions().Seed, found.GetStartingConditions().ClassId));
+            ChallengeDataArray listed = null;
+            HadesNetworkCaller.GetFeaturedChallenges(new[] { code }, challenges => listed = challenges, null);
+            Assert.True(WaitFor(() => listed != null));
+            Assert.Equal(new[] { ("TRAIN1", "Featured"), (code, "Recent") }, listed.GetChallengeDatas().Select(c => (c.GetSharecodeOrID(), c.GetCategory())));
+            NetworkErrorInformation? missing = null;
+            HadesNetworkCaller.GetChallenge(RunType.Share, "NOCODE", null, error => missing = error);
+            Assert.True(WaitFor(() => missing != null));
+            Assert.True(missing.Value.IsDataNotFound());
+        }
+
+        [Fact]
         public void ARunsAnalyticsEventsArriveInTheDeliveryStreamThatTheServerNames()
         {
             using var server = BackendListener.StandIn();
