@@ -33,7 +33,6 @@ namespace Backend
 
         readonly HttpListener listener = new HttpListener();
         readonly string rootPath;
-        readonly object gate = new object();
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         readonly Dictionary<string, List<JsonObject>> kept = new Dictionary<string, List<JsonObject>>();
         readonly HashSet<string> repliesSent = new HashSet<string>();
@@ -81,12 +80,15 @@ namespace Backend
                 (int status, JsonNode body) reply;
                 try
                 {
-                    lock (gate)
-                        reply = Handle(context.Request);
+                    reply = Handle(context.Request);
                 }
                 catch (System.Text.Json.JsonException e)
                 {
                     reply = (400, Message("The body is not the JSON expected: " + e.Message));
+                }
+                catch (Exception e)
+                {
+                    reply = (500, Message(e.Message));
                 }
                 Console.WriteLine($"[backend] {context.Request.HttpMethod} {context.Request.Url.PathAndQuery} {reply.status}");
                 byte[] bytes = Encoding.UTF8.GetBytes(reply.body.ToJsonString());
