@@ -7,7 +7,8 @@ namespace Start
     /// <summary>
     /// The host's part: sets the stand-in engine going, builds the boot scene from the game's own
     /// classes (see <see cref="Boot"/>), then runs frames at 60 a second until the game quits, or
-    /// for --frames N and then asks the game to quit as closing the window would.
+    /// for --frames N and then asks the game to quit as closing the window would. The player's
+    /// input comes as lines on standard input (see <see cref="TypedInput"/>), taken between frames.
     /// Arguments: --data DIR (the data folder; default: a folder under the system temp dir),
     /// --frames N, --seed N. The game reads its own (-replay, -runId, -gameIntent) from the command line.
     /// </summary>
@@ -32,9 +33,13 @@ namespace Start
 
             Boot.Start(dataPath, seed);
 
+            var input = new TypedInput(Console.In, Console.Out);
             int frame = 0;
             for (; !EngineHost.QuitRequested && (frames < 0 || frame < frames); frame++)
+            {
+                input.BeforeFrame();
                 Boot.Frame();
+            }
             if (!EngineHost.QuitRequested)
             {
                 Console.WriteLine($"[start] {frame} frames run; closing the window");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Program.Tests
@@ -34,6 +35,59 @@ namespace Program.Tests
                 }, Assert.NotNull);
                 // No part of the scene or of the first screen threw on its way up.
                 Assert.Empty(exceptions);
+            }
+            finally
+            {
+                Start.Boot.Unload();
+            }
+        }
+
+        /// <summary>The README's session, line for line.</summary>
+        const string Session = @"wait 120
+look
+key Space
+wait 120
+look
+click FirstTimeSettings/confirmButton
+wait 300
+look
+click MainMenu/settingsButton/button
+wait 60
+look
+key Backspace
+wait 60
+click MainMenu/compendiumButton/button
+wait 120
+look
+key Backspace
+wait 120
+look
+";
+
+        [Fact]
+        public void TypedLinesTakeThePlayerFromTheTitleThroughTheMenus()
+        {
+            ScreenWorld.ToTitle();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            try
+            {
+                ScreenWorld.ReturningPlayer();
+                var output = new StringWriter();
+                var input = new Start.TypedInput(new StringReader(Session), output);
+                for (int frame = 0; frame < 3000 && !input.Done; frame++)
+                {
+                    input.BeforeFrame();
+                    Start.Boot.Frame();
+                }
+
+                Assert.True(input.Done);
+                // Each screen was looked at as the lines reached it, and the menu came back last.
+                string[] printed = output.ToString().Split(Environment.NewLine);
+                Assert.Equal(new[] { "IntroStart", "FirstTimeSettings", "MainMenu", "Settings, MainMenu", "Compendium, MainMenu", "MainMenu" },
+                    printed.Where(line => line.StartsWith("[look] screens: ")).Select(line => line.Substring(16)));
+                Assert.Contains("[look]   Settings/pauseDialog/creditsButton", printed);
+                Assert.Contains("[look]   Compendium/backButton", printed);
+                Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
             }
             finally
             {

@@ -98,7 +98,7 @@ namespace Program.Tests
             // The player presses the battle HUD's end turn button.
             GameScreen screen = AllGameManagers.Instance.GetGameScreen();
             Assert.True(UnityEngine.EngineHost.RunUntil(() => screen.IsInteractable() && ((Component)screen.GetEndTurnButton()).GetComponent<EndTurnUI>().Active, 600));
-            ScreenWorld.Click(screen.GetEndTurnButton());
+            TypedInput.Click(screen.GetEndTurnButton());
             Assert.True(UnityEngine.EngineHost.RunUntil(() => CombatWorld.Combat.GetTurnCount() == 2 && CombatWorld.Combat.ShouldShowEndTurnButton(), 3000));
 
             // The enemy's turn came between: the hero climbed a floor.

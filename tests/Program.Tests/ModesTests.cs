@@ -161,7 +161,7 @@ namespace Program.Tests
             try
             {
                 MainMenuScreen menu = ScreenWorld.ToMainMenu();
-                ScreenWorld.Click(ScreenWorld.Part<MainMenuButton>(menu, "soulSaviorButton").Button);
+                TypedInput.Click(ScreenWorld.Part<MainMenuButton>(menu, "soulSaviorButton").Button);
                 ScreenWorld.Frames(30);
 
                 Assert.False(ScreenWorld.Save.IsDlcInstalled(DLC.Railforged));

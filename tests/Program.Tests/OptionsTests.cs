@@ -6,6 +6,7 @@ using Start;
 using UnityEngine;
 using Xunit;
 using static Program.Tests.ScreenWorld;
+using static Start.TypedInput;
 
 namespace Program.Tests
 {

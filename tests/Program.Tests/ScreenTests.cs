@@ -11,6 +11,7 @@ using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
 using Xunit;
 using static Program.Tests.ScreenWorld;
+using static Start.TypedInput;
 
 namespace Program.Tests
 {

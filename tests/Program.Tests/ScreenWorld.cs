@@ -16,7 +16,6 @@ namespace Program.Tests
         public static SaveManager Save => Boot.Get<SaveManager>();
         public static PreferencesManager Preferences => Boot.Get<PreferencesManager>();
 
-        /// <summary>Boots; <paramref name="beforeFrames"/> sees the world before its first frame.</summary>
         /// <summary>The exceptions that the game logs from now on (the engine's log events go with the next boot).</summary>
         public static System.Collections.Generic.List<string> LoggedExceptions()
         {
@@ -29,6 +28,7 @@ namespace Program.Tests
             return exceptions;
         }
 
+        /// <summary>Boots; <paramref name="beforeFrames"/> sees the world before its first frame.</summary>
         public static void ToTitle(Action beforeFrames = null)
         {
             Boot.Start(Path.Combine(Path.GetTempPath(), "screen-test-" + Guid.NewGuid().ToString("N")));
@@ -70,23 +70,6 @@ namespace Program.Tests
             Boot.Frame();
             EngineHost.SetKey(key, false);
             Boot.Frame();
-        }
-
-        /// <summary>
-        /// A mouse click on a part of a screen: the part gets a drawn, hit-tested rect at the middle
-        /// of the screen (the scene's art), and the mouse goes there and clicks.
-        /// </summary>
-        public static void Click(Component part)
-        {
-            var rect = part.GetComponent<RectTransform>() ?? part.gameObject.AddComponent<RectTransform>();
-            rect.position = new Vector3(960f, 540f, 0f);
-            if (part.GetComponent<UnityEngine.UI.Graphic>() == null)
-                part.gameObject.AddComponent<UnityEngine.UI.Image>();
-            EngineHost.SetMousePosition(new Vector2(960f, 540f));
-            Boot.Frame();
-            Press(KeyCode.Mouse0);
-            // Off again, so that the next click's part is the only one under the mouse.
-            rect.position = new Vector3(-1000f, -1000f, 0f);
         }
 
         /// <summary>A part of a screen, as its scene sets it.</summary>

@@ -1,0 +1,212 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using LansaLix;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace Start
+{
+    /// <summary>
+    /// The player's hands and eyes: lines of text, read a line at a time on a thread of their own
+    /// so that the frames go on, each taken between frames once the line before it has had its
+    /// effect, and turned into the input that the engine takes from the devices:
+    /// key NAME, pad BUTTON, click PATH, type TEXT, wait N, look.
+    /// </summary>
+    public class TypedInput
+    {
+        static readonly Vector2 ScreenMiddle = new Vector2(960f, 540f);
+
+        readonly ConcurrentQueue<string> _lines = new ConcurrentQueue<string>();
+        readonly TextWriter _output;
+        volatile bool _ended;
+        IEnumerator _current;
+
+        /// <summary>Reads <paramref name="reader"/> to its end on a background thread; <paramref name="output"/> gets what look prints.</summary>
+        public TypedInput(TextReader reader, TextWriter output)
+        {
+            _output = output;
+            new Thread(() =>
+            {
+                for (string line; (line = reader.ReadLine()) != null;)
+                    _lines.Enqueue(line);
+                _ended = true;
+            }) { IsBackground = true, Name = "TypedInput" }.Start();
+        }
+
+        /// <summary>Every line has been read and has had its effect.</summary>
+        public bool Done => _ended && _current == null && _lines.IsEmpty;
+
+        /// <summary>Between frames: the line under way sets the input of the coming frame, or the next lines are taken.</summary>
+        public void BeforeFrame()
+        {
+            while (true)
+            {
+                if (_current != null && _current.MoveNext())
+                    return;
+                _current = null;
+                if (!_lines.TryDequeue(out string line))
+                    return;
+                _current = Run(line.Trim());
+            }
+        }
+
+        /// <summary>A line's input, a frame at a time (each yield lets a frame run).</summary>
+        IEnumerator Run(string line)
+        {
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space);
+            string rest = space < 0 ? string.Empty : line.Substring(space + 1).Trim();
+            switch (verb)
+            {
+                case "key" when Enum.TryParse(rest, true, out KeyCode key) && Enum.IsDefined(typeof(KeyCode), key):
+                    return Press(down => EngineHost.SetKey(key, down));
+                case "pad" when typeof(XInputDotNetPure.GamePadButtons).GetField(rest) != null || typeof(XInputDotNetPure.GamePadDPad).GetField(rest) != null:
+                    return Press(down => EngineHost.SetGamepadButton(0, rest, down));
+                case "wait" when int.TryParse(rest, out int frames) && frames >= 0:
+                    return Enumerable.Repeat<object>(null, frames).GetEnumerator();
+                case "click" when rest.Length > 0:
+                    if (Find(rest) is GameObject part)
+                        return ClickSteps(part.transform);
+                    _output.WriteLine($"[input] no part at {rest}");
+                    return null;
+                case "type" when rest.Length > 0:
+                    Type(line.Substring(space + 1));
+                    return null;
+                case "look" when rest.Length == 0:
+                    Look();
+                    return null;
+            }
+            _output.WriteLine(line.Length == 0 ? "[input] an empty line: nothing done" : $"[input] not a line that the start takes: {line}");
+            return null;
+        }
+
+        /// <summary>A key or button pressed for a frame and let go for the next.</summary>
+        static IEnumerator Press(Action<bool> set)
+        {
+            set(true);
+            yield return null;
+            set(false);
+            yield return null;
+        }
+
+        /// <summary>
+        /// A mouse click on a part of a screen: the part gets a drawn, hit-tested rect at the middle
+        /// of the screen (the scene's art), and the mouse goes there and clicks; the event system's
+        /// raycast finds it and hands the click to the game's UI.
+        /// </summary>
+        public static void Click(Component part)
+        {
+            for (IEnumerator steps = ClickSteps(part); steps.MoveNext();)
+                Boot.Frame();
+        }
+
+        static IEnumerator ClickSteps(Component part)
+        {
+            var rect = part.GetComponent<RectTransform>() ?? part.gameObject.AddComponent<RectTransform>();
+            rect.position = ScreenMiddle;
+            if (part.GetComponent<UnityEngine.UI.Graphic>() == null)
+                part.gameObject.AddComponent<UnityEngine.UI.Image>();
+            EngineHost.SetMousePosition(ScreenMiddle);
+            yield return null;
+            IEnumerator press = Press(down => EngineHost.SetKey(KeyCode.Mouse0, down));
+            while (press.MoveNext())
+                yield return null;
+            // Off again, so that the next click's part is the only one under the mouse.
+            rect.position = new Vector3(-1000f, -1000f, 0f);
+        }
+
+        /// <summary>The text goes into the input field that has the focus, as typed keys would.</summary>
+        void Type(string text)
+        {
+            GameObject selected = EventSystem.current?.currentSelectedGameObject;
+            TMPro.TMP_InputField field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().FirstOrDefault(f => f.isFocused);
+            if (field != null)
+                field.text += text;
+            else if (selected != null && selected.GetComponent<UnityEngine.UI.InputField>() is { } plain)
+                plain.text += text;
+            else
+                _output.WriteLine("[input] no input field has the focus");
+        }
+
+        /// <summary>The open screens, top first, as the screen manager keeps them; the loading screen while it shows.</summary>
+        static List<IScreen> OpenScreens()
+        {
+            var sorted = (IList)Boot.GetField(Boot.Get<ScreenManager>(), "activeScreensSorted");
+            return sorted.Cast<object>().Where(data => data != null).Select(data => (IScreen)Boot.GetField(data, "screen"))
+                .Where(screen => screen is Component c && c != null && (!(screen is LansaLix.Loading.LoadingScreen) || LansaLix.Loading.LoadingScreen.IsDisplaying())).ToList();
+        }
+
+        /// <summary>
+        /// The open screens top first, the selected part, and each active, interactable part that
+        /// can be clicked on the screens that take input (down to the first that blocks those beneath it).
+        /// </summary>
+        void Look()
+        {
+            List<IScreen> screens = OpenScreens();
+            _output.WriteLine("[look] screens: " + (screens.Count == 0 ? "none" : string.Join(", ", screens.Select(s => s.GetScreenName()))));
+            Component selected = InputManager.Inst?.GetSelectedGameUIComponent()?.component;
+            _output.WriteLine("[look] selected: " + (selected != null ? PathOf(selected.transform) : "none"));
+            foreach (IScreen screen in screens)
+            {
+                var seen = new HashSet<GameObject>();
+                foreach (IPointerClickHandler handler in ((Component)screen).transform.root.GetComponentsInChildren<IPointerClickHandler>())
+                {
+                    var part = (Behaviour)handler;
+                    if (!part.isActiveAndEnabled || part is UnityEngine.UI.Selectable { } selectable && !selectable.IsInteractable() || !seen.Add(part.gameObject))
+                        continue;
+                    string text = string.Join(" ", part.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t)));
+                    _output.WriteLine($"[look]   {PathOf(part.transform)}" + (text.Length > 0 ? $" \"{text}\"" : string.Empty));
+                }
+                if (screen.DoesBlockInteractions())
+                    break;
+            }
+        }
+
+        /// <summary>Names from the scene's root down.</summary>
+        static string PathOf(Transform t)
+        {
+            var names = new List<string>();
+            for (; t != null; t = t.parent)
+                names.Insert(0, NameOf(t));
+            return string.Join("/", names);
+        }
+
+        /// <summary>The object's name; a name that siblings share takes its place among them, as name[i].</summary>
+        static string NameOf(Transform t)
+        {
+            string name = t.gameObject.name;
+            if (t.parent == null)
+                return name;
+            var same = Children(t.parent).Where(c => c.gameObject.name == name).ToList();
+            return same.Count > 1 ? $"{name}[{same.IndexOf(t)}]" : name;
+        }
+
+        /// <summary>The active part at a path that look printed, on one of the open screens.</summary>
+        static GameObject Find(string path)
+        {
+            string[] names = path.Split('/');
+            foreach (IScreen screen in OpenScreens())
+            {
+                Transform t = ((Component)screen).transform.root;
+                if (t.gameObject.name != names[0])
+                    continue;
+                for (int i = 1; i < names.Length && t != null; i++)
+                    t = Children(t).FirstOrDefault(c => NameOf(c) == names[i]);
+                if (t != null && t.gameObject.activeInHierarchy)
+                    return t.gameObject;
+            }
+            return null;
+        }
+
+        static IEnumerable<Transform> Children(Transform parent)
+        {
+            for (int i = 0; i < parent.childCount; i++)
+                yield return parent.GetChild(i);
+        }
+    }
+}
