@@ -63,8 +63,8 @@ namespace Start
             string rest = space < 0 ? string.Empty : line.Substring(space + 1).Trim();
             switch (verb)
             {
-                case "key" when Enum.TryParse(rest, true, out KeyCode key) && Enum.IsDefined(typeof(KeyCode), key):
-                    return Press(down => EngineHost.SetKey(key, down));
+                case "key" when Keys(rest) is KeyCode[] keys:
+                    return Press(down => Array.ForEach(keys, key => EngineHost.SetKey(key, down)));
                 case "pad" when typeof(XInputDotNetPure.GamePadButtons).GetField(rest) != null || typeof(XInputDotNetPure.GamePadDPad).GetField(rest) != null:
                     return Press(down => EngineHost.SetGamepadButton(0, rest, down));
                 case "wait" when int.TryParse(rest, out int frames) && frames >= 0:
@@ -83,6 +83,19 @@ namespace Start
             }
             _output.WriteLine(line.Length == 0 ? "[input] an empty line: nothing done" : $"[input] not a line that the start takes: {line}");
             return null;
+        }
+
+        /// <summary>The keys of a key line: one name, or names joined by + pressed together (LeftControl+Return); null if one isn't a key.</summary>
+        static KeyCode[] Keys(string names)
+        {
+            var keys = new List<KeyCode>();
+            foreach (string name in names.Split('+'))
+            {
+                if (!Enum.TryParse(name.Trim(), true, out KeyCode key) || !Enum.IsDefined(typeof(KeyCode), key))
+                    return null;
+                keys.Add(key);
+            }
+            return keys.ToArray();
         }
 
         /// <summary>A key or button pressed for a frame and let go for the next.</summary>
@@ -120,7 +133,7 @@ namespace Start
             rect.position = new Vector3(-1000f, -1000f, 0f);
         }
 
-        /// <summary>The text goes into the input field that has the focus, as typed keys would.</summary>
+        /// <summary>The text goes into the input field that has the focus, as typed keys would; with none, it is typed on the keyboard (the GUI's text area with the focus takes it).</summary>
         void Type(string text)
         {
             GameObject selected = EventSystem.current?.currentSelectedGameObject;
@@ -130,7 +143,7 @@ namespace Start
             else if (selected != null && selected.GetComponent<UnityEngine.UI.InputField>() is { } plain)
                 plain.text += text;
             else
-                _output.WriteLine("[input] no input field has the focus");
+                EngineHost.TypeText(text);
         }
 
         /// <summary>The open screens, top first, as the screen manager keeps them; the loading screen while it shows.</summary>

@@ -68,6 +68,9 @@ namespace UnityEngine
 
         public static void SetMousePosition(Vector2 position) => Input.SetMousePosition(position);
 
+        /// <summary>Text typed on the keyboard, for the next frame.</summary>
+        public static void TypeText(string text) => Input.Type(text);
+
         /// <summary>Connects pad 0-3 if need be and presses (down) or lets go of one of its buttons (A, B, X, Y, Start, Back, LeftShoulder, RightShoulder, or the pad's Up, Down, Left, Right).</summary>
         public static void SetGamepadButton(int pad, string button, bool down) => XInputDotNetPure.GamePad.SetButton((XInputDotNetPure.PlayerIndex)pad, button, down);
 

@@ -1,5 +1,7 @@
-// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is never sent (nothing is drawn), so these calls lay out nothing and report no clicks.
+// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is sent each frame (a layout event, then a key event for each key pressed and each character typed), and the text area that has the focus takes the typed characters; nothing is drawn, so these calls lay out nothing and report no clicks.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -36,6 +38,7 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public Vector2 mousePosition { get; set; }
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
+        internal char character { get; set; }
     }
 
     public class GUIStyle
@@ -58,17 +61,67 @@ namespace UnityEngine
 
         public static bool enabled { get; set; } = true;
 
+        static string s_nextControlName;
+        static string s_focusedControl;
+
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => clientRect;
-        public static void SetNextControlName(string name) { }
-        public static void FocusControl(string name) { }
+        public static void SetNextControlName(string name) => s_nextControlName = name;
+        public static void FocusControl(string name) => s_focusedControl = name;
+
+        /// <summary>Whether the next control is the one with the focus (the name set for it goes with it).</summary>
+        internal static bool NextControlHasFocus()
+        {
+            bool focused = s_nextControlName != null && s_nextControlName == s_focusedControl;
+            s_nextControlName = null;
+            return focused;
+        }
+
+        /// <summary>
+        /// The frame's events, each sent to every OnGUI in turn, as the engine sends them: a
+        /// layout, then a key down for each key pressed (with the modifier keys held) and for each
+        /// character typed.
+        /// </summary>
+        internal static void SendEvents(Action onGUI)
+        {
+            EventModifiers modifiers = (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : EventModifiers.None)
+                | (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : EventModifiers.None);
+            var events = new List<Event> { new Event { type = EventType.Layout } };
+            events.AddRange(Input.KeysDown.Where(key => key < KeyCode.Mouse0).Select(key => new Event { type = EventType.KeyDown, keyCode = key, modifiers = modifiers }));
+            events.AddRange(Input.typed.Select(c => new Event { type = EventType.KeyDown, character = c, modifiers = modifiers }));
+            foreach (Event e in events)
+            {
+                Event.current = e;
+                onGUI();
+            }
+            Event.current = new Event();
+        }
     }
 
     public static class GUILayout
     {
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) => screenRect;
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => text;
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            func(id);
+            return screenRect;
+        }
+
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.NextControlHasFocus();
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            GUI.NextControlHasFocus();
+            return false;
+        }
+
+        /// <summary>The text, with the character typed (or the last one taken off by Backspace) when the area has the focus.</summary>
+        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            Event e = Event.current;
+            if (!GUI.NextControlHasFocus() || e.type != EventType.KeyDown)
+                return text;
+            if (e.character != '\0')
+                return text + e.character;
+            return e.keyCode == KeyCode.Backspace && !string.IsNullOrEmpty(text) ? text.Substring(0, text.Length - 1) : text;
+        }
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }

@@ -52,6 +52,7 @@ namespace UnityEngine
         static readonly System.Collections.Generic.HashSet<KeyCode> s_down = new System.Collections.Generic.HashSet<KeyCode>();
         static readonly System.Collections.Generic.HashSet<KeyCode> s_up = new System.Collections.Generic.HashSet<KeyCode>();
         static Vector3 s_mousePosition;
+        static string s_typed = "";
 
         public static Vector3 mousePosition => s_mousePosition;
         public static bool anyKeyDown => s_down.Count > 0;
@@ -76,11 +77,19 @@ namespace UnityEngine
 
         internal static void SetMousePosition(Vector2 position) => s_mousePosition = position;
 
+        /// <summary>The host types text on the keyboard; its characters come as the GUI's key events of the next frame.</summary>
+        internal static void Type(string text) => s_typed += text;
+
+        internal static string typed => s_typed;
+
+        internal static System.Collections.Generic.IEnumerable<KeyCode> KeysDown => s_down;
+
         /// <summary>The frame is over: presses and releases are no longer new.</summary>
         internal static void EndFrame()
         {
             s_down.Clear();
             s_up.Clear();
+            s_typed = "";
         }
 
         internal static void ResetDevices()

@@ -310,6 +310,7 @@ namespace UnityEngine
                 Step(c, Phase.Frame);
             MainThreadContext.ExecuteTasks();
             UpdatePass("LateUpdate");
+            GUI.SendEvents(() => UpdatePass("OnGUI"));
             foreach (Coroutine c in s_coroutines.ToArray())
                 if (c.m_wait == Coroutine.Wait.EndOfFrame)
                     Step(c, Phase.EndOfFrame);
