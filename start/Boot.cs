@@ -52,7 +52,45 @@ namespace Start
             (ScreenName.RelicChoice, ScreenManager.LoadScreenMode.Additive, typeof(RelicDraftScreen)),
             (ScreenName.Elixir, ScreenManager.LoadScreenMode.Additive, typeof(ElixirDraftScreen)),
             (ScreenName.GameOver, ScreenManager.LoadScreenMode.Single, typeof(GameOverScreen)),
+            // The run's way: its opening, the map's nodes and what they open, a battle's intro, and
+            // what follows the run. A screen that closes back to the one beneath it loads over it
+            // (full screen where the loading screen covers its coming and going); a screen that
+            // leads on by showing another replaces the one before.
+            (ScreenName.RunOpening, ScreenManager.LoadScreenMode.Additive, typeof(RunOpeningScreen)),
+            (ScreenName.RegionSelection, ScreenManager.LoadScreenMode.Single, typeof(RegionSelectionScreen)),
+            (ScreenName.Minimap, ScreenManager.LoadScreenMode.Additive, typeof(MinimapScreen)),
+            (ScreenName.BattleIntro, ScreenManager.LoadScreenMode.Single, typeof(BattleIntroScreen)),
+            (ScreenName.StoryEvent, ScreenManager.LoadScreenMode.Single, typeof(StoryEventScreen)),
+            (ScreenName.Merchant, ScreenManager.LoadScreenMode.AdditiveFullScreen, typeof(MerchantScreen)),
+            (ScreenName.ChampionUpgrade, ScreenManager.LoadScreenMode.AdditiveFullScreen, typeof(ChampionUpgradeScreen)),
+            (ScreenName.DragonsHoard, ScreenManager.LoadScreenMode.Additive, typeof(DragonsHoardScreen)),
+            (ScreenName.EndlessMutatorDraft, ScreenManager.LoadScreenMode.Additive, typeof(EndlessMutatorDraftScreen)),
+            (ScreenName.Unlock, ScreenManager.LoadScreenMode.Additive, typeof(UnlockScreen)),
+            (ScreenName.RunSummary, ScreenManager.LoadScreenMode.AdditiveFullScreen, typeof(RunSummaryScreen)),
+            (ScreenName.DemoUpsell, ScreenManager.LoadScreenMode.Additive, typeof(DemoUpsellScreen)),
+            // The main menu's and the pause menu's screens.
+            (ScreenName.RunHistory, ScreenManager.LoadScreenMode.Single, typeof(RunHistoryScreen)),
+            (ScreenName.TrainCosmetics, ScreenManager.LoadScreenMode.Single, typeof(TrainCosmeticsScreen)),
+            (ScreenName.ChallengeProgress, ScreenManager.LoadScreenMode.Single, typeof(ChallengeProgressScreen)),
+            (ScreenName.ChallengeDetails, ScreenManager.LoadScreenMode.Single, typeof(ChallengeDetailsScreen)),
+            (ScreenName.ChallengeOverview, ScreenManager.LoadScreenMode.Single, typeof(ChallengeOverviewScreen)),
+            (ScreenName.CharacterDialogue, ScreenManager.LoadScreenMode.Additive, typeof(CharacterDialogueScreen)),
+            (ScreenName.FeedbackEntry, ScreenManager.LoadScreenMode.Additive, typeof(FeedbackEntryUI)),
+            (ScreenName.FeedbackReply, ScreenManager.LoadScreenMode.Additive, typeof(FeedbackReplyScreen)),
+            (ScreenName.SafeZoneIntro, ScreenManager.LoadScreenMode.Single, typeof(SafeZoneIntroScreen)),
+            (ScreenName.SafeZoneAdjust, ScreenManager.LoadScreenMode.Additive, typeof(SafeZoneAdjustScreen)),
+            (ScreenName.Cheat, ScreenManager.LoadScreenMode.Additive, typeof(CheatScreen)),
+            // The add-on's screens, which its owners reach from the main menu.
+            (ScreenName.SoulSavior, ScreenManager.LoadScreenMode.Single, typeof(SoulSaviorScreen)),
+            (ScreenName.Soulforge, ScreenManager.LoadScreenMode.Single, typeof(SoulforgeScreen)),
+            (ScreenName.SoulSaviorRunSetup, ScreenManager.LoadScreenMode.Single, typeof(SoulSaviorRunSetupScreen)),
+            (ScreenName.SoulSaviorMap, ScreenManager.LoadScreenMode.Single, typeof(SoulSaviorMapScreen)),
+            (ScreenName.SoulSaviorRunOpening, ScreenManager.LoadScreenMode.Additive, typeof(RunOpeningSoulSaviorScreen)),
+            (ScreenName.SoulProgression, ScreenManager.LoadScreenMode.Additive, typeof(SoulProgressionScreen)),
         };
+
+        /// <summary>The screens whose scenes go when they close: each visit of a merchant starts from the merchant it's given.</summary>
+        static readonly HashSet<ScreenName> UnloadedOnClose = new HashSet<ScreenName> { ScreenName.Merchant };
 
         /// <summary>The boot scene's objects, one of each type, in the order they start.</summary>
         static readonly List<Component> s_scene = new List<Component>();
@@ -121,6 +159,12 @@ namespace Start
             Asset<FmvPathsData>();
             Asset<DialogueCollectionData>();
             Asset<BundlesAlwaysLoaded>();
+            // The icons of the covenant levels that the run info of the after-run and challenge screens shows.
+            Asset<ChallengeCovenantDisplayData>();
+            // The minimap's layout of the run's sections.
+            Asset<MapDisplayData>();
+            // The order of the train cosmetics screen's room styles.
+            Asset<TrainRoomCosmeticsSortData>();
             var languages = ScriptableObject.CreateInstance<LanguageSourceAsset>();
             languages.mSource.mLanguages.Add(new LanguageData { Name = "English", Code = "en" });
             EngineHost.RegisterAsset("I2Languages", languages);
@@ -167,6 +211,10 @@ namespace Start
             handCanvas.worldCamera = new GameObject("UICamera").AddComponent<Camera>();
             handCanvas.worldCamera.transform.SetParent(handCanvas.transform);
             Add<PopupNotificationManagerScreenSpace>();
+            // The HUD's manager of the rewards that fly to it, and its animator of the cards that
+            // rewards add or upgrade: parts that stay loaded, as the boot does.
+            Add<FloatingRewardManager>();
+            Add<CardAnimator>();
             // The draft screens register once the asset loading manager is there (CanRegister), and
             // set up at once with the managers above.
             Add<AssetLoadingManager>();
@@ -184,6 +232,8 @@ namespace Start
             Placeholders(Get<CardTrailManager>());
             Placeholders(Get<HandUI>());
             Placeholders(Get<PopupNotificationManagerScreenSpace>());
+            Placeholders(Get<FloatingRewardManager>());
+            Placeholders(Get<CardAnimator>());
             BattleScene(battleParts, trainData, roomData);
             SetScreenScenes(Get<ScreenManager>());
             SceneManager.sceneLoaded += LoadScreenScene;
@@ -211,6 +261,7 @@ namespace Start
             s_objects.Clear();
             s_scene.Clear();
             s_assets.Clear();
+            ScreenSceneMade = null;
         }
 
         /// <summary>One frame, then a wait that keeps frames to the engine's rate of 60 a second (the game's file tasks run on the clock).</summary>
@@ -298,6 +349,7 @@ namespace Start
             { (typeof(MainMenuScreen), "startRunOptionsDialog"), typeof(StartRunOptionsDialog) },
             { (typeof(Dialog), "transition"), typeof(ScreenFadeTransition) },
             { (typeof(UIScreen), "screenTransition"), typeof(ScreenFadeTransition) },
+            { (typeof(GameModeOptionsDialog), "screenTransition"), typeof(ScreenFadeTransition) },
         };
 
         /// <summary>The prefabs that a screen's scene references: a template (kept inactive) of the game's class that the field names.</summary>
@@ -309,6 +361,8 @@ namespace Start
             (typeof(CompendiumSectionCards), "cardPrefab"),
             (typeof(PopupNotificationManagerBase), "notificationPrefab"),
             (typeof(TooltipContainer), "tooltipsPrefab"),
+            (typeof(FloatingRewardManager), "floatingRewardPrefab"),
+            (typeof(CardAnimator), "cardPrefab"),
         };
 
         /// <summary>The prefabs and parts that a field names as a GameObject, by the component of the game's that they carry.</summary>
@@ -325,6 +379,19 @@ namespace Start
         {
             (typeof(GameScreen), "victoryUI"),
             (typeof(Chatter), "expressionExampleObject"),
+            (typeof(ChallengeDetailsAndLaunchUI), "challengeRewardsUI"),
+        };
+
+        /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (with no HUD up to fly to, such a reward lands at once).</summary>
+        static readonly HashSet<(Type owner, string field)> EmptyParts = new HashSet<(Type, string)>
+        {
+            (typeof(RewardDetailsUI), "genericRewardUI"),
+        };
+
+        /// <summary>The parts of a screen's scene that provide for others and are the scene's own (the boot scene holds the managers).</summary>
+        static readonly HashSet<(Type owner, string field)> OwnProviders = new HashSet<(Type, string)>
+        {
+            (typeof(ChampionUpgradeScreen), "merchantCharacterUI"),
         };
 
         /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
@@ -345,12 +412,42 @@ namespace Start
             { typeof(CardUI), new[] { typeof(RectTransform), typeof(GameUISelectableButton) } },
             // The deck screen's card grid is the content of its scroll view.
             { typeof(UnityEngine.UI.GridLayoutGroup), new[] { typeof(UnityEngine.UI.ScrollRect) } },
+            // The things that the player picks on the map and in the drafts are selectables.
+            { typeof(MapNodeUI), new[] { typeof(GameUISelectableButton) } },
+            { typeof(MapBattleNodeUI), new[] { typeof(GameUISelectableButton) } },
+            { typeof(RelicInfoUI), new[] { typeof(GameUISelectableButton) } },
+            { typeof(EndlessMutatorPairUI), new[] { typeof(GameUISelectableButton) } },
+            // An effect plays its particles.
+            { typeof(VFXData), new[] { typeof(ParticleSystem) } },
+            // A panel that moves between places does so in its rect.
+            { typeof(TransformResizer), new[] { typeof(RectTransform) } },
+            // A label that fits its text is the text's, in a rect.
+            { typeof(MultilineTextFitter), new[] { typeof(RectTransform), typeof(TMPro.TextMeshProUGUI) } },
+            // The screens that animate their coming and going.
+            { typeof(BattleIntroScreen), new[] { typeof(Animator) } },
+            { typeof(StoryEventScreen), new[] { typeof(Animator) } },
+        };
+
+        /// <summary>The values that a part of a screen's scene has there, by its class, as JSON.</summary>
+        static readonly Dictionary<Type, string> PartValues = new Dictionary<Type, string>
+        {
+            // The places that a panel moves between.
+            { typeof(TransformResizer), "{\"storedDimensions\":[{\"name\":\"default\"},{\"name\":\"left\"},{\"name\":\"right\"}]}" },
+            // A page of the run history.
+            { typeof(RunHistoryUI), "{\"maxRows\":10}" },
+            // A track of the map: a straight line up through its section.
+            { typeof(PathCreation.PathCreator), "{\"points\":[{\"x\":0,\"y\":0,\"z\":0},{\"x\":0,\"y\":100,\"z\":0}]}" },
         };
 
         /// <summary>The parts of a screen's scene that the screen lays out by their rect.</summary>
         static readonly HashSet<(Type owner, string field)> RectParts = new HashSet<(Type, string)>
         {
             (typeof(CovenantRankMeter), "fillImage"),
+            (typeof(MapTrain), "trainImage"),
+            (typeof(MapTrain), "emoteImage"),
+            (typeof(MeterUI), "meterFill"),
+            (typeof(GameOverScreen), "battleScoresContainer"),
+            (typeof(GameOverScreen), "battleScoresSlider"),
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
@@ -366,6 +463,13 @@ namespace Start
             { (typeof(SpriteSwapper), "sprites"), 2 },
             { (typeof(RoomUI), "trainRoomAttachmentDisplays"), 1 },
             { (typeof(CovenantRankMeter), "labelTransforms"), 11 },
+            // A reward's slot.
+            { (typeof(RewardScreen), "rewardDetailsUIs"), 1 },
+            // A section of the map: a track for each branch, and three places for nodes on each branch and shared.
+            { (typeof(MapSection), "trainPaths"), 3 },
+            { (typeof(MapSection), "leftMapNodes"), 3 },
+            { (typeof(MapSection), "rightMapNodes"), 3 },
+            { (typeof(MapSection), "sharedMapNodes"), 3 },
         };
 
         /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
@@ -374,6 +478,18 @@ namespace Start
             { (typeof(KeyMappingScreen), "layout"), new[] { typeof(KeyMappingRow) } },
             { (typeof(GameUISelectableDropdown), "dropdownList"), new[] { typeof(SettableLabel), typeof(GameUISelectableButton) } },
             { (typeof(CompendiumRelicCollection), "relicRoot"), new[] { typeof(CompendiumRelicUI) } },
+            { (typeof(GameOverScreen), "battleScoresContainer"), new[] { typeof(BattleScoreUI) } },
+            { (typeof(UnlockScreen), "progressDisplay"), new[] { typeof(SpriteSwapper) } },
+            { (typeof(CardDraftScreen), "itemLayout"), new[] { typeof(CardUI) } },
+            { (typeof(RelicDraftScreen), "itemLayout"), new[] { typeof(RelicInfoUI) } },
+            { (typeof(EndlessMutatorDraftScreen), "itemLayout"), new[] { typeof(EndlessMutatorPairUI) } },
+            { (typeof(ChampionUpgradeScreen), "optionsLayoutGroup"), new[] { typeof(UpgradeCardChoiceItem) } },
+            { (typeof(DragonsHoardScreen), "rewardsContainer"), new[] { typeof(RewardItemUI) } },
+            { (typeof(RunHistoryUI), "rowsRoot"), new[] { typeof(RunHistoryEntryUI) } },
+            { (typeof(TrainCosmeticRoomSelectionUI), "roomLayoutGroup"), new[] { typeof(TrainCosmeticRoomSelectionItemUI) } },
+            { (typeof(MinimapScreen), "sectionLayout"), new[] { typeof(MinimapSection) } },
+            { (typeof(MinimapSection), "leftNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
+            { (typeof(MinimapSection), "rightNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
         };
 
         /// <summary>
@@ -422,14 +538,13 @@ namespace Start
                         }
                         var item = new GameObject(field.Name + i);
                         item.transform.SetParent(owner.transform);
-                        Component itemPart = item.AddComponent(itemType);
-                        Deserialize(itemPart);
+                        Component itemPart = ScenePart(item, itemType);
                         list.Add(itemPart);
                         Placeholders(itemPart, depth + 1, prefabRoot);
                     }
                     continue;
                 }
-                if (field.GetValue(owner) is UnityEngine.Object set && set != null)
+                if (field.GetValue(owner) is UnityEngine.Object set && set != null || EmptyParts.Contains((owner.GetType(), field.Name)))
                     continue;
                 if (SharedParts.TryGetValue((owner.GetType(), field.Name), out string shared))
                 {
@@ -452,7 +567,7 @@ namespace Start
                 if (type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
                     continue;
                 // A manager is the scene's own: a second one would register itself in its place.
-                if (typeof(IProvider).IsAssignableFrom(type))
+                if (typeof(IProvider).IsAssignableFrom(type) && !OwnProviders.Contains((owner.GetType(), field.Name)))
                     continue;
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
@@ -479,12 +594,14 @@ namespace Start
                     ListView(owner, field, go, depth);
                     continue;
                 }
-                if (RectParts.Contains((owner.GetType(), field.Name)))
+                if (RectParts.Contains((owner.GetType(), field.Name)) || RectParts.Contains((field.DeclaringType, field.Name)))
                     go.AddComponent<RectTransform>();
                 if (PartsBeside.TryGetValue(type, out Type[] besideTypes))
                     foreach (Type besideType in besideTypes)
                         Deserialize(go.AddComponent(besideType));
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
+                if (PartValues.TryGetValue(type, out string values))
+                    JsonUtility.FromJsonOverwrite(values, part);
                 field.SetValue(owner, carrier ? (object)part.gameObject : part);
                 // A prefab references assets only, and its own parts.
                 Wire(part, prefab || prefabRoot != null);
@@ -523,11 +640,27 @@ namespace Start
             var view = new GameObject(viewTypes[0].Name);
             view.transform.SetParent(list.transform);
             foreach (Type viewType in viewTypes)
-            {
-                Component viewPart = view.AddComponent(viewType);
-                Deserialize(viewPart);
-                Placeholders(viewPart, depth + 1);
-            }
+                Placeholders(ScenePart(view, viewType), depth + 1);
+        }
+
+        /// <summary>
+        /// A part that a list of a screen's scene holds: laid out in a rect, with the
+        /// components that its class has beside it, its scene values, and its references.
+        /// </summary>
+        static Component ScenePart(GameObject go, Type type)
+        {
+            if (!(go.transform is RectTransform))
+                go.AddComponent<RectTransform>();
+            if (typeof(Transform).IsAssignableFrom(type))
+                return go.transform;
+            if (PartsBeside.TryGetValue(type, out Type[] besideTypes))
+                foreach (Type besideType in besideTypes.Where(t => go.GetComponent(t) == null))
+                    Deserialize(go.AddComponent(besideType));
+            Component part = go.AddComponent(type);
+            if (PartValues.TryGetValue(type, out string values))
+                JsonUtility.FromJsonOverwrite(values, part);
+            Wire(part);
+            return part;
         }
 
         /// <summary>The screen scenes that ScreenManager loads by name, as its scene entry lists them.</summary>
@@ -542,12 +675,28 @@ namespace Start
                 SetField(entry, "name", name);
                 SetField(entry, "loadMode", mode);
                 SetField(entry, "sceneName", name.ToString());
+                SetField(entry, "alwaysUnload", UnloadedOnClose.Contains(name));
                 list.Add(entry);
             }
             field.SetValue(screenManager, list);
         }
 
-        /// <summary>A screen scene holds a canvas with the screen on it.</summary>
+        /// <summary>
+        /// What a test adds to a screen's scene beyond what the boot makes, before the scene wakes
+        /// (the screen is handed on). The next boot clears it.
+        /// </summary>
+        public static event Action<Component> ScreenSceneMade;
+
+        /// <summary>The parts of some screens' scenes that lie beyond the tables above, laid out as the scene lays them.</summary>
+        static readonly Dictionary<Type, Action<Component>> SceneLayouts = new Dictionary<Type, Action<Component>>
+        {
+            { typeof(MapScreen), screen => MapSections((MapScreen)screen) },
+            { typeof(MinimapScreen), screen => MinimapSections((MinimapScreen)screen) },
+            { typeof(ChallengeProgressScreen), screen => ChallengeNodes((ChallengeProgressScreen)screen) },
+            { typeof(TrainCosmeticsScreen), screen => RoomStyles() },
+        };
+
+        /// <summary>A screen scene holds a canvas with the screen in it, laid out in the canvas's rect.</summary>
         static void LoadScreenScene(Scene scene, LoadSceneMode mode)
         {
             foreach (var (name, _, screen) in ScreenScenes)
@@ -559,15 +708,22 @@ namespace Start
                 s_objects.Add(go);
                 SceneManager.MoveGameObjectToScene(go, scene);
                 go.AddComponent<Canvas>();
+                go.AddComponent<UnityEngine.UI.CanvasScaler>();
                 go.AddComponent<UnityEngine.UI.GraphicRaycaster>();
-                Component component = go.AddComponent(screen);
+                var screenObject = new GameObject(screen.Name);
+                screenObject.AddComponent<RectTransform>();
+                screenObject.transform.SetParent(go.transform);
+                if (PartsBeside.TryGetValue(screen, out Type[] screenBeside))
+                    foreach (Type besideType in screenBeside)
+                        Deserialize(screenObject.AddComponent(besideType));
+                Component component = screenObject.AddComponent(screen);
                 if (component is GameScreen game)
                     GameScene(game);
                 Wire(component);
                 foreach (var (partType, json, viewType) in ChildParts.TryGetValue(screen, out var parts) ? parts : Array.Empty<(Type, string, Type)>())
                 {
                     Component part = new GameObject(partType.Name).AddComponent(partType);
-                    part.transform.SetParent(go.transform);
+                    part.transform.SetParent(component.transform);
                     JsonUtility.FromJsonOverwrite(json, part);
                     Deserialize(part);
                     // A part's field that names the component beside it points at that one.
@@ -579,9 +735,12 @@ namespace Start
                         ListView(part.gameObject, new[] { viewType }, 1);
                 }
                 Placeholders(component);
+                if (SceneLayouts.TryGetValue(screen, out var layout))
+                    layout(component);
                 // A video screen names the file that it plays (nothing is decoded).
                 if (component is FmvScreen fmv)
                     fmv.SetFmv(name + ".mp4");
+                ScreenSceneMade?.Invoke(component);
                 go.SetActive(true);
             }
         }
@@ -718,6 +877,59 @@ namespace Start
             }
         }
 
+        /// <summary>
+        /// The map's sections, as its scene lays them out: one a distance of the run, and the last
+        /// one (the true final boss), each with its tracks, its places for nodes and its battle
+        /// nodes; the train on the map's path, and the hidden objects of the map's closing animations.
+        /// </summary>
+        static void MapSections(MapScreen map)
+        {
+            object finale = GetField(map, "vfxFinalBattleData");
+            foreach (FieldInfo field in finale.GetType().GetFields())
+                if (field.FieldType == typeof(GameObject))
+                {
+                    var animation = new GameObject(field.Name);
+                    animation.SetActive(false);
+                    animation.transform.SetParent(map.transform);
+                    field.SetValue(finale, animation);
+                }
+            SetField(GetField(map, "playerTrain"), "path", GetField(map, "mapPath"));
+            var root = (Transform)GetField(map, "sectionsRoot");
+            for (int i = 0; i <= Shared<BalanceData>().GetRunData().GetNumDistances(); i++)
+                New<MapSection>(root);
+        }
+
+        /// <summary>The minimap's layout of the run's sections: one for each section of the map, laying its nodes out in three slots on each branch.</summary>
+        static void MinimapSections(MinimapScreen minimap)
+        {
+            var sections = (List<MapDisplayData.SectionDisplayData>)GetField(GetField(minimap, "mapDisplayData"), "sectionDisplayData");
+            for (int i = sections.Count; i <= Shared<BalanceData>().GetRunData().GetNumDistances(); i++)
+                sections.Add(JsonUtility.FromJson<MapDisplayData.SectionDisplayData>("{\"leftNodeSlotOrder\":\"1,2,3\",\"rightNodeSlotOrder\":\"1,2,3\"}"));
+        }
+
+        /// <summary>
+        /// The challenge portal's nodes: one for each of the game's expert challenges, in the
+        /// standard set (the echoes' set holds none); the first is open from the start.
+        /// </summary>
+        static void ChallengeNodes(ChallengeProgressScreen portal)
+        {
+            var nodes = (GameObject)GetField(GetField(portal, "challengeSelectionUI"), "challengeNodesContainer");
+            var challenges = (List<SpChallengeData>)GetField(Shared<BalanceData>(), "spChallenges");
+            for (int i = 0; i < challenges.Count; i++)
+                New<ChallengeNode>(nodes.transform, node =>
+                {
+                    SetField(node, "challenge", challenges[i]);
+                    SetField(node, "isAlwaysUnlocked", i == 0);
+                });
+        }
+
+        /// <summary>The order of the train cosmetics screen's room styles holds each of the game's rooms.</summary>
+        static void RoomStyles()
+        {
+            var styles = (List<RoomData>)GetField(Shared<TrainRoomCosmeticsSortData>(), "trainRoomCosmeticDatas");
+            styles.AddRange(Shared<AllGameData>().GetAllRoomData().Except(styles).ToList());
+        }
+
         /// <summary>The data's prefab, registered as the asset that its reference names (a key made from the data's id).</summary>
         static T Registered<T>(T data, GameObject prefab) where T : ScriptableObject
         {
@@ -761,6 +973,9 @@ namespace Start
         {
             var go = new GameObject(type.Name);
             go.SetActive(false);
+            // An object of a UI is laid out in a rect, as its parent is.
+            if (parent is RectTransform)
+                go.AddComponent<RectTransform>();
             go.transform.SetParent(parent);
             Component component = Part(go.AddComponent(type));
             setUp?.Invoke(component);

@@ -21,27 +21,6 @@ namespace Program.Tests
             Boot.SetField(scoring, "scoresPerLevelCompleted", new[] { 100f, 300f });
             Boot.SetField(scoring, "scoresPerCoinsPerLevelCompleted", new[] { 0.5f, 0.5f });
             Boot.SetField(scoring, "maxCoinScore", 1000);
-            Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
-            RunWorld.ScreenScene<GameOverScreen>(ScreenName.GameOver, parts: GameData);
-            RunWorld.ScreenScene<RunSummaryScreen>(ScreenName.RunSummary, ScreenManager.LoadScreenMode.Single, GameData);
-            RunWorld.ScreenScene<UnlockScreen>(ScreenName.Unlock, parts: GameData);
-        }
-
-        /// <summary>What a screen's parts have in its scene: their rects, and the game's data that the covenant icons, the scores and the history rows name.</summary>
-        static void GameData(UnityEngine.Component screen)
-        {
-            // Its graphics, layouts and sliders are laid out in the scene's rects.
-            foreach (var part in screen.GetComponentsInChildren<UnityEngine.EventSystems.UIBehaviour>(true))
-                if (part is UnityEngine.UI.Graphic || part is UnityEngine.UI.LayoutGroup || part is UnityEngine.UI.Slider)
-                    part.gameObject.AddComponent<UnityEngine.RectTransform>();
-            foreach (var covenant in screen.GetComponentsInChildren<ChallengeCovenantUI>(true))
-                Boot.SetField(covenant, "allGameData", RunWorld.Data);
-            foreach (var row in screen.GetComponentsInChildren<RunHistoryEntryUI>(true))
-                Boot.SetField(row, "allGameData", RunWorld.Data);
-            foreach (var score in screen.GetComponentsInChildren<ScoreModifierDisplay>(true))
-                Boot.SetField(score, "balanceData", RunWorld.Balance);
-            foreach (var score in screen.GetComponentsInChildren<CurrencyScoreRow>(true))
-                Boot.SetField(score, "balanceData", RunWorld.Balance);
         }
 
         /// <summary>The run is won at its last battle; the game over screen comes up.</summary>
@@ -77,11 +56,13 @@ namespace Program.Tests
                     continue;
                 }
                 var unlock = RunWorld.Screen<UnlockScreen>(ScreenName.Unlock);
-                var items = new List<UnlockScreen.UnlockDisplayData>((List<UnlockScreen.UnlockDisplayData>)Boot.GetField(unlock, "unlockedItems"));
+                var batch = (List<UnlockScreen.UnlockDisplayData>)Boot.GetField(unlock, "unlockedItems");
+                var items = new List<UnlockScreen.UnlockDisplayData>(batch);
                 shown.AddRange(items);
                 foreach (var _ in items)
                     RunWorld.Click(unlock, "collectButton");
-                Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Unlock)));
+                // The screen closes, or shows the next batch at once.
+                Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Unlock) || Boot.GetField(unlock, "unlockedItems") != batch));
             }
             return shown;
         }
@@ -99,7 +80,8 @@ namespace Program.Tests
             var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
             var details = Boot.GetField(summary, "summaryDetailsUI");
             Assert.Equal("150", ((TMPro.TextMeshProUGUI)Boot.GetField(details, "scoreLabel")).text);
-            Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.GameOver));
+            // It covers the game over screen, to which it closes.
+            Assert.Equal(ScreenName.RunSummary, RunWorld.Screens.GetTopFullScreen());
         }
 
         [Fact]
@@ -143,14 +125,6 @@ namespace Program.Tests
         public void TheRunHistoryListsAPastRunAndOpensItsSummary()
         {
             Start();
-            RunWorld.ScreenScene<RunHistoryScreen>(ScreenName.RunHistory, ScreenManager.LoadScreenMode.Single, history =>
-            {
-                // The list's page of ten rows, and the row that its scene holds for the list to copy.
-                var ui = Boot.GetField(history, "runHistoryUI");
-                Boot.SetField(ui, "maxRows", 10);
-                RunWorld.Part<RunHistoryEntryUI>((UnityEngine.Component)Boot.GetField(ui, "rowsRoot"));
-                GameData(history);
-            });
             RunWorld.StartRun();
             RunWorld.Save.SetGold(80);
             // The run ends: it goes into the local history (as SendToNetwork does before its upload, which has no server here).
@@ -181,7 +155,6 @@ namespace Program.Tests
         public void AStoryEventOnTheMapIsVisitedAndLeadsBackToTheMap()
         {
             Start();
-            RunWorld.ScreenScene<StoryEventScreen>(ScreenName.StoryEvent, ScreenManager.LoadScreenMode.Single, story => story.gameObject.AddComponent<UnityEngine.Animator>());
             var storyEvent = RunWorld.Asset<StoryEventData>("Here");
             Boot.SetField(storyEvent, "priorityTicketCount", 50);
             Boot.SetField(storyEvent, "knotName", "Here");
@@ -212,22 +185,6 @@ namespace Program.Tests
         public void TheMinimapShowsEachSectionOfTheRunWithItsNodesAndCloses()
         {
             Start();
-            RunWorld.ScreenScene<MinimapScreen>(ScreenName.Minimap, parts: minimap =>
-            {
-                // A section a distance and the last, each laying its nodes out in three slots; the section that the list copies.
-                var display = (MapDisplayData)Boot.GetField(minimap, "mapDisplayData");
-                for (int i = 0; i <= RunWorld.Run.GetNumDistances(); i++)
-                {
-                    var section = Boot.Deserialized(new MapDisplayData.SectionDisplayData());
-                    Boot.SetField(section, "leftNodeSlotOrder", "1,2,3");
-                    Boot.SetField(section, "rightNodeSlotOrder", "1,2,3");
-                    RunWorld.List<MapDisplayData.SectionDisplayData>(display, "sectionDisplayData").Add(section);
-                }
-                var view = RunWorld.Part<MinimapSection>((UnityEngine.Component)Boot.GetField(minimap, "sectionLayout"));
-                foreach (string layout in new[] { "leftNodeLayout", "rightNodeLayout" })
-                    RunWorld.Part<MinimapNodeMarker>((UnityEngine.Component)Boot.GetField(view, layout));
-                GameData(minimap);
-            });
             RunWorld.StartRun();
 
             // The HUD's minimap button.
@@ -255,16 +212,6 @@ namespace Program.Tests
             var fancy = RunWorld.Asset<RoomData>("FancyRoom");
             RunWorld.List<RoomData>(RunWorld.Data, "roomDatas").Add(fancy);
             Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
-            RunWorld.ScreenScene<TrainCosmeticsScreen>(ScreenName.TrainCosmetics, ScreenManager.LoadScreenMode.Single, cosmetics =>
-            {
-                // The room styles' dialog lists the styles in its sort order, from the one row its scene holds.
-                var dialog = Boot.GetField(cosmetics, "roomSelectionDialog");
-                var styles = RunWorld.Asset<TrainRoomCosmeticsSortData>(null);
-                RunWorld.List<RoomData>(styles, "trainRoomCosmeticDatas").AddRange(new[] { defaultRoom, fancy });
-                Boot.SetField(dialog, "trainRoomCosmeticsSortData", styles);
-                RunWorld.Part<TrainCosmeticRoomSelectionItemUI>((UnityEngine.Component)Boot.GetField(dialog, "roomLayoutGroup"));
-                GameData(cosmetics);
-            });
             var submit = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit));
 
             // From the main menu's train button: the top room's edit button, then the fancy style.
@@ -285,7 +232,6 @@ namespace Program.Tests
         public void ACharactersDialoguePlaysPhraseByPhraseAndIsRecordedAsHeard()
         {
             Start();
-            RunWorld.ScreenScene<CharacterDialogueScreen>(ScreenName.CharacterDialogue);
             var dialogue = RunWorld.Asset<LansaLix.DialogueData>("Greeting");
             var phrases = RunWorld.List<LansaLix.DialoguePhrase>(dialogue, "phrases");
             phrases.Add(new LansaLix.DialoguePhrase("Hello.", "Conductor", new List<LansaLix.DialogueCommand>()));

@@ -39,6 +39,8 @@ namespace Program.Tests
         {
             var data = Boot.Deserialized(ScriptableObject.CreateInstance<CardData>());
             JsonUtility.FromJsonOverwrite(json, data);
+            // The game finds it among its cards (the HUD's card animator plays its upgrades from there).
+            ((System.Collections.Generic.List<CardData>)Boot.GetField(Save.GetAllGameData(), "cardDatas")).Add(data);
             return data;
         }
 

@@ -11,46 +11,14 @@ namespace Program.Tests
     /// <summary>The game's modes beyond the plain run: the first run, endless, the Dragon's Hoard, Soul Savior.</summary>
     public class ModesTests : System.IDisposable
     {
-        public void Dispose()
-        {
-            if (s_cardAnimator != null)
-                Object.DestroyImmediate(s_cardAnimator);
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= SceneParts;
-            RunWorld.Unload();
-        }
-
-        /// <summary>
-        /// What the screens' scenes hold beside their parts: the covenant level's icons that their
-        /// run info shows, from the game's data, and a rect for each of their graphics and layouts.
-        /// </summary>
-        static void SceneArt()
-        {
-            Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += SceneParts;
-        }
-
-        static void SceneParts(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
-        {
-            foreach (GameObject root in scene.GetRootGameObjects())
-            {
-                foreach (ChallengeCovenantUI covenant in root.GetComponentsInChildren<ChallengeCovenantUI>(true))
-                    Boot.SetField(covenant, "allGameData", RunWorld.Data);
-                foreach (Component part in root.GetComponentsInChildren<Component>(true))
-                    if ((part is Graphic || part is LayoutGroup) && part.GetComponent<RectTransform>() == null)
-                        part.gameObject.AddComponent<RectTransform>();
-            }
-        }
+        public void Dispose() => RunWorld.Unload();
 
         static SaveManager Save => RunWorld.Save;
 
-        /// <summary>The hoard's screen, with one loot level of the given rewards for each amount up to the cap.</summary>
+        /// <summary>The hoard's screen names one loot level of the given rewards for each amount up to the cap.</summary>
         static void HoardScreen(params RewardNodeData[] lootLevels)
         {
-            RunWorld.ScreenScene<DragonsHoardScreen>(ScreenName.DragonsHoard, parts: screen =>
-            {
-                RunWorld.List<RewardNodeData>(screen, "dragonsHoardRewardsNodeList").AddRange(lootLevels);
-                RunWorld.Part<RewardItemUI>((Component)Boot.GetField(screen, "rewardsContainer"));
-            });
+            RunWorld.SceneParts<DragonsHoardScreen>(screen => RunWorld.List<RewardNodeData>(screen, "dragonsHoardRewardsNodeList").AddRange(lootLevels));
         }
 
         static void Grant(GrantableRewardData reward, System.Action done = null)
@@ -118,29 +86,6 @@ namespace Program.Tests
             RunWorld.List<MutatorData>(challenge, "mutators").Add(RunWorld.Mutator("ChallengeMutator"));
             RunWorld.List<SpChallengeData>(RunWorld.Data, "spChallengeDatas").Add(challenge);
             RunWorld.List<SpChallengeData>(RunWorld.Balance, "spChallenges").Add(challenge);
-            RunWorld.ScreenScene<ChallengeProgressScreen>(ScreenName.ChallengeProgress, ScreenManager.LoadScreenMode.Single, screen =>
-            {
-                // The portal's one challenge node, in the standard set; the echoes' set is empty.
-                foreach (string set in new[] { "challengeSelectionUI", "challengeSelectionUIEchoes" })
-                {
-                    var selection = (Component)Boot.GetField(screen, set);
-                    var nodes = RunWorld.Part<RectTransform>(selection);
-                    Boot.SetField(selection, "challengeNodesContainer", nodes.gameObject);
-                    var resizer = (LansaLix.TransformResizer)Boot.GetField(selection, "transformResizer");
-                    foreach (string place in new[] { "default", "left", "right" })
-                        resizer.storedDimensions.Add(new LansaLix.TransformResizer.DimensionsItem { name = place });
-                    if (set != "challengeSelectionUI")
-                        continue;
-                    var node = RunWorld.Part<ChallengeNode>(nodes);
-                    Boot.SetField(node, "challenge", challenge);
-                    Boot.SetField(node, "isAlwaysUnlocked", true);
-                }
-                // The challenge's rewards wait hidden until the player opens them.
-                ((Component)Boot.GetField(Boot.GetField(screen, "challengeDetailsAndLaunchUI"), "challengeRewardsUI")).gameObject.SetActive(false);
-            });
-
-            SceneArt();
-
             RunWorld.Screens.ReturnToDimensionalPortal(challenge);
             var portal = RunWorld.Screen<ChallengeProgressScreen>(ScreenName.ChallengeProgress);
             RunWorld.Submit(portal, (Component)Boot.GetField(Boot.GetField(portal, "challengeDetailsAndLaunchUI"), "startButton"));
@@ -178,7 +123,6 @@ namespace Program.Tests
         public void AfterAWonRunTheEndlessButtonLoopsTheRunAsAnEndlessOne()
         {
             RunWorld.Start();
-            SceneArt();
             RunWorld.StartRun();
             RunWorld.ToBattle();
             RunWorld.WinBattle();
@@ -211,23 +155,6 @@ namespace Program.Tests
             return reward;
         }
 
-        static GameObject s_cardAnimator;
-
-        /// <summary>The HUD's card animator, which plays the upgrades that a reward made to cards (none here), with its card prefab and effects.</summary>
-        static void CardAnimator()
-        {
-            s_cardAnimator = new GameObject("CardAnimator");
-            s_cardAnimator.SetActive(false);
-            Object.DontDestroyOnLoad(s_cardAnimator);
-            var animator = Boot.Deserialized(s_cardAnimator.AddComponent<global::CardAnimator>());
-            Boot.SetField(animator, "balanceData", RunWorld.Balance);
-            Boot.SetField(animator, "cardPrefab", RunWorld.Prefab<CardUI>());
-            Boot.SetField(animator, "cardPrefabPoolRoot", s_cardAnimator.transform);
-            Boot.SetField(animator, "addedCardArea", s_cardAnimator.transform);
-            Boot.Placeholders(animator);
-            s_cardAnimator.SetActive(true);
-        }
-
         /// <summary>As the map offers the endless run's first draft: through the reward's state.</summary>
         static void OfferEndlessDraft(GrantableRewardData reward, System.Action granted, System.Action done)
         {
@@ -239,14 +166,7 @@ namespace Program.Tests
         public void PickingAPairOfTheEndlessDraftGivesBothItsMutators()
         {
             RunWorld.Start();
-            RunWorld.ScreenScene<EndlessMutatorDraftScreen>(ScreenName.EndlessMutatorDraft, parts: draft =>
-            {
-                foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
-                    Boot.SetField(draft, fx, RunWorld.Part<VFXData>(draft));
-                RunWorld.Part<EndlessMutatorPairUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton));
-            });
             var reward = EndlessDraft(2, 2);
-            CardAnimator();
             RunWorld.StartRun();
             bool granted = false;
 

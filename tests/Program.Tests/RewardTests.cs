@@ -13,24 +13,6 @@ namespace Program.Tests
 
         static SaveManager Save => RunWorld.Save;
 
-        /// <summary>The card draft's screen, with one card view in its row for the screen to copy.</summary>
-        static void DraftScreen()
-        {
-            RunWorld.ScreenScene<CardDraftScreen>(ScreenName.Draft, parts: draft =>
-            {
-                foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
-                    Boot.SetField(draft, fx, RunWorld.Part<VFXData>(draft));
-                CardView(RunWorld.Part<CardUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton)));
-            });
-        }
-
-        /// <summary>A card view shows cards of the game's data, on its card back's image.</summary>
-        static void CardView(CardUI card)
-        {
-            Boot.SetField(card, "allGameData", RunWorld.Data);
-            ((GameObject)Boot.GetField(card, "cardBack")).AddComponent<UnityEngine.UI.Image>();
-        }
-
         /// <summary>A common card of the main clan, in a draft reward's pool.</summary>
         static DraftRewardData CardDraft(params string[] ids)
         {
@@ -66,14 +48,6 @@ namespace Program.Tests
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
         }
 
-
-        /// <summary>The relic draft's screen gets a relic view in its row for the screen to copy.</summary>
-        static void RelicDraftScreen()
-        {
-            RunWorld.ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice, parts: draft =>
-                RunWorld.Part<RelicInfoUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton)));
-        }
-
         /// <summary>The merchant sells the given service alone, in its content's one service slot.</summary>
         static void MerchantService(GrantableRewardData service, int cost)
         {
@@ -88,13 +62,6 @@ namespace Program.Tests
             Boot.SetField(slot, "buyButton", RunWorld.Part<BuyButton>(slot));
             ((Component)Boot.GetField(slot, "buyButton")).gameObject.AddComponent<LansaLix.GameUISelectableButton>();
             content.ServiceUIs.Add(slot);
-            // The deck screen's card views show cards of the game's data.
-            RunWorld.ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck =>
-            {
-                var card = (CardUI)Boot.GetField(deck, "cardPrefab");
-                CardView(card);
-                card.gameObject.AddComponent<LansaLix.GameUISelectableButton>();
-            });
         }
 
         /// <summary>A click, as the input manager hands it to a screen.</summary>
@@ -120,7 +87,6 @@ namespace Program.Tests
         public void PickingACardOfTheDraftAddsItToTheDeck()
         {
             RunWorld.Start();
-            DraftScreen();
             var draft = CardDraft("Drafted");
             RunWorld.StartRun();
             Preload(ScreenName.Draft);
@@ -139,7 +105,6 @@ namespace Program.Tests
         public void SkippingTheCardDraftGivesItsGold()
         {
             RunWorld.Start();
-            DraftScreen();
             var draft = CardDraft("Drafted");
             var skipGold = Boot.GetField(RunWorld.Balance, "goldForSkippingRewards");
             Boot.SetField(skipGold, "cardDraft", 15);
@@ -160,7 +125,6 @@ namespace Program.Tests
         public void PickingARelicOfTheRelicDraftGivesIt()
         {
             RunWorld.Start();
-            RelicDraftScreen();
             var pool = RunWorld.Asset<RelicPool>(null);
             ((IList<CollectableRelicData>)Boot.GetField(pool, "relicDataList")).Add(RunWorld.Relic("Drafted"));
             var draft = RunWorld.Asset<RelicDraftRewardData>("RelicDraft");
@@ -249,14 +213,6 @@ namespace Program.Tests
             champion.upgradeTree.GetUpgradeTrees().Add(branch);
             var reward = RunWorld.Asset<ChampionUpgradeRewardData>("ChampionUpgrade");
             RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(reward);
-            RunWorld.ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade, parts: screen =>
-            {
-                Boot.SetField(screen, "merchantCharacterUI", RunWorld.Part<MerchantCharacterUI>(screen));
-                Boot.SetField(screen, "merchantCharacterData", Boot.GetField(RunWorld.Merchant, "characterData"));
-                var option = RunWorld.Part<UpgradeCardChoiceItem>((Component)Boot.GetField(screen, "optionsLayoutGroup"));
-                Boot.SetField(option, "_cardUI", RunWorld.Part<CardUI>(option, typeof(LansaLix.GameUISelectableButton)));
-                CardView(option.cardUI);
-            });
             RunWorld.StartRun();
 
             Collect(reward);

@@ -25,9 +25,7 @@ namespace Program.Tests
 
         public static ClassData MainClass, SubClass;
 
-        static readonly List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>> s_sceneHooks = new List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>>();
-
-        /// <summary>The root objects that the screen scenes and the HUD made here.</summary>
+        /// <summary>The root objects that the prefabs made here.</summary>
         static readonly List<GameObject> s_objects = new List<GameObject>();
 
         /// <summary>The world ends: the objects made here go as the engine unloads them, then the boot's.</summary>
@@ -41,9 +39,6 @@ namespace Program.Tests
 
         public static void Start(int seed = 1)
         {
-            foreach (var hook in s_sceneHooks)
-                SceneManager.sceneLoaded -= hook;
-            s_sceneHooks.Clear();
             Boot.Start(Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
@@ -64,63 +59,6 @@ namespace Program.Tests
             pulls.Add(StarterPull(RunState.ClassType.SubClass));
             Boot.SetField(Balance, "initialStarterDeck", deck);
             Map();
-            Hud();
-            RewardScreen();
-            ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single, MapSections);
-            ScreenScene<BattleIntroScreen>(ScreenName.BattleIntro, ScreenManager.LoadScreenMode.Single,
-                intro =>
-                {
-                    intro.gameObject.AddComponent<Animator>();
-                    Boot.SetField(intro, "battleDescriptionLabel", Part<MultilineTextFitter>(intro, typeof(TMPro.TextMeshProUGUI)));
-                });
-            ScreenScene<GameOverScreen>(ScreenName.GameOver, ScreenManager.LoadScreenMode.Single);
-            ScreenScene<MinimapScreen>(ScreenName.Minimap, parts: minimap => Boot.SetField(minimap, "mapDisplayData", Asset<MapDisplayData>(null)));
-            // The screens that the map preloads.
-            ScreenScene<DialogScreen>(ScreenName.Dialog);
-            ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck => Boot.SetField(deck, "cardPrefab", Prefab<CardUI>()));
-            ScreenScene<CardDetailsScreen>(ScreenName.CardDetails);
-            // The merchant's scene goes when it closes, so that each visit's screen starts from the merchant it's given.
-            ScreenScene<MerchantScreen>(ScreenName.Merchant, alwaysUnload: true);
-            ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
-            ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice, parts: draft =>
-            {
-                foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
-                    Boot.SetField(draft, fx, Part<VFXData>(draft));
-            });
-        }
-
-        /// <summary>
-        /// The HUD's floating-reward manager, with its prefab. The HUD itself isn't up, so a reward
-        /// flies only where it has no art, and lands at once.
-        /// </summary>
-        static void Hud()
-        {
-            // The card trails' manager, beside the VFX manager as the scene has it, with no trails set.
-            var vfx = Boot.Get<LansaLix.GameVFXManager>();
-            Boot.SetField(vfx, "_cardTrailManager", Boot.Deserialized(vfx.gameObject.AddComponent<LansaLix.CardTrailManager>()));
-
-            var hud = new GameObject("Hud");
-            hud.SetActive(false);
-            s_objects.Add(hud);
-            Object.DontDestroyOnLoad(hud);
-            var prefab = new GameObject("FloatingReward");
-            prefab.transform.SetParent(hud.transform);
-            Boot.Placeholders(Boot.Deserialized(prefab.AddComponent<FloatingRewardUI>()));
-            var manager = Boot.Deserialized(hud.AddComponent<FloatingRewardManager>());
-            Boot.SetField(manager, "floatingRewardPrefab", prefab.GetComponent<FloatingRewardUI>());
-            Boot.SetField(manager, "balanceData", Balance);
-            hud.SetActive(true);
-        }
-
-        /// <summary>The reward screen, with one slot for a reward; the slot has no art for generic rewards.</summary>
-        static void RewardScreen()
-        {
-            ScreenScene<RewardScreen>(ScreenName.Reward, parts: screen =>
-            {
-                var slot = Part<RewardDetailsUI>(screen);
-                Boot.SetField(slot, "genericRewardUI", null);
-                List<RewardDetailsUI>(screen, "rewardDetailsUIs").Add(slot);
-            });
         }
 
         public static RunData Run => Balance.GetRunData();
@@ -181,47 +119,6 @@ namespace Program.Tests
             ((ICollection<CardDraftRarityBucketData>)Boot.GetField(Run, "cardRarityBucketList")).Add(rarities);
         }
 
-        /// <summary>
-        /// The map's sections, as its scene lays them out: one a distance, and the last one (the
-        /// true final boss), each with three places for nodes on each branch and three shared ones;
-        /// its train on its path, and the objects of its closing animations.
-        /// </summary>
-        static void MapSections(MapScreen map)
-        {
-            // The victory and final-boss animations' objects.
-            object finale = Boot.GetField(map, "vfxFinalBattleData");
-            foreach (var field in finale.GetType().GetFields())
-                if (field.FieldType == typeof(GameObject))
-                {
-                    var animation = new GameObject(field.Name);
-                    animation.SetActive(false);
-                    animation.transform.SetParent(map.transform);
-                    field.SetValue(finale, animation);
-                }
-            var train = (MapTrain)Boot.GetField(map, "playerTrain");
-            Boot.SetField(train, "path", Boot.GetField(map, "mapPath"));
-            Boot.SetField(train, "balanceData", Balance);
-            foreach (string image in new[] { "trainImage", "emoteImage" })
-                Boot.SetField(train, image, Part<Image>(train));
-            var root = (Transform)Boot.GetField(map, "sectionsRoot");
-            for (int i = 0; i <= Run.GetNumDistances(); i++)
-            {
-                var section = Part<MapSection>(root);
-                // Its track: a straight line up through the section, for each branch.
-                for (int b = 0; b < 3; b++)
-                {
-                    var track = Part<PathCreation.PathCreator>(section);
-                    Boot.SetField(track, "points", new List<Vector3> { Vector3.zero, new Vector3(0f, 100f, 0f) });
-                    List<PathCreation.PathCreator>(section, "trainPaths").Add(track);
-                }
-                foreach (string nodes in new[] { "leftMapNodes", "rightMapNodes", "sharedMapNodes" })
-                    for (int n = 0; n < 3; n++)
-                        List<MapNodeUI>(section, nodes).Add(Part<MapNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
-                foreach (string battleNode in new[] { "previousBattleNode", "nextBattleNodeOverride" })
-                    Boot.SetField(section, battleNode, Part<MapBattleNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
-            }
-        }
-
         /// <summary>The merchant's content prefab: its goods' row with one slot, and its character.</summary>
         static GameObject MerchantContent()
         {
@@ -247,55 +144,14 @@ namespace Program.Tests
             return gold;
         }
 
-        /// <summary>
-        /// A screen's scene, as the boot makes its own: an entry in the screen manager's scene list,
-        /// and when the scene loads, a canvas holding the screen, with blank placeholders for its
-        /// parts and the parts given here. A screen that the boot already makes gets these parts.
-        /// </summary>
-        public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null, bool alwaysUnload = false) where T : Component
+        /// <summary>The parts that a test adds to a screen's scene that the boot makes, before it wakes.</summary>
+        public static void SceneParts<T>(System.Action<T> parts) where T : Component
         {
-            var list = (IList)Boot.GetField(Screens, "screenScenes");
-            bool booted = false;
-            foreach (object each in list)
-                booted |= (ScreenName)Boot.GetField(each, "name") == name;
-            if (!booted)
+            Boot.ScreenSceneMade += screen =>
             {
-                object entry = System.Activator.CreateInstance(list.GetType().GetGenericArguments()[0], true);
-                Boot.SetField(entry, "name", name);
-                Boot.SetField(entry, "loadMode", mode);
-                Boot.SetField(entry, "sceneName", name.ToString());
-                Boot.SetField(entry, "alwaysUnload", alwaysUnload);
-                list.Add(entry);
-            }
-            UnityEngine.Events.UnityAction<Scene, LoadSceneMode> load = (scene, _) =>
-            {
-                if (scene.name != name.ToString())
-                    return;
-                // A scene that the boot makes gets only the parts named here.
-                if (booted)
-                {
-                    foreach (GameObject each in scene.GetRootGameObjects())
-                        if (each.GetComponentInChildren<T>(true) is T booted)
-                            parts?.Invoke(booted);
-                    return;
-                }
-                var root = new GameObject(scene.name);
-                root.SetActive(false);
-                s_objects.Add(root);
-                SceneManager.MoveGameObjectToScene(root, scene);
-                root.AddComponent<Canvas>();
-                root.AddComponent<CanvasScaler>();
-                var go = new GameObject(typeof(T).Name);
-                go.AddComponent<RectTransform>();
-                go.transform.SetParent(root.transform);
-                T screen = go.AddComponent<T>();
-                Boot.Wire(screen);
-                Boot.Placeholders(screen);
-                parts?.Invoke(screen);
-                root.SetActive(true);
+                if (screen is T made)
+                    parts(made);
             };
-            SceneManager.sceneLoaded += load;
-            s_sceneHooks.Add(load);
         }
 
         /// <summary>A part of a UI object that the scene would hold: a child with the component and blank placeholders for its own parts.</summary>

@@ -602,7 +602,8 @@ namespace Program.Tests
                 PressPad("A");
                 Assert.True(menu.IsStartRunOptionsDialogOpen());
                 PressPad("B");
-                Assert.False(menu.IsStartRunOptionsDialogOpen());
+                // The dialog fades out.
+                Assert.True(Until(() => !menu.IsStartRunOptionsDialogOpen()));
             }
             finally
             {

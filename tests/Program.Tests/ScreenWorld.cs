@@ -48,7 +48,25 @@ namespace Program.Tests
             ReturningPlayer();
             Screens.ShowScreen(ScreenName.MainMenu);
             Until(() => Screens.GetScreen(ScreenName.MainMenu) is MainMenuScreen menu && menu.IsInteractable() && !LoadingScreen.IsWorking());
-            return (MainMenuScreen)Screens.GetScreen(ScreenName.MainMenu);
+            var menu = (MainMenuScreen)Screens.GetScreen(ScreenName.MainMenu);
+            // What the menu shows on arrival, once: the player collects the unlocks of the save
+            // (with the plain content, the card frames whose mastery asks for nothing).
+            var arrival = (LansaLix.CoroutineController)Boot.GetField(menu, "showDialogueCoroutine");
+            while (Until(() => Screens.GetScreenActive(ScreenName.Unlock) || !arrival.IsRunning()) && Screens.GetScreenActive(ScreenName.Unlock))
+                CollectUnlocks();
+            return menu;
+        }
+
+        /// <summary>The player collects each unlock that the unlock screen shows, until it closes.</summary>
+        public static void CollectUnlocks()
+        {
+            var unlock = (UnlockScreen)Screens.GetScreen(ScreenName.Unlock);
+            var collect = Part<Component>(unlock, "collectButton");
+            while (Until(() => !Screens.GetScreenActive(ScreenName.Unlock) || collect.gameObject.activeInHierarchy && unlock.IsInteractable() && !LoadingScreen.IsWorking()) && Screens.GetScreenActive(ScreenName.Unlock))
+            {
+                Click(collect);
+                Frames(2);
+            }
         }
 
         public static bool Until(Func<bool> done, int maxFrames = 600)
