@@ -163,6 +163,8 @@ namespace Start
             Asset<ChallengeCovenantDisplayData>();
             // The minimap's layout of the run's sections.
             Asset<MapDisplayData>();
+            // The icons of the add-on's difficulty tiers.
+            Asset<DifficultyTierDisplayData>();
             // The order of the train cosmetics screen's room styles.
             Asset<TrainRoomCosmeticsSortData>();
             var languages = ScriptableObject.CreateInstance<LanguageSourceAsset>();
@@ -380,6 +382,7 @@ namespace Start
             (typeof(GameScreen), "victoryUI"),
             (typeof(Chatter), "expressionExampleObject"),
             (typeof(ChallengeDetailsAndLaunchUI), "challengeRewardsUI"),
+            (typeof(TrainCosmeticsScreen), "roomSelectionDialog"),
         };
 
         /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (with no HUD up to fly to, such a reward lands at once).</summary>
@@ -417,6 +420,8 @@ namespace Start
             { typeof(MapBattleNodeUI), new[] { typeof(GameUISelectableButton) } },
             { typeof(RelicInfoUI), new[] { typeof(GameUISelectableButton) } },
             { typeof(EndlessMutatorPairUI), new[] { typeof(GameUISelectableButton) } },
+            // The overlay that cuts a hole around what a tutorial points at is an image.
+            { typeof(CutoutOverlay), new[] { typeof(UnityEngine.UI.Image) } },
             // An effect plays its particles.
             { typeof(VFXData), new[] { typeof(ParticleSystem) } },
             // A panel that moves between places does so in its rect.
@@ -448,6 +453,9 @@ namespace Start
             (typeof(MeterUI), "meterFill"),
             (typeof(GameOverScreen), "battleScoresContainer"),
             (typeof(GameOverScreen), "battleScoresSlider"),
+            (typeof(SoulforgeScreen), "unitSoulLayout"),
+            (typeof(SoulforgeScreen), "spellSoulLayout"),
+            (typeof(SoulforgeScreen), "globalSoulLayout"),
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
@@ -470,6 +478,8 @@ namespace Start
             { (typeof(MapSection), "leftMapNodes"), 3 },
             { (typeof(MapSection), "rightMapNodes"), 3 },
             { (typeof(MapSection), "sharedMapNodes"), 3 },
+            // The soulforge's tabs: units, spells and artifacts.
+            { (typeof(SoulforgeScreen), "tabs"), 3 },
         };
 
         /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>
@@ -488,6 +498,9 @@ namespace Start
             { (typeof(RunHistoryUI), "rowsRoot"), new[] { typeof(RunHistoryEntryUI) } },
             { (typeof(TrainCosmeticRoomSelectionUI), "roomLayoutGroup"), new[] { typeof(TrainCosmeticRoomSelectionItemUI) } },
             { (typeof(MinimapScreen), "sectionLayout"), new[] { typeof(MinimapSection) } },
+            { (typeof(SoulforgeScreen), "unitSoulLayout"), new[] { typeof(SoulSelectionItemUI) } },
+            { (typeof(SoulforgeScreen), "spellSoulLayout"), new[] { typeof(SoulSelectionItemUI) } },
+            { (typeof(SoulforgeScreen), "globalSoulLayout"), new[] { typeof(SoulSelectionItemUI) } },
             { (typeof(MinimapSection), "leftNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
             { (typeof(MinimapSection), "rightNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
         };
@@ -691,6 +704,7 @@ namespace Start
         static readonly Dictionary<Type, Action<Component>> SceneLayouts = new Dictionary<Type, Action<Component>>
         {
             { typeof(MapScreen), screen => MapSections((MapScreen)screen) },
+            { typeof(SoulSaviorMapScreen), screen => MapSections((MapScreen)screen) },
             { typeof(MinimapScreen), screen => MinimapSections((MinimapScreen)screen) },
             { typeof(ChallengeProgressScreen), screen => ChallengeNodes((ChallengeProgressScreen)screen) },
             { typeof(TrainCosmeticsScreen), screen => RoomStyles() },

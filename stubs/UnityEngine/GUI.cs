@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is never sent (nothing is drawn), so these calls lay out nothing and report no clicks.
+// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is sent for each key pressed (World), and nothing is drawn, so these calls lay out nothing and report no clicks.
 using System;
 
 namespace UnityEngine
@@ -65,7 +65,12 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) => screenRect;
+        /// <summary>The window's function runs for the event, as the engine runs it.</summary>
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            func(id);
+            return screenRect;
+        }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
         public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => text;

@@ -66,6 +66,14 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => s_up.Contains(KeyCode.Mouse0 + button);
 
         /// <summary>The host presses or lets go of a key or mouse button; it counts as down (or up) for the next frame.</summary>
+        /// <summary>The keys pressed this frame (not the mouse's buttons).</summary>
+        internal static KeyCode[] KeysDown() => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(s_down, k => k < KeyCode.Mouse0 || k > KeyCode.Mouse2));
+
+        internal static EventModifiers Modifiers() =>
+            (GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
+            | (GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
+            | (GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
+
         internal static void SetKey(KeyCode key, bool down)
         {
             if (down && s_held.Add(key))

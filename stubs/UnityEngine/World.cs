@@ -310,10 +310,22 @@ namespace UnityEngine
                 Step(c, Phase.Frame);
             MainThreadContext.ExecuteTasks();
             UpdatePass("LateUpdate");
+            GuiPass();
             foreach (Coroutine c in s_coroutines.ToArray())
                 if (c.m_wait == Coroutine.Wait.EndOfFrame)
                     Step(c, Phase.EndOfFrame);
             FlushDestroyQueue();
+        }
+
+        /// <summary>OnGUI, once for each key pressed this frame, with that key's event as the current one.</summary>
+        static void GuiPass()
+        {
+            foreach (KeyCode key in Input.KeysDown())
+            {
+                Event.current = new Event { type = EventType.KeyDown, keyCode = key, modifiers = Input.Modifiers() };
+                UpdatePass("OnGUI");
+            }
+            Event.current = new Event();
         }
 
         static void UpdatePass(string message)

@@ -48,15 +48,15 @@ look
 key Space
 wait 120
 look
-click FirstTimeSettings/confirmButton
+click FirstTimeSettings/FirstTimeSettingsScreen/confirmButton
 wait 300
 look
-click MainMenu/settingsButton/button
+click MainMenu/MainMenuScreen/settingsButton/button
 wait 60
 look
 key Backspace
 wait 60
-click MainMenu/compendiumButton/button
+click MainMenu/MainMenuScreen/compendiumButton/button
 wait 120
 look
 key Backspace
@@ -85,8 +85,8 @@ look
                 string[] printed = output.ToString().Split(Environment.NewLine);
                 Assert.Equal(new[] { "IntroStart", "FirstTimeSettings", "MainMenu", "Settings, MainMenu", "Compendium, MainMenu", "MainMenu" },
                     printed.Where(line => line.StartsWith("[look] screens: ")).Select(line => line.Substring(16)));
-                Assert.Contains("[look]   Settings/pauseDialog/creditsButton", printed);
-                Assert.Contains("[look]   Compendium/backButton", printed);
+                Assert.Contains("[look]   Settings/SettingsScreen/pauseDialog/creditsButton", printed);
+                Assert.Contains("[look]   Compendium/CompendiumScreen/backButton", printed);
                 Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
             }
             finally

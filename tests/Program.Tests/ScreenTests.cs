@@ -47,6 +47,7 @@ namespace Program.Tests
         public void SettingsOpenOverTheMainMenuAndTheCloseKeyPutsThemAway()
         {
             ToTitle();
+            List<string> exceptions = LoggedExceptions();
             try
             {
                 MainMenuScreen menu = ToMainMenu();
@@ -60,6 +61,7 @@ namespace Program.Tests
                 Assert.True(Until(() => !Screens.GetScreenActive(ScreenName.Settings)));
                 Assert.Equal(ScreenName.MainMenu, Screens.GetTopScreen());
                 Assert.True(menu.IsInteractable());
+                Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
             }
             finally
             {
@@ -97,6 +99,7 @@ namespace Program.Tests
         public void TheCreditsFromThePauseMenuPlayAndGoBackToTheMainMenu()
         {
             ToTitle();
+            List<string> exceptions = LoggedExceptions();
             try
             {
                 MainMenuScreen menu = ToMainMenu();
@@ -112,6 +115,7 @@ namespace Program.Tests
                 Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.MainMenu && !LoadingScreen.IsWorking()));
                 Assert.False(Screens.GetScreenActive(ScreenName.Credits));
                 Assert.False(Screens.GetScreenActive(ScreenName.Settings));
+                Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
             }
             finally
             {

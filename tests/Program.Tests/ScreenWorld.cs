@@ -36,11 +36,17 @@ namespace Program.Tests
             Until(() => Screens.GetTopFullScreen() == ScreenName.IntroStart && !LoadingScreen.IsWorking());
         }
 
-        /// <summary>A player who has played the first run, so the game no longer sends them into it.</summary>
+        /// <summary>
+        /// A player who has played the first run, so the game no longer sends them into it, and
+        /// who has collected what its end unlocked (with the plain content, the card frames whose
+        /// mastery asks for nothing).
+        /// </summary>
         public static void ReturningPlayer()
         {
             Save.GetMetagameSave().SetHasSeenFtueScenario();
             Save.ResetSave(RunType.Class, string.Empty);
+            Save.CheckForNewUnlocks();
+            Save.GetAndClearPendingUnlocks(_ => true);
         }
 
         public static MainMenuScreen ToMainMenu()
@@ -49,17 +55,29 @@ namespace Program.Tests
             Screens.ShowScreen(ScreenName.MainMenu);
             Until(() => Screens.GetScreen(ScreenName.MainMenu) is MainMenuScreen menu && menu.IsInteractable() && !LoadingScreen.IsWorking());
             var menu = (MainMenuScreen)Screens.GetScreen(ScreenName.MainMenu);
-            // What the menu shows on arrival, once: the player collects the unlocks of the save
-            // (with the plain content, the card frames whose mastery asks for nothing).
+            // What the menu shows on arrival, once: the player reads its tutorials and collects
+            // what the save has newly unlocked.
             var arrival = (LansaLix.CoroutineController)Boot.GetField(menu, "showDialogueCoroutine");
-            while (Until(() => Screens.GetScreenActive(ScreenName.Unlock) || !arrival.IsRunning()) && Screens.GetScreenActive(ScreenName.Unlock))
-                CollectUnlocks();
+            while (Until(() => !arrival.IsRunning() || Screens.GetScreenActive(ScreenName.Unlock) || Screens.GetScreenActive(ScreenName.Dialog)) && arrival.IsRunning())
+            {
+                if (Screens.GetScreenActive(ScreenName.Unlock))
+                    CollectUnlocks();
+                else
+                {
+                    var dialogs = Part<System.Collections.Generic.List<Dialog>>(Screens.GetScreen(ScreenName.Dialog), "activeDialogStack");
+                    Until(() => dialogs.Count == 0 || dialogs[^1].GetButton1().gameObject.activeInHierarchy && !LoadingScreen.IsWorking());
+                    if (dialogs.Count > 0)
+                        Start.TypedInput.Click(dialogs[^1].GetButton1());
+                    Until(() => !Screens.GetScreenActive(ScreenName.Dialog));
+                }
+            }
             return menu;
         }
 
         /// <summary>The player collects each unlock that the unlock screen shows, until it closes.</summary>
         public static void CollectUnlocks()
         {
+            Until(() => Screens.GetScreen(ScreenName.Unlock) != null);
             var unlock = (UnlockScreen)Screens.GetScreen(ScreenName.Unlock);
             var collect = Part<Component>(unlock, "collectButton");
             while (Until(() => !Screens.GetScreenActive(ScreenName.Unlock) || collect.gameObject.activeInHierarchy && unlock.IsInteractable() && !LoadingScreen.IsWorking()) && Screens.GetScreenActive(ScreenName.Unlock))

@@ -30,9 +30,14 @@ namespace UnityEngine.UI
             set => m_RaycastTarget = value;
         }
 
+        static Material s_defaultGraphicMaterial;
+
+        /// <summary>The UI's default material, which a graphic with none of its own uses.</summary>
+        public static Material defaultGraphicMaterial => s_defaultGraphicMaterial != null ? s_defaultGraphicMaterial : (s_defaultGraphicMaterial = new Material((Shader)null) { name = "Default UI Material" });
+
         public virtual Material material
         {
-            get => m_Material;
+            get => m_Material != null ? m_Material : defaultGraphicMaterial;
             set
             {
                 if (m_Material == value)
