@@ -23,7 +23,7 @@ namespace Start
     /// serialized fields), then the load-time hooks. Screen scenes that the game loads later get
     /// their screen object the same way. Shared by the start and the tests.
     /// </summary>
-    public static class Boot
+    public static partial class Boot
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         const float FrameTime = 1f / 60f;
@@ -100,19 +100,9 @@ namespace Start
             ((List<RoomData>)GetField(allGameData, "roomDatas")).Add(roomData);
             TrainData trainData = Asset<TrainData>("DefaultTrain");
             ((List<TrainData>)GetField(allGameData, "trainDatas")).Add(trainData);
-            // A run of two distances: the last battle, and the node before the true final boss.
-            RunData runData = Asset<RunData>();
-            var distances = (ICollection<NodeDistanceData>)GetField(runData, "nodeDistanceData");
-            for (int i = 0; i < 2; i++)
-                distances.Add(Deserialized(new NodeDistanceData()));
-            // Its map, with no nodes (the compendium reads the rewards that a run's map can give).
-            ((ICollection<MapNodeBucketList>)GetField(runData, "mapNodeBucketLists")).Add(Asset<MapNodeBucketList>());
-            ScoringData scoringData = Asset<ScoringData>();
-            SetField(scoringData, "scoresPerLevelCompleted", new float[distances.Count]);
-            SetField(scoringData, "scoresPerCoinsPerLevelCompleted", new float[distances.Count]);
-            // A battle's score has an entry for each kind of event.
-            foreach (ScoreEvent scoreEvent in Enum.GetValues(typeof(ScoreEvent)))
-                ((List<ScoreEventData>)GetField(scoringData, "scoreEventData")).Add(new ScoreEventData { scoreEvent = scoreEvent });
+            // The run and its score, which the content fills.
+            Asset<RunData>();
+            Asset<ScoringData>();
             CoreAudioSystemData audioSystemData = Asset<CoreAudioSystemData>();
             audioSystemData.MainMixer = new AudioMixer();
             audioSystemData.MusicMixer = new AudioMixer();
@@ -185,6 +175,7 @@ namespace Start
             Placeholders(Get<HandUI>());
             Placeholders(Get<PopupNotificationManagerScreenSpace>());
             BattleScene(battleParts, trainData, roomData);
+            Content.Ship(allGameData, balanceData);
             SetScreenScenes(Get<ScreenManager>());
             SceneManager.sceneLoaded += LoadScreenScene;
 
@@ -719,9 +710,9 @@ namespace Start
         }
 
         /// <summary>The data's prefab, registered as the asset that its reference names (a key made from the data's id).</summary>
-        static T Registered<T>(T data, GameObject prefab) where T : ScriptableObject
+        static T Registered<T>(T data, GameObject prefab, string field = "prefabRef") where T : ScriptableObject
         {
-            var reference = (UnityEngine.AddressableAssets.AssetReference)GetField(data, "prefabRef");
+            var reference = (UnityEngine.AddressableAssets.AssetReference)GetField(data, field);
             byte[] hash = System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes((string)GetField(data, "id")));
             SetField(reference, "m_AssetGUID", string.Concat(hash.Select(b => b.ToString("x2"))));
             prefab.AddComponent<AddressableAssetPrefab>();

@@ -10,18 +10,10 @@ namespace Program.Tests
     {
         public void Dispose() => RunWorld.Unload();
 
-        /// <summary>
-        /// The run world with the screens that follow a run; the scoring of a two-battle run
-        /// (100 for the first battle, half the gold).
-        /// </summary>
+        /// <summary>The run world with the screens that follow a run.</summary>
         static void Start()
         {
             RunWorld.Start();
-            var scoring = RunWorld.Balance.GetScoringData();
-            Boot.SetField(scoring, "scoresPerLevelCompleted", new[] { 100f, 300f });
-            Boot.SetField(scoring, "scoresPerCoinsPerLevelCompleted", new[] { 0.5f, 0.5f });
-            Boot.SetField(scoring, "maxCoinScore", 1000);
-            Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
             RunWorld.ScreenScene<GameOverScreen>(ScreenName.GameOver, parts: GameData);
             RunWorld.ScreenScene<RunSummaryScreen>(ScreenName.RunSummary, ScreenManager.LoadScreenMode.Single, GameData);
             RunWorld.ScreenScene<UnlockScreen>(ScreenName.Unlock, parts: GameData);
@@ -51,8 +43,7 @@ namespace Program.Tests
             RunWorld.Save.GetMetagameSave().SetHasSeenFtueScenario();
             RunWorld.Save.MarkOneTimeMessageComplete(OneTimeMessage.StartEndless);
             RunWorld.StartRun();
-            RunWorld.ToBattle();
-            RunWorld.WinBattle();
+            RunWorld.WinRun();
             return RunWorld.Screen<GameOverScreen>(ScreenName.GameOver);
         }
 
@@ -77,11 +68,14 @@ namespace Program.Tests
                     continue;
                 }
                 var unlock = RunWorld.Screen<UnlockScreen>(ScreenName.Unlock);
+                // A batch of unlocks shows once its cards are loaded.
+                RunWorld.RunFrames(() => (int)Boot.GetField(unlock, "currentIndex") >= 0);
                 var items = new List<UnlockScreen.UnlockDisplayData>((List<UnlockScreen.UnlockDisplayData>)Boot.GetField(unlock, "unlockedItems"));
                 shown.AddRange(items);
                 foreach (var _ in items)
                     RunWorld.Click(unlock, "collectButton");
-                Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Unlock)));
+                // The batch is done: the screen closes, or goes on to the next clan's batch.
+                Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Unlock) || (int)Boot.GetField(unlock, "currentIndex") < 0));
             }
             return shown;
         }
@@ -92,13 +86,13 @@ namespace Program.Tests
             Start();
             var screen = WinRun();
             PlayOn(screen);
-            Assert.Equal("150", ((TMPro.TextMeshProUGUI)Boot.GetField(screen, "finalScoreStatLabel")).text);
+            Assert.Equal("350", ((TMPro.TextMeshProUGUI)Boot.GetField(screen, "finalScoreStatLabel")).text);
 
             RunWorld.Submit(screen, (LansaLix.GameUISelectableButton)Boot.GetField(screen, "runSummaryButton"));
 
             var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
             var details = Boot.GetField(summary, "summaryDetailsUI");
-            Assert.Equal("150", ((TMPro.TextMeshProUGUI)Boot.GetField(details, "scoreLabel")).text);
+            Assert.Equal("350", ((TMPro.TextMeshProUGUI)Boot.GetField(details, "scoreLabel")).text);
             Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.GameOver));
         }
 
@@ -106,21 +100,17 @@ namespace Program.Tests
         public void TheRunsScoreLevelsItsClanUpAndTheUnlockScreenShowsTheLevelsCard()
         {
             Start();
-            // Level 2 of a clan costs 100 xp and is its last; the main clan's card of level 2.
-            Boot.SetField(RunWorld.Balance, "xpRequiredPerClassLevel", new List<int> { 0, 100, 100 });
+            // The main clan alone gets the score as xp.
             Boot.SetField(RunWorld.Balance, "subClanXpFactor", 0f);
-            CardData card = RunWorld.Card("LevelTwoCard");
-            Boot.SetField(card, "linkedClass", RunWorld.MainClass);
-            Boot.SetField(card, "unlockLevel", 2);
             var screen = WinRun();
 
             var shown = PlayOn(screen);
 
-            var levelUp = Assert.Single(shown, u => u.source == UnlockScreen.UnlockSource.ClanLevelUp);
-            Assert.Equal(card, levelUp.unlockedCardData);
+            var levelUp = Assert.Single(shown, u => u.source == UnlockScreen.UnlockSource.ClanLevelUp && u.unlockedCardData != null);
+            Assert.Equal("MainClanLevelTwo", levelUp.unlockedCardData.GetID());
             Assert.Equal(2, levelUp.headerLevel);
-            // The score's 150 xp is capped at what the last level takes.
-            Assert.Equal(2, RunWorld.Save.GetClassLevelInMetagame("MainClan"));
+            // The score's 350 xp is capped at what the last level (100, then 200) takes.
+            Assert.Equal(3, RunWorld.Save.GetClassLevelInMetagame("MainClan"));
             Assert.Equal(1, RunWorld.Save.GetClassLevelInMetagame("SubClan"));
         }
 
@@ -182,16 +172,7 @@ namespace Program.Tests
         {
             Start();
             RunWorld.ScreenScene<StoryEventScreen>(ScreenName.StoryEvent, ScreenManager.LoadScreenMode.Single, story => story.gameObject.AddComponent<UnityEngine.Animator>());
-            var storyEvent = RunWorld.Asset<StoryEventData>("Here");
-            Boot.SetField(storyEvent, "priorityTicketCount", 50);
-            Boot.SetField(storyEvent, "knotName", "Here");
-            // Its art: a frame registered as the asset its reference names.
-            var frame = RunWorld.Prefab<StoryEventAssetFrame>();
-            frame.gameObject.AddComponent<AddressableAssetPrefab>();
-            var art = Boot.GetField(storyEvent, "eventPrefab");
-            Boot.SetField(art, "m_AssetGUID", "0123456789abcdef0123456789abcdef");
-            UnityEngine.EngineHost.RegisterAsset(((UnityEngine.AddressableAssets.AssetReference)art).RuntimeKey.ToString(), frame.gameObject);
-            ((ICollection<StoryEventData>)Boot.GetField(RunWorld.EventNode, "storyEvents")).Add(storyEvent);
+            StoryEventData storyEvent = RunWorld.Data.FindStoryEventData("Wreck");
             RunWorld.StartRun();
 
             RunWorld.ChooseNode(RunWorld.EventNode);
@@ -235,7 +216,7 @@ namespace Program.Tests
             var screen = RunWorld.Screen<MinimapScreen>(ScreenName.Minimap);
 
             var sections = (List<MinimapSection>)Boot.GetField(screen, "sections");
-            Assert.Equal(3, sections.Count);
+            Assert.Equal(4, sections.Count);
             // The first distance's section (its single track) shows its three nodes.
             var first = sections.Single(s => ((UnityEngine.GameObject)Boot.GetField(s, "singleTrack")).activeSelf);
             var shown = first.GetComponentsInChildren<MinimapNodeMarker>().Select(m => (MapNodeData)Boot.GetField(m, "mapNodeData"));
@@ -250,18 +231,13 @@ namespace Program.Tests
         public void ARoomStyleChosenForTheTrainStaysEquipped()
         {
             Start();
-            var defaultRoom = RunWorld.Data.GetAllRoomData()[0];
-            Boot.SetField(RunWorld.Save, "defaultRoom", defaultRoom);
-            var fancy = RunWorld.Asset<RoomData>("FancyRoom");
-            RunWorld.List<RoomData>(RunWorld.Data, "roomDatas").Add(fancy);
+            var defaultRoom = RunWorld.Save.GetDefaultRoomData();
+            var fancy = RunWorld.Data.FindRoomData("FancyRoom");
             Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
             RunWorld.ScreenScene<TrainCosmeticsScreen>(ScreenName.TrainCosmetics, ScreenManager.LoadScreenMode.Single, cosmetics =>
             {
                 // The room styles' dialog lists the styles in its sort order, from the one row its scene holds.
                 var dialog = Boot.GetField(cosmetics, "roomSelectionDialog");
-                var styles = RunWorld.Asset<TrainRoomCosmeticsSortData>(null);
-                RunWorld.List<RoomData>(styles, "trainRoomCosmeticDatas").AddRange(new[] { defaultRoom, fancy });
-                Boot.SetField(dialog, "trainRoomCosmeticsSortData", styles);
                 RunWorld.Part<TrainCosmeticRoomSelectionItemUI>((UnityEngine.Component)Boot.GetField(dialog, "roomLayoutGroup"));
                 GameData(cosmetics);
             });
@@ -286,18 +262,7 @@ namespace Program.Tests
         {
             Start();
             RunWorld.ScreenScene<CharacterDialogueScreen>(ScreenName.CharacterDialogue);
-            var dialogue = RunWorld.Asset<LansaLix.DialogueData>("Greeting");
-            var phrases = RunWorld.List<LansaLix.DialoguePhrase>(dialogue, "phrases");
-            phrases.Add(new LansaLix.DialoguePhrase("Hello.", "Conductor", new List<LansaLix.DialogueCommand>()));
-            phrases.Add(new LansaLix.DialoguePhrase("Goodbye.", "Conductor", new List<LansaLix.DialogueCommand>()));
-            RunWorld.List<LansaLix.DialogueData>(RunWorld.Data, "dialogueDatas").Add(dialogue);
-            // The outpost's pool of optional dialogues holds it.
-            var collection = RunWorld.Asset<LansaLix.DialogueCollectionData>(null);
-            var pool = Boot.Deserialized((LansaLix.DialoguePool)System.Activator.CreateInstance(typeof(LansaLix.DialoguePool), true));
-            Boot.SetField(Boot.GetField(pool, "trigger"), "type", LansaLix.DialogueTriggerType.OptionalOutpostAppearance);
-            RunWorld.List<LansaLix.DialogueData>(pool, "dialogues").Add(dialogue);
-            RunWorld.List<LansaLix.DialoguePool>(collection, "dialoguePools").Add(pool);
-            Boot.SetField(RunWorld.Data, "dialogueCollectionData", collection);
+            var phrases = RunWorld.List<LansaLix.DialoguePhrase>(RunWorld.Data.FindDialogueData("Greeting"), "phrases");
             // The dialogue that the game rolled for the outpost's third rail.
             RunWorld.List<MetagameSaveData.RolledDialogue>(RunWorld.Save.GetMetagameSave(), "currentRolledDialogues").Add(new MetagameSaveData.RolledDialogue
             {

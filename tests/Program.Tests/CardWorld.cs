@@ -5,8 +5,8 @@ using UnityEngine;
 namespace Program.Tests
 {
     /// <summary>
-    /// The booted game with a fresh single-player save, for the card tests, and the plainest card
-    /// data that the game's own classes make.
+    /// The booted game with a fresh single-player save, for the card tests, and cards of their own
+    /// as the inspector would set them.
     /// </summary>
     internal static class CardWorld
     {
@@ -18,11 +18,6 @@ namespace Program.Tests
             Boot.Start(Path.Combine(Path.GetTempPath(), "card-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
-            if (Save.GetAllGameData().GetBalanceData().GetSubtypesData() == null)
-            {
-                Boot.SetField(Save.GetAllGameData().GetBalanceData(), "subtypesData", Boot.Deserialized(ScriptableObject.CreateInstance<SubtypeManager>()));
-                SubtypeManager.Initialize(Save.GetAllGameData());
-            }
             RoomManager rooms = Boot.Get<RoomManager>();
             if (Boot.GetField(rooms, "roomUI") as RoomUI == null)
             {

@@ -125,7 +125,7 @@ namespace Program.Tests
         [Fact]
         public void AnOuterTrainBossFollowsTheWavesTurnsRelentlessWhenTheyAreSpentAndItsDeathWinsTheBattle()
         {
-            CombatWorld.Start(CombatWorld.Status("relentless", "StatusEffectRelentlessState"));
+            CombatWorld.Start();
             string actions = "{\"isOuterTrainBoss\":true,\"bossActionGroups\":[{\"_actions\":[{\"_actionBehaviorName\":\"RandomBossActionBehavior\",\"_actionEffects\":[]}]}]}";
             CombatWorld.StartBattle(CombatWorld.BossScenario(CombatWorld.Unit(15, 2, json: actions), new[] { CombatWorld.Unit(3, 1) }));
             CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(50, 20), 0);
@@ -161,7 +161,6 @@ namespace Program.Tests
             Assert.Equal(fits, CombatWorld.Monsters.GetCanSpawnMonster(1, drop, size));
         }
 
-        static StatusEffectData Armor => CombatWorld.Status("armor", "StatusEffectArmorState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPreAttackedArmor},\"paramInt\":1,\"removeWhenTriggered\":true}}");
         static StatusEffectData Poison => CombatWorld.Status("poison", "StatusEffectPoisonState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPostCombatPoison},\"paramInt\":1,\"removeStackAtEndOfTurn\":true}}");
         static StatusEffectData Spikes => CombatWorld.Status("spikes", "StatusEffectSpikesState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnAttacked},\"paramInt\":1}}");
         static StatusEffectData Piercing => CombatWorld.Status("piercing", "StatusEffectPiercingState");
@@ -187,7 +186,7 @@ namespace Program.Tests
         [InlineData(3, true, 3, 5)]
         public void ArmorSoaksDamageAndSpendsTheStacksItUsesUnlessTheAttackPierces(int damage, bool piercing, int hpLost, int armorLeft)
         {
-            CombatWorld.Start(Armor, Piercing);
+            CombatWorld.Start(Piercing);
             var (hero, monster) = HeroAndMonster(CombatWorld.Unit(30, 0), CombatWorld.Unit(20, 0));
             monster.AddStatusEffect("armor", 2);
             monster.AddStatusEffect("armor", 3);
@@ -269,7 +268,7 @@ namespace Program.Tests
         [Fact]
         public void AUnitsTriggersFireWhenItIsHitAndWhenItDies()
         {
-            CombatWorld.Start(Armor);
+            CombatWorld.Start();
             string armorWhenHit = $"{{\"triggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnHit},\"effects\":[{{\"effectStateName\":\"CardEffectAddStatusEffect\",\"targetMode\":{(int)TargetMode.Self},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":2}}]}}]}}]}}";
             string damageWhenDying = $"{{\"triggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnDeath},\"effects\":[{{\"effectStateName\":\"CardEffectDamage\",\"targetMode\":{(int)TargetMode.Room},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramInt\":4}}]}}]}}";
             var (hero, monster) = HeroAndMonster(CombatWorld.Unit(5, 3, json: damageWhenDying), CombatWorld.Unit(20, 10, json: armorWhenHit));

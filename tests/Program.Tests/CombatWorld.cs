@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using Start;
 using UnityEngine;
 
@@ -8,7 +7,7 @@ namespace Program.Tests
 {
     /// <summary>
     /// The battle for the combat tests: the boot scene (with the battle's scene and prefabs), a
-    /// fresh run save with the plainest data, and the battle that the game screen starts.
+    /// fresh run save of the start's clans, and the battle that the game screen starts.
     /// </summary>
     static class CombatWorld
     {
@@ -22,7 +21,11 @@ namespace Program.Tests
         /// <summary>The exceptions and errors logged since the battle scene was ready.</summary>
         public static readonly List<string> Exceptions = new List<string>();
 
-        public static void Start(params StatusEffectData[] statusEffects)
+        /// <summary>Boots, with these status effects beside the content's.</summary>
+        public static void Start(params StatusEffectData[] statusEffects) => Start(false, statusEffects);
+
+        /// <summary>Boots; the run's deck is the start's starter deck, or holds only the tests' own cards.</summary>
+        public static void Start(bool starterDeck, params StatusEffectData[] statusEffects)
         {
             Boot.Start(null, 1);
             Exceptions.Clear();
@@ -35,25 +38,8 @@ namespace Program.Tests
             for (int frame = 0; frame < 600 && (AllGameManagers.Instance?.GetSaveManager() == null || LansaLix.Loading.LoadingScreen.IsWorking()); frame++)
                 Boot.Frame();
 
-            // The balance data's parts that a battle reads, in their plainest form.
-            BalanceData balance = AllGameManagers.Instance.GetAllGameData().GetBalanceData();
-            foreach (FieldInfo field in typeof(BalanceData).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-                if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(balance) == null)
-                    field.SetValue(balance, Data(field.FieldType));
-            SubtypeManager.Initialize(AllGameManagers.Instance.GetAllGameData());
-            var statusEffectsData = Data<StatusEffectsData>("{}");
-            Boot.SetField(statusEffectsData, "statusEffectData", new List<StatusEffectData>(statusEffects));
-            Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "statusEffectsData", statusEffectsData);
-            // The look of the statuses' and triggers' icons: one plain background for each kind.
-            var display = Data<StatusEffectsDisplayData>("{}");
-            var statusBackgrounds = (StatusEffectsDisplayData.StatusEffectBgDict)Boot.GetField(display, "statusEffectBackgroundData");
-            foreach (StatusEffectData.DisplayCategory category in System.Enum.GetValues(typeof(StatusEffectData.DisplayCategory)))
-                statusBackgrounds[category] = new StatusEffectsDisplayData.IconBgData();
-            var triggerBackgrounds = (StatusEffectsDisplayData.TriggerBgDict)Boot.GetField(display, "triggerBackgroundData");
-            foreach (CharacterTriggerData.DisplayCategory category in System.Enum.GetValues(typeof(CharacterTriggerData.DisplayCategory)))
-                triggerBackgrounds[category] = new StatusEffectsDisplayData.IconBgData();
-            Boot.SetField(AllGameManagers.Instance.GetStatusEffectManager(), "displayData", display);
-            Boot.SetField(AllGameManagers.Instance.GetPreferencesManager(), "colorDisplayData", Data<ColorDisplayData>("{}"));
+            var statusEffectsData = Boot.GetField(AllGameManagers.Instance.GetStatusEffectManager(), "statusEffectsData");
+            ((List<StatusEffectData>)Boot.GetField(statusEffectsData, "statusEffectData")).AddRange(statusEffects);
 
             // A player past the tutorial battle and its tips starts a run, in battle; the game
             // scene comes in.
@@ -64,9 +50,11 @@ namespace Program.Tests
             Save.SetActiveSavePyreCharacter("DefaultPyre", "");
             JsonUtility.FromJsonOverwrite("{\"health\":80,\"size\":1}", Save.GetActiveSavePyreCharacterData());
             var clans = new StartingConditions();
-            clans.SetMainClass(Clan("MainClan").GetID(), 0);
-            clans.SetSubClass(Clan("SubClan").GetID(), 0);
+            clans.SetMainClass("MainClan", 0);
+            clans.SetSubClass("SubClan", 0);
             Save.LoadClassesFromStartingConditions(clans);
+            if (!starterDeck)
+                Save.RemoveCardsFromDeck();
             Save.SetGameSequence(SaveData.GameSequence.InBattle);
             Exceptions.Clear();
         }
@@ -82,14 +70,18 @@ namespace Program.Tests
 
         public static void StartBattle(ScenarioData scenario)
         {
-            // The run's battles are this one (and its map has no nodes); the game screen starts the
+            // The run's battles are this one, and its map has no nodes; the game screen starts the
             // first as it comes in after the battle intro.
             RunData run = Save.GetRunData();
+            var maps = (ICollection<MapNodeBucketList>)Boot.GetField(run, "mapNodeBucketLists");
+            maps.Clear();
+            maps.Add(Data<MapNodeBucketList>("{}"));
             for (int distance = 0; distance < run.GetNumDistances(); distance++)
-                ((List<ScenarioData>)Boot.GetField(run.GetDistanceData(distance), "battleDatas")).Add(scenario);
-            var rarities = Boot.Deserialized(new CardDraftRarityBucketData());
-            ((List<CollectableRarity>)Boot.GetField(rarities, "_rarities")).Add(CollectableRarity.Common);
-            ((ICollection<CardDraftRarityBucketData>)Boot.GetField(run, "cardRarityBucketList")).Add(rarities);
+            {
+                var battles = (List<ScenarioData>)Boot.GetField(run.GetDistanceData(distance), "battleDatas");
+                battles.Clear();
+                battles.Add(scenario);
+            }
             Save.SetupRun();
             AllGameManagers.Instance.GetScreenManager().ShowScreen(ScreenName.Game);
             Assert(EngineHost.RunUntil(() => Combat.ShouldShowEndTurnButton(), 3000), "the player never got control: " + string.Join("\n", Faults));
@@ -151,17 +143,6 @@ namespace Program.Tests
                 ((IList)Boot.GetField(Boot.GetField(pattern, "spawnGroupWaves"), "array")).Add(pool);
             }
             return scenario;
-        }
-
-        static ClassData Clan(string id)
-        {
-            var clan = Data<ClassData>("{\"id\":\"" + id + "\"}");
-            // Its champion's card, the one card that every run's deck holds.
-            var champion = Data<ChampionData>("{}");
-            champion.championCardData = Card(id + "Champion", "{}");
-            ((List<ChampionData>)Boot.GetField(clan, "champions")).Add(champion);
-            ((List<ClassData>)Boot.GetField(AllGameManagers.Instance.GetAllGameData(), "classDatas")).Add(clan);
-            return clan;
         }
 
         /// <summary>A card of the game's data: its id, and its other serialized fields as JSON.</summary>

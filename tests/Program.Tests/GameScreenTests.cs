@@ -52,7 +52,7 @@ namespace Program.Tests
         public void TheFirstTurnAfterDeploymentDrawsTheOpeningHandIntoTheHand()
         {
             CombatWorld.Start();
-            Deck(8);
+            Deck(9);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 1) });
             Assert.Equal(0, Cards.GetNumCardsInHand());
 
@@ -90,7 +90,7 @@ namespace Program.Tests
         public void EndingTheTurnDiscardsTheHandAndTheNextTurnDrawsAFreshOne()
         {
             CombatWorld.Start();
-            Deck(9);
+            Deck(10);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
             CombatWorld.EndTurn();
             List<CardState> firstHand = Cards.GetHand(true);
@@ -114,7 +114,7 @@ namespace Program.Tests
         public void AnEmptyDrawPileTakesTheDiscardPileShuffledAndTheDrawGoesOn()
         {
             CombatWorld.Start();
-            Deck(5);
+            Deck(6);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
             CombatWorld.EndTurn();
             List<CardState> firstHand = Cards.GetHand(true);
@@ -136,12 +136,6 @@ namespace Program.Tests
         public void TheLastHerosDeathStopsTheBattleAndTheVictoryLeadsToItsRewards()
         {
             CombatWorld.Start();
-            // A run of three battles, the first of which gives gold.
-            RunData run = CombatWorld.Save.GetRunData();
-            ((ICollection<NodeDistanceData>)Boot.GetField(run, "nodeDistanceData")).Add(Boot.Deserialized(new NodeDistanceData()));
-            var reward = RunWorld.Asset<RewardNodeData>("BattleReward");
-            RunWorld.List<RewardData>(reward, "rewards").Add(RunWorld.Gold("BattleGold", 25));
-            Boot.SetField(run.GetDistanceData(0), "battleReward", reward);
             Deck(5);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 0) });
             CombatWorld.EndTurn();
@@ -210,7 +204,7 @@ namespace Program.Tests
         public void DrawingStopsAtTheMostCardsAHandHolds()
         {
             CombatWorld.Start();
-            Deck(12, "{\"cost\":0,\"cardType\":0,\"targetless\":true,\"effects\":[{\"effectStateName\":\"CardEffectDraw\",\"paramInt\":20}]}");
+            Deck(13, "{\"cost\":0,\"cardType\":0,\"targetless\":true,\"effects\":[{\"effectStateName\":\"CardEffectDraw\",\"paramInt\":20}]}");
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
             CombatWorld.EndTurn();
             Assert.Equal(8, Cards.GetDrawPile().Count);

@@ -20,12 +20,11 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// What the screens' scenes hold beside their parts: the covenant level's icons that their
-        /// run info shows, from the game's data, and a rect for each of their graphics and layouts.
+        /// What the screens' scenes hold beside their parts: the game's data that their covenant
+        /// icons read, and a rect for each of their graphics and layouts.
         /// </summary>
         static void SceneArt()
         {
-            Boot.SetField(RunWorld.Data, "challengeCovenantDisplayData", RunWorld.Asset<ChallengeCovenantDisplayData>(null));
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += SceneParts;
         }
 
@@ -63,14 +62,7 @@ namespace Program.Tests
         public void LootingTheDragonsHoardGrantsItsLevelsRewardsAndEmptiesIt()
         {
             RunWorld.Start();
-            var levels = new List<RewardNodeData>();
-            for (int i = 1; i <= 3; i++)
-            {
-                var level = RunWorld.Asset<RewardNodeData>("HoardLevel" + i);
-                RunWorld.List<RewardData>(level, "rewards").Add(RunWorld.Gold("HoardGold" + i, 10 * i));
-                levels.Add(level);
-            }
-            HoardScreen(levels.ToArray());
+            HoardScreen(Boot.Content.HoardLevels.ToArray());
             RunWorld.StartRun();
             Save.SetDragonsHoardCap(3);
             Save.AdjustDragonsHoardOutOfCombat(2);
@@ -78,7 +70,7 @@ namespace Program.Tests
             Save.MarkOneTimeMessageComplete(OneTimeMessage.DragonHoardRewards);
             bool done = false;
 
-            Grant(RunWorld.Asset<DragonsHoardCollectionRewardData>("HoardCollection"), () => done = true);
+            Grant(Boot.Shared<DragonsHoardCollectionRewardData>(), () => done = true);
             var hoard = RunWorld.Screen<DragonsHoardScreen>(ScreenName.DragonsHoard);
             RunWorld.Submit(hoard, (Component)Boot.GetField(hoard, "confirmButton"));
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
@@ -110,14 +102,7 @@ namespace Program.Tests
         public void AnExpertChallengeStartedAtThePortalRunsWithItsClansMutatorsAndCovenants()
         {
             RunWorld.Start();
-            var challenge = RunWorld.Asset<SpChallengeData>("Challenge");
-            Boot.SetField(challenge, "mainClan", RunWorld.SubClass);
-            Boot.SetField(challenge, "alliedClan", RunWorld.MainClass);
-            Boot.SetField(challenge, "pyreHeartCharacterData", Save.GetDefaultPyreCharacterData());
-            Boot.SetField(challenge, "covenantLevel", 2);
-            RunWorld.List<MutatorData>(challenge, "mutators").Add(RunWorld.Mutator("ChallengeMutator"));
-            RunWorld.List<SpChallengeData>(RunWorld.Data, "spChallengeDatas").Add(challenge);
-            RunWorld.List<SpChallengeData>(RunWorld.Balance, "spChallenges").Add(challenge);
+            SpChallengeData challenge = RunWorld.Data.FindSpChallengeData("Challenge");
             RunWorld.ScreenScene<ChallengeProgressScreen>(ScreenName.ChallengeProgress, ScreenManager.LoadScreenMode.Single, screen =>
             {
                 // The portal's one challenge node, in the standard set; the echoes' set is empty.
@@ -180,8 +165,7 @@ namespace Program.Tests
             RunWorld.Start();
             SceneArt();
             RunWorld.StartRun();
-            RunWorld.ToBattle();
-            RunWorld.WinBattle();
+            RunWorld.WinRun();
             var gameOver = RunWorld.Screen<GameOverScreen>(ScreenName.GameOver);
 
             RunWorld.Submit(gameOver, (Component)Boot.GetField(gameOver, "endlessButton"));
@@ -193,11 +177,11 @@ namespace Program.Tests
             Assert.Equal("Battle0", Save.GetCurrentScenarioData().GetID());
         }
 
-        /// <summary>An endless draft's reward: pools of boons and banes, each a mutator's reward.</summary>
+        /// <summary>An endless draft's reward of the test's own: pools of boons and banes, each a mutator's reward.</summary>
         static EndlessMutatorPairRewardData EndlessDraft(int boons, int banes)
         {
-            var reward = RunWorld.Asset<EndlessMutatorPairRewardData>("EndlessDraft");
-            foreach ((string pool, string kind, int count) in new[] { ("positiveMutatorsPool", "Boon", boons), ("negativeMutatorsPool", "Bane", banes) })
+            var reward = RunWorld.Asset<EndlessMutatorPairRewardData>("TestDraft");
+            foreach ((string pool, string kind, int count) in new[] { ("positiveMutatorsPool", "TestBoon", boons), ("negativeMutatorsPool", "TestBane", banes) })
             {
                 var rewards = RunWorld.Asset<RewardPool>(null);
                 for (int i = 0; i < count; i++)
@@ -245,7 +229,7 @@ namespace Program.Tests
                     Boot.SetField(draft, fx, RunWorld.Part<VFXData>(draft));
                 RunWorld.Part<EndlessMutatorPairUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton));
             });
-            var reward = EndlessDraft(2, 2);
+            var reward = Boot.Shared<EndlessMutatorPairRewardData>();
             CardAnimator();
             RunWorld.StartRun();
             bool granted = false;
@@ -274,7 +258,7 @@ namespace Program.Tests
             RunWorld.StartRun();
             var reward = EndlessDraft(boons, banes);
             for (int i = 0; i < obtainedBoons; i++)
-                Save.MarkEndlessRewardAsObtained("Boon" + i);
+                Save.MarkEndlessRewardAsObtained("TestBoon" + i);
             bool done = false, granted = false;
 
             OfferEndlessDraft(reward, () => granted = true, () => done = true);

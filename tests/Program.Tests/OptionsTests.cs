@@ -156,21 +156,8 @@ namespace Program.Tests
             try
             {
                 MainMenuScreen menu = ToMainMenu();
-                // The game data's relics, as the story's rewards give them.
-                var relics = new System.Collections.Generic.List<CollectableRelicData>();
-                var rewards = ScriptableObject.CreateInstance<RewardDataList>();
-                rewards.Rewards = new System.Collections.Generic.List<RewardData>();
-                foreach (string id in new[] { "RelicA", "RelicB", "RelicC" })
-                {
-                    CollectableRelicData relic = Boot.Deserialized(ScriptableObject.CreateInstance<CollectableRelicData>());
-                    Boot.SetField(relic, "id", id);
-                    Boot.SetField(relic, "rarity", CollectableRarity.Common);
-                    RelicRewardData reward = Boot.Deserialized(ScriptableObject.CreateInstance<RelicRewardData>());
-                    Boot.SetField(reward, "_relicData", relic);
-                    rewards.Rewards.Add(reward);
-                    relics.Add(relic);
-                }
-                Boot.SetField(Save.GetAllGameData(), "storyRewardList", rewards);
+                // The game data's relics, as the story's rewards give them; the player has discovered one.
+                var relics = Save.GetAllGameData().GetAllCollectableRelicData();
                 Save.GetMetagameSave().MarkRelicDiscovered(relics[1]);
 
                 Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
@@ -182,8 +169,8 @@ namespace Program.Tests
 
                 Assert.True(page.gameObject.activeSelf);
                 var listed = page.GetComponentsInChildren<CompendiumRelicUI>().Where(ui => ui.collectableRelicData != null).ToList();
-                Assert.Equal(relics.OrderBy(r => r.Cheat_GetNameEnglish()), listed.Select(ui => ui.collectableRelicData));
-                Assert.Equal(1f / 3f, Part<UnityEngine.UI.Image>(page, "countFill").fillAmount, 3);
+                Assert.Equal(relics.OrderBy(r => r.GetID()), listed.Select(ui => ui.collectableRelicData).OrderBy(r => r.GetID()));
+                Assert.Equal(1f / relics.Count, Part<UnityEngine.UI.Image>(page, "countFill").fillAmount, 3);
             }
             finally
             {
@@ -198,10 +185,7 @@ namespace Program.Tests
             {
                 MainMenuScreen menu = ToMainMenu();
                 // The game's cards; the player has discovered one.
-                CardData[] cards = { RunWorld.Card("CardA"), RunWorld.Card("CardB"), RunWorld.Card("CardC") };
-                foreach (CardData card in cards)
-                    Boot.Wire(card);
-                Save.GetMetagameSave().MarkCardDiscovered(cards[1]);
+                Save.GetMetagameSave().MarkCardDiscovered(Save.GetAllGameData().FindCardData("Martyr"));
 
                 Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
                 Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.Compendium && !LoadingScreen.IsWorking()));
@@ -212,8 +196,9 @@ namespace Program.Tests
                 CardUI[] Shown() => page.GetComponentsInChildren<CardUI>().Where(ui => ui.GetCardState() != null).ToArray();
                 Assert.True(Until(() => !LoadingScreen.IsWorking() && Shown().Length > 0));
 
-                Assert.Equal(new[] { "CardB" }, Shown().Select(ui => ui.GetCardState().GetCardDataID()));
-                Assert.Equal(2, page.GetComponentsInChildren<LockedCardUI>().Length);
+                Assert.Equal(new[] { "Martyr" }, Shown().Select(ui => ui.GetCardState().GetCardDataID()));
+                // The page of the cards of no clan: the shield, the mixing card and its elixir are locked.
+                Assert.Equal(3, page.GetComponentsInChildren<LockedCardUI>().Length);
             }
             finally
             {

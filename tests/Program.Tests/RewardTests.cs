@@ -31,25 +31,6 @@ namespace Program.Tests
             ((GameObject)Boot.GetField(card, "cardBack")).AddComponent<UnityEngine.UI.Image>();
         }
 
-        /// <summary>A common card of the main clan, in a draft reward's pool.</summary>
-        static DraftRewardData CardDraft(params string[] ids)
-        {
-            var pool = RunWorld.Asset<CardPool>(null);
-            var cards = (IList<CardData>)Boot.GetField(pool, "cardDataList");
-            foreach (string id in ids)
-            {
-                CardData card = RunWorld.Card(id);
-                Boot.SetField(card, "rarity", CollectableRarity.Common);
-                Boot.SetField(card, "linkedClass", RunWorld.MainClass);
-                cards.Add(card);
-            }
-            var draft = RunWorld.Asset<DraftRewardData>("CardDraft");
-            Boot.SetField(draft, "draftPool", pool);
-            Boot.SetField(draft, "classType", RunState.ClassType.MainClass);
-            RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(draft);
-            return draft;
-        }
-
         /// <summary>The screens that the battle preloads before its victory (GameScreen), each once its scene is up.</summary>
         static void Preload(params ScreenName[] screens)
         {
@@ -74,27 +55,33 @@ namespace Program.Tests
                 RunWorld.Part<RelicInfoUI>((Component)Boot.GetField(draft, "itemLayout"), typeof(LansaLix.GameUISelectableButton)));
         }
 
-        /// <summary>The merchant sells the given service alone, in its content's one service slot.</summary>
-        static void MerchantService(GrantableRewardData service, int cost)
+        /// <summary>The deck screen's card views show cards of the game's data.</summary>
+        static void DeckScreen()
         {
-            Boot.SetField(service, "_isServiceMerchantReward", true);
-            Boot.SetField(service, "costs", new[] { cost });
-            RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(service);
-            var goods = (ICollection<MerchantRewardData>)Boot.GetField(RunWorld.Merchant, "rewards");
-            goods.Clear();
-            goods.Add(new MerchantRewardData(service, null, true));
-            var content = ((GameObject)Boot.GetField(RunWorld.Merchant, "merchantScreenContentPrefab")).GetComponent<MerchantScreenContent>();
-            var slot = RunWorld.Part<MerchantServiceUI>(content);
-            Boot.SetField(slot, "buyButton", RunWorld.Part<BuyButton>(slot));
-            ((Component)Boot.GetField(slot, "buyButton")).gameObject.AddComponent<LansaLix.GameUISelectableButton>();
-            content.ServiceUIs.Add(slot);
-            // The deck screen's card views show cards of the game's data.
             RunWorld.ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck =>
             {
                 var card = (CardUI)Boot.GetField(deck, "cardPrefab");
                 CardView(card);
                 card.gameObject.AddComponent<LansaLix.GameUISelectableButton>();
             });
+        }
+
+        /// <summary>The merchant on the map, and its service for this reward, which the player picks.</summary>
+        static void PickService(string reward)
+        {
+            RunWorld.ChooseNode(RunWorld.Merchant);
+            var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
+            var service = merchant.GetComponentsInChildren<MerchantServiceUI>().Single(s => s.GoodState?.RewardData.GetID() == reward);
+            RunWorld.Submit(merchant, service.SelectableUI.component);
+        }
+
+        /// <summary>The first battle is won; on the map the player picks the node of the next distance, and collects its reward.</summary>
+        static void CollectAtTheSecondDistance(string node)
+        {
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+            RunWorld.ChooseNode(RunWorld.Data.FindMapNodeData(node));
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
         }
 
         /// <summary>A click, as the input manager hands it to a screen.</summary>
@@ -121,18 +108,18 @@ namespace Program.Tests
         {
             RunWorld.Start();
             DraftScreen();
-            var draft = CardDraft("Drafted");
             RunWorld.StartRun();
             Preload(ScreenName.Draft);
 
-            Collect(draft);
+            // A battle's draft: a card of each clan.
+            Collect(RunWorld.Data.FindRewardData("CardDraft"));
             var screen = RunWorld.Screen<CardDraftScreen>(ScreenName.Draft);
-            var card = screen.GetComponentsInChildren<CardUI>().Single(c => c.GetCardState()?.GetCardDataID() == "Drafted");
+            var card = screen.GetComponentsInChildren<CardUI>().Single(c => c.GetCardState()?.GetCardDataID() == "Brute");
             RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
             RunWorld.Submit(screen, card);
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
-            Assert.Single(Save.GetDeckState(), c => c.GetCardDataID() == "Drafted");
+            Assert.Single(Save.GetDeckState(), c => c.GetCardDataID() == "Brute");
         }
 
         [Fact]
@@ -140,20 +127,19 @@ namespace Program.Tests
         {
             RunWorld.Start();
             DraftScreen();
-            var draft = CardDraft("Drafted");
             var skipGold = Boot.GetField(RunWorld.Balance, "goldForSkippingRewards");
             Boot.SetField(skipGold, "cardDraft", 15);
             Boot.SetField(RunWorld.Balance, "goldForSkippingRewards", skipGold);
             RunWorld.StartRun();
 
-            Collect(draft);
+            Collect(RunWorld.Data.FindRewardData("CardDraft"));
             var screen = RunWorld.Screen<CardDraftScreen>(ScreenName.Draft);
             RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
             RunWorld.Submit(screen, (Component)Boot.GetField(screen, "skipButton"));
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
             Assert.Equal(115, Save.GetGold());
-            Assert.DoesNotContain(Save.GetDeckState(), c => c.GetCardDataID() == "Drafted");
+            Assert.DoesNotContain(Save.GetDeckState(), c => c.GetCardDataID() == "Brute" || c.GetCardDataID() == "Firebolt");
         }
 
         [Fact]
@@ -161,43 +147,27 @@ namespace Program.Tests
         {
             RunWorld.Start();
             RelicDraftScreen();
-            var pool = RunWorld.Asset<RelicPool>(null);
-            ((IList<CollectableRelicData>)Boot.GetField(pool, "relicDataList")).Add(RunWorld.Relic("Drafted"));
-            var draft = RunWorld.Asset<RelicDraftRewardData>("RelicDraft");
-            Boot.SetField(draft, "draftPool", pool);
-            Boot.SetField(draft, "ignoreClassFilter", true);
-            RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(draft);
             RunWorld.StartRun();
 
-            Collect(draft);
+            CollectAtTheSecondDistance("RelicDraftNode");
             var screen = RunWorld.Screen<RelicDraftScreen>(ScreenName.RelicChoice);
             RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
-            RunWorld.Submit(screen, screen.GetComponentsInChildren<RelicInfoUI>().Single(r => r.relicData != null));
+            var relics = screen.GetComponentsInChildren<RelicInfoUI>().Where(r => r.relicData != null).ToList();
+            Assert.Equal(new[] { "Bulwark", "Ember", "Hoardstone" }, relics.Select(r => r.relicData.GetID()).OrderBy(id => id));
+            RunWorld.Submit(screen, relics[0]);
 
             // The relic flies to the HUD's relic bar, which isn't up here.
-            Assert.Single(Save.GetCollectedRelics(), r => r.GetRelicDataID() == "Drafted");
+            Assert.Single(Save.GetCollectedRelics(), r => r.GetRelicDataID() == relics[0].relicData.GetID());
         }
 
         [Fact]
         public void TheMerchantsEnhancerUpgradesTheCardChosenOnTheDeckScreen()
         {
             RunWorld.Start();
-            var upgrade = RunWorld.Asset<CardUpgradeData>("Sharpened");
-            Boot.SetField(upgrade, "bonusDamage", 3);
-            var enhancer = RunWorld.Asset<EnhancerData>("Whetstone");
-            var effect = Boot.Deserialized(JsonUtility.FromJson<RelicEffectData>("{\"relicEffectClassName\":\"RelicEffectCardUpgrade\"}"));
-            Boot.SetField(effect, "paramCardUpgradeData", upgrade);
-            RunWorld.List<RelicEffectData>(enhancer, "effects").Add(effect);
-            RunWorld.List<EnhancerData>(RunWorld.Data, "enhancerDatas").Add(enhancer);
-            var reward = RunWorld.Asset<EnhancerRewardData>("WhetstoneReward");
-            Boot.SetField(reward, "_enhancerData", enhancer);
-            MerchantService(reward, 30);
+            DeckScreen();
             RunWorld.StartRun();
 
-            RunWorld.ChooseNode(RunWorld.Merchant);
-            var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
-            var service = merchant.GetComponentInChildren<MerchantServiceUI>();
-            RunWorld.Submit(merchant, service.SelectableUI.component);
+            PickService("WhetstoneReward");
             ChooseOnDeckScreen("SubClanStarter");
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Deck)));
@@ -210,13 +180,11 @@ namespace Program.Tests
         public void TheMerchantsPurgeTakesTheCardChosenOnTheDeckScreenOutOfTheDeck()
         {
             RunWorld.Start();
-            MerchantService(RunWorld.Asset<PurgeRewardData>("Purge"), 25);
+            DeckScreen();
             RunWorld.StartRun();
             int copies = Save.GetDeckState().Count(c => c.GetCardDataID() == "MainClanStarter");
 
-            RunWorld.ChooseNode(RunWorld.Merchant);
-            var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
-            RunWorld.Submit(merchant, merchant.GetComponentInChildren<MerchantServiceUI>().SelectableUI.component);
+            PickService("Purge");
             ChooseOnDeckScreen("MainClanStarter");
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Deck)));
@@ -228,44 +196,22 @@ namespace Program.Tests
         public void ChoosingAChampionUpgradeGivesItToTheChampionCard()
         {
             RunWorld.Start();
-            // The main clan's champion card spawns a champion unit, whose upgrade tree holds one upgrade.
-            if (!SubtypeManager.AllData.Any(s => s.IsChampion))
-            {
-                var subtype = new SubtypeData();
-                Boot.SetField(subtype, "_subtype", "Champion");
-                Boot.SetField(subtype, "_isChampion", true);
-                SubtypeManager.AllData.Add(subtype);
-            }
-            var unit = RunWorld.Asset<CharacterData>("MainClanChampionUnit");
-            RunWorld.List<string>(unit, "subtypeKeys").Add(SubtypeManager.AllData.First(s => s.IsChampion).Key);
-            RunWorld.List<CharacterData>(RunWorld.Data, "characterDatas").Add(unit);
-            ChampionData champion = RunWorld.List<ChampionData>(RunWorld.MainClass, "champions")[0];
-            Boot.SetField(champion.championCardData, "cardType", CardType.Monster);
-            Boot.SetField(champion.championCardData, "linkedClass", RunWorld.MainClass);
-            RunWorld.List<CardEffectData>(champion.championCardData, "effects").Add(new CardEffectData("CardEffectSpawnMonster", unit, Team.Type.Monsters));
-            var branch = Boot.Deserialized(new CardUpgradeTreeData.UpgradeTree());
-            RunWorld.List<CardUpgradeData>(branch, "cardUpgrades").Add(RunWorld.Asset<CardUpgradeData>("Empowered"));
-            champion.upgradeTree = RunWorld.Asset<CardUpgradeTreeData>(null);
-            champion.upgradeTree.GetUpgradeTrees().Add(branch);
-            var reward = RunWorld.Asset<ChampionUpgradeRewardData>("ChampionUpgrade");
-            RunWorld.List<GrantableRewardData>(RunWorld.Data, "rewardDatas").Add(reward);
             RunWorld.ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade, parts: screen =>
             {
                 Boot.SetField(screen, "merchantCharacterUI", RunWorld.Part<MerchantCharacterUI>(screen));
-                Boot.SetField(screen, "merchantCharacterData", Boot.GetField(RunWorld.Merchant, "characterData"));
                 var option = RunWorld.Part<UpgradeCardChoiceItem>((Component)Boot.GetField(screen, "optionsLayoutGroup"));
                 Boot.SetField(option, "_cardUI", RunWorld.Part<CardUI>(option, typeof(LansaLix.GameUISelectableButton)));
                 CardView(option.cardUI);
             });
             RunWorld.StartRun();
 
-            Collect(reward);
+            CollectAtTheSecondDistance("ChampionUpgradeNode");
             var screen = RunWorld.Screen<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
             RunWorld.Submit(screen, (Component)screen.GetComponentInChildren<UpgradeCardChoiceItem>().SelectableUI);
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.ChampionUpgrade)));
             var card = Save.GetDeckState().Single(c => c.IsChampionCard());
-            Assert.Equal(new[] { "Empowered" }, card.GetCardStateModifiers().GetCardUpgrades().Select(u => u.GetCardUpgradeDataId()));
+            Assert.Equal(new[] { "MainClanEmpowered" }, card.GetCardStateModifiers().GetCardUpgrades().Select(u => u.GetCardUpgradeDataId()));
         }
     }
 }

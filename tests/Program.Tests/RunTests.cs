@@ -12,15 +12,14 @@ namespace Program.Tests
         public void StartingARunGivesTheClansDeckRelicsGoldAndMap()
         {
             RunWorld.Start();
-            var relic = RunWorld.Relic("StarterRelic", "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}");
-            RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(relic);
 
             RunWorld.StartRun();
 
             SaveManager save = RunWorld.Save;
             var deck = save.GetDeckState().Select(c => c.GetCardDataID()).OrderBy(id => id).ToList();
-            Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "SubClanStarter", "SubClanStarter" }, deck);
-            Assert.Contains(save.GetCollectedRelics(), r => r.GetRelicDataID() == "StarterRelic");
+            Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "Martyr", "Shield", "SubClanStarter", "SubClanStarter" }, deck);
+            // Each clan's starter relic; the main clan's raises the pyre's health by 5.
+            Assert.Equal(new[] { "MainClanRelic", "SubClanRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()).OrderBy(id => id));
             Assert.Equal(save.GetDefaultPyreCharacterData().GetPyreHeartData().GetStartingHP() + 5, save.GetMaxTowerHP());
             Assert.Equal(100, save.GetGold());
             Assert.Equal(0, save.GetCurrentDistance());
@@ -49,7 +48,6 @@ namespace Program.Tests
         public void AMutatorOfACustomRunMultipliesItsGoldRewards()
         {
             RunWorld.Start();
-            RunWorld.Mutator("Riches", "{\"relicEffectClassName\":\"RelicEffectChangeGoldReward\",\"paramFloat\":2.5}");
             RunWorld.StartRun(0, "Riches");
             Assert.Equal(RunType.Custom, RunWorld.Save.GetRunType());
 
@@ -66,7 +64,7 @@ namespace Program.Tests
         {
             RunWorld.Start();
             // The map's nodes may be passed by without a warning.
-            foreach (MapNodeData node in new MapNodeData[] { RunWorld.GoldNode, RunWorld.Merchant })
+            foreach (MapNodeData node in RunWorld.List<MapNodeData>(RunWorld.Data, "mapNodeDatas"))
                 Start.Boot.SetField(node, "skipCheckSettings", MapNodeData.SkipCheckSettings.Always);
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
@@ -89,10 +87,10 @@ namespace Program.Tests
             Assert.Equal("Battle1", save.GetCurrentScenarioData().GetID());
             Assert.NotNull(save.GetBattleRecord(0));
             var rewards = save.GetPostBattleRewardsAtDistance(0);
-            Assert.Equal(new[] { "BattleGold" }, rewards.Select(r => r.RewardData.GetID()));
+            Assert.Equal(new[] { "BattleGold", "CardDraft" }, rewards.Select(r => r.RewardData.GetID()));
 
-            // The victory screen's collect opens the reward screen with them.
-            RunWorld.Screens.ShowScreen(ScreenName.Reward, screen => ((RewardScreen)screen).Show(rewards, GrantableRewardData.Source.Battle));
+            // The victory screen's collect opens the reward screen with them; the gold is collected (the draft has its own tests).
+            RunWorld.Screens.ShowScreen(ScreenName.Reward, screen => ((RewardScreen)screen).Show(rewards.GetRange(0, 1), GrantableRewardData.Source.Battle));
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
             Assert.Equal(125, save.GetGold());
@@ -107,7 +105,7 @@ namespace Program.Tests
             SaveManager save = RunWorld.Save;
             RunWorld.ChooseNode(RunWorld.Merchant);
             var screen = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
-            var good = screen.GetComponentInChildren<MerchantGoodDetailsUI>();
+            var good = screen.GetComponentsInChildren<MerchantGoodDetailsUI>().Single(g => g.GoodState.RewardData.GetID() == "ShopRelicReward");
             Assert.Equal(50, good.GoodState.GetCost(RunWorld.Merchant));
             RunWorld.Submit(screen, good.SelectableUI.component);
             RunWorld.Submit(screen, good.SelectableUI.component);
@@ -121,21 +119,16 @@ namespace Program.Tests
         public void WinningTheLastBattleEndsTheRunInVictoryWithItsScore()
         {
             RunWorld.Start();
-            var scoring = RunWorld.Balance.GetScoringData();
-            Start.Boot.SetField(scoring, "scoresPerLevelCompleted", new[] { 100f, 300f });
-            Start.Boot.SetField(scoring, "scoresPerCoinsPerLevelCompleted", new[] { 0.5f, 0.5f });
-            Start.Boot.SetField(scoring, "maxCoinScore", 1000);
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
 
-            RunWorld.ToBattle();
-            RunWorld.WinBattle();
+            RunWorld.WinRun();
 
             Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
             Assert.False(save.IsAlive());
             Assert.Equal(SaveManager.VictoryType.Standard, save.GetVictoryTypeAfterGameOver());
-            // The won battle's 100, and half the 100 gold.
-            Assert.Equal(150, save.GetScore());
+            // The won battles' 100 and 200, and half the 100 gold.
+            Assert.Equal(350, save.GetScore());
         }
 
         [Fact]
@@ -173,8 +166,6 @@ namespace Program.Tests
         public void ARunAtACovenantLevelTakesTheCovenantsUpToItLessThoseThatTheyDisable()
         {
             RunWorld.Start();
-            for (int level = 1; level <= 3; level++)
-                RunWorld.Covenant("Covenant" + level, level);
             Start.Boot.SetField(RunWorld.Covenant("Covenant2Harder", 2), "disablesCovenant", "Covenant1");
 
             RunWorld.StartRun(ascension: 2);
@@ -193,12 +184,12 @@ namespace Program.Tests
             RunWorld.StartRun();
 
             RunState map = RunWorld.Save.GetRunState();
-            Assert.Equal(2, map.GetRunLength());
+            Assert.Equal(3, map.GetRunLength());
             Assert.Equal(20, map.GetScenarioIndex(0));
             Assert.Equal("Battle0", RunWorld.Save.GetCurrentScenarioData().GetID());
             Assert.Equal(new[] { RunWorld.GoldNode }, map.RewardsAtDistance(0, 0));
             Assert.Equal(new[] { RunWorld.Merchant }, map.MerchantsAtDistance(0, 0));
-            Assert.Empty(map.RewardsAtDistance(1, 0));
+            Assert.Equal(new[] { "RelicDraftNode", "ChampionUpgradeNode", "ElixirNode" }, map.RewardsAtDistance(1, 0).Select(n => n.GetID()));
             Assert.Empty(map.MerchantsAtDistance(1, 0));
         }
     
@@ -207,6 +198,7 @@ namespace Program.Tests
         {
             RunWorld.Start();
             var events = (System.Collections.Generic.ICollection<StoryEventData>)Start.Boot.GetField(RunWorld.EventNode, "storyEvents");
+            events.Clear();
             foreach (var (id, min, max) in new[] { ("Later", 1, 1), ("Here", 0, 0) })
             {
                 var storyEvent = RunWorld.Asset<StoryEventData>(id);
@@ -238,8 +230,6 @@ namespace Program.Tests
         public void ThePlayersFirstRunStartsWithTheFirstRunsClansAndTellsThePlatformOnce()
         {
             RunWorld.Start();
-            Start.Boot.SetField(RunWorld.GameState, "ftueMainClass", RunWorld.MainClass);
-            Start.Boot.SetField(RunWorld.GameState, "ftueSubClass", RunWorld.SubClass);
             var activities = new Activities();
             DepInjector.AddProvider(activities);
             try

@@ -10,9 +10,8 @@ using UnityEngine.UI;
 namespace Program.Tests
 {
     /// <summary>
-    /// The booted game with a loaded user, and the plainest run data that the game's own classes
-    /// make: two clans with one champion each, a starter deck of each champion's starter card, a
-    /// starter relic, and the run of two distances that the boot gives.
+    /// The booted game with a loaded user, and the start's content: its two clans, and the run
+    /// and map that the run tests play.
     /// </summary>
     internal static class RunWorld
     {
@@ -47,23 +46,13 @@ namespace Program.Tests
             Boot.Start(Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
-            if (Balance.GetSubtypesData() == null)
-            {
-                Boot.SetField(Balance, "subtypesData", Boot.Deserialized(ScriptableObject.CreateInstance<SubtypeManager>()));
-                SubtypeManager.Initialize(Data);
-            }
-            Boot.SetField(Balance, "startingGold", 100);
-            MainClass = Clan("MainClan");
-            SubClass = Clan("SubClan");
-            // The first run's clans, as the boot scene's game state names them.
-            Boot.SetField(GameState, "ftueMainClass", MainClass);
-            Boot.SetField(GameState, "ftueSubClass", SubClass);
-            var deck = Asset<CardSetBuilder>(null);
-            List<CardPull> pulls = List<CardPull>(deck, "paramCardPulls");
-            pulls.Add(StarterPull(RunState.ClassType.MainClass));
-            pulls.Add(StarterPull(RunState.ClassType.SubClass));
-            Boot.SetField(Balance, "initialStarterDeck", deck);
-            Map();
+            MainClass = Data.FindClassData("MainClan");
+            SubClass = Data.FindClassData("SubClan");
+            BattleGold = (GoldRewardData)Data.FindRewardData("BattleGold");
+            ShopRelic = Data.FindCollectableRelicData("ShopRelic");
+            GoldNode = (RewardNodeData)Data.FindMapNodeData("GoldNode");
+            Merchant = (MerchantData)Data.FindMapNodeData("Merchant");
+            EventNode = (StoryEventPoolData)Data.FindMapNodeData("EventNode");
             Hud();
             RewardScreen();
             ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single, MapSections);
@@ -131,57 +120,6 @@ namespace Program.Tests
         public static StoryEventPoolData EventNode;
 
         /// <summary>
-        /// The run's map: a battle at each of the two distances, 25 gold after the first, and at the
-        /// first distance a node of 10 gold, a merchant and a story event's node (with no events
-        /// until a test gives it some), each from its own bucket.
-        /// </summary>
-        static void Map()
-        {
-            var distances = (IList<NodeDistanceData>)Boot.GetField(Run, "nodeDistanceData");
-            BattleGold = Gold("BattleGold", 25);
-            var battleReward = Asset<RewardNodeData>("BattleReward");
-            List<RewardData>(battleReward, "rewards").Add(BattleGold);
-            Boot.SetField(distances[0], "battleReward", battleReward);
-            for (int i = 0; i < distances.Count; i++)
-            {
-                var scenario = Asset<ScenarioData>("Battle" + i);
-                List<ScenarioData>(Data, "scenarioDatas").Add(scenario);
-                List<ScenarioData>(distances[i], "battleDatas").Add(scenario);
-            }
-
-            ShopRelic = Relic("ShopRelic");
-            var relicReward = Asset<RelicRewardData>("ShopRelicReward");
-            Boot.SetField(relicReward, "_relicData", ShopRelic);
-            Boot.SetField(relicReward, "costs", new[] { 50 });
-            List<GrantableRewardData>(Data, "rewardDatas").Add(relicReward);
-
-            GoldNode = Asset<RewardNodeData>("GoldNode");
-            List<RewardData>(GoldNode, "rewards").Add(Gold("NodeGold", 10));
-            Merchant = Asset<MerchantData>("Merchant");
-            ((ICollection<MerchantRewardData>)Boot.GetField(Merchant, "rewards")).Add(new MerchantRewardData(relicReward, null, true));
-            Boot.SetField(Merchant, "merchantScreenContentPrefab", MerchantContent());
-            var merchantCharacter = Asset<MerchantCharacterData>(null);
-            merchantCharacter.greetings.Add(new MerchantCharacterData.MerchantChatter { dialogue = "Greeting" });
-            Boot.SetField(Merchant, "characterData", merchantCharacter);
-            var bucketList = Asset<MapNodeBucketList>(null);
-            EventNode = Asset<StoryEventPoolData>("EventNode");
-            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant, EventNode })
-            {
-                List<MapNodeData>(Data, "mapNodeDatas").Add(node);
-                var container = Boot.Deserialized(new MapNodeBucketContainer());
-                Boot.SetField(container, "mapRange", new Vector2(0, 0));
-                ((ICollection<MapNodeBucketData>)Boot.GetField(container, "mapNodeBucketContainerList")).Add(new MapNodeBucketData(new List<MapNodeData> { node }));
-                bucketList.BucketList.Add(container);
-            }
-            var bucketLists = (ICollection<MapNodeBucketList>)Boot.GetField(Run, "mapNodeBucketLists");
-            bucketLists.Clear();
-            bucketLists.Add(bucketList);
-            var rarities = Boot.Deserialized(new CardDraftRarityBucketData());
-            List<CollectableRarity>(rarities, "_rarities").Add(CollectableRarity.Common);
-            ((ICollection<CardDraftRarityBucketData>)Boot.GetField(Run, "cardRarityBucketList")).Add(rarities);
-        }
-
-        /// <summary>
         /// The map's sections, as its scene lays them out: one a distance, and the last one (the
         /// true final boss), each with three places for nodes on each branch and three shared ones;
         /// its train on its path, and the objects of its closing animations.
@@ -220,23 +158,6 @@ namespace Program.Tests
                 foreach (string battleNode in new[] { "previousBattleNode", "nextBattleNodeOverride" })
                     Boot.SetField(section, battleNode, Part<MapBattleNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
             }
-        }
-
-        /// <summary>The merchant's content prefab: its goods' row with one slot, and its character.</summary>
-        static GameObject MerchantContent()
-        {
-            var prefab = new GameObject("MerchantContent");
-            prefab.transform.SetParent(Prefabs);
-            var content = Boot.Deserialized(prefab.AddComponent<MerchantScreenContent>());
-            Boot.Placeholders(content);
-            Boot.SetField(content, "character", Part<MerchantCharacterUI>(content));
-            var row = Part<HorizontalLayoutGroup>(content);
-            Boot.SetField(content, "goodsContainer", row);
-            var good = Part<MerchantGoodDetailsUI>(row);
-            Boot.SetField(Boot.GetField(good, "rewardUI"), "cardUI", null);
-            Boot.SetField(good, "buyButton", Part<BuyButton>(good));
-            ((Component)Boot.GetField(good, "buyButton")).gameObject.AddComponent<LansaLix.GameUISelectableButton>();
-            return prefab;
         }
 
         public static GoldRewardData Gold(string id, int amount)
@@ -387,27 +308,6 @@ namespace Program.Tests
             return covenant;
         }
 
-        static ClassData Clan(string id)
-        {
-            var clan = Asset<ClassData>(id);
-            var champion = Asset<ChampionData>(null);
-            champion.championCardData = Card(id + "Champion");
-            champion.starterCardData = Card(id + "Starter");
-            List<ChampionData>(clan, "champions").Add(champion);
-            List<ClassData>(Balance, "classDatas").Add(clan);
-            List<ClassData>(Data, "classDatas").Add(clan);
-            return clan;
-        }
-
-        static CardPull StarterPull(RunState.ClassType classType)
-        {
-            var pull = Asset<CardPull>(null);
-            Boot.SetField(pull, "cardRarity", CollectableRarity.Starter);
-            Boot.SetField(pull, "classType", classType);
-            Boot.SetField(pull, "numCopies", 2u);
-            return pull;
-        }
-
         /// <summary>Starts a run as the run setup screen does, with the two clans.</summary>
         public static void StartRun(int ascension = 0, params string[] mutators)
         {
@@ -422,15 +322,22 @@ namespace Program.Tests
             RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && !LansaLix.Loading.LoadingScreen.IsWorking());
         }
 
-        /// <summary>On the map, the player passes the nodes by and picks the next battle's node; the battle's intro comes up.</summary>
+        /// <summary>
+        /// On the map, the player passes the nodes by and picks the next battle's node, confirming
+        /// the map's warning of nodes left unvisited; the battle's intro comes up.
+        /// </summary>
         public static void ToBattle()
         {
-            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant, EventNode })
-                Boot.SetField(node, "skipCheckSettings", MapNodeData.SkipCheckSettings.Always);
+            RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && Save.GetGameSequence() == SaveData.GameSequence.DestinationReached, 1200);
             var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
-            RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
             int next = Save.GetCurrentDistance() + 1;
             Submit(map, (MapBattleNodeUI)Boot.GetField(map.GetComponentsInChildren<MapSection>()[next], "previousBattleNode"));
+            if (RunFrames(() => Screens.GetScreenActive(ScreenName.Dialog) || Save.GetGameSequence() != SaveData.GameSequence.DestinationReached) && Screens.GetScreenActive(ScreenName.Dialog))
+            {
+                RunFrames(() => false, 30);
+                var warning = List<Dialog>(Screens.GetScreen(ScreenName.Dialog), "activeDialogStack")[0];
+                ScreenWorld.Click(warning.GetButton1());
+            }
             RunFrames(() => Screens.GetScreenActive(ScreenName.BattleIntro) && !LansaLix.Loading.LoadingScreen.IsWorking());
         }
 
@@ -447,11 +354,22 @@ namespace Program.Tests
             Screens.OpenMap(false);
         }
 
+        /// <summary>Each battle of the run is won in turn; the game over screen comes up.</summary>
+        public static void WinRun()
+        {
+            while (Save.GetCurrentDistance() < Save.GetRunLengthWithoutTrueFinalBoss())
+            {
+                ToBattle();
+                WinBattle();
+            }
+            RunFrames(() => Screens.GetScreenActive(ScreenName.GameOver), 1200);
+        }
+
         /// <summary>On the map, the player picks the node of the given data.</summary>
         public static void ChooseNode(MapNodeData data)
         {
+            RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && Save.GetGameSequence() == SaveData.GameSequence.DestinationReached, 1200);
             var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
-            RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
             Submit(map, map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == data));
         }
 

@@ -151,9 +151,7 @@ namespace Program.Tests
         [Fact]
         public void RunInProgressIsContinuedAtTheNextLaunch()
         {
-            const string relic = "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}";
             StartRunWorld();
-            RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(RunWorld.Relic("StarterRelic", relic));
             // The run starts; on the map, the train reaches its first destination.
             RunWorld.StartRun();
             RunWorld.Save.AdjustGold(23);
@@ -163,7 +161,6 @@ namespace Program.Tests
             // The next launch, with the same game data: the player's saves are loaded as at launch.
             string played = SaveFolder;
             RunWorld.Start();
-            RunWorld.Relic("StarterRelic", relic);
             foreach (string file in Directory.GetFiles(played, "*", SearchOption.AllDirectories))
             {
                 string copy = Path.Combine(SaveFolder, Path.GetRelativePath(played, file));
@@ -176,18 +173,18 @@ namespace Program.Tests
             Assert.True(save.HasRun(RunType.Class));
             RunWorld.GameState.ContinueRun(RunType.Class);
             Settle();
-            Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "SubClanStarter", "SubClanStarter" },
+            Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "Martyr", "Shield", "SubClanStarter", "SubClanStarter" },
                 save.GetDeckState().ConvertAll(card => card.GetCardDataID()).OrderBy(id => id));
             Assert.Equal(123, save.GetGold());
             Assert.Equal(0, save.GetCurrentDistance());
-            Assert.Equal(new[] { "StarterRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()));
+            Assert.Equal(new[] { "MainClanRelic", "SubClanRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()).OrderBy(id => id));
             Assert.Equal("DefaultPyre", save.GetActiveSavePyreCharacterData().GetID());
         }
 
-        /// <summary>Quitting saves the run first; in a battle, only the run's time is saved.</summary>
+        /// <summary>Quitting saves the run first (its 100 starting gold and 23 more); in a battle, only the run's time is saved.</summary>
         [Theory]
-        [InlineData(SaveData.GameSequence.DestinationReached, 23)]
-        [InlineData(SaveData.GameSequence.InBattle, 0)]
+        [InlineData(SaveData.GameSequence.DestinationReached, 123)]
+        [InlineData(SaveData.GameSequence.InBattle, 100)]
         public void QuittingSavesTheRunOutsideBattle(SaveData.GameSequence sequence, int goldAfter)
         {
             SaveManager save = Launch();
@@ -284,13 +281,14 @@ namespace Program.Tests
 
             save = Launch();
             Assert.True(LoadRun(save));
-            Assert.Equal(kept ? 77 : 0, save.GetGold());
+            int startingGold = save.GetBalanceData().GetStartingGold();
+            Assert.Equal(kept ? 77 : startingGold, save.GetGold());
             if (!kept)
             {
                 // The run that wasn't kept is replaced by a new one, on disk at the current version.
                 SaveData onDisk = FromFile<SaveData>(RunSavePath);
                 Assert.Equal(SaveManager.SaveVersion, onDisk.GetVersion());
-                Assert.Equal(0, onDisk.GetGold());
+                Assert.Equal(startingGold, onDisk.GetGold());
             }
         }
 
@@ -310,7 +308,6 @@ namespace Program.Tests
         public void FinishedRunGoesIntoTheRunHistoryOfTheNextLaunches(bool wonABattle, bool endless, bool inHistory)
         {
             StartRunWorld();
-            Boot.SetField(RunWorld.Balance.GetScoringData(), "scoresPerLevelCompleted", new float[] { 100f, 200f });
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
             if (wonABattle)
@@ -320,6 +317,8 @@ namespace Program.Tests
             }
             if (endless)
                 save.SetEndlessRun();
+            // The gold is spent: only a battle won scores.
+            save.SetGold(0);
             string runId = save.GetRunId();
             RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
             Settle();
