@@ -336,7 +336,7 @@ namespace Program.Tests
             {
                 RunFrames(() => false, 30);
                 var warning = List<Dialog>(Screens.GetScreen(ScreenName.Dialog), "activeDialogStack")[0];
-                ScreenWorld.Click(warning.GetButton1());
+                TypedInput.Click(warning.GetButton1());
             }
             RunFrames(() => Screens.GetScreenActive(ScreenName.BattleIntro) && !LansaLix.Loading.LoadingScreen.IsWorking());
         }
