@@ -25,6 +25,8 @@ namespace Start
             {
                 s_data = data;
                 HoardLevels.Clear();
+                // The art that a unit without art of its own shows: the blank unit's.
+                SetField(Shared<FallbackData>(), "defaultCharacterPrefab", GetField(Get<MonsterManager>(), "defaultCharacterPrefab"));
                 Balance(balance);
                 Statuses(balance);
                 CharacterData[] clanUnits = Clans(balance);
@@ -518,11 +520,12 @@ namespace Start
                 return card;
             }
 
-            /// <summary>A unit's data: its stats, and its other serialized fields as JSON.</summary>
+            /// <summary>A unit's data: its stats, and its other serialized fields as JSON; it shows the blank art of a unit without art of its own.</summary>
             static CharacterData Unit(string id, int health, int attack, int size = 1, string json = "{}")
             {
                 var unit = Data<CharacterData>(id, json);
                 JsonUtility.FromJsonOverwrite($"{{\"nameKey\":\"{id}\",\"health\":{health},\"attackDamage\":{attack},\"size\":{size}}}", unit);
+                SetField(unit, "fallbackData", Shared<FallbackData>());
                 return unit;
             }
 

@@ -97,6 +97,34 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ADefeatLeadsToTheGameOverItsSummaryTheClansNextLevelAndTheRunHistory()
+        {
+            Start();
+            RunWorld.Save.GetMetagameSave().SetHasSeenFtueScenario();
+            RunWorld.StartRun();
+            string runId = RunWorld.Save.GetRunId();
+            RunWorld.ToBattle();
+            RunWorld.Save.SetGameSequence(SaveData.GameSequence.InBattle);
+            // The pyre falls (CombatManager).
+            RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
+            var screen = RunWorld.Screen<GameOverScreen>(ScreenName.GameOver);
+
+            // Half the 100 gold scores 50, which pays for each clan's second level and its card.
+            var shown = PlayOn(screen);
+            Assert.Equal(new[] { "MainClanLevelTwo", "SubClanLevelTwo" }, shown.Where(u => u.source == UnlockScreen.UnlockSource.ClanLevelUp && u.unlockedCardData != null).Select(u => u.unlockedCardData.GetID()).OrderBy(id => id));
+            Assert.Equal(2, RunWorld.Save.GetClassLevelInMetagame("MainClan"));
+            Assert.Equal(2, RunWorld.Save.GetClassLevelInMetagame("SubClan"));
+            RunWorld.Submit(screen, (LansaLix.GameUISelectableButton)Boot.GetField(screen, "runSummaryButton"));
+            var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
+            Assert.Equal("50", ((TMPro.TextMeshProUGUI)Boot.GetField(Boot.GetField(summary, "summaryDetailsUI"), "scoreLabel")).text);
+
+            RunAggregateDatas runs = null;
+            RunWorld.Save.RunHistoryManager.GetGameRuns(1, 10, onSuccess: found => runs = found);
+            Assert.True(RunWorld.RunFrames(() => runs != null));
+            Assert.Equal(new[] { runId }, runs.GetRuns().Select(run => run.GetID()));
+        }
+
+        [Fact]
         public void TheRunsScoreLevelsItsClanUpAndTheUnlockScreenShowsTheLevelsCard()
         {
             Start();

@@ -216,6 +216,63 @@ namespace Program.Tests
             Assert.Equal(2, Cards.GetDrawPile().Count);
         }
 
+        /// <summary>
+        /// The player drops the unit card at this place in the hand on the floor, as the hand's drop
+        /// hands it to the card manager (the placement preview on the way shows the unit's art,
+        /// which a prefab of the stand-in engine doesn't give), and the battle resolves it.
+        /// </summary>
+        static bool DropUnit(int index, int room)
+        {
+            UnityEngine.EngineHost.RunUntil(() => Hand.GetCardUIList().All(card => card.IsCardInteractable()), 300);
+            var error = CommonSelectionBehavior.SelectionError.None;
+            bool played = Cards.PlayCard(index, CombatWorld.Rooms.GetFirstEmptyMonsterPoint(room), ref error);
+            UnityEngine.EngineHost.RunUntil(() => Cards.GetDiscardBufferPile().Count == 0, 600);
+            return played;
+        }
+
+        [Fact]
+        public void TheRunsFirstBattleIsWonWithTheStarterDeckAndLeadsToItsRewards()
+        {
+            CombatWorld.Start(true);
+            CombatWorld.StartBattle(CombatWorld.Save.GetAllGameData().FindScenarioData("Battle0"));
+            // The deployment turn deals the champion, who takes the bottom floor.
+            Assert.Equal(new[] { "MainClanChampion" }, Cards.GetHand().Select(Id));
+            Assert.True(DropUnit(0, 0));
+            CombatWorld.EndTurn();
+            Assert.Equal(CombatWorld.Save.GetBalanceData().GetStartOfTurnCards(), Cards.GetNumCardsInHand());
+
+            // Each turn the player puts the units that the energy pays for on the bottom floor and
+            // strikes the first hero; the units and the pyre fight the waves and the boss.
+            var played = new List<string>();
+            for (int turn = 0; turn < 10 && CombatWorld.Combat.GetIsRunningCombat(); turn++)
+            {
+                int index;
+                while ((index = Cards.GetHand().FindIndex(card => card.GetCostWithoutAnyModifications() <= CombatWorld.Player.GetEnergy()
+                    && (card.GetCardType() == CardType.Monster || Id(card) == "SubClanStarter" && CombatWorld.Heroes.GetNumCharacters() > 0))) >= 0)
+                {
+                    CardState card = Cards.GetHand()[index];
+                    Assert.True(card.GetCardType() == CardType.Monster ? DropUnit(index, 0) : Play(index, CombatWorld.Heroes.GetCharacter(0)));
+                    played.Add(Id(card));
+                }
+                if (CombatWorld.Combat.GetIsRunningCombat())
+                    CombatWorld.EndTurn();
+            }
+
+            Assert.Contains("MainClanStarter", played);
+            Assert.Contains("SubClanStarter", played);
+            Assert.True(CombatWorld.Heroes.GetOuterTrainBossCharacter()?.IsDead ?? true);
+            VictoryUI victory = AllGameManagers.Instance.GetGameScreen().GetVictoryUI();
+            Assert.True(UnityEngine.EngineHost.RunUntil(() => victory.gameObject.activeSelf, 600));
+            // The battle's gold and draft, and the hoard that the sub clan's relic filled.
+            Assert.True(victory.HasReward<GoldRewardData>(true));
+            Assert.Equal(2, CombatWorld.Save.GetDragonsHoardAmount());
+            var collect = (LansaLix.GameUISelectableButton)victory.GetCollectButton();
+            UnityEngine.EngineHost.RunUntil(() => collect.gameObject.activeInHierarchy && collect.interactable, 600);
+            victory.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), collect, InputManager.Controls.Submit);
+            Assert.True(UnityEngine.EngineHost.RunUntil(() => AllGameManagers.Instance.GetScreenManager().GetScreenActive(ScreenName.Reward), 600));
+            Assert.Empty(CombatWorld.Faults);
+        }
+
         static string Id(CardState card) => card.GetCardDataID();
     }
 }

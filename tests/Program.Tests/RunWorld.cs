@@ -38,12 +38,13 @@ namespace Program.Tests
             Boot.Unload();
         }
 
-        public static void Start(int seed = 1)
+        /// <summary>Boots on a fresh data folder, or on the one given (a later launch).</summary>
+        public static void Start(int seed = 1, string dataPath = null)
         {
             foreach (var hook in s_sceneHooks)
                 SceneManager.sceneLoaded -= hook;
             s_sceneHooks.Clear();
-            Boot.Start(Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
+            Boot.Start(dataPath ?? Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
             MainClass = Data.FindClassData("MainClan");

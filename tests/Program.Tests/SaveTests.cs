@@ -149,36 +149,38 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void RunInProgressIsContinuedAtTheNextLaunch()
+        public void ARunQuitMidwayIsOfferedOnTheMainMenuAndContinuingRestoresIt()
         {
             StartRunWorld();
-            // The run starts; on the map, the train reaches its first destination.
             RunWorld.StartRun();
-            RunWorld.Save.AdjustGold(23);
-            RunWorld.Save.Save();
-            Settle();
+            // On the map, the player takes the node of 10 gold, then closes the window: the game saves first.
+            RunWorld.ChooseNode(RunWorld.GoldNode);
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
+            Application.Quit();
+            Assert.True(Frames(() => EngineHost.QuitRequested));
 
-            // The next launch, with the same game data: the player's saves are loaded as at launch.
-            string played = SaveFolder;
-            RunWorld.Start();
-            foreach (string file in Directory.GetFiles(played, "*", SearchOption.AllDirectories))
-            {
-                string copy = Path.Combine(SaveFolder, Path.GetRelativePath(played, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy, true);
-            }
+            // The next launch: on the main menu, the run dialog offers the run to continue.
+            RunWorld.Start(dataPath: dataPath);
             SaveManager save = RunWorld.Save;
-            save.InitUser();
+            ScreenManager screens = RunWorld.Screens;
             Settle();
             Assert.True(save.HasRun(RunType.Class));
-            RunWorld.GameState.ContinueRun(RunType.Class);
-            Settle();
+            screens.ShowScreen(ScreenName.MainMenu);
+            Assert.True(Frames(() => screens.GetScreen(ScreenName.MainMenu) is MainMenuScreen menu && menu.IsInteractable() && !LoadingScreen.IsWorking()));
+            var mainMenu = (MainMenuScreen)screens.GetScreen(ScreenName.MainMenu);
+            TypedInput.Click(ScreenWorld.Part<MainMenuButton>(mainMenu, "startRunButton").Button);
+            Assert.True(mainMenu.IsStartRunOptionsDialogOpen());
+            var dialog = ScreenWorld.Part<StartRunOptionsDialog>(mainMenu, "startRunOptionsDialog");
+            TypedInput.Click(ScreenWorld.Part<ProcessingSpinnerButton>(ScreenWorld.Part<ContinueGameOption>(dialog, "continueGameOption"), "playButton").Button);
+
+            Assert.True(Frames(() => screens.GetTopFullScreen() == ScreenName.Map && !LoadingScreen.IsWorking(), 1200));
             Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "Martyr", "Shield", "SubClanStarter", "SubClanStarter" },
                 save.GetDeckState().ConvertAll(card => card.GetCardDataID()).OrderBy(id => id));
-            Assert.Equal(123, save.GetGold());
+            Assert.Equal(110, save.GetGold());
             Assert.Equal(0, save.GetCurrentDistance());
+            Assert.True(save.GetAllGameData().FindMapNodeData("GoldNode").HasBeenVisited(new RewardState.Location(0, 0, 0), save));
             Assert.Equal(new[] { "MainClanRelic", "SubClanRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()).OrderBy(id => id));
-            Assert.Equal("DefaultPyre", save.GetActiveSavePyreCharacterData().GetID());
         }
 
         /// <summary>Quitting saves the run first (its 100 starting gold and 23 more); in a battle, only the run's time is saved.</summary>
