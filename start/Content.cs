@@ -101,7 +101,7 @@ namespace Start
                 {
                     var clan = Data<ClassData>(id, $"{{\"titleLoc\":\"{name}\"}}");
                     var champion = Data<ChampionData>(null);
-                    CharacterData championUnit = Unit(id + "ChampionUnit", 20, 8, 2);
+                    CharacterData championUnit = Unit(id + "ChampionUnit", 20, 8, 2, name: name + " Champion");
                     Add<string>(championUnit, "subtypeKeys", "Champion");
                     units.Add(championUnit);
                     champion.championCardData = UnitCard(id + "Champion", name + " Champion", championUnit, clan, CollectableRarity.Champion, 2);
@@ -170,8 +170,8 @@ namespace Start
                 {
                     NodeDistanceData distance = Deserialized(new NodeDistanceData());
                     distances.Add(distance);
-                    CharacterData raider = Unit("Raider" + i, 5 + 3 * i, 2 + i);
-                    CharacterData boss = Unit("Warlord" + i, 15 + 10 * i, 2 + i, json: bossActions);
+                    CharacterData raider = Unit("Raider" + i, 5 + 3 * i, 2 + i, name: "Raider");
+                    CharacterData boss = Unit("Warlord" + i, 15 + 10 * i, 2 + i, json: bossActions, name: "Warlord");
                     var scenario = Data<ScenarioData>("Battle" + i);
                     var pattern = (SpawnPatternData)GetField(scenario, "spawnPattern");
                     foreach (CharacterData[] wave in new[] { new[] { raider }, new[] { raider, raider } })
@@ -521,10 +521,10 @@ namespace Start
             }
 
             /// <summary>A unit's data: its stats, and its other serialized fields as JSON; it shows the blank art of a unit without art of its own.</summary>
-            static CharacterData Unit(string id, int health, int attack, int size = 1, string json = "{}")
+            static CharacterData Unit(string id, int health, int attack, int size = 1, string json = "{}", string name = null)
             {
                 var unit = Data<CharacterData>(id, json);
-                JsonUtility.FromJsonOverwrite($"{{\"nameKey\":\"{id}\",\"health\":{health},\"attackDamage\":{attack},\"size\":{size}}}", unit);
+                JsonUtility.FromJsonOverwrite($"{{\"nameKey\":\"{name ?? id}\",\"health\":{health},\"attackDamage\":{attack},\"size\":{size}}}", unit);
                 SetField(unit, "fallbackData", Shared<FallbackData>());
                 return unit;
             }

@@ -340,18 +340,18 @@ namespace Program.Tests
         {
             BootGame();
             SaveManager saveManager = Boot.Get<SaveManager>();
-            var baseClass = ScriptableObject.CreateInstance<ClassData>();
             var dlcClass = ScriptableObject.CreateInstance<ClassData>();
             Boot.SetField(dlcClass, "requiredDlc", DLC.Railforged);
             var classDatas = (List<ClassData>)Boot.GetField(saveManager.GetBalanceData(), "classDatas");
-            classDatas.Add(baseClass);
+            // The start's clans, and one of the add-on.
+            var baseClasses = classDatas.ToArray();
             classDatas.Add(dlcClass);
 
             CheatManager.SubmitCommand("DLC Railforged");
 
             Assert.True(saveManager.GetMetagameSave().IsDlcEnabled(DLC.Railforged));
-            Assert.Equal(new[] { baseClass }, saveManager.GetClassDatasWithDlcAvailableWhenStartingRun());
-            Assert.Equal(new[] { baseClass }, saveManager.GetClassDatasWithDlcInstalled());
+            Assert.Equal(baseClasses, saveManager.GetClassDatasWithDlcAvailableWhenStartingRun());
+            Assert.Equal(baseClasses, saveManager.GetClassDatasWithDlcInstalled());
         }
 
         [Fact]
