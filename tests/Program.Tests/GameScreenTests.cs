@@ -52,7 +52,7 @@ namespace Program.Tests
         public void TheFirstTurnAfterDeploymentDrawsTheOpeningHandIntoTheHand()
         {
             CombatWorld.Start();
-            Deck(8);
+            Deck(9);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 1) });
             Assert.Equal(0, Cards.GetNumCardsInHand());
 
@@ -90,7 +90,7 @@ namespace Program.Tests
         public void EndingTheTurnDiscardsTheHandAndTheNextTurnDrawsAFreshOne()
         {
             CombatWorld.Start();
-            Deck(9);
+            Deck(10);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
             CombatWorld.EndTurn();
             List<CardState> firstHand = Cards.GetHand(true);
@@ -114,7 +114,7 @@ namespace Program.Tests
         public void AnEmptyDrawPileTakesTheDiscardPileShuffledAndTheDrawGoesOn()
         {
             CombatWorld.Start();
-            Deck(5);
+            Deck(6);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
             CombatWorld.EndTurn();
             List<CardState> firstHand = Cards.GetHand(true);
@@ -136,12 +136,6 @@ namespace Program.Tests
         public void TheLastHerosDeathStopsTheBattleAndTheVictoryLeadsToItsRewards()
         {
             CombatWorld.Start();
-            // A run of three battles, the first of which gives gold.
-            RunData run = CombatWorld.Save.GetRunData();
-            ((ICollection<NodeDistanceData>)Boot.GetField(run, "nodeDistanceData")).Add(Boot.Deserialized(new NodeDistanceData()));
-            var reward = RunWorld.Asset<RewardNodeData>("BattleReward");
-            RunWorld.List<RewardData>(reward, "rewards").Add(RunWorld.Gold("BattleGold", 25));
-            Boot.SetField(run.GetDistanceData(0), "battleReward", reward);
             Deck(5);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 0) });
             CombatWorld.EndTurn();
@@ -210,7 +204,7 @@ namespace Program.Tests
         public void DrawingStopsAtTheMostCardsAHandHolds()
         {
             CombatWorld.Start();
-            Deck(12, "{\"cost\":0,\"cardType\":0,\"targetless\":true,\"effects\":[{\"effectStateName\":\"CardEffectDraw\",\"paramInt\":20}]}");
+            Deck(13, "{\"cost\":0,\"cardType\":0,\"targetless\":true,\"effects\":[{\"effectStateName\":\"CardEffectDraw\",\"paramInt\":20}]}");
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
             CombatWorld.EndTurn();
             Assert.Equal(8, Cards.GetDrawPile().Count);
@@ -220,6 +214,63 @@ namespace Program.Tests
             // Four cards left in the hand take six of the eight in the draw pile.
             Assert.Equal(CombatWorld.Save.GetBalanceData().GetMaxHandSize(), Cards.GetNumCardsInHand());
             Assert.Equal(2, Cards.GetDrawPile().Count);
+        }
+
+        /// <summary>
+        /// The player drops the unit card at this place in the hand on the floor, as the hand's drop
+        /// hands it to the card manager (the placement preview on the way shows the unit's art,
+        /// which a prefab of the stand-in engine doesn't give), and the battle resolves it.
+        /// </summary>
+        static bool DropUnit(int index, int room)
+        {
+            UnityEngine.EngineHost.RunUntil(() => Hand.GetCardUIList().All(card => card.IsCardInteractable()), 300);
+            var error = CommonSelectionBehavior.SelectionError.None;
+            bool played = Cards.PlayCard(index, CombatWorld.Rooms.GetFirstEmptyMonsterPoint(room), ref error);
+            UnityEngine.EngineHost.RunUntil(() => Cards.GetDiscardBufferPile().Count == 0, 600);
+            return played;
+        }
+
+        [Fact]
+        public void TheRunsFirstBattleIsWonWithTheStarterDeckAndLeadsToItsRewards()
+        {
+            CombatWorld.Start(true);
+            CombatWorld.StartBattle(CombatWorld.Save.GetAllGameData().FindScenarioData("Battle0"));
+            // The deployment turn deals the champion, who takes the bottom floor.
+            Assert.Equal(new[] { "MainClanChampion" }, Cards.GetHand().Select(Id));
+            Assert.True(DropUnit(0, 0));
+            CombatWorld.EndTurn();
+            Assert.Equal(CombatWorld.Save.GetBalanceData().GetStartOfTurnCards(), Cards.GetNumCardsInHand());
+
+            // Each turn the player puts the units that the energy pays for on the bottom floor and
+            // strikes the first hero; the units and the pyre fight the waves and the boss.
+            var played = new List<string>();
+            for (int turn = 0; turn < 10 && CombatWorld.Combat.GetIsRunningCombat(); turn++)
+            {
+                int index;
+                while ((index = Cards.GetHand().FindIndex(card => card.GetCostWithoutAnyModifications() <= CombatWorld.Player.GetEnergy()
+                    && (card.GetCardType() == CardType.Monster || Id(card) == "SubClanStarter" && CombatWorld.Heroes.GetNumCharacters() > 0))) >= 0)
+                {
+                    CardState card = Cards.GetHand()[index];
+                    Assert.True(card.GetCardType() == CardType.Monster ? DropUnit(index, 0) : Play(index, CombatWorld.Heroes.GetCharacter(0)));
+                    played.Add(Id(card));
+                }
+                if (CombatWorld.Combat.GetIsRunningCombat())
+                    CombatWorld.EndTurn();
+            }
+
+            Assert.Contains("MainClanStarter", played);
+            Assert.Contains("SubClanStarter", played);
+            Assert.True(CombatWorld.Heroes.GetOuterTrainBossCharacter()?.IsDead ?? true);
+            VictoryUI victory = AllGameManagers.Instance.GetGameScreen().GetVictoryUI();
+            Assert.True(UnityEngine.EngineHost.RunUntil(() => victory.gameObject.activeSelf, 600));
+            // The battle's gold and draft, and the hoard that the sub clan's relic filled.
+            Assert.True(victory.HasReward<GoldRewardData>(true));
+            Assert.Equal(2, CombatWorld.Save.GetDragonsHoardAmount());
+            var collect = (LansaLix.GameUISelectableButton)victory.GetCollectButton();
+            UnityEngine.EngineHost.RunUntil(() => collect.gameObject.activeInHierarchy && collect.interactable, 600);
+            victory.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), collect, InputManager.Controls.Submit);
+            Assert.True(UnityEngine.EngineHost.RunUntil(() => AllGameManagers.Instance.GetScreenManager().GetScreenActive(ScreenName.Reward), 600));
+            Assert.Empty(CombatWorld.Faults);
         }
 
         static string Id(CardState card) => card.GetCardDataID();

@@ -31,14 +31,7 @@ namespace Program.Tests
         public void LootingTheDragonsHoardGrantsItsLevelsRewardsAndEmptiesIt()
         {
             RunWorld.Start();
-            var levels = new List<RewardNodeData>();
-            for (int i = 1; i <= 3; i++)
-            {
-                var level = RunWorld.Asset<RewardNodeData>("HoardLevel" + i);
-                RunWorld.List<RewardData>(level, "rewards").Add(RunWorld.Gold("HoardGold" + i, 10 * i));
-                levels.Add(level);
-            }
-            HoardScreen(levels.ToArray());
+            HoardScreen(Boot.Content.HoardLevels.ToArray());
             RunWorld.StartRun();
             Save.SetDragonsHoardCap(3);
             Save.AdjustDragonsHoardOutOfCombat(2);
@@ -46,7 +39,7 @@ namespace Program.Tests
             Save.MarkOneTimeMessageComplete(OneTimeMessage.DragonHoardRewards);
             bool done = false;
 
-            Grant(RunWorld.Asset<DragonsHoardCollectionRewardData>("HoardCollection"), () => done = true);
+            Grant(Boot.Shared<DragonsHoardCollectionRewardData>(), () => done = true);
             var hoard = RunWorld.Screen<DragonsHoardScreen>(ScreenName.DragonsHoard);
             RunWorld.Submit(hoard, (Component)Boot.GetField(hoard, "confirmButton"));
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
@@ -78,14 +71,7 @@ namespace Program.Tests
         public void AnExpertChallengeStartedAtThePortalRunsWithItsClansMutatorsAndCovenants()
         {
             RunWorld.Start();
-            var challenge = RunWorld.Asset<SpChallengeData>("Challenge");
-            Boot.SetField(challenge, "mainClan", RunWorld.SubClass);
-            Boot.SetField(challenge, "alliedClan", RunWorld.MainClass);
-            Boot.SetField(challenge, "pyreHeartCharacterData", Save.GetDefaultPyreCharacterData());
-            Boot.SetField(challenge, "covenantLevel", 2);
-            RunWorld.List<MutatorData>(challenge, "mutators").Add(RunWorld.Mutator("ChallengeMutator"));
-            RunWorld.List<SpChallengeData>(RunWorld.Data, "spChallengeDatas").Add(challenge);
-            RunWorld.List<SpChallengeData>(RunWorld.Balance, "spChallenges").Add(challenge);
+            SpChallengeData challenge = RunWorld.Data.FindSpChallengeData("Challenge");
             RunWorld.Screens.ReturnToDimensionalPortal(challenge);
             var portal = RunWorld.Screen<ChallengeProgressScreen>(ScreenName.ChallengeProgress);
             RunWorld.Submit(portal, (Component)Boot.GetField(Boot.GetField(portal, "challengeDetailsAndLaunchUI"), "startButton"));
@@ -124,8 +110,7 @@ namespace Program.Tests
         {
             RunWorld.Start();
             RunWorld.StartRun();
-            RunWorld.ToBattle();
-            RunWorld.WinBattle();
+            RunWorld.WinRun();
             var gameOver = RunWorld.Screen<GameOverScreen>(ScreenName.GameOver);
 
             RunWorld.Submit(gameOver, (Component)Boot.GetField(gameOver, "endlessButton"));
@@ -137,11 +122,11 @@ namespace Program.Tests
             Assert.Equal("Battle0", Save.GetCurrentScenarioData().GetID());
         }
 
-        /// <summary>An endless draft's reward: pools of boons and banes, each a mutator's reward.</summary>
+        /// <summary>An endless draft's reward of the test's own: pools of boons and banes, each a mutator's reward.</summary>
         static EndlessMutatorPairRewardData EndlessDraft(int boons, int banes)
         {
-            var reward = RunWorld.Asset<EndlessMutatorPairRewardData>("EndlessDraft");
-            foreach ((string pool, string kind, int count) in new[] { ("positiveMutatorsPool", "Boon", boons), ("negativeMutatorsPool", "Bane", banes) })
+            var reward = RunWorld.Asset<EndlessMutatorPairRewardData>("TestDraft");
+            foreach ((string pool, string kind, int count) in new[] { ("positiveMutatorsPool", "TestBoon", boons), ("negativeMutatorsPool", "TestBane", banes) })
             {
                 var rewards = RunWorld.Asset<RewardPool>(null);
                 for (int i = 0; i < count; i++)
@@ -166,7 +151,7 @@ namespace Program.Tests
         public void PickingAPairOfTheEndlessDraftGivesBothItsMutators()
         {
             RunWorld.Start();
-            var reward = EndlessDraft(2, 2);
+            var reward = Boot.Shared<EndlessMutatorPairRewardData>();
             RunWorld.StartRun();
             bool granted = false;
 
@@ -194,7 +179,7 @@ namespace Program.Tests
             RunWorld.StartRun();
             var reward = EndlessDraft(boons, banes);
             for (int i = 0; i < obtainedBoons; i++)
-                Save.MarkEndlessRewardAsObtained("Boon" + i);
+                Save.MarkEndlessRewardAsObtained("TestBoon" + i);
             bool done = false, granted = false;
 
             OfferEndlessDraft(reward, () => granted = true, () => done = true);

@@ -149,45 +149,44 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void RunInProgressIsContinuedAtTheNextLaunch()
+        public void ARunQuitMidwayIsOfferedOnTheMainMenuAndContinuingRestoresIt()
         {
-            const string relic = "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":5}";
             StartRunWorld();
-            RunWorld.List<RelicData>(RunWorld.MainClass, "starterRelics").Add(RunWorld.Relic("StarterRelic", relic));
-            // The run starts; on the map, the train reaches its first destination.
             RunWorld.StartRun();
-            RunWorld.Save.AdjustGold(23);
-            RunWorld.Save.Save();
-            Settle();
+            // On the map, the player takes the node of 10 gold, then closes the window: the game saves first.
+            RunWorld.ChooseNode(RunWorld.GoldNode);
+            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
+            Application.Quit();
+            Assert.True(Frames(() => EngineHost.QuitRequested));
 
-            // The next launch, with the same game data: the player's saves are loaded as at launch.
-            string played = SaveFolder;
-            RunWorld.Start();
-            RunWorld.Relic("StarterRelic", relic);
-            foreach (string file in Directory.GetFiles(played, "*", SearchOption.AllDirectories))
-            {
-                string copy = Path.Combine(SaveFolder, Path.GetRelativePath(played, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy, true);
-            }
+            // The next launch: on the main menu, the run dialog offers the run to continue.
+            RunWorld.Start(dataPath: dataPath);
             SaveManager save = RunWorld.Save;
-            save.InitUser();
+            ScreenManager screens = RunWorld.Screens;
             Settle();
             Assert.True(save.HasRun(RunType.Class));
-            RunWorld.GameState.ContinueRun(RunType.Class);
-            Settle();
-            Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "SubClanStarter", "SubClanStarter" },
+            screens.ShowScreen(ScreenName.MainMenu);
+            Assert.True(Frames(() => screens.GetScreen(ScreenName.MainMenu) is MainMenuScreen menu && menu.IsInteractable() && !LoadingScreen.IsWorking()));
+            var mainMenu = (MainMenuScreen)screens.GetScreen(ScreenName.MainMenu);
+            TypedInput.Click(ScreenWorld.Part<MainMenuButton>(mainMenu, "startRunButton").Button);
+            Assert.True(mainMenu.IsStartRunOptionsDialogOpen());
+            var dialog = ScreenWorld.Part<StartRunOptionsDialog>(mainMenu, "startRunOptionsDialog");
+            TypedInput.Click(ScreenWorld.Part<ProcessingSpinnerButton>(ScreenWorld.Part<ContinueGameOption>(dialog, "continueGameOption"), "playButton").Button);
+
+            Assert.True(Frames(() => screens.GetTopFullScreen() == ScreenName.Map && !LoadingScreen.IsWorking(), 1200));
+            Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "Martyr", "Shield", "SubClanStarter", "SubClanStarter" },
                 save.GetDeckState().ConvertAll(card => card.GetCardDataID()).OrderBy(id => id));
-            Assert.Equal(123, save.GetGold());
+            Assert.Equal(110, save.GetGold());
             Assert.Equal(0, save.GetCurrentDistance());
-            Assert.Equal(new[] { "StarterRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()));
-            Assert.Equal("DefaultPyre", save.GetActiveSavePyreCharacterData().GetID());
+            Assert.True(save.GetAllGameData().FindMapNodeData("GoldNode").HasBeenVisited(new RewardState.Location(0, 0, 0), save));
+            Assert.Equal(new[] { "MainClanRelic", "SubClanRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()).OrderBy(id => id));
         }
 
-        /// <summary>Quitting saves the run first; in a battle, only the run's time is saved.</summary>
+        /// <summary>Quitting saves the run first (its 100 starting gold and 23 more); in a battle, only the run's time is saved.</summary>
         [Theory]
-        [InlineData(SaveData.GameSequence.DestinationReached, 23)]
-        [InlineData(SaveData.GameSequence.InBattle, 0)]
+        [InlineData(SaveData.GameSequence.DestinationReached, 123)]
+        [InlineData(SaveData.GameSequence.InBattle, 100)]
         public void QuittingSavesTheRunOutsideBattle(SaveData.GameSequence sequence, int goldAfter)
         {
             SaveManager save = Launch();
@@ -284,13 +283,14 @@ namespace Program.Tests
 
             save = Launch();
             Assert.True(LoadRun(save));
-            Assert.Equal(kept ? 77 : 0, save.GetGold());
+            int startingGold = save.GetBalanceData().GetStartingGold();
+            Assert.Equal(kept ? 77 : startingGold, save.GetGold());
             if (!kept)
             {
                 // The run that wasn't kept is replaced by a new one, on disk at the current version.
                 SaveData onDisk = FromFile<SaveData>(RunSavePath);
                 Assert.Equal(SaveManager.SaveVersion, onDisk.GetVersion());
-                Assert.Equal(0, onDisk.GetGold());
+                Assert.Equal(startingGold, onDisk.GetGold());
             }
         }
 
@@ -310,7 +310,6 @@ namespace Program.Tests
         public void FinishedRunGoesIntoTheRunHistoryOfTheNextLaunches(bool wonABattle, bool endless, bool inHistory)
         {
             StartRunWorld();
-            Boot.SetField(RunWorld.Balance.GetScoringData(), "scoresPerLevelCompleted", new float[] { 100f, 200f });
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
             if (wonABattle)
@@ -320,6 +319,8 @@ namespace Program.Tests
             }
             if (endless)
                 save.SetEndlessRun();
+            // The gold is spent: only a battle won scores.
+            save.SetGold(0);
             string runId = save.GetRunId();
             RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
             Settle();
