@@ -1,7 +1,5 @@
-// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is sent each frame (a layout event, then a key event for each key pressed and each character typed), and the text area that has the focus takes the typed characters; nothing is drawn, so these calls lay out nothing and report no clicks.
+// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is sent for each key pressed and each character typed (World), and the text area that has the focus takes the typed characters; nothing is drawn, so these calls lay out nothing and report no clicks.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -75,30 +73,11 @@ namespace UnityEngine
             s_nextControlName = null;
             return focused;
         }
-
-        /// <summary>
-        /// The frame's events, each sent to every OnGUI in turn, as the engine sends them: a
-        /// layout, then a key down for each key pressed (with the modifier keys held) and for each
-        /// character typed.
-        /// </summary>
-        internal static void SendEvents(Action onGUI)
-        {
-            EventModifiers modifiers = (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : EventModifiers.None)
-                | (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : EventModifiers.None);
-            var events = new List<Event> { new Event { type = EventType.Layout } };
-            events.AddRange(Input.KeysDown.Where(key => key < KeyCode.Mouse0).Select(key => new Event { type = EventType.KeyDown, keyCode = key, modifiers = modifiers }));
-            events.AddRange(Input.typed.Select(c => new Event { type = EventType.KeyDown, character = c, modifiers = modifiers }));
-            foreach (Event e in events)
-            {
-                Event.current = e;
-                onGUI();
-            }
-            Event.current = new Event();
-        }
     }
 
     public static class GUILayout
     {
+        /// <summary>The window's function runs for the event, as the engine runs it.</summary>
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options)
         {
             func(id);
@@ -122,6 +101,7 @@ namespace UnityEngine
                 return text + e.character;
             return e.keyCode == KeyCode.Backspace && !string.IsNullOrEmpty(text) ? text.Substring(0, text.Length - 1) : text;
         }
+
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }

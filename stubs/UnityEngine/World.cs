@@ -310,11 +310,24 @@ namespace UnityEngine
                 Step(c, Phase.Frame);
             MainThreadContext.ExecuteTasks();
             UpdatePass("LateUpdate");
-            GUI.SendEvents(() => UpdatePass("OnGUI"));
+            GuiPass();
             foreach (Coroutine c in s_coroutines.ToArray())
                 if (c.m_wait == Coroutine.Wait.EndOfFrame)
                     Step(c, Phase.EndOfFrame);
             FlushDestroyQueue();
+        }
+
+        /// <summary>OnGUI, once for each key pressed this frame and each character typed, with that key's event as the current one.</summary>
+        static void GuiPass()
+        {
+            var events = Input.KeysDown().Select(key => new Event { type = EventType.KeyDown, keyCode = key, modifiers = Input.Modifiers() })
+                .Concat(Input.typed.Select(character => new Event { type = EventType.KeyDown, character = character, modifiers = Input.Modifiers() }));
+            foreach (Event e in events.ToArray())
+            {
+                Event.current = e;
+                UpdatePass("OnGUI");
+            }
+            Event.current = new Event();
         }
 
         static void UpdatePass(string message)

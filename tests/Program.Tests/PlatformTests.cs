@@ -355,18 +355,18 @@ namespace Program.Tests
         {
             BootGame();
             SaveManager saveManager = Boot.Get<SaveManager>();
-            var baseClass = ScriptableObject.CreateInstance<ClassData>();
             var dlcClass = ScriptableObject.CreateInstance<ClassData>();
             Boot.SetField(dlcClass, "requiredDlc", DLC.Railforged);
             var classDatas = (List<ClassData>)Boot.GetField(saveManager.GetBalanceData(), "classDatas");
-            classDatas.Add(baseClass);
+            // The start's clans, and one of the add-on.
+            var baseClasses = classDatas.ToArray();
             classDatas.Add(dlcClass);
 
             CheatManager.SubmitCommand("DLC Railforged");
 
             Assert.True(saveManager.GetMetagameSave().IsDlcEnabled(DLC.Railforged));
-            Assert.Equal(new[] { baseClass }, saveManager.GetClassDatasWithDlcAvailableWhenStartingRun());
-            Assert.Equal(new[] { baseClass }, saveManager.GetClassDatasWithDlcInstalled());
+            Assert.Equal(baseClasses, saveManager.GetClassDatasWithDlcAvailableWhenStartingRun());
+            Assert.Equal(baseClasses, saveManager.GetClassDatasWithDlcInstalled());
         }
 
         [Fact]
@@ -449,17 +449,17 @@ namespace Program.Tests
             using var server = BackendListener.StandIn();
             RunWorld.Start(dataPath: DataFolder(server.Url));
             RunWorld.StartRun();
-            RunWorld.ToBattle();
-            RunWorld.WinBattle();
-            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            RunWorld.WinRun();
+            Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.GameOver));
+            int score = RunWorld.Save.GetScore();
             string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
 
             JsonObject run = Assert.Single(Kept(server, "runs", playerId));
-            Assert.Equal(RunWorld.Save.GetScore(), (int)run["score"]);
+            Assert.Equal(score, (int)run["score"]);
             var summaries = new List<RunAggregateData>();
             HadesNetworkCaller.GetGameRunSummary((string)run["id"], summaries.Add, null);
             Assert.True(WaitFor(() => summaries.Count == 1));
-            Assert.Equal(RunWorld.Save.GetScore(), summaries[0].GetScore());
+            Assert.Equal(score, summaries[0].GetScore());
             Assert.True(summaries[0].GetVictory());
             AppManager.PlayerStatsManager.RefreshFriendStats();
             Assert.True(WaitFor(() => AppManager.PlayerStatsManager.AllStatsDownloaded));
@@ -471,9 +471,6 @@ namespace Program.Tests
         {
             using var server = BackendListener.StandIn();
             RunWorld.Start(dataPath: DataFolder(server.Url));
-            // The covenant level that daily challenges are counted at, and a score for the won battle.
-            Boot.SetField(RunWorld.Balance, "dailyChallengeCovenantLevel", RunWorld.Covenant("DailyCovenant", 0));
-            Boot.SetField(RunWorld.Balance.GetScoringData(), "scoresPerLevelCompleted", new[] { 100f, 300f });
             ChallengeData daily = null;
             HadesNetworkCaller.GetDailyChallenge(challenge => daily = challenge);
             Assert.True(WaitFor(() => daily != null));
@@ -481,9 +478,9 @@ namespace Program.Tests
 
             RunWorld.GameState.StartChallengeRun(RunType.Daily, daily);
             Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.Map) && !LansaLix.Loading.LoadingScreen.IsWorking(), 1200));
-            RunWorld.ToBattle();
-            RunWorld.WinBattle();
-            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            RunWorld.WinRun();
+            Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.GameOver));
+            int score = RunWorld.Save.GetScore();
 
             JsonObject run = Assert.Single(Kept(server, "runs", daily.GetID()));
             Assert.Equal("Daily", (string)run["runType"]);
@@ -492,7 +489,7 @@ namespace Program.Tests
             HadesNetworkCaller.GetChallengeLeaderboard(RunType.Daily, daily.GetID(), playerId, new string[0], false, 0, 10, board => leaderboard = board, null);
             Assert.True(WaitFor(() => leaderboard != null));
             ChallengeLeaderboardData.LeaderEntry entry = Assert.Single(leaderboard.GetLeaderboardEntries());
-            Assert.Equal((playerId, 1, 100), (entry.GetPlayerId(), entry.GetRank(), entry.GetScore()));
+            Assert.Equal((playerId, 1, score), (entry.GetPlayerId(), entry.GetRank(), entry.GetScore()));
             Assert.Equal(1, leaderboard.GetTargetPlayerInfo().rank);
         }
 
@@ -540,9 +537,8 @@ namespace Program.Tests
             Assert.True(WaitFor(() => token != null));
 
             RunWorld.StartRun();
-            RunWorld.ToBattle();
-            RunWorld.WinBattle();
-            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            RunWorld.WinRun();
+            Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.GameOver));
             Analytics.Flush().Wait();
 
             string[] records = File.ReadAllLines(Path.Combine(Application.persistentDataPath, "firehose", Backend.BackendServer.AnalyticsStream + ".jsonl"));
@@ -556,9 +552,8 @@ namespace Program.Tests
             string url = BackendListener.FreeUrl();
             RunWorld.Start(dataPath: DataFolder(url));
             RunWorld.StartRun();
-            RunWorld.ToBattle();
-            RunWorld.WinBattle();
-            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.GameOver), 1200));
+            RunWorld.WinRun();
+            Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.GameOver));
 
             // The upload finds no server: the game is offline and keeps the run to send again.
             Assert.True(WaitFor(() => RunWorld.Save.HasCachedSaveFilesToUpload));

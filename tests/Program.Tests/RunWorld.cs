@@ -10,9 +10,8 @@ using UnityEngine.UI;
 namespace Program.Tests
 {
     /// <summary>
-    /// The booted game with a loaded user, and the plainest run data that the game's own classes
-    /// make: two clans with one champion each, a starter deck of each champion's starter card, a
-    /// starter relic, and the run of two distances that the boot gives.
+    /// The booted game with a loaded user, and the start's content: its two clans, and the run
+    /// and map that the run tests play.
     /// </summary>
     internal static class RunWorld
     {
@@ -25,9 +24,7 @@ namespace Program.Tests
 
         public static ClassData MainClass, SubClass;
 
-        static readonly List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>> s_sceneHooks = new List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>>();
-
-        /// <summary>The root objects that the screen scenes and the HUD made here.</summary>
+        /// <summary>The root objects that the prefabs made here.</summary>
         static readonly List<GameObject> s_objects = new List<GameObject>();
 
         /// <summary>The world ends: the objects made here go as the engine unloads them, then the boot's.</summary>
@@ -39,88 +36,19 @@ namespace Program.Tests
             Boot.Unload();
         }
 
+        /// <summary>Boots on a fresh data folder, or on the one given (a later launch).</summary>
         public static void Start(int seed = 1, string dataPath = null)
         {
-            foreach (var hook in s_sceneHooks)
-                SceneManager.sceneLoaded -= hook;
-            s_sceneHooks.Clear();
             Boot.Start(dataPath ?? Path.Combine(Path.GetTempPath(), "run-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
-            if (Balance.GetSubtypesData() == null)
-            {
-                Boot.SetField(Balance, "subtypesData", Boot.Deserialized(ScriptableObject.CreateInstance<SubtypeManager>()));
-                SubtypeManager.Initialize(Data);
-            }
-            Boot.SetField(Balance, "startingGold", 100);
-            MainClass = Clan("MainClan");
-            SubClass = Clan("SubClan");
-            // The first run's clans, as the boot scene's game state names them.
-            Boot.SetField(GameState, "ftueMainClass", MainClass);
-            Boot.SetField(GameState, "ftueSubClass", SubClass);
-            var deck = Asset<CardSetBuilder>(null);
-            List<CardPull> pulls = List<CardPull>(deck, "paramCardPulls");
-            pulls.Add(StarterPull(RunState.ClassType.MainClass));
-            pulls.Add(StarterPull(RunState.ClassType.SubClass));
-            Boot.SetField(Balance, "initialStarterDeck", deck);
-            Map();
-            Hud();
-            RewardScreen();
-            ScreenScene<MapScreen>(ScreenName.Map, ScreenManager.LoadScreenMode.Single, MapSections);
-            ScreenScene<BattleIntroScreen>(ScreenName.BattleIntro, ScreenManager.LoadScreenMode.Single,
-                intro =>
-                {
-                    intro.gameObject.AddComponent<Animator>();
-                    Boot.SetField(intro, "battleDescriptionLabel", Part<MultilineTextFitter>(intro, typeof(TMPro.TextMeshProUGUI)));
-                });
-            ScreenScene<GameOverScreen>(ScreenName.GameOver, ScreenManager.LoadScreenMode.Single);
-            ScreenScene<MinimapScreen>(ScreenName.Minimap, parts: minimap => Boot.SetField(minimap, "mapDisplayData", Asset<MapDisplayData>(null)));
-            // The screens that the map preloads.
-            ScreenScene<DialogScreen>(ScreenName.Dialog);
-            ScreenScene<DeckScreen>(ScreenName.Deck, parts: deck => Boot.SetField(deck, "cardPrefab", Prefab<CardUI>()));
-            ScreenScene<CardDetailsScreen>(ScreenName.CardDetails);
-            // The merchant's scene goes when it closes, so that each visit's screen starts from the merchant it's given.
-            ScreenScene<MerchantScreen>(ScreenName.Merchant, alwaysUnload: true);
-            ScreenScene<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
-            ScreenScene<RelicDraftScreen>(ScreenName.RelicChoice, parts: draft =>
-            {
-                foreach (string fx in new[] { "itemRevealFX", "itemFocusFX" })
-                    Boot.SetField(draft, fx, Part<VFXData>(draft));
-            });
-        }
-
-        /// <summary>
-        /// The HUD's floating-reward manager, with its prefab. The HUD itself isn't up, so a reward
-        /// flies only where it has no art, and lands at once.
-        /// </summary>
-        static void Hud()
-        {
-            // The card trails' manager, beside the VFX manager as the scene has it, with no trails set.
-            var vfx = Boot.Get<LansaLix.GameVFXManager>();
-            Boot.SetField(vfx, "_cardTrailManager", Boot.Deserialized(vfx.gameObject.AddComponent<LansaLix.CardTrailManager>()));
-
-            var hud = new GameObject("Hud");
-            hud.SetActive(false);
-            s_objects.Add(hud);
-            Object.DontDestroyOnLoad(hud);
-            var prefab = new GameObject("FloatingReward");
-            prefab.transform.SetParent(hud.transform);
-            Boot.Placeholders(Boot.Deserialized(prefab.AddComponent<FloatingRewardUI>()));
-            var manager = Boot.Deserialized(hud.AddComponent<FloatingRewardManager>());
-            Boot.SetField(manager, "floatingRewardPrefab", prefab.GetComponent<FloatingRewardUI>());
-            Boot.SetField(manager, "balanceData", Balance);
-            hud.SetActive(true);
-        }
-
-        /// <summary>The reward screen, with one slot for a reward; the slot has no art for generic rewards.</summary>
-        static void RewardScreen()
-        {
-            ScreenScene<RewardScreen>(ScreenName.Reward, parts: screen =>
-            {
-                var slot = Part<RewardDetailsUI>(screen);
-                Boot.SetField(slot, "genericRewardUI", null);
-                List<RewardDetailsUI>(screen, "rewardDetailsUIs").Add(slot);
-            });
+            MainClass = Data.FindClassData("MainClan");
+            SubClass = Data.FindClassData("SubClan");
+            BattleGold = (GoldRewardData)Data.FindRewardData("BattleGold");
+            ShopRelic = Data.FindCollectableRelicData("ShopRelic");
+            GoldNode = (RewardNodeData)Data.FindMapNodeData("GoldNode");
+            Merchant = (MerchantData)Data.FindMapNodeData("Merchant");
+            EventNode = (StoryEventPoolData)Data.FindMapNodeData("EventNode");
         }
 
         public static RunData Run => Balance.GetRunData();
@@ -130,115 +58,6 @@ namespace Program.Tests
         public static MerchantData Merchant;
         public static StoryEventPoolData EventNode;
 
-        /// <summary>
-        /// The run's map: a battle at each of the two distances, 25 gold after the first, and at the
-        /// first distance a node of 10 gold, a merchant and a story event's node (with no events
-        /// until a test gives it some), each from its own bucket.
-        /// </summary>
-        static void Map()
-        {
-            var distances = (IList<NodeDistanceData>)Boot.GetField(Run, "nodeDistanceData");
-            BattleGold = Gold("BattleGold", 25);
-            var battleReward = Asset<RewardNodeData>("BattleReward");
-            List<RewardData>(battleReward, "rewards").Add(BattleGold);
-            Boot.SetField(distances[0], "battleReward", battleReward);
-            for (int i = 0; i < distances.Count; i++)
-            {
-                var scenario = Asset<ScenarioData>("Battle" + i);
-                List<ScenarioData>(Data, "scenarioDatas").Add(scenario);
-                List<ScenarioData>(distances[i], "battleDatas").Add(scenario);
-            }
-
-            ShopRelic = Relic("ShopRelic");
-            var relicReward = Asset<RelicRewardData>("ShopRelicReward");
-            Boot.SetField(relicReward, "_relicData", ShopRelic);
-            Boot.SetField(relicReward, "costs", new[] { 50 });
-            List<GrantableRewardData>(Data, "rewardDatas").Add(relicReward);
-
-            GoldNode = Asset<RewardNodeData>("GoldNode");
-            List<RewardData>(GoldNode, "rewards").Add(Gold("NodeGold", 10));
-            Merchant = Asset<MerchantData>("Merchant");
-            ((ICollection<MerchantRewardData>)Boot.GetField(Merchant, "rewards")).Add(new MerchantRewardData(relicReward, null, true));
-            Boot.SetField(Merchant, "merchantScreenContentPrefab", MerchantContent());
-            var merchantCharacter = Asset<MerchantCharacterData>(null);
-            merchantCharacter.greetings.Add(new MerchantCharacterData.MerchantChatter { dialogue = "Greeting" });
-            Boot.SetField(Merchant, "characterData", merchantCharacter);
-            var bucketList = Asset<MapNodeBucketList>(null);
-            EventNode = Asset<StoryEventPoolData>("EventNode");
-            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant, EventNode })
-            {
-                List<MapNodeData>(Data, "mapNodeDatas").Add(node);
-                var container = Boot.Deserialized(new MapNodeBucketContainer());
-                Boot.SetField(container, "mapRange", new Vector2(0, 0));
-                ((ICollection<MapNodeBucketData>)Boot.GetField(container, "mapNodeBucketContainerList")).Add(new MapNodeBucketData(new List<MapNodeData> { node }));
-                bucketList.BucketList.Add(container);
-            }
-            var bucketLists = (ICollection<MapNodeBucketList>)Boot.GetField(Run, "mapNodeBucketLists");
-            bucketLists.Clear();
-            bucketLists.Add(bucketList);
-            var rarities = Boot.Deserialized(new CardDraftRarityBucketData());
-            List<CollectableRarity>(rarities, "_rarities").Add(CollectableRarity.Common);
-            ((ICollection<CardDraftRarityBucketData>)Boot.GetField(Run, "cardRarityBucketList")).Add(rarities);
-        }
-
-        /// <summary>
-        /// The map's sections, as its scene lays them out: one a distance, and the last one (the
-        /// true final boss), each with three places for nodes on each branch and three shared ones;
-        /// its train on its path, and the objects of its closing animations.
-        /// </summary>
-        static void MapSections(MapScreen map)
-        {
-            // The victory and final-boss animations' objects.
-            object finale = Boot.GetField(map, "vfxFinalBattleData");
-            foreach (var field in finale.GetType().GetFields())
-                if (field.FieldType == typeof(GameObject))
-                {
-                    var animation = new GameObject(field.Name);
-                    animation.SetActive(false);
-                    animation.transform.SetParent(map.transform);
-                    field.SetValue(finale, animation);
-                }
-            var train = (MapTrain)Boot.GetField(map, "playerTrain");
-            Boot.SetField(train, "path", Boot.GetField(map, "mapPath"));
-            Boot.SetField(train, "balanceData", Balance);
-            foreach (string image in new[] { "trainImage", "emoteImage" })
-                Boot.SetField(train, image, Part<Image>(train));
-            var root = (Transform)Boot.GetField(map, "sectionsRoot");
-            for (int i = 0; i <= Run.GetNumDistances(); i++)
-            {
-                var section = Part<MapSection>(root);
-                // Its track: a straight line up through the section, for each branch.
-                for (int b = 0; b < 3; b++)
-                {
-                    var track = Part<PathCreation.PathCreator>(section);
-                    Boot.SetField(track, "points", new List<Vector3> { Vector3.zero, new Vector3(0f, 100f, 0f) });
-                    List<PathCreation.PathCreator>(section, "trainPaths").Add(track);
-                }
-                foreach (string nodes in new[] { "leftMapNodes", "rightMapNodes", "sharedMapNodes" })
-                    for (int n = 0; n < 3; n++)
-                        List<MapNodeUI>(section, nodes).Add(Part<MapNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
-                foreach (string battleNode in new[] { "previousBattleNode", "nextBattleNodeOverride" })
-                    Boot.SetField(section, battleNode, Part<MapBattleNodeUI>(section, typeof(LansaLix.GameUISelectableButton)));
-            }
-        }
-
-        /// <summary>The merchant's content prefab: its goods' row with one slot, and its character.</summary>
-        static GameObject MerchantContent()
-        {
-            var prefab = new GameObject("MerchantContent");
-            prefab.transform.SetParent(Prefabs);
-            var content = Boot.Deserialized(prefab.AddComponent<MerchantScreenContent>());
-            Boot.Placeholders(content);
-            Boot.SetField(content, "character", Part<MerchantCharacterUI>(content));
-            var row = Part<HorizontalLayoutGroup>(content);
-            Boot.SetField(content, "goodsContainer", row);
-            var good = Part<MerchantGoodDetailsUI>(row);
-            Boot.SetField(Boot.GetField(good, "rewardUI"), "cardUI", null);
-            Boot.SetField(good, "buyButton", Part<BuyButton>(good));
-            ((Component)Boot.GetField(good, "buyButton")).gameObject.AddComponent<LansaLix.GameUISelectableButton>();
-            return prefab;
-        }
-
         public static GoldRewardData Gold(string id, int amount)
         {
             var gold = Asset<GoldRewardData>(id);
@@ -247,55 +66,14 @@ namespace Program.Tests
             return gold;
         }
 
-        /// <summary>
-        /// A screen's scene, as the boot makes its own: an entry in the screen manager's scene list,
-        /// and when the scene loads, a canvas holding the screen, with blank placeholders for its
-        /// parts and the parts given here. A screen that the boot already makes gets these parts.
-        /// </summary>
-        public static void ScreenScene<T>(ScreenName name, ScreenManager.LoadScreenMode mode = ScreenManager.LoadScreenMode.Additive, System.Action<T> parts = null, bool alwaysUnload = false) where T : Component
+        /// <summary>The parts that a test adds to a screen's scene that the boot makes, before it wakes.</summary>
+        public static void SceneParts<T>(System.Action<T> parts) where T : Component
         {
-            var list = (IList)Boot.GetField(Screens, "screenScenes");
-            bool booted = false;
-            foreach (object each in list)
-                booted |= (ScreenName)Boot.GetField(each, "name") == name;
-            if (!booted)
+            Boot.ScreenSceneMade += screen =>
             {
-                object entry = System.Activator.CreateInstance(list.GetType().GetGenericArguments()[0], true);
-                Boot.SetField(entry, "name", name);
-                Boot.SetField(entry, "loadMode", mode);
-                Boot.SetField(entry, "sceneName", name.ToString());
-                Boot.SetField(entry, "alwaysUnload", alwaysUnload);
-                list.Add(entry);
-            }
-            UnityEngine.Events.UnityAction<Scene, LoadSceneMode> load = (scene, _) =>
-            {
-                if (scene.name != name.ToString())
-                    return;
-                // A scene that the boot makes gets only the parts named here.
-                if (booted)
-                {
-                    foreach (GameObject each in scene.GetRootGameObjects())
-                        if (each.GetComponentInChildren<T>(true) is T booted)
-                            parts?.Invoke(booted);
-                    return;
-                }
-                var root = new GameObject(scene.name);
-                root.SetActive(false);
-                s_objects.Add(root);
-                SceneManager.MoveGameObjectToScene(root, scene);
-                root.AddComponent<Canvas>();
-                root.AddComponent<CanvasScaler>();
-                var go = new GameObject(typeof(T).Name);
-                go.AddComponent<RectTransform>();
-                go.transform.SetParent(root.transform);
-                T screen = go.AddComponent<T>();
-                Boot.Wire(screen);
-                Boot.Placeholders(screen);
-                parts?.Invoke(screen);
-                root.SetActive(true);
+                if (screen is T made)
+                    parts(made);
             };
-            SceneManager.sceneLoaded += load;
-            s_sceneHooks.Add(load);
         }
 
         /// <summary>A part of a UI object that the scene would hold: a child with the component and blank placeholders for its own parts.</summary>
@@ -387,27 +165,6 @@ namespace Program.Tests
             return covenant;
         }
 
-        static ClassData Clan(string id)
-        {
-            var clan = Asset<ClassData>(id);
-            var champion = Asset<ChampionData>(null);
-            champion.championCardData = Card(id + "Champion");
-            champion.starterCardData = Card(id + "Starter");
-            List<ChampionData>(clan, "champions").Add(champion);
-            List<ClassData>(Balance, "classDatas").Add(clan);
-            List<ClassData>(Data, "classDatas").Add(clan);
-            return clan;
-        }
-
-        static CardPull StarterPull(RunState.ClassType classType)
-        {
-            var pull = Asset<CardPull>(null);
-            Boot.SetField(pull, "cardRarity", CollectableRarity.Starter);
-            Boot.SetField(pull, "classType", classType);
-            Boot.SetField(pull, "numCopies", 2u);
-            return pull;
-        }
-
         /// <summary>Starts a run as the run setup screen does, with the two clans.</summary>
         public static void StartRun(int ascension = 0, params string[] mutators)
         {
@@ -422,15 +179,22 @@ namespace Program.Tests
             RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && !LansaLix.Loading.LoadingScreen.IsWorking());
         }
 
-        /// <summary>On the map, the player passes the nodes by and picks the next battle's node; the battle's intro comes up.</summary>
+        /// <summary>
+        /// On the map, the player passes the nodes by and picks the next battle's node, confirming
+        /// the map's warning of nodes left unvisited; the battle's intro comes up.
+        /// </summary>
         public static void ToBattle()
         {
-            foreach (MapNodeData node in new MapNodeData[] { GoldNode, Merchant, EventNode })
-                Boot.SetField(node, "skipCheckSettings", MapNodeData.SkipCheckSettings.Always);
+            RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && Save.GetGameSequence() == SaveData.GameSequence.DestinationReached, 1200);
             var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
-            RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
             int next = Save.GetCurrentDistance() + 1;
             Submit(map, (MapBattleNodeUI)Boot.GetField(map.GetComponentsInChildren<MapSection>()[next], "previousBattleNode"));
+            if (RunFrames(() => Screens.GetScreenActive(ScreenName.Dialog) || Save.GetGameSequence() != SaveData.GameSequence.DestinationReached) && Screens.GetScreenActive(ScreenName.Dialog))
+            {
+                RunFrames(() => false, 30);
+                var warning = List<Dialog>(Screens.GetScreen(ScreenName.Dialog), "activeDialogStack")[0];
+                TypedInput.Click(warning.GetButton1());
+            }
             RunFrames(() => Screens.GetScreenActive(ScreenName.BattleIntro) && !LansaLix.Loading.LoadingScreen.IsWorking());
         }
 
@@ -447,11 +211,22 @@ namespace Program.Tests
             Screens.OpenMap(false);
         }
 
+        /// <summary>Each battle of the run is won in turn; the game over screen comes up.</summary>
+        public static void WinRun()
+        {
+            while (Save.GetCurrentDistance() < Save.GetRunLengthWithoutTrueFinalBoss())
+            {
+                ToBattle();
+                WinBattle();
+            }
+            RunFrames(() => Screens.GetScreenActive(ScreenName.GameOver), 1200);
+        }
+
         /// <summary>On the map, the player picks the node of the given data.</summary>
         public static void ChooseNode(MapNodeData data)
         {
+            RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && Save.GetGameSequence() == SaveData.GameSequence.DestinationReached, 1200);
             var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
-            RunFrames(() => Save.GetGameSequence() == SaveData.GameSequence.DestinationReached);
             Submit(map, map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == data));
         }
 
