@@ -75,8 +75,9 @@ namespace Start
                     _output.WriteLine($"[input] no part at {rest}");
                     return null;
                 case "type" when rest.Length > 0:
+                    // The characters come with the coming frame's events.
                     Type(line.Substring(space + 1));
-                    return null;
+                    return Enumerable.Repeat<object>(null, 1).GetEnumerator();
                 case "look" when rest.Length == 0:
                     Look();
                     return null;

@@ -66,7 +66,6 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => s_up.Contains(KeyCode.Mouse0 + button);
 
-        /// <summary>The host presses or lets go of a key or mouse button; it counts as down (or up) for the next frame.</summary>
         /// <summary>The keys pressed this frame (not the mouse's buttons).</summary>
         internal static KeyCode[] KeysDown() => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(s_down, k => k < KeyCode.Mouse0 || k > KeyCode.Mouse2));
 
@@ -75,6 +74,7 @@ namespace UnityEngine
             | (GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
             | (GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
 
+        /// <summary>The host presses or lets go of a key or mouse button; it counts as down (or up) for the next frame.</summary>
         internal static void SetKey(KeyCode key, bool down)
         {
             if (down && s_held.Add(key))

@@ -397,6 +397,51 @@ namespace Program.Tests
             Assert.Equal("Feedback sent from cheat menu", reply.OriginalFeedbackMessage);
         }
 
+        /// <summary>The player's typed lines through the start's reader, until each has had its effect.</summary>
+        private static void Typed(string lines)
+        {
+            var input = new TypedInput(new StringReader(lines), TextWriter.Null);
+            for (int frame = 0; frame < 1200 && !input.Done; frame++)
+            {
+                input.BeforeFrame();
+                Boot.Frame();
+            }
+            Assert.True(input.Done);
+        }
+
+        [Fact]
+        public void FeedbackTypedAtTheMenuIsKeptByTheServerAndItsReplyShowsOnTheMenuAtTheNextStart()
+        {
+            using var server = BackendListener.StandIn();
+            string dataPath = TempDir();
+            BootGame(server.Url, dataPath);
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ReturningPlayer();
+
+            // From the title to the menu; F8 opens the feedback window, the text is typed into it and sent with Ctrl+Enter.
+            Typed("key Space\nwait 120\nclick FirstTimeSettings/FirstTimeSettingsScreen/confirmButton\nwait 300\n"
+                + "key F8\nwait 30\ntype The train stalls at the second ring.\nkey LeftControl+Return\nwait 30\n");
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
+            JsonObject feedback = Assert.Single(Kept(server, "feedback", "second ring"));
+            Assert.Equal(("The train stalls at the second ring.", playerId), ((string)feedback["text"], (string)feedback["platformUserId"]));
+            // The team answers it; at the next start the menu shows the reply over it.
+            File.WriteAllText(Path.Combine(server.Folder, "replies.json"),
+                $"[{{\"PlatformUserId\":\"{playerId}\",\"ThreadReference\":\"{feedback["threadReference"]}\",\"Message\":\"Fixed, thanks.\"}}]");
+            Boot.Unload();
+            BackendSession.Reset();
+            BootGame(server.Url, dataPath);
+            List<string> laterExceptions = ScreenWorld.LoggedExceptions();
+            Typed("key Space\n");
+
+            ScreenManager screens = Boot.Get<ScreenManager>();
+            string[] texts = null;
+            Assert.True(WaitFor(() => screens.GetScreen(ScreenName.FeedbackReply) is Component reply && screens.GetScreenActive(ScreenName.MainMenu)
+                && (texts = reply.GetComponentsInChildren<FeedbackReplyItem>().SelectMany(item => item.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true)).Select(label => label.text).ToArray()).Contains("Fixed, thanks.")));
+            Assert.Contains("The train stalls at the second ring.", texts);
+            exceptions.AddRange(laterExceptions);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         private static string[] AnalyticsLines()
         {
             Analytics.Shutdown();
