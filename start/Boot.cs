@@ -187,21 +187,10 @@ namespace Start
             Add<PlayerManager>();
             Add<ReplayManager>();
             Add<TimeScaleManager>();
-            Add<ScenarioManager>();
             // The card trails are drawn by a part of the effects manager.
             Beside<CardTrailManager>(Add<GameVFXManager>());
-            Add<SceneVFXManager>();
-            Add<CameraControls>();
-            Add<CombatManager>();
-            Add<HeroManager>();
-            Add<MonsterManager>();
-            Add<RoomManager>();
-            Add<CardManager>();
-            // The hand is laid out in a canvas of its own, which the UI camera shows.
-            Canvas handCanvas = Add<HandUI>().gameObject.AddComponent<Canvas>();
-            handCanvas.renderMode = RenderMode.ScreenSpaceCamera;
-            handCanvas.worldCamera = new GameObject("UICamera").AddComponent<Camera>();
-            handCanvas.worldCamera.transform.SetParent(handCanvas.transform);
+            // The battle's managers are the game screen's scene's (GameScene); the notifications
+            // over the screen's middle, which relics show outside a battle too, stay here.
             Add<PopupNotificationManagerScreenSpace>();
             // The HUD's manager of the rewards that fly to it, and its animator of the cards that
             // rewards add or upgrade: parts that stay loaded, as the boot does.
@@ -215,25 +204,22 @@ namespace Start
 
             Asset<GamepadLayout>();
             Asset<HandUITransformData>();
-            List<Component> battleParts = BattleParts();
             foreach (UnityEngine.Object each in s_scene.Concat<UnityEngine.Object>(s_assets))
                 Wire(each);
             // The gamepad driver reads pads through the configuration that the scene gives it.
             ((List<UnGamepadConfig>)GetField(Get<CoreInputDriverGamepad>(), "_unGamepadConfigs")).Add(new UnGamepadConfig());
             Placeholders(Get<LoadingScreen>());
             Placeholders(Get<CardTrailManager>());
-            Placeholders(Get<HandUI>());
             Placeholders(Get<PopupNotificationManagerScreenSpace>());
             Placeholders(Get<FloatingRewardManager>());
             Placeholders(Get<CardAnimator>());
-            BattleScene(battleParts, trainData, roomData);
+            BattleAssets(trainData, roomData);
             Content.Ship(allGameData, balanceData);
             SetScreenScenes(Get<ScreenManager>());
             SceneManager.sceneLoaded += LoadScreenScene;
 
-            // The hand belongs to the game screen, which the boot doesn't show: it waits inactive.
             foreach (Component component in s_scene)
-                component.gameObject.SetActive(!(component is HandUI));
+                component.gameObject.SetActive(true);
             RunInitializeOnLoadMethods(RuntimeInitializeLoadType.AfterSceneLoad);
             s_frames = 0;
             s_clock.Restart();
@@ -579,7 +565,7 @@ namespace Start
                 if (prefab)
                 {
                     var holder = new GameObject(field.Name + "Holder");
-                    holder.SetActive(false);
+                    EngineHost.HoldPrefabs(holder);
                     holder.transform.SetParent(owner.transform);
                     go.transform.SetParent(holder.transform);
                 }
@@ -746,15 +732,28 @@ namespace Start
                 if (component is FmvScreen fmv)
                     fmv.SetFmv(name + ".mp4");
                 ScreenSceneMade?.Invoke(component);
-                go.SetActive(true);
+                // The scene's objects wake together, the screen last.
+                foreach (GameObject root in scene.GetRootGameObjects().Where(root => root != go).Append(go))
+                    root.SetActive(true);
             }
         }
 
-        /// <summary>The combat managers of the boot scene; it holds the battle's parts that they name as well.</summary>
+        /// <summary>
+        /// The managers that the game screen's scene holds beside the screen, in the order they
+        /// start: the battle's, which AllGameManagers maps while that scene is loaded (its core set
+        /// comes from it) and which go with it. They name the game's camera, the scene's effects
+        /// and the hand, which the scene holds as well.
+        /// </summary>
+        static readonly Type[] GameSceneManagers = { typeof(ScenarioManager), typeof(SceneVFXManager), typeof(CameraControls), typeof(CombatManager), typeof(HeroManager), typeof(MonsterManager), typeof(RoomManager), typeof(CardManager), typeof(HandUI) };
+
+        /// <summary>The combat managers of the game screen's scene; it holds the battle's parts that they name as well.</summary>
         static readonly Type[] CombatManagers = { typeof(CombatManager), typeof(HeroManager), typeof(MonsterManager), typeof(RoomManager), typeof(ScenarioManager) };
 
         /// <summary>The parts of the scene that hear of units added and removed, on the unit managers' lists of listeners.</summary>
         static readonly Type[] UnitListeners = { typeof(CardManager), typeof(Chatter), typeof(CommonSelectionBehavior), typeof(GameScreen) };
+
+        /// <summary>The assets that the game screen's scene names, by the part that names them and its field: made once, each load of the scene points at them.</summary>
+        static readonly Dictionary<(Type owner, string field), object> s_battleAssets = new Dictionary<(Type, string), object>();
 
         static Transform s_prefabs;
 
@@ -777,27 +776,19 @@ namespace Start
         }
 
         /// <summary>
-        /// The battle's parts get their own, the game camera its camera, and the prefabs that the
-        /// managers and the train data name are made: the unit (its UI with blank art), the spawn
-        /// points, the placement previews, and the train and its rooms, which the start registers
-        /// as the assets that the data's references name.
+        /// The assets that the battle's scene names, made with the boot's: the prefabs that the
+        /// managers and the train data name (the unit, its UI with blank art, the spawn points, the
+        /// placement previews, and the train and its rooms, which the start registers as the assets
+        /// that the data's references name), the rooms' boss effects, what units say, a card's
+        /// blank art and the battle's music.
         /// </summary>
-        static void BattleScene(List<Component> parts, TrainData trainData, RoomData roomData)
+        static void BattleAssets(TrainData trainData, RoomData roomData)
         {
             var prefabs = new GameObject("Prefabs");
-            prefabs.SetActive(false);
+            EngineHost.HoldPrefabs(prefabs);
             s_objects.Add(prefabs);
             s_prefabs = prefabs.transform;
-
-            CameraControls camera = Get<CameraControls>();
-            Placeholders(camera);
-            ((GameObject)GetField(camera, "_cameraGameObject")).AddComponent<Camera>();
-            foreach (Component part in parts)
-                Placeholders(part);
-            // The room UI's panels are canvases.
-            foreach (RoomUIDisplayBase panel in Get<RoomUI>().GetComponentsInChildren<RoomUIDisplayBase>(true))
-                panel.gameObject.AddComponent<Canvas>();
-            BlankPrefabs(Get<RoomUI>());
+            s_battleAssets.Clear();
 
             GameObject unit = Prefab("Character");
             CharacterUI characterUI = New<CharacterUI>(unit.transform, ui =>
@@ -815,14 +806,16 @@ namespace Start
             });
             SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
             PointPartsAtTheirOwner(unit);
-            SetField(Get<HeroManager>(), "defaultCharacterPrefab", unit);
-            SetField(Get<MonsterManager>(), "defaultCharacterPrefab", unit);
+            s_battleAssets[(typeof(HeroManager), "defaultCharacterPrefab")] = unit;
+            s_battleAssets[(typeof(MonsterManager), "defaultCharacterPrefab")] = unit;
+            // The art that a unit without art of its own shows: the blank unit's.
+            var fallback = Asset<FallbackData>();
+            SetField(fallback, "defaultCharacterPrefab", unit);
 
-            RoomManager rooms = Get<RoomManager>();
-            SetField(rooms, "spawnPointUIPrefab", New<SpawnPointUI>(Prefab("SpawnPointUI").transform));
-            SetField(rooms, "trainRoomAttachmentPointUIPrefab", New<SpawnPointUI>(Prefab("AttachmentPointUI").transform));
+            s_battleAssets[(typeof(RoomManager), "spawnPointUIPrefab")] = New<SpawnPointUI>(Prefab("SpawnPointUI").transform);
+            s_battleAssets[(typeof(RoomManager), "trainRoomAttachmentPointUIPrefab")] = New<SpawnPointUI>(Prefab("AttachmentPointUI").transform);
             foreach (string preview in new[] { "placementPreviewUnselectedPrefab", "placementPreviewSelectedPrefab", "trainRoomAttachmentPlacementPreviewUnselectedPrefab", "trainRoomAttachmentPlacementPreviewSelectedPrefab" })
-                SetField(rooms, preview, Prefab(preview));
+                s_battleAssets[(typeof(RoomManager), preview)] = Prefab(preview);
             GameObject train = Prefab("Train");
             Part(train.AddComponent<Ediface>());
             for (int i = 0; i < RoomManager.NumRooms; i++)
@@ -848,38 +841,61 @@ namespace Start
             }
             SetField(Get<SaveManager>(), "bossRoomVfxData", bossRoomVfx);
             // What units without chatter of their own say: nothing, on either side.
-            SetField(Get<Chatter>(), "defaultData", new[] { Team.Type.Heroes, Team.Type.Monsters }.Select(team => new DefaultChatterData { team = team, chatterData = Asset<CharacterChatterData>() }).ToArray());
+            s_battleAssets[(typeof(Chatter), "defaultData")] = new[] { Team.Type.Heroes, Team.Type.Monsters }.Select(team => new DefaultChatterData { team = team, chatterData = Asset<CharacterChatterData>() }).ToArray();
             // The art that a card without art of its own shows: blank.
             var cardArt = Prefab("CardArt");
             cardArt.AddComponent<RectTransform>();
-            SetField(Asset<FallbackData>(), "defaultCardPrefab", cardArt);
+            SetField(fallback, "defaultCardPrefab", cardArt);
             // The music of a battle.
             ((List<SoundManager.BattleMusicTrack>)GetField(Get<SoundManager>(), "battleMusicTracks")).Add(new SoundManager.BattleMusicTrack());
         }
 
         /// <summary>
-        /// The game screen's scene holds, beside the screen, the notifications that pop up over
-        /// the units, with their prefab; the hand of the boot scene comes in with it. The parts
-        /// that hear of units are on the unit managers' lists, in place of those of the scene
-        /// loaded before.
+        /// The game screen's scene holds, beside the screen, the battle's managers and the parts
+        /// that they name, the hand in a canvas of its own, and the notifications that pop up over
+        /// the units, with their prefab: objects of the scene, wired and deserialized before they
+        /// wake (with the screen), gone when it unloads. The battle's parts get their own, the game
+        /// camera its camera, and the parts the assets above. The parts that hear of units are on
+        /// the unit managers' lists.
         /// </summary>
         static void GameScene(GameScreen screen)
         {
             s_scene.RemoveAll(c => c == null);
-            Component popups = Beside<PopupNotificationManager>(screen);
-            Wire(popups);
-            Placeholders(popups);
-            Get<HandUI>().gameObject.SetActive(true);
+            int firstObject = s_objects.Count, firstPart = s_scene.Count;
+            foreach (Type type in GameSceneManagers)
+                Add(type);
+            // The hand is laid out in a canvas of its own, which the UI camera shows.
+            Canvas handCanvas = Get<HandUI>().gameObject.AddComponent<Canvas>();
+            handCanvas.renderMode = RenderMode.ScreenSpaceCamera;
+            handCanvas.worldCamera = new GameObject("UICamera").AddComponent<Camera>();
+            handCanvas.worldCamera.transform.SetParent(handCanvas.transform);
+            List<Component> parts = BattleParts();
+            Beside<PopupNotificationManager>(screen);
+            foreach (Component part in s_scene.Skip(firstPart).ToList())
+                Wire(part);
+            foreach (Component part in parts.Append(Get<HandUI>()).Append(Get<PopupNotificationManager>()))
+                Placeholders(part);
+
+            CameraControls camera = Get<CameraControls>();
+            Placeholders(camera);
+            ((GameObject)GetField(camera, "_cameraGameObject")).AddComponent<Camera>();
+            // The room UI's panels are canvases.
+            foreach (RoomUIDisplayBase panel in Get<RoomUI>().GetComponentsInChildren<RoomUIDisplayBase>(true))
+                panel.gameObject.AddComponent<Canvas>();
+            foreach (var ((owner, field), asset) in s_battleAssets)
+                foreach (Component part in s_scene.Skip(firstPart).Where(owner.IsInstanceOfType))
+                    SetField(part, field, asset);
+            BlankPrefabs(Get<RoomUI>());
 
             var listeners = UnitListeners.SelectMany(type => s_scene.Concat(Get<HandUI>().GetComponentsInChildren<Component>(true)).Append(screen).Where(type.IsInstanceOfType)).Distinct().ToList();
             foreach (Component manager in new Component[] { Get<HeroManager>(), Get<MonsterManager>() })
             {
                 var list = (List<ICharacterNotificationsContainer>)GetField(manager, "charactersNotifications");
-                list.RemoveAll(listener => listener.Result is UnityEngine.Object gone && gone == null);
                 foreach (Component listener in listeners)
-                    if (!list.Any(each => each.Result == (object)listener))
-                        list.Add(new ICharacterNotificationsContainer { Result = (ICharacterNotifications)listener });
+                    list.Add(new ICharacterNotificationsContainer { Result = (ICharacterNotifications)listener });
             }
+            foreach (GameObject root in s_objects.Skip(firstObject))
+                SceneManager.MoveGameObjectToScene(root, screen.gameObject.scene);
         }
 
         /// <summary>
@@ -960,7 +976,7 @@ namespace Start
             return room;
         }
 
-        /// <summary>A prefab: an object under the inactive root of prefabs, which its copies leave behind.</summary>
+        /// <summary>A prefab: an object under the holder of prefabs, which its copies leave behind.</summary>
         static GameObject Prefab(string name)
         {
             var go = new GameObject(name);

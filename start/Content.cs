@@ -25,8 +25,6 @@ namespace Start
             {
                 s_data = data;
                 HoardLevels.Clear();
-                // The art that a unit without art of its own shows: the blank unit's.
-                SetField(Shared<FallbackData>(), "defaultCharacterPrefab", GetField(Get<MonsterManager>(), "defaultCharacterPrefab"));
                 Balance(balance);
                 Statuses(balance);
                 CharacterData[] clanUnits = Clans(balance);

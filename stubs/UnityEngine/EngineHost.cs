@@ -71,6 +71,18 @@ namespace UnityEngine
         /// <summary>Connects pad 0-3 if need be and presses (down) or lets go of one of its buttons (A, B, X, Y, Start, Back, LeftShoulder, RightShoulder, or the pad's Up, Down, Left, Right).</summary>
         public static void SetGamepadButton(int pad, string button, bool down) => XInputDotNetPure.GamePad.SetButton((XInputDotNetPure.PlayerIndex)pad, button, down);
 
+        /// <summary>
+        /// Makes the object a holder of prefab assets, which the engine keeps outside the scenes:
+        /// it stays inactive, so that they never wake, and a lookup within a prefab
+        /// (GetComponentInChildren, GetComponentInParent …) counts the prefab's objects as active
+        /// as their own active states say, as the engine's lookups do on a prefab asset.
+        /// </summary>
+        public static void HoldPrefabs(GameObject holder)
+        {
+            holder.SetActive(false);
+            holder.m_holdsPrefabs = true;
+        }
+
         public static void RegisterAsset(string key, object asset)
         {
             s_assets[key] = asset;

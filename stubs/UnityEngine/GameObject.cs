@@ -40,6 +40,12 @@ namespace UnityEngine
 
         internal void SetScene(Scene scene) => m_scene = scene;
 
+        /// <summary>A holder of prefab assets (EngineHost.HoldPrefabs).</summary>
+        internal bool m_holdsPrefabs;
+
+        /// <summary>Whether lookups count the object as active: as activeInHierarchy, except that within a prefab asset the holder outside the scenes doesn't count.</summary>
+        internal bool activeForLookups => !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.m_holdsPrefabs || m_transform.parent.gameObject.activeForLookups);
+
         internal void SetActiveRaw(bool value) => m_activeSelf = value;
 
         internal void AttachComponent(Component c)
@@ -159,7 +165,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
+                if (includeInactive || t.gameObject.activeForLookups)
                 {
                     T c = t.gameObject.GetComponent<T>();
                     if (c != null)
@@ -172,7 +178,7 @@ namespace UnityEngine
         {
             var list = new List<T>();
             for (Transform t = m_transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
+                if (includeInactive || t.gameObject.activeForLookups)
                     list.AddRange(t.gameObject.GetComponents<T>());
             return list.ToArray();
         }
@@ -180,7 +186,7 @@ namespace UnityEngine
         /// <summary>This object and its descendants, depth first; inactive branches only when asked for.</summary>
         internal IEnumerable<GameObject> Walk(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy)
+            if (!includeInactive && !activeForLookups)
                 yield break;
             yield return this;
             foreach (Transform child in m_transform.m_children.ToArray())

@@ -29,10 +29,11 @@ namespace Program.Tests
                     managers.GetSaveManager(), managers.GetPreferencesManager(), managers.GetInputManager(),
                     managers.GetLanguageManager(), managers.GetGameStateManager(), managers.GetSoundManager(),
                     managers.GetAssetLoadingManager(), managers.GetStatusEffectManager(), managers.GetRelicManager(),
-                    managers.GetPlayerManager(), managers.GetCardStatistics(), managers.GetCombatManager(),
-                    managers.GetHeroManager(), managers.GetMonsterManager(), managers.GetRoomManager(),
-                    managers.GetCardManager(),
+                    managers.GetPlayerManager(), managers.GetCardStatistics(),
                 }, Assert.NotNull);
+                // The battle's managers come with the game screen's scene, not with the boot.
+                Assert.Null(managers.GetCombatManager());
+                Assert.False(managers.AreMainSceneOnlyManagersInitialized());
                 // No part of the scene or of the first screen threw on its way up.
                 Assert.Empty(exceptions);
             }

@@ -18,15 +18,11 @@ namespace Program.Tests
             Boot.Start(Path.Combine(Path.GetTempPath(), "card-test-" + System.Guid.NewGuid().ToString("N")), seed);
             for (int i = 0; i < 1200 && Save.UserState != SaveManager.SaveManagerUserState.UserLoaded; i++)
                 Boot.Frame();
-            RoomManager rooms = Boot.Get<RoomManager>();
-            if (Boot.GetField(rooms, "roomUI") as RoomUI == null)
-            {
-                var go = new GameObject("RoomUI");
-                go.SetActive(false);
-                go.transform.SetParent(rooms.transform);
-                Boot.SetField(rooms, "roomUI", Boot.Deserialized(go.AddComponent<RoomUI>()));
-            }
             Save.ResetSave(RunType.Class);
+            // The card manager comes with the game screen's scene.
+            AllGameManagers.Instance.GetScreenManager().ShowScreen(ScreenName.Game);
+            for (int i = 0; i < 600 && !AllGameManagers.Instance.AreMainSceneOnlyManagersInitialized(); i++)
+                Boot.Frame();
         }
 
         /// <summary>A card as the inspector would set it, from the JSON of its serialized fields.</summary>

@@ -84,7 +84,8 @@ namespace Program.Tests
             }
             Save.SetupRun();
             AllGameManagers.Instance.GetScreenManager().ShowScreen(ScreenName.Game);
-            Assert(EngineHost.RunUntil(() => Combat.ShouldShowEndTurnButton(), 3000), "the player never got control: " + string.Join("\n", Faults));
+            // The battle's managers come with the game screen's scene.
+            Assert(EngineHost.RunUntil(() => Combat != null && Combat.ShouldShowEndTurnButton(), 3000), "the player never got control: " + string.Join("\n", Faults));
         }
 
         /// <summary>The player ends the turn; the battle runs on until the player has control again or it ends.</summary>
