@@ -63,6 +63,10 @@ look
 key Backspace
 wait 120
 look
+click MainMenu/MainMenuScreen/settingsButton/button
+wait 60
+click Settings/SettingsScreen/pauseDialog/quitButton
+wait 600
 ";
 
         [Fact]
@@ -75,18 +79,20 @@ look
                 ScreenWorld.ReturningPlayer();
                 var output = new StringWriter();
                 var input = new Start.TypedInput(new StringReader(Session), output);
-                for (int frame = 0; frame < 3000 && !input.Done; frame++)
+                for (int frame = 0; frame < 3000 && !input.Done && !UnityEngine.EngineHost.QuitRequested; frame++)
                 {
                     input.BeforeFrame();
                     Start.Boot.Frame();
                 }
 
-                Assert.True(input.Done);
+                // Outside a battle the pause dialog offers the quit: the game saves and quits.
+                Assert.True(UnityEngine.EngineHost.QuitRequested);
                 // Each screen was looked at as the lines reached it, and the menu came back last.
                 string[] printed = output.ToString().Split(Environment.NewLine);
                 Assert.Equal(new[] { "IntroStart", "FirstTimeSettings", "MainMenu", "Settings, MainMenu", "Compendium, MainMenu", "MainMenu" },
                     printed.Where(line => line.StartsWith("[look] screens: ")).Select(line => line.Substring(16)));
                 Assert.Contains("[look]   Settings/SettingsScreen/pauseDialog/creditsButton", printed);
+                Assert.Contains("[look]   Settings/SettingsScreen/pauseDialog/quitButton", printed);
                 Assert.Contains("[look]   Compendium/CompendiumScreen/backButton", printed);
                 Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
             }
