@@ -424,6 +424,19 @@ namespace Start
             { typeof(StoryEventScreen), new[] { typeof(Animator) } },
         };
 
+        /// <summary>
+        /// The animator controllers of the screens that animate their coming and going: each
+        /// state's trigger, its clip's length in seconds, and the screen's method that the clip's
+        /// event calls at its end.
+        /// </summary>
+        static readonly Dictionary<Type, (string trigger, float length, string ended)[]> AnimatorStates = new Dictionary<Type, (string, float, string)[]>
+        {
+            // The intro opens (the fight button waits for its end) and closes into the battle.
+            { typeof(BattleIntroScreen), new[] { ("Advance", 1f, "HandleOpenAnimationComplete"), ("Close", 1f, "HandleCloseAnimationComplete") } },
+            // The event's door closes behind the leaving train.
+            { typeof(StoryEventScreen), new[] { ("DoorClose", 1f, "AnimationEvent_DoorClosed") } },
+        };
+
         /// <summary>The values that a part of a screen's scene has there, by its class, as JSON.</summary>
         static readonly Dictionary<Type, string> PartValues = new Dictionary<Type, string>
         {
@@ -667,6 +680,15 @@ namespace Start
             return part;
         }
 
+        /// <summary>An animator controller whose states each play a clip that calls a method at its end.</summary>
+        static RuntimeAnimatorController Controller((string trigger, float length, string ended)[] states)
+        {
+            var controller = new RuntimeAnimatorController();
+            foreach (var (trigger, length, ended) in states)
+                controller.AddState(trigger, trigger, new AnimationClip { length = length, events = new[] { new AnimationEvent { functionName = ended, time = length } } });
+            return controller;
+        }
+
         /// <summary>The screen scenes that ScreenManager loads by name, as its scene entry lists them.</summary>
         static void SetScreenScenes(ScreenManager screenManager)
         {
@@ -721,6 +743,8 @@ namespace Start
                 if (PartsBeside.TryGetValue(screen, out Type[] screenBeside))
                     foreach (Type besideType in screenBeside)
                         Deserialize(screenObject.AddComponent(besideType));
+                if (AnimatorStates.TryGetValue(screen, out var states))
+                    screenObject.GetComponent<Animator>().runtimeAnimatorController = Controller(states);
                 Component component = screenObject.AddComponent(screen);
                 if (component is GameScreen game)
                     GameScene(game);

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's rendering, effect, animation, light, audio and collider components: they hold their settings and draw, play or collide nothing.
+// Stand-in for the Unity engine's rendering, effect, animation, light, audio and collider components: they hold their settings and draw, play or collide nothing; an animator runs its controller's states and fires their clips' events.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -313,15 +313,42 @@ namespace UnityEngine
         public int fullPathHash { get; internal set; }
     }
 
-    public class RuntimeAnimatorController : Object
+    /// <summary>A clip's call, at a time of the clip, to the method of that name on the animated object's components.</summary>
+    public sealed class AnimationEvent
     {
+        public string functionName { get; set; }
+        public float time { get; set; }
     }
 
-    /// <summary>Holds its parameters; no state machine runs.</summary>
+    /// <summary>A clip: how long it plays, and the events that it fires as its time passes; it moves nothing.</summary>
+    public sealed class AnimationClip : Object
+    {
+        public float length { get; set; }
+        public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
+    }
+
+    /// <summary>
+    /// An animator controller's state machine, as the editor builds it: states, each playing its
+    /// clip, entered from any state when its trigger is set (or by name with Play).
+    /// </summary>
+    public class RuntimeAnimatorController : Object
+    {
+        internal readonly List<(string name, string trigger, AnimationClip clip)> m_states = new List<(string, string, AnimationClip)>();
+
+        public void AddState(string name, string trigger, AnimationClip clip) => m_states.Add((name, trigger, clip));
+    }
+
+    /// <summary>
+    /// Holds its parameters and runs its controller's states on the frame loop (after Update, as
+    /// the engine does): a set trigger enters its state, whose clip's events go to the object's
+    /// components as the clip's time passes them. Nothing is drawn.
+    /// </summary>
     public class Animator : Behaviour
     {
         readonly Dictionary<int, object> m_params = new Dictionary<int, object>();
         int m_stateHash;
+        AnimationClip m_clip;
+        float m_time = -1f;
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
@@ -332,14 +359,40 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => m_params[StringToHash(name)] = value;
         public void SetInteger(string name, int value) => m_params[StringToHash(name)] = value;
 
-        public void Play(string stateName, int layer) => m_stateHash = StringToHash(stateName);
+        public void Play(string stateName, int layer)
+        {
+            m_stateHash = StringToHash(stateName);
+            m_clip = runtimeAnimatorController?.m_states.Find(s => s.name == stateName).clip;
+            m_time = -1f;
+        }
 
         public bool IsInTransition(int layerIndex) => false;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
-            new AnimatorStateInfo { speed = speed, shortNameHash = m_stateHash, fullPathHash = m_stateHash, normalizedTime = 1f };
+            new AnimatorStateInfo { speed = speed, shortNameHash = m_stateHash, fullPathHash = m_stateHash, normalizedTime = m_clip != null && m_clip.length > 0f ? Mathf.Clamp01(m_time / m_clip.length) : 1f };
 
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
+
+        /// <summary>The engine's animation step: a set trigger's state is entered, and the clip's events that its time reaches are fired.</summary>
+        internal void Advance(float deltaTime)
+        {
+            if (runtimeAnimatorController == null)
+                return;
+            foreach (var (name, trigger, _) in runtimeAnimatorController.m_states)
+                if (trigger != null && m_params.TryGetValue(StringToHash(trigger), out object set) && set is true)
+                {
+                    m_params[StringToHash(trigger)] = false;
+                    Play(name, 0);
+                    break;
+                }
+            if (m_clip == null || m_time >= m_clip.length)
+                return;
+            float from = m_time;
+            m_time = Mathf.Min(Mathf.Max(m_time, 0f) + deltaTime * speed, m_clip.length);
+            foreach (AnimationEvent e in m_clip.events)
+                if (e.time > from && e.time <= m_time)
+                    World.SendAnimationEvent(gameObject, e.functionName);
+        }
     }
 
     public enum LightShadows

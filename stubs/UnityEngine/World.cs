@@ -14,6 +14,7 @@ namespace UnityEngine
         static List<Object> s_objects = new List<Object>();
         static List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         static List<Coroutine> s_coroutines = new List<Coroutine>();
+        static List<Animator> s_animators = new List<Animator>();
         static readonly List<Object> s_destroyQueue = new List<Object>();
         static readonly List<(Object obj, float at)> s_delayedDestroy = new List<(Object, float)>();
         static readonly HashSet<MonoBehaviour> s_awoken = new HashSet<MonoBehaviour>();
@@ -31,6 +32,7 @@ namespace UnityEngine
             s_objects = new List<Object>();
             s_behaviours = new List<MonoBehaviour>();
             s_coroutines = new List<Coroutine>();
+            s_animators = new List<Animator>();
             s_destroyQueue.Clear();
             s_delayedDestroy.Clear();
             s_awoken.Clear();
@@ -129,10 +131,22 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>An animation event: the method of that name on each of the object's behaviours that has it.</summary>
+        internal static void SendAnimationEvent(GameObject go, string function)
+        {
+            MonoBehaviour[] receivers = go.m_components.OfType<MonoBehaviour>().Where(b => !b.m_destroyed && FindMessage(b.GetType(), function) != null).ToArray();
+            if (receivers.Length == 0)
+                Debug.LogError($"'{go.name}' AnimationEvent '{function}' has no receiver! Are you missing a component?");
+            foreach (MonoBehaviour b in receivers)
+                Send(b, function);
+        }
+
         // ---- lifecycle ----
 
         internal static void ComponentAdded(Component c)
         {
+            if (c is Animator animator)
+                s_animators.Add(animator);
             if (!(c is MonoBehaviour b))
                 return;
             s_behaviours.Add(b);
@@ -285,6 +299,7 @@ namespace UnityEngine
             s_objects.RemoveAll(o => o.m_destroyed);
             s_behaviours.RemoveAll(b => b.m_destroyed);
             s_coroutines.RemoveAll(c => c.m_done);
+            s_animators.RemoveAll(a => a.m_destroyed);
         }
 
         // ---- the frame ----
@@ -308,6 +323,9 @@ namespace UnityEngine
             UpdatePass("Update");
             foreach (Coroutine c in s_coroutines.ToArray())
                 Step(c, Phase.Frame);
+            foreach (Animator animator in s_animators.ToArray())
+                if (animator.isActiveAndEnabled)
+                    animator.Advance(Time.deltaTime);
             MainThreadContext.ExecuteTasks();
             UpdatePass("LateUpdate");
             GuiPass();

@@ -97,6 +97,24 @@ namespace Program.Tests
             Assert.True(rewards[0].Claimed);
         }
     
+        /// <summary>The battle's intro opens; its fight button, which waits for the opening, closes it into the game screen, where the battle starts.</summary>
+        [Fact]
+        public void TheBattleIntrosFightButtonLeadsIntoTheBattle()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            RunWorld.ToBattle();
+
+            var intro = RunWorld.Screen<BattleIntroScreen>(ScreenName.BattleIntro);
+            // The player lets the intro open, then clicks its fight button.
+            RunWorld.RunFrames(() => false, 90);
+            TypedInput.Click(intro.GetFightButton());
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Game));
+            Assert.Equal(SaveData.GameSequence.InBattle, RunWorld.Save.GetGameSequence());
+            Assert.True(RunWorld.RunFrames(() => AllGameManagers.Instance.GetCombatManager().GetIsRunningCombat(), 1200));
+        }
+
         [Fact]
         public void TheMerchantOnTheMapSellsItsRelicForGoldOnce()
         {
