@@ -374,6 +374,11 @@ namespace Start
             (typeof(Chatter), "expressionExampleObject"),
             (typeof(ChallengeDetailsAndLaunchUI), "challengeRewardsUI"),
             (typeof(TrainCosmeticsScreen), "roomSelectionDialog"),
+            // The run setup's dialogs, which their dialog shows with it.
+            (typeof(RunSetupScreen), "clanSelectionDialog"),
+            (typeof(RunSetupScreen), "pyreHeartSelectionDialog"),
+            (typeof(RunSetupScreen), "mutatorSelectionDialog"),
+            (typeof(RunSetupScreen), "ftueCovenantSelectionDialog"),
         };
 
         /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (with no HUD up to fly to, such a reward lands at once).</summary>
@@ -386,6 +391,13 @@ namespace Start
         static readonly HashSet<(Type owner, string field)> OwnProviders = new HashSet<(Type, string)>
         {
             (typeof(ChampionUpgradeScreen), "merchantCharacterUI"),
+        };
+
+        /// <summary>The parts of a screen's scene that their owner's object carries itself: a tile that is its own button.</summary>
+        static readonly HashSet<(Type owner, string field)> OwnObjectParts = new HashSet<(Type, string)>
+        {
+            (typeof(RunSetupClanSelectionItemUI), "button"),
+            (typeof(RunSetupPyreHeartSelectionItemUI), "button"),
         };
 
         /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
@@ -448,6 +460,13 @@ namespace Start
             { typeof(PathCreation.PathCreator), "{\"points\":[{\"x\":0,\"y\":0,\"z\":0},{\"x\":0,\"y\":100,\"z\":0}]}" },
         };
 
+        /// <summary>The values that a part of a screen's scene has there, by the field that holds it, as JSON.</summary>
+        static readonly Dictionary<(Type owner, string field), string> FieldValues = new Dictionary<(Type, string), string>
+        {
+            // The run setup's panel of the main clan (the other is the sub clan's).
+            { (typeof(RunSetupScreen), "mainClassInfo"), "{\"isMainClass\":true}" },
+        };
+
         /// <summary>The parts of a screen's scene that the screen lays out by their rect.</summary>
         static readonly HashSet<(Type owner, string field)> RectParts = new HashSet<(Type, string)>
         {
@@ -498,6 +517,8 @@ namespace Start
             { (typeof(RelicDraftScreen), "itemLayout"), new[] { typeof(RelicInfoUI) } },
             { (typeof(EndlessMutatorDraftScreen), "itemLayout"), new[] { typeof(EndlessMutatorPairUI) } },
             { (typeof(ChampionUpgradeScreen), "optionsLayoutGroup"), new[] { typeof(UpgradeCardChoiceItem) } },
+            { (typeof(RunSetupClanSelectionUI), "classSelectionIconItem"), new[] { typeof(RunSetupClanSelectionItemUI) } },
+            { (typeof(RunSetupPyreHeartSelectionUI), "pyreHeartSelectionUI"), new[] { typeof(RunSetupPyreHeartSelectionItemUI) } },
             { (typeof(DragonsHoardScreen), "rewardsContainer"), new[] { typeof(RewardItemUI) } },
             { (typeof(RunHistoryUI), "rowsRoot"), new[] { typeof(RunHistoryEntryUI) } },
             { (typeof(TrainCosmeticRoomSelectionUI), "roomLayoutGroup"), new[] { typeof(TrainCosmeticRoomSelectionItemUI) } },
@@ -563,6 +584,13 @@ namespace Start
                 }
                 if (field.GetValue(owner) is UnityEngine.Object set && set != null || EmptyParts.Contains((owner.GetType(), field.Name)))
                     continue;
+                if (OwnObjectParts.Contains((owner.GetType(), field.Name)))
+                {
+                    Component own = Deserialized(owner.gameObject.AddComponent(type));
+                    field.SetValue(owner, own);
+                    Wire(own);
+                    continue;
+                }
                 if (SharedParts.TryGetValue((owner.GetType(), field.Name), out string shared))
                 {
                     field.SetValue(owner, GetField(owner, shared));
@@ -619,6 +647,8 @@ namespace Start
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
                 if (PartValues.TryGetValue(type, out string values))
                     JsonUtility.FromJsonOverwrite(values, part);
+                if (FieldValues.TryGetValue((owner.GetType(), field.Name), out string fieldValues))
+                    JsonUtility.FromJsonOverwrite(fieldValues, part);
                 field.SetValue(owner, carrier ? (object)part.gameObject : part);
                 // A prefab references assets only, and its own parts.
                 Wire(part, prefab || prefabRoot != null);

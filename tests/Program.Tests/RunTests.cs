@@ -27,6 +27,42 @@ namespace Program.Tests
             Assert.Equal(ScreenName.Map, RunWorld.Screens.GetTopFullScreen());
         }
     
+        /// <summary>
+        /// From the main menu, a returning player sets a run up with typed lines: the standard
+        /// run, the first covenant that the game offers, the sub clan made the main clan (which
+        /// swaps the clans, and brings its champion); the run starts with them and reaches the map.
+        /// </summary>
+        [Fact]
+        public void ARunChosenOnRunSetupStartsWithItsClansChampionAndCovenant()
+        {
+            ScreenWorld.ToTitle();
+            var exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ToMainMenu();
+
+            ScreenWorld.Typed(@"click MainMenu/MainMenuScreen/startRunButton/button
+wait 120
+click MainMenu/MainMenuScreen/startRunOptionsDialog/standardRunOption/playButton
+wait 300
+click RunSetup/RunSetupScreen/ftueCovenantSelectionDialog/buttonCov1
+wait 60
+click RunSetup/RunSetupScreen/mainClassInfo/editClassButton
+wait 60
+click RunSetup/RunSetupScreen/clanSelectionDialog/classSelectionIconItem/RunSetupClanSelectionItemUI(Clone)[0]
+wait 60
+click RunSetup/RunSetupScreen/startButton
+wait 600
+click RunOpening/RunOpeningScreen/confirmButton
+wait 300
+");
+
+            SaveManager save = RunWorld.Save;
+            Assert.Equal(ScreenName.Map, RunWorld.Screens.GetTopFullScreen());
+            Assert.Equal(("SubClan", "MainClan", 1), (save.GetMainClass().GetID(), save.GetSubClass().GetID(), save.GetAscensionLevel()));
+            Assert.Contains("SubClanChampion", save.GetDeckState().Select(c => c.GetCardDataID()));
+            Assert.DoesNotContain("MainClanChampion", save.GetDeckState().Select(c => c.GetCardDataID()));
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         [Fact]
         public void ChoosingARewardNodeOnTheMapGrantsItsGoldOnce()
         {

@@ -87,6 +87,21 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>The player's typed lines through the start's reader, the frames running until each has had its effect; what the lines printed.</summary>
+        public static string[] Typed(string lines, int maxFrames = 3000)
+        {
+            var output = new StringWriter();
+            var input = new Start.TypedInput(new StringReader(lines), output);
+            for (int frame = 0; frame < maxFrames && !input.Done; frame++)
+            {
+                input.BeforeFrame();
+                Boot.Frame();
+            }
+            if (!input.Done)
+                throw new TimeoutException("the typed lines did not all run");
+            return output.ToString().Split(Environment.NewLine);
+        }
+
         public static bool Until(Func<bool> done, int maxFrames = 600)
         {
             for (int i = 0; i < maxFrames && !done(); i++)
