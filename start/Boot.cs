@@ -187,21 +187,10 @@ namespace Start
             Add<PlayerManager>();
             Add<ReplayManager>();
             Add<TimeScaleManager>();
-            Add<ScenarioManager>();
             // The card trails are drawn by a part of the effects manager.
             Beside<CardTrailManager>(Add<GameVFXManager>());
-            Add<SceneVFXManager>();
-            Add<CameraControls>();
-            Add<CombatManager>();
-            Add<HeroManager>();
-            Add<MonsterManager>();
-            Add<RoomManager>();
-            Add<CardManager>();
-            // The hand is laid out in a canvas of its own, which the UI camera shows.
-            Canvas handCanvas = Add<HandUI>().gameObject.AddComponent<Canvas>();
-            handCanvas.renderMode = RenderMode.ScreenSpaceCamera;
-            handCanvas.worldCamera = new GameObject("UICamera").AddComponent<Camera>();
-            handCanvas.worldCamera.transform.SetParent(handCanvas.transform);
+            // The battle's managers are the game screen's scene's (GameScene); the notifications
+            // over the screen's middle, which relics show outside a battle too, stay here.
             Add<PopupNotificationManagerScreenSpace>();
             // The HUD's manager of the rewards that fly to it, and its animator of the cards that
             // rewards add or upgrade: parts that stay loaded, as the boot does.
@@ -215,25 +204,22 @@ namespace Start
 
             Asset<GamepadLayout>();
             Asset<HandUITransformData>();
-            List<Component> battleParts = BattleParts();
             foreach (UnityEngine.Object each in s_scene.Concat<UnityEngine.Object>(s_assets))
                 Wire(each);
             // The gamepad driver reads pads through the configuration that the scene gives it.
             ((List<UnGamepadConfig>)GetField(Get<CoreInputDriverGamepad>(), "_unGamepadConfigs")).Add(new UnGamepadConfig());
             Placeholders(Get<LoadingScreen>());
             Placeholders(Get<CardTrailManager>());
-            Placeholders(Get<HandUI>());
             Placeholders(Get<PopupNotificationManagerScreenSpace>());
             Placeholders(Get<FloatingRewardManager>());
             Placeholders(Get<CardAnimator>());
-            BattleScene(battleParts, trainData, roomData);
+            BattleAssets(trainData, roomData);
             Content.Ship(allGameData, balanceData);
             SetScreenScenes(Get<ScreenManager>());
             SceneManager.sceneLoaded += LoadScreenScene;
 
-            // The hand belongs to the game screen, which the boot doesn't show: it waits inactive.
             foreach (Component component in s_scene)
-                component.gameObject.SetActive(!(component is HandUI));
+                component.gameObject.SetActive(true);
             RunInitializeOnLoadMethods(RuntimeInitializeLoadType.AfterSceneLoad);
             s_frames = 0;
             s_clock.Restart();
@@ -374,6 +360,11 @@ namespace Start
             (typeof(Chatter), "expressionExampleObject"),
             (typeof(ChallengeDetailsAndLaunchUI), "challengeRewardsUI"),
             (typeof(TrainCosmeticsScreen), "roomSelectionDialog"),
+            // The run setup's dialogs, which their dialog shows with it.
+            (typeof(RunSetupScreen), "clanSelectionDialog"),
+            (typeof(RunSetupScreen), "pyreHeartSelectionDialog"),
+            (typeof(RunSetupScreen), "mutatorSelectionDialog"),
+            (typeof(RunSetupScreen), "ftueCovenantSelectionDialog"),
         };
 
         /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (with no HUD up to fly to, such a reward lands at once).</summary>
@@ -386,6 +377,13 @@ namespace Start
         static readonly HashSet<(Type owner, string field)> OwnProviders = new HashSet<(Type, string)>
         {
             (typeof(ChampionUpgradeScreen), "merchantCharacterUI"),
+        };
+
+        /// <summary>The parts of a screen's scene that their owner's object carries itself: a tile that is its own button.</summary>
+        static readonly HashSet<(Type owner, string field)> OwnObjectParts = new HashSet<(Type, string)>
+        {
+            (typeof(RunSetupClanSelectionItemUI), "button"),
+            (typeof(RunSetupPyreHeartSelectionItemUI), "button"),
         };
 
         /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
@@ -424,6 +422,19 @@ namespace Start
             { typeof(StoryEventScreen), new[] { typeof(Animator) } },
         };
 
+        /// <summary>
+        /// The animator controllers of the screens that animate their coming and going: each
+        /// state's trigger, its clip's length in seconds, and the screen's method that the clip's
+        /// event calls at its end.
+        /// </summary>
+        static readonly Dictionary<Type, (string trigger, float length, string ended)[]> AnimatorStates = new Dictionary<Type, (string, float, string)[]>
+        {
+            // The intro opens (the fight button waits for its end) and closes into the battle.
+            { typeof(BattleIntroScreen), new[] { ("Advance", 1f, "HandleOpenAnimationComplete"), ("Close", 1f, "HandleCloseAnimationComplete") } },
+            // The event's door closes behind the leaving train.
+            { typeof(StoryEventScreen), new[] { ("DoorClose", 1f, "AnimationEvent_DoorClosed") } },
+        };
+
         /// <summary>The values that a part of a screen's scene has there, by its class, as JSON.</summary>
         static readonly Dictionary<Type, string> PartValues = new Dictionary<Type, string>
         {
@@ -434,6 +445,13 @@ namespace Start
             { typeof(ChallengeDetailsLeaderboardUI), "{\"maxRows\":10}" },
             // A track of the map: a straight line up through its section.
             { typeof(PathCreation.PathCreator), "{\"points\":[{\"x\":0,\"y\":0,\"z\":0},{\"x\":0,\"y\":100,\"z\":0}]}" },
+        };
+
+        /// <summary>The values that a part of a screen's scene has there, by the field that holds it, as JSON.</summary>
+        static readonly Dictionary<(Type owner, string field), string> FieldValues = new Dictionary<(Type, string), string>
+        {
+            // The run setup's panel of the main clan (the other is the sub clan's).
+            { (typeof(RunSetupScreen), "mainClassInfo"), "{\"isMainClass\":true}" },
         };
 
         /// <summary>The parts of a screen's scene that the screen lays out by their rect.</summary>
@@ -486,6 +504,8 @@ namespace Start
             { (typeof(RelicDraftScreen), "itemLayout"), new[] { typeof(RelicInfoUI) } },
             { (typeof(EndlessMutatorDraftScreen), "itemLayout"), new[] { typeof(EndlessMutatorPairUI) } },
             { (typeof(ChampionUpgradeScreen), "optionsLayoutGroup"), new[] { typeof(UpgradeCardChoiceItem) } },
+            { (typeof(RunSetupClanSelectionUI), "classSelectionIconItem"), new[] { typeof(RunSetupClanSelectionItemUI) } },
+            { (typeof(RunSetupPyreHeartSelectionUI), "pyreHeartSelectionUI"), new[] { typeof(RunSetupPyreHeartSelectionItemUI) } },
             { (typeof(DragonsHoardScreen), "rewardsContainer"), new[] { typeof(RewardItemUI) } },
             { (typeof(RunHistoryUI), "rowsRoot"), new[] { typeof(RunHistoryEntryUI) } },
             { (typeof(ChallengeDetailsLeaderboardUI), "rowsRoot"), new[] { typeof(LeaderboardRow) } },
@@ -553,6 +573,13 @@ namespace Start
                 }
                 if (field.GetValue(owner) is UnityEngine.Object set && set != null || EmptyParts.Contains((owner.GetType(), field.Name)))
                     continue;
+                if (OwnObjectParts.Contains((owner.GetType(), field.Name)))
+                {
+                    Component own = Deserialized(owner.gameObject.AddComponent(type));
+                    field.SetValue(owner, own);
+                    Wire(own);
+                    continue;
+                }
                 if (SharedParts.TryGetValue((owner.GetType(), field.Name), out string shared))
                 {
                     field.SetValue(owner, GetField(owner, shared));
@@ -582,7 +609,7 @@ namespace Start
                 if (prefab)
                 {
                     var holder = new GameObject(field.Name + "Holder");
-                    holder.SetActive(false);
+                    EngineHost.HoldPrefabs(holder);
                     holder.transform.SetParent(owner.transform);
                     go.transform.SetParent(holder.transform);
                 }
@@ -609,6 +636,8 @@ namespace Start
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
                 if (PartValues.TryGetValue(type, out string values))
                     JsonUtility.FromJsonOverwrite(values, part);
+                if (FieldValues.TryGetValue((owner.GetType(), field.Name), out string fieldValues))
+                    JsonUtility.FromJsonOverwrite(fieldValues, part);
                 field.SetValue(owner, carrier ? (object)part.gameObject : part);
                 // A prefab references assets only, and its own parts.
                 Wire(part, prefab || prefabRoot != null);
@@ -670,6 +699,15 @@ namespace Start
             return part;
         }
 
+        /// <summary>An animator controller whose states each play a clip that calls a method at its end.</summary>
+        static RuntimeAnimatorController Controller((string trigger, float length, string ended)[] states)
+        {
+            var controller = new RuntimeAnimatorController();
+            foreach (var (trigger, length, ended) in states)
+                controller.AddState(trigger, trigger, new AnimationClip { length = length, events = new[] { new AnimationEvent { functionName = ended, time = length } } });
+            return controller;
+        }
+
         /// <summary>The screen scenes that ScreenManager loads by name, as its scene entry lists them.</summary>
         static void SetScreenScenes(ScreenManager screenManager)
         {
@@ -724,6 +762,8 @@ namespace Start
                 if (PartsBeside.TryGetValue(screen, out Type[] screenBeside))
                     foreach (Type besideType in screenBeside)
                         Deserialize(screenObject.AddComponent(besideType));
+                if (AnimatorStates.TryGetValue(screen, out var states))
+                    screenObject.GetComponent<Animator>().runtimeAnimatorController = Controller(states);
                 Component component = screenObject.AddComponent(screen);
                 if (component is GameScreen game)
                     GameScene(game);
@@ -749,15 +789,28 @@ namespace Start
                 if (component is FmvScreen fmv)
                     fmv.SetFmv(name + ".mp4");
                 ScreenSceneMade?.Invoke(component);
-                go.SetActive(true);
+                // The scene's objects wake together, the screen last.
+                foreach (GameObject root in scene.GetRootGameObjects().Where(root => root != go).Append(go))
+                    root.SetActive(true);
             }
         }
 
-        /// <summary>The combat managers of the boot scene; it holds the battle's parts that they name as well.</summary>
+        /// <summary>
+        /// The managers that the game screen's scene holds beside the screen, in the order they
+        /// start: the battle's, which AllGameManagers maps while that scene is loaded (its core set
+        /// comes from it) and which go with it. They name the game's camera, the scene's effects
+        /// and the hand, which the scene holds as well.
+        /// </summary>
+        static readonly Type[] GameSceneManagers = { typeof(ScenarioManager), typeof(SceneVFXManager), typeof(CameraControls), typeof(CombatManager), typeof(HeroManager), typeof(MonsterManager), typeof(RoomManager), typeof(CardManager), typeof(HandUI) };
+
+        /// <summary>The combat managers of the game screen's scene; it holds the battle's parts that they name as well.</summary>
         static readonly Type[] CombatManagers = { typeof(CombatManager), typeof(HeroManager), typeof(MonsterManager), typeof(RoomManager), typeof(ScenarioManager) };
 
         /// <summary>The parts of the scene that hear of units added and removed, on the unit managers' lists of listeners.</summary>
         static readonly Type[] UnitListeners = { typeof(CardManager), typeof(Chatter), typeof(CommonSelectionBehavior), typeof(GameScreen) };
+
+        /// <summary>The assets that the game screen's scene names, by the part that names them and its field: made once, each load of the scene points at them.</summary>
+        static readonly Dictionary<(Type owner, string field), object> s_battleAssets = new Dictionary<(Type, string), object>();
 
         static Transform s_prefabs;
 
@@ -780,27 +833,19 @@ namespace Start
         }
 
         /// <summary>
-        /// The battle's parts get their own, the game camera its camera, and the prefabs that the
-        /// managers and the train data name are made: the unit (its UI with blank art), the spawn
-        /// points, the placement previews, and the train and its rooms, which the start registers
-        /// as the assets that the data's references name.
+        /// The assets that the battle's scene names, made with the boot's: the prefabs that the
+        /// managers and the train data name (the unit, its UI with blank art, the spawn points, the
+        /// placement previews, and the train and its rooms, which the start registers as the assets
+        /// that the data's references name), the rooms' boss effects, what units say, a card's
+        /// blank art and the battle's music.
         /// </summary>
-        static void BattleScene(List<Component> parts, TrainData trainData, RoomData roomData)
+        static void BattleAssets(TrainData trainData, RoomData roomData)
         {
             var prefabs = new GameObject("Prefabs");
-            prefabs.SetActive(false);
+            EngineHost.HoldPrefabs(prefabs);
             s_objects.Add(prefabs);
             s_prefabs = prefabs.transform;
-
-            CameraControls camera = Get<CameraControls>();
-            Placeholders(camera);
-            ((GameObject)GetField(camera, "_cameraGameObject")).AddComponent<Camera>();
-            foreach (Component part in parts)
-                Placeholders(part);
-            // The room UI's panels are canvases.
-            foreach (RoomUIDisplayBase panel in Get<RoomUI>().GetComponentsInChildren<RoomUIDisplayBase>(true))
-                panel.gameObject.AddComponent<Canvas>();
-            BlankPrefabs(Get<RoomUI>());
+            s_battleAssets.Clear();
 
             GameObject unit = Prefab("Character");
             CharacterUI characterUI = New<CharacterUI>(unit.transform, ui =>
@@ -818,14 +863,16 @@ namespace Start
             });
             SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
             PointPartsAtTheirOwner(unit);
-            SetField(Get<HeroManager>(), "defaultCharacterPrefab", unit);
-            SetField(Get<MonsterManager>(), "defaultCharacterPrefab", unit);
+            s_battleAssets[(typeof(HeroManager), "defaultCharacterPrefab")] = unit;
+            s_battleAssets[(typeof(MonsterManager), "defaultCharacterPrefab")] = unit;
+            // The art that a unit without art of its own shows: the blank unit's.
+            var fallback = Asset<FallbackData>();
+            SetField(fallback, "defaultCharacterPrefab", unit);
 
-            RoomManager rooms = Get<RoomManager>();
-            SetField(rooms, "spawnPointUIPrefab", New<SpawnPointUI>(Prefab("SpawnPointUI").transform));
-            SetField(rooms, "trainRoomAttachmentPointUIPrefab", New<SpawnPointUI>(Prefab("AttachmentPointUI").transform));
+            s_battleAssets[(typeof(RoomManager), "spawnPointUIPrefab")] = New<SpawnPointUI>(Prefab("SpawnPointUI").transform);
+            s_battleAssets[(typeof(RoomManager), "trainRoomAttachmentPointUIPrefab")] = New<SpawnPointUI>(Prefab("AttachmentPointUI").transform);
             foreach (string preview in new[] { "placementPreviewUnselectedPrefab", "placementPreviewSelectedPrefab", "trainRoomAttachmentPlacementPreviewUnselectedPrefab", "trainRoomAttachmentPlacementPreviewSelectedPrefab" })
-                SetField(rooms, preview, Prefab(preview));
+                s_battleAssets[(typeof(RoomManager), preview)] = Prefab(preview);
             GameObject train = Prefab("Train");
             Part(train.AddComponent<Ediface>());
             for (int i = 0; i < RoomManager.NumRooms; i++)
@@ -851,38 +898,61 @@ namespace Start
             }
             SetField(Get<SaveManager>(), "bossRoomVfxData", bossRoomVfx);
             // What units without chatter of their own say: nothing, on either side.
-            SetField(Get<Chatter>(), "defaultData", new[] { Team.Type.Heroes, Team.Type.Monsters }.Select(team => new DefaultChatterData { team = team, chatterData = Asset<CharacterChatterData>() }).ToArray());
+            s_battleAssets[(typeof(Chatter), "defaultData")] = new[] { Team.Type.Heroes, Team.Type.Monsters }.Select(team => new DefaultChatterData { team = team, chatterData = Asset<CharacterChatterData>() }).ToArray();
             // The art that a card without art of its own shows: blank.
             var cardArt = Prefab("CardArt");
             cardArt.AddComponent<RectTransform>();
-            SetField(Asset<FallbackData>(), "defaultCardPrefab", cardArt);
+            SetField(fallback, "defaultCardPrefab", cardArt);
             // The music of a battle.
             ((List<SoundManager.BattleMusicTrack>)GetField(Get<SoundManager>(), "battleMusicTracks")).Add(new SoundManager.BattleMusicTrack());
         }
 
         /// <summary>
-        /// The game screen's scene holds, beside the screen, the notifications that pop up over
-        /// the units, with their prefab; the hand of the boot scene comes in with it. The parts
-        /// that hear of units are on the unit managers' lists, in place of those of the scene
-        /// loaded before.
+        /// The game screen's scene holds, beside the screen, the battle's managers and the parts
+        /// that they name, the hand in a canvas of its own, and the notifications that pop up over
+        /// the units, with their prefab: objects of the scene, wired and deserialized before they
+        /// wake (with the screen), gone when it unloads. The battle's parts get their own, the game
+        /// camera its camera, and the parts the assets above. The parts that hear of units are on
+        /// the unit managers' lists.
         /// </summary>
         static void GameScene(GameScreen screen)
         {
             s_scene.RemoveAll(c => c == null);
-            Component popups = Beside<PopupNotificationManager>(screen);
-            Wire(popups);
-            Placeholders(popups);
-            Get<HandUI>().gameObject.SetActive(true);
+            int firstObject = s_objects.Count, firstPart = s_scene.Count;
+            foreach (Type type in GameSceneManagers)
+                Add(type);
+            // The hand is laid out in a canvas of its own, which the UI camera shows.
+            Canvas handCanvas = Get<HandUI>().gameObject.AddComponent<Canvas>();
+            handCanvas.renderMode = RenderMode.ScreenSpaceCamera;
+            handCanvas.worldCamera = new GameObject("UICamera").AddComponent<Camera>();
+            handCanvas.worldCamera.transform.SetParent(handCanvas.transform);
+            List<Component> parts = BattleParts();
+            Beside<PopupNotificationManager>(screen);
+            foreach (Component part in s_scene.Skip(firstPart).ToList())
+                Wire(part);
+            foreach (Component part in parts.Append(Get<HandUI>()).Append(Get<PopupNotificationManager>()))
+                Placeholders(part);
+
+            CameraControls camera = Get<CameraControls>();
+            Placeholders(camera);
+            ((GameObject)GetField(camera, "_cameraGameObject")).AddComponent<Camera>();
+            // The room UI's panels are canvases.
+            foreach (RoomUIDisplayBase panel in Get<RoomUI>().GetComponentsInChildren<RoomUIDisplayBase>(true))
+                panel.gameObject.AddComponent<Canvas>();
+            foreach (var ((owner, field), asset) in s_battleAssets)
+                foreach (Component part in s_scene.Skip(firstPart).Where(owner.IsInstanceOfType))
+                    SetField(part, field, asset);
+            BlankPrefabs(Get<RoomUI>());
 
             var listeners = UnitListeners.SelectMany(type => s_scene.Concat(Get<HandUI>().GetComponentsInChildren<Component>(true)).Append(screen).Where(type.IsInstanceOfType)).Distinct().ToList();
             foreach (Component manager in new Component[] { Get<HeroManager>(), Get<MonsterManager>() })
             {
                 var list = (List<ICharacterNotificationsContainer>)GetField(manager, "charactersNotifications");
-                list.RemoveAll(listener => listener.Result is UnityEngine.Object gone && gone == null);
                 foreach (Component listener in listeners)
-                    if (!list.Any(each => each.Result == (object)listener))
-                        list.Add(new ICharacterNotificationsContainer { Result = (ICharacterNotifications)listener });
+                    list.Add(new ICharacterNotificationsContainer { Result = (ICharacterNotifications)listener });
             }
+            foreach (GameObject root in s_objects.Skip(firstObject))
+                SceneManager.MoveGameObjectToScene(root, screen.gameObject.scene);
         }
 
         /// <summary>
@@ -963,7 +1033,7 @@ namespace Start
             return room;
         }
 
-        /// <summary>A prefab: an object under the inactive root of prefabs, which its copies leave behind.</summary>
+        /// <summary>A prefab: an object under the holder of prefabs, which its copies leave behind.</summary>
         static GameObject Prefab(string name)
         {
             var go = new GameObject(name);
