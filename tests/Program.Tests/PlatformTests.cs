@@ -397,18 +397,6 @@ namespace Program.Tests
             Assert.Equal("Feedback sent from cheat menu", reply.OriginalFeedbackMessage);
         }
 
-        /// <summary>The player's typed lines through the start's reader, until each has had its effect.</summary>
-        private static void Typed(string lines)
-        {
-            var input = new TypedInput(new StringReader(lines), TextWriter.Null);
-            for (int frame = 0; frame < 1200 && !input.Done; frame++)
-            {
-                input.BeforeFrame();
-                Boot.Frame();
-            }
-            Assert.True(input.Done);
-        }
-
         [Fact]
         public void FeedbackTypedAtTheMenuIsKeptByTheServerAndItsReplyShowsOnTheMenuAtTheNextStart()
         {
@@ -419,7 +407,7 @@ namespace Program.Tests
             ScreenWorld.ReturningPlayer();
 
             // From the title to the menu; F8 opens the feedback window, the text is typed into it and sent with Ctrl+Enter.
-            Typed("key Space\nwait 120\nclick FirstTimeSettings/FirstTimeSettingsScreen/confirmButton\nwait 300\n"
+            ScreenWorld.Typed("key Space\nwait 120\nclick FirstTimeSettings/FirstTimeSettingsScreen/confirmButton\nwait 300\n"
                 + "key F8\nwait 30\ntype The train stalls at the second ring.\nkey LeftControl+Return\nwait 30\n");
             string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
             JsonObject feedback = Assert.Single(Kept(server, "feedback", "second ring"));
@@ -431,7 +419,7 @@ namespace Program.Tests
             BackendSession.Reset();
             BootGame(server.Url, dataPath);
             List<string> laterExceptions = ScreenWorld.LoggedExceptions();
-            Typed("key Space\n");
+            ScreenWorld.Typed("key Space\n");
 
             ScreenManager screens = Boot.Get<ScreenManager>();
             string[] texts = null;
@@ -509,6 +497,44 @@ namespace Program.Tests
             AppManager.PlayerStatsManager.RefreshFriendStats();
             Assert.True(WaitFor(() => AppManager.PlayerStatsManager.AllStatsDownloaded));
             Assert.Equal(playerId, Assert.Single(AppManager.PlayerStatsManager.GetFriendsPlayerStats()).PlayerId);
+        }
+
+        /// <summary>
+        /// The player abandons a run from the map's pause menu and opens the run history from the
+        /// main menu: the history waits for the run's upload, which the server keeps, and lists it.
+        /// </summary>
+        [Fact]
+        public void ARunAbandonedFromTheMapIsUploadedAndTheRunHistoryOpenedFromTheMenuListsIt()
+        {
+            using var server = BackendListener.StandIn();
+            RunWorld.Start(dataPath: DataFolder(server.Url));
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ReturningPlayer();
+            RunWorld.StartRun();
+
+            string[] printed = ScreenWorld.Typed(@"wait 300
+click RunOpening/RunOpeningScreen/confirmButton
+wait 120
+pad Start
+wait 60
+click Settings/SettingsScreen/pauseDialog/abandonRunButton
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+click MainMenu/MainMenuScreen/settingsButton/button
+wait 60
+click Settings/SettingsScreen/pauseDialog/runHistoryButton
+wait 300
+look
+");
+
+            string playerId = AppManager.PlatformServices.GetPlayerUniquePlatformID();
+            JsonObject run = Assert.Single(Kept(server, "runs", playerId));
+            Assert.False((bool)run["victory"]);
+            Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
+            Assert.Contains("[look] screens: RunHistory", printed);
+            Assert.Contains("[look]   RunHistory/RunHistoryScreen/runHistoryUI/rowsRoot/RunHistoryEntryUI/infoButton", printed);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
         [Fact]
