@@ -169,10 +169,12 @@ namespace Start
             // the input into UI events through the game's input module.
             Beside<CoreInputDriverGamepad>(Beside<CoreInputDriverMouse>(Beside<CoreInputDriverKeyboard>(Add<InputManager>())));
             Beside<GameInputModuleBridge>(Beside<CustomStandaloneInputModule>(Add<UnityEngine.EventSystems.EventSystem>()));
-            Add<ScreenManager>();
             Add<PreferencesManager>();
             Add<LanguageManager>();
+            // The save is a provider before the screen manager, so that a screen which registers
+            // as the screen manager comes (the challenge overview) has the save already.
             Add<SaveManager>();
+            Add<ScreenManager>();
             Beside<InkWriter>(Add<StoryManager>());
             Add<RunHistoryManager>();
             Add<GameStateManager>();

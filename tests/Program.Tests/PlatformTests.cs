@@ -537,6 +537,45 @@ look
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
+        /// <summary>
+        /// The main menu's start-run options, with typed lines: the daily challenge opens the
+        /// details of the server's daily, and the custom challenges list its featured ones.
+        /// </summary>
+        [Fact]
+        public void TheMenusChallengeOptionsShowTheServersDailyAndListItsFeaturedChallenges()
+        {
+            using var server = BackendListener.StandIn();
+            RunWorld.Start(dataPath: DataFolder(server.Url));
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ToMainMenu();
+
+            string[] daily = ScreenWorld.Typed(@"click MainMenu/MainMenuScreen/startRunButton/button
+wait 120
+click MainMenu/MainMenuScreen/startRunOptionsDialog/dailyChallengeOption/playButton
+wait 200
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 300
+look
+");
+            Assert.Contains("[look] screens: ChallengeDetails", daily);
+            var details = RunWorld.Screen<ChallengeDetailsScreen>(ScreenName.ChallengeDetails);
+            Assert.Equal(ChallengeData.GenerateLatestDailyChallengeId(), ((ChallengeData)Boot.GetField(details, "challengeData")).GetID());
+
+            string[] custom = ScreenWorld.Typed(@"key Backspace
+wait 300
+click MainMenu/MainMenuScreen/startRunButton/button
+wait 120
+click MainMenu/MainMenuScreen/startRunOptionsDialog/customChallengeOption/playButton
+wait 300
+look
+");
+            Assert.DoesNotContain(custom, line => line.StartsWith("[input]"));
+            Assert.Contains("[look]   ChallengeOverview/ChallengeOverviewScreen/featuredChallengesSection/layout/ChallengeEntryUI/button", custom);
+            var entry = Assert.Single(RunWorld.Screen<ChallengeOverviewScreen>(ScreenName.ChallengeOverview).GetComponentsInChildren<ChallengeEntryUI>());
+            Assert.Equal("TRAIN1", entry.ChallengeData.GetInitiatorData().ShareCode);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         [Fact]
         public void TheServersDailyChallengeIsPlayedAndItsRunRankedOnItsLeaderboard()
         {
