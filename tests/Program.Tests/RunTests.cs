@@ -193,7 +193,9 @@ wait 300
             SaveManager save = RunWorld.Save;
 
             RunWorld.ToBattle();
-            save.SetGameSequence(SaveData.GameSequence.InBattle);
+            RunWorld.RunFrames(() => false, 90);
+            TypedInput.Click(RunWorld.Screen<BattleIntroScreen>(ScreenName.BattleIntro).GetFightButton());
+            Assert.True(RunWorld.RunFrames(() => AllGameManagers.Instance.GetCombatManager()?.GetIsRunningCombat() == true, 1200));
             // The pyre falls (CombatManager).
             RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
 
