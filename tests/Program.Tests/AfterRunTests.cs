@@ -76,25 +76,66 @@ namespace Program.Tests
             Assert.Equal(ScreenName.RunSummary, RunWorld.Screens.GetTopFullScreen());
         }
 
+        /// <summary>
+        /// From the main menu, with typed lines: a run set up and started, its first battle, where
+        /// the player abandons the run from the pause menu at their turn (a defeat); the game over
+        /// screen shows each clan's next level and its card, and leads to the run's summary; the
+        /// run goes into the run history.
+        /// </summary>
         [Fact]
         public void ADefeatLeadsToTheGameOverItsSummaryTheClansNextLevelAndTheRunHistory()
         {
-            Start();
-            RunWorld.Save.GetMetagameSave().SetHasSeenFtueScenario();
-            RunWorld.StartRun();
+            ScreenWorld.ToTitle();
+            var exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ToMainMenu();
+            ScreenWorld.Typed(@"click MainMenu/MainMenuScreen/startRunButton/button
+wait 120
+click MainMenu/MainMenuScreen/startRunOptionsDialog/standardRunOption/playButton
+wait 300
+click RunSetup/RunSetupScreen/ftueCovenantSelectionDialog/buttonCov0
+wait 60
+click RunSetup/RunSetupScreen/startButton
+wait 600
+click RunOpening/RunOpeningScreen/confirmButton
+wait 300
+");
             string runId = RunWorld.Save.GetRunId();
-            RunWorld.ToBattle();
-            RunWorld.Save.SetGameSequence(SaveData.GameSequence.InBattle);
-            // The pyre falls (CombatManager).
-            RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
-            var screen = RunWorld.Screen<GameOverScreen>(ScreenName.GameOver);
+
+            // The battle's first tips are clicked away; at the player's turn, the pause menu's abandon, confirmed.
+            string[] output = ScreenWorld.Typed(@"click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+click BattleIntro/BattleIntroScreen/fightButton
+wait 900
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 120
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 120
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 120
+pad Start
+wait 60
+click Settings/SettingsScreen/pauseDialog/abandonRunButton
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+look
+click Unlock/UnlockScreen/collectButton
+wait 300
+look
+click Unlock/UnlockScreen/collectButton
+wait 300
+click GameOver/GameOverScreen/runSummaryButton
+wait 300
+", 6000);
 
             // Half the 100 gold scores 50, which pays for each clan's second level and its card.
-            var shown = PlayOn(screen);
-            Assert.Equal(new[] { "MainClanLevelTwo", "SubClanLevelTwo" }, shown.Where(u => u.source == UnlockScreen.UnlockSource.ClanLevelUp && u.unlockedCardData != null).Select(u => u.unlockedCardData.GetID()).OrderBy(id => id));
+            Assert.Contains(output, line => line.Contains("Unlock/UnlockScreen/rewardDetailsUI/CardUI") && line.Contains("Iron Clan Blade"));
+            Assert.Contains(output, line => line.Contains("Unlock/UnlockScreen/rewardDetailsUI/CardUI") && line.Contains("Ash Clan Blade"));
             Assert.Equal(2, RunWorld.Save.GetClassLevelInMetagame("MainClan"));
             Assert.Equal(2, RunWorld.Save.GetClassLevelInMetagame("SubClan"));
-            RunWorld.Submit(screen, (LansaLix.GameUISelectableButton)Boot.GetField(screen, "runSummaryButton"));
+            Assert.Equal(ScreenName.RunSummary, RunWorld.Screens.GetTopFullScreen());
             var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
             Assert.Equal("50", ((TMPro.TextMeshProUGUI)Boot.GetField(Boot.GetField(summary, "summaryDetailsUI"), "scoreLabel")).text);
 
@@ -102,6 +143,7 @@ namespace Program.Tests
             RunWorld.Save.RunHistoryManager.GetGameRuns(1, 10, onSuccess: found => runs = found);
             Assert.True(RunWorld.RunFrames(() => runs != null));
             Assert.Equal(new[] { runId }, runs.GetRuns().Select(run => run.GetID()));
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
         [Fact]
