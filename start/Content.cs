@@ -25,8 +25,6 @@ namespace Start
             {
                 s_data = data;
                 HoardLevels.Clear();
-                // The art that a unit without art of its own shows: the blank unit's.
-                SetField(Shared<FallbackData>(), "defaultCharacterPrefab", GetField(Get<MonsterManager>(), "defaultCharacterPrefab"));
                 Balance(balance);
                 Statuses(balance);
                 CharacterData[] clanUnits = Clans(balance);
@@ -388,7 +386,8 @@ namespace Start
 
             /// <summary>
             /// The endless run's first draft, which the map's scene names: two boons and two banes,
-            /// each a mutator's reward. A mutator for custom runs, and three covenant levels.
+            /// each a mutator's reward. A mutator for custom runs, and three covenant levels (daily
+            /// challenges are counted at the first).
             /// </summary>
             static void Endless()
             {
@@ -412,6 +411,8 @@ namespace Start
                     var covenant = Data<CovenantData>("Covenant" + level);
                     SetField(covenant, "ascensionLevel", level);
                     Add<CovenantData>(s_data, "covenantDatas", covenant);
+                    if (level == 1)
+                        SetField(s_data.GetBalanceData(), "dailyChallengeCovenantLevel", covenant);
                 }
             }
 

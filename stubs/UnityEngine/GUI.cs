@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is sent for each key pressed (World), and nothing is drawn, so these calls lay out nothing and report no clicks.
+// Stand-in for the Unity engine's immediate-mode GUI: OnGUI is sent for each key pressed and each character typed (World), and the text area that has the focus takes the typed characters; nothing is drawn, so these calls lay out nothing and report no clicks.
 using System;
 
 namespace UnityEngine
@@ -36,6 +36,7 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public Vector2 mousePosition { get; set; }
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
+        internal char character { get; set; }
     }
 
     public class GUIStyle
@@ -58,9 +59,20 @@ namespace UnityEngine
 
         public static bool enabled { get; set; } = true;
 
+        static string s_nextControlName;
+        static string s_focusedControl;
+
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => clientRect;
-        public static void SetNextControlName(string name) { }
-        public static void FocusControl(string name) { }
+        public static void SetNextControlName(string name) => s_nextControlName = name;
+        public static void FocusControl(string name) => s_focusedControl = name;
+
+        /// <summary>Whether the next control is the one with the focus (the name set for it goes with it).</summary>
+        internal static bool NextControlHasFocus()
+        {
+            bool focused = s_nextControlName != null && s_nextControlName == s_focusedControl;
+            s_nextControlName = null;
+            return focused;
+        }
     }
 
     public static class GUILayout
@@ -71,9 +83,25 @@ namespace UnityEngine
             func(id);
             return screenRect;
         }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => text;
+
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.NextControlHasFocus();
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            GUI.NextControlHasFocus();
+            return false;
+        }
+
+        /// <summary>The text, with the character typed (or the last one taken off by Backspace) when the area has the focus.</summary>
+        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            Event e = Event.current;
+            if (!GUI.NextControlHasFocus() || e.type != EventType.KeyDown)
+                return text;
+            if (e.character != '\0')
+                return text + e.character;
+            return e.keyCode == KeyCode.Backspace && !string.IsNullOrEmpty(text) ? text.Substring(0, text.Length - 1) : text;
+        }
+
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
