@@ -740,6 +740,7 @@ namespace Start
             { typeof(MinimapScreen), screen => MinimapSections((MinimapScreen)screen) },
             { typeof(ChallengeProgressScreen), screen => ChallengeNodes((ChallengeProgressScreen)screen) },
             { typeof(TrainCosmeticsScreen), screen => RoomStyles() },
+            { typeof(DragonsHoardScreen), screen => ((List<RewardNodeData>)GetField(screen, "dragonsHoardRewardsNodeList")).AddRange(Content.HoardLevels) },
         };
 
         /// <summary>A screen scene holds a canvas with the screen in it, laid out in the canvas's rect.</summary>

@@ -446,6 +446,7 @@ namespace Start
                     Add<RewardData>(level, "rewards", Gold("HoardGold" + i, 10 * i));
                     HoardLevels.Add(level);
                 }
+                SetField(balance, "initialDragonsHoardCap", HoardLevels.Count);
 
                 var fancy = Data<RoomData>("FancyRoom");
                 SetField(GetField(fancy, "unlockData"), "unlockCondition", MetagameSaveData.TrackedValue.KillEnemies);
@@ -464,7 +465,7 @@ namespace Start
                 Add<DialoguePool>(s_data.GetDialogueCollectionData(), "dialoguePools", pool);
             }
 
-            /// <summary>The hoard's loot levels, one for each amount up to its cap, which the hoard's screen offers.</summary>
+            /// <summary>The hoard's loot levels, one for each amount up to its cap, which the hoard's screen offers (its scene names them).</summary>
             public static readonly List<RewardNodeData> HoardLevels = new List<RewardNodeData>();
 
             /// <summary>

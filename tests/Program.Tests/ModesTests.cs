@@ -15,12 +15,6 @@ namespace Program.Tests
 
         static SaveManager Save => RunWorld.Save;
 
-        /// <summary>The hoard's screen names one loot level of the given rewards for each amount up to the cap.</summary>
-        static void HoardScreen(params RewardNodeData[] lootLevels)
-        {
-            RunWorld.SceneParts<DragonsHoardScreen>(screen => RunWorld.List<RewardNodeData>(screen, "dragonsHoardRewardsNodeList").AddRange(lootLevels));
-        }
-
         static void Grant(GrantableRewardData reward, System.Action done = null)
         {
             new RewardState(reward, Save).GrantReward(Save, Boot.Get<PlayerManager>(), RunWorld.Screens, Boot.Get<AllGameManagers>(),
@@ -31,18 +25,19 @@ namespace Program.Tests
         public void LootingTheDragonsHoardGrantsItsLevelsRewardsAndEmptiesIt()
         {
             RunWorld.Start();
-            HoardScreen(Boot.Content.HoardLevels.ToArray());
             RunWorld.StartRun();
-            Save.SetDragonsHoardCap(3);
             Save.AdjustDragonsHoardOutOfCombat(2);
             // The hoard's first-time hint has been seen.
             Save.MarkOneTimeMessageComplete(OneTimeMessage.DragonHoardRewards);
             bool done = false;
 
             Grant(Boot.Shared<DragonsHoardCollectionRewardData>(), () => done = true);
-            var hoard = RunWorld.Screen<DragonsHoardScreen>(ScreenName.DragonsHoard);
-            RunWorld.Submit(hoard, (Component)Boot.GetField(hoard, "confirmButton"));
-            RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
+            // The player loots the hoard's level (of the three that its scene names) and collects it.
+            ScreenWorld.Typed(@"wait 60
+click DragonsHoard/DragonsHoardScreen/confirmButton
+wait 120
+click Reward/RewardScreen/collectButton
+");
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.DragonsHoard)));
             Assert.True(done);
