@@ -494,6 +494,8 @@ namespace Start
             { (typeof(SoulforgeScreen), "globalSoulLayout"), new[] { typeof(SoulSelectionItemUI) } },
             { (typeof(MinimapSection), "leftNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
             { (typeof(MinimapSection), "rightNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
+            // A card's row of upgrade icons.
+            { (typeof(CardUI), "_cardUpgradeDisplayContainer"), new[] { typeof(CardUpgradeDisplayElement) } },
         };
 
         /// <summary>

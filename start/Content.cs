@@ -297,7 +297,7 @@ namespace Start
             {
                 var storyEvent = Data<StoryEventData>("Wreck", "{\"knotName\":\"Wreck\",\"priorityTicketCount\":50}");
                 GameObject frame = Prefab("StoryEventFrame");
-                New<StoryEventAssetFrame>(frame.transform);
+                Part(frame.AddComponent<StoryEventAssetFrame>());
                 Registered(storyEvent, frame, "eventPrefab");
                 Add<StoryEventData>(s_data, "storyEventDatas", storyEvent);
                 return storyEvent;
@@ -357,7 +357,6 @@ namespace Start
                 var row = Child<UnityEngine.UI.HorizontalLayoutGroup>(content);
                 SetField(content, "goodsContainer", row);
                 var good = Child<MerchantGoodDetailsUI>(row);
-                SetField(GetField(good, "rewardUI"), "cardUI", null);
                 BuyButton(good);
                 for (int i = 0; i < 2; i++)
                     content.ServiceUIs.Add(BuyButton(Child<MerchantServiceUI>(content)));

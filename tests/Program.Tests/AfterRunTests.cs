@@ -173,19 +173,18 @@ namespace Program.Tests
             Start();
             StoryEventData storyEvent = RunWorld.Data.FindStoryEventData("Wreck");
             RunWorld.StartRun();
+            var exceptions = ScreenWorld.LoggedExceptions();
 
             RunWorld.ChooseNode(RunWorld.EventNode);
             var screen = RunWorld.Screen<StoryEventScreen>(ScreenName.StoryEvent);
             // The player's clicks skip the door's opening, then its closing.
             for (int i = 0; i < 2; i++)
-            {
-                screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Clicked)), null, InputManager.Controls.Clicked);
-                Boot.Frame();
-            }
+                TypedInput.Click(screen);
 
             Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map && !LansaLix.Loading.LoadingScreen.IsWorking()));
             Assert.Equal(1, RunWorld.Save.GetStoryRecord().GetTotalTimesSeen(storyEvent));
             Assert.True(RunWorld.EventNode.HasBeenVisited(new RewardState.Location(0, 0, 0), RunWorld.Save));
+            Assert.Empty(exceptions);
         }
 
         [Fact]

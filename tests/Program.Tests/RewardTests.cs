@@ -29,13 +29,13 @@ namespace Program.Tests
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
         }
 
-        /// <summary>The merchant on the map, and its service for this reward, which the player picks.</summary>
+        /// <summary>The merchant on the map, and the buy button of its service for this reward, which the player clicks.</summary>
         static void PickService(string reward)
         {
             RunWorld.ChooseNode(RunWorld.Merchant);
             var merchant = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
             var service = merchant.GetComponentsInChildren<MerchantServiceUI>().Single(s => s.GoodState?.RewardData.GetID() == reward);
-            RunWorld.Submit(merchant, service.SelectableUI.component);
+            TypedInput.Click(service.SelectableUI.component);
         }
 
         /// <summary>The first battle is won; on the map the player picks the node of the next distance, and collects its reward.</summary>
@@ -47,23 +47,14 @@ namespace Program.Tests
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
         }
 
-        /// <summary>A click, as the input manager hands it to a screen.</summary>
-        static void Click(IScreen screen, Component part)
-        {
-            var ui = part.GetComponentInChildren<LansaLix.IGameUIComponent>();
-            var click = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Clicked), LansaLix.InputDeviceType.Mouse, LansaLix.InputType.Button, LansaLix.InputFilter.None, LansaLix.InputGesture.Pressed, LansaLix.MouseButton.Left);
-            screen.ApplyScreenInput(click, ui, InputManager.Controls.Clicked);
-            Boot.Frame();
-        }
-
         /// <summary>On the deck screen, the player clicks the card and then confirms.</summary>
         static void ChooseOnDeckScreen(string cardId)
         {
             var deck = RunWorld.Screen<DeckScreen>(ScreenName.Deck);
             RunWorld.RunFrames(() => !(bool)Boot.GetField(deck, "waitingForAnimation"), 120);
             var card = deck.GetComponentsInChildren<CardUI>().First(c => c.GetCardState()?.GetCardDataID() == cardId);
-            Click(deck, card);
-            Click(deck, (Component)Boot.GetField(deck, "confirmButton"));
+            TypedInput.Click(card);
+            RunWorld.Click(deck, "confirmButton");
         }
 
         [Fact]
@@ -78,7 +69,7 @@ namespace Program.Tests
             var screen = RunWorld.Screen<CardDraftScreen>(ScreenName.Draft);
             var card = screen.GetComponentsInChildren<CardUI>().Single(c => c.GetCardState()?.GetCardDataID() == "Brute");
             RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
-            RunWorld.Submit(screen, card);
+            TypedInput.Click(card);
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
             Assert.Single(Save.GetDeckState(), c => c.GetCardDataID() == "Brute");
@@ -96,7 +87,7 @@ namespace Program.Tests
             Collect(RunWorld.Data.FindRewardData("CardDraft"));
             var screen = RunWorld.Screen<CardDraftScreen>(ScreenName.Draft);
             RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
-            RunWorld.Submit(screen, (Component)Boot.GetField(screen, "skipButton"));
+            RunWorld.Click(screen, "skipButton");
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Draft)));
             Assert.Equal(115, Save.GetGold());
@@ -114,7 +105,7 @@ namespace Program.Tests
             RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
             var relics = screen.GetComponentsInChildren<RelicInfoUI>().Where(r => r.relicData != null).ToList();
             Assert.Equal(new[] { "Bulwark", "Ember", "Hoardstone" }, relics.Select(r => r.relicData.GetID()).OrderBy(id => id));
-            RunWorld.Submit(screen, relics[0]);
+            TypedInput.Click(relics[0]);
 
             // The relic flies to the HUD's relic bar, which isn't up here.
             Assert.Single(Save.GetCollectedRelics(), r => r.GetRelicDataID() == relics[0].relicData.GetID());
@@ -158,7 +149,7 @@ namespace Program.Tests
 
             CollectAtTheSecondDistance("ChampionUpgradeNode");
             var screen = RunWorld.Screen<ChampionUpgradeScreen>(ScreenName.ChampionUpgrade);
-            RunWorld.Submit(screen, (Component)screen.GetComponentInChildren<UpgradeCardChoiceItem>().SelectableUI);
+            TypedInput.Click(screen.GetComponentInChildren<UpgradeCardChoiceItem>().SelectableUI.component);
 
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.ChampionUpgrade)));
             var card = Save.GetDeckState().Single(c => c.IsChampionCard());

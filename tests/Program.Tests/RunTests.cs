@@ -98,21 +98,27 @@ namespace Program.Tests
         }
     
         [Fact]
-        public void TheMerchantOnTheMapSellsItsRelicForGoldOnce()
+        public void TheMerchantOnTheMapSellsItsCardAndRelicForGoldOnce()
         {
             RunWorld.Start();
+            var exceptions = ScreenWorld.LoggedExceptions();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
             RunWorld.ChooseNode(RunWorld.Merchant);
             var screen = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
-            var good = screen.GetComponentsInChildren<MerchantGoodDetailsUI>().Single(g => g.GoodState.RewardData.GetID() == "ShopRelicReward");
+            var goods = screen.GetComponentsInChildren<MerchantGoodDetailsUI>();
+            var card = goods.Single(g => g.GoodState.RewardData.GetID() == "SentryReward");
+            var good = goods.Single(g => g.GoodState.RewardData.GetID() == "ShopRelicReward");
             Assert.Equal(50, good.GoodState.GetCost(RunWorld.Merchant));
-            RunWorld.Submit(screen, good.SelectableUI.component);
-            RunWorld.Submit(screen, good.SelectableUI.component);
+            TypedInput.Click(card.SelectableUI.component);
+            TypedInput.Click(good.SelectableUI.component);
+            TypedInput.Click(good.SelectableUI.component);
 
-            Assert.Equal(50, save.GetGold());
+            Assert.Equal(10, save.GetGold());
+            Assert.Single(save.GetDeckState(), c => c.GetCardDataID() == "Sentry");
             Assert.Single(save.GetCollectedRelics(), r => r.GetRelicDataID() == "ShopRelic");
             Assert.True(good.GoodState.Claimed);
+            Assert.Empty(exceptions);
         }
     
         [Fact]

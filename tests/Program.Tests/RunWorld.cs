@@ -222,12 +222,16 @@ namespace Program.Tests
             RunFrames(() => Screens.GetScreenActive(ScreenName.GameOver), 1200);
         }
 
-        /// <summary>On the map, the player picks the node of the given data.</summary>
+        /// <summary>On the map, the player collects what the map shows newly unlocked on arrival, then clicks the node of the given data.</summary>
         public static void ChooseNode(MapNodeData data)
         {
             RunFrames(() => Screens.GetScreenActive(ScreenName.Map) && Save.GetGameSequence() == SaveData.GameSequence.DestinationReached, 1200);
             var map = (MapScreen)Screens.GetScreen(ScreenName.Map);
-            Submit(map, map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == data));
+            RunFrames(() => map.IsInteractable() || Screens.GetScreenActive(ScreenName.Unlock));
+            if (Screens.GetScreenActive(ScreenName.Unlock))
+                ScreenWorld.CollectUnlocks();
+            RunFrames(() => map.IsInteractable() && !LansaLix.Loading.LoadingScreen.IsWorking());
+            TypedInput.Click(map.GetComponentsInChildren<MapNodeUI>().Single(n => n.GetData() == data));
         }
 
         /// <summary>The screen once it is up and its input is open.</summary>
@@ -237,14 +241,14 @@ namespace Program.Tests
             return Screens.GetScreen(name) as T;
         }
 
-        /// <summary>A click on one of a screen's buttons, as the input manager hands it to the screen, once the screen takes input.</summary>
+        /// <summary>The player clicks one of a screen's buttons (the start's click), once the screen takes input.</summary>
         public static void Click(object screen, string button)
         {
-            var ui = (LansaLix.IGameUIComponent)Boot.GetField(screen, button);
-            RunFrames(() => ((Component)ui).gameObject.activeInHierarchy, 120);
+            var ui = (Component)Boot.GetField(screen, button);
+            RunFrames(() => ui.gameObject.activeInHierarchy, 120);
             for (int i = 0; i < 60; i++)
                 Boot.Frame();
-            ((IScreen)screen).ApplyScreenInput(new LansaLix.CoreInputControlMapping(), ui, InputManager.Controls.Clicked);
+            TypedInput.Click(ui);
         }
 
         /// <summary>The player picks a part of a screen (a node of the map, a good of the merchant) with the controller's submit.</summary>
