@@ -213,6 +213,10 @@ namespace Start
             Placeholders(Get<PopupNotificationManagerScreenSpace>());
             Placeholders(Get<FloatingRewardManager>());
             Placeholders(Get<CardAnimator>());
+            // The card animator starts cards from the edges of the HUD's rect that it sits in, and
+            // keeps its pool of cards in a rect of its own there.
+            Get<CardAnimator>().gameObject.AddComponent<RectTransform>();
+            SetField(Get<CardAnimator>(), "cardPrefabPoolRoot", New<RectTransform>(Get<CardAnimator>().transform));
             BattleAssets(trainData, roomData);
             Content.Ship(allGameData, balanceData);
             SetScreenScenes(Get<ScreenManager>());
@@ -501,6 +505,7 @@ namespace Start
             { (typeof(GameOverScreen), "battleScoresContainer"), new[] { typeof(BattleScoreUI) } },
             { (typeof(UnlockScreen), "progressDisplay"), new[] { typeof(SpriteSwapper) } },
             { (typeof(CardDraftScreen), "itemLayout"), new[] { typeof(CardUI) } },
+            { (typeof(ElixirDraftScreen), "itemLayout"), new[] { typeof(CardUI) } },
             { (typeof(RelicDraftScreen), "itemLayout"), new[] { typeof(RelicInfoUI) } },
             { (typeof(EndlessMutatorDraftScreen), "itemLayout"), new[] { typeof(EndlessMutatorPairUI) } },
             { (typeof(ChampionUpgradeScreen), "optionsLayoutGroup"), new[] { typeof(UpgradeCardChoiceItem) } },

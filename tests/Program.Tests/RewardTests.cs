@@ -141,6 +141,31 @@ namespace Program.Tests
             Assert.Equal(75, Save.GetGold());
         }
 
+        /// <summary>
+        /// The elixir node's card, played in a battle: the elixir screen offers the elixir, which
+        /// the player clicks, and it comes into the hand.
+        /// </summary>
+        [Fact]
+        public void TheElixirNodesCardMixesTheElixirThatThePlayerPicksIntoTheHand()
+        {
+            CombatWorld.Start();
+            var mix = (CardRewardData)CombatWorld.Save.GetAllGameData().FindRewardData("ElixirReward");
+            for (int i = 0; i < 5; i++)
+                CombatWorld.Save.AddCardToDeck(mix.GetCardData());
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CombatWorld.EndTurn();
+            HandUI hand = AllGameManagers.Instance.GetHandUI();
+            EngineHost.RunUntil(() => hand.GetCardUIList().All(card => card.IsCardInteractable()), 300);
+            CombatWorld.Combat.StartCoroutine(hand.PlayCard(0, CombatWorld.Rooms.GetSelectedRoom(), null, () => { }));
+
+            var screen = RunWorld.Screen<ElixirDraftScreen>(ScreenName.Elixir);
+            RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
+            TypedInput.Click(screen.GetComponentsInChildren<CardUI>().Single(c => c.GetCardState()?.GetCardDataID() == "Elixir"));
+
+            Assert.True(EngineHost.RunUntil(() => AllGameManagers.Instance.GetCardManager().GetHand().Any(c => c.GetCardDataID() == "Elixir"), 600));
+            Assert.Empty(CombatWorld.Faults);
+        }
+
         [Fact]
         public void ChoosingAChampionUpgradeGivesItToTheChampionCard()
         {
