@@ -154,9 +154,10 @@ namespace Start
             foreach (IScreen screen in screens)
             {
                 var seen = new HashSet<GameObject>();
-                foreach (IPointerClickHandler handler in ((Component)screen).transform.root.GetComponentsInChildren<IPointerClickHandler>())
+                // A part is clicked through the event system, or through the game's input, which
+                // hands a click to the game's UI part under the mouse (a floor's spawn point).
+                foreach (Behaviour part in Roots(screen).SelectMany(root => root.GetComponentsInChildren<Behaviour>().Where(c => c is IPointerClickHandler || c is IGameUIComponent)))
                 {
-                    var part = (Behaviour)handler;
                     if (!part.isActiveAndEnabled || part is UnityEngine.UI.Selectable { } selectable && !selectable.IsInteractable() || !seen.Add(part.gameObject))
                         continue;
                     string text = string.Join(" ", part.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t)));
@@ -180,9 +181,8 @@ namespace Start
         static string NameOf(Transform t)
         {
             string name = t.gameObject.name;
-            if (t.parent == null)
-                return name;
-            var same = Children(t.parent).Where(c => c.gameObject.name == name).ToList();
+            // Roots of a scene that share a name (the train's floors) take their place among its roots.
+            var same = (t.parent == null ? t.gameObject.scene.GetRootGameObjects().Select(root => root.transform) : Children(t.parent)).Where(c => c.gameObject.name == name).ToList();
             return same.Count > 1 ? $"{name}[{same.IndexOf(t)}]" : name;
         }
 
@@ -190,17 +190,24 @@ namespace Start
         static GameObject Find(string path)
         {
             string[] names = path.Split('/');
-            foreach (IScreen screen in OpenScreens())
+            foreach (Transform root in OpenScreens().SelectMany(Roots))
             {
-                Transform t = ((Component)screen).transform.root;
-                if (t.gameObject.name != names[0])
+                Transform t = root;
+                if (NameOf(t).Trim() != names[0])
                     continue;
                 for (int i = 1; i < names.Length && t != null; i++)
-                    t = Children(t).FirstOrDefault(c => NameOf(c) == names[i]);
+                    t = Children(t).FirstOrDefault(c => NameOf(c).Trim() == names[i]);
                 if (t != null && t.gameObject.activeInHierarchy)
                     return t.gameObject;
             }
             return null;
+        }
+
+        /// <summary>The root objects of the screen's scene, the screen's own first (the game screen's scene holds the hand and the train beside it).</summary>
+        static IEnumerable<Transform> Roots(IScreen screen)
+        {
+            Transform own = ((Component)screen).transform.root;
+            return new[] { own }.Concat(own.gameObject.scene.GetRootGameObjects().Select(root => root.transform).Where(root => root != own));
         }
 
         static IEnumerable<Transform> Children(Transform parent)

@@ -216,61 +216,106 @@ namespace Program.Tests
             Assert.Equal(2, Cards.GetDrawPile().Count);
         }
 
-        /// <summary>
-        /// The player drops the unit card at this place in the hand on the floor, as the hand's drop
-        /// hands it to the card manager (the placement preview on the way shows the unit's art,
-        /// which a prefab of the stand-in engine doesn't give), and the battle resolves it.
-        /// </summary>
-        static bool DropUnit(int index, int room)
-        {
-            UnityEngine.EngineHost.RunUntil(() => Hand.GetCardUIList().All(card => card.IsCardInteractable()), 300);
-            var error = CommonSelectionBehavior.SelectionError.None;
-            bool played = Cards.PlayCard(index, CombatWorld.Rooms.GetFirstEmptyMonsterPoint(room), ref error);
-            UnityEngine.EngineHost.RunUntil(() => Cards.GetDiscardBufferPile().Count == 0, 600);
-            return played;
-        }
+        /// <summary>The README's session of a new player's first run, from the title to its first battle won, line for line.</summary>
+        const string FirstBattle = @"wait 120
+key Space
+wait 120
+click FirstTimeSettings/FirstTimeSettingsScreen/confirmButton
+wait 300
+click Unlock/UnlockScreen/collectButton
+wait 240
+look
+click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 300
+click BattleIntro/BattleIntroScreen/fightButton
+wait 600
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 200
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 200
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 200
+look
+key Alpha1
+wait 60
+key Return
+wait 300
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+look
+key Alpha5
+wait 20
+key Return
+wait 100
+key Alpha4
+wait 20
+key Return
+wait 100
+key Alpha3
+wait 20
+key Return
+wait 100
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+key Alpha5
+wait 20
+key Return
+wait 100
+key Alpha4
+wait 20
+key Return
+wait 100
+key Alpha3
+wait 20
+key Return
+wait 100
+click Game/GameScreen/battleHud/endTurnButton
+wait 900
+click Game/GameScreen/victoryUI/collectButton
+wait 300
+look
+";
 
         [Fact]
         public void TheRunsFirstBattleIsWonWithTheStarterDeckAndLeadsToItsRewards()
         {
-            CombatWorld.Start(true);
-            CombatWorld.StartBattle(CombatWorld.Save.GetAllGameData().FindScenarioData("Battle0"));
-            // The deployment turn deals the champion, who takes the bottom floor.
-            Assert.Equal(new[] { "MainClanChampion" }, Cards.GetHand().Select(Id));
-            Assert.True(DropUnit(0, 0));
-            CombatWorld.EndTurn();
-            Assert.Equal(CombatWorld.Save.GetBalanceData().GetStartOfTurnCards(), Cards.GetNumCardsInHand());
-
-            // Each turn the player puts the units that the energy pays for on the bottom floor and
-            // strikes the first hero; the units and the pyre fight the waves and the boss.
+            // A new player: the intro leads into the first run, whose map leads to its first battle.
+            Boot.Start(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "battle-test-" + Guid.NewGuid().ToString("N")));
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
             var played = new List<string>();
-            for (int turn = 0; turn < 10 && CombatWorld.Combat.GetIsRunningCombat(); turn++)
+            Application.logMessageReceived += (message, stack, type) =>
             {
-                int index;
-                while ((index = Cards.GetHand().FindIndex(card => card.GetCostWithoutAnyModifications() <= CombatWorld.Player.GetEnergy()
-                    && (card.GetCardType() == CardType.Monster || Id(card) == "SubClanStarter" && CombatWorld.Heroes.GetNumCharacters() > 0))) >= 0)
-                {
-                    CardState card = Cards.GetHand()[index];
-                    Assert.True(card.GetCardType() == CardType.Monster ? DropUnit(index, 0) : Play(index, CombatWorld.Heroes.GetCharacter(0)));
-                    played.Add(Id(card));
-                }
-                if (CombatWorld.Combat.GetIsRunningCombat())
-                    CombatWorld.EndTurn();
+                if (message.StartsWith("Played card "))
+                    played.Add(message.Split(' ')[2]);
+            };
+            var output = new System.IO.StringWriter();
+            var input = new TypedInput(new System.IO.StringReader(FirstBattle), output);
+            for (int frame = 0; frame < 12000 && !input.Done; frame++)
+            {
+                input.BeforeFrame();
+                Boot.Frame();
             }
 
-            Assert.Contains("MainClanStarter", played);
+            Assert.True(input.Done);
+            // The champion and the units took the bottom floor, the spell struck the heroes; the
+            // wave and the boss fell, and the victory's rewards came up with the battle's draft.
+            Assert.Equal("MainClanChampion", played.FirstOrDefault());
             Assert.Contains("SubClanStarter", played);
+            Assert.Contains("MainClanStarter", played);
             Assert.True(CombatWorld.Heroes.GetOuterTrainBossCharacter()?.IsDead ?? true);
-            VictoryUI victory = AllGameManagers.Instance.GetGameScreen().GetVictoryUI();
-            Assert.True(UnityEngine.EngineHost.RunUntil(() => victory.gameObject.activeSelf, 600));
-            // The battle's gold and draft, and the hoard that the sub clan's relic filled.
-            Assert.True(victory.HasReward<GoldRewardData>(true));
-            Assert.Equal(2, CombatWorld.Save.GetDragonsHoardAmount());
-            var collect = (LansaLix.GameUISelectableButton)victory.GetCollectButton();
-            UnityEngine.EngineHost.RunUntil(() => collect.gameObject.activeInHierarchy && collect.interactable, 600);
-            victory.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), collect, InputManager.Controls.Submit);
-            Assert.True(UnityEngine.EngineHost.RunUntil(() => AllGameManagers.Instance.GetScreenManager().GetScreenActive(ScreenName.Reward), 600));
-            Assert.Empty(CombatWorld.Faults);
+            Assert.Equal(0, CombatWorld.Heroes.GetNumCharacters());
+            string[] printed = output.ToString().Split(Environment.NewLine);
+            Assert.Equal(new[] { "Map", "Game", "Game", "Draft, Reward, Game" },
+                printed.Where(line => line.StartsWith("[look] screens: ")).Select(line => line.Substring(16)));
+            Assert.Contains(printed, line => line.StartsWith("[look]   HandUI/cardsRoot/CardUI"));
+            Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
         static string Id(CardState card) => card.GetCardDataID();
