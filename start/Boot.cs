@@ -213,6 +213,10 @@ namespace Start
             Placeholders(Get<PopupNotificationManagerScreenSpace>());
             Placeholders(Get<FloatingRewardManager>());
             Placeholders(Get<CardAnimator>());
+            // The card animator starts cards from the edges of the HUD's rect that it sits in, and
+            // keeps its pool of cards in a rect of its own there.
+            Get<CardAnimator>().gameObject.AddComponent<RectTransform>();
+            SetField(Get<CardAnimator>(), "cardPrefabPoolRoot", New<RectTransform>(Get<CardAnimator>().transform));
             BattleAssets(trainData, roomData);
             Content.Ship(allGameData, balanceData);
             SetScreenScenes(Get<ScreenManager>());
@@ -360,6 +364,11 @@ namespace Start
             (typeof(Chatter), "expressionExampleObject"),
             (typeof(ChallengeDetailsAndLaunchUI), "challengeRewardsUI"),
             (typeof(TrainCosmeticsScreen), "roomSelectionDialog"),
+            // The run setup's dialogs, which their dialog shows with it.
+            (typeof(RunSetupScreen), "clanSelectionDialog"),
+            (typeof(RunSetupScreen), "pyreHeartSelectionDialog"),
+            (typeof(RunSetupScreen), "mutatorSelectionDialog"),
+            (typeof(RunSetupScreen), "ftueCovenantSelectionDialog"),
         };
 
         /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (with no HUD up to fly to, such a reward lands at once).</summary>
@@ -372,6 +381,13 @@ namespace Start
         static readonly HashSet<(Type owner, string field)> OwnProviders = new HashSet<(Type, string)>
         {
             (typeof(ChampionUpgradeScreen), "merchantCharacterUI"),
+        };
+
+        /// <summary>The parts of a screen's scene that their owner's object carries itself: a tile that is its own button.</summary>
+        static readonly HashSet<(Type owner, string field)> OwnObjectParts = new HashSet<(Type, string)>
+        {
+            (typeof(RunSetupClanSelectionItemUI), "button"),
+            (typeof(RunSetupPyreHeartSelectionItemUI), "button"),
         };
 
         /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
@@ -428,10 +444,18 @@ namespace Start
         {
             // The places that a panel moves between.
             { typeof(TransformResizer), "{\"storedDimensions\":[{\"name\":\"default\"},{\"name\":\"left\"},{\"name\":\"right\"}]}" },
-            // A page of the run history.
+            // A page of the run history, and of a challenge's leaderboard.
             { typeof(RunHistoryUI), "{\"maxRows\":10}" },
+            { typeof(ChallengeDetailsLeaderboardUI), "{\"maxRows\":10}" },
             // A track of the map: a straight line up through its section.
             { typeof(PathCreation.PathCreator), "{\"points\":[{\"x\":0,\"y\":0,\"z\":0},{\"x\":0,\"y\":100,\"z\":0}]}" },
+        };
+
+        /// <summary>The values that a part of a screen's scene has there, by the field that holds it, as JSON.</summary>
+        static readonly Dictionary<(Type owner, string field), string> FieldValues = new Dictionary<(Type, string), string>
+        {
+            // The run setup's panel of the main clan (the other is the sub clan's).
+            { (typeof(RunSetupScreen), "mainClassInfo"), "{\"isMainClass\":true}" },
         };
 
         /// <summary>The parts of a screen's scene that the screen lays out by their rect.</summary>
@@ -481,11 +505,16 @@ namespace Start
             { (typeof(GameOverScreen), "battleScoresContainer"), new[] { typeof(BattleScoreUI) } },
             { (typeof(UnlockScreen), "progressDisplay"), new[] { typeof(SpriteSwapper) } },
             { (typeof(CardDraftScreen), "itemLayout"), new[] { typeof(CardUI) } },
+            { (typeof(ElixirDraftScreen), "itemLayout"), new[] { typeof(CardUI) } },
             { (typeof(RelicDraftScreen), "itemLayout"), new[] { typeof(RelicInfoUI) } },
             { (typeof(EndlessMutatorDraftScreen), "itemLayout"), new[] { typeof(EndlessMutatorPairUI) } },
             { (typeof(ChampionUpgradeScreen), "optionsLayoutGroup"), new[] { typeof(UpgradeCardChoiceItem) } },
+            { (typeof(RunSetupClanSelectionUI), "classSelectionIconItem"), new[] { typeof(RunSetupClanSelectionItemUI) } },
+            { (typeof(RunSetupPyreHeartSelectionUI), "pyreHeartSelectionUI"), new[] { typeof(RunSetupPyreHeartSelectionItemUI) } },
             { (typeof(DragonsHoardScreen), "rewardsContainer"), new[] { typeof(RewardItemUI) } },
             { (typeof(RunHistoryUI), "rowsRoot"), new[] { typeof(RunHistoryEntryUI) } },
+            { (typeof(ChallengeDetailsLeaderboardUI), "rowsRoot"), new[] { typeof(LeaderboardRow) } },
+            { (typeof(ChallengesSection), "layout"), new[] { typeof(ChallengeEntryUI) } },
             { (typeof(TrainCosmeticRoomSelectionUI), "roomLayoutGroup"), new[] { typeof(TrainCosmeticRoomSelectionItemUI) } },
             { (typeof(MinimapScreen), "sectionLayout"), new[] { typeof(MinimapSection) } },
             { (typeof(SoulforgeScreen), "unitSoulLayout"), new[] { typeof(SoulSelectionItemUI) } },
@@ -493,6 +522,8 @@ namespace Start
             { (typeof(SoulforgeScreen), "globalSoulLayout"), new[] { typeof(SoulSelectionItemUI) } },
             { (typeof(MinimapSection), "leftNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
             { (typeof(MinimapSection), "rightNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
+            // A card's row of upgrade icons.
+            { (typeof(CardUI), "_cardUpgradeDisplayContainer"), new[] { typeof(CardUpgradeDisplayElement) } },
         };
 
         /// <summary>
@@ -549,6 +580,13 @@ namespace Start
                 }
                 if (field.GetValue(owner) is UnityEngine.Object set && set != null || EmptyParts.Contains((owner.GetType(), field.Name)))
                     continue;
+                if (OwnObjectParts.Contains((owner.GetType(), field.Name)))
+                {
+                    Component own = Deserialized(owner.gameObject.AddComponent(type));
+                    field.SetValue(owner, own);
+                    Wire(own);
+                    continue;
+                }
                 if (SharedParts.TryGetValue((owner.GetType(), field.Name), out string shared))
                 {
                     field.SetValue(owner, GetField(owner, shared));
@@ -605,6 +643,8 @@ namespace Start
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
                 if (PartValues.TryGetValue(type, out string values))
                     JsonUtility.FromJsonOverwrite(values, part);
+                if (FieldValues.TryGetValue((owner.GetType(), field.Name), out string fieldValues))
+                    JsonUtility.FromJsonOverwrite(fieldValues, part);
                 field.SetValue(owner, carrier ? (object)part.gameObject : part);
                 // A prefab references assets only, and its own parts.
                 Wire(part, prefab || prefabRoot != null);
@@ -707,6 +747,7 @@ namespace Start
             { typeof(MinimapScreen), screen => MinimapSections((MinimapScreen)screen) },
             { typeof(ChallengeProgressScreen), screen => ChallengeNodes((ChallengeProgressScreen)screen) },
             { typeof(TrainCosmeticsScreen), screen => RoomStyles() },
+            { typeof(DragonsHoardScreen), screen => ((List<RewardNodeData>)GetField(screen, "dragonsHoardRewardsNodeList")).AddRange(Content.HoardLevels) },
         };
 
         /// <summary>A screen scene holds a canvas with the screen in it, laid out in the canvas's rect.</summary>

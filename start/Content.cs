@@ -295,7 +295,7 @@ namespace Start
             {
                 var storyEvent = Data<StoryEventData>("Wreck", "{\"knotName\":\"Wreck\",\"priorityTicketCount\":50}");
                 GameObject frame = Prefab("StoryEventFrame");
-                New<StoryEventAssetFrame>(frame.transform);
+                Part(frame.AddComponent<StoryEventAssetFrame>());
                 Registered(storyEvent, frame, "eventPrefab");
                 Add<StoryEventData>(s_data, "storyEventDatas", storyEvent);
                 return storyEvent;
@@ -355,7 +355,6 @@ namespace Start
                 var row = Child<UnityEngine.UI.HorizontalLayoutGroup>(content);
                 SetField(content, "goodsContainer", row);
                 var good = Child<MerchantGoodDetailsUI>(row);
-                SetField(GetField(good, "rewardUI"), "cardUI", null);
                 BuyButton(good);
                 for (int i = 0; i < 2; i++)
                     content.ServiceUIs.Add(BuyButton(Child<MerchantServiceUI>(content)));
@@ -386,7 +385,8 @@ namespace Start
 
             /// <summary>
             /// The endless run's first draft, which the map's scene names: two boons and two banes,
-            /// each a mutator's reward. A mutator for custom runs, and three covenant levels.
+            /// each a mutator's reward. A mutator for custom runs, and three covenant levels (daily
+            /// challenges are counted at the first).
             /// </summary>
             static void Endless()
             {
@@ -410,6 +410,8 @@ namespace Start
                     var covenant = Data<CovenantData>("Covenant" + level);
                     SetField(covenant, "ascensionLevel", level);
                     Add<CovenantData>(s_data, "covenantDatas", covenant);
+                    if (level == 1)
+                        SetField(s_data.GetBalanceData(), "dailyChallengeCovenantLevel", covenant);
                 }
             }
 
@@ -443,6 +445,7 @@ namespace Start
                     Add<RewardData>(level, "rewards", Gold("HoardGold" + i, 10 * i));
                     HoardLevels.Add(level);
                 }
+                SetField(balance, "initialDragonsHoardCap", HoardLevels.Count);
 
                 var fancy = Data<RoomData>("FancyRoom");
                 SetField(GetField(fancy, "unlockData"), "unlockCondition", MetagameSaveData.TrackedValue.KillEnemies);
@@ -461,7 +464,7 @@ namespace Start
                 Add<DialoguePool>(s_data.GetDialogueCollectionData(), "dialoguePools", pool);
             }
 
-            /// <summary>The hoard's loot levels, one for each amount up to its cap, which the hoard's screen offers.</summary>
+            /// <summary>The hoard's loot levels, one for each amount up to its cap, which the hoard's screen offers (its scene names them).</summary>
             public static readonly List<RewardNodeData> HoardLevels = new List<RewardNodeData>();
 
             /// <summary>

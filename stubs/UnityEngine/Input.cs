@@ -52,6 +52,7 @@ namespace UnityEngine
         static readonly System.Collections.Generic.HashSet<KeyCode> s_down = new System.Collections.Generic.HashSet<KeyCode>();
         static readonly System.Collections.Generic.HashSet<KeyCode> s_up = new System.Collections.Generic.HashSet<KeyCode>();
         static Vector3 s_mousePosition;
+        static string s_typed = "";
 
         public static Vector3 mousePosition => s_mousePosition;
         public static bool anyKeyDown => s_down.Count > 0;
@@ -65,7 +66,6 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => s_up.Contains(KeyCode.Mouse0 + button);
 
-        /// <summary>The host presses or lets go of a key or mouse button; it counts as down (or up) for the next frame.</summary>
         /// <summary>The keys pressed this frame (not the mouse's buttons).</summary>
         internal static KeyCode[] KeysDown() => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(s_down, k => k < KeyCode.Mouse0 || k > KeyCode.Mouse2));
 
@@ -74,6 +74,7 @@ namespace UnityEngine
             | (GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
             | (GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
 
+        /// <summary>The host presses or lets go of a key or mouse button; it counts as down (or up) for the next frame.</summary>
         internal static void SetKey(KeyCode key, bool down)
         {
             if (down && s_held.Add(key))
@@ -84,11 +85,17 @@ namespace UnityEngine
 
         internal static void SetMousePosition(Vector2 position) => s_mousePosition = position;
 
+        /// <summary>The host types text on the keyboard; its characters come as the GUI's key events of the next frame.</summary>
+        internal static void Type(string text) => s_typed += text;
+
+        internal static string typed => s_typed;
+
         /// <summary>The frame is over: presses and releases are no longer new.</summary>
         internal static void EndFrame()
         {
             s_down.Clear();
             s_up.Clear();
+            s_typed = "";
         }
 
         internal static void ResetDevices()

@@ -335,12 +335,14 @@ namespace UnityEngine
             FlushDestroyQueue();
         }
 
-        /// <summary>OnGUI, once for each key pressed this frame, with that key's event as the current one.</summary>
+        /// <summary>OnGUI, once for each key pressed this frame and each character typed, with that key's event as the current one.</summary>
         static void GuiPass()
         {
-            foreach (KeyCode key in Input.KeysDown())
+            var events = Input.KeysDown().Select(key => new Event { type = EventType.KeyDown, keyCode = key, modifiers = Input.Modifiers() })
+                .Concat(Input.typed.Select(character => new Event { type = EventType.KeyDown, character = character, modifiers = Input.Modifiers() }));
+            foreach (Event e in events.ToArray())
             {
-                Event.current = new Event { type = EventType.KeyDown, keyCode = key, modifiers = Input.Modifiers() };
+                Event.current = e;
                 UpdatePass("OnGUI");
             }
             Event.current = new Event();

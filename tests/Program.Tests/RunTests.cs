@@ -27,6 +27,42 @@ namespace Program.Tests
             Assert.Equal(ScreenName.Map, RunWorld.Screens.GetTopFullScreen());
         }
     
+        /// <summary>
+        /// From the main menu, a returning player sets a run up with typed lines: the standard
+        /// run, the first covenant that the game offers, the sub clan made the main clan (which
+        /// swaps the clans, and brings its champion); the run starts with them and reaches the map.
+        /// </summary>
+        [Fact]
+        public void ARunChosenOnRunSetupStartsWithItsClansChampionAndCovenant()
+        {
+            ScreenWorld.ToTitle();
+            var exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ToMainMenu();
+
+            ScreenWorld.Typed(@"click MainMenu/MainMenuScreen/startRunButton/button
+wait 120
+click MainMenu/MainMenuScreen/startRunOptionsDialog/standardRunOption/playButton
+wait 300
+click RunSetup/RunSetupScreen/ftueCovenantSelectionDialog/buttonCov1
+wait 60
+click RunSetup/RunSetupScreen/mainClassInfo/editClassButton
+wait 60
+click RunSetup/RunSetupScreen/clanSelectionDialog/classSelectionIconItem/RunSetupClanSelectionItemUI(Clone)[0]
+wait 60
+click RunSetup/RunSetupScreen/startButton
+wait 600
+click RunOpening/RunOpeningScreen/confirmButton
+wait 300
+");
+
+            SaveManager save = RunWorld.Save;
+            Assert.Equal(ScreenName.Map, RunWorld.Screens.GetTopFullScreen());
+            Assert.Equal(("SubClan", "MainClan", 1), (save.GetMainClass().GetID(), save.GetSubClass().GetID(), save.GetAscensionLevel()));
+            Assert.Contains("SubClanChampion", save.GetDeckState().Select(c => c.GetCardDataID()));
+            Assert.DoesNotContain("MainClanChampion", save.GetDeckState().Select(c => c.GetCardDataID()));
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         [Fact]
         public void ChoosingARewardNodeOnTheMapGrantsItsGoldOnce()
         {
@@ -116,21 +152,27 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void TheMerchantOnTheMapSellsItsRelicForGoldOnce()
+        public void TheMerchantOnTheMapSellsItsCardAndRelicForGoldOnce()
         {
             RunWorld.Start();
+            var exceptions = ScreenWorld.LoggedExceptions();
             RunWorld.StartRun();
             SaveManager save = RunWorld.Save;
             RunWorld.ChooseNode(RunWorld.Merchant);
             var screen = RunWorld.Screen<MerchantScreen>(ScreenName.Merchant);
-            var good = screen.GetComponentsInChildren<MerchantGoodDetailsUI>().Single(g => g.GoodState.RewardData.GetID() == "ShopRelicReward");
+            var goods = screen.GetComponentsInChildren<MerchantGoodDetailsUI>();
+            var card = goods.Single(g => g.GoodState.RewardData.GetID() == "SentryReward");
+            var good = goods.Single(g => g.GoodState.RewardData.GetID() == "ShopRelicReward");
             Assert.Equal(50, good.GoodState.GetCost(RunWorld.Merchant));
-            RunWorld.Submit(screen, good.SelectableUI.component);
-            RunWorld.Submit(screen, good.SelectableUI.component);
+            TypedInput.Click(card.SelectableUI.component);
+            TypedInput.Click(good.SelectableUI.component);
+            TypedInput.Click(good.SelectableUI.component);
 
-            Assert.Equal(50, save.GetGold());
+            Assert.Equal(10, save.GetGold());
+            Assert.Single(save.GetDeckState(), c => c.GetCardDataID() == "Sentry");
             Assert.Single(save.GetCollectedRelics(), r => r.GetRelicDataID() == "ShopRelic");
             Assert.True(good.GoodState.Claimed);
+            Assert.Empty(exceptions);
         }
     
         [Fact]
@@ -157,7 +199,9 @@ namespace Program.Tests
             SaveManager save = RunWorld.Save;
 
             RunWorld.ToBattle();
-            save.SetGameSequence(SaveData.GameSequence.InBattle);
+            RunWorld.RunFrames(() => false, 90);
+            TypedInput.Click(RunWorld.Screen<BattleIntroScreen>(ScreenName.BattleIntro).GetFightButton());
+            Assert.True(RunWorld.RunFrames(() => AllGameManagers.Instance.GetCombatManager()?.GetIsRunningCombat() == true, 1200));
             // The pyre falls (CombatManager).
             RunWorld.GameState.EndGame(GameStateManager.EndGameReason.Defeat);
 
