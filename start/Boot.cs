@@ -365,6 +365,8 @@ namespace Start
             (typeof(RunSetupScreen), "pyreHeartSelectionDialog"),
             (typeof(RunSetupScreen), "mutatorSelectionDialog"),
             (typeof(RunSetupScreen), "ftueCovenantSelectionDialog"),
+            // A pyre heart's tile shows its lock only when its heart is locked.
+            (typeof(RunSetupPyreHeartSelectionItemUI), "lockedRoot"),
         };
 
         /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (with no HUD up to fly to, such a reward lands at once).</summary>
@@ -624,6 +626,8 @@ namespace Start
                     // An object of a UI is laid out in a rect, as its owner is.
                     if (owner.transform is RectTransform)
                         go.AddComponent<RectTransform>();
+                    if (HiddenParts.Contains((owner.GetType(), field.Name)))
+                        go.SetActive(false);
                     field.SetValue(owner, go);
                     ListView(owner, field, go, depth);
                     continue;

@@ -29,8 +29,9 @@ namespace Program.Tests
     
         /// <summary>
         /// From the main menu, a returning player sets a run up with typed lines: the standard
-        /// run, the first covenant that the game offers, the sub clan made the main clan (which
-        /// swaps the clans, and brings its champion); the run starts with them and reaches the map.
+        /// run, the first covenant that the game offers, the pyre heart's tile chosen (its dialog
+        /// takes every input while open), the sub clan made the main clan (which swaps the clans,
+        /// and brings its champion); the run starts with them and reaches the map.
         /// </summary>
         [Fact]
         public void ARunChosenOnRunSetupStartsWithItsClansChampionAndCovenant()
@@ -44,6 +45,10 @@ wait 120
 click MainMenu/MainMenuScreen/startRunOptionsDialog/standardRunOption/playButton
 wait 300
 click RunSetup/RunSetupScreen/ftueCovenantSelectionDialog/buttonCov1
+wait 60
+click RunSetup/RunSetupScreen/pyreHeartInfo/editPyreHeartButton
+wait 60
+click RunSetup/RunSetupScreen/pyreHeartSelectionDialog/pyreHeartSelectionUI/RunSetupPyreHeartSelectionItemUI
 wait 60
 click RunSetup/RunSetupScreen/mainClassInfo/editClassButton
 wait 60
