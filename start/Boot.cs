@@ -194,8 +194,10 @@ namespace Start
             // The battle's managers are the game screen's scene's (GameScene); the notifications
             // over the screen's middle, which relics show outside a battle too, stay here.
             Add<PopupNotificationManagerScreenSpace>();
-            // The HUD's manager of the rewards that fly to it, and its animator of the cards that
-            // rewards add or upgrade: parts that stay loaded, as the boot does.
+            // The HUD, which registers as the loading screen does, with its manager of the rewards
+            // that fly to it and its animator of the cards that rewards add or upgrade: parts that
+            // stay loaded, as the boot does.
+            Add<Hud>().gameObject.AddComponent<Canvas>();
             Add<FloatingRewardManager>();
             Add<CardAnimator>();
             // The draft screens register once the asset loading manager is there (CanRegister), and
@@ -213,6 +215,7 @@ namespace Start
             Placeholders(Get<LoadingScreen>());
             Placeholders(Get<CardTrailManager>());
             Placeholders(Get<PopupNotificationManagerScreenSpace>());
+            Placeholders(Get<Hud>());
             Placeholders(Get<FloatingRewardManager>());
             Placeholders(Get<CardAnimator>());
             // The card animator starts cards from the edges of the HUD's rect that it sits in, and
@@ -238,6 +241,9 @@ namespace Start
         /// </summary>
         public static void Unload()
         {
+            // The HUD goes first, while the managers it listens to are there to take its listeners
+            // off (the relics' signal outlives the boot).
+            UnityEngine.Object.DestroyImmediate(Get<Hud>()?.gameObject);
             foreach (GameObject go in s_objects)
                 UnityEngine.Object.DestroyImmediate(go);
             if (AppManager.PlatformServices is IProvider platform)
@@ -375,7 +381,7 @@ namespace Start
             (typeof(RunSetupPyreHeartSelectionItemUI), "lockedRoot"),
         };
 
-        /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (with no HUD up to fly to, such a reward lands at once).</summary>
+        /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (such a reward lands at once).</summary>
         static readonly HashSet<(Type owner, string field)> EmptyParts = new HashSet<(Type, string)>
         {
             (typeof(RewardDetailsUI), "genericRewardUI"),
@@ -408,6 +414,10 @@ namespace Start
             { typeof(UndoTurnUI), new[] { typeof(GameUISelectableButton) } },
             { typeof(CompendiumTab), new[] { typeof(GameUISelectableButton) } },
             { typeof(CardPileCountUI), new[] { typeof(GameUISelectableButton) } },
+            { typeof(DeckCountUI), new[] { typeof(GameUISelectableButton) } },
+            // The HUD's relic rows lay their icons out in a grid.
+            { typeof(PaginatedRelicCollectionUI), new[] { typeof(UnityEngine.UI.GridLayoutGroup) } },
+            { typeof(DelayedDisplayRelicCollectionUI), new[] { typeof(UnityEngine.UI.GridLayoutGroup) } },
             // A card is laid out in a rect, and is its own selectable.
             { typeof(CardUI), new[] { typeof(RectTransform), typeof(GameUISelectableButton) } },
             // The deck screen's card grid is the content of its scroll view.

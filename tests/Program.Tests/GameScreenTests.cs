@@ -311,7 +311,7 @@ look
             Assert.True(CombatWorld.Heroes.GetOuterTrainBossCharacter()?.IsDead ?? true);
             Assert.Equal(0, CombatWorld.Heroes.GetNumCharacters());
             string[] printed = output.ToString().Split(Environment.NewLine);
-            Assert.Equal(new[] { "Map", "Game", "Game", "Draft, Reward, Game" },
+            Assert.Equal(new[] { "Hud, Map", "Hud, Game", "Hud, Game", "Hud, Draft, Reward, Game" },
                 printed.Where(line => line.StartsWith("[look] screens: ")).Select(line => line.Substring(16)));
             Assert.Contains(printed, line => line.StartsWith("[look]   HandUI/cardsRoot/CardUI"));
             Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
