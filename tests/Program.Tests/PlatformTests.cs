@@ -539,7 +539,8 @@ look
 
         /// <summary>
         /// The main menu's start-run options, with typed lines: the daily challenge opens the
-        /// details of the server's daily, and the custom challenges list its featured ones.
+        /// details of the server's daily, whose run starts there and, abandoned, is ranked on its
+        /// leaderboard; the custom challenges list its featured ones.
         /// </summary>
         [Fact]
         public void TheMenusChallengeOptionsShowTheServersDailyAndListItsFeaturedChallenges()
@@ -558,8 +559,42 @@ wait 300
 look
 ");
             Assert.Contains("[look] screens: ChallengeDetails", daily);
+            // The leaderboard just shown is the game's own cache for a minute (its cache policy).
+            DateTime leaderboardCached = DateTime.UtcNow;
             var details = RunWorld.Screen<ChallengeDetailsScreen>(ScreenName.ChallengeDetails);
-            Assert.Equal(ChallengeData.GenerateLatestDailyChallengeId(), ((ChallengeData)Boot.GetField(details, "challengeData")).GetID());
+            string dailyId = ChallengeData.GenerateLatestDailyChallengeId();
+            Assert.Equal(dailyId, ((ChallengeData)Boot.GetField(details, "challengeData")).GetID());
+
+            // The daily's run starts from its details, is abandoned from the pause menu and comes
+            // back to the details; once the cache is old, the daily opened again from the menu
+            // ranks the run.
+            string[] played = ScreenWorld.Typed(@"click ChallengeDetails/ChallengeDetailsScreen/submitButton/newRunButton
+wait 600
+click RunOpening/RunOpeningScreen/confirmButton
+wait 120
+pad Start
+wait 60
+click Settings/SettingsScreen/pauseDialog/abandonRunButton
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+");
+            JsonObject run = Assert.Single(Kept(server, "runs", dailyId));
+            Assert.Equal("Daily", (string)run["runType"]);
+            ScreenWorld.Until(() => DateTime.UtcNow > leaderboardCached.AddSeconds(61), int.MaxValue);
+            played = played.Concat(ScreenWorld.Typed(@"key Backspace
+wait 300
+click MainMenu/MainMenuScreen/startRunButton/button
+wait 120
+click MainMenu/MainMenuScreen/startRunOptionsDialog/dailyChallengeOption/playButton
+wait 300
+look
+")).ToArray();
+            Assert.DoesNotContain(played, line => line.StartsWith("[input]"));
+            Assert.Contains("[look]   ChallengeDetails/ChallengeDetailsScreen/leaderboard/rowsRoot/LeaderboardRow/leaderboardRunSummaryButton/infoButton", played);
+            LeaderboardRow row = Assert.Single(RunWorld.Screen<ChallengeDetailsScreen>(ScreenName.ChallengeDetails).GetComponentsInChildren<LeaderboardRow>());
+            Assert.Equal((AppManager.PlatformServices.GetPlayerUniquePlatformID(), 1, (int)run["score"]), (row.GetEntryData().GetPlayerId(), row.GetEntryData().GetRank(), row.GetEntryData().GetScore()));
+            Assert.Contains(((int)run["score"]).ToString(), row.GetComponentsInChildren<TMPro.TMP_Text>().Select(label => label.text));
 
             string[] custom = ScreenWorld.Typed(@"key Backspace
 wait 300
