@@ -147,12 +147,13 @@ namespace Start
                 EngineHost.TypeText(text);
         }
 
-        /// <summary>The open screens, top first, as the screen manager keeps them; the loading screen while it shows.</summary>
+        /// <summary>The open screens, top first, as the screen manager keeps them; the loading screen and the HUD while they show.</summary>
         static List<IScreen> OpenScreens()
         {
             var sorted = (IList)Boot.GetField(Boot.Get<ScreenManager>(), "activeScreensSorted");
             return sorted.Cast<object>().Where(data => data != null).Select(data => (IScreen)Boot.GetField(data, "screen"))
-                .Where(screen => screen is Component c && c != null && (!(screen is LansaLix.Loading.LoadingScreen) || LansaLix.Loading.LoadingScreen.IsDisplaying())).ToList();
+                .Where(screen => screen is Component c && c != null && (!(screen is LansaLix.Loading.LoadingScreen) || LansaLix.Loading.LoadingScreen.IsDisplaying())
+                    && (!(screen is Hud) || Boot.Get<ScreenManager>().GetHudState() == Hud.State.Normal)).ToList();
         }
 
         /// <summary>

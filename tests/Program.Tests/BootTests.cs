@@ -89,7 +89,7 @@ wait 600
                 Assert.True(UnityEngine.EngineHost.QuitRequested);
                 // Each screen was looked at as the lines reached it, and the menu came back last.
                 string[] printed = output.ToString().Split(Environment.NewLine);
-                Assert.Equal(new[] { "Hud, IntroStart", "FirstTimeSettings, Hud", "Hud, MainMenu", "Settings, Hud, MainMenu", "Hud, Compendium, MainMenu", "Hud, MainMenu" },
+                Assert.Equal(new[] { "IntroStart", "FirstTimeSettings, Hud", "MainMenu", "Settings, MainMenu", "Compendium, MainMenu", "MainMenu" },
                     printed.Where(line => line.StartsWith("[look] screens: ")).Select(line => line.Substring(16)));
                 Assert.Contains("[look]   Settings/SettingsScreen/pauseDialog/creditsButton", printed);
                 Assert.Contains("[look]   Settings/SettingsScreen/pauseDialog/quitButton", printed);
