@@ -253,6 +253,9 @@ namespace Start
             s_scene.Clear();
             s_assets.Clear();
             ScreenSceneMade = null;
+            // A static that the game's process would lose at its end (a coroutine cut off in the
+            // first battle's tutorial leaves it set).
+            GameStateManager.IsFtueSequenceActive = false;
         }
 
         /// <summary>One frame, then a wait that keeps frames to the engine's rate of 60 a second (the game's file tasks run on the clock).</summary>
