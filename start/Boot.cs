@@ -877,10 +877,10 @@ namespace Start
                 // The unit's panels are canvases.
                 foreach (string panel in new[] { "primaryAbilityDisplay", "healthBarUI", "statusEffectIconContainer" })
                     ((Component)GetField(ui, panel)).gameObject.AddComponent<Canvas>();
-                // Its art: a blank sprite on a mesh.
+                // Its art: a blank sprite on a mesh, on the UI's own object (found there while a
+                // preview hides the UI).
                 ((SpriteRenderer)GetField(ui, "spriteRenderer")).sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0f, 0f, 100f, 100f), new Vector2(0.5f, 0f));
-                var mesh = new GameObject("Mesh");
-                mesh.transform.SetParent(ui.transform);
+                GameObject mesh = ui.gameObject;
                 mesh.AddComponent<MeshFilter>().mesh = new Mesh();
                 mesh.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
                 mesh.AddComponent<CharacterUIMesh>();
@@ -893,7 +893,8 @@ namespace Start
             var fallback = Asset<FallbackData>();
             SetField(fallback, "defaultCharacterPrefab", unit);
 
-            s_battleAssets[(typeof(RoomManager), "spawnPointUIPrefab")] = New<SpawnPointUI>(Prefab("SpawnPointUI").transform);
+            // A spawn point's clickable area (its collider, which the game camera's raycaster hits) is a canvas that takes clicks.
+            s_battleAssets[(typeof(RoomManager), "spawnPointUIPrefab")] = New<SpawnPointUI>(Prefab("SpawnPointUI").transform, ui => ui.gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>());
             s_battleAssets[(typeof(RoomManager), "trainRoomAttachmentPointUIPrefab")] = New<SpawnPointUI>(Prefab("AttachmentPointUI").transform);
             foreach (string preview in new[] { "placementPreviewUnselectedPrefab", "placementPreviewSelectedPrefab", "trainRoomAttachmentPlacementPreviewUnselectedPrefab", "trainRoomAttachmentPlacementPreviewSelectedPrefab" })
                 s_battleAssets[(typeof(RoomManager), preview)] = Prefab(preview);
@@ -950,6 +951,11 @@ namespace Start
             handCanvas.renderMode = RenderMode.ScreenSpaceCamera;
             handCanvas.worldCamera = new GameObject("UICamera").AddComponent<Camera>();
             handCanvas.worldCamera.transform.SetParent(handCanvas.transform);
+            // The camera shows the canvas as the screen (a unit a pixel), and the canvas takes clicks.
+            handCanvas.worldCamera.orthographic = true;
+            handCanvas.worldCamera.orthographicSize = Screen.height / 2f;
+            handCanvas.worldCamera.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, -100f);
+            handCanvas.gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>();
             List<Component> parts = BattleParts();
             Beside<PopupNotificationManager>(screen);
             foreach (Component part in s_scene.Skip(firstPart).ToList())

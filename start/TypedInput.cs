@@ -122,14 +122,20 @@ namespace Start
         static IEnumerator ClickSteps(Component part)
         {
             var rect = part.GetComponent<RectTransform>() ?? part.gameObject.AddComponent<RectTransform>();
-            rect.position = ScreenMiddle;
             if (part.GetComponent<UnityEngine.UI.Graphic>() == null)
                 part.gameObject.AddComponent<UnityEngine.UI.Image>();
             EngineHost.SetMousePosition(ScreenMiddle);
-            yield return null;
+            // A frame over the part, then the press and the release; the part stays under the mouse
+            // though the game moves and sizes it (a hand's card rises as the mouse comes over it),
+            // and art with no width or height is drawn at a plain size.
             IEnumerator press = Press(down => EngineHost.SetKey(KeyCode.Mouse0, down));
-            while (press.MoveNext())
+            for (bool over = true; over || press.MoveNext(); over = false)
+            {
+                if (rect.rect.width <= 0f || rect.rect.height <= 0f)
+                    rect.sizeDelta = new Vector2(100f, 100f);
+                rect.position = ScreenMiddle;
                 yield return null;
+            }
             // Off again, so that the next click's part is the only one under the mouse.
             rect.position = new Vector3(-1000f, -1000f, 0f);
         }

@@ -3,7 +3,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace LansaLix {
-    public class GameUISelectableWithNavigation : Selectable, IGameUIComponent, IGameUISelectableCommon, IExplicitNavElement {
+    public class GameUISelectableWithNavigation : Selectable, IGameUIComponent, IGameUISelectableCommon, IExplicitNavElement, IPointerClickHandler {
         [SerializeField] private SoundManager.ButtonAudioType _onHighlightedAudio;
 
         protected IGameUISubComponent _uiSubComponent;

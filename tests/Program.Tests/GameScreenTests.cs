@@ -318,6 +318,28 @@ look
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
+        [Fact]
+        public void TheFirstBattlesChampionIsPlayedWithTwoClicksOfTheMouse()
+        {
+            Boot.Start(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "battle-test-" + Guid.NewGuid().ToString("N")));
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            var played = new List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (message.StartsWith("Played card "))
+                    played.Add(message.Split(' ')[2]);
+            };
+            ScreenWorld.Typed(FirstBattle.Substring(0, FirstBattle.IndexOf("key Alpha1")), 4000);
+
+            // The card clicked in the hand stays selected; a click on a spawn point of the bottom floor plays it there.
+            string[] printed = ScreenWorld.Typed("click HandUI/cardsRoot/CardUI:\nwait 30\nclick Room(Clone)[0]/SpawnPointUI (0,0)[1]/selectable\nwait 120\n");
+
+            Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
+            Assert.Equal(new[] { "MainClanChampion" }, played.Distinct());
+            Assert.Equal(0, Cards.GetNumCardsInHand());
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         static string Id(CardState card) => card.GetCardDataID();
     }
 }
