@@ -487,6 +487,9 @@ namespace Start
             (typeof(SoulforgeScreen), "unitSoulLayout"),
             (typeof(SoulforgeScreen), "spellSoulLayout"),
             (typeof(SoulforgeScreen), "globalSoulLayout"),
+            // The HUD's panels that the first battle's tips outline.
+            (typeof(Hud), "lunaCovenUI"),
+            (typeof(Hud), "forgePointsUI"),
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>

@@ -22,7 +22,8 @@ namespace Program.Tests
             var exceptions = new System.Collections.Generic.List<string>();
             Application.logMessageReceived += (message, stack, type) =>
             {
-                if (type == LogType.Exception)
+                // The game's coroutines log what they throw as an error.
+                if (type == LogType.Exception || type == LogType.Error && message.Contains("Exception:"))
                     exceptions.Add(message + "\n" + stack);
             };
             return exceptions;
