@@ -137,10 +137,10 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
 
-        /// <summary>The object it is called on is searched whether or not it is active; its children as includeInactive says.</summary>
+        /// <summary>The object it is called on is searched whether or not it is active (once: the walk starts with it); its children as includeInactive says.</summary>
         public Component GetComponentInChildren(Type type, bool includeInactive = false)
         {
-            foreach (GameObject go in new[] { this }.Concat(Walk(includeInactive)))
+            foreach (GameObject go in new[] { this }.Concat(Walk(includeInactive).Skip(1)))
             {
                 Component c = go.GetComponent(type);
                 if (c != null)

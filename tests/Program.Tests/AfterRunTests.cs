@@ -114,13 +114,7 @@ click Dialog/DialogScreen/dialogPrefab(Clone)/button1
 wait 120
 click Dialog/DialogScreen/dialogPrefab(Clone)/button1
 wait 120
-pad Start
-wait 60
-click Settings/SettingsScreen/pauseDialog/abandonRunButton
-wait 60
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 600
-look
+" + ScreenWorld.AbandonFromThePauseMenu + @"look
 click Unlock/UnlockScreen/collectButton
 wait 300
 look

@@ -286,23 +286,10 @@ look
         public void TheRunsFirstBattleIsWonWithTheStarterDeckAndLeadsToItsRewards()
         {
             // A new player: the intro leads into the first run, whose map leads to its first battle.
-            Boot.Start(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "battle-test-" + Guid.NewGuid().ToString("N")));
+            List<string> played = NewPlayersPlayedCards();
             List<string> exceptions = ScreenWorld.LoggedExceptions();
-            var played = new List<string>();
-            Application.logMessageReceived += (message, stack, type) =>
-            {
-                if (message.StartsWith("Played card "))
-                    played.Add(message.Split(' ')[2]);
-            };
-            var output = new System.IO.StringWriter();
-            var input = new TypedInput(new System.IO.StringReader(FirstBattle), output);
-            for (int frame = 0; frame < 12000 && !input.Done; frame++)
-            {
-                input.BeforeFrame();
-                Boot.Frame();
-            }
+            string[] printed = ScreenWorld.Typed(FirstBattle, 12000);
 
-            Assert.True(input.Done);
             // The champion and the units took the bottom floor, the spell struck the heroes; the
             // wave and the boss fell, and the victory's rewards came up with the battle's draft.
             Assert.Equal("MainClanChampion", played.FirstOrDefault());
@@ -310,7 +297,6 @@ look
             Assert.Contains("MainClanStarter", played);
             Assert.True(CombatWorld.Heroes.GetOuterTrainBossCharacter()?.IsDead ?? true);
             Assert.Equal(0, CombatWorld.Heroes.GetNumCharacters());
-            string[] printed = output.ToString().Split(Environment.NewLine);
             Assert.Equal(new[] { "Hud, Map", "Hud, Game", "Hud, Game", "Hud, Draft, Reward, Game" },
                 printed.Where(line => line.StartsWith("[look] screens: ")).Select(line => line.Substring(16)));
             Assert.Contains(printed, line => line.StartsWith("[look]   HandUI/cardsRoot/CardUI"));
@@ -321,14 +307,8 @@ look
         [Fact]
         public void TheFirstBattlesChampionIsPlayedWithTwoClicksOfTheMouse()
         {
-            Boot.Start(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "battle-test-" + Guid.NewGuid().ToString("N")));
+            List<string> played = NewPlayersPlayedCards();
             List<string> exceptions = ScreenWorld.LoggedExceptions();
-            var played = new List<string>();
-            Application.logMessageReceived += (message, stack, type) =>
-            {
-                if (message.StartsWith("Played card "))
-                    played.Add(message.Split(' ')[2]);
-            };
             ScreenWorld.Typed(FirstBattle.Substring(0, FirstBattle.IndexOf("key Alpha1")), 4000);
 
             // The card clicked in the hand stays selected; a click on a spawn point of the bottom floor plays it there.
@@ -338,6 +318,19 @@ look
             Assert.Equal(new[] { "MainClanChampion" }, played.Distinct());
             Assert.Equal(0, Cards.GetNumCardsInHand());
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
+        /// <summary>A new player's boot; the cards that the battle logs as played from now on.</summary>
+        static List<string> NewPlayersPlayedCards()
+        {
+            Boot.Start(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "battle-test-" + Guid.NewGuid().ToString("N")));
+            var played = new List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (message.StartsWith("Played card "))
+                    played.Add(message.Split(' ')[2]);
+            };
+            return played;
         }
 
         static string Id(CardState card) => card.GetCardDataID();

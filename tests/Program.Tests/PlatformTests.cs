@@ -515,13 +515,7 @@ namespace Program.Tests
             string[] printed = ScreenWorld.Typed(@"wait 300
 click RunOpening/RunOpeningScreen/confirmButton
 wait 120
-pad Start
-wait 60
-click Settings/SettingsScreen/pauseDialog/abandonRunButton
-wait 60
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 600
-click MainMenu/MainMenuScreen/settingsButton/button
+" + ScreenWorld.AbandonFromThePauseMenu + @"click MainMenu/MainMenuScreen/settingsButton/button
 wait 60
 click Settings/SettingsScreen/pauseDialog/runHistoryButton
 wait 300
@@ -572,13 +566,7 @@ look
 wait 600
 click RunOpening/RunOpeningScreen/confirmButton
 wait 120
-pad Start
-wait 60
-click Settings/SettingsScreen/pauseDialog/abandonRunButton
-wait 60
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 600
-");
+" + ScreenWorld.AbandonFromThePauseMenu);
             JsonObject run = Assert.Single(Kept(server, "runs", dailyId));
             Assert.Equal("Daily", (string)run["runType"]);
             ScreenWorld.Until(() => DateTime.UtcNow > leaderboardCached.AddSeconds(61), int.MaxValue);

@@ -88,6 +88,15 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>The typed lines that end the run from the pause menu at the player's turn (its abandon, confirmed).</summary>
+        public const string AbandonFromThePauseMenu = @"pad Start
+wait 60
+click Settings/SettingsScreen/pauseDialog/abandonRunButton
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+";
+
         /// <summary>The player's typed lines through the start's reader, the frames running until each has had its effect; what the lines printed.</summary>
         public static string[] Typed(string lines, int maxFrames = 3000)
         {
