@@ -101,8 +101,25 @@ namespace Start
         /// <summary>The assets that the scene references.</summary>
         static readonly List<ScriptableObject> s_assets = new List<ScriptableObject>();
 
-        /// <summary>A compiled ink story with nothing in it.</summary>
-        const string EmptyStory = "{\"inkVersion\":21,\"root\":[],\"listDefs\":{}}";
+        /// <summary>
+        /// The master story, as ink's compiler writes it, from this ink: the Wreck event's knot, a
+        /// line and two choices, whose first grants its gold through the game's command:
+        /// <code>
+        /// EXTERNAL GetChampionName()
+        /// VAR wreck_gold = 25
+        /// === Wreck ===
+        /// A wrecked supply train lies across the line. Your {GetChampionName()} climbs down to search it. #wreck
+        /// + [Salvage]
+        ///     >>>GRANT_GOLD: {wreck_gold}
+        /// + [Leave]
+        /// - -> END
+        /// </code>
+        /// </summary>
+        const string MasterStory = @"{""inkVersion"":21,""root"":[[""done"",{""#n"":""g-0""}],""done"",{"
+            + @"""Wreck"":[[""^A wrecked supply train lies across the line. Your "",""ev"",{""x()"":""GetChampionName""},""out"",""/ev"",""^ climbs down to search it. "",""#"",""^wreck"",""/#"",""\n"","
+            + @"""ev"",""str"",""^Salvage"",""/str"",""/ev"",{""*"":"".^.c-0"",""flg"":4},""ev"",""str"",""^Leave"",""/str"",""/ev"",{""*"":"".^.c-1"",""flg"":4},"
+            + @"{""c-0"":[""\n"",""^>>>GRANT_GOLD: "",""ev"",{""VAR?"":""wreck_gold""},""out"",""/ev"",""\n"",{""->"":"".^.^.g-0""},{""#f"":5}],""c-1"":[""\n"",{""->"":"".^.^.g-0""},{""#f"":5}],""g-0"":[""end"",null]}],{""#f"":1}],"
+            + @"""global decl"":[""ev"",25,{""VAR="":""wreck_gold""},""/ev"",""end"",null]}],""listDefs"":{}}";
 
         static readonly Assembly GameAssembly = typeof(AllGameManagers).Assembly;
 
@@ -127,7 +144,7 @@ namespace Start
             // The assets that the scene references: the plainest ones that the game's own classes make.
             AllGameData allGameData = Asset<AllGameData>();
             BalanceData balanceData = Asset<BalanceData>();
-            SetField(balanceData, "masterStoryFile", new TextAsset(EmptyStory));
+            SetField(balanceData, "masterStoryFile", new TextAsset(MasterStory));
             // The data that saves refer to by id keep the same id from run to run.
             CharacterData pyre = Asset<CharacterData>("DefaultPyre");
             SetField(balanceData, "defaultPyre", pyre);
@@ -159,6 +176,9 @@ namespace Start
             Asset<TrainRoomCosmeticsSortData>();
             var languages = ScriptableObject.CreateInstance<LanguageSourceAsset>();
             languages.mSource.mLanguages.Add(new LanguageData { Name = "English", Code = "en" });
+            // The story event's choices, by the keys that their text in the master story makes.
+            foreach (var (key, text) in new[] { ("EventChoice_Wreck_Salvage", "Salvage the wreck"), ("EventChoice_Wreck_Leave", "Leave it be") })
+                languages.mSource.AddTerm(key, eTermType.Text, false).Languages = new[] { text };
             EngineHost.RegisterAsset("I2Languages", languages);
 
             // The boot scene, in the order its objects start. Everything is deserialized before
@@ -428,6 +448,8 @@ namespace Start
             // The things that the player picks on the map and in the drafts are selectables.
             { typeof(MapNodeUI), new[] { typeof(GameUISelectableButton) } },
             { typeof(MapBattleNodeUI), new[] { typeof(GameUISelectableButton) } },
+            // A story event's choice is a button that fades in.
+            { typeof(StoryChoiceItem), new[] { typeof(GameUISelectableButton), typeof(CanvasGroup) } },
             { typeof(RelicInfoUI), new[] { typeof(GameUISelectableButton) } },
             { typeof(EndlessMutatorPairUI), new[] { typeof(GameUISelectableButton) } },
             // The overlay that cuts a hole around what a tutorial points at is an image.
@@ -533,6 +555,7 @@ namespace Start
             { (typeof(RunSetupPyreHeartSelectionUI), "pyreHeartSelectionUI"), new[] { typeof(RunSetupPyreHeartSelectionItemUI) } },
             { (typeof(DragonsHoardScreen), "rewardsContainer"), new[] { typeof(RewardItemUI) } },
             { (typeof(RunHistoryUI), "rowsRoot"), new[] { typeof(RunHistoryEntryUI) } },
+            { (typeof(StoryEventScreen), "choiceButtonContainer"), new[] { typeof(StoryChoiceItem) } },
             { (typeof(ChallengeDetailsLeaderboardUI), "rowsRoot"), new[] { typeof(LeaderboardRow) } },
             { (typeof(ChallengesSection), "layout"), new[] { typeof(ChallengeEntryUI) } },
             { (typeof(TrainCosmeticRoomSelectionUI), "roomLayoutGroup"), new[] { typeof(TrainCosmeticRoomSelectionItemUI) } },
@@ -770,6 +793,8 @@ namespace Start
             { typeof(ChallengeProgressScreen), screen => ChallengeNodes((ChallengeProgressScreen)screen) },
             { typeof(TrainCosmeticsScreen), screen => RoomStyles() },
             { typeof(DragonsHoardScreen), screen => ((List<RewardNodeData>)GetField(screen, "dragonsHoardRewardsNodeList")).AddRange(Content.HoardLevels) },
+            // The height of a story event's choices, for one to four of them.
+            { typeof(StoryEventScreen), screen => ((List<float>)GetField(screen, "choiceMinHeight")).AddRange(new[] { 80f, 160f, 240f, 320f }) },
         };
 
         /// <summary>A screen scene holds a canvas with the screen in it, laid out in the canvas's rect.</summary>

@@ -289,7 +289,7 @@ namespace Start
 
             /// <summary>
             /// A story event of the first distance, with its art: a frame registered as the asset
-            /// that its reference names. Its story is the master story's (which the Ink stand-in doesn't run).
+            /// that its reference names. Its story is the master story's knot of its name (the boot's MasterStory).
             /// </summary>
             static StoryEventData StoryEvent()
             {

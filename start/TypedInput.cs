@@ -164,7 +164,8 @@ namespace Start
 
         /// <summary>
         /// The open screens top first, the selected part, and each active, interactable part that
-        /// can be clicked on the screens that take input (down to the first that blocks those beneath it).
+        /// can be clicked on the screens that take input (down to the first that blocks those beneath it),
+        /// and the text that each of those screens shows beside its parts.
         /// </summary>
         void Look()
         {
@@ -183,6 +184,12 @@ namespace Start
                         continue;
                     string text = string.Join(" ", part.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t)));
                     _output.WriteLine($"[look]   {PathOf(part.transform)}" + (text.Length > 0 ? $" \"{text}\"" : string.Empty));
+                }
+                // The text that the screen shows beside those parts (a story's line).
+                foreach (TMPro.TMP_Text shown in Roots(screen).SelectMany(root => root.GetComponentsInChildren<TMPro.TMP_Text>()))
+                {
+                    if (shown.isActiveAndEnabled && !string.IsNullOrWhiteSpace(shown.text) && !seen.Any(part => shown.transform.IsChildOf(part.transform)))
+                        _output.WriteLine($"[look]   text {PathOf(shown.transform)} \"{shown.text}\"");
                 }
                 if (screen.DoesBlockInteractions())
                     break;

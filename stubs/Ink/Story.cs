@@ -1,8 +1,10 @@
-// Stand-in for the ink narrative runtime (namespace Ink.Runtime): a story made from its compiled JSON, whose global variables are read from that JSON; its content is not run, so every path ends at once with no text and no choices.
+// Stand-in for the ink narrative runtime (namespace Ink.Runtime): runs a story's compiled JSON (the runtime format that ink's compiler writes) as far as the shipped story uses it: containers and their named content, text and line ends, evaluation (values, strings, output, pop), global variables, calls of the functions that the game binds, diverts, choice points with their text, tags, done and end. Visit counts, the story's own functions and tunnels, threads, lists and native operators are not run. Its state (where it is, the variables, the seed) goes to JSON and back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Ink.Runtime
 {
@@ -21,6 +23,7 @@ namespace Ink.Runtime
         public int id;
         public string choiceId;
         public bool conditionPassed = true;
+        internal Container target;
     }
 
     /// <summary>The story's global variables by name.</summary>
@@ -41,6 +44,53 @@ namespace Ink.Runtime
         }
     }
 
+    /// <summary>A container of the compiled story: its content in order, and the containers that it names.</summary>
+    internal sealed class Container
+    {
+        public readonly List<object> content = new List<object>();
+        public readonly Dictionary<string, Container> named = new Dictionary<string, Container>();
+        public Container parent;
+        public string name;
+
+        /// <summary>A container from its JSON array, whose last element is null or holds its named containers and its name ("#n").</summary>
+        public static Container Read(List<object> json, Container parent, string name)
+        {
+            var container = new Container { parent = parent, name = name };
+            for (int i = 0; i < json.Count - 1; i++)
+            {
+                if (!(json[i] is List<object> inner))
+                {
+                    container.content.Add(json[i]);
+                    continue;
+                }
+                Container child = Read(inner, container, null);
+                container.content.Add(child);
+                if (child.name != null)
+                    container.named[child.name] = child;
+            }
+            if (json.Count > 0 && json[json.Count - 1] is Dictionary<string, object> terminator)
+            {
+                foreach (KeyValuePair<string, object> kv in terminator)
+                {
+                    if (kv.Value is List<object> inner)
+                        container.named[kv.Key] = Read(inner, container, kv.Key);
+                    else if (kv.Key == "#n")
+                        container.name = (string)kv.Value;
+                }
+            }
+            return container;
+        }
+
+        /// <summary>The container's path from the root: each step its name, or its place in its parent's content.</summary>
+        public string Path()
+        {
+            var steps = new List<string>();
+            for (Container c = this; c.parent != null; c = c.parent)
+                steps.Insert(0, c.name ?? c.parent.content.IndexOf(c).ToString(CultureInfo.InvariantCulture));
+            return string.Join(".", steps);
+        }
+    }
+
     /// <summary>Where the story is and what it holds: saved to JSON and loaded back.</summary>
     public class StoryState
     {
@@ -51,7 +101,14 @@ namespace Ink.Runtime
             this.story = story;
         }
 
-        internal string currentPath;
+        /// <summary>The content that runs next, in its container; none once the flow is done or waits on its choices.</summary>
+        internal Container container;
+        internal int index;
+        internal bool evaluating;
+        internal readonly List<object> stack = new List<object>();
+        /// <summary>The strings and the tag being written.</summary>
+        internal readonly List<StringBuilder> strings = new List<StringBuilder>();
+        internal StringBuilder tag;
         internal int storySeed;
 
         public void SetSeed(int seed)
@@ -61,11 +118,12 @@ namespace Ink.Runtime
 
         public string ToJson()
         {
+            string path = container?.Path();
             Dictionary<string, object> root = new Dictionary<string, object>
             {
                 ["variablesState"] = new Dictionary<string, object>(story.variablesState.values),
                 ["storySeed"] = storySeed,
-                ["currentPath"] = currentPath,
+                ["currentPath"] = container == null ? null : (path.Length > 0 ? path + "." : "") + index.ToString(CultureInfo.InvariantCulture),
             };
             return InkJson.Write(root);
         }
@@ -82,7 +140,7 @@ namespace Ink.Runtime
             if (root.TryGetValue("storySeed", out object seed) && seed is int s)
                 storySeed = s;
             if (root.TryGetValue("currentPath", out object path))
-                currentPath = path as string;
+                story.Goto(path is string at ? story.Resolve(at, null) : (null, 0));
         }
     }
 
@@ -91,39 +149,103 @@ namespace Ink.Runtime
         public delegate object ExternalFunction(object[] args);
 
         readonly Dictionary<string, ExternalFunction> externals = new Dictionary<string, ExternalFunction>();
+        readonly Container root;
+        /// <summary>The line that Continue writes.</summary>
+        readonly StringBuilder line = new StringBuilder();
+        bool lookingAhead;
+        bool lookaheadStopped;
 
         public Story(string jsonString)
         {
             variablesState = new VariablesState();
             state = new StoryState(this);
-            ReadGlobals(InkJson.Read(jsonString));
+            if (!(InkJson.Read(jsonString) is Dictionary<string, object> top) || !top.TryGetValue("root", out object rootJson) || !(rootJson is List<object> rootList))
+                throw new StoryException("The story's JSON has no root container");
+            root = Container.Read(rootList, null, null);
+            // The global variables take their values from the root's "global decl" container.
+            if (root.named.TryGetValue("global decl", out Container globals))
+            {
+                Goto((globals, 0));
+                while (canContinue)
+                    Step();
+            }
         }
 
         public StoryState state { get; }
         public VariablesState variablesState { get; }
-        public bool canContinue => false;
+        public bool canContinue => state.container != null;
         public List<Choice> currentChoices { get; } = new List<Choice>();
         public List<string> currentTags { get; } = new List<string>();
 
+        /// <summary>Runs the story to the end of its next line of text, and returns that line (with its tags in currentTags).</summary>
         public string Continue()
         {
-            throw new StoryException("Can't continue - should check canContinue before calling Continue");
+            if (!canContinue)
+                throw new StoryException("Can't continue - should check canContinue before calling Continue");
+            line.Clear();
+            currentTags.Clear();
+            while (canContinue && (line.Length == 0 || line[line.Length - 1] != '\n'))
+                Step();
+            if (canContinue)
+                LookAhead();
+            return Regex.Replace(Regex.Replace(line.ToString(), "[ \t]+", " "), " ?\n ?", "\n").TrimStart(' ');
+        }
+
+        /// <summary>
+        /// As ink does, the story looks on past a line's end: what follows with no text of its own
+        /// (the choices, the flow's end) is taken with the line; a next line's text, or a call of
+        /// the game's functions, is undone and left for the next Continue.
+        /// </summary>
+        void LookAhead()
+        {
+            StoryState s = state;
+            var (container, index, evaluating, tag) = (s.container, s.index, s.evaluating, s.tag);
+            List<object> stack = s.stack.ToList();
+            List<StringBuilder> strings = s.strings.ToList();
+            var values = new Dictionary<string, object>(variablesState.values);
+            List<Choice> choices = currentChoices.ToList();
+            int tags = currentTags.Count, length = line.Length;
+            lookingAhead = true;
+            while (canContinue && !lookaheadStopped && line.Length == length)
+                Step();
+            lookingAhead = false;
+            if (!lookaheadStopped && line.Length == length)
+                return;
+            lookaheadStopped = false;
+            (s.container, s.index, s.evaluating, s.tag) = (container, index, evaluating, tag);
+            s.stack.Clear();
+            s.stack.AddRange(stack);
+            s.strings.Clear();
+            s.strings.AddRange(strings);
+            variablesState.values.Clear();
+            foreach (KeyValuePair<string, object> kv in values)
+                variablesState.values.Add(kv.Key, kv.Value);
+            currentChoices.Clear();
+            currentChoices.AddRange(choices);
+            currentTags.RemoveRange(tags, currentTags.Count - tags);
+            line.Length = length;
         }
 
         public void ChoosePathString(string path)
         {
             if (string.IsNullOrEmpty(path))
                 throw new ArgumentException("Path is empty", nameof(path));
-            state.currentPath = path;
+            state.stack.Clear();
+            state.strings.Clear();
+            state.tag = null;
+            state.evaluating = false;
             currentChoices.Clear();
             currentTags.Clear();
+            Goto(Resolve(path, null));
         }
 
         public void ChooseChoiceIndex(int choiceIdx)
         {
             if (choiceIdx < 0 || choiceIdx >= currentChoices.Count)
                 throw new StoryException("choice out of range");
+            Container target = currentChoices[choiceIdx].target;
             currentChoices.Clear();
+            Goto((target, 0));
         }
 
         public void BindExternalFunctionGeneral(string funcName, ExternalFunction func)
@@ -147,24 +269,186 @@ namespace Ink.Runtime
             return funcName != null && externals.Remove(funcName);
         }
 
-        // The compiled story keeps its global variables in the "global decl" container at the end of
-        // its root: each value is followed by {"VAR=": name}.
-        void ReadGlobals(object json)
+        /// <summary>The content at a path: from the root, or (leading with a dot) from the container of the object that names it.</summary>
+        internal (Container, int) Resolve(string path, Container holder)
         {
-            if (!(json is Dictionary<string, object> top) || !top.TryGetValue("root", out object rootObj) || !(rootObj is List<object> root) || root.Count == 0)
-                return;
-            if (!(root[root.Count - 1] is Dictionary<string, object> named) || !named.TryGetValue("global decl", out object declObj) || !(declObj is List<object> decl))
-                return;
-            for (int i = 1; i < decl.Count; i++)
+            bool relative = path.StartsWith(".", StringComparison.Ordinal);
+            string[] steps = (relative ? path.Substring(1) : path).Split('.');
+            Container container = relative ? holder : root;
+            int index = 0;
+            // A relative path's first step up leads from the object to its container.
+            for (int i = relative && steps[0] == "^" ? 1 : 0; i < steps.Length; i++)
             {
-                if (!(decl[i] is Dictionary<string, object> assign) || !assign.TryGetValue("VAR=", out object nameObj) || !(nameObj is string name))
-                    continue;
-                object value = decl[i - 1];
-                if (value is string s && s.StartsWith("^", StringComparison.Ordinal))
-                    variablesState.values[name] = s.Substring(1);
-                else if (value is int || value is float || value is bool)
-                    variablesState.values[name] = value;
+                if (steps[i] == "^")
+                    container = container.parent;
+                else if (int.TryParse(steps[i], NumberStyles.None, CultureInfo.InvariantCulture, out int at))
+                {
+                    if (at < container.content.Count && container.content[at] is Container inner)
+                        container = inner;
+                    else
+                        index = at;
+                }
+                else if (container.named.TryGetValue(steps[i], out Container named))
+                    container = named;
+                else
+                    throw new StoryException("Story has no content at path '" + path + "'");
             }
+            return (container, index);
+        }
+
+        /// <summary>The story goes on at the content given; past a container's end, at what follows it in its parent (a named container's end ends the flow).</summary>
+        internal void Goto((Container container, int index) at)
+        {
+            (state.container, state.index) = at;
+            while (state.container != null && state.index >= state.container.content.Count)
+            {
+                Container parent = state.container.parent;
+                int place = parent?.content.IndexOf(state.container) ?? -1;
+                (state.container, state.index) = (place < 0 ? null : parent, place + 1);
+            }
+        }
+
+        /// <summary>Runs the next object of the story's content.</summary>
+        void Step()
+        {
+            Container holder = state.container;
+            object item = holder.content[state.index];
+            if (item is Container inner)
+            {
+                Goto((inner, 0));
+                return;
+            }
+            Goto((holder, state.index + 1));
+            StoryState s = state;
+            switch (item)
+            {
+                case string text when text.StartsWith("^", StringComparison.Ordinal):
+                    if (s.evaluating)
+                        s.stack.Add(text.Substring(1));
+                    else
+                        Write(text.Substring(1));
+                    break;
+                case "\n":
+                    // A line ends once it has text.
+                    if (s.tag == null && s.strings.Count == 0 && line.Length > 0 && line[line.Length - 1] != '\n')
+                        line.Append('\n');
+                    break;
+                case "ev":
+                    s.evaluating = true;
+                    break;
+                case "/ev":
+                    s.evaluating = false;
+                    break;
+                case "str":
+                    s.strings.Add(new StringBuilder());
+                    s.evaluating = false;
+                    break;
+                case "/str":
+                    s.stack.Add(s.strings[s.strings.Count - 1].ToString());
+                    s.strings.RemoveAt(s.strings.Count - 1);
+                    s.evaluating = true;
+                    break;
+                case "out":
+                    Write(Convert.ToString(Pop(), CultureInfo.InvariantCulture));
+                    break;
+                case "pop":
+                    Pop();
+                    break;
+                case "#":
+                    s.tag = new StringBuilder();
+                    break;
+                case "/#":
+                    currentTags.Add(s.tag.ToString().Trim());
+                    s.tag = null;
+                    break;
+                case "done":
+                    s.container = null;
+                    break;
+                case "end":
+                    s.container = null;
+                    currentChoices.Clear();
+                    break;
+                case int _:
+                case float _:
+                case bool _:
+                    s.stack.Add(item);
+                    break;
+                case Dictionary<string, object> command:
+                    Run(command, holder);
+                    break;
+                default:
+                    throw new StoryException("The ink stand-in doesn't run '" + item + "'");
+            }
+        }
+
+        /// <summary>The objects of the format: a divert, a choice point, a call of the game's function, a variable read or set.</summary>
+        void Run(Dictionary<string, object> command, Container holder)
+        {
+            if (command.TryGetValue("->", out object target))
+                Goto(Resolve((string)target, holder));
+            else if (command.TryGetValue("*", out object chosen))
+            {
+                // Its flags say which texts the evaluation has made: start content (2) and choice-only content (4).
+                int flags = command.TryGetValue("flg", out object flg) ? (int)flg : 0;
+                if ((flags & ~6) != 0)
+                    throw new StoryException("The ink stand-in keeps no visit counts or conditions for choice flags " + flags);
+                string choiceOnly = (flags & 4) != 0 ? (string)Pop() : "";
+                string start = (flags & 2) != 0 ? (string)Pop() : "";
+                (Container container, _) = Resolve((string)chosen, holder);
+                string path = container.Path();
+                // The choice's id is stable from launch to launch, for the seen choices that the save keeps.
+                int id = unchecked((int)2166136261);
+                foreach (char c in path)
+                    id = unchecked((id ^ c) * 16777619);
+                currentChoices.Add(new Choice { text = (start + choiceOnly).Trim(), index = currentChoices.Count, id = id, choiceId = path, target = container });
+            }
+            else if (command.TryGetValue("x()", out object function))
+            {
+                // A look past the line's end stops before the game's function, which runs with the next line.
+                if (lookingAhead)
+                {
+                    lookaheadStopped = true;
+                    return;
+                }
+                if (!externals.TryGetValue((string)function, out ExternalFunction call))
+                    throw new StoryException("Missing function binding for external '" + function + "'");
+                var args = new object[command.TryGetValue("exArgs", out object count) ? (int)count : 0];
+                for (int i = args.Length - 1; i >= 0; i--)
+                    args[i] = Pop();
+                state.stack.Add(call(args));
+            }
+            else if (command.TryGetValue("VAR?", out object read))
+            {
+                if (!variablesState.values.TryGetValue((string)read, out object value))
+                    throw new StoryException("Variable not found: " + read);
+                state.stack.Add(value);
+            }
+            else if (command.TryGetValue("VAR=", out object assigned))
+                variablesState.values[(string)assigned] = Pop();
+            else
+                throw new StoryException("The ink stand-in doesn't run " + InkJson.Write(command));
+        }
+
+        /// <summary>Text goes to the tag or the string being written, or else into the line (not as its start when it is blank).</summary>
+        void Write(string text)
+        {
+            StoryState s = state;
+            if (s.tag != null)
+                s.tag.Append(text);
+            else if (s.strings.Count > 0)
+                s.strings[s.strings.Count - 1].Append(text);
+            else if (text.Trim().Length > 0 || line.Length > 0 && line[line.Length - 1] != '\n')
+                line.Append(text);
+        }
+
+        object Pop()
+        {
+            List<object> stack = state.stack;
+            if (stack.Count == 0)
+                throw new StoryException("The story's evaluation stack is empty");
+            object value = stack[stack.Count - 1];
+            stack.RemoveAt(stack.Count - 1);
+            return value;
         }
     }
 

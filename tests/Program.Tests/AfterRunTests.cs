@@ -199,25 +199,33 @@ wait 300
         }
 
         /// <summary>
-        /// A story event on the map. The Ink runtime is a stand-in and runs no story content, so
-        /// the event has no lines, choices or rewards to give: the train stops, the player clicks
-        /// through its arrival and departure, and the event is recorded as seen on the way back to the map.
+        /// A story event on the map tells the master story's knot, with typed lines: the player's
+        /// click opens the door, the line shows with its two choices, and the choice to salvage gives
+        /// the gold of its command line; the event is recorded as seen on the way back to the map.
         /// </summary>
         [Fact]
-        public void AStoryEventOnTheMapIsVisitedAndLeadsBackToTheMap()
+        public void AStoryEventOnTheMapTellsItsStoryAndItsChoiceGivesItsReward()
         {
             Start();
             StoryEventData storyEvent = RunWorld.Data.FindStoryEventData("Wreck");
             RunWorld.StartRun();
+            int gold = RunWorld.Save.GetGold();
             var exceptions = ScreenWorld.LoggedExceptions();
 
             RunWorld.ChooseNode(RunWorld.EventNode);
-            var screen = RunWorld.Screen<StoryEventScreen>(ScreenName.StoryEvent);
-            // The player's clicks skip the door's opening, then its closing.
-            for (int i = 0; i < 2; i++)
-                TypedInput.Click(screen);
+            RunWorld.Screen<StoryEventScreen>(ScreenName.StoryEvent);
+            string[] printed = ScreenWorld.Typed(@"click StoryEvent/StoryEventScreen
+wait 300
+look
+click StoryEvent/StoryEventScreen/choiceButtonContainer/StoryChoiceItem
+wait 300
+");
 
+            Assert.Contains("[look]   text StoryEvent/StoryEventScreen/contentLabel \"A wrecked supply train lies across the line. Your Iron Clan Champion climbs down to search it.\"", printed);
+            Assert.Contains("[look]   StoryEvent/StoryEventScreen/choiceButtonContainer/StoryChoiceItem \"Salvage the wreck\"", printed);
+            Assert.Contains("[look]   StoryEvent/StoryEventScreen/choiceButtonContainer/StoryChoiceItem(Clone) \"Leave it be\"", printed);
             Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map && !LansaLix.Loading.LoadingScreen.IsWorking()));
+            Assert.Equal(gold + 25, RunWorld.Save.GetGold());
             Assert.Equal(1, RunWorld.Save.GetStoryRecord().GetTotalTimesSeen(storyEvent));
             Assert.True(RunWorld.EventNode.HasBeenVisited(new RewardState.Location(0, 0, 0), RunWorld.Save));
             Assert.Empty(exceptions);
