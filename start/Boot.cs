@@ -384,10 +384,16 @@ namespace Start
             (typeof(RunSetupPyreHeartSelectionItemUI), "lockedRoot"),
         };
 
-        /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (such a reward lands at once).</summary>
+        /// <summary>
+        /// The parts of a screen's scene that the scene leaves empty: a reward slot's art for
+        /// generic rewards (such a reward lands at once); a dialog's timeline, whose clips the
+        /// scene doesn't hold, so that the dialog opens with its own tween to its full size (a
+        /// dialog left at no size has its parts under the mouse wherever it is).
+        /// </summary>
         static readonly HashSet<(Type owner, string field)> EmptyParts = new HashSet<(Type, string)>
         {
             (typeof(RewardDetailsUI), "genericRewardUI"),
+            (typeof(ScreenDialog), "_timelineTransition"),
         };
 
         /// <summary>The parts of a screen's scene that provide for others and are the scene's own (the boot scene holds the managers).</summary>
@@ -598,7 +604,7 @@ namespace Start
                     }
                     continue;
                 }
-                if (field.GetValue(owner) is UnityEngine.Object set && set != null || EmptyParts.Contains((owner.GetType(), field.Name)))
+                if (field.GetValue(owner) is UnityEngine.Object set && set != null || EmptyParts.Contains((owner.GetType(), field.Name)) || EmptyParts.Contains((field.DeclaringType, field.Name)))
                     continue;
                 if (OwnObjectParts.Contains((owner.GetType(), field.Name)))
                 {

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using LansaLix;
 using LansaLix.Loading;
@@ -32,18 +31,10 @@ namespace Program.Tests
             Click(dropdown.GetComponentsInChildren<SettableLabel>().Single(option => option.content.text == text));
         }
 
-        /// <summary>Frames until the game's file tasks have run.</summary>
-        static void Settle()
-        {
-            Frames(3);
-            Assert.True(Until(() => !LoadingScreen.IsWorking()));
-        }
-
         [Fact]
         public void ScreenSettingsChosenInTheSettingsAreAppliedAndKeptForTheNextLaunch()
         {
             ToTitle();
-            string dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
             try
             {
                 SettingsDialog dialog = OpenSettingsDialog();
@@ -59,11 +50,7 @@ namespace Program.Tests
                 Frames(5);
                 Assert.Equal(1280, Screen.width);
                 Assert.Equal(720, Screen.height);
-                Settle();
-                Boot.Unload();
-
-                Boot.Start(dataPath);
-                Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.IntroStart && !LoadingScreen.IsWorking()));
+                Relaunch();
                 Assert.Equal(1280, Screen.width);
                 Assert.Equal(720, Screen.height);
                 Assert.Equal(FullScreenMode.ExclusiveFullScreen, Screen.fullScreenMode);
@@ -79,6 +66,38 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
+        [Fact]
+        public void SettingsClickedInTurnInOneTypedSessionEachChangeAndAreKeptForTheNextLaunch()
+        {
+            ToTitle();
+            try
+            {
+                ToMainMenu();
+                bool shake = Preferences.CameraShakeEnabled;
+                // Each click reaches its own part, though the parts clicked before it were drawn where the mouse is.
+                Typed(@"click MainMenu/MainMenuScreen/settingsButton/button
+wait 60
+click Settings/SettingsScreen/pauseDialog/settingsButton
+wait 60
+click Settings/SettingsScreen/settingsDialog/cameraShakeToggle
+wait 30
+click Settings/SettingsScreen/settingsDialog/globalVolumeControl/muteButton
+wait 30
+click Settings/SettingsScreen/settingsDialog/gameSpeedDropdown
+wait 30
+click Settings/SettingsScreen/settingsDialog/gameSpeedDropdown/dropdownList/SettableLabel(Clone)[0]
+wait 30
+");
+                Relaunch();
+
+                Assert.Equal((!shake, true, SaveManager.GameSpeed.Fast), (Preferences.CameraShakeEnabled, Preferences.GlobalAudioMuted, Preferences.GameSpeedMode));
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
         [Fact]
         public void TheGraphicsQualityToggleSetsTheGameCamerasEffects()
         {

@@ -303,41 +303,43 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void RebindingAControlInKeyMappingMovesItToTheNewKey()
+        public void AKeyRemappedInKeyMappingWorksAndIsKeptForTheNextLaunch()
         {
             ToTitle();
-            var submits = new List<KeyCode>();
+            var closes = new List<KeyCode>();
             void Triggered(CoreInputControlMapping mapping)
             {
-                if (mapping.IsID(InputManager.Controls.Submit))
-                    submits.Add(mapping.keyCode);
+                if (mapping.IsID(InputManager.Controls.Close))
+                    closes.Add(mapping.keyCode);
             }
-            CoreSignals.ControlMappingTriggered.AddListener(Triggered);
             try
             {
-                MainMenuScreen menu = ToMainMenu();
-                Click(Part<MainMenuButton>(menu, "settingsButton").Button);
-                Until(() => Screens.GetTopScreen() == ScreenName.Settings);
-                var settings = Screens.GetScreen(ScreenName.Settings);
-                Click(Part<Component>(Part<PauseDialog>(settings, "pauseDialog"), "settingsButton"));
-                Click(Part<Component>(Part<SettingsDialog>(settings, "settingsDialog"), "keyMappingButton"));
-                Assert.True(Until(() => Screens.GetTopScreen() == ScreenName.KeyMapping));
+                ToMainMenu();
+                // The row of the Close control's Q is rebound to K: Q no longer closes the screen, K does.
+                string[] printed = Typed(@"click MainMenu/MainMenuScreen/settingsButton/button
+wait 60
+click Settings/SettingsScreen/pauseDialog/settingsButton
+wait 60
+click Settings/SettingsScreen/settingsDialog/keyMappingButton
+wait 60
+click KeyMapping/KeyMappingScreen/layout/KeyMappingRow(Clone)[1]/rebindButton
+wait 10
+key K
+wait 30
+key Q
+wait 30
+look
+key K
+wait 60
+look
+");
+                Assert.Equal(new[] { "[look] screens: KeyMapping, Settings, MainMenu", "[look] screens: Settings, MainMenu" }, printed.Where(line => line.StartsWith("[look] screens")));
 
-                KeyMappingRow submitOnE = null;
-                foreach (KeyMappingRow row in Part<List<KeyMappingRow>>(Screens.GetScreen(ScreenName.KeyMapping), "rows"))
-                    if (row.keyMappingData.mappingDef.control == InputManager.Controls.Submit && row.keyMappingData.keyDef?.keyCode == KeyCode.E)
-                        submitOnE = row;
-                Click(Part<Component>(submitOnE, "rebindButton"));
-                Press(KeyCode.G);
-                Frames(2);
-
-                Assert.True(Preferences.KeyMappings.FindMappingDef("Submit").HasKey("G"));
-                Assert.False(Preferences.KeyMappings.FindMappingDef("Submit").HasKey("E"));
-                submits.Clear();
-                Press(KeyCode.E);
-                Assert.Empty(submits);
-                Press(KeyCode.G);
-                Assert.Contains(KeyCode.G, submits);
+                Relaunch();
+                CoreSignals.ControlMappingTriggered.AddListener(Triggered);
+                Press(KeyCode.Q);
+                Press(KeyCode.K);
+                Assert.Equal(new[] { KeyCode.K }, closes);
             }
             finally
             {

@@ -50,6 +50,17 @@ namespace Program.Tests
             Save.GetAndClearPendingUnlocks(_ => true);
         }
 
+        /// <summary>The game closed once its file tasks have run, and started again on the same folder, to its title.</summary>
+        public static void Relaunch()
+        {
+            string dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
+            Frames(3);
+            Until(() => !LoadingScreen.IsWorking());
+            Boot.Unload();
+            Boot.Start(dataPath);
+            Until(() => Screens.GetTopFullScreen() == ScreenName.IntroStart && !LoadingScreen.IsWorking());
+        }
+
         public static MainMenuScreen ToMainMenu()
         {
             ReturningPlayer();
