@@ -473,6 +473,11 @@ namespace Start
         {
             // The run setup's panel of the main clan (the other is the sub clan's).
             { (typeof(RunSetupScreen), "mainClassInfo"), "{\"isMainClass\":true}" },
+            // The main menu's outpost dialogue buttons, each at the slot that the menu asks for its dialogue.
+            { (typeof(MainMenuScreen), "dialogueFirstButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.TheThirdRail}}}" },
+            { (typeof(MainMenuScreen), "dialogueSecondButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.GatheringAtThePyre}}}" },
+            { (typeof(MainMenuScreen), "dialogueThirdButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.TheDistantCliffs}}}" },
+            { (typeof(MainMenuScreen), "dialogueFourthButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.AChanceEncounter}}}" },
         };
 
         /// <summary>The parts of a screen's scene that the screen lays out by their rect.</summary>

@@ -427,7 +427,7 @@ namespace Start
             /// The run's score (each battle won, and the gold at each distance), a battle's score
             /// events, the hoard's collection after a battle (which the game screen's scene names)
             /// and its loot; a room style that the first enemy killed unlocks, in the train
-            /// cosmetics' sort order; the outpost's dialogue that the run's end rolls.
+            /// cosmetics' sort order; the outpost's dialogue that the run's end rolls, at the menu's third rail.
             /// </summary>
             static void AfterTheRun(BalanceData balance)
             {
@@ -455,6 +455,9 @@ namespace Start
                 Add<RoomData>(styles, "trainRoomCosmeticDatas", s_data.GetAllRoomData());
 
                 var dialogue = Data<DialogueData>("Greeting");
+                var slot = Data<DialogueSlotData>("DialogueSlot_TheThirdRail");
+                SetField(slot, "slotType", DialogueSlotType.TheThirdRail);
+                SetField(dialogue, "slot", slot);
                 Add<DialoguePhrase>(dialogue, "phrases", new[] { "Back from the line, are we?", "Rest. The train leaves at dawn." }
                     .Select(line => new DialoguePhrase(line, "Conductor", new List<DialogueCommand>())));
                 Add<DialogueData>(s_data, "dialogueDatas", dialogue);
