@@ -375,6 +375,7 @@ namespace Start
             (typeof(Chatter), "expressionExampleObject"),
             (typeof(ChallengeDetailsAndLaunchUI), "challengeRewardsUI"),
             (typeof(TrainCosmeticsScreen), "roomSelectionDialog"),
+            (typeof(ChallengeOverviewScreen), "enterSharecodeDialog"),
             // The run setup's dialogs, which their dialog shows with it.
             (typeof(RunSetupScreen), "clanSelectionDialog"),
             (typeof(RunSetupScreen), "pyreHeartSelectionDialog"),

@@ -534,7 +534,8 @@ look
         /// <summary>
         /// The main menu's start-run options, with typed lines: the daily challenge opens the
         /// details of the server's daily, whose run starts there and, abandoned, is ranked on its
-        /// leaderboard; the custom challenges list its featured ones.
+        /// leaderboard; the custom challenges list its featured ones, the first of which opens its
+        /// details and starts its run.
         /// </summary>
         [Fact]
         public void TheMenusChallengeOptionsShowTheServersDailyAndListItsFeaturedChallenges()
@@ -596,6 +597,13 @@ look
             Assert.Contains("[look]   ChallengeOverview/ChallengeOverviewScreen/featuredChallengesSection/layout/ChallengeEntryUI/button", custom);
             var entry = Assert.Single(RunWorld.Screen<ChallengeOverviewScreen>(ScreenName.ChallengeOverview).GetComponentsInChildren<ChallengeEntryUI>());
             Assert.Equal("TRAIN1", entry.ChallengeData.GetInitiatorData().ShareCode);
+            ScreenWorld.Typed(@"click ChallengeOverview/ChallengeOverviewScreen/featuredChallengesSection/layout/ChallengeEntryUI/button
+wait 300
+click ChallengeDetails/ChallengeDetailsScreen/submitButton/newRunButton
+wait 600
+");
+            Assert.Equal((RunType.Share, "TRAIN1"), (RunWorld.Save.GetRunType(), RunWorld.Save.GetChallengeOrShareId()));
+            Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.RunOpening));
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
