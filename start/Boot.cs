@@ -395,6 +395,7 @@ namespace Start
             (typeof(Chatter), "expressionExampleObject"),
             (typeof(ChallengeDetailsAndLaunchUI), "challengeRewardsUI"),
             (typeof(TrainCosmeticsScreen), "roomSelectionDialog"),
+            (typeof(ChallengeOverviewScreen), "enterSharecodeDialog"),
             // The run setup's dialogs, which their dialog shows with it.
             (typeof(RunSetupScreen), "clanSelectionDialog"),
             (typeof(RunSetupScreen), "pyreHeartSelectionDialog"),
@@ -501,6 +502,11 @@ namespace Start
         {
             // The run setup's panel of the main clan (the other is the sub clan's).
             { (typeof(RunSetupScreen), "mainClassInfo"), "{\"isMainClass\":true}" },
+            // The main menu's outpost dialogue buttons, each at the slot that the menu asks for its dialogue.
+            { (typeof(MainMenuScreen), "dialogueFirstButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.TheThirdRail}}}" },
+            { (typeof(MainMenuScreen), "dialogueSecondButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.GatheringAtThePyre}}}" },
+            { (typeof(MainMenuScreen), "dialogueThirdButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.TheDistantCliffs}}}" },
+            { (typeof(MainMenuScreen), "dialogueFourthButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.AChanceEncounter}}}" },
         };
 
         /// <summary>The parts of a screen's scene that the screen lays out by their rect.</summary>
