@@ -630,6 +630,11 @@ namespace Start
                 // A manager is the scene's own: a second one would register itself in its place.
                 if (typeof(IProvider).IsAssignableFrom(type) && !OwnProviders.Contains((owner.GetType(), field.Name)))
                     continue;
+                if (Effects.Contains((field.DeclaringType, field.Name)))
+                {
+                    field.SetValue(owner, Effect(owner.GetType(), field.Name));
+                    continue;
+                }
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
                 // A prefab lies under a holder that keeps it asleep; its copies wake where they are put.
@@ -676,6 +681,30 @@ namespace Start
                     Placeholders(part, depth + 1, prefab ? go.transform : prefabRoot);
                 ListView(owner, field, go, depth);
             }
+        }
+
+        /// <summary>
+        /// The effects that a screen's scene names for the effects manager to pool: prefabs of the
+        /// project's, which outlive the scene as the manager's pools of their copies do (it keeps a
+        /// pool by the prefab's name). Each screen's class has its own, made once under the holder of the battle's prefabs.
+        /// </summary>
+        static readonly HashSet<(Type owner, string field)> Effects = new HashSet<(Type, string)>
+        {
+            (typeof(DraftScreenBase), "itemRevealFX"),
+            (typeof(DraftScreenBase), "itemFocusFX"),
+        };
+
+        static readonly Dictionary<(Type owner, string field), VFXData> s_effects = new Dictionary<(Type, string), VFXData>();
+
+        static VFXData Effect(Type owner, string field)
+        {
+            if (!s_effects.TryGetValue((owner, field), out VFXData effect))
+            {
+                GameObject go = Prefab(owner.Name + "." + field);
+                go.AddComponent<ParticleSystem>();
+                s_effects[(owner, field)] = effect = Part(go.AddComponent<VFXData>());
+            }
+            return effect;
         }
 
         /// <summary>The object of the class that holds the part, within the part's prefab if it is in one.</summary>
@@ -876,6 +905,7 @@ namespace Start
             s_objects.Add(prefabs);
             s_prefabs = prefabs.transform;
             s_battleAssets.Clear();
+            s_effects.Clear();
 
             GameObject unit = Prefab("Character");
             CharacterUI characterUI = New<CharacterUI>(unit.transform, ui =>
@@ -976,7 +1006,7 @@ namespace Start
             foreach (RoomUIDisplayBase panel in Get<RoomUI>().GetComponentsInChildren<RoomUIDisplayBase>(true))
                 panel.gameObject.AddComponent<Canvas>();
             foreach (var ((owner, field), asset) in s_battleAssets)
-                foreach (Component part in s_scene.Skip(firstPart).Where(owner.IsInstanceOfType))
+                foreach (Component part in s_scene.Skip(firstPart).Append(screen).Where(owner.IsInstanceOfType))
                     SetField(part, field, asset);
             BlankPrefabs(Get<RoomUI>());
 

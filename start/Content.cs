@@ -438,7 +438,7 @@ namespace Start
                 foreach (ScoreEvent scoreEvent in Enum.GetValues(typeof(ScoreEvent)))
                     Add<ScoreEventData>(scoring, "scoreEventData", new ScoreEventData { scoreEvent = scoreEvent });
 
-                Asset<DragonsHoardCollectionRewardData>("HoardCollection");
+                s_battleAssets[(typeof(GameScreen), "dragonsHoardCollectionRewardData")] = Asset<DragonsHoardCollectionRewardData>("HoardCollection");
                 for (int i = 1; i <= 3; i++)
                 {
                     var level = Data<RewardNodeData>("HoardLevel" + i);

@@ -138,6 +138,7 @@ namespace Program.Tests
             CombatWorld.Start();
             Deck(5);
             CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 0) });
+            CombatWorld.Save.AdjustDragonsHoardOutOfCombat(2);
             CombatWorld.EndTurn();
 
             Assert.True(Play(0, CombatWorld.Heroes.GetCharacter(0)));
@@ -147,6 +148,8 @@ namespace Program.Tests
             Assert.False(CombatWorld.Combat.GetIsRunningCombat());
             Assert.Equal(1, CombatWorld.Save.GetCurrentDistance());
             Assert.True(victory.HasReward<GoldRewardData>(true));
+            // The hoard, above 0, is collected after the rewards.
+            Assert.True(victory.HasReward<DragonsHoardCollectionRewardData>());
 
             victory.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), victory.GetCollectButton(), InputManager.Controls.Clicked);
 

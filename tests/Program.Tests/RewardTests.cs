@@ -38,10 +38,11 @@ namespace Program.Tests
             TypedInput.Click(service.SelectableUI.component);
         }
 
-        /// <summary>The first battle is won; on the map the player picks the node of the next distance, and collects its reward.</summary>
-        static void CollectAtTheSecondDistance(string node)
+        /// <summary>The first battle is won (with what the player does after it); on the map the player picks the node of the next distance, and collects its reward.</summary>
+        static void CollectAtTheSecondDistance(string node, System.Action afterBattle = null)
         {
             RunWorld.ToBattle();
+            afterBattle?.Invoke();
             RunWorld.WinBattle();
             RunWorld.ChooseNode(RunWorld.Data.FindMapNodeData(node));
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
@@ -99,8 +100,15 @@ namespace Program.Tests
         {
             RunWorld.Start();
             RunWorld.StartRun();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
 
-            CollectAtTheSecondDistance("RelicDraftNode");
+            // The battle's card draft reveals its cards; its scene goes with the battle's.
+            CollectAtTheSecondDistance("RelicDraftNode", () =>
+            {
+                Preload(ScreenName.Draft);
+                Collect(RunWorld.Data.FindRewardData("CardDraft"));
+                RunWorld.RunFrames(() => !(bool)Boot.GetField(RunWorld.Screen<CardDraftScreen>(ScreenName.Draft), "animatingIn"));
+            });
             var screen = RunWorld.Screen<RelicDraftScreen>(ScreenName.RelicChoice);
             RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
             var relics = screen.GetComponentsInChildren<RelicInfoUI>().Where(r => r.relicData != null).ToList();
@@ -109,6 +117,7 @@ namespace Program.Tests
 
             // The relic flies to the HUD's relic bar, which isn't up here.
             Assert.Single(Save.GetCollectedRelics(), r => r.GetRelicDataID() == relics[0].relicData.GetID());
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
         [Fact]
