@@ -249,6 +249,9 @@ namespace Start
 
             foreach (Component component in s_scene)
                 component.gameObject.SetActive(true);
+            // The canvas lays out the HUD's relic bar once the scene is up, which tells the bar its
+            // size: room for a page of nine relics.
+            ((RectTransform)((Component)GetField(Get<Hud>(), "blessingCollectionUI")).transform).sizeDelta = new Vector2(1000f, 100f);
             RunInitializeOnLoadMethods(RuntimeInitializeLoadType.AfterSceneLoad);
             s_frames = 0;
             s_clock.Restart();
@@ -502,6 +505,8 @@ namespace Start
         {
             // The run setup's panel of the main clan (the other is the sub clan's).
             { (typeof(RunSetupScreen), "mainClassInfo"), "{\"isMainClass\":true}" },
+            // The HUD's relic bar shows the relics added to the player's team.
+            { (typeof(Hud), "blessingCollectionUI"), $"{{\"team\":{(int)Team.Type.Monsters}}}" },
             // The main menu's outpost dialogue buttons, each at the slot that the menu asks for its dialogue.
             { (typeof(MainMenuScreen), "dialogueFirstButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.TheThirdRail}}}" },
             { (typeof(MainMenuScreen), "dialogueSecondButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.GatheringAtThePyre}}}" },
@@ -524,6 +529,8 @@ namespace Start
             // The HUD's panels that the first battle's tips outline.
             (typeof(Hud), "lunaCovenUI"),
             (typeof(Hud), "forgePointsUI"),
+            // The HUD's relic bar, which pages its relics by its width.
+            (typeof(Hud), "blessingCollectionUI"),
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
@@ -579,6 +586,8 @@ namespace Start
             { (typeof(MinimapSection), "rightNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
             // A card's row of upgrade icons.
             { (typeof(CardUI), "_cardUpgradeDisplayContainer"), new[] { typeof(CardUpgradeDisplayElement) } },
+            // The HUD's relic bar: a relic's icon, which the player selects.
+            { (typeof(Hud), "blessingCollectionUI"), new[] { typeof(RelicIconUI), typeof(GameUISelectableWithNavigation) } },
         };
 
         /// <summary>

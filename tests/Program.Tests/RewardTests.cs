@@ -115,8 +115,10 @@ namespace Program.Tests
             Assert.Equal(new[] { "Bulwark", "Ember", "Hoardstone" }, relics.Select(r => r.relicData.GetID()).OrderBy(id => id));
             TypedInput.Click(relics[0]);
 
-            // The relic flies to the HUD's relic bar, which isn't up here.
+            // The relic stands among the run's relics, and in the HUD's relic bar beside the starter relics.
             Assert.Single(Save.GetCollectedRelics(), r => r.GetRelicDataID() == relics[0].relicData.GetID());
+            var bar = (PaginatedRelicCollectionUI)Boot.GetField(Boot.Get<Hud>(), "blessingCollectionUI");
+            Assert.Equal(Save.GetCollectedRelics().Select(r => r.GetRelicDataID()), bar.GetComponentsInChildren<RelicIconUI>().Select(icon => icon.CurrentRelicId));
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 

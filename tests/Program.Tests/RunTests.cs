@@ -176,6 +176,8 @@ wait 300
             Assert.Equal(10, save.GetGold());
             Assert.Single(save.GetDeckState(), c => c.GetCardDataID() == "Sentry");
             Assert.Single(save.GetCollectedRelics(), r => r.GetRelicDataID() == "ShopRelic");
+            // The HUD's relic bar, told of the relic added to the player's team, shows it while the merchant is open.
+            Assert.Contains(((PaginatedRelicCollectionUI)Boot.GetField(Boot.Get<Hud>(), "blessingCollectionUI")).GetComponentsInChildren<RelicIconUI>(), icon => icon.CurrentRelicId == "ShopRelic");
             Assert.True(good.GoodState.Claimed);
             Assert.Empty(exceptions);
         }
