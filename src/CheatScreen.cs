@@ -162,7 +162,10 @@ public sealed class CheatScreen : UIScreen, IProvider
 
 	public void AddCheat( string label, string category, CheatTriggerDelegate cheatTriggerDelegate, bool closeCheatScreenOnTrigger = false, LayoutGroup layoutGroup = LayoutGroup.Metagame )
 	{
-
+		Transform[] contents = { globalContent, metagameContent, runContent, mapContent, battleContent };
+		GameUISelectableButton button = Instantiate( cheatButton, contents[(int)layoutGroup] );
+		TextMeshProHelper.SetTextSafe( button.GetComponentInChildren<TMP_Text>(), label, true );
+		cheats.Add( new Cheat( button, label, category, cheatTriggerDelegate, closeCheatScreenOnTrigger ) );
 	}
 
 	public void RemoveCheats( string category )

@@ -980,6 +980,10 @@ public sealed class ScreenManager : MonoBehaviour, IProvider, IClient {
         // mode.
         if (triggeredMappingID == InputManager.Controls.Feedback) {
             StartCoroutine(TakeScreenshotAndShowFeedbackUI());
+#if LANSALIX_CHEATS_ALLOWED
+        } else if (triggeredMappingID == InputManager.Controls.Cheat && !GetScreenActive(ScreenName.Cheat)) {
+            SetScreenActive(ScreenName.Cheat);
+#endif
         } else {
             if (this.saveManager != null) {
                 if (this.saveManager.IsInUndoMode == true) {

@@ -70,6 +70,9 @@ public class UserKeyMappingHelper : IClient
  AddAllowableUserMapping( InputManager.Controls.LudacrisMode,		new InputGesture[] { InputGesture.Pressed, InputGesture.Released } );
  AddAllowableUserMapping( InputManager.Controls.GameSpeedToggle,		InputGesture.Pressed );
  AddAllowableUserMapping(InputManager.Controls.Feedback,				InputGesture.Pressed);
+#if LANSALIX_CHEATS_ALLOWED
+ AddAllowableUserMapping(InputManager.Controls.Cheat,					InputGesture.Pressed);
+#endif
  AddAllowableUserMapping(InputManager.Controls.Mute,					InputGesture.Pressed);
  AddAllowableUserMapping(InputManager.Controls.AdvanceDialogue,		InputGesture.Pressed);					// If you need InputGesture.Held or Released available, see the Submit mapping above!
  AddAllowableUserMapping(InputManager.Controls.SkipDialogue,			InputGesture.Pressed);
@@ -113,8 +116,7 @@ public class UserKeyMappingHelper : IClient
 		AddDefaultUserMapping(InputManager.Controls.Deck, KeyCode.Z);							// XBox Input.Secondary3
 		AddDefaultUserMapping(InputManager.Controls.DrawPile, KeyCode.X);						// XBox Input.Primary1
 		AddDefaultUserMapping(InputManager.Controls.ExhaustPile, KeyCode.V);					// XBox Input.Primary2
-		// EatenPile is not in the allowable list, so AddDefaultUserMapping drops this entry; Cheat
-		// below is dropped the same way.
+		// EatenPile is not in the allowable list, so AddDefaultUserMapping drops this entry.
 		AddDefaultUserMapping( InputManager.Controls.EatenPile,				KeyCode.B ); // XBox Input.Primary3
 		AddDefaultUserMapping( InputManager.Controls.DiscardPile,			  KeyCode.C );                  // XBox Input.PrimaryStickPress
 		AddDefaultUserMapping(InputManager.Controls.Minimap, KeyCode.M);

@@ -382,6 +382,9 @@ namespace Start
             (typeof(RunSetupScreen), "ftueCovenantSelectionDialog"),
             // A pyre heart's tile shows its lock only when its heart is locked.
             (typeof(RunSetupPyreHeartSelectionItemUI), "lockedRoot"),
+            // The cheat screen's dialogs, which its cheats open.
+            (typeof(CheatScreen), "_saveDataManipulationDialog"),
+            (typeof(CheatScreen), "_eventCheatDialog"),
         };
 
         /// <summary>The parts of a screen's scene that the scene leaves empty: a reward slot's art for generic rewards (such a reward lands at once).</summary>
@@ -770,6 +773,12 @@ namespace Start
             { typeof(ChallengeProgressScreen), screen => ChallengeNodes((ChallengeProgressScreen)screen) },
             { typeof(TrainCosmeticsScreen), screen => RoomStyles() },
             { typeof(DragonsHoardScreen), screen => ((List<RewardNodeData>)GetField(screen, "dragonsHoardRewardsNodeList")).AddRange(Content.HoardLevels) },
+            // The cheat button that the screen copies shows its label; the event cheat lists the run's story events.
+            { typeof(CheatScreen), screen =>
+            {
+                New<TMPro.TextMeshProUGUI>(((Component)GetField(screen, "cheatButton")).transform);
+                SetField(GetField(screen, "_eventCheatDialog"), "_eventData", Shared<AllGameData>().FindMapNodeData("EventNode"));
+            } },
         };
 
         /// <summary>A screen scene holds a canvas with the screen in it, laid out in the canvas's rect.</summary>

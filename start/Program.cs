@@ -11,6 +11,7 @@ namespace Start
     /// input comes as lines on standard input (see <see cref="TypedInput"/>), taken between frames.
     /// Arguments: --data DIR (the data folder; default: a folder under the system temp dir),
     /// --frames N, --seed N. The game reads its own (-replay, -runId, -gameIntent) from the command line.
+    /// The exit code is the one the game quits with (a replay's verification: 0 passed, 1 failed), 1 if it did not quit.
     /// </summary>
     public static class Program
     {
@@ -49,7 +50,7 @@ namespace Start
             }
 
             Console.WriteLine(EngineHost.QuitRequested ? "[start] the game has quit" : "[start] the game did not quit");
-            return EngineHost.QuitRequested ? 0 : 1;
+            return EngineHost.QuitRequested ? EngineHost.ExitCode : 1;
         }
     }
 }

@@ -406,6 +406,10 @@ namespace UnityEngine
 
         static void Step(Coroutine c, Phase phase)
         {
+            // Whatever a coroutine yields brings it back on a later frame: a routine yielded in this
+            // step (above the depth that was waiting) that ends without waiting holds its caller to
+            // the next frame, as one that waited hands on at once when it ends.
+            int waited = c.m_stack.Count;
             while (!c.m_done)
             {
                 if (!Ready(c, phase))
@@ -433,6 +437,13 @@ namespace UnityEngine
                         FinishCoroutine(c);
                         return;
                     }
+                    if (c.m_stack.Count >= waited)
+                    {
+                        c.m_frame = Time.frameCount;
+                        c.m_wait = Coroutine.Wait.NextFrame;
+                        return;
+                    }
+                    waited = c.m_stack.Count;
                     continue;
                 }
                 object y = top.Current;

@@ -106,15 +106,7 @@ wait 300
 wait 60
 click Dialog/DialogScreen/dialogPrefab(Clone)/button1
 wait 600
-click BattleIntro/BattleIntroScreen/fightButton
-wait 900
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 120
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 120
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 120
-" + ScreenWorld.AbandonFromThePauseMenu + @"look
+" + ScreenWorld.FightPastTheFirstTips + ScreenWorld.AbandonFromThePauseMenu + @"look
 click Unlock/UnlockScreen/collectButton
 wait 300
 look

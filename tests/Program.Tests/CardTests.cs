@@ -46,8 +46,7 @@ namespace Program.Tests
             List<CardState> deck = Deck(3);
             CardWorld.Cards.SetupCards();
 
-            CardWorld.Cards.StartCoroutine(CardWorld.Cards.ConsumeCardWithoutPlaying(new CardManager.DiscardCardParams { discardCard = deck[0] }));
-            Boot.Frame();
+            CombatWorld.Run(CardWorld.Cards.ConsumeCardWithoutPlaying(new CardManager.DiscardCardParams { discardCard = deck[0] }));
 
             Assert.Equal(CardPile.ExhaustedPile, CardWorld.Cards.GetCardPileLocation(deck[0]));
             Assert.False(CardWorld.Cards.IsCardInStandByPile(deck[0]));

@@ -108,6 +108,7 @@ namespace Program.Tests
             TypedInput.Click(relics[0]);
 
             // The relic flies to the HUD's relic bar, which isn't up here.
+            RunWorld.RunFrames(() => false, 60);
             Assert.Single(Save.GetCollectedRelics(), r => r.GetRelicDataID() == relics[0].relicData.GetID());
         }
 

@@ -68,6 +68,32 @@ wait 300
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
+        /// <summary>
+        /// In a run, with typed lines: F4 opens the cheat screen with the run's cheats, whose
+        /// "+10 Gold" adds to the run's gold that the HUD shows, and F4 closes it.
+        /// </summary>
+        [Fact]
+        public void F4OpensTheCheatScreenWhoseGoldCheatPaysTheRunAndF4ClosesIt()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+
+            string[] output = ScreenWorld.Typed(@"key F4
+wait 60
+look
+click Cheat/CheatScreen/runContent/cheatButton(Clone)[6]
+wait 60
+key F4
+wait 60
+");
+
+            Assert.Contains("[look]   Cheat/CheatScreen/runContent/cheatButton(Clone)[6] \"+10 Gold\"", output);
+            Assert.DoesNotContain(output, line => line.StartsWith("[input]"));
+            Assert.Equal(110, RunWorld.Save.GetGold());
+            Assert.Equal("110", ((TMPro.TMP_Text)Boot.GetField(Boot.GetField(Boot.Get<Hud>(), "goldUI"), "countLabel")).text);
+            Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.Cheat));
+        }
+
         [Fact]
         public void ChoosingARewardNodeOnTheMapGrantsItsGoldOnce()
         {

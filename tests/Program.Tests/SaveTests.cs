@@ -335,6 +335,31 @@ namespace Program.Tests
         private static ReplayEntryType[] EntryTypes(IEnumerable<string> entries) =>
             entries.Select(entry => (ReplayEntryType)Convert.FromBase64String(entry)[0]).ToArray();
 
+        /// <summary>
+        /// A run's save, written in its first battle at the player's turn, played as the replay
+        /// that -replay names once the main menu has been up: the run plays back fast into the
+        /// battle and on to its end, and passes its verification.
+        /// </summary>
+        [Fact]
+        public void ARunsSavePlayedAsAReplayPlaysToItsEndAndPassesItsVerification()
+        {
+            StartRunWorld();
+            ScreenWorld.ToMainMenu();
+            RunWorld.StartRun();
+            RunWorld.Click(RunWorld.Screen<RunOpeningScreen>(ScreenName.RunOpening), "confirmButton");
+            RunWorld.ToBattle();
+            ScreenWorld.Typed("wait 90\n" + ScreenWorld.FightPastTheFirstTips);
+            Assert.Equal(CombatManager.Phase.MonsterTurn, AllGameManagers.Instance.GetCombatManager().GetCombatPhase());
+            Settle();
+            string replay = Path.Combine(dataPath, "replay.json");
+            File.Copy(RunSavePath, replay);
+
+            LansaLix.AppManager.ReplayFilePath = replay;
+
+            Assert.True(Frames(() => EngineHost.QuitRequested, 1200));
+            Assert.Equal("True", File.ReadAllLines(Path.Combine(Application.persistentDataPath, "ReplayVerificationResult.txt"))[0]);
+        }
+
         [Fact]
         public void RunIsRecordedIntoItsSaveAndItsBattleSetApartForReplayWhenLoaded()
         {

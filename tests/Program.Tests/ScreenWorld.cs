@@ -88,6 +88,17 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>The typed lines that lead from the battle's intro, once open, to the player's turn: the fight, and the battle's first tips clicked away.</summary>
+        public const string FightPastTheFirstTips = @"click BattleIntro/BattleIntroScreen/fightButton
+wait 900
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 120
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 120
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 120
+";
+
         /// <summary>The typed lines that end the run from the pause menu at the player's turn (its abandon, confirmed).</summary>
         public const string AbandonFromThePauseMenu = @"pad Start
 wait 60
