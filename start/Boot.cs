@@ -406,6 +406,9 @@ namespace Start
             (typeof(RunSetupScreen), "ftueCovenantSelectionDialog"),
             // A pyre heart's tile shows its lock only when its heart is locked.
             (typeof(RunSetupPyreHeartSelectionItemUI), "lockedRoot"),
+            // The cheat screen's dialogs, which its cheats open.
+            (typeof(CheatScreen), "_saveDataManipulationDialog"),
+            (typeof(CheatScreen), "_eventCheatDialog"),
         };
 
         /// <summary>
@@ -845,6 +848,12 @@ namespace Start
             { typeof(DragonsHoardScreen), screen => ((List<RewardNodeData>)GetField(screen, "dragonsHoardRewardsNodeList")).AddRange(Content.HoardLevels) },
             // The height of a story event's choices, for one to four of them.
             { typeof(StoryEventScreen), screen => ((List<float>)GetField(screen, "choiceMinHeight")).AddRange(new[] { 80f, 160f, 240f, 320f }) },
+            // The cheat button that the screen copies shows its label; the event cheat lists the run's story events.
+            { typeof(CheatScreen), screen =>
+            {
+                New<TMPro.TextMeshProUGUI>(((Component)GetField(screen, "cheatButton")).transform);
+                SetField(GetField(screen, "_eventCheatDialog"), "_eventData", Shared<AllGameData>().FindMapNodeData("EventNode"));
+            } },
         };
 
         /// <summary>A screen scene holds a canvas with the screen in it, laid out in the canvas's rect.</summary>

@@ -116,6 +116,7 @@ namespace Program.Tests
             TypedInput.Click(relics[0]);
 
             // The relic stands among the run's relics, and in the HUD's relic bar beside the starter relics.
+            RunWorld.RunFrames(() => false, 60);
             Assert.Single(Save.GetCollectedRelics(), r => r.GetRelicDataID() == relics[0].relicData.GetID());
             var bar = (PaginatedRelicCollectionUI)Boot.GetField(Boot.Get<Hud>(), "blessingCollectionUI");
             Assert.Equal(Save.GetCollectedRelics().Select(r => r.GetRelicDataID()), bar.GetComponentsInChildren<RelicIconUI>().Select(icon => icon.CurrentRelicId));
