@@ -147,6 +147,8 @@ namespace Start
             audioSystemData.MusicMixMuteSnapshot = new AudioMixerSnapshot();
             Asset<AssetLoadingData>();
             Asset<FmvPathsData>();
+            // The intro's subtitles, which the player of its scene shows in other languages.
+            Asset<SubtitlesData>();
             Asset<DialogueCollectionData>();
             Asset<BundlesAlwaysLoaded>();
             // The icons of the covenant levels that the run info of the after-run and challenge screens shows.
@@ -396,11 +398,12 @@ namespace Start
             (typeof(ChampionUpgradeScreen), "merchantCharacterUI"),
         };
 
-        /// <summary>The parts of a screen's scene that their owner's object carries itself: a tile that is its own button.</summary>
+        /// <summary>The parts of a screen's scene that their owner's object carries itself: a tile, or a row of the run summary's deck, that is its own button.</summary>
         static readonly HashSet<(Type owner, string field)> OwnObjectParts = new HashSet<(Type, string)>
         {
             (typeof(RunSetupClanSelectionItemUI), "button"),
             (typeof(RunSetupPyreHeartSelectionItemUI), "button"),
+            (typeof(CardSummaryItem), "button"),
         };
 
         /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
@@ -490,6 +493,8 @@ namespace Start
             // The HUD's panels that the first battle's tips outline.
             (typeof(Hud), "lunaCovenUI"),
             (typeof(Hud), "forgePointsUI"),
+            // A unit's health bar, whose preview the second battle's tip outlines.
+            (typeof(CharacterUI), "healthBarUI"),
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
@@ -544,6 +549,12 @@ namespace Start
             { (typeof(MinimapSection), "rightNodeLayout"), new[] { typeof(MinimapNodeMarker) } },
             // A card's row of upgrade icons.
             { (typeof(CardUI), "_cardUpgradeDisplayContainer"), new[] { typeof(CardUpgradeDisplayElement) } },
+            // The HUD's relics toward the true final boss.
+            { (typeof(Hud), "tfbUnlockCollectionUI"), new[] { typeof(RelicIconUI) } },
+            // The run summary's deck, relics and battles.
+            { (typeof(RunSummaryDetailsUI), "cardsLayout"), new[] { typeof(CardSummaryItem) } },
+            { (typeof(RunSummaryDetailsUI), "blessingCollection"), new[] { typeof(RelicIconUI) } },
+            { (typeof(RunSummaryDetailsUI), "battleHistoryLayout"), new[] { typeof(BattleHistoryItem) } },
         };
 
         /// <summary>

@@ -426,8 +426,9 @@ namespace Start
             /// <summary>
             /// The run's score (each battle won, and the gold at each distance), a battle's score
             /// events, the hoard's collection after a battle (which the game screen's scene names)
-            /// and its loot; a room style that the first enemy killed unlocks, in the train
-            /// cosmetics' sort order; the outpost's dialogue that the run's end rolls.
+            /// and its loot; the titan trials' rewards at the three distances, each a relic toward
+            /// the true final boss that the HUD collects; a room style that the first enemy killed
+            /// unlocks, in the train cosmetics' sort order; the outpost's dialogue that the run's end rolls.
             /// </summary>
             static void AfterTheRun(BalanceData balance)
             {
@@ -446,6 +447,16 @@ namespace Start
                     HoardLevels.Add(level);
                 }
                 SetField(balance, "initialDragonsHoardCap", HoardLevels.Count);
+
+                var unlocks = new BalanceData.TrueFinalBossUnlockInfo[3];
+                for (int i = 0; i < unlocks.Length; i++)
+                {
+                    var trial = Listed(Data<TitanTrialRewardData>("TitanTrial" + i));
+                    SetField(trial, "tfbUnlockRelicData", Data<TfbUnlockRelicData>("TitanMark" + i, "{\"nameKey\":\"Titan's Mark\"}"));
+                    unlocks[i] = JsonUtility.FromJson<BalanceData.TrueFinalBossUnlockInfo>("{\"distance\":" + i + "}");
+                    SetField(unlocks[i], "reward", trial);
+                }
+                SetField(balance, "trueFinalBossUnlockInfo", unlocks);
 
                 var fancy = Data<RoomData>("FancyRoom");
                 SetField(GetField(fancy, "unlockData"), "unlockCondition", MetagameSaveData.TrackedValue.KillEnemies);

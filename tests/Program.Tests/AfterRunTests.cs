@@ -66,12 +66,20 @@ namespace Program.Tests
             var screen = WinRun();
             PlayOn(screen);
             Assert.Equal("350", ((TMPro.TextMeshProUGUI)Boot.GetField(screen, "finalScoreStatLabel")).text);
+            var exceptions = ScreenWorld.LoggedExceptions();
 
             RunWorld.Submit(screen, (LansaLix.GameUISelectableButton)Boot.GetField(screen, "runSummaryButton"));
 
             var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
             var details = Boot.GetField(summary, "summaryDetailsUI");
             Assert.Equal("350", ((TMPro.TextMeshProUGUI)Boot.GetField(details, "scoreLabel")).text);
+            // It lists the run's cards (one row a card), its relics and its two battles.
+            var run = (RunAggregateData)Boot.GetField(summary, "runData");
+            Assert.Equal(run.GetCards().Select(card => card.GetCardDataID()).Distinct().OrderBy(id => id),
+                summary.GetComponentsInChildren<CardSummaryItem>().Select(item => item.CardState.GetCardDataID()).OrderBy(id => id));
+            Assert.Equal(new[] { "MainClanRelic", "SubClanRelic" }, summary.GetComponentsInChildren<RelicIconUI>().Select(icon => icon.GetRelicState().GetRelicDataID()).OrderBy(id => id));
+            Assert.Equal(2, summary.GetComponentsInChildren<BattleHistoryItem>().Length);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
             // It covers the game over screen, to which it closes.
             Assert.Equal(ScreenName.RunSummary, RunWorld.Screens.GetTopFullScreen());
         }

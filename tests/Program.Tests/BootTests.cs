@@ -34,6 +34,9 @@ namespace Program.Tests
                 // The battle's managers come with the game screen's scene, not with the boot.
                 Assert.Null(managers.GetCombatManager());
                 Assert.False(managers.AreMainSceneOnlyManagersInitialized());
+                // The HUD holds the three relics toward the true final boss, hidden until their trials are won.
+                var trials = (UnityEngine.Component)Start.Boot.GetField(Start.Boot.Get<Hud>(), "tfbUnlockCollectionUI");
+                Assert.Equal(3, trials.GetComponentsInChildren<RelicIconUI>(true).Count(icon => icon.GetRelicState() != null));
                 // No part of the scene or of the first screen threw on its way up.
                 Assert.Empty(exceptions);
             }

@@ -320,6 +320,43 @@ look
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
+        /// <summary>
+        /// A new player's first run, its first battle won: in the second battle, once the champion
+        /// stands on the floor that the heroes climb to, the battle preview's hint points at a
+        /// hero's health preview.
+        /// </summary>
+        [Fact]
+        public void TheFirstRunsSecondBattleShowsTheHintOnTheBattlePreview()
+        {
+            RunWorld.Start();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            RunWorld.GameState.StartNewRun(RunType.Class, "", autoConfirm: true);
+            RunWorld.ToBattle();
+            RunWorld.WinBattle();
+            // The hints that the first battle showed its player.
+            foreach (OneTimeMessage seen in new[] { OneTimeMessage.PyreIntro, OneTimeMessage.DeploymentPhase, OneTimeMessage.FirstMonsterPlayed, OneTimeMessage.Capacity, OneTimeMessage.EndTurnWithoutPlayingChampion, OneTimeMessage.EnemyMovementIntro })
+                RunWorld.Save.MarkOneTimeMessageComplete(seen);
+            RunWorld.ToBattle();
+
+            string[] printed = ScreenWorld.Typed(@"wait 90
+click BattleIntro/BattleIntroScreen/fightButton
+wait 600
+key Alpha1
+wait 60
+key Return
+wait 300
+click Game/GameScreen/battleHud/endTurnButton
+");
+
+            Assert.True(ScreenWorld.Until(() => RunWorld.Screens.GetScreenActive(ScreenName.Dialog), 1200));
+            Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
+            Assert.True(RunWorld.Save.IsFtueRun);
+            Assert.Equal(1, RunWorld.Save.GetCurrentDistance());
+            var hint = ScreenWorld.Part<List<Dialog>>(RunWorld.Screens.GetScreen(ScreenName.Dialog), "activeDialogStack").Single();
+            Assert.Equal(OneTimeMessage.BattlePreviewIntro.GetLocalizedText(), ScreenWorld.Part<TMPro.TextMeshProUGUI>(hint, "contentLabel").text);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         /// <summary>A new player's boot; the cards that the battle logs as played from now on.</summary>
         static List<string> NewPlayersPlayedCards()
         {

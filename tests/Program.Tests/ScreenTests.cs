@@ -21,6 +21,13 @@ namespace Program.Tests
         public void TheTitleLeadsThroughFirstTimeSettingsAndTheIntroToTheMainMenu()
         {
             ToTitle();
+            // The errors logged, but the server's refused connections (it is down).
+            var errors = new List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (type == LogType.Error && !message.Contains("Cannot connect to destination host"))
+                    errors.Add(message);
+            };
             try
             {
                 ReturningPlayer();
@@ -36,6 +43,8 @@ namespace Program.Tests
                 Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.MainMenu));
                 Assert.True(Save.HasSeenOneTimeMessage(OneTimeMessage.FirstTimeSettings));
                 Assert.True(Save.HasSeenOneTimeMessage(OneTimeMessage.SeenIntroFmv));
+                // The intro's subtitle player had its parts.
+                Assert.Empty(errors);
             }
             finally
             {
