@@ -437,7 +437,7 @@ namespace Start
                 SetField(scoring, "scoresPerCoinsPerLevelCompleted", new[] { 0.5f, 0.5f, 0.5f });
                 SetField(scoring, "maxCoinScore", 1000);
                 foreach (ScoreEvent scoreEvent in Enum.GetValues(typeof(ScoreEvent)))
-                    Add<ScoreEventData>(scoring, "scoreEventData", new ScoreEventData { scoreEvent = scoreEvent });
+                    Add<ScoreEventData>(scoring, "scoreEventData", new ScoreEventData { scoreEvent = scoreEvent, isVictoryEvent = new CompletedBattleRecord { scoreEvent = scoreEvent }.WonBattle() });
 
                 s_battleAssets[(typeof(GameScreen), "dragonsHoardCollectionRewardData")] = Asset<DragonsHoardCollectionRewardData>("HoardCollection");
                 for (int i = 1; i <= 3; i++)

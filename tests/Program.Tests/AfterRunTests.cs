@@ -79,6 +79,8 @@ namespace Program.Tests
                 summary.GetComponentsInChildren<CardSummaryItem>().Select(item => item.CardState.GetCardDataID()).OrderBy(id => id));
             Assert.Equal(new[] { "MainClanRelic", "SubClanRelic" }, summary.GetComponentsInChildren<RelicIconUI>().Select(icon => icon.GetRelicState().GetRelicDataID()).OrderBy(id => id));
             Assert.Equal(2, summary.GetComponentsInChildren<BattleHistoryItem>().Length);
+            // Each battle won shows as won.
+            Assert.All(summary.GetComponentsInChildren<BattleHistoryItem>(), item => Assert.Equal(ScoringData.BATTLE_WON_KEY, ((TMPro.TMP_Text)Boot.GetField(item.ScoreEventUI, "eventLabel")).text));
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
             // It covers the game over screen, to which it closes.
             Assert.Equal(ScreenName.RunSummary, RunWorld.Screens.GetTopFullScreen());
