@@ -656,7 +656,7 @@ namespace Start
                     }
                     continue;
                 }
-                if (field.GetValue(owner) is UnityEngine.Object set && set != null || EmptyParts.Contains((owner.GetType(), field.Name)) || EmptyParts.Contains((field.DeclaringType, field.Name)))
+                if (field.GetValue(owner) is UnityEngine.Object set && set != null || EmptyParts.Contains((field.DeclaringType, field.Name)))
                     continue;
                 if (OwnObjectParts.Contains((owner.GetType(), field.Name)))
                 {

@@ -452,149 +452,35 @@ namespace Ink.Runtime
         }
     }
 
-    /// <summary>A small JSON reader and writer for the compiled story and its saved state.</summary>
+    /// <summary>The compiled story and its saved state as JSON, read with the engine's JSON parser (its numbers as ink's ints and floats).</summary>
     internal static class InkJson
     {
         public static object Read(string text)
         {
             if (text == null)
                 throw new ArgumentNullException(nameof(text));
-            int pos = 0;
-            object value = ReadValue(text, ref pos);
-            SkipSpace(text, ref pos);
-            if (pos != text.Length)
-                throw new FormatException("Unexpected text after JSON value at " + pos);
-            return value;
+            return Plain(new UnityEngine.JsonUtility.Parser(text).ParseDocument());
         }
 
-        static void SkipSpace(string s, ref int pos)
+        static object Plain(object value)
         {
-            while (pos < s.Length && char.IsWhiteSpace(s[pos]))
-                pos++;
-        }
-
-        static object ReadValue(string s, ref int pos)
-        {
-            SkipSpace(s, ref pos);
-            if (pos >= s.Length)
-                throw new FormatException("Unexpected end of JSON");
-            char c = s[pos];
-            if (c == '{')
+            switch (value)
             {
-                Dictionary<string, object> obj = new Dictionary<string, object>();
-                pos++;
-                SkipSpace(s, ref pos);
-                if (pos < s.Length && s[pos] == '}')
-                {
-                    pos++;
-                    return obj;
-                }
-                while (true)
-                {
-                    SkipSpace(s, ref pos);
-                    string key = ReadString(s, ref pos);
-                    SkipSpace(s, ref pos);
-                    Expect(s, ref pos, ':');
-                    obj[key] = ReadValue(s, ref pos);
-                    SkipSpace(s, ref pos);
-                    if (pos < s.Length && s[pos] == ',')
-                    {
-                        pos++;
-                        continue;
-                    }
-                    Expect(s, ref pos, '}');
-                    return obj;
-                }
-            }
-            if (c == '[')
-            {
-                List<object> list = new List<object>();
-                pos++;
-                SkipSpace(s, ref pos);
-                if (pos < s.Length && s[pos] == ']')
-                {
-                    pos++;
+                case UnityEngine.JsonUtility.JsonNumber number:
+                    if (number.Text.IndexOfAny(new[] { '.', 'e', 'E' }) < 0 && int.TryParse(number.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i))
+                        return i;
+                    return float.Parse(number.Text, NumberStyles.Float, CultureInfo.InvariantCulture);
+                case List<object> list:
+                    for (int k = 0; k < list.Count; k++)
+                        list[k] = Plain(list[k]);
                     return list;
-                }
-                while (true)
-                {
-                    list.Add(ReadValue(s, ref pos));
-                    SkipSpace(s, ref pos);
-                    if (pos < s.Length && s[pos] == ',')
-                    {
-                        pos++;
-                        continue;
-                    }
-                    Expect(s, ref pos, ']');
-                    return list;
-                }
+                case Dictionary<string, object> obj:
+                    foreach (string key in obj.Keys.ToList())
+                        obj[key] = Plain(obj[key]);
+                    return obj;
+                default:
+                    return value;
             }
-            if (c == '"')
-                return ReadString(s, ref pos);
-            if (Match(s, ref pos, "true"))
-                return true;
-            if (Match(s, ref pos, "false"))
-                return false;
-            if (Match(s, ref pos, "null"))
-                return null;
-            int start = pos;
-            while (pos < s.Length && "+-0123456789.eE".IndexOf(s[pos]) >= 0)
-                pos++;
-            string number = s.Substring(start, pos - start);
-            if (number.Length == 0)
-                throw new FormatException("Unexpected character '" + c + "' in JSON at " + start);
-            if (number.IndexOfAny(new[] { '.', 'e', 'E' }) < 0 && int.TryParse(number, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i))
-                return i;
-            return float.Parse(number, NumberStyles.Float, CultureInfo.InvariantCulture);
-        }
-
-        static bool Match(string s, ref int pos, string word)
-        {
-            if (string.CompareOrdinal(s, pos, word, 0, word.Length) != 0)
-                return false;
-            pos += word.Length;
-            return true;
-        }
-
-        static void Expect(string s, ref int pos, char c)
-        {
-            if (pos >= s.Length || s[pos] != c)
-                throw new FormatException("Expected '" + c + "' in JSON at " + pos);
-            pos++;
-        }
-
-        static string ReadString(string s, ref int pos)
-        {
-            Expect(s, ref pos, '"');
-            StringBuilder sb = new StringBuilder();
-            while (pos < s.Length)
-            {
-                char c = s[pos++];
-                if (c == '"')
-                    return sb.ToString();
-                if (c != '\\')
-                {
-                    sb.Append(c);
-                    continue;
-                }
-                if (pos >= s.Length)
-                    break;
-                char e = s[pos++];
-                switch (e)
-                {
-                    case 'n': sb.Append('\n'); break;
-                    case 't': sb.Append('\t'); break;
-                    case 'r': sb.Append('\r'); break;
-                    case 'b': sb.Append('\b'); break;
-                    case 'f': sb.Append('\f'); break;
-                    case 'u':
-                        sb.Append((char)int.Parse(s.Substring(pos, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
-                        pos += 4;
-                        break;
-                    default: sb.Append(e); break;
-                }
-            }
-            throw new FormatException("Unterminated string in JSON");
         }
 
         public static string Write(object value)
@@ -622,7 +508,7 @@ namespace Ink.Runtime
                     sb.Append(text.IndexOfAny(new[] { '.', 'E' }) < 0 ? text + ".0" : text);
                     break;
                 case string s:
-                    WriteString(sb, s);
+                    UnityEngine.JsonUtility.WriteString(sb, s);
                     break;
                 case Dictionary<string, object> obj:
                     sb.Append('{');
@@ -632,7 +518,7 @@ namespace Ink.Runtime
                         if (!first)
                             sb.Append(',');
                         first = false;
-                        WriteString(sb, kv.Key);
+                        UnityEngine.JsonUtility.WriteString(sb, kv.Key);
                         sb.Append(':');
                         WriteValue(sb, kv.Value);
                     }
@@ -649,32 +535,9 @@ namespace Ink.Runtime
                     sb.Append(']');
                     break;
                 default:
-                    WriteString(sb, Convert.ToString(value, CultureInfo.InvariantCulture));
+                    UnityEngine.JsonUtility.WriteString(sb, Convert.ToString(value, CultureInfo.InvariantCulture));
                     break;
             }
-        }
-
-        static void WriteString(StringBuilder sb, string s)
-        {
-            sb.Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < ' ')
-                            sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else
-                            sb.Append(c);
-                        break;
-                }
-            }
-            sb.Append('"');
         }
     }
 }

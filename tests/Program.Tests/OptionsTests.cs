@@ -66,6 +66,7 @@ namespace Program.Tests
                 Boot.Unload();
             }
         }
+
         [Fact]
         public void SettingsClickedInTurnInOneTypedSessionEachChangeAndAreKeptForTheNextLaunch()
         {
