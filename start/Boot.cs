@@ -218,8 +218,8 @@ namespace Start
             Add<PopupNotificationManagerScreenSpace>();
             // The HUD, which registers as the loading screen does, with its manager of the rewards
             // that fly to it and its animator of the cards that rewards add or upgrade: parts that
-            // stay loaded, as the boot does.
-            Add<Hud>().gameObject.AddComponent<Canvas>();
+            // stay loaded, as the boot does. Its canvas takes clicks, as a screen scene's does.
+            Add<Hud>().gameObject.AddComponent<Canvas>().gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>();
             Add<FloatingRewardManager>();
             Add<CardAnimator>();
             // The draft screens register once the asset loading manager is there (CanRegister), and
@@ -238,6 +238,11 @@ namespace Start
             Placeholders(Get<CardTrailManager>());
             Placeholders(Get<PopupNotificationManagerScreenSpace>());
             Placeholders(Get<Hud>());
+            // The HUD's buttons answer to their controls' keys, as its scene sets them: the deck's Z,
+            // the minimap's M, the settings' Escape (the key of Settings and of Cancel, which come
+            // together as Escape), the game speed's N, the hoard's H.
+            foreach (var (part, control) in new[] { ("deckButton", InputManager.Controls.Deck), ("minimapButton", InputManager.Controls.Minimap), ("settingsButton", InputManager.Controls.Escape), ("gameSpeedUI", InputManager.Controls.GameSpeedToggle), ("dragonsHoardButton", InputManager.Controls.DragonsHoard) })
+                SetField(((Component)GetField(Get<Hud>(), part)).GetComponent<GameUISelectableButton>(), "inputType", unchecked((int)new CoreSymbol(control.ToString()).m_value));
             Placeholders(Get<FloatingRewardManager>());
             Placeholders(Get<CardAnimator>());
             // The card animator starts cards from the edges of the HUD's rect that it sits in, and

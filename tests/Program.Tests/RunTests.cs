@@ -94,6 +94,42 @@ wait 60
             Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.Cheat));
         }
 
+        /// <summary>
+        /// On the map, with typed lines: the HUD's deck button opens the deck screen, M the
+        /// minimap, Escape the settings, and its game speed button changes the game speed.
+        /// </summary>
+        [Fact]
+        public void TheHudsButtonsAndKeysOpenTheirScreensOnTheMap()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            var exceptions = ScreenWorld.LoggedExceptions();
+
+            string[] output = ScreenWorld.Typed(@"click Hud/deckButton
+wait 60
+look
+key Backspace
+wait 60
+key M
+wait 60
+look
+key M
+wait 60
+key Escape
+wait 60
+look
+key Backspace
+wait 60
+click Hud/gameSpeedUI
+wait 60
+");
+
+            foreach (string screen in new[] { "Deck", "Minimap", "Settings" })
+                Assert.Contains(output, line => line.StartsWith($"[look] screens: {screen}, Hud"));
+            Assert.NotEqual(SaveManager.GameSpeed.Normal, RunWorld.Save.GetActiveGameSpeed());
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         [Fact]
         public void ChoosingARewardNodeOnTheMapGrantsItsGoldOnce()
         {
