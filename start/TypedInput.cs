@@ -15,7 +15,7 @@ namespace Start
     /// The player's hands and eyes: lines of text, read a line at a time on a thread of their own
     /// so that the frames go on, each taken between frames once the line before it has had its
     /// effect, and turned into the input that the engine takes from the devices:
-    /// key NAME, pad BUTTON, click PATH, type TEXT, wait N, look.
+    /// key NAME, hold NAME N (a key, or the mouse on a part), pad BUTTON, click PATH, type TEXT, wait N, look.
     /// </summary>
     public class TypedInput
     {
@@ -65,6 +65,13 @@ namespace Start
             {
                 case "key" when Keys(rest) is KeyCode[] keys:
                     return Press(down => Array.ForEach(keys, key => EngineHost.SetKey(key, down)));
+                case "hold" when rest.LastIndexOf(' ') is int at && at > 0 && int.TryParse(rest.Substring(at + 1), out int count) && count > 0:
+                    if (Keys(rest.Substring(0, at)) is KeyCode[] held)
+                        return Press(down => Array.ForEach(held, key => EngineHost.SetKey(key, down)), count);
+                    if (Find(rest.Substring(0, at)) is GameObject button)
+                        return ClickSteps(button.transform, count);
+                    _output.WriteLine($"[input] no part at {rest.Substring(0, at)}");
+                    return null;
                 case "pad" when typeof(XInputDotNetPure.GamePadButtons).GetField(rest) != null || typeof(XInputDotNetPure.GamePadDPad).GetField(rest) != null:
                     return Press(down => EngineHost.SetGamepadButton(0, rest, down));
                 case "wait" when int.TryParse(rest, out int frames) && frames >= 0:
@@ -99,11 +106,12 @@ namespace Start
             return keys.ToArray();
         }
 
-        /// <summary>A key or button pressed for a frame and let go for the next.</summary>
-        static IEnumerator Press(Action<bool> set)
+        /// <summary>A key or button pressed for a frame (or as many as given) and let go for the next.</summary>
+        static IEnumerator Press(Action<bool> set, int frames = 1)
         {
             set(true);
-            yield return null;
+            for (int i = 0; i < frames; i++)
+                yield return null;
             set(false);
             yield return null;
         }
@@ -119,16 +127,16 @@ namespace Start
                 Boot.Frame();
         }
 
-        static IEnumerator ClickSteps(Component part)
+        static IEnumerator ClickSteps(Component part, int frames = 1)
         {
             var rect = part.GetComponent<RectTransform>() ?? part.gameObject.AddComponent<RectTransform>();
             if (part.GetComponent<UnityEngine.UI.Graphic>() == null)
                 part.gameObject.AddComponent<UnityEngine.UI.Image>();
             EngineHost.SetMousePosition(ScreenMiddle);
-            // A frame over the part, then the press and the release; the part stays under the mouse
-            // though the game moves and sizes it (a hand's card rises as the mouse comes over it),
-            // and art with no width or height is drawn at a plain size.
-            IEnumerator press = Press(down => EngineHost.SetKey(KeyCode.Mouse0, down));
+            // A frame over the part, then the press (held for as many frames as given) and the
+            // release; the part stays under the mouse though the game moves and sizes it (a hand's
+            // card rises as the mouse comes over it), and art with no width or height is drawn at a plain size.
+            IEnumerator press = Press(down => EngineHost.SetKey(KeyCode.Mouse0, down), frames);
             for (bool over = true; over || press.MoveNext(); over = false)
             {
                 if (rect.rect.width <= 0f || rect.rect.height <= 0f)

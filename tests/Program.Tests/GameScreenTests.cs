@@ -360,6 +360,43 @@ click Game/GameScreen/battleHud/endTurnButton
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
+        /// <summary>
+        /// A returning player's first battle, with typed lines: the champion played, the undo
+        /// button held for the balance's hold time (a click alone undoes nothing) restarts the
+        /// turn: the card back in the hand, the energy back, the unit gone from the floor.
+        /// </summary>
+        [Fact]
+        public void HoldingTheUndoButtonRestartsTheTurnWithThePlayedCardBackInTheHand()
+        {
+            ScreenWorld.ToTitle();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ToMainMenu();
+            ScreenWorld.Typed(@"click MainMenu/MainMenuScreen/startRunButton/button
+wait 120
+click MainMenu/MainMenuScreen/startRunOptionsDialog/standardRunOption/playButton
+wait 300
+click RunSetup/RunSetupScreen/ftueCovenantSelectionDialog/buttonCov0
+wait 60
+click RunSetup/RunSetupScreen/startButton
+wait 600
+click RunOpening/RunOpeningScreen/confirmButton
+wait 300
+click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+" + ScreenWorld.FightPastTheFirstTips, 6000);
+            var turn = (Cards.GetNumCardsInHand(), CombatWorld.Player.GetEnergy(), CombatWorld.Monsters.GetNumCharacters());
+            ScreenWorld.Typed("key Alpha1\nwait 60\nkey Return\nwait 300\nclick Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 100\n");
+            Assert.Equal(turn.Item3 + 1, CombatWorld.Monsters.GetNumCharacters());
+
+            string[] printed = ScreenWorld.Typed("hold Game/GameScreen/battleHud/undoTurnButton 90\nwait 300\n");
+
+            Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
+            Assert.Equal(turn, (Cards.GetNumCardsInHand(), CombatWorld.Player.GetEnergy(), CombatWorld.Monsters.GetNumCharacters()));
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         /// <summary>A new player's boot; the cards that the battle logs as played from now on.</summary>
         static List<string> NewPlayersPlayedCards()
         {
