@@ -182,7 +182,7 @@ namespace Start
                 {
                     if (!part.isActiveAndEnabled || part is UnityEngine.UI.Selectable { } selectable && !selectable.IsInteractable() || !seen.Add(part.gameObject))
                         continue;
-                    string text = string.Join(" ", part.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t)));
+                    string text = string.Join(" ", part.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.enabled).Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t)));
                     _output.WriteLine($"[look]   {PathOf(part.transform)}" + (text.Length > 0 ? $" \"{text}\"" : string.Empty));
                 }
                 // The text that the screen shows beside those parts (a story's line).

@@ -302,7 +302,9 @@ look
             Assert.Equal(0, CombatWorld.Heroes.GetNumCharacters());
             Assert.Equal(new[] { "Hud, Map", "Hud, Game", "Hud, Game", "Hud, Draft, Reward, Game" },
                 printed.Where(line => line.StartsWith("[look] screens: ")).Select(line => line.Substring(16)));
-            Assert.Contains(printed, line => line.StartsWith("[look]   HandUI/cardsRoot/CardUI"));
+            // Each card of the hand prints its own name only, a card shown again for another card as well.
+            string[] names = { "Iron Clan Champion", "Guard", "Strike", "Martyr", "Shield" };
+            Assert.All(printed.Where(line => line.StartsWith("[look]   HandUI/cardsRoot/CardUI")), line => Assert.Single(names, name => line.Contains(name)));
             Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
