@@ -28,9 +28,11 @@ namespace DG.Tweening
             return TweenManager.Add(new TweenerCore<Color, Color, ColorOptions>(getter, setter, endValue, duration, TweenMaths.Color));
         }
 
-        /// <summary>Kills the tweens with this target or id; returns how many.</summary>
+        /// <summary>Kills the tweens with this target or id (none for null: a tween of no target stays); returns how many.</summary>
         public static int Kill(object targetOrId, bool complete = false)
         {
+            if (targetOrId == null)
+                return 0;
             return TweenManager.KillWhere(t => t.HasTarget(targetOrId), complete);
         }
     }

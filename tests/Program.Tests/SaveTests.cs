@@ -148,6 +148,21 @@ namespace Program.Tests
             return loaded.Value;
         }
 
+        /// <summary>The window closed (the game saves first); at the next launch the main menu's run dialog offers the run to continue, and the player continues it.</summary>
+        private void QuitAndContinue()
+        {
+            Application.Quit();
+            Assert.True(Frames(() => EngineHost.QuitRequested));
+            RunWorld.Start(dataPath: dataPath);
+            Settle();
+            Assert.True(RunWorld.Save.HasRun(RunType.Class));
+            MainMenuScreen mainMenu = ScreenWorld.ShowMainMenu();
+            TypedInput.Click(ScreenWorld.Part<MainMenuButton>(mainMenu, "startRunButton").Button);
+            Assert.True(mainMenu.IsStartRunOptionsDialogOpen());
+            var dialog = ScreenWorld.Part<StartRunOptionsDialog>(mainMenu, "startRunOptionsDialog");
+            TypedInput.Click(ScreenWorld.Part<ProcessingSpinnerButton>(ScreenWorld.Part<ContinueGameOption>(dialog, "continueGameOption"), "playButton").Button);
+        }
+
         [Fact]
         public void ARunQuitMidwayIsOfferedOnTheMainMenuAndContinuingRestoresIt()
         {
@@ -157,22 +172,9 @@ namespace Program.Tests
             RunWorld.ChooseNode(RunWorld.GoldNode);
             RunWorld.Click(RunWorld.Screen<RewardScreen>(ScreenName.Reward), "collectButton");
             Assert.True(RunWorld.RunFrames(() => !RunWorld.Screens.GetScreenActive(ScreenName.Reward)));
-            Application.Quit();
-            Assert.True(Frames(() => EngineHost.QuitRequested));
-
-            // The next launch: on the main menu, the run dialog offers the run to continue.
-            RunWorld.Start(dataPath: dataPath);
+            QuitAndContinue();
             SaveManager save = RunWorld.Save;
             ScreenManager screens = RunWorld.Screens;
-            Settle();
-            Assert.True(save.HasRun(RunType.Class));
-            screens.ShowScreen(ScreenName.MainMenu);
-            Assert.True(Frames(() => screens.GetScreen(ScreenName.MainMenu) is MainMenuScreen menu && menu.IsInteractable() && !LoadingScreen.IsWorking()));
-            var mainMenu = (MainMenuScreen)screens.GetScreen(ScreenName.MainMenu);
-            TypedInput.Click(ScreenWorld.Part<MainMenuButton>(mainMenu, "startRunButton").Button);
-            Assert.True(mainMenu.IsStartRunOptionsDialogOpen());
-            var dialog = ScreenWorld.Part<StartRunOptionsDialog>(mainMenu, "startRunOptionsDialog");
-            TypedInput.Click(ScreenWorld.Part<ProcessingSpinnerButton>(ScreenWorld.Part<ContinueGameOption>(dialog, "continueGameOption"), "playButton").Button);
 
             Assert.True(Frames(() => screens.GetTopFullScreen() == ScreenName.Map && !LoadingScreen.IsWorking(), 1200));
             Assert.Equal(new[] { "MainClanChampion", "MainClanStarter", "MainClanStarter", "Martyr", "Shield", "SubClanStarter", "SubClanStarter" },
@@ -181,6 +183,39 @@ namespace Program.Tests
             Assert.Equal(0, save.GetCurrentDistance());
             Assert.True(save.GetAllGameData().FindMapNodeData("GoldNode").HasBeenVisited(new RewardState.Location(0, 0, 0), save));
             Assert.Equal(new[] { "MainClanRelic", "SubClanRelic" }, save.GetCollectedRelics().Select(r => r.GetRelicDataID()).OrderBy(id => id));
+        }
+
+        /// <summary>
+        /// A run quit at the player's turn in its first battle, the hand of the turn before discarded,
+        /// and continued: the battle's replay plays its turns again at once, and the hand shows the
+        /// cards held, none of those that the replay discarded.
+        /// </summary>
+        [Fact]
+        public void ABattleQuitAtThePlayersTurnAndContinuedShowsTheCardsHeld()
+        {
+            StartRunWorld();
+            ScreenWorld.ToMainMenu();
+            RunWorld.StartRun();
+            RunWorld.Click(RunWorld.Screen<RunOpeningScreen>(ScreenName.RunOpening), "confirmButton");
+            RunWorld.ToBattle();
+            ScreenWorld.Typed("wait 90\n" + ScreenWorld.FightPastTheFirstTips + @"key Alpha1
+wait 60
+key Return
+wait 300
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+", 6000);
+            QuitAndContinue();
+
+            string[] look = ScreenWorld.Typed("wait 1200\nlook\n");
+            Assert.Equal(5, AllGameManagers.Instance.GetCardManager().GetNumCardsInHand());
+            Assert.Equal(5, look.Count(line => line.StartsWith("[look]   HandUI/cardsRoot/CardUI:")));
         }
 
         /// <summary>Quitting saves the run first (its 100 starting gold and 23 more); in a battle, only the run's time is saved.</summary>

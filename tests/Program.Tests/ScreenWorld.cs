@@ -64,6 +64,12 @@ namespace Program.Tests
         public static MainMenuScreen ToMainMenu()
         {
             ReturningPlayer();
+            return ShowMainMenu();
+        }
+
+        /// <summary>The main menu, once what it shows on arrival has been read and collected.</summary>
+        public static MainMenuScreen ShowMainMenu()
+        {
             Screens.ShowScreen(ScreenName.MainMenu);
             Until(() => Screens.GetScreen(ScreenName.MainMenu) is MainMenuScreen menu && menu.IsInteractable() && !LoadingScreen.IsWorking());
             var menu = (MainMenuScreen)Screens.GetScreen(ScreenName.MainMenu);
