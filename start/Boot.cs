@@ -241,8 +241,7 @@ namespace Start
             // The HUD's buttons answer to their controls' keys, as its scene sets them: the deck's Z,
             // the minimap's M, the settings' Escape (the key of Settings and of Cancel, which come
             // together as Escape), the game speed's N, the hoard's H.
-            foreach (var (part, control) in new[] { ("deckButton", InputManager.Controls.Deck), ("minimapButton", InputManager.Controls.Minimap), ("settingsButton", InputManager.Controls.Escape), ("gameSpeedUI", InputManager.Controls.GameSpeedToggle), ("dragonsHoardButton", InputManager.Controls.DragonsHoard) })
-                SetField(((Component)GetField(Get<Hud>(), part)).GetComponent<GameUISelectableButton>(), "inputType", unchecked((int)new CoreSymbol(control.ToString()).m_value));
+            AnswerTo(Get<Hud>(), ("deckButton", InputManager.Controls.Deck), ("minimapButton", InputManager.Controls.Minimap), ("settingsButton", InputManager.Controls.Escape), ("gameSpeedUI", InputManager.Controls.GameSpeedToggle), ("dragonsHoardButton", InputManager.Controls.DragonsHoard));
             Placeholders(Get<FloatingRewardManager>());
             Placeholders(Get<CardAnimator>());
             // The card animator starts cards from the edges of the HUD's rect that it sits in, and
@@ -442,6 +441,8 @@ namespace Start
             (typeof(RunSetupClanSelectionItemUI), "button"),
             (typeof(RunSetupPyreHeartSelectionItemUI), "button"),
             (typeof(CardSummaryItem), "button"),
+            // A card's canvas holds all that the card shows: the hand hides a card by turning it off.
+            (typeof(CardUI), "cardCanvas"),
         };
 
         /// <summary>The parts of a screen's scene that one field holds and another field uses as well.</summary>
@@ -862,6 +863,8 @@ namespace Start
             { typeof(ChallengeProgressScreen), screen => ChallengeNodes((ChallengeProgressScreen)screen) },
             { typeof(TrainCosmeticsScreen), screen => RoomStyles() },
             { typeof(DragonsHoardScreen), screen => ((List<RewardNodeData>)GetField(screen, "dragonsHoardRewardsNodeList")).AddRange(Content.HoardLevels) },
+            // The battle HUD's undo button answers to the Undo key (U), held as the button is.
+            { typeof(GameScreen), screen => AnswerTo((Component)GetField(screen, "battleHud"), ("undoTurnButton", InputManager.Controls.Undo)) },
             // The height of a story event's choices, for one to four of them.
             { typeof(StoryEventScreen), screen => ((List<float>)GetField(screen, "choiceMinHeight")).AddRange(new[] { 80f, 160f, 240f, 320f }) },
             // The cheat button that the screen copies shows its label; the event cheat lists the run's story events.
@@ -871,6 +874,13 @@ namespace Start
                 SetField(GetField(screen, "_eventCheatDialog"), "_eventData", Shared<AllGameData>().FindMapNodeData("EventNode"));
             } },
         };
+
+        /// <summary>The buttons of a part, by the fields that hold them, each answering to its control as the scene sets it.</summary>
+        static void AnswerTo(Component owner, params (string part, InputManager.Controls control)[] buttons)
+        {
+            foreach (var (part, control) in buttons)
+                SetField(((Component)GetField(owner, part)).GetComponent<GameUISelectableButton>(), "inputType", unchecked((int)new CoreSymbol(control.ToString()).m_value));
+        }
 
         /// <summary>A screen scene holds a canvas with the screen in it, laid out in the canvas's rect.</summary>
         static void LoadScreenScene(Scene scene, LoadSceneMode mode)

@@ -193,10 +193,11 @@ namespace Start
                     string text = string.Join(" ", part.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.enabled).Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t)));
                     _output.WriteLine($"[look]   {PathOf(part.transform)}" + (text.Length > 0 ? $" \"{text}\"" : string.Empty));
                 }
-                // The text that the screen shows beside those parts (a story's line).
+                // The text that the screen shows beside those parts (a story's line); a canvas turned
+                // off draws none of its own (a card that the hand has hidden).
                 foreach (TMPro.TMP_Text shown in Roots(screen).SelectMany(root => root.GetComponentsInChildren<TMPro.TMP_Text>()))
                 {
-                    if (shown.isActiveAndEnabled && !string.IsNullOrWhiteSpace(shown.text) && !seen.Any(part => shown.transform.IsChildOf(part.transform)))
+                    if (shown.isActiveAndEnabled && shown.GetComponentsInParent<Canvas>().All(canvas => canvas.enabled) && !string.IsNullOrWhiteSpace(shown.text) && !seen.Any(part => shown.transform.IsChildOf(part.transform)))
                         _output.WriteLine($"[look]   text {PathOf(shown.transform)} \"{shown.text}\"");
                 }
                 if (screen.DoesBlockInteractions())

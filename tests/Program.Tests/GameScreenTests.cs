@@ -363,12 +363,12 @@ click Game/GameScreen/battleHud/endTurnButton
         }
 
         /// <summary>
-        /// A returning player's first battle, with typed lines: the champion played, the undo
-        /// button held for the balance's hold time (a click alone undoes nothing) restarts the
-        /// turn: the card back in the hand, the energy back, the unit gone from the floor.
+        /// A returning player's first battle, with typed lines: the champion played, the Undo key
+        /// held for the balance's hold time (a press alone undoes nothing) restarts the turn: the
+        /// card back in the hand, the energy back, the unit gone from the floor.
         /// </summary>
         [Fact]
-        public void HoldingTheUndoButtonRestartsTheTurnWithThePlayedCardBackInTheHand()
+        public void HoldingUndoRestartsTheTurnWithThePlayedCardBackInTheHand()
         {
             ScreenWorld.ToTitle();
             List<string> exceptions = ScreenWorld.LoggedExceptions();
@@ -392,7 +392,7 @@ wait 600
             ScreenWorld.Typed("key Alpha1\nwait 60\nkey Return\nwait 300\nclick Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 100\n");
             Assert.Equal(turn.Item3 + 1, CombatWorld.Monsters.GetNumCharacters());
 
-            string[] printed = ScreenWorld.Typed("hold Game/GameScreen/battleHud/undoTurnButton 90\nwait 300\n");
+            string[] printed = ScreenWorld.Typed("hold U 90\nwait 300\n");
 
             Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
             Assert.Equal(turn, (Cards.GetNumCardsInHand(), CombatWorld.Player.GetEnergy(), CombatWorld.Monsters.GetNumCharacters()));

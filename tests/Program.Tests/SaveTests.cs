@@ -216,6 +216,7 @@ wait 700
             string[] look = ScreenWorld.Typed("wait 1200\nlook\n");
             Assert.Equal(5, AllGameManagers.Instance.GetCardManager().GetNumCardsInHand());
             Assert.Equal(5, look.Count(line => line.StartsWith("[look]   HandUI/cardsRoot/CardUI:")));
+            Assert.DoesNotContain(look, line => line.StartsWith("[look]   text HandUI/cardsRoot/"));
         }
 
         /// <summary>Quitting saves the run first (its 100 starting gold and 23 more); in a battle, only the run's time is saved.</summary>
