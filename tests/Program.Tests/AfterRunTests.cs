@@ -98,17 +98,7 @@ namespace Program.Tests
             ScreenWorld.ToTitle();
             var exceptions = ScreenWorld.LoggedExceptions();
             ScreenWorld.ToMainMenu();
-            ScreenWorld.Typed(@"click MainMenu/MainMenuScreen/startRunButton/button
-wait 120
-click MainMenu/MainMenuScreen/startRunOptionsDialog/standardRunOption/playButton
-wait 300
-click RunSetup/RunSetupScreen/ftueCovenantSelectionDialog/buttonCov0
-wait 60
-click RunSetup/RunSetupScreen/startButton
-wait 600
-click RunOpening/RunOpeningScreen/confirmButton
-wait 300
-");
+            ScreenWorld.Typed(ScreenWorld.StandardRunToTheMap);
             string runId = RunWorld.Save.GetRunId();
 
             // The battle's first tips are clicked away; at the player's turn, the pause menu's abandon, confirmed.

@@ -373,17 +373,7 @@ click Game/GameScreen/battleHud/endTurnButton
             ScreenWorld.ToTitle();
             List<string> exceptions = ScreenWorld.LoggedExceptions();
             ScreenWorld.ToMainMenu();
-            ScreenWorld.Typed(@"click MainMenu/MainMenuScreen/startRunButton/button
-wait 120
-click MainMenu/MainMenuScreen/startRunOptionsDialog/standardRunOption/playButton
-wait 300
-click RunSetup/RunSetupScreen/ftueCovenantSelectionDialog/buttonCov0
-wait 60
-click RunSetup/RunSetupScreen/startButton
-wait 600
-click RunOpening/RunOpeningScreen/confirmButton
-wait 300
-click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+            ScreenWorld.Typed(ScreenWorld.StandardRunToTheMap + @"click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
 wait 60
 click Dialog/DialogScreen/dialogPrefab(Clone)/button1
 wait 600

@@ -105,6 +105,19 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>The typed lines that lead from the main menu to the map: a standard run, its first covenant, started and its opening confirmed.</summary>
+        public const string StandardRunToTheMap = @"click MainMenu/MainMenuScreen/startRunButton/button
+wait 120
+click MainMenu/MainMenuScreen/startRunOptionsDialog/standardRunOption/playButton
+wait 300
+click RunSetup/RunSetupScreen/ftueCovenantSelectionDialog/buttonCov0
+wait 60
+click RunSetup/RunSetupScreen/startButton
+wait 600
+click RunOpening/RunOpeningScreen/confirmButton
+wait 300
+";
+
         /// <summary>The typed lines that lead from the battle's intro, once open, to the player's turn: the fight, and the battle's first tips clicked away.</summary>
         public const string FightPastTheFirstTips = @"click BattleIntro/BattleIntroScreen/fightButton
 wait 900
