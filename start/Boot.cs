@@ -181,6 +181,9 @@ namespace Start
             // The story event's choices, by the keys that their text in the master story makes.
             foreach (var (key, text) in new[] { ("EventChoice_Wreck_Salvage", "Salvage the wreck"), ("EventChoice_Wreck_Leave", "Leave it be") })
                 languages.mSource.AddTerm(key, eTermType.Text, false).Languages = new[] { text };
+            // A unit's stats: the number alone.
+            foreach (string key in new[] { "CharacterUI_Health", "CharacterUI_Attack" })
+                languages.mSource.AddTerm(key, eTermType.Text, false).Languages = new[] { "{0}" };
             EngineHost.RegisterAsset("I2Languages", languages);
 
             // The boot scene, in the order its objects start. Everything is deserialized before
@@ -524,6 +527,9 @@ namespace Start
             { (typeof(MainMenuScreen), "dialogueSecondButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.GatheringAtThePyre}}}" },
             { (typeof(MainMenuScreen), "dialogueThirdButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.TheDistantCliffs}}}" },
             { (typeof(MainMenuScreen), "dialogueFourthButton"), $"{{\"dialogueSlotType\":{(int)DialogueSlotType.AChanceEncounter}}}" },
+            // A unit's health and attack, shown in its health bar and its ability display.
+            { (typeof(CharacterUI), "healthBarUI"), "{\"healthStandardKey\":\"CharacterUI_Health\"}" },
+            { (typeof(CharacterUI), "primaryAbilityDisplay"), "{\"attackStandardKey\":\"CharacterUI_Attack\"}" },
         };
 
         /// <summary>The parts of a screen's scene that the screen lays out by their rect.</summary>

@@ -31,6 +31,7 @@ namespace Start
                 Battles(balance.GetRunData(), clanUnits);
                 Map(balance.GetRunData());
                 Merchant();
+                Equipment();
                 Endless();
                 AfterTheRun(balance);
                 Menus(balance);
@@ -342,6 +343,22 @@ namespace Start
                 var character = Asset<MerchantCharacterData>("Merchant");
                 character.greetings.Add(new MerchantCharacterData.MerchantChatter { dialogue = "Welcome aboard." });
                 SetField(merchant, "characterData", character);
+            }
+
+            /// <summary>
+            /// An equipment card of the main clan that the merchant sells: dropped on a friendly unit,
+            /// it attaches to it and gives it its upgrade's attack and health.
+            /// </summary>
+            static void Equipment()
+            {
+                var upgrade = Upgrade("LongswordUpgrade", "{\"upgradeTitleKey\":\"Longsword\",\"bonusDamage\":4,\"bonusHP\":4}");
+                CardData card = Card("Longsword", $"{{\"nameKey\":\"Longsword\",\"cost\":1,\"cardType\":{(int)CardType.Equipment},\"targetsRoom\":true,\"effects\":[{{\"effectStateName\":\"CardEffectAttachEquipment\",\"targetMode\":{(int)TargetMode.DropTargetCharacter},\"targetTeamType\":{(int)Team.Type.Monsters}}}]}}", s_data.FindClassData("MainClan"), CollectableRarity.Uncommon);
+                SetField(card.GetEffects()[0], "paramCardUpgradeData", upgrade);
+                var good = Data<CardRewardData>("LongswordReward");
+                SetField(good, "_cardData", card);
+                SetField(good, "costs", new[] { 30 });
+                var goods = (ICollection<MerchantRewardData>)GetField(s_data.FindMapNodeData("Merchant"), "rewards");
+                goods.Add(new MerchantRewardData(Listed(good), null, true));
             }
 
             /// <summary>The merchant's content prefab: its goods' row with one slot to copy, two service slots, and its character.</summary>

@@ -389,6 +389,45 @@ wait 600
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
+        /// <summary>
+        /// A returning player's run: the equipment card bought from the merchant, drawn in the
+        /// first battle, is refused on a floor with no unit (the hand's message, the energy and
+        /// the card kept), and played on the champion, whose attack and health `look` shows raised.
+        /// </summary>
+        [Fact]
+        public void AnEquipmentCardBoughtFromTheMerchantIsRefusedWithNoUnitAndRaisesTheChampionsStats()
+        {
+            ScreenWorld.ToTitle();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ToMainMenu();
+            ScreenWorld.Typed(ScreenWorld.StandardRunToTheMap + "click Map/MapScreen/sectionsRoot/MapSection[0]/leftMapNodes0\nwait 300\n");
+            var good = ((Component)ScreenWorld.Screens.GetScreen(ScreenName.Merchant)).GetComponentsInChildren<MerchantGoodDetailsUI>().Single(g => g.GoodState.RewardData.GetID() == "LongswordReward");
+            TypedInput.Click(good.SelectableUI.component);
+            ScreenWorld.Typed(@"click Merchant/MerchantScreen/contentRoot/MerchantContent(Clone)/backButton
+wait 300
+click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+" + ScreenWorld.FightPastTheFirstTips + ScreenWorld.ChampionPlayedAndTheTurnEnded + @"wait 200
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 300
+", 8000);
+            int sword = Hand.GetCardUIList().FindIndex(card => Id(card.GetCardState()) == "Longsword") + 1;
+            int energy = CombatWorld.Player.GetEnergy();
+
+            string[] refused = ScreenWorld.Typed($"key PageUp\nwait 60\nkey Alpha{sword}\nwait 30\nkey Return\nwait 30\nlook\n");
+            Assert.Contains("[look]   text HandUI/selectionErrorMessage \"SelectionError_InvalidTarget\"", refused);
+            Assert.Equal(energy, CombatWorld.Player.GetEnergy());
+            Assert.Contains(Hand.GetCardUIList(), card => Id(card.GetCardState()) == "Longsword");
+
+            string[] played = ScreenWorld.Typed($"key PageDown\nwait 60\nkey Alpha{sword}\nwait 30\nkey Return\nwait 300\nlook\n");
+            Assert.Equal(energy - 1, CombatWorld.Player.GetEnergy());
+            // The champion's attack and health, as look prints them, each 4 more.
+            Assert.Equal(Stats(refused).Select(stat => stat + 4), Stats(played));
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         /// <summary>A new player's boot; the cards that the battle logs as played from now on.</summary>
         static List<string> NewPlayersPlayedCards()
         {
@@ -403,5 +442,9 @@ wait 600
         }
 
         static string Id(CardState card) => card.GetCardDataID();
+
+        /// <summary>The attack and health of the champion (the bottom floor's first unit) that look printed.</summary>
+        static int[] Stats(string[] printed) => new[] { "primaryAbilityDisplay/abilityLabel", "healthBarUI/currentHealthText" }
+            .Select(part => int.Parse(printed.Single(line => line.StartsWith("[look]   text Room(Clone)[0]/Character(Clone)[0]/CharacterUI/" + part)).Split('"')[1])).ToArray();
     }
 }

@@ -129,6 +129,19 @@ click Dialog/DialogScreen/dialogPrefab(Clone)/button1
 wait 120
 ";
 
+        /// <summary>The typed lines that play the champion, the hand's first card, at the battle's deployment and end the turn, each tip that follows closed.</summary>
+        public const string ChampionPlayedAndTheTurnEnded = @"key Alpha1
+wait 60
+key Return
+wait 300
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+";
+
         /// <summary>The typed lines that end the run from the pause menu at the player's turn (its abandon, confirmed).</summary>
         public const string AbandonFromThePauseMenu = @"pad Start
 wait 60
