@@ -373,6 +373,8 @@ namespace Start
             { (typeof(Dialog), "transition"), typeof(ScreenFadeTransition) },
             { (typeof(UIScreen), "screenTransition"), typeof(ScreenFadeTransition) },
             { (typeof(GameModeOptionsDialog), "screenTransition"), typeof(ScreenFadeTransition) },
+            // A floor's attachment is a button of the game's, whose clicks the hand hears.
+            { (typeof(TrainRoomAttachmentDisplay), "selectable"), typeof(LansaLix.GameUISelectableButton) },
         };
 
         /// <summary>The prefabs that a screen's scene references: a template (kept inactive) of the game's class that the field names.</summary>
@@ -1077,8 +1079,19 @@ namespace Start
             Beside<PopupNotificationManager>(screen);
             foreach (Component part in s_scene.Skip(firstPart).ToList())
                 Wire(part);
+            // The hand of the floors' room abilities (its one card), in the hand's canvas; its selection behaviour is the hand's.
+            SetField(Get<HandUI>(), "roomAbilitySelectionBehavior", New<RoomAbilityHandUI>(Get<HandUI>().transform).GetSelectionBehaviour());
             foreach (Component part in parts.Append(Get<HandUI>()).Append(Get<PopupNotificationManager>()))
                 Placeholders(part);
+            // A floor's attachment shows on the room UI's display: its button, in a canvas that takes
+            // clicks, tells the hand of the floor's room ability, and the ability's state shows beside it.
+            foreach (TrainRoomAttachmentDisplay display in Get<RoomUI>().GetComponentsInChildren<TrainRoomAttachmentDisplay>(true))
+            {
+                GameObject button = ((Component)GetField(display, "selectable")).gameObject;
+                SetField(button.AddComponent<RoomAttachmentIconUI>(), "attachmentDisplay", display);
+                button.AddComponent<UnityEngine.UI.GraphicRaycaster>();
+                New<UnitAbilityUI>(button.transform);
+            }
 
             CameraControls camera = Get<CameraControls>();
             Placeholders(camera);

@@ -31,6 +31,7 @@ namespace Start
                 Battles(balance.GetRunData(), clanUnits);
                 Map(balance.GetRunData());
                 Merchant();
+                RoomCard();
                 Endless();
                 AfterTheRun(balance);
                 Menus(balance);
@@ -342,6 +343,25 @@ namespace Start
                 var character = Asset<MerchantCharacterData>("Merchant");
                 character.greetings.Add(new MerchantCharacterData.MerchantChatter { dialogue = "Welcome aboard." });
                 SetField(merchant, "characterData", character);
+            }
+
+            /// <summary>
+            /// A room card among the merchant's goods: played on a floor, it attaches there, and its
+            /// room ability, used from the floor, gives the units on that floor armor (then cools down for two turns).
+            /// </summary>
+            static void RoomCard()
+            {
+                // The ability's marker status, whose icon the floor's tooltip of the ability shows.
+                Add<StatusEffectData>(Get<StatusEffectManager>().GetAllStatusEffectsData(), "statusEffectData", Status("unit_ability", "StatusEffectUnitAbilityState", "{\"hidden\":true}"));
+                CardData ability = Card("Muster", $"{{\"nameKey\":\"Muster\",\"cost\":0,\"cardType\":{(int)CardType.Spell},\"isRoomAbility\":true,\"targetless\":true,\"cooldownAfterActivated\":2,\"effects\":[{{\"effectStateName\":\"CardEffectAddStatusEffect\",\"targetMode\":{(int)TargetMode.Room},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":2}}]}}]}}", null, CollectableRarity.Common);
+                CardUpgradeData attachment = Upgrade("BarracksUpgrade", "{\"upgradeTitleKey\":\"Barracks\"}");
+                SetField(attachment, "roomAbilityUpgrade", ability);
+                CardData card = Card("Barracks", $"{{\"nameKey\":\"Barracks\",\"cost\":1,\"cardType\":{(int)CardType.TrainRoomAttachment},\"targetsRoom\":true,\"effects\":[{{\"effectStateName\":\"CardEffectAttachTrainRoomAttachment\",\"targetTeamType\":{(int)Team.Type.Monsters}}}]}}", null, CollectableRarity.Common);
+                SetField(((IList<CardEffectData>)GetField(card, "effects"))[0], "paramCardUpgradeData", attachment);
+                var good = Data<CardRewardData>("BarracksReward");
+                SetField(good, "_cardData", card);
+                SetField(good, "costs", new[] { 30 });
+                ((ICollection<MerchantRewardData>)GetField(s_data.FindMapNodeData("Merchant"), "rewards")).Add(new MerchantRewardData(Listed(good), null, true));
             }
 
             /// <summary>The merchant's content prefab: its goods' row with one slot to copy, two service slots, and its character.</summary>

@@ -389,6 +389,48 @@ wait 600
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
+        /// <summary>
+        /// A returning player's room card, bought from the merchant and drawn in the first battle:
+        /// taken up on the pyre's floor it is refused with the game's message, nothing spent; played
+        /// on the bottom floor it shows there as the floor's attachment, whose room ability, clicked,
+        /// gives the floor's units 2 armor and cools down for two turns.
+        /// </summary>
+        [Fact]
+        public void ARoomCardPlayedOnAFloorGivesItsRoomAbilityThatTheFloorUses()
+        {
+            ScreenWorld.ToTitle();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ToMainMenu();
+            ScreenWorld.Typed(ScreenWorld.StandardRunToTheMap + @"click Map/MapScreen/sectionsRoot/MapSection[0]/leftMapNodes0
+wait 300
+click Merchant/MerchantScreen/contentRoot/MerchantContent(Clone)/HorizontalLayoutGroup/MerchantGoodDetailsUI/BuyButton
+wait 120
+click Merchant/MerchantScreen/contentRoot/MerchantContent(Clone)/backButton
+wait 300
+click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+" + ScreenWorld.FightPastTheFirstTips + ScreenWorld.ChampionToTheSecondTurn + @"click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+", 9000);
+            int energy = CombatWorld.Player.GetEnergy();
+
+            string[] refused = ScreenWorld.Typed("click PyreRoom(Clone)/SpawnPointUI (0,0)[1]/selectable\nwait 100\nkey Alpha2\nwait 30\nlook\n");
+            Assert.Contains("[look]   text HandUI/selectionErrorMessage \"SelectionError_TrainRoomRoomFurnace\"", refused);
+            Assert.Equal((5, energy), (Cards.GetNumCardsInHand(), CombatWorld.Player.GetEnergy()));
+
+            string[] attached = ScreenWorld.Typed("click Room(Clone)[0]/SpawnPointUI (0,0)[1]/selectable\nwait 100\nkey Alpha2\nwait 30\nkey Return\nwait 300\nlook\n");
+            Assert.Contains("[look]   RoomUI/trainRoomAttachmentDisplays0/selectable", attached);
+            Assert.Equal("Barracks", CombatWorld.Rooms.GetRoom(0).Attachments.Single().CardState.GetCardDataID());
+
+            string[] used = ScreenWorld.Typed("click RoomUI/trainRoomAttachmentDisplays0/selectable\nwait 300\nlook\n");
+            Assert.Contains("[look]   RoomUI/trainRoomAttachmentDisplays0/selectable \"2\"", used);
+            Assert.Contains("[look]   text Room(Clone)[0]/Character(Clone)[0]/CharacterUI/healthBarUI/armorText \"2\"", used);
+            Assert.DoesNotContain(refused.Concat(attached).Concat(used), line => line.StartsWith("[input]"));
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         /// <summary>A new player's boot; the cards that the battle logs as played from now on.</summary>
         static List<string> NewPlayersPlayedCards()
         {

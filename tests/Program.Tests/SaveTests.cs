@@ -198,17 +198,7 @@ namespace Program.Tests
             RunWorld.StartRun();
             RunWorld.Click(RunWorld.Screen<RunOpeningScreen>(ScreenName.RunOpening), "confirmButton");
             RunWorld.ToBattle();
-            ScreenWorld.Typed("wait 90\n" + ScreenWorld.FightPastTheFirstTips + @"key Alpha1
-wait 60
-key Return
-wait 300
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 100
-click Game/GameScreen/battleHud/endTurnButton
-wait 700
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 100
-click Game/GameScreen/battleHud/endTurnButton
+            ScreenWorld.Typed("wait 90\n" + ScreenWorld.FightPastTheFirstTips + ScreenWorld.ChampionToTheSecondTurn + @"click Game/GameScreen/battleHud/endTurnButton
 wait 700
 ", 6000);
             QuitAndContinue();

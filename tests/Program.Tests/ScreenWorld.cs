@@ -129,6 +129,19 @@ click Dialog/DialogScreen/dialogPrefab(Clone)/button1
 wait 120
 ";
 
+        /// <summary>The typed lines that play the champion at the battle's first turn, past its first tips, on the bottom floor and end the turn, each tip that follows clicked away: to the player's second turn.</summary>
+        public const string ChampionToTheSecondTurn = @"key Alpha1
+wait 60
+key Return
+wait 300
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+";
+
         /// <summary>The typed lines that end the run from the pause menu at the player's turn (its abandon, confirmed).</summary>
         public const string AbandonFromThePauseMenu = @"pad Start
 wait 60
