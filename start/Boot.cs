@@ -1004,6 +1004,12 @@ namespace Start
             });
             SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
             PointPartsAtTheirOwner(unit);
+            // The unit's ability icon is on its ability's panel, which shows while the unit has an
+            // ability: a selectable in a canvas that takes clicks, as a spawn point's area is.
+            var abilityIcon = (Component)GetField(characterUI, "unitAbilityIconUI");
+            abilityIcon.transform.SetParent(((GameObject)GetField(GetField(characterUI, "unitAbilityUI"), "unitAbilityParentGameObject")).transform);
+            abilityIcon.gameObject.AddComponent<LansaLix.GameUISelectable>();
+            abilityIcon.gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>();
             s_battleAssets[(typeof(HeroManager), "defaultCharacterPrefab")] = unit;
             s_battleAssets[(typeof(MonsterManager), "defaultCharacterPrefab")] = unit;
             // The art that a unit without art of its own shows: the blank unit's.
@@ -1079,6 +1085,14 @@ namespace Start
                 Wire(part);
             foreach (Component part in parts.Append(Get<HandUI>()).Append(Get<PopupNotificationManager>()))
                 Placeholders(part);
+
+            // The hand of a unit's ability, in the hand's canvas: the card that a unit's ability
+            // icon plays, through the hand's selection of abilities.
+            New<UnitAbilityHandUI>(Get<HandUI>().transform, hand =>
+            {
+                UnityEngine.Object.DestroyImmediate(((Component)GetField(hand, "selectionBehaviour")).gameObject);
+                SetField(hand, "selectionBehaviour", GetField(Get<HandUI>(), "unitAbilitySelectionBehavior"));
+            });
 
             CameraControls camera = Get<CameraControls>();
             Placeholders(camera);

@@ -31,6 +31,7 @@ namespace Start
                 Battles(balance.GetRunData(), clanUnits);
                 Map(balance.GetRunData());
                 Merchant();
+                UnitAbility();
                 Endless();
                 AfterTheRun(balance);
                 Menus(balance);
@@ -342,6 +343,25 @@ namespace Start
                 var character = Asset<MerchantCharacterData>("Merchant");
                 character.greetings.Add(new MerchantCharacterData.MerchantChatter { dialogue = "Welcome aboard." });
                 SetField(merchant, "characterData", character);
+            }
+
+            /// <summary>
+            /// A unit's ability: the merchant's Sentry braces itself, gaining 3 armor, then waits out
+            /// a cooldown of three turns. The ability is a spell marked as a unit ability, which the
+            /// unit's icon plays; the common data, whose triggers every unit with an ability gets,
+            /// sets the cooldown when the ability is used; the marker and cooldown statuses that the
+            /// game's rules read are on the status effects' list (hidden: the icon shows them).
+            /// </summary>
+            static void UnitAbility()
+            {
+                Add<StatusEffectData>(Get<StatusEffectManager>().GetAllStatusEffectsData(), "statusEffectData", new[]
+                {
+                    Status("unit_ability", "StatusEffectUnitAbilityState", "{\"hidden\":true}"),
+                    Status("cooldown", "StatusEffectCooldownState", "{\"hidden\":true,\"removeStackAtEndOfTurn\":true}"),
+                });
+                JsonUtility.FromJsonOverwrite($"{{\"commonTriggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnOwnAbilityActivated},\"effects\":[{{\"effectStateName\":\"CardEffectResetCooldown\",\"targetMode\":{(int)TargetMode.Self}}}]}}]}}", Asset<UnitAbilityCommonData>());
+                CardData brace = Card("Brace", $"{{\"nameKey\":\"Brace\",\"cardType\":{(int)CardType.Spell},\"targetless\":true,\"isUnitAbility\":true,\"cooldownAfterActivated\":3,\"effects\":[{{\"effectStateName\":\"CardEffectAddStatusEffect\",\"targetMode\":{(int)TargetMode.Self},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":3}}]}}]}}", null, CollectableRarity.Common);
+                SetField(s_data.FindCharacterData("Sentry"), "unitAbility", brace);
             }
 
             /// <summary>The merchant's content prefab: its goods' row with one slot to copy, two service slots, and its character.</summary>

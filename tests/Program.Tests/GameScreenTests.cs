@@ -403,5 +403,61 @@ wait 600
         }
 
         static string Id(CardState card) => card.GetCardDataID();
+
+        /// <summary>
+        /// A returning player's battle, with typed lines: the Sentry bought from the merchant and
+        /// played shows its ability's icon, which look lists; a click on it plays the ability
+        /// (Brace: the Sentry gains 3 armor), and the icon shows the cooldown that follows.
+        /// </summary>
+        [Fact]
+        public void AUnitsAbilityIconPlaysItsAbilityOnAClick()
+        {
+            ScreenWorld.ToTitle();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            ScreenWorld.ToMainMenu();
+            // The tips that the first run showed its player.
+            foreach (OneTimeMessage seen in new[] { OneTimeMessage.PyreIntro, OneTimeMessage.DeploymentPhase, OneTimeMessage.FirstMonsterPlayed, OneTimeMessage.Capacity, OneTimeMessage.EndTurnWithoutPlayingChampion, OneTimeMessage.EnemyMovementIntro, OneTimeMessage.BattlePreviewIntro })
+                ScreenWorld.Save.MarkOneTimeMessageComplete(seen);
+            var played = new List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (message.StartsWith("Played card "))
+                    played.Add(message.Split(' ')[2]);
+            };
+            string[] hand = ScreenWorld.Typed(ScreenWorld.StandardRunToTheMap + @"click Map/MapScreen/sectionsRoot/MapSection[0]/leftMapNodes0
+wait 300
+click Merchant/MerchantScreen/contentRoot/MerchantContent(Clone)/HorizontalLayoutGroup/MerchantGoodDetailsUI/BuyButton
+wait 120
+click Merchant/MerchantScreen/contentRoot/MerchantContent(Clone)/backButton
+wait 300
+click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+click BattleIntro/BattleIntroScreen/fightButton
+wait 900
+key Alpha1
+wait 60
+key Return
+wait 300
+click Game/GameScreen/battleHud/endTurnButton
+wait 900
+look
+", 9000);
+            // The Sentry's card, at its place in the hand that look prints, is played on the floor; the ability's tip is read.
+            string sentry = hand.Single(line => line.StartsWith("[look]   HandUI/cardsRoot/CardUI") && line.Contains("\"Sentry"));
+            int place = int.Parse(sentry.Substring(sentry.IndexOf('[', 10) + 1, 1));
+            string[] fielded = ScreenWorld.Typed($"key Alpha{place + 1}\nwait 20\nkey Return\nwait 300\nclick Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 120\nlook\n");
+            string icon = fielded.Single(line => line.EndsWith("/unitAbilityUI/unitAbilityParentGameObject/unitAbilityIconUI")).Substring("[look]   ".Length);
+            string unit = icon.Substring(0, icon.IndexOf("/CharacterUI/"));
+
+            string[] printed = ScreenWorld.Typed($"click {icon}\nwait 300\nlook\n");
+
+            Assert.DoesNotContain(hand.Concat(fielded).Concat(printed), line => line.StartsWith("[input]"));
+            Assert.Equal(new[] { "MainClanChampion", "Sentry", "Brace" }, played.Distinct());
+            Assert.Contains($"[look]   text {unit}/CharacterUI/healthBarUI/armorText \"3\"", printed);
+            Assert.Contains($"[look]   text {unit}/CharacterUI/unitAbilityUI/unitAbilityCooldownTextAmount \"3\"", printed);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
     }
 }
