@@ -1012,6 +1012,12 @@ namespace Start
             });
             SetField(unit.AddComponent<CharacterState>(), "charUI", characterUI);
             PointPartsAtTheirOwner(unit);
+            // The unit's ability icon is on its ability's panel, which shows while the unit has an
+            // ability: a selectable in a canvas that takes clicks, as a spawn point's area is.
+            var abilityIcon = (Component)GetField(characterUI, "unitAbilityIconUI");
+            abilityIcon.transform.SetParent(((GameObject)GetField(GetField(characterUI, "unitAbilityUI"), "unitAbilityParentGameObject")).transform);
+            abilityIcon.gameObject.AddComponent<LansaLix.GameUISelectable>();
+            abilityIcon.gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>();
             s_battleAssets[(typeof(HeroManager), "defaultCharacterPrefab")] = unit;
             s_battleAssets[(typeof(MonsterManager), "defaultCharacterPrefab")] = unit;
             // The art that a unit without art of its own shows: the blank unit's.
@@ -1085,7 +1091,9 @@ namespace Start
             Beside<PopupNotificationManager>(screen);
             foreach (Component part in s_scene.Skip(firstPart).ToList())
                 Wire(part);
-            // The hand of the floors' room abilities (its one card), in the hand's canvas; its selection behaviour is the hand's.
+            // The hands of a unit's ability and of the floors' room abilities (each its one card), in
+            // the hand's canvas; their selection behaviours are the hand's.
+            SetField(Get<HandUI>(), "unitAbilitySelectionBehavior", New<UnitAbilityHandUI>(Get<HandUI>().transform).GetSelectionBehaviour());
             SetField(Get<HandUI>(), "roomAbilitySelectionBehavior", New<RoomAbilityHandUI>(Get<HandUI>().transform).GetSelectionBehaviour());
             foreach (Component part in parts.Append(Get<HandUI>()).Append(Get<PopupNotificationManager>()))
                 Placeholders(part);

@@ -31,6 +31,7 @@ namespace Start
                 Battles(balance.GetRunData(), clanUnits);
                 Map(balance.GetRunData());
                 Merchant();
+                UnitAbility();
                 Equipment();
                 RoomCard();
                 Endless();
@@ -347,6 +348,25 @@ namespace Start
             }
 
             /// <summary>
+            /// A unit's ability: the merchant's Sentry braces itself, gaining 3 armor, then waits out
+            /// a cooldown of three turns. The ability is a spell marked as a unit ability, which the
+            /// unit's icon plays; the common data, whose triggers every unit with an ability gets,
+            /// sets the cooldown when the ability is used; the marker and cooldown statuses that the
+            /// game's rules read are on the status effects' list (hidden: the icon shows them).
+            /// </summary>
+            static void UnitAbility()
+            {
+                Add<StatusEffectData>(Get<StatusEffectManager>().GetAllStatusEffectsData(), "statusEffectData", new[]
+                {
+                    Status("unit_ability", "StatusEffectUnitAbilityState", "{\"hidden\":true}"),
+                    Status("cooldown", "StatusEffectCooldownState", "{\"hidden\":true,\"removeStackAtEndOfTurn\":true}"),
+                });
+                JsonUtility.FromJsonOverwrite($"{{\"commonTriggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnOwnAbilityActivated},\"effects\":[{{\"effectStateName\":\"CardEffectResetCooldown\",\"targetMode\":{(int)TargetMode.Self}}}]}}]}}", Asset<UnitAbilityCommonData>());
+                CardData brace = Card("Brace", $"{{\"nameKey\":\"Brace\",\"cardType\":{(int)CardType.Spell},\"targetless\":true,\"isUnitAbility\":true,\"cooldownAfterActivated\":3,\"effects\":[{{\"effectStateName\":\"CardEffectAddStatusEffect\",\"targetMode\":{(int)TargetMode.Self},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":3}}]}}]}}", null, CollectableRarity.Common);
+                SetField(s_data.FindCharacterData("Sentry"), "unitAbility", brace);
+            }
+
+            /// <summary>
             /// An equipment card of the main clan that the merchant sells: dropped on a friendly unit,
             /// it attaches to it and gives it its upgrade's attack and health.
             /// </summary>
@@ -355,11 +375,7 @@ namespace Start
                 var upgrade = Upgrade("LongswordUpgrade", "{\"upgradeTitleKey\":\"Longsword\",\"bonusDamage\":4,\"bonusHP\":4}");
                 CardData card = Card("Longsword", $"{{\"nameKey\":\"Longsword\",\"cost\":1,\"cardType\":{(int)CardType.Equipment},\"targetsRoom\":true,\"effects\":[{{\"effectStateName\":\"CardEffectAttachEquipment\",\"targetMode\":{(int)TargetMode.DropTargetCharacter},\"targetTeamType\":{(int)Team.Type.Monsters}}}]}}", s_data.FindClassData("MainClan"), CollectableRarity.Uncommon);
                 SetField(card.GetEffects()[0], "paramCardUpgradeData", upgrade);
-                var good = Data<CardRewardData>("LongswordReward");
-                SetField(good, "_cardData", card);
-                SetField(good, "costs", new[] { 30 });
-                var goods = (ICollection<MerchantRewardData>)GetField(s_data.FindMapNodeData("Merchant"), "rewards");
-                goods.Add(new MerchantRewardData(Listed(good), null, true));
+                Sold("LongswordReward", card, 30);
             }
 
             /// <summary>
@@ -368,16 +384,20 @@ namespace Start
             /// </summary>
             static void RoomCard()
             {
-                // The ability's marker status, whose icon the floor's tooltip of the ability shows.
-                Add<StatusEffectData>(Get<StatusEffectManager>().GetAllStatusEffectsData(), "statusEffectData", Status("unit_ability", "StatusEffectUnitAbilityState", "{\"hidden\":true}"));
                 CardData ability = Card("Muster", $"{{\"nameKey\":\"Muster\",\"cost\":0,\"cardType\":{(int)CardType.Spell},\"isRoomAbility\":true,\"targetless\":true,\"cooldownAfterActivated\":2,\"effects\":[{{\"effectStateName\":\"CardEffectAddStatusEffect\",\"targetMode\":{(int)TargetMode.Room},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":2}}]}}]}}", null, CollectableRarity.Common);
                 CardUpgradeData attachment = Upgrade("BarracksUpgrade", "{\"upgradeTitleKey\":\"Barracks\"}");
                 SetField(attachment, "roomAbilityUpgrade", ability);
                 CardData card = Card("Barracks", $"{{\"nameKey\":\"Barracks\",\"cost\":1,\"cardType\":{(int)CardType.TrainRoomAttachment},\"targetsRoom\":true,\"effects\":[{{\"effectStateName\":\"CardEffectAttachTrainRoomAttachment\",\"targetTeamType\":{(int)Team.Type.Monsters}}}]}}", null, CollectableRarity.Common);
-                SetField(((IList<CardEffectData>)GetField(card, "effects"))[0], "paramCardUpgradeData", attachment);
-                var good = Data<CardRewardData>("BarracksReward");
+                SetField(card.GetEffects()[0], "paramCardUpgradeData", attachment);
+                Sold("BarracksReward", card, 30);
+            }
+
+            /// <summary>A card among the merchant's goods, at this cost.</summary>
+            static void Sold(string id, CardData card, int cost)
+            {
+                var good = Data<CardRewardData>(id);
                 SetField(good, "_cardData", card);
-                SetField(good, "costs", new[] { 30 });
+                SetField(good, "costs", new[] { cost });
                 ((ICollection<MerchantRewardData>)GetField(s_data.FindMapNodeData("Merchant"), "rewards")).Add(new MerchantRewardData(Listed(good), null, true));
             }
 

@@ -398,6 +398,8 @@ wait 600
         public void AnEquipmentCardBoughtFromTheMerchantIsRefusedWithNoUnitAndRaisesTheChampionsStats()
         {
             List<string> exceptions = BoughtAndDrawnInTheFirstBattle("LongswordReward");
+            // The card's tip, read.
+            ScreenWorld.Typed("click Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 300\n");
             int sword = Hand.GetCardUIList().FindIndex(card => Id(card.GetCardState()) == "Longsword") + 1;
             int energy = CombatWorld.Player.GetEnergy();
 
@@ -423,6 +425,8 @@ wait 600
         public void ARoomCardPlayedOnAFloorGivesItsRoomAbilityThatTheFloorUses()
         {
             List<string> exceptions = BoughtAndDrawnInTheFirstBattle("BarracksReward");
+            // The card's tip, read.
+            ScreenWorld.Typed("click Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 300\n");
             int barracks = Hand.GetCardUIList().FindIndex(card => Id(card.GetCardState()) == "Barracks") + 1;
             int energy = CombatWorld.Player.GetEnergy();
 
@@ -442,9 +446,38 @@ wait 600
         }
 
         /// <summary>
+        /// A returning player's battle, with typed lines: the Sentry bought from the merchant and
+        /// played shows its ability's icon, which look lists; a click on it plays the ability
+        /// (Brace: the Sentry gains 3 armor), and the icon shows the cooldown that follows.
+        /// </summary>
+        [Fact]
+        public void AUnitsAbilityIconPlaysItsAbilityOnAClick()
+        {
+            List<string> exceptions = BoughtAndDrawnInTheFirstBattle("SentryReward");
+            var played = new List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (message.StartsWith("Played card "))
+                    played.Add(message.Split(' ')[2]);
+            };
+            int place = Hand.GetCardUIList().FindIndex(card => Id(card.GetCardState()) == "Sentry");
+            // The Sentry's card is played on the floor; the ability's tip is read.
+            string[] fielded = ScreenWorld.Typed($"key Alpha{place + 1}\nwait 20\nkey Return\nwait 300\nclick Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 120\nlook\n");
+            string icon = fielded.Single(line => line.EndsWith("/unitAbilityUI/unitAbilityParentGameObject/unitAbilityIconUI")).Substring("[look]   ".Length);
+            string unit = icon.Substring(0, icon.IndexOf("/CharacterUI/"));
+
+            string[] printed = ScreenWorld.Typed($"click {icon}\nwait 300\nlook\n");
+
+            Assert.DoesNotContain(fielded.Concat(printed), line => line.StartsWith("[input]"));
+            Assert.Equal(new[] { "Sentry", "Brace" }, played.Distinct());
+            Assert.Contains($"[look]   text {unit}/CharacterUI/healthBarUI/armorText \"3\"", printed);
+            Assert.Contains($"[look]   text {unit}/CharacterUI/unitAbilityUI/unitAbilityCooldownTextAmount \"3\"", printed);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
+        /// <summary>
         /// A returning player's standard run, to its first battle's second turn with typed lines: the
-        /// merchant's good of this id bought, the champion played and the turn ended, the card's tip
-        /// closed; the exceptions that the game logs from the boot on.
+        /// merchant's good of this id bought, the champion played and the turn ended; the exceptions that the game logs from the boot on.
         /// </summary>
         static List<string> BoughtAndDrawnInTheFirstBattle(string rewardId)
         {
@@ -460,10 +493,7 @@ click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
 wait 60
 click Dialog/DialogScreen/dialogPrefab(Clone)/button1
 wait 600
-" + ScreenWorld.FightPastTheFirstTips + ScreenWorld.ChampionPlayedAndTheTurnEnded + @"wait 200
-click Dialog/DialogScreen/dialogPrefab(Clone)/button1
-wait 300
-", 9000);
+" + ScreenWorld.FightPastTheFirstTips + ScreenWorld.ChampionPlayedAndTheTurnEnded + "wait 200\n", 9000);
             return exceptions;
         }
 
