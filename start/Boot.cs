@@ -285,6 +285,8 @@ namespace Start
             // A static that the game's process would lose at its end (a coroutine cut off in the
             // first battle's tutorial leaves it set).
             GameStateManager.IsFtueSequenceActive = false;
+            // The card states of abilities, kept for the process's life, hold the world they were made in.
+            UnitOrRoomAbilityCardStateCache.Instance.Clear();
         }
 
         /// <summary>One frame, then a wait that keeps frames to the engine's rate of 60 a second (the game's file tasks run on the clock).</summary>
@@ -626,6 +628,18 @@ namespace Start
         };
 
         /// <summary>
+        /// The parts that the scene holds inside another part of their owner's, named by its field
+        /// (made before them): an ability's icons in the object that its UI hides, the cooldown's
+        /// count on the inactive icon only.
+        /// </summary>
+        static readonly Dictionary<(Type owner, string field), string> PartsInside = new Dictionary<(Type, string), string>
+        {
+            { (typeof(UnitAbilityUI), "unitAbilityInactive"), "unitAbilityParentGameObject" },
+            { (typeof(UnitAbilityUI), "unitAbilityActive"), "unitAbilityParentGameObject" },
+            { (typeof(UnitAbilityUI), "unitAbilityCooldownTextAmount"), "unitAbilityInactive" },
+        };
+
+        /// <summary>
         /// A UI object's parts, as blank placeholders: a child object with the component that each
         /// empty serialized reference of its class names (prefabs stay empty unless listed above),
         /// their own parts likewise. A prefab's template, and a navigation layer (a dialog that the
@@ -701,6 +715,8 @@ namespace Start
                 }
                 var go = new GameObject(field.Name);
                 go.transform.SetParent(owner.transform);
+                if (PartsInside.TryGetValue((owner.GetType(), field.Name), out string inside))
+                    go.transform.SetParent(GetField(owner, inside) is GameObject holder ? holder.transform : ((Component)GetField(owner, inside)).transform);
                 // A prefab lies under a holder that keeps it asleep; its copies wake where they are put.
                 if (prefab)
                 {

@@ -27,6 +27,7 @@ namespace Start
                 HoardLevels.Clear();
                 Balance(balance);
                 Statuses(balance);
+                PyreAbility(balance);
                 CharacterData[] clanUnits = Clans(balance);
                 Battles(balance.GetRunData(), clanUnits);
                 Map(balance.GetRunData());
@@ -73,6 +74,33 @@ namespace Start
                     triggerBackgrounds[category] = new StatusEffectsDisplayData.IconBgData();
                 SetField(Get<StatusEffectManager>(), "displayData", display);
                 SetField(balance, "statusEffectsDisplayData", display);
+            }
+
+            /// <summary>
+            /// The pyre heart's ability, which the HUD's pyre button plays: a card marked as a unit
+            /// ability that gives an ember, once a turn, from the third turn of a battle on (so the
+            /// first run, won by its second turn, shows no tip of abilities). What abilities share:
+            /// the statuses that mark a unit's ability and count its cooldown down (a stack off at
+            /// each turn's end), and the common triggers that set the cooldown at the unit's spawn
+            /// and again once the ability is used.
+            /// </summary>
+            static void PyreAbility(BalanceData balance)
+            {
+                Add<StatusEffectData>(Get<StatusEffectManager>().GetAllStatusEffectsData(), "statusEffectData", new[]
+                {
+                    Status("cooldown", "StatusEffectCooldownState", "{\"removeStackAtEndOfTurn\":true}"),
+                    Status("unit_ability", "StatusEffectUnitAbilityState", "{}"),
+                });
+                string resetCooldown = $"{{\"effectStateName\":\"CardEffectResetCooldown\",\"targetMode\":{(int)TargetMode.Self},\"paramBool\":";
+                JsonUtility.FromJsonOverwrite($"{{\"commonTriggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnSpawn},\"effects\":[{resetCooldown}true}}]}},"
+                    + $"{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnOwnAbilityActivated},\"effects\":[{resetCooldown}false}}]}}]}}", Asset<UnitAbilityCommonData>());
+                var ability = Data<CardData>("PyreSurge", $"{{\"nameKey\":\"Pyre Surge\",\"cardType\":{(int)CardType.Spell},\"targetless\":true,\"isUnitAbility\":true,\"cooldownAtSpawn\":2,\"cooldownAfterActivated\":1,\"effects\":[{{\"effectStateName\":\"CardEffectGainEnergy\",\"paramInt\":1}}]}}");
+                SetField(ability, "fallbackData", Shared<FallbackData>());
+                CharacterData pyre = balance.GetDefaultPyre();
+                SetField(pyre, "unitAbility", ability);
+                // The heart's unit keeps its place in the pyre room, whose turn's end counts its
+                // cooldown down, only with health: a unit of none counts as dead and leaves its slot.
+                SetField(pyre, "health", pyre.GetPyreHeartData().GetStartingHP());
             }
 
             static StatusEffectData Status(string id, string stateName, string json)

@@ -389,10 +389,60 @@ wait 600
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
+        /// <summary>
+        /// A returning player's first battle, with typed lines: the champion played and the turns
+        /// ended until the pyre heart's ability has spent its cooldown at spawn (the third turn);
+        /// the HUD's pyre button then plays it, an ember gained, and a second click is refused
+        /// while the cooldown that the use set runs.
+        /// </summary>
+        [Fact]
+        public void ThePyreButtonPlaysThePyreHeartsAbilityAndItsCooldownRefusesASecondUse()
+        {
+            ScreenWorld.ToTitle();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            List<string> played = PlayedCards();
+            ScreenWorld.ToMainMenu();
+            ScreenWorld.Typed(ScreenWorld.StandardRunToTheMap + @"click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+wait 60
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 600
+" + ScreenWorld.FightPastTheFirstTips + "key Alpha1\nwait 60\nkey Return\nwait 300\nclick Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 100\n", 6000);
+            // The turns ended, with the tips that they show: the enemies' movement, the boss's relentless phase, abilities.
+            ScreenWorld.Typed(@"click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 300
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+", 3000);
+            int energy = CombatWorld.Player.GetEnergy();
+
+            string[] printed = ScreenWorld.Typed("click Hud/towerHPUI/pyreButton\nwait 120\nclick Hud/towerHPUI/pyreButton\nwait 120\nlook\n");
+
+            Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
+            Assert.Contains("PyreSurge", played);
+            // Played once: the second click gained no ember.
+            Assert.Contains($"[look]   text Game/GameScreen/battleHud/energyUI/count \"{energy + 1}\"", printed);
+            Assert.Contains("[look]   text Hud/unitAbilityUI/unitAbilityParentGameObject/unitAbilityInactive/unitAbilityCooldownTextAmount \"1\"", printed);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         /// <summary>A new player's boot; the cards that the battle logs as played from now on.</summary>
         static List<string> NewPlayersPlayedCards()
         {
             Boot.Start(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "battle-test-" + Guid.NewGuid().ToString("N")));
+            return PlayedCards();
+        }
+
+        /// <summary>The cards that the battle logs as played from now on.</summary>
+        static List<string> PlayedCards()
+        {
             var played = new List<string>();
             Application.logMessageReceived += (message, stack, type) =>
             {
