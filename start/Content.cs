@@ -27,6 +27,7 @@ namespace Start
                 HoardLevels.Clear();
                 Balance(balance);
                 Statuses(balance);
+                PyreAbility(balance);
                 CharacterData[] clanUnits = Clans(balance);
                 Battles(balance.GetRunData(), clanUnits);
                 Map(balance.GetRunData());
@@ -76,6 +77,33 @@ namespace Start
                     triggerBackgrounds[category] = new StatusEffectsDisplayData.IconBgData();
                 SetField(Get<StatusEffectManager>(), "displayData", display);
                 SetField(balance, "statusEffectsDisplayData", display);
+            }
+
+            /// <summary>
+            /// The pyre heart's ability, which the HUD's pyre button plays: a card marked as a unit
+            /// ability that gives an ember, once a turn, from the third turn of a battle on (so the
+            /// first run, won by its second turn, shows no tip of abilities). What abilities share:
+            /// the statuses that mark a unit's ability and count its cooldown down (a stack off at
+            /// each turn's end; hidden: the ability's icon shows them), and the common triggers that set the cooldown at the unit's spawn
+            /// and again once the ability is used.
+            /// </summary>
+            static void PyreAbility(BalanceData balance)
+            {
+                Add<StatusEffectData>(Get<StatusEffectManager>().GetAllStatusEffectsData(), "statusEffectData", new[]
+                {
+                    Status("cooldown", "StatusEffectCooldownState", "{\"hidden\":true,\"removeStackAtEndOfTurn\":true}"),
+                    Status("unit_ability", "StatusEffectUnitAbilityState", "{\"hidden\":true}"),
+                });
+                string resetCooldown = $"{{\"effectStateName\":\"CardEffectResetCooldown\",\"targetMode\":{(int)TargetMode.Self},\"paramBool\":";
+                JsonUtility.FromJsonOverwrite($"{{\"commonTriggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnSpawn},\"effects\":[{resetCooldown}true}}]}},"
+                    + $"{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnOwnAbilityActivated},\"effects\":[{resetCooldown}false}}]}}]}}", Asset<UnitAbilityCommonData>());
+                var ability = Data<CardData>("PyreSurge", $"{{\"nameKey\":\"Pyre Surge\",\"cardType\":{(int)CardType.Spell},\"targetless\":true,\"isUnitAbility\":true,\"cooldownAtSpawn\":2,\"cooldownAfterActivated\":1,\"effects\":[{{\"effectStateName\":\"CardEffectGainEnergy\",\"paramInt\":1}}]}}");
+                SetField(ability, "fallbackData", Shared<FallbackData>());
+                CharacterData pyre = balance.GetDefaultPyre();
+                SetField(pyre, "unitAbility", ability);
+                // The heart's unit keeps its place in the pyre room, whose turn's end counts its
+                // cooldown down, only with health: a unit of none counts as dead and leaves its slot.
+                SetField(pyre, "health", pyre.GetPyreHeartData().GetStartingHP());
             }
 
             static StatusEffectData Status(string id, string stateName, string json)
@@ -350,18 +378,10 @@ namespace Start
             /// <summary>
             /// A unit's ability: the merchant's Sentry braces itself, gaining 3 armor, then waits out
             /// a cooldown of three turns. The ability is a spell marked as a unit ability, which the
-            /// unit's icon plays; the common data, whose triggers every unit with an ability gets,
-            /// sets the cooldown when the ability is used; the marker and cooldown statuses that the
-            /// game's rules read are on the status effects' list (hidden: the icon shows them).
+            /// unit's icon plays (what abilities share is the pyre heart's, <see cref="PyreAbility"/>).
             /// </summary>
             static void UnitAbility()
             {
-                Add<StatusEffectData>(Get<StatusEffectManager>().GetAllStatusEffectsData(), "statusEffectData", new[]
-                {
-                    Status("unit_ability", "StatusEffectUnitAbilityState", "{\"hidden\":true}"),
-                    Status("cooldown", "StatusEffectCooldownState", "{\"hidden\":true,\"removeStackAtEndOfTurn\":true}"),
-                });
-                JsonUtility.FromJsonOverwrite($"{{\"commonTriggers\":[{{\"trigger\":{(int)CharacterTriggerData.Trigger.OnOwnAbilityActivated},\"effects\":[{{\"effectStateName\":\"CardEffectResetCooldown\",\"targetMode\":{(int)TargetMode.Self}}}]}}]}}", Asset<UnitAbilityCommonData>());
                 CardData brace = Card("Brace", $"{{\"nameKey\":\"Brace\",\"cardType\":{(int)CardType.Spell},\"targetless\":true,\"isUnitAbility\":true,\"cooldownAfterActivated\":3,\"effects\":[{{\"effectStateName\":\"CardEffectAddStatusEffect\",\"targetMode\":{(int)TargetMode.Self},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":3}}]}}]}}", null, CollectableRarity.Common);
                 SetField(s_data.FindCharacterData("Sentry"), "unitAbility", brace);
             }
@@ -376,6 +396,11 @@ namespace Start
                 CardData card = Card("Longsword", $"{{\"nameKey\":\"Longsword\",\"cost\":1,\"cardType\":{(int)CardType.Equipment},\"targetsRoom\":true,\"effects\":[{{\"effectStateName\":\"CardEffectAttachEquipment\",\"targetMode\":{(int)TargetMode.DropTargetCharacter},\"targetTeamType\":{(int)Team.Type.Monsters}}}]}}", s_data.FindClassData("MainClan"), CollectableRarity.Uncommon);
                 SetField(card.GetEffects()[0], "paramCardUpgradeData", upgrade);
                 Sold("LongswordReward", card, 30);
+                // The run's stats look for the game's bloodthirsty blade among the equipment of a unit
+                // that kills: a card of its own, that no pool holds.
+                var runStats = Data<RunStatsData>(null);
+                SetField(runStats, "bloodthirstyBladeEquipment", Data<CardData>("BloodthirstyBlade"));
+                SetField(s_data, "runStatsData", runStats);
             }
 
             /// <summary>

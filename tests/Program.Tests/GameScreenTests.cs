@@ -390,14 +390,48 @@ wait 600
         }
 
         /// <summary>
+        /// A returning player's first battle, with typed lines: the champion played and the turns
+        /// ended until the pyre heart's ability has spent its cooldown at spawn (the third turn);
+        /// the HUD's pyre button then plays it, an ember gained, and a second click is refused
+        /// while the cooldown that the use set runs.
+        /// </summary>
+        [Fact]
+        public void ThePyreButtonPlaysThePyreHeartsAbilityAndItsCooldownRefusesASecondUse()
+        {
+            List<string> exceptions = ToTheFirstBattlesSecondTurn();
+            List<string> played = PlayedCards();
+            // The turns ended, with the tips that they show: the boss's relentless phase, abilities.
+            ScreenWorld.Typed(@"click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Game/GameScreen/battleHud/endTurnButton
+wait 700
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 300
+click Dialog/DialogScreen/dialogPrefab(Clone)/button1
+wait 100
+", 3000);
+            int energy = CombatWorld.Player.GetEnergy();
+
+            string[] printed = ScreenWorld.Typed("click Hud/towerHPUI/pyreButton\nwait 120\nclick Hud/towerHPUI/pyreButton\nwait 120\nlook\n");
+
+            Assert.DoesNotContain(printed, line => line.StartsWith("[input]"));
+            Assert.Contains("PyreSurge", played);
+            // Played once: the second click gained no ember.
+            Assert.Contains($"[look]   text Game/GameScreen/battleHud/energyUI/count \"{energy + 1}\"", printed);
+            Assert.Contains("[look]   text Hud/unitAbilityUI/unitAbilityParentGameObject/unitAbilityInactive/unitAbilityCooldownTextAmount \"1\"", printed);
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
+        /// <summary>
         /// A returning player's run: the equipment card bought from the merchant, drawn in the
         /// first battle, is refused on a floor with no unit (the hand's message, the energy and
-        /// the card kept), and played on the champion, whose attack and health `look` shows raised.
+        /// the card kept), and played on the champion, whose attack and health `look` shows raised
+        /// and which kills with it.
         /// </summary>
         [Fact]
         public void AnEquipmentCardBoughtFromTheMerchantIsRefusedWithNoUnitAndRaisesTheChampionsStats()
         {
-            List<string> exceptions = BoughtAndDrawnInTheFirstBattle("LongswordReward");
+            List<string> exceptions = ToTheFirstBattlesSecondTurn("LongswordReward");
             // The card's tip, read.
             ScreenWorld.Typed("click Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 300\n");
             int sword = Hand.GetCardUIList().FindIndex(card => Id(card.GetCardState()) == "Longsword") + 1;
@@ -412,6 +446,9 @@ wait 600
             Assert.Equal(energy - 1, CombatWorld.Player.GetEnergy());
             // The champion's attack and health, as look prints them, each 4 more.
             Assert.Equal(Stats(refused).Select(stat => stat + 4), Stats(played));
+            // The equipped champion fights: it kills the raider.
+            ScreenWorld.Typed("click Game/GameScreen/battleHud/endTurnButton\nwait 700\n");
+            Assert.Equal(1, CombatWorld.Save.GetRunStat(RunStat.StatType.EnemiesKilledFirstFloor));
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
@@ -424,7 +461,7 @@ wait 600
         [Fact]
         public void ARoomCardPlayedOnAFloorGivesItsRoomAbilityThatTheFloorUses()
         {
-            List<string> exceptions = BoughtAndDrawnInTheFirstBattle("BarracksReward");
+            List<string> exceptions = ToTheFirstBattlesSecondTurn("BarracksReward");
             // The card's tip, read.
             ScreenWorld.Typed("click Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 300\n");
             int barracks = Hand.GetCardUIList().FindIndex(card => Id(card.GetCardState()) == "Barracks") + 1;
@@ -453,17 +490,12 @@ wait 600
         [Fact]
         public void AUnitsAbilityIconPlaysItsAbilityOnAClick()
         {
-            List<string> exceptions = BoughtAndDrawnInTheFirstBattle("SentryReward");
-            var played = new List<string>();
-            Application.logMessageReceived += (message, stack, type) =>
-            {
-                if (message.StartsWith("Played card "))
-                    played.Add(message.Split(' ')[2]);
-            };
+            List<string> exceptions = ToTheFirstBattlesSecondTurn("SentryReward");
+            List<string> played = PlayedCards();
             int place = Hand.GetCardUIList().FindIndex(card => Id(card.GetCardState()) == "Sentry");
             // The Sentry's card is played on the floor; the ability's tip is read.
             string[] fielded = ScreenWorld.Typed($"key Alpha{place + 1}\nwait 20\nkey Return\nwait 300\nclick Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 120\nlook\n");
-            string icon = fielded.Single(line => line.EndsWith("/unitAbilityUI/unitAbilityParentGameObject/unitAbilityIconUI")).Substring("[look]   ".Length);
+            string icon = fielded.Single(line => line.StartsWith("[look]   Room(") && line.EndsWith("/unitAbilityUI/unitAbilityParentGameObject/unitAbilityIconUI")).Substring("[look]   ".Length);
             string unit = icon.Substring(0, icon.IndexOf("/CharacterUI/"));
 
             string[] printed = ScreenWorld.Typed($"click {icon}\nwait 300\nlook\n");
@@ -471,29 +503,33 @@ wait 600
             Assert.DoesNotContain(fielded.Concat(printed), line => line.StartsWith("[input]"));
             Assert.Equal(new[] { "Sentry", "Brace" }, played.Distinct());
             Assert.Contains($"[look]   text {unit}/CharacterUI/healthBarUI/armorText \"3\"", printed);
-            Assert.Contains($"[look]   text {unit}/CharacterUI/unitAbilityUI/unitAbilityCooldownTextAmount \"3\"", printed);
+            Assert.Contains($"[look]   text {unit}/CharacterUI/unitAbilityUI/unitAbilityParentGameObject/unitAbilityInactive/unitAbilityCooldownTextAmount \"3\"", printed);
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
 
         /// <summary>
         /// A returning player's standard run, to its first battle's second turn with typed lines: the
-        /// merchant's good of this id bought, the champion played and the turn ended; the exceptions that the game logs from the boot on.
+        /// merchant's good of this id bought, where one is named, the champion played and the turn
+        /// ended; the exceptions that the game logs from the boot on.
         /// </summary>
-        static List<string> BoughtAndDrawnInTheFirstBattle(string rewardId)
+        static List<string> ToTheFirstBattlesSecondTurn(string bought = null)
         {
             ScreenWorld.ToTitle();
             List<string> exceptions = ScreenWorld.LoggedExceptions();
             ScreenWorld.ToMainMenu();
-            ScreenWorld.Typed(ScreenWorld.StandardRunToTheMap + "click Map/MapScreen/sectionsRoot/MapSection[0]/leftMapNodes0\nwait 300\n");
-            var good = ((Component)ScreenWorld.Screens.GetScreen(ScreenName.Merchant)).GetComponentsInChildren<MerchantGoodDetailsUI>().Single(g => g.GoodState.RewardData.GetID() == rewardId);
-            TypedInput.Click(good.SelectableUI.component);
-            ScreenWorld.Typed(@"click Merchant/MerchantScreen/contentRoot/MerchantContent(Clone)/backButton
-wait 300
-click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
+            ScreenWorld.Typed(ScreenWorld.StandardRunToTheMap);
+            if (bought != null)
+            {
+                ScreenWorld.Typed("click Map/MapScreen/sectionsRoot/MapSection[0]/leftMapNodes0\nwait 300\n");
+                var good = ((Component)ScreenWorld.Screens.GetScreen(ScreenName.Merchant)).GetComponentsInChildren<MerchantGoodDetailsUI>().Single(g => g.GoodState.RewardData.GetID() == bought);
+                TypedInput.Click(good.SelectableUI.component);
+                ScreenWorld.Typed("click Merchant/MerchantScreen/contentRoot/MerchantContent(Clone)/backButton\nwait 300\n");
+            }
+            ScreenWorld.Typed(@"click Map/MapScreen/sectionsRoot/MapSection[1]/previousBattleNode
 wait 60
 click Dialog/DialogScreen/dialogPrefab(Clone)/button1
 wait 600
-" + ScreenWorld.FightPastTheFirstTips + ScreenWorld.ChampionPlayedAndTheTurnEnded + "wait 200\n", 9000);
+" + ScreenWorld.FightPastTheFirstTips + ScreenWorld.ChampionPlayedAndTheTurnEnded + "wait 200\n", 6000);
             return exceptions;
         }
 
@@ -501,6 +537,12 @@ wait 600
         static List<string> NewPlayersPlayedCards()
         {
             Boot.Start(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "battle-test-" + Guid.NewGuid().ToString("N")));
+            return PlayedCards();
+        }
+
+        /// <summary>The cards that the battle logs as played from now on.</summary>
+        static List<string> PlayedCards()
+        {
             var played = new List<string>();
             Application.logMessageReceived += (message, stack, type) =>
             {
