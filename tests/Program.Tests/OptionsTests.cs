@@ -218,8 +218,8 @@ wait 30
                 Assert.True(Until(() => !LoadingScreen.IsWorking() && Shown().Length > 0));
 
                 Assert.Equal(new[] { "Martyr" }, Shown().Select(ui => ui.GetCardState().GetCardDataID()));
-                // The page of the cards of no clan: the shield, the mixing card and its elixir are locked.
-                Assert.Equal(3, page.GetComponentsInChildren<LockedCardUI>().Length);
+                // The page of the cards of no clan: the shield, the mixing card, its elixir and the room card are locked.
+                Assert.Equal(4, page.GetComponentsInChildren<LockedCardUI>().Length);
             }
             finally
             {
