@@ -36,8 +36,13 @@ public abstract class FloatingRewardReceiver : MonoBehaviour
         return GetFloatingRewardTargetPoint(rewardUI);
     }
 
+    /// <summary>
+    /// The reward lands in this element: its flying icon (a pooled one, or the reward's own object
+    /// that flew in its place) is no longer shown, and the count takes its amount.
+    /// </summary>
     public virtual void ReceiveFloatingReward(FloatingRewardUI rewardUI)
     {
+        rewardUI.gameObject.SetActive(false);
         if (pendingRewards.TryGetValue(rewardUI, out int heldBack))
         {
             pendingRewards.Remove(rewardUI);

@@ -241,6 +241,8 @@ wait 60
             // The HUD's relic bar, told of the relic added to the player's team, shows it while the merchant is open.
             Assert.Contains(((PaginatedRelicCollectionUI)Boot.GetField(Boot.Get<Hud>(), "blessingCollectionUI")).GetComponentsInChildren<RelicIconUI>(), icon => icon.CurrentRelicId == "ShopRelic");
             Assert.True(good.GoodState.Claimed);
+            // Each good flies to its place on the HUD, where look no longer prints it.
+            Assert.DoesNotContain(ScreenWorld.Typed("wait 120\nlook\n"), line => line.Contains("FloatingRewardManager/"));
             Assert.Empty(exceptions);
         }
     
