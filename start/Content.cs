@@ -343,9 +343,7 @@ namespace Start
                 var goods = (ICollection<MerchantRewardData>)GetField(merchant, "rewards");
                 CharacterData sentry = Unit("Sentry", 8, 5);
                 Add<CharacterData>(s_data, "characterDatas", sentry);
-                var card = Data<CardRewardData>("SentryReward");
-                SetField(card, "_cardData", UnitCard("Sentry", "Sentry", sentry, s_data.FindClassData("MainClan"), CollectableRarity.Uncommon, 1));
-                SetField(card, "costs", new[] { 40 });
+                Sold("SentryReward", UnitCard("Sentry", "Sentry", sentry, s_data.FindClassData("MainClan"), CollectableRarity.Uncommon, 1), 40);
                 var relic = Data<RelicRewardData>("ShopRelicReward");
                 SetField(relic, "_relicData", Relic("ShopRelic", "Lantern", "{\"relicEffectClassName\":\"RelicEffectModifyTowerMaxHealth\",\"paramInt\":10}"));
                 SetField(relic, "costs", new[] { 50 });
@@ -366,7 +364,7 @@ namespace Start
                     SetField(service, "_merchantServiceIndex", index++);
                     SetField(service, "costs", new[] { cost });
                 }
-                foreach (GrantableRewardData good in new GrantableRewardData[] { card, relic, enhancerReward, purge })
+                foreach (GrantableRewardData good in new GrantableRewardData[] { relic, enhancerReward, purge })
                     goods.Add(new MerchantRewardData(Listed(good), null, true));
                 SetField(merchant, "merchantScreenContentPrefab", MerchantContent());
                 // The merchant's character; the champion upgrade's screen shows it as well.
