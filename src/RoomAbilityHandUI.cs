@@ -513,6 +513,7 @@ public sealed class RoomAbilitySelectionBehaviour : CommonSelectionBehavior
 			out SelectionError error,
 			characterState,
 			hoveredSpawnPoint,
+			discardCard: false,
 			roomThatActivatedAbility: ownerRoomState);
 
 		SetState(BehaviorState.NoFocus);

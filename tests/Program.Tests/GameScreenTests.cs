@@ -456,7 +456,8 @@ wait 100
         /// A returning player's room card, bought from the merchant and drawn in the first battle:
         /// taken up on the pyre's floor it is refused with the game's message, nothing spent; played
         /// on the bottom floor it shows there as the floor's attachment, whose room ability, clicked,
-        /// gives the floor's units 2 armor and cools down for two turns.
+        /// gives the floor's units 2 armor and cools down for two turns; its card stays with the floor,
+        /// out of the discard pile and the draws.
         /// </summary>
         [Fact]
         public void ARoomCardPlayedOnAFloorGivesItsRoomAbilityThatTheFloorUses()
@@ -475,9 +476,13 @@ wait 100
             Assert.Contains("[look]   RoomUI/trainRoomAttachmentDisplays0/selectable", attached);
             Assert.Equal("Barracks", CombatWorld.Rooms.GetRoom(0).Attachments.Single().CardState.GetCardDataID());
 
-            string[] used = ScreenWorld.Typed("click RoomUI/trainRoomAttachmentDisplays0/selectable\nwait 300\nlook\n");
+            string[] used = ScreenWorld.Typed("click RoomUI/trainRoomAttachmentDisplays0/selectable\nwait 300\nclick RoomUI/trainRoomAttachmentDisplays0/selectable\nwait 60\nlook\n");
             Assert.Contains("[look]   RoomUI/trainRoomAttachmentDisplays0/selectable \"2\"", used);
+            Assert.Contains("[look]   text HandUI/selectionErrorMessage \"SelectionError_Cooldown\"", used);
             Assert.Contains("[look]   text Room(Clone)[0]/Character(Clone)[0]/CharacterUI/healthBarUI/armorText \"2\"", used);
+            // Muster stays with the floor: the discard pile doesn't count it, and no pile holds it for a later draw.
+            Assert.Equal(attached.Single(line => line.Contains("battleHud/discardUI")), used.Single(line => line.Contains("battleHud/discardUI")));
+            Assert.DoesNotContain(Cards.GetAllCards(new List<CardState>()), card => Id(card) == "Muster");
             Assert.DoesNotContain(refused.Concat(attached).Concat(used), line => line.StartsWith("[input]"));
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
         }
