@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Validator for viewing characters with the keyboard or a gamepad: every character in the room,
-/// but the pyre heart, can be stepped through, left to right, and none is a target to play a card
-/// on.
+/// Validator for viewing characters with the keyboard or a gamepad: every character in the room
+/// (the pyre heart too, whose ability is used from there) can be stepped through, left to right,
+/// and none is a target to play a card on.
 /// </summary>
 public sealed class ViewCharactersTargetValidator : TargetValidator
 {
@@ -26,10 +26,6 @@ public sealed class ViewCharactersTargetValidator : TargetValidator
         room.AddCharactersToList(characters, Team.Type.Heroes | Team.Type.Monsters);
         foreach (CharacterState character in characters)
         {
-            if (character.IsPyreHeart())
-            {
-                continue;
-            }
             TargetWrapper wrapper = new TargetWrapper();
             wrapper.SetParamCharacterState(character);
             targets.Add(wrapper);

@@ -176,6 +176,15 @@ namespace Start
             Asset<DifficultyTierDisplayData>();
             // The order of the train cosmetics screen's room styles.
             Asset<TrainRoomCosmeticsSortData>();
+            // How a tooltip looks: a design of each kind, at one width.
+            TooltipDesigner tooltips = Asset<TooltipDesigner>();
+            foreach (TooltipDesigner.TooltipDesignType design in Enum.GetValues(typeof(TooltipDesigner.TooltipDesignType)))
+            {
+                var data = new TooltipDesigner.TooltipDesignData();
+                SetField(data, "_tooltipDesignType", design);
+                ((List<TooltipDesigner.TooltipDesignData>)GetField(tooltips, "_tooltipDesigns")).Add(data);
+            }
+            ((List<TooltipDesigner.TooltipWidthSetting>)GetField(tooltips, "widthSettings")).Add(new TooltipDesigner.TooltipWidthSetting { width = 300 });
             var languages = ScriptableObject.CreateInstance<LanguageSourceAsset>();
             languages.mSource.mLanguages.Add(new LanguageData { Name = "English", Code = "en" });
             // The story event's choices, by the keys that their text in the master story makes.
@@ -555,6 +564,9 @@ namespace Start
             (typeof(Hud), "blessingCollectionUI"),
             // A unit's health bar, whose preview the second battle's tip outlines.
             (typeof(CharacterUI), "healthBarUI"),
+            // A tooltip, which its container lays out, and the layout of its text.
+            (typeof(TooltipContainer), "tooltipsPrefab"),
+            (typeof(TooltipUI), "contentLayout"),
         };
 
         /// <summary>The parts of a screen's scene that sit in a group of their own, which the screen shows and hides.</summary>
@@ -1040,8 +1052,15 @@ namespace Start
             var fallback = Asset<FallbackData>();
             SetField(fallback, "defaultCharacterPrefab", unit);
 
-            // A spawn point's clickable area (its collider, which the game camera's raycaster hits) is a canvas that takes clicks.
-            s_battleAssets[(typeof(RoomManager), "spawnPointUIPrefab")] = New<SpawnPointUI>(Prefab("SpawnPointUI").transform, ui => ui.gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>());
+            // A spawn point's clickable area (its collider, which the game camera's raycaster hits) is a canvas that takes clicks:
+            // drawn at the spawn point's place, the size of the prefab's collider, where the UI camera shows the unit that the keys target.
+            s_battleAssets[(typeof(RoomManager), "spawnPointUIPrefab")] = New<SpawnPointUI>(Prefab("SpawnPointUI").transform, ui =>
+            {
+                ui.gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>();
+                GameObject area = ((Component)GetField(ui, "selectable")).gameObject;
+                (area.GetComponent<RectTransform>() ?? area.AddComponent<RectTransform>()).sizeDelta = ui.GetComponent<BoxCollider>().size;
+                area.AddComponent<UnityEngine.UI.Image>();
+            });
             s_battleAssets[(typeof(RoomManager), "trainRoomAttachmentPointUIPrefab")] = New<SpawnPointUI>(Prefab("AttachmentPointUI").transform);
             foreach (string preview in new[] { "placementPreviewUnselectedPrefab", "placementPreviewSelectedPrefab", "trainRoomAttachmentPlacementPreviewUnselectedPrefab", "trainRoomAttachmentPlacementPreviewSelectedPrefab" })
                 s_battleAssets[(typeof(RoomManager), preview)] = Prefab(preview);
@@ -1113,6 +1132,16 @@ namespace Start
             SetField(Get<HandUI>(), "roomAbilitySelectionBehavior", New<RoomAbilityHandUI>(Get<HandUI>().transform).GetSelectionBehaviour());
             foreach (Component part in parts.Append(Get<HandUI>()).Append(Get<PopupNotificationManager>()))
                 Placeholders(part);
+            // The tower that the keys navigate to is one part of the scene: the screen's, and its
+            // selection behaviours' (the hand's and its ability hands').
+            var tower = (Component)GetField(Get<HandUI>().GetSelectionBehaviour(), "towerSelectable");
+            SetField(screen, "towerSelectable", tower);
+            foreach (CommonSelectionBehavior behaviour in Get<HandUI>().GetComponentsInChildren<CommonSelectionBehavior>(true))
+            {
+                if (GetField(behaviour, "towerSelectable") is Component blank && blank != tower)
+                    UnityEngine.Object.DestroyImmediate(blank.gameObject);
+                SetField(behaviour, "towerSelectable", tower);
+            }
             // A floor's attachment shows on the room UI's display: its button, in a canvas that takes
             // clicks, tells the hand of the floor's room ability, and the ability's state shows beside it.
             foreach (TrainRoomAttachmentDisplay display in Get<RoomUI>().GetComponentsInChildren<TrainRoomAttachmentDisplay>(true))
@@ -1141,6 +1170,10 @@ namespace Start
                 foreach (Component listener in listeners)
                     list.Add(new ICharacterNotificationsContainer { Result = (ICharacterNotifications)listener });
             }
+            // The parts that hear of the floor chosen, on the room UI's list: the rooms', the cards' and the
+            // hand's (which tells its ability hands).
+            SetField(Get<RoomUI>(), "roomSelectionNotifications", new Component[] { Get<RoomManager>(), Get<CardManager>(), Get<HandUI>() }
+                .Select(part => new IRoomSelectionNotificationsContainer { Result = (IRoomSelectionNotifications)part }).ToArray());
             foreach (GameObject root in s_objects.Skip(firstObject))
                 SceneManager.MoveGameObjectToScene(root, screen.gameObject.scene);
         }
@@ -1218,6 +1251,11 @@ namespace Start
             foreach (BossState.AttackPhase phase in Enum.GetValues(typeof(BossState.AttackPhase)))
                 anchors.Add(New<BossAnchor>(room.transform, anchor => SetField(anchor, "_attackPhase", phase)));
             SetField(state, "_bossAnchors", anchors.ToArray());
+            // Where a floor's units stand: the player's to the left of the floor's middle, the front (the
+            // first spawn point) nearest it, the invaders' to its right.
+            foreach (var (team, range) in new[] { ("monsterPlacementFields", new Vector2(-1f, -7f)), ("heroPlacementFields", new Vector2(1f, 7f)) })
+                foreach (string field in new[] { "defaultXRange", "extendedPlacementField1", "extendedPlacementField2", "extendedPlacementField3" })
+                    SetField(GetField(GetField(state, "spawnPlacement"), team), field, range);
             foreach (SpawnPatternData.BossType boss in Enum.GetValues(typeof(SpawnPatternData.BossType)))
                 ((List<RoomState.BossCameraInfo>)GetField(state, "_bossCameraInfo")).Add(new RoomState.BossCameraInfo { bossType = boss });
             return room;

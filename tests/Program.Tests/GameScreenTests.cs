@@ -437,6 +437,8 @@ wait 100
             int sword = Hand.GetCardUIList().FindIndex(card => Id(card.GetCardState()) == "Longsword") + 1;
             int energy = CombatWorld.Player.GetEnergy();
 
+            // The champion's stats show while its floor is the one chosen.
+            int[] stats = Stats(ScreenWorld.Typed("look\n"));
             string[] refused = ScreenWorld.Typed($"key PageUp\nwait 60\nkey Alpha{sword}\nwait 30\nkey Return\nwait 30\nlook\n");
             Assert.Contains("[look]   text HandUI/selectionErrorMessage \"SelectionError_InvalidTarget\"", refused);
             Assert.Equal(energy, CombatWorld.Player.GetEnergy());
@@ -445,7 +447,7 @@ wait 100
             string[] played = ScreenWorld.Typed($"key PageDown\nwait 60\nkey Alpha{sword}\nwait 30\nkey Return\nwait 300\nlook\n");
             Assert.Equal(energy - 1, CombatWorld.Player.GetEnergy());
             // The champion's attack and health, as look prints them, each 4 more.
-            Assert.Equal(Stats(refused).Select(stat => stat + 4), Stats(played));
+            Assert.Equal(stats.Select(stat => stat + 4), Stats(played));
             // The equipped champion fights: it kills the raider.
             ScreenWorld.Typed("click Game/GameScreen/battleHud/endTurnButton\nwait 700\n");
             Assert.Equal(1, CombatWorld.Save.GetRunStat(RunStat.StatType.EnemiesKilledFirstFloor));
@@ -512,7 +514,7 @@ wait 100
         /// merchant's good of this id bought, where one is named, the champion played and the turn
         /// ended; the exceptions that the game logs from the boot on.
         /// </summary>
-        static List<string> ToTheFirstBattlesSecondTurn(string bought = null)
+        internal static List<string> ToTheFirstBattlesSecondTurn(string bought = null)
         {
             ScreenWorld.ToTitle();
             List<string> exceptions = ScreenWorld.LoggedExceptions();

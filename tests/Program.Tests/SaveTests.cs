@@ -209,6 +209,34 @@ wait 700
             Assert.DoesNotContain(look, line => line.StartsWith("[look]   text HandUI/cardsRoot/"));
         }
 
+        /// <summary>
+        /// A battle quit after the Sentry's ability was used (its icon clicked) and continued: the
+        /// replay uses it again by the keys' route, and look shows the Sentry's armor and cooldown as
+        /// they stood at the quit, with no error logged.
+        /// </summary>
+        [Fact]
+        public void ABattleQuitAfterAUnitsAbilityWasUsedAndContinuedShowsTheAbilityUsed()
+        {
+            List<string> errors = GameScreenTests.ToTheFirstBattlesSecondTurn("SentryReward");
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (type == LogType.Error && !message.Contains("Connection refused"))
+                    errors.Add(message);
+            };
+            dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
+            int place = AllGameManagers.Instance.GetHandUI().GetCardUIList().FindIndex(card => card.GetCardState().GetCardDataID() == "Sentry");
+            string[] fielded = ScreenWorld.Typed($"key Alpha{place + 1}\nwait 20\nkey Return\nwait 300\nclick Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 120\nlook\n");
+            string icon = fielded.Single(line => line.StartsWith("[look]   Room(") && line.EndsWith("/unitAbilityUI/unitAbilityParentGameObject/unitAbilityIconUI")).Substring("[look]   ".Length);
+            ScreenWorld.Typed($"click {icon}\nwait 300\n");
+            QuitAndContinue();
+
+            string[] look = ScreenWorld.Typed("wait 1200\nlook\n");
+            string unit = icon.Substring(0, icon.IndexOf("/CharacterUI/"));
+            Assert.Contains($"[look]   text {unit}/CharacterUI/healthBarUI/armorText \"3\"", look);
+            Assert.Contains($"[look]   text {unit}/CharacterUI/unitAbilityUI/unitAbilityParentGameObject/unitAbilityInactive/unitAbilityCooldownTextAmount \"3\"", look);
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
+        }
+
         /// <summary>Quitting saves the run first (its 100 starting gold and 23 more); in a battle, only the run's time is saved.</summary>
         [Theory]
         [InlineData(SaveData.GameSequence.DestinationReached, 123)]
