@@ -1113,6 +1113,16 @@ namespace Start
             SetField(Get<HandUI>(), "roomAbilitySelectionBehavior", New<RoomAbilityHandUI>(Get<HandUI>().transform).GetSelectionBehaviour());
             foreach (Component part in parts.Append(Get<HandUI>()).Append(Get<PopupNotificationManager>()))
                 Placeholders(part);
+            // The tower that the keys navigate to is one part of the scene: the screen's, and its
+            // selection behaviours' (the hand's and its ability hands').
+            var tower = (Component)GetField(Get<HandUI>().GetSelectionBehaviour(), "towerSelectable");
+            SetField(screen, "towerSelectable", tower);
+            foreach (CommonSelectionBehavior behaviour in Get<HandUI>().GetComponentsInChildren<CommonSelectionBehavior>(true))
+            {
+                if (GetField(behaviour, "towerSelectable") is Component blank && blank != tower)
+                    UnityEngine.Object.DestroyImmediate(blank.gameObject);
+                SetField(behaviour, "towerSelectable", tower);
+            }
             // A floor's attachment shows on the room UI's display: its button, in a canvas that takes
             // clicks, tells the hand of the floor's room ability, and the ability's state shows beside it.
             foreach (TrainRoomAttachmentDisplay display in Get<RoomUI>().GetComponentsInChildren<TrainRoomAttachmentDisplay>(true))
@@ -1121,6 +1131,14 @@ namespace Start
                 SetField(button.AddComponent<RoomAttachmentIconUI>(), "attachmentDisplay", display);
                 button.AddComponent<UnityEngine.UI.GraphicRaycaster>();
                 New<UnitAbilityUI>(button.transform);
+            }
+            // The attachment that the keys select is that display's button (the room UI shows the
+            // chosen floor's attachment on its first display), the same for the hand and its ability hands.
+            Component attachment = ((List<TrainRoomAttachmentDisplay>)GetField(Get<RoomUI>(), "trainRoomAttachmentDisplays"))[0].Selectable;
+            foreach (CommonSelectionBehavior behaviour in Get<HandUI>().GetComponentsInChildren<CommonSelectionBehavior>(true))
+            {
+                UnityEngine.Object.DestroyImmediate(((Component)GetField(behaviour, "roomAttachmentTarget")).gameObject);
+                SetField(behaviour, "roomAttachmentTarget", attachment);
             }
 
             CameraControls camera = Get<CameraControls>();

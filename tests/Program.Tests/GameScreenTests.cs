@@ -517,7 +517,7 @@ wait 100
         /// merchant's good of this id bought, where one is named, the champion played and the turn
         /// ended; the exceptions that the game logs from the boot on.
         /// </summary>
-        static List<string> ToTheFirstBattlesSecondTurn(string bought = null)
+        internal static List<string> ToTheFirstBattlesSecondTurn(string bought = null)
         {
             ScreenWorld.ToTitle();
             List<string> exceptions = ScreenWorld.LoggedExceptions();

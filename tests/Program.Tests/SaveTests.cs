@@ -209,6 +209,33 @@ wait 700
             Assert.DoesNotContain(look, line => line.StartsWith("[look]   text HandUI/cardsRoot/"));
         }
 
+        /// <summary>
+        /// A battle quit after a floor's room ability was used (Barracks bought, played on the bottom
+        /// floor, its Muster used) and continued: the replay uses the ability again as the keys do,
+        /// through the floor's attachment, and the floor's armor and the attachment's cooldown show
+        /// as at the quit, with no error.
+        /// </summary>
+        [Fact]
+        public void ABattleQuitAfterARoomAbilityWasUsedAndContinuedShowsItUsed()
+        {
+            GameScreenTests.ToTheFirstBattlesSecondTurn("BarracksReward");
+            dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
+            int barracks = AllGameManagers.Instance.GetHandUI().GetCardUIList().FindIndex(card => card.GetCardState().GetCardDataID() == "Barracks") + 1;
+            ScreenWorld.Typed($"click Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 300\nkey Alpha{barracks}\nwait 30\nkey Return\nwait 300\nclick RoomUI/trainRoomAttachmentDisplays0/selectable\nwait 300\n");
+            QuitAndContinue();
+            var errors = new List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if (type == LogType.Error && !message.Contains("Cannot connect to destination host"))
+                    errors.Add(message);
+            };
+
+            string[] look = ScreenWorld.Typed("wait 1200\nlook\n");
+            Assert.Contains("[look]   RoomUI/trainRoomAttachmentDisplays0/selectable \"2\"", look);
+            Assert.Contains("[look]   text Room(Clone)[0]/Character(Clone)[0]/CharacterUI/healthBarUI/armorText \"2\"", look);
+            Assert.Empty(errors);
+        }
+
         /// <summary>Quitting saves the run first (its 100 starting gold and 23 more); in a battle, only the run's time is saved.</summary>
         [Theory]
         [InlineData(SaveData.GameSequence.DestinationReached, 123)]
