@@ -1132,16 +1132,6 @@ namespace Start
             SetField(Get<HandUI>(), "roomAbilitySelectionBehavior", New<RoomAbilityHandUI>(Get<HandUI>().transform).GetSelectionBehaviour());
             foreach (Component part in parts.Append(Get<HandUI>()).Append(Get<PopupNotificationManager>()))
                 Placeholders(part);
-            // The tower that the keys navigate to is one part of the scene: the screen's, and its
-            // selection behaviours' (the hand's and its ability hands').
-            var tower = (Component)GetField(Get<HandUI>().GetSelectionBehaviour(), "towerSelectable");
-            SetField(screen, "towerSelectable", tower);
-            foreach (CommonSelectionBehavior behaviour in Get<HandUI>().GetComponentsInChildren<CommonSelectionBehavior>(true))
-            {
-                if (GetField(behaviour, "towerSelectable") is Component blank && blank != tower)
-                    UnityEngine.Object.DestroyImmediate(blank.gameObject);
-                SetField(behaviour, "towerSelectable", tower);
-            }
             // A floor's attachment shows on the room UI's display: its button, in a canvas that takes
             // clicks, tells the hand of the floor's room ability, and the ability's state shows beside it.
             foreach (TrainRoomAttachmentDisplay display in Get<RoomUI>().GetComponentsInChildren<TrainRoomAttachmentDisplay>(true))
@@ -1151,6 +1141,19 @@ namespace Start
                 button.AddComponent<UnityEngine.UI.GraphicRaycaster>();
                 New<UnitAbilityUI>(button.transform);
             }
+            // The tower that the keys navigate to is one part of the scene, the screen's and its selection
+            // behaviours' (the hand's and its ability hands'); so is the attachment that they select, the
+            // button of the room UI's first display, which shows the chosen floor's attachment.
+            var tower = (Component)GetField(Get<HandUI>().GetSelectionBehaviour(), "towerSelectable");
+            SetField(screen, "towerSelectable", tower);
+            Component attachment = ((List<TrainRoomAttachmentDisplay>)GetField(Get<RoomUI>(), "trainRoomAttachmentDisplays"))[0].Selectable;
+            foreach (CommonSelectionBehavior behaviour in Get<HandUI>().GetComponentsInChildren<CommonSelectionBehavior>(true))
+                foreach (var (field, part) in new[] { ("towerSelectable", tower), ("roomAttachmentTarget", attachment) })
+                {
+                    if (GetField(behaviour, field) is Component blank && blank != part)
+                        UnityEngine.Object.DestroyImmediate(blank.gameObject);
+                    SetField(behaviour, field, part);
+                }
 
             CameraControls camera = Get<CameraControls>();
             Placeholders(camera);

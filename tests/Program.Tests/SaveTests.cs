@@ -217,24 +217,54 @@ wait 700
         [Fact]
         public void ABattleQuitAfterAUnitsAbilityWasUsedAndContinuedShowsTheAbilityUsed()
         {
-            List<string> errors = GameScreenTests.ToTheFirstBattlesSecondTurn("SentryReward");
-            Application.logMessageReceived += (message, stack, type) =>
-            {
-                if (type == LogType.Error && !message.Contains("Connection refused"))
-                    errors.Add(message);
-            };
+            GameScreenTests.ToTheFirstBattlesSecondTurn("SentryReward");
             dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
             int place = AllGameManagers.Instance.GetHandUI().GetCardUIList().FindIndex(card => card.GetCardState().GetCardDataID() == "Sentry");
             string[] fielded = ScreenWorld.Typed($"key Alpha{place + 1}\nwait 20\nkey Return\nwait 300\nclick Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 120\nlook\n");
             string icon = fielded.Single(line => line.StartsWith("[look]   Room(") && line.EndsWith("/unitAbilityUI/unitAbilityParentGameObject/unitAbilityIconUI")).Substring("[look]   ".Length);
             ScreenWorld.Typed($"click {icon}\nwait 300\n");
             QuitAndContinue();
+            List<string> errors = LoggedErrors();
 
             string[] look = ScreenWorld.Typed("wait 1200\nlook\n");
             string unit = icon.Substring(0, icon.IndexOf("/CharacterUI/"));
             Assert.Contains($"[look]   text {unit}/CharacterUI/healthBarUI/armorText \"3\"", look);
             Assert.Contains($"[look]   text {unit}/CharacterUI/unitAbilityUI/unitAbilityParentGameObject/unitAbilityInactive/unitAbilityCooldownTextAmount \"3\"", look);
             Assert.True(errors.Count == 0, string.Join("\n", errors));
+        }
+
+        /// <summary>
+        /// A battle quit after a floor's room ability was used (Barracks bought, played on the bottom
+        /// floor, its Muster used) and continued: the replay uses the ability again as the keys do,
+        /// through the floor's attachment, and the floor's armor and the attachment's cooldown show
+        /// as at the quit, with no error.
+        /// </summary>
+        [Fact]
+        public void ABattleQuitAfterARoomAbilityWasUsedAndContinuedShowsItUsed()
+        {
+            GameScreenTests.ToTheFirstBattlesSecondTurn("BarracksReward");
+            dataPath = Directory.GetParent(Application.persistentDataPath).FullName;
+            int barracks = AllGameManagers.Instance.GetHandUI().GetCardUIList().FindIndex(card => card.GetCardState().GetCardDataID() == "Barracks") + 1;
+            ScreenWorld.Typed($"click Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 300\nkey Alpha{barracks}\nwait 30\nkey Return\nwait 300\nclick RoomUI/trainRoomAttachmentDisplays0/selectable\nwait 300\n");
+            QuitAndContinue();
+            List<string> errors = LoggedErrors();
+
+            string[] look = ScreenWorld.Typed("wait 1200\nlook\n");
+            Assert.Contains("[look]   RoomUI/trainRoomAttachmentDisplays0/selectable \"2\"", look);
+            Assert.Contains("[look]   text Room(Clone)[0]/Character(Clone)[0]/CharacterUI/healthBarUI/armorText \"2\"", look);
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
+        }
+
+        /// <summary>The errors and exceptions that the game logs from now on, but the refused connections of the server that is down.</summary>
+        private static List<string> LoggedErrors()
+        {
+            var errors = new List<string>();
+            Application.logMessageReceived += (message, stack, type) =>
+            {
+                if ((type == LogType.Error || type == LogType.Exception) && !message.Contains("Connection refused"))
+                    errors.Add(message + "\n" + stack);
+            };
+            return errors;
         }
 
         /// <summary>Quitting saves the run first (its 100 starting gold and 23 more); in a battle, only the run's time is saved.</summary>
