@@ -299,6 +299,9 @@ namespace Start
             GameStateManager.IsFtueSequenceActive = false;
             // The card states of abilities, kept for the process's life, hold the world they were made in.
             UnitOrRoomAbilityCardStateCache.Instance.Clear();
+            // So does the tooltips' pool, which every tooltip container shares.
+            foreach (string pooled in new[] { "poolInitialized", "tooltipPool", "tooltipPoolContainer" })
+                typeof(TooltipContainer).GetField(pooled, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
 
         /// <summary>One frame, then a wait that keeps frames to the engine's rate of 60 a second (the game's file tasks run on the clock).</summary>
