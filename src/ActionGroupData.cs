@@ -97,7 +97,8 @@ public class ActionGroupState
             if (startingIndex == _currentActionIndex)
             {
                 Log.Debug(LogGroups.Gameplay, "Could not find a valid action for the boss");
-                // The action from earlier is kept, so GetNextAction may still return it.
+                // No action is chosen this cycle, so GetNextAction returns null.
+                _currentBossAction = null;
                 return;
             }
         }
