@@ -224,7 +224,7 @@ public class AnimateCardEffects : MonoBehaviour
         var layerTransInfo = new LayerTransformInfo();
         layerTransInfo.effectType = GetLayerEffectType(layer);
 
-        if (layerTransInfo.effectType == CardEffectsMaterial.EffectType.None) {
+        if (!isBase && layerTransInfo.effectType == CardEffectsMaterial.EffectType.None) {
             return layerTransInfo;
         }
 
