@@ -803,7 +803,9 @@ public class AssetLoadingManager : MonoBehaviour, IProvider, IClient {
         
         foreach (KeyValuePair<IAddressableAssetOwner, List<AssetReference>> ownerLoadInfo in ownerLoadingInfo) {
             foreach (AssetReference assetRef in ownerLoadInfo.Value) {
-                AssetInfo assetInfo = _assetsLoaded[assetRef.RuntimeKey];
+                if (!_assetsLoaded.TryGetValue(assetRef.RuntimeKey, out AssetInfo assetInfo)) {
+                    continue;
+                }
                 Log.Assert((!assetInfo.Failed || assetInfo.ownerCount == 0), LogGroups.AssetLoading, "AssetLoadingManger: StartLoad: if the entry failed to load, we keep it around with an ownerCount of zero");
             }
         }
