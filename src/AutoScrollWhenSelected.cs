@@ -39,7 +39,7 @@ public class AutoScrollWhenSelected : MonoBehaviour, ISelectHandler, IEventSyste
         viewportBounds = GameObjectUtil.GetWorldBounds(viewportRectTransform);
         Rect worldBounds = GameObjectUtil.GetWorldBounds(rectTransform);
         // Vertical and horizontal checks are separate, so a corner item can move both ways. Each
-        // call overwrites the whole anchoredPosition, with the other axis set to 0.
+        // vertical call sets the horizontal axis to 0; the horizontal call keeps the vertical position.
         if (worldBounds.yMax > viewportBounds.yMax)
         {
             // Item above the view: its top edge is aligned to the top of the viewport.
@@ -77,10 +77,10 @@ public class AutoScrollWhenSelected : MonoBehaviour, ISelectHandler, IEventSyste
     private void ScrollHorizontallyToTargetPoint(Vector3 targetPoint, float xPivot)
     {
         Vector3 vector = scrollRect.content.position - targetPoint;
-        vector.x -= xPivot * viewportBounds.width;
+        vector.x += xPivot * viewportBounds.width;
         Vector3 vector2 = scrollRect.transform.InverseTransformVector(vector);
-        vector2.x += (xPivot - 0.5f) * (float)padding * 2f;
-        vector2.y = 0f;
+        vector2.x -= (xPivot - 0.5f) * (float)padding * 2f;
+        vector2.y = scrollRect.content.anchoredPosition.y;
         scrollRect.content.anchoredPosition = vector2;
     }
 }
