@@ -929,10 +929,7 @@ public sealed class BalanceData: ScriptableObject
         /// </summary>
         public TimingData Copy(float multiplier = 1)
         {
-            // Some fields are not scaled or copied: monsterTeamTurnEnd keeps its original value.
-            // noAttackPause, relicEffectPostUnitSpawnPause, hellforgedBossCharacterSpawnPause,
-            // postTFBBattlePause and the public card upgrade fields are left at their defaults in
-            // the copy.
+            // One field is not scaled: monsterTeamTurnEnd keeps its original value.
             return new TimingData()
             {
                 preBattlePause = preBattlePause * multiplier,
@@ -953,6 +950,7 @@ public sealed class BalanceData: ScriptableObject
                 backgroundFadeDelayAfter = backgroundFadeDelayAfter * multiplier,
                 teleportTime = teleportTime * multiplier,
                 movementTime = movementTime * multiplier,
+                noAttackPause = noAttackPause * multiplier,
                 multiAttackDelay = multiAttackDelay * multiplier,
                 unitAttackWindUpDuration = unitAttackWindUpDuration * multiplier,
                 unitAttackDuration = unitAttackDuration * multiplier,
@@ -962,6 +960,7 @@ public sealed class BalanceData: ScriptableObject
                 pyreProjectileSpeed = pyreProjectileSpeed / (multiplier + float.Epsilon),
                 relicEffectStartOfTurnDelay = relicEffectStartOfTurnDelay * multiplier,
                 relicEffectSpawnUnitStartOfCombatSuccessiveUnitsDelay = relicEffectSpawnUnitStartOfCombatSuccessiveUnitsDelay * multiplier,
+                relicEffectPostUnitSpawnPause = relicEffectPostUnitSpawnPause * multiplier,
                 characterTriggerPreFire = characterTriggerPreFire * multiplier,
                 characterTriggerPostFire = characterTriggerPostFire * multiplier,
                 relicEffectPreFire = relicEffectPreFire * multiplier,
@@ -971,9 +970,15 @@ public sealed class BalanceData: ScriptableObject
                 bossDeathSlideDuration = bossDeathSlideDuration * multiplier,
                 characterSpawnPause = characterSpawnPause * multiplier,
                 bossCharacterSpawnPause = bossCharacterSpawnPause * multiplier,
+                hellforgedBossCharacterSpawnPause = hellforgedBossCharacterSpawnPause * multiplier,
                 bossCharacterMovementPause = bossCharacterMovementPause * multiplier,
                 treasureCharacterSpawnPause = treasureCharacterSpawnPause * multiplier,
-                postBattlePause = postBattlePause * multiplier
+                postBattlePause = postBattlePause * multiplier,
+                postTFBBattlePause = postTFBBattlePause * multiplier,
+                cardShowDelayBeforeUpgrade = cardShowDelayBeforeUpgrade * multiplier,
+                cardShowDelayAfterUpgrade = cardShowDelayAfterUpgrade * multiplier,
+                delayBetweenStatUpgrade = delayBetweenStatUpgrade * multiplier,
+                addBattleCardShowDelay = addBattleCardShowDelay * multiplier
             };
         }
     }
