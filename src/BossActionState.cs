@@ -111,6 +111,8 @@ public class BossActionState
         if (movementSpeed <= 0 && currentRoomIndex != _targetedRoomIndex)
         {
             _targetedRoomIndex = currentRoomIndex;
+
+            _postActionRoomIndex = currentRoomIndex;
         }
         else if (movementSpeed > 0 && currentRoomIndex == _targetedRoomIndex)
         {
