@@ -97,7 +97,7 @@ public class BossDetailsUI : MonoBehaviour, IDataView<ScenarioData, MutatorData>
         }
 
         // The mutator tooltip is appended last, after the title and relic tooltips.
-        if (mutator != null)
+        if (mutator != null && tooltipProvider)
         {
             tooltipProvider.Tooltips.Add(new TooltipContent(mutator.GetName(), mutator.GetDescription(), TooltipDesigner.TooltipDesignType.Negative));
         }
