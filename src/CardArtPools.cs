@@ -46,7 +46,7 @@ public abstract class CardArtPoolBase
 
         var pool = GetOrCreatePool( cardArtPrefab );
         int finalCount = pool.Size + numToAdd;
-        while ( finalCount < pool.Size )
+        while ( pool.Size < finalCount )
         {
             // We reserved as many as could be made.  Bailing to avoid an infinite loop.
             if ( pool.Reserve() < 1 )
