@@ -89,7 +89,7 @@ public sealed class CardDraftScreen : DraftScreenBase
         // for replays.
         enhancedCardIndices.Shuffle<int>(RngId.Rewards);
         // Trims the shuffled index list down to the enhanced-card indices.
-        enhancedCardIndices.RemoveRange(numEnhancedCards - 1, cards.Count - numEnhancedCards);
+        enhancedCardIndices.RemoveRange(numEnhancedCards, cards.Count - numEnhancedCards);
       }
       // Exactly one card index gets the starting upgrade and is the one offered for relic bonus
       // upgrades; with no cards this is drawn from an empty range.
