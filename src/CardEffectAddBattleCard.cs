@@ -106,6 +106,11 @@ public sealed class CardEffectAddBattleCard : CardEffectBase, ICardEffectAddsCar
                 }
 
 
+                if (cardDataFilteredList.Count == 0)
+                {
+                    continue;
+                }
+
                 // Each spawned card consumes one draw from the Battle random stream.
                 int randCardIdx = RandomManager.Range(0, cardDataFilteredList.Count, RngId.Battle);
 
