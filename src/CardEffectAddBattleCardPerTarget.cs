@@ -143,6 +143,11 @@ public sealed class CardEffectAddBattleCardPerTarget : CardEffectBase, ICardEffe
                 }
 
 
+                if (cardDataFilteredList.Count == 0)
+                {
+                    continue;
+                }
+
                 // Each spawned card consumes one draw from the Battle random stream.
                 int randCardIdx = RandomManager.Range(0, cardDataFilteredList.Count, RngId.Battle);
 
