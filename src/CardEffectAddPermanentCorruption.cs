@@ -31,9 +31,8 @@ public sealed class CardEffectAddPermanentCorruption : CardEffectBase
 
             int permanentCorruption = roomState.GetPermanentCorruption();
             roomState.SetPermanentCorruption(permanentCorruption + corruptionAmount);
-            // Current corruption rises by exactly 1 here, however large the permanent increase
-            // was.
-            yield return roomState.AdjustCorruption(coreGameManagers.GetCombatManager(), coreGameManagers.GetRelicManager(), roomState.GetCurrentCorruption() + 1, roomState.GetMaxCorruption(), false);
+            // Current corruption rises by the same amount as the permanent increase.
+            yield return roomState.AdjustCorruption(coreGameManagers.GetCombatManager(), coreGameManagers.GetRelicManager(), roomState.GetCurrentCorruption() + corruptionAmount, roomState.GetMaxCorruption(), false);
         }
     }
 }
