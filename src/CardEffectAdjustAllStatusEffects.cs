@@ -160,7 +160,7 @@ public class CardEffectAdjustAllStatusEffects : CardEffectBase, ICardEffectStatu
 			string statusId = statusStack.State.GetStatusId();
 
 			// Zero goes through the add path with 0 stacks. Negative amounts go to removal
-			// unchanged, still negative.
+			// as a positive stack count.
 			if (amount >= 0)
 			{
 				using UsingGenericPoolObject<CharacterState.AddStatusEffectParams> usingAddStatusEffectParams = GenericPools.Get(out CharacterState.AddStatusEffectParams addStatusEffectParams);
@@ -173,7 +173,7 @@ public class CardEffectAdjustAllStatusEffects : CardEffectBase, ICardEffectStatu
 			{
 				using UsingGenericPoolObject<CharacterState.RemoveStatusEffectParams> usingRemoveStatusEffectParams = GenericPools.Get(out CharacterState.RemoveStatusEffectParams removeStatusEffectParams);
 				removeStatusEffectParams.ApplyEffectParams<CardEffectAdjustAllStatusEffects>(cardEffectParams);
-				target.RemoveStatusEffect(statusId, amount, removeStatusEffectParams);
+				target.RemoveStatusEffect(statusId, -amount, removeStatusEffectParams);
 			}
 		}
 
