@@ -34,12 +34,14 @@ public sealed class CardEffectBuffDamage : CardEffectBase
     {
         SaveManager saveManager = coreGameManagers.GetSaveManager();
         // Rolled once for each application, so every target starts from the same base amount.
-        buffAmount = cardEffectState.GetIntInRange();
+        int baseBuffAmount = cardEffectState.GetIntInRange();
+        buffAmount = baseBuffAmount;
 
         foreach (CharacterState target in cardEffectParams.targets)
         {
             if (TestEffectOnTarget(cardEffectState, cardEffectParams, target, coreGameManagers))
             {
+                buffAmount = baseBuffAmount;
                 CardState card = cardEffectState.GetParentCardState();
 
                 if (card != null)
@@ -50,10 +52,8 @@ public sealed class CardEffectBuffDamage : CardEffectBase
                         damageType = Damage.Type.Default
                     };
 
-                    // Each trait takes the output of the one before. Because buffAmount is not
-                    // reset between targets, trait changes pile up across targets. For example,
-                    // with a base of 2 and a trait that adds 1, the first target gets 3 and the
-                    // second gets 4.
+                    // Each trait takes the output of the one before. buffAmount is reset to the
+                    // base amount for each target, so trait changes do not pile up across targets.
                     foreach (CardTraitState trait in card.GetTraitStates())
                     {
                         applyingDamageParameters.damage = buffAmount;
