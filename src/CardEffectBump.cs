@@ -56,7 +56,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 
 	public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)
 	{
-		int bumpAmount = cardEffectState.GetSourceCardEffectData().GetParamInt();
+		int bumpAmount = cardEffectState.GetSourceCardEffectData().GetIntInRange(RngId.Battle);
 		yield return CardEffectBump.Bump(cardEffectState, cardEffectParams, coreGameManagers, bumpAmount, null);
 		yield break;
 	}
