@@ -53,9 +53,9 @@ public sealed class CardEffectDebuffDamage : CardEffectBase
 
             NotifyHealthEffectTriggered(saveManager, sysManagers.GetPopupNotificationManager(), GetActivatedDescription(cardEffectState), target.GetCharacterUI());
 
-            // The pyre attack display is only refreshed outside preview and only for the Pyre
-            // target mode.
-            if (!saveManager.PreviewMode && target.IsPyreHeart() && cardEffectState.GetTargetMode() == TargetMode.Pyre)
+            // The pyre attack display is only refreshed outside preview, whenever the pyre heart
+            // is a target.
+            if (!saveManager.PreviewMode && target.IsPyreHeart())
             {
                 saveManager.pyreAttackChangedSignal.Dispatch(saveManager.GetDisplayedPyreAttack(), saveManager.GetDisplayedPyreNumAttacks());
             }
