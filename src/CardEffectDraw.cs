@@ -43,7 +43,9 @@ public sealed class CardEffectDraw : CardEffectBase, ICardEffectDrawsCards
         // Clamped at zero so a hand already at or over max never yields a negative draw.
         int maxHandSizeCards = Mathf.Max(maxHandSize - numCardsInHand, 0);
 
-        numCardsToDraw = maxHandSizeCards;
+        int startingHandCards = Mathf.Min(Mathf.Max(startingHandSize - numCardsInHand, 0), maxHandSizeCards);
+
+        numCardsToDraw = drawMode == DrawMode.StartingHand ? startingHandCards : maxHandSizeCards;
 
         return numCardsToDraw > 0;
     }
