@@ -37,7 +37,7 @@ public class CardEffectPermanentlyAdjustMaxPyreHealth : CardEffectBase
         {
             var currentHP = saveManager.GetTowerHP();
             var maxHP = saveManager.GetMaxTowerHP();
-            if (currentHP < maxHP)
+            if (currentHP > maxHP)
             {
                 var hpDifference = maxHP - currentHP;
                 saveManager.AdjustTowerHP(hpDifference);
