@@ -563,7 +563,7 @@ public sealed class CardEffectRecursion : CardEffectBase, ICardTargetingCardEffe
     
     /// <summary>
     /// Spawns monster cards one at a time into the selected room until it has no empty spawn point
-    /// or exceeds capacity. Each card then goes to the standby pile, tied to its monster.
+    /// or reaches capacity. Each card then goes to the standby pile, tied to its monster.
     /// </summary>
     private IEnumerator HandleRandomToRoomUntilCapacityFull(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers)
     {
@@ -594,9 +594,8 @@ public sealed class CardEffectRecursion : CardEffectBase, ICardTargetingCardEffe
             }
             
             var capacityInfo = room.GetCapacityInfo(Team.Type.Monsters);
-            // Count may equal max and still continue, because the spawn below ignores capacity.
-            // Only going over max stops the loop.
-            if (capacityInfo.count > capacityInfo.max)
+            // The spawn below ignores capacity, so the loop stops once count reaches max.
+            if (capacityInfo.count >= capacityInfo.max)
             {
                 // if we've reached capacity for this room, bail out.
                 break;
