@@ -50,7 +50,7 @@ public sealed class CardEffectRemoveStatusEffectPerCorrupt : CardEffectBase
         for (int i = 0; i < cardEffectParams.targets.Count; i++)
         {
             // Stops visiting targets once the room has no corruption.
-            if (numCorruptionToHeal <= 0)
+            if (numCorruptionToHeal - numStacksRemoved <= 0)
             {
                 break;
             }
@@ -58,9 +58,9 @@ public sealed class CardEffectRemoveStatusEffectPerCorrupt : CardEffectBase
             CharacterState target = cardEffectParams.targets[i];
             // Each target loses at most its own stacks and at most the room's corruption; 4 stacks
             // with 2 corruption removes 2.
-            int stackCountRemoved = Mathf.Min(target.GetStatusEffectStacks(statusStack.statusId), numCorruptionToHeal);
+            int stackCountRemoved = Mathf.Min(target.GetStatusEffectStacks(statusStack.statusId), numCorruptionToHeal - numStacksRemoved);
 
-            numStacksRemoved = stackCountRemoved;
+            numStacksRemoved += stackCountRemoved;
             target.RemoveStatusEffect(statusStack.statusId, stackCountRemoved, removeParams);
         }
 
