@@ -150,9 +150,9 @@ public class CardEffectRewardGold : CardEffectBase
             affectedCharacter.GetCharacterUI().ShowEffectVFX(affectedCharacter, cardEffectState.GetAppliedVFX(), cardEffectParams.appliedVfxId);
         }
 
-        // Note that the player's gold changes by the base reward, while the notification above
-        // shows the adjusted amount.
-        yield return playerManager.AdjustGold(unmodifiedGoldReward, true);
+        // The player's gold changes by the same adjusted amount that the notification above shows.
+        // That amount is already adjusted, so it is not passed as a reward to be adjusted again.
+        yield return playerManager.AdjustGold(nonPreviewGoldAmount, false);
     }
 
     public override string GetHintText(CardEffectState cardEffectState, CharacterState selfTarget) {
