@@ -236,7 +236,7 @@ public sealed class CardEffectSpawnMonster : CardEffectBase, ICardEffectMonsterS
                 CharacterData characterDataToSpawn = !doesCharacterDataToSpawnPoolExist ? characterData : characterDataToSpawnPool.RandomElement(RngId.Battle);
 
                 // If additional monster(s) defined, only spawn the additional monsters
-                if (isAdditionalUnitDefined && normalMonstersSpawned >= totalSpawns / 2)
+                if (isAdditionalUnitDefined && normalMonstersSpawned >= startingNumUnitsToSpawn)
                 {
                     characterDataToSpawn = additionalCharacterData;
                 }
