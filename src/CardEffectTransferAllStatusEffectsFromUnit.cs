@@ -158,8 +158,9 @@ public sealed class CardEffectTransferAllStatusEffectsFromUnit : CardEffectBase 
             for (int i = 0; i < statusEffectsToDistribute.Count; i++) {
                 (string statusId, int stacks) effectData = statusEffectsToDistribute[i];
                 // Ceiling with a floor of 1, so no status drops out. For example, 3 stacks at 0.5
-                // gives 2, and 1 stack at 0.1 gives 1. At 2.0, 3 stacks gives 6.
-                int multipliedStacks = Mathf.Max(1, Mathf.CeilToInt(effectData.stacks * statusPercentageParam));
+                // gives 2, and 1 stack at 0.1 gives 1. At 2.0, 3 stacks gives 6. A status the
+                // source does not have (0 stacks) stays at 0.
+                int multipliedStacks = effectData.stacks <= 0 ? effectData.stacks : Mathf.Max(1, Mathf.CeilToInt(effectData.stacks * statusPercentageParam));
                 statusEffectsToDistribute[i] = (effectData.statusId, multipliedStacks);
             }
         }
