@@ -61,7 +61,7 @@ public class CardEffectTransform : MonoBehaviour
         // Assumes a parent Transform exists; a root object throws here. The parent is initialized
         // first so its chain is complete before being copied.
         CardEffectTransform parent = transform.parent.GetComponent<CardEffectTransform>();
-        parent?.Init(initId);
+        if (parent != null) parent.Init(initId);
 
         if (parent == null)
         {
