@@ -891,6 +891,10 @@ public static class CardForgeHelper
         {
             yield return chosenUnit.ApplyCardUpgrade(cardUpgradeState);
         }
+        foreach (CardUpgradeState cardUpgradeState in permForgeUpgradeStates)
+        {
+            yield return chosenUnit.ApplyCardUpgrade(cardUpgradeState);
+        }
 
         if (!saveManager.PreviewMode)
         {
@@ -898,6 +902,13 @@ public static class CardForgeHelper
 
             GameObjectUtil.OrNull(AllGameManagers.Instance)?.GetSoundManager().PlaySfx("UI_ForgePoints_Spend_Normal");
             saveManager.ResetForgePoints();
+
+            CardState permSpawnerCard = chosenUnit.GetSpawnerCard();
+            if (permSpawnerCard != null)
+            {
+                foreach (CardUpgradeState cardUpgradeState in permForgeUpgradeStates)
+                    permSpawnerCard.ApplyPermanentUpgrade(cardUpgradeState, saveManager, ignoreUpgradeAnimation: false);
+            }
 
             // The spawner card is updated too so the upgrade follows the card; with no spawner
             // card nothing more happens and no trigger runs.
