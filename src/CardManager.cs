@@ -765,7 +765,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 
 				// Cards flagged to ignore the draw count do not use up a draw, and they do not
 				// advance the animation stagger index.
-				if (nextCard.IgnoreDrawCount())
+				if (originalHandHasSpace && nextCard.IgnoreDrawCount())
 				{
 					i--;
 					cardDrawIndexWhenDrawingMultipleCards--;
@@ -1724,9 +1724,9 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 			characterThatActivatedAbility.OrNull()?.SetUnitAbilityResolving(true);
 
 			relicManager.PreApplyCardPlayedRelicEffects(cardState, selectedRoom, dropLocation, fromDirectPlay);
-			// The before-played delegate calls roomState.GetRoomIndex(), so it needs roomState to
-			// be set when it runs.
-			OnCardPlayedCallback?.Invoke(cardState, selectedRoom, selfTarget, dropLocation, true, characterThatActivatedAbility, roomThatActivatedAbility, (CardEffectState effectState, CardEffectParams cardEffectParams) => OnCardPlayedVfx(cardState, roomState, effectState, cardEffectParams), () => FireUnitTriggersBeforeCardPlayed(cardState, roomState.GetRoomIndex(), null, characterThatActivatedAbility), (characterSummoned, targets) => OnCardPlayed(cardState, selectedRoom, roomState, dropLocation, characterSummoned, targets, discardCard, fromDirectPlay, characterThatActivatedAbility, (CardEffectState effectState, CardEffectParams cardEffectParams) => OnCardPlayedVfx(cardState, roomState, effectState, cardEffectParams)));
+			// The before-played delegate passes selectedRoom, because roomState can be null when
+			// it runs.
+			OnCardPlayedCallback?.Invoke(cardState, selectedRoom, selfTarget, dropLocation, true, characterThatActivatedAbility, roomThatActivatedAbility, (CardEffectState effectState, CardEffectParams cardEffectParams) => OnCardPlayedVfx(cardState, roomState, effectState, cardEffectParams), () => FireUnitTriggersBeforeCardPlayed(cardState, selectedRoom, null, characterThatActivatedAbility), (characterSummoned, targets) => OnCardPlayed(cardState, selectedRoom, roomState, dropLocation, characterSummoned, targets, discardCard, fromDirectPlay, characterThatActivatedAbility, (CardEffectState effectState, CardEffectParams cardEffectParams) => OnCardPlayedVfx(cardState, roomState, effectState, cardEffectParams)));
 			ReplayRecordPlayAbility(characterThatActivatedAbility, cardState, dropLocation);
 			ReplayRecordPlayRoomAbility(roomThatActivatedAbility, cardState, dropLocation);
 			// Only one replay entry type applies per play. Each recorder returns early when its
