@@ -280,6 +280,7 @@ public sealed class CardStateModifiers : IFromFileLoadable
         if (index >= 0 && index < cardUpgrades.Count)
         {
             cardUpgrades.RemoveAt(index);
+            SetCombinedTraitsDirty();
         }
     }
 
