@@ -384,14 +384,14 @@ public static class CardTextReplacements
 				else if (characterContext != null)
 				{
 					// This assigns the spawner card's list itself rather than copying it.
-					boxedCards = characterContext.GetSpawnerCard().GetCardStateModifiers().BoxedCardStates;
+					boxedCards = characterContext.GetSpawnerCard().GetCardStateModifiers().BoxedCardStates ?? new List<CardState>();
 				}
 			}
 			else
 			{
 				if (characterContext != null)
 				{
-					boxedCards = characterContext.GetSpawnerCard().GetCardStateModifiers().BoxedCardStates;
+					boxedCards = characterContext.GetSpawnerCard().GetCardStateModifiers().BoxedCardStates ?? new List<CardState>();
 				}
 				else if (rootElementObject is CardState cardState)
 				{
@@ -469,7 +469,7 @@ public static class CardTextReplacements
 				// uhh we don't have a real context to pull the cards we want so just loop all boxes
 				if (characterContext != null)
 				{
-					boxedCards = characterContext.GetSpawnerCard().GetCardStateModifiers().BoxedCardStates;
+					boxedCards = characterContext.GetSpawnerCard().GetCardStateModifiers().BoxedCardStates ?? new List<CardState>();
 				}
 				else if (cardContext != null)
 				{
