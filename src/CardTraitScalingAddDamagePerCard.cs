@@ -45,9 +45,17 @@ public sealed class CardTraitScalingAddDamagePerCard : CardTraitState {
 
         CharacterState attacker = damageParams.attacker;
         if (attacker != null) {
-            // The bonus is also written into the attacker's attack damage, so each call raises it
-            // again by the same amount.
-            attacker.SetAttackDamage(attacker.GetAttackDamage() + baseDamage + extraDamage);
+            // The bonus is also written into the attacker's attack damage; only the change since
+            // the last call is added to it, so it does not compound. The returned value replaces
+            // the incoming damage, as in the plain trait. A preview writes only to the unit's
+            // preview copy, so it does not update what was applied to the real stat.
+            int alreadyApplied = attacker == bonusAttacker ? appliedAttackBonus : 0;
+            int delta = baseDamage + extraDamage - alreadyApplied;
+            attacker.SetAttackDamage(attacker.GetAttackDamage() + delta);
+            if (!attacker.PreviewMode && !attacker.TemporaryPreviewsEnabled) {
+                bonusAttacker = attacker;
+                appliedAttackBonus = baseDamage + extraDamage;
+            }
         }
 
         return baseDamage + extraDamage;
@@ -147,4 +155,6 @@ public sealed class CardTraitScalingAddDamagePerCard : CardTraitState {
 
     private readonly List<CharacterState> spawnedCharacters = new List<CharacterState>();
     private string tooltipDescription = string.Empty;
+    private CharacterState bonusAttacker;
+    private int appliedAttackBonus;
 }
