@@ -23,7 +23,7 @@ public sealed class CardTraitScalingByConsumedTempCardUpgradeToCard : CardTraitS
         cardUpgradeState.SetAdditionalSize(cardUpgradeState.GetAdditionalSize() * nconsumed);
         foreach (StatusEffectStackData statusEffectUpgrade in cardUpgradeState.GetStatusEffectUpgrades())
         {
-            cardUpgradeState.AddStatusEffectUpgradeStacks(statusEffectUpgrade.statusId, statusEffectUpgrade.count * (nconsumed - statusEffectUpgrade.count));
+            cardUpgradeState.AddStatusEffectUpgradeStacks(statusEffectUpgrade.statusId, statusEffectUpgrade.count * (nconsumed - 1));
         }
         return true;
     }
