@@ -38,7 +38,7 @@ public sealed class CardTraitScalingTempCardUpgradeToCard : CardTraitState
         cardUpgradeState.SetAdditionalSize(cardUpgradeState.GetAdditionalSize() * scaleAmount);
         foreach (StatusEffectStackData statusEffectUpgrade in cardUpgradeState.GetStatusEffectUpgrades())
         {
-            cardUpgradeState.AddStatusEffectUpgradeStacks(statusEffectUpgrade.statusId, statusEffectUpgrade.count * (scaleAmount - statusEffectUpgrade.count));
+            cardUpgradeState.AddStatusEffectUpgradeStacks(statusEffectUpgrade.statusId, statusEffectUpgrade.count * (scaleAmount - 1));
         }
         return true;
     }
