@@ -169,6 +169,7 @@ public static class CardUpgradeHelper
 			// yet.
 			for (int num = list.Count - 1; num >= 0; num--)
 			{
+				bool removed = false;
 				foreach (RelicEffectData effect in list[num].GetEffects())
 				{
 					if (effect.GetParamCardType() != cardToUpgrade.GetCardType())
@@ -186,11 +187,15 @@ public static class CardUpgradeHelper
 							if (!filter.FilterCard(cardToUpgrade, relicManager))
 							{
 								list.RemoveAt(num);
-								// This break exits only the filter loop. The effect loop
-								// continues, and a later effect on the same enhancer could call
-								// RemoveAt with this index a second time.
+								removed = true;
+								// This break exits only the filter loop. The effect loop is
+								// left right after it, so the removed index is not touched again.
 								break;
 							}
+						}
+						if (removed)
+						{
+							break;
 						}
 					}
 				}
@@ -211,9 +216,10 @@ public static class CardUpgradeHelper
 					CardStateModifiers cardStateModifiers = cardToUpgrade.GetCardStateModifiers();
 					foreach (EnhancerData item in list)
 					{
-						// Only the first effect's upgrade is used for selection and application.
+						// Only the first effect's upgrade is used for selection and application. An
+						// entry without one is left to the null check after the random pick.
 						CardUpgradeData paramCardUpgradeData2 = item.GetEffects()[0].GetParamCardUpgradeData();
-						if (cardStateModifiers.HasUpgrade(paramCardUpgradeData2.GetID()))
+						if (paramCardUpgradeData2 != null && cardStateModifiers.HasUpgrade(paramCardUpgradeData2.GetID()))
 						{
 							return false;
 						}
