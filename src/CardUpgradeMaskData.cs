@@ -585,7 +585,7 @@ public sealed class CardUpgradeMaskData : ScriptableObject
                 {
                     foreach (T rarity in requiredList)
                     {
-                        doesPassFilter &= contentComparer(rarity, sourceList);
+                        doesPassFilter &= RequiredItemFound(rarity, sourceList, contentComparer);
                     }
                 }
                 else if (requiredOperator == CompareOperator.Or)
@@ -594,7 +594,7 @@ public sealed class CardUpgradeMaskData : ScriptableObject
                     bool collectPasses = false;
                     foreach (T rarity in requiredList)
                     {
-                        collectPasses |= contentComparer(rarity, sourceList);
+                        collectPasses |= RequiredItemFound(rarity, sourceList, contentComparer);
                     }
                     doesPassFilter &= collectPasses;
                 }
@@ -605,6 +605,19 @@ public sealed class CardUpgradeMaskData : ScriptableObject
     }
 
     private delegate bool ContentComparer<T>(T item, in List<T> list);
+
+    private static bool RequiredItemFound<T>(T requiredItem, in List<T> sourceList, ContentComparer<T> contentComparer)
+    {
+        List<T> requiredItemList = new List<T> { requiredItem };
+        foreach (T sourceItem in sourceList)
+        {
+            if (contentComparer(sourceItem, requiredItemList))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
 
     private static bool ComparerDefaultMatch<T>(T item, in List<T> list)
     {
@@ -653,6 +666,12 @@ public sealed class CardUpgradeMaskData : ScriptableObject
 
             // CardTypes
             MergeLists(ref upgradeMask.additionalCardTypes, mask.additionalCardTypes);
+
+            // Rarity filtering
+            MergeOperator(ref upgradeMask.requiredRaritiesOperator, mask.requiredRaritiesOperator);
+            MergeLists(ref upgradeMask.requiredRarities, mask.requiredRarities);
+            MergeOperator(ref upgradeMask.excludedRaritiesOperator, mask.excludedRaritiesOperator);
+            MergeLists(ref upgradeMask.excludedRarities, mask.excludedRarities);
 
             // Subtype filtering
             MergeOperator(ref upgradeMask.requiredSubtypesOperator, mask.requiredSubtypesOperator);
