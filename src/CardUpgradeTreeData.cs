@@ -52,12 +52,16 @@ public sealed class CardUpgradeTreeData : ScriptableObject
 		}
 
 		/// <summary>
-		/// Throws on an empty tree because the last index would be -1.
+		/// An empty tree has no last entry and is never maxed out.
 		/// </summary>
 		public bool UpgradeIsMaxedOut(CardUpgradeState upgradeState)
 		{
 			string cardUpgradeDataId = upgradeState.GetCardUpgradeDataId();
 			List<CardUpgradeData> list = this.cardUpgrades;
+			if (list.Count <= 0)
+			{
+				return false;
+			}
 			return list[list.Count - 1].GetID() == cardUpgradeDataId;
 		}
 
@@ -160,7 +164,11 @@ public sealed class CardUpgradeTreeData : ScriptableObject
 		List<CardUpgradeData> list3 = new List<CardUpgradeData>();
 		list3.AddRange(list);
 		list3.AddRange(list2);
-		// A negative count after the limit is reduced would make RemoveRange throw.
+		// A negative count after the limit is reduced is treated as zero.
+		if (numOptionsDisplayed < 0)
+		{
+			numOptionsDisplayed = 0;
+		}
 		if (list3.Count > numOptionsDisplayed)
 		{
 			list3.RemoveRange(numOptionsDisplayed, list3.Count - numOptionsDisplayed);
