@@ -68,11 +68,14 @@ public sealed class ChallengeCovenantUI : MonoBehaviour
 		if (tooltipProvider != null && enableTooltip)
 		{
 			tooltipProvider.ClearTooltips();
-			// This adds one tooltip to both providers, so after the second call below the shared
-			// tooltip is added once more, not cleared again.
+			if (tooltipProviderSelectable != null)
+			{
+				tooltipProviderSelectable.ClearTooltips();
+			}
+			// This adds one tooltip to both providers, so both are cleared first and it is called once.
 			AddCovenantTooltip(level, enabledDlcs);
 		}
-		if (tooltipProviderSelectable != null && enableTooltip)
+		else if (tooltipProviderSelectable != null && enableTooltip)
 		{
 			tooltipProviderSelectable.ClearTooltips();
 			AddCovenantTooltip(level, enabledDlcs);
