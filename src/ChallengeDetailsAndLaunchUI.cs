@@ -292,7 +292,7 @@ public sealed class ChallengeDetailsAndLaunchUI : NavigationGroup
         {
             // The lock is checked again at trigger time, since the node may have changed since the
             // buttons were shown.
-            if(currentChallengeNode != null && !currentChallengeNode.IsLocked && currentChallengeNode.Challenge != null)
+            if(currentChallengeNode != null && (currentChallengeNode.IsAlwaysUnlocked || !currentChallengeNode.IsLocked) && currentChallengeNode.Challenge != null)
             {
                 ChallengeStartedSignal.Dispatch(currentChallengeNode.Challenge);
             }
@@ -302,7 +302,7 @@ public sealed class ChallengeDetailsAndLaunchUI : NavigationGroup
 
         if (resumeButton.TryTrigger(mapping, triggeredUI, triggeredMappingID))
         {
-            if (currentChallengeNode != null && !currentChallengeNode.IsLocked && currentChallengeNode.Challenge != null)
+            if (currentChallengeNode != null && (currentChallengeNode.IsAlwaysUnlocked || !currentChallengeNode.IsLocked) && currentChallengeNode.Challenge != null)
             {
                 ChallengeResumedSignal.Dispatch(currentChallengeNode.Challenge);
             }
