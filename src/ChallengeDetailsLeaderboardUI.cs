@@ -166,7 +166,7 @@ public sealed class ChallengeDetailsLeaderboardUI : MonoBehaviour
     private void FetchLeaderboardEntries(int page, bool skipCachedLeaderboard = false)
     {
         // Requests that arrive while a fetch is in flight are dropped, not queued. The flag is
-        // cleared only when a page is shown or an error is handled.
+        // cleared when the request completes, whether or not its result is shown.
         if (fetchingLeaderboard)
         {
             return;
@@ -218,8 +218,16 @@ public sealed class ChallengeDetailsLeaderboardUI : MonoBehaviour
                     if (screenManager.GetScreenActive(ScreenName.ChallengeDetails))
                     {
                         this.ShowLeaderboardPage(leaderboardData);
+                        return;
                     }
                 }
+                else if (screenManager != null && screenManager.GetScreenActive(ScreenName.ChallengeDetails))
+                {
+                    this.SetFetchingLeaderboard(false);
+                    return;
+                }
+
+                this.fetchingLeaderboard = false;
             },
             (NetworkErrorInformation error) =>
             {
@@ -232,6 +240,10 @@ public sealed class ChallengeDetailsLeaderboardUI : MonoBehaviour
                     {
                         this.rowsRoot.PopulateViewList<ChallengeLeaderboardData.LeaderEntry, LeaderboardRow>(null);
                     }
+                }
+                else
+                {
+                    this.fetchingLeaderboard = false;
                 }
             },
             skipCachedLeaderboard);
