@@ -272,7 +272,7 @@ public sealed class ChallengeDetailsUI : MonoBehaviour
             }
             
             // This final Set runs in every case, including when pyreHeartData is null.
-            pyreHeartInfo.Set(pyreHeartData, editable);
+            pyreHeartInfo.Set(pyreHeartData ?? editingPyreHeartCharacterData, editable);
             
             PyreHeartChangedSignal.Dispatch();
         }
