@@ -41,6 +41,7 @@ public sealed class ChallengeEntryUI : MonoBehaviour, IDataView<ChallengeData, S
         // Alternates the background between colors 0 and 1 by row index.
         backgroundColorSwapper.SetColor(index % 2);
         InitiatorData initiator = data.GetInitiatorData();
+        Sharecode = initiator.ShareCode;
         TextMeshProHelper.SetTextSafe(sharecodeLabel, initiator.ShareCode);
 
         StartingConditions startingConditions = data.GetStartingConditionsCopy();
