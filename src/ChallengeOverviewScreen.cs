@@ -117,7 +117,7 @@ public sealed class ChallengeOverviewScreen : UIScreen {
         yield return new WaitUntil(() => fadingInAfterLoadingComplete || !LoadingScreen.IsWorking());
 
         BalanceData balanceData = saveManager.GetBalanceData();
-        CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs());
+        yield return CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs());
         soundManager.PlayMusic("Outpost", balanceData.GetMusicStartAfterLoadScreenCrossFadeTimeSecs());
         soundManager.TransitionToSnapshot("Base");
 
@@ -234,9 +234,6 @@ public sealed class ChallengeOverviewScreen : UIScreen {
             }
 
             ShowChallengeCreationScreen(saveManager, screenManager);
-            var startingConditions = new StartingConditions();
-            startingConditions.SetAscensionLevel(1);
-            ViewChallengeDetails(new ChallengeData(startingConditions), true);
 
             return true;
         }
