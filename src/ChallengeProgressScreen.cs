@@ -421,7 +421,7 @@ public sealed class ChallengeProgressScreen : UIScreen
         // handle.
         if (balanceData == null) yield break;
 
-        CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs());
+        yield return CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs());
         soundManager.PlayMusic("Outpost", balanceData.GetMusicStartAfterLoadScreenCrossFadeTimeSecs(), 0f);
         soundManager.TransitionToSnapshot("Base");
         _startMusicCoroutine = null;
