@@ -44,7 +44,7 @@ public sealed class ChallengeRewardProgressUI : GameUISelectable, ITooltipProvid
 
     private void ShowChallengeCountForNextReward(int currentChallengeCount, BalanceData balanceData, MetagameSaveData metagameSaveData)
     {
-        // Starts at the total challenge count, so only thresholds below it count. With 5 completed
+        // Starts at the total challenge count, so only thresholds up to it count. With 5 completed
         // and targets 3, 8 and 12 out of 20 challenges, the meter shows 5/8.
         int nextRewardThreshold = balanceData.GetSpChallenges().Count;
         bool rewardsAvailable = false;
@@ -56,7 +56,7 @@ public sealed class ChallengeRewardProgressUI : GameUISelectable, ITooltipProvid
                 int targetCount = section.GetTargetUnlockCount();
 
                  //If the reward count has not yet been met and it's the smallest count out of all the rewards
-                if (targetCount > currentChallengeCount && targetCount < nextRewardThreshold)
+                if (targetCount > currentChallengeCount && targetCount <= nextRewardThreshold)
                 {
                     nextRewardThreshold = targetCount;
                     rewardsAvailable = true;
