@@ -66,12 +66,10 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 		}
 		foreach (ChallengeNode availableChallenge in availableChallenges)
 		{
-			// A new anonymous listener is added on every Initialize and is never removed, so
-			// repeated calls forward each event several times.
-			availableChallenge.NavInputChallengeSelectedSignal.AddListener(delegate(ChallengeNode n)
-			{
-				NavInputChallengeSelectedSignal.Dispatch(n);
-			});
+			// Removing before adding keeps repeated Initialize calls from forwarding each event
+			// several times.
+			availableChallenge.NavInputChallengeSelectedSignal.RemoveListener(ForwardNavInputChallengeSelected);
+			availableChallenge.NavInputChallengeSelectedSignal.AddListener(ForwardNavInputChallengeSelected);
 			SpChallengeData challenge = availableChallenge.Challenge;
 			if (challenge != null && challenge != null)
 			{
@@ -125,6 +123,11 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 		defaultToLeft = CreateSequence(rect.position, rect2.position, 1, 0);
 		leftToDefault = CreateSequence(rect2.position, rect.position, 0, 1);
 		rightToDefault = CreateSequence(rect3.position, rect.position, 0, 1);
+	}
+
+	private void ForwardNavInputChallengeSelected(ChallengeNode n)
+	{
+		NavInputChallengeSelectedSignal.Dispatch(n);
 	}
 
 	private void OnDestroy()
@@ -288,10 +291,12 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 		if (isVisible && availableChallenges != null)
 		{
 			SetSelectedIndex(saveManager, availableChallenges);
+			leftToDefault?.Rewind();
 			leftToDefault?.Complete();
 		}
 		else
 		{
+			defaultToRight?.Rewind();
 			defaultToRight?.Complete();
 		}
 	}

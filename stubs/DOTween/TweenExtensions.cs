@@ -1,4 +1,4 @@
-// Stand-in for the DOTween tweening plug-in: controlling a tween once made (kill, complete, play, pause, wait).
+// Stand-in for the DOTween tweening plug-in: controlling a tween once made (kill, complete, play, pause, rewind, wait).
 using DG.Tweening.Core;
 using UnityEngine;
 
@@ -45,6 +45,14 @@ namespace DG.Tweening
                 return;
             t.Rewind(includeDelay);
             t.isPlaying = true;
+        }
+
+        public static void Rewind(this Tween t, bool includeDelay = true)
+        {
+            if (t == null || !t.active || t.parent != null)
+                return;
+            t.Rewind(includeDelay);
+            t.isPlaying = false;
         }
 
         public static bool IsActive(this Tween t) => t != null && t.active;
