@@ -302,9 +302,9 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         };
         AddStatusEffect("cooldown", cooldownToSet, addStatusEffectParams);
         // With zero cooldown the ability is usable immediately, and one stack of the availability
-        // marker is removed.
+        // marker is added.
         if (cooldownToSet == 0) {
-            RemoveStatusEffect("unit_ability_available", 1);
+            AddStatusEffect("unit_ability_available", 1);
         }
         
         foreach (var triggerData in combatManager.GetUnitAbilityCommonData().GetCommonTriggers()) {
