@@ -449,8 +449,9 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
     public void PreviewHpOnPyreHeart(int previewHp)
     {
         AssertNotDestroyed(DestroyedState.InRemoveList);
-        // Only takes effect in preview mode or on the pyre heart.
-        if (!PreviewMode && !IsPyreHeart()) return;
+        // Takes effect in preview mode, or on the pyre heart outside a game preview (to sync it
+        // with the tower HP), so a previewed value never lands in the real state.
+        if (!PreviewMode && (!IsPyreHeart() || saveManager.PreviewMode)) return;
         PrimaryStateInformation.Hp = previewHp;
     }
 
