@@ -660,7 +660,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         {
             worldMovementData.position = destinationPos;
             destinationSpawnPoint.GetRoomOwner()?.UpdateSpawnPointPositions(GetTeamType(), -1, false, resetPositions: true);
-            SetWorldPosition(worldMovementData, null, true);
+            SetWorldPosition(worldMovementData, endAction, true);
             allGameManagers.GetAchievementManager().CharacterBumped(this);
 
             return;
