@@ -54,6 +54,8 @@ public sealed class CharacterTooltipContainer : TooltipContainer
 		_combatManager?.killCamFinishedSignal.RemoveListener(HandleKillCamEnded);
 		
 		_handUI?.ViewCharacterModeChangedSignal.RemoveListener(HandleViewCharacterModeChanged);
+		_roomUI?._onCameraMotionBeginSignal.RemoveListener(HandleOnCameraMotionBegin);
+		_roomUI?._onCameraMotionCompleteSignal.RemoveListener(HandleOnCameraMotionComplete);
 		
 		CharacterTooltipSignal.RemoveListener(HandleCharacterTooltipSignal);
 
@@ -367,6 +369,11 @@ public sealed class CharacterTooltipContainer : TooltipContainer
 		
 		DepInjector.UnmapProvider(provider, ref _combatManager);
 		DepInjector.UnmapProvider(provider, ref _relicManager);
+		if (_roomUI != null && ReferenceEquals(provider, _roomUI))
+		{
+			_roomUI._onCameraMotionBeginSignal.RemoveListener(HandleOnCameraMotionBegin);
+			_roomUI._onCameraMotionCompleteSignal.RemoveListener(HandleOnCameraMotionComplete);
+		}
 		DepInjector.UnmapProvider(provider, ref _roomUI);
 		DepInjector.UnmapProvider(provider, ref _statusEffectManager);
 		DepInjector.UnmapProvider(provider, ref _handUI);
