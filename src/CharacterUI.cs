@@ -2100,8 +2100,11 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
     {
         AssertNotDestroyed();
         DOTween.Kill(transform);
+        bool attackActionCompleted = false;
         Action attackActionComplete = () =>
         {
+            if (attackActionCompleted) return;
+            attackActionCompleted = true;
             AssertNotDestroyed();
             characterMesh.PlayAnimLoop(GetIdleAnim());
             completedCallback?.Invoke();
@@ -2417,7 +2420,9 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
             .OnComplete(() =>
             {
                 SetSortingLayer(destSortingLayer);
-                callback?.Invoke();
+                var completedCallback = callback;
+                callback = null;
+                completedCallback?.Invoke();
             })
             .OnKill(() => {
                 SetSortingLayer(destSortingLayer);
