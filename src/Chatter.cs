@@ -266,7 +266,7 @@ public class Chatter : MonoBehaviour, ICharacterNotifications
             {
                 // Falls back to the team's default data when the chosen character has no idle
                 // lines of its own.
-                if (!GetDefaultChatterData(characterState.GetTeamType()).HasIdleExpressions())
+                if (GetDefaultChatterData(characterState.GetTeamType()) == null || !GetDefaultChatterData(characterState.GetTeamType()).HasIdleExpressions())
                 {
                     continue;
                 }
