@@ -219,7 +219,7 @@ public sealed class ChatterExpression : MonoBehaviour
             canvasGroup.alpha = 1f;
         }
         base.gameObject?.SetActive(value: false);
-        chatter?.transform.SetParent(null);
+        base.transform.SetParent(null);
         chatter?.ReleaseExpression(this);
     }
 }
