@@ -682,10 +682,10 @@ public static partial class CheatManager
 
         var currentLevel = saveManager.GetMainClassLevelInMetagame();
         // Raising the level checks only that one more level exists, not that currentLevel + numee
-        // exists. Lowering is applied only when the current level is greater than numee, with
+        // exists. Lowering is applied only when the lowered level stays above zero, with
         // numee still negative as parsed. XP is reset to 0 whenever the level is changed.
         if (operationType == InputSign.Positive && saveManager.GetBalanceData().HasNextClassLevel(currentLevel)
-            || operationType == InputSign.Negative && currentLevel > numee)
+            || operationType == InputSign.Negative && currentLevel + numee > 0)
         {
             saveManager.GetMetagameSave().SetLevelAndXP(saveManager.GetMainClass().GetID(), currentLevel + numee, 0);
         }
