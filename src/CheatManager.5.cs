@@ -136,9 +136,10 @@ public static partial class CheatManager
     [CheatCommand("ToggleTrainRoomBackground", "Toggle Train Room Background", CheatCommandFlag.DontSaveToReplay)]
     private static void Command_ToggleTrainRoomBackground()
     {
-        // The list is built only on the first call, while the rooms are still active, because
-        // FindObjectsOfType skips inactive objects. Objects created later are not added.
-        if (trainRoomBackgroundGameObjects == null)
+        // The list is built on the first call, and again once its objects have been destroyed by a
+        // scene reload, while the rooms are still active, because FindObjectsOfType skips inactive
+        // objects. Objects created later are not added.
+        if (trainRoomBackgroundGameObjects == null || trainRoomBackgroundGameObjects.Exists(go => go == null))
         {
             trainRoomBackgroundGameObjects = new List<GameObject>();
             foreach (var gameObject in GameObject.FindObjectsOfType(typeof(GameObject)))
@@ -166,9 +167,9 @@ public static partial class CheatManager
     [CheatCommand("ToggleTrainRoomParticles", "Toggle Train Room Particles", CheatCommandFlag.DontSaveToReplay)]
     private static void Command_ToggleTrainRoomParticles()
     {
-        // Built once, like the room background list, so that the deactivated effects can be found
+        // Built like the room background list, so that the deactivated effects can be found
         // again.
-        if (trainRoomParticlesGameObjects == null)
+        if (trainRoomParticlesGameObjects == null || trainRoomParticlesGameObjects.Exists(go => go == null))
         {
             trainRoomParticlesGameObjects = new List<GameObject>();
             foreach (var gameObject in GameObject.FindObjectsOfType(typeof(GameObject)))
