@@ -437,6 +437,7 @@ public static partial class CheatManager {
 		DevConsole.singleton.Close();
 		RunType runType = startingConditionsDebugFile.runType;
 		string sharecode = startingConditionsDebugFile.sharecode;
+		saveManager.Cheat_AddSharecode(sharecode);
 		string text = saveManager.Cheat_GetSaveFilePath(SaveDataType.SaveData, runType, sharecode);
 		File.WriteAllText(text, startingConditionsDebugFile.fullSaveData);
 		saveManager.StartLoad(runType, sharecode, delegate(bool wasSuccessful) {
@@ -446,9 +447,9 @@ public static partial class CheatManager {
 					startPaused = true,
 					allowPlaybackFast = true
 				});
-				// Unlike ContinueStartingConditionsSave, this passes an empty share code to
-				// ContinueRun and does not register the share code first.
-				allGameManagers.GetGameStateManager().ContinueRun(runType, "", null);
+				// As in ContinueStartingConditionsSave, the share code is registered first and
+				// passed to ContinueRun.
+				allGameManagers.GetGameStateManager().ContinueRun(runType, sharecode, null);
 			}
 		});
 	}
