@@ -277,9 +277,8 @@ public static partial class CheatManager
     // For libraries that use OnGUI over the Update loop.
     public static void OnGUI()
     {
-        // GUI stays disabled while the windows are drawn and is enabled again afterwards, so every
-        // window is drawn non-interactive.
-        GUI.enabled = false;
+        // GUI is enabled while the windows are drawn, so every window is drawn interactive.
+        GUI.enabled = true;
 
         // This is an arbitrary Window ID
         for (int i = 0; i < cachedWindows.Count; i++)
