@@ -101,7 +101,7 @@ public class ClanChecklistSection : MonoBehaviour, IDataView<ClassData, SaveMana
 
         unlockConditionsRoot.gameObject.SetActive(!isUnlocked);
 
-        secondChampionLockedImage.gameObject.SetActive(saveManager.IsChampionUnlockedWhenStartingRun(classData, 1));
+        secondChampionLockedImage.gameObject.SetActive(!saveManager.IsChampionUnlockedWhenStartingRun(classData, 1));
 
         if (isUnlocked)
         {
