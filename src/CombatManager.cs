@@ -326,7 +326,10 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
         DepInjector.MapProvider<SoundManager>(provider, ref soundManager);
         DepInjector.MapProvider<RelicManager>(provider, ref relicManager);
         DepInjector.MapProvider<StatusEffectManager>(provider, ref statusEffectManager);
-        DepInjector.MapProvider<PlayerManager>(provider, ref playerManager);
+        if (DepInjector.MapProvider<PlayerManager>(provider, ref playerManager))
+        {
+            playerManager.moonPhaseChangedSignal.AddListener(HandleMoonPhaseChanged);
+        }
         DepInjector.MapProvider<PopupNotificationManager>(provider, ref popupNotificationManager);
         DepInjector.MapProvider<GameStateManager>(provider, ref gameStateManager);
         DepInjector.MapProvider<CardStatistics>(provider, ref cardStatistics);
