@@ -190,8 +190,11 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     // IsUsingMouse is follows the definition of "Was the most recent actionable input mouse"?
     if (prevMousePosition != Input.mousePosition)
     {
-      // Any mouse movement counts as mouse use; nothing here sets it back to false.
+      // Any mouse movement counts as mouse use; navigation input without mouse movement sets it back to false.
       isUsingMouse = true;
+    }
+    else if (InputManager.Inst.currentInputModeUsesNavigation) {
+      isUsingMouse = false;
     }
     prevMousePosition = Input.mousePosition;
 
@@ -289,7 +292,7 @@ public abstract class CommonSelectionBehavior : MonoBehaviour, IClient, ICharact
     DepInjector.UnmapProvider(removeProvider, ref cardManager);
     DepInjector.UnmapProvider(removeProvider, ref combatManager);
     DepInjector.UnmapProvider(removeProvider, ref gamescreen);
-    DepInjector.UnmapProvider(removeProvider, ref roomManager);
+    DepInjector.UnmapProvider(removeProvider, ref this.roomManager);
     DepInjector.UnmapProvider(removeProvider, ref inputManager);
     DepInjector.UnmapProvider(removeProvider, ref statusEffectManager);
     DepInjector.UnmapProvider(removeProvider, ref playerManager);
