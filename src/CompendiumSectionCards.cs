@@ -435,9 +435,9 @@ public sealed class CompendiumSectionCards : PaginatedCompendiumSection
 			mainNavLayer.SetDefaultGameSelectable(selectableUIToSelect);
 		}
 		
-		// A null from GetValueInRange would throw here unless the index is -1, so the selection
-		// index has to match a spawned card.
-		if (cardToSelectAfterTurningPage != -1 && selectableUIToSelect.CanBeSelected())
+		// A null from GetValueInRange means no spawned card matches the index, so nothing is
+		// selected.
+		if (cardToSelectAfterTurningPage != -1 && selectableUIToSelect != null && selectableUIToSelect.CanBeSelected())
 		{
 			LayoutRebuilder.ForceRebuildLayoutImmediate(cardRoot);
 			InputManager.Inst.SelectGameUIComponent(selectableUIToSelect, true, true);
