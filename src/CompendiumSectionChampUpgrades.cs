@@ -235,12 +235,12 @@ public sealed class CompendiumSectionChampUpgrades : CompendiumSection
         // open.
         if (selectedClass == null)
         {
-            if (openedFromGameplay && saveManager.HasMainClass())
+            if (openedFromGameplay && saveManager.HasMainClass() && availableClasses.Contains(saveManager.GetMainClass()))
             {
                 selectedClass = saveManager.GetMainClass();
                 selectedChampionIndex = saveManager.GetStartingConditions().MainChampionIndex;
-                // IndexOf returns -1 if the main class was filtered out, such as a crew class with
-                // the feature locked. ShowSelectedClass would then index availableClasses with -1.
+                // A main class that was filtered out, such as a crew class with the feature locked,
+                // takes the default branch below instead.
                 selectedClanIndex = availableClasses.IndexOf(selectedClass);
             }
             else if (clanOptionButtons.Count > 0)
