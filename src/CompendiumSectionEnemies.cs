@@ -302,10 +302,9 @@ public sealed class CompendiumSectionEnemies : CompendiumSection
                 }
                 else if (lastSelectedBaseGameVariantButton != null && lastSelectedBaseGameVariantButton.interactable)
                 {
-                    // selectedTab is shared by both pages, so the tab index comes from whichever
-                    // page last changed tabs.
-                    RefreshSelectedVariant((int)selectedTab, button, addHealth, addAttack, addHealthPercent, addAttackPercent);
-                    RefreshVariantButtons(lastSelectedBaseGameVariantButton, selectedTab);
+                    int baseGameTab = variantButtons.IndexOf(lastSelectedBaseGameVariantButton);
+                    RefreshSelectedVariant(baseGameTab, button, addHealth, addAttack, addHealthPercent, addAttackPercent);
+                    RefreshVariantButtons(lastSelectedBaseGameVariantButton, (VariantButtonType)baseGameTab);
                 }
                 else
                 {
@@ -406,8 +405,9 @@ public sealed class CompendiumSectionEnemies : CompendiumSection
                 }
                 else if (lastSelectedRailforgedVariantButton != null && lastSelectedRailforgedVariantButton.interactable)
                 {
-                    RefreshSelectedVariant((int)selectedTab, button, addHealth, addAttack, addHealthPercent, addAttackPercent);
-                    RefreshVariantButtons(lastSelectedRailforgedVariantButton, selectedTab);
+                    int railforgedTab = variantButtons.IndexOf(lastSelectedRailforgedVariantButton);
+                    RefreshSelectedVariant(railforgedTab, button, addHealth, addAttack, addHealthPercent, addAttackPercent);
+                    RefreshVariantButtons(lastSelectedRailforgedVariantButton, (VariantButtonType)railforgedTab);
                 }
                 else
                 {
