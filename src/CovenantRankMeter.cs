@@ -171,7 +171,7 @@ public class CovenantRankMeter : MonoBehaviour
                     isAboveMaxLevel = level > this.maxLevel,
                     avatarTexture = stats.AvatarTexture,
                     column = column,
-                    yLevelOffset = this.labelTransforms[level].localPosition.y
+                    yLevelOffset = this.labelTransforms[Mathf.Clamp(level, 0, this.labelTransforms.Count-1)].localPosition.y
                 });
 
                 occupiedLevels[column] = level;
@@ -223,7 +223,7 @@ public class CovenantRankMeter : MonoBehaviour
         for (var level = (changeData.oldValue + 1); level <= changeData.newValue; level++)
         {
             playerIndicator.SetLevel(level); // subsequent levels may "break the seal"
-            var label_position = labelTransforms[level].localPosition;
+            var label_position = labelTransforms[Mathf.Clamp(level, 0, labelTransforms.Count-1)].localPosition;
             // The callback gets the label's local position, not a world position.
             changeAppliedCallback?.Invoke(label_position);
             yield return playerIndicator.transform.DOLocalMoveY(label_position.y, scale_duration).SetEase(Ease.InOutQuad).WaitForCompletion();
