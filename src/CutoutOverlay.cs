@@ -149,6 +149,7 @@ public class CutoutOverlay : MonoBehaviour, ICanvasRaycastFilter, IGameUISubComp
         }
         else
         {
+            tween?.Kill();
             gameObject.SetActive(true);
             this.image.color = ColorUtil.SetAlpha(this.image.color, this.targetAlpha);
             Refresh();
@@ -213,11 +214,11 @@ public class CutoutOverlay : MonoBehaviour, ICanvasRaycastFilter, IGameUISubComp
             Refresh();
             this.image.color = ColorUtil.SetAlpha(this.image.color, Mathf.Lerp(0f, this.targetAlpha, t));
         }).SetDelay(0.1f).SetEase(Ease.OutBack);
-        // Pulse is started before the focus tween finishes and replaces the tween field. After
-        // this, only the pulse can be killed through the field.
+        // Pulse is started once the focus tween completes, so the field always holds the running
+        // tween.
         if (this.shouldPulse)
         {
-            StartPulse();
+            this.tween.OnComplete(StartPulse);
         }
     }
 
