@@ -1806,6 +1806,7 @@ public sealed class DeckScreen : UIScreen
             if (!cardInfos.HasIndex(index))
             {
                 Log.Error(LogGroups.Gameplay, $"Puring card failed: card index {index} not found");
+                ClearSelectedIndices();
 
                 return;
             }
@@ -2396,12 +2397,12 @@ public sealed class DeckScreen : UIScreen
             {
                 foreach (CardEffectState cardEffectState in cardStatesToFilter[i].GetEffectStates())
                 {
-                    // A card is removed once per failing spawn effect, so a card with two such
-                    // effects is removed twice at index i and also takes out the next card; the
-                    // loop keeps using index i after removal.
+                    // A card is removed at the first failing spawn effect and its remaining
+                    // effects are not checked.
                     if (cardEffectState.GetCardEffect() is CardEffectSpawnMonster && !cardEffectState.GetParamCharacterData().GetSubtypes().Contains(relicEffectData.GetParamCharacterSubtype()))
                     {
                         cardStatesToFilter.RemoveAt(i);
+                        break;
                     }
                 }
             }
