@@ -44,6 +44,8 @@ public sealed class DragonsHoardInfoDialog : MonoBehaviour
 
         currentDragonsHoardAmount = saveManager.GetDragonsHoardAmount();
         currentDragonsHoardAmount = Mathf.Clamp(currentDragonsHoardAmount, 0, saveManager.GetDragonsHoardCap());
+        currentDragonsHoardIndex = Mathf.Max(currentDragonsHoardAmount - 1, 0);
+        currentlySelectedDragonsHoardIndex = currentDragonsHoardIndex;
         TextMeshProHelper.SetTextSafe(currentLootLevelText, $"{currentLootLevel.Localize()} {currentDragonsHoardAmount}");
         SetSelectedLootLevel(currentDragonsHoardAmount.ToString());
         SetSelectedLootLevelDescriptions(currentlySelectedDragonsHoardIndex);
