@@ -211,6 +211,20 @@ public sealed class EndlessMutatorDraftScreen : DraftScreenBase
 			return;
 		}
 
+		if (grantableRewardDatas.Count == 0)
+		{
+			doneCallback(null);
+			return;
+		}
+
+		var allDoneCallback = doneCallback;
+		int remainingRewards = grantableRewardDatas.Count;
+		doneCallback = state =>
+		{
+			if (--remainingRewards == 0)
+				allDoneCallback(state);
+		};
+
 		foreach (var grantableRewardData in grantableRewardDatas)
 		{
 			var rewardState = new RewardState(grantableRewardData, saveManager);
