@@ -131,6 +131,7 @@ public sealed class EnterSharecodeDialog : MonoBehaviour
             if (!ignoreNetworkResponse && screenManager.GetScreenActive(ScreenName.ChallengeOverview))
             {
                 ViewChallengeDetails(challenge, false);
+                SetUIReady();
             }
         }, (error) =>
         {
