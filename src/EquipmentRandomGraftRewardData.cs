@@ -76,7 +76,7 @@ public sealed class EquipmentRandomGraftRewardData : GrantableRewardData, IGrant
             {
                 string1 = name,
                 string2 = this._unitCardChosen.GetID(),
-                string3 = this._equipmentCardDrafted.GetID()
+                string3 = this._equipmentCardDrafted?.GetID()
             });
 
             grantParams.rewardGrantedCallback?.Invoke(new GrantResult());
