@@ -68,9 +68,9 @@ public class FileCacheManager : MonoBehaviour, IProvider
 
     public void AddSaveDataToCache(RunAggregateData runAggregateData)
     {
-        // This check must stay in step with InitUser; otherwise the cache below is null when the
-        // feature is supported but no player ID is set.
-        if (!AppManager.PlatformServices.SupportsFeature(PlatformFeature.UploadFileCache) || CoreUtil.IsDemoBuild())
+        // The cache is null while no player ID is set, even where the feature is supported, so
+        // that case is skipped as well.
+        if (!AppManager.PlatformServices.SupportsFeature(PlatformFeature.UploadFileCache) || CoreUtil.IsDemoBuild() || _saveFileCache == null)
         {
             return;
         }
@@ -121,9 +121,10 @@ public class FileCacheManager : MonoBehaviour, IProvider
         // The count is captured at the start so entries kept for retry, or added during the run,
         // cannot keep the loop going past one pass.
         int filesInCacheCount = _saveFileCache.NumFilesInCache;
+        LansaLix.FileCache cache = _saveFileCache;
         int fileUploadAttemptsCount = 0;
 
-        while (_saveFileCache.NumFilesInCache > 0 && !hadNetworkError && fileUploadAttemptsCount < filesInCacheCount)
+        while (_saveFileCache == cache && cache.NumFilesInCache > 0 && !hadNetworkError && fileUploadAttemptsCount < filesInCacheCount)
         {
             LansaLix.FileCacheEntry cacheEntry = _saveFileCache.GetNextCacheEntryToProcess();
             if (cacheEntry != null)
@@ -158,7 +159,7 @@ public class FileCacheManager : MonoBehaviour, IProvider
                     if (success.Value)
                     {
                         Log.Info(LogGroups.Save, "Successfully processed cached save file");
-                        _saveFileCache.RemoveFromCache(cacheEntry);
+                        cache.RemoveFromCache(cacheEntry);
                     }
                     else if (networkErrorInformationResult.isNetworkError)
                     {
@@ -169,7 +170,7 @@ public class FileCacheManager : MonoBehaviour, IProvider
                     }
                     else if (!networkErrorInformationResult.AllowSaveRetry())
                     {
-                        _saveFileCache.RemoveFromCache(cacheEntry);
+                        cache.RemoveFromCache(cacheEntry);
                     }
 
                     // Short pause between uploads so they are not sent back to back.
