@@ -135,6 +135,7 @@ public class FloatingRewardManager : MonoBehaviour, IProvider, IClient
 			{
 				cleanUpCallback?.Invoke();
 				floatingRewardReceivedCallback?.Invoke();
+				vfxManager?.OrNull<GameVFXManager>()?.CardTrailManager.ReleaseTrail(rewardTrail);
 			});
 			return;
 		}
