@@ -1400,6 +1400,8 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
             {
                 if (!ignoreNetworkResponse)
                 {
+                    waitingDialog.OrNull()?.Close(false);
+
                     if(LansaLix.AppManager.PlatformServices.SupportsFeature(PlatformFeature.MuteMusicOnTransitions))
                     {
                         soundManager.TransitionToSnapshot("Mute", float.MinValue);
