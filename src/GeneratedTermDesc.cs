@@ -62,7 +62,7 @@ public class GeneratedTermDesc
 
 		public StoryChoiceData.PreviewType GetStoryType()
 		{
-			return type == ParamType.Story && System.Enum.TryParse(GetInnerParam(), out StoryChoiceData.PreviewType result) ? result : StoryChoiceData.PreviewType.None;
+			return type == ParamType.Story && System.Enum.TryParse(GetInnerParam(), true, out StoryChoiceData.PreviewType result) ? result : StoryChoiceData.PreviewType.None;
 		}
 
 		/// <summary>
@@ -169,7 +169,7 @@ public class GeneratedTermDesc
             return null; // NULL means incomplete
 		}
 		
-		private static readonly Regex _regexInnerParam = new Regex(@"(?:{|\[|{\[)([^\]}]*)");
+		private static readonly Regex _regexInnerParam = new Regex(@"(?:{\[|{|\[)([^\]}]*)");
 		private static readonly Regex _regexInnerStoryParam = new Regex(@"(?i){([a-z]+):", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 	}
 	/// <summary>
