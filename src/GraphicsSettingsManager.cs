@@ -652,6 +652,10 @@ public class GraphicsSettingsManager : MonoBehaviour, IProvider, IClient
                 }
             }
         }
+        else if (supportedFullScreenResolutions.Count == 0)
+        {
+            RefreshResolutions();
+        }
 
         ScreenSettings newScreenSettings = currentScreenSettings;
         newScreenSettings.version = ScreenSettings.CurrentVersion;
