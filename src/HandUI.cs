@@ -263,6 +263,11 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
     {
         DepInjector.Remove<HandUI>(this);
 
+        if (cardManager != null)
+        {
+            cardManager.OnCardEffectResolving -= OnCardEffectResolveChange;
+        }
+
         combatManager?.combatPhaseSignal.RemoveListener(HandleCombatPhaseSignal);
         combatManager?.combatFinishedSignal.RemoveListener(HandleCombatFinishedSignal);
         screenManager?.screenChangedSignal.RemoveListener(HandleScreenChangedSignal);
@@ -300,7 +305,6 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
     public void NewProviderAvailable(IProvider newProvider)
     {
         DepInjector.MapProvider(newProvider, ref allGameManagers);
-        DepInjector.MapProvider(newProvider, ref cardManager);
         DepInjector.MapProvider(newProvider, ref monsterManager);
         DepInjector.MapProvider(newProvider, ref heroManager);
         DepInjector.MapProvider(newProvider, ref relicManager);
@@ -1427,7 +1431,7 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
 
             CharacterState triggeredCharacterState = GameObjectUtil.OrNull(triggeredSpawnPointUI)?.GetParentSpawnPoint().GetCharacterState();
 
-            if (triggeredCardUI != null && !selectionBehaviour.IsCardSelected() && (!unitAbilitySelectionBehavior.IsCardSelected() || !roomAbilitySelectionBehavior.IsCardSelected() || currentHandState == HandState.CardSelection))
+            if (triggeredCardUI != null && !selectionBehaviour.IsCardSelected() && ((!unitAbilitySelectionBehavior.IsCardSelected() && !roomAbilitySelectionBehavior.IsCardSelected()) || currentHandState == HandState.CardSelection))
             {
                 selectionBehaviour.SelectCard(triggeredCardUI, true, false);
             }
