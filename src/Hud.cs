@@ -149,6 +149,7 @@ public sealed class Hud : UIScreen, IRelicNotifications
             saveManager.RemoveDeckNotifications(deckButton);
             saveManager.goldChangedSignal.RemoveListener(goldUI.HandleGoldChanged);
             saveManager.pyreHPChangedSignal.RemoveListener(HandleHPChanged);
+            saveManager.pyreActivatedSignal.RemoveListener(HandlePyreActivated);
             saveManager.pyreAttackChangedSignal.RemoveListener(HandlePyreAttackChanged);
             saveManager.cardAddedSignal.RemoveListener(HandleCardAdded);
             saveManager.cardRemovedSignal.RemoveListener(HandleCardRemoved);
