@@ -464,7 +464,7 @@ public class InkStateInspector : ILocalizationParameterContext
 
         // A tag set again replaces its earlier text; the call returns an empty string so nothing
         // is printed in Ink output.
-        _insertionText[tag] = text;
+        _insertionText[tag.ToLowerInvariant()] = text;
 
         return string.Empty;
     }
