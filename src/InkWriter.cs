@@ -439,10 +439,12 @@ public sealed class InkWriter : MonoBehaviour, IProvider, IClient
         }
         else
         {
+            // The story advances once, after every reward has reported.
+            int pendingRewards = grantableRewards.Count;
             foreach (var reward in grantableRewards)
             {
                 // The grant can report through either callback. The nullable flag ensures only the
-                // first report advances the story.
+                // first report counts towards advancing the story.
                 bool? rewardGranted = null;
                 RewardState rewardState = new RewardState(reward, _saveManager);
 
@@ -461,7 +463,8 @@ public sealed class InkWriter : MonoBehaviour, IProvider, IClient
                             rewardGranted = true;
                             CardAnimator.DoRecentCardUpgradeAnimations.Dispatch(() =>
                             {
-                                AdvanceStory();
+                                if (--pendingRewards == 0)
+                                    AdvanceStory();
                             }, null);
                         }
                     }, () =>
@@ -469,7 +472,8 @@ public sealed class InkWriter : MonoBehaviour, IProvider, IClient
                         if (rewardGranted == null)
                         {
                             rewardGranted = true;
-                            AdvanceStory();
+                            if (--pendingRewards == 0)
+                                AdvanceStory();
                         }
                     }, GrantableRewardData.Source.Event, 0, false, allowCancelOverride: true);
                 }));
