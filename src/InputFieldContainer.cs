@@ -40,7 +40,8 @@ public class InputFieldContainer
 			ActivateInputField();
 			return true;
 		}
-		if (inputField.isFocused || InputManager.Inst.IsGameUIComponentSelected(inputField))
+		if (inputField.isFocused || (InputManager.Inst.IsGameUIComponentSelected(inputField)
+			&& !(mapping.deviceID == LansaLix.InputDeviceType.Keyboard && mapping.IsNotHeld())))
 		{
 			if (mapping.IsID(InputManager.Controls.Clicked))
 			{
