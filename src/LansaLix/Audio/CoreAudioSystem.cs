@@ -202,10 +202,18 @@ namespace LansaLix.Audio
                     if (sourceThatIsMostPlayedOut != null)
                     {
                         sourceThatIsMostPlayedOut.Stop();
+                        AudioHandle stolenHandle = default;
+                        foreach (KeyValuePair<AudioHandle, SoundEffectStateInternal> entry in _audioSfxHandleMap)
+                        {
+                            if (entry.Value.AudioSource == sourceThatIsMostPlayedOut)
+                            {
+                                stolenHandle = entry.Key;
+                            }
+                        }
+                        _audioSfxHandleMap.Remove(stolenHandle);
                         _sfxAudioSourcePoolMustPlayPriority.Release(sourceThatIsMostPlayedOut);
-                        // The source just released is normally the one handed back, so the stolen
-                        // effect's handle still points at it until Update frees it, after this new
-                        // effect has started.
+                        // The source just released is normally the one handed back; the stolen
+                        // effect's handle no longer points at it.
                         audioSource = _sfxAudioSourcePoolMustPlayPriority.Retrieve();
                     }
                 }
@@ -703,6 +711,7 @@ namespace LansaLix.Audio
         private IEnumerator PlayMusicInternal(CoreMusicData.MusicDefinition musicDefinitionToPlay, float crossfadeTimeSeconds, float scheduledTimeToPlay)
         {
             MusicStateInternal previousTrack = GetCurrentTrack();
+            bool previousTrackWasPlaying = previousTrack.Playing;
             
             // Queue the music.
             int currentTrackSlot = _musicNextTrackSlot;
@@ -764,9 +773,12 @@ namespace LansaLix.Audio
             //Wait and destroy the music.
             yield return CoreUtil.WaitForSecondsOrBreak(crossfadeTimeSeconds);
             
-            // Runs after the crossfade, so the old track is silent when stopped. On the first play
-            // this clears a slot that was never filled.
-            StopMusicTrack(previousTrack);
+            // Runs after the crossfade, so the old track is silent when stopped. A slot that was
+            // empty at the start is left alone, as a later track may have filled it since.
+            if (previousTrackWasPlaying)
+            {
+                StopMusicTrack(previousTrack);
+            }
 
             _musicTransitionCoroutine = null;
         }
