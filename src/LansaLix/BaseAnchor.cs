@@ -165,10 +165,10 @@ namespace LansaLix
                 if (boxc != null)
                 {
                     center = boxc.transform.position + boxc.center;
-                    // The collider's full size is used as the half-extent here, so the box is
-                    // twice the collider in each axis. For example, a size of 1 gives corners at
-                    // center plus or minus 1.
-                    v3Extents = boxc.size;
+                    // Half the collider's size is used as the half-extent here, so the box matches
+                    // the collider in each axis. For example, a size of 1 gives corners at
+                    // center plus or minus 0.5.
+                    v3Extents = boxc.size * 0.5f;
                     bUseDefaultSettings = false;
                 }
             }
@@ -180,7 +180,7 @@ namespace LansaLix
                 if (boxc != null)
                 {
                     center = boxc.transform.position + boxc.center;
-                    v3Extents = boxc.size;
+                    v3Extents = boxc.size * 0.5f;
                 }
             }
 
