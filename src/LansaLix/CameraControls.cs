@@ -194,13 +194,14 @@ namespace LansaLix
                 .SetEase(ease)
                 .OnUpdate(() =>
                 {
-                    // Within 0.01 units, the tween finishes early through SetInstantPosition. That
-                    // resets all tweens, including the rotation and the shake, and signals
-                    // arrival.
+                    // Within 0.01 units, the tween finishes early. It snaps to the destination and
+                    // signals arrival, leaving the rotation and the shake running.
                     if (Vector3.Distance(transform.position, _destinationTargetPos) < 0.01f)
                     {
                         _positionTween.Kill();
-                        SetInstantPosition(_destinationTargetPos);
+                        _positionTween = null;
+                        transform.position = _destinationTargetPos;
+                        CoreSignals.CameraArrivedAtDestination.Dispatch();
                     }
                 });
         }
@@ -319,10 +320,8 @@ namespace LansaLix
             {
                 _destinationLookDir = direction;
                 Vector3 euler = Quaternion.LookRotation(direction).eulerAngles;
-                // The yaw is mirrored before tweening, so the tween target differs from the yaw
-                // Quaternion.LookRotation gives for the same direction in
-                // SetInstantLookAtDirection.
-                euler.y = 360f - euler.y;
+                // The tween target matches the rotation Quaternion.LookRotation gives for the
+                // same direction in SetInstantLookAtDirection.
                 _rotationTween?.Kill();
                 _rotationTween = transform.DORotate(euler, duration).SetEase(ease).OnComplete(() =>
                 {                    
