@@ -98,7 +98,7 @@ namespace LansaLix
         // PRIVATE - UPDATE CARD POSITION
         private void UpdateTrailPosition()
         {
-            if (gameObject.activeSelf && _linkedTransform != null)
+            if (_linkedTransform != null)
             {
                 switch (_trailLocation)
                 {
