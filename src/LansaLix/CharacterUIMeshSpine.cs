@@ -238,8 +238,10 @@ namespace LansaLix
 
                     animInfos[(int) animType] = animInfo;
 
-                    // Handlers are attached per skeleton and per clip found, so a skeleton that
-                    // holds several clips gets the handlers once for each of them.
+                    // Handlers are removed before being attached, so a skeleton that holds
+                    // several clips gets the handlers only once.
+                    animInfo.skeleton.AnimationState.Complete -= this.HandleAnimComplete;
+                    animInfo.skeleton.AnimationState.Event -= this.HandleAnimEvent;
                     animInfo.skeleton.AnimationState.Complete += this.HandleAnimComplete;
                     animInfo.skeleton.AnimationState.Event += this.HandleAnimEvent;
                 }
@@ -275,7 +277,7 @@ namespace LansaLix
             }
 
             // Needs _animCur set by the Idle play above. Without Idle, MeshRenderer is null here.
-            meshBounds = MeshRenderer.GetComponent<MeshFilter>().mesh.bounds;
+            meshBounds = MeshRenderer != null ? MeshRenderer.GetComponent<MeshFilter>().mesh.bounds : new Bounds();
             if (this._clipAgainstRoom == null)
             {
                 this._clipAgainstRoom = new CharacterClipAgainstRoom(transform, meshBounds);
@@ -646,7 +648,7 @@ namespace LansaLix
         {
             AssertNotDestroyed(CharacterState.DestroyedState.InRemoveList);
             _matProps.SetFloat(propId, value);
-            MeshRenderer.SetPropertyBlock(_matProps);
+            MeshRenderer?.SetPropertyBlock(_matProps);
         }
 
         // Since character's presence controls some rim lights
