@@ -87,6 +87,7 @@ namespace LansaLix
             }
             else
             {
+                colorTween?.Kill();
                 graphic.color = color;
             }
         }
