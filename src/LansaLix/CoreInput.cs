@@ -382,7 +382,7 @@ namespace LansaLix
 			if (_ctrlMappings.TryGetValue(id, out var value))
 			{
 				CoreInputControlMapping firstSignaledControlMapping = GetFirstSignaledControlMapping(value, playerIndex);
-				button = firstSignaledControlMapping.data;
+				button = (firstSignaledControlMapping.data as CoreInputDataButton) ?? invalidButtonData;
 				return firstSignaledControlMapping.isSignaled;
 			}
 			button = invalidButtonData;
