@@ -97,12 +97,12 @@ namespace LansaLix
             return 0;
         }
         /// <summary>
-        /// Sized on the first call and refilled on each call in dictionary value order, which
+        /// Resized when the entry count changes and refilled on each call in dictionary value order, which
         /// matches the key copy order while the table is unchanged.
         /// </summary>
         public string[] GetTableDisplayList()
         {
-            if (_valueDisplayArray == null)
+            if ((_valueDisplayArray == null) || (_valueDisplayArray.Length != mTable.Values.Count))
             {
                 _valueDisplayArray = new string[mTable.Values.Count];
             }
