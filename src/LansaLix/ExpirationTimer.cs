@@ -69,7 +69,7 @@ namespace LansaLix
         public bool IsTimerExpired()
         {
             // A timer that is off (expiry 0) reports expired.
-            return CurrentTime >= _timeExpire;
+            return !IsPaused() && CurrentTime >= _timeExpire;
         }
 
 
