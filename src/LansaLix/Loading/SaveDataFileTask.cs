@@ -85,9 +85,9 @@ namespace LansaLix.Loading
                     }
                     else
                     {
-                        // With no handler the exception is rethrown inside an async void chain, so
-                        // it surfaces on the synchronization context rather than to a caller.
-                        throw;
+                        // With no handler the exception is logged here, so the task can still
+                        // finish and the queue moves on.
+                        Debug.LogException(e);
                     }
                 }
 
