@@ -185,7 +185,8 @@ namespace LansaLix.Logging
         {
             // Bytes of normal log written after the oldest normal line still held here, e.g. 5000
             // written and oldest at 4200 gives 800. Never negative.
-            return this.ephemeralLogSection.IsEmpty || this.normalLogPositions.Count == 0 ? 0 : Mathf.Max(0, numNormalBytesWritten - this.normalLogPositions.Peek().normalLogPos);
+            lock (this.threadLock)
+                return this.ephemeralLogSection.IsEmpty || this.normalLogPositions.Count == 0 ? 0 : Mathf.Max(0, numNormalBytesWritten - this.normalLogPositions.Peek().normalLogPos);
         }
 
         /// <summary>
