@@ -76,7 +76,7 @@ namespace LansaLix.Logging
 		/// Placeholder writer over a zero-length stream so Write never needs a null check; CloseLog
 		/// compares against it to avoid closing it.
 		/// </summary>
-		private static StreamWriter writerNone = new StreamWriter(new MemoryStream(Array.Empty<byte>()));
+		private static StreamWriter writerNone = new StreamWriter(Stream.Null);
 
 		private StreamWriter							_fileWriter =		writerNone;
 		private FileStream								_fileStream;
