@@ -97,16 +97,19 @@ namespace LansaLix.Logging
 
 		public Task<LogFileBytes> GetLogBytes(int maxLogFileSize)
 		{
-			// Drops the log tail that the ephemeral section replaces, never below zero.
-			var numOutLogBytes = Math.Max(0, logs.Size - ephemeral.GetNumBytesToTrimFromLog(numBytesWritten));
-			// Output is truncated to maxLogFileSize, not zipped, and unlike GetLogBytes in the
-			// file provider it takes no lock.
-			var outBytes = new byte[Math.Min(summary.GetNumBytes() + numOutLogBytes + ephemeral.GetNumBytes(), maxLogFileSize)];
-			var outBytesPos = summary.Write(outBytes, 0);
-			outBytesPos += logs.CopyTo(outBytes, outBytesPos, numOutLogBytes);
-			outBytesPos += ephemeral.Write(outBytes, outBytesPos);
+			lock (threadLock)
+			{
+				// Drops the log tail that the ephemeral section replaces, never below zero.
+				var numOutLogBytes = Math.Max(0, logs.Size - ephemeral.GetNumBytesToTrimFromLog(numBytesWritten));
+				// Output is truncated to maxLogFileSize, not zipped, and is built under the same
+				// lock as Write.
+				var outBytes = new byte[Math.Min(summary.GetNumBytes() + numOutLogBytes + ephemeral.GetNumBytes(), maxLogFileSize)];
+				var outBytesPos = summary.Write(outBytes, 0);
+				outBytesPos += logs.CopyTo(outBytes, outBytesPos, numOutLogBytes);
+				outBytesPos += ephemeral.Write(outBytes, outBytesPos);
 
-			return Task.FromResult(new LogFileBytes("MemoryLogFile.log", false, outBytes));
+				return Task.FromResult(new LogFileBytes("MemoryLogFile.log", false, outBytes));
+			}
 		}
 	}
 }
