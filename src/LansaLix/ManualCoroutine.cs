@@ -110,6 +110,7 @@ namespace LansaLix
         public void Stop()
         {
             _enumeratorStack.Reset();
+            _currentCustomYield = null;
         }
 
         /// <summary>
@@ -141,7 +142,6 @@ namespace LansaLix
                 // Entering a child runs it in this same call, without waiting a frame.
                 if ( EnumeratorStack.IsChildCoroutine( yieldedValue ) )
                 {
-                    coroutinePoppedCountSinceLastYield = 0;
                     continue;
                 }
                 
