@@ -207,10 +207,17 @@ namespace LansaLix.Networking
             {
                 // Every successful reply is checked for the player message wrapper, and the shared
                 // list is replaced only when the reply is that kind.
-                var playerMessages = JsonUtility.FromJson<PlayerMessagesWrapper>(request.downloadHandler.text);
-                if (playerMessages != null && playerMessages.IsPlayerMessagesResponse)
+                try
                 {
-                    PlayerMessages = playerMessages.PlayerMessages;
+                    var playerMessages = JsonUtility.FromJson<PlayerMessagesWrapper>(request.downloadHandler.text);
+                    if (playerMessages != null && playerMessages.IsPlayerMessagesResponse)
+                    {
+                        PlayerMessages = playerMessages.PlayerMessages;
+                    }
+                }
+                catch (ArgumentException)
+                {
+                    // Replies that are not a JSON object are not player messages.
                 }
 
                 onSuccess?.Invoke(request.downloadHandler.text);
