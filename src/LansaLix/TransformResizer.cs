@@ -125,6 +125,8 @@ namespace LansaLix
             }
             else
             {
+                posTween?.Kill();
+                sizeTween?.Kill();
                 rectTransform.anchoredPosition = dimensions.position;
                 rectTransform.sizeDelta = dimensions.size;
             }
