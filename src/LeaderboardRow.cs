@@ -58,7 +58,7 @@ public sealed class LeaderboardRow : MonoBehaviour, IDataView<ChallengeLeaderboa
     /// </summary>
     public void RefreshForPlayer(string playerId, bool allowViewingOtherRunSummaries)
     {
-        SetPlayerRowStyle(entryData?.GetPlayerId() == playerId);
+        SetPlayerRowStyle(entryData != null && entryData.GetPlayerId() == playerId);
         // The run summary button is hidden on empty rows or when no player id is given.
         leaderboardRunSummaryButton.gameObject.SetActive(!string.IsNullOrEmpty(playerId) && entryData != null);
 
