@@ -522,15 +522,16 @@ public static class LocalizationUtil
 	{
 		// Uses the system culture, not the game language's culture.
 		Calendar calendar = CultureInfo.CurrentCulture.Calendar;
-		// A DateTime built this way reads calendar fields as Gregorian, so a non-Gregorian year or
-		// month can throw or give a different date.
-		return new DateTime(
+		// The calendar fields are read back through the same calendar, so a non-Gregorian year or
+		// month maps to the same date.
+		return calendar.ToDateTime(
 			calendar.GetYear(sourceDateTime),
 			calendar.GetMonth(sourceDateTime),
 			calendar.GetDayOfMonth(sourceDateTime),
 			calendar.GetHour(sourceDateTime),
 			calendar.GetMinute(sourceDateTime),
-			calendar.GetSecond(sourceDateTime));
+			calendar.GetSecond(sourceDateTime),
+			0);
 	}
 	
 	public static DateTime GetUtcFromCultureCalendar()
