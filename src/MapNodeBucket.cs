@@ -99,7 +99,12 @@ public sealed class MapNodeBucketState : IBucketState<MapNodeBucketData, MapNode
 	/// </summary>
 	public void RemoveSpecificNode(MapNodeData node)
 	{
-		mapNodes.Remove( node );
+		int index = mapNodes.IndexOf( node );
+		if( index >= 0 )
+		{
+			mapNodes.RemoveAt( index );
+			mapNodeIds.RemoveAt( index );
+		}
 	}
 
 	/// <summary>
@@ -112,6 +117,7 @@ public sealed class MapNodeBucketState : IBucketState<MapNodeBucketData, MapNode
 		var index = RandomManager.Range(0, mapNodes.Count, RngId.Rewards);
 		var nodeData = mapNodes[index];
 		mapNodes.RemoveAt( index );
+		mapNodeIds.RemoveAt( index );
 		return nodeData;
 	}
 
