@@ -131,7 +131,7 @@ public sealed class MapSection : MonoBehaviour, INavigationLayer
         if (obstacleSorter != null)
         {
             List<Transform> additionalChildren = new List<Transform>();
-            foreach (Transform child in additionalObstaclesRoot)
+            foreach (Transform child in additionalObstaclesRoot.Cast<Transform>().ToList())
             {
                 Transform desiredRoot = child.GetComponent<MapNodeUI>()?.OverridePlacement;
                 if (desiredRoot != null)
