@@ -141,9 +141,8 @@ public sealed class MerchantScreen : UIScreen
 			character.Initialize(data.GetCharacter(), allGameData.GetBalanceData().GetAnimationTimingData(), saveManager);
 		}
 		sourceMerchantData = data;
-		// Reads data unguarded, so a null data throws here even though the block above allows for
-		// it.
-		currency = data.GetCurrency();
+		// Keeps the previous currency when data is null, as the block above allows for it.
+		currency = data?.GetCurrency() ?? currency;
 		merchantLocation = location;
 		TryInitialize();
 	}
@@ -305,9 +304,9 @@ public sealed class MerchantScreen : UIScreen
 			// reveal.
 			goodUI.transform.DOScale(0f, 0f);
 			// Staggers each reveal by 0.3 seconds after a 0.1 second lead, e.g. the third item
-			// appears at 2 * 0.3 + 0.1 = 0.7 seconds. goodIndex is a local captured by the
-			// closures and is incremented after each one is created, so the delayed calls can read
-			// a later value than the delay was computed from.
+			// appears at 2 * 0.3 + 0.1 = 0.7 seconds. Each closure captures its own copy of
+			// goodIndex, so the delayed call reads the value the delay was computed from.
+			int revealIndex = goodIndex;
 			DOVirtual.DelayedCall((float)goodIndex * 0.3f + 0.1f, delegate
 			{
 				if (goodUI != null)
@@ -315,7 +314,7 @@ public sealed class MerchantScreen : UIScreen
 					// Runs only after the staggered delay; the null check covers the UI being
 					// destroyed before the call fires, since Unity objects compare equal to null
 					// once destroyed.
-					goodUI.Set(good, sourceMerchantData, goodIndex);
+					goodUI.Set(good, sourceMerchantData, revealIndex);
 					goodUI.RefreshClaimed(animate: false);
 					goodUI.transform.DOScale(1f, 0.1f);
 					DOVirtual.DelayedCall(0.1f, delegate
@@ -481,8 +480,11 @@ public sealed class MerchantScreen : UIScreen
 			AnalyticsTrackBuy(good, grantResult, cost, currency, saveManager);
 		}, delegate
 		{
-			// Assumes character is still present when the grant completes.
-			character.enabled = true;
+			// Re-enables the character when it is still present as the grant completes.
+			if ((bool)character)
+			{
+				character.enabled = true;
+			}
 		}, GrantableRewardData.Source.Merchant, cost, prepaid);
 	}
 
@@ -838,6 +840,9 @@ public sealed class MerchantScreen : UIScreen
 		base.OnInputModeChanged(deviceID, previousdeviceID);
 		bool isMouse = deviceID == InputDeviceType.Mouse;
 		// The zoom button is only for controller use on a focused card.
-		content.ZoomButton.gameObject.SetActive(focusedRewardData is CardRewardData && !isMouse);
+		if (content.ZoomButton != null)
+		{
+			content.ZoomButton.gameObject.SetActive(focusedRewardData is CardRewardData && !isMouse);
+		}
 	}
 }
