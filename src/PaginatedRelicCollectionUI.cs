@@ -47,10 +47,10 @@ public class PaginatedRelicCollectionUI : RelicCollectionUI {
 		rectTransform ??= GetComponent<RectTransform>();
 		gridLayoutGroup ??= GetComponent<GridLayoutGroup>();
 
-		// One cell's width is taken off first and then the count is floored, so a partly fitting
-		// cell is never shown. Example: width 330, cell 100, spacing 10 gives (330-100)/110 =
-		// 2.09, so 2 per page.
-		float width = rectTransform.rect.width - gridLayoutGroup.cellSize.x;
+		// One spacing is added first, since n cells need only n-1 gaps, and then the count is
+		// floored, so a partly fitting cell is never shown. Example: width 330, cell 100, spacing
+		// 10 gives (330+10)/110 = 3.09, so 3 per page.
+		float width = rectTransform.rect.width + gridLayoutGroup.spacing.x;
 		float cellWidth = gridLayoutGroup.cellSize.x + gridLayoutGroup.spacing.x;
 
 		int grid = Mathf.FloorToInt(width / cellWidth);
@@ -78,6 +78,7 @@ public class PaginatedRelicCollectionUI : RelicCollectionUI {
 		if (requiresPagination) {
 			// The page slice starts at relicsPerPage * currentPage; with 3 per page, page 2 shows
 			// items 6 to 8.
+			currentPage = Mathf.Clamp(currentPage, 0, Mathf.Max(0, totalPages - 1));
 			adjustedRelics = adjustedRelics.Skip(relicsPerPage * currentPage).Take(relicsPerPage);
 
 			upArrow.interactable = currentPage > 0;
