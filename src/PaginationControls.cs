@@ -134,6 +134,7 @@ public sealed class PaginationControls : MonoBehaviour
             if (hideDisabledButtons)
             {
                 button.gameObject.SetActive(enable);
+                button.interactable = enable;
             }
             else
             {
