@@ -210,7 +210,7 @@ public class PauseDialog : ScreenDialog
         dimensionalPortalButton.interactable = ShouldEnableRestartButtons();
         riftStationButton.interactable = ShouldEnableRestartButtons();
         quitButton.interactable = ShouldEnableRestartButtons();
-        quickRestartButton.interactable = ShouldEnableRestartButtons();
+        quickRestartButton.interactable = ShouldEnableRestartButtons() && !saveManager.IsVictorious();
     }
 
     /// <summary>
