@@ -201,6 +201,7 @@ public class PlayerStatsManager
         if (ErrorRetrievingStats)
         {
             ErrorLocalizationKey = "Message_Network_ConnectionCheck";
+            AllStatsDownloadedSignal.Dispatch();
             yield break;
         }
         
@@ -223,7 +224,10 @@ public class PlayerStatsManager
             (filteredPlayers) =>
             {
                 Log.Info(LogGroups.Stats, "Found friends with submitted runs: " + (filteredPlayers?.FriendIds?.Count().ToString() ?? "0"));
-                _filteredPlayerList.AddRange(filteredPlayers?.FriendIds);
+                if (filteredPlayers?.FriendIds != null)
+                {
+                    _filteredPlayerList.AddRange(filteredPlayers.FriendIds);
+                }
                 filteredListRetrieved = true;
             },
             (error) =>
