@@ -77,12 +77,12 @@ public class PurgeRewardData : GrantableRewardData, IRewardWithSecondaryCosts
             // The deck is copied into a pooled list, so removals here leave the save's deck
             // untouched.
             using var _ = GenericPools.GetList(out List<CardState> allCards, grantParams.coreGameManagers.GetSaveManager().GetDeckState());
-            if (cardUpgradeMaskData != null)
+            if (cardUpgradeMaskData != null || !allowPurgeChampion)
             {
                 // Iterates backwards so RemoveAt does not skip the element after each removal.
                 for (var i = allCards.Count - 1; i >= 0; i--)
                 {
-                    if (!cardUpgradeMaskData.FilterCard(allCards[i], relicManager) || (!allowPurgeChampion && allCards[i].IsChampionCard()))
+                    if ((cardUpgradeMaskData != null && !cardUpgradeMaskData.FilterCard(allCards[i], relicManager)) || (!allowPurgeChampion && allCards[i].IsChampionCard()))
                     {
                         allCards.RemoveAt(i);
                     }
