@@ -185,9 +185,11 @@ public sealed class PyreRoomState : RoomState
         // update cache reference
         if (pyreHeart)
         {
-            // Only the cache changes here, and the second parameter is ignored. The heart's attack
-            // is set from the cache at spawn and in HandleGoldChanged.
-            cachedPyreDamage = newPyreDamage;
+            // The cache and the heart's attack are recomputed here, as in HandleGoldChanged. The
+            // passed values are the displayed attack, which already holds buffs and modifiers, so
+            // they are ignored.
+            cachedPyreDamage = cachedCoreGameManagers.GetCombatManager().GetModifiedPyreDamage();
+            pyreHeart!.SetAttackDamage(cachedPyreDamage);
             pyreHeart!.UpdateCharacterStateUI();
         }
     }
@@ -197,10 +199,11 @@ public sealed class PyreRoomState : RoomState
         // keep the pyre heart's health in sync
         if (pyreHeart)
         {
-            // New HP is clamped to the heart's current max, and the max itself is left unchanged.
+            // New HP is clamped to the saved max, and the heart's max is set to the saved max.
             // For example, newHP 90 with max 80 gives 80/80.
-            var newHP = Mathf.Min(data.newHP, pyreHeart.GetMaxHP());
-            pyreHeart!.SetHealth(newHP, pyreHeart.GetMaxHP());
+            var maxHP = saveManager.GetMaxTowerHP();
+            var newHP = Mathf.Min(data.newHP, maxHP);
+            pyreHeart!.SetHealth(newHP, maxHP);
             pyreHeart!.UpdateCharacterStateUI();
         }
     }
