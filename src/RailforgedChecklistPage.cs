@@ -91,11 +91,14 @@ public sealed class RailforgedChecklistPage : ChecklistPage
                 HasChanges = true;
             }
         }
-        // If Initialize found no classes, clanChecklistSections stays null, and this loop would
-        // throw.
-        foreach (var section in clanChecklistSections)
+        // If Initialize found no classes, clanChecklistSections stays null, and this loop is
+        // skipped.
+        if (clanChecklistSections != null)
         {
-            HasChanges |= section.SetChangeData(changeDatas);
+            foreach (var section in clanChecklistSections)
+            {
+                HasChanges |= section.SetChangeData(changeDatas);
+            }
         }
         return HasChanges;
     }
