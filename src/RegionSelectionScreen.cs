@@ -698,6 +698,10 @@ public class RegionSelectionScreen : UIScreen
 			return;
 		}
 
+		// The final boss (-1) keeps the panel hidden, as Initialize leaves it once every region is
+		// visited.
+		regionRewardsInfoRoot.SetActive(regionIndex >= 0);
+
 		// Displays beyond the reward count are hidden; rewards beyond the display count are not
 		// shown.
 		for (var i = 0; i < regionRewardsDisplays.Count; ++i)
