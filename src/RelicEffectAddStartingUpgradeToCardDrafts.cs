@@ -59,6 +59,7 @@ public sealed class RelicEffectAddStartingUpgradeToCardDrafts : RelicEffectBase,
                     var upgradeParam = effect.GetParamCardUpgradeData();
                     if (upgradeParam != null)
                     {
+                        bool filteredOut = false;
                         foreach (CardUpgradeMaskData condition in upgradeParam.GetFilters())
                         {
                             // Each filter on the upgrade must pass; one failure removes the
@@ -66,8 +67,13 @@ public sealed class RelicEffectAddStartingUpgradeToCardDrafts : RelicEffectBase,
                             if (!condition.FilterCard(cardState, relicEffectParams.relicManager))
                             {
                                 allChoices.RemoveAt(i);
+                                filteredOut = true;
                                 break;
                             }
+                        }
+                        if (filteredOut)
+                        {
+                            break;
                         }
                     }
                 }
