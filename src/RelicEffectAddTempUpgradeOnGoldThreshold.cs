@@ -151,13 +151,24 @@ public sealed class RelicEffectAddTempUpgradeOnGoldThreshold : RelicEffectBase, 
 	{
 		RelicManager relicManager = coreGameManagers.GetRelicManager();
 		CardManager cardManager = coreGameManagers.GetCardManager();
-		// Hand cards get the upgrade on every crossing, including crossing below, and the relic
-		// triggers once per card.
+		// Hand cards gain the upgrade when crossing above and lose it when crossing below, and the
+		// relic triggers once per card.
 		foreach (CardState cardState in cardManager.GetHand(false))
 		{
 			if (cardState.GetCardType() == CardType.Monster)
 			{
-				cardState.GetTemporaryCardStateModifiers().AddUpgrade(this.cardUpgradeState, null);
+				CardStateModifiers temporaryCardStateModifiers = cardState.GetTemporaryCardStateModifiers();
+				if (this.status == RelicEffectAddTempUpgradeOnGoldThreshold.Status.AboveThreshold)
+				{
+					if (!temporaryCardStateModifiers.HasUpgrade(this.cardUpgradeState))
+					{
+						temporaryCardStateModifiers.AddUpgrade(this.cardUpgradeState, null);
+					}
+				}
+				else if (temporaryCardStateModifiers.HasUpgrade(this.cardUpgradeState))
+				{
+					temporaryCardStateModifiers.RemoveUpgrade(this.cardUpgradeState);
+				}
 				cardState.UpdateCardBodyText(null);
 				cardManager.RefreshCardInHand(cardState, true, false, false);
 				base.NotifyRelicTriggered(relicManager, null, "", false, 0f);
