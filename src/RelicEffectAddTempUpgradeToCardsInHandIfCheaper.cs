@@ -82,9 +82,9 @@ public sealed class RelicEffectAddTempUpgradeToCardsInHandIfCheaper : RelicEffec
                 cardCost = cardState.GetCost(relicEffectParams.cardStatistics, coreGameManagers.GetMonsterManager(), coreGameManagers.GetRelicManager());
             }
             
-            // This compares against cardType even when it is Invalid, so hand cards only qualify
-            // when their type equals the configured one.
-            if (cardCost < playedCost && cardState.GetCardType() == cardType)
+            // With no card type configured any non-ability card qualifies; otherwise hand cards
+            // only qualify when their type equals the configured one.
+            if (cardCost < playedCost && (cardType == CardType.Invalid ? !cardState.IsAnyAbility() : cardState.GetCardType() == cardType))
             {
                 // Despite its name, a true value means a filter rejected the card and it is
                 // skipped.
