@@ -16,6 +16,8 @@ public sealed class RelicEffectAddTempUpgradeToRandomCardInHand : RelicEffectBas
 
     // runtime only field
     private readonly List<CardState> upgradedCards = new List<CardState>(5);
+    // The upgrade applied to each entry of upgradedCards, at the same index.
+    private readonly List<CardUpgradeState> appliedUpgrades = new List<CardUpgradeState>(5);
 
     private List<CardState> cardsToUpgrade = new List<CardState>(5);
 
@@ -97,6 +99,7 @@ public sealed class RelicEffectAddTempUpgradeToRandomCardInHand : RelicEffectBas
                 var info = new CardAnimator.CardUpgradeAnimationInfo(cardState, appliedUpgrade, CardPile.None, CardPile.DeckPileTop);
                 CardAnimator.DoAddRecentCardUpgrade.Dispatch(info);
                 upgradedCards.Add(cardState);
+                appliedUpgrades.Add(appliedUpgrade);
             }
         }
         yield break;
@@ -109,9 +112,14 @@ public sealed class RelicEffectAddTempUpgradeToRandomCardInHand : RelicEffectBas
 
     public IEnumerator ApplyEffectOnCardDiscarded(CardDiscardedRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
     {
-        // Removal passes relicUpgradeState, not the upgrade instance returned when it was applied.
-        relicEffectParams.discardCardParams.discardCard.GetTemporaryCardStateModifiers().RemoveUpgrade(relicUpgradeState);
-        upgradedCards.Remove(relicEffectParams.discardCardParams.discardCard);
+        // Removal passes the upgrade instance returned when it was applied.
+        int index = upgradedCards.IndexOf(relicEffectParams.discardCardParams.discardCard);
+        if (index >= 0)
+        {
+            relicEffectParams.discardCardParams.discardCard.GetTemporaryCardStateModifiers().RemoveUpgrade(appliedUpgrades[index]);
+            appliedUpgrades.RemoveAt(index);
+            upgradedCards.RemoveAt(index);
+        }
         yield break;
     }
 }
