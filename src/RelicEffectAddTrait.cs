@@ -71,9 +71,10 @@ public sealed class RelicEffectAddTrait : RelicEffectBase, ICardModifierRelicEff
                 {
                     if (TraitDataShouldBeApplied(traitData, cardState))
                     {
-                        // Dictionary.Add throws if two traits both qualify for the same card, so
-                        // at most one trait per card may pass the checks.
+                        // Each card is recorded once; every trait that qualifies for it is added
+                        // when the effect applies.
                         cardsToApplyTraits.Add(cardState, traitData);
+                        break;
                     }
                 }
             }
@@ -87,8 +88,13 @@ public sealed class RelicEffectAddTrait : RelicEffectBase, ICardModifierRelicEff
         foreach (KeyValuePair<CardState, CardTraitData> kvpCardToTrait in new Dictionary<CardState, CardTraitData>(cardsToApplyTraits))
         {
             var cardState = kvpCardToTrait.Key;
-            var traitData = kvpCardToTrait.Value;
-            coreGameManagers.GetCardManager().AddTemporaryTraitToCard(cardState, traitData);
+            foreach (var traitData in _traits)
+            {
+                if (TraitDataShouldBeApplied(traitData, cardState))
+                {
+                    coreGameManagers.GetCardManager().AddTemporaryTraitToCard(cardState, traitData);
+                }
+            }
         }
         NotifyRelicTriggered(relicEffectParams.relicManager);
         yield break;
