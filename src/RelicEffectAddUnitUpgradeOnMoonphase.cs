@@ -53,10 +53,11 @@ public sealed class RelicEffectAddUnitUpgradeOnMoonPhase : RelicEffectBase, IMoo
     
     public override IEnumerator OnCharacterAdded(CharacterState character, CardState fromCard, ICoreGameManagers coreGameManagers)
     {
-        // Units entering play during an active phase get the upgrade at once, without the
-        // duplicate guard used by the phase change.
+        // Units entering play during an active phase get the upgrade at once, and mark it as
+        // added so a later phase change does not apply it again.
         if (coreGameManagers.GetPlayerManager().CurrentMoonPhaseMatches(upgradeActivePhasesMask, PlayerManager.MoonPhaseModifierMode.Ignore, -1, coreGameManagers))
         {
+            upgradeActive = true;
             if (targetTeam.HasFlag(character.GetTeamType())
                 && character.GetHasSubtype(characterSubtype)
                 && (!requireEquipment || character.GetHasEquipment()))
@@ -125,6 +126,9 @@ public sealed class RelicEffectAddUnitUpgradeOnMoonPhase : RelicEffectBase, IMoo
                 }
             }
         }
+
+        // Track the phase even when no matching unit is on the board.
+        upgradeActive = coreGameManagers.GetPlayerManager().CurrentMoonPhaseMatches(upgradeActivePhasesMask, PlayerManager.MoonPhaseModifierMode.Ignore, -1, coreGameManagers);
     }
     
     private List<CharacterState> targets = new List<CharacterState>();
