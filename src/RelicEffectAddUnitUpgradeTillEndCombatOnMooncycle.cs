@@ -17,6 +17,7 @@ public sealed class RelicEffectAddUnitUpgradeTillEndCombatOnMooncycle : RelicEff
     
     // Internal state tracking.
     private int countAddedThisTurn = 0;
+    private Dictionary<CharacterState, int> countAddedPerCharacter = new Dictionary<CharacterState, int>();
 
     public override PropDescriptions CreateEditorInspectorDescriptions()
     {            
@@ -75,6 +76,9 @@ public sealed class RelicEffectAddUnitUpgradeTillEndCombatOnMooncycle : RelicEff
 
             // Incremented once per unit, so with 3 units and 2 phase changes the count reaches 6.
             countAddedThisTurn++;
+            int addedSoFar;
+            countAddedPerCharacter.TryGetValue(character, out addedSoFar);
+            countAddedPerCharacter[character] = addedSoFar + 1;
             yield return character.ApplyCardUpgrade(upgradeState);
 
             if (!doNotAnimateCamera)
@@ -100,7 +104,7 @@ public sealed class RelicEffectAddUnitUpgradeTillEndCombatOnMooncycle : RelicEff
     }
     
     /// <summary>
-    /// Every matching unit has the full combined count removed, not just the copies it received.
+    /// Every matching unit has removed only the copies it received.
     /// </summary>
     public IEnumerator ApplyEffectEndOfCombat(EndOfTurnRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
     {
@@ -111,7 +115,9 @@ public sealed class RelicEffectAddUnitUpgradeTillEndCombatOnMooncycle : RelicEff
 
         foreach (CharacterState character in targets)
         {
-            for (int i = 0; i < countAddedThisTurn; ++i)
+            int addedToCharacter;
+            countAddedPerCharacter.TryGetValue(character, out addedToCharacter);
+            for (int i = 0; i < addedToCharacter; ++i)
             {
                 yield return character.RemoveCardUpgrade(upgradeState);
             }
@@ -126,6 +132,7 @@ public sealed class RelicEffectAddUnitUpgradeTillEndCombatOnMooncycle : RelicEff
         
         // Reset only after removal so the next combat starts from zero.
         countAddedThisTurn = 0;
+        countAddedPerCharacter.Clear();
     }
 
     private List<CharacterState> targets = new List<CharacterState>();
