@@ -23,7 +23,7 @@ public sealed class RelicEffectCardDrawPerPileStartOfTurn : RelicEffectBase, ITu
 		base.Initialize(relicState, relicData, relicEffectData);
 		// The pile is stored as an int parameter and cast to the CardPile enum.
 		pileType = (CardPile)relicEffectData.GetParamMinInt();
-		_statCountPerCardEffect = relicEffectData.GetParamInt();
+		_statCountPerCardEffect = relicEffectData.GetParamMaxInt();
 	}
 
 	public bool TestEffectTurnPhaseTiming(RelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
