@@ -20,10 +20,10 @@ public sealed class RelicEffectChangeFloorCapacity : RelicEffectBase, IBalanceEd
     {
         base.RegisterUpdateTrackedValuesForUnlocks(relicState, saveManager);
         // Only a capacity increase counts toward the unlock tracking; zero or negative values
-        // record nothing.
+        // record nothing. The increase applies to each of the three floors.
         if (saveManager != null && this.Value > 0)
         {
-            saveManager.IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.RoomCapacityIncreasedAfterCrewUnlocked, 3);
+            saveManager.IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue.RoomCapacityIncreasedAfterCrewUnlocked, 3 * (int)this.Value);
         }
     }
 
