@@ -94,7 +94,10 @@ public sealed class RelicEffectCondition
         int timesAddedToStat = GetScalingStatValue(cardStats);
         // Counts only progress since the last trigger. For example, with a stat of 7, a last
         // trigger at 4 and paramInt 3, the delta 3 passes Equal.
-        timesAddedToStat -= valueAtLastTrigger;
+        if (!paramTrackTriggerCount)
+        {
+            timesAddedToStat -= valueAtLastTrigger;
+        }
 
         if (paramTrackTriggerCount)
         {
