@@ -69,7 +69,7 @@ public sealed class RelicEffectEnergyOnCorruptRestrictedPlayed : RelicEffectBase
             }
             else
             {
-                coreGameManagers.GetPlayerManager().RemoveEnergy(energyChange);
+                coreGameManagers.GetPlayerManager().RemoveEnergy(Mathf.Abs(energyChange));
             }
         }
         yield break;
