@@ -121,9 +121,9 @@ public sealed class RelicEffectModifyCardAttack : RelicEffectBase, ICardModifier
       bool applied = false;
       // The match order is asset name, then subtype, then card type. The card type is only used
       // when neither name nor subtype is set.
-      if (!string.IsNullOrEmpty(_characterName) && _characterName == cardState.GetAssetName())
+      if (!string.IsNullOrEmpty(_characterName))
       {
-         applied = true;
+         applied = _characterName == cardState.GetAssetName();
       }
       else if (_characterSubtype.IsNone == false)
       {
