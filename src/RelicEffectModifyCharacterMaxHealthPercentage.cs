@@ -129,6 +129,10 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 			yield break;
 		}
 		CharacterState attacker = deathParams.attackingCharacter;
+		if ((UnityEngine.Object)attacker == null)
+		{
+			yield break;
+		}
 		int maxHp = attacker.GetMaxHP();
 		int increment = Mathf.CeilToInt((float)maxHp * percentModification);
 		int maxHpIncrementAmount = (lastBuffValue = increment - maxHp);
