@@ -13,10 +13,11 @@ public sealed class RelicEffectPurgeEquipmentExhaustedMonsterCard : RelicEffectB
 
     public IEnumerator OnMonsterCardReturned(OnMonsterCardReturnedRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
     {
-        // Count and list are reread each pass because purging can change the equipment.
-        for (int i = 0; i < relicEffectParams.character.GetEquipment().Count; i++)
+        // A copy of the list is walked because purging can change the equipment.
+        List<CardState> equipment = new List<CardState>(relicEffectParams.character.GetEquipment());
+        for (int i = 0; i < equipment.Count; i++)
         {
-            CardState equipmentCard = relicEffectParams.character.GetEquipment()[i];
+            CardState equipmentCard = equipment[i];
             yield return coreGameManagers.GetCardManager().PurgeCard(equipmentCard);
             NotifyRelicTriggered(relicEffectParams.relicManager);
         }
