@@ -130,8 +130,11 @@ public class RelicEffectRemoveTempTraitFromHandAfterPlay : RelicEffectBase, ICar
 	/// </summary>
 	private bool TraitDataShouldBeRemoved(CardTraitData traitData, CardState cardState)
 	{
-		// The trait checks run before the null checks below, so a null card is only guarded
-		// against after it has already been used.
+		// A null card or trait is rejected before the trait checks run.
+		if (cardState == null || traitData == null)
+		{
+			return false;
+		}
 		bool hasTrait = cardState.HasTemporaryTrait(TypeNameCache.GetType(traitData.GetTraitStateName()));
 		if (this._removeIfCardHasNonTempTrait)
 		{
