@@ -235,11 +235,13 @@ public sealed class RelicEffectScaleStatusApplicationsOnSpawn : RelicEffectBase,
     }
 
     /// <summary>
-    /// Preview entry point. The subtype exclusion mirrors OnCharacterAdded, but there is no team
-    /// check here, so team is ignored.
+    /// Preview entry point. The team check and subtype exclusion mirror OnCharacterAdded.
     /// </summary>
     public void GetStatusEffectAdjustments(CharacterData characterData, Team.Type team, RelicManager relicManager, StatusEffectManager statusEffectManager, CharacterStatusEffectAdjustments result)
     {
+        if (team != Team.Type.Heroes)
+            return;
+
         foreach (SubtypeData excludedSubtype in excludeCharacterSubtypes)
         {
             if (characterData.GetSubtypes().Contains(excludedSubtype))
