@@ -142,7 +142,7 @@ public sealed class RelicIconUI : RelicTooltipProvider
     {
         // Kills the previous shake first so repeated calls restart the animation instead of
         // stacking offsets.
-        _wiggleSequence?.Kill();
+        _wiggleSequence?.Kill(true);
         // Shake lasts 0.5 s: 2 units of position and 15 degrees of rotation, 10 vibrato, 90
         // randomness.
         _wiggleSequence = DOTween.Sequence().Join(transform.DOShakePosition(.5f, 2, 10, 90f)).Join(transform.DOShakeRotation(.5f, 15, 10, 90f, true));
@@ -151,7 +151,7 @@ public sealed class RelicIconUI : RelicTooltipProvider
 
     private void KillTween()
     {
-        _wiggleSequence?.Kill();
+        _wiggleSequence?.Kill(true);
         _wiggleSequence = null;
     }
 }
