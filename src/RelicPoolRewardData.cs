@@ -33,7 +33,7 @@ public sealed class RelicPoolRewardData : PoolRewardData
 	{
 		List<GrantableRewardData> relicChoices = new List<GrantableRewardData>();
 		// A null pregenId forces fresh generation rather than reading back saved picks.
-		GatherGrantableRewards(relicChoices, saveManager, pregenId: null);
+		GatherGrantableRewards(relicChoices, saveManager, pregenId: null, fromReroll: fromReroll);
 
 		foreach (GrantableRewardData rewardData in relicChoices)
 		{
