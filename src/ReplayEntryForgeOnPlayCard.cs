@@ -76,7 +76,6 @@ public sealed class ReplayEntryForgeOnPlayCard : ReplayEntry
 	protected override IEnumerator UpdatePlaybackInternal(ReplayManager replayManager)
 	{
 		// Always set player pref.
-		replayManager.RecordEntry(new ReplayEntryForgeOnPlayCard(this.isActive == 1));
 		// Only exactly 1 counts as active.
 		replayManager.GetSaveManager().SetForgeToggleActive(this.isActive == 1);
 
