@@ -69,9 +69,9 @@ public class RewardItemUI : RewardItemUIBase, ITooltipProvider
             {
                 rewardIcon.sprite = rewardState.RewardData.RewardSprite;	
             }
-            // Visibility follows RewardSprite even when a mutator icon was assigned, so a mutator
-            // reward with no RewardSprite stays hidden.
-            rewardIcon.gameObject.SetActive(rewardState.RewardData.RewardSprite != null);
+            // Visibility follows the assigned sprite, so a mutator icon shows even when the reward
+            // has no RewardSprite.
+            rewardIcon.gameObject.SetActive(rewardIcon.sprite != null);
         }
         if(rewardTitleLabel)
         {
@@ -148,9 +148,9 @@ public class RewardItemUI : RewardItemUIBase, ITooltipProvider
 
 		Vector3 pos = this.transform.position;
 
-		// Screen Space Overlay canvases have no world camera, so Camera.main is used; with
-		// neither, the raw world position is sent.
-		Camera targetCamera = canvas.worldCamera != null ? canvas.worldCamera : Camera.main;
+		// Screen Space Overlay positions are already in screen space and are sent as is; otherwise
+		// the world camera or Camera.main converts them, and with neither the raw position is sent.
+		Camera targetCamera = canvas.rootCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : (canvas.worldCamera != null ? canvas.worldCamera : Camera.main);
 		if (targetCamera != null)
 		{
 			pos = targetCamera.WorldToScreenPoint(pos);
