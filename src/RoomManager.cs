@@ -167,8 +167,7 @@ public sealed class RoomManager : MonoBehaviour, IRoomSelectionNotifications, IP
             trainRoomAttachmentPlacementPreviewUnselectedPrefab,
             trainRoomAttachmentPlacementPreviewSelectedPrefab);
         // The index is the list length before the add, so rooms get 0, 1, 2 in creation order.
-        // RemoveEmptyRoom does not renumber the remaining rooms and leaves the room-data map entry
-        // in place.
+        // RemoveEmptyRoom renumbers the remaining rooms and drops the room-data map entry.
         room.SetRoomIndex(rooms.Count);
         if (ediface != null)
         {
@@ -214,6 +213,11 @@ public sealed class RoomManager : MonoBehaviour, IRoomSelectionNotifications, IP
         RoomState room = rooms[roomIndex];
         Destroy(room.gameObject);
         rooms.Remove(room);
+        roomStateToRoomDataMap.Remove(room);
+        for (int i = 0; i < rooms.Count; ++i)
+        {
+            rooms[i].SetRoomIndex(i);
+        }
         roomUI.SetRoomCount(rooms.Count);
     }
 
