@@ -49,11 +49,12 @@ public sealed class RoomStateDrawRandomConsumedCardsPreCombatModifier : RoomStat
                 {
                     // The draw count is capped by the number of exhausted spells, e.g. 3 requested
                     // with 2 available draws at most 2.
-                    for (int i = 0; i < Math.Min(numCardsToDraw, exhaustedCards.Count); i++)
+                    for (int i = 0, n = Math.Min(numCardsToDraw, exhaustedCards.Count); i < n; i++)
                     {
                         // Picks use the battle RNG stream, so the results follow the battle's
                         // seeded sequence.
                         var selectedCard = exhaustedCards.RandomElement(RngId.Battle);
+                        exhaustedCards.Remove(selectedCard);
 
                         // A card is drawn only if it was restored from the exhausted pile; a
                         // failed restore skips the draw for that pick.
