@@ -44,6 +44,7 @@ public sealed class RoomStateHivemindModifier : RoomStateModifierBase, IRoomStat
 		if (trigger == CharacterTriggerData.Trigger.OnStatusEffectChanged && fireTriggersData != null && fireTriggersData.paramString == "hivemind")
 		{
 			yield return EnsureHasHivemindUpgrade(affectedCharacter);
+			yield return SyncHivemindUpgradeStats();
 			yield return RoomStateHivemindKillerModifier.SyncAllHivemindKillerUpgradeStats(null, coreGameManagers);
 		}
 	}
