@@ -98,13 +98,13 @@ public sealed class RoomStatePyreAttackHealthModifier : RoomStateModifierBase, I
 	private void AdjustPyreHP(int hpDelta, ICoreGameManagers coreGameManagers)
 	{
 		SaveManager saveManager = coreGameManagers.GetSaveManager();
-		// On a gain, current HP rises by the same amount. On a loss, current HP is only topped up
-		// to the max if below it, and is never lowered here.
+		// On a gain, current HP rises by the same amount. On a loss, current HP is only lowered
+		// to the max if above it, and is never raised here.
 		if (hpDelta > 0)
 		{
 			saveManager.AdjustTowerHP(hpDelta);
 		}
-		else if (saveManager.GetTowerHP() < saveManager.GetMaxTowerHP())
+		else if (saveManager.GetTowerHP() > saveManager.GetMaxTowerHP())
 		{
 			int amount = saveManager.GetMaxTowerHP() - saveManager.GetTowerHP();
 			saveManager.AdjustTowerHP(amount);
