@@ -83,6 +83,7 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 			// targets are recomputed whenever one of them changes.
 			case "silenced":
 			case "muted":
+			case "dormant":
 			case "spark":
 				yield return UpdatePowerupTargets(coreGameManagers);
 				break;
