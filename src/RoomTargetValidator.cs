@@ -28,9 +28,10 @@ public sealed class RoomTargetValidator : TargetValidator
 
     public override void GetTargetsFromRoom(List<TargetWrapper> targets, RoomState room, CombatManager combatManager, HeroManager heroManager, MonsterManager monsterManager, RoomTargetingUI targetingUI)
     {
-        // Both output lists are cleared first, so an early return leaves no stale targets.
+        // All output lists are cleared first, so an early return leaves no stale targets.
         targets.Clear();
         characterSpawnPointUIs.Clear();
+        characters.Clear();
         if (activeCard == null)
         {
             return;
