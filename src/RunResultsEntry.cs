@@ -35,6 +35,8 @@ public class RunResultsEntry : MonoBehaviour, IDataView<RunResultsEntry.Data>
             return;
         }
 
+        gameObject.SetActive(true);
+
         if (label)
         {
             label.SetTextSafe(data.name);
