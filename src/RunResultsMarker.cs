@@ -33,6 +33,10 @@ public class RunResultsMarker : MonoBehaviour
             if(additionalCount > 0)
             {
                 var countText = LocalizationUtil.FormatNumber(additionalCount);
+                if(usernames == null)
+                {
+                    usernames = new List<string>();
+                }
                 // The plain number is shown alone when there are no names; with names it is
                 // wrapped in the localized additional-count format.
                 if(usernames.Count > 0)
