@@ -39,6 +39,8 @@ public sealed class RunSetupPyreHeartSelectionItemUI : MonoBehaviour, IDataView<
 		if (setPyreHeartOptionData.IsRandom)
 		{
 			text = this.randomTitleKey;
+			this.pyreHeartNameLabel.color = this.unlockedColor;
+			this.lockedRoot.SetActive(false);
 			this.pyreIcon.gameObject.SetActive(false);
 			this.randomIcon.gameObject.SetActive(true);
 			this.abilityUI.gameObject.SetActive(false);
