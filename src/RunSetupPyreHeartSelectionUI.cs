@@ -89,10 +89,11 @@ public sealed class RunSetupPyreHeartSelectionUI : MonoBehaviour
 		ValueTuple<string, bool> currentDescription = RunSetupPyreHeartSelectionUI.GetCurrentDescription(newPyreHeartOptionData.pyreCharacterData);
 		string item = currentDescription.Item1;
 		// GetCurrentDescription always returns false as its second value, so this branch always
-		// runs and the name label is left unchanged.
+		// runs and sets both the description and the name label.
 		if (!currentDescription.Item2)
 		{
 			TextMeshProHelper.SetTextSafe(this.pyreHeartDescriptionLabel, item, true);
+			TextMeshProHelper.SetTextSafe(this.pyreHeartNameLabel, (newPyreHeartOptionData.pyreCharacterData != null) ? newPyreHeartOptionData.pyreCharacterData.GetName() : string.Empty, true);
 			return;
 		}
 		if (newPyreHeartOptionData.pyreCharacterData != null)
