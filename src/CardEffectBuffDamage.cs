@@ -69,13 +69,10 @@ public sealed class CardEffectBuffDamage : CardEffectBase
                 {
                     if (target.IsPyreHeart())
                     {
-                        // The pyre attack display is refreshed only when the effect is aimed at
-                        // the pyre. Other ways of reaching the pyre heart leave the display stale.
-                        if (cardEffectState.GetTargetMode() == TargetMode.Pyre)
-                        {
-                            saveManager.pyreAttackChangedSignal.Dispatch(saveManager.GetDisplayedPyreAttack(),
-                                saveManager.GetDisplayedPyreNumAttacks());
-                        }
+                        // The pyre attack display is refreshed whenever the pyre heart is a
+                        // target.
+                        saveManager.pyreAttackChangedSignal.Dispatch(saveManager.GetDisplayedPyreAttack(),
+                            saveManager.GetDisplayedPyreNumAttacks());
                     }
                 }
             }
