@@ -136,9 +136,9 @@ public class CardEffectAddCardUpgradeToUnits : CardEffectBase
                         }
                     }
 
-                    // The pyre attack display refreshes only when the pyre heart itself was
-                    // targeted in Pyre target mode.
-                    if (!saveManager.PreviewMode && target.IsPyreHeart() && cardEffectState.GetTargetMode() == TargetMode.Pyre)
+                    // The pyre attack display refreshes whenever the pyre heart itself was
+                    // targeted.
+                    if (!saveManager.PreviewMode && target.IsPyreHeart())
                     {
                         saveManager.pyreAttackChangedSignal.Dispatch(saveManager.GetDisplayedPyreAttack(), saveManager.GetDisplayedPyreNumAttacks());
                     }
