@@ -5,7 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// At battle start, raises permanent corruption on one room and then raises current corruption by
-/// one.
+/// the same amount.
 /// </summary>
 public sealed class RelicEffectAddPermanentCorruptionStartOfCombat : RelicEffectBase, ITurnPhaseStartOfBattleRelicEffect
 {
@@ -58,9 +58,8 @@ public sealed class RelicEffectAddPermanentCorruptionStartOfCombat : RelicEffect
             // Permanent corruption is raised first so the following adjust sees the new base.
             roomState.SetPermanentCorruption(permanentCorruption + addPermanentAmount);
 
-            // Current corruption goes up by exactly one whatever addPermanentAmount is, and is
-            // capped by max corruption.
-            yield return roomState.AdjustCorruption(coreGameManagers.GetCombatManager(), coreGameManagers.GetRelicManager(), roomState.GetCurrentCorruption() + 1, roomState.GetMaxCorruption(),false);
+            // Current corruption goes up by addPermanentAmount, and is capped by max corruption.
+            yield return roomState.AdjustCorruption(coreGameManagers.GetCombatManager(), coreGameManagers.GetRelicManager(), roomState.GetCurrentCorruption() + addPermanentAmount, roomState.GetMaxCorruption(),false);
             
             NotifyRoomRelicTriggered(coreGameManagers);
             yield return CoreUtil.WaitForSecondsOrBreak(coreGameManagers.GetSaveManager().GetActiveTiming().CharacterTriggerPostFire);
