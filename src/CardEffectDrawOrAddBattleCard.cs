@@ -115,9 +115,11 @@ public sealed class CardEffectDrawOrAddBattleCard : CardEffectBase, ICardTargeti
                     for (int j = 0; j < cardsLeftToDraw; j++)
                     {
                         // Add a random card from the pool, and if specified add a specific card
-                        var addedCardState = potentialCards.RandomElement(RngId.Battle);
+                        var addedCardState = potentialCards.Count > 0 ? potentialCards.RandomElement(RngId.Battle) : null;
                         if(_cardData != null)
                             addedCardState = _cardData;
+                        if (addedCardState == null)
+                            break;
 
                         var addCardUpgradingInfo = new CardManager.AddCardUpgradingInfo();
                         if (_cardUpgradeData != null)
