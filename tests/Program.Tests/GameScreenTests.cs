@@ -219,6 +219,21 @@ namespace Program.Tests
             Assert.Equal(2, Cards.GetDrawPile().Count);
         }
 
+        [Fact]
+        public void ACardThatLowersAllStatusesByOneTakesOneStackOffTheUnit()
+        {
+            CombatWorld.Start();
+            Deck(5, $"{{\"cost\":0,\"cardType\":0,\"targetsRoom\":true,\"effects\":[{{\"effectStateName\":\"CardEffectAdjustAllStatusEffects\",\"paramInt\":-1,\"targetMode\":{(int)TargetMode.Room},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":1}}]}}]}}");
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 0), 0);
+            CombatWorld.EndTurn();
+            monster.AddStatusEffect("armor", 3);
+
+            Assert.True(Play(0, 0));
+
+            Assert.Equal(2, monster.GetStatusEffectStacks("armor"));
+        }
+
         /// <summary>The README's session of a new player's first run, from the title to its first battle won, line for line.</summary>
         const string FirstBattle = @"wait 120
 key Space
