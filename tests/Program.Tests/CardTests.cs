@@ -137,6 +137,21 @@ namespace Program.Tests
             Assert.Equal(expected, deck[0].GetCost(Boot.Get<CardStatistics>(), null, null));
         }
 
+        [Fact]
+        public void ScalingUpgradeTraitMultipliesTheUpgradesStatusStacks()
+        {
+            CardWorld.Start();
+            string json = Strike.Replace("\"cost\":2", "\"cost\":2,\"traits\":[{\"traitStateName\":\"CardTraitScalingTempCardUpgradeToCard\",\"paramInt\":1,\"paramTrackedValue\":19,\"paramCardType\":1}]");
+            CardState card = Deck(3, json)[0];
+            CardWorld.Cards.SetupCards();
+
+            // Three spells in the draw pile scale the upgrade three times.
+            CardUpgradeHelper.TryApplyUpgradeToCard(card, null, CardWorld.Upgrade("{\"statusEffectUpgrades\":[{\"statusId\":\"armor\",\"count\":2}]}"), false, false, Core, out _);
+
+            CardUpgradeState applied = card.GetCardStateModifiers().GetCardUpgrades()[0];
+            Assert.Equal(6, applied.GetStatusEffectUpgrades()[0].count);
+        }
+
         [Theory]
         [InlineData(0, 1, 3)] // this turn's plays count until the turn ends
         [InlineData(1, 3, 1)] // the previous turn's plays count once the turn has ended
