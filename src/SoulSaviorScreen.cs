@@ -159,9 +159,7 @@ public sealed class SoulSaviorScreen : UIScreen
         // running), then, below, until loading has fully ended.
         yield return new WaitUntil(() => { return fadingInAfterLoadingComplete || !LoadingScreen.IsWorking(); });
         var balanceData = saveManager.GetBalanceData();
-        // The returned value is discarded and never yielded, so this line adds no wait to the
-        // coroutine.
-        CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs(), 60f);
+        yield return CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs(), 60f);
         yield return new WaitUntil(() => !LoadingScreen.IsWorking());
         soundManager.PlayMusic("Outpost", balanceData.GetMusicStartAfterLoadScreenCrossFadeTimeSecs());
         soundManager.TransitionToSnapshot("Alt");
