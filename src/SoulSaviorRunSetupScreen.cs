@@ -408,8 +408,7 @@ public sealed class SoulSaviorRunSetupScreen : UIScreen
         // add a magic wait or close to
         BalanceData balanceData = saveManager.GetBalanceData();
 
-        // The coroutine returned here is not yielded, so no delay actually happens at this point.
-        CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeShortSecs());
+        yield return CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeShortSecs());
 
         // wait for loading screen to complete
         yield return new WaitUntil(() => !LoadingScreen.IsWorking());
