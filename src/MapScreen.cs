@@ -366,8 +366,7 @@ public class MapScreen : UIScreen
         //  as well as allows music to begin after new nodes are visible and camera reframed after load
         yield return new WaitUntil(() => fadingInAfterLoadingComplete || !LoadingScreen.IsWorking());
         
-        // The returned delay is neither yielded nor started here, so the music continues at once.
-        CoroutineHelper.DelayForTimeOrFrameEquivalent(
+        yield return CoroutineHelper.DelayForTimeOrFrameEquivalent(
             saveManager.GetBalanceData().GetMusicStartAfterLoadScreenDelayTimeShortSecs());
         
         SaveManager.VictorySectionState victorySectionState = saveManager.GetVictorySectionState();
