@@ -218,9 +218,7 @@ public sealed class MainMenuScreen : UIScreen
 		);
 
 		BalanceData balanceData = saveManager.GetBalanceData();
-		// The returned delay is not yielded on, so it does not hold back the music; the music
-		// starts as soon as the wait above ends.
-		CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs());
+		yield return CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs());
 		soundManager.PlayMusic("Outpost", balanceData.GetMusicStartAfterLoadScreenCrossFadeTimeSecs());
 		soundManager.TransitionToSnapshot("Base");
 
