@@ -413,7 +413,7 @@ public sealed class ChallengeDetailsScreen : UIScreen, IProvider {
         // (This is a workaround for the fact that this screen diverges from using the standard loading screen flow)
         yield return new WaitUntil(() => fadingInAfterLoadingComplete || !LoadingScreen.IsWorking());
         var balanceData = SaveManager.GetBalanceData();
-        CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs());
+        yield return CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeLongSecs());
         soundManager.PlayMusic("Outpost", balanceData.GetMusicStartAfterLoadScreenCrossFadeTimeSecs());
         soundManager.TransitionToSnapshot("Base");
         // Clearing this field lets OnDestroy tell whether a coroutine is still running.
