@@ -432,7 +432,7 @@ public sealed class RunSetupScreen : UIScreen
         // first.
         yield return new WaitUntil(() => fadingInAfterLoadingComplete || !LoadingScreen.IsWorking(true));
         var balanceData = saveManager.GetBalanceData();
-        CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeShortSecs(), 60f);
+        yield return CoroutineHelper.DelayForTimeOrFrameEquivalent(balanceData.GetMusicStartAfterLoadScreenDelayTimeShortSecs(), 60f);
         soundManager.PlayMusic("CharacterSelect", balanceData.GetMusicStartAfterLoadScreenCrossFadeTimeSecs(), 0f);
         // The cue is skipped if a champion change already played one while the coroutine was
         // waiting.
