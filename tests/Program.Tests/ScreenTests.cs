@@ -416,6 +416,29 @@ look
         }
 
         [Fact]
+        public void ATrackStartedWhileTheFirstTrackFadesInKeepsPlaying()
+        {
+            ToTitle(Sounds);
+            try
+            {
+                SoundManager sound = Boot.Get<SoundManager>();
+                sound.StopMusic(0.25f);
+                Assert.True(Until(() => Playing("Outpost") == null));
+
+                // The first track after silence, and another before its crossfade ends.
+                sound.PlayMusic("Outpost", 0.25f);
+                sound.PlayMusic("Alt", 0.25f);
+                Frames(60);
+                Assert.Equal("Alt", sound.GetCurrentMusicTrackName());
+                Assert.NotNull(Playing("Alt"));
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
         public void AudioPreferencesSetTheMixerLevels()
         {
             ToTitle();
