@@ -204,6 +204,25 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ACardThatLowersThePyresMaxHealthLowersThePyreHeartsToo()
+        {
+            CombatWorld.Start();
+            Deck(5, "{\"cost\":0,\"cardType\":0,\"targetless\":true,\"effects\":[{\"effectStateName\":\"CardEffectPermanentlyAdjustMaxPyreHealth\",\"paramInt\":-5}]}");
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CombatWorld.EndTurn();
+            int maxHealth = CombatWorld.Save.GetMaxTowerHP();
+
+            Assert.True(Play(0, 0));
+
+            // The save's pyre loses 5 max health, and the pyre heart shows the same health and max.
+            CharacterState pyre = CombatWorld.Rooms.GetPyreRoom().GetPyreHeart();
+            Assert.Equal(maxHealth - 5, CombatWorld.Save.GetMaxTowerHP());
+            Assert.Equal(CombatWorld.Save.GetTowerHP(), pyre.GetHP());
+            Assert.Equal(CombatWorld.Save.GetMaxTowerHP(), pyre.GetMaxHP());
+            Assert.Empty(CombatWorld.Faults);
+        }
+
+        [Fact]
         public void DrawingStopsAtTheMostCardsAHandHolds()
         {
             CombatWorld.Start();
