@@ -281,5 +281,18 @@ namespace Program.Tests
             Assert.Equal(20 - 3 - 2, monster.GetHP());
             Assert.Equal(2, monster.GetStatusEffectStacks("armor"));
         }
+
+        [Fact]
+        public void AnOnKillMaxHealthRelicLetsAHeroDieWithNoKiller()
+        {
+            CombatWorld.Start();
+            CombatWorld.Save.AddRelic(RunWorld.Relic("GrowOnKill", $"{{\"relicEffectClassName\":\"RelicEffectModifyCharacterMaxHealthPercentage\",\"paramSourceTeam\":{(int)Team.Type.Monsters},\"paramInt\":10,\"paramTrigger\":{(int)CharacterTriggerData.Trigger.OnKill}}}"));
+            var (hero, _) = HeroAndMonster(CombatWorld.Unit(5, 0), CombatWorld.Unit(20, 0));
+
+            Strike(5, hero, null, DamageType.Default);
+
+            Assert.True(hero.IsDead);
+            Assert.Empty(CombatWorld.Faults);
+        }
     }
 }
