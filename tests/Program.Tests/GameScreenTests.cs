@@ -203,6 +203,26 @@ namespace Program.Tests
             Assert.Empty(Cards.GetDiscardPile());
         }
 
+        /// <summary>A floor that draws consumed spells before combat draws as many different ones as it asks for.</summary>
+        [Fact]
+        public void AFloorDrawingConsumedSpellsBeforeCombatDrawsAsManyAsItAsks()
+        {
+            CombatWorld.Start();
+            List<CardState> deck = Deck(5);
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            foreach (CardState card in deck)
+                CombatWorld.Run(Cards.ConsumeCardWithoutPlaying(new CardManager.DiscardCardParams { discardCard = card }));
+            var data = new RoomModifierData();
+            JsonUtility.FromJsonOverwrite("{\"paramInt\":5}", data);
+            var modifier = new RoomStateDrawRandomConsumedCardsPreCombatModifier();
+            modifier.Initialize(data, CombatWorld.Save);
+
+            CombatWorld.Run(modifier.PreCombat(CombatWorld.Rooms.GetRoom(0), AllGameManagers.Instance.GetCoreManagers()));
+
+            Assert.Empty(Cards.GetExhaustedPile());
+            Assert.Equal(deck.OrderBy(card => card.GetID()), Cards.GetHand().OrderBy(card => card.GetID()));
+        }
+
         [Fact]
         public void ACardThatLowersThePyresMaxHealthLowersThePyreHeartsToo()
         {
