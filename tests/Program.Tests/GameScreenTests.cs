@@ -203,6 +203,45 @@ namespace Program.Tests
             Assert.Empty(Cards.GetDiscardPile());
         }
 
+        /// <summary>A floor that draws consumed spells before combat draws as many different ones as it asks for.</summary>
+        [Fact]
+        public void AFloorDrawingConsumedSpellsBeforeCombatDrawsAsManyAsItAsks()
+        {
+            CombatWorld.Start();
+            List<CardState> deck = Deck(5);
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            foreach (CardState card in deck)
+                CombatWorld.Run(Cards.ConsumeCardWithoutPlaying(new CardManager.DiscardCardParams { discardCard = card }));
+            var data = new RoomModifierData();
+            JsonUtility.FromJsonOverwrite("{\"paramInt\":5}", data);
+            var modifier = new RoomStateDrawRandomConsumedCardsPreCombatModifier();
+            modifier.Initialize(data, CombatWorld.Save);
+
+            CombatWorld.Run(modifier.PreCombat(CombatWorld.Rooms.GetRoom(0), AllGameManagers.Instance.GetCoreManagers()));
+
+            Assert.Empty(Cards.GetExhaustedPile());
+            Assert.Equal(deck.OrderBy(card => card.GetID()), Cards.GetHand().OrderBy(card => card.GetID()));
+        }
+
+        [Fact]
+        public void ACardThatLowersThePyresMaxHealthLowersThePyreHeartsToo()
+        {
+            CombatWorld.Start();
+            Deck(5, "{\"cost\":0,\"cardType\":0,\"targetless\":true,\"effects\":[{\"effectStateName\":\"CardEffectPermanentlyAdjustMaxPyreHealth\",\"paramInt\":-5}]}");
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CombatWorld.EndTurn();
+            int maxHealth = CombatWorld.Save.GetMaxTowerHP();
+
+            Assert.True(Play(0, 0));
+
+            // The save's pyre loses 5 max health, and the pyre heart shows the same health and max.
+            CharacterState pyre = CombatWorld.Rooms.GetPyreRoom().GetPyreHeart();
+            Assert.Equal(maxHealth - 5, CombatWorld.Save.GetMaxTowerHP());
+            Assert.Equal(CombatWorld.Save.GetTowerHP(), pyre.GetHP());
+            Assert.Equal(CombatWorld.Save.GetMaxTowerHP(), pyre.GetMaxHP());
+            Assert.Empty(CombatWorld.Faults);
+        }
+
         [Fact]
         public void DrawingStopsAtTheMostCardsAHandHolds()
         {
@@ -217,6 +256,21 @@ namespace Program.Tests
             // Four cards left in the hand take six of the eight in the draw pile.
             Assert.Equal(CombatWorld.Save.GetBalanceData().GetMaxHandSize(), Cards.GetNumCardsInHand());
             Assert.Equal(2, Cards.GetDrawPile().Count);
+        }
+
+        [Fact]
+        public void ACardThatLowersAllStatusesByOneTakesOneStackOffTheUnit()
+        {
+            CombatWorld.Start();
+            Deck(5, $"{{\"cost\":0,\"cardType\":0,\"targetsRoom\":true,\"effects\":[{{\"effectStateName\":\"CardEffectAdjustAllStatusEffects\",\"paramInt\":-1,\"targetMode\":{(int)TargetMode.Room},\"targetTeamType\":{(int)Team.Type.Monsters},\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":1}}]}}]}}");
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 0), 0);
+            CombatWorld.EndTurn();
+            monster.AddStatusEffect("armor", 3);
+
+            Assert.True(Play(0, 0));
+
+            Assert.Equal(2, monster.GetStatusEffectStacks("armor"));
         }
 
         /// <summary>The README's session of a new player's first run, from the title to its first battle won, line for line.</summary>
