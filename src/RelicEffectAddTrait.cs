@@ -13,7 +13,7 @@ public sealed class RelicEffectAddTrait : RelicEffectBase, ICardModifierRelicEff
     private List<CardTraitData> _traits;
     private List<CardTraitData> _excludedTraits;
 
-    private readonly Dictionary<CardState, CardTraitData> cardsToApplyTraits = new Dictionary<CardState, CardTraitData>();
+    private readonly List<CardState> cardsToApplyTraits = new List<CardState>();
 
     public override PropDescriptions CreateEditorInspectorDescriptions()
     {
@@ -73,7 +73,7 @@ public sealed class RelicEffectAddTrait : RelicEffectBase, ICardModifierRelicEff
                     {
                         // Each card is recorded once; every trait that qualifies for it is added
                         // when the effect applies.
-                        cardsToApplyTraits.Add(cardState, traitData);
+                        cardsToApplyTraits.Add(cardState);
                         break;
                     }
                 }
@@ -85,9 +85,8 @@ public sealed class RelicEffectAddTrait : RelicEffectBase, ICardModifierRelicEff
     public IEnumerator ApplyEffectTurnPhaseTiming(RelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
     {
         // Iterates a copy so adding a trait cannot disturb the collection being walked.
-        foreach (KeyValuePair<CardState, CardTraitData> kvpCardToTrait in new Dictionary<CardState, CardTraitData>(cardsToApplyTraits))
+        foreach (CardState cardState in new List<CardState>(cardsToApplyTraits))
         {
-            var cardState = kvpCardToTrait.Key;
             foreach (var traitData in _traits)
             {
                 if (TraitDataShouldBeApplied(traitData, cardState))

@@ -99,9 +99,6 @@ public sealed class RelicEffectAddUnitUpgradeOnMoonPhase : RelicEffectBase, IMoo
                         var roomIndex = character.GetCurrentRoomIndex();
                         yield return roomManager.GetRoomUI().SetSelectedRoom(roomIndex);
                     }
-            
-                    // Flag that relic is active, prevents duplicates.
-                    upgradeActive = true;
 
                     yield return character.ApplyCardUpgrade(upgradeState); 
                     
@@ -116,9 +113,6 @@ public sealed class RelicEffectAddUnitUpgradeOnMoonPhase : RelicEffectBase, IMoo
             {
                 // Cleanup if we went out of range.
                 
-                // Flag relic as not active, allows adding an upgrade again.
-                upgradeActive = false;
-                
                 // Remove an upgrade if we add one extra earlier.
                 if (alreadyAdded) 
                 {
@@ -127,7 +121,9 @@ public sealed class RelicEffectAddUnitUpgradeOnMoonPhase : RelicEffectBase, IMoo
             }
         }
 
-        // Track the phase even when no matching unit is on the board.
+        // The flag follows the phase: while it lasts it prevents duplicates, and once out of range
+        // it allows adding an upgrade again. It is tracked even when no matching unit is on the
+        // board.
         upgradeActive = coreGameManagers.GetPlayerManager().CurrentMoonPhaseMatches(upgradeActivePhasesMask, PlayerManager.MoonPhaseModifierMode.Ignore, -1, coreGameManagers);
     }
     

@@ -16,7 +16,6 @@ public sealed class RelicEffectAddUnitUpgradeTillEndCombatOnMooncycle : RelicEff
     private bool requireEquipment;
     
     // Internal state tracking.
-    private int countAddedThisTurn = 0;
     private Dictionary<CharacterState, int> countAddedPerCharacter = new Dictionary<CharacterState, int>();
 
     public override PropDescriptions CreateEditorInspectorDescriptions()
@@ -74,8 +73,8 @@ public sealed class RelicEffectAddUnitUpgradeTillEndCombatOnMooncycle : RelicEff
                 yield return roomManager.GetRoomUI().SetSelectedRoom(roomIndex);
             }
 
-            // Incremented once per unit, so with 3 units and 2 phase changes the count reaches 6.
-            countAddedThisTurn++;
+            // Counted for each unit, so a unit upgraded at 2 phase changes has 2 copies removed
+            // at the end of combat.
             int addedSoFar;
             countAddedPerCharacter.TryGetValue(character, out addedSoFar);
             countAddedPerCharacter[character] = addedSoFar + 1;
@@ -131,7 +130,6 @@ public sealed class RelicEffectAddUnitUpgradeTillEndCombatOnMooncycle : RelicEff
         }
         
         // Reset only after removal so the next combat starts from zero.
-        countAddedThisTurn = 0;
         countAddedPerCharacter.Clear();
     }
 
