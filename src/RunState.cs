@@ -63,9 +63,9 @@ public class NodeState : IFromFileLoadable
 		
 		public void ResetRandomizedNodes()
 		{
-			// Clears only the saved ids, not RandomizedNodesData, so the loaded objects stay until
-			// reload.
+			// Clears both the saved ids and the loaded RandomizedNodesData.
 			_randomizedNodes.Clear();
+			RandomizedNodesData.Clear();
 		}
 
         /// <summary>
