@@ -763,6 +763,7 @@ public sealed class RunSummaryDetailsUI : MonoBehaviour
                     if (cardUI != null && cardArtLoaded)
                     {
                         cardPreview.Show(cardUI, saveManager);
+                        ScrollTo(cardUI);
                         // Locked cards still preview but are not stored, so they cannot open the
                         // details screen.
                         currentlySelectedCardState = cardUI.CardState != null && !cardUI.Locked ? cardUI.CardState : null;

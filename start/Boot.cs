@@ -771,6 +771,9 @@ namespace Start
                     foreach (Type besideType in besideTypes)
                         Deserialize(go.AddComponent(besideType));
                 Component part = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(typeof(RectTransform)) : go.AddComponent(type);
+                // A scroll view shows its content through its own rect.
+                if (part is UnityEngine.UI.ScrollRect scroll)
+                    scroll.viewport = (RectTransform)scroll.transform;
                 if (PartValues.TryGetValue(type, out string values))
                     JsonUtility.FromJsonOverwrite(values, part);
                 if (FieldValues.TryGetValue((owner.GetType(), field.Name), out string fieldValues))
