@@ -261,7 +261,7 @@ public sealed class RunSummaryScreen : UIScreen
         showWaitingDialog = true;
         
         var tempCurrentEntryIndex = currentEntryIndex;
-        using var _ = GenericPools.GetList(out var tempLeaderboardEntries, runSummaryLeaderboardData.currentEntries);
+        var tempLeaderboardEntries = new List<ChallengeLeaderboardData.LeaderEntry>(runSummaryLeaderboardData.currentEntries);
 
         screenManager.ShowWaitingDialog("Message_RunSummary_Loading".Localize(),
             dialog =>
