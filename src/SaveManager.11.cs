@@ -147,7 +147,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
     // A negative budget means the text and attachments already exceed the gateway limit. In that
     // case nothing is sent, not even without the log.
-    var maxLogFileSizeBytes = FormDataHelper.GetMaxLogFileSize(feedbackText, new[] { formDataScreenshotFile, formDataSaveFile });
+    var maxLogFileSizeBytes = FormDataHelper.GetMaxLogFileSize(feedbackText, new[] { formDataScreenshotFile, formDataSaveFile, formDataMetagameSaveFile });
     if (maxLogFileSizeBytes < 0)
     {
       Log.Warning(LogGroups.Network, "Cannot send feedback. Payload exceeded gateway limit.");
