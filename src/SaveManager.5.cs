@@ -350,7 +350,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         {
             newAmount = amount,
             cap = GetDragonsHoardCap(),
-            prevAmount = GetDragonsHoardAmount(),
+            prevAmount = prevAmount,
         });
     }
 
@@ -370,9 +370,8 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
         if (adjustedAmount != prevAmount)
         {
-            SetDragonsHoardAmount(adjustedAmount);
-            // SetDragonsHoardAmount has already dispatched both signals, so listeners get them
-            // twice.
+            ActiveSaveData?.SetDragonsHoardAmount(adjustedAmount);
+            // The amount is stored directly, so each signal below is dispatched once.
             dragonsHoardAmountChangedSignal.Dispatch(adjustedAmount);
             dragonsHoardChangedSignal.Dispatch(new DragonsHoardChangedSignalData
             {
@@ -398,7 +397,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
         if (adjustedAmount != prevAmount)
         {
-            SetDragonsHoardAmount(adjustedAmount);
+            ActiveSaveData?.SetDragonsHoardAmount(adjustedAmount);
             dragonsHoardAmountChangedSignal.Dispatch(adjustedAmount);
             dragonsHoardChangedSignal.Dispatch(new DragonsHoardChangedSignalData
             {
