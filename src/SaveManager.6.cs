@@ -355,7 +355,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 					storyEventState.SetActiveIndex(distance, branch, i);
 					ActiveSaveData.AddStoryEvent(storyEventState);
 					flag = true;
-					return;
+					break;
 				}
 			}
 			if (!flag)
