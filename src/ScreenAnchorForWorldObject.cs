@@ -25,8 +25,8 @@ public class ScreenAnchorForWorldObject : MonoBehaviour
 		if (this.worldCamera && this.worldObject)
 		{
 			Vector3 position = base.transform.position;
-			// The world object's own depth is used so the point lands in its current plane.
-			position.z = this.worldObject.position.z;
+			// The world object's depth from the camera is used so the point lands in its current plane.
+			position.z = this.worldCamera.WorldToScreenPoint(this.worldObject.position).z;
 			Vector3 position2 = this.worldCamera.ScreenToWorldPoint(position);
 			this.worldObject.position = position2;
 		}
