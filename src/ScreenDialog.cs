@@ -135,6 +135,11 @@ public class ScreenDialog : ScreenTransition {
                     if (owner) {
                         owner.SetActive(false);
                     }
+                    finishedCallback?.Invoke();
+                });
+            } else {
+                this.transitionSequence.OnComplete(() => {
+                    finishedCallback?.Invoke();
                 });
             }
         }
