@@ -65,7 +65,7 @@ public sealed class SlotTargetValidator : TargetValidator
     
     public override bool IsValidTarget(CombatManager combatManager, MonsterManager monsterManager, RelicManager relicManager, RoomState selectedRoom, SpawnPointUI selectedSpawnPointUI, bool roomInFocus, Func<CharacterState, bool> characterValidator = null)
     {
-        if (activeCard == null || selectedSpawnPointUI == null || selectedRoom == null || selectedRoom.IsRoomEnabled())
+        if (activeCard == null || selectedSpawnPointUI == null || selectedRoom == null || !selectedRoom.IsRoomEnabled())
         {
             return false;
         }
