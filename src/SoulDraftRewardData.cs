@@ -62,11 +62,11 @@ public sealed class SoulDraftRewardData : GrantableRewardData
         }
         
         var totalUniqueUnlockedSouls = SoulHelper.GetNumUniqueUnlockedSouls();
-        var soulViabilityCutoff = saveManager.GetBalanceData().GetRegionRunSoulOptions();
+        var soulViabilityCutoff = saveManager.GetBalanceData().GetRegionRunSoulOptions().unlocksForRunStartSelectButton3;
 
         // Don't show entire pool as options
-        var viableSoulCount = 2u;
-        // At most two options are shown, even when draftOptionsCount is 3.
+        var viableSoulCount = totalUniqueUnlockedSouls >= soulViabilityCutoff ? draftOptionsCount : 2u;
+        // At most two options are shown until enough unique souls are unlocked.
         var draftCount = Mathf.Min(draftOptionsCount, viableSoulCount);
 
         this.DoUIScreenConfirmationFlow(ScreenName.SoulChoice, grantParams,
@@ -137,9 +137,14 @@ public sealed class SoulDraftRewardData : GrantableRewardData
         for (int i = allSoulDraftChoices.Count - 1; i >= 0; i--)
         {
             // Each remaining soul is swapped for its higher unlocked tier where one exists, after
-            // filtering, so the higher tier itself is not checked against selection or distance.
+            // filtering; a higher tier already selected or already offered is dropped instead.
             if (allSoulDraftChoices[i].TryGetHigherUnlockedTier(saveManager, out var higherTier))
             {
+                if (saveManager.GetIsSoulSelected(higherTier) || allSoulDraftChoices.Contains(higherTier))
+                {
+                    allSoulDraftChoices.RemoveAt(i);
+                    continue;
+                }
                 allSoulDraftChoices[i] = higherTier;
             }
         }
