@@ -161,7 +161,10 @@ public class SoulInfoUI : RelicTooltipProvider, IDataView<SoulData>, IDraftableU
     public void SetRevealed(bool revealed)
     {
         // Unrevealed cards tint the icons with iconDisabledColor and hide all text.
-        soulTypeIcon.color = revealed ? Color.white : iconDisabledColor;
+        if (soulTypeIcon)
+        {
+            soulTypeIcon.color = revealed ? Color.white : iconDisabledColor;
+        }
         soulIcon.color = revealed ? Color.white : iconDisabledColor;
 
         GameObjectUtil.OrNull<TextMeshProUGUI>(soulNameText)?.gameObject.SetActive(revealed);
