@@ -146,8 +146,7 @@ public sealed class SoulforgeScreen : UIScreen
             }
             else
             {
-                // When there is no next tier the objective panel keeps its previous visibility and
-                // content.
+                // When there is no next tier the objective panel is hidden.
                 SoulData nextTierSoulData = soulData.GetNextTier();
                 if (nextTierSoulData != null)
                 {
@@ -161,6 +160,10 @@ public sealed class SoulforgeScreen : UIScreen
                     {
                         progressionObjectiveUI.gameObject.SetActive(false);
                     }
+                }
+                else
+                {
+                    progressionObjectiveUI.gameObject.SetActive(false);
                 }
             }
 
