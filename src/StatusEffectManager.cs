@@ -232,7 +232,6 @@ public sealed class StatusEffectManager : MonoBehaviour, IProvider, IClient
 				{
 					continue;
 				}
-				outputTriggerParams.statusTriggered = false;
 				if (!statusEffectState.TestTrigger(inputTriggerParams, outputTriggerParams, coreManagers))
 				{
 					continue;
