@@ -68,7 +68,9 @@ public sealed class StatusEffectWitherbloomState : StatusEffectState, IDamageSta
     private int GetDamageAmount(int stacks)
     {
         // Damage is (param + relic modifier) * stacks: 2 and 1 with 3 stacks gives 9.
-        return (GetParamInt() + (relicManager.GetModifiedStatusMagnitudePerStack(StatusId, GetAssociatedCharacter().GetTeamType()))) * stacks;
+        CharacterState character = GetAssociatedCharacter();
+        int relicModifier = character != null ? relicManager.GetModifiedStatusMagnitudePerStack(StatusId, character.GetTeamType()) : 0;
+        return (GetParamInt() + relicModifier) * stacks;
     }
 
     private void GetNeighborsIncludingSelf(CharacterState associatedCharacter, List<CharacterState> results)
