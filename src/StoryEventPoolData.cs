@@ -86,12 +86,13 @@ public sealed class StoryEventPoolData : MapNodeData
         }
 
         Log.Info(LogGroups.Gameplay, "Triggering map story event " + location.Index);
-        // Marking seen and saving wait until the event screen closes, so the callback passed in
-        // runs only in the path above.
+        // Marking seen and saving run once the event screen is up; the callback passed in runs
+        // when it closes.
         screenManager.ShowStoryEventScreen(selectedEventState.StoryEventData, saveManager.IsRegionRun, () =>
         {
             selectedEventState.MarkSeen(saveManager);
             saveManager.Save();
         });
+        screenManager.OnBeforeScreenCompleted(ScreenName.StoryEvent, _ => callback?.Invoke());
     }
 }
