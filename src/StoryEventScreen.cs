@@ -511,6 +511,7 @@ public sealed class StoryEventScreen : UIScreen, IInkReader
             currentEventState = EventState.Showing;
             storySectionRoot.SetActive(true);
             storyManager.InkWriter.BeginStory(storyContent, this);
+            fastForward = false;
             return;
         }
 
