@@ -73,6 +73,6 @@ public sealed class StoryEventState : EventState, IFromFileLoadable, IDataID
     
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return storyEventDataId != null ? storyEventDataId.GetHashCode() : 0;
     }
 }
