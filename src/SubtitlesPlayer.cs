@@ -24,6 +24,7 @@ public sealed class SubtitlesPlayer : MonoBehaviour
     public void StartSubtitles(IVideoPlayer player)
     {
         _videoPlayer = player;
+        _curSubtitleIndex = -1;
         if (!IsValid())
         {
             Log.Error(LogGroups.UI, "Subtitles won't be shown because not all fields are set for " + GameObjectUtil.GetPath(gameObject));
