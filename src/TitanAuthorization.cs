@@ -80,6 +80,12 @@ public static class TitanAuthorization
 			// others from being answered or leave the in-flight flag stuck.
 			using (GenericPools.GetList<Exception>(out var pooledObject2))
 			{
+				// The queue is cleared and the flag reset before dispatch. A callback that
+				// requests a token during dispatch starts a fresh fetch rather than being queued
+				// and lost.
+				var pendingRequests = queuedRequests.ToArray();
+				queuedRequests.Clear();
+				isRequestInFlight = false;
 				try
 				{
 					onSuccess(token);
@@ -88,7 +94,7 @@ public static class TitanAuthorization
 				{
 					pooledObject2.Add(item);
 				}
-				foreach (var queuedRequest in queuedRequests)
+				foreach (var queuedRequest in pendingRequests)
 				{
 					try
 					{
@@ -99,11 +105,6 @@ public static class TitanAuthorization
 						pooledObject2.Add(item2);
 					}
 				}
-				// The queue is cleared and the flag reset before logging. A callback that
-				// requested a token during dispatch started a fresh fetch rather than being queued
-				// and lost.
-				queuedRequests.Clear();
-				isRequestInFlight = false;
 				// One exception is logged directly. Two or more are wrapped in an
 				// AggregateException.
 				switch (pooledObject2.Count)
@@ -125,6 +126,9 @@ public static class TitanAuthorization
 			// returned by a later GetAuthorizationToken.
 			using (GenericPools.GetList<Exception>(out var pooledObject))
 			{
+				var pendingRequests = queuedRequests.ToArray();
+				queuedRequests.Clear();
+				isRequestInFlight = false;
 				try
 				{
 					onFailure?.Invoke(error);
@@ -133,7 +137,7 @@ public static class TitanAuthorization
 				{
 					pooledObject.Add(item3);
 				}
-				foreach (var queuedRequest2 in queuedRequests)
+				foreach (var queuedRequest2 in pendingRequests)
 				{
 					try
 					{
@@ -144,8 +148,6 @@ public static class TitanAuthorization
 						pooledObject.Add(item4);
 					}
 				}
-				queuedRequests.Clear();
-				isRequestInFlight = false;
 				switch (pooledObject.Count)
 				{
 				default:
