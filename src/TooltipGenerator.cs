@@ -539,8 +539,7 @@ public static class TooltipGenerator
                 List<CardData> generatedCardData = generatingEffect.GetGeneratedCardDataForTooltip();
                 List<CardState> generatedCardState = generatingEffect.GetGeneratedCardStateForTooltip(out bool isBattleCard);
                 // A length mismatch is only logged. If there are more states than data, the extra
-                // states are ignored. If there are fewer, the loop indexes past the end of the
-                // state list.
+                // states are ignored. If there are fewer, the missing states are passed as null.
                 if (generatedCardData.Count != generatedCardState.Count)
                 {
                     Log.Error(LogGroups.UI, $"Card data and card state lengths do not match for tooltips: {generatedCardData.Count} vs {generatedCardState.Count}");
@@ -550,7 +549,7 @@ public static class TooltipGenerator
                 {
                     // Only battle cards get a title; other generated cards show an empty title.
                     string title = isBattleCard ? "CardEffectAddBattleCard_TooltipTitle".Localize() : string.Empty;
-                    string content = CardTooltipHelper.GetTooltipContentForGeneratedCard(generatedCardData[i], generatedCardState[i], saveManager);
+                    string content = CardTooltipHelper.GetTooltipContentForGeneratedCard(generatedCardData[i], i < generatedCardState.Count ? generatedCardState[i] : null, saveManager);
                     tooltips.Add(new TooltipContent(title, content, TooltipDesigner.TooltipDesignType.Default, generatedCardData[i].GetID()));
                 }
             }
