@@ -437,8 +437,8 @@ public sealed class TooltipUI : MonoBehaviour {
             string nameKey = characterState.GetUnitAbility().GetNameKey();
 
             stringBuilder.Clear();
-            // No null check on the manager here, unlike the title built above.
-            stringBuilder.Append(FormatTitleWithIcon(nameKey.Localize(), statusEffectManager.GetTMPSpriteTag(statusEffectState.GetStatusId())));
+            // Without a manager the title is shown without an icon, as with the title built above.
+            stringBuilder.Append(FormatTitleWithIcon(nameKey.Localize(), statusEffectManager ? statusEffectManager.GetTMPSpriteTag(statusEffectState.GetStatusId()) : null));
 
             //  Extend the description to include the ability description.
             body = AppendUnitAbilityDescToStatusEffectBody(body, characterState.GetUnitAbilityCardState(), characterState);
