@@ -106,6 +106,7 @@ public class TrackHighlightFX : MonoBehaviour
 		if( coverFx != null )
 		{
 			int particleCount = coverFx.GetParticles(coverParticles);
+			Random.State savedRandomState = Random.state;
 			for(int i = 0; i < particleCount; ++i)
 			{
 				// Seeding from each particle's own randomSeed gives it the same path fraction
@@ -114,6 +115,7 @@ public class TrackHighlightFX : MonoBehaviour
 #pragma warning disable 612
 				coverParticles[i].position = GetPosition(Random.value);
 			}
+			Random.state = savedRandomState;
 			coverFx.SetParticles(coverParticles, particleCount);
 #pragma warning restore 612
 		}
