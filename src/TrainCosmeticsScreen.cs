@@ -58,6 +58,7 @@ public sealed class TrainCosmeticsScreen : UIScreen
     private RoomData topRoomData;
     private RoomData midRoomData;
     private RoomData btmRoomData;
+    private bool isRoomSelectionDialogOpen;
     public override ScreenName GetScreenName()
     {
         return ScreenName.TrainCosmetics;
@@ -164,10 +165,12 @@ public sealed class TrainCosmeticsScreen : UIScreen
 
     private void OpenRoomSelectionDialog(TrainCosmeticsSelectionUI cosmeticsSelectionUI, int roomIndex)
     {
-        if(saveManager == null)
+        if(saveManager == null || isRoomSelectionDialogOpen)
         {
             return;
         }
+
+        isRoomSelectionDialogOpen = true;
 
         this.selectedSelectionUI = cosmeticsSelectionUI;
         // The edit button is disabled while the dialog is open. HandleRoomSelection is the only
@@ -182,6 +185,8 @@ public sealed class TrainCosmeticsScreen : UIScreen
     /// </summary>
     private void HandleRoomSelection()
     {
+        isRoomSelectionDialogOpen = false;
+
         if(saveManager == null)
         {
             return;
@@ -278,8 +283,8 @@ public sealed class TrainCosmeticsScreen : UIScreen
     }
     
     /// <summary>
-    /// Slot buttons are checked before the dialog. While the dialog is open, the disabled slot
-    /// buttons are expected not to trigger, and the dialog then consumes all input.
+    /// Slot buttons are checked before the dialog. While the dialog is open, a slot button that
+    /// still triggers does not open it again, and the dialog consumes all other input.
     /// </summary>
     public override bool ApplyScreenInput(CoreInputControlMapping mapping, IGameUIComponent triggeredUI, InputManager.Controls triggeredMappingID)
     {
