@@ -92,7 +92,9 @@ public sealed class UIElementTooltipContainer : TooltipContainer {
 		
 		// Auto sides are resolved from the element's current position on every layout pass, so the
 		// side can flip as the element moves.
-		TooltipSide tooltipSide   = ResolveSide(cachedTriggeredUiRectTransform.position, tooltipProvider.TooltipSide);
+		var triggeredUICanvas = cachedTriggeredUiRectTransform.GetComponentInParent<Canvas>();
+		Camera triggeredUICamera = triggeredUICanvas.renderMode != RenderMode.ScreenSpaceOverlay ? triggeredUICanvas.worldCamera : null;
+		TooltipSide tooltipSide   = ResolveSide(RectTransformUtility.WorldToScreenPoint(triggeredUICamera, cachedTriggeredUiRectTransform.position), tooltipProvider.TooltipSide);
 		float       pivotAlongSide = tooltipProvider.TooltipSidePivot;
 		tooltipsContainerRectTransform.pivot = GetPivot(tooltipSide, pivotAlongSide, tooltipProvider.TooltipAdditionalOffset);
 		secondaryTooltipsContainerRectTransform.pivot = GetPivot(tooltipSide, pivotAlongSide, tooltipProvider.TooltipAdditionalOffset);
@@ -101,7 +103,6 @@ public sealed class UIElementTooltipContainer : TooltipContainer {
 
 		// Corners are in the element's canvas space; a camera canvas converts to screen first,
 		// then into this container's canvas if it also uses a camera.
-		var triggeredUICanvas = cachedTriggeredUiRectTransform.GetComponentInParent<Canvas>();
 		if (triggeredUICanvas.renderMode != RenderMode.ScreenSpaceOverlay && triggeredUICanvas.worldCamera != null) {
 			containerPosition = triggeredUICanvas.worldCamera.WorldToScreenPoint(containerPosition);
 		}

@@ -11,6 +11,14 @@ namespace UnityEngine
             return new Ray(new Vector3(screenPos.x, screenPos.y, -100f), Vector3.forward);
         }
 
+        /// <summary>A world point on the screen: through the camera, or its x and y unchanged for no camera (overlay).</summary>
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
+        {
+            if (cam != null)
+                return cam.WorldToScreenPoint(worldPoint);
+            return new Vector2(worldPoint.x, worldPoint.y);
+        }
+
         public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
         {
             worldPoint = Vector3.zero;
