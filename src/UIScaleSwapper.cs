@@ -10,7 +10,9 @@ public class UIScaleSwapper : MonoBehaviour {
         if (autoRefresh) {
             // Applies the current mode before listening, so the first change isn't needed to get
             // the right layout.
-            SetUIScaleMode(PreferencesManager.Instance.GetUIScaleMode());
+            if (PreferencesManager.Instance != null) {
+                SetUIScaleMode(PreferencesManager.Instance.GetUIScaleMode());
+            }
             PreferencesManager.Instance?.uiScaleModeChanged.AddListener(HandleUIScaleModeChanged);
         }
     }
