@@ -168,10 +168,11 @@ public sealed class UnitAbilityCardUI : MonoBehaviour, IDraftableUI, IGameUISubC
 		//Flip the card to represent the state it could be in
 		var tween = DOTween.Sequence();
 
-		// The sequence only runs the callback, so callers still get a Tween to chain or wait on,
-		// and the callback fires on completion.
+		// The sequence only sets the state and runs the callback, so callers still get a Tween to
+		// chain or wait on, and both happen on completion.
 		tween.AppendCallback(() => 
 		{ 
+			SetUIState(uiState);
 			completedCallback?.Invoke(); 
 		});
 
