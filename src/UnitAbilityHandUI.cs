@@ -155,13 +155,14 @@ public class UnitAbilityHandUI : MonoBehaviour, IProvider, IClient, IRoomSelecti
 		DepInjector.UnmapProvider(removeProvider, ref gamescreen);
 		DepInjector.UnmapProvider(removeProvider, ref saveManager);
 
-		// Only the phase and finished signals are unsubscribed here; the ability-changed listener
-		// is removed in OnDestroy.
+		// The phase, finished and ability-changed signals are unsubscribed here; OnDestroy also
+		// removes them if the combat manager is still mapped.
 		DepInjector.UnmapProvider( removeProvider, ref combatManager, 
 			(combatManager) =>
 		{
 			combatManager.combatPhaseSignal.RemoveListener(HandleCombatPhaseSignal);
 			combatManager.combatFinishedSignal.RemoveListener(HandleCombatFinishedSignal);
+			combatManager.characterAbilityChangedSignal.RemoveListener(HandleUnitAbilityChangedSignal);
 		});
 
 		DepInjector.UnmapProvider(removeProvider, ref screenManager, 
