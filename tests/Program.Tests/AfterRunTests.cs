@@ -223,6 +223,28 @@ wait 300
             Assert.Empty(exceptions);
         }
 
+        /// <summary>The map hears that the story event's node is done once the event closes, not before.</summary>
+        [Fact]
+        public void TheMapHearsThatTheStoryEventsNodeIsDoneOnceTheEventCloses()
+        {
+            Start();
+            RunWorld.StartRun();
+            bool done = false;
+            ((MapScreen)RunWorld.Screens.GetScreen(ScreenName.Map)).GetComponentsInChildren<MapSection>()[0].NodeVisitedSignal.AddListener(() => done = true);
+
+            RunWorld.ChooseNode(RunWorld.EventNode);
+            RunWorld.Screen<StoryEventScreen>(ScreenName.StoryEvent);
+            Assert.False(done);
+            ScreenWorld.Typed(@"click StoryEvent/StoryEventScreen
+wait 300
+click StoryEvent/StoryEventScreen/choiceButtonContainer/StoryChoiceItem
+wait 300
+");
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map && !LansaLix.Loading.LoadingScreen.IsWorking()));
+            Assert.True(done);
+        }
+
         [Fact]
         public void TheMinimapShowsEachSectionOfTheRunWithItsNodesAndCloses()
         {
