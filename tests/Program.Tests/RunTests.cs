@@ -347,6 +347,23 @@ wait 60
             Assert.Equal("Here", RunWorld.Save.GetStoryEventAtDistance(0, 0).StoryEventData.GetID());
             Assert.True(RunWorld.EventNode.CanBeTriggered(location, RunWorld.Save));
         }
+
+        [Fact]
+        public void EachEventNodeOfADistanceTakesAnEvent()
+        {
+            RunWorld.Start();
+            var other = RunWorld.Asset<StoryEventData>("Other");
+            Start.Boot.SetField(other, "priorityTicketCount", 50);
+            ((System.Collections.Generic.ICollection<StoryEventData>)Start.Boot.GetField(RunWorld.EventNode, "storyEvents")).Add(other);
+            // A second event node at the first distance, from the event node's bucket once more.
+            var buckets = ((System.Collections.Generic.IList<MapNodeBucketList>)Start.Boot.GetField(RunWorld.Run, "mapNodeBucketLists"))[0].BucketList;
+            buckets.Add(buckets[2]);
+
+            RunWorld.StartRun();
+
+            Assert.Equal(2, RunWorld.Save.GetRunState().EventsAtDistance(0, 0).Count);
+            Assert.True(RunWorld.Save.HasStoryEventAtDistance(0, 1));
+        }
     
         /// <summary>The platform's activities, where the platform has them: counts what it's told.</summary>
         sealed class Activities : IProvider, LansaLix.IActivityState
