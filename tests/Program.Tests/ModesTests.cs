@@ -201,6 +201,21 @@ click Reward/RewardScreen/collectButton
             Assert.Equal(expected, Save.GetDragonsHoardAmount());
         }
 
+        [Fact]
+        public void AChangeOfTheHoardIsToldOnceWithTheAmountBeforeIt()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            Save.SetDragonsHoardCap(5);
+            Save.AdjustDragonsHoardOutOfCombat(1);
+            var told = new List<(int, int)>();
+            Save.dragonsHoardChangedSignal.AddListener(data => told.Add((data.prevAmount, data.newAmount)));
+
+            Save.AdjustDragonsHoardOutOfCombat(2);
+
+            Assert.Equal(new[] { (1, 3) }, told);
+        }
+
         /// <summary>The hoard's cap stays between none and the balance's greatest hoard (10).</summary>
         [Theory]
         [InlineData(5, 2, 7)]
