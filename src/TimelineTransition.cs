@@ -147,10 +147,10 @@ public class TimelineTransition : ScreenTransition
 			}
 			else
 			{
-				// Without an outro director the screen hides at once and finishedCallback is not
-				// called.
+				// Without an outro director the screen hides, and finishedCallback runs, at once.
 				base.gameObject.SetActive(value: false);
 				GameObjectUtil.OrNull(owner)?.SetActive(value: false);
+				finishedCallback?.Invoke();
 			}
 		}
 	}
