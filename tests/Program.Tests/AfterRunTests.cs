@@ -190,6 +190,27 @@ wait 300
             Assert.Equal(runId, ((RunAggregateData)Boot.GetField(summary, "runData")).GetID());
         }
 
+        [Fact]
+        public void CancellingTheWaitForALeaderboardsNextRunKeepsItsPage()
+        {
+            Start();
+            RunWorld.StartRun();
+            var run = RunWorld.Save.CreateRunAggregateData();
+            var page = new RunSummaryScreen.RunSummaryLeaderboardData { maxRows = 2, currentPage = 1, lastPage = 1 };
+            foreach (string runId in new[] { run.GetID(), "NextRun" })
+                page.currentEntries.Add(UnityEngine.JsonUtility.FromJson<ChallengeLeaderboardData.LeaderEntry>("{\"runId\":\"" + runId + "\"}"));
+            RunWorld.Screens.ShowScreen(ScreenName.RunSummary, screen => ((RunSummaryScreen)screen).Setup(run, page));
+            var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
+
+            // The next run is asked for; the player cancels the wait before the server answers.
+            summary.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), (LansaLix.IGameUIComponent)Boot.GetField(summary, "nextEntryButton"), InputManager.Controls.Submit);
+            var waiting = (Dialog)Boot.GetField(summary, "waitingDialog");
+            waiting.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), (LansaLix.IGameUIComponent)Boot.GetField(waiting, "button1"), InputManager.Controls.Submit);
+
+            Assert.Equal(0, Boot.GetField(summary, "currentEntryIndex"));
+            Assert.Equal(new[] { run.GetID(), "NextRun" }, page.currentEntries.Select(entry => entry.GetRunId()));
+        }
+
         /// <summary>
         /// A story event on the map tells the master story's knot, with typed lines: the player's
         /// click opens the door, the line shows with its two choices, and the choice to salvage gives
