@@ -250,6 +250,23 @@ namespace Program.Tests
             Assert.False(hero.HasStatusEffect("poison"));
         }
 
+        [Fact]
+        public void AStatusThatFiredStillCountsAsTriggeredWhenALaterOneOfTheStageDoesNot()
+        {
+            CombatWorld.Start(Poison, CombatWorld.Status("regen", "StatusEffectRegenState", $"{{\"triggerStage\":{(int)StatusEffectData.TriggerStage.OnPostCombatPoison},\"paramInt\":1}}"));
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 0) });
+            CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(5, 0), 0);
+            monster.AddStatusEffect("poison", 1);
+            monster.AddStatusEffect("regen", 1);
+            var output = new StatusEffectState.OutputTriggerParams();
+
+            // The poison fires; the regen after it does not on the deployment turn.
+            CombatWorld.Run(AllGameManagers.Instance.GetStatusEffectManager().TriggerStatusEffectOnUnit(StatusEffectData.TriggerStage.OnPostCombatPoison, monster, new StatusEffectState.InputTriggerParams { associatedCharacter = monster }, output));
+
+            Assert.Equal(4, monster.GetHP());
+            Assert.True(output.statusTriggered);
+        }
+
         [Theory]
         [InlineData("{}", 3)]
         [InlineData("{\"removeStackAtEndOfTurn\":true}", 2)]
