@@ -136,14 +136,14 @@ public sealed class RoomAbilityCardUI : MonoBehaviour, IDraftableUI, ICardUI
     }
 
     /// <summary>
-    /// No flip animation plays; the returned sequence only runs the callback, and uiState is
-    /// ignored.
+    /// No flip animation plays; the returned sequence only sets uiState and runs the callback.
     /// </summary>
     public Tween FlipToUIState(CardUI.CardUIState uiState, Action completedCallback = null)
     {
         var sequence = DOTween.Sequence();
         sequence.AppendCallback(() =>
         {
+            SetUIState(uiState);
             completedCallback?.Invoke();
         });
 
