@@ -474,6 +474,9 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
             progressionObjectiveUI.gameObject.SetActive(false);
           }
         }
+        else {
+          progressionObjectiveUI.gameObject.SetActive(false);
+        }
       }
 
       TextMeshProHelper.SetTextSafe(soulNameLabel, soulName);
