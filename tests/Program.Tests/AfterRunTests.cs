@@ -312,6 +312,30 @@ wait 300
         }
 
         [Fact]
+        public void AnotherRoomsEditButtonDoesNotReopenTheOpenStyleDialog()
+        {
+            Start();
+            var fancy = RunWorld.Data.FindRoomData("FancyRoom");
+            Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
+            var submit = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit));
+            RunWorld.Screens.ShowScreen(ScreenName.TrainCosmetics);
+            var screen = RunWorld.Screen<TrainCosmeticsScreen>(ScreenName.TrainCosmetics);
+            var top = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "topRoomSelectionUI");
+            var mid = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "midRoomSelectionUI");
+
+            // The top room's dialog is open when the middle room's edit button is triggered.
+            screen.ApplyScreenInput(submit, top.EditCosmeticButton, InputManager.Controls.Submit);
+            screen.ApplyScreenInput(submit, mid.EditCosmeticButton, InputManager.Controls.Submit);
+            Boot.Frame();
+            var item = screen.GetComponentsInChildren<TrainCosmeticRoomSelectionItemUI>().Single(i => i.RoomData == fancy);
+            screen.ApplyScreenInput(submit, (LansaLix.IGameUIComponent)Boot.GetField(item, "button"), InputManager.Controls.Submit);
+
+            Assert.Equal(fancy, RunWorld.Save.GetCurrentRoomData(2));
+            Assert.Equal(RunWorld.Save.GetDefaultRoomData(), RunWorld.Save.GetCurrentRoomData(1));
+            Assert.True(top.EditCosmeticButton.interactable);
+        }
+
+        [Fact]
         public void ACharactersDialoguePlaysPhraseByPhraseAndIsRecordedAsHeard()
         {
             Start();
