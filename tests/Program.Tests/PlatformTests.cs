@@ -201,6 +201,22 @@ namespace Program.Tests
             Assert.Contains("/v9/access/authenticate", paths.Skip(first + 1).TakeWhile(p => p != "/v9/errors"));
         }
 
+        [Fact]
+        public void ATokenForcedAgainByACallerThatTheFetchAnswersIsFetchedAfresh()
+        {
+            using var backend = new BackendListener();
+            backend.Reply("/v9/access/authenticate", 200, "{\"token\":\"first\"}");
+            backend.Reply("/v9/access/authenticate", 200, "{\"token\":\"second\"}");
+            StartApp(TempDir(), ConfigFor(backend.Url));
+            string again = null;
+
+            TitanAuthorization.ForceRefetchAuthorizationToken(false, _ => { }, null);
+            TitanAuthorization.ForceRefetchAuthorizationToken(false, _ => TitanAuthorization.ForceRefetchAuthorizationToken(false, token => again = token, null), null);
+
+            Assert.True(WaitFor(() => again != null));
+            Assert.Equal("second", again);
+        }
+
         [Theory]
         [InlineData(false, 1)]
         [InlineData(true, 2)]
