@@ -190,6 +190,27 @@ wait 300
             Assert.Equal(runId, ((RunAggregateData)Boot.GetField(summary, "runData")).GetID());
         }
 
+        [Fact]
+        public void CancellingTheWaitForALeaderboardsNextRunKeepsItsPage()
+        {
+            Start();
+            RunWorld.StartRun();
+            var run = RunWorld.Save.CreateRunAggregateData();
+            var page = new RunSummaryScreen.RunSummaryLeaderboardData { maxRows = 2, currentPage = 1, lastPage = 1 };
+            foreach (string runId in new[] { run.GetID(), "NextRun" })
+                page.currentEntries.Add(UnityEngine.JsonUtility.FromJson<ChallengeLeaderboardData.LeaderEntry>("{\"runId\":\"" + runId + "\"}"));
+            RunWorld.Screens.ShowScreen(ScreenName.RunSummary, screen => ((RunSummaryScreen)screen).Setup(run, page));
+            var summary = RunWorld.Screen<RunSummaryScreen>(ScreenName.RunSummary);
+
+            // The next run is asked for; the player cancels the wait before the server answers.
+            summary.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), (LansaLix.IGameUIComponent)Boot.GetField(summary, "nextEntryButton"), InputManager.Controls.Submit);
+            var waiting = (Dialog)Boot.GetField(summary, "waitingDialog");
+            waiting.ApplyScreenInput(new LansaLix.CoreInputControlMapping(), (LansaLix.IGameUIComponent)Boot.GetField(waiting, "button1"), InputManager.Controls.Submit);
+
+            Assert.Equal(0, Boot.GetField(summary, "currentEntryIndex"));
+            Assert.Equal(new[] { run.GetID(), "NextRun" }, page.currentEntries.Select(entry => entry.GetRunId()));
+        }
+
         /// <summary>
         /// A story event on the map tells the master story's knot, with typed lines: the player's
         /// click opens the door, the line shows with its two choices, and the choice to salvage gives
@@ -221,6 +242,28 @@ wait 300
             Assert.Equal(1, RunWorld.Save.GetStoryRecord().GetTotalTimesSeen(storyEvent));
             Assert.True(RunWorld.EventNode.HasBeenVisited(new RewardState.Location(0, 0, 0), RunWorld.Save));
             Assert.Empty(exceptions);
+        }
+
+        /// <summary>The map hears that the story event's node is done once the event closes, not before.</summary>
+        [Fact]
+        public void TheMapHearsThatTheStoryEventsNodeIsDoneOnceTheEventCloses()
+        {
+            Start();
+            RunWorld.StartRun();
+            bool done = false;
+            ((MapScreen)RunWorld.Screens.GetScreen(ScreenName.Map)).GetComponentsInChildren<MapSection>()[0].NodeVisitedSignal.AddListener(() => done = true);
+
+            RunWorld.ChooseNode(RunWorld.EventNode);
+            RunWorld.Screen<StoryEventScreen>(ScreenName.StoryEvent);
+            Assert.False(done);
+            ScreenWorld.Typed(@"click StoryEvent/StoryEventScreen
+wait 300
+click StoryEvent/StoryEventScreen/choiceButtonContainer/StoryChoiceItem
+wait 300
+");
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetTopFullScreen() == ScreenName.Map && !LansaLix.Loading.LoadingScreen.IsWorking()));
+            Assert.True(done);
         }
 
         [Fact]
@@ -266,6 +309,30 @@ wait 300
             Assert.Equal(fancy, RunWorld.Save.GetCurrentRoomData(2));
             Assert.Equal(defaultRoom, RunWorld.Save.GetCurrentRoomData(1));
             Assert.Equal(fancy, Boot.GetField(screen, "topRoomData"));
+        }
+
+        [Fact]
+        public void AnotherRoomsEditButtonDoesNotReopenTheOpenStyleDialog()
+        {
+            Start();
+            var fancy = RunWorld.Data.FindRoomData("FancyRoom");
+            Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
+            var submit = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit));
+            RunWorld.Screens.ShowScreen(ScreenName.TrainCosmetics);
+            var screen = RunWorld.Screen<TrainCosmeticsScreen>(ScreenName.TrainCosmetics);
+            var top = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "topRoomSelectionUI");
+            var mid = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "midRoomSelectionUI");
+
+            // The top room's dialog is open when the middle room's edit button is triggered.
+            screen.ApplyScreenInput(submit, top.EditCosmeticButton, InputManager.Controls.Submit);
+            screen.ApplyScreenInput(submit, mid.EditCosmeticButton, InputManager.Controls.Submit);
+            Boot.Frame();
+            var item = screen.GetComponentsInChildren<TrainCosmeticRoomSelectionItemUI>().Single(i => i.RoomData == fancy);
+            screen.ApplyScreenInput(submit, (LansaLix.IGameUIComponent)Boot.GetField(item, "button"), InputManager.Controls.Submit);
+
+            Assert.Equal(fancy, RunWorld.Save.GetCurrentRoomData(2));
+            Assert.Equal(RunWorld.Save.GetDefaultRoomData(), RunWorld.Save.GetCurrentRoomData(1));
+            Assert.True(top.EditCosmeticButton.interactable);
         }
 
         [Fact]
