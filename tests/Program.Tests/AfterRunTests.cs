@@ -288,23 +288,38 @@ wait 300
             Assert.True(RunWorld.Screens.GetScreenActive(ScreenName.Map));
         }
 
+        /// <summary>The train's screen, from the main menu's train button, with the fancy room style unlocked.</summary>
+        static TrainCosmeticsScreen OpenTrainWithTheFancyStyle()
+        {
+            Start();
+            Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
+            RunWorld.Screens.ShowScreen(ScreenName.TrainCosmetics);
+            return RunWorld.Screen<TrainCosmeticsScreen>(ScreenName.TrainCosmetics);
+        }
+
+        /// <summary>The Submit input on a part of the train's screen; whether the screen took it.</summary>
+        static bool Submit(TrainCosmeticsScreen screen, LansaLix.IGameUIComponent part) =>
+            screen.ApplyScreenInput(new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit)), part, InputManager.Controls.Submit);
+
+        /// <summary>The style's item in the open style dialog is picked; whether the screen took it.</summary>
+        static bool PickStyle(TrainCosmeticsScreen screen, RoomData style)
+        {
+            Boot.Frame();
+            var item = screen.GetComponentsInChildren<TrainCosmeticRoomSelectionItemUI>().Single(i => i.RoomData == style);
+            return Submit(screen, (LansaLix.IGameUIComponent)Boot.GetField(item, "button"));
+        }
+
         [Fact]
         public void ARoomStyleChosenForTheTrainStaysEquipped()
         {
-            Start();
+            var screen = OpenTrainWithTheFancyStyle();
             var defaultRoom = RunWorld.Save.GetDefaultRoomData();
             var fancy = RunWorld.Data.FindRoomData("FancyRoom");
-            Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
-            var submit = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit));
 
-            // From the main menu's train button: the top room's edit button, then the fancy style.
-            RunWorld.Screens.ShowScreen(ScreenName.TrainCosmetics);
-            var screen = RunWorld.Screen<TrainCosmeticsScreen>(ScreenName.TrainCosmetics);
+            // The top room's edit button, then the fancy style.
             var top = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "topRoomSelectionUI");
-            Assert.True(screen.ApplyScreenInput(submit, top.EditCosmeticButton, InputManager.Controls.Submit));
-            Boot.Frame();
-            var item = screen.GetComponentsInChildren<TrainCosmeticRoomSelectionItemUI>().Single(i => i.RoomData == fancy);
-            Assert.True(screen.ApplyScreenInput(submit, (LansaLix.IGameUIComponent)Boot.GetField(item, "button"), InputManager.Controls.Submit));
+            Assert.True(Submit(screen, top.EditCosmeticButton));
+            Assert.True(PickStyle(screen, fancy));
 
             Assert.Equal(fancy, RunWorld.Save.GetCurrentRoomData(2));
             Assert.Equal(defaultRoom, RunWorld.Save.GetCurrentRoomData(1));
@@ -314,21 +329,15 @@ wait 300
         [Fact]
         public void AnotherRoomsEditButtonDoesNotReopenTheOpenStyleDialog()
         {
-            Start();
+            var screen = OpenTrainWithTheFancyStyle();
             var fancy = RunWorld.Data.FindRoomData("FancyRoom");
-            Assert.True(RunWorld.Save.UnlockRoomCosmetic("FancyRoom"));
-            var submit = new LansaLix.CoreInputControlMapping(new LansaLix.MappingID(InputManager.Controls.Submit));
-            RunWorld.Screens.ShowScreen(ScreenName.TrainCosmetics);
-            var screen = RunWorld.Screen<TrainCosmeticsScreen>(ScreenName.TrainCosmetics);
             var top = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "topRoomSelectionUI");
             var mid = (TrainCosmeticsSelectionUI)Boot.GetField(screen, "midRoomSelectionUI");
 
             // The top room's dialog is open when the middle room's edit button is triggered.
-            screen.ApplyScreenInput(submit, top.EditCosmeticButton, InputManager.Controls.Submit);
-            screen.ApplyScreenInput(submit, mid.EditCosmeticButton, InputManager.Controls.Submit);
-            Boot.Frame();
-            var item = screen.GetComponentsInChildren<TrainCosmeticRoomSelectionItemUI>().Single(i => i.RoomData == fancy);
-            screen.ApplyScreenInput(submit, (LansaLix.IGameUIComponent)Boot.GetField(item, "button"), InputManager.Controls.Submit);
+            Submit(screen, top.EditCosmeticButton);
+            Submit(screen, mid.EditCosmeticButton);
+            PickStyle(screen, fancy);
 
             Assert.Equal(fancy, RunWorld.Save.GetCurrentRoomData(2));
             Assert.Equal(RunWorld.Save.GetDefaultRoomData(), RunWorld.Save.GetCurrentRoomData(1));
