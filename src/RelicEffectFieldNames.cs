@@ -1,32 +1,56 @@
-using System.Collections.Generic;
-using System.Text;
-
-public static class RelicEffectFieldNamesHelper
+/// <summary>
+/// Member names match relic effect field names, so renaming a member breaks the lookup.
+/// </summary>
+public enum RelicEffectFieldNames
 {
-  private static List<string> fieldNames = new List<string>();
-
-  /// <summary>
-  /// Names are the enum member names with the first letter lower-cased, e.g. ParamInt becomes
-  /// "paramInt".
-  /// </summary>
-  public static string GetFieldName(this RelicEffectFieldNames nameEnum)
-  {
-    // The list is built once, on first use, and then reused by every later call.
-    if (fieldNames.Count == 0)
-    {
-      var enumHelper = new EnumValuesCache<RelicEffectFieldNames>();
-      var stringBuilder = new StringBuilder();
-      foreach (var elem in enumHelper)
-      {
-        stringBuilder.Clear();
-        stringBuilder.Append(elem.name);
-        stringBuilder[0] = char.ToLower(stringBuilder[0]);
-        fieldNames.Add(stringBuilder.ToString());
-      }
-    }
-
-    // Indexing by the enum value only works while members keep their default 0-based, gap-free
-    // numbering in declaration order.
-    return fieldNames[(int)nameEnum];
-  }
+    ParamSourceTeam,
+    ParamUseIntRange,
+    ParamInt,
+    ParamInt2,
+    ParamInt3,
+    ParamFloat,
+    ParamMinInt,
+    ParamMaxInt,
+    ParamString,
+    ParamBool,
+    ParamBool2,
+    ParamBool3,
+    ParamBool4,
+    ParamCardType,
+    ParamCardPool,
+    ParamRandomChampionPool,
+    ParamTrigger,
+    ParamTargetMode,
+    ParamCharacterSubtype,
+    ParamExcludeCharacterSubtypes,
+    ParamRelic,
+    ParamCardUpgradeData,
+    ParamCardUpgradePool,
+    ParamCardUpgradeMaskData,
+    ParamCardFilter,
+    ParamCardFilterSecondary,
+    ParamEnhancerPool,
+    ParamCardSetBuilder,
+    ParamCharacters,
+    ParamCharacterSubstitution,
+    ParamStatusEffects,
+    Triggers,
+    CardTriggers,
+    ParamCardEffects,
+    Traits,
+    ExcludedTraits,
+    ParamSpecialCharacterType,
+    ParamRoomData,
+    ParamReward,
+    ParamReward2,
+    ParamGrantableReward,
+    ParamRarityTicketType,
+    ParamRarityMultipliers,
+    SourceCardTraitParam,
+    TargetCardTraitParam,
+    AppliedVfx,
+    RelicScalingCount,
+    ParamCardRarityType,
+    ParamMerchantList,
+    ParamCovenant
 }
