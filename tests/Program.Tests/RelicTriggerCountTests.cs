@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    public class GapsTests
+    public class RelicTriggerCountTests
     {
         [Fact]
         public void TriggerCountRelicModifiesOnlyItsTriggerForItsTeam()
