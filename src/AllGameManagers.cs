@@ -176,7 +176,7 @@ public sealed class AllGameManagers : MonoBehaviour, IProvider, IClient, ISystem
     public ICoreGameManagers GetCoreManagers()
     {
         Log.Assert(coreGameManagers.IsInitialized(), LogGroups.Engine, "[AllGameManagers] Call to GetCoreManagers() before initialization has completed. Is the Main.scene loaded?");
-        return (ICoreGameManagers)coreGameManagers;
+        return coreGameManagers;
     }
 
     /// <summary>
@@ -187,14 +187,14 @@ public sealed class AllGameManagers : MonoBehaviour, IProvider, IClient, ISystem
     public IGameRunManagers GetGameRunManagers()
     {
         Log.Assert(coreGameManagers.IsGameRunManagersInitialized(), LogGroups.Engine, "[AllGameManagers] Call to GetGameRunManagers() before initialization has completed. Is the Main.scene loaded?");
-        return (IGameRunManagers)coreGameManagers;
+        return coreGameManagers;
     }
 
     public ISystemManagers GetSystemManagers()
     {
         // Hands back this component itself rather than a copy, so the system-level getters always
         // see the current mapping.
-        return (ISystemManagers)this;
+        return this;
     }
 
     public ScreenManager GetScreenManager()

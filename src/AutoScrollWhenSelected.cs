@@ -68,7 +68,7 @@ public class AutoScrollWhenSelected : MonoBehaviour, ISelectHandler, IEventSyste
         Vector3 vector2 = scrollRect.transform.InverseTransformVector(vector);
         // Padding pushes away from the edge: (pivot - 0.5) * 2 is -1 or +1 times padding, e.g.
         // padding 15 gives ±15.
-        vector2.y += (yPivot - 0.5f) * (float)padding * 2f;
+        vector2.y += (yPivot - 0.5f) * padding * 2f;
         // Zeroing the other axis resets any horizontal scroll.
         vector2.x = 0f;
         scrollRect.content.anchoredPosition = vector2;
@@ -79,7 +79,7 @@ public class AutoScrollWhenSelected : MonoBehaviour, ISelectHandler, IEventSyste
         Vector3 vector = scrollRect.content.position - targetPoint;
         vector.x += xPivot * viewportBounds.width;
         Vector3 vector2 = scrollRect.transform.InverseTransformVector(vector);
-        vector2.x -= (xPivot - 0.5f) * (float)padding * 2f;
+        vector2.x -= (xPivot - 0.5f) * padding * 2f;
         vector2.y = scrollRect.content.anchoredPosition.y;
         scrollRect.content.anchoredPosition = vector2;
     }

@@ -28,7 +28,7 @@ public class BossActionController
     {
         // Passing no visit record and destroyRound false means the first turn always comes from a
         // regular group, never the room-destroy group.
-        DecideNextAction(roomManager, (List<int>)null, destroyRound: false);
+        DecideNextAction(roomManager, null, destroyRound: false);
 
         _initialAction = GetNextBossAction();
     }

@@ -57,7 +57,7 @@ public class BossEnemyHpUI : MonoBehaviour, IGameUISubComponent
 		// amount.
 		if (fill && hpTotal > 0)
 		{
-			fill.fillAmount = ((float)adjHP) / ((float)hpTotal);
+			fill.fillAmount = adjHP / ((float)hpTotal);
 		}
 
 		// Also true when both values are zero.

@@ -73,7 +73,7 @@ public sealed class CardDraftRarityBucket : IBucket<CardDraftRarityBucketData, C
         // is null and Setup will fail.
         if (this.AllBucketsEmpty)
             this._buckets.Add(new CardDraftRarityBucketState(this._lastBucket));
-        CardDraftRarityBucketState cardDraftRarityBucketState = (CardDraftRarityBucketState) null;
+        CardDraftRarityBucketState cardDraftRarityBucketState = null;
         foreach (CardDraftRarityBucketState bucket in this._buckets)
         {
             if (!bucket.IsEmpty)
@@ -93,5 +93,5 @@ public sealed class CardDraftRarityBucket : IBucket<CardDraftRarityBucketData, C
         return collectableRarity;
     }
 
-    public void CleanStates() => this._buckets.RemoveAll((Predicate<CardDraftRarityBucketState>) (bucket => bucket.IsEmpty));
+    public void CleanStates() => this._buckets.RemoveAll(bucket => bucket.IsEmpty);
 }

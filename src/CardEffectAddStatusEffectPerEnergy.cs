@@ -87,7 +87,7 @@ public sealed class CardEffectAddStatusEffectPerEnergy : CardEffectAddStatusEffe
         {
             if (cardEffectParams.targets.Count > 0)
             {
-                baseStacks = Mathf.CeilToInt((float)baseStacks / (float)cardEffectParams.targets.Count);
+                baseStacks = Mathf.CeilToInt(baseStacks / (float)cardEffectParams.targets.Count);
             }
         }
 

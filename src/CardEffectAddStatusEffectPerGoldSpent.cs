@@ -66,7 +66,7 @@ public sealed class CardEffectAddStatusEffectPerGoldSpent : CardEffectAddStatusE
         {
             if (cardEffectParams.targets.Count > 0)
             {
-                baseStacks = Mathf.CeilToInt((float)baseStacks / (float)cardEffectParams.targets.Count);
+                baseStacks = Mathf.CeilToInt(baseStacks / (float)cardEffectParams.targets.Count);
             }
         }
 

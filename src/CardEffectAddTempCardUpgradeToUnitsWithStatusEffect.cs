@@ -88,7 +88,7 @@ public class CardEffectAddTempCardUpgradeToUnitsWithStatusEffect : CardEffectBas
 						CardState spawnerCard = target.GetSpawnerCard();
 						if (spawnerCard != null)
 						{
-							spawnerCard.RemoveUpgrade(cardUpgradeState, spawnerCard.GetTemporaryCardStateModifiers(), (string)null);
+							spawnerCard.RemoveUpgrade(cardUpgradeState, spawnerCard.GetTemporaryCardStateModifiers(), null);
 						}
 					}
 				}

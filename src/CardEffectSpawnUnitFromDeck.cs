@@ -34,7 +34,7 @@ public sealed class CardEffectSpawnUnitFromDeck : CardEffectBase
         }
         foreach (SubtypeData subtypeData in spawnCharacterData.GetSubtypes())
         {
-            if ((object)subtypeData == (object)required)
+            if (subtypeData == required)
             {
                 return true;
             }

@@ -57,7 +57,7 @@ public sealed class CardEffectTransferAllStatusEffects : CardEffectAddStatusEffe
         }
         // Even share per target; the remainder goes only to the target at index 0. For example, 7
         // stacks among 3 targets gives 2, 2 and 3.
-        int num2 = Mathf.FloorToInt((float)num / (float)cardEffectParams.targets.Count);
+        int num2 = Mathf.FloorToInt(num / (float)cardEffectParams.targets.Count);
         int num3 = num % cardEffectParams.targets.Count;
         for (int i = cardEffectParams.targets.Count - 1; i >= 0; i--)
         {

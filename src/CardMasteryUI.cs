@@ -48,7 +48,7 @@ public class CardMasteryUI : MonoBehaviour
 
 	public void Clear()
 	{
-		((Component)this).gameObject.SetActive(false);
+		this.gameObject.SetActive(false);
 	}
 
 	public void Set(List<CardData> cards, SaveManager saveManager)
@@ -56,13 +56,13 @@ public class CardMasteryUI : MonoBehaviour
 		// A null or empty list hides the whole widget and leaves the slots and label as they were.
 		if (cards.IsNullOrEmpty())
 		{
-			((Component)this).gameObject.SetActive(false);
+			this.gameObject.SetActive(false);
 			return;
 		}
 		string key = masteryKey;
-		((TMP_Text)headerLabel).text = key.Localize(null);
-		((Component)this).gameObject.SetActive(true);
-		((LayoutGroupReplacementElement)cardLayoutGroup).EnableLayoutGroup();
+		headerLabel.text = key.Localize(null);
+		this.gameObject.SetActive(true);
+		cardLayoutGroup.EnableLayoutGroup();
 		// Cleared on every call so cards from an earlier Set do not carry over.
 		cardsByRarity.Clear();
 		foreach (CardData card in cards)
@@ -91,7 +91,7 @@ public class CardMasteryUI : MonoBehaviour
 					masteryType = saveManager.GetMastery(cardData),
 					saveManager = saveManager
 				});
-				((Component)cardUIs[num]).gameObject.SetActive(true);
+				cardUIs[num].gameObject.SetActive(true);
 				num++;
 			}
 			// Once every slot is used, lower rarities are skipped entirely.
@@ -103,11 +103,11 @@ public class CardMasteryUI : MonoBehaviour
 		// Hides slots left over from a larger earlier set.
 		for (; num < ((ICollection<CardUI>)(object)cardUIs).Count; num++)
 		{
-			((Component)cardUIs[num]).gameObject.SetActive(false);
+			cardUIs[num].gameObject.SetActive(false);
 		}
-		((Component)moreCardsLabel).gameObject.SetActive(cards.Count > ((ICollection<CardUI>)(object)cardUIs).Count);
+		moreCardsLabel.gameObject.SetActive(cards.Count > ((ICollection<CardUI>)(object)cardUIs).Count);
 		// The count is total cards minus slot count. For example, 12 cards and 8 slots gives 4.
-		if (((Component)moreCardsLabel).gameObject.activeSelf)
+		if (moreCardsLabel.gameObject.activeSelf)
 		{
 			TextMeshProHelper.SetTextSafe(moreCardsLabel, moreCardsFormatKey.Localize(new LocalizedInteger(cards.Count - ((ICollection<CardUI>)(object)cardUIs).Count)), true);
 		}
@@ -122,13 +122,13 @@ public class CardMasteryUI : MonoBehaviour
 		{
 			CardUI cardUI = cardUIs[i];
 			// Hidden slots add no delay, so the stagger depends only on the cards shown.
-			if (((Component)cardUI).gameObject.activeSelf)
+			if (cardUI.gameObject.activeSelf)
 			{
-				((Component)cardUI).transform.SetSiblingIndex(i);
-				((Transform)((Component)cardUI).transform).SetScale(0f, 0f);
-				Tween tween = ((Transform)((Component)cardUI).transform).DOScale(1f, duration).SetEase(Ease.OutBack);
+				cardUI.transform.SetSiblingIndex(i);
+				cardUI.transform.SetScale(0f, 0f);
+				Tween tween = cardUI.transform.DOScale(1f, duration).SetEase(Ease.OutBack);
 				// Curved text is redrawn on every frame while the card scales.
-				tween.OnUpdate((TweenCallback)delegate
+				tween.OnUpdate(delegate
 				{
 					cardUI.ForceCurvedTextRedraw();
 				});
@@ -136,8 +136,8 @@ public class CardMasteryUI : MonoBehaviour
 				time += duration / 2f;
 			}
 		}
-		((Graphic)moreCardsLabel).color = ((Graphic)moreCardsLabel).color.SetAlpha(0f);
-		sequence.Insert(time, (Tween)(object)((Graphic)moreCardsLabel).DOFade(1f, duration).SetEase(Ease.InCubic));
+		moreCardsLabel.color = moreCardsLabel.color.SetAlpha(0f);
+		sequence.Insert(time, (Tween)(object)moreCardsLabel.DOFade(1f, duration).SetEase(Ease.InCubic));
 	}
 
 	public void JoinTweenOutToSequence(Sequence sequence, float duration)
@@ -146,7 +146,7 @@ public class CardMasteryUI : MonoBehaviour
 		{
 			// Scales width to zero at full height, so cards collapse sideways. Hidden slots are
 			// tweened too.
-			sequence.Join((Tween)(object)((Transform)((Component)cardUI).transform).DOScale(new Vector3(0f, 1f), duration).SetEase(Ease.InCubic));
+			sequence.Join((Tween)(object)cardUI.transform.DOScale(new Vector3(0f, 1f), duration).SetEase(Ease.InCubic));
 		}
 	}
 }

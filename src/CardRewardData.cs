@@ -98,7 +98,7 @@ public sealed class CardRewardData : GrantableRewardData
         // Upper bound is exclusive, hence +1 to include the range maximum.
         int cost = RandomManager.Range(draftCostRange.x, draftCostRange.y+1, RngId.Rewards);
         // Round to nearest 5
-        cost = Mathf.FloorToInt(Mathf.Round((float)cost / 5f) * 5);
+        cost = Mathf.FloorToInt(Mathf.Round(cost / 5f) * 5);
         return new int[] { cost };
       }
       return base.Costs;

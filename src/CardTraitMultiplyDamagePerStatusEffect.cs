@@ -51,7 +51,7 @@ public sealed class CardTraitMultiplyDamagePerStatusEffect : CardTraitState
 			if (num > 0)
 			{
 				// Floored: 5 damage at multiplier 1.5 gives 7.
-				damage = Mathf.FloorToInt((float)damage * paramFloat);
+				damage = Mathf.FloorToInt(damage * paramFloat);
 				if (paramBool)
 				{
 					// Applied after flooring: 7 with 3 total stacks gives 21.

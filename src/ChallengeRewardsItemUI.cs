@@ -88,7 +88,7 @@ public sealed class ChallengeRewardsItemUI : MonoBehaviour, IDataView<GameData, 
 			progressionObjectiveUI.Set(unlockCriteria, saveManager);
 		}
 		lockedRoot.SetActive(flag);
-		((Component)progressionObjectiveUI).gameObject.SetActive(false);
+		progressionObjectiveUI.gameObject.SetActive(false);
 	}
 
 	public void Clear()
@@ -102,7 +102,7 @@ public sealed class ChallengeRewardsItemUI : MonoBehaviour, IDataView<GameData, 
 		// Progress is shown only for locked entries, so highlighting an unlocked one still hides
 		// it.
 		bool value = activated && lockedRoot.activeSelf;
-		((Component)progressionObjectiveUI).gameObject.SetActive(value);
+		progressionObjectiveUI.gameObject.SetActive(value);
 	}
 
 	/// <summary>

@@ -694,7 +694,7 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
         if (this.relicManager != null)
         {
             damage += this.relicManager.GetAdditionalAttackFromRelics(this);
-            damage = Mathf.CeilToInt((float)damage * this.relicManager.GetLateAttackMultiplierFromRelics(this.GetTeamType(), this.IsChampion()));
+            damage = Mathf.CeilToInt(damage * this.relicManager.GetLateAttackMultiplierFromRelics(this.GetTeamType(), this.IsChampion()));
         }
         return Mathf.Max(0, damage);
     }
@@ -721,7 +721,7 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
         }
         // Unlike GetAttackDamage, the sum is clamped before the multiplier and the status-effect
         // damage buff and room status bonuses are left out.
-        return Mathf.CeilToInt((float)Mathf.Max(0, this.PrimaryStateInformation.AttackDamage + this.PrimaryStateInformation.DamageBuff + this.GetRoomStateModifiedDamage(false)) * this.relicManager.GetLateAttackMultiplierFromRelics(this.GetTeamType(), this.IsChampion()));
+        return Mathf.CeilToInt(Mathf.Max(0, this.PrimaryStateInformation.AttackDamage + this.PrimaryStateInformation.DamageBuff + this.GetRoomStateModifiedDamage(false)) * this.relicManager.GetLateAttackMultiplierFromRelics(this.GetTeamType(), this.IsChampion()));
     }
 
     public int GetUnmodifiedAttackDamage(bool clampToZero = true)

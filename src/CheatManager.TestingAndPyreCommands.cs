@@ -281,7 +281,7 @@ public static partial class CheatManager
     {
         // Milliseconds are turned into seconds, for example 1500 becomes 1.5f. Only after the
         // delay does IsBusy clear.
-        var waitTime = ((float)milliseconds) / 1000f;
+        var waitTime = milliseconds / 1000f;
         yield return new WaitForSeconds(waitTime);
         IsBusy = false;
     }

@@ -188,7 +188,7 @@ public class ClanChecklistSection : MonoBehaviour, IDataView<ClassData, SaveMana
                 int maxXp = balanceData.GetXPRequiredForNextClassLevel(currentLevel);
                 // Both operands are cast to float so the ratio is not truncated to 0 by integer
                 // division.
-                float percentage = (float) currentXp / (float) maxXp;
+                float percentage = currentXp / (float) maxXp;
                 levelFillValues.Add(percentage);
             }
             else

@@ -165,7 +165,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
                         isLimitedRangeCard                      = cardState.HasTrait(typeof(CardTraitLimitedRange)),
                         isTesting                               = true,
                         selfTarget                              = optionalSelfTarget,
-                        firstEffectInPlayedCard                 = firstTargetResolved ? (bool?)false : null,
+                        firstEffectInPlayedCard                 = firstTargetResolved ? false : null,
                         isCardEffectDamage                      = effectState != null && effectState.GetCardEffect() is CardEffectDamage
                     };
 

@@ -152,10 +152,10 @@ public sealed class CompendiumEnemyDetailsUI : MonoBehaviour
 		{
 			// Flat bonus first, then percent, rounded up: base 10, +2 flat, +25 percent gives
 			// ceil(12 * 1.25) = 15. A percent of -100 gives 0.
-			num = Mathf.CeilToInt((float)(characterData.GetAttackDamage() + modifyAttack) * ((100f + (float)modifyAttackPercent) / 100f));
+			num = Mathf.CeilToInt((characterData.GetAttackDamage() + modifyAttack) * ((100f + modifyAttackPercent) / 100f));
 		}
 		// Health uses the same order: base 20, +0 flat, +10 percent gives ceil(20 * 1.1) = 22.
-		int num3 = Mathf.CeilToInt((float)(characterData.GetHealth() + modifyHealth) * ((100f + (float)modifyHealthPercent) / 100f));
+		int num3 = Mathf.CeilToInt((characterData.GetHealth() + modifyHealth) * ((100f + modifyHealthPercent) / 100f));
 		int statusEffectStacks = characterInstanceState.GetStatusEffectStacks("armor");
 		this.nameLabel.SetTextSafe(name, true);
 

@@ -219,7 +219,7 @@ public sealed class EditorManagedSaveData
             string result = "";
             try
             {
-                result = JsonUtility.ToJson(saveData == null ? (object)runAggregateData : saveData);
+                result = JsonUtility.ToJson(saveData == null ? runAggregateData : saveData);
             }
             catch
             {

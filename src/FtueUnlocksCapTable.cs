@@ -37,7 +37,7 @@ public sealed class FtueUnlocksCapTable
         }
         // Rounds down, so a threshold of 10 with a cap of 0.5 allows 5, and a cap below 1 keeps
         // the value under the threshold.
-        int cappedValue = (int)System.MathF.Floor((float)unlockCriteria.GetParamInt() * ftueTrackedValueCap);
+        int cappedValue = (int)System.MathF.Floor(unlockCriteria.GetParamInt() * ftueTrackedValueCap);
         if (!cappedValues.TryGetValue(unlockConditionKey, out var existingCap))
         {
             cappedValues.Add(unlockConditionKey, cappedValue);

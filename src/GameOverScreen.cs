@@ -150,7 +150,7 @@ public sealed class GameOverScreen : UIScreen
     {
         if (canvasScaler != null)
         {
-            float screenAspect = (float)Screen.width / (float)Screen.height;
+            float screenAspect = Screen.width / (float)Screen.height;
             if (screenAspect > AuthoredAspectRatio)
             {
                 // On screens wider than 16:9, the scaler matches height so the content is not

@@ -173,7 +173,7 @@ public class GraphicsSettingsManager : MonoBehaviour, IProvider, IClient
         /// </summary>
         public int GetAspectRatio()
         {
-            return (int) (((float) width / (float) height) * 1000);
+            return (int) ((width / (float) height) * 1000);
         }
 
         public override string ToString()

@@ -1293,7 +1293,7 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
     {
         // Any input type other than zero is treated as mouse input. Mouse enter and exit events
         // are dropped while a navigation input mode is active.
-        bool isMouseInput = (int)mapping.inputTypeID != 0;
+        bool isMouseInput = mapping.inputTypeID != 0;
         if (isMouseInput && InputManager.Inst.currentInputModeUsesNavigation)
             return false;
 
@@ -1323,7 +1323,7 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
 
     private bool InputPointerExit(CoreInputControlMapping mapping, IGameUIComponent triggeredUI)
     {
-        bool isMouseInput = (int)mapping.inputTypeID != 0;
+        bool isMouseInput = mapping.inputTypeID != 0;
         if (isMouseInput && InputManager.Inst.currentInputModeUsesNavigation)
             return false;
         else if (!isMouseInput && !InputManager.Inst.currentInputModeUsesNavigation)

@@ -563,7 +563,7 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 		// Values below 1 are raised to 1 so the scale is never zero or negative. The preference is
 		// a percentage: 150 gives 1.5, and 0 or -20 give 0.01.
 		scrollSensitivityPref = Math.Max(1, scrollSensitivityPref);
-		float num = (float)scrollSensitivityPref / 100f;
+		float num = scrollSensitivityPref / 100f;
 		// Listeners are only notified when the scale actually changes, so repeating the same
 		// preference dispatches nothing.
 		if (!Mathf.Approximately(num, ScrollSensitivity))

@@ -225,7 +225,7 @@ public sealed class IntroStartScreen : UIScreen
         }
 
         // Key art switches to fit-in-parent on displays wider than 2:1.
-        var screenAspect = (float)Screen.width / (float)Screen.height;
+        var screenAspect = Screen.width / (float)Screen.height;
         if (screenAspect > 2f)
         {
             _keyArtAspectRatioFitter.aspectMode = AspectRatioFitter.AspectMode.FitInParent;

@@ -307,7 +307,7 @@ public sealed class MerchantScreen : UIScreen
 			// appears at 2 * 0.3 + 0.1 = 0.7 seconds. Each closure captures its own copy of
 			// goodIndex, so the delayed call reads the value the delay was computed from.
 			int revealIndex = goodIndex;
-			DOVirtual.DelayedCall((float)goodIndex * 0.3f + 0.1f, delegate
+			DOVirtual.DelayedCall(goodIndex * 0.3f + 0.1f, delegate
 			{
 				if (goodUI != null)
 				{

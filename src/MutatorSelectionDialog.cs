@@ -286,7 +286,7 @@ public sealed class MutatorSelectionDialog : MonoBehaviour {
             {
                 // IDs that don't resolve to data were already filtered out. This check also skips
                 // data that isn't a MutatorData.
-                var mutatorData = mutatorDatas[i] as MutatorData;
+                var mutatorData = mutatorDatas[i];
                 if (mutatorData == null) {
                     continue;
                 }

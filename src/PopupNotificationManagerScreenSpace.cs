@@ -4,7 +4,7 @@ public sealed class PopupNotificationManagerScreenSpace : PopupNotificationManag
 {
 	public override void ShowPyreNotification(float delay = 0, CharacterUI characterTarget = null)
 	{
-		LansaLix.Logging.Log.AssertWarning(characterTarget == (CharacterUI)null, LansaLix.Logging.LogGroups.Gameplay, "ShowPyreNotification: characterTarget is expected to be null", LansaLix.Logging.LogOptions.None, "ShowPyreNotification", "C:\\jenkins\\workspace\\LansaLix_titan_production\\TitanClient\\Assets\\Scripts\\PopupNotificationManagerScreenSpace.cs", 16);
+		LansaLix.Logging.Log.AssertWarning(characterTarget == null, LansaLix.Logging.LogGroups.Gameplay, "ShowPyreNotification: characterTarget is expected to be null", LansaLix.Logging.LogOptions.None, "ShowPyreNotification", "C:\\jenkins\\workspace\\LansaLix_titan_production\\TitanClient\\Assets\\Scripts\\PopupNotificationManagerScreenSpace.cs", 16);
 
 		CharacterData characterData = saveManager.GetActiveSavePyreCharacterData();		
 

@@ -15,17 +15,17 @@ public class ProgressDisplay : MonoBehaviour
 			Clear();
 			return;
 		}
-		((Component)this).gameObject.SetActive(true);
+		this.gameObject.SetActive(true);
 		List<bool> list = new List<bool>(total);
 		for (int i = 0; i < total; i++)
 		{
 			list.Add(i == current);
 		}
-		((Component)this).transform.PopulateViewList<bool, SpriteSwapper>((IReadOnlyList<bool>)list, true);
+		this.transform.PopulateViewList<bool, SpriteSwapper>(list, true);
 	}
 
 	public void Clear()
 	{
-		((Component)this).gameObject.SetActive(false);
+		this.gameObject.SetActive(false);
 	}
 }

@@ -103,7 +103,7 @@ public sealed class ProgressionObjectiveUI : MonoBehaviour
 	{
 		// A max of 0 counts as complete. For example, 3 of 4 fills 0.75, and 5 of 4 is clamped to
 		// 1.
-		float progressPct = ((maxVal != 0) ? ((float)currVal / (float)maxVal) : 1f);
+		float progressPct = ((maxVal != 0) ? (currVal / (float)maxVal) : 1f);
 		progressPct = Mathf.Clamp01(progressPct);
 		SetNumericValueAndFillAmount(currVal, maxVal, progressPct);
 	}

@@ -16,7 +16,7 @@ public sealed class RegionMutatorRewardData : RelicRewardData, IRewardGiver
 
 	public override RelicData GetRelicData()
 	{
-		return (RelicData) _mutatorData;
+		return _mutatorData;
 	}
 
 	/// <summary>

@@ -42,7 +42,7 @@ public sealed class RelicEffectAddStatusEffectMultiplier : RelicEffectBase, IOnS
 		}
 		// The multiplier is a percentage: 150 turns 4 stacks into 6 (4 × 1.5 − 4 = +2). The float
 		// result is truncated toward zero.
-		int adjustedAdder = (int)((float)relicEffectParams.stacksAdded * ((float)multiplier / (100))) - relicEffectParams.stacksAdded;
+		int adjustedAdder = (int)(relicEffectParams.stacksAdded * ((float)multiplier / (100))) - relicEffectParams.stacksAdded;
 		relicEffectParams.stacksAdded += adjustedAdder;
 		NotifyRelicTriggered(relicEffectParams.relicManager, relicEffectParams.characterState);
 	}
@@ -53,7 +53,7 @@ public sealed class RelicEffectAddStatusEffectMultiplier : RelicEffectBase, IOnS
 			return statusEffectStackData.count;
 		// Same percentage rule as above: 7 stacks at 50 gives 3 (3.5 truncated). A multiplier of
 		// 100 leaves the count unchanged.
-		int adjustedAdder = (int)((float)statusEffectStackData.count * ((float)multiplier / (100))) - statusEffectStackData.count;
+		int adjustedAdder = (int)(statusEffectStackData.count * ((float)multiplier / (100))) - statusEffectStackData.count;
 		// The result is clamped at zero, so a negative multiplier cannot produce negative stacks.
 		int newStackCount = Mathf.Max(statusEffectStackData.count + adjustedAdder, 0);
 		return newStackCount;

@@ -160,7 +160,7 @@ public class RelicEffectAddStatusEffectOnSpawn : RelicEffectBase, IStatusEffectR
         else
         {
             // Rounded down, e.g. 50 percent of 120 max HP gives 60 stacks; small HP can give 0.
-            stackCount = Mathf.FloorToInt(character.GetMaxHP() * ((float)hpPercentAsStacks / 100f));
+            stackCount = Mathf.FloorToInt(character.GetMaxHP() * (hpPercentAsStacks / 100f));
         }
 
         SaveManager saveManager = coreGameManagers.GetSaveManager();

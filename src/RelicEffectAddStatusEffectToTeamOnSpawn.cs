@@ -69,7 +69,7 @@ public sealed class RelicEffectAddStatusEffectToTeamOnSpawn : RelicEffectBase, I
 		// targetTeam is treated as flags, so one value can cover several teams. A Pyre subtype
 		// requirement bypasses the "immune" check, which matches the overrideImmunity passed
 		// below.
-		if ((summonFromCard && !allowFromCard) || (!summonFromCard && onlyAllowedFromCard) || !((System.Enum)targetTeam).HasFlag(character.GetTeamType()) || ((!immune && character.HasStatusEffect("immune")) || character.IsPurified()) || character.HasStatusEffect("untouchable"))
+		if ((summonFromCard && !allowFromCard) || (!summonFromCard && onlyAllowedFromCard) || !targetTeam.HasFlag(character.GetTeamType()) || ((!immune && character.HasStatusEffect("immune")) || character.IsPurified()) || character.HasStatusEffect("untouchable"))
 		{
 			yield break;
 		}

@@ -24,7 +24,7 @@ public sealed class RelicEffectModifyCardDraftRarity : RelicEffectBase, IModifyD
    {
       // HasFlag is true when every bit of the requested type is in the configured mask, so one
       // relic can cover several draft lists.
-      if (((RarityTicketType)SourceRelicEffectData.GetParamRarityTicketType()).HasFlag(rarityTicketType))
+      if (SourceRelicEffectData.GetParamRarityTicketType().HasFlag(rarityTicketType))
       {
          // Multipliers stack by product. Two entries for the same rarity, 2 and 1.5, give 3x.
          foreach (RarityTicketMultiplier rarityTicketMultiplier in SourceRelicEffectData.GetParamRarityMultipliers())

@@ -54,7 +54,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 		characterSubtype = relicEffectData.GetParamCharacterSubtype();
 		// Converts a whole-number percent to a multiplier: 10 gives 1.1, -25 gives 0.75, 0 gives
 		// 1.0 (no change).
-		percentModification = ((float)relicEffectData.GetParamInt() / 100f) + 1f;
+		percentModification = (relicEffectData.GetParamInt() / 100f) + 1f;
 		trigger = relicEffectData.GetParamTrigger();
 		// Only these four triggers are recognised; any other value only logs a warning, and the
 		// effect then never fires in OnCharacterAdded.
@@ -93,13 +93,13 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 		int num = character.GetMaxHP();
 		// Rounded up, so a small unit still gains at least 1: 7 max HP at +10% gives ceil(7.7) =
 		// 8, a buff of 1.
-		int num2 = Mathf.CeilToInt((float)num * percentModification);
+		int num2 = Mathf.CeilToInt(num * percentModification);
 		// lastBuffValue is written even when no buff follows, so the activated description shows
 		// the latest computed amount.
 		int maxHpIncrementAmount = (lastBuffValue = num2 - num);
 		if ((condition1 || condition2) && character.GetTeamType() == sourceTeam)
 		{
-			if ((UnityEngine.Object)character != null && character.GetHP() > 0 && character.GetCharacterManager().DoesCharacterPassSubtypeCheck(character, characterSubtype))
+			if (character != null && character.GetHP() > 0 && character.GetCharacterManager().DoesCharacterPassSubtypeCheck(character, characterSubtype))
 			{
 				yield return TimingYieldIfNonCovenant(TimingContext.PreFire, saveManager);
 				if (fromCard != null)
@@ -129,21 +129,21 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 			yield break;
 		}
 		CharacterState attacker = deathParams.attackingCharacter;
-		if ((UnityEngine.Object)attacker == null)
+		if (attacker == null)
 		{
 			yield break;
 		}
 		int maxHp = attacker.GetMaxHP();
-		int increment = Mathf.CeilToInt((float)maxHp * percentModification);
+		int increment = Mathf.CeilToInt(maxHp * percentModification);
 		int maxHpIncrementAmount = (lastBuffValue = increment - maxHp);
 		// The buff amount above is computed before these checks, so lastBuffValue changes even if
 		// the attacker is not buffed.
-		if ((UnityEngine.Object)attacker == null || attacker.GetHP() <= 0 || !attacker.GetCharacterManager().DoesCharacterPassSubtypeCheck(attacker, characterSubtype))
+		if (attacker == null || attacker.GetHP() <= 0 || !attacker.GetCharacterManager().DoesCharacterPassSubtypeCheck(attacker, characterSubtype))
 		{
 			yield break;
 		}
 		// Set only by OnCharacterAdded; if that has not run, the buff is skipped with an error.
-		if ((UnityEngine.Object)saveManager == null)
+		if (saveManager == null)
 		{
 			Log.Error(LogGroups.Gameplay, "Expected valid 'saveManager' param");
 			yield break;
@@ -162,7 +162,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 		int health = characterData.GetHealth();
 		// Preview value, rounded the same way as the live buff: 20 health at +10% gives 22 - 20 =
 		// 2.
-		int num = Mathf.CeilToInt((float)health * percentModification) - health;
+		int num = Mathf.CeilToInt(health * percentModification) - health;
 		if (CardManager.DoesCharacterPassSubtypeCheck(characterData, characterSubtype, team, relicManager))
 		{
 			return new CharacterStatAdjustment

@@ -386,7 +386,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
             return;
         }
 
-        PopupNotificationManagerBase popupNotificationManagerToUse = source.IsPopupNotificationPositionInScreenSpace() ? (PopupNotificationManagerBase)popupNotificationManagerScreenSpace : popupNotificationManager;
+        PopupNotificationManagerBase popupNotificationManagerToUse = source.IsPopupNotificationPositionInScreenSpace() ? popupNotificationManagerScreenSpace : popupNotificationManager;
         if (popupNotificationManagerToUse == null)
         {
             Log.Warning(LogGroups.UI, "ShowRelicActivated failed because popupNotificationManagerToUse is null",LogOptions.None);

@@ -204,7 +204,7 @@ public sealed class RewardScreen : UIScreen
         switch (triggeredMappingID)
         {
             case InputManager.Controls.PointerEnter:
-                var incomingCardState = (triggeredUI as IGameUIComponent)?.GetUISubComponent<CardUI>();
+                var incomingCardState = triggeredUI?.GetUISubComponent<CardUI>();
                 if (incomingCardState != null)
                 {
                     currentlySelectedCardUI = incomingCardState;
@@ -214,7 +214,7 @@ public sealed class RewardScreen : UIScreen
                 break;
 
             case InputManager.Controls.PointerExit:
-                var exitingCardState = (triggeredUI as IGameUIComponent)?.GetUISubComponent<CardUI>();
+                var exitingCardState = triggeredUI?.GetUISubComponent<CardUI>();
 
                 // Pointer devices (their exits come as Axis mappings) keep the last hovered card on
                 // exit; only other input types clear it.

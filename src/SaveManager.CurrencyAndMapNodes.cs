@@ -268,7 +268,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             }
             // This is max HP divided by HP at loss. For example, 300 max with 100 left gives 3.0.
             // A loss HP of 0 is forced to 1/1 beforehand so the division never divides by zero.
-            float bossHpAtGameLoss = (float)maxHp / (float)loseHp;
+            float bossHpAtGameLoss = maxHp / (float)loseHp;
             int currentRunDistance = GetCurrentDistance();
             ActiveSaveData.RecordBattleLost(GetRunState().GetLoopIndex(), currentRunDistance, GetRunState().GetScenarioIndex(currentRunDistance), turnsLasted, totalWaves, bossHpAtGameLoss, GetCurrentScenarioData().GetDifficulty(), GetAllGameData());
         }
@@ -531,7 +531,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             }
 
             // Round to the nearest increment. If value < increment, select increment as value
-            amount = (int)System.Math.Round((float)amount / (float)roundIncrement) * roundIncrement;
+            amount = (int)System.Math.Round(amount / (float)roundIncrement) * roundIncrement;
             if (amount < roundIncrement)
             {
                 amount = roundIncrement;

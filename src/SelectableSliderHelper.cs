@@ -20,7 +20,7 @@ public class SelectableSliderHelper : GameUISelectable, IGameUISelectableCommon,
 		{
 			// One step is a fifth of the range, rounded, e.g. 0..100 gives 20; a range under 3
 			// gives 0, so scrolling then does nothing.
-			return Mathf.RoundToInt((float)(this.max - this.min) / 5f);
+			return Mathf.RoundToInt((this.max - this.min) / 5f);
 		}
 	}
 
@@ -74,8 +74,8 @@ public class SelectableSliderHelper : GameUISelectable, IGameUISelectableCommon,
 		// not clamped here and no signal fires.
 		this.min = min;
 		this.max = max;
-		this.slider.minValue = (float)min;
-		this.slider.maxValue = (float)max;
+		this.slider.minValue = min;
+		this.slider.maxValue = max;
 		this.minLabel.OrNull<TMP_Text>()?.SetTextSafe(min.FormatNumber(), true);
 		this.maxLabel.OrNull<TMP_Text>()?.SetTextSafe(max.FormatNumber(), true);
 		this.Value = value;
@@ -95,7 +95,7 @@ public class SelectableSliderHelper : GameUISelectable, IGameUISelectableCommon,
 	private void DisplayValue(int value)
 	{
 		// SetValueWithoutNotify keeps HandleSliderChanged from running and dispatching again.
-		this.slider.SetValueWithoutNotify((float)value);
+		this.slider.SetValueWithoutNotify(value);
 		this.valueLabel.OrNull<TMP_Text>()?.SetTextSafe(value.FormatNumber(), true);
 	}
 

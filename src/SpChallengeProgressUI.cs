@@ -72,7 +72,7 @@ public sealed class SpChallengeProgressUI : MonoBehaviour
         label.SetTextSafe(string.Format(progressFormatKey.Localize(), totalCompleted, maxChallenges));
 
         // With no challenges the fill is set to 0, so there is no division by zero.
-        sliderFill.fillAmount = maxChallenges > 0 ? (float)totalCompleted / (float)maxChallenges : 0f;
+        sliderFill.fillAmount = maxChallenges > 0 ? totalCompleted / (float)maxChallenges : 0f;
 
         // Old tooltips are cleared so calling Initialize again doesn't stack duplicates.
         tooltipProvider.ClearTooltips();

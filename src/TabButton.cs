@@ -24,11 +24,11 @@ public class TabButton : MonoBehaviour
 	{
 		get
 		{
-			return ((Selectable)this.button).interactable;
+			return this.button.interactable;
 		}
 		set
 		{
-			((Selectable)this.button).interactable = value;
+			this.button.interactable = value;
 			// The tab edge shows only while the tab is not interactable.
 			this.tabEdge.enabled = !value;
 		}

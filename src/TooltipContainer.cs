@@ -317,7 +317,7 @@ public class TooltipContainer : MonoBehaviour, IClient
         // and use fixed card details values.
         bool cardDetailsScreenActive = _screenManager?.GetScreenActive(ScreenName.CardDetails) ?? false;
         PreferencesManager.UIScaleMode uiScaleMode = cardDetailsScreenActive ? PreferencesManager.UIScaleMode.Default : GetTooltipScale();
-        TooltipDesigner.TooltipWidth? oneOffWidthOverride = cardDetailsScreenActive ? TooltipDesigner.TooltipWidth.CardDetails : (TooltipDesigner.TooltipWidth?)null;
+        TooltipDesigner.TooltipWidth? oneOffWidthOverride = cardDetailsScreenActive ? TooltipDesigner.TooltipWidth.CardDetails : null;
         tooltipUI.SetWidth(tooltipDesigner.GetWidth(tooltipDesignData, uiScaleMode, oneOffWidthOverride));
         tooltipUI.SetUIScale(uiScaleMode);
 

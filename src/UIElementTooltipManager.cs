@@ -114,7 +114,7 @@ public class UIElementTooltipManager : MonoBehaviour {
 			}
 		}
 		
-		InputDeviceType deviceType = mapping != null ? (InputDeviceType)mapping.deviceID : InputDeviceType.Keyboard;
+		InputDeviceType deviceType = mapping != null ? mapping.deviceID : InputDeviceType.Keyboard;
 		
 		//you can trigger a tooltip with pointer, but if the pointer has moved away or a click or 
 		//something an update will stop the tooltips, as long as the forcedTooltipsThisFrame bool is not

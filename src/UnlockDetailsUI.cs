@@ -45,7 +45,7 @@ public class UnlockDetailsUI : MonoBehaviour
 		{
 			// Stores the layout position so ResetImageRootPosition can undo any moves made by
 			// outside animations.
-			imageRootLocalPos = ((Transform)imageRoot).localPosition;
+			imageRootLocalPos = imageRoot.localPosition;
 		}
 	}
 
@@ -57,13 +57,13 @@ public class UnlockDetailsUI : MonoBehaviour
 			Clear();
 			return;
 		}
-		((Component)this).gameObject.SetActive(true);
+		this.gameObject.SetActive(true);
 		((Component)GameObjectUtil.OrNull(image))?.gameObject.SetActive(!data.useCroppedImage);
 		// Only the plain image is sized to its sprite. The cropped image keeps its layout size.
 		if ((bool)image && !data.useCroppedImage)
 		{
 			image.sprite = data.sprite;
-			((Graphic)image).SetNativeSize();
+			image.SetNativeSize();
 		}
 		((Component)GameObjectUtil.OrNull(croppedImageRoot))?.gameObject.SetActive(data.useCroppedImage);
 		if ((bool)croppedImage && data.useCroppedImage)
@@ -76,7 +76,7 @@ public class UnlockDetailsUI : MonoBehaviour
 
 	public void Clear()
 	{
-		((Component)this).gameObject.SetActive(false);
+		this.gameObject.SetActive(false);
 	}
 
 	/// <summary>
@@ -84,19 +84,19 @@ public class UnlockDetailsUI : MonoBehaviour
 	/// </summary>
 	public void JoinTweenInToSequence(Sequence sequence, float duration)
 	{
-		((Transform)imageRoot).SetScale(0f, 0f);
-		sequence.Join((Tween)(object)((Transform)imageRoot).DOScale(1f, duration).SetEase(Ease.OutBack));
-		((Graphic)titleLabel).color = ((Graphic)titleLabel).color.SetAlpha(0f);
-		((Graphic)descriptionLabel).color = ((Graphic)descriptionLabel).color.SetAlpha(0f);
-		sequence.Join((Tween)(object)((Graphic)titleLabel).DOFade(1f, duration).SetEase(Ease.InCubic));
-		sequence.Join((Tween)(object)((Graphic)descriptionLabel).DOFade(1f, duration).SetEase(Ease.InCubic));
+		imageRoot.SetScale(0f, 0f);
+		sequence.Join((Tween)(object)imageRoot.DOScale(1f, duration).SetEase(Ease.OutBack));
+		titleLabel.color = titleLabel.color.SetAlpha(0f);
+		descriptionLabel.color = descriptionLabel.color.SetAlpha(0f);
+		sequence.Join((Tween)(object)titleLabel.DOFade(1f, duration).SetEase(Ease.InCubic));
+		sequence.Join((Tween)(object)descriptionLabel.DOFade(1f, duration).SetEase(Ease.InCubic));
 	}
 
 	public void ResetImageRootPosition()
 	{
 		if ((bool)imageRoot)
 		{
-			((Transform)imageRoot).localPosition = imageRootLocalPos;
+			imageRoot.localPosition = imageRootLocalPos;
 		}
 	}
 }

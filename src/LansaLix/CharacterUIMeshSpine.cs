@@ -573,7 +573,7 @@ namespace LansaLix
             }
 
             // Sadly Necessary to use Float vs Int in shader
-            float charId = ((float)charIdInt) / _rimLightCharIdMax;
+            float charId = charIdInt / _rimLightCharIdMax;
 
             // Timing is important, Character setup sets for entire character state, so this will be overwritten
             this.SetMaterialPropFloat(CharacterUIMeshSpine._matPropIdRimLightCharId, charId);

@@ -382,7 +382,7 @@ namespace LansaLix
 			if (_ctrlMappings.TryGetValue(id, out var value))
 			{
 				CoreInputControlMapping firstSignaledControlMapping = GetFirstSignaledControlMapping(value, playerIndex);
-				button = (firstSignaledControlMapping.data as CoreInputDataButton) ?? invalidButtonData;
+				button = firstSignaledControlMapping.data ?? invalidButtonData;
 				return firstSignaledControlMapping.isSignaled;
 			}
 			button = invalidButtonData;
@@ -873,7 +873,7 @@ namespace LansaLix
 					{
 						CoreInputDataButton button = IKeyboard().GetButton(coreInputControlMapping.keyCode);
 						coreInputControlMapping.isSignaled = button?.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat) ?? false;
-						coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)button) : ((CoreInputDataButton)invalidButtonData));
+						coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? button : invalidButtonData);
 					}
 					break;
 				case InputDeviceType.Mouse:
@@ -891,14 +891,14 @@ namespace LansaLix
 								// inside the mapping's hitbox.
 								coreInputControlMapping.isSignaled = coreInputControlMapping.hitboxNrml.Contains(button.GetPosNormalized());
 							}
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)button) : ((CoreInputDataButton)invalidButtonData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? button : invalidButtonData);
 							break;
 						}
 						case InputType.Axis:
 						{
 							CoreInputDataAxis axis = IMouse().GetAxis(coreInputControlMapping.mouseAxisID);
 							coreInputControlMapping.isSignaled = axis?.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID) ?? false;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)axis) : ((CoreInputDataButton)invalidAxisData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? axis : invalidAxisData);
 							break;
 						}
 						}
@@ -929,7 +929,7 @@ namespace LansaLix
 								}
 							}
 							coreInputControlMapping.isSignaled = coreInputDataButton2 != null;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)coreInputDataButton2) : ((CoreInputDataButton)invalidButtonData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? coreInputDataButton2 : invalidButtonData);
 							break;
 						}
 						case InputType.Axis:
@@ -949,7 +949,7 @@ namespace LansaLix
 								}
 							}
 							coreInputControlMapping.isSignaled = coreInputDataAxis != null;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)coreInputDataAxis) : ((CoreInputDataButton)invalidAxisData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? coreInputDataAxis : invalidAxisData);
 							break;
 						}
 						}

@@ -550,16 +550,16 @@ namespace LansaLix
         {
             // Divides by the current screen size; for example x 960 on a 1920-wide screen gives
             // 0.5.
-            _positionResult.x = position.x / (float) Screen.width;
-            _positionResult.y = position.y / (float) Screen.height;
+            _positionResult.x = position.x / Screen.width;
+            _positionResult.y = position.y / Screen.height;
             return _positionResult;
         }
 
         public override Vector2 GetDeltaPosNormalized()
         {
             _positionResult = position - positionStart;
-            _positionResult.x /= (float) Screen.width;
-            _positionResult.y /= (float) Screen.height;
+            _positionResult.x /= Screen.width;
+            _positionResult.y /= Screen.height;
             return _positionResult;
         }
 

@@ -20,13 +20,13 @@ namespace LansaLix.Audio
             this._statusEffectManager = statusEffectManager;
             this._saveManager = saveManager;
             this._boardState = new AdaptiveCombatMusicDriver.BoardState();
-            DepInjector.AddProvider((IProvider)this);
+            DepInjector.AddProvider(this);
             // The listener is added at construction; ClearMemory must be called to remove it.
             CoreSignals.AdaptiveMusicBoardUpdated.AddListener(new System.Action(this.UpdateState));
         }
 
         public void ClearMemory() {
-            DepInjector.Remove<AdaptiveCombatMusicDriver>((IClient)this);
+            DepInjector.Remove<AdaptiveCombatMusicDriver>(this);
             // Removal builds a new delegate for the same instance method, which compares equal to
             // the one added.
             CoreSignals.AdaptiveMusicBoardUpdated.RemoveListener(new System.Action(this.UpdateState));

@@ -88,11 +88,11 @@ namespace LansaLix.Logging
             }
             catch (ArgumentNullException ex)
             {
-                LogFormatException((Exception)ex, format != null ? format.ToString() : (string)null);
+                LogFormatException(ex, format != null ? format.ToString() : null);
             }
             catch (FormatException ex)
             {
-                LogFormatException((Exception)ex, format != null ? format.ToString() : (string)null);
+                LogFormatException(ex, format != null ? format.ToString() : null);
             }
         }
 
@@ -120,11 +120,11 @@ namespace LansaLix.Logging
             }
             catch (ArgumentNullException ex)
             {
-                LogFormatException((Exception)ex, format != null ? format.ToString() : (string)null);
+                LogFormatException(ex, format != null ? format.ToString() : null);
             }
             catch (FormatException ex)
             {
-                LogFormatException((Exception)ex, format != null ? format.ToString() : (string)null);
+                LogFormatException(ex, format != null ? format.ToString() : null);
             }
         }
 
@@ -162,11 +162,11 @@ namespace LansaLix.Logging
             }
             catch (ArgumentNullException ex)
             {
-                LogFormatException(ex, format != null ? format.ToString() : (string)null);
+                LogFormatException(ex, format != null ? format.ToString() : null);
             }
             catch (FormatException ex)
             {
-                LogFormatException(ex, format != null ? format.ToString() : (string)null);
+                LogFormatException(ex, format != null ? format.ToString() : null);
             }
         }
 
@@ -205,7 +205,7 @@ namespace LansaLix.Logging
             // Appends caller info and the full current stack trace after the message.
             if (addContextToMessage)
                 message = string.Format("{0} at {1} {2} line {3}{4}{5}",
-                       message, methodName, sourceFile, (object)lineNumber,
+                       message, methodName, sourceFile, lineNumber,
                        Environment.NewLine, Environment.StackTrace);
             string formattedMessage = FormatMessage(group, message);
             // Strips flags only the log system uses before passing options on; masking with
@@ -213,10 +213,10 @@ namespace LansaLix.Logging
             options &= (LogOptions)(~(int)LogOptions.ReduceDuplicates & ~(int)LogOptions.AllowInPreviewMode & byte.MaxValue);
             foreach (ILogProvider logger in _loggers)
                 logger.Error(formattedMessage, options);
-            _errorReporter?.Report(new ErrorReported(ErrorReportedType.Error, formattedMessage, (Exception)null));
+            _errorReporter?.Report(new ErrorReported(ErrorReportedType.Error, formattedMessage, null));
             // Keeps the first error so a reporter set later can still receive it.
             if (!_firstError.IsValid())
-                _firstError = new ErrorReported(ErrorReportedType.Error, formattedMessage, (Exception)null);
+                _firstError = new ErrorReported(ErrorReportedType.Error, formattedMessage, null);
             // Throwing here skips OnError for this message.
             if (_shouldThrowExceptionOnError)
                 throw new System.Exception(formattedMessage);
@@ -269,13 +269,13 @@ namespace LansaLix.Logging
           string logRootDir)
         {
             if (logSettings == null)
-                return (string)null;
+                return null;
             if (!logSettings.logToFile)
-                return (string)null;
+                return null;
             if (string.IsNullOrEmpty(logRootDir))
             {
                 Log.Error(LogGroups.Engine, "Log root directory must be specified");
-                return (string)null;
+                return null;
             }
             string path2 = logSettings.logFileName;
             // With no file name set, each run gets a new timestamped file, e.g.
@@ -286,7 +286,7 @@ namespace LansaLix.Logging
             return System.IO.Path.Combine(Environment.ExpandEnvironmentVariables(logRootDir), logSettings.logFileDir, path2);
         }
 
-        protected static LogProviderFile CreateLogProviderFile(string logFilePath, bool append = false) => string.IsNullOrEmpty(logFilePath) ? (LogProviderFile)null : new LogProviderFile(logFilePath, append);
+        protected static LogProviderFile CreateLogProviderFile(string logFilePath, bool append = false) => string.IsNullOrEmpty(logFilePath) ? null : new LogProviderFile(logFilePath, append);
 
         protected void SetLogSettings(LogSettings logSettings)
         {

@@ -28,7 +28,7 @@ namespace LansaLix.Logging
             catch (System.Exception ex)
             {
                 // A setup failure is logged but does not stop RefreshLogSettings from running.
-                this.Error(LogGroups.Engine, LogOptions.None, string.Format("Exception configuring Log: {0}", (object)ex));
+                this.Error(LogGroups.Engine, LogOptions.None, string.Format("Exception configuring Log: {0}", ex));
             }
             this.RefreshLogSettings();
         }
@@ -50,7 +50,7 @@ namespace LansaLix.Logging
             foreach (LogSystem.LogEntry log in this._loggerMemory.GetLogs())
                 this._loggerFileRuntime.Write(log.log, log.options);
             this._loggerMemory.CloseLog();
-            this._loggerMemory = (LogProviderMemory)null;
+            this._loggerMemory = null;
         }
 
         protected void RefreshLogSettings()
@@ -58,8 +58,8 @@ namespace LansaLix.Logging
             // Editor settings apply only when there is no runtime file.
             this.SetLogSettings(this._loggerFileRuntime == null ? this.GetEditorLogSettings() : this.GetRuntimeLogSettings());
             // The editor file provider is left out while the editor is in play mode.
-            LogProviderFile fileLogProvider = EditorPlayMode.IsPlaying ? (LogProviderFile)null : this._loggerFileEditor;
-            this.SetLogProviders((ILogProvider)this._loggerConsole, (ILogProvider)fileLogProvider, (ILogProvider)this._loggerFileRuntime, (ILogProvider)this._loggerMemory, (ILogProvider)this._loggerSignal);
+            LogProviderFile fileLogProvider = EditorPlayMode.IsPlaying ? null : this._loggerFileEditor;
+            this.SetLogProviders(this._loggerConsole, fileLogProvider, this._loggerFileRuntime, this._loggerMemory, this._loggerSignal);
             this.LogPath = this._loggerFileRuntime?.GetFilePath() ?? "";
             string str;
             if (!string.IsNullOrEmpty(this.LogPath))

@@ -70,7 +70,7 @@ namespace LansaLix.Logging
         
         private static string GetNumberedLogFilePath(string logFilePath, int number) {
             // Example: C:/x/logfile.log with 3 gives C:/x/logfile.03.log.
-            return Path.Combine(Path.GetDirectoryName(logFilePath), string.Format("{0}.{1}{2}", (object)Path.GetFileNameWithoutExtension(logFilePath), (object)number.ToString("D2"), (object)Path.GetExtension(logFilePath)));
+            return Path.Combine(Path.GetDirectoryName(logFilePath), string.Format("{0}.{1}{2}", Path.GetFileNameWithoutExtension(logFilePath), number.ToString("D2"), Path.GetExtension(logFilePath)));
         }
     }
 }
