@@ -733,11 +733,11 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
         CharacterState charState = this;
         Vector3 setPos = data.position;
         // At instant speed the delay and the tween are skipped and the unit snaps into place.
-        int num = data.animate && !charState.IsPlayingAtInstantSpeed() ? 1 : 0;
+        int shouldAnimate = data.animate && !charState.IsPlayingAtInstantSpeed() ? 1 : 0;
         // Adding Epsilon keeps time above zero, so the division never divides by zero.
         float time = data.animationTime + float.Epsilon;
         float delay = data.delay;
-        if (num != 0)
+        if (shouldAnimate != 0)
         {
             yield return CoreUtil.WaitForSecondsOrBreak(delay);
             Vector3 startPosition = charState.transform.position;
@@ -745,8 +745,8 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
             charState.transform.position = Vector3.Lerp(startPosition, setPos, 0.0f);
             while (timeElapsed < time)
             {
-                float num2 = Mathf.Clamp(timeElapsed / time, 0.0f, 1f);
-                charState.transform.position = Vector3.Lerp(startPosition, setPos, Mathf.SmoothStep(0.0f, 1f, num2));
+                float progress = Mathf.Clamp(timeElapsed / time, 0.0f, 1f);
+                charState.transform.position = Vector3.Lerp(startPosition, setPos, Mathf.SmoothStep(0.0f, 1f, progress));
                 yield return null;
                 timeElapsed += Time.deltaTime;
             }
@@ -818,25 +818,25 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
             return;
         // The damage delta counts hp and armor together as negatives. For example, hp from 20 to
         // 15 and armor from 3 to 0 gives -5 + -3 = -8.
-        this.GetCombatPreviewEffectStacks("armor", out int m, out int n);
-        int hp1 = -(this._primaryStateInformation.Hp - this._previewStateInformation.Hp);
-        int num3 = -(m - n);
-        this.PreviewDamageDelta = hp1 + num3;
+        this.GetCombatPreviewEffectStacks("armor", out int primaryArmor, out int previewArmor);
+        int hpDelta = -(this._primaryStateInformation.Hp - this._previewStateInformation.Hp);
+        int armorDelta = -(primaryArmor - previewArmor);
+        this.PreviewDamageDelta = hpDelta + armorDelta;
         bool previewHasChanged = this._previewStateInformation.hpDirtied || this._primaryStateInformation.statusEffectsDirtied.Contains("armor");
-        int num4;
+        int unitWillDie;
         // When a linked state dies, the will-die result comes from the pyre order and not from the
         // unit's own hp.
         if (linkedStateDeath)
-            num4 = pyreWillDieFirst ? 0 : 1;
+            unitWillDie = pyreWillDieFirst ? 0 : 1;
         else
         {
-            int hp2 = this._previewStateInformation.Hp;
-            num4 = hp2 <= 0 ? 1 : 0;
+            int previewHp = this._previewStateInformation.Hp;
+            unitWillDie = previewHp <= 0 ? 1 : 0;
         }
         charUI.GetHealthBarUI().EnableHealthPreview(new HealthBarUI.HealthPreviewParameters()
         {
             damageDealt = this.PreviewDamageDelta,
-            willDie = num4 != 0,
+            willDie = unitWillDie != 0,
             willDespawn = this._previewStateInformation.despawned,
             willBeEaten = this._previewStateInformation.diedFromEaten,
             willBurnout = this._previewStateInformation.burnedOut,

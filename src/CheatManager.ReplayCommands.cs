@@ -154,18 +154,18 @@ public static partial class CheatManager {
 			// The file is written inside the success callback, which may run after this command
 			// has returned. The final true is passed through to GetDailyChallenge unchanged.
 			HadesNetworkCaller.GetDailyChallenge(delegate(ChallengeData challengeData) {
-				string text = Path.Combine(Application.persistentDataPath, "editor-save", "starting-conditions");
-				if (!Directory.Exists(text)) {
-					Directory.CreateDirectory(text);
+				string folderPath = Path.Combine(Application.persistentDataPath, "editor-save", "starting-conditions");
+				if (!Directory.Exists(folderPath)) {
+					Directory.CreateDirectory(folderPath);
 				}
 				string contents = JsonUtility.ToJson(new StartingConditionsDebugFile {
 					startingConditions = challengeData.GetStartingConditionsCopy(),
 					runType = RunType.Daily,
 					sharecode = challengeData.GetInitiatorData().ShareCode
 				}, prettyPrint: true);
-				string text2 = Path.Combine(text, fileName + ".json");
-				File.WriteAllText(text2, contents);
-				LogSuccess("Written to: " + text2, false);
+				string filePath = Path.Combine(folderPath, fileName + ".json");
+				File.WriteAllText(filePath, contents);
+				LogSuccess("Written to: " + filePath, false);
 			}, delegate {
 				LogError("Failed to download yesterday's challenge");
 			}, true);
@@ -191,14 +191,14 @@ public static partial class CheatManager {
 			LogError("This cheat is only available during a run");
 			return;
 		}
-		string text = Path.Combine(Application.persistentDataPath, "editor-save", "starting-conditions");
-		if (!Directory.Exists(text)) {
-			Directory.CreateDirectory(text);
+		string folderPath = Path.Combine(Application.persistentDataPath, "editor-save", "starting-conditions");
+		if (!Directory.Exists(folderPath)) {
+			Directory.CreateDirectory(folderPath);
 		}
 		string contents = JsonUtility.ToJson(startingConditionsDebugFile, prettyPrint: true);
-		string text2 = Path.Combine(text, fileName + ".json");
-		File.WriteAllText(text2, contents);
-		LogSuccess("Written to: " + text2, false);
+		string filePath = Path.Combine(folderPath, fileName + ".json");
+		File.WriteAllText(filePath, contents);
+		LogSuccess("Written to: " + filePath, false);
 	}
 
 	[CheatManager.CheatCommandAttribute("PlayStartingConditions", "Load a file in MonsterTrain2\\editor-save\\starting-conditions and play it as a normal run.", CheatManager.CheatCommandFlag.DontSaveToReplay)]
@@ -397,9 +397,9 @@ public static partial class CheatManager {
 		// The share code is registered before the save path is resolved, because the path depends
 		// on run type and share code.
 		saveManager.Cheat_AddSharecode(sharecode);
-		string text2 = saveManager.Cheat_GetSaveFilePath(SaveDataType.SaveData, runType, sharecode);
+		string saveFilePath = saveManager.Cheat_GetSaveFilePath(SaveDataType.SaveData, runType, sharecode);
 		// This overwrites any existing save at that path with the embedded JSON before loading.
-		File.WriteAllText(text2, startingConditionsDebugFile.fullSaveData);
+		File.WriteAllText(saveFilePath, startingConditionsDebugFile.fullSaveData);
 		saveManager.StartLoad(runType, sharecode, delegate(bool wasSuccessful) {
 			if (wasSuccessful) {
 				if (replayFile != null) {
@@ -513,71 +513,71 @@ public static partial class CheatManager {
 	}
 
 	private static bool TrySearchForGameData<T>(string searchString, out T gameDataFound, bool logError, string gameDataTypeDesc, Func<T, bool> filterFn = null) where T : GameData, ICheatSearchable {
-		using UsingGenericPoolObject<HashSet<T>> usingGenericPoolObject = GenericPools.GetHashSet<T>(out var item);
-		using UsingGenericPoolObject<HashSet<T>> usingGenericPoolObject2 = GenericPools.GetHashSet<T>(out var item2);
-		SearchForGameDataImpl(searchString, item, item2, logError, gameDataTypeDesc, filterFn);
+		using UsingGenericPoolObject<HashSet<T>> exactMatchesPool = GenericPools.GetHashSet<T>(out var exactMatches);
+		using UsingGenericPoolObject<HashSet<T>> partialMatchesPool = GenericPools.GetHashSet<T>(out var partialMatches);
+		SearchForGameDataImpl(searchString, exactMatches, partialMatches, logError, gameDataTypeDesc, filterFn);
 		gameDataFound = null;
 		// An exact match wins only when it is unique. Several exact matches fail even if there is
 		// exactly one partial match. Partial matches are used only when there are no exact matches
 		// at all.
-		if (item.Count > 0) {
-			if (item.Count == 1) {
-				gameDataFound = item.First();
+		if (exactMatches.Count > 0) {
+			if (exactMatches.Count == 1) {
+				gameDataFound = exactMatches.First();
 				return true;
 			}
-		} else if (item2.Count == 1) {
-			gameDataFound = item2.First();
+		} else if (partialMatches.Count == 1) {
+			gameDataFound = partialMatches.First();
 			return true;
 		}
 		if (logError) {
 			// The exact set is reused to build the error message. This is done only after the
 			// lookup has failed, so its contents are no longer needed.
-			item.UnionWith(item2);
-			string text = "";
-			if (item.Count == 0) {
-				text = "Could not find any " + gameDataTypeDesc + " with identifier <b>" + searchString + "</b>.";
+			exactMatches.UnionWith(partialMatches);
+			string message = "";
+			if (exactMatches.Count == 0) {
+				message = "Could not find any " + gameDataTypeDesc + " with identifier <b>" + searchString + "</b>.";
 			} else {
-				text = "Found many " + gameDataTypeDesc + " with a match on " + searchString + " - ";
+				message = "Found many " + gameDataTypeDesc + " with a match on " + searchString + " - ";
 				// At most four names are listed, with the remainder summarised. For example, 6
 				// matches shows 4 names followed by "and 2 more."
-				int num = Math.Min(4, item.Count);
-				int num2 = 0;
-				foreach (T item3 in item) {
-					if (num2 >= num) {
+				int listLimit = Math.Min(4, exactMatches.Count);
+				int listedCount = 0;
+				foreach (T match in exactMatches) {
+					if (listedCount >= listLimit) {
 						break;
 					}
-					text += item3.Cheat_GetNameEnglish();
+					message += match.Cheat_GetNameEnglish();
 					// The separator is based on the total count, not the display limit, so a
 					// truncated list ends with ", " before "and N more."
-					if (num2 < item.Count - 1) {
-						text += ", ";
+					if (listedCount < exactMatches.Count - 1) {
+						message += ", ";
 					}
-					num2++;
+					listedCount++;
 				}
-				if (num < item.Count) {
-					text += $"and {item.Count - num} more.";
+				if (listLimit < exactMatches.Count) {
+					message += $"and {exactMatches.Count - listLimit} more.";
 				}
 			}
-			LogError(text);
+			LogError(message);
 		}
 		return false;
 	}
 
 	private static bool TrySearchForGameData<T>(string searchString, List<T> gameDataFound, bool logError, string gameDataTypeDesc, Func<T, bool> filterFn = null) where T : GameData, ICheatSearchable {
 		gameDataFound.Clear();
-		using UsingGenericPoolObject<HashSet<T>> usingGenericPoolObject = GenericPools.GetHashSet<T>(out var item);
-		using UsingGenericPoolObject<HashSet<T>> usingGenericPoolObject2 = GenericPools.GetHashSet<T>(out var item2);
-		SearchForGameDataImpl(searchString, item, item2, logError, gameDataTypeDesc, filterFn);
-		if (item.Count > 0) {
+		using UsingGenericPoolObject<HashSet<T>> exactMatchesPool = GenericPools.GetHashSet<T>(out var exactMatches);
+		using UsingGenericPoolObject<HashSet<T>> partialMatchesPool = GenericPools.GetHashSet<T>(out var partialMatches);
+		SearchForGameDataImpl(searchString, exactMatches, partialMatches, logError, gameDataTypeDesc, filterFn);
+		if (exactMatches.Count > 0) {
 			// The capacity is set before AddRange to avoid regrowing the list. This assumes the
 			// list was cleared above, because Capacity cannot go below Count.
-			gameDataFound.Capacity = item.Count;
-			gameDataFound.AddRange(item);
+			gameDataFound.Capacity = exactMatches.Count;
+			gameDataFound.AddRange(exactMatches);
 			return true;
 		}
-		if (item2.Count > 0) {
-			gameDataFound.Capacity = item2.Count;
-			gameDataFound.AddRange(item2);
+		if (partialMatches.Count > 0) {
+			gameDataFound.Capacity = partialMatches.Count;
+			gameDataFound.AddRange(partialMatches);
 			return true;
 		}
 		if (logError) {

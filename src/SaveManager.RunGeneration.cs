@@ -135,21 +135,21 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 		{
 			foreach (StoryEventState activeStoryEventState in ActiveSaveData.GetActiveStoryEventStates(distance))
 			{
-				List<StoryEventData> list = new List<StoryEventData>();
-				list.Add(activeStoryEventState.StoryEventData);
+				List<StoryEventData> storyEvents = new List<StoryEventData>();
+				storyEvents.Add(activeStoryEventState.StoryEventData);
 				foreach (FollowupEventData followupEvent in activeStoryEventState.StoryEventData.FollowupEvents)
 				{
-					list.Add(followupEvent.StoryEventData);
+					storyEvents.Add(followupEvent.StoryEventData);
 				}
-				foreach (StoryEventData storyEvent in list)
+				foreach (StoryEventData storyEvent in storyEvents)
 				{
-					int num2 = 0;
+					int rewardIndex = 0;
 					foreach (RewardData possibleReward in storyEvent.GetPossibleRewards())
 					{
 						// Story event rewards use location (0, 0, n) whatever the distance, so
 						// they are keyed only by their event and their position.
-						possibleReward.PregenerateRelicRewards(storyEvent, new RewardState.Location(0, 0, num2), this);
-						num2++;
+						possibleReward.PregenerateRelicRewards(storyEvent, new RewardState.Location(0, 0, rewardIndex), this);
+						rewardIndex++;
 					}
 				}
 			}
@@ -196,14 +196,14 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
 	private void GenerateNodeRewardsAtDistance(int distance, int branch, bool isEndlessRun, bool hasAlliedChampion)
 	{
-		List<RewardNodeData> list = GetRunState().RewardsAtDistance(distance, branch);
-		for (int i = 0; i < list.Count; i++)
+		List<RewardNodeData> rewardNodes = GetRunState().RewardsAtDistance(distance, branch);
+		for (int i = 0; i < rewardNodes.Count; i++)
 		{
-			RewardNodeData rewardNodeData = list[i];
+			RewardNodeData rewardNodeData = rewardNodes[i];
 			if (!(rewardNodeData == null))
 			{
-				List<GrantableRewardData> list2 = rewardNodeData.GetGrantableRewards(this, isEndlessRun, hasAlliedChampion);
-				foreach (GrantableRewardData item in list2)
+				List<GrantableRewardData> grantableRewards = rewardNodeData.GetGrantableRewards(this, isEndlessRun, hasAlliedChampion);
+				foreach (GrantableRewardData item in grantableRewards)
 				{
 					ActivateRewardForIndex(item, distance, i, branch);
 				}
@@ -275,66 +275,66 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 		StoryEventPoolData requiredStartingEventPool = GetRunData().GetRequiredStartingEventPool();
 		if (requiredStartingEventPool != null)
 		{
-			foreach (StoryEventData item in requiredStartingEventPool.SetUnclaimedStoryEvents(this))
+			foreach (StoryEventData storyEvent in requiredStartingEventPool.SetUnclaimedStoryEvents(this))
 			{
 				// The roll passes when it does not exceed the event's PriorityTicketCount. A count
 				// of 30 therefore passes on rolls 0 to 30. The roll is made even for invalid
 				// events, which still advances the StoryEvents random stream.
-				bool flag = RandomManager.Range(0, 100, RngId.StoryEvents) <= item.PriorityTicketCount;
-				if (IsStoryEventValid(item) && flag)
+				bool passedRoll = RandomManager.Range(0, 100, RngId.StoryEvents) <= storyEvent.PriorityTicketCount;
+				if (IsStoryEventValid(storyEvent) && passedRoll)
 				{
-					QueueFollowupEvents(item);
+					QueueFollowupEvents(storyEvent);
 				}
 			}
 		}
 		// Only valid events that pass their roll count against the starting-event limit. Events
 		// that fail are skipped without using up the limit.
-		int num = GetRunData().GetMaxStartingEventCount();
+		int eventsLeft = GetRunData().GetMaxStartingEventCount();
 		StoryEventPoolData startingEventPoolData = GetRunData().GetStartingEventPoolData();
 		if (startingEventPoolData == null)
 		{
 			return;
 		}
-		List<StoryEventData> list = startingEventPoolData.SetUnclaimedStoryEvents(this);
+		List<StoryEventData> storyEvents = startingEventPoolData.SetUnclaimedStoryEvents(this);
 		// Shuffling first means that, when the limit is hit, the events kept depend on the seeded
 		// StoryEvents stream and not on the pool's order.
-		ListExtensions.Shuffle(list, RngId.StoryEvents);
-		foreach (StoryEventData item2 in list)
+		ListExtensions.Shuffle(storyEvents, RngId.StoryEvents);
+		foreach (StoryEventData storyEvent in storyEvents)
 		{
-			if (num <= 0)
+			if (eventsLeft <= 0)
 			{
 				break;
 			}
-			bool flag2 = RandomManager.Range(0, 100, RngId.StoryEvents) <= item2.PriorityTicketCount;
-			if (IsStoryEventValid(item2) && flag2)
+			bool passedRoll = RandomManager.Range(0, 100, RngId.StoryEvents) <= storyEvent.PriorityTicketCount;
+			if (IsStoryEventValid(storyEvent) && passedRoll)
 			{
-				QueueFollowupEvents(item2);
-				num--;
+				QueueFollowupEvents(storyEvent);
+				eventsLeft--;
 			}
 		}
 	}
 
 	private void GenerateStoryEventsAtDistance(int distance, int branch)
 	{
-		List<StoryEventPoolData> list = GetRunState().EventsAtDistance(distance, branch);
-		for (int i = 0; i < list.Count; i++)
+		List<StoryEventPoolData> eventPools = GetRunState().EventsAtDistance(distance, branch);
+		for (int i = 0; i < eventPools.Count; i++)
 		{
-			List<StoryEventData> list2 = list[i].SetUnclaimedStoryEvents(this);
+			List<StoryEventData> storyEvents = eventPools[i].SetUnclaimedStoryEvents(this);
 			LotteryBucket<StoryEventData> lotteryBucket = new LotteryBucket<StoryEventData>(RngId.StoryEvents);
-			bool flag = false;
-			int num = 20;
+			bool eventChosen = false;
+			int maxAttempts = 20;
 			// Passing the attempt number j to the validity check relaxes the runs-started
 			// requirement by one on each later attempt. This lets events that need more runs
 			// become valid on retries.
-			for (int j = 0; !flag && j < num; j++)
+			for (int j = 0; !eventChosen && j < maxAttempts; j++)
 			{
-				foreach (StoryEventData item in list2)
+				foreach (StoryEventData storyEvent in storyEvents)
 				{
-					lotteryBucket.AddTickets(item, item.PriorityTicketCount);
+					lotteryBucket.AddTickets(storyEvent, storyEvent.PriorityTicketCount);
 				}
 				// An empty pool means no event can ever be chosen, so the method logs an error and
 				// stops.
-				if (list2.Count <= 0)
+				if (storyEvents.Count <= 0)
 				{
 					Log.Error(LogGroups.Save, $"Failed to find viable story event for distance {distance} branch {branch}");
 					return;
@@ -354,11 +354,11 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 					// as its index.
 					storyEventState.SetActiveIndex(distance, branch, i);
 					ActiveSaveData.AddStoryEvent(storyEventState);
-					flag = true;
+					eventChosen = true;
 					break;
 				}
 			}
-			if (!flag)
+			if (!eventChosen)
 			{
 				Log.Error(LogGroups.Save, $"Failed to find viable story event for distance {distance} branch {branch}");
 			}
@@ -496,7 +496,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 	{
 		// Rewards from excluded goods seed the exclusion list. Every good generated below is
 		// appended to it, so goods do not repeat across merchants in one call.
-		List<GrantableRewardData> list = new List<GrantableRewardData>(excludedStates?.Count ?? 0);
+		List<GrantableRewardData> excludedRewards = new List<GrantableRewardData>(excludedStates?.Count ?? 0);
 		if (excludedStates != null)
 		{
 			foreach (MerchantGoodState excludedState in excludedStates)
@@ -504,15 +504,15 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 				GrantableRewardData rewardData = excludedState.RewardData;
 				if (!(rewardData == null))
 				{
-					list.Add(rewardData);
+					excludedRewards.Add(rewardData);
 				}
 			}
 		}
-		List<MerchantData> list2 = GetRunState().MerchantsAtDistance(distance, branch, index);
-		for (int i = 0; i < list2.Count; i++)
+		List<MerchantData> merchants = GetRunState().MerchantsAtDistance(distance, branch, index);
+		for (int i = 0; i < merchants.Count; i++)
 		{
-			MerchantData merchantData = list2[i];
-			List<GrantableRewardData> list3 = new List<GrantableRewardData>();
+			MerchantData merchantData = merchants[i];
+			List<GrantableRewardData> grantableRewards = new List<GrantableRewardData>();
 			for (int j = 0; j < merchantData.GetNumRewards(); j++)
 			{
 				MerchantRewardData reward = merchantData.GetReward(j);
@@ -522,7 +522,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 				{
 					continue;
 				}
-				AddGrantableRewards(distance, branch, index, generateServices, fromReroll, reward, list3, merchantData, j, list, i);
+				AddGrantableRewards(distance, branch, index, generateServices, fromReroll, reward, grantableRewards, merchantData, j, excludedRewards, i);
 			}
 			using UsingGenericPoolObject<List<IMerchantAddGoodsRelicEffect>> usingGenericPoolObject = GenericPools.GetList<IMerchantAddGoodsRelicEffect>(out var relicEffects);
 			foreach (IMerchantAddGoodsRelicEffect relicEffect in relicManager.GetRelicEffects(relicEffects))
@@ -534,7 +534,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 				List<GrantableRewardData> grantableRewardDatas = new List<GrantableRewardData>();
 				// Goods added by relic effects use the index just past the merchant's regular
 				// rewards. This keeps their pregenerated IDs apart from those rewards.
-				AddGrantableRewards(distance, branch, index, generateServices, fromReroll, merchantReward, grantableRewardDatas, merchantData, merchantData.GetNumRewards(), list, i);
+				AddGrantableRewards(distance, branch, index, generateServices, fromReroll, merchantReward, grantableRewardDatas, merchantData, merchantData.GetNumRewards(), excludedRewards, i);
 			}
 		}
 	}

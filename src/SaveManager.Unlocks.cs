@@ -365,17 +365,17 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         ClassData.ClanEra maxClassEra = ((!metagameSaveData.IsFeatureUnlocked(MetagameSaveData.UnlockedFeature.Crew))
             ? ClassData.ClanEra.Young
             : ClassData.ClanEra.All);
-        int num = GetBalanceData().GetNumClasses(maxClassEra, true);
+        int numClasses = GetBalanceData().GetNumClasses(maxClassEra, true);
         // Each target counts ordered main/sub pairs of two different classes, doubled. For
         // example, 5 classes gives 5 * 2 * 4 = 40. If the Crew feature is unlocked, the class
         // count grows, so this must be refreshed after that unlock.
-        int num2 = num * 2 * (num - 1);
-        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassCombos] = num2;
-        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassCombosAtMaxCovenant] = num2;
+        int classComboTarget = numClasses * 2 * (numClasses - 1);
+        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassCombos] = classComboTarget;
+        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassCombosAtMaxCovenant] = classComboTarget;
         this.trackedValueTargets[MetagameSaveData.TrackedValue.DefeatTfbWithAllClassCombosAtMaxCovenant] =
-            num2;
-        this.trackedValueTargets[MetagameSaveData.TrackedValue.AllClassesAtMaxLevel] = num;
-        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassesAtMaxCovenant] = num;
+            classComboTarget;
+        this.trackedValueTargets[MetagameSaveData.TrackedValue.AllClassesAtMaxLevel] = numClasses;
+        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassesAtMaxCovenant] = numClasses;
     }
 
     public bool IsUnlockCriteriaMet(UnlockCriteria unlockCriteria, bool noneValue = true)
