@@ -75,63 +75,63 @@ public class AutoScrollRectToSelection : MonoBehaviour
         }
         // Forces layout first so the corners below reflect this frame's positions.
         Canvas.ForceUpdateCanvases();
-        Vector3[] array = new Vector3[4];
-        target.GetWorldCorners(array);
-        Vector3[] array2 = new Vector3[4];
-        viewport.GetWorldCorners(array2);
+        Vector3[] targetCorners = new Vector3[4];
+        target.GetWorldCorners(targetCorners);
+        Vector3[] viewportCorners = new Vector3[4];
+        viewport.GetWorldCorners(viewportCorners);
         // Corners 0 and 2 are bottom-left and top-right; all are brought into viewport space so
         // they compare directly.
-        Vector2 vector = viewport.InverseTransformPoint(array[0]);
-        Vector2 vector2 = viewport.InverseTransformPoint(array[2]);
-        Vector2 vector3 = viewport.InverseTransformPoint(array2[0]);
-        Vector2 vector4 = viewport.InverseTransformPoint(array2[2]);
-        Vector2 zero = Vector2.zero;
+        Vector2 targetMin = viewport.InverseTransformPoint(targetCorners[0]);
+        Vector2 targetMax = viewport.InverseTransformPoint(targetCorners[2]);
+        Vector2 viewportMin = viewport.InverseTransformPoint(viewportCorners[0]);
+        Vector2 viewportMax = viewport.InverseTransformPoint(viewportCorners[2]);
+        Vector2 offset = Vector2.zero;
         if (scrollRect.horizontal)
         {
-            float x = vector.x;
-            float x2 = vector2.x;
-            float x3 = vector3.x;
-            float x4 = vector4.x;
+            float targetMinX = targetMin.x;
+            float targetMaxX = targetMax.x;
+            float viewportMinX = viewportMin.x;
+            float viewportMaxX = viewportMax.x;
             // Only the nearer edge is corrected. E.g. target bottom -120, viewport bottom -100,
             // padding 10 gives offset -30.
-            if (x < x3 + padding)
+            if (targetMinX < viewportMinX + padding)
             {
-                zero.x = x - (x3 + padding);
+                offset.x = targetMinX - (viewportMinX + padding);
             }
-            else if (x2 > x4 - padding)
+            else if (targetMaxX > viewportMaxX - padding)
             {
-                zero.x = x2 - (x4 - padding);
+                offset.x = targetMaxX - (viewportMaxX - padding);
             }
         }
         if (scrollRect.vertical)
         {
-            float y = vector.y;
-            float y2 = vector2.y;
-            float y3 = vector3.y;
-            float y4 = vector4.y;
-            if (y < y3 + padding)
+            float targetMinY = targetMin.y;
+            float targetMaxY = targetMax.y;
+            float viewportMinY = viewportMin.y;
+            float viewportMaxY = viewportMax.y;
+            if (targetMinY < viewportMinY + padding)
             {
-                zero.y = y - (y3 + padding);
+                offset.y = targetMinY - (viewportMinY + padding);
             }
-            else if (y2 > y4 - padding)
+            else if (targetMaxY > viewportMaxY - padding)
             {
-                zero.y = y2 - (y4 - padding);
+                offset.y = targetMaxY - (viewportMaxY - padding);
             }
         }
-        if (zero != Vector2.zero)
+        if (offset != Vector2.zero)
         {
             // The offset is converted from viewport space to content space, so scaled hierarchies
             // scroll by the right amount.
-            Vector2 vector5 = content.InverseTransformVector(viewport.TransformVector(zero));
-            Vector2 a = content.anchoredPosition - vector5;
+            Vector2 contentOffset = content.InverseTransformVector(viewport.TransformVector(offset));
+            Vector2 targetPosition = content.anchoredPosition - contentOffset;
             if (smoothScroll)
             {
-                targetScrollPosition = a;
+                targetScrollPosition = targetPosition;
                 needsScroll = true;
             }
             else
             {
-                content.anchoredPosition = a;
+                content.anchoredPosition = targetPosition;
             }
         }
     }

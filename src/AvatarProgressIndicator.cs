@@ -109,11 +109,11 @@ public class AvatarProgressIndicator : MonoBehaviour, IDataView<AvatarProgressIn
 		if ((bool)tooltipProviderComponent && data.playerFriendlyName != null)
 		{
 			TooltipDesigner.TooltipDesignType tooltipDesignType = TooltipDesigner.TooltipDesignType.DefaultWide;
-			string text = (data.isAboveMaxLevel ? LocalizationExtensions.Localize(tooltipMaxLevelKey) : LocalizationUtil.LocalizeWithNumber(tooltipLevelFormatKey, data.level));
+			string tooltipBody = (data.isAboveMaxLevel ? LocalizationExtensions.Localize(tooltipMaxLevelKey) : LocalizationUtil.LocalizeWithNumber(tooltipLevelFormatKey, data.level));
 			// nobr keeps the player name on one line in the tooltip title.
-			string text2 = "<nobr>" + data.playerFriendlyName + "</nobr>";
+			string tooltipTitle = "<nobr>" + data.playerFriendlyName + "</nobr>";
 			TooltipProviderComponent component = GameObjectUtil.OrNull(tooltipProviderComponent);
-			component?.SetTooltipLocalized(text2, text, tooltipDesignType);
+			component?.SetTooltipLocalized(tooltipTitle, tooltipBody, tooltipDesignType);
 		}
 	}
 

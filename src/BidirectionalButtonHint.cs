@@ -127,8 +127,8 @@ public class BidirectionalButtonHint : MonoBehaviour, IClient
         {
             showingIndividualHints |= individualDownHint.SetActive(!mappingsMatch && downEnabled);
         }
-        bool flag2 = showingSharedHint || showingIndividualHints;
-        GameObjectUtil.OrNull(contentRoot)?.SetActive(flag2);
+        bool anyHintShown = showingSharedHint || showingIndividualHints;
+        GameObjectUtil.OrNull(contentRoot)?.SetActive(anyHintShown);
         if ((bool)upArrow)
         {
             // Arrows only matter on the shared hint, to tell which directions it covers.
@@ -139,7 +139,7 @@ public class BidirectionalButtonHint : MonoBehaviour, IClient
             downArrow.enabled = showingSharedHint && downEnabled;
         }
         // Returns whether anything is visible, so callers can react to a fully hidden hint.
-        return flag2;
+        return anyHintShown;
     }
 
     public void NewProviderAvailable(IProvider newProvider)

@@ -209,11 +209,11 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 					CharacterState.SpawnPointAscensionData value = keyValuePair.Value;
 					SpawnPoint spawnPoint = value.oldSpawnPoint;
 					SpawnPoint spawnPoint2 = value.newSpawnPoint;
-					int num = GameObjectUtil.OrNull<RoomState>(spawnPoint.GetRoomOwner())?.GetRoomIndex() ?? -1;
-					int num2 = GameObjectUtil.OrNull<RoomState>(spawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
+					int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(spawnPoint.GetRoomOwner())?.GetRoomIndex() ?? -1;
+					int newRoomIndex = GameObjectUtil.OrNull<RoomState>(spawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
 					// Signed floor change for display, e.g. room 1 to room 3 gives 2; a missing
 					// room counts as -1.
-					int previewBumpAmount = num2 - num;
+					int previewBumpAmount = newRoomIndex - oldRoomIndex;
 					bumpedCharacter.SetPreviewBumpAmount(previewBumpAmount);
 					if (!bumpedCharacter.IsOuterTrainBoss())
 					{
@@ -226,7 +226,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 							if (!key.IsOuterTrainBoss())
 							{
 								yield return heroManager.ShiftCharacterTrigger(key);
-								yield return combatManager.SentryCharacterTrigger(key, num, true);
+								yield return combatManager.SentryCharacterTrigger(key, oldRoomIndex, true);
 							}
 						}
 						aliveUnits.Clear();
@@ -239,7 +239,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 							if (!key.IsOuterTrainBoss())
 							{
 								yield return heroManager.ShiftCharacterTrigger(key);
-								yield return combatManager.SentryCharacterTrigger(key, num2, true);
+								yield return combatManager.SentryCharacterTrigger(key, newRoomIndex, true);
 							}
 						}
 						yield return bumpedCharacter.UpdateMoonPhaseUnderstanding();
@@ -284,18 +284,18 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 						CharacterState.SpawnPointAscensionData value3 = keyValuePair3.Value;
 						SpawnPoint oldSpawnPoint2 = value3.oldSpawnPoint;
 						SpawnPoint newSpawnPoint2 = value3.newSpawnPoint;
-						int num = GameObjectUtil.OrNull<RoomState>(oldSpawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
-						int num3 = GameObjectUtil.OrNull<RoomState>(newSpawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
+						int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(oldSpawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
+						int newRoomIndex = GameObjectUtil.OrNull<RoomState>(newSpawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
 						bumpedCharacter.ChatterClearedSignal.Dispatch(true);
 						if (bumpedCharacter.HasStatusEffect("relentless"))
 						{
-							yield return roomManager.GetRoomUI().SetSelectedRoom(num3, false);
+							yield return roomManager.GetRoomUI().SetSelectedRoom(newRoomIndex, false);
 						}
 						if (!bumpedCharacter.IsOuterTrainBoss())
 						{
 							// previewIndex counts only units that actually animate, so each one
 							// gets its own order slot in the move.
-							bumpedCharacter.MoveUpDownTrain(newSpawnPoint2, previewIndex, num, null, true);
+							bumpedCharacter.MoveUpDownTrain(newSpawnPoint2, previewIndex, oldRoomIndex, null, true);
 							previewIndex++;
 						}
 						bumpedCharacter = null;
@@ -340,15 +340,15 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 						SpawnPoint spawnPoint4 = value4.newSpawnPoint;
 						RoomState roomState = ((spawnPoint3 != null) ? spawnPoint3.GetRoomOwner() : null);
 						RoomState roomState2 = ((spawnPoint4 != null) ? spawnPoint4.GetRoomOwner() : null);
-						int num5 = GameObjectUtil.OrNull<RoomState>(roomState)?.GetRoomIndex() ?? -1;
-						int num6 = GameObjectUtil.OrNull<RoomState>(roomState2)?.GetRoomIndex() ?? -1;
+						int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(roomState)?.GetRoomIndex() ?? -1;
+						int newRoomIndex = GameObjectUtil.OrNull<RoomState>(roomState2)?.GetRoomIndex() ?? -1;
 						if (bumpedCharacter.HasStatusEffect("relentless"))
 						{
 							yield return bumpedCharacter.DoAttackAnimation(coreGameManagers.GetAllGameData().GetBalanceData().GetAnimationTimingData(), true);
 							// A relentless unit destroys each room it passed on the way up, from
 							// its old room up to but not including the new one; a downward move
 							// destroys nothing since the range is empty.
-							for (int i = num5; i < num6; i++)
+							for (int i = oldRoomIndex; i < newRoomIndex; i++)
 							{
 								yield return roomManager.GetRoom(i).DestroyRoom();
 							}
@@ -379,7 +379,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 								if (!key.IsOuterTrainBoss())
 								{
 									yield return heroManager.ShiftCharacterTrigger(key);
-									yield return combatManager.SentryCharacterTrigger(key, num5, true);
+									yield return combatManager.SentryCharacterTrigger(key, oldRoomIndex, true);
 								}
 							}
 							aliveUnits.Clear();
@@ -392,7 +392,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 								if (!key.IsOuterTrainBoss())
 								{
 									yield return heroManager.ShiftCharacterTrigger(key);
-									yield return combatManager.SentryCharacterTrigger(key, num6, true);
+									yield return combatManager.SentryCharacterTrigger(key, newRoomIndex, true);
 								}
 							}
 							yield return bumpedCharacter.UpdateMoonPhaseUnderstanding();
@@ -434,35 +434,35 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 		}
 		int roomIndex = roomState.GetRoomIndex();
 		bumpError = CardEffectBump.BumpError.None;
-		int num = roomManager.GetNumRooms() - 1;
+		int topRoomIndex = roomManager.GetNumRooms() - 1;
 		// Clamp to ±(rooms-1) so the step loop below can never walk further than the train is
 		// long; e.g. with 4 rooms an amount of 10 becomes 3 and -10 becomes -3.
-		bumpAmount = Mathf.Clamp(bumpAmount, -num, num);
+		bumpAmount = Mathf.Clamp(bumpAmount, -topRoomIndex, topRoomIndex);
 		CardEffectBump.BumpDirection bumpDirection = CardEffectBump.GetBumpDirection(bumpAmount);
-		bool flag = false;
+		bool looped = false;
 		// A looping unit pushed up onto or past the top index is instead sent down by its own room
 		// index, which aims it at room 0; e.g. room 1 bumped up 2 with top index 3 becomes a move
 		// of 1 down. Relentless units never loop.
-		if (target.GetLoopsBetweenTrainFloors() && !target.HasStatusEffect("relentless") && bumpDirection == CardEffectBump.BumpDirection.Up && roomIndex + bumpAmount >= num)
+		if (target.GetLoopsBetweenTrainFloors() && !target.HasStatusEffect("relentless") && bumpDirection == CardEffectBump.BumpDirection.Up && roomIndex + bumpAmount >= topRoomIndex)
 		{
 			bumpDirection = CardEffectBump.BumpDirection.Down;
 			bumpAmount = roomIndex;
-			flag = true;
+			looped = true;
 		}
 		// Rooms are checked one step at a time, and spawnPointWithCharacter keeps the last room
 		// that accepted the unit, so a blocked step stops the move short instead of skipping
 		// ahead.
 		for (int i = 1; i <= Mathf.Abs(bumpAmount); i++)
 		{
-			int num2 = Mathf.Clamp(roomIndex + i * (int)bumpDirection, 0, num);
-			RoomState room = roomManager.GetRoom(num2);
+			int stepRoomIndex = Mathf.Clamp(roomIndex + i * (int)bumpDirection, 0, topRoomIndex);
+			RoomState room = roomManager.GetRoom(stepRoomIndex);
 			if (!room.IsRoomEnabled())
 			{
 				// When teleporting, disabled rooms short of the goal room are passed over; only
 				// the goal room itself being disabled stops the move.
 				if (teleportGoalSpawnPoint != null)
 				{
-					if (GameObjectUtil.OrNull<RoomState>(teleportGoalSpawnPoint.GetRoomOwner())?.GetRoomIndex() != num2)
+					if (GameObjectUtil.OrNull<RoomState>(teleportGoalSpawnPoint.GetRoomOwner())?.GetRoomIndex() != stepRoomIndex)
 					{
 						continue;
 					}
@@ -507,7 +507,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 					// room; rooms in between are passed over without claiming a point.
 					if (teleportGoalSpawnPoint != null)
 					{
-						if (GameObjectUtil.OrNull<RoomState>(teleportGoalSpawnPoint.GetRoomOwner())?.GetRoomIndex() != num2)
+						if (GameObjectUtil.OrNull<RoomState>(teleportGoalSpawnPoint.GetRoomOwner())?.GetRoomIndex() != stepRoomIndex)
 						{
 							continue;
 						}
@@ -524,27 +524,27 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 			// each step overwrites it.
 			spawnPointWithCharacter = spawnPoint;
 		}
-		int? num3;
+		int? foundRoomIndex;
 		if (spawnPointWithCharacter == null)
 		{
-			num3 = default(int?);
+			foundRoomIndex = default(int?);
 		}
 		else
 		{
-			num3 = GameObjectUtil.OrNull<RoomState>(spawnPointWithCharacter.GetRoomOwner())?.GetRoomIndex();
+			foundRoomIndex = GameObjectUtil.OrNull<RoomState>(spawnPointWithCharacter.GetRoomOwner())?.GetRoomIndex();
 		}
-		int? num4 = num3;
-		int num5 = roomIndex;
+		int? landingRoomIndex = foundRoomIndex;
+		int startRoomIndex = roomIndex;
 		// If no step accepted the unit, the result is still its starting point, whose room equals
 		// roomIndex, so this reports SameRoom and overwrites any earlier error from the loop.
-		if (num4.GetValueOrDefault(num5) == num5)
+		if (landingRoomIndex.GetValueOrDefault(startRoomIndex) == startRoomIndex)
 		{
 			bumpError = CardEffectBump.BumpError.SameRoom;
 			return null;
 		}
 		// The loop trigger is queued only when the looped move actually succeeded and the unit is
 		// still alive.
-		if (flag && bumpError == CardEffectBump.BumpError.None && target != null && target.IsAlive)
+		if (looped && bumpError == CardEffectBump.BumpError.None && target != null && target.IsAlive)
 		{
 			coreGameManagers.GetCombatManager().QueueTrigger(target, CharacterTriggerData.Trigger.OnTrainRoomLoop, null, true, true, null, 1, null);
 		}

@@ -47,18 +47,18 @@ public sealed class CardEffectTransferAllStatusEffects : CardEffectAddStatusEffe
             sourceRelicState = cardEffectParams.sourceRelic,
             sourceCardState = cardEffectParams.playedCard
         };
-        int num = 0;
+        int totalStacks = 0;
         // Units of both teams lose the status, whether or not they are targets.
         foreach (CharacterState characterState in this.charsInTargetRoom)
         {
             int statusEffectStacks = characterState.GetStatusEffectStacks(statusStack.statusId);
-            num += statusEffectStacks;
+            totalStacks += statusEffectStacks;
             characterState.RemoveStatusEffect(statusStack.statusId, statusEffectStacks, removeStatusEffectParams, true);
         }
         // Even share per target; the remainder goes only to the target at index 0. For example, 7
         // stacks among 3 targets gives 2, 2 and 3.
-        int num2 = Mathf.FloorToInt(num / (float)cardEffectParams.targets.Count);
-        int num3 = num % cardEffectParams.targets.Count;
+        int stacksPerTarget = Mathf.FloorToInt(totalStacks / (float)cardEffectParams.targets.Count);
+        int remainder = totalStacks % cardEffectParams.targets.Count;
         for (int i = cardEffectParams.targets.Count - 1; i >= 0; i--)
         {
             CharacterState characterState2 = cardEffectParams.targets[i];
@@ -68,7 +68,7 @@ public sealed class CardEffectTransferAllStatusEffects : CardEffectAddStatusEffe
                 sourceIsHero = (cardEffectState.GetSourceTeamType() == Team.Type.Heroes),
                 fromEffectType = typeof(CardEffectTransferAllStatusEffects)
             };
-            int count = (i == 0) ? (num2 + num3) : num2;
+            int count = (i == 0) ? (stacksPerTarget + remainder) : stacksPerTarget;
             // Stack modifiers are turned off so the total put back matches the total removed.
             characterState2.AddStatusEffect(statusStack.statusId, count, addStatusEffectParams, null, false, false, true, false, false);
         }

@@ -27,19 +27,19 @@ public class CardStatsEntry
 	{
 		// Keys are copied into pooled lists because assigning through the indexer while
 		// enumerating the dictionary's own key collection would invalidate the enumerator.
-		using (GenericPools.GetList<CardStatistics.EntryDuration>(out List<CardStatistics.EntryDuration> list, this.entryValues.Keys))
+		using (GenericPools.GetList<CardStatistics.EntryDuration>(out List<CardStatistics.EntryDuration> durations, this.entryValues.Keys))
 		{
-			using (GenericPools.GetList<CardStatistics.TrackedValueType>(out List<CardStatistics.TrackedValueType> list2, null))
+			using (GenericPools.GetList<CardStatistics.TrackedValueType>(out List<CardStatistics.TrackedValueType> valueTypes, null))
 			{
-				foreach (CardStatistics.EntryDuration key in list)
+				foreach (CardStatistics.EntryDuration duration in durations)
 				{
 					// Reset zeroes existing counters but keeps their keys, unlike the Update
 					// methods, which clear entries.
-					list2.Clear();
-					list2.AddRange(this.entryValues[key].Keys);
-					foreach (CardStatistics.TrackedValueType key2 in list2)
+					valueTypes.Clear();
+					valueTypes.AddRange(this.entryValues[duration].Keys);
+					foreach (CardStatistics.TrackedValueType valueType in valueTypes)
 					{
-						this.entryValues[key][key2] = 0;
+						this.entryValues[duration][valueType] = 0;
 					}
 				}
 			}

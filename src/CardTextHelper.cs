@@ -35,28 +35,28 @@ public static class CardTextHelper
 
 	public static void SetStatusEffectsUpgradeText(CardState cardState, StringBuilder stringBuilder, StatusEffectStackData status, bool areTempModifiers, bool useUpgradeHighlightTextTags)
 	{
-		bool flag = true;
-		bool flag2 = false;
+		bool showStackCount = true;
+		bool isHidden = false;
 		// Without a StatusEffectManager the stack count is shown and the effect is treated as
 		// visible.
 		if (StatusEffectManager.Instance != null)
 		{
 			StatusEffectData statusEffectDataById = StatusEffectManager.Instance.GetStatusEffectDataById(status.statusId, true);
-			flag = (statusEffectDataById != null && statusEffectDataById.ShowStackCount());
-			flag2 = (statusEffectDataById != null && statusEffectDataById.IsHidden());
+			showStackCount = (statusEffectDataById != null && statusEffectDataById.ShowStackCount());
+			isHidden = (statusEffectDataById != null && statusEffectDataById.IsHidden());
 		}
-		if (flag2)
+		if (isHidden)
 		{
 			return;
 		}
-		int num = status.count;
+		int stackCount = status.count;
 		RelicManager relicManager = GameObjectUtil.OrNull<AllGameManagers>(AllGameManagers.Instance)?.GetRelicManager();
 		if (relicManager != null)
 		{
-			num = relicManager.GetStatusEffectStacksModifiedByRelics(status, null, null, true, false);
+			stackCount = relicManager.GetStatusEffectStacksModifiedByRelics(status, null, null, true, false);
 			// A relic change to the stack count forces temporary highlight tags, whatever the
 			// caller passed.
-			if (num != status.count)
+			if (stackCount != status.count)
 			{
 				areTempModifiers = true;
 				useUpgradeHighlightTextTags = true;
@@ -67,7 +67,7 @@ public static class CardTextHelper
 			areTempModifiers = true;
 			useUpgradeHighlightTextTags = true;
 		}
-		string traitOrAbilityText = CardTextHelper.FormatTextAsUpgrade(StatusEffectManager.GetLocalizedName(status.statusId, num, true, flag, true), areTempModifiers, useUpgradeHighlightTextTags);
+		string traitOrAbilityText = CardTextHelper.FormatTextAsUpgrade(StatusEffectManager.GetLocalizedName(status.statusId, stackCount, true, showStackCount, true), areTempModifiers, useUpgradeHighlightTextTags);
 		CardTextHelper.AppendCardTraitOrAbility(stringBuilder, traitOrAbilityText);
 	}
 
@@ -77,28 +77,28 @@ public static class CardTextHelper
 	/// </summary>
 	public static void SetUnupgradedStatusEffectText(CardState cardState, StringBuilder stringBuilder, StatusEffectStackData statusEffectStackData, out bool didAddText, bool dualityAlreadyApplied = true)
 	{
-		bool flag = true;
-		bool flag2 = false;
+		bool showStackCount = true;
+		bool isHidden = false;
 		didAddText = false;
 		if (StatusEffectManager.Instance != null)
 		{
 			StatusEffectData statusEffectDataById = StatusEffectManager.Instance.GetStatusEffectDataById(statusEffectStackData.statusId, true);
-			flag = (statusEffectDataById != null && statusEffectDataById.ShowStackCount());
-			flag2 = (statusEffectDataById != null && statusEffectDataById.IsHidden());
+			showStackCount = (statusEffectDataById != null && statusEffectDataById.ShowStackCount());
+			isHidden = (statusEffectDataById != null && statusEffectDataById.IsHidden());
 		}
-		if (flag2)
+		if (isHidden)
 		{
 			return;
 		}
-		int num = statusEffectStackData.count;
-		bool flag3 = false;
+		int stackCount = statusEffectStackData.count;
+		bool valueChanged = false;
 		RelicManager relicManager = GameObjectUtil.OrNull<AllGameManagers>(AllGameManagers.Instance)?.GetRelicManager();
 		if (relicManager != null)
 		{
-			num = relicManager.GetStatusEffectStacksModifiedByRelics(statusEffectStackData, null, null, true, false);
-			if (num != statusEffectStackData.count)
+			stackCount = relicManager.GetStatusEffectStacksModifiedByRelics(statusEffectStackData, null, null, true, false);
+			if (stackCount != statusEffectStackData.count)
 			{
-				flag3 = true;
+				valueChanged = true;
 			}
 		}
 		if (cardState.HasDualityStatusEffect() && StatusEffectDualityState.IsStatusEffectedByDuality(statusEffectStackData.statusId, null))
@@ -107,20 +107,20 @@ public static class CardTextHelper
 			// stacks shown as 6.
 			if (!dualityAlreadyApplied)
 			{
-				num *= 2;
+				stackCount *= 2;
 			}
-			flag3 = true;
+			valueChanged = true;
 		}
 		// A changed value with a hidden stack count is appended without highlight, since no number
 		// appears to mark.
-		if (flag3 && flag)
+		if (valueChanged && showStackCount)
 		{
-			string traitOrAbilityText = CardTextHelper.FormatTextAsUpgrade(StatusEffectManager.GetLocalizedName(statusEffectStackData.statusId, num, true, flag, true), true, true);
+			string traitOrAbilityText = CardTextHelper.FormatTextAsUpgrade(StatusEffectManager.GetLocalizedName(statusEffectStackData.statusId, stackCount, true, showStackCount, true), true, true);
 			CardTextHelper.AppendCardTraitOrAbility(stringBuilder, traitOrAbilityText);
 			didAddText = true;
 			return;
 		}
-		CardTextHelper.AppendCardTraitOrAbility(stringBuilder, StatusEffectManager.GetLocalizedName(statusEffectStackData.statusId, num, true, flag, true));
+		CardTextHelper.AppendCardTraitOrAbility(stringBuilder, StatusEffectManager.GetLocalizedName(statusEffectStackData.statusId, stackCount, true, showStackCount, true));
 		didAddText = true;
 	}
 
@@ -141,8 +141,8 @@ public static class CardTextHelper
 		if (useUpgradeHighlightTextTags)
 		{
 			// Produces e.g. "<tempUpgradeHighlight>Armor 4</tempUpgradeHighlight>".
-			string text2 = isTempModifier ? "tempUpgradeHighlight" : "upgradeHighlight";
-			return string.Format("<{0}>{1}</{0}>", text2, text);
+			string highlightTag = isTempModifier ? "tempUpgradeHighlight" : "upgradeHighlight";
+			return string.Format("<{0}>{1}</{0}>", highlightTag, text);
 		}
 		return text;
 	}

@@ -308,16 +308,16 @@ public static class CardTooltipHelper
         }
         // The adjustments add to the base stats. For example, attack 5 with +2 shows 7, and health
         // 10 with -3 shows 7.
-        int num = characterData.GetAttackDamage();
-        int num2 = characterData.GetHealth();
+        int attack = characterData.GetAttackDamage();
+        int health = characterData.GetHealth();
         if (statAdjustment != null)
         {
-            num += statAdjustment.attackAdjustment;
-            num2 += statAdjustment.healthAdjustment;
+            attack += statAdjustment.attackAdjustment;
+            health += statAdjustment.healthAdjustment;
         }
-        _stringBuilder.AppendFormat("AttackFormat".Localize(), num);
+        _stringBuilder.AppendFormat("AttackFormat".Localize(), attack);
         _stringBuilder.Append(spaceBetweenItems);
-        _stringBuilder.AppendFormat("HealthFormat".Localize(), num2);
+        _stringBuilder.AppendFormat("HealthFormat".Localize(), health);
         return _stringBuilder.ToString();
     }
 

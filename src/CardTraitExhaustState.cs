@@ -81,13 +81,13 @@ public sealed class CardTraitExhaustState : CardTraitState
 	{
 		// Threshold is one play plus any relic modifier, e.g. modifier 2 means the card exhausts
 		// on its third play.
-		int num = 1 + relicManager.GetPlayCountForExhaustModifier();
-		int num2 = cardState.GetCurrentScenarioPlayCount();
+		int exhaustThreshold = 1 + relicManager.GetPlayCountForExhaustModifier();
+		int playCount = cardState.GetCurrentScenarioPlayCount();
 		if (lookAheadToNextPlay)
 		{
-			num2++;
+			playCount++;
 		}
-		if (num2 >= num)
+		if (playCount >= exhaustThreshold)
 		{
 			return true;
 		}

@@ -329,13 +329,13 @@ public sealed class CardUpgradeData : GameData, IUnlockableData, IHasRarity, ILo
 			bool shouldShowGeneratedText = LocalizationUtil.ShouldShowGeneratedText();
 			// Tracks whether anything has been written yet, so later entries know whether to start
 			// on a new line.
-			bool flag = false;
+			bool anythingWritten = false;
 			foreach (StatusEffectStackData statusEffectUpgrade in statusEffectUpgrades)
 			{
 				CardTextHelper.SetUnupgradedStatusEffectText(cardState, builder, statusEffectUpgrade, out var paramShown, dualityAlreadyApplied);
 				if (paramShown)
 				{
-					flag = true;
+					anythingWritten = true;
 				}
 			}
 			foreach (CharacterTriggerData triggerUpgrade in triggerUpgrades)
@@ -345,22 +345,22 @@ public sealed class CardUpgradeData : GameData, IUnlockableData, IHasRarity, ILo
 				{
 					continue;
 				}
-				bool flag2 = triggerUpgrade.GetDescriptionKey().HasTranslation();
+				bool hasTranslation = triggerUpgrade.GetDescriptionKey().HasTranslation();
 				// With generated text enabled, a trigger without a translation still marks the
 				// text as non-empty, even though nothing is appended for it.
-				if (flag2 || shouldShowGeneratedText)
+				if (hasTranslation || shouldShowGeneratedText)
 				{
-					if (flag)
+					if (anythingWritten)
 					{
 						builder.Append(Environment.NewLine);
 					}
 					string keywordText = triggerUpgrade.GetKeywordText(true);
-					if (flag2)
+					if (hasTranslation)
 					{
-						string text2 = triggerUpgrade.GetDescriptionKey().Localize(new CardEffectLocalizationContext(triggerUpgrade, null, cardState));
-						builder.AppendFormat("TextFormat_Colon".Localize(), keywordText, text2);
+						string triggerText = triggerUpgrade.GetDescriptionKey().Localize(new CardEffectLocalizationContext(triggerUpgrade, null, cardState));
+						builder.AppendFormat("TextFormat_Colon".Localize(), keywordText, triggerText);
 					}
-					flag = true;
+					anythingWritten = true;
 				}
 			}
 			if (unitAbilityUpgrade != null)
@@ -585,7 +585,7 @@ public sealed class CardUpgradeData : GameData, IUnlockableData, IHasRarity, ILo
 	public static string GetCardTextReplacementValueForCardUpgrade(CardUpgradeData cardData, RelicManager relicManager, SaveManager saveManager, CharacterState characterContext, TranslationToken token, CardState cardState, bool suppressHighlight = false)
 	{
 		string cardTextReplacementStringValue = CardTextReplacements.GetCardTextReplacementStringValue(cardData, relicManager, token, out var paramModified);
-		bool flag = false;
+		bool isNegative = false;
 		if (cardTextReplacementStringValue.IsNullOrEmpty())
 		{
 			int? cardTextReplacementIntegerValue = CardTextReplacements.GetCardTextReplacementIntegerValue(cardData, relicManager, saveManager, characterContext, token, cardState, out paramModified);
@@ -596,7 +596,7 @@ public sealed class CardUpgradeData : GameData, IUnlockableData, IHasRarity, ILo
 			cardTextReplacementStringValue = cardTextReplacementIntegerValue.Value.ToString();
 			// Negative numbers are wrapped in nobr so the minus sign never wraps away from its
 			// digits.
-			flag = cardTextReplacementIntegerValue.Value < 0;
+			isNegative = cardTextReplacementIntegerValue.Value < 0;
 		}
 		// A modified value is formatted with the modified-power template and wrapped in the
 		// temporary upgrade highlight tag, unless suppressHighlight is set. Either way it also
@@ -613,8 +613,8 @@ public sealed class CardUpgradeData : GameData, IUnlockableData, IHasRarity, ILo
 				cardTextReplacementStringValue = $"<{"tempUpgradeHighlight"}>{cardTextReplacementStringValue}</{"tempUpgradeHighlight"}>";
 			}
 		}
-		string str2 = ((!(flag || paramModified)) ? string.Empty : "<nobr>");
-		string str3 = ((!(flag || paramModified)) ? string.Empty : "</nobr>");
-		return str2 + cardTextReplacementStringValue + str3;
+		string nobrOpen = ((!(isNegative || paramModified)) ? string.Empty : "<nobr>");
+		string nobrClose = ((!(isNegative || paramModified)) ? string.Empty : "</nobr>");
+		return nobrOpen + cardTextReplacementStringValue + nobrClose;
 	}
 }

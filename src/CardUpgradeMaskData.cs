@@ -750,13 +750,13 @@ public sealed class CardUpgradeMaskData : ScriptableObject
     /// Items already present are not added again, so merging the same mask twice doesn't create
     /// duplicates.
     /// </summary>
-    private static void MergeLists<T>(ref List<T> list1, in List<T> list2)
+    private static void MergeLists<T>(ref List<T> target, in List<T> source)
     {
-        foreach (T item in list2)
+        foreach (T item in source)
         {
-            if (!list1.Contains(item))
+            if (!target.Contains(item))
             {
-                list1.Add(item);
+                target.Add(item);
             }
         }
     }

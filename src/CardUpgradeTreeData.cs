@@ -122,21 +122,21 @@ public sealed class CardUpgradeTreeData : ScriptableObject
 	/// </summary>
 	public List<CardUpgradeData> GetRandomChoices(int numOptionsDisplayed, CardState championCard, bool enforceUpgradeCountLimit = false)
 	{
-		List<CardUpgradeData> list = new List<CardUpgradeData>();
-		List<CardUpgradeData> list2 = new List<CardUpgradeData>();
+		List<CardUpgradeData> nextUpgrades = new List<CardUpgradeData>();
+		List<CardUpgradeData> firstUpgrades = new List<CardUpgradeData>();
 		List<CardUpgradeState> cardUpgrades = championCard.GetCardStateModifiers().GetCardUpgrades();
 		foreach (UpgradeTree upgradeTree in this.upgradeTrees)
 		{
-			bool flag = false;
-			bool flag2 = false;
+			bool hasNextUpgrade = false;
+			bool isMaxedOut = false;
 			foreach (CardUpgradeState item in cardUpgrades)
 			{
 				// Only the first upgrade state that matches this tree counts, so one tree adds at
 				// most one option.
 				if (upgradeTree.GetNextUpgradeIfHasUpgrade(item, out var nextUpgrade))
 				{
-					flag = true;
-					list.Add(nextUpgrade);
+					hasNextUpgrade = true;
+					nextUpgrades.Add(nextUpgrade);
 					break;
 				}
 				if (upgradeTree.UpgradeIsMaxedOut(item))
@@ -147,33 +147,33 @@ public sealed class CardUpgradeTreeData : ScriptableObject
 					{
 						numOptionsDisplayed--;
 					}
-					flag2 = true;
+					isMaxedOut = true;
 					break;
 				}
 			}
-			if (!flag && !flag2)
+			if (!hasNextUpgrade && !isMaxedOut)
 			{
-				list2.Add(upgradeTree.GetFirstUpgrade());
+				firstUpgrades.Add(upgradeTree.GetFirstUpgrade());
 			}
 		}
 		// Trees with no entries produce null from GetFirstUpgrade and must not be offered.
-		RemoveNullEntries(ref list);
-		RemoveNullEntries(ref list2);
-		list.Shuffle(RngId.Rewards);
-		list2.Shuffle(RngId.Rewards);
-		List<CardUpgradeData> list3 = new List<CardUpgradeData>();
-		list3.AddRange(list);
-		list3.AddRange(list2);
+		RemoveNullEntries(ref nextUpgrades);
+		RemoveNullEntries(ref firstUpgrades);
+		nextUpgrades.Shuffle(RngId.Rewards);
+		firstUpgrades.Shuffle(RngId.Rewards);
+		List<CardUpgradeData> choices = new List<CardUpgradeData>();
+		choices.AddRange(nextUpgrades);
+		choices.AddRange(firstUpgrades);
 		// A negative count after the limit is reduced is treated as zero.
 		if (numOptionsDisplayed < 0)
 		{
 			numOptionsDisplayed = 0;
 		}
-		if (list3.Count > numOptionsDisplayed)
+		if (choices.Count > numOptionsDisplayed)
 		{
-			list3.RemoveRange(numOptionsDisplayed, list3.Count - numOptionsDisplayed);
+			choices.RemoveRange(numOptionsDisplayed, choices.Count - numOptionsDisplayed);
 		}
-		return list3;
+		return choices;
 	}
 
 	private void RemoveNullEntries(ref List<CardUpgradeData> list)

@@ -193,9 +193,9 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 		SpChallengeData challenge = nodeToUnlock.Challenge;
 		if (challenge != null)
 		{
-			bool num = saveManager.IsClassUnlockedInMetagame(challenge.GetMainClan());
-			bool flag = saveManager.IsClassUnlockedInMetagame(challenge.GetAlliedClan());
-			if (num && flag)
+			bool mainClanUnlocked = saveManager.IsClassUnlockedInMetagame(challenge.GetMainClan());
+			bool alliedClanUnlocked = saveManager.IsClassUnlockedInMetagame(challenge.GetAlliedClan());
+			if (mainClanUnlocked && alliedClanUnlocked)
 			{
 				metagameSave.TrackSpChallengeUnlock(challenge.GetID());
 			}
@@ -209,8 +209,8 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 	/// </summary>
 	private void SetSelectedIndex(SaveManager saveManager, IReadOnlyList<ChallengeNode> availableChallenges)
 	{
-		int num = ((!(CurrentChallenge != null)) ? (-1) : availableChallenges.IndexOf(CurrentChallenge));
-		if (num == -1)
+		int selectedIndex = ((!(CurrentChallenge != null)) ? (-1) : availableChallenges.IndexOf(CurrentChallenge));
+		if (selectedIndex == -1)
 		{
 			SaveData malickaChallengeSaveData = saveManager.GetMalickaChallengeSaveData();
 			if (malickaChallengeSaveData != null && malickaChallengeSaveData.GetGameSequence() != SaveData.GameSequence.GameOver)
@@ -218,67 +218,67 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 				string spChallengeId = malickaChallengeSaveData.GetSpChallengeId();
 				if (!string.IsNullOrEmpty(spChallengeId))
 				{
-					foreach (var item in availableChallenges.Select((ChallengeNode item, int index) => new
+					foreach (var entry in availableChallenges.Select((ChallengeNode item, int index) => new
 					{
 						item,
 						index
 					}))
 					{
-						ChallengeNode item2 = item.item;
-						int index2 = item.index;
-						if (item2.Challenge != null && item2.Challenge.GetID() == spChallengeId)
+						ChallengeNode challengeNode = entry.item;
+						int challengeIndex = entry.index;
+						if (challengeNode.Challenge != null && challengeNode.Challenge.GetID() == spChallengeId)
 						{
-							num = index2;
+							selectedIndex = challengeIndex;
 							break;
 						}
 					}
 				}
 			}
-			if (num == -1)
+			if (selectedIndex == -1)
 			{
 				string latestUnlockedSpChallenge = saveManager.GetMetagameSave().GetLatestUnlockedSpChallenge();
 				if (!string.IsNullOrEmpty(latestUnlockedSpChallenge))
 				{
-					foreach (var item2 in availableChallenges.Select((ChallengeNode item, int index) => new
+					foreach (var entry in availableChallenges.Select((ChallengeNode item, int index) => new
 					{
 						item,
 						index
 					}))
 					{
-						ChallengeNode item3 = item2.item;
-						int index3 = item2.index;
-						if (item3.Challenge != null && item3.Challenge.GetID() == latestUnlockedSpChallenge)
+						ChallengeNode challengeNode = entry.item;
+						int challengeIndex = entry.index;
+						if (challengeNode.Challenge != null && challengeNode.Challenge.GetID() == latestUnlockedSpChallenge)
 						{
-							num = index3;
+							selectedIndex = challengeIndex;
 							break;
 						}
 					}
 				}
 			}
-			if (num == -1)
+			if (selectedIndex == -1)
 			{
-				foreach (var item3 in availableChallenges.Select((ChallengeNode item, int index) => new
+				foreach (var entry in availableChallenges.Select((ChallengeNode item, int index) => new
 				{
 					item,
 					index
 				}))
 				{
-					ChallengeNode item4 = item3.item;
-					int index4 = item3.index;
-					if (item4.IsAlwaysUnlocked)
+					ChallengeNode challengeNode = entry.item;
+					int challengeIndex = entry.index;
+					if (challengeNode.IsAlwaysUnlocked)
 					{
-						num = index4;
+						selectedIndex = challengeIndex;
 						break;
 					}
 				}
 			}
-			if (num == -1)
+			if (selectedIndex == -1)
 			{
 				Log.Warning(LogGroups.Gameflow, "Could not find a default challenge to select. Initialize index to 0");
-				num = 0;
+				selectedIndex = 0;
 			}
 		}
-		SetIndex(num);
+		SetIndex(selectedIndex);
 	}
 
 	/// <summary>

@@ -444,12 +444,12 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		}
 		optionsLayoutGroup.EnableLayoutGroup();
 		upgradeChoiceItems = GameObjectUtil.PopulateViewList<UpgradeData, UpgradeCardChoiceItem>(optionsLayoutGroup, possibleUpgrades);
-		bool num2 = possibleUpgrades.Count > 0;
-		if (!num2)
+		bool hasUpgrades = possibleUpgrades.Count > 0;
+		if (!hasUpgrades)
 		{
 			Log.Warning(LogGroups.Gameplay, "Could not display ChampionUpgradeScreen! No upgrades displayed for card upgrade tree " + upgradeTree.name + ".");
 		}
-		optionsLayoutGroup.gameObject.SetActive(num2);
+		optionsLayoutGroup.gameObject.SetActive(hasUpgrades);
 		if ((bool)champion)
 		{
 			UnityEngine.Object.Destroy(champion.gameObject);
@@ -463,7 +463,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		catch
 		{
 		}
-		return num2;
+		return hasUpgrades;
 	}
 
 	public override void SetScreenActive(bool active)

@@ -334,9 +334,9 @@ public sealed class CharacterTriggerData : ILocalizationEffectPower
 			return false;
 		}
 		// English is used, so a match does not depend on the player's language.
-		string text = a.GetDescriptionKey().LocalizeEnglish(applyParameters: true, new CardEffectLocalizationContext(a));
-		string text2 = b.GetDescriptionKey().LocalizeEnglish(applyParameters: true, new CardEffectLocalizationContext(b));
-		return a.trigger == b.trigger && text == text2;
+		string descriptionA = a.GetDescriptionKey().LocalizeEnglish(applyParameters: true, new CardEffectLocalizationContext(a));
+		string descriptionB = b.GetDescriptionKey().LocalizeEnglish(applyParameters: true, new CardEffectLocalizationContext(b));
+		return a.trigger == b.trigger && descriptionA == descriptionB;
 	}
 
 	public static string GetKeywordText(Trigger trigger, bool inBold = false)

@@ -163,15 +163,15 @@ public class Chatter : MonoBehaviour, ICharacterNotifications
         float lastExpressionTime = GetLastExpressionTime(expressionType);
         // Time gate per expression type, not per character: one bubble of a type blocks that type
         // for all characters.
-        bool flag = Time.time - lastExpressionTime > GetExpressionTimeRestriction(expressionType);
+        bool timeGatePassed = Time.time - lastExpressionTime > GetExpressionTimeRestriction(expressionType);
         // A coin flip, so roughly half of eligible lines are dropped.
-        bool flag2 = RandomManager.Range(0f, 1f, RngId.Chatter) > 0.5f;
-        bool flag3 = character.IsChampion() && expressionType == ChatterExpressionType.CharacterAdded;
-        bool flag4 = character.HasStatusEffect("relentless") && expressionType == ChatterExpressionType.CharacterAdded;
-        bool flag5 = character.GetCharacterChatterData() != null && character.GetCharacterChatterData().HasChatterData(expressionType);
+        bool coinFlipPassed = RandomManager.Range(0f, 1f, RngId.Chatter) > 0.5f;
+        bool championAdded = character.IsChampion() && expressionType == ChatterExpressionType.CharacterAdded;
+        bool relentlessAdded = character.HasStatusEffect("relentless") && expressionType == ChatterExpressionType.CharacterAdded;
+        bool hasChatterData = character.GetCharacterChatterData() != null && character.GetCharacterChatterData().HasChatterData(expressionType);
         // Champions and relentless characters being added skip the time gate, the coin flip and
         // the chatter-data check.
-        return (flag && flag5 && flag2) || flag3 || flag4;
+        return (timeGatePassed && hasChatterData && coinFlipPassed) || championAdded || relentlessAdded;
     }
 
     public bool CheatDoExpression(string translatedText, ChatterExpressionType expressionType, CharacterState character, out ChatterExpression chatterExpression, CharacterTriggerData.Trigger trigger = CharacterTriggerData.Trigger.OnDeath)

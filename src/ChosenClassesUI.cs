@@ -59,22 +59,22 @@ public class ChosenClassesUI : MonoBehaviour
 		if (TryGetComponent<TooltipProviderComponent>(out var component))
 		{
 			component.ClearTooltips();
-			string text = string.Empty;
+			string mainDetails = string.Empty;
 			if (mainChampionDesc != null)
 			{
 				// Locked classes show only the champion name; unlocked ones format the details key
 				// with level as {0} and name as {1}.
-				text = (isMainClassUnlocked ? string.Format(classDetailsKey.Localize(), mainClassLevel, mainChampionDesc) : mainChampionDesc);
+				mainDetails = (isMainClassUnlocked ? string.Format(classDetailsKey.Localize(), mainClassLevel, mainChampionDesc) : mainChampionDesc);
 			}
-			string description = mainClass?.GetTitle() + "\n" + text;
-			component.AddTooltip(new TooltipContent(mainClassTooltipTitleKey.Localize(), description, mainClass?.GetIcon()));
-			string text2 = string.Empty;
+			string mainDescription = mainClass?.GetTitle() + "\n" + mainDetails;
+			component.AddTooltip(new TooltipContent(mainClassTooltipTitleKey.Localize(), mainDescription, mainClass?.GetIcon()));
+			string subDetails = string.Empty;
 			if (subChampionDesc != null)
 			{
-				text2 = (isSubClassUnlocked ? string.Format(classDetailsKey.Localize(), subClassLevel, subChampionDesc) : subChampionDesc);
+				subDetails = (isSubClassUnlocked ? string.Format(classDetailsKey.Localize(), subClassLevel, subChampionDesc) : subChampionDesc);
 			}
-			string description2 = subClass?.GetTitle() + "\n" + text2;
-			component.AddTooltip(new TooltipContent(subClassTooltipTitleKey.Localize(), description2, subClass?.GetIcon()));
+			string subDescription = subClass?.GetTitle() + "\n" + subDetails;
+			component.AddTooltip(new TooltipContent(subClassTooltipTitleKey.Localize(), subDescription, subClass?.GetIcon()));
 		}
 	}
 }

@@ -18,18 +18,18 @@ public sealed class ClanCovenantRankUI : MonoBehaviour
     {
         // Both classes are needed; with either null the content is hidden, the tooltip and
         // selection are off, and nothing else is updated.
-        bool flag = mainClass != null && subClass != null;
-        this.contentRoot.SetActive(flag);
-        this.tooltipProvider.enabled = flag;
-        this.SelectableUI.interactable = flag;
+        bool hasBothClasses = mainClass != null && subClass != null;
+        this.contentRoot.SetActive(hasBothClasses);
+        this.tooltipProvider.enabled = hasBothClasses;
+        this.SelectableUI.interactable = hasBothClasses;
         if (!(mainClass == null) && !(subClass == null))
         {
             // A covenant level of -1 means no wins: the level number is hidden and the no-wins
             // text, colors and tooltip are used.
-            bool flag2 = covenantLevel != -1;
-            this.covenantLevelRoot.SetActive(flag2);
+            bool hasWins = covenantLevel != -1;
+            this.covenantLevelRoot.SetActive(hasWins);
             string key = this.noWinsKey;
-            if (flag2)
+            if (hasWins)
             {
                 this.covenantLevelLabel.SetTextSafe(covenantLevel.FormatNumber(), true);
                 key = this.clanCovenantRankKey;
@@ -42,13 +42,13 @@ public sealed class ClanCovenantRankUI : MonoBehaviour
             this.postIconLabel.SetTextSafe(array.HasIndex(1) ? array[1] : string.Empty, true);
             this.mainClanIcon.sprite = mainClass.GetIcon();
             this.subClanIcon.sprite = subClass.GetIcon();
-            this.preIconLabelColorSwapper.SetAlternativeColor(!flag2, 0f, DG.Tweening.Ease.Unset, 0f);
-            this.postIconLabelColorSwapper.SetAlternativeColor(!flag2, 0f, DG.Tweening.Ease.Unset, 0f);
-            this.tooltipProvider.SetTooltip(null, flag2 ? this.tooltipKey : this.noWinsTooltipKey, TooltipDesigner.TooltipDesignType.Default);
+            this.preIconLabelColorSwapper.SetAlternativeColor(!hasWins, 0f, DG.Tweening.Ease.Unset, 0f);
+            this.postIconLabelColorSwapper.SetAlternativeColor(!hasWins, 0f, DG.Tweening.Ease.Unset, 0f);
+            this.tooltipProvider.SetTooltip(null, hasWins ? this.tooltipKey : this.noWinsTooltipKey, TooltipDesigner.TooltipDesignType.Default);
             // Level 10 or higher shows the max-covenant badge on the champion given by
             // championIndex; any other index shows neither badge.
-            bool flag3 = covenantLevel >= 10;
-            if (championIndex == 0 && flag3)
+            bool isMaxCovenant = covenantLevel >= 10;
+            if (championIndex == 0 && isMaxCovenant)
             {
                 this.primaryChampionMaxCovenant.gameObject.SetActive(true);
                 // The badge uses its alternate sprite for a TFB victory.
@@ -58,7 +58,7 @@ public sealed class ClanCovenantRankUI : MonoBehaviour
             {
                 this.primaryChampionMaxCovenant.gameObject.SetActive(false);
             }
-            if (championIndex == 1 && flag3)
+            if (championIndex == 1 && isMaxCovenant)
             {
                 this.secondaryChampionMaxCovenant.gameObject.SetActive(true);
                 this.secondaryChampionMaxCovenant.SetAlternativeSprite(isTfbVictory);

@@ -55,15 +55,15 @@ public sealed class ClassLevelMeterUI : GameUISelectable, ITooltipProvider
     {
         // A null class counts as available. saveManager is still called with the null class on the
         // next line.
-        bool flag = classData == null || saveManager.IsDlcAvailableWhenStartingRun(classData.GetRequiredDlc());
-        bool flag2 = saveManager.IsClassUnlockedInMetagame(classData, false) && flag;
-        int num = (classData != null) ? saveManager.GetClassLevelInMetagame(classData.GetID()) : 0;
-        if (classData != null && flag2)
+        bool isDlcAvailable = classData == null || saveManager.IsDlcAvailableWhenStartingRun(classData.GetRequiredDlc());
+        bool isUnlocked = saveManager.IsClassUnlockedInMetagame(classData, false) && isDlcAvailable;
+        int classLevel = (classData != null) ? saveManager.GetClassLevelInMetagame(classData.GetID()) : 0;
+        if (classData != null && isUnlocked)
         {
             int classXP = saveManager.GetClassXP(classData.GetID());
             // Only an unlocked class whose DLC is available shows XP; anything else shows the
             // empty locked state.
-            this.ShowXp(num, classXP, flag2, saveManager.GetBalanceData());
+            this.ShowXp(classLevel, classXP, isUnlocked, saveManager.GetBalanceData());
             this.lockIcon.gameObject.SetActive(false);
         }
         else
@@ -77,19 +77,19 @@ public sealed class ClassLevelMeterUI : GameUISelectable, ITooltipProvider
         {
             this.Tooltips.Add(new TooltipContent(this.tooltipTitleKey.Localize(null), this.informationalTooltipContentKey.Localize(null), TooltipDesigner.TooltipDesignType.Default, null, false, false));
         }
-        string text = (classData != null) ? classData.GetLocalizedClassUnlockPreview(num) : string.Empty;
-        if (!string.IsNullOrEmpty(text))
+        string unlockPreview = (classData != null) ? classData.GetLocalizedClassUnlockPreview(classLevel) : string.Empty;
+        if (!string.IsNullOrEmpty(unlockPreview))
         {
             // The format key must hold one "{0}" that takes the localized unlock preview.
-            string text2 = string.Format(this.nextLevelPreviewFormatKey.Localize(null), text.Localize(null));
+            string previewText = string.Format(this.nextLevelPreviewFormatKey.Localize(null), unlockPreview.Localize(null));
             // If a preview label is assigned the preview goes there and not in a tooltip; with no
             // preview it is cleared.
             if (this.optionalNextLevelPreviewLabel != null)
             {
-                this.optionalNextLevelPreviewLabel.SetTextSafe(text2, true);
+                this.optionalNextLevelPreviewLabel.SetTextSafe(previewText, true);
                 return;
             }
-            this.Tooltips.Add(new TooltipContent(this.tooltipTitleKey.Localize(null), text2, TooltipDesigner.TooltipDesignType.Default, null, false, false));
+            this.Tooltips.Add(new TooltipContent(this.tooltipTitleKey.Localize(null), previewText, TooltipDesigner.TooltipDesignType.Default, null, false, false));
             return;
         }
         else

@@ -139,23 +139,23 @@ public sealed class CompendiumEnemyDetailsUI : MonoBehaviour
 		string name = characterData.GetName();
 		string characterSinDetails = CompendiumEnemyDetailsUI.GetCharacterSinDetails(characterInstanceState);
 		string characterDetails = CompendiumEnemyDetailsUI.GetCharacterDetails(characterInstanceState, statusEffectManager, saveManager, languageManager, triggerDatas.IsNullOrEmpty() ? null : triggerDatas, covenantData);
-		string text = characterData.GetCharacterLoreTooltipKeys().FirstOrDefault<string>() ?? string.Empty;
-		int num = 0;
-		int num2 = 0;
+		string loreKey = characterData.GetCharacterLoreTooltipKeys().FirstOrDefault<string>() ?? string.Empty;
+		int attackDamage = 0;
+		int healAmount = 0;
 		if (isHealer)
 		{
 			// The heal amount comes from the healer effect as it stands and ignores the attack
 			// modifiers.
-			num2 = characterData.GetHealerEffect().GetParamInt();
+			healAmount = characterData.GetHealerEffect().GetParamInt();
 		}
 		else
 		{
 			// Flat bonus first, then percent, rounded up: base 10, +2 flat, +25 percent gives
 			// ceil(12 * 1.25) = 15. A percent of -100 gives 0.
-			num = Mathf.CeilToInt((characterData.GetAttackDamage() + modifyAttack) * ((100f + modifyAttackPercent) / 100f));
+			attackDamage = Mathf.CeilToInt((characterData.GetAttackDamage() + modifyAttack) * ((100f + modifyAttackPercent) / 100f));
 		}
 		// Health uses the same order: base 20, +0 flat, +10 percent gives ceil(20 * 1.1) = 22.
-		int num3 = Mathf.CeilToInt((characterData.GetHealth() + modifyHealth) * ((100f + modifyHealthPercent) / 100f));
+		int health = Mathf.CeilToInt((characterData.GetHealth() + modifyHealth) * ((100f + modifyHealthPercent) / 100f));
 		int statusEffectStacks = characterInstanceState.GetStatusEffectStacks("armor");
 		this.nameLabel.SetTextSafe(name, true);
 
@@ -174,10 +174,10 @@ public sealed class CompendiumEnemyDetailsUI : MonoBehaviour
 		this.sinDetailsLabel.SetTextSafe(characterSinDetails, true);
 		// Empty or whitespace ability text falls back to the localized no special abilities key.
 		this.detailsLabel.SetTextSafe((!string.IsNullOrWhiteSpace(characterDetails)) ? characterDetails : this.noSpecialAbilitiesKey.Localize(null), true);
-		this.loreLabel.SetTextSafe(text.Localize(null), true);
-		this.attackDamageLabel.SetTextSafe(num.ToString(), true);
-		this.healAmountLabel.SetTextSafe(num2.ToString(), true);
-		this.healthLabel.SetTextSafe(num3.ToString(), true);
+		this.loreLabel.SetTextSafe(loreKey.Localize(null), true);
+		this.attackDamageLabel.SetTextSafe(attackDamage.ToString(), true);
+		this.healAmountLabel.SetTextSafe(healAmount.ToString(), true);
+		this.healthLabel.SetTextSafe(health.ToString(), true);
 		// Zero or negative armor leaves the label blank, and the armor container is hidden further
 		// down.
 		this.armorLabel.SetTextSafe((statusEffectStacks <= 0) ? string.Empty : statusEffectStacks.ToString(), true);

@@ -270,14 +270,14 @@ public sealed class DraftRewardData : GrantableRewardData {
     /// picked. Then it adds one of those cards to existingPicks. If no rarity down to zero has an
     /// unpicked card, nothing is added.
     /// </summary>
-    private void AddNonDuplicateRandom(List<CardData> list1, List<CardData> list2, List<CardData> existingPicks, CollectableRarity rarity) {
+    private void AddNonDuplicateRandom(List<CardData> cardRarityList, List<CardData> closestRarityList, List<CardData> existingPicks, CollectableRarity rarity) {
         List<CardData> allAvailableCards = new List<CardData>();
-        // The two lists are walked as one index range, list1 first. A null list2 counts as empty.
-        int totalCount = list1.Count + (list2?.Count ?? 0);
+        // The two lists are walked as one index range, cardRarityList first. A null closestRarityList counts as empty.
+        int totalCount = cardRarityList.Count + (closestRarityList?.Count ?? 0);
         for (int i = (int)rarity; i >= 0; i--) {
             bool foundAnyCards = false;
             for (int j = 0; j < totalCount; j++) {
-                CardData candidateCard = j < list1.Count ? list1[j] : list2[j - list1.Count];
+                CardData candidateCard = j < cardRarityList.Count ? cardRarityList[j] : closestRarityList[j - cardRarityList.Count];
                 if ((int)candidateCard.GetRarity() == i && !existingPicks.Contains(candidateCard)) {
                     allAvailableCards.Add(candidateCard);
                     foundAnyCards = true;

@@ -28,12 +28,12 @@ public class GoldScoreRow : MonoBehaviour
     {
         // Both the gold text and the label key go into the shared colon format, giving "label:
         // gold".
-        string text = LocalizationUtil.LocalizeWithNumber("GoldFormat", gold);
-        string text2 = string.Format("TextFormat_Colon".Localize(), remainingGoldKey.Localize(), text);
-        goldCountLabel.OrNull()?.SetTextSafe(text2);
+        string goldText = LocalizationUtil.LocalizeWithNumber("GoldFormat", gold);
+        string goldCountText = string.Format("TextFormat_Colon".Localize(), remainingGoldKey.Localize(), goldText);
+        goldCountLabel.OrNull()?.SetTextSafe(goldCountText);
         // The rounded gold score is formatted as an additive value, the way a bonus is shown.
-        string text3 = LocalizationUtil.FormatNumberWithFunction(Mathf.RoundToInt(balanceData.GetScoringData().GetGoldScoreModifier(gold, distance).scoreValue), ScoreModifierData.Function.Add);
-        scoreLabel.OrNull()?.SetTextSafe(text3);
+        string scoreText = LocalizationUtil.FormatNumberWithFunction(Mathf.RoundToInt(balanceData.GetScoringData().GetGoldScoreModifier(gold, distance).scoreValue), ScoreModifierData.Function.Add);
+        scoreLabel.OrNull()?.SetTextSafe(scoreText);
         if (tooltipProvider != null)
         {
             float goldScoreMultiplier = balanceData.GetScoringData().GetGoldScoreMultiplier(distance);

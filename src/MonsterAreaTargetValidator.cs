@@ -84,11 +84,11 @@ public sealed class MonsterAreaTargetValidator : TargetValidator
 	    }
 	    // This flag is also in the final AND, so a non-spawner card is never valid. The size 0 is
 	    // passed only in that case.
-	    bool flag = IsSpawnerCard();
-	    bool flag2 = monsterManager.GetCanSpawnMonster(selectedRoom.GetRoomIndex(), parentSpawnPoint, flag ? this.GetActiveCard().GetSize(false) : 0, false, false);
-	    bool flag3 = selectedRoom.IsMonsterPoint(parentSpawnPoint);
-	    bool flag4 = IsValidTargetRoom(selectedRoom.GetRoomIndex());
+	    bool isSpawnerCard = IsSpawnerCard();
+	    bool canSpawnMonster = monsterManager.GetCanSpawnMonster(selectedRoom.GetRoomIndex(), parentSpawnPoint, isSpawnerCard ? this.GetActiveCard().GetSize(false) : 0, false, false);
+	    bool isMonsterPoint = selectedRoom.IsMonsterPoint(parentSpawnPoint);
+	    bool isValidRoom = IsValidTargetRoom(selectedRoom.GetRoomIndex());
 	    // The non-short-circuit & runs every check, including GetCanSpawnMonster, on each call.
-	    return flag & flag2 & flag3 & flag4;
+	    return isSpawnerCard & canSpawnMonster & isMonsterPoint & isValidRoom;
     }
 }

@@ -174,15 +174,15 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 	public void SetCharacterPreviewState(CharacterState.CombatPreviewState previewState)
 	{
 		ClearPreviewList();
-		bool flag = false;
+		bool anyRemoved = false;
 		for (int num = activeMonsters.Count - 1; num >= 0; num--)
 		{
-			bool flag2 = false;
+			bool removeCharacter = false;
 			CharacterState characterState = activeMonsters[num];
 			if (previewState == CharacterState.CombatPreviewState.Off)
 			{
 				characterState.DisableCombatPreviews();
-				flag2 = characterState.SpawnedInPreviewMode;
+				removeCharacter = characterState.SpawnedInPreviewMode;
 			}
 			else if (previewState == CharacterState.CombatPreviewState.Calculating)
 			{
@@ -191,18 +191,18 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			else if (previewState == CharacterState.CombatPreviewState.On)
 			{
 				characterState.ShowCombatPreviewResults();
-				flag2 = characterState.SpawnedInPreviewMode;
+				removeCharacter = characterState.SpawnedInPreviewMode;
 			}
-			if (flag2)
+			if (removeCharacter)
 			{
 				activeMonsters.RemoveAt(num);
 				characterState.SetAdditionalInformationHidden(setHidden: true);
 				characterState.RemoveFromSpawnPoint();
 				characterState.HideUnit(removeMonsters);
-				flag = true;
+				anyRemoved = true;
 			}
 		}
-		if (flag)
+		if (anyRemoved)
 		{
 			ProcessRemovals();
 		}
@@ -211,7 +211,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 	public void ClearPreviewCharacterStates()
 	{
 		ClearPreviewList();
-		bool flag = false;
+		bool anyRemoved = false;
 		for (int num = activeMonsters.Count - 1; num >= 0; num--)
 		{
 			CharacterState characterState = activeMonsters[num];
@@ -221,10 +221,10 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 				characterState.SetAdditionalInformationHidden(setHidden: true);
 				characterState.RemoveFromSpawnPoint();
 				characterState.HideUnit(removeMonsters);
-				flag = true;
+				anyRemoved = true;
 			}
 		}
-		if (flag)
+		if (anyRemoved)
 		{
 			ProcessRemovals();
 		}

@@ -309,8 +309,8 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 	/// </summary>
 	public bool CurrentMoonPhaseMatches(int mask, MoonPhaseModifierMode modifierMode, int roomIndex, ICoreGameManagers coreGameManagers)
 	{
-		int num = (int)((saveManager != null && saveManager.PreviewMode) ? currentMoonPhasePreview : currentMoonPhase);
-		int num2 = 0;
+		int moonPhase = (int)((saveManager != null && saveManager.PreviewMode) ? currentMoonPhasePreview : currentMoonPhase);
+		int phaseModifiers = 0;
 		RoomState room = coreGameManagers.GetRoomManager().GetRoom(roomIndex);
 		if (room != null)
 		{
@@ -319,8 +319,8 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 			case MoonPhaseModifierMode.Additive:
 			case MoonPhaseModifierMode.Exclusive:
 			{
-				room.GetRoomStateModifiedMoonPhase(out var modifiedMoonPhase);
-				num2 |= modifiedMoonPhase;
+				room.GetRoomStateModifiedMoonPhase(out var roomModifiedMoonPhase);
+				phaseModifiers |= roomModifiedMoonPhase;
 				break;
 			}
 			}
@@ -332,8 +332,8 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 			case MoonPhaseModifierMode.Additive:
 			case MoonPhaseModifierMode.Exclusive:
 			{
-				relicManager.GetRelicModifiedMoonPhase(out var modifiedMoonPhase2);
-				num2 |= modifiedMoonPhase2;
+				relicManager.GetRelicModifiedMoonPhase(out var relicModifiedMoonPhase);
+				phaseModifiers |= relicModifiedMoonPhase;
 				break;
 			}
 			}
@@ -341,16 +341,16 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 		switch (modifierMode)
 		{
 		case MoonPhaseModifierMode.Additive:
-			num |= num2;
+			moonPhase |= phaseModifiers;
 			break;
 		case MoonPhaseModifierMode.Exclusive:
-			if (num2 != 0)
+			if (phaseModifiers != 0)
 			{
-				num = num2;
+				moonPhase = phaseModifiers;
 			}
 			break;
 		}
-		return (num & mask) != 0;
+		return (moonPhase & mask) != 0;
 	}
 
 	/// <summary>

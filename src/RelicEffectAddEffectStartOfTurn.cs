@@ -120,8 +120,8 @@ public sealed class RelicEffectAddEffectStartOfTurn : RelicEffectBase, ITurnPhas
 					// candidate list. Drawing on RngId.Battle keeps the pick on the battle random
 					// stream.
 					int index = RandomManager.Range(0, result.Count, RngId.Battle);
-					int index2 = result[index];
-					yield return combatManager.ApplyEffects(_effects, index2, null, fromPlayedCard: false, _srcRelicState, null, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
+					int roomIndex = result[index];
+					yield return combatManager.ApplyEffects(_effects, roomIndex, null, fromPlayedCard: false, _srcRelicState, null, null, ignoreDeadInTargeting: true, null, null, (CharacterState _characterState, List<CharacterState> _targets) => OnEffectsApplied(_characterState, _targets, relicManager));
 				}
 				break;
 			}

@@ -84,19 +84,19 @@ public sealed class RelicEffectModifyCharacterMaxHealthPercentage : RelicEffectB
 			yield break;
 		}
 		bool fromCardNotNull = fromCard != null;
-		bool flag = character.HasStatusEffect("cardless");
+		bool isCardless = character.HasStatusEffect("cardless");
 		// OnSpawn: a Monsters-team source only counts spawns from a card; other teams count every
 		// spawn. Units with the "cardless" status never count.
-		bool condition1 = trigger == CharacterTriggerData.Trigger.OnSpawn && (fromCardNotNull || sourceTeam != Team.Type.Monsters) && !flag;
+		bool condition1 = trigger == CharacterTriggerData.Trigger.OnSpawn && (fromCardNotNull || sourceTeam != Team.Type.Monsters) && !isCardless;
 		// OnSpawnNotFromCard is the reverse: a spawn with no card, or a "cardless" unit.
-		bool condition2 = trigger == CharacterTriggerData.Trigger.OnSpawnNotFromCard && (!fromCardNotNull || flag);
-		int num = character.GetMaxHP();
+		bool condition2 = trigger == CharacterTriggerData.Trigger.OnSpawnNotFromCard && (!fromCardNotNull || isCardless);
+		int maxHp = character.GetMaxHP();
 		// Rounded up, so a small unit still gains at least 1: 7 max HP at +10% gives ceil(7.7) =
 		// 8, a buff of 1.
-		int num2 = Mathf.CeilToInt(num * percentModification);
+		int boostedMaxHp = Mathf.CeilToInt(maxHp * percentModification);
 		// lastBuffValue is written even when no buff follows, so the activated description shows
 		// the latest computed amount.
-		int maxHpIncrementAmount = (lastBuffValue = num2 - num);
+		int maxHpIncrementAmount = (lastBuffValue = boostedMaxHp - maxHp);
 		if ((condition1 || condition2) && character.GetTeamType() == sourceTeam)
 		{
 			if (character != null && character.GetHP() > 0 && character.GetCharacterManager().DoesCharacterPassSubtypeCheck(character, characterSubtype))

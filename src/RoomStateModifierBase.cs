@@ -240,9 +240,9 @@ public abstract class RoomStateModifierBase : IRoomStateModifier, ILocalizationP
 		int valueOrDefault = textReplacementIntegerValue.GetValueOrDefault();
 		// Negative numbers are wrapped in nobr so the minus sign stays on the same line as the
 		// digits, e.g. "<nobr>-3</nobr>".
-		string text = ((valueOrDefault < 0) ? "<nobr>" : string.Empty);
-		string text2 = ((valueOrDefault < 0) ? "</nobr>" : string.Empty);
-		return $"{text}{valueOrDefault}{text2}";
+		string nobrOpen = ((valueOrDefault < 0) ? "<nobr>" : string.Empty);
+		string nobrClose = ((valueOrDefault < 0) ? "</nobr>" : string.Empty);
+		return $"{nobrOpen}{valueOrDefault}{nobrClose}";
 	}
 
 	public static int? GetTextReplacementIntegerValue(ILocalizationParamInt roomModifier, TranslationToken token)

@@ -76,8 +76,8 @@ public sealed class RunSetupPyreHeartSelectionItemUI : MonoBehaviour, IDataView<
 						Color color = this.abilityUI.GetColor(PrimaryAbilityDisplay.AttackColor.Normal);
 						string attackText = pyreHeartData.GetAttack().ToString();
 						this.abilityUI.Set(pyreCharacterData, attackText, color);
-						string text2 = pyreHeartData.GetStartingHP().ToString();
-						TextMeshProHelper.SetTextSafe(this.healthUILabel, text2, true);
+						string healthText = pyreHeartData.GetStartingHP().ToString();
+						TextMeshProHelper.SetTextSafe(this.healthUILabel, healthText, true);
 						this.abilityUI.gameObject.SetActive(true);
 						this.healthUIGameObject.SetActive(true);
 					}

@@ -72,12 +72,12 @@ public sealed class SlotTargetValidator : TargetValidator
         SpawnPoint parentSpawnPoint = selectedSpawnPointUI.GetParentSpawnPoint();
         Team.Type targetedTeamType = activeCard.GetTargetedTeamType(Team.Type.Monsters);
         // Team.Type is tested as flags, so one card may accept both hero and monster slots.
-        bool flag = (targetedTeamType.HasFlag(Team.Type.Heroes) && selectedRoom.IsHeroPoint(parentSpawnPoint)) || (targetedTeamType.HasFlag(Team.Type.Monsters) && selectedRoom.IsMonsterPoint(parentSpawnPoint));
-        bool flag2 = parentSpawnPoint != null;
-        bool flag3 = IsSpawnerCard();
+        bool isTargetedTeamPoint = (targetedTeamType.HasFlag(Team.Type.Heroes) && selectedRoom.IsHeroPoint(parentSpawnPoint)) || (targetedTeamType.HasFlag(Team.Type.Monsters) && selectedRoom.IsMonsterPoint(parentSpawnPoint));
+        bool hasSpawnPoint = parentSpawnPoint != null;
+        bool isSpawnerCard = IsSpawnerCard();
         // The slot must hold a character, and that character must not be the Pyre Heart.
-        bool flag4 = flag2 && parentSpawnPoint.GetCharacterState() != null && !parentSpawnPoint.GetCharacterState().IsPyreHeart();
+        bool holdsNonPyreCharacter = hasSpawnPoint && parentSpawnPoint.GetCharacterState() != null && !parentSpawnPoint.GetCharacterState().IsPyreHeart();
         // Spawner cards are never valid slot targets.
-        return flag && flag2 && !flag3 && flag4;
+        return isTargetedTeamPoint && hasSpawnPoint && !isSpawnerCard && holdsNonPyreCharacter;
     }
 }

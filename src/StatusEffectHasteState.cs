@@ -12,11 +12,11 @@ public sealed class StatusEffectHasteState : StatusEffectState
 	{
 		if (outputTriggerParams.movementSpeed > 0)
 		{
-			int num = coreGameManagers.GetRoomManager().GetNumRooms() - 2;
+			int targetRoomIndex = coreGameManagers.GetRoomManager().GetNumRooms() - 2;
 			int currentRoomIndex = inputTriggerParams.associatedCharacter.GetCurrentRoomIndex();
-			int num2 = num - currentRoomIndex;
+			int roomsToTarget = targetRoomIndex - currentRoomIndex;
 			// Example: 6 rooms at index 1 gives 6 - 2 - 1 = 3; never below 1.
-			outputTriggerParams.movementSpeed = Mathf.Max(1, num2);
+			outputTriggerParams.movementSpeed = Mathf.Max(1, roomsToTarget);
 		}
 		return true;
 	}

@@ -38,11 +38,11 @@ public sealed class TeleportAreaTargetValidator : TargetValidator
 	{
 		if (!(room == null))
 		{
-			int num = combatManager.NumSpawnPointsPerFloor(Team.Type.Monsters);
+			int slotsPerFloor = combatManager.NumSpawnPointsPerFloor(Team.Type.Monsters);
 			// One slot past the current monsters, capped by the floor's slot count; e.g. 2
 			// monsters with 4 slots gives slots 0 to 2, with 4 monsters still 4.
-			int num2 = Mathf.Min(room.GetNumCharacters(Team.Type.Monsters, true) + 1, num);
-			for (int i = 0; i < num2; i++)
+			int slotCount = Mathf.Min(room.GetNumCharacters(Team.Type.Monsters, true) + 1, slotsPerFloor);
+			for (int i = 0; i < slotCount; i++)
 			{
 				SetTargetWrapper(targets, room, i);
 			}
@@ -93,10 +93,10 @@ public sealed class TeleportAreaTargetValidator : TargetValidator
 		// The teleport flag is passed as the duplicate argument to the spawn check.
 		bool duplicate = isTeleportCard;
 		// Tells the spawn check whether the caster is already in this room.
-		bool flag = characterCastingAbility.GetCurrentRoomIndex() == selectedRoom.GetRoomIndex();
-		bool canSpawnMonster = monsterManager.GetCanSpawnMonster(selectedRoom.GetRoomIndex(), parentSpawnPoint, characterCastingAbility.GetSize(), duplicate, flag);
+		bool casterInRoom = characterCastingAbility.GetCurrentRoomIndex() == selectedRoom.GetRoomIndex();
+		bool canSpawnMonster = monsterManager.GetCanSpawnMonster(selectedRoom.GetRoomIndex(), parentSpawnPoint, characterCastingAbility.GetSize(), duplicate, casterInRoom);
 		bool isMonsterPoint = selectedRoom.IsMonsterPoint(parentSpawnPoint);
-		bool flag2 = IsValidTargetRoom(selectedRoom.GetRoomIndex());
-		return isTeleportCard && canSpawnMonster && isMonsterPoint && flag2;
+		bool isValidRoom = IsValidTargetRoom(selectedRoom.GetRoomIndex());
+		return isTeleportCard && canSpawnMonster && isMonsterPoint && isValidRoom;
 	}
 }

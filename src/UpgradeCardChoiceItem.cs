@@ -46,8 +46,8 @@ public sealed class UpgradeCardChoiceItem : CardChoiceItem, IDataView<ChampionUp
 			base.gameObject.SetActive(true);
 			this.interactable = true;
 			TextMeshProHelper.SetLocKey(this._upgradeNameLabel, data.upgradeState.GetUpgradeTitleKey());
-			bool flag2 = this._upgradeVFX != null;
-			if (flag2)
+			bool hasUpgradeVfx = this._upgradeVFX != null;
+			if (hasUpgradeVfx)
 			{
 				this._upgradeVFX.gameObject.SetActive(false);
 			}

@@ -908,14 +908,14 @@ namespace LansaLix
 					if ((bool)IGamePad())
 					{
 						int gamepadCount = IGamePad().GetGamepadCount();
-						int num = ((playerIndex >= 0) ? playerIndex : 0);
-						int num2 = ((playerIndex >= 0) ? playerIndex : (gamepadCount - 1));
+						int firstPadIndex = ((playerIndex >= 0) ? playerIndex : 0);
+						int lastPadIndex = ((playerIndex >= 0) ? playerIndex : (gamepadCount - 1));
 						switch (coreInputControlMapping.inputTypeID)
 						{
 						case InputType.Button:
 						{
-							CoreInputDataButton coreInputDataButton2 = null;
-							for (int k = num; k <= num2; k++)
+							CoreInputDataButton coreInputDataButton = null;
+							for (int k = firstPadIndex; k <= lastPadIndex; k++)
 							{
 								if (k >= IGamePad().GetGamepadCount())
 								{
@@ -924,18 +924,18 @@ namespace LansaLix
 								CoreInputDataButton button = IGamePad().GetButton(coreInputControlMapping.padButtonID, k);
 								if (button != null && button.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat))
 								{
-									coreInputDataButton2 = button;
+									coreInputDataButton = button;
 									break;
 								}
 							}
-							coreInputControlMapping.isSignaled = coreInputDataButton2 != null;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? coreInputDataButton2 : invalidButtonData);
+							coreInputControlMapping.isSignaled = coreInputDataButton != null;
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? coreInputDataButton : invalidButtonData);
 							break;
 						}
 						case InputType.Axis:
 						{
 							CoreInputDataAxis coreInputDataAxis = null;
-							for (int j = num; j <= num2; j++)
+							for (int j = firstPadIndex; j <= lastPadIndex; j++)
 							{
 								if (j < IGamePad().GetGamepadCount())
 								{
@@ -1039,13 +1039,13 @@ namespace LansaLix
 					continue;
 				}
 				int gamepadCount = IGamePad().GetGamepadCount();
-				int num = ((playerIndex >= 0) ? playerIndex : 0);
-				int num2 = ((playerIndex >= 0) ? playerIndex : (gamepadCount - 1));
+				int firstPadIndex = ((playerIndex >= 0) ? playerIndex : 0);
+				int lastPadIndex = ((playerIndex >= 0) ? playerIndex : (gamepadCount - 1));
 				switch (coreInputControlMapping.inputTypeID)
 				{
 				case InputType.Button:
 				{
-					for (int j = num; j <= num2; j++)
+					for (int j = firstPadIndex; j <= lastPadIndex; j++)
 					{
 						if (j < IGamePad().GetGamepadCount())
 						{

@@ -185,13 +185,13 @@ namespace I2.Loc
 			if (string.IsNullOrEmpty(replacementSymbol)) {
 				return 0;
 			}
-			int num = 0;
-			int num2 = 0;
-			while ((num2 = text.IndexOf(replacementSymbol, num2)) >= 0) {
-				num++;
-				num2 += replacementSymbol.Length;
+			int count = 0;
+			int searchFrom = 0;
+			while ((searchFrom = text.IndexOf(replacementSymbol, searchFrom)) >= 0) {
+				count++;
+				searchFrom += replacementSymbol.Length;
 			}
-			return num;
+			return count;
 		}
 
 		/// <summary>
@@ -206,18 +206,18 @@ namespace I2.Loc
 				return result;
 			}
 
-			int num1 = keyColumnValue.IndexOf("[");
-			if (num1 >= 0)
+			int bracketIndex = keyColumnValue.IndexOf("[");
+			if (bracketIndex >= 0)
 			{
 				// There might be a pluralization after the '[' character
-				string keyColumnValueCoreName = keyColumnValue.Substring(0, num1);
+				string keyColumnValueCoreName = keyColumnValue.Substring(0, bracketIndex);
 				if (_dict.TryGetValue(keyColumnValueCoreName, out result))
 				{
 					return result;
 				}
 			}
 
-			if (num1 < 0)
+			if (bracketIndex < 0)
 			{
 				string withPluralization = keyColumnValue + "[" + "Plural" + "]";
 				if (_dict.TryGetValue(withPluralization, out result))
