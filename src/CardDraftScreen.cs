@@ -70,15 +70,15 @@ public sealed class CardDraftScreen : DraftScreenBase
     this.itemLayout.EnableLayoutGroup();
     bool hasMonsterUnits = false;
     // Assigned but never read below.
-    cards.ForEach((Action<CardData>) (card => hasMonsterUnits |= card.IsSpawnerCard()));
+    cards.ForEach(card => hasMonsterUnits |= card.IsSpawnerCard());
     ClassData mainClass = this.saveManager.GetMainClass();
     ClassData subClass = this.saveManager.GetSubClass();
     // The main class's enhancer pool wins; the subclass pool is used only when the main class has
     // none.
-    EnhancerPool enhancerPool = (UnityEngine.Object) mainClass.GetRandomDraftEnhancerPool() != (UnityEngine.Object) null ? mainClass.GetRandomDraftEnhancerPool() : subClass.GetRandomDraftEnhancerPool();
+    EnhancerPool enhancerPool = mainClass.GetRandomDraftEnhancerPool() != null ? mainClass.GetRandomDraftEnhancerPool() : subClass.GetRandomDraftEnhancerPool();
     using (GenericPools.GetList<int>(out List<int> enhancedCardIndices))
     {
-      if ((UnityEngine.Object) enhancerPool != (UnityEngine.Object) null && cards.Count > 0)
+      if (enhancerPool != null && cards.Count > 0)
       {
         // Clamped to the number of cards so no more indices are kept than exist.
         int numEnhancedCards = Mathf.Min(this.saveManager.GetNumCardsToApplyRandomDraftEnhancerTo(), cards.Count);
@@ -108,13 +108,13 @@ public sealed class CardDraftScreen : DraftScreenBase
           CardState relicBonusCardState;
           // Relic bonus cards are only shown outside reward nodes; the summary item at the same
           // index as the card must exist.
-          if (!this.fromRewardNode && (UnityEngine.Object) cardManager != (UnityEngine.Object) null && this._bonusCardSummaryItems != null && this.relicManager.TryApplyRelicBonusCardState(cardState, index == upgradedCardIndex, out relicBonusCardState) && relicBonusCardState != null)
+          if (!this.fromRewardNode && cardManager != null && this._bonusCardSummaryItems != null && this.relicManager.TryApplyRelicBonusCardState(cardState, index == upgradedCardIndex, out relicBonusCardState) && relicBonusCardState != null)
           {
             this._bonusCardSummaryItems[index].Set(relicBonusCardState, cardState);
             this._bonusCardSummaryItems[index].gameObject.SetActive(true);
           }
           // At reward nodes, cards with the level-monster trait are not enhanced.
-          if ((UnityEngine.Object) enhancerPool != (UnityEngine.Object) null && enhancedCardIndices.Contains(index) && (!this.fromRewardNode || !cardState.HasTrait(typeof (CardTraitLevelMonsterState))))
+          if (enhancerPool != null && enhancedCardIndices.Contains(index) && (!this.fromRewardNode || !cardState.HasTrait(typeof (CardTraitLevelMonsterState))))
           {
             using (GenericPools.GetList<EnhancerData>(out List<EnhancerData> enhancers))
             {
@@ -143,18 +143,18 @@ public sealed class CardDraftScreen : DraftScreenBase
         // Card views are rebuilt from stateParams; only active views are drafted and get
         // backgrounds.
         this.cardUIs.Clear();
-        this.cardUIs = this.itemLayout.PopulateViewList<CardUI.StateParams, CardUI>((IReadOnlyList<CardUI.StateParams>) stateParams, true, this.selectablesCollection);
+        this.cardUIs = this.itemLayout.PopulateViewList<CardUI.StateParams, CardUI>(stateParams, true, this.selectablesCollection);
         this.SetCardDraftBgItems(Enumerable.ToList<IDraftableUI>(Enumerable.Where<CardUI>(
-        (IEnumerable<CardUI>) this.cardUIs, (Func<CardUI, bool>) (ui => ui.gameObject.activeSelf))));
+        this.cardUIs, ui => ui.gameObject.activeSelf)));
         this.FinishSetup(Enumerable.ToList<IDraftableUI>(Enumerable.Where<CardUI>(
-        (IEnumerable<CardUI>) this.cardUIs, (Func<CardUI, bool>) (ui => ui.gameObject.activeSelf))));
+        this.cardUIs, ui => ui.gameObject.activeSelf)));
       }
     }
   }
 
   public override ScreenName GetScreenName() => ScreenName.Draft;
 
-  protected override bool CanRegister() => base.CanRegister() && (UnityEngine.Object) this.assetLoadingManager != (UnityEngine.Object) null;
+  protected override bool CanRegister() => base.CanRegister() && this.assetLoadingManager != null;
 
   protected override bool ShouldCloseScreenAfterFloatingRewardDone() => false;
 
@@ -166,7 +166,7 @@ public sealed class CardDraftScreen : DraftScreenBase
     (draftedItem as CardUI).SetEdgeFxActive(CardUI.EdgeHighlight.Off);
     base.ApplyDraft(draftedItem);
     CardState cardState = (draftedItem as CardUI).GetCardState();
-    if ((UnityEngine.Object) this.saveManager != (UnityEngine.Object) null)
+    if (this.saveManager != null)
     {
       // Looked up by ID so the deck receives the shared card data, with this card's modifiers
       // carried separately.
@@ -190,7 +190,7 @@ public sealed class CardDraftScreen : DraftScreenBase
       return;
     this.cardChosenCallback(new GrantResult(cardState.GetCardDataID(), cardState.GetAssetName(), "CardDraft"));
     // Cleared so the callback fires at most once per setup.
-    this.cardChosenCallback = (Action<GrantResult>) null;
+    this.cardChosenCallback = null;
   }
 
   protected override int GetGoldForSkipping(BalanceData.GoldForSkippingRewardsData data) => this.GetGoldForSkippingOverride(data.cardDraft);
@@ -199,10 +199,10 @@ public sealed class CardDraftScreen : DraftScreenBase
   {
     base.SkipDraft();
     // A skip reports a null card ID and asset name.
-    this.cardChosenCallback?.Invoke(new GrantResult((string) null, (string) null, "CardDraft"));
-    this.cardChosenCallback = (Action<GrantResult>) null;
-    this.AnalyticsTrackCardPick((CardData) null);
-    this.ReplayRecordDraftChoice((IDraftableUI) null, (CardData) null);
+    this.cardChosenCallback?.Invoke(new GrantResult(null, null, "CardDraft"));
+    this.cardChosenCallback = null;
+    this.AnalyticsTrackCardPick(null);
+    this.ReplayRecordDraftChoice(null, null);
   }
 
   protected override void CreateFloatingReward(IDraftableUI draftedItem, Action callback)
@@ -240,8 +240,8 @@ public sealed class CardDraftScreen : DraftScreenBase
   /// </summary>
   private void AnalyticsTrackCardPick(CardData cardChosen)
   {
-    string str = (UnityEngine.Object) cardChosen != (UnityEngine.Object) null ? cardChosen.GetAssetKey() : "None";
-    if ((UnityEngine.Object) this.saveManager == (UnityEngine.Object) null)
+    string str = cardChosen != null ? cardChosen.GetAssetKey() : "None";
+    if (this.saveManager == null)
     {
       Log.Warning(LogGroups.Analytics, "AnalyticsTrackCardPick: cardChosen [" + str + "] not tracked because saveManager is null");
     }
@@ -249,11 +249,11 @@ public sealed class CardDraftScreen : DraftScreenBase
     {
       AnalyticsEvent.CommonRunProperties properties = this.saveManager.GetCommonAnalyticsRunProperties();
       AnalyticsEvent.CardPickEvent cardPickEvent = new AnalyticsEvent.CardPickEvent(properties);
-      cardPickEvent.string1 = this.draftItems.Count > 0 ? (this.draftItems[0] as CardUI).GetCardState().GetID() : (string) null;
-      cardPickEvent.string2 = this.draftItems.Count > 1 ? (this.draftItems[1] as CardUI).GetCardState().GetID() : (string) null;
-      cardPickEvent.string3 = this.draftItems.Count > 2 ? (this.draftItems[2] as CardUI).GetCardState().GetID() : (string) null;
-      cardPickEvent.stringSelected1 = (UnityEngine.Object) cardChosen != (UnityEngine.Object) null ? cardChosen.GetID() : "None";
-      Analytics.Track((IAnalyticsEvent) cardPickEvent);
+      cardPickEvent.string1 = this.draftItems.Count > 0 ? (this.draftItems[0] as CardUI).GetCardState().GetID() : null;
+      cardPickEvent.string2 = this.draftItems.Count > 1 ? (this.draftItems[1] as CardUI).GetCardState().GetID() : null;
+      cardPickEvent.string3 = this.draftItems.Count > 2 ? (this.draftItems[2] as CardUI).GetCardState().GetID() : null;
+      cardPickEvent.stringSelected1 = cardChosen != null ? cardChosen.GetID() : "None";
+      Analytics.Track(cardPickEvent);
     }
   }
 
@@ -265,7 +265,7 @@ public sealed class CardDraftScreen : DraftScreenBase
     int index = draftedItem != null ? this.draftItems.IndexOf(draftedItem) : -1;
     Log.Assert(draftedItem == null || index >= 0, LogGroups.Engine);
     string cardChosenId = cardChosen?.GetID() ?? string.Empty;
-    this.allGameManagers.GetReplayManager().RecordEntry((ReplayEntry) new ReplayEntryCardDraftChoice(index, cardChosenId));
+    this.allGameManagers.GetReplayManager().RecordEntry(new ReplayEntryCardDraftChoice(index, cardChosenId));
   }
 
   /// <summary>
@@ -279,23 +279,23 @@ public sealed class CardDraftScreen : DraftScreenBase
   {
     if (choiceIndex < 0)
     {
-      draftChoiceUI = (MonoBehaviour) this.skipButton;
+      draftChoiceUI = this.skipButton;
       return true;
     }
     if (!this.draftItems.HasIndex<IDraftableUI>(choiceIndex))
     {
-      draftChoiceUI = (MonoBehaviour) null;
+      draftChoiceUI = null;
       return false;
     }
     CardUI draftItem = this.draftItems[choiceIndex] as CardUI;
     if (cardDataIdHash != ReplayManager.HashString(draftItem?.GetCardState()?.GetID() ?? ""))
     {
-      draftChoiceUI = (MonoBehaviour) null;
+      draftChoiceUI = null;
       return false;
     }
     draftChoiceUI = (draftItem?.SelectableUI as GameUISelectableButton);
     // False when the card has no selectable button or it was destroyed.
-    return (bool) ((UnityEngine.Object) draftChoiceUI);
+    return (bool) draftChoiceUI;
   }
 
   /// <summary>
@@ -308,8 +308,8 @@ public sealed class CardDraftScreen : DraftScreenBase
     for (int index1 = 0; index1 < this.cardDraftBgItems.Count; ++index1)
     {
       CardDraftBgItem cardDraftBgItem = this.cardDraftBgItems[index1];
-      CardUI cardUi = index1 >= cardDraftItems.Count ? (CardUI) null : cardDraftItems[index1] as CardUI;
-      if ((UnityEngine.Object) cardUi != (UnityEngine.Object) null && cardUi.gameObject.activeSelf)
+      CardUI cardUi = index1 >= cardDraftItems.Count ? null : cardDraftItems[index1] as CardUI;
+      if (cardUi != null && cardUi.gameObject.activeSelf)
       {
         cardDraftBgItem.gameObject.SetActive(true);
         cardDraftBgItem.SetRarity(cardUi.GetCardState().GetRarity());
@@ -334,15 +334,15 @@ public sealed class CardDraftScreen : DraftScreenBase
         // Hover tooltips are ignored while the screen animates in.
         if (!this.animatingIn)
         {
-          BonusCardSummaryItem component = triggeredUI == null ? (BonusCardSummaryItem) null : triggeredUI.component.GetComponent<BonusCardSummaryItem>();
-          if ((UnityEngine.Object) component != (UnityEngine.Object) null && component.CardState != null && component.ParentCardState != null)
+          BonusCardSummaryItem component = triggeredUI == null ? null : triggeredUI.component.GetComponent<BonusCardSummaryItem>();
+          if (component != null && component.CardState != null && component.ParentCardState != null)
           {
             foreach (CardUI cardUi in this.cardUIs)
             {
               if (cardUi.GetCardState() == component.ParentCardState)
               {
                 CardData cardData = this.saveManager.GetAllGameData().FindCardData(component.CardState.GetCardDataID());
-                if ((UnityEngine.Object) cardData != (UnityEngine.Object) null)
+                if (cardData != null)
                 {
                   UIScreen.BringCardToFrontOfLayoutGroup(cardUi, this.itemLayout);
                   cardUi.SetBonusCardTooltip(component.CardState, cardData);
@@ -358,8 +358,8 @@ public sealed class CardDraftScreen : DraftScreenBase
         }
         break;
       case InputManager.Controls.PointerExit:
-        BonusCardSummaryItem component1 = triggeredUI == null ? (BonusCardSummaryItem) null : triggeredUI.component.GetComponent<BonusCardSummaryItem>();
-        if ((UnityEngine.Object) component1 != (UnityEngine.Object) null)
+        BonusCardSummaryItem component1 = triggeredUI == null ? null : triggeredUI.component.GetComponent<BonusCardSummaryItem>();
+        if (component1 != null)
         {
           foreach (CardUI cardUi in this.cardUIs)
           {

@@ -43,15 +43,14 @@ public class CardEffectCraftSpike : CardEffectBase, ICardEffectStatuslessTooltip
 
     /// <summary>
     /// Returns an elixir only when the spike configuration lists exactly one. With no save manager,
-    /// no configuration or any other count, it returns null. The casts make the checks use Unity's
-    /// null comparison.
+    /// no configuration or any other count, it returns null. The checks use Unity's null comparison.
     /// </summary>
     public CardData GetElixirCardData(SaveManager saveManager)
     {
-        if ((UnityEngine.Object)saveManager != (UnityEngine.Object)null)
+        if (saveManager != null)
         {
             ElixirConfigurationData spikeConfigurationData = saveManager.GetBalanceData().GetSpikeConfigurationData();
-            if ((UnityEngine.Object)spikeConfigurationData != (UnityEngine.Object)null && spikeConfigurationData.Elixirs.Count == 1)
+            if (spikeConfigurationData != null && spikeConfigurationData.Elixirs.Count == 1)
             {
                 return spikeConfigurationData.Elixirs[0].Elixir;
             }

@@ -90,16 +90,16 @@ public static class CardPileHelper
     // The non-short-circuit '&' still skips the block when either side is false. The count is
     // appended only during a running combat, once the card, combat and save managers can be
     // reached.
-    if ((UnityEngine.Object) AllGameManagers.Instance != (UnityEngine.Object) null & appendPileCountText)
+    if (AllGameManagers.Instance != null & appendPileCountText)
     {
       CombatManager combatManager = AllGameManagers.Instance.GetCombatManager();
-      if ((UnityEngine.Object) combatManager != (UnityEngine.Object) null && combatManager.GetIsRunningCombat())
+      if (combatManager != null && combatManager.GetIsRunningCombat())
       {
         CardManager cardManager = AllGameManagers.Instance.GetCardManager();
         string locId;
         // A pile without a title key gets no count line, because there would be no heading to
         // attach it to.
-        if ((UnityEngine.Object) cardManager != (UnityEngine.Object) null && CardPileHelper.TryGetLocKey(pileType, out locId))
+        if (cardManager != null && CardPileHelper.TryGetLocKey(pileType, out locId))
         {
           SaveManager saveManager = AllGameManagers.Instance.GetSaveManager();
           // The pooled builder is returned when the using block ends, so the string must be built

@@ -7,7 +7,7 @@ using UnityEngine;
 public sealed class CardPool : ScriptableObject, PoolRewardData.IRewardPool<CardData>
 {
   [SerializeField]
-  [Reorderable((string) null, "Card", (string) null)]
+  [Reorderable(null, "Card", null)]
   private CardPool.CardDataList cardDataList = new CardPool.CardDataList();
 
   /// <summary>
@@ -25,12 +25,12 @@ public sealed class CardPool : ScriptableObject, PoolRewardData.IRewardPool<Card
     // choice data supplies a save manager.
     List<CardData> filteredChoices = PoolRewardData.GetFilteredChoices<CardData>(new PoolRewardData.RandomChoiceParameters<CardData>()
     {
-      list = (IList<CardData>) this.cardDataList,
+      list = this.cardDataList,
       randomChoiceData = randomChoiceData,
       rarityTicketType = RarityTicketType.Card
     });
-    if (filteredChoices != null && randomChoiceData != null && (UnityEngine.Object) randomChoiceData.saveManager != (UnityEngine.Object) null)
-      filteredChoices.RemoveAll((Predicate<CardData>) (card => !CardPool.CheckCardForDLC(card, randomChoiceData.saveManager)));
+    if (filteredChoices != null && randomChoiceData != null && randomChoiceData.saveManager != null)
+      filteredChoices.RemoveAll(card => !CardPool.CheckCardForDLC(card, randomChoiceData.saveManager));
     return filteredChoices;
   }
 
@@ -41,12 +41,12 @@ public sealed class CardPool : ScriptableObject, PoolRewardData.IRewardPool<Card
   public CardData GetRandomChoice(RngId rngId)
   {
     List<CardData> filteredChoices = this.GetFilteredChoices();
-    return filteredChoices.Count > 0 ? filteredChoices.RandomElement<CardData>(rngId) : (CardData) null;
+    return filteredChoices.Count > 0 ? filteredChoices.RandomElement<CardData>(rngId) : null;
   }
 
   public void CollectAllCards(HashSet<CardData> intoSet)
   {
-    intoSet.UnionWith((IEnumerable<CardData>) this.cardDataList);
+    intoSet.UnionWith(this.cardDataList);
   }
 
   /// <summary>
@@ -56,7 +56,7 @@ public sealed class CardPool : ScriptableObject, PoolRewardData.IRewardPool<Card
   public List<CardData> GetAllChoices(List<CardData> allChoices)
   {
     allChoices.Clear();
-    allChoices.AddRange((IEnumerable<CardData>) this.cardDataList);
+    allChoices.AddRange(this.cardDataList);
     return allChoices;
   }
 

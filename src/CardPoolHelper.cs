@@ -9,7 +9,7 @@ public static class CardPoolHelper
   /// Default rarity test: a card matches only when its rarity equals the floor, and the ceiling is
   /// ignored.
   /// </summary>
-  private static CardPoolHelper.RarityCondition EqualRarity = (CardPoolHelper.RarityCondition) ((paramRarity, _, cardRarity) => paramRarity == cardRarity);
+  private static CardPoolHelper.RarityCondition EqualRarity = (paramRarity, _, cardRarity) => paramRarity == cardRarity;
 
   /// <summary>
   /// Gathers cards from every class, then drops class-linked cards whose unlock level is above that
@@ -31,9 +31,9 @@ public static class CardPoolHelper
         string id = classData.GetID();
         classDataIdToLevelInRunMap[id] = saveManager.GetClassLevelInRun(id);
       }
-      List<CardData> cardsForClass = CardPoolHelper.GetCardsForClass(cardPool, (ClassData) null, rarityFloor, rarityCeiling, saveManager, rarityCondition, testRarityCondition, true);
+      List<CardData> cardsForClass = CardPoolHelper.GetCardsForClass(cardPool, null, rarityFloor, rarityCeiling, saveManager, rarityCondition, testRarityCondition, true);
       // Example: a card with unlock level 3, linked to a class at level 2 in the run, is removed.
-      cardsForClass.RemoveAll((Predicate<CardData>) (card => (UnityEngine.Object) card.GetLinkedClass() != (UnityEngine.Object) null && card.GetUnlockLevel() > classDataIdToLevelInRunMap[card.GetLinkedClassID()]));
+      cardsForClass.RemoveAll(card => card.GetLinkedClass() != null && card.GetUnlockLevel() > classDataIdToLevelInRunMap[card.GetLinkedClassID()]);
       return cardsForClass;
     }
   }
@@ -51,10 +51,10 @@ public static class CardPoolHelper
     CardPoolHelper.RarityCondition rarityCondition = null,
     bool testRarityCondition = true)
   {
-    Log.Assert((UnityEngine.Object) classData != (UnityEngine.Object) null);
+    Log.Assert(classData != null);
     List<CardData> cardsForClass = CardPoolHelper.GetCardsForClass(cardPool, classData, rarityFloor, rarityCeiling, saveManager, rarityCondition, testRarityCondition);
     // Cards whose unlock level equals classLevel stay available.
-    cardsForClass.RemoveAll((Predicate<CardData>) (card => card.GetUnlockLevel() > classLevel));
+    cardsForClass.RemoveAll(card => card.GetUnlockLevel() > classLevel);
     return cardsForClass;
   }
 
@@ -68,7 +68,7 @@ public static class CardPoolHelper
     bool testRarityCondition = true,
     bool allowCardsOfAnyClass = false)
   {
-    Log.Assert((UnityEngine.Object) cardPool != (UnityEngine.Object) null);
+    Log.Assert(cardPool != null);
     // When the caller passes no condition, exact rarity equality is used.
     rarityCondition = rarityCondition ?? CardPoolHelper.EqualRarity;
     List<CardData> localCardList = new List<CardData>();
@@ -77,7 +77,7 @@ public static class CardPoolHelper
       CardData cardAtIndex = cardPool.GetCardAtIndex(index);
       // When classData is null, this test matches only cards that have no linked class, unless any
       // class is allowed.
-      if (allowCardsOfAnyClass || (UnityEngine.Object) cardAtIndex.GetLinkedClass() == (UnityEngine.Object) classData)
+      if (allowCardsOfAnyClass || cardAtIndex.GetLinkedClass() == classData)
       {
         // If testRarityCondition is false, every card of the class is kept whatever its rarity.
         if (!testRarityCondition || rarityCondition(rarityFloor, rarityCeiling, cardAtIndex.GetRarity()))
@@ -85,7 +85,7 @@ public static class CardPoolHelper
       }
     }
     // The add-on filter runs last, so it applies to every path through this method.
-    localCardList.RemoveAll((Predicate<CardData>) (card => !CardPoolHelper.CheckCardForDLC(card, saveManager)));
+    localCardList.RemoveAll(card => !CardPoolHelper.CheckCardForDLC(card, saveManager));
     return localCardList;
   }
 
@@ -102,11 +102,11 @@ public static class CardPoolHelper
     {
       // The range is half-open on the bottom: prevLevel < unlock <= nextLevel. Example: going from
       // level 2 to 4 unlocks levels 3 and 4 but not 2. Null and archived cards are skipped.
-      if (!((UnityEngine.Object) allCard == (UnityEngine.Object) null) && !((UnityEngine.Object) allCard.GetLinkedClass() != (UnityEngine.Object) cardUnlockParameters.classData) && !allCard.IsArchived && prevLevel < allCard.GetUnlockLevel() && nextLevel >= allCard.GetUnlockLevel())
+      if (!(allCard == null) && !(allCard.GetLinkedClass() != cardUnlockParameters.classData) && !allCard.IsArchived && prevLevel < allCard.GetUnlockLevel() && nextLevel >= allCard.GetUnlockLevel())
         cardsUnlockedByClassLevelUp.Add(allCard);
     }
     if (!cardUnlockParameters.bypassDlcCheck)
-      cardsUnlockedByClassLevelUp.RemoveAll((Predicate<CardData>) (card => !CardPoolHelper.CheckCardForDLC(card, cardUnlockParameters.saveManager)));
+      cardsUnlockedByClassLevelUp.RemoveAll(card => !CardPoolHelper.CheckCardForDLC(card, cardUnlockParameters.saveManager));
     return cardsUnlockedByClassLevelUp;
   }
 
@@ -121,28 +121,28 @@ public static class CardPoolHelper
     ClassData subClass,
     SaveManager saveManager)
   {
-    Log.Assert((UnityEngine.Object) cardPool != (UnityEngine.Object) null);
-    Log.Assert((UnityEngine.Object) mainClass != (UnityEngine.Object) null);
+    Log.Assert(cardPool != null);
+    Log.Assert(mainClass != null);
     List<CardData> cardDataList = new List<CardData>(40);
     try
     {
       // This repeats the assertion check, so a null main class still gives sub-class and pool
       // cards.
-      if ((UnityEngine.Object) mainClass != (UnityEngine.Object) null)
+      if (mainClass != null)
       {
-        cardDataList.AddRange((IEnumerable<CardData>) mainClass.GetAllChampionCards());
-        cardDataList.AddRange((IEnumerable<CardData>) mainClass.GetAllStarterCards());
+        cardDataList.AddRange(mainClass.GetAllChampionCards());
+        cardDataList.AddRange(mainClass.GetAllStarterCards());
       }
-      if ((UnityEngine.Object) subClass != (UnityEngine.Object) null)
-        cardDataList.AddRange((IEnumerable<CardData>) subClass.GetAllStarterCards());
+      if (subClass != null)
+        cardDataList.AddRange(subClass.GetAllStarterCards());
       for (int index = 0; index < cardPool.GetNumCards(); ++index)
       {
         CardData cardAtIndex = cardPool.GetCardAtIndex(index);
         ClassData linkedClass = cardAtIndex.GetLinkedClass();
-        if ((UnityEngine.Object) linkedClass == (UnityEngine.Object) null || (UnityEngine.Object) linkedClass == (UnityEngine.Object) mainClass || (UnityEngine.Object) linkedClass == (UnityEngine.Object) subClass)
+        if (linkedClass == null || linkedClass == mainClass || linkedClass == subClass)
           cardDataList.Add(cardAtIndex);
       }
-      cardDataList.RemoveAll((Predicate<CardData>) (card => !CardPoolHelper.CheckCardForDLC(card, saveManager)));
+      cardDataList.RemoveAll(card => !CardPoolHelper.CheckCardForDLC(card, saveManager));
     }
     catch (Exception ex)
     {
@@ -166,10 +166,10 @@ public static class CardPoolHelper
     List<CharacterData> charactersForClass = new List<CharacterData>();
     foreach (CardData allCard in allCards)
     {
-      if ((UnityEngine.Object) allCard.GetLinkedClass() == (UnityEngine.Object) classData && allCard.GetCardType() == CardType.Monster && !allCard.IsArchived && (validator == null || validator(allCard)))
+      if (allCard.GetLinkedClass() == classData && allCard.GetCardType() == CardType.Monster && !allCard.IsArchived && (validator == null || validator(allCard)))
       {
         CharacterData spawnCharacterData = allCard.GetSpawnCharacterData();
-        if (!((UnityEngine.Object) spawnCharacterData == (UnityEngine.Object) null) && (!excludeChampion || !spawnCharacterData.IsChampion()) && (!excludeCardWithoutPrefabs || spawnCharacterData.HasCharacterPrefabVariant()) && CardPoolHelper.CheckCardForDLC(allCard, saveManager))
+        if (!(spawnCharacterData == null) && (!excludeChampion || !spawnCharacterData.IsChampion()) && (!excludeCardWithoutPrefabs || spawnCharacterData.HasCharacterPrefabVariant()) && CardPoolHelper.CheckCardForDLC(allCard, saveManager))
           charactersForClass.Add(spawnCharacterData);
       }
     }

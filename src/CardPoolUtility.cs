@@ -21,17 +21,17 @@ public sealed class CardPoolUtility
     // destroyed.
     if (this._cardPool != null)
       return;
-    this._cardPool = new ObjectPool<CardUI>((Func<CardUI>) (() =>
+    this._cardPool = new ObjectPool<CardUI>(() =>
     {
       CardUI cardUi = UnityEngine.Object.Instantiate<CardUI>(cardUIPrefab, poolRoot);
-      if ((UnityEngine.Object) cardUi != (UnityEngine.Object) null && onInstantiate != null)
+      if (cardUi != null && onInstantiate != null)
         onInstantiate(cardUi);
       // Each new instance is registered for selection once, at the moment it is created.
       selectablesCollection?.AddSelectables(cardUi.transform);
       // New instances start marked as pooled until SpawnCardUI hands them out.
       cardUi.SetInPool(true);
       return cardUi;
-    }), poolMinCount, poolGrowSize);
+    }, poolMinCount, poolGrowSize);
   }
 
   public CardUI SpawnCardUI()
@@ -39,7 +39,7 @@ public sealed class CardPoolUtility
     if (this._cardPool == null)
     {
       Log.Error(LogGroups.Gameplay, "Card pool hasn't been initialized.");
-      return (CardUI) null;
+      return null;
     }
     CardUI cardUi = this._cardPool.Retrieve();
     // Retrieve may return null. Callers must handle a null card.
@@ -91,7 +91,7 @@ public sealed class CardPoolUtility
   {
     // Each card's object is destroyed. The pool reference is kept, so a later InitCardPool call
     // will not rebuild it.
-    this._cardPool?.DestroyAll((Action<CardUI>) (go => UnityEngine.Object.Destroy((UnityEngine.Object) go)));
+    this._cardPool?.DestroyAll(go => UnityEngine.Object.Destroy(go));
   }
 
   /// <summary>

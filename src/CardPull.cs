@@ -34,13 +34,13 @@ public sealed class CardPull : ScriptableObject
     {
       // With no pool, only a starter pull does anything. It takes the champion's starter card, and
       // the main class wins if both flags are set.
-      if ((UnityEngine.Object) this.cardPool == (UnityEngine.Object) null)
+      if (this.cardPool == null)
       {
         if (this.cardRarity != CollectableRarity.Starter)
           return;
-        if (this.classType.HasFlag((Enum) RunState.ClassType.MainClass))
+        if (this.classType.HasFlag(RunState.ClassType.MainClass))
           cardDataList.AddIfNotNull<CardData>(saveManager.GetMainChampionData()?.starterCardData);
-        else if (this.classType.HasFlag((Enum) RunState.ClassType.SubClass))
+        else if (this.classType.HasFlag(RunState.ClassType.SubClass))
           cardDataList.AddIfNotNull<CardData>(saveManager.GetSubChampionData()?.starterCardData);
       }
       else if (relicManager.TryGetOverrideDraftClassTypeRelic(out IOverrideDraftClassTypeRelicEffect overrideEffect))
@@ -48,25 +48,25 @@ public sealed class CardPull : ScriptableObject
         // The override relic may change which class groups are drawn from. The main and sub class
         // pulls still respect each class's level in the run.
         RunState.ClassType classType = overrideEffect.ApplyClassTypeOverride(this.classType);
-        if (classType.HasFlag((Enum) RunState.ClassType.MainClass))
-          cardDataList.AddRange((IEnumerable<CardData>) CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetMainClass(), saveManager.GetMainClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
-        if (classType.HasFlag((Enum) RunState.ClassType.SubClass))
-          cardDataList.AddRange((IEnumerable<CardData>) CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetSubClass(), saveManager.GetSubClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
-        if (classType.HasFlag((Enum) RunState.ClassType.NonClass))
-          cardDataList.AddRange((IEnumerable<CardData>) CardPoolHelper.GetCardsForClass(this.cardPool, (ClassData) null, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        if (classType.HasFlag(RunState.ClassType.MainClass))
+          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetMainClass(), saveManager.GetMainClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        if (classType.HasFlag(RunState.ClassType.SubClass))
+          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetSubClass(), saveManager.GetSubClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        if (classType.HasFlag(RunState.ClassType.NonClass))
+          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, null, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
       }
       else if (relicManager.HasRelicState("9fadc5fd-a4c5-423b-a8c5-8b1e333dc61d"))
       {
-        cardDataList.AddRange((IEnumerable<CardData>) CardPoolHelper.GetCardsForAnyOrAllClasses(this.cardPool, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        cardDataList.AddRange(CardPoolHelper.GetCardsForAnyOrAllClasses(this.cardPool, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
       }
       else
       {
-        if (this.classType.HasFlag((Enum) RunState.ClassType.MainClass))
-          cardDataList.AddRange((IEnumerable<CardData>) CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetMainClass(), saveManager.GetMainClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
-        if (this.classType.HasFlag((Enum) RunState.ClassType.SubClass))
-          cardDataList.AddRange((IEnumerable<CardData>) CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetSubClass(), saveManager.GetSubClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
-        if (this.classType.HasFlag((Enum) RunState.ClassType.NonClass))
-          cardDataList.AddRange((IEnumerable<CardData>) CardPoolHelper.GetCardsForClass(this.cardPool, (ClassData) null, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        if (this.classType.HasFlag(RunState.ClassType.MainClass))
+          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetMainClass(), saveManager.GetMainClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        if (this.classType.HasFlag(RunState.ClassType.SubClass))
+          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetSubClass(), saveManager.GetSubClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        if (this.classType.HasFlag(RunState.ClassType.NonClass))
+          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, null, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
       }
       // With no candidates, nothing is added and a warning is logged.
       if (cardDataList.Count == 0)

@@ -102,7 +102,7 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 	public IGameUIComponent GetDefaultGameUISelectable()
 	{
 		MinimapNodeMarker firstLeftMarker = leftNodeMarkers.GetValueOrDefault(0);
-		if ((UnityEngine.Object)firstLeftMarker != (UnityEngine.Object)null && firstLeftMarker.SelectableUI.CanBeSelected())
+		if (firstLeftMarker != null && firstLeftMarker.SelectableUI.CanBeSelected())
 		{
 			return firstLeftMarker.SelectableUI;
 		}
@@ -113,7 +113,7 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 	{
 		base.gameObject.SetActive(value: true);
 		int sectionIndex = index;
-		((UnityEngine.Object)battleNode).name = "Battle Node " + index;
+		battleNode.name = "Battle Node " + index;
 		TextMeshProHelper.SetLocKey(sectionNameLabel, displayData.SectionNameKey);
 		TextMeshProHelper.SetTextSafe(sectionNumberLabel, LocalizationUtil.FormatNumber(sectionIndex + 1));
 		bool isFirst = index == 0;
@@ -148,8 +148,8 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 			rightNodeData.Add(pactNodes[0].data);
 			pactNodes.RemoveAt(0);
 		}
-		leftNodeMarkers = GameObjectUtil.PopulateViewList<MapNodeData, MinimapNodeMarker>((Component)leftNodeLayout, leftNodeData);
-		rightNodeMarkers = GameObjectUtil.PopulateViewList<MapNodeData, MinimapNodeMarker>((Component)rightNodeLayout, rightNodeData);
+		leftNodeMarkers = GameObjectUtil.PopulateViewList<MapNodeData, MinimapNodeMarker>(leftNodeLayout, leftNodeData);
+		rightNodeMarkers = GameObjectUtil.PopulateViewList<MapNodeData, MinimapNodeMarker>(rightNodeLayout, rightNodeData);
 		centerNode.Set(sharedNodes.GetValueOrDefault(0).data);
 		pactNode.Set(pactNodes?.GetValueOrDefault(0).data);
 		battleNode.Set(saveManager.GetScenarioData(sectionIndex));
@@ -165,11 +165,11 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 		{
 			rightNodeMarker.RefreshLocalizedContent();
 		}
-		if ((UnityEngine.Object)centerNode != (UnityEngine.Object)null)
+		if (centerNode != null)
 		{
 			centerNode.RefreshLocalizedContent();
 		}
-		if ((UnityEngine.Object)pactNode != (UnityEngine.Object)null)
+		if (pactNode != null)
 		{
 			pactNode.RefreshLocalizedContent();
 		}
@@ -194,7 +194,7 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 		// Snaps the marker onto the anchor after reparenting, so no offset from its previous
 		// parent remains.
 		playerMarker.localPosition = UnityEngine.Vector3.zero;
-		((UnityEngine.Component)playerMarker).gameObject.SetActive(value: true);
+		playerMarker.gameObject.SetActive(value: true);
 	}
 
 	/// <summary>
@@ -241,19 +241,19 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 	/// </summary>
 	public void EnableLayoutGroups(bool enable)
 	{
-		HorizontalOrVerticalLayoutGroup[] layoutGroups = ((Component)this).gameObject.GetComponentsInChildren<HorizontalOrVerticalLayoutGroup>(includeInactive: true);
+		HorizontalOrVerticalLayoutGroup[] layoutGroups = this.gameObject.GetComponentsInChildren<HorizontalOrVerticalLayoutGroup>(includeInactive: true);
 		foreach (HorizontalOrVerticalLayoutGroup layoutGroup in layoutGroups)
 		{
-			if (!((UnityEngine.Object)layoutGroup == (UnityEngine.Object)sectionNameLayoutGroup))
+			if (!(layoutGroup == sectionNameLayoutGroup))
 			{
-				((Behaviour)layoutGroup).enabled = enable;
+				layoutGroup.enabled = enable;
 			}
 		}
 	}
 
 	public void OnLanguageChanged()
 	{
-		MinimapNodeMarker[] markers = ((Component)this).GetComponentsInChildren<MinimapNodeMarker>();
+		MinimapNodeMarker[] markers = this.GetComponentsInChildren<MinimapNodeMarker>();
 		foreach (MinimapNodeMarker minimapNodeMarker in markers)
 		{
 			minimapNodeMarker.RefreshLocalizedContent();
@@ -263,7 +263,7 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 
 	public bool CanBeNavigated()
 	{
-		return ((Component)this).isActiveAndEnabled;
+		return this.isActiveAndEnabled;
 	}
 
 	public UnityEngine.UI.Selectable GetNavigationTarget(NavigationGroup.Direction direction)

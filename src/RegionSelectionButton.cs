@@ -68,7 +68,7 @@ public class RegionSelectionButton : MonoBehaviour
 	/// </summary>
 	public virtual void Setup(RunState runState, ScenarioData scenario)
 	{
-		if ((UnityEngine.Object)scenario != (UnityEngine.Object)null)
+		if (scenario != null)
 		{
 			SetTooltips(scenario);
 			SetBossName((!scenario.GetBattleName().IsNullOrEmpty()) ? scenario.GetBattleName() : string.Empty);
@@ -83,7 +83,7 @@ public class RegionSelectionButton : MonoBehaviour
 
 	public void ClearTooltips()
 	{
-		if ((UnityEngine.Object)tooltipProvider != (UnityEngine.Object)null)
+		if (tooltipProvider != null)
 		{
 			tooltipProvider.ClearTooltips();
 		}
@@ -91,7 +91,7 @@ public class RegionSelectionButton : MonoBehaviour
 
 	public void SetTooltips(ScenarioData scenario)
 	{
-		if ((UnityEngine.Object)tooltipProvider != (UnityEngine.Object)null)
+		if (tooltipProvider != null)
 		{
 			if (scenario.GetEnemyRelicData().Length != 0)
 			{
@@ -126,7 +126,7 @@ public class RegionSelectionButton : MonoBehaviour
 
 	public virtual void SetSelectedIndicator(bool selected)
 	{
-		if ((UnityEngine.Object)selectedIndicator != (UnityEngine.Object)null)
+		if (selectedIndicator != null)
 		{
 			selectedIndicator.SetActive(selected);
 			// Only selectedIndicator is null-checked; additionSelectedIndicator is expected
@@ -137,7 +137,7 @@ public class RegionSelectionButton : MonoBehaviour
 
 	public virtual void SetLockedIndicator(bool locked)
 	{
-		if ((UnityEngine.Object)lockedIndicatorRoot != (UnityEngine.Object)null)
+		if (lockedIndicatorRoot != null)
 		{
 			lockedIndicatorRoot.SetActive(locked);
 		}
@@ -145,7 +145,7 @@ public class RegionSelectionButton : MonoBehaviour
 
 	public virtual void SetRegionDefeatedIndicator(bool defeated)
 	{
-		if ((UnityEngine.Object)defeatedIndicatorRoot != (UnityEngine.Object)null)
+		if (defeatedIndicatorRoot != null)
 		{
 			defeatedIndicatorRoot.SetActive(defeated);
 			defeatedCanvasGroup.alpha = (defeated ? 1f : 0f);
@@ -154,7 +154,7 @@ public class RegionSelectionButton : MonoBehaviour
 
 	public virtual void SetActiveState(bool active)
 	{
-		if ((UnityEngine.Object)activeRoot != (UnityEngine.Object)null)
+		if (activeRoot != null)
 		{
 			activeRoot.SetActive(active);
 			activeCanvasGroup.alpha = (active ? 1f : 0f);
@@ -173,7 +173,7 @@ public class RegionSelectionButton : MonoBehaviour
 		// turn on at 1.0 and the active group fades over 1.0–1.5. The defeated group fades in over
 		// 0.5–0.9, while its root is still inactive.
 		clearedSequence.AppendInterval(clearedDelayDuration);
-		if ((UnityEngine.Object)activeRoot != (UnityEngine.Object)null && (UnityEngine.Object)activeCanvasGroup != (UnityEngine.Object)null && (UnityEngine.Object)defeatedIndicatorRoot != (UnityEngine.Object)null && (UnityEngine.Object)defeatedCanvasGroup != (UnityEngine.Object)null)
+		if (activeRoot != null && activeCanvasGroup != null && defeatedIndicatorRoot != null && defeatedCanvasGroup != null)
 		{
 			clearedSequence.AppendCallback(delegate
 			{

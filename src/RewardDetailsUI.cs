@@ -46,9 +46,9 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
 
   public void Clear()
   {
-    this.RewardData = (GrantableRewardData) null;
+    this.RewardData = null;
     this.gameObject.SetActive(false);
-    this.FloatingRewardRoot = (Transform) null;
+    this.FloatingRewardRoot = null;
     this.PreviewType = StoryChoiceData.PreviewType.None;
     this.sequence?.Kill();
     this.RewardContainer.DOKill();
@@ -59,22 +59,22 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
 
   public void SetTooltipSide(TooltipSide side)
   {
-    if ((UnityEngine.Object) this.cardUI != (UnityEngine.Object) null)
+    if (this.cardUI != null)
       this.cardUI.SetTooltipSide(side);
-    if ((UnityEngine.Object) this.relicUI != (UnityEngine.Object) null)
+    if (this.relicUI != null)
       this.relicUI.SetTooltipSide(side);
-    if ((UnityEngine.Object) this.genericRewardUI != (UnityEngine.Object) null)
+    if (this.genericRewardUI != null)
       this.genericRewardUI.SetTooltipSide(side);
-    if ((UnityEngine.Object) this.mutatorUI != (UnityEngine.Object) null)
+    if (this.mutatorUI != null)
       this.mutatorUI.SetTooltipSide(side);
-    if (!((UnityEngine.Object) this.sinRelicUI != (UnityEngine.Object) null))
+    if (!(this.sinRelicUI != null))
       return;
     this.sinRelicUI.SetTooltipSide(side);
   }
 
   public void Set(GrantableRewardData data, int index = 0)
   {
-    if ((UnityEngine.Object) data == (UnityEngine.Object) null)
+    if (data == null)
     {
       this.Clear();
       return;
@@ -87,20 +87,20 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     // Index 0 puts tooltips on the left and any other index on the right, so paired previews open
     // their tooltips away from each other.
     TooltipSide tooltipSide = index == 0 ? TooltipSide.Left : TooltipSide.Right;
-    if ((UnityEngine.Object) this.cardUI != (UnityEngine.Object) null && data is CardRewardData cardRewardData)
+    if (this.cardUI != null && data is CardRewardData cardRewardData)
     {
       RelicManager relicManager = AllGameManagers.Instance.OrNull().GetRelicManager();
       this.ShowCard(cardRewardData.GetCardData(), data.saveManager, relicManager, false, new TooltipSide?(tooltipSide));
       return;
     }
-    if ((UnityEngine.Object) this.relicUI != (UnityEngine.Object) null && data is RelicRewardData relicRewardData)
+    if (this.relicUI != null && data is RelicRewardData relicRewardData)
     {
       this.ShowRelic(this.relicUI, relicRewardData.GetRelicData(), false, new TooltipSide?(tooltipSide));
       return;
     }
-    if (!((UnityEngine.Object) this.genericRewardUI != (UnityEngine.Object) null))
+    if (!(this.genericRewardUI != null))
       return;
-    this.genericRewardUI.Set((RewardData) data, 0);
+    this.genericRewardUI.Set(data, 0);
     // With no icon the floating root stays null.
     this.FloatingRewardRoot = this.genericRewardUI.Icon?.transform;
   }
@@ -117,7 +117,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     TooltipSide tooltipSide = index == 0 ? TooltipSide.Left : TooltipSide.Right;
     this.PreviewType = data.previewType;
     // Auto-shown tooltips need the container and are skipped while tooltips are blocked.
-    bool autoShowTooltips = (UnityEngine.Object) this.autoShowTooltipContainer != (UnityEngine.Object) null && !this.mTooltipsAreBlocked;
+    bool autoShowTooltips = this.autoShowTooltipContainer != null && !this.mTooltipsAreBlocked;
     switch (data.previewType)
     {
       case StoryChoiceData.PreviewType.Card:
@@ -148,7 +148,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
         CardState cachedCardState = data.saveManager.GetEventCachedCardState();
         CardData cachedCardData = data.saveManager.GetAllGameData().FindCardData(cachedCardState.GetCardDataID());
         List<CardUpgradeData> cardUpgradeDatas = new List<CardUpgradeData>();
-        if (!((UnityEngine.Object) cachedCardData != (UnityEngine.Object) null))
+        if (!(cachedCardData != null))
           break;
         // Upgrades are collected in order: permanent upgrades, temporary ones, then those the
         // relic's effects carry, and are applied in that order.
@@ -159,10 +159,10 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
         foreach (RelicEffectData effect in relicReward.GetRelicData().GetEffects())
         {
           CardUpgradeData paramCardUpgradeData = effect.GetParamCardUpgradeData();
-          if ((UnityEngine.Object) paramCardUpgradeData != (UnityEngine.Object) null)
+          if (paramCardUpgradeData != null)
             cardUpgradeDatas.Add(paramCardUpgradeData);
         }
-        this.ShowUpgradedCard(data.saveManager, data.relicManager, cardUpgradeDatas, cachedCardData, (CardStateModifiers) null, autoShowTooltips, new TooltipSide?(tooltipSide));
+        this.ShowUpgradedCard(data.saveManager, data.relicManager, cardUpgradeDatas, cachedCardData, null, autoShowTooltips, new TooltipSide?(tooltipSide));
         break;
       case StoryChoiceData.PreviewType.Reward:
         GrantableRewardData rewardData = data.saveManager.GetAllGameData().FindRewardDataByName(data.dataKey);
@@ -177,7 +177,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
         if (!(rewardData is BuildCardRewardData buildCardReward))
           break;
         CardData builtCardData = buildCardReward.GetCardData();
-        this.ShowUpgradedCard(data.saveManager, data.relicManager, buildCardReward.GetUpgradeDatas(data.saveManager), builtCardData, (CardStateModifiers) null, autoShowTooltips, new TooltipSide?(tooltipSide));
+        this.ShowUpgradedCard(data.saveManager, data.relicManager, buildCardReward.GetUpgradeDatas(data.saveManager), builtCardData, null, autoShowTooltips, new TooltipSide?(tooltipSide));
         data.saveManager.GetMetagameSave().MarkCardDiscovered(builtCardData);
         break;
     }
@@ -186,14 +186,14 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
   public void SetCardOrRelic(CardData cardData, RelicData relicData, SaveManager saveManager)
   {
     // Card wins when both card and relic are given; Clear happens only when both are null.
-    if ((UnityEngine.Object) cardData == (UnityEngine.Object) null && (UnityEngine.Object) relicData == (UnityEngine.Object) null)
+    if (cardData == null && relicData == null)
     {
       this.Clear();
       return;
     }
     this.gameObject.SetActive(true);
     this.Reset();
-    if ((UnityEngine.Object) cardData != (UnityEngine.Object) null)
+    if (cardData != null)
     {
       RelicManager relicManager = AllGameManagers.Instance.OrNull().GetRelicManager();
       this.ShowCard(cardData, saveManager, relicManager, false, new TooltipSide?());
@@ -201,7 +201,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     }
     else
     {
-      if (!((UnityEngine.Object) relicData != (UnityEngine.Object) null))
+      if (!(relicData != null))
         return;
       // Mutators and sins have their own views; any other relic uses the plain relic view.
       this.ShowRelic(relicData is MutatorData ? this.mutatorUI : (relicData is SinsData ? this.sinRelicUI : this.relicUI), relicData, false, new TooltipSide?());
@@ -218,7 +218,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     }
     this.gameObject.SetActive(true);
     this.Reset();
-    this.ShowCardState(cardState, saveManager, (RelicManager) null, false, new TooltipSide?());
+    this.ShowCardState(cardState, saveManager, null, false, new TooltipSide?());
   }
 
   public void SetTooltipsAreBlocked(bool tooltipsAreBlocked)
@@ -237,14 +237,14 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
 
   public void ForceRelicTooltips()
   {
-    if (!((UnityEngine.Object) this.relicUI != (UnityEngine.Object) null) || !this.relicUI.gameObject.activeSelf)
+    if (!(this.relicUI != null) || !this.relicUI.gameObject.activeSelf)
       return;
     UIElementTooltipManager.ForceTooltipSignal.Dispatch(this.relicUI, UIElementTooltipManager.ForcedDuration.Persistent);
   }
 
   public void HideRelicTooltips()
   {
-    if (!((UnityEngine.Object) this.relicUI != (UnityEngine.Object) null) || !this.relicUI.gameObject.activeSelf)
+    if (!(this.relicUI != null) || !this.relicUI.gameObject.activeSelf)
       return;
     UIElementTooltipManager.HideForcedTooltipTooltipSignal.Dispatch(this.relicUI);
   }
@@ -261,7 +261,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     this.cardUI.OrNull()?.SetCardVisibleAndInteractable(false, null);
     this.genericRewardUI.OrNull()?.gameObject.SetActive(false);
     this.autoShowTooltipContainer.OrNull()?.ClearAndReleaseTooltipUIs();
-    this.FloatingRewardRoot = (Transform) null;
+    this.FloatingRewardRoot = null;
     this.PreviewType = StoryChoiceData.PreviewType.None;
     // A pending delayed tooltip show is cancelled so it cannot appear over a new preview.
     this.KillShowTooltipsCoroutine();
@@ -277,7 +277,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
 
   private void ShowCard(CardData cardData, SaveManager saveManager, RelicManager relicManager, bool autoShowTooltips = false, TooltipSide? tooltipSide = null)
   {
-    if ((UnityEngine.Object) cardData == (UnityEngine.Object) null)
+    if (cardData == null)
       return;
     // Relic modifiers are applied before drawing so the preview matches what the player would get.
     CardState cardState = new CardState(cardData, saveManager, true, false);
@@ -309,15 +309,15 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
 
   private void ShowRelic(RelicInfoUI relicInfoUI, RelicData relicData, bool autoShowTooltips = false, TooltipSide? tooltipSide = null)
   {
-    if ((UnityEngine.Object) relicData == (UnityEngine.Object) null)
+    if (relicData == null)
       return;
     this.ResetUIs();
     relicInfoUI.gameObject.SetActive(true);
     RelicState relicState = new RelicState(relicData);
     relicInfoUI.Set(relicState, 0);
-    if ((UnityEngine.Object) relicInfoUI.IconRoot != (UnityEngine.Object) null)
+    if (relicInfoUI.IconRoot != null)
       this.FloatingRewardRoot = relicInfoUI.IconRoot.transform;
-    if (!autoShowTooltips || !((UnityEngine.Object) this.autoShowTooltipContainer != (UnityEngine.Object) null) || this.mTooltipsAreBlocked)
+    if (!autoShowTooltips || !(this.autoShowTooltipContainer != null) || this.mTooltipsAreBlocked)
       return;
     if (tooltipSide.HasValue)
       this.autoShowTooltipContainer.SetSide(tooltipSide.Value);
@@ -341,7 +341,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     if (this.delayedTooltipsCoroutine == null)
       return;
     LansaLix.GlobalMonoBehavior.Inst.StopCoroutine(this.delayedTooltipsCoroutine);
-    this.delayedTooltipsCoroutine = (Coroutine) null;
+    this.delayedTooltipsCoroutine = null;
   }
 
   private IEnumerator ShowTooltipsCoroutine(List<TooltipContent> tooltips)
@@ -356,22 +356,22 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
       yield break;
     this.autoShowTooltipContainer.ShowNewTooltips(tooltips);
     // The handle is cleared once done so a later kill does not stop a finished coroutine.
-    this.delayedTooltipsCoroutine = (Coroutine) null;
+    this.delayedTooltipsCoroutine = null;
   }
 
   private void ResetUIs()
   {
-    if ((UnityEngine.Object) this.relicUI != (UnityEngine.Object) null)
+    if (this.relicUI != null)
       this.relicUI.gameObject.SetActive(false);
-    if ((UnityEngine.Object) this.upgradeUI != (UnityEngine.Object) null)
+    if (this.upgradeUI != null)
       this.upgradeUI.gameObject.SetActive(false);
-    if ((UnityEngine.Object) this.sinRelicUI != (UnityEngine.Object) null)
+    if (this.sinRelicUI != null)
       this.sinRelicUI.gameObject.SetActive(false);
-    if ((UnityEngine.Object) this.mutatorUI != (UnityEngine.Object) null)
+    if (this.mutatorUI != null)
       this.mutatorUI.gameObject.SetActive(false);
-    if ((UnityEngine.Object) this.cardUI != (UnityEngine.Object) null)
+    if (this.cardUI != null)
       this.cardUI.gameObject.SetActive(false);
-    if (!((UnityEngine.Object) this.genericRewardUI != (UnityEngine.Object) null))
+    if (!(this.genericRewardUI != null))
       return;
     this.genericRewardUI.gameObject.SetActive(false);
   }
@@ -379,7 +379,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
   private void ShowUpgradedCard(SaveManager saveManager, RelicManager relicManager, List<CardUpgradeData> cardUpgradeDatas, CardData cardData, CardStateModifiers startingModifiers = null, bool autoShowTooltips = false, TooltipSide? tooltipSide = null)
   {
     // A null upgrade list or card makes this a no-op; an empty list still shows the plain card.
-    if (cardUpgradeDatas == null || (UnityEngine.Object) cardData == (UnityEngine.Object) null)
+    if (cardUpgradeDatas == null || cardData == null)
       return;
     // Relic modifiers go first, then the copied permanent upgrades, then the new upgrades, so the
     // new ones stack on top.
@@ -421,17 +421,17 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
   private void ForceCurvedTextRedraw()
   {
     // Only the first active view is redrawn, checked in the order card, relic, mutator, sin.
-    if ((bool) (UnityEngine.Object) this.cardUI && this.cardUI.gameObject.activeSelf)
+    if ((bool) this.cardUI && this.cardUI.gameObject.activeSelf)
       this.cardUI.ForceCurvedTextRedraw();
-    else if ((bool) (UnityEngine.Object) this.relicUI && this.relicUI.gameObject.activeSelf)
+    else if ((bool) this.relicUI && this.relicUI.gameObject.activeSelf)
       this.relicUI.ForceCurvedTextRedraw();
-    else if ((bool) (UnityEngine.Object) this.mutatorUI && this.mutatorUI.gameObject.activeSelf)
+    else if ((bool) this.mutatorUI && this.mutatorUI.gameObject.activeSelf)
     {
       this.mutatorUI.ForceCurvedTextRedraw();
     }
     else
     {
-      if (!(bool) (UnityEngine.Object) this.sinRelicUI || !this.sinRelicUI.gameObject.activeSelf)
+      if (!(bool) this.sinRelicUI || !this.sinRelicUI.gameObject.activeSelf)
         return;
       this.sinRelicUI.ForceCurvedTextRedraw();
     }
@@ -447,16 +447,16 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     // Rewards needing player input first grow to 1.75 over 0.5s, then run the callback and shrink
     // to zero in 0.25s; others run the callback at once and shrink over 0.5s. Either way the total
     // is delay + 0.75s or delay + 0.5s.
-    if ((UnityEngine.Object) this.RewardData != (UnityEngine.Object) null && this.RewardData.RequiresPlayerInput)
+    if (this.RewardData != null && this.RewardData.RequiresPlayerInput)
     {
-      this.sequence.Append((Tween) this.RewardContainer.DOScale(new Vector3(1.75f, 1.75f, 1f), 0.5f).SetEase(Ease.InQuad));
+      this.sequence.Append(this.RewardContainer.DOScale(new Vector3(1.75f, 1.75f, 1f), 0.5f).SetEase(Ease.InQuad));
       this.sequence.AppendCallback(() => callback?.Invoke());
-      this.sequence.Append((Tween) this.RewardContainer.DOScale(new Vector3(0.0f, 0.0f, 1f), 0.25f).SetEase(Ease.InCubic));
+      this.sequence.Append(this.RewardContainer.DOScale(new Vector3(0.0f, 0.0f, 1f), 0.25f).SetEase(Ease.InCubic));
     }
     else
     {
       this.sequence.AppendCallback(() => callback?.Invoke());
-      this.sequence.Append((Tween) this.RewardContainer.DOScale(new Vector3(0.0f, 0.0f, 1f), 0.5f).SetEase(Ease.InQuad));
+      this.sequence.Append(this.RewardContainer.DOScale(new Vector3(0.0f, 0.0f, 1f), 0.5f).SetEase(Ease.InQuad));
     }
   }
 

@@ -21,19 +21,19 @@ public class RewardIconUI : MonoBehaviour, IDataView<RewardData>, IDataViewBase
   public void Set(RewardData data, int index = 0)
   {
     // A null or destroyed reward hides this element instead of showing stale values.
-    if ((UnityEngine.Object) data == (UnityEngine.Object) null)
+    if (data == null)
     {
       this.Clear();
     }
     else
     {
       this.gameObject.SetActive(true);
-      if ((bool) (UnityEngine.Object) this.icon)
+      if ((bool) this.icon)
       {
         this.icon.sprite = data.RewardSprite;
         // The icon object is hidden when the reward has no sprite, so an empty frame never shows.
-        this.icon.gameObject.SetActive(this.icon.sprite != (UnityEngine.Object) null);
-        if (this.icon.sprite != (UnityEngine.Object) null)
+        this.icon.gameObject.SetActive(this.icon.sprite != null);
+        if (this.icon.sprite != null)
           this.icon.SetNativeSize();
       }
       TMP_Text tmpText1 = titleLabel.OrNull();
@@ -42,7 +42,7 @@ public class RewardIconUI : MonoBehaviour, IDataView<RewardData>, IDataViewBase
       TMP_Text tmpText2 = descriptionLabel.OrNull();
       if (tmpText2 != null)
         tmpText2.SetTextSafe(data.RewardDescription);
-      if (!(bool) (UnityEngine.Object) this.tooltipProvider)
+      if (!(bool) this.tooltipProvider)
         return;
       // Tooltips are cleared on every Set so a reused icon never keeps the previous reward's
       // tooltip.
@@ -50,7 +50,7 @@ public class RewardIconUI : MonoBehaviour, IDataView<RewardData>, IDataViewBase
       if (string.IsNullOrEmpty(data.RewardDescription))
         return;
       TooltipProviderComponent tooltipProvider = this.tooltipProvider;
-      TooltipContent tooltipContent = new TooltipContent((string) null, data.RewardDescription);
+      TooltipContent tooltipContent = new TooltipContent(null, data.RewardDescription);
       int num = 0;
       // The literal 0 compared against 0 passes false as the second AddTooltip argument.
       tooltipProvider.AddTooltip(tooltipContent, num != 0);

@@ -168,8 +168,8 @@ namespace LansaLix.Loading
       base.OnDestroy();
       // Only one instance may exist; Initialize sets this static reference and OnDestroy clears
       // it.
-      Log.Assert((UnityEngine.Object) LoadingScreen._loadingScreenInst == (UnityEngine.Object) this, LogGroups.LoadingScreen, "_loadingScreenInst == this");
-      LoadingScreen._loadingScreenInst = (LoadingScreen) null;
+      Log.Assert(LoadingScreen._loadingScreenInst == this, LogGroups.LoadingScreen, "_loadingScreenInst == this");
+      LoadingScreen._loadingScreenInst = null;
       this.KillTween();
     }
 
@@ -235,13 +235,13 @@ namespace LansaLix.Loading
 
     protected override bool CanInitialize()
     {
-      return base.CanInitialize() && (UnityEngine.Object) this.assetLoadingManager != (UnityEngine.Object) null && (UnityEngine.Object) this._saveManager != (UnityEngine.Object) null && (UnityEngine.Object) this._storyManager != (UnityEngine.Object) null && (UnityEngine.Object) this._screenManager != (UnityEngine.Object) null && (UnityEngine.Object) this._runHistoryManager != (UnityEngine.Object) null;
+      return base.CanInitialize() && this.assetLoadingManager != null && this._saveManager != null && this._storyManager != null && this._screenManager != null && this._runHistoryManager != null;
     }
 
     protected override void Initialize()
     {
       base.Initialize();
-      Log.Assert((UnityEngine.Object) LoadingScreen._loadingScreenInst == (UnityEngine.Object) null, LogGroups.LoadingScreen, "");
+      Log.Assert(LoadingScreen._loadingScreenInst == null, LogGroups.LoadingScreen, "");
       LoadingScreen._loadingScreenInst = this;
       // Tasks queued before this instance existed are moved in, in their original order, and
       // non-blocking ones are started now because an instance is passed.
@@ -262,7 +262,7 @@ namespace LansaLix.Loading
 
     public static bool IsDisplaying()
     {
-      return (UnityEngine.Object) LoadingScreen._loadingScreenInst != (UnityEngine.Object) null && LoadingScreen._loadingScreenInst._state != LoadingScreen.State.Hidden;
+      return LoadingScreen._loadingScreenInst != null && LoadingScreen._loadingScreenInst._state != LoadingScreen.State.Hidden;
     }
 
     /// <summary>
@@ -270,7 +270,7 @@ namespace LansaLix.Loading
     /// </summary>
     public static LoadingScreen.DisplayStyle GetDisplayStyle()
     {
-      return !((UnityEngine.Object) LoadingScreen._loadingScreenInst != (UnityEngine.Object) null) ? LoadingScreen.DisplayStyle.Background : LoadingScreen._loadingScreenInst._style;
+      return !(LoadingScreen._loadingScreenInst != null) ? LoadingScreen.DisplayStyle.Background : LoadingScreen._loadingScreenInst._style;
     }
 
     public override bool ApplyScreenInput(
@@ -283,7 +283,7 @@ namespace LansaLix.Loading
 
     private void OnStopDisplaying()
     {
-      if ((UnityEngine.Object) this.screenManager != (UnityEngine.Object) null)
+      if (this.screenManager != null)
         this.screenManager.UpdateInteractable(true);
       LoadingScreen.NumExtraFrames = 5;
       LoadingScreen.TransitionCompleteSignal.Dispatch();
@@ -293,19 +293,19 @@ namespace LansaLix.Loading
     {
       // Before an instance exists, queries run against the static pending queue, which only
       // Initialize empties.
-      return !((UnityEngine.Object) LoadingScreen._loadingScreenInst == (UnityEngine.Object) null) ? LoadingScreen._loadingScreenInst._queue : LoadingScreen._pendingQueue;
+      return !(LoadingScreen._loadingScreenInst == null) ? LoadingScreen._loadingScreenInst._queue : LoadingScreen._pendingQueue;
     }
 
     public static void AddTask(LoadingTask task, bool blocking = true)
     {
       // Before initialization, tasks are parked in the pending queue; non-blocking ones get no
       // screen, so they are not started yet.
-      if ((UnityEngine.Object) LoadingScreen._loadingScreenInst == (UnityEngine.Object) null)
+      if (LoadingScreen._loadingScreenInst == null)
       {
         if (blocking)
           LoadingScreen._pendingQueue.AddTask(task);
         else
-          LoadingScreen._pendingQueue.AddNonBlockingTask(task, (LoadingScreen) null);
+          LoadingScreen._pendingQueue.AddNonBlockingTask(task, null);
       }
       else
         LoadingScreen._loadingScreenInst.AddTaskInst(task, blocking);
@@ -314,7 +314,7 @@ namespace LansaLix.Loading
     public static IEnumerator AddTaskAndWait(LoadingTask task, bool blocking = true)
     {
       LoadingScreen.AddTask(task, blocking);
-      yield return (object) new WaitUntil((Func<bool>) (() => task.IsDone()));
+      yield return new WaitUntil(() => task.IsDone());
     }
 
     public static bool HasTask<T>(bool includeActive = true) where T : LoadingTask
@@ -352,7 +352,7 @@ namespace LansaLix.Loading
       {
         if (!task.IsFlushable())
         {
-          Log.Warning(LogGroups.LoadingScreen, string.Format("AddTask: {0} won't be added because we're in gathering saves to flush mode", (object) task));
+          Log.Warning(LogGroups.LoadingScreen, string.Format("AddTask: {0} won't be added because we're in gathering saves to flush mode", task));
           return;
         }
         this._flushQueue.AddTask(task);
@@ -394,10 +394,10 @@ namespace LansaLix.Loading
     public void TryToDoNextTask()
     {
       if (this._queue.taskInProgress != null && this._queue.taskInProgress.IsDone())
-        this._queue.taskInProgress = (LoadingTask) null;
+        this._queue.taskInProgress = null;
       this._queue.PruneNonBlockingTasks();
       if (this._flushQueue.taskInProgress != null && this._flushQueue.taskInProgress.IsDone())
-        this._flushQueue.taskInProgress = (LoadingTask) null;
+        this._flushQueue.taskInProgress = null;
       // While any flush task exists, normal queue fades and task starts are frozen; the normal
       // queue resumes only once the flush queue is empty.
       if (this._flushQueue.HasAnyTask())
@@ -479,7 +479,7 @@ namespace LansaLix.Loading
       this._state = LoadingScreen.State.FadingInToShow;
       this._style = style;
       this.LogState();
-      if ((UnityEngine.Object) this.screenManager != (UnityEngine.Object) null)
+      if (this.screenManager != null)
         this.screenManager.UpdateInteractable(!this._style.DoesBlockInteractions());
       // During quit, fades complete at once so the save tasks are not held up by tweens.
       if (this._isApplicationQuitting)
@@ -504,19 +504,19 @@ namespace LansaLix.Loading
     {
       // Screen art shows at once only if the fader is already almost opaque, as when a fade out is
       // reversed before the fader has faded.
-      this.screenArt.SetActive((double) this.fader.color.a > 0.990000009536743);
+      this.screenArt.SetActive(this.fader.color.a > 0.990000009536743);
       this.fader.gameObject.SetActive(true);
       this.fader.raycastTarget = this._style.DoesBlockInteractions();
       // Duration scales with how far the fader still has to go, with a 0.05 s floor. Example:
       // alpha 0.6 gives 0.5 * 0.4 = 0.2 s; alpha 1 gives 0.05 s.
       float duration = Mathf.Max(0.05f, 0.5f * (1f - this.fader.color.a));
-      this._fadeTweener = this.fader.DOFade(1f, duration).SetEase<TweenerCore<Color, Color, ColorOptions>>(Ease.OutCubic).OnComplete<TweenerCore<Color, Color, ColorOptions>>((TweenCallback) (() =>
+      this._fadeTweener = this.fader.DOFade(1f, duration).SetEase<TweenerCore<Color, Color, ColorOptions>>(Ease.OutCubic).OnComplete<TweenerCore<Color, Color, ColorOptions>>(() =>
       {
-        this._fadeTweener = (Tweener) null;
+        this._fadeTweener = null;
         this.screenArt.SetActive(true);
         this.LogMemory();
         this.OnFadeInDone();
-      }));
+      });
       this.spinnerBackground.Toggle(true);
     }
 
@@ -556,7 +556,7 @@ namespace LansaLix.Loading
       this.HideAll();
       this._state = LoadingScreen.State.FadingOutFromShowing;
       this.LogState();
-      if ((UnityEngine.Object) this.screenManager != (UnityEngine.Object) null)
+      if (this.screenManager != null)
         this.screenManager.UpdateInteractable(true);
       if (this._isApplicationQuitting)
       {
@@ -577,16 +577,16 @@ namespace LansaLix.Loading
 
     private void FadeOutFullScreen()
     {
-      this.screenArt.SetActive((double) this.fader.color.a > 0.990000009536743);
+      this.screenArt.SetActive(this.fader.color.a > 0.990000009536743);
       this.fader.gameObject.SetActive(true);
       // Waits NumExtraFrames frames, never fewer than zero, behind the full fader before revealing
       // the next screen. OnStopDisplaying resets the count to 5 after each transition.
       int numExtraFrames = Math.Max(0, LoadingScreen.NumExtraFrames);
-      this._fadeOutDelay = DelayForFrames.Start(numExtraFrames, (System.Action) (() =>
+      this._fadeOutDelay = DelayForFrames.Start(numExtraFrames, () =>
       {
-        this._fadeOutDelay = (DelayForFrames) null;
+        this._fadeOutDelay = null;
         this.screenArt.SetActive(false);
-        if ((UnityEngine.Object) this._runHistoryManager != (UnityEngine.Object) null)
+        if (this._runHistoryManager != null)
           this._runHistoryManager.Backup();
         // A collection is forced while the screen is still covered, then GC is turned off again if
         // gameplay runs without it. OnFadeInDone turns GC on for the loading period.
@@ -600,12 +600,12 @@ namespace LansaLix.Loading
         // Fade-out time is proportional to the current alpha, with a 0.05 s floor. Example: alpha
         // 1 gives 0.5 s, alpha 0.3 gives 0.15 s.
         float duration = Mathf.Max(0.05f, 0.5f * this.fader.color.a);
-        this._fadeTweener = this.fader.DOFade(0.0f, duration).SetEase<TweenerCore<Color, Color, ColorOptions>>(Ease.InCubic).OnComplete<TweenerCore<Color, Color, ColorOptions>>((TweenCallback) (() =>
+        this._fadeTweener = this.fader.DOFade(0.0f, duration).SetEase<TweenerCore<Color, Color, ColorOptions>>(Ease.InCubic).OnComplete<TweenerCore<Color, Color, ColorOptions>>(() =>
         {
-          this._fadeTweener = (Tweener) null;
+          this._fadeTweener = null;
           this.OnFadeOutDone();
-        }));
-      }), (System.Action) null);
+        });
+      }, null);
     }
 
     private void OnFadeOutDone()
@@ -630,7 +630,7 @@ namespace LansaLix.Loading
       LoadingScreen.DisplayStyle previousStyle = this._style;
       this._style = style;
       this.fader.raycastTarget = this._style.DoesBlockInteractions();
-      if (!((UnityEngine.Object) this.screenManager != (UnityEngine.Object) null))
+      if (!(this.screenManager != null))
         return;
       // Interaction is turned off only when going from a non-blocking style to a blocking one;
       // every other change re-enables it.
@@ -643,12 +643,12 @@ namespace LansaLix.Loading
       if (this._fadeTweener != null)
       {
         this._fadeTweener.Kill();
-        this._fadeTweener = (Tweener) null;
+        this._fadeTweener = null;
       }
       if (this._fadeOutDelay == null)
         return;
       this._fadeOutDelay.Stop();
-      this._fadeOutDelay = (DelayForFrames) null;
+      this._fadeOutDelay = null;
     }
 
     /// <summary>
@@ -675,7 +675,7 @@ namespace LansaLix.Loading
       {
         // Only cameras that render layer 0 count; when none other does, the scene camera is turned
         // on.
-        if (((int) allCamera.cullingMask & 1) != 0 && (UnityEngine.Object) allCamera != (UnityEngine.Object) this.sceneCamera)
+        if ((allCamera.cullingMask & 1) != 0 && allCamera != this.sceneCamera)
           return true;
       }
       return false;
@@ -686,13 +686,13 @@ namespace LansaLix.Loading
     /// </summary>
     public static bool IsGatheringSaves()
     {
-      return (UnityEngine.Object) LoadingScreen._loadingScreenInst != (UnityEngine.Object) null && LoadingScreen._loadingScreenInst._isGatheringSavesToFlush;
+      return LoadingScreen._loadingScreenInst != null && LoadingScreen._loadingScreenInst._isGatheringSavesToFlush;
     }
 
     /// <summary>Tell the LoadingScreen to determine which saves to flush based on their current status</summary>
     public static void BeginGatheringSaves()
     {
-      if (!((UnityEngine.Object) LoadingScreen._loadingScreenInst != (UnityEngine.Object) null))
+      if (!(LoadingScreen._loadingScreenInst != null))
         return;
       LoadingScreen._loadingScreenInst._isGatheringSavesToFlush = true;
     }
@@ -702,7 +702,7 @@ namespace LansaLix.Loading
     /// </summary>
     public static void EndGatheringSaves()
     {
-      if (!((UnityEngine.Object) LoadingScreen._loadingScreenInst != (UnityEngine.Object) null))
+      if (!(LoadingScreen._loadingScreenInst != null))
         return;
       LoadingScreen._loadingScreenInst._isGatheringSavesToFlush = false;
     }
@@ -712,14 +712,14 @@ namespace LansaLix.Loading
     /// </summary>
     public static void FlushSaves()
     {
-      if (!((UnityEngine.Object) LoadingScreen._loadingScreenInst != (UnityEngine.Object) null))
+      if (!(LoadingScreen._loadingScreenInst != null))
         return;
       LoadingScreen._loadingScreenInst.FlushSavesInst();
     }
 
     public static bool IsApplicationQuitting()
     {
-      return (UnityEngine.Object) LoadingScreen._loadingScreenInst != (UnityEngine.Object) null && LoadingScreen._loadingScreenInst._isApplicationQuitting;
+      return LoadingScreen._loadingScreenInst != null && LoadingScreen._loadingScreenInst._isApplicationQuitting;
     }
 
     /// <summary>
@@ -750,7 +750,7 @@ namespace LansaLix.Loading
     private static bool WantsToQuit()
     {
       Log.Info(LogGroups.LoadingScreen, "WantsToQuit");
-      if ((UnityEngine.Object) LoadingScreen._loadingScreenInst == (UnityEngine.Object) null)
+      if (LoadingScreen._loadingScreenInst == null)
         return true;
       if (LoadingScreen._loadingScreenInst.IsSavingBeforeQuit() && LoadingScreen._loadingScreenInst._isSavingBeforeQuitDone)
       {
@@ -771,9 +771,9 @@ namespace LansaLix.Loading
       loadingScreen._isSavingBeforeQuitDone = false;
       // Spinner wait tasks make the overlay show before the quit signal lets listeners queue their
       // saves. A second wait is added if the first was already taken off the queue.
-      LoadingScreen.AddTask((LoadingTask) new LoadWaitFrames(1, LoadingScreen.DisplayStyle.Spinner));
+      LoadingScreen.AddTask(new LoadWaitFrames(1, LoadingScreen.DisplayStyle.Spinner));
       if (!loadingScreen._queue.HasNextTask())
-        LoadingScreen.AddTask((LoadingTask) new LoadWaitFrames(1, LoadingScreen.DisplayStyle.Spinner));
+        LoadingScreen.AddTask(new LoadWaitFrames(1, LoadingScreen.DisplayStyle.Spinner));
       // Saves queued by listeners between Begin and End go to the flush queue, so they run ahead
       // of the normal queue.
       LoadingScreen.BeginGatheringSaves();
@@ -781,8 +781,8 @@ namespace LansaLix.Loading
       // This task is added after EndGatheringSaves, so it goes to the normal queue and sets the
       // done flag only once the flush queue has emptied.
       LoadingScreen.EndGatheringSaves();
-      LoadingScreen.AddTask((LoadingTask) new LoadInstantly(LoadingScreen.DisplayStyle.Background, (System.Action) (() => loadingScreen._isSavingBeforeQuitDone = true)));
-      yield return (object) new WaitUntil((Func<bool>) (() => loadingScreen._isSavingBeforeQuitDone));
+      LoadingScreen.AddTask(new LoadInstantly(LoadingScreen.DisplayStyle.Background, () => loadingScreen._isSavingBeforeQuitDone = true));
+      yield return new WaitUntil(() => loadingScreen._isSavingBeforeQuitDone);
       Log.Info(LogGroups.LoadingScreen, "SavingBeforeQuitCoroutine done.  Now quitting game.");
       Application.Quit();
     }
@@ -796,13 +796,13 @@ namespace LansaLix.Loading
       // This factor is 1 / (1024 * 1024); it turns bytes into megabytes. Example: 104857600 bytes
       // gives 100.0 MB.
       float num1 = 9.536743E-07f;
-      float num2 = (float) Profiler.GetTotalAllocatedMemoryLong() * num1;
-      float num3 = (float) Profiler.GetMonoHeapSizeLong() * num1;
-      float num4 = (float) Profiler.GetAllocatedMemoryForGraphicsDriver() * num1;
+      float num2 = Profiler.GetTotalAllocatedMemoryLong() * num1;
+      float num3 = Profiler.GetMonoHeapSizeLong() * num1;
+      float num4 = Profiler.GetAllocatedMemoryForGraphicsDriver() * num1;
       float num5 = num2 + num3 + num4;
       // The peak is kept across calls and is never reset here.
       this._maxMemoryUsed = Mathf.Max(this._maxMemoryUsed, num5);
-      Log.Info(LogGroups.AssetLoading, string.Format("LoadingScreen: GC {0}, Memory {1} MB (Highest so far: {2} MB), Unity {3}, Mono {4}, Graphics Driver {5}, {6}", (object) LoadingScreen.GCMode, (object) num5.ToString("f1"), (object) this._maxMemoryUsed.ToString("f1"), (object) num2.ToString("f1"), (object) num3.ToString("f1"), (object) num4.ToString("f1"), (object) this.AssetLoadingManager.GetStatusSummary()));
+      Log.Info(LogGroups.AssetLoading, string.Format("LoadingScreen: GC {0}, Memory {1} MB (Highest so far: {2} MB), Unity {3}, Mono {4}, Graphics Driver {5}, {6}", LoadingScreen.GCMode, num5.ToString("f1"), this._maxMemoryUsed.ToString("f1"), num2.ToString("f1"), num3.ToString("f1"), num4.ToString("f1"), this.AssetLoadingManager.GetStatusSummary()));
     }
 
     public enum DisplayStyle
@@ -850,10 +850,10 @@ namespace LansaLix.Loading
         List<LoadingTask> loadingTaskList = new List<LoadingTask>(this.tasks.Count + 1);
         if (includeActive && this.taskInProgress != null)
           loadingTaskList.Add(this.taskInProgress);
-        loadingTaskList.AddRange((IEnumerable<LoadingTask>) this.tasks);
+        loadingTaskList.AddRange(this.tasks);
         if (includeNonBlocking)
-          loadingTaskList.AddRange((IEnumerable<LoadingTask>) this.tasksNonBlocking);
-        return (IEnumerator<LoadingTask>) loadingTaskList.GetEnumerator();
+          loadingTaskList.AddRange(this.tasksNonBlocking);
+        return loadingTaskList.GetEnumerator();
       }
 
       public void AddTask(LoadingTask task)
@@ -861,7 +861,7 @@ namespace LansaLix.Loading
         if (task == null)
           return;
         this.tasks.Enqueue(task);
-        Log.Info(LogGroups.LoadingScreen, string.Format("{0} Task added: {1}", (object) this._debugDesc, (object) task));
+        Log.Info(LogGroups.LoadingScreen, string.Format("{0} Task added: {1}", this._debugDesc, task));
       }
 
       public void StartNextTask(LoadingScreen loadingScreen)
@@ -875,7 +875,7 @@ namespace LansaLix.Loading
         this.taskInProgress = this.tasks.Dequeue();
         if (this.taskInProgress.IsDone())
           Log.Error(LogGroups.LoadingScreen, "StartNextTask: " + this._debugDesc + ": _taskInProgress.IsDone()");
-        Log.Info(LogGroups.LoadingScreen, string.Format("{0} Task starting: {1}", (object) this._debugDesc, (object) this.taskInProgress));
+        Log.Info(LogGroups.LoadingScreen, string.Format("{0} Task starting: {1}", this._debugDesc, this.taskInProgress));
         this.taskInProgress.StartTask(loadingScreen);
       }
 
@@ -890,9 +890,9 @@ namespace LansaLix.Loading
         if (task == null)
           return;
         this.tasksNonBlocking.Add(task);
-        if ((UnityEngine.Object) loadingScreen != (UnityEngine.Object) null)
+        if (loadingScreen != null)
           task.StartTask(loadingScreen);
-        Log.Info(LogGroups.LoadingScreen, string.Format("{0} Task added: {1} (non-blocking)", (object) this._debugDesc, (object) task));
+        Log.Info(LogGroups.LoadingScreen, string.Format("{0} Task added: {1} (non-blocking)", this._debugDesc, task));
       }
 
       /// <summary>
