@@ -240,10 +240,10 @@ public sealed class CardDraftScreen : DraftScreenBase
   /// </summary>
   private void AnalyticsTrackCardPick(CardData cardChosen)
   {
-    string str = cardChosen != null ? cardChosen.GetAssetKey() : "None";
+    string cardChosenKey = cardChosen != null ? cardChosen.GetAssetKey() : "None";
     if (this.saveManager == null)
     {
-      Log.Warning(LogGroups.Analytics, "AnalyticsTrackCardPick: cardChosen [" + str + "] not tracked because saveManager is null");
+      Log.Warning(LogGroups.Analytics, "AnalyticsTrackCardPick: cardChosen [" + cardChosenKey + "] not tracked because saveManager is null");
     }
     else
     {
@@ -305,14 +305,14 @@ public sealed class CardDraftScreen : DraftScreenBase
   private void SetCardDraftBgItems(List<IDraftableUI> cardDraftItems)
   {
     int activeDraftCards = 0;
-    for (int index1 = 0; index1 < this.cardDraftBgItems.Count; ++index1)
+    for (int index = 0; index < this.cardDraftBgItems.Count; ++index)
     {
-      CardDraftBgItem cardDraftBgItem = this.cardDraftBgItems[index1];
-      CardUI cardUi = index1 >= cardDraftItems.Count ? null : cardDraftItems[index1] as CardUI;
-      if (cardUi != null && cardUi.gameObject.activeSelf)
+      CardDraftBgItem cardDraftBgItem = this.cardDraftBgItems[index];
+      CardUI draftCard = index >= cardDraftItems.Count ? null : cardDraftItems[index] as CardUI;
+      if (draftCard != null && draftCard.gameObject.activeSelf)
       {
         cardDraftBgItem.gameObject.SetActive(true);
-        cardDraftBgItem.SetRarity(cardUi.GetCardState().GetRarity());
+        cardDraftBgItem.SetRarity(draftCard.GetCardState().GetRarity());
         ++activeDraftCards;
       }
       else
@@ -334,18 +334,18 @@ public sealed class CardDraftScreen : DraftScreenBase
         // Hover tooltips are ignored while the screen animates in.
         if (!this.animatingIn)
         {
-          BonusCardSummaryItem component = triggeredUI == null ? null : triggeredUI.component.GetComponent<BonusCardSummaryItem>();
-          if (component != null && component.CardState != null && component.ParentCardState != null)
+          BonusCardSummaryItem hoveredSummaryItem = triggeredUI == null ? null : triggeredUI.component.GetComponent<BonusCardSummaryItem>();
+          if (hoveredSummaryItem != null && hoveredSummaryItem.CardState != null && hoveredSummaryItem.ParentCardState != null)
           {
-            foreach (CardUI cardUi in this.cardUIs)
+            foreach (CardUI draftCard in this.cardUIs)
             {
-              if (cardUi.GetCardState() == component.ParentCardState)
+              if (draftCard.GetCardState() == hoveredSummaryItem.ParentCardState)
               {
-                CardData cardData = this.saveManager.GetAllGameData().FindCardData(component.CardState.GetCardDataID());
+                CardData cardData = this.saveManager.GetAllGameData().FindCardData(hoveredSummaryItem.CardState.GetCardDataID());
                 if (cardData != null)
                 {
-                  UIScreen.BringCardToFrontOfLayoutGroup(cardUi, this.itemLayout);
-                  cardUi.SetBonusCardTooltip(component.CardState, cardData);
+                  UIScreen.BringCardToFrontOfLayoutGroup(draftCard, this.itemLayout);
+                  draftCard.SetBonusCardTooltip(hoveredSummaryItem.CardState, cardData);
                 }
                 // Input is consumed once the parent card is found, even if its bonus card data is
                 // missing.
@@ -358,14 +358,14 @@ public sealed class CardDraftScreen : DraftScreenBase
         }
         break;
       case InputManager.Controls.PointerExit:
-        BonusCardSummaryItem component1 = triggeredUI == null ? null : triggeredUI.component.GetComponent<BonusCardSummaryItem>();
-        if (component1 != null)
+        BonusCardSummaryItem exitedSummaryItem = triggeredUI == null ? null : triggeredUI.component.GetComponent<BonusCardSummaryItem>();
+        if (exitedSummaryItem != null)
         {
-          foreach (CardUI cardUi in this.cardUIs)
+          foreach (CardUI draftCard in this.cardUIs)
           {
-            if (cardUi.GetCardState() == component1.ParentCardState)
+            if (draftCard.GetCardState() == exitedSummaryItem.ParentCardState)
             {
-              cardUi.ResetFocus();
+              draftCard.ResetFocus();
               return true;
             }
           }

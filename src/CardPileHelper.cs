@@ -13,19 +13,19 @@ public static class CardPileHelper
 
   static CardPileHelper()
   {
-    Dictionary<CardPile, string> dictionary =
+    Dictionary<CardPile, string> locKeyTable =
       new Dictionary<CardPile, string>();
     // All three deck variants share one title, so the tooltip reads the same whichever way a card
     // is drawn from the deck.
-    dictionary.Add(CardPile.DeckPile, "HudTooltip_Deck_Title");
-    dictionary.Add(CardPile.DeckPileRandom, "HudTooltip_Deck_Title");
-    dictionary.Add(CardPile.DeckPileTop, "HudTooltip_Deck_Title");
-    dictionary.Add(CardPile.DiscardPile, "HudTooltip_DiscardPile_Title");
-    dictionary.Add(CardPile.HandPile, "Hud_HandPileLavel");
-    dictionary.Add(CardPile.ExhaustedPile, "HudTooltip_ExhaustedPile_Title");
-    dictionary.Add(CardPile.EatenPile, "HudTooltip_EatenPile_Title");
+    locKeyTable.Add(CardPile.DeckPile, "HudTooltip_Deck_Title");
+    locKeyTable.Add(CardPile.DeckPileRandom, "HudTooltip_Deck_Title");
+    locKeyTable.Add(CardPile.DeckPileTop, "HudTooltip_Deck_Title");
+    locKeyTable.Add(CardPile.DiscardPile, "HudTooltip_DiscardPile_Title");
+    locKeyTable.Add(CardPile.HandPile, "Hud_HandPileLavel");
+    locKeyTable.Add(CardPile.ExhaustedPile, "HudTooltip_ExhaustedPile_Title");
+    locKeyTable.Add(CardPile.EatenPile, "HudTooltip_EatenPile_Title");
     CardPileHelper.cardPileLocKeyTable =
-      dictionary;
+      locKeyTable;
   }
 
   /// <summary>

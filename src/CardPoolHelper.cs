@@ -71,7 +71,7 @@ public static class CardPoolHelper
     Log.Assert(cardPool != null);
     // When the caller passes no condition, exact rarity equality is used.
     rarityCondition = rarityCondition ?? CardPoolHelper.EqualRarity;
-    List<CardData> localCardList = new List<CardData>();
+    List<CardData> cardsForClass = new List<CardData>();
     for (int index = 0; index < cardPool.GetNumCards(); ++index)
     {
       CardData cardAtIndex = cardPool.GetCardAtIndex(index);
@@ -81,12 +81,12 @@ public static class CardPoolHelper
       {
         // If testRarityCondition is false, every card of the class is kept whatever its rarity.
         if (!testRarityCondition || rarityCondition(rarityFloor, rarityCeiling, cardAtIndex.GetRarity()))
-          localCardList.Add(cardAtIndex);
+          cardsForClass.Add(cardAtIndex);
       }
     }
     // The add-on filter runs last, so it applies to every path through this method.
-    localCardList.RemoveAll(card => !CardPoolHelper.CheckCardForDLC(card, saveManager));
-    return localCardList;
+    cardsForClass.RemoveAll(card => !CardPoolHelper.CheckCardForDLC(card, saveManager));
+    return cardsForClass;
   }
 
   public static List<CardData> GetCardsUnlockedByClassLevelUp(
@@ -98,12 +98,12 @@ public static class CardPoolHelper
     // An equal or falling level unlocks nothing, and an empty list is returned.
     if (nextLevel <= prevLevel)
       return cardsUnlockedByClassLevelUp;
-    foreach (CardData allCard in (IEnumerable<CardData>) cardUnlockParameters.allCards)
+    foreach (CardData card in (IEnumerable<CardData>) cardUnlockParameters.allCards)
     {
       // The range is half-open on the bottom: prevLevel < unlock <= nextLevel. Example: going from
       // level 2 to 4 unlocks levels 3 and 4 but not 2. Null and archived cards are skipped.
-      if (!(allCard == null) && !(allCard.GetLinkedClass() != cardUnlockParameters.classData) && !allCard.IsArchived && prevLevel < allCard.GetUnlockLevel() && nextLevel >= allCard.GetUnlockLevel())
-        cardsUnlockedByClassLevelUp.Add(allCard);
+      if (!(card == null) && !(card.GetLinkedClass() != cardUnlockParameters.classData) && !card.IsArchived && prevLevel < card.GetUnlockLevel() && nextLevel >= card.GetUnlockLevel())
+        cardsUnlockedByClassLevelUp.Add(card);
     }
     if (!cardUnlockParameters.bypassDlcCheck)
       cardsUnlockedByClassLevelUp.RemoveAll(card => !CardPoolHelper.CheckCardForDLC(card, cardUnlockParameters.saveManager));
@@ -123,32 +123,32 @@ public static class CardPoolHelper
   {
     Log.Assert(cardPool != null);
     Log.Assert(mainClass != null);
-    List<CardData> cardDataList = new List<CardData>(40);
+    List<CardData> cardsToLoad = new List<CardData>(40);
     try
     {
       // This repeats the assertion check, so a null main class still gives sub-class and pool
       // cards.
       if (mainClass != null)
       {
-        cardDataList.AddRange(mainClass.GetAllChampionCards());
-        cardDataList.AddRange(mainClass.GetAllStarterCards());
+        cardsToLoad.AddRange(mainClass.GetAllChampionCards());
+        cardsToLoad.AddRange(mainClass.GetAllStarterCards());
       }
       if (subClass != null)
-        cardDataList.AddRange(subClass.GetAllStarterCards());
+        cardsToLoad.AddRange(subClass.GetAllStarterCards());
       for (int index = 0; index < cardPool.GetNumCards(); ++index)
       {
         CardData cardAtIndex = cardPool.GetCardAtIndex(index);
         ClassData linkedClass = cardAtIndex.GetLinkedClass();
         if (linkedClass == null || linkedClass == mainClass || linkedClass == subClass)
-          cardDataList.Add(cardAtIndex);
+          cardsToLoad.Add(cardAtIndex);
       }
-      cardDataList.RemoveAll(card => !CardPoolHelper.CheckCardForDLC(card, saveManager));
+      cardsToLoad.RemoveAll(card => !CardPoolHelper.CheckCardForDLC(card, saveManager));
     }
     catch (Exception ex)
     {
       Log.Error(LogGroups.Engine, ex.Message);
     }
-    return cardDataList;
+    return cardsToLoad;
   }
 
   /// <summary>
@@ -164,12 +164,12 @@ public static class CardPoolHelper
     Func<CardData, bool> validator = null)
   {
     List<CharacterData> charactersForClass = new List<CharacterData>();
-    foreach (CardData allCard in allCards)
+    foreach (CardData card in allCards)
     {
-      if (allCard.GetLinkedClass() == classData && allCard.GetCardType() == CardType.Monster && !allCard.IsArchived && (validator == null || validator(allCard)))
+      if (card.GetLinkedClass() == classData && card.GetCardType() == CardType.Monster && !card.IsArchived && (validator == null || validator(card)))
       {
-        CharacterData spawnCharacterData = allCard.GetSpawnCharacterData();
-        if (!(spawnCharacterData == null) && (!excludeChampion || !spawnCharacterData.IsChampion()) && (!excludeCardWithoutPrefabs || spawnCharacterData.HasCharacterPrefabVariant()) && CardPoolHelper.CheckCardForDLC(allCard, saveManager))
+        CharacterData spawnCharacterData = card.GetSpawnCharacterData();
+        if (!(spawnCharacterData == null) && (!excludeChampion || !spawnCharacterData.IsChampion()) && (!excludeCardWithoutPrefabs || spawnCharacterData.HasCharacterPrefabVariant()) && CardPoolHelper.CheckCardForDLC(card, saveManager))
           charactersForClass.Add(spawnCharacterData);
       }
     }

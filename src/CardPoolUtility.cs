@@ -23,14 +23,14 @@ public sealed class CardPoolUtility
       return;
     this._cardPool = new ObjectPool<CardUI>(() =>
     {
-      CardUI cardUi = UnityEngine.Object.Instantiate<CardUI>(cardUIPrefab, poolRoot);
-      if (cardUi != null && onInstantiate != null)
-        onInstantiate(cardUi);
+      CardUI card = UnityEngine.Object.Instantiate<CardUI>(cardUIPrefab, poolRoot);
+      if (card != null && onInstantiate != null)
+        onInstantiate(card);
       // Each new instance is registered for selection once, at the moment it is created.
-      selectablesCollection?.AddSelectables(cardUi.transform);
+      selectablesCollection?.AddSelectables(card.transform);
       // New instances start marked as pooled until SpawnCardUI hands them out.
-      cardUi.SetInPool(true);
-      return cardUi;
+      card.SetInPool(true);
+      return card;
     }, poolMinCount, poolGrowSize);
   }
 
@@ -41,10 +41,10 @@ public sealed class CardPoolUtility
       Log.Error(LogGroups.Gameplay, "Card pool hasn't been initialized.");
       return null;
     }
-    CardUI cardUi = this._cardPool.Retrieve();
+    CardUI card = this._cardPool.Retrieve();
     // Retrieve may return null. Callers must handle a null card.
-    cardUi?.SetInPool(false);
-    return cardUi;
+    card?.SetInPool(false);
+    return card;
   }
 
   public void DespawnCardUI(CardUI cardUI)
@@ -74,15 +74,15 @@ public sealed class CardPoolUtility
       {
         // Each card's visuals are cleared before the mass release, so hidden cards do not keep
         // their art or edge effects.
-        foreach (CardUI cardUi in this._cardPool.ToList())
+        foreach (CardUI card in this._cardPool.ToList())
         {
-          cardUi.SetCardVisibleAndInteractable(false);
-          cardUi.CleanUpCardArtInstance();
-          cardUi.CleanUpSpecialEdgeVfxInstance();
+          card.SetCardVisibleAndInteractable(false);
+          card.CleanUpCardArtInstance();
+          card.CleanUpSpecialEdgeVfxInstance();
         }
       }
-      foreach (CardUI cardUi in this._cardPool.ToList())
-        cardUi.SetInPool(true);
+      foreach (CardUI card in this._cardPool.ToList())
+        card.SetInPool(true);
       this._cardPool.ReleaseAll();
     }
   }
@@ -91,7 +91,7 @@ public sealed class CardPoolUtility
   {
     // Each card's object is destroyed. The pool reference is kept, so a later InitCardPool call
     // will not rebuild it.
-    this._cardPool?.DestroyAll(go => UnityEngine.Object.Destroy(go));
+    this._cardPool?.DestroyAll(card => UnityEngine.Object.Destroy(card));
   }
 
   /// <summary>

@@ -30,7 +30,7 @@ public sealed class CardPull : ScriptableObject
     SaveManager saveManager,
     RelicManager relicManager)
   {
-    using (GenericPools.GetList(out List<CardData> cardDataList))
+    using (GenericPools.GetList(out List<CardData> candidateCards))
     {
       // With no pool, only a starter pull does anything. It takes the champion's starter card, and
       // the main class wins if both flags are set.
@@ -39,37 +39,37 @@ public sealed class CardPull : ScriptableObject
         if (this.cardRarity != CollectableRarity.Starter)
           return;
         if (this.classType.HasFlag(RunState.ClassType.MainClass))
-          cardDataList.AddIfNotNull<CardData>(saveManager.GetMainChampionData()?.starterCardData);
+          candidateCards.AddIfNotNull<CardData>(saveManager.GetMainChampionData()?.starterCardData);
         else if (this.classType.HasFlag(RunState.ClassType.SubClass))
-          cardDataList.AddIfNotNull<CardData>(saveManager.GetSubChampionData()?.starterCardData);
+          candidateCards.AddIfNotNull<CardData>(saveManager.GetSubChampionData()?.starterCardData);
       }
       else if (relicManager.TryGetOverrideDraftClassTypeRelic(out IOverrideDraftClassTypeRelicEffect overrideEffect))
       {
         // The override relic may change which class groups are drawn from. The main and sub class
         // pulls still respect each class's level in the run.
-        RunState.ClassType classType = overrideEffect.ApplyClassTypeOverride(this.classType);
-        if (classType.HasFlag(RunState.ClassType.MainClass))
-          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetMainClass(), saveManager.GetMainClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
-        if (classType.HasFlag(RunState.ClassType.SubClass))
-          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetSubClass(), saveManager.GetSubClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
-        if (classType.HasFlag(RunState.ClassType.NonClass))
-          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, null, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        RunState.ClassType overriddenClassType = overrideEffect.ApplyClassTypeOverride(this.classType);
+        if (overriddenClassType.HasFlag(RunState.ClassType.MainClass))
+          candidateCards.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetMainClass(), saveManager.GetMainClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        if (overriddenClassType.HasFlag(RunState.ClassType.SubClass))
+          candidateCards.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetSubClass(), saveManager.GetSubClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        if (overriddenClassType.HasFlag(RunState.ClassType.NonClass))
+          candidateCards.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, null, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
       }
       else if (relicManager.HasRelicState("9fadc5fd-a4c5-423b-a8c5-8b1e333dc61d"))
       {
-        cardDataList.AddRange(CardPoolHelper.GetCardsForAnyOrAllClasses(this.cardPool, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+        candidateCards.AddRange(CardPoolHelper.GetCardsForAnyOrAllClasses(this.cardPool, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
       }
       else
       {
         if (this.classType.HasFlag(RunState.ClassType.MainClass))
-          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetMainClass(), saveManager.GetMainClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+          candidateCards.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetMainClass(), saveManager.GetMainClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
         if (this.classType.HasFlag(RunState.ClassType.SubClass))
-          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetSubClass(), saveManager.GetSubClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+          candidateCards.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, saveManager.GetSubClass(), saveManager.GetSubClassLevelInRun(), this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
         if (this.classType.HasFlag(RunState.ClassType.NonClass))
-          cardDataList.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, null, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
+          candidateCards.AddRange(CardPoolHelper.GetCardsForClass(this.cardPool, null, this.cardRarity, new CollectableRarity?(), saveManager, testRarityCondition: this.hasRarityCondition));
       }
       // With no candidates, nothing is added and a warning is logged.
-      if (cardDataList.Count == 0)
+      if (candidateCards.Count == 0)
       {
         Log.Warning(LogGroups.Gameplay, "Card pull failed at providing cards, no cards collected for pull - '" + this.name + "'");
       }
@@ -77,9 +77,9 @@ public sealed class CardPull : ScriptableObject
       {
         // One card is picked with the run-setup RNG, and numCopies copies of that same card are
         // added.
-        CardData cardData = cardDataList[RandomManager.Range(0, cardDataList.Count, RngId.SetupRun)];
+        CardData pickedCard = candidateCards[RandomManager.Range(0, candidateCards.Count, RngId.SetupRun)];
         for (uint index = 0; index < this.numCopies; ++index)
-          collectedCards.Add(cardData);
+          collectedCards.Add(pickedCard);
       }
     }
   }

@@ -95,8 +95,8 @@ public class RegionSelectionButton : MonoBehaviour
 		{
 			if (scenario.GetEnemyRelicData().Length != 0)
 			{
-				RelicState forRelicData = new RelicState(scenario.GetEnemyRelicData()[0]);
-				TooltipGenerator.GetRelicTooltips(tooltipProvider.Tooltips, forRelicData, StatusEffectManager.Instance, null, TooltipGenerator.OptionalFlags.DynamicInfo, null);
+				RelicState enemyRelic = new RelicState(scenario.GetEnemyRelicData()[0]);
+				TooltipGenerator.GetRelicTooltips(tooltipProvider.Tooltips, enemyRelic, StatusEffectManager.Instance, null, TooltipGenerator.OptionalFlags.DynamicInfo, null);
 			}
 			else
 			{

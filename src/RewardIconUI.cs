@@ -36,12 +36,12 @@ public class RewardIconUI : MonoBehaviour, IDataView<RewardData>, IDataViewBase
         if (this.icon.sprite != null)
           this.icon.SetNativeSize();
       }
-      TMP_Text tmpText1 = titleLabel.OrNull();
-      if (tmpText1 != null)
-        tmpText1.SetTextSafe(data.RewardTitle);
-      TMP_Text tmpText2 = descriptionLabel.OrNull();
-      if (tmpText2 != null)
-        tmpText2.SetTextSafe(data.RewardDescription);
+      TMP_Text titleText = titleLabel.OrNull();
+      if (titleText != null)
+        titleText.SetTextSafe(data.RewardTitle);
+      TMP_Text descriptionText = descriptionLabel.OrNull();
+      if (descriptionText != null)
+        descriptionText.SetTextSafe(data.RewardDescription);
       if (!(bool) this.tooltipProvider)
         return;
       // Tooltips are cleared on every Set so a reused icon never keeps the previous reward's

@@ -197,7 +197,7 @@ namespace LansaLix.Loading
 
     private bool CurrentScreenBlocksInputWhileTransitioningIn()
     {
-      bool flag = false;
+      bool blocksInput = false;
       ScreenName topFullScreen = this.screenManager.GetTopFullScreen();
       for (int index = 0; index < LoadingScreen._screensThatBlockInputWhileTransitioningIn.Length; ++index)
       {
@@ -206,11 +206,11 @@ namespace LansaLix.Loading
         // counts whenever it is active.
         if ((!this.screenManager.IsFullScreen(screenName) || screenName == topFullScreen) && this.screenManager.GetScreenActive(screenName))
         {
-          flag = true;
+          blocksInput = true;
           break;
         }
       }
-      return flag;
+      return blocksInput;
     }
 
     public override ScreenManager.ScreenPriority GetScreenPriority() => ScreenManager.ScreenPriority.LoadingScreen;
@@ -370,21 +370,21 @@ namespace LansaLix.Loading
     /// </summary>
     private LoadingScreen.DisplayStyle GetDesiredStyle()
     {
-      LoadingScreen.DisplayStyle? nullable = new LoadingScreen.DisplayStyle?();
+      LoadingScreen.DisplayStyle? topStyle = new LoadingScreen.DisplayStyle?();
       IEnumerator<LoadingTask> enumerator = LoadingScreen.GetEnumerator(true, true);
       while (enumerator.MoveNext())
       {
-        if (!nullable.HasValue || enumerator.Current.GetScreenStyle() > nullable.Value)
-          nullable = new LoadingScreen.DisplayStyle?(enumerator.Current.GetScreenStyle());
+        if (!topStyle.HasValue || enumerator.Current.GetScreenStyle() > topStyle.Value)
+          topStyle = new LoadingScreen.DisplayStyle?(enumerator.Current.GetScreenStyle());
       }
-      if (!nullable.HasValue)
+      if (!topStyle.HasValue)
         return LoadingScreen.DisplayStyle.FullScreen;
       // Background is mapped to BackgroundInvisible, so the FadingInToShow, FullyShowing and
       // FadingOutFromShowing cases see a style change whenever a Background task becomes the top
       // style.
-      if (nullable.Value == LoadingScreen.DisplayStyle.Background)
-        nullable = new LoadingScreen.DisplayStyle?(LoadingScreen.DisplayStyle.BackgroundInvisible);
-      return nullable.Value;
+      if (topStyle.Value == LoadingScreen.DisplayStyle.Background)
+        topStyle = new LoadingScreen.DisplayStyle?(LoadingScreen.DisplayStyle.BackgroundInvisible);
+      return topStyle.Value;
     }
 
     /// <summary>
@@ -634,8 +634,8 @@ namespace LansaLix.Loading
         return;
       // Interaction is turned off only when going from a non-blocking style to a blocking one;
       // every other change re-enables it.
-      bool flag = !previousStyle.DoesBlockInteractions() && this._style.DoesBlockInteractions();
-      this.screenManager.UpdateInteractable(!flag);
+      bool becomesBlocking = !previousStyle.DoesBlockInteractions() && this._style.DoesBlockInteractions();
+      this.screenManager.UpdateInteractable(!becomesBlocking);
     }
 
     private void KillTween()
@@ -671,11 +671,11 @@ namespace LansaLix.Loading
 
     private bool AnyOtherCameraEnabled()
     {
-      foreach (Camera allCamera in Camera.allCameras)
+      foreach (Camera camera in Camera.allCameras)
       {
         // Only cameras that render layer 0 count; when none other does, the scene camera is turned
         // on.
-        if ((allCamera.cullingMask & 1) != 0 && allCamera != this.sceneCamera)
+        if ((camera.cullingMask & 1) != 0 && camera != this.sceneCamera)
           return true;
       }
       return false;
@@ -795,14 +795,14 @@ namespace LansaLix.Loading
     {
       // This factor is 1 / (1024 * 1024); it turns bytes into megabytes. Example: 104857600 bytes
       // gives 100.0 MB.
-      float num1 = 9.536743E-07f;
-      float num2 = Profiler.GetTotalAllocatedMemoryLong() * num1;
-      float num3 = Profiler.GetMonoHeapSizeLong() * num1;
-      float num4 = Profiler.GetAllocatedMemoryForGraphicsDriver() * num1;
-      float num5 = num2 + num3 + num4;
+      float bytesToMb = 9.536743E-07f;
+      float unityMb = Profiler.GetTotalAllocatedMemoryLong() * bytesToMb;
+      float monoMb = Profiler.GetMonoHeapSizeLong() * bytesToMb;
+      float graphicsDriverMb = Profiler.GetAllocatedMemoryForGraphicsDriver() * bytesToMb;
+      float totalMb = unityMb + monoMb + graphicsDriverMb;
       // The peak is kept across calls and is never reset here.
-      this._maxMemoryUsed = Mathf.Max(this._maxMemoryUsed, num5);
-      Log.Info(LogGroups.AssetLoading, string.Format("LoadingScreen: GC {0}, Memory {1} MB (Highest so far: {2} MB), Unity {3}, Mono {4}, Graphics Driver {5}, {6}", LoadingScreen.GCMode, num5.ToString("f1"), this._maxMemoryUsed.ToString("f1"), num2.ToString("f1"), num3.ToString("f1"), num4.ToString("f1"), this.AssetLoadingManager.GetStatusSummary()));
+      this._maxMemoryUsed = Mathf.Max(this._maxMemoryUsed, totalMb);
+      Log.Info(LogGroups.AssetLoading, string.Format("LoadingScreen: GC {0}, Memory {1} MB (Highest so far: {2} MB), Unity {3}, Mono {4}, Graphics Driver {5}, {6}", LoadingScreen.GCMode, totalMb.ToString("f1"), this._maxMemoryUsed.ToString("f1"), unityMb.ToString("f1"), monoMb.ToString("f1"), graphicsDriverMb.ToString("f1"), this.AssetLoadingManager.GetStatusSummary()));
     }
 
     public enum DisplayStyle
@@ -847,13 +847,13 @@ namespace LansaLix.Loading
       public IEnumerator<LoadingTask> GetEnumerator(bool includeActive, bool includeNonBlocking)
       {
         // The enumerator runs over a copy, so tasks can be added while iterating.
-        List<LoadingTask> loadingTaskList = new List<LoadingTask>(this.tasks.Count + 1);
+        List<LoadingTask> tasksCopy = new List<LoadingTask>(this.tasks.Count + 1);
         if (includeActive && this.taskInProgress != null)
-          loadingTaskList.Add(this.taskInProgress);
-        loadingTaskList.AddRange(this.tasks);
+          tasksCopy.Add(this.taskInProgress);
+        tasksCopy.AddRange(this.tasks);
         if (includeNonBlocking)
-          loadingTaskList.AddRange(this.tasksNonBlocking);
-        return loadingTaskList.GetEnumerator();
+          tasksCopy.AddRange(this.tasksNonBlocking);
+        return tasksCopy.GetEnumerator();
       }
 
       public void AddTask(LoadingTask task)
