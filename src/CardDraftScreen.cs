@@ -171,8 +171,7 @@ public sealed class CardDraftScreen : DraftScreenBase
       // Looked up by ID so the deck receives the shared card data, with this card's modifiers
       // carried separately.
       CardData cardData = this.saveManager.GetAllGameData().FindCardData(cardState.GetCardDataID());
-      CardStateModifiers cardStateModifiers = cardState.GetCardStateModifiers();
-      this.saveManager.AddCardToDeck(cardData, cardStateModifiers, true, this.currentExtraCopies);
+      this.saveManager.AddCardToDeck(cardData, cardState.GetCardStateModifiers(), true, this.currentExtraCopies);
       // Both flags are overwritten on each pick, so they reflect only the latest drafted card.
       this.saveManager.SpellDraftedThisRun = cardData.GetCardType() == CardType.Spell;
       this.saveManager.UnitDraftedThisRun = cardData.GetCardType() == CardType.Monster;
@@ -247,8 +246,7 @@ public sealed class CardDraftScreen : DraftScreenBase
     }
     else
     {
-      AnalyticsEvent.CommonRunProperties properties = this.saveManager.GetCommonAnalyticsRunProperties();
-      AnalyticsEvent.CardPickEvent cardPickEvent = new AnalyticsEvent.CardPickEvent(properties);
+      AnalyticsEvent.CardPickEvent cardPickEvent = new AnalyticsEvent.CardPickEvent(this.saveManager.GetCommonAnalyticsRunProperties());
       cardPickEvent.string1 = this.draftItems.Count > 0 ? (this.draftItems[0] as CardUI).GetCardState().GetID() : null;
       cardPickEvent.string2 = this.draftItems.Count > 1 ? (this.draftItems[1] as CardUI).GetCardState().GetID() : null;
       cardPickEvent.string3 = this.draftItems.Count > 2 ? (this.draftItems[2] as CardUI).GetCardState().GetID() : null;

@@ -49,11 +49,7 @@ public class RewardIconUI : MonoBehaviour, IDataView<RewardData>, IDataViewBase
       this.tooltipProvider.ClearTooltips();
       if (string.IsNullOrEmpty(data.RewardDescription))
         return;
-      TooltipProviderComponent tooltipProvider = this.tooltipProvider;
-      TooltipContent tooltipContent = new TooltipContent(null, data.RewardDescription);
-      int num = 0;
-      // The literal 0 compared against 0 passes false as the second AddTooltip argument.
-      tooltipProvider.AddTooltip(tooltipContent, num != 0);
+      this.tooltipProvider.AddTooltip(new TooltipContent(null, data.RewardDescription), false);
     }
   }
 

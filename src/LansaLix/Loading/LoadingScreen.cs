@@ -767,12 +767,11 @@ namespace LansaLix.Loading
 
     private IEnumerator SavingBeforeQuitCoroutine()
     {
-      LoadingScreen loadingScreen = this;
-      loadingScreen._isSavingBeforeQuitDone = false;
+      this._isSavingBeforeQuitDone = false;
       // Spinner wait tasks make the overlay show before the quit signal lets listeners queue their
       // saves. A second wait is added if the first was already taken off the queue.
       LoadingScreen.AddTask(new LoadWaitFrames(1, LoadingScreen.DisplayStyle.Spinner));
-      if (!loadingScreen._queue.HasNextTask())
+      if (!this._queue.HasNextTask())
         LoadingScreen.AddTask(new LoadWaitFrames(1, LoadingScreen.DisplayStyle.Spinner));
       // Saves queued by listeners between Begin and End go to the flush queue, so they run ahead
       // of the normal queue.
@@ -781,8 +780,8 @@ namespace LansaLix.Loading
       // This task is added after EndGatheringSaves, so it goes to the normal queue and sets the
       // done flag only once the flush queue has emptied.
       LoadingScreen.EndGatheringSaves();
-      LoadingScreen.AddTask(new LoadInstantly(LoadingScreen.DisplayStyle.Background, () => loadingScreen._isSavingBeforeQuitDone = true));
-      yield return new WaitUntil(() => loadingScreen._isSavingBeforeQuitDone);
+      LoadingScreen.AddTask(new LoadInstantly(LoadingScreen.DisplayStyle.Background, () => this._isSavingBeforeQuitDone = true));
+      yield return new WaitUntil(() => this._isSavingBeforeQuitDone);
       Log.Info(LogGroups.LoadingScreen, "SavingBeforeQuitCoroutine done.  Now quitting game.");
       Application.Quit();
     }
