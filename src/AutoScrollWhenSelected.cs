@@ -22,7 +22,7 @@ public class AutoScrollWhenSelected : MonoBehaviour, ISelectHandler, IEventSyste
     {
         // Looked up lazily on the first select, then cached.
         scrollRect = scrollRect ?? GetComponentInParent<ScrollRect>();
-        if ((bool)scrollRect)
+        if (scrollRect)
         {
             rectTransform = rectTransform ?? base.transform as RectTransform;
             ScrollToKeepTargetVisible(rectTransform);

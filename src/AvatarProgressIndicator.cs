@@ -106,7 +106,7 @@ public class AvatarProgressIndicator : MonoBehaviour, IDataView<AvatarProgressIn
 	private void RefreshTooltip()
 	{
 		// No tooltip is built until a friendly name is known; SetSocialData supplies it later.
-		if ((bool)tooltipProviderComponent && data.playerFriendlyName != null)
+		if (tooltipProviderComponent && data.playerFriendlyName != null)
 		{
 			TooltipDesigner.TooltipDesignType tooltipDesignType = TooltipDesigner.TooltipDesignType.DefaultWide;
 			string tooltipBody = (data.isAboveMaxLevel ? LocalizationExtensions.Localize(tooltipMaxLevelKey) : LocalizationUtil.LocalizeWithNumber(tooltipLevelFormatKey, data.level));

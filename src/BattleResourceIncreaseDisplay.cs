@@ -125,7 +125,7 @@ public class BattleResourceIncreaseDisplay : MonoBehaviour
 
     private void RefreshTooltip()
     {
-        if ((bool)tooltipProvider)
+        if (tooltipProvider)
         {
             string text = LocalizationUtil.LocalizeWithNumberPlural(valueTooltipFormatKey, value);
             tooltipProvider.SetTooltipLocalized(null, text);

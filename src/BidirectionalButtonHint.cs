@@ -118,23 +118,23 @@ public class BidirectionalButtonHint : MonoBehaviour, IClient
             showingSharedHint = GameObjectUtil.OrNull(sharedHint)?.SetActive(mappingsMatch && flag) ?? false;
         }
         showingIndividualHints = false;
-        if ((bool)individualUpHint)
+        if (individualUpHint)
         {
             // Up and down hints are combined, so either one keeps the content root on.
             showingIndividualHints |= individualUpHint.SetActive(!mappingsMatch && upEnabled);
         }
-        if ((bool)individualDownHint)
+        if (individualDownHint)
         {
             showingIndividualHints |= individualDownHint.SetActive(!mappingsMatch && downEnabled);
         }
         bool anyHintShown = showingSharedHint || showingIndividualHints;
         GameObjectUtil.OrNull(contentRoot)?.SetActive(anyHintShown);
-        if ((bool)upArrow)
+        if (upArrow)
         {
             // Arrows only matter on the shared hint, to tell which directions it covers.
             upArrow.enabled = showingSharedHint && upEnabled;
         }
-        if ((bool)downArrow)
+        if (downArrow)
         {
             downArrow.enabled = showingSharedHint && downEnabled;
         }

@@ -81,7 +81,7 @@ public sealed class CardEffectDuplicateCardInHand : CardEffectBase, ICardEffectU
 		// The pooled list is returned when this block ends, so the copy must be made inside it.
 		using (GenericPools.GetList<CardUpgradeData>(out var upgrades))
 		{
-			if ((bool)upgradeData)
+			if (upgradeData)
 			{
 				upgrades.Add(upgradeData);
 			}
@@ -112,7 +112,7 @@ public sealed class CardEffectDuplicateCardInHand : CardEffectBase, ICardEffectU
 	/// </summary>
 	private bool CardFilterFunc(CardState checkCard, CardUpgradeMaskData mask, RelicManager relicManager)
 	{
-		if ((bool)mask)
+		if (mask)
 		{
 			if (!mask.FilterCard(checkCard, relicManager))
 			{

@@ -15,7 +15,7 @@ public sealed class CardEffectFeederRules : CardEffectBase
 	public override bool TestEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers)
 	{
 		CombatManager combatManager = coreGameManagers.GetCombatManager();
-		if ((bool)combatManager)
+		if (combatManager)
 		{
 			// Not playable outside combat or before the first turn. ApplyEffect checks the same
 			// thing again.

@@ -56,7 +56,7 @@ public class CardMasteryMeter : MonoBehaviour
 		}
 		// Pip order matters: SetChangeData indexes into this list by count.
 		cardItems = GameObjectUtil.PopulateViewList<CardMasteryItem.State, CardMasteryItem>(this, list);
-		if ((bool)tooltipProvider)
+		if (tooltipProvider)
 		{
 			tooltipProvider.ClearTooltips();
 			// num counts every card found so far, mastered or not.

@@ -54,7 +54,7 @@ public class CardRewardItemUI : RewardItemUIBase, IDataView<CardData>, IDataView
     public override void ShowAsClaimed(bool claimed, bool instantly = false)
     {
         base.ShowAsClaimed(claimed, instantly);
-        if ((bool)canvasGroup)
+        if (canvasGroup)
         {
             // Claimed fades to alpha 0, unclaimed to 1.
             int num = ((!claimed) ? 1 : 0);

@@ -55,7 +55,7 @@ public sealed class CardTraitScalingAddCards : CardTraitState
 	public override string GetCurrentEffectText(CardStatistics cardStatistics, SaveManager saveManager, RelicManager relicManager)
 	{
 		// Empty when there are no statistics or the stat should not show yet.
-		if ((bool)cardStatistics && cardStatistics.GetStatValueShouldDisplayOnCardNow(StatValueData))
+		if (cardStatistics && cardStatistics.GetStatValueShouldDisplayOnCardNow(StatValueData))
 		{
 			return string.Format("CardTraitScalingAddCards_CurrentScaling_CardText".Localize(), GetAdditionalCards(cardStatistics, forPreviewText: true));
 		}

@@ -48,7 +48,7 @@ public sealed class ChallengeCovenantUI : MonoBehaviour
 	public void SetLevel(int level, IReadOnlyList<DLC> enabledDlcs, bool showLevel = true, bool enableTooltip = true)
 	{
 		CurrentLevel = level;
-		if ((bool)rankLabel)
+		if (rankLabel)
 		{
 			rankLabel.enabled = showLevel;
 			// Level 0 leaves the label blank even when shown, so only levels 1 and up print a

@@ -149,7 +149,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 			upgradeChoiceItem.cardUI.transform.DOKill();
 		}
 		CoreSignals.InputModeChanged.RemoveListener(OnInputModeChanged);
-		if ((bool)champion)
+		if (champion)
 		{
 			UnityEngine.Object.Destroy(champion);
 		}
@@ -450,7 +450,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 			Log.Warning(LogGroups.Gameplay, "Could not display ChampionUpgradeScreen! No upgrades displayed for card upgrade tree " + upgradeTree.name + ".");
 		}
 		optionsLayoutGroup.gameObject.SetActive(hasUpgrades);
-		if ((bool)champion)
+		if (champion)
 		{
 			UnityEngine.Object.Destroy(champion.gameObject);
 		}
@@ -516,7 +516,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 				}
 			}
 			CardUI uISubComponent = triggeredUI?.GetUISubComponent<CardUI>();
-			if ((bool)uISubComponent)
+			if (uISubComponent)
 			{
 				SetFocusedCard(uISubComponent);
 			}

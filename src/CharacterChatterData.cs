@@ -65,7 +65,7 @@ public class CharacterChatterData : ScriptableObject
 		List<global::CharacterChatterData.ChatterExpressionData> list = new List<global::CharacterChatterData.ChatterExpressionData>();
 		// Base entries come first, and a base that has its own base adds that one too, so chains
 		// are flattened.
-		if ((bool)baseData) {
+		if (baseData) {
 			list.AddRange(baseData.CheatGetAllChatterExpressionData());
 		}
 		if (characterAddedExpressions != null) {

@@ -142,7 +142,7 @@ public sealed class ChatterExpression : MonoBehaviour
         showTween = DOVirtual.DelayedCall(delay, delegate
         {
             base.gameObject?.SetActive(value: true);
-            if ((bool)base.transform)
+            if (base.transform)
             {
                 base.transform.localScale = Vector3.one * 0.5f;
                 base.transform.DOScale(Vector3.one, 0.2f).SetEase(Ease.OutBack);
@@ -208,13 +208,13 @@ public sealed class ChatterExpression : MonoBehaviour
             associatedCharacter?.ChatterClearedSignal.RemoveListener(OnCharacterCleared);
             associatedCharacter = null;
         }
-        if ((bool)base.transform)
+        if (base.transform)
         {
             // Scale and alpha are restored before release because the hide animation leaves them
             // at half scale and zero alpha.
             base.transform.localScale = Vector3.one;
         }
-        if ((bool)canvasGroup)
+        if (canvasGroup)
         {
             canvasGroup.alpha = 1f;
         }

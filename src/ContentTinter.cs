@@ -31,14 +31,14 @@ public class ContentTinter : MonoBehaviour
         {
             // With dontTintColoredGraphics on, only white or already tinted graphics change, so
             // colours set elsewhere are left alone. Alpha is kept.
-            if ((bool)item && (!dontTintColoredGraphics || item.color == Color.white || item.color == tintColor))
+            if (item && (!dontTintColoredGraphics || item.color == Color.white || item.color == tintColor))
             {
                 item.color = (tintOn ? tintColor : Color.white).SetAlpha(item.color.a);
             }
         }
         foreach (Graphic item2 in overlaysToShow)
         {
-            if ((bool)item2)
+            if (item2)
             {
                 item2.color = (tintOn ? overlayColor : Color.clear);
             }

@@ -201,7 +201,7 @@ public sealed class Dialog : MonoBehaviour, IDataView<Dialog.Data>, IDataViewBas
 		button2.gameObject.SetActive(!string.IsNullOrEmpty(data.button2Text) && !data.hideAllButtons);
 		if (!data.hideAllButtons)
 		{
-			if ((bool)button1Bg)
+			if (button1Bg)
 			{
 				// An unset colour (all components zero) falls back to white instead of an
 				// invisible black-transparent background.
@@ -217,7 +217,7 @@ public sealed class Dialog : MonoBehaviour, IDataView<Dialog.Data>, IDataViewBas
 				// within the delay, it still re-enables button1 on the new content.
 				DOVirtual.DelayedCall(data.button1Delay, delegate
 				{
-					if ((bool)button1)
+					if (button1)
 					{
 						button1.interactable = true;
 					}
@@ -226,7 +226,7 @@ public sealed class Dialog : MonoBehaviour, IDataView<Dialog.Data>, IDataViewBas
 				});
 			}
 		}
-		if ((bool)contentRoot)
+		if (contentRoot)
 		{
 			float anchorY = GetAnchorY(data.anchor);
 			float anchorX = GetAnchorX(data.anchor);
@@ -245,7 +245,7 @@ public sealed class Dialog : MonoBehaviour, IDataView<Dialog.Data>, IDataViewBas
 				}
 			}
 		}
-		if ((bool)overlay)
+		if (overlay)
 		{
 			// The prefab's overlay alpha is captured once, before the first Show can set it to
 			// zero, so later dialogs can restore it.

@@ -243,7 +243,7 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 	public IGameUIComponent GetEventSystemDefaultGameUIComponent()
 	{
 		EventSystem eventSystem = EventSystem.current;
-		if (eventSystem != null && (bool)eventSystem.firstSelectedGameObject)
+		if (eventSystem != null && eventSystem.firstSelectedGameObject)
 		{
 			return eventSystem.firstSelectedGameObject.GetComponent<IGameUIComponent>();
 		}

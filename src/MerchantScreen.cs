@@ -97,7 +97,7 @@ public sealed class MerchantScreen : UIScreen
 	protected override void OnDestroy()
 	{
 		base.OnDestroy();
-		if ((bool)content)
+		if (content)
 		{
 			UnityEngine.Object.Destroy(content.gameObject);
 			content = null;
@@ -128,7 +128,7 @@ public sealed class MerchantScreen : UIScreen
 			// instance, matched by name, so the same merchant reuses its content.
 			if (data.GetContentPrefab() != null && (content == null || !GameObjectUtil.NameMatchesPrefab(content.gameObject, data.GetContentPrefab())))
 			{
-				if ((bool)content)
+				if (content)
 				{
 					UnityEngine.Object.Destroy(content.gameObject);
 				}
@@ -413,7 +413,7 @@ public sealed class MerchantScreen : UIScreen
 		}
 		// Disabled for the duration of the grant; the completion callback in GrantGood re-enables
 		// it.
-		if ((bool)character)
+		if (character)
 		{
 			character.enabled = false;
 		}
@@ -481,7 +481,7 @@ public sealed class MerchantScreen : UIScreen
 		}, delegate
 		{
 			// Re-enables the character when it is still present as the grant completes.
-			if ((bool)character)
+			if (character)
 			{
 				character.enabled = true;
 			}

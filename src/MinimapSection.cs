@@ -352,7 +352,7 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 		if (finalTrack.activeSelf)
 		{
 			UnityEngine.UI.Selectable finalSelectable = finalTrack.GetComponentInChildren<UnityEngine.UI.Selectable>();
-			if ((bool)finalSelectable)
+			if (finalSelectable)
 			{
 				finalSelectable.navigation = externalNav;
 			}

@@ -921,7 +921,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 	{
 		for (int i = 0; i < removeMonsters.Count; i++)
 		{
-			if ((bool)removeMonsters[i] && (bool)removeMonsters[i].gameObject)
+			if (removeMonsters[i] && removeMonsters[i].gameObject)
 			{
 				Log.Info(LogGroups.Gameplay, $"Destroying character: {removeMonsters[i]}");
 				removeMonsters[i].SetDestroyedState(CharacterState.DestroyedState.Destroyed);

@@ -110,7 +110,7 @@ public class RegionSelectionButton : MonoBehaviour
 
 	public void SetBossName(string battleName)
 	{
-		if ((bool)bossNameLabel)
+		if (bossNameLabel)
 		{
 			TextMeshProHelper.SetTextSafe(bossNameLabel, battleName);
 		}
@@ -118,7 +118,7 @@ public class RegionSelectionButton : MonoBehaviour
 
 	public void SetSinIcon(Sprite icon)
 	{
-		if ((bool)sinIcon)
+		if (sinIcon)
 		{
 			sinIcon.sprite = icon;
 		}

@@ -333,7 +333,7 @@ public class RegionSelectionScreen : UIScreen
 		finalBossTooltipSelectable.targetGraphic.gameObject.SetActive(!bothLayersVisited);
 		// The locked tooltip is rebuilt only while the lock tooltip is shown; clearing first keeps
 		// a repeat Initialize from stacking a second copy.
-		if (finalBossTooltipSelectable.gameObject.activeSelf && (bool)finalBossTooltipProvider)
+		if (finalBossTooltipSelectable.gameObject.activeSelf && finalBossTooltipProvider)
 		{
 			ClearFinalBossLockedTooltips();
 			SetFinalBossLockedTooltips();

@@ -76,7 +76,7 @@ public sealed class RelicEffectAddStatusEffectOnStatusApplied : RelicEffectBase,
 	public int GetStatusEffectStacksToAdd(StatusEffectStackData statusEffectStackData, CharacterState onCharacter)
 	{
 		// A team value of 0 skips the team filter, and a missing character skips it as well.
-		if (statusEffectStackData.statusId != statusId || ((bool)onCharacter && team != 0 && onCharacter.GetTeamType() != team))
+		if (statusEffectStackData.statusId != statusId || (onCharacter && team != 0 && onCharacter.GetTeamType() != team))
 		{
 			return 0;
 		}
@@ -89,7 +89,7 @@ public sealed class RelicEffectAddStatusEffectOnStatusApplied : RelicEffectBase,
 		return optionalAddConditions switch
 		{
 			AddConditions.AddOnlyIfNonZeroStacks => (statusEffectStackData.count > 0) ? additionalStacks : 0,
-			AddConditions.AddOnlyOnFirstTimeApplication => ((bool)onCharacter && !onCharacter.HasStatusEffect(statusId)) ? additionalStacks : 0,
+			AddConditions.AddOnlyOnFirstTimeApplication => (onCharacter && !onCharacter.HasStatusEffect(statusId)) ? additionalStacks : 0,
 			_ => additionalStacks,
 		};
 	}
@@ -108,7 +108,7 @@ public sealed class RelicEffectAddStatusEffectOnStatusApplied : RelicEffectBase,
 
 	public int GetStatusEffectStacksToAddDeferred(StatusEffectStackData statusEffectStackData, CharacterState onCharacter)
 	{
-		if (statusEffectStackData.statusId != statusId || ((bool)onCharacter && team != 0 && onCharacter.GetTeamType() != team))
+		if (statusEffectStackData.statusId != statusId || (onCharacter && team != 0 && onCharacter.GetTeamType() != team))
 		{
 			return 0;
 		}

@@ -164,7 +164,7 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 			return;
 		}
 		RoomState currentRoom = characterState.GetCurrentRoom();
-		if ((bool)currentRoom)
+		if (currentRoom)
 		{
 			SpawnPoint spawnPoint = characterState.GetSpawnPoint();
 			if (spawnPoint == null)
@@ -177,14 +177,14 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 			int indexInRoom = spawnPoint.GetIndexInRoom() + 1;
 			SpawnPoint spawnPoint2 = ((teamType == Team.Type.Monsters) ? currentRoom.GetMonsterPoint(indexInRoom) : currentRoom.GetHeroPoint(indexInRoom));
 			CharacterState characterState2 = ((spawnPoint2 != null) ? spawnPoint2.GetCharacterState() : null);
-			if ((bool)characterState2 && IsPowerupValidForTarget(characterState2))
+			if (characterState2 && IsPowerupValidForTarget(characterState2))
 			{
 				targets.Add(characterState2);
 			}
 			indexInRoom = spawnPoint.GetIndexInRoom() - 1;
 			spawnPoint2 = ((teamType == Team.Type.Monsters) ? currentRoom.GetMonsterPoint(indexInRoom) : currentRoom.GetHeroPoint(indexInRoom));
 			CharacterState characterState3 = ((spawnPoint2 != null) ? spawnPoint2.GetCharacterState() : null);
-			if ((bool)characterState3 && IsPowerupValidForTarget(characterState3))
+			if (characterState3 && IsPowerupValidForTarget(characterState3))
 			{
 				targets.Add(characterState3);
 			}

@@ -41,7 +41,7 @@ public class UnlockDetailsUI : MonoBehaviour
 
 	private void Awake()
 	{
-		if ((bool)imageRoot)
+		if (imageRoot)
 		{
 			// Stores the layout position so ResetImageRootPosition can undo any moves made by
 			// outside animations.
@@ -60,13 +60,13 @@ public class UnlockDetailsUI : MonoBehaviour
 		this.gameObject.SetActive(true);
 		((Component)GameObjectUtil.OrNull(image))?.gameObject.SetActive(!data.useCroppedImage);
 		// Only the plain image is sized to its sprite. The cropped image keeps its layout size.
-		if ((bool)image && !data.useCroppedImage)
+		if (image && !data.useCroppedImage)
 		{
 			image.sprite = data.sprite;
 			image.SetNativeSize();
 		}
 		((Component)GameObjectUtil.OrNull(croppedImageRoot))?.gameObject.SetActive(data.useCroppedImage);
-		if ((bool)croppedImage && data.useCroppedImage)
+		if (croppedImage && data.useCroppedImage)
 		{
 			croppedImage.sprite = data.sprite;
 		}
@@ -94,7 +94,7 @@ public class UnlockDetailsUI : MonoBehaviour
 
 	public void ResetImageRootPosition()
 	{
-		if ((bool)imageRoot)
+		if (imageRoot)
 		{
 			imageRoot.localPosition = imageRootLocalPos;
 		}

@@ -173,7 +173,7 @@ namespace LansaLix
 		/// </summary>
 		public void RegisterDriver(InputDeviceType deviceID, CoreInputDriver driver)
 		{
-			if ((bool)driver)
+			if (driver)
 			{
 				driver.Initialize();
 			}
@@ -182,7 +182,7 @@ namespace LansaLix
 
 		public void DisableDriver(CoreInputDriver driver)
 		{
-			if ((bool)driver)
+			if (driver)
 			{
 				driver.enabled = false;
 			}
@@ -553,7 +553,7 @@ namespace LansaLix
 		{
 			_tempRaycastResults.Clear();
 			EventSystem current = EventSystem.current;
-			if ((bool)current)
+			if (current)
 			{
 				// Event data is only rebuilt or reset when the active EventSystem changes, so one
 				// instance is reused across calls.
@@ -655,7 +655,7 @@ namespace LansaLix
 			float result = unmodifiedValue;
 			for (int i = 0; i < 7; i++)
 			{
-				if ((bool)_drivers[i])
+				if (_drivers[i])
 				{
 					result = _drivers[i].ModifyAxisRaw(axisName, result);
 				}
@@ -668,7 +668,7 @@ namespace LansaLix
 			bool result = unmodifiedValue;
 			for (int i = 0; i < 7; i++)
 			{
-				if ((bool)_drivers[i])
+				if (_drivers[i])
 				{
 					result = _drivers[i].ModifyButtonDown(buttonName, result);
 				}
