@@ -21,7 +21,7 @@ public sealed class CardEffectAddTempCardUpgradeToDeckScreenChosenCard : CardEff
 	/// </summary>
 	public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)
 	{
-		if (!(cardEffectState.GetParamCardUpgradeData() == null))
+		if (cardEffectState.GetParamCardUpgradeData() != null)
 		{
 			sysManagers.GetScreenManager().OnScreenActivated(ScreenName.Deck, delegate(IScreen screen)
 			{
@@ -36,7 +36,7 @@ public sealed class CardEffectAddTempCardUpgradeToDeckScreenChosenCard : CardEff
 
 	private void AddCardChosenDelegate(DeckScreen deckScreen, CardUpgradeData cardUpgradeData, CardManager cardManager, RelicManager relicManager)
 	{
-		if (!(deckScreen == null) && !(cardUpgradeData == null))
+		if (deckScreen != null && cardUpgradeData != null)
 		{
 			deckScreen.AddDeckScreenCardStateChosenDelegate(dds);
 		}

@@ -47,7 +47,7 @@ public class CardEffectAddTempCardUpgradeToUnitsWithStatusEffect : CardEffectBas
 		foreach (CharacterState target in cardEffectParams.targets)
 		{
 			CardUpgradeData paramCardUpgradeData = cardEffectState.GetParamCardUpgradeData();
-			if (!(paramCardUpgradeData == null))
+			if (paramCardUpgradeData != null)
 			{
 				UnitUpgradeLifetimeTempOnly unitUpgradeLifetimeTempOnly = (UnitUpgradeLifetimeTempOnly)cardEffectState.GetAdditionalParamInt1();
 				StatusEffectStackData[] paramStatusEffectStackData = cardEffectState.GetParamStatusEffectStackData();

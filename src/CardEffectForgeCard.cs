@@ -80,7 +80,7 @@ public sealed class CardEffectForgeCard : CardEffectBase, ICardEffectForge, ICar
 	{
 		// Playable when any card fits the mode, or whenever an add-card is set, even with no valid
 		// target.
-		return CardForgeHelper.HasValidTargetCards(this.forgeTargetMode, this.forgeUpgradeData, this.forgeUpgradeFilter, coreGameManagers) || !(this.forgeAddCardData == null);
+		return CardForgeHelper.HasValidTargetCards(this.forgeTargetMode, this.forgeUpgradeData, this.forgeUpgradeFilter, coreGameManagers) || this.forgeAddCardData != null;
 	}
 
 	public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)

@@ -118,7 +118,7 @@ public sealed class CardEffectSpawnUnitFromDeck : CardEffectBase
                 {
                     // Every other unit in the room reacts as though a monster card had been
                     // played; the new unit is left out.
-                    if (!(characterState2 == characterState))
+                    if (characterState2 != characterState)
                     {
                         coreGameManagers.GetCombatManager().QueueTrigger(characterState2, CharacterTriggerData.Trigger.CardMonsterPlayed, null, true, true, null, 1, null);
                     }

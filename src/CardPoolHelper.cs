@@ -102,7 +102,7 @@ public static class CardPoolHelper
     {
       // The range is half-open on the bottom: prevLevel < unlock <= nextLevel. Example: going from
       // level 2 to 4 unlocks levels 3 and 4 but not 2. Null and archived cards are skipped.
-      if (!(card == null) && !(card.GetLinkedClass() != cardUnlockParameters.classData) && !card.IsArchived && prevLevel < card.GetUnlockLevel() && nextLevel >= card.GetUnlockLevel())
+      if (card != null && card.GetLinkedClass() == cardUnlockParameters.classData && !card.IsArchived && prevLevel < card.GetUnlockLevel() && nextLevel >= card.GetUnlockLevel())
         cardsUnlockedByClassLevelUp.Add(card);
     }
     if (!cardUnlockParameters.bypassDlcCheck)
@@ -169,7 +169,7 @@ public static class CardPoolHelper
       if (card.GetLinkedClass() == classData && card.GetCardType() == CardType.Monster && !card.IsArchived && (validator == null || validator(card)))
       {
         CharacterData spawnCharacterData = card.GetSpawnCharacterData();
-        if (!(spawnCharacterData == null) && (!excludeChampion || !spawnCharacterData.IsChampion()) && (!excludeCardWithoutPrefabs || spawnCharacterData.HasCharacterPrefabVariant()) && CardPoolHelper.CheckCardForDLC(card, saveManager))
+        if (spawnCharacterData != null && (!excludeChampion || !spawnCharacterData.IsChampion()) && (!excludeCardWithoutPrefabs || spawnCharacterData.HasCharacterPrefabVariant()) && CardPoolHelper.CheckCardForDLC(card, saveManager))
           charactersForClass.Add(spawnCharacterData);
       }
     }
@@ -179,7 +179,7 @@ public static class CardPoolHelper
   private static bool CheckCardForDLC(CardData cardData, SaveManager saveManager)
   {
     // Null cards are treated as failing the add-on check, which means filters remove them.
-    return !(cardData == null) && saveManager.IsDlcEnabledForCurrentRun(cardData.GetRequiredDLC());
+    return cardData != null && saveManager.IsDlcEnabledForCurrentRun(cardData.GetRequiredDLC());
   }
 
   public delegate bool RarityCondition(

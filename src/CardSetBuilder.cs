@@ -21,7 +21,7 @@ public class CardSetBuilder : ScriptableObject
 			foreach (CardPull paramCardPull in paramCardPulls)
 			{
 				// Null entries in the configured list are skipped without an error.
-				if (!(paramCardPull == null))
+				if (paramCardPull != null)
 				{
 					// The pooled list is reused across pulls, so it must be cleared first or each
 					// pull's cards would be added again with every later pull's.

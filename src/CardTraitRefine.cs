@@ -83,7 +83,7 @@ public sealed class CardTraitRefine : CardTraitState
 			foreach (CardTraitData traitDataUpgrade in item.GetTraitDataUpgrades())
 			{
 				// Matches by type name, so renaming the class breaks this lookup.
-				if (!(traitDataUpgrade.GetTraitStateName() != typeof(CardTraitRefine).Name))
+				if (traitDataUpgrade.GetTraitStateName() == typeof(CardTraitRefine).Name)
 				{
 					countedTraitData.Add(traitDataUpgrade);
 					num += traitDataUpgrade.GetParamInt();

@@ -85,7 +85,7 @@ public sealed class ChallengeCovenantUI : MonoBehaviour
 	private void AddCovenantTooltip(int level, IReadOnlyList<DLC> enabledDlcs)
 	{
 		// Nothing is added to either provider unless the plain tooltip provider is assigned.
-		if (!(tooltipProvider == null))
+		if (tooltipProvider != null)
 		{
 			IReadOnlyList<CovenantData> allCovenantsForLevel = allGameData.GetAllCovenantsForLevel(level);
 			// Levels of zero or less use the no-covenant text key instead of a level string.

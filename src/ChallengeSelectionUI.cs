@@ -209,7 +209,7 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 	/// </summary>
 	private void SetSelectedIndex(SaveManager saveManager, IReadOnlyList<ChallengeNode> availableChallenges)
 	{
-		int selectedIndex = ((!(CurrentChallenge != null)) ? (-1) : availableChallenges.IndexOf(CurrentChallenge));
+		int selectedIndex = ((CurrentChallenge == null) ? (-1) : availableChallenges.IndexOf(CurrentChallenge));
 		if (selectedIndex == -1)
 		{
 			SaveData malickaChallengeSaveData = saveManager.GetMalickaChallengeSaveData();
@@ -386,7 +386,7 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 		ChallengeNode[] componentsInChildren = challengeNodesContainer.GetComponentsInChildren<ChallengeNode>();
 		foreach (ChallengeNode challengeNode in componentsInChildren)
 		{
-			if (!(challengeNode.Challenge == null) && challengeNode.enabled)
+			if (challengeNode.Challenge != null && challengeNode.enabled)
 			{
 				list.Add(challengeNode);
 			}

@@ -212,7 +212,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 		}
 		// Spawned units re-run their spawner card's moon-phase traits after the mask update, so
 		// those traits see the new state.
-		if (!(GetSpawnerCard() == null))
+		if (GetSpawnerCard() != null)
 		{
 			IEnumerable<CardTraitState> traitStates = GetSpawnerCard().GetTraitStates();
 			foreach (CardTraitState item in traitStates)

@@ -262,7 +262,7 @@ public class Chatter : MonoBehaviour, ICharacterNotifications
                 continue;
             }
             CharacterState characterState = roomCharacters[RandomManager.Range(0, roomCharacters.Count, RngId.Chatter)];
-            if (!(characterState.GetCharacterChatterData() != null) || !characterState.GetCharacterChatterData().HasIdleExpressions())
+            if (characterState.GetCharacterChatterData() == null || !characterState.GetCharacterChatterData().HasIdleExpressions())
             {
                 // Falls back to the team's default data when the chosen character has no idle
                 // lines of its own.

@@ -22,7 +22,7 @@ public sealed class ClanCovenantRankUI : MonoBehaviour
         this.contentRoot.SetActive(hasBothClasses);
         this.tooltipProvider.enabled = hasBothClasses;
         this.SelectableUI.interactable = hasBothClasses;
-        if (!(mainClass == null) && !(subClass == null))
+        if (mainClass != null && subClass != null)
         {
             // A covenant level of -1 means no wins: the level number is hidden and the no-wins
             // text, colors and tooltip are used.

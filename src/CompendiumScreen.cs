@@ -162,7 +162,7 @@ public sealed class CompendiumScreen : UIScreen
 	protected override void Initialize()
 	{
 		// Same null checks as CanInitialize, so no section is initialized without both managers.
-		if (!(saveManager == null) && !(statusEffectManager == null))
+		if (saveManager != null && statusEffectManager != null)
 		{
 			Log.Info(LogGroups.Gameflow, "Entered Logbook");
 			base.Initialize();
@@ -201,7 +201,7 @@ public sealed class CompendiumScreen : UIScreen
 	public void SetSection(Section section, bool forceOpen = false)
 	{
 		// Reselecting the open section does nothing unless forced.
-		if (!(currentSection == section) || forceOpen)
+		if (currentSection != section || forceOpen)
 		{
 			Log.Info(LogGroups.Compendium, $"Opening compendium section {section}");
 			if (TryGetCurrentSectionUI(out var section2))

@@ -39,7 +39,7 @@ public sealed class CompendiumTab : MonoBehaviour
 	private void OnButtonsStateChanged()
 	{
 		Animator animator = button.animator;
-		if (!(animator == null))
+		if (animator != null)
 		{
 			if (button.IsSelectionStatePressed())
 			{

@@ -159,7 +159,7 @@ public sealed class ContinueGameOption : GameModeOption
 			{
 				ScenarioData scenarioData = saveManager.GetScenarioData(i);
 				// Null scenarios and non-boss scenarios are skipped without using up a slot.
-				if (!(scenarioData != null) || scenarioData.GetDifficulty() != ScenarioDifficulty.Boss)
+				if (scenarioData == null || scenarioData.GetDifficulty() != ScenarioDifficulty.Boss)
 				{
 					continue;
 				}

@@ -695,7 +695,7 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 
 	public static void ToggleSelectableNavigation(Transform root, bool navigatable, SelectablesCollection? selectables = null)
 	{
-		if (!(root == null))
+		if (root != null)
 		{
 			// A collection passed in is used as given. Otherwise one is built from root. A null
 			// root does nothing.

@@ -244,7 +244,7 @@ public sealed class MinimapSection : MonoBehaviour, IDataView<MapDisplayData.Sec
 		HorizontalOrVerticalLayoutGroup[] layoutGroups = this.gameObject.GetComponentsInChildren<HorizontalOrVerticalLayoutGroup>(includeInactive: true);
 		foreach (HorizontalOrVerticalLayoutGroup layoutGroup in layoutGroups)
 		{
-			if (!(layoutGroup == sectionNameLayoutGroup))
+			if (layoutGroup != sectionNameLayoutGroup)
 			{
 				layoutGroup.enabled = enable;
 			}

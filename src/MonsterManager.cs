@@ -559,13 +559,13 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			{
 				Log.Warning(LogGroups.Gameplay, $"Cannot find free spawn point for {monsterData.GetName()}, spawn mode {spawnMode}, preview mode {saveManager.PreviewMode}");
 			}
-			if (spawnPoint == null || !(spawnPoint.GetRoomOwner() != null))
+			if (spawnPoint == null || spawnPoint.GetRoomOwner() == null)
 			{
 				creatingMonsterState--;
 				yield break;
 			}
 			GameObject gameObject = InstantiateCharacter(monsterData);
-			if (!(gameObject != null))
+			if (gameObject == null)
 			{
 				creatingMonsterState--;
 				yield break;
@@ -662,7 +662,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 					using UsingGenericPoolObject<List<CharacterState>> usingGenericPoolObject = LansaLix.GenericPools.GetList<CharacterState>(out var result, activeMonsters);
 					foreach (CharacterState item2 in result)
 					{
-						if (!(item2 == createCharacter) && item2.IsAlive)
+						if (item2 != createCharacter && item2.IsAlive)
 						{
 							yield return item2.OnOtherCharacterSpawned(createCharacter, allGameManagers.GetCoreManagers());
 						}
@@ -783,7 +783,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			yield break;
 		}
 		RoomState currentRoom = newMonsterState.GetCurrentRoom();
-		if (!(currentRoom != null))
+		if (currentRoom == null)
 		{
 			yield break;
 		}
@@ -1024,7 +1024,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 								foreach (CardEffectData effect2 in characterTriggerUpgrade.GetEffects())
 								{
 									CardUpgradeData paramCardUpgradeData = effect2.GetParamCardUpgradeData();
-									if (!(paramCardUpgradeData == null))
+									if (paramCardUpgradeData != null)
 									{
 										saveManager.IncrementRunStat(RunStat.StatType.LunaCyclestaffAttackGain, paramCardUpgradeData.GetBonusDamage());
 									}

@@ -155,7 +155,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 
 	public void RemoveEnergy(int removeEnergy)
 	{
-		if (!(saveManager == null))
+		if (saveManager != null)
 		{
 			int num = energy;
 			energy -= removeEnergy;
@@ -179,7 +179,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 
 	public int GetTowerHP()
 	{
-		if (!(saveManager == null))
+		if (saveManager != null)
 		{
 			return saveManager.GetTowerHP();
 		}
@@ -260,7 +260,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 		}
 		// Gold is applied before the relic effects so those effects see the new total.
 		saveManager.AdjustGold(count, isReward);
-		if (!(relicManager == null))
+		if (relicManager != null)
 		{
 			yield return relicManager.ApplyAdjustedGoldRelicEffects();
 		}
@@ -573,7 +573,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 	{
 		// Forge upgrades only cards played directly, and only while the toggle is on and points
 		// remain. The upgrade lasts until the end of the battle.
-		if (!(saveManager == null) && cardState != null && fromDirectPlay && isForgeTrackingActive && CardForgeHelper.IsCardOfInterest(cardState, coreGameManagers) && saveManager.IsForgeToggleActive() && saveManager.GetForgePoints() > 0)
+		if (saveManager != null && cardState != null && fromDirectPlay && isForgeTrackingActive && CardForgeHelper.IsCardOfInterest(cardState, coreGameManagers) && saveManager.IsForgeToggleActive() && saveManager.GetForgePoints() > 0)
 		{
 			yield return CardForgeHelper.ApplyForgePointsUpgradeToCard(cardState, dropLocation, CardUpgradeLifetime.TemporaryUntilEndOfBattle, coreGameManagers);
 		}
@@ -581,7 +581,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 
 	public void RecordReplayForgeEndOfCombatTurn()
 	{
-		if (!(saveManager == null) && !(replayManager == null) && isForgeTrackingActive)
+		if (saveManager != null && replayManager != null && isForgeTrackingActive)
 		{
 			replayManager.RecordEntry(new ReplayEntryForgeEndOfCombatTurn(saveManager.IsForgeToggleActive()));
 		}
@@ -590,7 +590,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 	public void ReplayRecordForgeOnPlayCard(CardState playCard, ICoreGameManagers coreGameManagers)
 	{
 		// Not recorded during undo or replay playback, so entries are not duplicated.
-		if (!(saveManager == null) && !(replayManager == null) && isForgeTrackingActive && !saveManager.IsInUndoMode && !replayManager.IsPlayingBackAReplay() && CardForgeHelper.IsCardOfInterest(playCard, coreGameManagers))
+		if (saveManager != null && replayManager != null && isForgeTrackingActive && !saveManager.IsInUndoMode && !replayManager.IsPlayingBackAReplay() && CardForgeHelper.IsCardOfInterest(playCard, coreGameManagers))
 		{
 			replayManager.RecordEntry(new ReplayEntryForgeOnPlayCard(saveManager.IsForgeToggleActive()));
 		}

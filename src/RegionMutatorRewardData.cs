@@ -47,7 +47,7 @@ public sealed class RegionMutatorRewardData : RelicRewardData, IRewardGiver
 		// one wins; when none match, the previous _mutatorData is saved unchanged.
 		foreach (RegionRunData.RegionMutatorData regionMutatorData in regionRunData.RegionMutators)
 		{
-			if (!(regionMutatorData.Scenario != scenarioData))
+			if (regionMutatorData.Scenario == scenarioData)
 			{
 				// Drawn from the SetupRun stream rather than Rewards.
 				_mutatorData = regionMutatorData.Mutators.RandomElement(RngId.SetupRun);

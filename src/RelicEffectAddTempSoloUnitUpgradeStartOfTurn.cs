@@ -124,7 +124,7 @@ public sealed class RelicEffectAddTempSoloUnitUpgradeStartOfTurn : RelicEffectBa
 					{
 						this.trackedSoloCharacterPerFloor[roomCount] = characterState;
 					}
-					else if (!(this.trackedSoloCharacterPerFloor[roomCount] == characterState))
+					else if (this.trackedSoloCharacterPerFloor[roomCount] != characterState)
 					{
 						if (this.upgradeIsRemovable)
 						{

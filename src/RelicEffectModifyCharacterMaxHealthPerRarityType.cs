@@ -59,7 +59,7 @@ public sealed class RelicEffectModifyCharacterMaxHealthPerRarityType : RelicEffe
 			yield break;
 		}
 		SaveManager saveManager = coreGameManagers.GetSaveManager();
-		if (!(character != null) || character.GetHP() <= 0)
+		if (character == null || character.GetHP() <= 0)
 		{
 			yield break;
 		}

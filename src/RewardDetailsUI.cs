@@ -67,7 +67,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
       this.genericRewardUI.SetTooltipSide(side);
     if (this.mutatorUI != null)
       this.mutatorUI.SetTooltipSide(side);
-    if (!(this.sinRelicUI != null))
+    if (this.sinRelicUI == null)
       return;
     this.sinRelicUI.SetTooltipSide(side);
   }
@@ -98,7 +98,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
       this.ShowRelic(this.relicUI, relicRewardData.GetRelicData(), false, new TooltipSide?(tooltipSide));
       return;
     }
-    if (!(this.genericRewardUI != null))
+    if (this.genericRewardUI == null)
       return;
     this.genericRewardUI.Set(data, 0);
     // With no icon the floating root stays null.
@@ -148,7 +148,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
         CardState cachedCardState = data.saveManager.GetEventCachedCardState();
         CardData cachedCardData = data.saveManager.GetAllGameData().FindCardData(cachedCardState.GetCardDataID());
         List<CardUpgradeData> cardUpgradeDatas = new List<CardUpgradeData>();
-        if (!(cachedCardData != null))
+        if (cachedCardData == null)
           break;
         // Upgrades are collected in order: permanent upgrades, temporary ones, then those the
         // relic's effects carry, and are applied in that order.
@@ -201,7 +201,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     }
     else
     {
-      if (!(relicData != null))
+      if (relicData == null)
         return;
       // Mutators and sins have their own views; any other relic uses the plain relic view.
       this.ShowRelic(relicData is MutatorData ? this.mutatorUI : (relicData is SinsData ? this.sinRelicUI : this.relicUI), relicData, false, new TooltipSide?());
@@ -237,14 +237,14 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
 
   public void ForceRelicTooltips()
   {
-    if (!(this.relicUI != null) || !this.relicUI.gameObject.activeSelf)
+    if (this.relicUI == null || !this.relicUI.gameObject.activeSelf)
       return;
     UIElementTooltipManager.ForceTooltipSignal.Dispatch(this.relicUI, UIElementTooltipManager.ForcedDuration.Persistent);
   }
 
   public void HideRelicTooltips()
   {
-    if (!(this.relicUI != null) || !this.relicUI.gameObject.activeSelf)
+    if (this.relicUI == null || !this.relicUI.gameObject.activeSelf)
       return;
     UIElementTooltipManager.HideForcedTooltipTooltipSignal.Dispatch(this.relicUI);
   }
@@ -317,7 +317,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
     relicInfoUI.Set(relicState, 0);
     if (relicInfoUI.IconRoot != null)
       this.FloatingRewardRoot = relicInfoUI.IconRoot.transform;
-    if (!autoShowTooltips || !(this.autoShowTooltipContainer != null) || this.mTooltipsAreBlocked)
+    if (!autoShowTooltips || this.autoShowTooltipContainer == null || this.mTooltipsAreBlocked)
       return;
     if (tooltipSide.HasValue)
       this.autoShowTooltipContainer.SetSide(tooltipSide.Value);
@@ -371,7 +371,7 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
       this.mutatorUI.gameObject.SetActive(false);
     if (this.cardUI != null)
       this.cardUI.gameObject.SetActive(false);
-    if (!(this.genericRewardUI != null))
+    if (this.genericRewardUI == null)
       return;
     this.genericRewardUI.gameObject.SetActive(false);
   }

@@ -59,7 +59,7 @@ public abstract class RoomStateModifierBase : IRoomStateModifier, ILocalizationP
 		// without data.
 		if (!overrideTitleKey.HasTranslation())
 		{
-			if (!(roomModifierData == null))
+			if (roomModifierData != null)
 			{
 				return roomModifierData.GetRoomStateModifierClassName();
 			}

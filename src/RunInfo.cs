@@ -194,7 +194,7 @@ public class RunInfo : MonoBehaviour
 		for (int i = 0; i < runLengthWithoutTrueFinalBoss && targetIndex < soulSaviorBossTargetUis.Length; i++)
 		{
 			ScenarioData scenarioData = saveManager.GetScenarioData(i);
-			if (!(scenarioData == null) && scenarioData.GetDifficulty() == ScenarioDifficulty.Boss)
+			if (scenarioData != null && scenarioData.GetDifficulty() == ScenarioDifficulty.Boss)
 			{
 				soulSaviorBossTargetUis[targetIndex].Set(scenarioData, saveManager.IsTitanTrialEnabled());
 				targetIndex++;

@@ -22,7 +22,7 @@ public sealed class RunSetupPyreHeartSelectionLayoutUI : NavigationGroup
 		{
 			runSetupPyreHeartSelectionItemUI = this.pyreHeartIcons.GetValueOrDefault(0);
 		}
-		if (!(runSetupPyreHeartSelectionItemUI != null))
+		if (runSetupPyreHeartSelectionItemUI == null)
 		{
 			return null;
 		}
@@ -32,7 +32,7 @@ public sealed class RunSetupPyreHeartSelectionLayoutUI : NavigationGroup
 	protected override IExplicitNavElement GetPriorityNavigationTarget()
 	{
 		RunSetupPyreHeartSelectionItemUI runSetupPyreHeartSelectionItemUI = this.pyreHeartIcons.GetValueOrDefault(this.CurrentIndex);
-		if (!(runSetupPyreHeartSelectionItemUI != null))
+		if (runSetupPyreHeartSelectionItemUI == null)
 		{
 			return null;
 		}
@@ -230,7 +230,7 @@ public sealed class RunSetupPyreHeartSelectionLayoutUI : NavigationGroup
 				return "random";
 			}
 			CharacterData characterData = this.pyreCharacterData;
-			if (!(characterData != null))
+			if (characterData == null)
 			{
 				return "random";
 			}

@@ -95,7 +95,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 	{
 		foreach (RewardNodeData rewardNode in GetRunState().RewardsAtDistance(distance, branch))
 		{
-			if (!(rewardNode == null))
+			if (rewardNode != null)
 			{
 				int num = 0;
 				foreach (RewardData rewards in rewardNode.GetRewards())
@@ -200,7 +200,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 		for (int i = 0; i < rewardNodes.Count; i++)
 		{
 			RewardNodeData rewardNodeData = rewardNodes[i];
-			if (!(rewardNodeData == null))
+			if (rewardNodeData != null)
 			{
 				List<GrantableRewardData> grantableRewards = rewardNodeData.GetGrantableRewards(this, isEndlessRun, hasAlliedChampion);
 				foreach (GrantableRewardData item in grantableRewards)
@@ -502,7 +502,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 			foreach (MerchantGoodState excludedState in excludedStates)
 			{
 				GrantableRewardData rewardData = excludedState.RewardData;
-				if (!(rewardData == null))
+				if (rewardData != null)
 				{
 					excludedRewards.Add(rewardData);
 				}

@@ -586,11 +586,11 @@ public bool UnlockSoul(string soulDataId, bool addToPending = true)
         {
             // The default room does not count. Only another owned room whose add-on requirement is
             // met returns true.
-            if (!(unlockedRoomCosmeticId == GetDefaultRoomData().GetID()))
+            if (unlockedRoomCosmeticId != GetDefaultRoomData().GetID())
             {
                 foreach (RoomData allRoomData in allGameData.GetAllRoomData())
                 {
-                    if (!(unlockedRoomCosmeticId != allRoomData.GetID()))
+                    if (unlockedRoomCosmeticId == allRoomData.GetID())
                     {
                         // A room whose add-on is missing does not count, even if it was unlocked
                         // before.

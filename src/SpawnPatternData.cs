@@ -262,7 +262,7 @@ public sealed class SpawnPatternData
         }
         for (int j = 0; j < list.Count; j++)
         {
-            if (!(list[j] == null))
+            if (list[j] != null)
             {
                 collected.Add(list[j]);
             }

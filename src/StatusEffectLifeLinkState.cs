@@ -54,7 +54,7 @@ public class StatusEffectLifeLinkState : StatusEffectState
             {
                 // A protector at 1 HP or less cannot lend protection, so two units near death
                 // cannot keep each other alive.
-                if (otherCharacterState != characterState && (characterState.GetLinkedCharacterState() == null || !(characterState.GetLinkedCharacterState() == otherCharacterState)) && (otherCharacterState.GetLinkedCharacterState() == null || !(otherCharacterState.GetLinkedCharacterState() == characterState)) && (otherCharacterState.GetLinkedCharacterState() == null || !(otherCharacterState.GetLinkedCharacterState() == characterState.GetLinkedCharacterState())) && otherCharacterState.HasStatusEffect(StatusId) && GetRemainingHPForCharacter(otherCharacterState, checkForLLBuff, combatManager, forTFBPrediction) > 1)
+                if (otherCharacterState != characterState && (characterState.GetLinkedCharacterState() == null || characterState.GetLinkedCharacterState() != otherCharacterState) && (otherCharacterState.GetLinkedCharacterState() == null || otherCharacterState.GetLinkedCharacterState() != characterState) && (otherCharacterState.GetLinkedCharacterState() == null || otherCharacterState.GetLinkedCharacterState() != characterState.GetLinkedCharacterState()) && otherCharacterState.HasStatusEffect(StatusId) && GetRemainingHPForCharacter(otherCharacterState, checkForLLBuff, combatManager, forTFBPrediction) > 1)
                 {
                     return true;
                 }

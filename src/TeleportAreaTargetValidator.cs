@@ -28,7 +28,7 @@ public sealed class TeleportAreaTargetValidator : TargetValidator
 	/// </summary>
 	private void AddNoneMonstersTarget(List<TargetWrapper> targets, RoomState room)
 	{
-		if (!(room == null))
+		if (room != null)
 		{
 			SetTargetWrapper(targets, room, 0);
 		}
@@ -36,7 +36,7 @@ public sealed class TeleportAreaTargetValidator : TargetValidator
 
 	private void AddForMultipleMonsterTargets(List<TargetWrapper> targets, RoomState room, CombatManager combatManager)
 	{
-		if (!(room == null))
+		if (room != null)
 		{
 			int slotsPerFloor = combatManager.NumSpawnPointsPerFloor(Team.Type.Monsters);
 			// One slot past the current monsters, capped by the floor's slot count; e.g. 2
@@ -54,7 +54,7 @@ public sealed class TeleportAreaTargetValidator : TargetValidator
 		// The list is cleared first so a disabled card or room yields no targets rather than stale
 		// ones.
 		targets.Clear();
-		if (!(activeCard == null) && IsValidTargetRoom(room.GetRoomIndex()))
+		if (activeCard != null && IsValidTargetRoom(room.GetRoomIndex()))
 		{
 			if (!room.HasCharacters(Team.Type.Monsters, true))
 			{

@@ -34,7 +34,7 @@ public class TimelineTransition : ScreenTransition
 	{
 		get
 		{
-			if (!(introDirector != null))
+			if (introDirector == null)
 			{
 				return 0.2f;
 			}
@@ -46,7 +46,7 @@ public class TimelineTransition : ScreenTransition
 	{
 		get
 		{
-			if (!(outroDirector != null))
+			if (outroDirector == null)
 			{
 				return 0.2f;
 			}

@@ -21,7 +21,7 @@ public sealed class TrialInfoUI : MonoBehaviour, IDataView<TrialData, TrialInfo>
     public void Set(TrialData data, TrialInfo activeTrialInfo, int index = 0)
     {
         // A null trial leaves the view unchanged, neither shown nor hidden.
-        if (!(data == null))
+        if (data != null)
         {
             base.gameObject.SetActive(value: true);
             RewardData grantableReward = data.GetGrantableReward(activeTrialInfo);

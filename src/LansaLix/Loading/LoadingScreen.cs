@@ -270,7 +270,7 @@ namespace LansaLix.Loading
     /// </summary>
     public static LoadingScreen.DisplayStyle GetDisplayStyle()
     {
-      return !(LoadingScreen._loadingScreenInst != null) ? LoadingScreen.DisplayStyle.Background : LoadingScreen._loadingScreenInst._style;
+      return LoadingScreen._loadingScreenInst == null ? LoadingScreen.DisplayStyle.Background : LoadingScreen._loadingScreenInst._style;
     }
 
     public override bool ApplyScreenInput(
@@ -293,7 +293,7 @@ namespace LansaLix.Loading
     {
       // Before an instance exists, queries run against the static pending queue, which only
       // Initialize empties.
-      return !(LoadingScreen._loadingScreenInst == null) ? LoadingScreen._loadingScreenInst._queue : LoadingScreen._pendingQueue;
+      return LoadingScreen._loadingScreenInst != null ? LoadingScreen._loadingScreenInst._queue : LoadingScreen._pendingQueue;
     }
 
     public static void AddTask(LoadingTask task, bool blocking = true)
@@ -630,7 +630,7 @@ namespace LansaLix.Loading
       LoadingScreen.DisplayStyle previousStyle = this._style;
       this._style = style;
       this.fader.raycastTarget = this._style.DoesBlockInteractions();
-      if (!(this.screenManager != null))
+      if (this.screenManager == null)
         return;
       // Interaction is turned off only when going from a non-blocking style to a blocking one;
       // every other change re-enables it.
@@ -692,7 +692,7 @@ namespace LansaLix.Loading
     /// <summary>Tell the LoadingScreen to determine which saves to flush based on their current status</summary>
     public static void BeginGatheringSaves()
     {
-      if (!(LoadingScreen._loadingScreenInst != null))
+      if (LoadingScreen._loadingScreenInst == null)
         return;
       LoadingScreen._loadingScreenInst._isGatheringSavesToFlush = true;
     }
@@ -702,7 +702,7 @@ namespace LansaLix.Loading
     /// </summary>
     public static void EndGatheringSaves()
     {
-      if (!(LoadingScreen._loadingScreenInst != null))
+      if (LoadingScreen._loadingScreenInst == null)
         return;
       LoadingScreen._loadingScreenInst._isGatheringSavesToFlush = false;
     }
@@ -712,7 +712,7 @@ namespace LansaLix.Loading
     /// </summary>
     public static void FlushSaves()
     {
-      if (!(LoadingScreen._loadingScreenInst != null))
+      if (LoadingScreen._loadingScreenInst == null)
         return;
       LoadingScreen._loadingScreenInst.FlushSavesInst();
     }
