@@ -203,12 +203,12 @@ public sealed class SpawnGroupData
         {
             // Starts as the answer for "covenant not found": true when suppressing, false when
             // requiring; a match flips it.
-            bool foundCovenantRequired = characterDataContainer.SuppressSpawn ? true : false;
+            bool foundCovenantRequired = characterDataContainer.SuppressSpawn;
             foreach (CovenantState covenantState in covenantStates)
             {
                 if (covenantState.GetRelicDataID() == characterDataContainer.Covenant.GetID())
                 {
-                    foundCovenantRequired = characterDataContainer.SuppressSpawn ? false : true;
+                    foundCovenantRequired = !characterDataContainer.SuppressSpawn;
                     break;
                 }
             }
