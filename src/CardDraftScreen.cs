@@ -293,7 +293,7 @@ public sealed class CardDraftScreen : DraftScreenBase
     }
     draftChoiceUI = (draftItem?.SelectableUI as GameUISelectableButton);
     // False when the card has no selectable button or it was destroyed.
-    return (bool) draftChoiceUI;
+    return draftChoiceUI;
   }
 
   /// <summary>

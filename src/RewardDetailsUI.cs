@@ -421,17 +421,17 @@ public sealed class RewardDetailsUI : MonoBehaviour, IDataView<GrantableRewardDa
   private void ForceCurvedTextRedraw()
   {
     // Only the first active view is redrawn, checked in the order card, relic, mutator, sin.
-    if ((bool) this.cardUI && this.cardUI.gameObject.activeSelf)
+    if (this.cardUI && this.cardUI.gameObject.activeSelf)
       this.cardUI.ForceCurvedTextRedraw();
-    else if ((bool) this.relicUI && this.relicUI.gameObject.activeSelf)
+    else if (this.relicUI && this.relicUI.gameObject.activeSelf)
       this.relicUI.ForceCurvedTextRedraw();
-    else if ((bool) this.mutatorUI && this.mutatorUI.gameObject.activeSelf)
+    else if (this.mutatorUI && this.mutatorUI.gameObject.activeSelf)
     {
       this.mutatorUI.ForceCurvedTextRedraw();
     }
     else
     {
-      if (!(bool) this.sinRelicUI || !this.sinRelicUI.gameObject.activeSelf)
+      if (!this.sinRelicUI || !this.sinRelicUI.gameObject.activeSelf)
         return;
       this.sinRelicUI.ForceCurvedTextRedraw();
     }

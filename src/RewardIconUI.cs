@@ -28,7 +28,7 @@ public class RewardIconUI : MonoBehaviour, IDataView<RewardData>, IDataViewBase
     else
     {
       this.gameObject.SetActive(true);
-      if ((bool) this.icon)
+      if (this.icon)
       {
         this.icon.sprite = data.RewardSprite;
         // The icon object is hidden when the reward has no sprite, so an empty frame never shows.
@@ -42,7 +42,7 @@ public class RewardIconUI : MonoBehaviour, IDataView<RewardData>, IDataViewBase
       TMP_Text descriptionText = descriptionLabel.OrNull();
       if (descriptionText != null)
         descriptionText.SetTextSafe(data.RewardDescription);
-      if (!(bool) this.tooltipProvider)
+      if (!this.tooltipProvider)
         return;
       // Tooltips are cleared on every Set so a reused icon never keeps the previous reward's
       // tooltip.

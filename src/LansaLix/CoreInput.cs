@@ -123,7 +123,7 @@ namespace LansaLix
 
 		public float lastTimeReceivedInput { get; protected set; }
 
-		public List<GamepadDevice> gamepads => (bool)IGamePad() ? IGamePad().gamepads : null;
+		public List<GamepadDevice> gamepads => IGamePad() ? IGamePad().gamepads : null;
 
 		public static LayerMask currentGuiLayers => _currentGuiLayers;
 
@@ -441,7 +441,7 @@ namespace LansaLix
 					switch (coreInputControlMapping.deviceID)
 					{
 					case InputDeviceType.Keyboard:
-						if ((bool)IKeyboard() && IKeyboard().GetButton(coreInputControlMapping.keyCode).IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat))
+						if (IKeyboard() && IKeyboard().GetButton(coreInputControlMapping.keyCode).IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat))
 						{
 							if (coreInputControlMapping.inputFilterID == InputFilter.NegativeAxis)
 							{
@@ -475,7 +475,7 @@ namespace LansaLix
 					case InputDeviceType.Gamepad:
 						// A playerIndex at or beyond the gamepad count skips gamepad mappings
 						// entirely.
-						if ((bool)IGamePad() && playerIndex < IGamePad().GetGamepadCount())
+						if (IGamePad() && playerIndex < IGamePad().GetGamepadCount())
 						{
 							switch (coreInputControlMapping.inputTypeID)
 							{
@@ -811,7 +811,7 @@ namespace LansaLix
 				{
 					return;
 				}
-				if ((bool)EventSystem.current?.currentSelectedGameObject && (bool)EventSystem.current.currentSelectedGameObject.GetComponent<TMP_InputField>())
+				if (EventSystem.current?.currentSelectedGameObject && EventSystem.current.currentSelectedGameObject.GetComponent<TMP_InputField>())
 				{
 					return;
 				}
@@ -842,7 +842,7 @@ namespace LansaLix
 				value = new List<CoreInputControlMapping> { mapping };
 				_ctrlMappings.Add(key, value);
 			}
-			if (mapping.deviceID == InputDeviceType.Keyboard && (bool)IKeyboard())
+			if (mapping.deviceID == InputDeviceType.Keyboard && IKeyboard())
 			{
 				IKeyboard().AddKeyData(mapping.keyCode);
 			}
@@ -869,7 +869,7 @@ namespace LansaLix
 				switch (coreInputControlMapping.deviceID)
 				{
 				case InputDeviceType.Keyboard:
-					if ((bool)IKeyboard())
+					if (IKeyboard())
 					{
 						CoreInputDataButton button = IKeyboard().GetButton(coreInputControlMapping.keyCode);
 						coreInputControlMapping.isSignaled = button?.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat) ?? false;
@@ -877,7 +877,7 @@ namespace LansaLix
 					}
 					break;
 				case InputDeviceType.Mouse:
-					if ((bool)IMouse())
+					if (IMouse())
 					{
 						switch (coreInputControlMapping.inputTypeID)
 						{
@@ -905,7 +905,7 @@ namespace LansaLix
 					}
 					break;
 				case InputDeviceType.Gamepad:
-					if ((bool)IGamePad())
+					if (IGamePad())
 					{
 						int gamepadCount = IGamePad().GetGamepadCount();
 						int firstPadIndex = ((playerIndex >= 0) ? playerIndex : 0);
@@ -956,7 +956,7 @@ namespace LansaLix
 					}
 					break;
 				case InputDeviceType.MultiTouch:
-					if ((bool)IMultiTouch())
+					if (IMultiTouch())
 					{
 						// Touch mappings share one iterator, so each mapping's iterator reference
 						// is re-queried by the next touch mapping. A touch mapping's data is not
