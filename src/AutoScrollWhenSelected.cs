@@ -61,26 +61,26 @@ public class AutoScrollWhenSelected : MonoBehaviour, ISelectHandler, IEventSyste
 
     private void ScrollToTargetPoint(Vector3 targetPoint, float yPivot)
     {
-        Vector3 vector = scrollRect.content.position - targetPoint;
+        Vector3 worldOffset = scrollRect.content.position - targetPoint;
         // The pivot chooses the viewport edge: 0 aligns to the top, 1 shifts by a full height
         // toward the bottom.
-        vector.y -= yPivot * viewportBounds.height;
-        Vector3 vector2 = scrollRect.transform.InverseTransformVector(vector);
+        worldOffset.y -= yPivot * viewportBounds.height;
+        Vector3 localOffset = scrollRect.transform.InverseTransformVector(worldOffset);
         // Padding pushes away from the edge: (pivot - 0.5) * 2 is -1 or +1 times padding, e.g.
         // padding 15 gives ±15.
-        vector2.y += (yPivot - 0.5f) * padding * 2f;
+        localOffset.y += (yPivot - 0.5f) * padding * 2f;
         // Zeroing the other axis resets any horizontal scroll.
-        vector2.x = 0f;
-        scrollRect.content.anchoredPosition = vector2;
+        localOffset.x = 0f;
+        scrollRect.content.anchoredPosition = localOffset;
     }
 
     private void ScrollHorizontallyToTargetPoint(Vector3 targetPoint, float xPivot)
     {
-        Vector3 vector = scrollRect.content.position - targetPoint;
-        vector.x += xPivot * viewportBounds.width;
-        Vector3 vector2 = scrollRect.transform.InverseTransformVector(vector);
-        vector2.x -= (xPivot - 0.5f) * padding * 2f;
-        vector2.y = scrollRect.content.anchoredPosition.y;
-        scrollRect.content.anchoredPosition = vector2;
+        Vector3 worldOffset = scrollRect.content.position - targetPoint;
+        worldOffset.x += xPivot * viewportBounds.width;
+        Vector3 localOffset = scrollRect.transform.InverseTransformVector(worldOffset);
+        localOffset.x -= (xPivot - 0.5f) * padding * 2f;
+        localOffset.y = scrollRect.content.anchoredPosition.y;
+        scrollRect.content.anchoredPosition = localOffset;
     }
 }

@@ -91,9 +91,9 @@ public class BattleHistoryItem : MonoBehaviour, IDataView<CompletedBattleRecord,
             }
             return;
         }
-        foreach (GameObject lineDivider2 in lineDividers)
+        foreach (GameObject lineDivider in lineDividers)
         {
-            lineDivider2.SetActive(value: true);
+            lineDivider.SetActive(value: true);
         }
     }
 

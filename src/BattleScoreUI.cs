@@ -111,13 +111,13 @@ public class BattleScoreUI : GameUISelectableWithNavigation, IDataView<Completed
 			{
 				// Any missing link in the distance, scenario or sin chain leaves the icon hidden
 				// instead of throwing.
-				Sprite icon1 = runData.GetDistanceData(data.battleIndex)?.GetScenarioData(data.scenarioIndex)
+				Sprite sinIcon = runData.GetDistanceData(data.battleIndex)?.GetScenarioData(data.scenarioIndex)
 					?.GetTitanTrialSin().OrNull()
 					?.GetIcon();
-				if (icon1 != null)
+				if (sinIcon != null)
 				{
 					trialIcon.enabled = true;
-					trialIcon.sprite = icon1;
+					trialIcon.sprite = sinIcon;
 				}
 			}
 

@@ -93,10 +93,10 @@ public class BidirectionalButtonHint : MonoBehaviour, IClient
         }
         else
         {
-            InputManager.Inst.GetSpriteAndLabelForMapping(upMapping, out var sprite, out var _, out var actionName);
-            InputManager.Inst.GetSpriteAndLabelForMapping(downMapping, out var sprite2, out var _, out var actionName2);
+            InputManager.Inst.GetSpriteAndLabelForMapping(upMapping, out var upSprite, out var _, out var upActionName);
+            InputManager.Inst.GetSpriteAndLabelForMapping(downMapping, out var downSprite, out var _, out var downActionName);
             // Mappings count as shared only when both the sprite and the action name match.
-            mappingsMatch = sprite == sprite2 && actionName == actionName2;
+            mappingsMatch = upSprite == downSprite && upActionName == downActionName;
         }
         RefreshVisible();
     }

@@ -64,12 +64,12 @@ public sealed class CardEffectAddStatsAndStatusEffectsFromSelf : CardEffectBase
                 // for it only outside preview.
                 if (!saveManager.PreviewMode)
                 {
-                    CardUpgradeState cardUpgradeState2 = new CardUpgradeState();
-                    cardUpgradeState2.Setup();
-                    cardUpgradeState2.SetCardUpgradeDataId(nameof(CardEffectAddStatsAndStatusEffectsFromSelf));
-                    cardUpgradeState2.SetAttackDamage(cardEffectParams.selfTarget.GetUnbuffedAttackDamage());
-                    cardUpgradeState2.SetAdditionalHP(cardEffectParams.selfTarget.GetMaxHP());
-                    CardEffectAddStatsFromSelf.ApplyCardUpgradeToTarget(target, cardUpgradeState2, coreGameManagers.GetCardManager());
+                    CardUpgradeState spawnerCardUpgradeState = new CardUpgradeState();
+                    spawnerCardUpgradeState.Setup();
+                    spawnerCardUpgradeState.SetCardUpgradeDataId(nameof(CardEffectAddStatsAndStatusEffectsFromSelf));
+                    spawnerCardUpgradeState.SetAttackDamage(cardEffectParams.selfTarget.GetUnbuffedAttackDamage());
+                    spawnerCardUpgradeState.SetAdditionalHP(cardEffectParams.selfTarget.GetMaxHP());
+                    CardEffectAddStatsFromSelf.ApplyCardUpgradeToTarget(target, spawnerCardUpgradeState, coreGameManagers.GetCardManager());
                 }
             }
 

@@ -53,12 +53,12 @@ public sealed class CardEffectAddTempCardUpgradeToCardsInHand : CardEffectBase
 			// upgraded text.
 			cardInHand.UpdateCardBodyText();
 			cardManager.RefreshCardInHand(cardInHand);
-			CardUI cardInHand2 = cardManager.GetCardInHand(cardInHand);
+			CardUI cardUI = cardManager.GetCardInHand(cardInHand);
 			// The card may have no UI object in hand, so the enhance effect is skipped then, but
 			// the upgrade still counts.
-			if (cardInHand2 != null)
+			if (cardUI != null)
 			{
-				cardInHand2.ShowEnhanceFX();
+				cardUI.ShowEnhanceFX();
 			}
 			result = true;
 		}

@@ -133,21 +133,21 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 								CharacterState currentCharacter = characterState.IsOuterTrainBoss() ? characterState : bumpedCharacter;
 								CharacterState nonCurrentBoss = characterState.IsOuterTrainBoss() ? bumpedCharacter : characterState;
 								SpawnPoint nonCurrentBossSpawnPoint = roomManager.GetSpawnPointWithCharacter(nonCurrentBoss);
-								SpawnPoint nonCurrentBossSpawnPoint2 = CardEffectBump.FindBumpSpawnPoint(nonCurrentBoss, bumpAmount, teleportGoalSpawnPoint, coreGameManagers, out bumpError);
-								if (nonCurrentBossSpawnPoint != null && nonCurrentBossSpawnPoint2 != null)
+								SpawnPoint nonCurrentBossDestination = CardEffectBump.FindBumpSpawnPoint(nonCurrentBoss, bumpAmount, teleportGoalSpawnPoint, coreGameManagers, out bumpError);
+								if (nonCurrentBossSpawnPoint != null && nonCurrentBossDestination != null)
 								{
-									yield return heroManager.ForceMoveBoss(nonCurrentBoss, nonCurrentBossSpawnPoint.GetRoomOwner(), nonCurrentBossSpawnPoint2.GetRoomOwner(), CardEffectBump.GetBumpDirection(bumpAmount), nonCurrentBossSpawnPoint2);
+									yield return heroManager.ForceMoveBoss(nonCurrentBoss, nonCurrentBossSpawnPoint.GetRoomOwner(), nonCurrentBossDestination.GetRoomOwner(), CardEffectBump.GetBumpDirection(bumpAmount), nonCurrentBossDestination);
 								}
-								SpawnPoint spawnPointWithCharacter2 = roomManager.GetSpawnPointWithCharacter(currentCharacter);
-								SpawnPoint spawnPoint2 = CardEffectBump.FindBumpSpawnPoint(currentCharacter, bumpAmount, teleportGoalSpawnPoint, coreGameManagers, out bumpError);
-								if (spawnPointWithCharacter2 != null && spawnPoint2 != null)
+								SpawnPoint currentCharacterSpawnPoint = roomManager.GetSpawnPointWithCharacter(currentCharacter);
+								SpawnPoint currentCharacterDestination = CardEffectBump.FindBumpSpawnPoint(currentCharacter, bumpAmount, teleportGoalSpawnPoint, coreGameManagers, out bumpError);
+								if (currentCharacterSpawnPoint != null && currentCharacterDestination != null)
 								{
-									yield return heroManager.ForceMoveBoss(currentCharacter, spawnPointWithCharacter2.GetRoomOwner(), spawnPoint2.GetRoomOwner(), CardEffectBump.GetBumpDirection(bumpAmount), null);
+									yield return heroManager.ForceMoveBoss(currentCharacter, currentCharacterSpawnPoint.GetRoomOwner(), currentCharacterDestination.GetRoomOwner(), CardEffectBump.GetBumpDirection(bumpAmount), null);
 								}
 								currentCharacter = null;
 								nonCurrentBoss = null;
 								nonCurrentBossSpawnPoint = null;
-								nonCurrentBossSpawnPoint2 = null;
+								nonCurrentBossDestination = null;
 							}
 							else if (bumpedCharacter.IsOuterTrainBoss())
 							{
@@ -206,11 +206,11 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 				foreach (KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair in cachedSpawnPointsByCharacter)
 				{
 					bumpedCharacter = keyValuePair.Key;
-					CharacterState.SpawnPointAscensionData value = keyValuePair.Value;
-					SpawnPoint spawnPoint = value.oldSpawnPoint;
-					SpawnPoint spawnPoint2 = value.newSpawnPoint;
-					int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(spawnPoint.GetRoomOwner())?.GetRoomIndex() ?? -1;
-					int newRoomIndex = GameObjectUtil.OrNull<RoomState>(spawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
+					CharacterState.SpawnPointAscensionData ascensionData = keyValuePair.Value;
+					SpawnPoint oldSpawnPoint = ascensionData.oldSpawnPoint;
+					SpawnPoint newSpawnPoint = ascensionData.newSpawnPoint;
+					int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(oldSpawnPoint.GetRoomOwner())?.GetRoomIndex() ?? -1;
+					int newRoomIndex = GameObjectUtil.OrNull<RoomState>(newSpawnPoint.GetRoomOwner())?.GetRoomIndex() ?? -1;
 					// Signed floor change for display, e.g. room 1 to room 3 gives 2; a missing
 					// room counts as -1.
 					int previewBumpAmount = newRoomIndex - oldRoomIndex;
@@ -220,7 +220,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 						// aliveUnits is reused as scratch space here; the target list it was
 						// filled from is no longer needed.
 						aliveUnits.Clear();
-						GameObjectUtil.OrNull<RoomState>(spawnPoint.GetRoomOwner())?.AddCharactersToList(aliveUnits, bumpedCharacter.GetTeamType(), false, true);
+						GameObjectUtil.OrNull<RoomState>(oldSpawnPoint.GetRoomOwner())?.AddCharactersToList(aliveUnits, bumpedCharacter.GetTeamType(), false, true);
 						foreach (CharacterState key in aliveUnits)
 						{
 							if (!key.IsOuterTrainBoss())
@@ -230,9 +230,9 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 							}
 						}
 						aliveUnits.Clear();
-						if (spawnPoint2 != null)
+						if (newSpawnPoint != null)
 						{
-							GameObjectUtil.OrNull<RoomState>(spawnPoint2.GetRoomOwner())?.AddCharactersToList(aliveUnits, bumpedCharacter.GetTeamType(), false, true);
+							GameObjectUtil.OrNull<RoomState>(newSpawnPoint.GetRoomOwner())?.AddCharactersToList(aliveUnits, bumpedCharacter.GetTeamType(), false, true);
 						}
 						foreach (CharacterState key in aliveUnits)
 						{
@@ -245,29 +245,29 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 						yield return bumpedCharacter.UpdateMoonPhaseUnderstanding();
 					}
 					bumpedCharacter = null;
-					spawnPoint = null;
-					spawnPoint2 = null;
+					oldSpawnPoint = null;
+					newSpawnPoint = null;
 				}
 				yield return roomManager.HandleRoomUnitOrderPossiblyChanged();
 			}
 			else
 			{
-				using (Dictionary<CharacterState, CharacterState.SpawnPointAscensionData>.Enumerator enumerator5 = cachedSpawnPointsByCharacter.GetEnumerator())
+				using (Dictionary<CharacterState, CharacterState.SpawnPointAscensionData>.Enumerator enumerator = cachedSpawnPointsByCharacter.GetEnumerator())
 				{
-					while (enumerator5.MoveNext())
+					while (enumerator.MoveNext())
 					{
-						KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair2 = enumerator5.Current;
-						CharacterState key = keyValuePair2.Key;
-						CharacterState.SpawnPointAscensionData value2 = keyValuePair2.Value;
-						SpawnPoint oldSpawnPoint = value2.oldSpawnPoint;
-						SpawnPoint newSpawnPoint = value2.newSpawnPoint;
-						Team.Type teamType2 = key.GetTeamType();
+						KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair = enumerator.Current;
+						CharacterState key = keyValuePair.Key;
+						CharacterState.SpawnPointAscensionData ascensionData = keyValuePair.Value;
+						SpawnPoint oldSpawnPoint = ascensionData.oldSpawnPoint;
+						SpawnPoint newSpawnPoint = ascensionData.newSpawnPoint;
+						Team.Type teamType = key.GetTeamType();
 						// Merging units and outer train bosses are left out; they do not take a
 						// slot in the new room's layout.
 						if (!key.IsOuterTrainBoss() && !StatusEffectHordeState.CanMergeCharactersInRoom(key, newSpawnPoint.GetRoomOwner(), coreGameManagers, out _))
 						{
-							GameObjectUtil.OrNull<RoomState>(oldSpawnPoint.GetRoomOwner())?.UpdateSpawnPointPositions(teamType2, -1, false, true);
-							GameObjectUtil.OrNull<RoomState>(newSpawnPoint.GetRoomOwner())?.UpdateSpawnPointPositions(teamType2, -1, false, true);
+							GameObjectUtil.OrNull<RoomState>(oldSpawnPoint.GetRoomOwner())?.UpdateSpawnPointPositions(teamType, -1, false, true);
+							GameObjectUtil.OrNull<RoomState>(newSpawnPoint.GetRoomOwner())?.UpdateSpawnPointPositions(teamType, -1, false, true);
 						}
 					}
 				}
@@ -275,17 +275,17 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 				// all movement has finished.
 				roomManager.AllowEnchantmentUpdates = false;
 				int previewIndex = 0;
-				using (Dictionary<CharacterState, CharacterState.SpawnPointAscensionData>.Enumerator enumerator5 = cachedSpawnPointsByCharacter.GetEnumerator())
+				using (Dictionary<CharacterState, CharacterState.SpawnPointAscensionData>.Enumerator enumerator = cachedSpawnPointsByCharacter.GetEnumerator())
 				{
-					while (enumerator5.MoveNext())
+					while (enumerator.MoveNext())
 					{
-						KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair3 = enumerator5.Current;
-						bumpedCharacter = keyValuePair3.Key;
-						CharacterState.SpawnPointAscensionData value3 = keyValuePair3.Value;
-						SpawnPoint oldSpawnPoint2 = value3.oldSpawnPoint;
-						SpawnPoint newSpawnPoint2 = value3.newSpawnPoint;
-						int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(oldSpawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
-						int newRoomIndex = GameObjectUtil.OrNull<RoomState>(newSpawnPoint2.GetRoomOwner())?.GetRoomIndex() ?? -1;
+						KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair = enumerator.Current;
+						bumpedCharacter = keyValuePair.Key;
+						CharacterState.SpawnPointAscensionData ascensionData = keyValuePair.Value;
+						SpawnPoint oldSpawnPoint = ascensionData.oldSpawnPoint;
+						SpawnPoint newSpawnPoint = ascensionData.newSpawnPoint;
+						int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(oldSpawnPoint.GetRoomOwner())?.GetRoomIndex() ?? -1;
+						int newRoomIndex = GameObjectUtil.OrNull<RoomState>(newSpawnPoint.GetRoomOwner())?.GetRoomIndex() ?? -1;
 						bumpedCharacter.ChatterClearedSignal.Dispatch(true);
 						if (bumpedCharacter.HasStatusEffect("relentless"))
 						{
@@ -295,20 +295,20 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 						{
 							// previewIndex counts only units that actually animate, so each one
 							// gets its own order slot in the move.
-							bumpedCharacter.MoveUpDownTrain(newSpawnPoint2, previewIndex, oldRoomIndex, null, true);
+							bumpedCharacter.MoveUpDownTrain(newSpawnPoint, previewIndex, oldRoomIndex, null, true);
 							previewIndex++;
 						}
 						bumpedCharacter = null;
-						oldSpawnPoint2 = null;
-						newSpawnPoint2 = null;
+						oldSpawnPoint = null;
+						newSpawnPoint = null;
 					}
 				}
-				using (Dictionary<CharacterState, CharacterState.SpawnPointAscensionData>.Enumerator enumerator5 = cachedSpawnPointsByCharacter.GetEnumerator())
+				using (Dictionary<CharacterState, CharacterState.SpawnPointAscensionData>.Enumerator enumerator = cachedSpawnPointsByCharacter.GetEnumerator())
 				{
-					while (enumerator5.MoveNext())
+					while (enumerator.MoveNext())
 					{
-						KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair4 = enumerator5.Current;
-						CharacterState target = keyValuePair4.Key;
+						KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair = enumerator.Current;
+						CharacterState target = keyValuePair.Key;
 						if (!target.IsOuterTrainBoss())
 						{
 							// Wait for every unit's movement to finish before running any trigger,
@@ -328,20 +328,20 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 					saveManager.CheckForNewUnlocks();
 				}
 				roomManager.AllowEnchantmentUpdates = true;
-				using (Dictionary<CharacterState, CharacterState.SpawnPointAscensionData>.Enumerator enumerator5 = cachedSpawnPointsByCharacter.GetEnumerator())
+				using (Dictionary<CharacterState, CharacterState.SpawnPointAscensionData>.Enumerator enumerator = cachedSpawnPointsByCharacter.GetEnumerator())
 				{
-					while (enumerator5.MoveNext())
+					while (enumerator.MoveNext())
 					{
-						KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair5 = enumerator5.Current;
-						bumpedCharacter = keyValuePair5.Key;
-						Team.Type teamType3 = bumpedCharacter.GetTeamType();
-						CharacterState.SpawnPointAscensionData value4 = keyValuePair5.Value;
-						SpawnPoint spawnPoint3 = value4.oldSpawnPoint;
-						SpawnPoint spawnPoint4 = value4.newSpawnPoint;
-						RoomState roomState = ((spawnPoint3 != null) ? spawnPoint3.GetRoomOwner() : null);
-						RoomState roomState2 = ((spawnPoint4 != null) ? spawnPoint4.GetRoomOwner() : null);
-						int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(roomState)?.GetRoomIndex() ?? -1;
-						int newRoomIndex = GameObjectUtil.OrNull<RoomState>(roomState2)?.GetRoomIndex() ?? -1;
+						KeyValuePair<CharacterState, CharacterState.SpawnPointAscensionData> keyValuePair = enumerator.Current;
+						bumpedCharacter = keyValuePair.Key;
+						Team.Type teamType = bumpedCharacter.GetTeamType();
+						CharacterState.SpawnPointAscensionData ascensionData = keyValuePair.Value;
+						SpawnPoint oldSpawnPoint = ascensionData.oldSpawnPoint;
+						SpawnPoint newSpawnPoint = ascensionData.newSpawnPoint;
+						RoomState oldRoom = ((oldSpawnPoint != null) ? oldSpawnPoint.GetRoomOwner() : null);
+						RoomState newRoom = ((newSpawnPoint != null) ? newSpawnPoint.GetRoomOwner() : null);
+						int oldRoomIndex = GameObjectUtil.OrNull<RoomState>(oldRoom)?.GetRoomIndex() ?? -1;
+						int newRoomIndex = GameObjectUtil.OrNull<RoomState>(newRoom)?.GetRoomIndex() ?? -1;
 						if (bumpedCharacter.HasStatusEffect("relentless"))
 						{
 							yield return bumpedCharacter.DoAttackAnimation(coreGameManagers.GetAllGameData().GetBalanceData().GetAnimationTimingData(), true);
@@ -355,21 +355,21 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 						}
 						if (!bumpedCharacter.IsOuterTrainBoss())
 						{
-							CharacterState characterState3;
+							CharacterState mergeWithCharacter;
 							// The merge is checked again here because earlier triggers in this
 							// loop may have changed the destination room.
-							if (StatusEffectHordeState.CanMergeCharactersInRoom(bumpedCharacter, roomState2, coreGameManagers, out characterState3))
+							if (StatusEffectHordeState.CanMergeCharactersInRoom(bumpedCharacter, newRoom, coreGameManagers, out mergeWithCharacter))
 							{
-								yield return StatusEffectHordeState.MergeCharactersInRoom(bumpedCharacter, characterState3, (cardEffectState != null) ? cardEffectState.GetCardEffect() : null, coreGameManagers);
+								yield return StatusEffectHordeState.MergeCharactersInRoom(bumpedCharacter, mergeWithCharacter, (cardEffectState != null) ? cardEffectState.GetCardEffect() : null, coreGameManagers);
 							}
-							if (teamType3 == Team.Type.Heroes)
+							if (teamType == Team.Type.Heroes)
 							{
 								yield return heroManager.PostAscensionDescensionSingularCharacterTrigger(bumpedCharacter, CardEffectBump.GetBumpDirection(bumpAmount), false);
 							}
 							aliveUnits.Clear();
-							if (spawnPoint3 != null)
+							if (oldSpawnPoint != null)
 							{
-								GameObjectUtil.OrNull<RoomState>(spawnPoint3.GetRoomOwner())?.AddCharactersToList(aliveUnits, teamType3, false, true);
+								GameObjectUtil.OrNull<RoomState>(oldSpawnPoint.GetRoomOwner())?.AddCharactersToList(aliveUnits, teamType, false, true);
 							}
 							// Units left behind in the old room and units already in the new room
 							// both get shift and sentry triggers, each with the room index that
@@ -383,9 +383,9 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 								}
 							}
 							aliveUnits.Clear();
-							if (spawnPoint4 != null)
+							if (newSpawnPoint != null)
 							{
-								GameObjectUtil.OrNull<RoomState>(spawnPoint4.GetRoomOwner())?.AddCharactersToList(aliveUnits, teamType3, false, true);
+								GameObjectUtil.OrNull<RoomState>(newSpawnPoint.GetRoomOwner())?.AddCharactersToList(aliveUnits, teamType, false, true);
 							}
 							foreach (CharacterState key in aliveUnits)
 							{
@@ -398,22 +398,22 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 							yield return bumpedCharacter.UpdateMoonPhaseUnderstanding();
 						}
 						bumpedCharacter = null;
-						spawnPoint3 = null;
-						spawnPoint4 = null;
-						roomState = null;
-						roomState2 = null;
+						oldSpawnPoint = null;
+						newSpawnPoint = null;
+						oldRoom = null;
+						newRoom = null;
 					}
 				}
 				// Units that tried to move but could not are handled last, with the failure flag
 				// set.
-				using (List<CharacterState>.Enumerator enumerator7 = units.GetEnumerator())
+				using (List<CharacterState>.Enumerator enumerator = units.GetEnumerator())
 				{
-					while (enumerator7.MoveNext())
+					while (enumerator.MoveNext())
 					{
-						CharacterState characterState5 = enumerator7.Current;
-						if (characterState5.GetTeamType() == Team.Type.Heroes)
+						CharacterState failedCharacter = enumerator.Current;
+						if (failedCharacter.GetTeamType() == Team.Type.Heroes)
 						{
-							yield return heroManager.PostAscensionDescensionSingularCharacterTrigger(characterState5, CardEffectBump.GetBumpDirection(bumpAmount), true);
+							yield return heroManager.PostAscensionDescensionSingularCharacterTrigger(failedCharacter, CardEffectBump.GetBumpDirection(bumpAmount), true);
 						}
 					}
 				}

@@ -87,15 +87,15 @@ public sealed class CardEffectRandomDiscard : CardEffectBase, ICardEffectDiscard
         // Each discard waits one delay step longer than the one before: d, 2d, 3d.
         var effectDelay = allGameData.GetBalanceData().GetAnimationTimingData().cardEffectDiscardAnimationDelay;
         // One params object is reused, with every field set again before each discard.
-        var params2 = new CardManager.DiscardCardParams();
+        var discardParams = new CardManager.DiscardCardParams();
         foreach (var card in cardsInHand)
         {
-            params2.effectDelay = effectDelay;
-            params2.discardCard = card;
-            params2.triggeredByCard = true;
-            params2.triggeredCard = sourceCardState;
-            params2.wasPlayed = false;
-            yield return cardManager.DiscardCard(params2);
+            discardParams.effectDelay = effectDelay;
+            discardParams.discardCard = card;
+            discardParams.triggeredByCard = true;
+            discardParams.triggeredCard = sourceCardState;
+            discardParams.wasPlayed = false;
+            yield return cardManager.DiscardCard(discardParams);
             effectDelay += allGameData.GetBalanceData().GetAnimationTimingData().cardEffectDiscardAnimationDelay;
         }
     }

@@ -172,8 +172,8 @@ public sealed class CardEffectSpawnMonsterOrAddStatusEffect : CardEffectBase, IC
             int size;
             if (playedCard == null)
             {
-                CharacterData paramCharacterData2 = cardEffectState.GetParamCharacterData();
-                size = ((paramCharacterData2 != null) ? paramCharacterData2.GetSize() : 1);
+                CharacterData characterData = cardEffectState.GetParamCharacterData();
+                size = ((characterData != null) ? characterData.GetSize() : 1);
             }
             else
             {

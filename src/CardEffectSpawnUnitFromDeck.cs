@@ -57,19 +57,19 @@ public sealed class CardEffectSpawnUnitFromDeck : CardEffectBase
                 this.toProcessCards.Add(cardState);
             }
         }
-        foreach (CardState cardState2 in cardManager.GetDrawPile(false))
+        foreach (CardState cardState in cardManager.GetDrawPile(false))
         {
-            if (cardState2.IsSpawnerCard() && !cardState2.IsChampionCard() && CardEffectSpawnUnitFromDeck.CardSpawnsSubtype(cardState2, targetCharacterSubtype))
+            if (cardState.IsSpawnerCard() && !cardState.IsChampionCard() && CardEffectSpawnUnitFromDeck.CardSpawnsSubtype(cardState, targetCharacterSubtype))
             {
-                this.toProcessCards.Add(cardState2);
+                this.toProcessCards.Add(cardState);
             }
         }
-        foreach (CardState cardState3 in cardManager.GetDiscardPile(false))
+        foreach (CardState cardState in cardManager.GetDiscardPile(false))
         {
             // Cards in the stand-by pile are left out even when they appear in the discard pile.
-            if (cardState3.IsSpawnerCard() && !cardState3.IsChampionCard() && !cardManager.IsCardInStandByPile(cardState3) && CardEffectSpawnUnitFromDeck.CardSpawnsSubtype(cardState3, targetCharacterSubtype))
+            if (cardState.IsSpawnerCard() && !cardState.IsChampionCard() && !cardManager.IsCardInStandByPile(cardState) && CardEffectSpawnUnitFromDeck.CardSpawnsSubtype(cardState, targetCharacterSubtype))
             {
-                this.toProcessCards.Add(cardState3);
+                this.toProcessCards.Add(cardState);
             }
         }
         if (this.toProcessCards.Count <= 0)
@@ -114,13 +114,13 @@ public sealed class CardEffectSpawnUnitFromDeck : CardEffectBase
             if (currentRoom != null)
             {
                 currentRoom.AddCharactersToList(list, Team.Type.Heroes | Team.Type.Monsters, false, true);
-                foreach (CharacterState characterState2 in list)
+                foreach (CharacterState unitInRoom in list)
                 {
                     // Every other unit in the room reacts as though a monster card had been
                     // played; the new unit is left out.
-                    if (characterState2 != characterState)
+                    if (unitInRoom != characterState)
                     {
-                        coreGameManagers.GetCombatManager().QueueTrigger(characterState2, CharacterTriggerData.Trigger.CardMonsterPlayed, null, true, true, null, 1, null);
+                        coreGameManagers.GetCombatManager().QueueTrigger(unitInRoom, CharacterTriggerData.Trigger.CardMonsterPlayed, null, true, true, null, 1, null);
                     }
                 }
             }

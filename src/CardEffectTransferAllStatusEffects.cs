@@ -61,7 +61,7 @@ public sealed class CardEffectTransferAllStatusEffects : CardEffectAddStatusEffe
         int remainder = totalStacks % cardEffectParams.targets.Count;
         for (int i = cardEffectParams.targets.Count - 1; i >= 0; i--)
         {
-            CharacterState characterState2 = cardEffectParams.targets[i];
+            CharacterState target = cardEffectParams.targets[i];
             CharacterState.AddStatusEffectParams addStatusEffectParams = new CharacterState.AddStatusEffectParams
             {
                 sourceRelicState = cardEffectParams.sourceRelic,
@@ -70,7 +70,7 @@ public sealed class CardEffectTransferAllStatusEffects : CardEffectAddStatusEffe
             };
             int count = (i == 0) ? (stacksPerTarget + remainder) : stacksPerTarget;
             // Stack modifiers are turned off so the total put back matches the total removed.
-            characterState2.AddStatusEffect(statusStack.statusId, count, addStatusEffectParams, null, false, false, true, false, false);
+            target.AddStatusEffect(statusStack.statusId, count, addStatusEffectParams, null, false, false, true, false, false);
         }
         yield break;
     }

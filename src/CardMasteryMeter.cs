@@ -66,24 +66,24 @@ public class CardMasteryMeter : MonoBehaviour
 			// undiscovered.
 			if (num > 0 && cardCollectionData.undiscoveredCards > 0)
 			{
-				string title = string.Format(LocalizationExtensions.Localize(discoveredTooltipTitleFormatKey), LocalizationUtil.FormatNumber(num), LocalizationUtil.FormatNumber(totalCards));
-				string description = string.Format("<i>{0}</i>", LocalizationExtensions.Localize(discoveredTooltipDescriptionKey));
-				tooltipProvider.AddTooltip(new TooltipContent(title, description));
+				string discoveredTitle = string.Format(LocalizationExtensions.Localize(discoveredTooltipTitleFormatKey), LocalizationUtil.FormatNumber(num), LocalizationUtil.FormatNumber(totalCards));
+				string discoveredDescription = string.Format("<i>{0}</i>", LocalizationExtensions.Localize(discoveredTooltipDescriptionKey));
+				tooltipProvider.AddTooltip(new TooltipContent(discoveredTitle, discoveredDescription));
 			}
 			// Mastered tooltip appears if anything is mastered, or once nothing is left
 			// undiscovered, even with zero mastered.
 			if (cardCollectionData.masteredCards > 0 || cardCollectionData.undiscoveredCards == 0)
 			{
-				string title2 = string.Format(LocalizationExtensions.Localize(masteredTooltipTitleFormatKey), LocalizationUtil.FormatNumber(cardCollectionData.masteredCards), LocalizationUtil.FormatNumber(totalCards));
-				string description2 = string.Format("<i>{0}</i>", LocalizationExtensions.Localize(masteredTooltipDescriptionKey));
-				tooltipProvider.AddTooltip(new TooltipContent(title2, description2));
+				string masteredTitle = string.Format(LocalizationExtensions.Localize(masteredTooltipTitleFormatKey), LocalizationUtil.FormatNumber(cardCollectionData.masteredCards), LocalizationUtil.FormatNumber(totalCards));
+				string masteredDescription = string.Format("<i>{0}</i>", LocalizationExtensions.Localize(masteredTooltipDescriptionKey));
+				tooltipProvider.AddTooltip(new TooltipContent(masteredTitle, masteredDescription));
 			}
 			// With nothing found, only the available-cards tooltip is shown.
 			if (num == 0)
 			{
-				string title3 = string.Format(LocalizationExtensions.Localize(availableCardsTooltipFormatKey), LocalizationUtil.FormatNumber(totalCards));
-				string description3 = string.Format("<i>{0}</i>", LocalizationExtensions.Localize(availableCardsTooltipDescriptionKey));
-				tooltipProvider.AddTooltip(new TooltipContent(title3, description3));
+				string availableTitle = string.Format(LocalizationExtensions.Localize(availableCardsTooltipFormatKey), LocalizationUtil.FormatNumber(totalCards));
+				string availableDescription = string.Format("<i>{0}</i>", LocalizationExtensions.Localize(availableCardsTooltipDescriptionKey));
+				tooltipProvider.AddTooltip(new TooltipContent(availableTitle, availableDescription));
 			}
 		}
 		// A fresh Set discards any pending change animation.

@@ -588,13 +588,13 @@ public sealed partial class CardState : ILocalizationEffectPower, IFromFileLoada
         using var ___ = GenericPools.GetList(out List<CardEffectState> sortedCardEffects, effects);
         sortedCardEffects.Sort((CardEffectState i, CardEffectState j) =>
         {
-            CardUpgradeData paramCardUpgradeData = i.GetParamCardUpgradeData();
-            bool isIChangingAbility = paramCardUpgradeData != null &&
-                                      paramCardUpgradeData.GetUnitAbilityUpgrade() != null;
+            CardUpgradeData iCardUpgradeData = i.GetParamCardUpgradeData();
+            bool isIChangingAbility = iCardUpgradeData != null &&
+                                      iCardUpgradeData.GetUnitAbilityUpgrade() != null;
 
-            CardUpgradeData paramCardUpgradeData2 = j.GetParamCardUpgradeData();
-            bool isJChangingAbility = paramCardUpgradeData2 != null &&
-                                      paramCardUpgradeData2.GetUnitAbilityUpgrade() != null;
+            CardUpgradeData jCardUpgradeData = j.GetParamCardUpgradeData();
+            bool isJChangingAbility = jCardUpgradeData != null &&
+                                      jCardUpgradeData.GetUnitAbilityUpgrade() != null;
 
             if (isIChangingAbility && !isJChangingAbility)
                 return -1;

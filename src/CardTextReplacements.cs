@@ -1062,10 +1062,10 @@ public static class CardTextReplacements
 				// Math.Abs; only the branch with no effect parent takes the absolute value. The
 				// modified list is indexed by elementIndex, the index of the preceding status
 				// element, so it must line up with the unmodified status list.
-				ICardEffectDataOrState cardEffect = parentElementObject as ICardEffectDataOrState;
-				if (cardEffect != null)
+				ICardEffectDataOrState powerAbsCardEffect = parentElementObject as ICardEffectDataOrState;
+				if (powerAbsCardEffect != null)
 				{
-					var modStatusEffects = cardEffect.GetParamStatusEffectStackDataModified(relicManager, characterContext, cardContext, true, containsDuality);
+					var modStatusEffects = powerAbsCardEffect.GetParamStatusEffectStackDataModified(relicManager, characterContext, cardContext, true, containsDuality);
 					StatusEffectStackData modStatus = modStatusEffects[elementIndex];
 					powerModified = status.count != modStatus.count;
 					return modStatus.count;
@@ -1076,13 +1076,13 @@ public static class CardTextReplacements
 				}
 
 			case TranslationTokenCardTextElement.ParamSubType.Power:
-				ICardEffectDataOrState cardEffect2 = parentElementObject as ICardEffectDataOrState;
-				if (cardEffect2 != null)
+				ICardEffectDataOrState powerCardEffect = parentElementObject as ICardEffectDataOrState;
+				if (powerCardEffect != null)
 				{
-					var modStatusEffects2 = cardEffect2.GetParamStatusEffectStackDataModified(relicManager, characterContext, cardContext, true, containsDuality);
-					StatusEffectStackData modStatus2 = modStatusEffects2[elementIndex];
-					powerModified = status.count != modStatus2.count;
-					return modStatus2.count;
+					var modStatusEffects = powerCardEffect.GetParamStatusEffectStackDataModified(relicManager, characterContext, cardContext, true, containsDuality);
+					StatusEffectStackData modStatus = modStatusEffects[elementIndex];
+					powerModified = status.count != modStatus.count;
+					return modStatus.count;
 				}
 				else
 				{
@@ -1143,13 +1143,13 @@ public static class CardTextReplacements
 
 			case TranslationTokenCardTextElement.ParamSubType.PowerNoAdders:
 			case TranslationTokenCardTextElement.ParamSubType.PowerUnmodified:
-				ICardEffectDataOrState cardEffect3 = parentElementObject as ICardEffectDataOrState;
-				if (cardEffect3 != null)
+				ICardEffectDataOrState unmodifiedPowerCardEffect = parentElementObject as ICardEffectDataOrState;
+				if (unmodifiedPowerCardEffect != null)
 				{
 					// Both of these subtypes request the modified list with the fourth and fifth
 					// arguments false, which keeps duality out of the shown number. powerModified
 					// still reports any difference from the base count.
-					var modStatusEffects = cardEffect3.GetParamStatusEffectStackDataModified(relicManager, characterContext, cardContext, false, false);
+					var modStatusEffects = unmodifiedPowerCardEffect.GetParamStatusEffectStackDataModified(relicManager, characterContext, cardContext, false, false);
 					StatusEffectStackData modStatus = modStatusEffects[elementIndex];
 					powerModified = status.count != modStatus.count;
 					return modStatus.count;
@@ -1196,10 +1196,10 @@ public static class CardTextReplacements
 			containDuality |= cardContext.HasDualityStatusEffect();
 		}
 
-		CardState cardState1 = rootElementObject as CardState;
-		if (cardState1 != null)
+		CardState cardState = rootElementObject as CardState;
+		if (cardState != null)
 		{
-			containDuality |= cardState1.HasDualityStatusEffect();
+			containDuality |= cardState.HasDualityStatusEffect();
 		}
 
 		CardData cardData = rootElementObject as CardData;

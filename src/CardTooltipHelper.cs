@@ -370,14 +370,14 @@ public static class CardTooltipHelper
                 ICardEffectKeywordParamIntFormatTooltip cardEffectKeywordParamIntFormatTooltip = cardEffect as ICardEffectKeywordParamIntFormatTooltip;
                 if (cardEffectKeywordParamIntFormatTooltip != null)
                 {
-                    string tooltipBaseKey2 = cardEffectKeywordParamIntFormatTooltip.GetTooltipBaseKey(cardEffectState);
-                    if (!string.IsNullOrEmpty(tooltipBaseKey2))
+                    string tooltipBaseKey = cardEffectKeywordParamIntFormatTooltip.GetTooltipBaseKey(cardEffectState);
+                    if (!string.IsNullOrEmpty(tooltipBaseKey))
                     {
                         value = new TooltipContent(
-                            (tooltipBaseKey2 + "_TooltipTitle").Localize(),
-                            (tooltipBaseKey2 + "_TooltipText").Localize(new LocalizedIntegers(new int[] { cardEffectState.GetParamInt() })),
+                            (tooltipBaseKey + "_TooltipTitle").Localize(),
+                            (tooltipBaseKey + "_TooltipText").Localize(new LocalizedIntegers(new int[] { cardEffectState.GetParamInt() })),
                             TooltipDesigner.TooltipDesignType.Keyword,
-                            tooltipBaseKey2);
+                            tooltipBaseKey);
                         result = true;
                     }
                 }
@@ -426,9 +426,9 @@ public static class CardTooltipHelper
                 {
                     foreach (RelicEffectOnSpawnHeroSubstitution item in relicManager.GetRelicEffects(list))
                     {
-                        if (item.TryGetSubstitution(characterData, out var characterData2))
+                        if (item.TryGetSubstitution(characterData, out var substitutedCharacterData))
                         {
-                            characterData = characterData2;
+                            characterData = substitutedCharacterData;
                         }
                     }
                 }
@@ -448,9 +448,9 @@ public static class CardTooltipHelper
         if (cardEffect != null)
         {
             // Elixir data that comes back null yields no tooltip.
-            if ((cardEffect as CardEffectCraftSpike) is CardEffectCraftSpike cardEffectCraftSpike && TryGetAddedCardTooltipContent(cardEffectCraftSpike.GetElixirCardData(saveManager), out var value2))
+            if ((cardEffect as CardEffectCraftSpike) is CardEffectCraftSpike cardEffectCraftSpike && TryGetAddedCardTooltipContent(cardEffectCraftSpike.GetElixirCardData(saveManager), out var elixirCardTooltip))
             {
-                value = value2;
+                value = elixirCardTooltip;
                 result = true;
             }
         }
@@ -494,10 +494,10 @@ public static class CardTooltipHelper
         value = default(TooltipContent);
         if (addlTooltipData.isStatusTooltip && !string.IsNullOrEmpty(addlTooltipData.statusId))
         {
-            if (TryGetStatusEffectTooltipContent(addlTooltipData.statusId, StatusEffectManager.Instance, out var value2))
+            if (TryGetStatusEffectTooltipContent(addlTooltipData.statusId, StatusEffectManager.Instance, out var statusTooltip))
             {
-                TooltipUI.GetStatusEffectTooltipContents(addlTooltipData.statusId, StatusEffectManager.Instance, out value2.title, out value2.body);
-                value = value2;
+                TooltipUI.GetStatusEffectTooltipContents(addlTooltipData.statusId, StatusEffectManager.Instance, out statusTooltip.title, out statusTooltip.body);
+                value = statusTooltip;
             }
         }
         else if (addlTooltipData.isTriggerTooltip)
@@ -550,9 +550,9 @@ public static class CardTooltipHelper
                     for (int i = 0; i < additionalTooltips.Length; i++)
                     {
                         AdditionalTooltipData addlTooltipData = additionalTooltips[i];
-                        if (TryGetAdditionalTooltipContent(addlTooltipData, out var value2))
+                        if (TryGetAdditionalTooltipContent(addlTooltipData, out var additionalTooltip))
                         {
-                            yield return value2;
+                            yield return additionalTooltip;
                         }
                     }
                 }
@@ -564,11 +564,11 @@ public static class CardTooltipHelper
                 TooltipDesigner.TooltipDesignType tooltipDesignType = statusEffectManager.GetTooltipDesignType(characterTriggerUpgrade.GetTrigger());
                 TooltipContent value3 = new TooltipContent(tooltipTitle, string.Format("Trigger_{0}_TooltipText", trigger).Localize(), tooltipDesignType, trigger.ToString());
                 yield return value3;
-                foreach (CardEffectData effect2 in characterTriggerUpgrade.GetEffects())
+                foreach (CardEffectData effect in characterTriggerUpgrade.GetEffects())
                 {
                     // Nested effects are expanded through the data overload, so their spawned
                     // units, cards and statuses are listed after the trigger.
-                    foreach (TooltipContent cardEffectTooltipContent in GetCardEffectTooltipContents(effect2, saveManager))
+                    foreach (TooltipContent cardEffectTooltipContent in GetCardEffectTooltipContents(effect, saveManager))
                     {
                         yield return cardEffectTooltipContent;
                     }

@@ -28,9 +28,9 @@ public sealed class CardTraitScalingAddCardUpgradeAtDragonsHoardThreshold : Card
         // draw check.
         if (value > 0 && value == threshold) {
             // upgrade myself
-            CardUpgradeState cardUpgradeState1 = new CardUpgradeState();
-            cardUpgradeState1.Setup(GetCardTraitData().GetCardUpgradeDataParam(), false);
-            ApplyCardUpgrade(thisCard, cardUpgradeState1, cardManager);
+            CardUpgradeState cardUpgradeState = new CardUpgradeState();
+            cardUpgradeState.Setup(GetCardTraitData().GetCardUpgradeDataParam(), false);
+            ApplyCardUpgrade(thisCard, cardUpgradeState, cardManager);
 
             // The pooled list is returned when the using block ends, so it must not be kept past
             // this loop.
@@ -42,7 +42,7 @@ public sealed class CardTraitScalingAddCardUpgradeAtDragonsHoardThreshold : Card
                         character.UpdateCharacterStateUI();
                         // Upgrades are applied one character at a time; each target's coroutine
                         // finishes before the next starts.
-                        yield return ApplyCardUpgradeToTarget(character, cardUpgradeState1, cardManager);
+                        yield return ApplyCardUpgradeToTarget(character, cardUpgradeState, cardManager);
                     }
                 }
             }
@@ -60,9 +60,9 @@ public sealed class CardTraitScalingAddCardUpgradeAtDragonsHoardThreshold : Card
         // gets upgraded.
         if (value > 0 && value >= threshold) {
             // upgrade myself
-            CardUpgradeState cardUpgradeState1 = new CardUpgradeState();
-            cardUpgradeState1.Setup(GetCardTraitData().GetCardUpgradeDataParam(), false);
-            ApplyCardUpgrade(thisCard, cardUpgradeState1, cardManager);
+            CardUpgradeState cardUpgradeState = new CardUpgradeState();
+            cardUpgradeState.Setup(GetCardTraitData().GetCardUpgradeDataParam(), false);
+            ApplyCardUpgrade(thisCard, cardUpgradeState, cardManager);
         }
     }
 

@@ -100,9 +100,9 @@ public sealed class CardTraitScalingAddMagicPower : CardTraitState {
     private int GetExtraHealing() {
         // Reads upgrades from GetCard rather than the damage source, and does not check it for
         // null the way the damage path does.
-        CardStateModifiers cardStateModifiers1 = GetCard().GetCardStateModifiers();
-        CardStateModifiers cardStateModifiers2 = GetCard().GetTemporaryCardStateModifiers();
-        return CardStateModifiers.GetUpgradedStatValue(CardStateModifiers.GetUpgradedStatValue(0, CardStateModifiers.StatType.Heal, cardStateModifiers1), CardStateModifiers.StatType.Heal, cardStateModifiers2);
+        CardStateModifiers cardStateModifiers = GetCard().GetCardStateModifiers();
+        CardStateModifiers temporaryCardStateModifiers = GetCard().GetTemporaryCardStateModifiers();
+        return CardStateModifiers.GetUpgradedStatValue(CardStateModifiers.GetUpgradedStatValue(0, CardStateModifiers.StatType.Heal, cardStateModifiers), CardStateModifiers.StatType.Heal, temporaryCardStateModifiers);
     }
 
     /// <summary>
@@ -119,16 +119,16 @@ public sealed class CardTraitScalingAddMagicPower : CardTraitState {
     }
 
     public override string GetCurrentEffectText(CardStatistics cardStats, SaveManager saveManager, RelicManager relicManager) {
-	    int i = GetExtraDamage(GetCard());
-        int i2 = GetExtraHealing();
+	    int extraDamage = GetExtraDamage(GetCard());
+        int extraHealing = GetExtraHealing();
         // Card text shows a single magic power figure, the larger of damage and healing. Example:
         // extra damage 2 and extra healing 3 show 3.
-        int i3 = UnityEngine.Mathf.Max(i, i2);
+        int extraMagicPower = UnityEngine.Mathf.Max(extraDamage, extraHealing);
 
         // If we don't have cardStats, we know we are outside of battle. So display the responding text.
         if(cardStats == null) {
-            if(i3 > 0) {
-                return PrependDescription(string.Format(LocalizationExtensions.Localize("CardTraitScalingAddMagicPower_ExtraMagicPower_XCostOutsideBattle_CardText"), i3, "tempUpgradeHighlight"));
+            if(extraMagicPower > 0) {
+                return PrependDescription(string.Format(LocalizationExtensions.Localize("CardTraitScalingAddMagicPower_ExtraMagicPower_XCostOutsideBattle_CardText"), extraMagicPower, "tempUpgradeHighlight"));
             } else {
                 return PrependDescription(string.Empty);
             }
@@ -137,19 +137,19 @@ public sealed class CardTraitScalingAddMagicPower : CardTraitState {
         int baseDamage = GetBaseDamage(cardStats, true);
         int baseHealing = GetBaseHealing(cardStats);
         // Likewise takes the larger base value, so base damage 4 and base healing 6 show 6.
-        int i6 = UnityEngine.Mathf.Max(baseDamage, baseHealing);
+        int baseMagicPower = UnityEngine.Mathf.Max(baseDamage, baseHealing);
 
-        if(i3 > 0) {
-            if((!CardStatistics.GetTrackedValueIsValidOutsideBattle(StatValueData.trackedValue) && !cardStats.GetIsInActiveBattle()) || i6 == 0) {
-                return PrependDescription(string.Format(LocalizationExtensions.Localize("CardTraitScalingAddMagicPower_ExtraMagicPower_XCostOutsideBattle_CardText"), i3, "tempUpgradeHighlight"));
+        if(extraMagicPower > 0) {
+            if((!CardStatistics.GetTrackedValueIsValidOutsideBattle(StatValueData.trackedValue) && !cardStats.GetIsInActiveBattle()) || baseMagicPower == 0) {
+                return PrependDescription(string.Format(LocalizationExtensions.Localize("CardTraitScalingAddMagicPower_ExtraMagicPower_XCostOutsideBattle_CardText"), extraMagicPower, "tempUpgradeHighlight"));
             } else {
-                return PrependDescription(string.Format(LocalizationExtensions.Localize("CardTraitScalingAddMagicPower_ExtraMagicPower_CardText", new LocalizedInteger(i6, i6 + i3)), i3, "tempUpgradeHighlight"));
+                return PrependDescription(string.Format(LocalizationExtensions.Localize("CardTraitScalingAddMagicPower_ExtraMagicPower_CardText", new LocalizedInteger(baseMagicPower, baseMagicPower + extraMagicPower)), extraMagicPower, "tempUpgradeHighlight"));
             }
         }
 
-        if (!cardStats.GetStatValueShouldDisplayOnCardNow(this.StatValueData) || i6 == 0) {
+        if (!cardStats.GetStatValueShouldDisplayOnCardNow(this.StatValueData) || baseMagicPower == 0) {
 	        return PrependDescription(string.Empty);    
         }
-        return PrependDescription(LocalizationExtensions.Localize("CardTraitScalingAddMagicPower_CurrentScaling_CardText", new LocalizedIntegers(i6)));
+        return PrependDescription(LocalizationExtensions.Localize("CardTraitScalingAddMagicPower_CurrentScaling_CardText", new LocalizedIntegers(baseMagicPower)));
     }
 }

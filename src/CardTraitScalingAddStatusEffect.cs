@@ -108,8 +108,8 @@ public sealed class CardTraitScalingAddStatusEffect : CardTraitState {
 	    if (forPreviewText && thisTrait.GetCard() != null) {
 		    using (LansaLix.GenericPools.GetList(out System.Collections.Generic.List<CardTraitState> _traitStatesPoolContext)) {
 			    thisTrait.GetCard().GetTraitStates(_traitStatesPoolContext);
-			    foreach (CardTraitState traitState1 in _traitStatesPoolContext) {
-				    if (traitState1 is CardTraitJuice traitJuice) {
+			    foreach (CardTraitState traitState in _traitStatesPoolContext) {
+				    if (traitState is CardTraitJuice traitJuice) {
 					    result *= traitJuice.StackMultiplier;
 				    }
 			    }

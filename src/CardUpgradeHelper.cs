@@ -214,41 +214,41 @@ public static class CardUpgradeHelper
 				if (selectMethod == UnitEnhancerPoolSelection.RandomNoRepeat)
 				{
 					CardStateModifiers cardStateModifiers = cardToUpgrade.GetCardStateModifiers();
-					foreach (EnhancerData item in list)
+					foreach (EnhancerData enhancer in list)
 					{
 						// Only the first effect's upgrade is used for selection and application. An
 						// entry without one is left to the null check after the random pick.
-						CardUpgradeData paramCardUpgradeData2 = item.GetEffects()[0].GetParamCardUpgradeData();
-						if (paramCardUpgradeData2 != null && cardStateModifiers.HasUpgrade(paramCardUpgradeData2.GetID()))
+						CardUpgradeData paramCardUpgradeData = enhancer.GetEffects()[0].GetParamCardUpgradeData();
+						if (paramCardUpgradeData != null && cardStateModifiers.HasUpgrade(paramCardUpgradeData.GetID()))
 						{
 							return false;
 						}
 					}
 				}
-				CardUpgradeData paramCardUpgradeData3 = list.RandomElement(RngId.Rewards).GetEffects()[0].GetParamCardUpgradeData();
-				if (paramCardUpgradeData3 == null)
+				CardUpgradeData chosenUpgradeData = list.RandomElement(RngId.Rewards).GetEffects()[0].GetParamCardUpgradeData();
+				if (chosenUpgradeData == null)
 				{
 					return false;
 				}
 				CardUpgradeState cardUpgradeState = new CardUpgradeState();
-				cardUpgradeState.Setup(paramCardUpgradeData3, false, false);
+				cardUpgradeState.Setup(chosenUpgradeData, false, false);
 				// Pool upgrades are always applied as permanent.
 				cardToUpgrade.ApplyPermanentUpgrade(cardUpgradeState, saveManager, true);
 				break;
 			}
 			case UnitEnhancerPoolSelection.SelectAll:
-				foreach (EnhancerData item2 in list)
+				foreach (EnhancerData enhancer in list)
 				{
-					CardUpgradeData paramCardUpgradeData4 = item2.GetEffects()[0].GetParamCardUpgradeData();
-					if (paramCardUpgradeData4 == null)
+					CardUpgradeData paramCardUpgradeData = enhancer.GetEffects()[0].GetParamCardUpgradeData();
+					if (paramCardUpgradeData == null)
 					{
 						// Returns false partway through, so upgrades already applied earlier in
 						// the loop stay on the card.
 						return false;
 					}
-					CardUpgradeState cardUpgradeState2 = new CardUpgradeState();
-					cardUpgradeState2.Setup(paramCardUpgradeData4, false, false);
-					cardToUpgrade.ApplyPermanentUpgrade(cardUpgradeState2, saveManager, true);
+					CardUpgradeState cardUpgradeState = new CardUpgradeState();
+					cardUpgradeState.Setup(paramCardUpgradeData, false, false);
+					cardToUpgrade.ApplyPermanentUpgrade(cardUpgradeState, saveManager, true);
 				}
 				break;
 			default:

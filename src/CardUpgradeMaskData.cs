@@ -191,14 +191,14 @@ public sealed class CardUpgradeMaskData : ScriptableObject
             isMatch &= cardCost <= costRange.y;
         }
 
-        if (card is CardState cardState2)
+        if (card is CardState cardInstance)
         {
             if (excludeIfHasUnitAbility)
             {
-                bool hasUnitAbility = cardState2.GetSpawnCharacterData()?.GetUnitAbilityCardData() != null;
+                bool hasUnitAbility = cardInstance.GetSpawnCharacterData()?.GetUnitAbilityCardData() != null;
                 if(!hasUnitAbility)
                 {
-                    hasUnitAbility = cardState2.HasUnitAbilityUpgrade();
+                    hasUnitAbility = cardInstance.HasUnitAbilityUpgrade();
                 }
                 isMatch &= !hasUnitAbility;
             }
@@ -207,8 +207,8 @@ public sealed class CardUpgradeMaskData : ScriptableObject
             {
                 // A purified card no longer counts its character's grafted equipment. Equipment
                 // grafted through modifiers still counts either way.
-                bool hasGraftedEquipment = !cardState2.IsPurified && cardState2.GetSpawnCharacterData()?.GetGraftedEquipment() != null;
-                hasGraftedEquipment |= cardState2.GetCardStateModifiers().GraftedEquipmentCardState != null;
+                bool hasGraftedEquipment = !cardInstance.IsPurified && cardInstance.GetSpawnCharacterData()?.GetGraftedEquipment() != null;
+                hasGraftedEquipment |= cardInstance.GetCardStateModifiers().GraftedEquipmentCardState != null;
                 isMatch &= !hasGraftedEquipment;
             }
 
@@ -217,12 +217,12 @@ public sealed class CardUpgradeMaskData : ScriptableObject
                 // The arguments passed here and on the next check are the same, so "any" and "no"
                 // upgrades count the same set of upgrades. If both flags are set, no card can
                 // pass.
-                isMatch &= cardState2.GetVisibleUpgradeCount(true,false) == 0;
+                isMatch &= cardInstance.GetVisibleUpgradeCount(true,false) == 0;
             }
 
             if (excludeIfHasNoUpgrades)
             {
-                isMatch &= cardState2.GetVisibleUpgradeCount(true, false) > 0;
+                isMatch &= cardInstance.GetVisibleUpgradeCount(true, false) > 0;
             }
 
             using (GenericPools.GetList<string>(out List<string> cardUpgradeIds))
@@ -231,11 +231,11 @@ public sealed class CardUpgradeMaskData : ScriptableObject
             {
                 // Permanent and temporary upgrades are both matched by id against the required and
                 // excluded upgrades.
-                foreach (CardUpgradeState cardUpgradeState in cardState2.GetCardStateModifiers().GetCardUpgrades())
+                foreach (CardUpgradeState cardUpgradeState in cardInstance.GetCardStateModifiers().GetCardUpgrades())
                 {
                     cardUpgradeIds.Add(cardUpgradeState.GetCardUpgradeDataId());
                 }
-                foreach (CardUpgradeState cardUpgradeState in cardState2.GetTemporaryCardStateModifiers().GetCardUpgrades())
+                foreach (CardUpgradeState cardUpgradeState in cardInstance.GetTemporaryCardStateModifiers().GetCardUpgrades())
                 {
                     cardUpgradeIds.Add(cardUpgradeState.GetCardUpgradeDataId());
                 }

@@ -93,18 +93,18 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 				}
 			}
 		}
-		foreach (ChallengeNode availableChallenge2 in availableChallenges)
+		foreach (ChallengeNode availableChallenge in availableChallenges)
 		{
-			SpChallengeData challenge2 = availableChallenge2.Challenge;
-			if (challenge2 != null && challenge2 != null)
+			SpChallengeData challenge = availableChallenge.Challenge;
+			if (challenge != null && challenge != null)
 			{
-				if (metagameSave.HasUnlockedSpChallenge(challenge2.GetID()) || availableChallenge2.IsAlwaysUnlocked)
+				if (metagameSave.HasUnlockedSpChallenge(challenge.GetID()) || availableChallenge.IsAlwaysUnlocked)
 				{
-					availableChallenge2.SetIsLocked(isLocked: false);
+					availableChallenge.SetIsLocked(isLocked: false);
 				}
 				else
 				{
-					availableChallenge2.SetIsLocked(isLocked: true);
+					availableChallenge.SetIsLocked(isLocked: true);
 				}
 			}
 		}
@@ -114,15 +114,15 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 		// Each "default", "left" and "right" entry must exist; a missing one makes Find return
 		// null and reading dimensions throws.
 		var storedDimensions = transformResizer.storedDimensions;
-		Rect rect = storedDimensions.Find((TransformResizer.DimensionsItem d) => d.name == "default").dimensions;
-		Rect rect2 = storedDimensions.Find((TransformResizer.DimensionsItem d) => d.name == "left").dimensions;
-		Rect rect3 = storedDimensions.Find((TransformResizer.DimensionsItem d) => d.name == "right").dimensions;
+		Rect defaultRect = storedDimensions.Find((TransformResizer.DimensionsItem d) => d.name == "default").dimensions;
+		Rect leftRect = storedDimensions.Find((TransformResizer.DimensionsItem d) => d.name == "left").dimensions;
+		Rect rightRect = storedDimensions.Find((TransformResizer.DimensionsItem d) => d.name == "right").dimensions;
 		// Leaving fades 1 to 0 and entering fades 0 to 1; the OnComplete handler uses the end
 		// alpha to decide interactability.
-		defaultToRight = CreateSequence(rect.position, rect3.position, 1, 0);
-		defaultToLeft = CreateSequence(rect.position, rect2.position, 1, 0);
-		leftToDefault = CreateSequence(rect2.position, rect.position, 0, 1);
-		rightToDefault = CreateSequence(rect3.position, rect.position, 0, 1);
+		defaultToRight = CreateSequence(defaultRect.position, rightRect.position, 1, 0);
+		defaultToLeft = CreateSequence(defaultRect.position, leftRect.position, 1, 0);
+		leftToDefault = CreateSequence(leftRect.position, defaultRect.position, 0, 1);
+		rightToDefault = CreateSequence(rightRect.position, defaultRect.position, 0, 1);
 	}
 
 	private void ForwardNavInputChallengeSelected(ChallengeNode n)
@@ -132,25 +132,25 @@ public sealed class ChallengeSelectionUI : NavigationGroup
 
 	private void OnDestroy()
 	{
-		Sequence sequence = defaultToRight;
-		if (sequence != null)
+		Sequence toRight = defaultToRight;
+		if (toRight != null)
 		{
-			sequence.Kill();
+			toRight.Kill();
 		}
-		Sequence sequence2 = defaultToLeft;
-		if (sequence2 != null)
+		Sequence toLeft = defaultToLeft;
+		if (toLeft != null)
 		{
-			sequence2.Kill();
+			toLeft.Kill();
 		}
-		Sequence sequence3 = leftToDefault;
-		if (sequence3 != null)
+		Sequence fromLeft = leftToDefault;
+		if (fromLeft != null)
 		{
-			sequence3.Kill();
+			fromLeft.Kill();
 		}
-		Sequence sequence4 = rightToDefault;
-		if (sequence4 != null)
+		Sequence fromRight = rightToDefault;
+		if (fromRight != null)
 		{
-			sequence4.Kill();
+			fromRight.Kill();
 		}
 		defaultToRight = null;
 		defaultToLeft = null;

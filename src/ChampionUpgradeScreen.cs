@@ -407,14 +407,14 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 					Log.Warning(LogGroups.Gameplay, "Could not get upgrade tree when upgrading additional champion " + item.GetCardDataID() + ".");
 					continue;
 				}
-				List<CardUpgradeData> randomChoices2 = upgradeTree.GetRandomChoices(1, item);
-				if (randomChoices2.Count < 1)
+				List<CardUpgradeData> alliedUpgradeChoices = upgradeTree.GetRandomChoices(1, item);
+				if (alliedUpgradeChoices.Count < 1)
 				{
 					Log.Warning(LogGroups.Gameplay, "Could not get random upgrade when upgrading additional champion " + item.GetCardDataID() + ".");
 					continue;
 				}
 				CardUpgradeState cardUpgradeState = new CardUpgradeState();
-				cardUpgradeState.Setup(randomChoices2[0], skipPersistentData: false, setIsFromHiddenTrigger: false);
+				cardUpgradeState.Setup(alliedUpgradeChoices[0], skipPersistentData: false, setIsFromHiddenTrigger: false);
 				additionalChampionUpgrades.Add(new AdditionalChampionUpgradeData
 				{
 					cardToUpgrade = item,
@@ -423,11 +423,11 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 				});
 			}
 		}
-		foreach (CardUpgradeData item2 in randomChoices)
+		foreach (CardUpgradeData upgradeChoice in randomChoices)
 		{
-			CardUpgradeState cardUpgradeState2 = new CardUpgradeState();
-			cardUpgradeState2.Setup(item2, skipPersistentData: false, setIsFromHiddenTrigger: false);
-			CardState upgradedCardState = CardManager.GetUpgradedCardState(cardData, cardState, cardUpgradeState2, saveManager, saveManager.GetAllGameData());
+			CardUpgradeState cardUpgradeState = new CardUpgradeState();
+			cardUpgradeState.Setup(upgradeChoice, skipPersistentData: false, setIsFromHiddenTrigger: false);
+			CardState upgradedCardState = CardManager.GetUpgradedCardState(cardData, cardState, cardUpgradeState, saveManager, saveManager.GetAllGameData());
 			CardUpgradeState mostRecentUpgrade = upgradedCardState.GetTemporaryCardStateModifiers().GetMostRecentUpgrade();
 			// The preview state merges earlier tree upgrades into the newest one so that the shown
 			// card matches the state left by the apply-then-prune step in DoUpgrade.
@@ -436,11 +436,11 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 			{
 				preCardState = cardState,
 				postCardState = upgradedCardState,
-				upgradeState = cardUpgradeState2,
+				upgradeState = cardUpgradeState,
 				saveManager = saveManager
 			});
 			// Every option shown is marked discovered, picked or not.
-			saveManager.MarkChampionUpgradeDiscovered(item2);
+			saveManager.MarkChampionUpgradeDiscovered(upgradeChoice);
 		}
 		optionsLayoutGroup.EnableLayoutGroup();
 		upgradeChoiceItems = GameObjectUtil.PopulateViewList<UpgradeData, UpgradeCardChoiceItem>(optionsLayoutGroup, possibleUpgrades);
@@ -547,11 +547,11 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		}
 		if (InputHelper.IsClickInput(triggeredMappingID, mapping))
 		{
-			foreach (UpgradeCardChoiceItem upgradeChoiceItem2 in upgradeChoiceItems)
+			foreach (UpgradeCardChoiceItem upgradeChoiceItem in upgradeChoiceItems)
 			{
-				if (upgradeChoiceItem2.WasCardTriggered(triggeredUI))
+				if (upgradeChoiceItem.WasCardTriggered(triggeredUI))
 				{
-					DoUpgrade(upgradeChoiceItem2.upgradeData, additionalChampionUpgrades);
+					DoUpgrade(upgradeChoiceItem.upgradeData, additionalChampionUpgrades);
 					RelicPersistentState relicPersistentState = saveManager.GetRelicPersistentState();
 					int countRandomAlliedChampionUpgradesApplied = relicPersistentState.GetCountRandomAlliedChampionUpgradesApplied();
 					if (additionalChampionUpgrades != null && additionalChampionUpgrades.Count > 0)

@@ -267,14 +267,14 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
                         {
                             if (characterTriggerUpgrade.GetTrigger() == CharacterTriggerData.Trigger.OnKill)
                             {
-                                foreach (CardEffectData item in characterTriggerUpgrade.GetEffects())
+                                foreach (CardEffectData triggerEffect in characterTriggerUpgrade.GetEffects())
                                 {
-                                    CardUpgradeData paramCardUpgradeData2 = item.GetParamCardUpgradeData();
-                                    if (paramCardUpgradeData2 == null)
+                                    CardUpgradeData triggerUpgradeData = triggerEffect.GetParamCardUpgradeData();
+                                    if (triggerUpgradeData == null)
                                     {
                                         continue;
                                     }
-                                    saveManager.IncrementRunStat(RunStat.StatType.BloodthirstyBladeAttackGain, paramCardUpgradeData2.GetBonusDamage());
+                                    saveManager.IncrementRunStat(RunStat.StatType.BloodthirstyBladeAttackGain, triggerUpgradeData.GetBonusDamage());
                                 }
                             }
                         }

@@ -36,12 +36,12 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
             {
                 while (enumerator.MoveNext())
                 {
-                    CardUpgradeState cardUpgradeState2 = enumerator.Current;
-                    CardData unitAbilityUpgrade2 = cardUpgradeState2.GetUnitAbilityUpgrade();
-                    if (unitAbilityUpgrade2 != null && (res == null || !cardUpgradeState2.GetDoNotReplaceExistingUnitAbility()))
+                    CardUpgradeState cardUpgradeState = enumerator.Current;
+                    CardData unitAbilityUpgrade = cardUpgradeState.GetUnitAbilityUpgrade();
+                    if (unitAbilityUpgrade != null && (res == null || !cardUpgradeState.GetDoNotReplaceExistingUnitAbility()))
                     {
                         isTemporaryUpgrade = true;
-                        res = cardUpgradeState2.GetUnitAbilityUpgrade();
+                        res = cardUpgradeState.GetUnitAbilityUpgrade();
                     }
                 }
             }
@@ -296,12 +296,12 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
                     worldMovementData.animationTime = this.ActiveTiming.MovementTime;
                     this.SetWorldPosition(worldMovementData, delegate()
                     {
-                        Action onCharacterReachedPoint2 = onCharacterReachedPoint;
-                        if (onCharacterReachedPoint2 == null)
+                        Action reachedPointCallback = onCharacterReachedPoint;
+                        if (reachedPointCallback == null)
                         {
                             return;
                         }
-                        onCharacterReachedPoint2();
+                        reachedPointCallback();
                     }, true);
                 }
             }
@@ -313,10 +313,10 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
                     worldMovementData.animate = false;
                     this.SetWorldPosition(worldMovementData, null, true);
                 }
-                Action onCharacterReachedPoint3 = onCharacterReachedPoint;
-                if (onCharacterReachedPoint3 != null)
+                Action reachedPointCallback = onCharacterReachedPoint;
+                if (reachedPointCallback != null)
                 {
-                    onCharacterReachedPoint3();
+                    reachedPointCallback();
                 }
             }
             this.UpdateCharacterStateUI();
@@ -1130,9 +1130,9 @@ public sealed partial class CharacterState : global::UnityEngine.MonoBehaviour, 
                     tempUpgradeState = null;
                 }
             }
-            foreach (CardUpgradeState tempUpgradeState2 in equipmentCard.GetCardStateModifiers().GetCardUpgrades())
+            foreach (CardUpgradeState equipmentUpgradeState in equipmentCard.GetCardStateModifiers().GetCardUpgrades())
             {
-                yield return this.RemoveCardUpgrade(tempUpgradeState2, equipmentCard.GetID(), true, null);
+                yield return this.RemoveCardUpgrade(equipmentUpgradeState, equipmentCard.GetID(), true, null);
             }
             yield return this.RemoveCardUpgrade(this.GetUpgradeStateFromTemporaryModifiers(equipmentCard), equipmentCard.GetID(), true, null);
             this.PrimaryStateInformation.equipment.Remove(equipmentCard);

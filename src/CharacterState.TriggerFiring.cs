@@ -237,10 +237,10 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
                                                             // effects have fired.
                                                             if (!string.IsNullOrEmpty(bonusTriggerNotificationKey) && !triggerState.GetTriggerData().GetShowAdditionalTriggerTextOnSuccessOnly())
                                                             {
-                                                                string notifyString2 = bonusTriggerNotificationKey.Localize(null);
-                                                                if (!string.IsNullOrEmpty(notifyString2))
+                                                                string bonusNotifyString = bonusTriggerNotificationKey.Localize(null);
+                                                                if (!string.IsNullOrEmpty(bonusNotifyString))
                                                                 {
-                                                                    this.ShowNotification(notifyString2, PopupNotificationUI.Source.General, null);
+                                                                    this.ShowNotification(bonusNotifyString, PopupNotificationUI.Source.General, null);
                                                                     showedNotification = true;
                                                                 }
                                                             }

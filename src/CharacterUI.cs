@@ -2150,17 +2150,17 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
         else
         {
             Vector3 startPos = transform.localPosition;
-            float time1 = beforeStrikeTime;
+            float windUpTime = beforeStrikeTime;
             // The return leg is 0.05s shorter than afterStrikeTime to leave room for the 0.05s
             // lunge forward.
-            float time2 = afterStrikeTime - 0.05f;
-            if (time1 > 0)
+            float returnTime = afterStrikeTime - 0.05f;
+            if (windUpTime > 0)
             {
                 _attackSequence?.Kill();
                 _attackSequence = DOTween.Sequence();
-                _attackSequence.Append(transform.DOLocalMove(startPos - direction * new Vector3(0.2f, 0f, 0), time1 / 2).SetEase(Ease.OutCubic));
-                _attackSequence.Append(transform.DOLocalMove(startPos + direction * new Vector3(0.3f, 0f, 0), 0.05f).SetEase(Ease.OutCubic).SetDelay(time1 / 2));
-                _attackSequence.Append(transform.DOLocalMove(startPos, time2).SetEase(Ease.InSine));
+                _attackSequence.Append(transform.DOLocalMove(startPos - direction * new Vector3(0.2f, 0f, 0), windUpTime / 2).SetEase(Ease.OutCubic));
+                _attackSequence.Append(transform.DOLocalMove(startPos + direction * new Vector3(0.3f, 0f, 0), 0.05f).SetEase(Ease.OutCubic).SetDelay(windUpTime / 2));
+                _attackSequence.Append(transform.DOLocalMove(startPos, returnTime).SetEase(Ease.InSine));
                 // In DOTween, OnKill also fires when a finished sequence auto-kills, so
                 // completedCallback runs on both normal end and early kill.
                 _attackSequence.OnKill(() => { completedCallback?.Invoke(); });
@@ -2176,7 +2176,7 @@ public sealed class CharacterUI : MonoBehaviour, IPopupNotificationSource
                 _attackSequence?.Kill();
                 _attackSequence = DOTween.Sequence();
                 _attackSequence.Append(transform.DOLocalMove(startPos + direction * new Vector3(0.3f, 0f, 0), 0.05f).SetEase(Ease.OutCubic));
-                _attackSequence.Append(transform.DOLocalMove(startPos, time2).SetEase(Ease.InSine));
+                _attackSequence.Append(transform.DOLocalMove(startPos, returnTime).SetEase(Ease.InSine));
                 _attackSequence.OnKill(() => { completedCallback?.Invoke(); });
             }
         }

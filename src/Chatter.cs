@@ -296,38 +296,38 @@ public class Chatter : MonoBehaviour, ICharacterNotifications
     /// </summary>
     private ChatterQueueData GetTopPriorityChatterFromQueue()
     {
-        ChatterQueueData chatterQueueData = null;
-        ChatterQueueData chatterQueueData2 = null;
-        ChatterQueueData chatterQueueData3 = null;
+        ChatterQueueData championChatter = null;
+        ChatterQueueData relentlessChatter = null;
+        ChatterQueueData firstChatter = null;
         for (int i = 0; i < chatterQueue.Count; i++)
         {
-            ChatterQueueData chatterQueueData4 = chatterQueue[i];
-            CharacterState character = chatterQueueData4.character;
+            ChatterQueueData queuedChatter = chatterQueue[i];
+            CharacterState character = queuedChatter.character;
             if (!character.IsDestroyed)
             {
-                if (chatterQueueData == null && character.IsChampion())
+                if (championChatter == null && character.IsChampion())
                 {
-                    chatterQueueData = chatterQueueData4;
+                    championChatter = queuedChatter;
                 }
-                if (chatterQueueData2 == null && chatterQueueData4.type == ChatterExpressionType.CharacterAdded && character.HasStatusEffect("relentless"))
+                if (relentlessChatter == null && queuedChatter.type == ChatterExpressionType.CharacterAdded && character.HasStatusEffect("relentless"))
                 {
-                    chatterQueueData2 = chatterQueueData4;
+                    relentlessChatter = queuedChatter;
                 }
-                if (chatterQueueData3 == null)
+                if (firstChatter == null)
                 {
-                    chatterQueueData3 = chatterQueueData4;
+                    firstChatter = queuedChatter;
                 }
             }
         }
-        ChatterQueueData obj = chatterQueueData;
+        ChatterQueueData obj = championChatter;
         if (obj == null)
         {
-            obj = chatterQueueData2;
+            obj = relentlessChatter;
         }
         ChatterQueueData result = obj;
         if (result == null)
         {
-            result = chatterQueueData3;
+            result = firstChatter;
         }
         return result;
     }

@@ -34,15 +34,15 @@ public static partial class CheatManager {
 		// The Deck and Game sections print whatever matches without counting. The "None found"
 		// line above reflects only the card manager's cards.
 		Log.Info(LogGroups.Engine, "Deck:", LogOptions.None);
-		foreach (CardState current2 in saveManager.GetDeckState() ?? new List<CardState>(0)) {
-			if (ReplayManager.HashString(current2.GetCardDataID()) == hash) {
-				Log.Info(LogGroups.Engine, "    " + current2.GetAssetName() + " (" + current2.GetTitleKey().LocalizeEnglish() + ")", LogOptions.None);
+		foreach (CardState deckCard in saveManager.GetDeckState() ?? new List<CardState>(0)) {
+			if (ReplayManager.HashString(deckCard.GetCardDataID()) == hash) {
+				Log.Info(LogGroups.Engine, "    " + deckCard.GetAssetName() + " (" + deckCard.GetTitleKey().LocalizeEnglish() + ")", LogOptions.None);
 			}
 		}
 		Log.Info(LogGroups.Engine, "Game:", LogOptions.None);
-		foreach (CardData current3 in allGameData.GetAllCardData()) {
-			if (ReplayManager.HashString(current3.GetID()) == hash) {
-				Log.Info(LogGroups.Engine, "    " + current3.GetAssetKey() + " (" + current3.Cheat_GetNameEnglish() + ")", LogOptions.None);
+		foreach (CardData cardData in allGameData.GetAllCardData()) {
+			if (ReplayManager.HashString(cardData.GetID()) == hash) {
+				Log.Info(LogGroups.Engine, "    " + cardData.GetAssetKey() + " (" + cardData.Cheat_GetNameEnglish() + ")", LogOptions.None);
 			}
 		}
 	}
@@ -274,11 +274,11 @@ public static partial class CheatManager {
 		startingConditionsDebugFile = null;
 		SaveData saveData = null;
 		try {
-			SaveData saveData2 = new SaveData();
+			SaveData parsedSaveData = new SaveData();
 			// FromJsonOverwrite fills an existing instance, so any field missing from the JSON
 			// keeps its constructor default.
-			JsonUtility.FromJsonOverwrite(json, saveData2);
-			saveData = saveData2;
+			JsonUtility.FromJsonOverwrite(json, parsedSaveData);
+			saveData = parsedSaveData;
 		} catch {
 		}
 		if (saveData == null || string.IsNullOrEmpty(saveData.GetStartingConditions().ClassId)) {
@@ -301,9 +301,9 @@ public static partial class CheatManager {
 		verificationScore = 0;
 		RunAggregateData runAggregateData = null;
 		try {
-			RunAggregateData runAggregateData2 = new RunAggregateData();
-			JsonUtility.FromJsonOverwrite(json, runAggregateData2);
-			runAggregateData = runAggregateData2;
+			RunAggregateData parsedRunAggregateData = new RunAggregateData();
+			JsonUtility.FromJsonOverwrite(json, parsedRunAggregateData);
+			runAggregateData = parsedRunAggregateData;
 		} catch {
 		}
 		if (runAggregateData == null || string.IsNullOrEmpty(runAggregateData.GetStartingConditions().ClassId)) {
@@ -378,9 +378,9 @@ public static partial class CheatManager {
 		Log.Info(LogGroups.Engine, $"ContinueStartingConditionsSave: save is from build: {startingConditionsDebugFile.buildVersion}", LogOptions.None);
 		StartingConditionsDebugFile replayFile = null;
 		if (!string.IsNullOrEmpty(replayFileName)) {
-			string path2 = Path.Combine(text, replayFileName + ".json");
-			if (!TryLoadStartingConditionsDebugFile(path2, out replayFile, out verificationScore)) {
-				LogError("Failed to load file: " + path2);
+			string replayPath = Path.Combine(text, replayFileName + ".json");
+			if (!TryLoadStartingConditionsDebugFile(replayPath, out replayFile, out verificationScore)) {
+				LogError("Failed to load file: " + replayPath);
 				return;
 			}
 			// A replay from a later save must extend the replay stored in the initial save. Its

@@ -318,8 +318,8 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
             if (sweep && !target.IsPyreHeart()) // Do an additional end point.
             {
                 float projectileEndPtX = GetBalanceData().GetSweepProjectileEndWorldX(attacker.GetTeamType());
-                Vector3 endPt2 = new(projectileEndPtX, endPt.y, endPt.z);
-                float endPt2Seconds = (projectile.transform.position - endPt2).magnitude / projectileSpeed;
+                Vector3 sweepEndPt = new(projectileEndPtX, endPt.y, endPt.z);
+                float sweepEndPtSeconds = (projectile.transform.position - sweepEndPt).magnitude / projectileSpeed;
 
                 // Tracked again for the extra leg and removed when the sequence completes.
                 projectileTweenGameObjects.Add(projectile);
@@ -327,7 +327,7 @@ public sealed partial class CombatManager : MonoBehaviour, IProvider, IClient, I
                 // Finished tweens are pruned before a new sequence is created.
                 tweenList.Prune();
                 Sequence sequence = tweenList.CreateSequence("");
-                sequence.Append(projectile.transform.DOMove(endPt2, endPt2Seconds).SetEase(Ease.Linear));
+                sequence.Append(projectile.transform.DOMove(sweepEndPt, sweepEndPtSeconds).SetEase(Ease.Linear));
                 sequence.AppendInterval(projectileDespawnDelay);
                 sequence.OnComplete(() =>
                 {

@@ -69,13 +69,13 @@ public sealed class CompendiumScreen : UIScreen
 	/// </summary>
 	private void Awake()
 	{
-		CompendiumTab[] componentsInChildren = GetComponentsInChildren<CompendiumTab>(includeInactive: true);
-		foreach (CompendiumTab compendiumTab in componentsInChildren)
+		CompendiumTab[] tabs = GetComponentsInChildren<CompendiumTab>(includeInactive: true);
+		foreach (CompendiumTab compendiumTab in tabs)
 		{
 			tabsBySection[compendiumTab.Section] = compendiumTab;
 		}
-		CompendiumSection[] componentsInChildren2 = GetComponentsInChildren<CompendiumSection>(includeInactive: true);
-		foreach (CompendiumSection compendiumSection in componentsInChildren2)
+		CompendiumSection[] sections = GetComponentsInChildren<CompendiumSection>(includeInactive: true);
+		foreach (CompendiumSection compendiumSection in sections)
 		{
 			pagesBySection[compendiumSection.Section] = compendiumSection;
 			compendiumSection.gameObject.SetActive(value: false);
@@ -204,13 +204,13 @@ public sealed class CompendiumScreen : UIScreen
 		if (currentSection != section || forceOpen)
 		{
 			Log.Info(LogGroups.Compendium, $"Opening compendium section {section}");
-			if (TryGetCurrentSectionUI(out var section2))
+			if (TryGetCurrentSectionUI(out var oldSectionUI))
 			{
-				section2.Close();
+				oldSectionUI.Close();
 			}
-			if (TryGetCurrentTab(out var tab))
+			if (TryGetCurrentTab(out var oldTab))
 			{
-				tab.SetSelected(selected: false);
+				oldTab.SetSelected(selected: false);
 			}
 			currentSection = section;
 			// The enemies button row shows only on the Enemies section with the Railforged DLC
@@ -223,13 +223,13 @@ public sealed class CompendiumScreen : UIScreen
 			{
 				enemiesButtonRoot.SetActive(value: false);
 			}
-			if (TryGetCurrentSectionUI(out var section3))
+			if (TryGetCurrentSectionUI(out var newSectionUI))
 			{
-				section3.Open(screenManager.IsGameplayScreenActive());
+				newSectionUI.Open(screenManager.IsGameplayScreenActive());
 			}
-			if (TryGetCurrentTab(out var tab2))
+			if (TryGetCurrentTab(out var newTab))
 			{
-				tab2.SetSelected(selected: true);
+				newTab.SetSelected(selected: true);
 			}
 			// Must run after the new section opens, because page-turn zones ask that section
 			// whether it can turn.

@@ -27,20 +27,20 @@ public class ContentTinter : MonoBehaviour
 
     public void Toggle(bool tintOn)
     {
-        foreach (Graphic item in graphicsToTint)
+        foreach (Graphic graphic in graphicsToTint)
         {
             // With dontTintColoredGraphics on, only white or already tinted graphics change, so
             // colours set elsewhere are left alone. Alpha is kept.
-            if (item && (!dontTintColoredGraphics || item.color == Color.white || item.color == tintColor))
+            if (graphic && (!dontTintColoredGraphics || graphic.color == Color.white || graphic.color == tintColor))
             {
-                item.color = (tintOn ? tintColor : Color.white).SetAlpha(item.color.a);
+                graphic.color = (tintOn ? tintColor : Color.white).SetAlpha(graphic.color.a);
             }
         }
-        foreach (Graphic item2 in overlaysToShow)
+        foreach (Graphic overlay in overlaysToShow)
         {
-            if (item2)
+            if (overlay)
             {
-                item2.color = (tintOn ? overlayColor : Color.clear);
+                overlay.color = (tintOn ? overlayColor : Color.clear);
             }
         }
         if (!controlChildContentTinters)

@@ -221,9 +221,9 @@ public static class GameEffectHelper
         if (relicManager != null)
         {
             StatusEffectStackData[] statusEffects = modifiedStatusEffects;
-            foreach (StatusEffectStackData statusEffectStackData2 in statusEffects)
+            foreach (StatusEffectStackData statusEffectStackData in statusEffects)
             {
-                statusEffectStackData2.count = relicManager.GetStatusEffectStacksModifiedByRelics(statusEffectStackData2, onCharacter, null, includeAdders, false);
+                statusEffectStackData.count = relicManager.GetStatusEffectStacksModifiedByRelics(statusEffectStackData, onCharacter, null, includeAdders, false);
             }
         }
         return modifiedStatusEffects;

@@ -127,10 +127,10 @@ public static class LocalizationExtensions
     {
         // With no platform services the suffix is empty, e.g. "logo_", which normally has no
         // translation, so the plain key comes back.
-        string key2 = key + "_" + AppManager.PlatformServices?.GetPlatformName();
-        if (key2.HasTranslation())
+        string platformKey = key + "_" + AppManager.PlatformServices?.GetPlatformName();
+        if (platformKey.HasTranslation())
         {
-            return key2;
+            return platformKey;
         }
 
         return key;

@@ -808,9 +808,9 @@ public sealed class MetagameSaveData
                 break;
 			default:
 				Log.Error(LogGroups.Gameplay, $"Multiple matches ({foundChallengeDatas.Count}) when trying to unlock challenge: {challengeNameToUnlock}");
-				foreach (var challengeData2 in foundChallengeDatas)
+				foreach (var matchingChallenge in foundChallengeDatas)
 				{
-					Log.Info(LogGroups.Gameplay, $"Matching challenge: {challengeData2}");
+					Log.Info(LogGroups.Gameplay, $"Matching challenge: {matchingChallenge}");
 				}
 				break;
 		}
@@ -846,9 +846,9 @@ public sealed class MetagameSaveData
 				break;
 			default:
 				Log.Error(LogGroups.Gameplay, $"Multiple matches ({foundChallengeDatas.Count}) when trying to unlock challenge: {challengeNameToLock}");
-				foreach (var challengeData2 in foundChallengeDatas)
+				foreach (var matchingChallenge in foundChallengeDatas)
 				{
-					Log.Info(LogGroups.Gameplay, $"Matching challenge: {challengeData2}");
+					Log.Info(LogGroups.Gameplay, $"Matching challenge: {matchingChallenge}");
 				}
 				break;
 		}

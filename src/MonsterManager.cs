@@ -660,11 +660,11 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 					lastSpawnedCharacterThisTurn = createCharacter;
 					yield return createCharacter.OnThisCharacterSpawned(allGameManagers.GetCoreManagers());
 					using UsingGenericPoolObject<List<CharacterState>> usingGenericPoolObject = LansaLix.GenericPools.GetList<CharacterState>(out var result, activeMonsters);
-					foreach (CharacterState item2 in result)
+					foreach (CharacterState monster in result)
 					{
-						if (item2 != createCharacter && item2.IsAlive)
+						if (monster != createCharacter && monster.IsAlive)
 						{
-							yield return item2.OnOtherCharacterSpawned(createCharacter, allGameManagers.GetCoreManagers());
+							yield return monster.OnOtherCharacterSpawned(createCharacter, allGameManagers.GetCoreManagers());
 						}
 					}
 				}
@@ -674,32 +674,32 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 				if (creatingMonsterState == 1 && createCharacter.IsAlive && CombatFeederRules.GetIsFoodUnit(createCharacter))
 				{
 					lastSpawnedMorsel = createCharacter;
-					using (LansaLix.GenericPools.GetList<CharacterState>(out var result2))
+					using (LansaLix.GenericPools.GetList<CharacterState>(out var roomCharacters))
 					{
-						AddCharactersInRoomToList(result2, createCharacter.GetCurrentRoomIndex());
-						foreach (CharacterState item3 in result2)
+						AddCharactersInRoomToList(roomCharacters, createCharacter.GetCurrentRoomIndex());
+						foreach (CharacterState characterInRoom in roomCharacters)
 						{
-							yield return combatManager.QueueAndRunTrigger(item3, CharacterTriggerData.Trigger.OnFoodSpawn);
+							yield return combatManager.QueueAndRunTrigger(characterInRoom, CharacterTriggerData.Trigger.OnFoodSpawn);
 						}
 					}
 					lastSpawnedMorsel = null;
 				}
 				toProcessCharactersCMS.Clear();
 				ownerRoom.AddCharactersToList(toProcessCharactersCMS, Team.Type.Monsters);
-				foreach (CharacterState item4 in toProcessCharactersCMS)
+				foreach (CharacterState monster in toProcessCharactersCMS)
 				{
-					combatManager.QueueTrigger(item4, CharacterTriggerData.Trigger.AfterSpawnEnchant, null, canAttackOrHeal: true);
+					combatManager.QueueTrigger(monster, CharacterTriggerData.Trigger.AfterSpawnEnchant, null, canAttackOrHeal: true);
 				}
 				roomManager.UpdateDeathwish();
 				if (isCardless)
 				{
-					using UsingGenericPoolObject<List<CharacterState>> usingGenericPoolObject2 = LansaLix.GenericPools.GetList<CharacterState>(out var result3);
-					AddCharactersInRoomToList(result3, createCharacter.GetCurrentRoomIndex());
-					foreach (CharacterState item5 in result3)
+					using UsingGenericPoolObject<List<CharacterState>> usingGenericPoolObject = LansaLix.GenericPools.GetList<CharacterState>(out var roomCharacters);
+					AddCharactersInRoomToList(roomCharacters, createCharacter.GetCurrentRoomIndex());
+					foreach (CharacterState characterInRoom in roomCharacters)
 					{
-						if (item5 != createCharacter)
+						if (characterInRoom != createCharacter)
 						{
-							combatManager.QueueTrigger(item5, CharacterTriggerData.Trigger.OnExhaustedUnitSpawned, null, canAttackOrHeal: true, canFireTriggers: true, new CharacterState.FireTriggersData
+							combatManager.QueueTrigger(characterInRoom, CharacterTriggerData.Trigger.OnExhaustedUnitSpawned, null, canAttackOrHeal: true, canFireTriggers: true, new CharacterState.FireTriggersData
 							{
 								overrideLastSpawnedCharacter = createCharacter
 							});
@@ -1021,9 +1021,9 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 								{
 									continue;
 								}
-								foreach (CardEffectData effect2 in characterTriggerUpgrade.GetEffects())
+								foreach (CardEffectData triggerEffect in characterTriggerUpgrade.GetEffects())
 								{
-									CardUpgradeData paramCardUpgradeData = effect2.GetParamCardUpgradeData();
+									CardUpgradeData paramCardUpgradeData = triggerEffect.GetParamCardUpgradeData();
 									if (paramCardUpgradeData != null)
 									{
 										saveManager.IncrementRunStat(RunStat.StatType.LunaCyclestaffAttackGain, paramCardUpgradeData.GetBonusDamage());

@@ -175,12 +175,12 @@ public sealed class MutatorData : RelicData, IRewardGiver
                         }
                         // If only the first two mutators exist, this pick comes up empty and the
                         // third state is built from it.
-                        MutatorData mutatorTupleData3 = mutatorsThatHaveValidNeutralSide.RandomElement(RngId.NonDeterministic);
+                        MutatorData neutralMutatorData = mutatorsThatHaveValidNeutralSide.RandomElement(RngId.NonDeterministic);
 
                         // The order is fixed: positive, negative, then the rounding-out pick.
                         randomMutators.Add(new MutatorState(positiveMutatorData, null));
                         randomMutators.Add(new MutatorState(negativeMutatorData, null));
-                        randomMutators.Add(new MutatorState(mutatorTupleData3, null));
+                        randomMutators.Add(new MutatorState(neutralMutatorData, null));
                         break;
                     }
                 }

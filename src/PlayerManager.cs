@@ -555,16 +555,16 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 				hud.ActivateLunaCovenUI();
 			}
 		}
-		if (addedCard.HasDragonsHoardCardEffect() && screenManager != null && screenManager.GetScreen(ScreenName.Hud) is Hud hud2)
+		if (addedCard.HasDragonsHoardCardEffect() && screenManager != null && screenManager.GetScreen(ScreenName.Hud) is Hud dragonsHoardHud)
 		{
-			hud2.ActivateDragonsHoardUI();
+			dragonsHoardHud.ActivateDragonsHoardUI();
 		}
 		if (addedCard.HasForgeCardEffect())
 		{
 			isForgeTrackingActive = true;
-			if (screenManager != null && screenManager.GetScreen(ScreenName.Hud) is Hud hud3)
+			if (screenManager != null && screenManager.GetScreen(ScreenName.Hud) is Hud forgeHud)
 			{
-				hud3.ActivateForgePointsUI();
+				forgeHud.ActivateForgePointsUI();
 			}
 		}
 	}

@@ -210,14 +210,14 @@ public sealed class PrimaryAbilityDisplay : MonoBehaviour
 		}
 		// Both keys are formatted with {0} as damage and {1} as attack count; with 3 damage and 2
 		// attacks the multistrike key gets (3, 2).
-		string arg = (numAttacks > 1) ? this.attackMultistrikeKey : this.attackStandardKey;
-		string text = string.Format(arg.Localize(null), attack, numAttacks);
+		string attackKey = (numAttacks > 1) ? this.attackMultistrikeKey : this.attackStandardKey;
+		string text = string.Format(attackKey.Localize(null), attack, numAttacks);
 		if (this.showMaxAttack)
 		{
-			string arg2 = string.Format(arg.Localize(null), unmodifiedAttack, numAttacks);
+			string unmodifiedText = string.Format(attackKey.Localize(null), unmodifiedAttack, numAttacks);
 			// With max attack shown, the max key wraps the current text and the text built from
 			// the unmodified attack, e.g. the 3x2 and 5x2 strings.
-			text = string.Format(this.attackMaxKey.Localize(null), text, arg2);
+			text = string.Format(this.attackMaxKey.Localize(null), text, unmodifiedText);
 		}
 		// The multistrike children are used only when both are assigned; otherwise multi-hit text
 		// goes on the standard label.

@@ -73,8 +73,8 @@ public class RelicEffectAddPostBattleRewardOnBossDeath : RelicEffectBase
         if (rewardList.Count > 0)
         {
             // Picks exactly one reward with the battle RNG, even when several were gathered.
-            var reward2 = rewardList.RandomElement(RngId.Battle);
-            relicEffectParams.rewards.Add(reward2);
+            var chosenReward = rewardList.RandomElement(RngId.Battle);
+            relicEffectParams.rewards.Add(chosenReward);
 
             //increment the Times this Mutator has given this run
             saveManager.GetRelicPersistentState().SetLimitedPostBattleRewardsGiven(saveManager.GetRelicPersistentState().GetLimitedPostBattleRewardsGiven() + 1);

@@ -25,9 +25,9 @@ public sealed class RelicEffectAdditionalDrawDuringRelentless
     public override PropDescriptions CreateEditorInspectorDescriptions()
     {
         PropDescriptions propDescriptions = new PropDescriptions();
-        string fieldName1 = RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamInt);
+        string fieldName = RelicEffectFieldNamesHelper.GetFieldName(RelicEffectFieldNames.ParamInt);
         PropDescription propDescription = new PropDescription("Cards to Draw");
-        propDescriptions[fieldName1] = propDescription;
+        propDescriptions[fieldName] = propDescription;
 
         return propDescriptions;
     }

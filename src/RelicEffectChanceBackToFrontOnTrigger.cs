@@ -43,22 +43,22 @@ public sealed class RelicEffectChanceBackToFrontOnTrigger : RelicEffectBase, IPo
         room.AddMovableCharactersToList(heroCharacterStates, Team.Type.Heroes);
         // The list is rebuilt here instead of reusing the one from the test. The swap relies on
         // room 0 holding at least two movable heroes, as the test checked.
-        CharacterState characterState1 = heroCharacterStates[0];
-        CharacterState characterState2 = heroCharacterStates[heroCharacterStates.Count - 1];
+        CharacterState firstHero = heroCharacterStates[0];
+        CharacterState lastHero = heroCharacterStates[heroCharacterStates.Count - 1];
         // The first spawn point is saved before it is overwritten, so the second hero can take it.
-        SpawnPoint spawnPoint = characterState1.GetSpawnPoint();
-        characterState1.SetSpawnPoint(characterState2.GetSpawnPoint(), true, true, null);
-        characterState2.SetSpawnPoint(spawnPoint, true, true, null);
+        SpawnPoint spawnPoint = firstHero.GetSpawnPoint();
+        firstHero.SetSpawnPoint(lastHero.GetSpawnPoint(), true, true, null);
+        lastHero.SetSpawnPoint(spawnPoint, true, true, null);
         VfxAtLoc appliedVfx = this._srcRelicEffectData.GetAppliedVfx();
         if (appliedVfx != null)
         {
-            characterState1.GetCharacterUI().ShowEffectVFX(characterState1, appliedVfx, 0);
-            characterState2.GetCharacterUI().ShowEffectVFX(characterState2, appliedVfx, 0);
+            firstHero.GetCharacterUI().ShowEffectVFX(firstHero, appliedVfx, 0);
+            lastHero.GetCharacterUI().ShowEffectVFX(lastHero, appliedVfx, 0);
         }
         // Positions for both teams are refreshed after the swap, so every unit moves to its new
         // slot.
         room.UpdateSpawnPointPositions(Team.Type.Heroes | Team.Type.Monsters, -1, false, true);
-        this.NotifyRelicTriggered(relicEffectParams.relicManager, characterState2);
+        this.NotifyRelicTriggered(relicEffectParams.relicManager, lastHero);
         // Waits for the movement animation so that later effects see the heroes in their final
         // places.
         yield return new UnityEngine.WaitForSeconds(relicEffectParams.saveManager.GetActiveTiming().MovementTime);

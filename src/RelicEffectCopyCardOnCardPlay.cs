@@ -135,11 +135,11 @@ public sealed class RelicEffectCopyCardOnCardPlay : RelicEffectBase, ICardPlayed
             else if (upgradeHasEphemeral)
             {
                 cardManager.ShowCardsDrawnErrorMessage(CommonSelectionBehavior.SelectionError.HandFull);
-                CardState cardState2 = cardManager.AddNewCardCopy(copyCardData, copyCardState, CardPile.DiscardPile,
+                CardState discardPileCopy = cardManager.AddNewCardCopy(copyCardData, copyCardState, CardPile.DiscardPile,
                     false, upgradingInfo, true);
-                if (cardState2 != null)
+                if (discardPileCopy != null)
                 {
-                    yield return cardManager.PurgeCard(cardState2, true);
+                    yield return cardManager.PurgeCard(discardPileCopy, true);
                 }
             }
             else

@@ -54,11 +54,11 @@ public class RelicEffectRemoveTempTraitFromHandAfterPlay : RelicEffectBase, ICar
 			while (enumerator.MoveNext())
 			{
 				CardTraitData traitData = enumerator.Current;
-				using (List<CardState>.Enumerator enumerator2 = coreGameManagers.GetCardManager().GetHand(false).GetEnumerator())
+				using (List<CardState>.Enumerator handEnumerator = coreGameManagers.GetCardManager().GetHand(false).GetEnumerator())
 				{
-					while (enumerator2.MoveNext())
+					while (handEnumerator.MoveNext())
 					{
-						CardState cardState = enumerator2.Current;
+						CardState cardState = handEnumerator.Current;
 						if (this.TraitDataShouldBeRemoved(traitData, cardState))
 						{
 							coreGameManagers.GetCardManager().RemoveTemporaryTraitFromCard(cardState, traitData);
@@ -92,8 +92,8 @@ public class RelicEffectRemoveTempTraitFromHandAfterPlay : RelicEffectBase, ICar
 		{
 			while (enumerator.MoveNext())
 			{
-				CardTraitData traitData2 = enumerator.Current;
-				if (this.TraitDataShouldBeRemoved(traitData2, relicEffectParams.cardState))
+				CardTraitData traitData = enumerator.Current;
+				if (this.TraitDataShouldBeRemoved(traitData, relicEffectParams.cardState))
 				{
 					result = true;
 				}

@@ -55,14 +55,14 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 					yield return processRelicEffect(relicState, cardPlayedRelicEffectParams);
 				}
 			}
-			foreach (RelicState relicState2 in relics)
+			foreach (RelicState relicState in relics)
 			{
 				// This is a linear scan per relic, so the second pass costs held relics times list
 				// length. That is small for typical counts.
 				bool triggeredFirst = false;
 				foreach (CollectableRelicData collectableRelicData in relicsToTriggerFirstOnCardPlay)
 				{
-					if (relicState2.GetRelicDataID() == collectableRelicData.GetID())
+					if (relicState.GetRelicDataID() == collectableRelicData.GetID())
 					{
 						triggeredFirst = true;
 						break;
@@ -70,7 +70,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 				}
 				if (!triggeredFirst)
 				{
-					yield return processRelicEffect(relicState2, cardPlayedRelicEffectParams);
+					yield return processRelicEffect(relicState, cardPlayedRelicEffectParams);
 				}
 			}
 		}

@@ -18,20 +18,20 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 		cachedEndTurnPreHandDiscardRelicEffectParams = new EndTurnPreHandDiscardRelicEffectParams(relicEffectParams);
 		using var _ = GenericPools.GetList<RelicState>(out var result);
 		GetCurrentRelics(result);
-		foreach (var item in result)
+		foreach (var relicState in result)
 		{
-			foreach (IRelicEffect item2 in item.GetEffects())
+			foreach (IRelicEffect effect in relicState.GetEffects())
 			{
 				// The placement-phase check sits inside the effect loop here, so it is
 				// re-evaluated per effect; an effect that changes the phase can stop the relic's
 				// later effects.
-				if (item.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
+				if (relicState.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
 				{
 					continue;
 				}
 				// Preview mode only lets through effects that opt in with CanApplyInPreviewMode.
 				// TestEffect runs last, so it is only reached once the cheaper checks pass.
-				if (item2 is ITurnPhaseEndTurnPreHandDiscardRelicEffect turnPhaseEndTurnPreHandDiscardRelicEffect && (turnPhaseEndTurnPreHandDiscardRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && turnPhaseEndTurnPreHandDiscardRelicEffect.AreConditionsTrue(cardStatistics) && turnPhaseEndTurnPreHandDiscardRelicEffect.TestEffect(cachedEndTurnPreHandDiscardRelicEffectParams, allGameManagers.GetCoreManagers()))
+				if (effect is ITurnPhaseEndTurnPreHandDiscardRelicEffect turnPhaseEndTurnPreHandDiscardRelicEffect && (turnPhaseEndTurnPreHandDiscardRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && turnPhaseEndTurnPreHandDiscardRelicEffect.AreConditionsTrue(cardStatistics) && turnPhaseEndTurnPreHandDiscardRelicEffect.TestEffect(cachedEndTurnPreHandDiscardRelicEffectParams, allGameManagers.GetCoreManagers()))
 				{
 					yield return CoreUtil.WaitForSecondsOrBreak(ActiveTiming.RelicEffectPreFire);
 					yield return turnPhaseEndTurnPreHandDiscardRelicEffect.ApplyEffect(cachedEndTurnPreHandDiscardRelicEffectParams, allGameManagers.GetCoreManagers());
@@ -51,15 +51,15 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 		needsToTriggerRelicParams.roomState = roomState;
 		using var _ = GenericPools.GetList<RelicState>(out var result);
 		GetCurrentRelics(result);
-		foreach (var item in result)
+		foreach (var relicState in result)
 		{
-			foreach (IRelicEffect item2 in item.GetEffects())
+			foreach (IRelicEffect effect in relicState.GetEffects())
 			{
-				if (item.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
+				if (relicState.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
 				{
 					continue;
 				}
-				if (item2 is ITurnPhaseEndOfTurnRelicEffect turnPhaseEndOfTurnRelicEffect && (turnPhaseEndOfTurnRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && turnPhaseEndOfTurnRelicEffect.AreConditionsTrue(cardStatistics) && turnPhaseEndOfTurnRelicEffect.TestEffectEndOfTurn(needsToTriggerRelicParams, allGameManagers.GetCoreManagers()))
+				if (effect is ITurnPhaseEndOfTurnRelicEffect turnPhaseEndOfTurnRelicEffect && (turnPhaseEndOfTurnRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && turnPhaseEndOfTurnRelicEffect.AreConditionsTrue(cardStatistics) && turnPhaseEndOfTurnRelicEffect.TestEffectEndOfTurn(needsToTriggerRelicParams, allGameManagers.GetCoreManagers()))
 				{
 					yield return CoreUtil.WaitForSecondsOrBreak(ActiveTiming.RelicEffectPreFire);
 					yield return turnPhaseEndOfTurnRelicEffect.ApplyEffectEndOfTurn(needsToTriggerRelicParams, allGameManagers.GetCoreManagers());
@@ -108,17 +108,17 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 		relicEffectParams.discardCardParams = discardCardParams;
 		using var _ = GenericPools.GetList<RelicState>(out var result);
 		GetCurrentRelics(result);
-		foreach (var item in result)
+		foreach (var relicState in result)
 		{
-			if (item.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
+			if (relicState.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
 			{
 				continue;
 			}
-			foreach (IRelicEffect item2 in item.GetEffects())
+			foreach (IRelicEffect effect in relicState.GetEffects())
 			{
 				// Effects marked IOnDiscardNoConditionsRelicEffect skip AreConditionsTrue and fire
 				// whenever TestEffectOnCardDiscarded passes.
-				if (item2 is IOnDiscardRelicEffect onDiscardRelicEffect && (onDiscardRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && ((item2 is IOnDiscardNoConditionsRelicEffect) || onDiscardRelicEffect.AreConditionsTrue(cardStatistics)) && onDiscardRelicEffect.TestEffectOnCardDiscarded(relicEffectParams, allGameManagers.GetCoreManagers()))
+				if (effect is IOnDiscardRelicEffect onDiscardRelicEffect && (onDiscardRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && ((effect is IOnDiscardNoConditionsRelicEffect) || onDiscardRelicEffect.AreConditionsTrue(cardStatistics)) && onDiscardRelicEffect.TestEffectOnCardDiscarded(relicEffectParams, allGameManagers.GetCoreManagers()))
 				{
 					yield return onDiscardRelicEffect.ApplyEffectOnCardDiscarded(relicEffectParams, allGameManagers.GetCoreManagers());
 				}
@@ -138,11 +138,11 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 		onMonsterCardReturnedRelicEffectParams.character = characterState;
 		using var _ = GenericPools.GetList<RelicState>(out var result);
 		GetCurrentRelics(result);
-		foreach (var item in result)
+		foreach (var relicState in result)
 		{
-			foreach (IRelicEffect item2 in item.GetEffects())
+			foreach (IRelicEffect effect in relicState.GetEffects())
 			{
-				if (item2 is IOnMonsterCardReturnedRelicEffect onMonsterCardReturnedRelicEffect && (onMonsterCardReturnedRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && onMonsterCardReturnedRelicEffect.AreConditionsTrue(cardStatistics))
+				if (effect is IOnMonsterCardReturnedRelicEffect onMonsterCardReturnedRelicEffect && (onMonsterCardReturnedRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && onMonsterCardReturnedRelicEffect.AreConditionsTrue(cardStatistics))
 				{
 					yield return onMonsterCardReturnedRelicEffect.OnMonsterCardReturned(onMonsterCardReturnedRelicEffectParams, allGameManagers.GetCoreManagers());
 				}
@@ -160,15 +160,15 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 		relicEffectParams.purgedCardState = purgedCardState;
 		using var _ = GenericPools.GetList<RelicState>(out var result);
 		GetCurrentRelics(result);
-		foreach (var item in result)
+		foreach (var relicState in result)
 		{
-			if (item.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
+			if (relicState.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
 			{
 				continue;
 			}
-			foreach (IRelicEffect item2 in item.GetEffects())
+			foreach (IRelicEffect effect in relicState.GetEffects())
 			{
-				if (item2 is IOnPurgeRelicEffect onPurgeRelicEffect && (onPurgeRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && onPurgeRelicEffect.AreConditionsTrue(cardStatistics))
+				if (effect is IOnPurgeRelicEffect onPurgeRelicEffect && (onPurgeRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && onPurgeRelicEffect.AreConditionsTrue(cardStatistics))
 				{
 					// Reset before each effect so a true left over from an earlier effect does not
 					// trigger a notification for this relic.
@@ -176,7 +176,7 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 					yield return onPurgeRelicEffect.OnCardPurgedInCombat(relicEffectParams, coreGameManagers);
 					if (relicEffectParams.outRelicTriggered)
 					{
-						NotifyRelicTriggered(item, onPurgeRelicEffect);
+						NotifyRelicTriggered(relicState, onPurgeRelicEffect);
 					}
 				}
 			}
@@ -196,21 +196,21 @@ public sealed partial class RelicManager : MonoBehaviour, ICharacterNotification
 		relicEffectParams.purgedCardState = purgedCardState;
 		using var _ = GenericPools.GetList<RelicState>(out var result);
 		GetCurrentRelics(result);
-		foreach (var item in result)
+		foreach (var relicState in result)
 		{
-			if (item.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
+			if (relicState.DisallowedInPlacementPhase && combatManager != null && combatManager.IsPlacementPhase)
 			{
 				continue;
 			}
-			foreach (IRelicEffect item2 in item.GetEffects())
+			foreach (IRelicEffect effect in relicState.GetEffects())
 			{
-				if (item2 is IOnPurgeRelicEffect onPurgeRelicEffect && (onPurgeRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && onPurgeRelicEffect.AreConditionsTrue(cardStatistics))
+				if (effect is IOnPurgeRelicEffect onPurgeRelicEffect && (onPurgeRelicEffect.CanApplyInPreviewMode || !saveManager.PreviewMode) && onPurgeRelicEffect.AreConditionsTrue(cardStatistics))
 				{
 					relicEffectParams.outRelicTriggered = false;
 					yield return onPurgeRelicEffect.OnCardPurgedNotInCombat(relicEffectParams, relicManager);
 					if (relicEffectParams.outRelicTriggered)
 					{
-						NotifyRelicTriggered(item, onPurgeRelicEffect);
+						NotifyRelicTriggered(relicState, onPurgeRelicEffect);
 					}
 				}
 			}

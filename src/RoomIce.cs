@@ -90,11 +90,11 @@ public sealed class RoomIce : MonoBehaviour
 
         if (set)
         {
-            var arr2 = new Material[arr.Length + 1];
+            var newMaterials = new Material[arr.Length + 1];
             // The refraction material goes first in the array; the others shift up one slot.
-            arr2[0] = iceRefractionMaterial;
-            System.Array.ConstrainedCopy(arr, 0, arr2, 1, arr.Length);
-            meshRenderer.sharedMaterials = arr2;
+            newMaterials[0] = iceRefractionMaterial;
+            System.Array.ConstrainedCopy(arr, 0, newMaterials, 1, arr.Length);
+            meshRenderer.sharedMaterials = newMaterials;
         }
         else
         {

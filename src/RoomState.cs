@@ -837,14 +837,14 @@ public class RoomState : MonoBehaviour, IGameUISubComponent, IPopupNotificationS
     {
         if (character != null)
         {
-            if (character.GetTeamType() == Team.Type.Heroes && heroSpawnPointGroup.TryGetPointWithCharacter(character, out var spawnPoint, out var _))
+            if (character.GetTeamType() == Team.Type.Heroes && heroSpawnPointGroup.TryGetPointWithCharacter(character, out var heroSpawnPoint, out var _))
             {
-                return spawnPoint;
+                return heroSpawnPoint;
             }
 
-            if (character.GetTeamType() == Team.Type.Monsters && monsterSpawnPointGroup.TryGetPointWithCharacter(character, out var spawnPoint2, out var _))
+            if (character.GetTeamType() == Team.Type.Monsters && monsterSpawnPointGroup.TryGetPointWithCharacter(character, out var monsterSpawnPoint, out var _))
             {
-                return spawnPoint2;
+                return monsterSpawnPoint;
             }
         }
 

@@ -46,10 +46,10 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 		{
 			// Copies the stacks so later edits to these counts leave the shared room data
 			// untouched.
-			StatusEffectStackData statusEffectStackData2 = new StatusEffectStackData();
-			statusEffectStackData2.statusId = statusEffectStackData.statusId;
-			statusEffectStackData2.count = statusEffectStackData.count;
-			roomModStatusEffects.Add(statusEffectStackData2);
+			StatusEffectStackData copiedStack = new StatusEffectStackData();
+			copiedStack.statusId = statusEffectStackData.statusId;
+			copiedStack.count = statusEffectStackData.count;
+			roomModStatusEffects.Add(copiedStack);
 		}
 	}
 
@@ -141,16 +141,16 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 			{
 				continue;
 			}
-			int appliedUpgradeCount2 = cachedAffectedTarget.GetAppliedUpgradeCount(cardUpgradeState);
-			if (appliedUpgradeCount2 < modifiersPerTarget)
+			int appliedUpgradeCount = cachedAffectedTarget.GetAppliedUpgradeCount(cardUpgradeState);
+			if (appliedUpgradeCount < modifiersPerTarget)
 			{
-				int count = modifiersPerTarget - appliedUpgradeCount2;
-				yield return AddAllModifiersToTarget(cachedAffectedTarget, count, coreGameManagers);
+				int countToAdd = modifiersPerTarget - appliedUpgradeCount;
+				yield return AddAllModifiersToTarget(cachedAffectedTarget, countToAdd, coreGameManagers);
 			}
-			else if (appliedUpgradeCount2 > modifiersPerTarget)
+			else if (appliedUpgradeCount > modifiersPerTarget)
 			{
-				int count2 = appliedUpgradeCount2 - modifiersPerTarget;
-				yield return RemoveAllModifiersFromTarget(cachedAffectedTarget, count2, coreGameManagers);
+				int countToRemove = appliedUpgradeCount - modifiersPerTarget;
+				yield return RemoveAllModifiersFromTarget(cachedAffectedTarget, countToRemove, coreGameManagers);
 			}
 		}
 	}
@@ -175,18 +175,18 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 			// Only slot index +1 and -1 on the owner's own team are checked, so at most two
 			// targets are found.
 			int indexInRoom = spawnPoint.GetIndexInRoom() + 1;
-			SpawnPoint spawnPoint2 = ((teamType == Team.Type.Monsters) ? currentRoom.GetMonsterPoint(indexInRoom) : currentRoom.GetHeroPoint(indexInRoom));
-			CharacterState characterState2 = ((spawnPoint2 != null) ? spawnPoint2.GetCharacterState() : null);
-			if (characterState2 && IsPowerupValidForTarget(characterState2))
+			SpawnPoint neighbourSpawnPoint = ((teamType == Team.Type.Monsters) ? currentRoom.GetMonsterPoint(indexInRoom) : currentRoom.GetHeroPoint(indexInRoom));
+			CharacterState nextNeighbour = ((neighbourSpawnPoint != null) ? neighbourSpawnPoint.GetCharacterState() : null);
+			if (nextNeighbour && IsPowerupValidForTarget(nextNeighbour))
 			{
-				targets.Add(characterState2);
+				targets.Add(nextNeighbour);
 			}
 			indexInRoom = spawnPoint.GetIndexInRoom() - 1;
-			spawnPoint2 = ((teamType == Team.Type.Monsters) ? currentRoom.GetMonsterPoint(indexInRoom) : currentRoom.GetHeroPoint(indexInRoom));
-			CharacterState characterState3 = ((spawnPoint2 != null) ? spawnPoint2.GetCharacterState() : null);
-			if (characterState3 && IsPowerupValidForTarget(characterState3))
+			neighbourSpawnPoint = ((teamType == Team.Type.Monsters) ? currentRoom.GetMonsterPoint(indexInRoom) : currentRoom.GetHeroPoint(indexInRoom));
+			CharacterState previousNeighbour = ((neighbourSpawnPoint != null) ? neighbourSpawnPoint.GetCharacterState() : null);
+			if (previousNeighbour && IsPowerupValidForTarget(previousNeighbour))
 			{
-				targets.Add(characterState3);
+				targets.Add(previousNeighbour);
 			}
 			if (targets.Count > 0)
 			{

@@ -119,15 +119,15 @@ public class RunOpeningScreen : UIScreen
 				dictionary[item] = dictionary.GetValueOrDefault(item) + 1;
 			}
 			List<CardUI.StateParams> list = new List<CardUI.StateParams>();
-			foreach (KeyValuePair<CardData, int> item2 in dictionary)
+			foreach (KeyValuePair<CardData, int> entry in dictionary)
 			{
-				CardState cardState = new CardState(item2.Key, saveManager);
+				CardState cardState = new CardState(entry.Key, saveManager);
 				list.Add(new CardUI.StateParams
 				{
 					uiState = CardUI.CardUIState.Screen,
 					cardState = cardState,
 					masteryType = saveManager.GetMastery(cardState),
-					displayCount = item2.Value,
+					displayCount = entry.Value,
 					saveManager = saveManager
 				});
 			}

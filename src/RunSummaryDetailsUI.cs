@@ -688,9 +688,9 @@ public sealed class RunSummaryDetailsUI : MonoBehaviour
 
             // Starting from a base of 0 isolates the damage added by modifiers, so two copies with
             // equal upgrade sets but different damage bonuses stay separate.
-            int damage = CardStateModifiers.GetUpgradedStatValue(0, CardStateModifiers.StatType.Damage, modifiers1);
-            int damage2 = CardStateModifiers.GetUpgradedStatValue(0, CardStateModifiers.StatType.Damage, modifiers2);
-            if (damage != damage2)
+            int card1Damage = CardStateModifiers.GetUpgradedStatValue(0, CardStateModifiers.StatType.Damage, modifiers1);
+            int card2Damage = CardStateModifiers.GetUpgradedStatValue(0, CardStateModifiers.StatType.Damage, modifiers2);
+            if (card1Damage != card2Damage)
             {
                 return false;
             }

@@ -282,9 +282,9 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception copyException)
             {
-                LogFileIOError(ex2, saveErrorTextKey, "", allowErrors);
+                LogFileIOError(copyException, saveErrorTextKey, "", allowErrors);
             }
 
             LogFileIOError(ex, saveErrorTextKey, "", allowErrors);

@@ -318,7 +318,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 GetAscensionLevel());
             int trackedValue = metagameSaveData.GetTrackedValue(MetagameSaveData.TrackedValue
                 .DefeatedAllSeraphVariants);
-            int trackedValue2 =
+            int defeatedSeraphCount =
                 metagameSaveData.GetNumTrackedWonWith(
                     MetagameSaveData.TrackedWonWithType.WhichSeraphsDefeated,
                     mustHaveWonAtMaxCovenant: false);
@@ -326,24 +326,24 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             // by adding the difference. For example, a stored 2 and a count of 3 adds 1. Adding
             // the difference instead of setting the value keeps unlock checks inside
             // IncrementTrackedValueForUnlocks in the loop.
-            if (trackedValue2 != trackedValue)
+            if (defeatedSeraphCount != trackedValue)
             {
                 IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue
-                    .DefeatedAllSeraphVariants, trackedValue2 - trackedValue);
+                    .DefeatedAllSeraphVariants, defeatedSeraphCount - trackedValue);
             }
 
             trackedValue = metagameSaveData.GetTrackedValue(MetagameSaveData.TrackedValue
                 .DefeatedAllSeraphVariantsAtMaxCovenant);
-            trackedValue2 =
+            defeatedSeraphCount =
                 metagameSaveData.GetNumTrackedWonWith(
                     MetagameSaveData.TrackedWonWithType.WhichSeraphsDefeated,
                     mustHaveWonAtMaxCovenant: true);
             // This works the same way as the check above, but counts only wins recorded at max
             // ascension.
-            if (trackedValue2 != trackedValue)
+            if (defeatedSeraphCount != trackedValue)
             {
                 IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue
-                    .DefeatedAllSeraphVariantsAtMaxCovenant, trackedValue2 - trackedValue);
+                    .DefeatedAllSeraphVariantsAtMaxCovenant, defeatedSeraphCount - trackedValue);
             }
         }
     }
@@ -388,12 +388,12 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
         // A target stored in trackedValueTargets overrides the criteria's own parameter. This lets
         // goals such as "all classes" scale with the content available.
-        int value2 = (trackedValueTargets.ContainsKey(unlockCondition)
+        int targetValue = (trackedValueTargets.ContainsKey(unlockCondition)
             ? trackedValueTargets[unlockCondition]
             : unlockCriteria.GetParamInt());
         // The goal is met when the tracked value for the criteria's tier reaches or passes the
         // target.
-        return metagameSaveData.GetTrackedValue(unlockCondition, unlockCriteria.TierLevel) >= value2;
+        return metagameSaveData.GetTrackedValue(unlockCondition, unlockCriteria.TierLevel) >= targetValue;
     }
 
     public bool TryGetUnlockCriteriaProgress(UnlockCriteria unlockCriteria, out int currentValue,

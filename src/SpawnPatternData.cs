@@ -256,9 +256,9 @@ public sealed class SpawnPatternData
         // while enumerating it would invalidate the enumerator. Only one level of spawned
         // characters is followed.
         List<CharacterData> list = new List<CharacterData>();
-        foreach (CharacterData item2 in collected)
+        foreach (CharacterData characterData in collected)
         {
-            item2.AddSpawnedCharacterData(list);
+            characterData.AddSpawnedCharacterData(list);
         }
         for (int j = 0; j < list.Count; j++)
         {

@@ -518,17 +518,17 @@ public sealed class SpawnPointGroup
             bool goalIsRight = charToMoveIndex < goalIndex;
             int nextIndex = charToMoveIndex + (goalIsRight ? 1 : -1);
 
-            SpawnPoint spawnPoint1 = this.SpawnPoints[charToMoveIndex];
-            SpawnPoint spawnPoint2 = this.SpawnPoints[nextIndex];
-            CharacterState char1 = spawnPoint1.GetCharacterState();
-            CharacterState char2 = spawnPoint2.GetCharacterState();
-            if (char1 != null)
+            SpawnPoint currentPoint = this.SpawnPoints[charToMoveIndex];
+            SpawnPoint nextPoint = this.SpawnPoints[nextIndex];
+            CharacterState movingCharacter = currentPoint.GetCharacterState();
+            CharacterState displacedCharacter = nextPoint.GetCharacterState();
+            if (movingCharacter != null)
             {
-                char1.SetSpawnPoint(spawnPoint2, true);
+                movingCharacter.SetSpawnPoint(nextPoint, true);
             }
-            if (char2 != null)
+            if (displacedCharacter != null)
             {
-                char2.SetSpawnPoint(spawnPoint1, true);
+                displacedCharacter.SetSpawnPoint(currentPoint, true);
             }
             charToMoveIndex = nextIndex;
         }

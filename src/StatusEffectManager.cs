@@ -145,11 +145,11 @@ public sealed class StatusEffectManager : MonoBehaviour, IProvider, IClient
 		List<StatusEffectData> statusEffectData = statusEffectsData.GetStatusEffectData();
 		for (int i = 0; i < statusEffectData.Count; i++)
 		{
-			StatusEffectData statusEffectData2 = statusEffectData[i];
-			if (statusEffectData2.GetStatusId().Equals(statusId, StringComparison.OrdinalIgnoreCase))
+			StatusEffectData data = statusEffectData[i];
+			if (data.GetStatusId().Equals(statusId, StringComparison.OrdinalIgnoreCase))
 			{
-				StatusEffectState statusEffectState = (StatusEffectState)Activator.CreateInstance(GetStatusEffectType(statusEffectData2));
-				statusEffectState.Setup(statusEffectData2, relicManager, character, character.PreviewMode);
+				StatusEffectState statusEffectState = (StatusEffectState)Activator.CreateInstance(GetStatusEffectType(data));
+				statusEffectState.Setup(data, relicManager, character, character.PreviewMode);
 				return statusEffectState;
 			}
 		}

@@ -73,8 +73,8 @@ public sealed class TimeScaleManager : MonoBehaviour, IProvider
 		}
 		// Without those overrides, Cheat and KillCam multiply, each counting as 1 when unset; e.g.
 		// 2 and 0.5 give 1.
-		float timeScale = GetTimeScale(TimeScaleType.Cheat);
-		float timeScale2 = GetTimeScale(TimeScaleType.KillCam);
-		return timeScale * timeScale2;
+		float cheatTimeScale = GetTimeScale(TimeScaleType.Cheat);
+		float killCamTimeScale = GetTimeScale(TimeScaleType.KillCam);
+		return cheatTimeScale * killCamTimeScale;
 	}
 }

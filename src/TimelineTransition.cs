@@ -91,9 +91,9 @@ public class TimelineTransition : ScreenTransition
 			Ease ease = (setActive ? Ease.OutCubic : Ease.InCubic);
 			// The fade takes half the matching timeline's length; e.g. a 0.6 s intro fades over
 			// 0.3 s.
-			float b = ((introDirector != null) ? ((float)introDirector.duration) : 0.2f);
-			float b2 = ((outroDirector != null) ? ((float)outroDirector.duration) : 0.2f);
-			float num = (setActive ? b : b2);
+			float introDuration = ((introDirector != null) ? ((float)introDirector.duration) : 0.2f);
+			float outroDuration = ((outroDirector != null) ? ((float)outroDirector.duration) : 0.2f);
+			float num = (setActive ? introDuration : outroDuration);
 			num /= 2f;
 			overlayFadeSequence.Join(DOTweenModuleUI.DOFade(overlay, endValue, num).SetEase(ease));
 		}

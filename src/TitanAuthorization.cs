@@ -78,7 +78,7 @@ public static class TitanAuthorization
 			cachedAuthorizationToken = token;
 			// Each callback runs in its own try so that one throwing handler cannot stop the
 			// others from being answered or leave the in-flight flag stuck.
-			using (GenericPools.GetList<Exception>(out var pooledObject2))
+			using (GenericPools.GetList<Exception>(out var exceptions))
 			{
 				// The queue is cleared and the flag reset before dispatch. A callback that
 				// requests a token during dispatch starts a fresh fetch rather than being queued
@@ -90,9 +90,9 @@ public static class TitanAuthorization
 				{
 					onSuccess(token);
 				}
-				catch (Exception item)
+				catch (Exception exception)
 				{
-					pooledObject2.Add(item);
+					exceptions.Add(exception);
 				}
 				foreach (var queuedRequest in pendingRequests)
 				{
@@ -100,20 +100,20 @@ public static class TitanAuthorization
 					{
 						queuedRequest.onSuccess(token);
 					}
-					catch (Exception item2)
+					catch (Exception exception)
 					{
-						pooledObject2.Add(item2);
+						exceptions.Add(exception);
 					}
 				}
 				// One exception is logged directly. Two or more are wrapped in an
 				// AggregateException.
-				switch (pooledObject2.Count)
+				switch (exceptions.Count)
 				{
 				default:
-					Log.Error(LogGroups.Network, "Exceptions caught in FetchAuthorizationToken: " + new AggregateException("Exceptions from FetchAuthorizationToken", pooledObject2));
+					Log.Error(LogGroups.Network, "Exceptions caught in FetchAuthorizationToken: " + new AggregateException("Exceptions from FetchAuthorizationToken", exceptions));
 					break;
 				case 1:
-					Log.Error(LogGroups.Network, "Exception caught in FetchAuthorizationToken: " + pooledObject2[0]);
+					Log.Error(LogGroups.Network, "Exception caught in FetchAuthorizationToken: " + exceptions[0]);
 					break;
 				case 0:
 					break;
@@ -124,7 +124,7 @@ public static class TitanAuthorization
 			Log.Debug(LogGroups.Network, $"FetchAuthorizationToken failed: {error}");
 			// On failure the cached token is left untouched, so an older token may still be
 			// returned by a later GetAuthorizationToken.
-			using (GenericPools.GetList<Exception>(out var pooledObject))
+			using (GenericPools.GetList<Exception>(out var exceptions))
 			{
 				var pendingRequests = queuedRequests.ToArray();
 				queuedRequests.Clear();
@@ -133,28 +133,28 @@ public static class TitanAuthorization
 				{
 					onFailure?.Invoke(error);
 				}
-				catch (Exception item3)
+				catch (Exception exception)
 				{
-					pooledObject.Add(item3);
+					exceptions.Add(exception);
 				}
-				foreach (var queuedRequest2 in pendingRequests)
+				foreach (var queuedRequest in pendingRequests)
 				{
 					try
 					{
-						queuedRequest2.onFailure?.Invoke(error);
+						queuedRequest.onFailure?.Invoke(error);
 					}
-					catch (Exception item4)
+					catch (Exception exception)
 					{
-						pooledObject.Add(item4);
+						exceptions.Add(exception);
 					}
 				}
-				switch (pooledObject.Count)
+				switch (exceptions.Count)
 				{
 				default:
-					Log.Error(LogGroups.Network, "Exceptions caught in FetchAuthorizationToken: " + new AggregateException("Exceptions from FetchAuthorizationToken", pooledObject));
+					Log.Error(LogGroups.Network, "Exceptions caught in FetchAuthorizationToken: " + new AggregateException("Exceptions from FetchAuthorizationToken", exceptions));
 					break;
 				case 1:
-					Log.Error(LogGroups.Network, "Exception caught in FetchAuthorizationToken: " + pooledObject[0]);
+					Log.Error(LogGroups.Network, "Exception caught in FetchAuthorizationToken: " + exceptions[0]);
 					break;
 				case 0:
 					break;

@@ -277,13 +277,13 @@ namespace LansaLix.Logging
                 Log.Error(LogGroups.Engine, "Log root directory must be specified");
                 return null;
             }
-            string path2 = logSettings.logFileName;
+            string fileName = logSettings.logFileName;
             // With no file name set, each run gets a new timestamped file, e.g.
             // 2024-01-31-13-05-09.log.
-            if (string.IsNullOrEmpty(path2))
-                path2 = DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".log";
+            if (string.IsNullOrEmpty(fileName))
+                fileName = DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".log";
             // Environment variables in the root directory are expanded before the path is joined.
-            return System.IO.Path.Combine(Environment.ExpandEnvironmentVariables(logRootDir), logSettings.logFileDir, path2);
+            return System.IO.Path.Combine(Environment.ExpandEnvironmentVariables(logRootDir), logSettings.logFileDir, fileName);
         }
 
         protected static LogProviderFile CreateLogProviderFile(string logFilePath, bool append = false) => string.IsNullOrEmpty(logFilePath) ? null : new LogProviderFile(logFilePath, append);
@@ -397,8 +397,8 @@ namespace LansaLix.Logging
             this._logMessageBuilder.Clear();
             // string.Format runs only when arguments are given, so a message with literal braces
             // and no arguments is left as it is.
-            if (paramList != null && paramList.Length >= 1 && format is string format1)
-                this._logMessageBuilder.Append(string.Format(format1, paramList));
+            if (paramList != null && paramList.Length >= 1 && format is string formatString)
+                this._logMessageBuilder.Append(string.Format(formatString, paramList));
             else
                 this._logMessageBuilder.Append(format);
             if (this.IsGameInPreviewMode)
