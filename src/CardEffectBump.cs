@@ -524,16 +524,15 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 			// each step overwrites it.
 			spawnPointWithCharacter = spawnPoint;
 		}
-		int? foundRoomIndex;
+		int? landingRoomIndex;
 		if (spawnPointWithCharacter == null)
 		{
-			foundRoomIndex = default(int?);
+			landingRoomIndex = default(int?);
 		}
 		else
 		{
-			foundRoomIndex = GameObjectUtil.OrNull<RoomState>(spawnPointWithCharacter.GetRoomOwner())?.GetRoomIndex();
+			landingRoomIndex = GameObjectUtil.OrNull<RoomState>(spawnPointWithCharacter.GetRoomOwner())?.GetRoomIndex();
 		}
-		int? landingRoomIndex = foundRoomIndex;
 		int startRoomIndex = roomIndex;
 		// If no step accepted the unit, the result is still its starting point, whose room equals
 		// roomIndex, so this reports SameRoom and overwrites any earlier error from the loop.
@@ -597,8 +596,7 @@ public sealed class CardEffectBump : CardEffectBase, ICardEffectChangesUnitPosit
 
 	public string GetTooltipBaseKey(CardEffectState cardEffectState)
 	{
-		string arg = this.cachedBumpDirection.ToString();
-		return "CardEffectBump_" + arg;
+		return "CardEffectBump_" + this.cachedBumpDirection.ToString();
 	}
 
 	public int GetDynamicStrength(CardEffectState cardEffectState, RelicManager relicManager)

@@ -179,9 +179,8 @@ public sealed class CardEffectSpawnMonsterOrAddStatusEffect : CardEffectBase, IC
             {
                 size = playedCard.GetSize(false);
             }
-            int size2 = size;
             // Rechecks space at apply time, since the room may have changed after TestEffect.
-            if (!coreGameManagers.GetMonsterManager().GetCanSpawnMonster(selectedRoom.GetRoomIndex(), monsterPoint, size2, true, false))
+            if (!coreGameManagers.GetMonsterManager().GetCanSpawnMonster(selectedRoom.GetRoomIndex(), monsterPoint, size, true, false))
             {
                 CharacterState characterState;
                 if (!this.IsEffectFromMonsterDeath(cardEffectParams, coreGameManagers, out characterState))

@@ -81,8 +81,7 @@ public sealed class CardEffectSpawnUnitFromDeck : CardEffectBase
         // The size check uses the played card or the configured character, not the randomly chosen
         // unit card.
         int size = (playedCard == null) ? ((object)cardEffectState.GetParamCharacterData() == null ? 1 : cardEffectState.GetParamCharacterData().GetSize()) : playedCard.GetSize(false);
-        int size2 = size;
-        return coreGameManagers.GetMonsterManager().GetCanSpawnMonster(cardEffectParams.selectedRoom, cardEffectParams.dropLocation, size2, false, false);
+        return coreGameManagers.GetMonsterManager().GetCanSpawnMonster(cardEffectParams.selectedRoom, cardEffectParams.dropLocation, size, false, false);
     }
 
     public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)

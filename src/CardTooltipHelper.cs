@@ -562,8 +562,7 @@ public static class CardTooltipHelper
                 string tooltipTitle = TooltipUI.FormatTitleWithIcon(characterTriggerUpgrade.GetKeywordText(), statusEffectManager.GetTMPSpriteTag(characterTriggerUpgrade));
                 CharacterTriggerData.Trigger trigger = characterTriggerUpgrade.GetTrigger();
                 TooltipDesigner.TooltipDesignType tooltipDesignType = statusEffectManager.GetTooltipDesignType(characterTriggerUpgrade.GetTrigger());
-                TooltipContent value3 = new TooltipContent(tooltipTitle, string.Format("Trigger_{0}_TooltipText", trigger).Localize(), tooltipDesignType, trigger.ToString());
-                yield return value3;
+                yield return new TooltipContent(tooltipTitle, string.Format("Trigger_{0}_TooltipText", trigger).Localize(), tooltipDesignType, trigger.ToString());
                 foreach (CardEffectData effect in characterTriggerUpgrade.GetEffects())
                 {
                     // Nested effects are expanded through the data overload, so their spawned

@@ -379,8 +379,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		// same reward can show different upgrades.
 		List<CardUpgradeData> randomChoices = upgradeTree.GetRandomChoices(saveManager.GetBalanceData().GetChampionUpgradesShown(), cardState, saveManager.IsRegionRun);
 		RelicEffectAddAlliedChampionToDeckAndRandomUpgradeItAtLightforge relicEffect = relicManager.GetRelicEffect<RelicEffectAddAlliedChampionToDeckAndRandomUpgradeItAtLightforge>();
-		int? obj = relicEffect?.UpgradeCount;
-		int? num = obj;
+		int? num = relicEffect?.UpgradeCount;
 		int valueOrDefault = saveManager.GetRelicPersistentState().GetCountRandomAlliedChampionUpgradesApplied();
 		// Allied champions get extra random upgrades while the relic's UpgradeCount is above the
 		// count already applied (3 allowed and 1 applied leaves 2), or whenever the

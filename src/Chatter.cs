@@ -319,12 +319,11 @@ public class Chatter : MonoBehaviour, ICharacterNotifications
                 }
             }
         }
-        ChatterQueueData obj = championChatter;
-        if (obj == null)
+        ChatterQueueData result = championChatter;
+        if (result == null)
         {
-            obj = relentlessChatter;
+            result = relentlessChatter;
         }
-        ChatterQueueData result = obj;
         if (result == null)
         {
             result = firstChatter;

@@ -27,8 +27,7 @@ public class ScreenAnchorForWorldObject : MonoBehaviour
 			Vector3 position = base.transform.position;
 			// The world object's depth from the camera is used so the point lands in its current plane.
 			position.z = this.worldCamera.WorldToScreenPoint(this.worldObject.position).z;
-			Vector3 position2 = this.worldCamera.ScreenToWorldPoint(position);
-			this.worldObject.position = position2;
+			this.worldObject.position = this.worldCamera.ScreenToWorldPoint(position);
 		}
 	}
 
