@@ -66,7 +66,7 @@ public sealed class ChatterExpression : MonoBehaviour
     /// </summary>
     public static float GetChatterDelay(string content)
     {
-        return Mathf.Min(Mathf.Max(1.7f, content.Length * 0.04f), 3.2f);
+        return Mathf.Min(Mathf.Max(MinChatterHideDelay, content.Length * DelayPerChar), MaxChatterHideDelay);
     }
 
     public void Express(Chatter setChatter, ChatterExpressionType expressionType, CharacterState character, float delay, string translatedText)

@@ -16,12 +16,12 @@ public static class EmoteAnimationHelper
     {
         image.color = Color.clear;
         image.sprite = sprite;
-        yield return YieldForDuration(0.25f, delegate(float step)
+        yield return YieldForDuration(EmoteFadeTime, delegate(float step)
         {
             image.color = Color.Lerp(Color.clear, Color.white, step);
         });
-        yield return new WaitForSeconds(0.75f);
-        yield return YieldForDuration(0.25f, delegate(float step)
+        yield return new WaitForSeconds(EmoteWaitTime);
+        yield return YieldForDuration(EmoteFadeTime, delegate(float step)
         {
             image.color = Color.Lerp(Color.white, Color.clear, step);
         });

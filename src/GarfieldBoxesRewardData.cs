@@ -9,8 +9,8 @@ using UnityEngine;
 public sealed class GarfieldBoxesRewardData : GrantableRewardData, IGrantableDataFromFileLoadable
 {
     /// <summary>
-    /// Number of deck cards packed into one boxed card; the loop below and the count check after it
-    /// use a literal 3, so all three have to change together.
+    /// Number of deck cards packed into one boxed card: the passes of the loop below, and the count
+    /// that the check after it wants.
     /// </summary>
     private const int numCardsToSelect = 3;
 
@@ -65,7 +65,7 @@ public sealed class GarfieldBoxesRewardData : GrantableRewardData, IGrantableDat
 
         cardsChosen.Clear();
 
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < numCardsToSelect; i++)
         {
             string instructionContent = LocalizationExtensions.Localize(unitInstructionKeys[i], null);
 
@@ -122,7 +122,7 @@ public sealed class GarfieldBoxesRewardData : GrantableRewardData, IGrantableDat
 
         // Fewer than three means a cancel on some pass; the cards chosen before it stay in the
         // deck untouched.
-        if (cardsChosen.Count == 3)
+        if (cardsChosen.Count == numCardsToSelect)
         {
             // Boxing happens before the analytics call and the claim, which both read cardsChosen
             // and assume its three entries exist.

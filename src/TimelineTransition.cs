@@ -36,7 +36,7 @@ public class TimelineTransition : ScreenTransition
 		{
 			if (introDirector == null)
 			{
-				return 0.2f;
+				return defaultOverlayFadeDuration;
 			}
 			return (float)introDirector.duration;
 		}
@@ -48,7 +48,7 @@ public class TimelineTransition : ScreenTransition
 		{
 			if (outroDirector == null)
 			{
-				return 0.2f;
+				return defaultOverlayFadeDuration;
 			}
 			return (float)outroDirector.duration;
 		}
@@ -91,8 +91,8 @@ public class TimelineTransition : ScreenTransition
 			Ease ease = (setActive ? Ease.OutCubic : Ease.InCubic);
 			// The fade takes half the matching timeline's length; e.g. a 0.6 s intro fades over
 			// 0.3 s.
-			float introDuration = ((introDirector != null) ? ((float)introDirector.duration) : 0.2f);
-			float outroDuration = ((outroDirector != null) ? ((float)outroDirector.duration) : 0.2f);
+			float introDuration = ((introDirector != null) ? ((float)introDirector.duration) : defaultOverlayFadeDuration);
+			float outroDuration = ((outroDirector != null) ? ((float)outroDirector.duration) : defaultOverlayFadeDuration);
 			float num = (setActive ? introDuration : outroDuration);
 			num /= 2f;
 			overlayFadeSequence.Join(DOTweenModuleUI.DOFade(overlay, endValue, num).SetEase(ease));

@@ -32,7 +32,7 @@ public class WaitForeverExpectingToBeUnloaded : CustomYieldInstruction
 	private void Update()
 	{
 		// The error is logged only once, five seconds after construction.
-		if (!_hasShownError && Time.time - _timeBegun > 5f)
+		if (!_hasShownError && Time.time - _timeBegun > MaxTimeItShouldTakeToUnloadSceneSecs)
 		{
 			Log.Error(LogGroups.Engine, $"{"WaitForeverExpectingToBeUnloaded"}: {_errorMsg}");
 			_hasShownError = true;

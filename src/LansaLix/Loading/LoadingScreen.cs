@@ -110,7 +110,7 @@ namespace LansaLix.Loading
     }
 
     /// <summary>Number of extra frames during transition</summary>
-    public static int NumExtraFrames { get; set; } = 5;
+    public static int NumExtraFrames { get; set; } = LoadingScreen.DEFAULT_NUM_EXTRA_FRAMES;
 
     public SaveManager SaveManager => this._saveManager;
 
@@ -285,7 +285,7 @@ namespace LansaLix.Loading
     {
       if (this.screenManager != null)
         this.screenManager.UpdateInteractable(true);
-      LoadingScreen.NumExtraFrames = 5;
+      LoadingScreen.NumExtraFrames = LoadingScreen.DEFAULT_NUM_EXTRA_FRAMES;
       LoadingScreen.TransitionCompleteSignal.Dispatch();
     }
 
@@ -509,7 +509,7 @@ namespace LansaLix.Loading
       this.fader.raycastTarget = this._style.DoesBlockInteractions();
       // Duration scales with how far the fader still has to go, with a 0.05 s floor. Example:
       // alpha 0.6 gives 0.5 * 0.4 = 0.2 s; alpha 1 gives 0.05 s.
-      float duration = Mathf.Max(0.05f, 0.5f * (1f - this.fader.color.a));
+      float duration = Mathf.Max(0.05f, LoadingScreen.TWEEN_IN_DURATION * (1f - this.fader.color.a));
       this._fadeTweener = this.fader.DOFade(1f, duration).SetEase<TweenerCore<Color, Color, ColorOptions>>(Ease.OutCubic).OnComplete<TweenerCore<Color, Color, ColorOptions>>(() =>
       {
         this._fadeTweener = null;
@@ -599,7 +599,7 @@ namespace LansaLix.Loading
         LoadingScreen.TransitionStartingSignal.Dispatch();
         // Fade-out time is proportional to the current alpha, with a 0.05 s floor. Example: alpha
         // 1 gives 0.5 s, alpha 0.3 gives 0.15 s.
-        float duration = Mathf.Max(0.05f, 0.5f * this.fader.color.a);
+        float duration = Mathf.Max(0.05f, LoadingScreen.TWEEN_OUT_DURATION * this.fader.color.a);
         this._fadeTweener = this.fader.DOFade(0.0f, duration).SetEase<TweenerCore<Color, Color, ColorOptions>>(Ease.InCubic).OnComplete<TweenerCore<Color, Color, ColorOptions>>(() =>
         {
           this._fadeTweener = null;

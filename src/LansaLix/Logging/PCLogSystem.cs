@@ -38,7 +38,7 @@ namespace LansaLix.Logging
             if (this._loggerFileRuntime == null)
                 return;
             // Keeps at most 10 .log files beside the runtime log.
-            this.DeleteExcessLogs(this._loggerFileRuntime.GetFilePath(), 10);
+            this.DeleteExcessLogs(this._loggerFileRuntime.GetFilePath(), MaxNumLogFiles);
         }
 
         protected void ApplyMemoryLogsToFileLog()

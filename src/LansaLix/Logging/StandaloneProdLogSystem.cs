@@ -16,7 +16,7 @@ namespace LansaLix.Logging
             logFileName = "logfile.log",
         };
         /// <summary>
-        /// The constant is not used; RotateLogs uses a literal 10.
+        /// The numbered logs that RotateLogs keeps: logfile.01.log to logfile.10.log.
         /// </summary>
         private const int NumLogFilesToRotateThrough = 10;
 
@@ -50,11 +50,11 @@ namespace LansaLix.Logging
         /// </summary>
         private void RotateLogs(string logFilePath) {
             try {
-                File.Delete(GetNumberedLogFilePath(logFilePath, 10));
+                File.Delete(GetNumberedLogFilePath(logFilePath, NumLogFilesToRotateThrough));
             }
             catch {
             }
-            for (int i = 10; i > 1; --i) {
+            for (int i = NumLogFilesToRotateThrough; i > 1; --i) {
                 try {
                     File.Move(GetNumberedLogFilePath(logFilePath, i - 1), GetNumberedLogFilePath(logFilePath, i));
                 }
