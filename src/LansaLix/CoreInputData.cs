@@ -752,13 +752,13 @@ namespace LansaLix
     {
         public const int maxContacts = 3;
         /// <summary>
-        /// Size 3 must agree with maxContacts and the loop bounds used by the multi-touch driver.
+        /// Its size is maxContacts, which also bounds the loops of the multi-touch driver.
         /// </summary>
-        public CoreInputDataTouch[] contacts = new CoreInputDataTouch[3];
+        public CoreInputDataTouch[] contacts = new CoreInputDataTouch[maxContacts];
 
         public CoreInputTouchSurface()
         {
-            for (int index = 0; index < 3; ++index)
+            for (int index = 0; index < maxContacts; ++index)
                 contacts[index] = new CoreInputDataTouch();
         }
     }

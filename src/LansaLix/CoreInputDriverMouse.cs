@@ -12,14 +12,14 @@ namespace LansaLix
         private bool _isActive;
         private float _scrollDeltaY;
 
-        private CoreInputDataAxis[] _mouseButton = new CoreInputDataAxis[3]
+        private CoreInputDataAxis[] _mouseButton = new CoreInputDataAxis[_maxBtnCount]
         {
             new CoreInputDataAxis(),
             new CoreInputDataAxis(),
             new CoreInputDataAxis()
         };
 
-        private CoreInputDataAxis[] _mouseAxis = new CoreInputDataAxis[2]
+        private CoreInputDataAxis[] _mouseAxis = new CoreInputDataAxis[_maxAxisCount]
         {
             new CoreInputDataAxis(),
             new CoreInputDataAxis()
@@ -27,17 +27,17 @@ namespace LansaLix
 
         public static bool IsSupportedButton(KeyCode code)
         {
-            // Covers KeyCode 323 to 325 inclusive, the three mouse button codes; GetButton and
-            // IsButtonSignaled subtract 323 to index _mouseButton, so 323 maps to slot 0 and 325
-            // to slot 2.
-            return CoreUtil.INRANGE((int) code, 323, 325);
+            // Covers KeyCode.Mouse0 to Mouse2 (323 to 325) inclusive, the three mouse button codes;
+            // GetButton and IsButtonSignaled subtract Mouse0 to index _mouseButton, so Mouse0 maps
+            // to slot 0 and Mouse2 to slot 2.
+            return CoreUtil.INRANGE((int) code, (int) KeyCode.Mouse0, (int) KeyCode.Mouse2);
         }
 
         public override CoreInputDataButton GetButton(KeyCode code)
         {
             if (IsSupportedButton(code))
             {
-                int index = (int) code - 323;
+                int index = (int) code - (int) KeyCode.Mouse0;
                 return _mouseButton[index];
             }
 
@@ -48,7 +48,7 @@ namespace LansaLix
         {
             if (IsSupportedButton(code))
             {
-                int index = (int) code - 323;
+                int index = (int) code - (int) KeyCode.Mouse0;
                 return _mouseButton[index].IsGestureSignaled(gesture, InputFilter.None);
             }
 
@@ -120,7 +120,7 @@ namespace LansaLix
         {
             // The loop index is passed to Input.GetMouseButton and also indexes _mouseButton, so
             // slot order must match Unity's mouse button numbering.
-            for (int index = 0; index < 3; ++index)
+            for (int index = 0; index < _maxBtnCount; ++index)
             {
                 _cachedAxisButton = _mouseButton[index];
                 _isActive = Input.GetMouseButton(index);

@@ -36,7 +36,7 @@ namespace LansaLix
                 int cachedIndex = IndexOfCachedTouchID(_unityTouchData.fingerId);
                 // A finger already tracked keeps its slot, timeDown and positionStart, so held
                 // time and drag distance measure from the first contact.
-                if (cachedIndex != -1)
+                if (cachedIndex != invalidTouchIndex)
                 {
                     CoreInputDataTouch contact = _surface.contacts[cachedIndex];
                     contact.position = _unityTouchData.position;
@@ -48,7 +48,7 @@ namespace LansaLix
                     int unusedIndex = GetUnusedTouchIndex();
                     // With all three slots in use, extra fingers are ignored until a slot frees
                     // up.
-                    if (unusedIndex != -1)
+                    if (unusedIndex != invalidTouchIndex)
                     {
                         CoreInputDataTouch contact = _surface.contacts[unusedIndex];
                         contact.touchID = _unityTouchData.fingerId;
@@ -64,9 +64,8 @@ namespace LansaLix
                     }
                 }
             }
-            // The bound 3 must match CoreInputTouchSurface.maxContacts and the size of the
-            // contacts array.
-            for (int index = 0; index < 3; ++index)
+            // CoreInputTouchSurface.maxContacts is also the size of the contacts array.
+            for (int index = 0; index < CoreInputTouchSurface.maxContacts; ++index)
             {
                 CoreInputDataTouch contact = _surface.contacts[index];
                 // A contact is released when its finger no longer appears in Input.touches; there
@@ -97,7 +96,7 @@ namespace LansaLix
 
         public virtual int GetInputCountMax()
         {
-            return 3;
+            return CoreInputTouchSurface.maxContacts;
         }
 
         public virtual CoreInputDataButton GetTouchAsButton(int fingerIndex)
@@ -126,22 +125,22 @@ namespace LansaLix
 
         protected int IndexOfCachedTouchID(int hardwareID)
         {
-            for (int index = 0; index < 3; ++index)
+            for (int index = 0; index < CoreInputTouchSurface.maxContacts; ++index)
             {
                 if (_surface.contacts[index].inUse && _surface.contacts[index].touchID == hardwareID)
                     return index;
             }
-            return -1;
+            return invalidTouchIndex;
         }
 
         protected int GetUnusedTouchIndex()
         {
-            for (int index = 0; index < 3; ++index)
+            for (int index = 0; index < CoreInputTouchSurface.maxContacts; ++index)
             {
                 if (!_surface.contacts[index].inUse)
                     return index;
             }
-            return -1;
+            return invalidTouchIndex;
         }
     }
 }
