@@ -1035,7 +1035,7 @@ public sealed class AchievementManager : MonoBehaviour, ICharacterNotifications,
                 InnerTriggerWinRunActivityComplete(runType);
 
                 // Max Class
-                if (saveManager.GetAscensionLevel() >= 10)
+                if (saveManager.GetAscensionLevel() >= MetagameSaveData.MAX_ASCENSION_LEVEL)
                 {
                     var currentClassId = saveManager.GetMainClass().GetID();
 

@@ -78,7 +78,7 @@ public sealed class DifficultyTierRankUI : MonoBehaviour
 
         // Level 10 or higher counts as max. Only championIndex 0 or 1 shows a badge; any other
         // index hides both badges.
-        bool isMaxCovenant = covenantLevel >= 10;
+        bool isMaxCovenant = covenantLevel >= MetagameSaveData.MAX_ASCENSION_LEVEL;
 
         if (championIndex == 0 && isMaxCovenant)
         {

@@ -226,7 +226,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
 
         // Random-random-random only counts at ascension 10. A run is flawless only when both undos
         // and restarts are zero. Both flags must be read before ResetSave wipes the replay data.
-        var isRandomRandomRandom = saveManager.GetAscensionLevel() == 10 && saveManager.GetStartingConditions().IsRandomRandomRandom;
+        var isRandomRandomRandom = saveManager.GetAscensionLevel() == MetagameSaveData.MAX_ASCENSION_LEVEL && saveManager.GetStartingConditions().IsRandomRandomRandom;
         var isFlawlessRun = saveManager.GetReplayData().GetNumUndosUsedThisRun() == 0 && saveManager.GetReplayData().GetNumRestartsUsedThisRun() == 0;
         // The abandoned run is recorded as a class defeat before its save is reset.
         saveManager.TrackClassDefeat(false, isRandomRandomRandom, isFlawlessRun);
@@ -527,7 +527,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
 
         // These flags must be read before Save and ResetSave, because both depend on the replay
         // and starting conditions of the run being ended.
-        var isRandomRandomRandom = saveManager.GetAscensionLevel() == 10 && saveManager.GetStartingConditions().IsRandomRandomRandom;
+        var isRandomRandomRandom = saveManager.GetAscensionLevel() == MetagameSaveData.MAX_ASCENSION_LEVEL && saveManager.GetStartingConditions().IsRandomRandomRandom;
         var isFlawlessRun = saveManager.GetReplayData().GetNumUndosUsedThisRun() == 0 && saveManager.GetReplayData().GetNumRestartsUsedThisRun() == 0;
         int currentDistance = saveManager.GetCurrentDistance();
         // This is captured now because the later screens need to know whether to loop the endless
@@ -661,7 +661,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
         return victory
                 && saveManager.GetVictoryTypeAfterGameOver() == SaveManager.VictoryType.TrueFinalBoss
                 && currentRunType == RunType.Class
-                && saveManager.GetAscensionLevel() >= 10
+                && saveManager.GetAscensionLevel() >= MetagameSaveData.MAX_ASCENSION_LEVEL
                 && !saveManager.HasSeenOneTimeMessage(OneTimeMessage.Credits);
     }
 
@@ -724,7 +724,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
     {
         ConfirmEraseRun(challengeType, challengeData.GetSharecodeOrID(), () =>
         {
-            var isRandomRandomRandom = saveManager.GetAscensionLevel() == 10 &&
+            var isRandomRandomRandom = saveManager.GetAscensionLevel() == MetagameSaveData.MAX_ASCENSION_LEVEL &&
                                        saveManager.GetStartingConditions().IsRandomRandomRandom;
             var isFlawlessRun = saveManager.GetReplayData().GetNumUndosUsedThisRun() == 0 &&
                                 saveManager.GetReplayData().GetNumRestartsUsedThisRun() == 0;
@@ -1100,7 +1100,7 @@ public class GameStateManager : MonoBehaviour, IProvider, IClient
 
                 cardStatistics.ResetAllStats();
 
-                var isRandomRandomRandom = saveManager.GetAscensionLevel() == 10 &&
+                var isRandomRandomRandom = saveManager.GetAscensionLevel() == MetagameSaveData.MAX_ASCENSION_LEVEL &&
                                            saveManager.GetStartingConditions().IsRandomRandomRandom;
                 var isFlawlessRun = saveManager.GetReplayData().GetNumUndosUsedThisRun() == 0 &&
                                     saveManager.GetReplayData().GetNumRestartsUsedThisRun() == 0;

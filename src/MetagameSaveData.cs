@@ -680,7 +680,7 @@ public sealed class MetagameSaveData
 	public void Cheat_UnlockAllClasses(SaveManager saveManager, bool onlyCrew)
 	{
 		hasPlayedFtueScenario = true;
-		maxAscensionLevel = 10;
+		maxAscensionLevel = MAX_ASCENSION_LEVEL;
 
 		int maxClassLevel = saveManager.GetBalanceData().GetMaximumClassLevel();
 		foreach (var classData in saveManager.GetBalanceData().GetClassDatas())

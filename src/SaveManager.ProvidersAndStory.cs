@@ -690,7 +690,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                         //track wins
                         IncrementRunTypeStat(RunStat.StatType.TotalWins);
 
-                        if (ActiveSaveData.GetAscensionLevel() == 10)
+                        if (ActiveSaveData.GetAscensionLevel() == MetagameSaveData.MAX_ASCENSION_LEVEL)
                         {
                             IncrementRunTypeStat(RunStat.StatType.Covenant10Wins);
 
@@ -744,7 +744,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             }
             
             IncrementRunTypeStat(RunStat.StatType.TotalRuns);
-            if(ActiveSaveData.GetAscensionLevel() == 10)
+            if(ActiveSaveData.GetAscensionLevel() == MetagameSaveData.MAX_ASCENSION_LEVEL)
             {
                 IncrementRunTypeStat(RunStat.StatType.Covenant10Runs);
             }

@@ -233,7 +233,7 @@ public class SubclanVictoryItem : MonoBehaviour, IDataView<SubclanVictoryItem.Da
 
     public bool ShowingMaxLevelVictory(int championIndex)
     {
-        return currentCovenantLevels.GetValueOrDefault(championIndex).highestAscensionLevel >= 10;
+        return currentCovenantLevels.GetValueOrDefault(championIndex).highestAscensionLevel >= MetagameSaveData.MAX_ASCENSION_LEVEL;
     }
 
     public bool CombinationIsTfbVictory(int championIndex)
