@@ -209,8 +209,8 @@ public class DragonsHoardUI : HudCountUI, IGameUISubComponent
 		case ScreenName.Unlock:
 			return false;
 		default:
-			// Other screens are allowed only with values 18 or 19.
-			if ((int)topScreen < 18 || (int)topScreen > 19)
+			// Of the other screens only Settings and Dialog (18 and 19) are allowed.
+			if (topScreen < ScreenName.Settings || topScreen > ScreenName.Dialog)
 			{
 				return false;
 			}

@@ -1291,9 +1291,9 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
 
     private bool InputPointerEnter(CoreInputControlMapping mapping, IGameUIComponent triggeredUI)
     {
-        // Any input type other than zero is treated as mouse input. Mouse enter and exit events
+        // Any input type other than None is treated as mouse input. Mouse enter and exit events
         // are dropped while a navigation input mode is active.
-        bool isMouseInput = mapping.inputTypeID != 0;
+        bool isMouseInput = mapping.inputTypeID != InputType.None;
         if (isMouseInput && InputManager.Inst.currentInputModeUsesNavigation)
             return false;
 
@@ -1323,7 +1323,7 @@ public class HandUI : MonoBehaviour, IProvider, IClient, IRoomSelectionNotificat
 
     private bool InputPointerExit(CoreInputControlMapping mapping, IGameUIComponent triggeredUI)
     {
-        bool isMouseInput = mapping.inputTypeID != 0;
+        bool isMouseInput = mapping.inputTypeID != InputType.None;
         if (isMouseInput && InputManager.Inst.currentInputModeUsesNavigation)
             return false;
         else if (!isMouseInput && !InputManager.Inst.currentInputModeUsesNavigation)
