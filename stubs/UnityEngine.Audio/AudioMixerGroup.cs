@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's audio mixer group (smallest form, written by the engine helper for AudioSource; the assets helper owns this folder).
+// Stand-in for the Unity engine's audio mixer group (its smallest form, for AudioSource).
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object

@@ -34,7 +34,7 @@ namespace UnityEngine
 
         public bool isValid => u64_0 != 0 || u64_1 != 0;
 
-        /// <summary>Reads the 32 hex digits that ToString writes; anything else gives the invalid (zero) hash. (Added by the assets helper for AssetReference.RuntimeKey.)</summary>
+        /// <summary>Reads the 32 hex digits that ToString writes; anything else gives the invalid (zero) hash. (For AssetReference.RuntimeKey.)</summary>
         public static Hash128 Parse(string hashString)
         {
             var halves = new ulong[2];

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's RectOffset and TextAnchor (added by the UI helper for the layout groups; the engine helper owns this folder).
+// Stand-in for the Unity engine's RectOffset and TextAnchor (for the layout groups).
 namespace UnityEngine
 {
     public enum TextAnchor
