@@ -55,7 +55,7 @@ public sealed class ReplayEntryAbandonRun : ReplayEntry
 				yield break;
 			}
 			
-			yield return new ManualCoroutine.WaitForSeconds( 0.2f );
+			yield return new ManualCoroutine.WaitForSeconds( ReplayManager.WaitForResponseSecs );
 		}
 
 		// Waits up to 1 s for Settings to appear; if it is still missing, this try ends and the
@@ -72,6 +72,6 @@ public sealed class ReplayEntryAbandonRun : ReplayEntry
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds( 0.2f );
+		yield return new ManualCoroutine.WaitForSeconds( ReplayManager.WaitForResponseSecs );
 	}
 }

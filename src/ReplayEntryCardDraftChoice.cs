@@ -53,6 +53,6 @@ public sealed class ReplayEntryCardDraftChoice : ReplayEntryDraftChoice
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds( 0.2f );
+		yield return new ManualCoroutine.WaitForSeconds( ReplayManager.WaitForResponseSecs );
 	}
 }

@@ -48,6 +48,6 @@ public sealed class ReplayEntryChampionUpgradeChoice : ReplayEntryDraftChoice
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds( 0.2f );
+		yield return new ManualCoroutine.WaitForSeconds( ReplayManager.WaitForResponseSecs );
 	}
 }

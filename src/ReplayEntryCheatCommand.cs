@@ -117,7 +117,7 @@ public sealed class ReplayEntryCheatCommand : ReplayEntry
         yield return WaitForCheatDone(replayManager);
 
         // Realtime wait, unlike the other delays.
-        yield return new ManualCoroutine.WaitForSecondsRealtime(0.2f);
+        yield return new ManualCoroutine.WaitForSecondsRealtime(ReplayManager.WaitForResponseSecs);
 	}
 	
 	private IEnumerator WaitForCheatDone(ReplayManager replayManager)

@@ -96,7 +96,7 @@ public abstract class ReplayEntryChooseCard : ReplayEntry
 				yield break;
 			}
 			// We also do time delay right after button was clicked.
-			yield return new ManualCoroutine.WaitForSeconds( 0.2f );
+			yield return new ManualCoroutine.WaitForSeconds( ReplayManager.WaitForResponseSecs );
 		}
 
 		// Confirms only after the card is shown as selected. Otherwise the try ends and the loop
@@ -111,6 +111,6 @@ public abstract class ReplayEntryChooseCard : ReplayEntry
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds( 0.2f );
+		yield return new ManualCoroutine.WaitForSeconds( ReplayManager.WaitForResponseSecs );
 	}
 }

@@ -85,6 +85,6 @@ public sealed class ReplayEntryChooseMapSide : ReplayEntry
 		// follow.
 		yield return new WaitForSeconds(0.5f);
 		mapScreen.ChooseBranch(this.side);
-		yield return new WaitForSeconds(0.2f);
+		yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

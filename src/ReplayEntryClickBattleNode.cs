@@ -93,6 +93,6 @@ public sealed class ReplayEntryClickBattleNode : ReplayEntry
 		{
 			yield break;
 		}
-		yield return new WaitForSeconds(0.2f);
+		yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -162,6 +162,6 @@ public sealed class ReplayEntryClickMapNode : ReplayEntry
 		{
 			yield break;
 		}
-		yield return new WaitForSeconds(0.2f);
+		yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -69,6 +69,6 @@ public sealed class ReplayEntryDragonsHoardCancel : ReplayEntry
 		{
 			yield break;
 		}
-		yield return new WaitForSeconds(0.2f);
+		yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -67,7 +67,7 @@ public sealed class ReplayEntryDragonsHoardConfirm : ReplayEntry
 			}
 			// Ends the simulated hover so the button doesn't stay highlighted.
 			hud.GetDragonsHoardButton().OnPointerExit(new PointerEventData(EventSystem.current));
-			yield return new WaitForSeconds(0.2f);
+			yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 		}
 
 		// The screen can open a frame or more after the click, so wait up to one second for it.
@@ -84,6 +84,6 @@ public sealed class ReplayEntryDragonsHoardConfirm : ReplayEntry
 		{
 			yield break;
 		}
-		yield return new WaitForSeconds(0.2f);
+		yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

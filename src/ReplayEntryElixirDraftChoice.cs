@@ -51,6 +51,6 @@ public sealed class ReplayEntryElixirDraftChoice : ReplayEntryDraftChoice
 		{
 			yield break;
 		}
-		yield return new WaitForSeconds(0.2f);
+		yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -59,6 +59,6 @@ public sealed class ReplayEntryEndTurn : ReplayEntry
 		{
 			yield break;
 		}
-		yield return WaitForSecondsOrBreak(0.2f);
+		yield return WaitForSecondsOrBreak(ReplayManager.WaitForResponseSecs);
 	}
 }

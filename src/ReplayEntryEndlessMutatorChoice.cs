@@ -123,6 +123,6 @@ public sealed class ReplayEntryEndlessMutatorChoice : ReplayEntry
 			yield break;
 		}
 
-		yield return new WaitForSeconds(0.2f);
+		yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -87,6 +87,6 @@ public sealed class ReplayEntryForgeEndOfCombatTurn : ReplayEntry
 		}
 
 		screen.SetForgingToggleActive(this.isActive == 1);
-		yield return new WaitForSeconds(0.2f);
+		yield return new WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -86,6 +86,6 @@ public sealed class ReplayEntryForgeOnPlayCard : ReplayEntry
 			// way.
 			screen.SetForgingToggleActive(this.isActive == 1);
 		}
-		yield return WaitForSecondsOrBreak(0.2f);
+		yield return WaitForSecondsOrBreak(ReplayManager.WaitForResponseSecs);
 	}
 }

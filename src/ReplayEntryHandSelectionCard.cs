@@ -75,6 +75,6 @@ public sealed class ReplayEntryHandSelectionCard : ReplayEntry
 
         yield return handUI.ReplayHandSelection(cardIndex);
 
-        yield return ManualCoroutine.WaitForSecondsOrBreak(0.2f);
+        yield return ManualCoroutine.WaitForSecondsOrBreak(ReplayManager.WaitForResponseSecs);
     }
 }

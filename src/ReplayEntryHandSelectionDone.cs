@@ -43,7 +43,7 @@ public sealed class ReplayEntryHandSelectionDone : ReplayEntry
 
         yield return handUI.ReplayHandSelectionDone();
 
-        yield return ManualCoroutine.WaitForSecondsOrBreak(0.2f);
+        yield return ManualCoroutine.WaitForSecondsOrBreak(ReplayManager.WaitForResponseSecs);
     }
 
     public override int GetHashCode()

@@ -77,6 +77,6 @@ public abstract class ReplayEntryMerchantButtonBuyItem : ReplayEntry
             yield break;
 
         // Wait for cards to be added
-        yield return new ManualCoroutine.WaitForSeconds(0.2f);
+        yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
     }
 }

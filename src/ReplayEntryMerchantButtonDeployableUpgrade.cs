@@ -54,6 +54,6 @@ public sealed class ReplayEntryMerchantButtonDeployableUpgrade : ReplayEntry
             yield break;
 
         // Wait for cards to be added
-        yield return new ManualCoroutine.WaitForSeconds(0.2f);
+        yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
     }
 }

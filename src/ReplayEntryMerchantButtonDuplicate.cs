@@ -51,6 +51,6 @@ public sealed class ReplayEntryMerchantButtonDuplicate : ReplayEntry
             yield break;
 
         // Wait for cards to be added
-        yield return new ManualCoroutine.WaitForSeconds(0.2f);
+        yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
     }
 }

@@ -50,6 +50,6 @@ public sealed class ReplayEntryMerchantButtonMerge : ReplayEntry
             yield break;
 
         // Wait for cards to be added
-        yield return new ManualCoroutine.WaitForSeconds(0.2f);
+        yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
     }
 }

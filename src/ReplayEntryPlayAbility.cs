@@ -172,6 +172,6 @@ public sealed class ReplayEntryPlayAbility : ReplayEntry
             () => { cardPlayed = true; });
 
         // Wait for cards to finish before progressing replay
-        yield return ManualCoroutine.WaitForSecondsOrBreak(0.2f);
+        yield return ManualCoroutine.WaitForSecondsOrBreak(ReplayManager.WaitForResponseSecs);
     }
 }

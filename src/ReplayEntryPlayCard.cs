@@ -246,6 +246,6 @@ public sealed class ReplayEntryPlayCard : ReplayEntry
 				cardPlayed = true;
 			});
 
-		yield return ManualCoroutine.WaitForSecondsOrBreak(0.2f);
+		yield return ManualCoroutine.WaitForSecondsOrBreak(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -192,6 +192,6 @@ public sealed class ReplayEntryPlayRoomAbility : ReplayEntry
 				cardPlayed = true;
 			});
 
-		yield return ManualCoroutine.WaitForSecondsOrBreak(0.2f);
+		yield return ManualCoroutine.WaitForSecondsOrBreak(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -107,7 +107,7 @@ public class ReplayEntryReassignSoul : ReplayEntry
          SoulHelper.AttachSoulEffectToCard(soulState, cardState, replayManager.GetSaveManager());
       }
       
-      yield return new ManualCoroutine.WaitForSeconds(0.2f);
+      yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
       
       // Success is set only after the whole reassignment has finished.
       playbackSuccess = true;

@@ -104,6 +104,6 @@ public sealed class ReplayEntryRegionChoice : ReplayEntry
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds(0.2f);
+		yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

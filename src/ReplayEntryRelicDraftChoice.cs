@@ -50,6 +50,6 @@ public sealed class ReplayEntryRelicDraftChoice : ReplayEntryDraftChoice
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds(0.2f);
+		yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

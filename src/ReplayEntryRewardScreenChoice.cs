@@ -49,6 +49,6 @@ public sealed class ReplayEntryRewardScreenChoice : ReplayEntryDraftChoice
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds(0.2f);
+		yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -120,6 +120,6 @@ public sealed class ReplayEntrySoulDraftChoice : ReplayEntryDraftChoice
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds(0.2f);
+		yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -90,6 +90,6 @@ public sealed class ReplayEntryStartBattle : ReplayEntry
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds(0.2f);
+		yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }

@@ -116,6 +116,6 @@ public sealed class ReplayEntryStoryChoiceButton : ReplayEntry
 			yield break;
 		}
 
-		yield return new ManualCoroutine.WaitForSeconds(0.2f);
+		yield return new ManualCoroutine.WaitForSeconds(ReplayManager.WaitForResponseSecs);
 	}
 }
