@@ -213,7 +213,7 @@ public static partial class CheatManager
     }
 
     [CheatCommand("UnlockCovenant", "Unlock a covenant level.", CheatCommandFlag.DontSaveToReplay)]
-    private static void Command_UnlockCovenant(int level = 10)
+    private static void Command_UnlockCovenant(int level = MetagameSaveData.MAX_ASCENSION_LEVEL)
     {
         saveManager.GetMetagameSave().Cheat_SetMaxAscension(level);
     }

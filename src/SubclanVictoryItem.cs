@@ -182,7 +182,7 @@ public class SubclanVictoryItem : MonoBehaviour, IDataView<SubclanVictoryItem.Da
             covenantLevelLabel.color = textColor;
 
             // Ranks above 10 are shown as 10; for example, 12 is displayed as 10.
-            int maxLevelToShow = Mathf.Min(maxLevel, 10);
+            int maxLevelToShow = Mathf.Min(maxLevel, MetagameSaveData.MAX_ASCENSION_LEVEL);
             covenantLevelLabel.SetTextSafe(maxLevelToShow.FormatNumber());
         }
 
@@ -190,7 +190,7 @@ public class SubclanVictoryItem : MonoBehaviour, IDataView<SubclanVictoryItem.Da
 
         // Crowns show only from rank 10; each champion's crown is shadowed unless that champion
         // has a Tfb victory or rank 10 or more.
-        bool showCrowns = maxLevel >= 10;
+        bool showCrowns = maxLevel >= MetagameSaveData.MAX_ASCENSION_LEVEL;
         for (int i = 0; i < maxVictoryCrowns.Count; i++)
         {
             maxVictoryCrowns[i].gameObject.SetActive(showCrowns);
