@@ -13,16 +13,16 @@ public sealed class CardStateModifiers : IFromFileLoadable
     private static readonly Dictionary<StatType, int> StatFloors = new Dictionary<StatType, int>
     {
         [StatType.Damage] = 0,
-        [StatType.HP] = 1,
-        [StatType.Cost] = 0,
-        [StatType.Heal] = 0,
-        [StatType.Size] = 1,
+        [StatType.HP] = CharacterState.HealthFloor,
+        [StatType.Cost] = CardState.CostFloor,
+        [StatType.Heal] = CardState.HealFloor,
+        [StatType.Size] = CharacterData.MinUnitSize,
     };
 
     private static readonly Dictionary<StatType, int> StatCeilings = new Dictionary<StatType, int>
     {
-        [StatType.Cost] = 99,
-        [StatType.Size] = 6,
+        [StatType.Cost] = CardState.CostCeiling,
+        [StatType.Size] = CharacterData.MaxUnitSize,
     };
 
     [SerializeField]

@@ -144,7 +144,7 @@ public sealed class CardTraitCostReduceCharactersInTowerState : CardTraitState
                 // Cost drops by the count of matching characters times the multiplier, clamped to
                 // 0..99. Example: cost 4 with 3 matching units at 1 each gives 1. Without a
                 // monster manager the cost is unchanged.
-                cost = Mathf.Clamp(cost - (charactersToReduceBy.Count * multiplier), 0, 99);
+                cost = Mathf.Clamp(cost - (charactersToReduceBy.Count * multiplier), CardState.CostFloor, CardState.CostCeiling);
             }  
         }
            

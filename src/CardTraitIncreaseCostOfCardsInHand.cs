@@ -26,6 +26,6 @@ public sealed class CardTraitIncreaseCostOfCardsInHand : CardTraitState
 			return cost;
 		}
 		// Clamped to 0..99, so a negative ParamInt can lower cost but never below zero.
-		return Mathf.Clamp(cost + GetParamInt(), 0, 99);
+		return Mathf.Clamp(cost + GetParamInt(), CardState.CostFloor, CardState.CostCeiling);
 	}
 }

@@ -14,7 +14,7 @@ public sealed class CardTraitScalingReduceCost : CardTraitState
     {
         // Clamped to 0..99: cost 3 with a reduction of 5 becomes 0. A negative ParamInt raises the
         // cost, up to 99.
-        return Mathf.Clamp(cost - GetCostReduction(cardStats), 0, 99);
+        return Mathf.Clamp(cost - GetCostReduction(cardStats), CardState.CostFloor, CardState.CostCeiling);
     }
 
     private int GetCostReduction(CardStatistics cardStatistics)

@@ -430,7 +430,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 		PrimaryStateInformation.EquipmentLimit += cardUpgradeState.GetAdditionalEquipmentLimit();
 		// Additions are capped at 4 here but not floored. The 1..4 clamp is applied only in
 		// ApplyBasicAbilityModifiers.
-		PrimaryStateInformation.EquipmentLimit = Mathf.Min(PrimaryStateInformation.EquipmentLimit, 4);
+		PrimaryStateInformation.EquipmentLimit = Mathf.Min(PrimaryStateInformation.EquipmentLimit, CharacterData.MaxEquipment);
 
 		// The healer effect's amount follows attack damage upgrades. It is left untouched in
 		// preview so previews do not change the shared effect.
@@ -574,7 +574,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 		PrimaryStateInformation.AttackDamageAddedFromUpgrades = Mathf.Max(PrimaryStateInformation.AttackDamageAddedFromUpgrades, AttackDamageFloor);
 
 		PrimaryStateInformation.EquipmentLimit -= upgradeStateToRemove != null ? upgradeStateToRemove.GetAdditionalEquipmentLimit() : 0;
-		PrimaryStateInformation.EquipmentLimit = Mathf.Min(PrimaryStateInformation.EquipmentLimit, 4);
+		PrimaryStateInformation.EquipmentLimit = Mathf.Min(PrimaryStateInformation.EquipmentLimit, CharacterData.MaxEquipment);
 
 		if (GetHealerEffect() != null && !PreviewMode)
 		{
@@ -677,7 +677,7 @@ public sealed partial class CharacterState : MonoBehaviour, IHasWeakRef<Characte
 
 		PrimaryStateInformation.EquipmentLimit = CardStateModifiers.GetUpgradedStatValue(GetSourceCharacterData().GetEquipmentLimit(), CardStateModifiers.StatType.EquipmentLimit, modifiers, temporaryModifiers);
 		// Equipment limit always ends in the 1..4 range after basic modifiers.
-		PrimaryStateInformation.EquipmentLimit = Mathf.Clamp(PrimaryStateInformation.EquipmentLimit, 1, 4);
+		PrimaryStateInformation.EquipmentLimit = Mathf.Clamp(PrimaryStateInformation.EquipmentLimit, 1, CharacterData.MaxEquipment);
 	}
 
 	private void SetupRoomModifiers(CharacterData characterData, RoomManager roomManager)
