@@ -859,7 +859,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
     public List<RewardState> GetPostBattleRewardsAtDistance(int distance)
     {
         // Branch -2 marks the post-battle reward location at this distance.
-        return ActiveSaveData.GetRewardStates(new RewardState.Location(distance, -2));
+        return ActiveSaveData.GetRewardStates(new RewardState.Location(distance, RewardState.POST_BATTLE_REWARD_INDEX));
     }
 
     public List<RewardState> GetRewardsAtDistance(RewardState.Location location, bool unclaimedOnly = false)

@@ -228,19 +228,19 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 			{
 				// -2 is used for both the index and the branch, so post-battle rewards are kept
 				// apart from node rewards, which use real branch and slot values.
-				ActivateRewardForIndex(item, currentDistance, -2, -2);
+				ActivateRewardForIndex(item, currentDistance, RewardState.POST_BATTLE_REWARD_INDEX, RewardState.POST_BATTLE_REWARD_INDEX);
 			}
 			GrantableRewardData trialReward = GetTrialReward(list);
 			if (trialReward != null)
 			{
-				ActivateRewardForIndex(trialReward, currentDistance, -2, -2).SetTrialID(GetTrialData(onlyIfEnabled: true)?.GetID());
+				ActivateRewardForIndex(trialReward, currentDistance, RewardState.POST_BATTLE_REWARD_INDEX, RewardState.POST_BATTLE_REWARD_INDEX).SetTrialID(GetTrialData(onlyIfEnabled: true)?.GetID());
 			}
 			if (IsTitanTrialEnabled())
 			{
 				TitanTrialRewardData reward = GetBalanceData().GetTrueFinalBossUnlockInfo(currentDistance)?.Reward;
 				if (reward != null)
 				{
-					ActivateRewardForIndex(reward, currentDistance, -2, -2).SetTitanTrial();
+					ActivateRewardForIndex(reward, currentDistance, RewardState.POST_BATTLE_REWARD_INDEX, RewardState.POST_BATTLE_REWARD_INDEX).SetTitanTrial();
 				}
 			}
 		}
@@ -250,7 +250,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 	{
 		// A distance of -1 marks a reward granted before the run starts. It uses the same -2 index
 		// and branch as post-battle rewards.
-		return ActivateRewardForIndex(reward, -1, -2, -2);
+		return ActivateRewardForIndex(reward, -1, RewardState.POST_BATTLE_REWARD_INDEX, RewardState.POST_BATTLE_REWARD_INDEX);
 	}
 
 	/// <summary>
