@@ -47,7 +47,7 @@ public sealed class ClanCovenantRankUI : MonoBehaviour
             this.tooltipProvider.SetTooltip(null, hasWins ? this.tooltipKey : this.noWinsTooltipKey, TooltipDesigner.TooltipDesignType.Default);
             // Level 10 or higher shows the max-covenant badge on the champion given by
             // championIndex; any other index shows neither badge.
-            bool isMaxCovenant = covenantLevel >= 10;
+            bool isMaxCovenant = covenantLevel >= MetagameSaveData.MAX_ASCENSION_LEVEL;
             if (championIndex == 0 && isMaxCovenant)
             {
                 this.primaryChampionMaxCovenant.gameObject.SetActive(true);
