@@ -93,10 +93,10 @@ public class BidirectionalButtonHint : MonoBehaviour, IClient
         }
         else
         {
-            InputManager.Inst.GetSpriteAndLabelForMapping(upMapping, out var sprite, out var _, out var actionName);
-            InputManager.Inst.GetSpriteAndLabelForMapping(downMapping, out var sprite2, out var _, out var actionName2);
+            InputManager.Inst.GetSpriteAndLabelForMapping(upMapping, out var upSprite, out var _, out var upActionName);
+            InputManager.Inst.GetSpriteAndLabelForMapping(downMapping, out var downSprite, out var _, out var downActionName);
             // Mappings count as shared only when both the sprite and the action name match.
-            mappingsMatch = sprite == sprite2 && actionName == actionName2;
+            mappingsMatch = upSprite == downSprite && upActionName == downActionName;
         }
         RefreshVisible();
     }
@@ -118,28 +118,28 @@ public class BidirectionalButtonHint : MonoBehaviour, IClient
             showingSharedHint = GameObjectUtil.OrNull(sharedHint)?.SetActive(mappingsMatch && flag) ?? false;
         }
         showingIndividualHints = false;
-        if ((bool)individualUpHint)
+        if (individualUpHint)
         {
             // Up and down hints are combined, so either one keeps the content root on.
             showingIndividualHints |= individualUpHint.SetActive(!mappingsMatch && upEnabled);
         }
-        if ((bool)individualDownHint)
+        if (individualDownHint)
         {
             showingIndividualHints |= individualDownHint.SetActive(!mappingsMatch && downEnabled);
         }
-        bool flag2 = showingSharedHint || showingIndividualHints;
-        GameObjectUtil.OrNull(contentRoot)?.SetActive(flag2);
-        if ((bool)upArrow)
+        bool anyHintShown = showingSharedHint || showingIndividualHints;
+        GameObjectUtil.OrNull(contentRoot)?.SetActive(anyHintShown);
+        if (upArrow)
         {
             // Arrows only matter on the shared hint, to tell which directions it covers.
             upArrow.enabled = showingSharedHint && upEnabled;
         }
-        if ((bool)downArrow)
+        if (downArrow)
         {
             downArrow.enabled = showingSharedHint && downEnabled;
         }
         // Returns whether anything is visible, so callers can react to a fully hidden hint.
-        return flag2;
+        return anyHintShown;
     }
 
     public void NewProviderAvailable(IProvider newProvider)

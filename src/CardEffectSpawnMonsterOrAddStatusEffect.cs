@@ -172,16 +172,15 @@ public sealed class CardEffectSpawnMonsterOrAddStatusEffect : CardEffectBase, IC
             int size;
             if (playedCard == null)
             {
-                CharacterData paramCharacterData2 = cardEffectState.GetParamCharacterData();
-                size = ((paramCharacterData2 != null) ? paramCharacterData2.GetSize() : 1);
+                CharacterData characterData = cardEffectState.GetParamCharacterData();
+                size = ((characterData != null) ? characterData.GetSize() : 1);
             }
             else
             {
                 size = playedCard.GetSize(false);
             }
-            int size2 = size;
             // Rechecks space at apply time, since the room may have changed after TestEffect.
-            if (!coreGameManagers.GetMonsterManager().GetCanSpawnMonster(selectedRoom.GetRoomIndex(), monsterPoint, size2, true, false))
+            if (!coreGameManagers.GetMonsterManager().GetCanSpawnMonster(selectedRoom.GetRoomIndex(), monsterPoint, size, true, false))
             {
                 CharacterState characterState;
                 if (!this.IsEffectFromMonsterDeath(cardEffectParams, coreGameManagers, out characterState))

@@ -13,19 +13,19 @@ public static class CardPileHelper
 
   static CardPileHelper()
   {
-    Dictionary<CardPile, string> dictionary =
+    Dictionary<CardPile, string> locKeyTable =
       new Dictionary<CardPile, string>();
     // All three deck variants share one title, so the tooltip reads the same whichever way a card
     // is drawn from the deck.
-    dictionary.Add(CardPile.DeckPile, "HudTooltip_Deck_Title");
-    dictionary.Add(CardPile.DeckPileRandom, "HudTooltip_Deck_Title");
-    dictionary.Add(CardPile.DeckPileTop, "HudTooltip_Deck_Title");
-    dictionary.Add(CardPile.DiscardPile, "HudTooltip_DiscardPile_Title");
-    dictionary.Add(CardPile.HandPile, "Hud_HandPileLavel");
-    dictionary.Add(CardPile.ExhaustedPile, "HudTooltip_ExhaustedPile_Title");
-    dictionary.Add(CardPile.EatenPile, "HudTooltip_EatenPile_Title");
+    locKeyTable.Add(CardPile.DeckPile, "HudTooltip_Deck_Title");
+    locKeyTable.Add(CardPile.DeckPileRandom, "HudTooltip_Deck_Title");
+    locKeyTable.Add(CardPile.DeckPileTop, "HudTooltip_Deck_Title");
+    locKeyTable.Add(CardPile.DiscardPile, "HudTooltip_DiscardPile_Title");
+    locKeyTable.Add(CardPile.HandPile, "Hud_HandPileLavel");
+    locKeyTable.Add(CardPile.ExhaustedPile, "HudTooltip_ExhaustedPile_Title");
+    locKeyTable.Add(CardPile.EatenPile, "HudTooltip_EatenPile_Title");
     CardPileHelper.cardPileLocKeyTable =
-      dictionary;
+      locKeyTable;
   }
 
   /// <summary>
@@ -90,16 +90,16 @@ public static class CardPileHelper
     // The non-short-circuit '&' still skips the block when either side is false. The count is
     // appended only during a running combat, once the card, combat and save managers can be
     // reached.
-    if ((UnityEngine.Object) AllGameManagers.Instance != (UnityEngine.Object) null & appendPileCountText)
+    if (AllGameManagers.Instance != null & appendPileCountText)
     {
       CombatManager combatManager = AllGameManagers.Instance.GetCombatManager();
-      if ((UnityEngine.Object) combatManager != (UnityEngine.Object) null && combatManager.GetIsRunningCombat())
+      if (combatManager != null && combatManager.GetIsRunningCombat())
       {
         CardManager cardManager = AllGameManagers.Instance.GetCardManager();
         string locId;
         // A pile without a title key gets no count line, because there would be no heading to
         // attach it to.
-        if ((UnityEngine.Object) cardManager != (UnityEngine.Object) null && CardPileHelper.TryGetLocKey(pileType, out locId))
+        if (cardManager != null && CardPileHelper.TryGetLocKey(pileType, out locId))
         {
           SaveManager saveManager = AllGameManagers.Instance.GetSaveManager();
           // The pooled builder is returned when the using block ends, so the string must be built

@@ -48,7 +48,7 @@ public sealed class ChallengeCovenantUI : MonoBehaviour
 	public void SetLevel(int level, IReadOnlyList<DLC> enabledDlcs, bool showLevel = true, bool enableTooltip = true)
 	{
 		CurrentLevel = level;
-		if ((bool)rankLabel)
+		if (rankLabel)
 		{
 			rankLabel.enabled = showLevel;
 			// Level 0 leaves the label blank even when shown, so only levels 1 and up print a
@@ -85,7 +85,7 @@ public sealed class ChallengeCovenantUI : MonoBehaviour
 	private void AddCovenantTooltip(int level, IReadOnlyList<DLC> enabledDlcs)
 	{
 		// Nothing is added to either provider unless the plain tooltip provider is assigned.
-		if (!(tooltipProvider == null))
+		if (tooltipProvider != null)
 		{
 			IReadOnlyList<CovenantData> allCovenantsForLevel = allGameData.GetAllCovenantsForLevel(level);
 			// Levels of zero or less use the no-covenant text key instead of a level string.

@@ -149,7 +149,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 			upgradeChoiceItem.cardUI.transform.DOKill();
 		}
 		CoreSignals.InputModeChanged.RemoveListener(OnInputModeChanged);
-		if ((bool)champion)
+		if (champion)
 		{
 			UnityEngine.Object.Destroy(champion);
 		}
@@ -379,8 +379,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		// same reward can show different upgrades.
 		List<CardUpgradeData> randomChoices = upgradeTree.GetRandomChoices(saveManager.GetBalanceData().GetChampionUpgradesShown(), cardState, saveManager.IsRegionRun);
 		RelicEffectAddAlliedChampionToDeckAndRandomUpgradeItAtLightforge relicEffect = relicManager.GetRelicEffect<RelicEffectAddAlliedChampionToDeckAndRandomUpgradeItAtLightforge>();
-		int? obj = relicEffect?.UpgradeCount;
-		int? num = obj;
+		int? num = relicEffect?.UpgradeCount;
 		int valueOrDefault = saveManager.GetRelicPersistentState().GetCountRandomAlliedChampionUpgradesApplied();
 		// Allied champions get extra random upgrades while the relic's UpgradeCount is above the
 		// count already applied (3 allowed and 1 applied leaves 2), or whenever the
@@ -407,14 +406,14 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 					Log.Warning(LogGroups.Gameplay, "Could not get upgrade tree when upgrading additional champion " + item.GetCardDataID() + ".");
 					continue;
 				}
-				List<CardUpgradeData> randomChoices2 = upgradeTree.GetRandomChoices(1, item);
-				if (randomChoices2.Count < 1)
+				List<CardUpgradeData> alliedUpgradeChoices = upgradeTree.GetRandomChoices(1, item);
+				if (alliedUpgradeChoices.Count < 1)
 				{
 					Log.Warning(LogGroups.Gameplay, "Could not get random upgrade when upgrading additional champion " + item.GetCardDataID() + ".");
 					continue;
 				}
 				CardUpgradeState cardUpgradeState = new CardUpgradeState();
-				cardUpgradeState.Setup(randomChoices2[0], skipPersistentData: false, setIsFromHiddenTrigger: false);
+				cardUpgradeState.Setup(alliedUpgradeChoices[0], skipPersistentData: false, setIsFromHiddenTrigger: false);
 				additionalChampionUpgrades.Add(new AdditionalChampionUpgradeData
 				{
 					cardToUpgrade = item,
@@ -423,11 +422,11 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 				});
 			}
 		}
-		foreach (CardUpgradeData item2 in randomChoices)
+		foreach (CardUpgradeData upgradeChoice in randomChoices)
 		{
-			CardUpgradeState cardUpgradeState2 = new CardUpgradeState();
-			cardUpgradeState2.Setup(item2, skipPersistentData: false, setIsFromHiddenTrigger: false);
-			CardState upgradedCardState = CardManager.GetUpgradedCardState(cardData, cardState, cardUpgradeState2, saveManager, saveManager.GetAllGameData());
+			CardUpgradeState cardUpgradeState = new CardUpgradeState();
+			cardUpgradeState.Setup(upgradeChoice, skipPersistentData: false, setIsFromHiddenTrigger: false);
+			CardState upgradedCardState = CardManager.GetUpgradedCardState(cardData, cardState, cardUpgradeState, saveManager, saveManager.GetAllGameData());
 			CardUpgradeState mostRecentUpgrade = upgradedCardState.GetTemporaryCardStateModifiers().GetMostRecentUpgrade();
 			// The preview state merges earlier tree upgrades into the newest one so that the shown
 			// card matches the state left by the apply-then-prune step in DoUpgrade.
@@ -436,21 +435,21 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 			{
 				preCardState = cardState,
 				postCardState = upgradedCardState,
-				upgradeState = cardUpgradeState2,
+				upgradeState = cardUpgradeState,
 				saveManager = saveManager
 			});
 			// Every option shown is marked discovered, picked or not.
-			saveManager.MarkChampionUpgradeDiscovered(item2);
+			saveManager.MarkChampionUpgradeDiscovered(upgradeChoice);
 		}
 		optionsLayoutGroup.EnableLayoutGroup();
 		upgradeChoiceItems = GameObjectUtil.PopulateViewList<UpgradeData, UpgradeCardChoiceItem>(optionsLayoutGroup, possibleUpgrades);
-		bool num2 = possibleUpgrades.Count > 0;
-		if (!num2)
+		bool hasUpgrades = possibleUpgrades.Count > 0;
+		if (!hasUpgrades)
 		{
 			Log.Warning(LogGroups.Gameplay, "Could not display ChampionUpgradeScreen! No upgrades displayed for card upgrade tree " + upgradeTree.name + ".");
 		}
-		optionsLayoutGroup.gameObject.SetActive(num2);
-		if ((bool)champion)
+		optionsLayoutGroup.gameObject.SetActive(hasUpgrades);
+		if (champion)
 		{
 			UnityEngine.Object.Destroy(champion.gameObject);
 		}
@@ -463,7 +462,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		catch
 		{
 		}
-		return num2;
+		return hasUpgrades;
 	}
 
 	public override void SetScreenActive(bool active)
@@ -516,7 +515,7 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 				}
 			}
 			CardUI uISubComponent = triggeredUI?.GetUISubComponent<CardUI>();
-			if ((bool)uISubComponent)
+			if (uISubComponent)
 			{
 				SetFocusedCard(uISubComponent);
 			}
@@ -547,11 +546,11 @@ public sealed class ChampionUpgradeScreen : UIScreen, IProvider
 		}
 		if (InputHelper.IsClickInput(triggeredMappingID, mapping))
 		{
-			foreach (UpgradeCardChoiceItem upgradeChoiceItem2 in upgradeChoiceItems)
+			foreach (UpgradeCardChoiceItem upgradeChoiceItem in upgradeChoiceItems)
 			{
-				if (upgradeChoiceItem2.WasCardTriggered(triggeredUI))
+				if (upgradeChoiceItem.WasCardTriggered(triggeredUI))
 				{
-					DoUpgrade(upgradeChoiceItem2.upgradeData, additionalChampionUpgrades);
+					DoUpgrade(upgradeChoiceItem.upgradeData, additionalChampionUpgrades);
 					RelicPersistentState relicPersistentState = saveManager.GetRelicPersistentState();
 					int countRandomAlliedChampionUpgradesApplied = relicPersistentState.GetCountRandomAlliedChampionUpgradesApplied();
 					if (additionalChampionUpgrades != null && additionalChampionUpgrades.Count > 0)

@@ -163,15 +163,15 @@ public class Chatter : MonoBehaviour, ICharacterNotifications
         float lastExpressionTime = GetLastExpressionTime(expressionType);
         // Time gate per expression type, not per character: one bubble of a type blocks that type
         // for all characters.
-        bool flag = Time.time - lastExpressionTime > GetExpressionTimeRestriction(expressionType);
+        bool timeGatePassed = Time.time - lastExpressionTime > GetExpressionTimeRestriction(expressionType);
         // A coin flip, so roughly half of eligible lines are dropped.
-        bool flag2 = RandomManager.Range(0f, 1f, RngId.Chatter) > 0.5f;
-        bool flag3 = character.IsChampion() && expressionType == ChatterExpressionType.CharacterAdded;
-        bool flag4 = character.HasStatusEffect("relentless") && expressionType == ChatterExpressionType.CharacterAdded;
-        bool flag5 = character.GetCharacterChatterData() != null && character.GetCharacterChatterData().HasChatterData(expressionType);
+        bool coinFlipPassed = RandomManager.Range(0f, 1f, RngId.Chatter) > 0.5f;
+        bool championAdded = character.IsChampion() && expressionType == ChatterExpressionType.CharacterAdded;
+        bool relentlessAdded = character.HasStatusEffect("relentless") && expressionType == ChatterExpressionType.CharacterAdded;
+        bool hasChatterData = character.GetCharacterChatterData() != null && character.GetCharacterChatterData().HasChatterData(expressionType);
         // Champions and relentless characters being added skip the time gate, the coin flip and
         // the chatter-data check.
-        return (flag && flag5 && flag2) || flag3 || flag4;
+        return (timeGatePassed && hasChatterData && coinFlipPassed) || championAdded || relentlessAdded;
     }
 
     public bool CheatDoExpression(string translatedText, ChatterExpressionType expressionType, CharacterState character, out ChatterExpression chatterExpression, CharacterTriggerData.Trigger trigger = CharacterTriggerData.Trigger.OnDeath)
@@ -262,7 +262,7 @@ public class Chatter : MonoBehaviour, ICharacterNotifications
                 continue;
             }
             CharacterState characterState = roomCharacters[RandomManager.Range(0, roomCharacters.Count, RngId.Chatter)];
-            if (!(characterState.GetCharacterChatterData() != null) || !characterState.GetCharacterChatterData().HasIdleExpressions())
+            if (characterState.GetCharacterChatterData() == null || !characterState.GetCharacterChatterData().HasIdleExpressions())
             {
                 // Falls back to the team's default data when the chosen character has no idle
                 // lines of its own.
@@ -296,38 +296,37 @@ public class Chatter : MonoBehaviour, ICharacterNotifications
     /// </summary>
     private ChatterQueueData GetTopPriorityChatterFromQueue()
     {
-        ChatterQueueData chatterQueueData = null;
-        ChatterQueueData chatterQueueData2 = null;
-        ChatterQueueData chatterQueueData3 = null;
+        ChatterQueueData championChatter = null;
+        ChatterQueueData relentlessChatter = null;
+        ChatterQueueData firstChatter = null;
         for (int i = 0; i < chatterQueue.Count; i++)
         {
-            ChatterQueueData chatterQueueData4 = chatterQueue[i];
-            CharacterState character = chatterQueueData4.character;
+            ChatterQueueData queuedChatter = chatterQueue[i];
+            CharacterState character = queuedChatter.character;
             if (!character.IsDestroyed)
             {
-                if (chatterQueueData == null && character.IsChampion())
+                if (championChatter == null && character.IsChampion())
                 {
-                    chatterQueueData = chatterQueueData4;
+                    championChatter = queuedChatter;
                 }
-                if (chatterQueueData2 == null && chatterQueueData4.type == ChatterExpressionType.CharacterAdded && character.HasStatusEffect("relentless"))
+                if (relentlessChatter == null && queuedChatter.type == ChatterExpressionType.CharacterAdded && character.HasStatusEffect("relentless"))
                 {
-                    chatterQueueData2 = chatterQueueData4;
+                    relentlessChatter = queuedChatter;
                 }
-                if (chatterQueueData3 == null)
+                if (firstChatter == null)
                 {
-                    chatterQueueData3 = chatterQueueData4;
+                    firstChatter = queuedChatter;
                 }
             }
         }
-        ChatterQueueData obj = chatterQueueData;
-        if (obj == null)
-        {
-            obj = chatterQueueData2;
-        }
-        ChatterQueueData result = obj;
+        ChatterQueueData result = championChatter;
         if (result == null)
         {
-            result = chatterQueueData3;
+            result = relentlessChatter;
+        }
+        if (result == null)
+        {
+            result = firstChatter;
         }
         return result;
     }

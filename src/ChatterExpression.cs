@@ -66,7 +66,7 @@ public sealed class ChatterExpression : MonoBehaviour
     /// </summary>
     public static float GetChatterDelay(string content)
     {
-        return Mathf.Min(Mathf.Max(1.7f, (float)content.Length * 0.04f), 3.2f);
+        return Mathf.Min(Mathf.Max(MinChatterHideDelay, content.Length * DelayPerChar), MaxChatterHideDelay);
     }
 
     public void Express(Chatter setChatter, ChatterExpressionType expressionType, CharacterState character, float delay, string translatedText)
@@ -142,7 +142,7 @@ public sealed class ChatterExpression : MonoBehaviour
         showTween = DOVirtual.DelayedCall(delay, delegate
         {
             base.gameObject?.SetActive(value: true);
-            if ((bool)base.transform)
+            if (base.transform)
             {
                 base.transform.localScale = Vector3.one * 0.5f;
                 base.transform.DOScale(Vector3.one, 0.2f).SetEase(Ease.OutBack);
@@ -208,13 +208,13 @@ public sealed class ChatterExpression : MonoBehaviour
             associatedCharacter?.ChatterClearedSignal.RemoveListener(OnCharacterCleared);
             associatedCharacter = null;
         }
-        if ((bool)base.transform)
+        if (base.transform)
         {
             // Scale and alpha are restored before release because the hide animation leaves them
             // at half scale and zero alpha.
             base.transform.localScale = Vector3.one;
         }
-        if ((bool)canvasGroup)
+        if (canvasGroup)
         {
             canvasGroup.alpha = 1f;
         }

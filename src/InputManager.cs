@@ -243,7 +243,7 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 	public IGameUIComponent GetEventSystemDefaultGameUIComponent()
 	{
 		EventSystem eventSystem = EventSystem.current;
-		if (eventSystem != null && (bool)eventSystem.firstSelectedGameObject)
+		if (eventSystem != null && eventSystem.firstSelectedGameObject)
 		{
 			return eventSystem.firstSelectedGameObject.GetComponent<IGameUIComponent>();
 		}
@@ -563,7 +563,7 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 		// Values below 1 are raised to 1 so the scale is never zero or negative. The preference is
 		// a percentage: 150 gives 1.5, and 0 or -20 give 0.01.
 		scrollSensitivityPref = Math.Max(1, scrollSensitivityPref);
-		float num = (float)scrollSensitivityPref / 100f;
+		float num = scrollSensitivityPref / 100f;
 		// Listeners are only notified when the scale actually changes, so repeating the same
 		// preference dispatches nothing.
 		if (!Mathf.Approximately(num, ScrollSensitivity))
@@ -695,7 +695,7 @@ public sealed class InputManager : CoreInput, IProvider, IClient
 
 	public static void ToggleSelectableNavigation(Transform root, bool navigatable, SelectablesCollection? selectables = null)
 	{
-		if (!(root == null))
+		if (root != null)
 		{
 			// A collection passed in is used as given. Otherwise one is built from root. A null
 			// root does nothing.

@@ -174,15 +174,15 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 	public void SetCharacterPreviewState(CharacterState.CombatPreviewState previewState)
 	{
 		ClearPreviewList();
-		bool flag = false;
+		bool anyRemoved = false;
 		for (int num = activeMonsters.Count - 1; num >= 0; num--)
 		{
-			bool flag2 = false;
+			bool removeCharacter = false;
 			CharacterState characterState = activeMonsters[num];
 			if (previewState == CharacterState.CombatPreviewState.Off)
 			{
 				characterState.DisableCombatPreviews();
-				flag2 = characterState.SpawnedInPreviewMode;
+				removeCharacter = characterState.SpawnedInPreviewMode;
 			}
 			else if (previewState == CharacterState.CombatPreviewState.Calculating)
 			{
@@ -191,18 +191,18 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			else if (previewState == CharacterState.CombatPreviewState.On)
 			{
 				characterState.ShowCombatPreviewResults();
-				flag2 = characterState.SpawnedInPreviewMode;
+				removeCharacter = characterState.SpawnedInPreviewMode;
 			}
-			if (flag2)
+			if (removeCharacter)
 			{
 				activeMonsters.RemoveAt(num);
 				characterState.SetAdditionalInformationHidden(setHidden: true);
 				characterState.RemoveFromSpawnPoint();
 				characterState.HideUnit(removeMonsters);
-				flag = true;
+				anyRemoved = true;
 			}
 		}
-		if (flag)
+		if (anyRemoved)
 		{
 			ProcessRemovals();
 		}
@@ -211,7 +211,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 	public void ClearPreviewCharacterStates()
 	{
 		ClearPreviewList();
-		bool flag = false;
+		bool anyRemoved = false;
 		for (int num = activeMonsters.Count - 1; num >= 0; num--)
 		{
 			CharacterState characterState = activeMonsters[num];
@@ -221,10 +221,10 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 				characterState.SetAdditionalInformationHidden(setHidden: true);
 				characterState.RemoveFromSpawnPoint();
 				characterState.HideUnit(removeMonsters);
-				flag = true;
+				anyRemoved = true;
 			}
 		}
-		if (flag)
+		if (anyRemoved)
 		{
 			ProcessRemovals();
 		}
@@ -559,13 +559,13 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			{
 				Log.Warning(LogGroups.Gameplay, $"Cannot find free spawn point for {monsterData.GetName()}, spawn mode {spawnMode}, preview mode {saveManager.PreviewMode}");
 			}
-			if (spawnPoint == null || !(spawnPoint.GetRoomOwner() != null))
+			if (spawnPoint == null || spawnPoint.GetRoomOwner() == null)
 			{
 				creatingMonsterState--;
 				yield break;
 			}
 			GameObject gameObject = InstantiateCharacter(monsterData);
-			if (!(gameObject != null))
+			if (gameObject == null)
 			{
 				creatingMonsterState--;
 				yield break;
@@ -660,11 +660,11 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 					lastSpawnedCharacterThisTurn = createCharacter;
 					yield return createCharacter.OnThisCharacterSpawned(allGameManagers.GetCoreManagers());
 					using UsingGenericPoolObject<List<CharacterState>> usingGenericPoolObject = LansaLix.GenericPools.GetList<CharacterState>(out var result, activeMonsters);
-					foreach (CharacterState item2 in result)
+					foreach (CharacterState monster in result)
 					{
-						if (!(item2 == createCharacter) && item2.IsAlive)
+						if (monster != createCharacter && monster.IsAlive)
 						{
-							yield return item2.OnOtherCharacterSpawned(createCharacter, allGameManagers.GetCoreManagers());
+							yield return monster.OnOtherCharacterSpawned(createCharacter, allGameManagers.GetCoreManagers());
 						}
 					}
 				}
@@ -674,32 +674,32 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 				if (creatingMonsterState == 1 && createCharacter.IsAlive && CombatFeederRules.GetIsFoodUnit(createCharacter))
 				{
 					lastSpawnedMorsel = createCharacter;
-					using (LansaLix.GenericPools.GetList<CharacterState>(out var result2))
+					using (LansaLix.GenericPools.GetList<CharacterState>(out var roomCharacters))
 					{
-						AddCharactersInRoomToList(result2, createCharacter.GetCurrentRoomIndex());
-						foreach (CharacterState item3 in result2)
+						AddCharactersInRoomToList(roomCharacters, createCharacter.GetCurrentRoomIndex());
+						foreach (CharacterState characterInRoom in roomCharacters)
 						{
-							yield return combatManager.QueueAndRunTrigger(item3, CharacterTriggerData.Trigger.OnFoodSpawn);
+							yield return combatManager.QueueAndRunTrigger(characterInRoom, CharacterTriggerData.Trigger.OnFoodSpawn);
 						}
 					}
 					lastSpawnedMorsel = null;
 				}
 				toProcessCharactersCMS.Clear();
 				ownerRoom.AddCharactersToList(toProcessCharactersCMS, Team.Type.Monsters);
-				foreach (CharacterState item4 in toProcessCharactersCMS)
+				foreach (CharacterState monster in toProcessCharactersCMS)
 				{
-					combatManager.QueueTrigger(item4, CharacterTriggerData.Trigger.AfterSpawnEnchant, null, canAttackOrHeal: true);
+					combatManager.QueueTrigger(monster, CharacterTriggerData.Trigger.AfterSpawnEnchant, null, canAttackOrHeal: true);
 				}
 				roomManager.UpdateDeathwish();
 				if (isCardless)
 				{
-					using UsingGenericPoolObject<List<CharacterState>> usingGenericPoolObject2 = LansaLix.GenericPools.GetList<CharacterState>(out var result3);
-					AddCharactersInRoomToList(result3, createCharacter.GetCurrentRoomIndex());
-					foreach (CharacterState item5 in result3)
+					using UsingGenericPoolObject<List<CharacterState>> usingGenericPoolObject = LansaLix.GenericPools.GetList<CharacterState>(out var roomCharacters);
+					AddCharactersInRoomToList(roomCharacters, createCharacter.GetCurrentRoomIndex());
+					foreach (CharacterState characterInRoom in roomCharacters)
 					{
-						if (item5 != createCharacter)
+						if (characterInRoom != createCharacter)
 						{
-							combatManager.QueueTrigger(item5, CharacterTriggerData.Trigger.OnExhaustedUnitSpawned, null, canAttackOrHeal: true, canFireTriggers: true, new CharacterState.FireTriggersData
+							combatManager.QueueTrigger(characterInRoom, CharacterTriggerData.Trigger.OnExhaustedUnitSpawned, null, canAttackOrHeal: true, canFireTriggers: true, new CharacterState.FireTriggersData
 							{
 								overrideLastSpawnedCharacter = createCharacter
 							});
@@ -783,7 +783,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 			yield break;
 		}
 		RoomState currentRoom = newMonsterState.GetCurrentRoom();
-		if (!(currentRoom != null))
+		if (currentRoom == null)
 		{
 			yield break;
 		}
@@ -921,7 +921,7 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 	{
 		for (int i = 0; i < removeMonsters.Count; i++)
 		{
-			if ((bool)removeMonsters[i] && (bool)removeMonsters[i].gameObject)
+			if (removeMonsters[i] && removeMonsters[i].gameObject)
 			{
 				Log.Info(LogGroups.Gameplay, $"Destroying character: {removeMonsters[i]}");
 				removeMonsters[i].SetDestroyedState(CharacterState.DestroyedState.Destroyed);
@@ -1021,10 +1021,10 @@ public sealed class MonsterManager : MonoBehaviour, ICharacterManager, IProvider
 								{
 									continue;
 								}
-								foreach (CardEffectData effect2 in characterTriggerUpgrade.GetEffects())
+								foreach (CardEffectData triggerEffect in characterTriggerUpgrade.GetEffects())
 								{
-									CardUpgradeData paramCardUpgradeData = effect2.GetParamCardUpgradeData();
-									if (!(paramCardUpgradeData == null))
+									CardUpgradeData paramCardUpgradeData = triggerEffect.GetParamCardUpgradeData();
+									if (paramCardUpgradeData != null)
 									{
 										saveManager.IncrementRunStat(RunStat.StatType.LunaCyclestaffAttackGain, paramCardUpgradeData.GetBonusDamage());
 									}

@@ -155,7 +155,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 
 	public void RemoveEnergy(int removeEnergy)
 	{
-		if (!(saveManager == null))
+		if (saveManager != null)
 		{
 			int num = energy;
 			energy -= removeEnergy;
@@ -179,7 +179,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 
 	public int GetTowerHP()
 	{
-		if (!(saveManager == null))
+		if (saveManager != null)
 		{
 			return saveManager.GetTowerHP();
 		}
@@ -260,7 +260,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 		}
 		// Gold is applied before the relic effects so those effects see the new total.
 		saveManager.AdjustGold(count, isReward);
-		if (!(relicManager == null))
+		if (relicManager != null)
 		{
 			yield return relicManager.ApplyAdjustedGoldRelicEffects();
 		}
@@ -309,8 +309,8 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 	/// </summary>
 	public bool CurrentMoonPhaseMatches(int mask, MoonPhaseModifierMode modifierMode, int roomIndex, ICoreGameManagers coreGameManagers)
 	{
-		int num = (int)((saveManager != null && saveManager.PreviewMode) ? currentMoonPhasePreview : currentMoonPhase);
-		int num2 = 0;
+		int moonPhase = (int)((saveManager != null && saveManager.PreviewMode) ? currentMoonPhasePreview : currentMoonPhase);
+		int phaseModifiers = 0;
 		RoomState room = coreGameManagers.GetRoomManager().GetRoom(roomIndex);
 		if (room != null)
 		{
@@ -319,8 +319,8 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 			case MoonPhaseModifierMode.Additive:
 			case MoonPhaseModifierMode.Exclusive:
 			{
-				room.GetRoomStateModifiedMoonPhase(out var modifiedMoonPhase);
-				num2 |= modifiedMoonPhase;
+				room.GetRoomStateModifiedMoonPhase(out var roomModifiedMoonPhase);
+				phaseModifiers |= roomModifiedMoonPhase;
 				break;
 			}
 			}
@@ -332,8 +332,8 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 			case MoonPhaseModifierMode.Additive:
 			case MoonPhaseModifierMode.Exclusive:
 			{
-				relicManager.GetRelicModifiedMoonPhase(out var modifiedMoonPhase2);
-				num2 |= modifiedMoonPhase2;
+				relicManager.GetRelicModifiedMoonPhase(out var relicModifiedMoonPhase);
+				phaseModifiers |= relicModifiedMoonPhase;
 				break;
 			}
 			}
@@ -341,16 +341,16 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 		switch (modifierMode)
 		{
 		case MoonPhaseModifierMode.Additive:
-			num |= num2;
+			moonPhase |= phaseModifiers;
 			break;
 		case MoonPhaseModifierMode.Exclusive:
-			if (num2 != 0)
+			if (phaseModifiers != 0)
 			{
-				num = num2;
+				moonPhase = phaseModifiers;
 			}
 			break;
 		}
-		return (num & mask) != 0;
+		return (moonPhase & mask) != 0;
 	}
 
 	/// <summary>
@@ -555,16 +555,16 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 				hud.ActivateLunaCovenUI();
 			}
 		}
-		if (addedCard.HasDragonsHoardCardEffect() && screenManager != null && screenManager.GetScreen(ScreenName.Hud) is Hud hud2)
+		if (addedCard.HasDragonsHoardCardEffect() && screenManager != null && screenManager.GetScreen(ScreenName.Hud) is Hud dragonsHoardHud)
 		{
-			hud2.ActivateDragonsHoardUI();
+			dragonsHoardHud.ActivateDragonsHoardUI();
 		}
 		if (addedCard.HasForgeCardEffect())
 		{
 			isForgeTrackingActive = true;
-			if (screenManager != null && screenManager.GetScreen(ScreenName.Hud) is Hud hud3)
+			if (screenManager != null && screenManager.GetScreen(ScreenName.Hud) is Hud forgeHud)
 			{
-				hud3.ActivateForgePointsUI();
+				forgeHud.ActivateForgePointsUI();
 			}
 		}
 	}
@@ -573,7 +573,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 	{
 		// Forge upgrades only cards played directly, and only while the toggle is on and points
 		// remain. The upgrade lasts until the end of the battle.
-		if (!(saveManager == null) && cardState != null && fromDirectPlay && isForgeTrackingActive && CardForgeHelper.IsCardOfInterest(cardState, coreGameManagers) && saveManager.IsForgeToggleActive() && saveManager.GetForgePoints() > 0)
+		if (saveManager != null && cardState != null && fromDirectPlay && isForgeTrackingActive && CardForgeHelper.IsCardOfInterest(cardState, coreGameManagers) && saveManager.IsForgeToggleActive() && saveManager.GetForgePoints() > 0)
 		{
 			yield return CardForgeHelper.ApplyForgePointsUpgradeToCard(cardState, dropLocation, CardUpgradeLifetime.TemporaryUntilEndOfBattle, coreGameManagers);
 		}
@@ -581,7 +581,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 
 	public void RecordReplayForgeEndOfCombatTurn()
 	{
-		if (!(saveManager == null) && !(replayManager == null) && isForgeTrackingActive)
+		if (saveManager != null && replayManager != null && isForgeTrackingActive)
 		{
 			replayManager.RecordEntry(new ReplayEntryForgeEndOfCombatTurn(saveManager.IsForgeToggleActive()));
 		}
@@ -590,7 +590,7 @@ public sealed class PlayerManager : MonoBehaviour, IProvider, IClient, ICharacte
 	public void ReplayRecordForgeOnPlayCard(CardState playCard, ICoreGameManagers coreGameManagers)
 	{
 		// Not recorded during undo or replay playback, so entries are not duplicated.
-		if (!(saveManager == null) && !(replayManager == null) && isForgeTrackingActive && !saveManager.IsInUndoMode && !replayManager.IsPlayingBackAReplay() && CardForgeHelper.IsCardOfInterest(playCard, coreGameManagers))
+		if (saveManager != null && replayManager != null && isForgeTrackingActive && !saveManager.IsInUndoMode && !replayManager.IsPlayingBackAReplay() && CardForgeHelper.IsCardOfInterest(playCard, coreGameManagers))
 		{
 			replayManager.RecordEntry(new ReplayEntryForgeOnPlayCard(saveManager.IsForgeToggleActive()));
 		}

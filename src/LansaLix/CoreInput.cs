@@ -123,7 +123,7 @@ namespace LansaLix
 
 		public float lastTimeReceivedInput { get; protected set; }
 
-		public List<GamepadDevice> gamepads => (bool)IGamePad() ? IGamePad().gamepads : null;
+		public List<GamepadDevice> gamepads => IGamePad() ? IGamePad().gamepads : null;
 
 		public static LayerMask currentGuiLayers => _currentGuiLayers;
 
@@ -173,7 +173,7 @@ namespace LansaLix
 		/// </summary>
 		public void RegisterDriver(InputDeviceType deviceID, CoreInputDriver driver)
 		{
-			if ((bool)driver)
+			if (driver)
 			{
 				driver.Initialize();
 			}
@@ -182,7 +182,7 @@ namespace LansaLix
 
 		public void DisableDriver(CoreInputDriver driver)
 		{
-			if ((bool)driver)
+			if (driver)
 			{
 				driver.enabled = false;
 			}
@@ -382,7 +382,7 @@ namespace LansaLix
 			if (_ctrlMappings.TryGetValue(id, out var value))
 			{
 				CoreInputControlMapping firstSignaledControlMapping = GetFirstSignaledControlMapping(value, playerIndex);
-				button = (firstSignaledControlMapping.data as CoreInputDataButton) ?? invalidButtonData;
+				button = firstSignaledControlMapping.data ?? invalidButtonData;
 				return firstSignaledControlMapping.isSignaled;
 			}
 			button = invalidButtonData;
@@ -441,7 +441,7 @@ namespace LansaLix
 					switch (coreInputControlMapping.deviceID)
 					{
 					case InputDeviceType.Keyboard:
-						if ((bool)IKeyboard() && IKeyboard().GetButton(coreInputControlMapping.keyCode).IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat))
+						if (IKeyboard() && IKeyboard().GetButton(coreInputControlMapping.keyCode).IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat))
 						{
 							if (coreInputControlMapping.inputFilterID == InputFilter.NegativeAxis)
 							{
@@ -475,7 +475,7 @@ namespace LansaLix
 					case InputDeviceType.Gamepad:
 						// A playerIndex at or beyond the gamepad count skips gamepad mappings
 						// entirely.
-						if ((bool)IGamePad() && playerIndex < IGamePad().GetGamepadCount())
+						if (IGamePad() && playerIndex < IGamePad().GetGamepadCount())
 						{
 							switch (coreInputControlMapping.inputTypeID)
 							{
@@ -553,7 +553,7 @@ namespace LansaLix
 		{
 			_tempRaycastResults.Clear();
 			EventSystem current = EventSystem.current;
-			if ((bool)current)
+			if (current)
 			{
 				// Event data is only rebuilt or reset when the active EventSystem changes, so one
 				// instance is reused across calls.
@@ -655,7 +655,7 @@ namespace LansaLix
 			float result = unmodifiedValue;
 			for (int i = 0; i < 7; i++)
 			{
-				if ((bool)_drivers[i])
+				if (_drivers[i])
 				{
 					result = _drivers[i].ModifyAxisRaw(axisName, result);
 				}
@@ -668,7 +668,7 @@ namespace LansaLix
 			bool result = unmodifiedValue;
 			for (int i = 0; i < 7; i++)
 			{
-				if ((bool)_drivers[i])
+				if (_drivers[i])
 				{
 					result = _drivers[i].ModifyButtonDown(buttonName, result);
 				}
@@ -811,7 +811,7 @@ namespace LansaLix
 				{
 					return;
 				}
-				if ((bool)EventSystem.current?.currentSelectedGameObject && (bool)EventSystem.current.currentSelectedGameObject.GetComponent<TMP_InputField>())
+				if (EventSystem.current?.currentSelectedGameObject && EventSystem.current.currentSelectedGameObject.GetComponent<TMP_InputField>())
 				{
 					return;
 				}
@@ -842,7 +842,7 @@ namespace LansaLix
 				value = new List<CoreInputControlMapping> { mapping };
 				_ctrlMappings.Add(key, value);
 			}
-			if (mapping.deviceID == InputDeviceType.Keyboard && (bool)IKeyboard())
+			if (mapping.deviceID == InputDeviceType.Keyboard && IKeyboard())
 			{
 				IKeyboard().AddKeyData(mapping.keyCode);
 			}
@@ -869,15 +869,15 @@ namespace LansaLix
 				switch (coreInputControlMapping.deviceID)
 				{
 				case InputDeviceType.Keyboard:
-					if ((bool)IKeyboard())
+					if (IKeyboard())
 					{
 						CoreInputDataButton button = IKeyboard().GetButton(coreInputControlMapping.keyCode);
 						coreInputControlMapping.isSignaled = button?.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat) ?? false;
-						coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)button) : ((CoreInputDataButton)invalidButtonData));
+						coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? button : invalidButtonData);
 					}
 					break;
 				case InputDeviceType.Mouse:
-					if ((bool)IMouse())
+					if (IMouse())
 					{
 						switch (coreInputControlMapping.inputTypeID)
 						{
@@ -891,31 +891,31 @@ namespace LansaLix
 								// inside the mapping's hitbox.
 								coreInputControlMapping.isSignaled = coreInputControlMapping.hitboxNrml.Contains(button.GetPosNormalized());
 							}
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)button) : ((CoreInputDataButton)invalidButtonData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? button : invalidButtonData);
 							break;
 						}
 						case InputType.Axis:
 						{
 							CoreInputDataAxis axis = IMouse().GetAxis(coreInputControlMapping.mouseAxisID);
 							coreInputControlMapping.isSignaled = axis?.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID) ?? false;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)axis) : ((CoreInputDataButton)invalidAxisData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? axis : invalidAxisData);
 							break;
 						}
 						}
 					}
 					break;
 				case InputDeviceType.Gamepad:
-					if ((bool)IGamePad())
+					if (IGamePad())
 					{
 						int gamepadCount = IGamePad().GetGamepadCount();
-						int num = ((playerIndex >= 0) ? playerIndex : 0);
-						int num2 = ((playerIndex >= 0) ? playerIndex : (gamepadCount - 1));
+						int firstPadIndex = ((playerIndex >= 0) ? playerIndex : 0);
+						int lastPadIndex = ((playerIndex >= 0) ? playerIndex : (gamepadCount - 1));
 						switch (coreInputControlMapping.inputTypeID)
 						{
 						case InputType.Button:
 						{
-							CoreInputDataButton coreInputDataButton2 = null;
-							for (int k = num; k <= num2; k++)
+							CoreInputDataButton coreInputDataButton = null;
+							for (int k = firstPadIndex; k <= lastPadIndex; k++)
 							{
 								if (k >= IGamePad().GetGamepadCount())
 								{
@@ -924,18 +924,18 @@ namespace LansaLix
 								CoreInputDataButton button = IGamePad().GetButton(coreInputControlMapping.padButtonID, k);
 								if (button != null && button.IsGestureSignaled(coreInputControlMapping.gestureID, coreInputControlMapping.inputFilterID, coreInputControlMapping.doesRepeat))
 								{
-									coreInputDataButton2 = button;
+									coreInputDataButton = button;
 									break;
 								}
 							}
-							coreInputControlMapping.isSignaled = coreInputDataButton2 != null;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)coreInputDataButton2) : ((CoreInputDataButton)invalidButtonData));
+							coreInputControlMapping.isSignaled = coreInputDataButton != null;
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? coreInputDataButton : invalidButtonData);
 							break;
 						}
 						case InputType.Axis:
 						{
 							CoreInputDataAxis coreInputDataAxis = null;
-							for (int j = num; j <= num2; j++)
+							for (int j = firstPadIndex; j <= lastPadIndex; j++)
 							{
 								if (j < IGamePad().GetGamepadCount())
 								{
@@ -949,14 +949,14 @@ namespace LansaLix
 								}
 							}
 							coreInputControlMapping.isSignaled = coreInputDataAxis != null;
-							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? ((CoreInputDataButton)coreInputDataAxis) : ((CoreInputDataButton)invalidAxisData));
+							coreInputControlMapping.data = (coreInputControlMapping.isSignaled ? coreInputDataAxis : invalidAxisData);
 							break;
 						}
 						}
 					}
 					break;
 				case InputDeviceType.MultiTouch:
-					if ((bool)IMultiTouch())
+					if (IMultiTouch())
 					{
 						// Touch mappings share one iterator, so each mapping's iterator reference
 						// is re-queried by the next touch mapping. A touch mapping's data is not
@@ -1039,13 +1039,13 @@ namespace LansaLix
 					continue;
 				}
 				int gamepadCount = IGamePad().GetGamepadCount();
-				int num = ((playerIndex >= 0) ? playerIndex : 0);
-				int num2 = ((playerIndex >= 0) ? playerIndex : (gamepadCount - 1));
+				int firstPadIndex = ((playerIndex >= 0) ? playerIndex : 0);
+				int lastPadIndex = ((playerIndex >= 0) ? playerIndex : (gamepadCount - 1));
 				switch (coreInputControlMapping.inputTypeID)
 				{
 				case InputType.Button:
 				{
-					for (int j = num; j <= num2; j++)
+					for (int j = firstPadIndex; j <= lastPadIndex; j++)
 					{
 						if (j < IGamePad().GetGamepadCount())
 						{

@@ -550,16 +550,16 @@ namespace LansaLix
         {
             // Divides by the current screen size; for example x 960 on a 1920-wide screen gives
             // 0.5.
-            _positionResult.x = position.x / (float) Screen.width;
-            _positionResult.y = position.y / (float) Screen.height;
+            _positionResult.x = position.x / Screen.width;
+            _positionResult.y = position.y / Screen.height;
             return _positionResult;
         }
 
         public override Vector2 GetDeltaPosNormalized()
         {
             _positionResult = position - positionStart;
-            _positionResult.x /= (float) Screen.width;
-            _positionResult.y /= (float) Screen.height;
+            _positionResult.x /= Screen.width;
+            _positionResult.y /= Screen.height;
             return _positionResult;
         }
 
@@ -752,13 +752,13 @@ namespace LansaLix
     {
         public const int maxContacts = 3;
         /// <summary>
-        /// Size 3 must agree with maxContacts and the loop bounds used by the multi-touch driver.
+        /// Its size is maxContacts, which also bounds the loops of the multi-touch driver.
         /// </summary>
-        public CoreInputDataTouch[] contacts = new CoreInputDataTouch[3];
+        public CoreInputDataTouch[] contacts = new CoreInputDataTouch[maxContacts];
 
         public CoreInputTouchSurface()
         {
-            for (int index = 0; index < 3; ++index)
+            for (int index = 0; index < maxContacts; ++index)
                 contacts[index] = new CoreInputDataTouch();
         }
     }

@@ -318,7 +318,7 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
                 GetAscensionLevel());
             int trackedValue = metagameSaveData.GetTrackedValue(MetagameSaveData.TrackedValue
                 .DefeatedAllSeraphVariants);
-            int trackedValue2 =
+            int defeatedSeraphCount =
                 metagameSaveData.GetNumTrackedWonWith(
                     MetagameSaveData.TrackedWonWithType.WhichSeraphsDefeated,
                     mustHaveWonAtMaxCovenant: false);
@@ -326,24 +326,24 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
             // by adding the difference. For example, a stored 2 and a count of 3 adds 1. Adding
             // the difference instead of setting the value keeps unlock checks inside
             // IncrementTrackedValueForUnlocks in the loop.
-            if (trackedValue2 != trackedValue)
+            if (defeatedSeraphCount != trackedValue)
             {
                 IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue
-                    .DefeatedAllSeraphVariants, trackedValue2 - trackedValue);
+                    .DefeatedAllSeraphVariants, defeatedSeraphCount - trackedValue);
             }
 
             trackedValue = metagameSaveData.GetTrackedValue(MetagameSaveData.TrackedValue
                 .DefeatedAllSeraphVariantsAtMaxCovenant);
-            trackedValue2 =
+            defeatedSeraphCount =
                 metagameSaveData.GetNumTrackedWonWith(
                     MetagameSaveData.TrackedWonWithType.WhichSeraphsDefeated,
                     mustHaveWonAtMaxCovenant: true);
             // This works the same way as the check above, but counts only wins recorded at max
             // ascension.
-            if (trackedValue2 != trackedValue)
+            if (defeatedSeraphCount != trackedValue)
             {
                 IncrementTrackedValueForUnlocks(MetagameSaveData.TrackedValue
-                    .DefeatedAllSeraphVariantsAtMaxCovenant, trackedValue2 - trackedValue);
+                    .DefeatedAllSeraphVariantsAtMaxCovenant, defeatedSeraphCount - trackedValue);
             }
         }
     }
@@ -365,17 +365,17 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
         ClassData.ClanEra maxClassEra = ((!metagameSaveData.IsFeatureUnlocked(MetagameSaveData.UnlockedFeature.Crew))
             ? ClassData.ClanEra.Young
             : ClassData.ClanEra.All);
-        int num = GetBalanceData().GetNumClasses(maxClassEra, true);
+        int numClasses = GetBalanceData().GetNumClasses(maxClassEra, true);
         // Each target counts ordered main/sub pairs of two different classes, doubled. For
         // example, 5 classes gives 5 * 2 * 4 = 40. If the Crew feature is unlocked, the class
         // count grows, so this must be refreshed after that unlock.
-        int num2 = num * 2 * (num - 1);
-        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassCombos] = num2;
-        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassCombosAtMaxCovenant] = num2;
+        int classComboTarget = numClasses * 2 * (numClasses - 1);
+        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassCombos] = classComboTarget;
+        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassCombosAtMaxCovenant] = classComboTarget;
         this.trackedValueTargets[MetagameSaveData.TrackedValue.DefeatTfbWithAllClassCombosAtMaxCovenant] =
-            num2;
-        this.trackedValueTargets[MetagameSaveData.TrackedValue.AllClassesAtMaxLevel] = num;
-        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassesAtMaxCovenant] = num;
+            classComboTarget;
+        this.trackedValueTargets[MetagameSaveData.TrackedValue.AllClassesAtMaxLevel] = numClasses;
+        this.trackedValueTargets[MetagameSaveData.TrackedValue.WinWithAllClassesAtMaxCovenant] = numClasses;
     }
 
     public bool IsUnlockCriteriaMet(UnlockCriteria unlockCriteria, bool noneValue = true)
@@ -388,12 +388,12 @@ public sealed partial class SaveManager : MonoBehaviour, IProvider, IClient
 
         // A target stored in trackedValueTargets overrides the criteria's own parameter. This lets
         // goals such as "all classes" scale with the content available.
-        int value2 = (trackedValueTargets.ContainsKey(unlockCondition)
+        int targetValue = (trackedValueTargets.ContainsKey(unlockCondition)
             ? trackedValueTargets[unlockCondition]
             : unlockCriteria.GetParamInt());
         // The goal is met when the tracked value for the criteria's tier reaches or passes the
         // target.
-        return metagameSaveData.GetTrackedValue(unlockCondition, unlockCriteria.TierLevel) >= value2;
+        return metagameSaveData.GetTrackedValue(unlockCondition, unlockCriteria.TierLevel) >= targetValue;
     }
 
     public bool TryGetUnlockCriteriaProgress(UnlockCriteria unlockCriteria, out int currentValue,
@@ -586,11 +586,11 @@ public bool UnlockSoul(string soulDataId, bool addToPending = true)
         {
             // The default room does not count. Only another owned room whose add-on requirement is
             // met returns true.
-            if (!(unlockedRoomCosmeticId == GetDefaultRoomData().GetID()))
+            if (unlockedRoomCosmeticId != GetDefaultRoomData().GetID())
             {
                 foreach (RoomData allRoomData in allGameData.GetAllRoomData())
                 {
-                    if (!(unlockedRoomCosmeticId != allRoomData.GetID()))
+                    if (unlockedRoomCosmeticId == allRoomData.GetID())
                     {
                         // A room whose add-on is missing does not count, even if it was unlocked
                         // before.
