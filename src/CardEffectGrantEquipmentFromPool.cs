@@ -10,7 +10,7 @@ public class CardEffectGrantEquipmentFromPool : CardEffectBase, ICardEffectAddsC
 {
     /// <summary>
     /// The rolled card is cached on the effect instance, so TestEffect and ApplyEffect act on the
-    /// same card. Once set, it is never cleared here, so later uses reuse the same card.
+    /// same card. ApplyEffect clears it, so the next play rolls a card of its own.
     /// </summary>
     private CardState cardState;
 
@@ -53,10 +53,8 @@ public class CardEffectGrantEquipmentFromPool : CardEffectBase, ICardEffectAddsC
         }
 
         CardManager cardManager = coreGameManagers.GetCardManager();
-        if (this.cardState == null)
-        {
-            cardState = GetRandomCard(cardEffectState, coreGameManagers.GetCardManager());
-        }
+        CardState cardState = this.cardState ?? GetRandomCard(cardEffectState, coreGameManagers.GetCardManager());
+        this.cardState = null;
 
         // Attach the equipment immediately upon adding.
         yield return target.AddEquipment(cardState, coreGameManagers, false);

@@ -300,6 +300,26 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AnEquipmentFromAPoolEffectRollsAFreshCardEachTimeItIsPlayed()
+        {
+            CombatWorld.Start();
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 0) });
+            CharacterState first = CombatWorld.SpawnMonster(CombatWorld.Unit(10, 0), 0);
+            CharacterState second = CombatWorld.SpawnMonster(CombatWorld.Unit(10, 0), 0);
+            var pool = CombatWorld.Data<CardPool>("{}");
+            ((IList<CardData>)Boot.GetField(pool, "cardDataList")).Add(CombatWorld.Card("Club", $"{{\"nameKey\":\"Club\",\"cardType\":{(int)CardType.Equipment}}}"));
+            var data = new CardEffectData("CardEffectGrantEquipmentFromPool", null, Team.Type.Monsters);
+            Boot.SetField(data, "paramCardPool", pool);
+            var effect = new CardEffectState();
+            effect.Setup(data);
+
+            foreach (CharacterState unit in new[] { first, second })
+                CombatWorld.Run(effect.GetCardEffect().ApplyEffect(effect, new CardEffectParams { targets = { unit } }, AllGameManagers.Instance.GetCoreManagers(), null));
+
+            Assert.NotSame(first.GetEquipment()[0], second.GetEquipment()[0]);
+        }
+
+        [Fact]
         public void AnOnKillMaxHealthRelicLetsAHeroDieWithNoKiller()
         {
             CombatWorld.Start();
