@@ -28,7 +28,7 @@ public sealed class CardTriggerUpgradeEffect : ICardTriggerEffect
             cardUpgradeState.Setup(cardUpgradeData, false, false);
         }
 
-        return cardState != null && cardUpgradeData != null && cardUpgradeState != null;
+        return cardState != null && cardState != CardState.None && cardUpgradeData != null && cardUpgradeState != null;
     }
 
     /// <summary>

@@ -123,6 +123,18 @@ namespace Program.Tests
             term.Languages[0] = english;
         }
 
+        [Fact]
+        public void AnUpgradeTriggerWithNoPlayedCardUpgradesNoCard()
+        {
+            CardWorld.Start();
+            var trigger = new CardTriggerState();
+            trigger.Setup(new CardTriggerData { cardTriggerEffect = "CardTriggerUpgradeEffect", buffEffectType = "", paramUpgrade = CardWorld.Upgrade("{\"bonusDamage\":3}") });
+
+            CombatWorld.Run(trigger.GetCardTriggerEffect().ApplyTriggerEffect(trigger, new CardTriggerEventParams(), Core));
+
+            Assert.Empty(CardState.None.GetCardStateModifiers().GetCardUpgrades());
+        }
+
         [Theory]
         [InlineData(3, 1, 0)] // three spells in the draw pile take 3 off a cost of 3
         [InlineData(5, 1, 2)]
