@@ -111,9 +111,8 @@ public class CardEffectAdjustAllStatusEffects : CardEffectBase, ICardEffectStatu
 			switch (statusEffectFilter)
 			{
 				case StatusEffectFilter.AnyInStatusEffectParamList:
-					// In list mode with an empty list, no target ever counts as valid. The apply
-					// path treats an empty list as matching everything, so the two rules differ.
-					if (cardEffectState.GetParamStatusEffectsCount() > 0)
+					// In list mode an empty list matches every status, as it does in the apply path.
+					if (cardEffectState.GetParamStatusEffectStackData() != null)
 					{
 						var statusEffectStackDatas = cardEffectState.GetParamStatusEffectStackData();
 						//Check if there are any valid status effects on any target

@@ -320,6 +320,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AnAdjustAllStatusesEffectWithAnEmptyListCanBeCastOnAUnitWithStatuses()
+        {
+            CombatWorld.Start();
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 0) });
+            CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(10, 0), 0);
+            monster.AddStatusEffect("armor", 2);
+            var data = new CardEffectData("CardEffectAdjustAllStatusEffects", null, Team.Type.Monsters);
+            Boot.SetField(data, "paramBool", true);
+            var effect = new CardEffectState();
+            effect.Setup(data);
+
+            Assert.True(effect.GetCardEffect().TestEffect(effect, new CardEffectParams { targets = { monster } }, AllGameManagers.Instance.GetCoreManagers()));
+        }
+
+        [Fact]
         public void AnOnKillMaxHealthRelicLetsAHeroDieWithNoKiller()
         {
             CombatWorld.Start();
