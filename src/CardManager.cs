@@ -1874,7 +1874,7 @@ public sealed class CardManager : MonoBehaviour, ICharacterNotifications, IRoomS
 		// Give the player time to verify what they did if the monsters didn't do anything.
 		if (!combatManager.GetIsRunningCombat())
 		{
-			yield return new WaitWhile(() => true);
+			yield return CoreUtil.WaitForSecondsOrBreak(saveManager.GetActiveTiming().NoAttackPause);
 		}
 	}
 

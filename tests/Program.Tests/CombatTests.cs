@@ -81,6 +81,22 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ACardPlayedOnceTheBattleIsOverFinishesItsPlay()
+        {
+            CombatWorld.Start();
+            HeroAndMonster(CombatWorld.Unit(5, 0), CombatWorld.Unit(20, 10));
+            CombatWorld.EndTurn();
+            CardState card = CombatWorld.Save.AddCardToDeck(CombatWorld.Card("Nothing", "{\"nameKey\":\"Nothing\",\"targetsRoom\":true}"));
+            CardManager cards = AllGameManagers.Instance.GetCardManager();
+            CombatManager.ApplyEffectsAction effectsFired = null;
+            cards.OnCardPlayedCallback += (played, room, self, drop, fromPlayed, character, roomState, vfx, preEffects, onEffectsFired) => effectsFired = onEffectsFired;
+
+            Assert.False(Combat.GetIsRunningCombat());
+            Assert.True(cards.PlayAnyCard(card, out _));
+            CombatWorld.Run(effectsFired(null, new List<CharacterState>()));
+        }
+
+        [Fact]
         public void TheBattlePreviewForeseesTheRoomCombatWithoutChangingTheUnits()
         {
             CombatWorld.Start();
