@@ -25,14 +25,17 @@ public sealed class RelicEffectAddStatusEffectOnFirstSpawn : RelicEffectAddStatu
 		if (firstWasSummonedThisTurn) {
 			yield break;
 		}
-		// Excluded subtypes are checked before the flag is set, so an excluded unit does not use
-		// up the turn's single application.
 		foreach (SubtypeData excludeCharacterSubtype in excludeCharacterSubtypes) {
 			if (character.GetHasSubtype(excludeCharacterSubtype)) {
 				yield break;
 			}
 		}
-		firstWasSummonedThisTurn = true;
 		yield return base.OnCharacterAdded(character, fromCard, coreGameManagers);
+	}
+
+	// The flag is set only once the base has added the status, so a unit that fails any of its
+	// filters does not use up the turn's single application.
+	protected override void OnStatusEffectAddedOnSpawn() {
+		firstWasSummonedThisTurn = true;
 	}
 }

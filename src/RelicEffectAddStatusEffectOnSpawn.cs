@@ -180,12 +180,20 @@ public class RelicEffectAddStatusEffectOnSpawn : RelicEffectBase, IStatusEffectR
                 addStatusEffectParams.spawnEffect = spawnEffect;
 
                 character.AddStatusEffect(statusEffects[statusIndex].statusId, stackCount, addStatusEffectParams);
+                OnStatusEffectAddedOnSpawn();
 
                 NotifyRelicTriggered(coreGameManagers.GetRelicManager(), character);
 
                 yield return TimingYieldIfNonCovenant(TimingContext.PostFire, saveManager);
             }
         }
+    }
+
+    /// <summary>
+    /// Runs once the status has been added, after every filter passed.
+    /// </summary>
+    protected virtual void OnStatusEffectAddedOnSpawn()
+    {
     }
 
     public bool ImpactsPyre()

@@ -311,5 +311,21 @@ namespace Program.Tests
             Assert.True(hero.IsDead);
             Assert.Empty(CombatWorld.Faults);
         }
+
+        [Fact]
+        public void AFirstSpawnRelicSkipsAUnitOutsideItsFloorAndGivesTheTurnsFirstUnitOnItsFloorTheStatus()
+        {
+            CombatWorld.Start();
+            CombatWorld.Save.AddRelic(RunWorld.Relic("ArmorFirstOnFloor1", $"{{\"relicEffectClassName\":\"RelicEffectAddStatusEffectOnFirstSpawn\",\"paramSourceTeam\":{(int)Team.Type.Monsters},\"paramBool\":true,\"paramInt\":1,\"paramStatusEffects\":[{{\"statusId\":\"armor\",\"count\":2}}]}}"));
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(5, 0) });
+
+            CharacterState outside = CombatWorld.SpawnMonster(CombatWorld.Unit(10, 0), 0);
+            CharacterState first = CombatWorld.SpawnMonster(CombatWorld.Unit(10, 0), 1);
+            CharacterState second = CombatWorld.SpawnMonster(CombatWorld.Unit(10, 0), 1);
+
+            Assert.Equal(0, outside.GetStatusEffectStacks("armor"));
+            Assert.Equal(2, first.GetStatusEffectStacks("armor"));
+            Assert.Equal(0, second.GetStatusEffectStacks("armor"));
+        }
     }
 }
