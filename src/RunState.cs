@@ -312,7 +312,7 @@ public sealed class RunState
                     var mapNodeData = randomNode.Bucket.Pop();
 
                     // Don't allow banner combat back to back, try to get a different combat if it's not initialized.
-                    if (mapNodeData.GetIsBannerNode())
+                    if (mapNodeData != null && mapNodeData.GetIsBannerNode())
                     {
                         if (assignedBannerThisDistance)
                         {
@@ -321,7 +321,7 @@ public sealed class RunState
                             for (int i = 0; i < 20; ++i) // THE MAX 20 XD
                             {
                                 mapNodeData = randomNode.Bucket.Pop();
-                                if (!mapNodeData.GetIsBannerNode())
+                                if (mapNodeData == null || !mapNodeData.GetIsBannerNode())
                                 {
                                     break;
                                 }

@@ -365,6 +365,23 @@ wait 60
             Assert.True(RunWorld.Save.HasStoryEventAtDistance(0, 1));
         }
     
+        [Fact]
+        public void ARandomizedNodeWhosePoolGivesNoNodeAddsNoneAndTheRunStillReachesTheMap()
+        {
+            RunWorld.Start();
+            var buckets = ((System.Collections.Generic.IList<MapNodeBucketList>)Start.Boot.GetField(RunWorld.Run, "mapNodeBucketLists"))[0].BucketList;
+            // A randomized node whose only pool is empty: its pops give no node.
+            var pool = new MapNodeBucketData(new System.Collections.Generic.List<MapNodeData>());
+            var container = Start.Boot.Deserialized(new MapNodeBucketContainer());
+            ((System.Collections.Generic.ICollection<MapNodeBucketData>)Start.Boot.GetField(container, "mapNodeBucketContainerList")).Add(pool);
+            buckets.Insert(0, container);
+
+            RunWorld.StartRun();
+
+            Assert.Equal(ScreenName.Map, RunWorld.Screens.GetTopFullScreen());
+            Assert.Equal(new[] { RunWorld.GoldNode }, RunWorld.Save.GetRunState().RewardsAtDistance(0, 0));
+        }
+    
         /// <summary>The platform's activities, where the platform has them: counts what it's told.</summary>
         sealed class Activities : IProvider, LansaLix.IActivityState
         {
