@@ -272,9 +272,8 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 	{
 		foreach (StatusEffectStackData roomModStatusEffect in roomModStatusEffects)
 		{
-			// Each listed status is added count times its own count is not used; the configured
-			// count is ignored here.
-			character.AddStatusEffect(roomModStatusEffect.statusId, count);
+			// Each listed status is added count times its own configured count.
+			character.AddStatusEffect(roomModStatusEffect.statusId, roomModStatusEffect.count * count);
 		}
 	}
 
@@ -282,7 +281,7 @@ public sealed class RoomStateUnitPowerupModifier : RoomStateModifierBase, IRoomS
 	{
 		foreach (StatusEffectStackData roomModStatusEffect in roomModStatusEffects)
 		{
-			character.RemoveStatusEffect(roomModStatusEffect.statusId, count);
+			character.RemoveStatusEffect(roomModStatusEffect.statusId, roomModStatusEffect.count * count);
 		}
 	}
 

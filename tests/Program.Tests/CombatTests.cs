@@ -300,6 +300,25 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AFloorPowerupGivesTheOwnersNeighbourItsStatusesConfiguredStacks()
+        {
+            CombatWorld.Start();
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CharacterState owner = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 0), 0);
+            CharacterState neighbour = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 0), 0);
+            var data = new RoomModifierData();
+            JsonUtility.FromJsonOverwrite("{\"paramStatusEffects\":[{\"statusId\":\"armor\",\"count\":3}]}", data);
+            var modifier = new RoomStateUnitPowerupModifier();
+            modifier.Initialize(data, CombatWorld.Save);
+            modifier.OnRoomModifierAttachedToOwner(owner);
+
+            CombatWorld.Run(modifier.OnUnitOrderPossiblyChanged(owner.GetCurrentRoom(), AllGameManagers.Instance.GetCoreManagers()));
+
+            // A single neighbour takes the powerup twice, 3 armor each time.
+            Assert.Equal(6, neighbour.GetStatusEffectStacks("armor"));
+        }
+
+        [Fact]
         public void AnOnKillMaxHealthRelicLetsAHeroDieWithNoKiller()
         {
             CombatWorld.Start();
