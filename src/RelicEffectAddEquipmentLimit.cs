@@ -2,7 +2,7 @@ using LansaLix;
 
 /// <summary>
 /// Relic effect that raises a character's equipment limit, optionally only for characters of one
-/// subtype.
+/// subtype, or only for grafted equipment.
 /// </summary>
 public class RelicEffectAddEquipmentLimit : RelicEffectBase, IAddEquipmentLimitRelicEffect, IRelicEffect
 {
@@ -35,7 +35,6 @@ public class RelicEffectAddEquipmentLimit : RelicEffectBase, IAddEquipmentLimitR
 	{
 		base.Initialize(relicState, relicData, relicEffectData);
 		additionalEquipmentSlots = relicEffectData.GetParamInt();
-		// Read and stored, but GetAdditionalEquipmentSlots does not consult it.
 		onlyGraftEquipment = relicEffectData.GetParamBool();
 		characterSubtypeData = relicEffectData.GetParamCharacterSubtype();
 	}
@@ -45,6 +44,11 @@ public class RelicEffectAddEquipmentLimit : RelicEffectBase, IAddEquipmentLimitR
 		// A null or None subtype applies the bonus to every character. Otherwise a character
 		// without that subtype gets 0 extra slots.
 		if (characterSubtypeData != null && !characterSubtypeData.IsNone && !character.GetHasSubtype(characterSubtypeData))
+		{
+			return 0;
+		}
+		// Graft-only slots count only while the character carries grafted equipment, which they hold.
+		if (onlyGraftEquipment && !character.GetEquipment().Exists(equipment => equipment.HasTrait(typeof(CardTraitGraftedEquipment))))
 		{
 			return 0;
 		}

@@ -319,6 +319,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AGraftOnlyEquipmentLimitRelicRaisesTheLimitOfAUnitOnlyOnceItCarriesAGraft()
+        {
+            CombatWorld.Start(CombatWorld.Status("unit_grafted_equipment", "StatusEffectUnitGraftedEquipmentState"));
+            CombatWorld.Save.AddRelic(RunWorld.Relic("GraftSlot", "{\"relicEffectClassName\":\"RelicEffectAddEquipmentLimit\",\"paramInt\":1,\"paramBool\":true}"));
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 0), 0);
+            CardState graft = CombatWorld.Save.AddCardToDeck(CombatWorld.Card("Graft", $"{{\"cardType\":{(int)CardType.Equipment},\"traits\":[{{\"traitStateName\":\"CardTraitGraftedEquipment\"}}]}}"));
+            Assert.Equal(1, monster.GetEquipmentLimit());
+
+            CombatWorld.Run(monster.AddEquipment(graft, AllGameManagers.Instance.GetCoreManagers(), true));
+
+            Assert.Equal(2, monster.GetEquipmentLimit());
+        }
+
+        [Fact]
         public void AnOnKillMaxHealthRelicLetsAHeroDieWithNoKiller()
         {
             CombatWorld.Start();
