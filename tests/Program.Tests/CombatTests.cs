@@ -351,6 +351,40 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AFloorPowerupGivesTheOwnersNeighbourItsStatusesConfiguredStacks()
+        {
+            CombatWorld.Start();
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CharacterState owner = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 0), 0);
+            CharacterState neighbour = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 0), 0);
+            var data = new RoomModifierData();
+            JsonUtility.FromJsonOverwrite("{\"paramStatusEffects\":[{\"statusId\":\"armor\",\"count\":3}]}", data);
+            var modifier = new RoomStateUnitPowerupModifier();
+            modifier.Initialize(data, CombatWorld.Save);
+            modifier.OnRoomModifierAttachedToOwner(owner);
+
+            CombatWorld.Run(modifier.OnUnitOrderPossiblyChanged(owner.GetCurrentRoom(), AllGameManagers.Instance.GetCoreManagers()));
+
+            // A single neighbour takes the powerup twice, 3 armor each time.
+            Assert.Equal(6, neighbour.GetStatusEffectStacks("armor"));
+        }
+
+        [Fact]
+        public void AGraftOnlyEquipmentLimitRelicRaisesTheLimitOfAUnitOnlyOnceItCarriesAGraft()
+        {
+            CombatWorld.Start(CombatWorld.Status("unit_grafted_equipment", "StatusEffectUnitGraftedEquipmentState"));
+            CombatWorld.Save.AddRelic(RunWorld.Relic("GraftSlot", "{\"relicEffectClassName\":\"RelicEffectAddEquipmentLimit\",\"paramInt\":1,\"paramBool\":true}"));
+            CombatWorld.StartBattle(new[] { CombatWorld.Unit(20, 0) });
+            CharacterState monster = CombatWorld.SpawnMonster(CombatWorld.Unit(20, 0), 0);
+            CardState graft = CombatWorld.Save.AddCardToDeck(CombatWorld.Card("Graft", $"{{\"cardType\":{(int)CardType.Equipment},\"traits\":[{{\"traitStateName\":\"CardTraitGraftedEquipment\"}}]}}"));
+            Assert.Equal(1, monster.GetEquipmentLimit());
+
+            CombatWorld.Run(monster.AddEquipment(graft, AllGameManagers.Instance.GetCoreManagers(), true));
+
+            Assert.Equal(2, monster.GetEquipmentLimit());
+        }
+
+        [Fact]
         public void AnOnKillMaxHealthRelicLetsAHeroDieWithNoKiller()
         {
             CombatWorld.Start();
