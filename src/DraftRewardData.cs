@@ -254,9 +254,9 @@ public sealed class DraftRewardData : GrantableRewardData {
             for (int i = 0; i < draftOptionsCount; i++) {
                 if (flattenRarityForDraftRate) {
                     // Flattened mode picks a rarity uniformly, ignoring tickets. The upper bound
-                    // defaults to Champion when no ceiling is set, and it only reaches the bound if
-                    // Range excludes its maximum.
-                    var rarity = (CollectableRarity)RandomManager.Range((int)rarityFloor, (int)(rarityCeiling ?? CollectableRarity.Champion), RngId.Rewards);
+                    // defaults to Champion when no ceiling is set; the +1 includes it, as Range
+                    // excludes its maximum.
+                    var rarity = (CollectableRarity)RandomManager.Range((int)rarityFloor, (int)(rarityCeiling ?? CollectableRarity.Champion) + 1, RngId.Rewards);
                     AddNonDuplicateRandom(cardRarityList, closestRarityList, addToList, rarity);
                 } else {
                     AddNonDuplicateRandom(cardRarityList, closestRarityList, addToList, SelectCardRarity(rarityTicketValues.Get(), rarityFloor));

@@ -96,6 +96,23 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AFlattenedDraftOffersCardsOfItsCeilingRarity()
+        {
+            RunWorld.Start();
+            var draft = RunWorld.Data.FindRewardData("CardDraft");
+            Boot.SetField(draft, "flattenRarityForDraftRate", true);
+            Boot.SetField(draft, "rarityCeilingOverride", CollectableRarity.Uncommon);
+            foreach (string id in new[] { "Brute", "Firebolt" })
+                Boot.SetField(RunWorld.Data.FindCardData(id), "rarity", CollectableRarity.Uncommon);
+            RunWorld.StartRun();
+
+            Collect(draft);
+            var screen = RunWorld.Screen<CardDraftScreen>(ScreenName.Draft);
+            RunWorld.RunFrames(() => !(bool)Boot.GetField(screen, "animatingIn"));
+            Assert.Contains(screen.GetComponentsInChildren<CardUI>(), c => c.GetCardState()?.GetCardDataID() == "Brute" || c.GetCardState()?.GetCardDataID() == "Firebolt");
+        }
+
+        [Fact]
         public void PickingARelicOfTheRelicDraftGivesIt()
         {
             RunWorld.Start();
