@@ -74,6 +74,8 @@ public class AvatarProgressIndicator : MonoBehaviour, IDataView<AvatarProgressIn
 		// placeholders are unsupported and no texture exists.
 		base.gameObject.SetActive(AppManager.PlatformServices.SupportsFeature(PlatformFeature.PlaceholderAvatars));
 		this.data = data;
+		// A reused marker drops the previous player's avatar before showing this player's.
+		avatarImage.texture = null;
 		RefreshAvatar();
 		RefreshLevel();
 		// Horizontal position is column times xOffsetPerColumn, e.g. column 3 with an offset of 40
@@ -131,7 +133,7 @@ public class AvatarProgressIndicator : MonoBehaviour, IDataView<AvatarProgressIn
 		// The placeholder shows only when there is no texture and the platform supports
 		// placeholder avatars.
 		avatarPlaceholder.gameObject.SetActive(data.avatarTexture == null && AppManager.PlatformServices.SupportsFeature(PlatformFeature.PlaceholderAvatars));
-		// A null texture leaves the previous avatar texture in place rather than blanking it.
+		// A null texture leaves this player's earlier avatar texture in place rather than blanking it.
 		if (data.avatarTexture != null)
 		{
 			avatarImage.texture = data.avatarTexture;

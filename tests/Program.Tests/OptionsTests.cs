@@ -227,6 +227,31 @@ wait 30
             }
         }
 
+        [Fact]
+        public void TheCompendiumsRankMeterSetForAnotherPlayerDropsTheLastPlayersAvatar()
+        {
+            ToTitle();
+            try
+            {
+                MainMenuScreen menu = ToMainMenu();
+                Click(Part<MainMenuButton>(menu, "compendiumButton").Button);
+                Assert.True(Until(() => Screens.GetTopFullScreen() == ScreenName.Compendium && !LoadingScreen.IsWorking()));
+                var meter = ((CompendiumScreen)Screens.GetScreen(ScreenName.Compendium)).GetComponentInChildren<CovenantRankMeter>(true);
+                var marker = Part<AvatarProgressIndicator>(meter, "playerIndicator");
+                meter.Initialize(1, 10, "first");
+                meter.UpdatePlayerAvatar(new Texture2D(1, 1));
+
+                // Another player's rank, whose avatar has not come yet: the placeholder shows, not the first player's avatar.
+                meter.Initialize(2, 10, "second");
+                Assert.Null(Part<UnityEngine.UI.RawImage>(marker, "avatarImage").texture);
+                Assert.True(Part<UnityEngine.UI.Image>(marker, "avatarPlaceholder").gameObject.activeSelf);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
         [Theory]
         [InlineData("cameraShakeToggle", nameof(PreferencesManager.CameraShakeEnabled))]
         [InlineData("streamerModeToggle", nameof(PreferencesManager.StreamerModeEnabled))]
