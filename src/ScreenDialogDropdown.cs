@@ -47,7 +47,7 @@ public class ScreenDialogDropdown : MonoBehaviour {
         _dropdown.AddOptions(options);
     }
 
-    private void OnConfirm() {
+    public void OnConfirm() {
         // The callback is cleared after invoking, so a repeated confirm does nothing until Setup
         // is called again.
         _dropdownConfirmCallback?.Invoke();

@@ -94,6 +94,25 @@ wait 60
             Assert.False(RunWorld.Screens.GetScreenActive(ScreenName.Cheat));
         }
 
+        /// <summary>The cheat screen's event cheat: the event chosen in its dropdown, confirmed, opens that story event.</summary>
+        [Fact]
+        public void TheEventCheatsConfirmOpensTheStoryEventChosenInItsDropdown()
+        {
+            RunWorld.Start();
+            RunWorld.StartRun();
+            ScreenWorld.Typed("key F4\nwait 60\n");
+            var cheat = RunWorld.Screen<CheatScreen>(ScreenName.Cheat);
+            cheat.OpenEventDialog();
+            RunWorld.RunFrames(() => false, 30);
+            var dialog = (EventCheatScreenDialog)Boot.GetField(cheat, "_eventCheatDialog");
+            dialog.ActionStartEvent();
+
+            // The dropdown's confirm button, as the dialog's scene wires it.
+            ((ScreenDialogDropdown)Boot.GetField(dialog, "_dialogDropdown")).OnConfirm();
+
+            Assert.True(RunWorld.RunFrames(() => RunWorld.Screens.GetScreenActive(ScreenName.StoryEvent)));
+        }
+
         /// <summary>
         /// On the map, with typed lines: the HUD's deck button opens the deck screen, M the
         /// minimap, Escape the settings, and its game speed button changes the game speed.
