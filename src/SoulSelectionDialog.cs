@@ -321,8 +321,10 @@ public sealed class SoulSelectionDialog : MonoBehaviour {
     if (InputManager.Inst.currentInputModeUsesNavigation) {
       var screen = GetComponentInParent<UIScreen>();
       if (screen == null || screen.AllowUINavigation()) {
-        // Assumes the unit tab always has at least one item; an empty unit tab would throw here.
-        InputManager.Inst.SelectGameUIComponent(unitSoulItems[0].Button, allowClearingSelection: true);
+        // The unit tab can hold no souls, so the count check keeps an empty list from throwing.
+        if (unitSoulItems.Count > 0) {
+          InputManager.Inst.SelectGameUIComponent(unitSoulItems[0].Button, allowClearingSelection: true);
+        }
       }
     }
 

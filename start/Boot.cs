@@ -560,6 +560,9 @@ namespace Start
             (typeof(SoulforgeScreen), "unitSoulLayout"),
             (typeof(SoulforgeScreen), "spellSoulLayout"),
             (typeof(SoulforgeScreen), "globalSoulLayout"),
+            (typeof(SoulSelectionDialog), "unitSoulLayout"),
+            (typeof(SoulSelectionDialog), "spellSoulLayout"),
+            (typeof(SoulSelectionDialog), "globalSoulLayout"),
             // The HUD's panels that the first battle's tips outline.
             (typeof(Hud), "lunaCovenUI"),
             (typeof(Hud), "forgePointsUI"),
@@ -592,8 +595,9 @@ namespace Start
             { (typeof(MapSection), "leftMapNodes"), 3 },
             { (typeof(MapSection), "rightMapNodes"), 3 },
             { (typeof(MapSection), "sharedMapNodes"), 3 },
-            // The soulforge's tabs: units, spells and artifacts.
+            // The soulforge's and the soul selection's tabs: units, spells and artifacts.
             { (typeof(SoulforgeScreen), "tabs"), 3 },
+            { (typeof(SoulSelectionDialog), "tabs"), 3 },
         };
 
         /// <summary>The lists of a screen's scene that hold one view to copy, by the view's class.</summary>

@@ -101,6 +101,37 @@ click Reward/RewardScreen/collectButton
         }
 
         [Fact]
+        public void TheSoulsDialogOpenedWithAGamepadAndNoUnitSoulsGoesOnToItsIntro()
+        {
+            ScreenWorld.ToTitle();
+            List<string> exceptions = ScreenWorld.LoggedExceptions();
+            try
+            {
+                ScreenWorld.ToMainMenu();
+                ScreenWorld.Screens.ShowScreen(ScreenName.SoulSaviorRunSetup);
+                Assert.True(ScreenWorld.Until(() => ScreenWorld.Screens.GetScreenActive(ScreenName.Dialog) && !LoadingScreen.IsWorking(), 1200));
+                // The setup's tips read, the player takes up the gamepad.
+                while (ScreenWorld.Screens.GetScreenActive(ScreenName.Dialog))
+                    ScreenWorld.Typed("click Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 120\n");
+                ScreenWorld.Typed("pad Down\nwait 10\n");
+                var souls = ScreenWorld.Part<SoulSelectionDialog>(ScreenWorld.Screens.GetScreen(ScreenName.SoulSaviorRunSetup), "soulSelectionDialog");
+
+                // As the setup's edit button opens it; the start's content holds no souls, so its units' tab is empty.
+                souls.Open(new List<string>(), ScreenWorld.Save, ScreenWorld.Screens);
+
+                // The souls menu's intro shows and is read.
+                Assert.True(ScreenWorld.Until(() => ScreenWorld.Screens.GetScreenActive(ScreenName.Dialog)));
+                ScreenWorld.Typed("click Dialog/DialogScreen/dialogPrefab(Clone)/button1\nwait 120\n");
+                Assert.True(ScreenWorld.Save.HasSeenOneTimeMessage(OneTimeMessage.SoulsMenuIntro));
+                Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
+        [Fact]
         public void AfterAWonRunTheEndlessButtonLoopsTheRunAsAnEndlessOne()
         {
             RunWorld.Start();
