@@ -76,8 +76,8 @@ public class TimelineTransition : ScreenTransition
 		overlayFadeSequence?.Kill();
 		if (outroDirector != null && playingOutro)
 		{
-			onOutroStopped?.Invoke(outroDirector);
 			outroDirector.stopped -= onOutroStopped;
+			onOutroStopped?.Invoke(outroDirector);
 		}
 	}
 

@@ -564,6 +564,28 @@ look
             }
         }
 
+        [Fact]
+        public void ATimelineTransitionDisabledDuringItsOutroHidesAndFinishesOnce()
+        {
+            ToTitle();
+            try
+            {
+                var transition = Boot.New<TimelineTransition>(null);
+                var owner = new GameObject("owner");
+                int finished = 0;
+                transition.TransitionToActive(false, owner, null, () => finished++);
+
+                transition.gameObject.SetActive(false);
+
+                Assert.Equal(1, finished);
+                Assert.False(owner.activeSelf);
+            }
+            finally
+            {
+                Boot.Unload();
+            }
+        }
+
         [Theory]
         [InlineData(LoadingScreen.DisplayStyle.Background, false)]
         [InlineData(LoadingScreen.DisplayStyle.BackgroundFullScreen, false)]
