@@ -292,6 +292,22 @@ wait 700
             Assert.True(save.GetRunTime() > TimeSpan.Zero);
         }
 
+        /// <summary>The window closed again while the game saves before quitting: the saves are gathered once, and the game quits.</summary>
+        [Fact]
+        public void ASecondQuitWhileSavingBeforeQuitSavesOnce()
+        {
+            Launch();
+            int quitSaves = 0;
+            Action counted = () => quitSaves++;
+            LansaLix.CoreSignals.QuittingApplicationSignal.AddListener(counted);
+            Application.Quit();
+            Boot.Frame();
+            Application.Quit();
+            Assert.True(Frames(() => EngineHost.QuitRequested));
+            LansaLix.CoreSignals.QuittingApplicationSignal.RemoveListener(counted);
+            Assert.Equal(1, quitSaves);
+        }
+
         [Fact]
         public void RunSavedOnItsWayIntoASectionIsLoadedAtTheDestination()
         {

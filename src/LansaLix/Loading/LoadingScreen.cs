@@ -744,8 +744,8 @@ namespace LansaLix.Loading
 
     /// <summary>
     /// Quit is refused until the save coroutine has run and set its done flag. The first call
-    /// starts the coroutine and returns false; Application.Quit at its end calls this again, which
-    /// then returns true.
+    /// starts the coroutine and returns false, as does a call while it runs; Application.Quit at
+    /// its end calls this again, which then returns true.
     /// </summary>
     private static bool WantsToQuit()
     {
@@ -758,7 +758,8 @@ namespace LansaLix.Loading
         return true;
       }
       Log.Info(LogGroups.LoadingScreen, "WantsToQuit Don't allow quitting yet because we want to save the game first");
-      LoadingScreen._loadingScreenInst._savingBeforeQuitCoroutine = LoadingScreen._loadingScreenInst.StartCoroutineController(LoadingScreen._loadingScreenInst.SavingBeforeQuitCoroutine());
+      if (!LoadingScreen._loadingScreenInst.IsSavingBeforeQuit())
+        LoadingScreen._loadingScreenInst._savingBeforeQuitCoroutine = LoadingScreen._loadingScreenInst.StartCoroutineController(LoadingScreen._loadingScreenInst.SavingBeforeQuitCoroutine());
       return false;
     }
 
