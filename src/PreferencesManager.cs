@@ -142,6 +142,7 @@ public sealed class PreferencesManager : MonoBehaviour, IProvider
 		public void Clear()
 		{
 			_preferences = null;
+			_loading = false;
 		}
 
 		public string GetPreferencesDirectory()
