@@ -951,6 +951,8 @@ public class AssetLoadingManager : MonoBehaviour, IProvider, IClient {
                         Log.Assert(asyncOp.Status == AsyncOperationStatus.None, LogGroups.AssetLoading, "AssetLoadingManger: StartLoad asyncOp.Status == AsyncOperationStatus.None");
                     }
                 }
+            } else {
+                this.OnAssetDoneLoading(info, new AsyncOpFailed<T>().Init(assetRef), fakeFailure, fakeLoadingTime);
             }
         }
     }
