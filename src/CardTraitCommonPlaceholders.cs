@@ -192,7 +192,7 @@ public sealed class CardTraitDamageOverflow : CardTraitState
             yield break;
 
         // Applies only when damage exceeds HP. Example: 7 damage on a unit with 3 HP spreads 4. HP
-        // is read after the hit landed, so the result depends on what GetHP reports at this point.
+        // is read before the hit lowers it, as ApplyDamage notifies before it updates HP.
         if (damageParams.targetCharacter.GetHP() >= damageParams.damage)
             yield break;
 

@@ -47,7 +47,7 @@ public class RelicEffectAddEquipmentLimit : RelicEffectBase, IAddEquipmentLimitR
 		{
 			return 0;
 		}
-		// Graft-only slots count only while the character carries grafted equipment, which they hold.
+		// Graft-only slots count only while the character carries grafted equipment.
 		if (onlyGraftEquipment && !character.GetEquipment().Exists(equipment => equipment.HasTrait(typeof(CardTraitGraftedEquipment))))
 		{
 			return 0;
