@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 public partial class InkLocalizationHelper
 {
-    private LanguageSourceData _source;
-
-
     private Dictionary<string, string> _englishToKeyDict = new Dictionary<string, string>();
 
     /// <summary>
